@@ -1,0 +1,18 @@
+namespace Codice.CM.Common
+{
+    public enum RepositoryType : byte
+    {
+        /// <summary>
+        /// Each kind has an explicit byte value from 0 to 8, and Unknown is the zero default.
+        /// </summary>
+        Unknown = 0,
+        VCS = 1,
+        WorkspaceStorage = 2,
+        BuildArtifacts = 3,
+        BuildCache = 4,
+        AssetsStorage = 5,
+        Project = 6,
+        UnityPipeline = 7,
+        Workbench = 8
+    }
+}

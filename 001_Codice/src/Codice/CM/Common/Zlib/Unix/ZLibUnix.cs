@@ -1,0 +1,80 @@
+using System;
+using System.Runtime.InteropServices;
+using Codice.CM.Common.Zlib.Types;
+
+namespace Codice.CM.Common.Zlib.Unix
+{
+    /// <summary>
+    /// Binding for macOS, where the runtime resolves "z" to the system libz.
+    /// </summary>
+    public class ZLibUnix : IZLibCompression
+    {
+        public string ZlibVersion()
+        {
+            return zlibVersion();
+        }
+
+        public ZLibError Compress(byte[] dest, ref int destLength, byte[] source, int sourceLength)
+        {
+            int localDestLength = destLength;
+            ZLibError result = compress(dest, ref localDestLength, source, sourceLength);
+            destLength = localDestLength;
+            return result;
+        }
+
+        public ZLibError Compress2(
+            byte[] dest, ref int destLength, byte[] source, int sourceLength, ZLibCompressionLevel level)
+        {
+            int localDestLength = destLength;
+            ZLibError result = compress2(dest, ref localDestLength, source, sourceLength, level);
+            destLength = localDestLength;
+            return result;
+        }
+
+        public ZLibError Uncompress(byte[] dest, ref int destLen, byte[] source, int sourceLen)
+        {
+            // In a 64-bit process C long is 64 bits, so uncompress lengths go through the long
+            // signature. Both externs bind the same "uncompress".
+            if (use_64bit_signature)
+            {
+                long localDestLen = destLen;
+                ZLibError result = uncompress64(dest, ref localDestLen, source, sourceLen);
+                // The output never exceeds the int capacity passed in, so this cast keeps the
+                // value.
+                destLen = (int)localDestLen;
+                return result;
+            }
+
+            int destLenLocal = destLen;
+            ZLibError zlibError = uncompress32(dest, ref destLenLocal, source, sourceLen);
+            destLen = destLenLocal;
+            return zlibError;
+        }
+
+        [DllImport("z")]
+        private static extern string zlibVersion();
+
+        [DllImport("z")]
+        private static extern ZLibError compress(
+            byte[] dest, ref int destLength, byte[] source, int sourceLength);
+
+        [DllImport("z")]
+        private static extern ZLibError compress2(
+            byte[] dest, ref int destLength, byte[] source, int sourceLength, ZLibCompressionLevel level);
+
+        [DllImport("z", EntryPoint = "uncompress")]
+        private static extern ZLibError uncompress64(
+            byte[] dest, ref long destLen, byte[] source, long sourceLen);
+
+        [DllImport("z", EntryPoint = "uncompress")]
+        private static extern ZLibError uncompress32(
+            byte[] dest, ref int destLen, byte[] source, int sourceLen);
+
+        /// <summary>
+        /// A pointer size of 8 means a 64-bit process.
+        /// </summary>
+        static readonly bool use_64bit_signature =
+            Marshal.SizeOf(
+                Type.GetType("System.IntPtr")) == 8;
+    }
+}

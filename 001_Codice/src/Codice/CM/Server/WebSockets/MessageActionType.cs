@@ -1,0 +1,14 @@
+namespace Codice.CM.Server.WebSockets
+{
+    /// <summary>
+    /// Kind of websocket message; None, as value zero, is the default.
+    /// </summary>
+    public enum MessageActionType
+    {
+        None,
+        Login,
+        Register,
+        Response,
+        Error
+    }
+}

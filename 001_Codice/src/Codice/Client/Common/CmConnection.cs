@@ -1,0 +1,76 @@
+using PlasticPipe;
+
+using Codice.CM.Client.Classic;
+using Codice.CM.Common;
+using Codice.CM.Common.CloudRegion;
+using Codice.CM.Common.DTO;
+using Codice.CM.Common.Mount;
+using Codice.CM.Interfaces;
+using Codice.CM.Server;
+using Codice.Client.Commands;
+using Codice.Client.Common.Authentication;
+using Codice.Client.Common.FsNodeReaders.ChangeLoaders;
+using Codice.Client.Common.Mount;
+using Codice.Client.Common.Threading;
+using Codice.Client.Common.Connection.ServerAlias;
+using Codice.Client.Common.Connection;
+using Codice.Client.Commands.UnityOrgs;
+
+namespace Codice.Client.Common
+{
+    public partial class CmConnection : IItemHandlerProvider, IBranchHandlerProvider
+    {
+        public IUnityOrgCache UnityOrgCache { get { return null; } }
+
+        /// <summary>
+        /// Lazily creates the shared connection on first use.
+        /// </summary>
+        public static CmConnection Get()
+        {
+            if (mInstance == null)
+            {
+                if (mInstance == null)
+                    mInstance = new CmConnection();
+            }
+
+            return mInstance;
+        }
+
+        /// <summary>
+        /// Returns the current call context as the backup. EndNonTransactionCall does nothing with
+        /// it, so nothing is restored when the call ends.
+        /// </summary>
+        public CmCallContext BeginNonTransactionCall()
+        {
+            CmCallContext contextBackup = CmCallContext.Current.Get();
+
+            return contextBackup;
+        }
+
+        public void EndNonTransactionCall(CmCallContext contextBackup)
+        {
+        }
+
+        internal BuildPlasticServer GetBuildPlasticServer()
+        {
+            return ServiceLocator.GetBuildPlasticServer();
+        }
+
+        /// <summary>
+        /// Cloud region lookup always fails here: cloudRegion is null and the result is false.
+        /// GetAlias likewise returns null for any URL.
+        /// </summary>
+        internal bool TryGetCloudOrganizationRegion(string serverUrl, out CloudOrganizationRegion cloudRegion)
+        {
+            cloudRegion = null;
+            return false;
+        }
+
+        internal ServerAlias GetAlias(string serverUrl)
+        {
+            return null;
+        }
+
+        private static CmConnection mInstance;
+    }
+}

@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+
+using DatalayerFs.Serializers;
+using DatalayerFs.Serializers.Names;
+
+using Codice.CM.Common;
+using Codice.LogWrapper;
+using Codice.Utils;
+
+namespace DatalayerFs.Caches.Loaders
+{
+    /// <summary>
+    /// Loads all item names of one repository in both directions: name to file offset, and offset
+    /// back to name.
+    /// </summary>
+    public class ItemNameLoader :
+        RepositoryBidirectionalCacheInitializationLoader<string, uint>.IUpdateCaches
+    {
+        public ItemNameLoader(StorageFiles storageFiles)
+        {
+            mStorageFiles = storageFiles;
+        }
+
+        void RepositoryBidirectionalCacheInitializationLoader<string, uint>.IUpdateCaches.Update(
+            uint orgId,
+            RepId repId,
+            Dictionary<string, uint> directCache,
+            Dictionary<uint, string> reverseCache)
+        {
+            int before = Environment.TickCount;
+
+            NamesData namesData = NameReader.Read(
+                mStorageFiles.GetRepositoryItemNameFile(orgId, repId));
+
+            // Both dictionaries are presized from the same count, since each name adds one key to
+            // each side.
+            ResizeDictionary.EnsureCapacityForAddingPlusFreeSpace(
+                namesData.Offsets.Count, directCache);
+
+            ResizeDictionary.EnsureCapacityForAddingPlusFreeSpace(
+                namesData.Offsets.Count, reverseCache);
+
+            // Offsets and Names are parallel lists read with one index.
+            for (int i = 0; i < namesData.Offsets.Count; i++)
+            {
+                uint nameOffset = (uint)namesData.Offsets[i];
+                string nameValue = namesData.Names[i];
+
+                // A repeated name keeps its last offset in directCache, while reverseCache holds
+                // every offset.
+                directCache[nameValue] = nameOffset;
+                reverseCache[nameOffset] = nameValue;
+            }
+
+            mLog.DebugFormat("Time indexing item names: {0} ms.", Environment.TickCount - before);
+        }
+
+        static readonly ILog mLog = LogManager.GetLogger("datalayerfs");
+        readonly StorageFiles mStorageFiles;
+    }
+}

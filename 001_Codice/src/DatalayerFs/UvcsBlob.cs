@@ -1,0 +1,19 @@
+using DatalayerFs.Serializers.Workspaces;
+
+namespace DatalayerFs
+{
+    /// <summary>
+    /// Points at a blob by its repository row and id; both are fixed at construction.
+    /// </summary>
+    internal class UvcsBlob
+    {
+        internal readonly UvcsConnection.RepIdSpecRow RepIdSpec;
+        internal readonly int Id;
+
+        internal UvcsBlob(UvcsConnection.RepIdSpecRow repIdSpec, int id)
+        {
+            RepIdSpec = repIdSpec;
+            Id = id;
+        }
+    }
+}

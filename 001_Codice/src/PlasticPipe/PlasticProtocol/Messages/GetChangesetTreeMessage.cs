@@ -1,0 +1,50 @@
+using System;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    /// <summary>
+    /// Request for the tree of changeset CsetNumber, with a path and tree options. Versions 0 and 1
+    /// are read.
+    /// </summary>
+    internal class GetChangesetTreeMessage : INetworkMessage
+    {
+        internal byte Version = 1; // ACTUAL VERSION //
+        internal byte MaxResponseVersion = 3;
+
+        internal RepId RepId;
+        internal long CsetNumber;
+        internal string CmPath;
+        internal TreeOptions TreeOptions;
+
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+            // The MaxResponseVersion byte exists only from version 1. A version 0 sender omits it,
+            // and the reader sets 0.
+            if (Version >= 1)
+                writer.WriteByte(MaxResponseVersion);
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+
+            writer.WriteInt64(CsetNumber);
+            writer.WriteString(CmPath);
+            // The enum is cast to a byte, so only its low 8 bits reach the wire.
+            writer.WriteByte((byte)TreeOptions);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZeroOrOne(
+                reader);
+            MaxResponseVersion = Version >= 1 ?
+                reader.ReadByte() : (byte)0;
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+
+            CsetNumber = reader.ReadInt64();
+            CmPath = reader.ReadString();
+            TreeOptions = (TreeOptions)reader.ReadByte();
+        }
+    }
+}

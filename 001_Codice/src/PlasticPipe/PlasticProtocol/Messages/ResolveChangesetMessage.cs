@@ -1,0 +1,6 @@
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public class ResolveChangesetMessage : GetChangesetsOnBranchMessage
+    {
+    }
+}

@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Data;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters;
+using System.Runtime.Serialization.Formatters.Binary;
+
+using Codice.Client.Common.Serialization;
+using Codice.CM.Common.Serialization;
+
+using mod = Codice.Client.Common.MonoToDotNet;
+
+using Codice.LogWrapper;
+
+namespace PlasticPipe.PlasticProtocol.Messages.Serialization
+{
+    public static class DataSetSerializer
+    {
+        public static void SerializeDataSet(
+            DataSet queryResult, PlasticBinaryWriter writer)
+        {
+            if (queryResult == null)
+            {
+                writer.WriteInt32(0);
+                return;
+            }
+
+            StreamingContext ctx = new StreamingContext(
+                StreamingContextStates.Remoting, null);
+
+            BinaryFormatter binaryFormatter = new BinaryFormatter(null, ctx);
+            binaryFormatter.AssemblyFormat = FormatterAssemblyStyle.Simple;
+
+            using (MemoryStream serializationStream = new MemoryStream())
+            {
+                binaryFormatter.Serialize(serializationStream, queryResult);
+
+                writer.WriteInt32((int)serializationStream.Position);
+                writer.WriteBytes(serializationStream.ToArray(),
+                    0, (int)serializationStream.Position);
+            }
+        }
+
+        public static DataSet DeserializeDataSet(
+            PlasticBinaryReader reader)
+        {
+            int byteCount = reader.ReadInt32();
+            if (byteCount == 0)
+                return null;
+
+            byte[] bytes = new byte[byteCount];
+            try
+            {
+                int currentPos = 0;
+
+                while (currentPos < byteCount)
+                {
+                    currentPos += reader.Read(
+                        bytes, currentPos, byteCount - currentPos);
+                }
+
+                StreamingContext ctx = new StreamingContext(
+                    StreamingContextStates.Remoting, null);
+
+                BinaryFormatter binaryFormatter = new BinaryFormatter(null, ctx);
+                binaryFormatter.AssemblyFormat = FormatterAssemblyStyle.Simple;
+
+                using (MemoryStream deserializationStream = new MemoryStream(bytes))
+                {
+                    DataSet objRead = binaryFormatter.Deserialize(
+                        deserializationStream) as DataSet;
+
+                    return objRead;
+                }
+            }
+            catch (Exception ex)
+            {
+                mLog.ErrorFormat(
+                    "There was an error deserializing a dataset {0}", ex.Message);
+                mLog.Debug(ex.StackTrace);
+                return null;
+            }
+        }
+
+        static readonly ILog mLog = LogManager.GetLogger("QuerySerializer");
+    }
+}

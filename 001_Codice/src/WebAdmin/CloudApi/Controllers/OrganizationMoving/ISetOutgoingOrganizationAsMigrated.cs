@@ -1,0 +1,17 @@
+#nullable enable
+
+using System.Net;
+using System.Threading.Tasks;
+
+using WebAdmin.CloudApi.Models.Responses;
+
+namespace WebAdmin.CloudApi.Controllers.OrganizationMoving
+{
+    public interface ISetOutgoingOrganizationAsMigrated
+    {
+        /// <summary>
+        /// Asynchronous, and failure is reported as an error body with an HTTP status code.
+        /// </summary>
+        Task<(ErrorResponse, HttpStatusCode)> SetAsync(uint organizationId, string destinationNodeName);
+    }
+}

@@ -1,0 +1,7 @@
+namespace WebAdmin.WebApi.Models
+{
+    public class BranchRequest
+    {
+        public string Name { get; set; }
+    }
+}

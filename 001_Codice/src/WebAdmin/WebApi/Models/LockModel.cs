@@ -1,0 +1,20 @@
+using System;
+
+namespace WebAdmin.WebApi.Models
+{
+    /// <summary>
+    /// Positional record: Newtonsoft builds it through its constructor, and instances compare by
+    /// value.
+    /// </summary>
+    public record LockModel(
+        Guid Id,
+        string Name,
+        LockStatusModel Status,
+        string HolderBranchName,
+        long HolderBranchId,
+        string DestinationBranchName,
+        long DestinationBranchId,
+        string Owner,
+        DateTime Date,
+        long ItemId);
+}

@@ -1,0 +1,13 @@
+using Codice.CM.SemanticMerge;
+
+namespace XDiffGui.Semantic
+{
+    public interface IDiffIconConflictInfoCalculator
+    {
+        /// <summary>
+        /// Produces the conflict information for one semantic difference, and each implementation
+        /// decides how.
+        /// </summary>
+        DiffIconConflictInfo GetConflictInfo(Difference diff);
+    }
+}

@@ -1,0 +1,29 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.ServiceModel;
+using System.Xml.Serialization;
+
+namespace PolarionPlug.ProjectApi
+{
+    [EditorBrowsableAttribute(EditorBrowsableState.Advanced)]
+    [GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [DebuggerStepThroughAttribute()]
+    [MessageContractAttribute(WrapperName = "getDeepContainedProjectsResponse", WrapperNamespace = "http://ws.polarion.com/ProjectWebService-impl", IsWrapped = true)]
+    internal class getDeepContainedProjectsResponse
+    {
+
+        [MessageBodyMemberAttribute(Namespace = "http://ws.polarion.com/ProjectWebService-impl", Order = 0)]
+        [XmlElementAttribute("getDeepContainedProjectsReturn")]
+        public Project[] getDeepContainedProjectsReturn;
+
+        public getDeepContainedProjectsResponse()
+        {
+        }
+
+        public getDeepContainedProjectsResponse(Project[] getDeepContainedProjectsReturn)
+        {
+            this.getDeepContainedProjectsReturn = getDeepContainedProjectsReturn;
+        }
+    }
+}

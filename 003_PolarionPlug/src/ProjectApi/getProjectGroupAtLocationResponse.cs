@@ -1,0 +1,28 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.ServiceModel;
+using System.Xml.Serialization;
+
+namespace PolarionPlug.ProjectApi
+{
+    [EditorBrowsableAttribute(EditorBrowsableState.Advanced)]
+    [GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [DebuggerStepThroughAttribute()]
+    [MessageContractAttribute(WrapperName = "getProjectGroupAtLocationResponse", WrapperNamespace = "http://ws.polarion.com/ProjectWebService-impl", IsWrapped = true)]
+    internal class getProjectGroupAtLocationResponse
+    {
+
+        [MessageBodyMemberAttribute(Namespace = "http://ws.polarion.com/ProjectWebService-impl", Order = 0)]
+        public ProjectGroup getProjectGroupAtLocationReturn;
+
+        public getProjectGroupAtLocationResponse()
+        {
+        }
+
+        public getProjectGroupAtLocationResponse(ProjectGroup getProjectGroupAtLocationReturn)
+        {
+            this.getProjectGroupAtLocationReturn = getProjectGroupAtLocationReturn;
+        }
+    }
+}

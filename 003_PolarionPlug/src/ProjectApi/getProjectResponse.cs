@@ -1,0 +1,27 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.ServiceModel;
+
+namespace PolarionPlug.ProjectApi
+{
+    [EditorBrowsableAttribute(EditorBrowsableState.Advanced)]
+    [GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [DebuggerStepThroughAttribute()]
+    [MessageContractAttribute(WrapperName = "getProjectResponse", WrapperNamespace = "http://ws.polarion.com/ProjectWebService-impl", IsWrapped = true)]
+    internal class getProjectResponse
+    {
+
+        [MessageBodyMemberAttribute(Namespace = "http://ws.polarion.com/ProjectWebService-impl", Order = 0)]
+        public Project getProjectReturn;
+
+        public getProjectResponse()
+        {
+        }
+
+        public getProjectResponse(Project getProjectReturn)
+        {
+            this.getProjectReturn = getProjectReturn;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.ServiceModel;
+
+namespace PolarionPlug.ProjectApi
+{
+    [EditorBrowsableAttribute(EditorBrowsableState.Advanced)]
+    [GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [DebuggerStepThroughAttribute()]
+    [MessageContractAttribute(WrapperName = "getUser", WrapperNamespace = "http://ws.polarion.com/ProjectWebService-impl", IsWrapped = true)]
+    internal class getUserRequest
+    {
+
+        [MessageBodyMemberAttribute(Namespace = "http://ws.polarion.com/ProjectWebService-impl", Order = 0)]
+        public string userID;
+
+        public getUserRequest()
+        {
+        }
+
+        public getUserRequest(string userID)
+        {
+            this.userID = userID;
+        }
+    }
+}

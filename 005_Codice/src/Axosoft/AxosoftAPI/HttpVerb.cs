@@ -1,0 +1,10 @@
+namespace Codice.Axosoft.AxosoftAPI
+{
+    public enum HttpVerb
+    {
+        GET,
+        POST,
+        PUT,
+        DELETE
+    }
+}

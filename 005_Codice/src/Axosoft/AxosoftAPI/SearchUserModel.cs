@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Codice.Axosoft.AxosoftAPI
+{
+    internal class SearchUserModel
+    {
+        [JsonProperty("data")]
+        public User[] Users;
+    }
+}

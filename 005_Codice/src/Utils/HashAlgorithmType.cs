@@ -1,0 +1,9 @@
+namespace Codice.Utils
+{
+    public enum HashAlgorithmType : byte
+    {
+        None,
+        Md5,
+        Sha1,
+    }
+}

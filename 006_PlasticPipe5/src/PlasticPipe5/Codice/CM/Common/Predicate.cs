@@ -1,0 +1,130 @@
+using System;
+
+using PlasticPipe5.Codice.CM.Common.Inspections;
+using PlasticPipe5.Codice.CM.Common.Attributes;
+using PlasticPipe5.Codice.CM.Common.Branches;
+using PlasticPipe5.Codice.CM.Common.Mount;
+using PlasticPipe5.Codice.CM.Common.Revisions;
+using PlasticPipe5.Codice.CM.Common.Replication;
+using PlasticPipe5.Codice.API.Find;
+using PlasticPipe5.Codice.CM.Common.Time;
+
+namespace PlasticPipe5.Codice.CM.Common
+{
+    /// <summary>
+    /// Basic component of a GenericCondition,
+    /// defines a query condition for one field (or objectId)
+    /// Operator and Value1 are mandatory.
+    /// </summary>
+    [Serializable]
+    public class Predicate : GenericCondition
+    {
+        public string FieldName;
+        public EnumQueryAttributeType FieldType;
+        public string Operator;
+        public PredicateValue Object1;
+        public PredicateValue Object2;       
+
+        public Predicate(string op, object value1) : this(op, value1, null)
+        {}
+
+        public Predicate(string op, object value1, object value2)
+        {
+            Operator = op;
+            Object1 = new PredicateValue(value1);
+            // A null value2 leaves Object2 null, which makes isBetween false, so a between query
+            // needs a non-null upper limit.
+            if (value2 != null)
+                Object2 = new PredicateValue(value2);
+        }
+
+
+        public Predicate(string field, string op, object value1, object value2) :
+            this(op, value1, value2)
+        {
+           FieldName = field;
+        }        
+
+        /// <summary>
+        /// Determines if the operator is between. In that case Object2 is not null and provides the upper limit for the query
+        /// </summary>
+        public bool isBetween()
+        {
+            return Object2 != null;
+        }
+
+        /// <summary>
+        /// A single predicate is its own only member when conditions are flattened.
+        /// </summary>
+        public override Predicate[] GetPredicates()
+        {
+            return new Predicate[]{ this };
+        }
+
+        /// <summary>
+        /// Translates the predicate to a valid SQL string for the supported Provider
+        /// </summary>
+        public override string ToSqlString(IQueryProvider provider)
+        {
+            // The provider builds the SQL form of this predicate; GetCompleteForm then wraps it.
+            return GetCompleteForm(provider.ResolvePredicateToSqlForm(this));
+        }      
+    }
+
+    /// <summary>
+    /// Holds a pair of raw (typically string) value and processed values for usage by a specific provider
+    /// </summary>
+    [Serializable]
+    public class PredicateValue
+    {
+        private object mValue;
+        private object mSolved;
+        private bool bIsDateTime = false;
+
+        public PredicateValue(object val)
+        {
+            mValue = val;   
+        }
+
+        public object QueryValue
+        {
+            get { return mValue; }
+        }
+
+        public object SolvedValue
+        {
+            get
+            {
+                // Dates are kept as ticks in a ulong and rebuilt here, so a DateTime set in comes
+                // back as an equal DateTime.
+                if (bIsDateTime)
+                {
+                    ulong _value = (ulong)mSolved;
+                    return new DateTime((long)_value);
+                }
+                else if (mSolved == null) 
+                    return mValue;
+                else
+                    return mSolved;
+            }
+            set 
+            {
+                // A DateTime is stored as its Ticks, for example 1 second after DateTime.MinValue
+                // is stored as 10000000.
+                if (value is DateTime)
+                {
+                    mSolved = (ulong)((DateTime)value).Ticks;
+                    bIsDateTime = true;
+                }
+                else
+                {
+                    // Setting a non-date value clears the date flag, so a later get does not try
+                    // to unbox it as ticks.
+                    mSolved = value;
+                    bIsDateTime = false;
+                }
+
+            }          
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace PlasticPipe5.Codice.CM.Common.Tree
+{
+	[Serializable]
+	public class SelectorContent
+	{
+		public TreeNode Tree;
+		public long ChangesetId;
+	}
+}

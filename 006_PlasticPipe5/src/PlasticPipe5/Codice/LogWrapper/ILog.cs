@@ -1,0 +1,29 @@
+namespace PlasticPipe5.Codice.LogWrapper
+{
+    /// <summary>
+    /// Logging facade; the *Format calls take a composite format string and its arguments.
+    /// </summary>
+    public interface ILog
+    {
+        void Debug(object message);
+        void DebugFormat(string format, params object[] args);
+
+        void Info(object message);
+        void InfoFormat(string format, params object[] args);
+
+        void Warn(object message);
+        void WarnFormat(string format, params object[] args);
+
+        void Error(object message);
+        void ErrorFormat(string format, params object[] args);
+
+        void Fatal(object message);
+        void FatalFormat(string format, params object[] args);
+
+        /// <summary>
+        /// Lets callers skip building debug or info messages when those levels are off.
+        /// </summary>
+        bool IsDebugEnabled();
+        bool IsInfoEnabled();
+    }
+}

@@ -1,0 +1,10 @@
+namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies
+{
+    /// <summary>
+    /// Gives access to the transport used by the proxy.
+    /// </summary>
+    public interface IPlasticProtocolProxy
+    {
+        IClientTransport GetTransport();
+    }
+}

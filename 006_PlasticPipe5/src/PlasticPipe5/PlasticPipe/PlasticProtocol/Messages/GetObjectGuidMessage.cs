@@ -1,0 +1,30 @@
+using System;
+
+using PlasticPipe5.Codice.CM.Common.Serialization;
+
+namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+{
+    public class GetObjectGuidMessage : INetworkMessage    
+    {
+        public byte Version = 0;
+
+        public long RepId;
+        public long ObjId;
+
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+            writer.WriteLong(ObjId);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.Deserialize(reader);
+
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+            ObjId = reader.ReadInt64();
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+{
+    public class GetObjectIdMessage : GetChangesetsOnBranchMessage
+    {
+    }
+}

@@ -1,0 +1,57 @@
+using PlasticPipe5.Codice.CM.Common;
+using PlasticPipe5.Codice.CM.Common.Serialization;
+using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization;
+
+namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+{
+    /// <summary>
+    /// Class representing the GetSecuredPath request to the server
+    /// </summary>
+    public class GetSecuredPathMessage : INetworkMessage
+    {
+        /// <summary>
+        /// Format version for this request, sent before the ids.
+        /// </summary>
+        public byte Version = 0;
+
+        /// <summary>
+        /// Gets or sets the repository id.
+        /// </summary>
+        /// <value>
+        /// The repository id.
+        /// </value>
+        public long RepId;
+        /// <summary>
+        /// Gets or sets the secured path id.
+        /// </summary>
+        /// <value>
+        /// The secured path id.
+        /// </value>
+        public long SecuredPathId;
+
+        /// <summary>
+        /// Serializes the message using a PlasticBinaryWriter.
+        /// </summary>
+        /// <param name="writer">Writer.</param>
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            // Repository id first, then the secured path id as a raw 64-bit value.
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+            writer.WriteLong(SecuredPathId);
+        }
+
+        /// <summary>
+        /// Deserializes the message from a PlasticBinaryReader.
+        /// </summary>
+        /// <param name="reader">Reader.</param>
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.Deserialize(reader);
+
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+            SecuredPathId = reader.ReadInt64();
+        }
+    }
+}

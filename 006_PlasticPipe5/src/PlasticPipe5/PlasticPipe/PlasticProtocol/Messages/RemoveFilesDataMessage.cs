@@ -1,0 +1,31 @@
+using System;
+
+using PlasticPipe5.Codice.CM.Common.Serialization;
+
+namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+{
+    public class RemoveFilesDataMessage : INetworkMessage
+    {
+        public byte Version = 0;
+        public long RepId;
+        public LongArray ObjIds;
+
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+            ObjIds.Serialize(writer);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.Deserialize(reader);
+
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+
+            ObjIds = new LongArray();
+            ObjIds.Deserialize(reader);
+        }
+    }
+}

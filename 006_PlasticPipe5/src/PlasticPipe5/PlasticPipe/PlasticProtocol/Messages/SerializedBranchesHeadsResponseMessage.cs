@@ -1,0 +1,27 @@
+using PlasticPipe5.Codice.CM.Common.Serialization;
+using PlasticPipe5.Codice.CM.Common.Serialization.Replication;
+
+namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+{
+    public class SerializedBranchesHeadsResponseMessage : INetworkMessage   
+    {
+        public byte Version = 0;
+
+        public SerializedBranchesHeads BranchesHeads;
+
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            BranchesHeads.Serialize(writer);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.Deserialize(reader);
+
+            BranchesHeads = new SerializedBranchesHeads(null);
+            BranchesHeads.Deserialize(reader);
+        }
+    }
+}

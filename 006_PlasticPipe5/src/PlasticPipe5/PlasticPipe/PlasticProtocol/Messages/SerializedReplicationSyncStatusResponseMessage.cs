@@ -1,0 +1,32 @@
+using PlasticPipe5.Codice.CM.Common.Replication;
+using PlasticPipe5.Codice.CM.Common.Serialization;
+using PlasticPipe5.Codice.CM.Common.Serialization.Replication;
+
+namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+{
+    /// <summary>
+    /// Response that wraps a SerializedReplicationSyncStatus, which writes and reads its own
+    /// fields.
+    /// </summary>
+    public class SerializedReplicationSyncStatusResponseMessage : INetworkMessage
+    {
+        public byte Version = 0;
+
+        public SerializedReplicationSyncStatus ReplicationSyncStatus;
+
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+            ReplicationSyncStatus.Serialize(writer);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.Deserialize(reader);
+            // An empty instance is built first because the status object reads its fields into
+            // itself.
+            ReplicationSyncStatus = new SerializedReplicationSyncStatus(null);
+            ReplicationSyncStatus.Deserialize(reader);
+        }
+    }
+}

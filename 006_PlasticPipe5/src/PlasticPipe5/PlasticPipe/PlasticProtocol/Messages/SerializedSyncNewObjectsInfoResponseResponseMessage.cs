@@ -1,0 +1,27 @@
+using PlasticPipe5.Codice.CM.Common.Serialization;
+using PlasticPipe5.Codice.CM.Common.Serialization.Replication;
+
+namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+{
+    public class SerializedSyncNewObjectsInfoResponseResponseMessage: INetworkMessage   
+    {
+        public byte Version = 0;
+
+        public SerializedSyncNewObjectsInfoResponse ObjectsInfoResponse;
+
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            ObjectsInfoResponse.Serialize(writer);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.Deserialize(reader);
+
+            ObjectsInfoResponse = new SerializedSyncNewObjectsInfoResponse(null);
+            ObjectsInfoResponse.Deserialize(reader);
+        }
+    }
+}

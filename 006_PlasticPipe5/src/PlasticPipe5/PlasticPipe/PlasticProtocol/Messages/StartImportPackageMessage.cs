@@ -1,0 +1,25 @@
+using PlasticPipe5.Codice.CM.Common.Serialization;
+
+namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+{
+    public class StartImportPackageMessage : INetworkMessage    
+    {
+        public byte Version = 0;
+
+        public long RepId;
+
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.Deserialize(reader);
+
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+        }
+    }
+}
