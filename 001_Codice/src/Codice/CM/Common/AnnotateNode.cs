@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// A revision together with its list of ancestors.

@@ -1,8 +1,8 @@
 using System;
 
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common.Serialization;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// Representation of a segment of a revision that is 

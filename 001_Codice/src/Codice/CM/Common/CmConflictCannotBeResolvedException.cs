@@ -1,9 +1,9 @@
 using System;
 using System.Runtime.Serialization;
 
-using PlasticPipe5.Codice.CM.Common.Merge;
+using Codice.CM.Common.Merge;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     [Serializable]
     public class CmConflictCannotBeResolvedException : CmException

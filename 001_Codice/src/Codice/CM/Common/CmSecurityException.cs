@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     [Serializable]
     public class CmSecurityException : CmException
@@ -31,7 +31,7 @@ namespace PlasticPipe5.Codice.CM.Common
         /// <summary>
         /// Always uses this message id. Perms, path and repId become its arguments, in that order.
         /// </summary>
-        public CmPathSecurityException(string perms, string path, long repId)
+        public CmPathSecurityException(string perms, string path, RepId repId)
             : base("SECURITY_NO_PERM_FOR_PATH_OPERATION", perms, path, repId)
         {
         }

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     [Serializable]
     public class CmUserUnknownException : CmAuthenticationException

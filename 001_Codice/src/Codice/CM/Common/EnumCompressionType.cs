@@ -1,6 +1,6 @@
 using System;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// Type of compression or encryption to be used when a data packet is read

@@ -1,4 +1,4 @@
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// Object types that can be queried from the SCM Server.

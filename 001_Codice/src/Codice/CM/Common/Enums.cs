@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// enRootDirectory is 0, so an unset value reads as root directory.

@@ -1,4 +1,4 @@
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// Defines an interface to retrieve a server from data and configuration.

@@ -1,8 +1,8 @@
 using System;
-using PlasticPipe5.Codice.Utils;
-using PlasticPipe5.Codice.CM.Common.Tree;
+using Codice.Utils;
+using Codice.CM.Common.Tree;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
   [System.Serializable]
   public class ItemInfo : RepObjectInfo
@@ -12,7 +12,7 @@ namespace PlasticPipe5.Codice.CM.Common
 
     public ItemInfo() {	}
 
-    public ItemInfo(long repId, long Id, 
+    public ItemInfo(RepId repId, long Id, 
       string name, EnumItemType type, string comment)
     {
       RepId = repId;
@@ -326,23 +326,7 @@ namespace PlasticPipe5.Codice.CM.Common
 
 	#endregion
 	
-	#region Sculptor
 
-	[System.Serializable]
-	public class AddWorkspaceTreeNode
-	{
-		public string RootPath;
-
-		public WorkspaceTreeNode Node;
-
-		public AddWorkspaceTreeNode(string rootPath, WorkspaceTreeNode rootNode)
-		{
-			RootPath = rootPath;
-			Node = rootNode;
-		}
-	}
-
-	#endregion
 
 	/// <summary>
 	/// Immutable pair of item GUID and path, fixed at construction.

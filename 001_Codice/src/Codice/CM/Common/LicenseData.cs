@@ -1,4 +1,4 @@
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     using System;
 

@@ -1,6 +1,6 @@
 using System;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// The lock server, rules and head requirement are fixed at construction and are read-only

@@ -1,15 +1,15 @@
 using System;
 
-using PlasticPipe5.Codice.CM.Common.Inspections;
-using PlasticPipe5.Codice.CM.Common.Attributes;
-using PlasticPipe5.Codice.CM.Common.Branches;
-using PlasticPipe5.Codice.CM.Common.Mount;
-using PlasticPipe5.Codice.CM.Common.Revisions;
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.API.Find;
-using PlasticPipe5.Codice.CM.Common.Time;
+using Codice.CM.Common.Inspections;
+using Codice.CM.Common.Attributes;
+using Codice.CM.Common.Branches;
+using Codice.CM.Common.Mount;
+using Codice.CM.Common.Revisions;
+using Codice.CM.Common.Replication;
+using Codice.API.Find;
+using Codice.CM.Common.Time;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// Basic component of a GenericCondition,

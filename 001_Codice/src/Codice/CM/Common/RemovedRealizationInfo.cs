@@ -1,6 +1,6 @@
 using System;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// An item id with the directory revision and path it was removed from.

@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
 
-using PlasticPipe5.Codice.CM.Common.Tree;
+using Codice.CM.Common.Tree;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
 	[System.Serializable]
 	public class RepositoryServerInfo : ObjectInfo
@@ -55,7 +55,7 @@ namespace PlasticPipe5.Codice.CM.Common
 		/// when it is the local default server.
 		/// </summary>
 		public static RepositoryInfo CreateRepositoryInfoFromNetwork(
-			long repId, string name, string server, Guid guid, SEID owner)
+			RepId repId, string name, string server, Guid guid, SEID owner)
 		{
 			RepositoryInfo info =  new RepositoryInfo();
       
@@ -69,15 +69,15 @@ namespace PlasticPipe5.Codice.CM.Common
 		}
 
 
-		public long Id = -1;
+		public RepId Id = RepId.Invalid;
 
     public RepositoryInfo(
-      long repId, string name, string server, System.Guid guid) :
+      RepId repId, string name, string server, System.Guid guid) :
       this(repId, name, server, guid, null)
     {}
 		    
 		public RepositoryInfo(
-			long repId, string name, string server, System.Guid guid, SEID owner)
+			RepId repId, string name, string server, System.Guid guid, SEID owner)
 		{
 			Id = repId;
 			Name = name;
@@ -240,49 +240,4 @@ namespace PlasticPipe5.Codice.CM.Common
 			}
 		}
 	}
-
-	[System.Serializable]
-	public class WorkspaceInfo : ObjectInfo
-	{
-		public string Name;
-		public string ClientPath;
-
-		public System.Guid Id = Guid.Empty;
-
-    public WorkspaceInfo(string name, string path)
-		{
-			Name = name;
-      ClientPath = path;
-			ClientMachine = Utils.CmEnvironment.MachineName;
-		}
-
-		public override bool Equals(object obj)
-		{
-			if (! (obj is WorkspaceInfo))
-				return false;
-
-			WorkspaceInfo wi = (WorkspaceInfo) obj;
-			return wi.Id == Id;
-		}
-
-		public override int GetHashCode()
-		{
-			return Id.GetHashCode();
-		}
-
-		/// <summary>
-		/// Always the local machine name, whatever server the workspace uses.
-		/// </summary>
-		public string ServerName
-		{
-			get 
-			{
-				return Utils.CmEnvironment.MachineName;
-			}
-		}
-
-		public string ClientMachine;
-	}
-
-
 }

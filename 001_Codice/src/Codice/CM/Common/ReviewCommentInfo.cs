@@ -1,6 +1,6 @@
 using System;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// Links a comment to a review and a revision, placed by LocationSpec.

@@ -2,10 +2,10 @@ using System;
 using System.Runtime.Serialization;
 using System.Collections;
 
-using PlasticPipe5.Codice.CM.Common.Merge;
-using PlasticPipe5.Codice.LogWrapper;
+using Codice.CM.Common.Merge;
+using Codice.LogWrapper;
 
-namespace PlasticPipe5.Codice.CM.Common.Serialization
+namespace Codice.CM.Common.Serialization
 {
     [Serializable]
     public class MergeConflictArray : SerializationBase, IList, ICollection, IEnumerable

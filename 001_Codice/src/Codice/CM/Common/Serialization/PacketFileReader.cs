@@ -2,10 +2,10 @@ using System;
 using System.Collections;
 using System.IO;
 
-using PlasticPipe5.Codice;
-using PlasticPipe5.Codice.CM.Common;
+using Codice;
+using Codice.CM.Common;
 
-namespace PlasticPipe5.Codice.CM.Common.Serialization
+namespace Codice.CM.Common.Serialization
 {
   public class PacketFileReader
   {

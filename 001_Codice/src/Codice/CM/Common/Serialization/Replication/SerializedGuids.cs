@@ -1,10 +1,10 @@
-namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
+namespace Codice.CM.Common.Serialization.Replication
 {
     using System;
     using System.Collections.Generic;
     using System.Runtime.Serialization;
 
-    using PlasticPipe5.Codice;
+    using Codice;
 
     [System.Serializable]
     public class SerializedGuids : SerializationBase

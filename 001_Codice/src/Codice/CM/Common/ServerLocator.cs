@@ -1,6 +1,6 @@
 using System;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// One shared instance, created on first use. Init swaps the server strategies at any time.
