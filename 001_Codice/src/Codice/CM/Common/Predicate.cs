@@ -1,13 +1,7 @@
 using System;
 
-using Codice.CM.Common.Inspections;
-using Codice.CM.Common.Attributes;
-using Codice.CM.Common.Branches;
 using Codice.CM.Common.Mount;
-using Codice.CM.Common.Revisions;
 using Codice.CM.Common.Replication;
-using Codice.API.Find;
-using Codice.CM.Common.Time;
 
 namespace Codice.CM.Common
 {

@@ -12,11 +12,6 @@ namespace Codice.CM.Common.Serialization
     {
         ArrayList mData = null;
 
-        protected MergeConflictArray(SerializationInfo info, StreamingContext context) :
-            base(info, context)
-        {
-        }
-
         public MergeConflictArray()
         {
             mData = new ArrayList();
@@ -29,44 +24,12 @@ namespace Codice.CM.Common.Serialization
 
         public ArrayList Data { get { return mData; } }
 
-        public void InitializeForAgregation()
-        {
-            mbSerializeOnSink = false;
-        }
-
         /// <summary>
-        /// Same layout as DifferenceArray: the count, then each conflict, then the security table
-        /// built while writing them.
+        /// Uses the latest layout of SerializeMergeResult, the one every message reads.
         /// </summary>
         public override void Serialize(PlasticBinaryWriter bw)
-        { 
-            if (mData == null || mData.Count == 0)
-            {
-                bw.WriteInt(0);
-                return;
-            }
-
-            int init = Environment.TickCount;
-
-            bw.WriteInt(Data.Count);
-
-            // Security objects are gathered during element serialization and written once at the
-            // end.
-            Hashtable securityObjects = new Hashtable();
-            SerializedObjectManager serializationManager =
-                new SerializedObjectManager(securityObjects, true, true);
-
-            SerializationHelper serializationHelper = new SerializationHelper();
-
-            foreach(MergeConflict conflict in Data)
-            {
-                serializationManager.SerializeMergeConflict(conflict, bw);
-            }
-
-            serializationHelper.SerializeSEIDHashtable(securityObjects, bw);
-
-            mLog.InfoFormat("MergeConflictArray[{0}] serialized in {1} ms.",
-                mData.Count, Environment.TickCount - init);
+        {
+            SerializeMergeResult.SerializeMergeConflictArrayLatestFormat(this, bw);
         }
 
         public override void Deserialize(PlasticBinaryReader br)
@@ -77,46 +40,7 @@ namespace Codice.CM.Common.Serialization
                 return;
             }
 
-            int init = Environment.TickCount;
-
-            int count = br.ReadInt32();
-
-            // A count that is negative or larger than the bytes left is rejected as corrupt before
-            // the list is allocated.
-            if (count < 0 || count > br.BaseStream.Length - br.BaseStream.Position)
-                throw new SerializationException("Invalid element count: " + count);
-
-            mData = new ArrayList(count);
-
-            if (count == 0)
-            {
-                return;
-            }
-
-            SerializedObjectManager serializationManager =
-                new SerializedObjectManager(null, true, true);
-
-            SerializationHelper serializationHelper = new SerializationHelper();
-
-            for(int i = 0 ; i < count; i++)
-            {
-                mData.Add(serializationManager.DeserializeMergeConflict(br));
-            }
-
-            // Must be read after all conflicts, the same order the serializer used to write them.
-            SEID[] securityObjects = SerializedSecurityObjectManager.
-                DeserializeSEIDArray(br);
-
-            // Resolution waits until the security table has been read, since conflicts refer to
-            // its entries.
-            foreach(MergeConflict conflict in mData)
-            {
-                serializationHelper.ResolveSEIDFielsMergeConflict(
-                    conflict, securityObjects);
-            }
-
-            mLog.InfoFormat("MergeConflictArray[{0}] deserialized in {1} ms.",
-                mData.Count, Environment.TickCount - init);
+            mData = SerializeMergeResult.DeserializeMergeConflictArrayLatestFormat(br).Data;
         }
 
         #region IList Members

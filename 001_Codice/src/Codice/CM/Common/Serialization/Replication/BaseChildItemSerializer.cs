@@ -1,6 +1,5 @@
 using System;
 
-using Codice.Serialization;
 
 namespace Codice.CM.Common.Serialization.Replication
 {

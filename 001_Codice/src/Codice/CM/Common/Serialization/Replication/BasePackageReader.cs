@@ -4,7 +4,6 @@ using System.IO;
 
 using Codice.CM.Common.Replication;
 using Codice.LogWrapper;
-using Codice.Serialization;
 using BChildItemSer = Codice.CM.Common.Serialization.Replication.BaseChildItemSerializer;
 
 namespace Codice.CM.Common.Serialization.Replication

@@ -3,7 +3,6 @@ using System.IO;
 
 using Codice.CM.Interfaces;
 using Codice.LogWrapper;
-using Codice.Serialization;
 
 namespace Codice.CM.Common.Serialization.Replication
 {

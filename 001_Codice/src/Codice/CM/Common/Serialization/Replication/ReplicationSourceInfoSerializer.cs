@@ -1,5 +1,4 @@
 using Codice.CM.Common.Replication;
-using Codice.Serialization;
 
 namespace Codice.CM.Common.Serialization.Replication
 {

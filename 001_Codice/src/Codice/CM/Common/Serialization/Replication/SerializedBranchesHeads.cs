@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common.Replication;
-using Codice.Serialization;
 
 namespace Codice.CM.Common.Serialization.Replication
 {

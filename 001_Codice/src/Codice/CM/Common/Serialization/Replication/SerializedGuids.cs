@@ -11,16 +11,9 @@ namespace Codice.CM.Common.Serialization.Replication
     {
         IList<Guid> mData = null;
 
-        protected SerializedGuids(
-            SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
-            mbSerializeOnSink = false;
-        }
 
         public SerializedGuids(IList<Guid> data)
         {
-            mbSerializeOnSink = false;
             mData = data;
         }
 

@@ -19,19 +19,10 @@ namespace Codice.CM.Common.Serialization.Replication
 
         SyncNewObjectsInfoRequest mData = null;
 
-        protected SerializedSyncNewObjectsInfoRequest(
-            SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
-            // Set in both constructors so that an instance rebuilt from SerializationInfo has the
-            // same setting as one built from data.
-            mbSerializeOnSink = false;
-        }
 
         public SerializedSyncNewObjectsInfoRequest(
             SyncNewObjectsInfoRequest data)
         {
-            mbSerializeOnSink = false;
             mData = data;
         }
 
@@ -43,11 +34,11 @@ namespace Codice.CM.Common.Serialization.Replication
 
             if (mData == null)
             {
-                bw.WriteShort(NULL_DATA);
+                bw.WriteInt16(NULL_DATA);
                 return;
             }
 
-            bw.WriteShort(VALID_DATA);
+            bw.WriteInt16(VALID_DATA);
 
             // Branches go before NewBranches, and Deserialize reads them in the same order.
             SerializedSyncObjectManager.

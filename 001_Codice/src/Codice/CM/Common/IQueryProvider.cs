@@ -1,6 +1,6 @@
-using PlasticPipe5.Codice.CM.Common;
+using Codice.CM.Common;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
     /// <summary>
     /// Describes the object that pratically converts a query to SQL.
