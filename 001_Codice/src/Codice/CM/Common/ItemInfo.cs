@@ -91,7 +91,7 @@ namespace Codice.CM.Common
 	{
 		public EnumRevisionType Type;
 		public long Size;
-		public string Hash;
+		public HashInfo Hash;
 		public long Changeset;
 
 		public bool CheckedOut 
@@ -348,25 +348,54 @@ namespace Codice.CM.Common
 		string mCmPath;
 	}
 
+	/// <summary>
+	/// A lock on an item: where it is locked (destination branch and revision), who
+	/// holds it (branch and revision), its status, path, owner, workspace and time.
+	/// </summary>
 	[System.Serializable]
 	public class LockInfo
 	{
-		public LockInfo(LockItem itemLock, string seidData, string wkName)
+		public enum LockStatus : byte
 		{
-			mLock = itemLock;
-			mSEIDData = seidData;
-			mWkName = wkName;
+			Locked = 0,
+			Retained = 1
 		}
 
-		public LockItem ItemLock { get { return mLock; } }
+		public LockInfo(
+			RepId repId, long itemId, Guid itemGuid,
+			long destinationBranchId, long destinationRevisionId,
+			long holderBranchId, long holderRevisionId,
+			LockStatus status, string cmPath, string seidData,
+			string wkName, Guid wkGuid, long utcTicks)
+		{
+			RepId = repId;
+			ItemId = itemId;
+			ItemGuid = itemGuid;
+			DestinationBranchId = destinationBranchId;
+			DestinationRevisionId = destinationRevisionId;
+			HolderBranchId = holderBranchId;
+			HolderRevisionId = holderRevisionId;
+			Status = status;
+			CmPath = cmPath;
+			SEIDData = seidData;
+			WkName = wkName;
+			WkGuid = wkGuid;
+			UtcTicks = utcTicks;
+		}
 
-		public string SEIDData { get { return mSEIDData; } }
-
-		public string WkName { get { return mWkName; } }
-
-		LockItem mLock;
-		string mSEIDData;
-		string mWkName;
+		public RepId RepId { get; private set; }
+		public long ItemId { get; private set; }
+		public Guid ItemGuid { get; private set; }
+		public long DestinationBranchId { get; private set; }
+		public long DestinationRevisionId { get; private set; }
+		public long HolderBranchId { get; private set; }
+		public long HolderRevisionId { get; private set; }
+		public LockStatus Status { get; private set; }
+		public string CmPath { get; private set; }
+		public string SEIDData { get; private set; }
+		public string WkName { get; private set; }
+		public Guid WkGuid { get; private set; }
+		public long UtcTicks { get; private set; }
 	}
 	
 	[System.Serializable]

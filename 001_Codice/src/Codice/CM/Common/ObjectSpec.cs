@@ -17,6 +17,17 @@ namespace Codice.CM.Common
         public string Name;
 
         /// <summary>
+        /// Builds the spec of a repository whose server name is already resolved.
+        /// </summary>
+        public static RepositorySpec BuildFromNameAndResolvedServer(string name, string server)
+        {
+            RepositorySpec result = new RepositorySpec();
+            result.Name = name;
+            result.Server = server;
+            return result;
+        }
+
+        /// <summary>
         /// Names must match exactly. Servers match through ServerLocator, so different spellings of
         /// one server can compare equal.
         /// </summary>

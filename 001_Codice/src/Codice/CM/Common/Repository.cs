@@ -55,13 +55,15 @@ namespace Codice.CM.Common
 		/// when it is the local default server.
 		/// </summary>
 		public static RepositoryInfo CreateRepositoryInfoFromNetwork(
-			RepId repId, string name, string server, Guid guid, SEID owner)
+			RepId repId, string name, string server, Guid guid,
+			RepositoryType type, SEID owner)
 		{
 			RepositoryInfo info =  new RepositoryInfo();
       
 			info.Id = repId;
 			info.Name = name;
 			info.GUID = guid;
+			info.Type = type;
 			info.mServer = server;
 			info.Owner = owner;
 
@@ -70,18 +72,16 @@ namespace Codice.CM.Common
 
 
 		public RepId Id = RepId.Invalid;
+		public RepositoryType Type;
 
-    public RepositoryInfo(
-      RepId repId, string name, string server, System.Guid guid) :
-      this(repId, name, server, guid, null)
-    {}
-		    
 		public RepositoryInfo(
-			RepId repId, string name, string server, System.Guid guid, SEID owner)
+			RepId repId, string name, string server, System.Guid guid,
+			RepositoryType type, SEID owner)
 		{
 			Id = repId;
 			Name = name;
 			GUID = guid;
+			Type = type;
 
 			// An empty mServer means "the default server", which Server resolves later.
 			if (!ServerLocator.Get().IsSameServer(server))
@@ -107,7 +107,7 @@ namespace Codice.CM.Common
 		/// Fixes the server name once; a null argument pins the default server that applies at this
 		/// moment.
 		/// </summary>
-		public void SetExplicitServer(string serverName)
+		public void SetExplicitResolvedServer(string serverName)
 		{
 			if(mServer == null || mServer == string.Empty)
 			{
@@ -162,6 +162,7 @@ namespace Codice.CM.Common
 		{
 			RepositoryInfo clonedRepInfo = new RepositoryInfo();
 			clonedRepInfo.Id = Id;
+			clonedRepInfo.Type = Type;
 			clonedRepInfo.Name = Name;
 			clonedRepInfo.mServer = Server;
 			clonedRepInfo.Owner = Owner;
@@ -172,11 +173,7 @@ namespace Codice.CM.Common
     
 		public RepositorySpec GetRepSpec()
 		{
-			RepositorySpec repSpec = new RepositorySpec();
-			repSpec.Name = Name;
-			repSpec.Server = Server;
-			
-			return repSpec;
+			return RepositorySpec.BuildFromNameAndResolvedServer(Name, Server);
 		}
 	}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Codice.CM.Common
 {
@@ -7,10 +8,36 @@ namespace Codice.CM.Common
     {
         public string Title;
         public long FIdAssignee;
-        public SEID Assignee;
         public int StatusId;
         public long TargetId;
         public ObjectType TargetType;
+        public List<CodeReviewerInfo> Reviewers;
+        public int CommentsCount;
+        public int UserCommentsCount;
+        public int UnresolvedChangesCount;
+        public int UnansweredQuestionsCount;
+        public MergeRequestStatus MergeRequestStatus;
+        public long MergeDestinationBranchId = UNASSIGNED_ID;
+
+        /// <summary>
+        /// The single assignee that reviews had before they had a list of reviewers.
+        /// </summary>
+        public SEID Assignee
+        {
+            get { return mAssignee; }
+        }
+
+        public bool IsMergeRequest
+        {
+            get { return MergeRequestStatus != MergeRequestStatus.None; }
+        }
+
+        public void SetLegacyAssignee(SEID assignee)
+        {
+            mAssignee = assignee;
+        }
+
+        SEID mAssignee;
 
         /// <summary>
         /// Raw ticks. Zero means the value was never set.
