@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Util;
 
 namespace Codice.CM.Common.Serialization
 {
