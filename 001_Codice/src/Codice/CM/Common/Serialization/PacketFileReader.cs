@@ -25,6 +25,22 @@ namespace Codice.CM.Common.Serialization
       }
     }
 
+    /// <summary>
+    /// Kind of each entry of a packet. The first field of every entry holds it.
+    /// </summary>
+    public enum EnumFilePart : short
+    {
+        DATA = 1
+    }
+
+    /// <summary>
+    /// Compression values an entry is written with.
+    /// </summary>
+    public static class PacketCompression
+    {
+        public const short PacketCompressionNone = (short)EnumCompressionType.None;
+    }
+
     public static int ReadFileData(
         BinaryReader reader,
         ref FileData data)
@@ -46,26 +62,33 @@ namespace Codice.CM.Common.Serialization
       return result;
     }
 
-    public static void WriteFileData(
-        FileData data,
+    /// <summary>
+    /// Writes one entry in the layout DataPacketWriter uses, so it reads back with
+    /// ReadFileData.
+    /// </summary>
+    public static void WriteFile(
+        long objId,
+        short compression,
+        ulong segment,
+        bool bLastSegment,
+        byte[] data,
         int dataSize,
         PlasticBinaryWriter writer)
     {
-      writer.WriteShort(1); // data structure version
-      writer.WriteLong(data.objId);
-      writer.WriteShort(data.compression);
-      writer.WriteUlong(data.segment);
-      writer.WriteBool(data.bLastSegment);
+      writer.WriteInt16((short)EnumFilePart.DATA);
+      writer.WriteInt64(objId);
+      writer.WriteInt16(compression);
+      writer.WriteUInt64(segment);
+      writer.WriteBool(bLastSegment);
 
-      if (data.Data == null)
+      if (data == null)
       {
-        writer.WriteInt(0);
+        writer.WriteInt32(0);
         return;
       }
 
-      writer.WriteInt(dataSize);
-      writer.WriteBytes(
-          data.Data, 0, dataSize);
+      writer.WriteInt32(dataSize);
+      writer.WriteBytes(data, 0, dataSize);
     }
 
     internal static int DoReadFileData(
@@ -74,9 +97,10 @@ namespace Codice.CM.Common.Serialization
         CryptoDataHandler cryptoHandler,
         ReadOptions options)
     {
-      short ver = reader.ReadInt16();
+      short part = reader.ReadInt16();
 
-      CmAssert.AssertTrue(ver == 1);
+      if (part != (short)EnumFilePart.DATA)
+        throw new CmException("INVALID_DATA_PACKET", part);
 
       result.objId = reader.ReadInt64();
       result.compression = reader.ReadInt16();
@@ -113,7 +137,9 @@ namespace Codice.CM.Common.Serialization
       if (cryptoHandler == null)
         return GetPlainData(ref result, reader, size, options);
       else
-        return GetCypheredData(ref result, reader, size, cryptoHandler, options);
+        return cryptoHandler.ReadCypheredData(
+            ref result, reader, size,
+            IsReadOptionEnabled(options, ReadOptions.AllocateBuffer));
     }
 
     static int GetEmtpyData(ref FileData result, ReadOptions options)
@@ -135,30 +161,16 @@ namespace Codice.CM.Common.Serialization
       if (IsReadOptionEnabled(options, ReadOptions.AllocateBuffer))
         result.Data = new byte[size];
 
-      reader.Read(result.Data, 0, size);
+      int read = 0;
+      while (read < size)
+      {
+        int count = reader.Read(result.Data, read, size - read);
+        if (count == 0)
+          throw new EndOfStreamException();
+        read += count;
+      }
+
       return size;
-    }
-
-    static int GetCypheredData(
-        ref FileData result,
-        BinaryReader reader,
-        int size,
-        CryptoDataHandler cryptHandler,
-        ReadOptions options)
-    {
-      CypheredDataInfo info = 
-        cryptHandler.ReadCypheredData(ref result, reader, size);
-
-      result.compression = (short)info.Compression;
-
-      if (IsReadOptionEnabled(options, ReadOptions.AllocateBuffer))
-        result.Data = new byte[info.Size];
-
-      System.Buffer.BlockCopy(
-          info.Buffer, 0,
-          result.Data, 0, info.Size);
-
-      return info.Size;
     }
 
     static void CheckPlainData(ref FileData result, ReadOptions options)
@@ -224,8 +236,7 @@ namespace Codice.CM.Common.Serialization
         results.Add(result);
       }
 
-        // Go back.
-      mReader.BaseStream.Seek(4, SeekOrigin.Begin);
+      Reset();
 
       return results.ToArray(typeof(FileData))
         as FileData[];
@@ -254,7 +265,7 @@ namespace Codice.CM.Common.Serialization
       BinaryReader lastBigPacket = new BinaryReader(memStream);
 
       lastBigPacket.ReadUInt32(); // Skip first 4 bytes, size.
-      lastBigPacket.ReadInt16();  // Skip first 2 bytes, data structure version.
+      lastBigPacket.ReadInt16();  // Skip first 2 bytes, the entry part.
 
       lastBigPacket.ReadInt64();  // Skip objID corresponding to the last bigPacket.
       lastBigPacket.ReadInt16();  // Skip compression value.
@@ -270,8 +281,44 @@ namespace Codice.CM.Common.Serialization
     public int ReadFileData(ref FileData data)
     {
       return DoReadFileData(
-          ref data, mReader, mPacket.CryptoDataHandler, ReadOptions.ReadData);
+          ref data, mReader, mPacket.CryptoDataHandler, GetReadDataOptions());
     }
+
+    /// <summary>
+    /// Reads the fields of the next entry and skips its data; returns the size of
+    /// that data.
+    /// </summary>
+    public int ReadFileMetadata(ref FileData data)
+    {
+      return DoReadFileData(
+          ref data, mReader, mPacket.CryptoDataHandler, ReadOptions.None);
+    }
+
+    /// <summary>
+    /// Offset of the next entry from the start of the packet.
+    /// </summary>
+    public int GetCurrentOffset()
+    {
+      return (int)mData.Position;
+    }
+
+    /// <summary>
+    /// Goes back to the first entry.
+    /// </summary>
+    public void Reset()
+    {
+      mData.Seek(ENTRIES_OFFSET, SeekOrigin.Begin);
+    }
+
+    ReadOptions GetReadDataOptions()
+    {
+      if (mbFailOnNotDecryptedData)
+        return ReadOptions.ReadData | ReadOptions.FailOnNotDecryptedData;
+
+      return ReadOptions.ReadData;
+    }
+
+    const int ENTRIES_OFFSET = 4;
 
     [Flags]
     internal enum ReadOptions
