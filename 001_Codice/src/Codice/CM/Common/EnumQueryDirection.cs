@@ -7,6 +7,9 @@ namespace Codice.CM.Common
         /// Forward is zero, so an unset direction means Forward.
         /// </summary>
         Forward = 0,
-        Backward = 1
+        Backward = 1,
+        Next = Forward,
+        Previous = Backward,
+        Backwards = Backward
     }
 }
