@@ -56,6 +56,25 @@ def build():
     return r.returncode, errors, r.stdout
 
 
+NOT_GLOBBED = [
+    (r"\.\d\.cs$", "a twin of X.cs: the build compiles one copy, the fullest"),
+    (r"^006_PlasticPipe5/src/PlasticPipe/", "older copy of the protocol messages that 001 holds"),
+    (r"^006_PlasticPipe5/src/PlasticPipe5/Codice/Nunit/", "older test helpers, not part of the program"),
+    (r"^006_PlasticPipe5/", "older copy in PlasticPipe5.* namespaces; 001 holds the file at the same path, or it is not joined yet"),
+    (r"^001_Codice/src/PolarionPlug/", "older copy of 003_PolarionPlug, which the build compiles"),
+    (r"^00[245]_Codice/src/(Utils|Client/Common)/", "copy of a file that another numbered folder holds"),
+]
+
+
+def reason(f, parts, left):
+    if f in left:
+        return "does not compile yet: uses types or members that no compiled file declares"
+    for pattern, why in NOT_GLOBBED:
+        if re.search(pattern, f):
+            return why
+    return "in no part of the build"
+
+
 def main():
     write_sections({})
     parts = compile_items()
@@ -74,9 +93,12 @@ def main():
             sys.stdout.write(out[-4000:])
             sys.exit("build fails with errors outside source files")
         left |= new
+    tracked = subprocess.run(["git", "ls-files", "--", "0*.cs"], capture_output=True,
+                             text=True, cwd=ROOT).stdout.split()
     with open(os.path.join(ROOT, "build", "left-out.txt"), "w") as h:
-        for f in sorted(left):
-            h.write("%s\t%s\n" % (parts.get(f, ""), f))
+        h.write("# First-commit files that the build does not compile, and why.\n")
+        for f in sorted(set(tracked) - (set(parts) - left)):
+            h.write("%s\t%s\n" % (f, reason(f, parts, left)))
     print("compiled %d of %d files" % (len(parts) - len(left), len(parts)))
 
 
