@@ -1,12 +1,13 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.Codice.CM.Common.Serialization.Replication;
+using Codice.CM.Common;
+using Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Common.Serialization.Replication;
 
-namespace PlasticPipe5.Codice.CM.Interfaces
+namespace Codice.CM.Interfaces
 {
     /// <summary>
     /// Replication contract; most long-running operations return a transaction Guid that later
@@ -22,34 +23,34 @@ namespace PlasticPipe5.Codice.CM.Interfaces
            RepositoryInfo repInfo,
            Guid branch,
            ReplicationParameters replicationParameters);
-        Guid StartImportPackage(long repId);
+        Guid StartImportPackage(RepId repId);
         void ImportPackage(
-           long dstRepId,
+           RepId dstRepId,
            EnumReplicationSEIDTranslationMode translationMode,
            SEIDTranslationTable translationTable,
            long timespan);
         Guid StartFetch(
            RepositoryInfo srcRepInfo,
            BranchInfo srcBranchInfo,
-           long dstRepId,
-           SerializedCredentials srcAuth,
+           RepId dstRepId,
+           Credentials srcAuth,
            bool bFetchACLs,
            EnumReplicationSEIDTranslationMode translationMode,
            SEIDTranslationTable translationTable);
         Guid StartPush(
-           long srcRepId,
+           RepId srcRepId,
            BranchInfo srcBranchInfo,
            RepositoryInfo dstRepInfo,
-           SerializedCredentials dstAuth,
+           Credentials dstAuth,
            bool bFetchACLs,
            bool bCheckConflicts,
            EnumReplicationSEIDTranslationMode translationMode,
            SEIDTranslationTable translationTable);
         PendingChangesets GetPendingChangesets(
-           long srcRepId,
+           RepId srcRepId,
            Guid srcBranch,
            RepositoryInfo dstRepInfo,
-           SerializedCredentials dstAuth);
+           Credentials dstAuth);
         /// <summary>
         /// Reads the package in chunks of up to size bytes starting at offset, within the
         /// transaction named by tr.
@@ -66,6 +67,17 @@ namespace PlasticPipe5.Codice.CM.Interfaces
            int offset,
            byte[] data);
         /// <summary>
+        /// GetBigPackage and SendBigPackage are GetPackage and SendPackage with a 64-bit offset.
+        /// </summary>
+        byte[] GetBigPackage(
+           Guid tr,
+           long offset,
+           int size);
+        void SendBigPackage(
+           Guid tr,
+           long offset,
+           byte[] data);
+        /// <summary>
         /// Reports progress for the transaction tr.
         /// </summary>
         ReplicationStatus GetStatus(Guid tr);
@@ -74,24 +86,26 @@ namespace PlasticPipe5.Codice.CM.Interfaces
         /// </summary>
         void Cancel(Guid tr);
         void Finish(Guid tr);
-        void ReplicationSetObjectData(Guid tr, long repId, DataPacket data);
+        void ReplicationSetObjectData(Guid tr, RepId repId, DataPacket data, bool bCheckDataExists);
         /// <summary>
         /// GetObjectGuid and GetObjectId map between the local numeric id and the Guid of the same
         /// object.
         /// </summary>
-        Guid GetObjectGuid(long repId, long objId);
-        long GetObjectId(long repId, Guid objGuid);
-        ReplicatedBranchChangesets GetChangesetsOnBranch(long repId, Guid brId);
-        ReplicatedChangesetInfo ResolveChangeset(long repId, Guid csId);
-        IList GetReplicationSourcesForObjects(long repId, IList objIds);
+        Guid GetObjectGuid(RepId repId, long objId);
+        long GetObjectId(RepId repId, Guid objGuid);
+        List<long> GetObjectIdsFromGuids(RepId repId, List<Guid> guids);
+        ReplicatedBranchChangesets GetChangesetsOnBranch(RepId repId, Guid brId);
+        ReplicatedChangesetInfo ResolveChangeset(RepId repId, Guid csId);
+        IList GetReplicationSourcesForObjects(RepId repId, IList objIds);
         IList GetPushedFileRevisions(Guid tr);
         void KeepTransactionAlive();
         void RestoreTransactionAlive();
-        SerializedBranchesHeads GetBranchesHeads(long repId, BranchesFilter filter);
-        SerializedGuids GetExisitingCsets(long repId, SerializedGuids csGuids);
-        SerializedBranchesCandidates GetBranchesCandidates(long repId, SerializedGuids branches, Guid excludedReplicationSource);
-        SerializedBranchesCandidates FilterBranchesCandidates(long repId, SerializedBranchesCandidates branchesCandidates);
-        SerializedSyncNewObjectsInfoResponse GetNewObjectsInfo(long repId, SerializedSyncNewObjectsInfoRequest request);
+        void ContactServer(string server);
+        SerializedBranchesHeads GetBranchesHeads(RepId repId, BranchesFilter filter);
+        SerializedGuids GetExistingCsets(RepId repId, SerializedGuids csGuids);
+        SerializedBranchesCandidates GetBranchesCandidates(RepId repId, SerializedGuids branches, Guid excludedReplicationSource);
+        SerializedBranchesCandidates FilterBranchesCandidates(RepId repId, SerializedBranchesCandidates branchesCandidates);
+        SerializedSyncNewObjectsInfoResponse GetNewObjectsInfo(RepId repId, SerializedSyncNewObjectsInfoRequest request);
         SerializedReplicationSyncStatus GetReplicationSyncStatus(RepositoryInfo repInfo, RepositoryInfo remoteRepInfo, Credentials remoteAuth, BranchesFilter filter);
     }
 }
