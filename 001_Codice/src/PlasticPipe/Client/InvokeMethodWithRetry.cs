@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.IO;
 
 using PlasticPipe.PlasticProtocol.Client.StartSsl;
-using PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
+using static PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;

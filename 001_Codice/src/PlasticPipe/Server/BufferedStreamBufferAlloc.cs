@@ -1,7 +1,5 @@
 using System.IO;
 
-using PlasticPipe.Stream;
-
 namespace PlasticPipe.Server
 {
     /// <summary>

@@ -6,7 +6,7 @@ using System.Net.Sockets;
 using PlasticPipe.Certificates;
 using PlasticPipe.PlasticProtocol.Server;
 using PlasticPipe.PlasticProtocol.Server.Stubs;
-using PlasticPipe.PlasticProtocol.Server.ConnectionFromClient;
+using static PlasticPipe.PlasticProtocol.Server.ConnectionFromClient;
 
 using Codice.CM.Server.Configuration;
 using Codice.Utils;

@@ -11,7 +11,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
 
             writer.WriteBool(CloudConfiguration.Credentials != null);
 
@@ -30,7 +30,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionOne(reader);
+            Version = MethodVersion.DeserializeCheckVersionOne(reader);
 
             CloudConfiguration = new CloudStorageConfiguration();
 

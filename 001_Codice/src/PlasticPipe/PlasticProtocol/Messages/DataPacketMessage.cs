@@ -13,7 +13,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
         {
             try
             {
-                Serialization.MethodVersion.Serialize(writer, Version);
+                MethodVersion.Serialize(writer, Version);
 
                 if (DataPacket == null)
                 {
@@ -36,7 +36,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             DataPacket = new DataPacket();
             DataPacket.InitFromReader(reader);

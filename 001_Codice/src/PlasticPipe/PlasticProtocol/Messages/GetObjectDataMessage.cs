@@ -13,7 +13,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
             SerializedObjectManager.SerializeRepId(RepId, writer);
             writer.WriteInt64(ObjId);
             writer.WriteInt16((short)DataType);
@@ -22,7 +22,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             ObjId = reader.ReadInt64();
             DataType = (EnumDataType)reader.ReadInt16();

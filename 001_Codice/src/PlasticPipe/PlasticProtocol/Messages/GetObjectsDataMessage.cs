@@ -16,7 +16,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
             SerializedObjectManager.SerializeRepId(RepId, writer);
             LongArray.Serialize(RevIds, writer);
 
@@ -29,7 +29,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             RevIds = LongArray.Deserialize(reader);
 

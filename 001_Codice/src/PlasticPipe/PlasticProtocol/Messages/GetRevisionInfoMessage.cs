@@ -12,7 +12,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
 
             // Version 1 features: MaxResponseVersion
 
@@ -25,7 +25,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionZeroOrOne(reader);
+            Version = MethodVersion.DeserializeCheckVersionZeroOrOne(reader);
 
             MaxResponseVersion = Version >= 1 ? reader.ReadByte() : (byte)0;
             RepId = SerializedObjectManager.DeserializeRepId(reader);

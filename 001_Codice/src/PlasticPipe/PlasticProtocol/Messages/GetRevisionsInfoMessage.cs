@@ -15,7 +15,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
 
             if (Version >= 2)
                 writer.WriteByte(MaxResponseVersion);
@@ -29,7 +29,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersion(
+            Version = MethodVersion.DeserializeCheckVersion(
                 reader,
                 1,
                 2);

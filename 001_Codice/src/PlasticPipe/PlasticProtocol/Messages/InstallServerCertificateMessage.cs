@@ -1,5 +1,6 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using PlasticPipe.Certificates;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {
@@ -13,7 +14,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
 
             SerializePlasticCertInfo(CertificateInfo, writer);
 
@@ -22,7 +23,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionOne(reader);
+            Version = MethodVersion.DeserializeCheckVersionOne(reader);
 
             CertificateInfo = DeserializePlasticCertInfo(reader);
 

@@ -12,13 +12,13 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
             SerializeLicenseData(LicenseData, writer);
         }
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             LicenseData = DeserializeLicenseData(reader);
         }
 

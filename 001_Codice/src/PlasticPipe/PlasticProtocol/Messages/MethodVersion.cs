@@ -59,7 +59,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             {
                 get 
                 { 
-                    if (mMethod == PlasticMethods.UNKNOWN)
+                    if (mMethod == PlasticMethods.Unknow)
                         return string.Format(
                             "The method version {0} is not supported. " +
                             "Minimum supported version {1}. " +

@@ -335,6 +335,17 @@ namespace PlasticPipe.PlasticProtocol.Messages
         GetReviewSubscription = 18004,
         GetAllReviewSubscriptions = 18005,
         CreateReviewSubscription = 18006,
-        UpdateReviewSubscription = 18007
+        UpdateReviewSubscription = 18007,
+        /// <summary>
+        /// 19001 onward: key-value storage calls, served by KeyValueHandlerStub.
+        /// </summary>
+        GetKeyValues = 19001,
+        GetValuesData = 19002,
+        GetNewValueIds = 19003,
+        SetValuesData = 19004,
+        SetKeyValues = 19005,
+        DeleteKeys = 19006,
+        SetKeyValuesWithData = 19007,
+        GetKeyValuesWithData = 19008
     }
 }

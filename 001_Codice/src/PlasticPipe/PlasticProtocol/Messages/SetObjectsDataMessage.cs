@@ -14,7 +14,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
             SerializedObjectManager.SerializeRepId(RepId, writer);
             LongArray.Serialize(ObjIds, writer);
             ItemHandlerMessagesSerialization.Data.SerializeBaseObjectDataInfoArray(Data, writer);
@@ -23,7 +23,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             ObjIds = LongArray.Deserialize(reader);
             Data = ItemHandlerMessagesSerialization.Data.DeserializeBaseObjectDataInfoArray(reader, null);

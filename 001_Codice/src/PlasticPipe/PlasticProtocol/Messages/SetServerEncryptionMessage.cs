@@ -14,7 +14,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
 
             writer.WriteBool(Server != null);
 
@@ -31,7 +31,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionOne(reader);
+            Version = MethodVersion.DeserializeCheckVersionOne(reader);
 
             bool bServerSet = reader.ReadBoolean();
 

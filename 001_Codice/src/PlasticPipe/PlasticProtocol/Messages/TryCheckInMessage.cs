@@ -19,7 +19,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
             SerializedObjectManager.SerializeRepId(RepId, writer);
             writer.WriteInt64(BranchId);
             writer.WriteBool(ChangedTree != null);
@@ -75,7 +75,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersion(
+            Version = MethodVersion.DeserializeCheckVersion(
                 reader, 0, 3);
 
             RepId = SerializedObjectManager.DeserializeRepId(reader);

@@ -12,14 +12,14 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
             writer.WriteInt32(LicenseData.Length);
             writer.WriteBytes(LicenseData, 0, LicenseData.Length);
         }
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             int count = reader.ReadInt32();
 

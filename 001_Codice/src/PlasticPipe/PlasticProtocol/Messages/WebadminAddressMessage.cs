@@ -10,7 +10,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            Serialization.MethodVersion.Serialize(writer, Version);
+            MethodVersion.Serialize(writer, Version);
 
             if (WebadminAddress == null)
             {
@@ -25,7 +25,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = Serialization.MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             bool bNull = reader.ReadBoolean();
 

@@ -7,10 +7,10 @@ using System.Threading;
 using Codice.LogWrapper;
 using Codice.Utils.Buffers;
 
-using ConnectionFromClient;
+using static PlasticPipe.PlasticProtocol.Server.ConnectionFromClient;
 
 using PlasticPipe.Server;
-using PlasticPipe.Server.ConnectionFromClientList;
+using static PlasticPipe.Server.ConnectionFromClientList;
 using PlasticPipe.Udt;
 
 namespace PlasticPipe.PlasticProtocol.Server

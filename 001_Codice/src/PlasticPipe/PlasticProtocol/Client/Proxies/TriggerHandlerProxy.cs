@@ -4,7 +4,7 @@ using Codice.CM.Common;
 using Codice.CM.Interfaces;
 using PlasticPipe.Client;
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {

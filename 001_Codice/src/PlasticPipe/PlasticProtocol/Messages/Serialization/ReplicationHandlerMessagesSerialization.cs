@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.SerializeHashInfo;
+using static Codice.CM.Common.SerializeHashInfo;
 using Codice.LogWrapper;
 
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization

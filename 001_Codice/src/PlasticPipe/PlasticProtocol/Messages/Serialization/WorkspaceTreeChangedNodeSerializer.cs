@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.SerializeHashInfo;
+using static Codice.CM.Common.SerializeHashInfo;
 using Codice.CM.Common.Tree;
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Interfaces;
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages;
+using Codice.CM.Common;
+using Codice.CM.Interfaces;
+using PlasticPipe.PlasticProtocol.Messages;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies
+namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
     /// <summary>
     /// LockHandlerProxy proxy object implements the Client LockHandler interface.

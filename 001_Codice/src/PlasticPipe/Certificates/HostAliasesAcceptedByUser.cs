@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace PlasticPipe5.PlasticPipe.Certificates
+namespace PlasticPipe.Certificates
 {
     /// <summary>
     /// Session-wide, lazily created map from a certificate host name to server names the user has

@@ -1,37 +1,37 @@
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
+namespace PlasticPipe.PlasticProtocol.Client
 {
-    public class ClientTransport : PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport
+    public class ClientTransport : PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport
     {
         private readonly ClientTransport.ICallCtxMsgVersionSupportedByServer mCtxMsgVersionSupport;
-        private PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator mCtxMsgCreator;
-        private readonly PlasticPipe5.PlasticPipe.Client.IConnectionCreator mConnectionCreator;
+        private PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator mCtxMsgCreator;
+        private readonly PlasticPipe.Client.IConnectionCreator mConnectionCreator;
         private readonly ClientTransport.ISslSupportByServer mSslSupport;
-        public static PlasticPipe5.PlasticPipe.PlasticProtocol.Client.ClientTransport Create(ClientTransport.ISslSupportByServer support, ClientTransport.ICallCtxMsgVersionSupportedByServer ctxMsgVersionSupport)
+        public static PlasticPipe.PlasticProtocol.Client.ClientTransport Create(ClientTransport.ISslSupportByServer support, ClientTransport.ICallCtxMsgVersionSupportedByServer ctxMsgVersionSupport)
         {
-            return new PlasticPipe5.PlasticPipe.PlasticProtocol.Client.ClientTransport(new ConnectionCreator(), support, new PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CallCtxMessageObjCreator(), ctxMsgVersionSupport);
+            return new PlasticPipe.PlasticProtocol.Client.ClientTransport(new ConnectionCreator(), support, new PlasticPipe.PlasticProtocol.Messages.CallCtxMessageObjCreator(), ctxMsgVersionSupport);
         }
 
-        public static PlasticPipe5.PlasticPipe.PlasticProtocol.Client.ClientTransport CreateForTesting(PlasticPipe5.PlasticPipe.Client.IConnectionCreator connCreator, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator creator, ClientTransport.ICallCtxMsgVersionSupportedByServer ctxMsgVersionSupport)
+        public static PlasticPipe.PlasticProtocol.Client.ClientTransport CreateForTesting(PlasticPipe.Client.IConnectionCreator connCreator, PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator creator, ClientTransport.ICallCtxMsgVersionSupportedByServer ctxMsgVersionSupport)
         {
-            return new PlasticPipe5.PlasticPipe.PlasticProtocol.Client.ClientTransport(connCreator, null, creator, ctxMsgVersionSupport);
+            return new PlasticPipe.PlasticProtocol.Client.ClientTransport(connCreator, null, creator, ctxMsgVersionSupport);
         }
 
-        public static PlasticPipe5.PlasticPipe.PlasticProtocol.Client.ClientTransport CreateForTesting(PlasticPipe5.PlasticPipe.Client.IConnectionCreator connCreator)
+        public static PlasticPipe.PlasticProtocol.Client.ClientTransport CreateForTesting(PlasticPipe.Client.IConnectionCreator connCreator)
         {
-            return new PlasticPipe5.PlasticPipe.PlasticProtocol.Client.ClientTransport(connCreator, null, new PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CallCtxMessageObjCreator());
+            return new PlasticPipe.PlasticProtocol.Client.ClientTransport(connCreator, null, new PlasticPipe.PlasticProtocol.Messages.CallCtxMessageObjCreator());
         }
 
-        public static PlasticPipe5.PlasticPipe.PlasticProtocol.Client.ClientTransport CreateForTesting(PlasticPipe5.PlasticPipe.Client.IConnectionCreator connCreator, ClientTransport.ISslSupportByServer sslSupport)
+        public static PlasticPipe.PlasticProtocol.Client.ClientTransport CreateForTesting(PlasticPipe.Client.IConnectionCreator connCreator, ClientTransport.ISslSupportByServer sslSupport)
         {
-            return new PlasticPipe5.PlasticPipe.PlasticProtocol.Client.ClientTransport(connCreator, sslSupport, new PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CallCtxMessageObjCreator());
+            return new PlasticPipe.PlasticProtocol.Client.ClientTransport(connCreator, sslSupport, new PlasticPipe.PlasticProtocol.Messages.CallCtxMessageObjCreator());
         }
 
-        private ClientTransport(PlasticPipe5.PlasticPipe.Client.IConnectionCreator connCreator, ClientTransport.ISslSupportByServer sslSupport, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator ctxMsgCreator)
+        private ClientTransport(PlasticPipe.Client.IConnectionCreator connCreator, ClientTransport.ISslSupportByServer sslSupport, PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator ctxMsgCreator)
             : this(connCreator, sslSupport, ctxMsgCreator, null)
         {
         }
 
-        private ClientTransport(PlasticPipe5.PlasticPipe.Client.IConnectionCreator connCreator, ClientTransport.ISslSupportByServer sslSupport, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator ctxMsgCreator, ClientTransport.ICallCtxMsgVersionSupportedByServer ctxMsgSupport)
+        private ClientTransport(PlasticPipe.Client.IConnectionCreator connCreator, ClientTransport.ISslSupportByServer sslSupport, PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator ctxMsgCreator, ClientTransport.ICallCtxMsgVersionSupportedByServer ctxMsgSupport)
         {
             this.mConnectionCreator = connCreator;
             this.mSslSupport = sslSupport;
@@ -39,11 +39,11 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             this.mCtxMsgVersionSupport = ctxMsgSupport;
         }
 
-        private static readonly PlasticPipe5.Codice.LogWrapper.ILog mLog = PlasticPipe5.Codice.LogWrapper.LogManager.GetLogger("PlasticPipe");
+        private static readonly Codice.LogWrapper.ILog mLog = Codice.LogWrapper.LogManager.GetLogger("PlasticPipe");
         private ulong mTotalSentBytes = 0;
         private ulong mTotalRecvBytes = 0;
         private object mTransferLock = new object();
-        void PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport.InvokeMethod(PlasticServer server, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.PlasticMethods method, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.INetworkMessage msg, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.INetworkMessage response)
+        void PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport.InvokeMethod(PlasticServer server, PlasticPipe.PlasticProtocol.Messages.PlasticMethods method, PlasticPipe.PlasticProtocol.Messages.INetworkMessage msg, PlasticPipe.PlasticProtocol.Messages.INetworkMessage response)
         {
             // TickCount is in milliseconds and wraps around; the difference is used only for the
             // debug log.
@@ -56,7 +56,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
             finally
             {
-                PlasticPipe5.Codice.LogWrapper.ILog log = ClientTransport.mLog;
+                Codice.LogWrapper.ILog log = ClientTransport.mLog;
                 string format = "sentb:{0, 6}|recb:{1, 6}|prt:{2, 8}|{3}|{4}";
                 // This is logged from the finally block, so failed calls are logged as well, with
                 // whatever byte counts were reached.
@@ -72,7 +72,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
         }
 
-        ulong PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport.GetSentBytes()
+        ulong PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport.GetSentBytes()
         {
             lock(mTransferLock)
             {
@@ -80,7 +80,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
         }
 
-        ulong PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport.GetRecvBytes()
+        ulong PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport.GetRecvBytes()
         {
             lock (mTransferLock)
             {
@@ -88,17 +88,17 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
         }
 
-        private void SendAndWait(PlasticServer plasticServer, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.PlasticMethods method, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.INetworkMessage msg, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.INetworkMessage response, out long sentBytes, out long recvBytes)
+        private void SendAndWait(PlasticServer plasticServer, PlasticPipe.PlasticProtocol.Messages.PlasticMethods method, PlasticPipe.PlasticProtocol.Messages.INetworkMessage msg, PlasticPipe.PlasticProtocol.Messages.INetworkMessage response, out long sentBytes, out long recvBytes)
         {
-            PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter writer;
-            PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader;
+            Codice.CM.Common.Serialization.PlasticBinaryWriter writer;
+            Codice.CM.Common.Serialization.PlasticBinaryReader reader;
             long socketWrittenBytes;
             long socketReadBytes;
             bool bIsNewlyCreated;
             ClientTransport.IPlasticProtocolClientConnection connection = this.GetConnection(plasticServer, out socketWrittenBytes, out socketReadBytes, out writer, out reader, out bIsNewlyCreated);
-            System.Collections.Generic.List<PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException> versionExceptions = new System.Collections.Generic.List<PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException>();
-            PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException ctxMsgException1 = null;
-            System.Collections.Generic.List<PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> ctxChanges = null;
+            System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException> versionExceptions = new System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException>();
+            PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException ctxMsgException1 = null;
+            System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> ctxChanges = null;
             try
             {
                 // Each pass writes a whole request; a version rejection makes the server skip that
@@ -142,15 +142,15 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
                     writer.Flush();
                     // Rejected change versions pile up across passes, so a later pass applies
                     // every limit seen so far, not just the newest one.
-                    if (ex is PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException)
+                    if (ex is PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException)
                     {
-                        versionExceptions.Add(ex as PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException);
+                        versionExceptions.Add(ex as PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException);
                         continue;
                     }
-                    if (ex is PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException)
+                    if (ex is PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException)
                     {
                         bIsNewlyCreated = true;
-                        ctxMsgException1 = ex as PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException;
+                        ctxMsgException1 = ex as PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException;
                         continue;
                     }
                     // Method-version and method-not-found errors count as version exceptions, so
@@ -179,10 +179,10 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
 
         private static bool IsVersionException(System.Exception e)
         {
-            return (e is PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.MethodVersion.MethodVersionNotSupportedException || e is PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.MethodVersion.MethodNotFoundException || e is PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException) || e is PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException;
+            return (e is PlasticPipe.PlasticProtocol.Messages.MethodVersion.MethodVersionNotSupportedException || e is PlasticPipe.PlasticProtocol.Messages.MethodVersion.MethodNotFoundException || e is PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException) || e is PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException;
         }
 
-        private byte SafeReadByteResponseCode(PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader, PlasticServer plasticServer, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.PlasticMethods method)
+        private byte SafeReadByteResponseCode(Codice.CM.Common.Serialization.PlasticBinaryReader reader, PlasticServer plasticServer, PlasticPipe.PlasticProtocol.Messages.PlasticMethods method)
         {
             try
             {
@@ -190,7 +190,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
             catch (System.Exception ex)
             {
-                PlasticPipe5.Codice.LogWrapper.ILog log = ClientTransport.mLog;
+                Codice.LogWrapper.ILog log = ClientTransport.mLog;
                 string format = "There was a problem reading response code for {0} from {1}. {2}";
                 object[] args = new object[] { method.ToString(), plasticServer.GetOriginalUrl(), ex.Message };
                 log.ErrorFormat(format, args);
@@ -198,7 +198,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
         }
         // Deserialize a successful response
-        private void SafeDeserializeResponse(PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader, byte responseCode, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.INetworkMessage response, PlasticServer plasticServer, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.PlasticMethods method)
+        private void SafeDeserializeResponse(Codice.CM.Common.Serialization.PlasticBinaryReader reader, byte responseCode, PlasticPipe.PlasticProtocol.Messages.INetworkMessage response, PlasticServer plasticServer, PlasticPipe.PlasticProtocol.Messages.PlasticMethods method)
         {
             try
             {
@@ -209,7 +209,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
             catch (System.Exception ex)
             {
-                PlasticPipe5.Codice.LogWrapper.ILog log = ClientTransport.mLog;
+                Codice.LogWrapper.ILog log = ClientTransport.mLog;
                 string format = "There was a problem deserializing method response for {0} from {1}. {2}";
                 object[] args = new object[] { method.ToString(), plasticServer.GetOriginalUrl(), ex.Message };
                 log.ErrorFormat(format, args);
@@ -217,15 +217,15 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
         }
         // Deserialize a failed response
-        private System.Exception SafeDeserializeException(byte responseCode, PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader, PlasticServer plasticServer, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.PlasticMethods method)
+        private System.Exception SafeDeserializeException(byte responseCode, Codice.CM.Common.Serialization.PlasticBinaryReader reader, PlasticServer plasticServer, PlasticPipe.PlasticProtocol.Messages.PlasticMethods method)
         {
             try
             {
-                return PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization.ExceptionSerialization.DeserializeErrorResponse(responseCode, reader);
+                return PlasticPipe.PlasticProtocol.Messages.Serialization.ExceptionSerialization.DeserializeErrorResponse(responseCode, reader);
             }
             catch (System.Exception ex)
             {
-                PlasticPipe5.Codice.LogWrapper.ILog log = ClientTransport.mLog;
+                Codice.LogWrapper.ILog log = ClientTransport.mLog;
                 string format = "There was a problem deserializing exception response for {0} from {1}. {2}";
                 object[] args = new object[] { method.ToString(), plasticServer.GetOriginalUrl(), ex.Message };
                 log.ErrorFormat(format, args);
@@ -233,9 +233,9 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
         }
 
-        private static ClientTransport.IPlasticProtocolClientConnection DoGetConnection(PlasticServer plasticServer, PlasticPipe5.PlasticPipe.Client.IConnectionCreator connCreator, out PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader, out PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
+        private static ClientTransport.IPlasticProtocolClientConnection DoGetConnection(PlasticServer plasticServer, PlasticPipe.Client.IConnectionCreator connCreator, out Codice.CM.Common.Serialization.PlasticBinaryReader reader, out Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
-            PlasticPipe5.PlasticPipe.Client.IClientConnection connection = PlasticPipe5.PlasticPipe.Client.ClientConnectionPool.GetConnection(plasticServer, connCreator);
+            PlasticPipe.Client.IClientConnection connection = PlasticPipe.Client.ClientConnectionPool.GetConnection(plasticServer, connCreator);
             // A pooled connection that cannot speak this protocol goes back to the pool before the
             // exception is thrown.
             if (!(connection is ClientTransport.IPlasticProtocolClientConnection))
@@ -244,12 +244,12 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
                 throw new System.Exception(string.Format("Unable to create a Plastic Protocol connection to {0}", plasticServer.GetOriginalUrl()));
             }
             ClientTransport.IPlasticProtocolClientConnection plasticProtocolClientConnection = connection as ClientTransport.IPlasticProtocolClientConnection;
-            reader = new PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader(plasticProtocolClientConnection.GetInputStream());
-            writer = new PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter(plasticProtocolClientConnection.GetOutputStream());
+            reader = new Codice.CM.Common.Serialization.PlasticBinaryReader(plasticProtocolClientConnection.GetInputStream());
+            writer = new Codice.CM.Common.Serialization.PlasticBinaryWriter(plasticProtocolClientConnection.GetOutputStream());
             return plasticProtocolClientConnection;
         }
 
-        private ClientTransport.IPlasticProtocolClientConnection GetConnection(PlasticServer plasticServer, out long socketWrittenBytes, out long socketReadBytes, out PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter writer, out PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader, out bool bIsNewlyCreated)
+        private ClientTransport.IPlasticProtocolClientConnection GetConnection(PlasticServer plasticServer, out long socketWrittenBytes, out long socketReadBytes, out Codice.CM.Common.Serialization.PlasticBinaryWriter writer, out Codice.CM.Common.Serialization.PlasticBinaryReader reader, out bool bIsNewlyCreated)
         {
             ClientTransport.IPlasticProtocolClientConnection result = ClientTransport.DoGetConnection(plasticServer, this.mConnectionCreator, out reader, out writer);
             // Only a new connection needs SSL or capability setup and the initial context. A
@@ -279,18 +279,18 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             return result;
         }
 
-        private static void SendMessageToDiscardPendingInput(PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter writer, long bytesToDiscard)
+        private static void SendMessageToDiscardPendingInput(Codice.CM.Common.Serialization.PlasticBinaryWriter writer, long bytesToDiscard)
         {
-            writer.WriteBytes(PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.InputDiscarder.DiscardSequence);
+            writer.WriteBytes(PlasticPipe.PlasticProtocol.Messages.InputDiscarder.DiscardSequence);
             writer.WriteLong(bytesToDiscard);
         }
 
-        private void SendCallContextOnConnectionCreation(PlasticServer server, PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter writer, ClientTransport.IPlasticProtocolClientConnection conn, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException ctxVersionException)
+        private void SendCallContextOnConnectionCreation(PlasticServer server, Codice.CM.Common.Serialization.PlasticBinaryWriter writer, ClientTransport.IPlasticProtocolClientConnection conn, PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException ctxVersionException)
         {
-            PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICmCallContextMessage cmCallContextMessage = this.mCtxMsgCreator.CreateCtxMsg();
+            PlasticPipe.PlasticProtocol.Messages.ICmCallContextMessage cmCallContextMessage = this.mCtxMsgCreator.CreateCtxMsg();
             // The full context is taken from the current thread's CmCallContext. Here the string
             // argument is empty and the last argument is zero.
-            cmCallContextMessage.Initialize(PlasticPipe5.Codice.CM.Common.CmCallContext.Get().CurrentTransaction, PlasticPipe5.Codice.CM.Common.CmCallContext.Get().MachineName, string.Empty, PlasticPipe5.Codice.CM.Common.CmCallContext.Get().SecurityCtx, PlasticPipe5.Codice.CM.Common.CmCallContext.Get().UserCredentials, PlasticPipe5.Codice.CM.Common.CmCallContext.Get().Version, 0);
+            cmCallContextMessage.Initialize(Codice.CM.Common.CmCallContext.Get().CurrentTransaction, Codice.CM.Common.CmCallContext.Get().MachineName, string.Empty, Codice.CM.Common.CmCallContext.Get().SecurityCtx, Codice.CM.Common.CmCallContext.Get().UserCredentials, Codice.CM.Common.CmCallContext.Get().Version, 0);
             if (ctxVersionException != null)
             {
                 // The version reported by the server takes priority over a cached one and is
@@ -316,15 +316,15 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             conn.SetCallContextSentToServer(cmCallContextMessage.CurrentTransaction, cmCallContextMessage.SecurityCtx, cmCallContextMessage.UserCredentials);
         }
 
-        private System.Collections.Generic.List<PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> GetChangesInCallContext(ClientTransport.IPlasticProtocolClientConnection conn)
+        private System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> GetChangesInCallContext(ClientTransport.IPlasticProtocolClientConnection conn)
         {
-            System.Collections.Generic.List<PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> list = new System.Collections.Generic.List<PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg>();
+            System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> list = new System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg>();
             // Each detected change updates the connection's record right away, before the server
             // has accepted it. That is why the retry loop must not collect changes again.
             if (conn.GetCallContext().TransactionChanged())
             {
-                PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ITransactionCtxChange trCtxChangeMsg = this.mCtxMsgCreator.CreateTransCtxChangeMsg();
-                trCtxChangeMsg.SetTransactionId(PlasticPipe5.Codice.CM.Common.CmCallContext.Get().CurrentTransaction);
+                PlasticPipe.PlasticProtocol.Messages.ITransactionCtxChange trCtxChangeMsg = this.mCtxMsgCreator.CreateTransCtxChangeMsg();
+                trCtxChangeMsg.SetTransactionId(Codice.CM.Common.CmCallContext.Get().CurrentTransaction);
                 ClientTransport.mLog.InfoFormat("CmCallContext CurrentTransaction changed and will be sent to server {0}", new object[]
                 {
                     trCtxChangeMsg.GetTransactionId()
@@ -334,8 +334,8 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
             if (conn.GetCallContext().SecurityCtxChanged())
             {
-                PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ISecCtxChange securityCtxChange = this.mCtxMsgCreator.CreateSecurityCtxChangeMsg();
-                securityCtxChange.SetSecurityCtx(PlasticPipe5.Codice.CM.Common.CmCallContext.Get().SecurityCtx);
+                PlasticPipe.PlasticProtocol.Messages.ISecCtxChange securityCtxChange = this.mCtxMsgCreator.CreateSecurityCtxChangeMsg();
+                securityCtxChange.SetSecurityCtx(Codice.CM.Common.CmCallContext.Get().SecurityCtx);
                 ClientTransport.mLog.InfoFormat("CmCallContext SecurityCtx changed and will be sent to server {0}", new object[]
                 {
                     securityCtxChange.GetSecurityCtx()
@@ -345,8 +345,8 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
             if (conn.GetCallContext().CredentialsChanged())
             {
-                PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICredsCtxChange credsCtxChangeMsg = this.mCtxMsgCreator.CreateCredsCtxChangeMsg();
-                credsCtxChangeMsg.SetUserCredentials(PlasticPipe5.Codice.CM.Common.CmCallContext.Get().UserCredentials);
+                PlasticPipe.PlasticProtocol.Messages.ICredsCtxChange credsCtxChangeMsg = this.mCtxMsgCreator.CreateCredsCtxChangeMsg();
+                credsCtxChangeMsg.SetUserCredentials(Codice.CM.Common.CmCallContext.Get().UserCredentials);
                 // Logs the credential mode and user data, but not the whole credentials object.
                 ClientTransport.mLog.InfoFormat("CmCallContext UserCredentials changed and will be sent to server {0} {1}", new object[]
                 {
@@ -359,20 +359,20 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             return list;
         }
 
-        private void SerializeChangesInCallContext(PlasticServer server, PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter writer, System.Collections.Generic.List<PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> changes, System.Collections.Generic.List<PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException> exceptions)
+        private void SerializeChangesInCallContext(PlasticServer server, Codice.CM.Common.Serialization.PlasticBinaryWriter writer, System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> changes, System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException> exceptions)
         {
-            using (System.Collections.Generic.List<PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg>.Enumerator enumerator = changes.GetEnumerator())
+            using (System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg>.Enumerator enumerator = changes.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
-                    PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg current = enumerator.Current;
+                    PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg current = enumerator.Current;
                     // Each change is framed by a zero byte and then the change type byte, ahead of
                     // its body.
                     writer.WriteByte(0);
                     writer.WriteByte((System.Byte)current.GetType());
                     // Looks up any rejection already received for this change type during this
                     // call.
-                    PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException cmCallContextChangeVersionNotSupportedException = PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException.Get(current.GetType(), exceptions);
+                    PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException cmCallContextChangeVersionNotSupportedException = PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException.Get(current.GetType(), exceptions);
                     if (cmCallContextChangeVersionNotSupportedException != null)
                     {
                         current.SetVersion(cmCallContextChangeVersionNotSupportedException.MaxVersionSupported); // Update message to reflect the version that is supported by the server
@@ -392,7 +392,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
         }
 
-        private void StartSslConnection(PlasticServer plasticServer, ref ClientTransport.IPlasticProtocolClientConnection conn, ref PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader, ref PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
+        private void StartSslConnection(PlasticServer plasticServer, ref ClientTransport.IPlasticProtocolClientConnection conn, ref Codice.CM.Common.Serialization.PlasticBinaryReader reader, ref Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
             ClientTransport.SslSupportedByServer sslSupportedByServer = ClientTransport.GetSslSupportedByServer(this.mSslSupport, plasticServer);
             // A cached result picks the SSL method directly. Unknown, or no cache at all, tries
@@ -448,14 +448,14 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
         }
 
-        private void StartRemotingSsl(PlasticServer plasticServer, ClientTransport.IPlasticProtocolClientConnection conn, ref PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader, ref PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
+        private void StartRemotingSsl(PlasticServer plasticServer, ClientTransport.IPlasticProtocolClientConnection conn, ref Codice.CM.Common.Serialization.PlasticBinaryReader reader, ref Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
             // All later traffic goes through the SSL stream, so the connection, writer and reader
             // are all moved onto it before capability negotiation.
             System.IO.Stream stream = StartSsl.Start(plasticServer, conn.GetStream());
             conn.SetWrappedStream(stream);
-            writer = new PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter(stream);
-            reader = new PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader(stream);
+            writer = new Codice.CM.Common.Serialization.PlasticBinaryWriter(stream);
+            reader = new Codice.CM.Common.Serialization.PlasticBinaryReader(stream);
             CapabilityNegotiation.Negotiate(plasticServer, conn, ref reader, ref writer);
         }
 
@@ -488,9 +488,9 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
         public class CallContextDataSentToServer
         {
             private System.Guid mSentTransaction;
-            private PlasticPipe5.Codice.CM.Common.CmCallContext.SecurityContext mSentSecurityCtx;
-            private PlasticPipe5.Codice.CM.Common.Credentials mSentCredentials;
-            public CallContextDataSentToServer(System.Guid trId, PlasticPipe5.Codice.CM.Common.CmCallContext.SecurityContext securityCtx, PlasticPipe5.Codice.CM.Common.Credentials creds)
+            private Codice.CM.Common.CmCallContext.SecurityContext mSentSecurityCtx;
+            private Codice.CM.Common.Credentials mSentCredentials;
+            public CallContextDataSentToServer(System.Guid trId, Codice.CM.Common.CmCallContext.SecurityContext securityCtx, Codice.CM.Common.Credentials creds)
             {
                 this.mSentTransaction = trId;
                 this.mSentSecurityCtx = securityCtx;
@@ -498,42 +498,42 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
             }
             internal bool TransactionChanged()
             {
-                return PlasticPipe5.Codice.CM.Common.CmCallContext.Get().CurrentTransaction != this.mSentTransaction;
+                return Codice.CM.Common.CmCallContext.Get().CurrentTransaction != this.mSentTransaction;
             }
             internal bool SecurityCtxChanged()
             {
-                return PlasticPipe5.Codice.CM.Common.CmCallContext.Get().SecurityCtx != this.mSentSecurityCtx;
+                return Codice.CM.Common.CmCallContext.Get().SecurityCtx != this.mSentSecurityCtx;
             }
             internal bool CredentialsChanged()
             {
                 // The same reference, or both null, means no change. Current credentials that are
                 // null are not counted as a change, so they are never sent.
-                if ((object)PlasticPipe5.Codice.CM.Common.CmCallContext.Get().UserCredentials == (object)this.mSentCredentials)
+                if ((object)Codice.CM.Common.CmCallContext.Get().UserCredentials == (object)this.mSentCredentials)
                     return false;
                 if (this.mSentCredentials == null)
                     return true;
-                if (PlasticPipe5.Codice.CM.Common.CmCallContext.Get().UserCredentials == null)
+                if (Codice.CM.Common.CmCallContext.Get().UserCredentials == null)
                     return false;
                 // Credentials are compared only by mode and user data; other fields are ignored.
-                return this.mSentCredentials.Mode != PlasticPipe5.Codice.CM.Common.CmCallContext.Get().UserCredentials.Mode || this.mSentCredentials.User.Data != PlasticPipe5.Codice.CM.Common.CmCallContext.Get().UserCredentials.User.Data;
+                return this.mSentCredentials.Mode != Codice.CM.Common.CmCallContext.Get().UserCredentials.Mode || this.mSentCredentials.User.Data != Codice.CM.Common.CmCallContext.Get().UserCredentials.User.Data;
             }
             internal void Update(System.Guid trId)
             {
                 this.mSentTransaction = trId;
             }
-            internal void Update(PlasticPipe5.Codice.CM.Common.CmCallContext.SecurityContext securityCtx)
+            internal void Update(Codice.CM.Common.CmCallContext.SecurityContext securityCtx)
             {
                 this.mSentSecurityCtx = securityCtx;
             }
-            internal void Update(PlasticPipe5.Codice.CM.Common.Credentials creds)
+            internal void Update(Codice.CM.Common.Credentials creds)
             {
                 this.mSentCredentials = creds;
             }
         }
 
-        public interface IPlasticProtocolClientConnection : PlasticPipe5.PlasticPipe.Client.IClientConnection
+        public interface IPlasticProtocolClientConnection : PlasticPipe.Client.IClientConnection
         {
-            void SetCallContextSentToServer(System.Guid currentTransaction, PlasticPipe5.Codice.CM.Common.CmCallContext.SecurityContext securityCtx, PlasticPipe5.Codice.CM.Common.Credentials creds);
+            void SetCallContextSentToServer(System.Guid currentTransaction, Codice.CM.Common.CmCallContext.SecurityContext securityCtx, Codice.CM.Common.Credentials creds);
             ClientTransport.CallContextDataSentToServer GetCallContext();
             bool IsNewlyCreated();
             System.IO.Stream GetInputStream();
@@ -557,8 +557,8 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client
 
         public interface ICallCtxMsgVersionSupportedByServer
         {
-            bool GetChgMsgSupportedVersion(PlasticServer server, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ChangeInCallContext msgType, out byte version);
-            void SetChgMsgSupportedVersion(PlasticServer server, PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.ChangeInCallContext msgType, byte version);
+            bool GetChgMsgSupportedVersion(PlasticServer server, PlasticPipe.PlasticProtocol.Messages.ChangeInCallContext msgType, out byte version);
+            void SetChgMsgSupportedVersion(PlasticServer server, PlasticPipe.PlasticProtocol.Messages.ChangeInCallContext msgType, byte version);
             bool GetCallContextMsgSupportedVersion(PlasticServer server, out byte version);
             void SetCallContextMsgSupportedVersion(PlasticServer server, byte version);
         }

@@ -1,6 +1,8 @@
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
+    /// Method ids of protocol version 0, which sends each method as one byte.
+    /// ConvertPlasticMethods maps them by name to and from PlasticMethods.
     /// The byte value is the method identifier sent on the wire, so both sides must agree on each
     /// number. Existing values must not be renumbered or reused. The enum's byte base type allows
     /// only 0 to 255, and 205 is used, so about 50 more ids are left. Misspelled member names such
@@ -8,7 +10,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
     /// separate ids for each overload, for example GetRepositoryInfoByRepId and
     /// GetRepositoryInfoByName for the two GetRepositoryInfo calls.
     /// </summary>
-    public enum PlasticMethods : byte
+    public enum PlasticMethodsVersion0 : byte
     {
         /// <summary>
         /// Id 0 is kept for call-context change messages, not for a server operation.

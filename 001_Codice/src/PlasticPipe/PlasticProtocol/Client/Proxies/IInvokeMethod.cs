@@ -1,20 +1,20 @@
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages;
+using PlasticPipe.PlasticProtocol.Messages;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies
+namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
     /// <summary>
     /// Sends one method call and fills the response.
     /// </summary>
-    public interface IClientTransport
+    public interface IInvokeMethod
     {
         /// <summary>
         /// The response message is passed in and filled by the call, not returned.
         /// </summary>
-        void InvokeMethod(
+        void Invoke(
            PlasticServer server,
            PlasticMethods method,
-           Messages.INetworkMessage msg,
-           Messages.INetworkMessage response);
+           INetworkMessage msg,
+           INetworkMessage response);
 
         ulong GetSentBytes();
 

@@ -2,15 +2,15 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.Codice.CM.Common.Serialization.Replication;
-using PlasticPipe5.Codice.CM.Interfaces;
+using Codice.CM.Common;
+using Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Common.Serialization.Replication;
+using Codice.CM.Interfaces;
 
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages;
+using PlasticPipe.PlasticProtocol.Messages;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies
+namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
     /// <summary>
     /// Client proxy for IReplicationHandler: each interface method fills one request message, makes

@@ -1,9 +1,9 @@
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.Codice.CM.Interfaces;
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Interfaces;
+using PlasticPipe.PlasticProtocol.Messages;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies
+namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
     public class InfoHandlerProxy :
         IInfoHandler,

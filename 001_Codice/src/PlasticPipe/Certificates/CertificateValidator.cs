@@ -1,9 +1,9 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 
-using PlasticPipe5.Codice.LogWrapper;
+using Codice.LogWrapper;
 
-namespace PlasticPipe5.PlasticPipe.Certificates
+namespace PlasticPipe.Certificates
 {
     /// <summary>
     /// Decides whether a server certificate is trusted, in this order: already accepted this

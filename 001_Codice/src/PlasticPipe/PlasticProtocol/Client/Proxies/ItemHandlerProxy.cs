@@ -1,14 +1,14 @@
 using System.Collections;
 using System.Collections.Generic;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Merge;
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.Codice.CM.Common.Tree;
-using PlasticPipe5.Codice.CM.Interfaces;
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages;
+using Codice.CM.Common;
+using Codice.CM.Common.Merge;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Common.Tree;
+using Codice.CM.Interfaces;
+using PlasticPipe.PlasticProtocol.Messages;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies
+namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
     /// <summary>
     /// Proxy that turns each IItemHandler call into one request/response exchange with mServer over

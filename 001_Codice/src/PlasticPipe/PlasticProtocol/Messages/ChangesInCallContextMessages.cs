@@ -1,8 +1,7 @@
 using System;
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.CmCallContext;
+using Codice.CM.Common;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// These byte values are sent over the wire; renumbering breaks compatibility with existing
@@ -34,9 +33,11 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
     public interface ISecCtxChange : ICtxChangeMsg
     {
-        SecurityContext GetSecurityCtx();
+        CmCallContext.SecurityContext GetSecurityCtx();
 
-        void SetSecurityCtx(SecurityContext ctx);
+        string GetImportAuthor();
+
+        void SetSecurityCtx(CmCallContext.SecurityContext ctx, string importAuthor);
     }
 
     public interface ICredsCtxChange : ICtxChangeMsg

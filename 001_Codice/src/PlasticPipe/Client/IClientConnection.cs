@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace PlasticPipe5.PlasticPipe.Client
+namespace PlasticPipe.Client
 {
     /// <summary>
     /// One connection to a server, with a control time and byte counters.

@@ -1,6 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 
-namespace PlasticPipe5.PlasticPipe.Certificates
+namespace PlasticPipe.Certificates
 {
     /// <summary>
     /// Plain data carried between the validator and the UI handler; the CalculatedMd5 and

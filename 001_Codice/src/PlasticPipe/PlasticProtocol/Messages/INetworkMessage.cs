@@ -1,6 +1,6 @@
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Every message writes and reads itself with the Plastic binary writer and reader.

@@ -1,4 +1,4 @@
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Client.Proxies
+namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
     public static class ProxyCreator {
       /// <summary>

@@ -1,10 +1,9 @@
 using System;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.Codice.CM.Common.CmCallContext;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Carries the transaction, security context, credentials and client identity with each call.
@@ -20,20 +19,23 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
            Guid currentTransaction,
            string machineName,
            string organization,
-           SecurityContext securityCtx,
+           CmCallContext.SecurityContext securityCtx,
            Credentials userCredentials,
            string version,
-           short fullVersion);
+           short fullVersion,
+           string importAuthor);
 
         /// <summary>
-        /// Only transaction, security context and credentials have setters, matching the three
-        /// ChangeInCallContext kinds.
+        /// Transaction, security context (with the import author) and credentials have setters,
+        /// matching the three ChangeInCallContext kinds.
         /// </summary>
         Guid CurrentTransaction { get; set; }
 
-        SecurityContext SecurityCtx { get; set; }
+        CmCallContext.SecurityContext SecurityCtx { get; set; }
 
         Credentials UserCredentials { get; set; }
+
+        string ImportAuthor { get; set; }
 
         string Organization { get; }
 
