@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 
+using Codice.CM.Server;
 using Codice.LogWrapper;
 
 namespace Codice.Utils
