@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Codice.CM.Server.WatchDog.ProcessChannel;
 
 namespace Codice.CM.Server.Shell

@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using System.Net;
 using log4net;
 using ICSharpCode.SharpZipLib.Tar;

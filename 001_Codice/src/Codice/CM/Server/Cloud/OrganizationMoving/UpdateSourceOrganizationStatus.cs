@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Codice.CM.Server.Cloud.OrganizationMoving.Api;
 
 using log4net;

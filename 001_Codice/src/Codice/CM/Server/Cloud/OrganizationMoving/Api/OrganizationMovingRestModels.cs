@@ -1,3 +1,4 @@
+using System;
 using Codice.Utils;
 
 using Newtonsoft.Json;

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Text;
 
 using Codice.Utils.Buffers;

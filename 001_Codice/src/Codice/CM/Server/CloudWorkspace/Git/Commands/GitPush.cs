@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Codice.CM.Server.Git;
 using Codice.LogWrapper;
 using Codice.Utils.Buffers;

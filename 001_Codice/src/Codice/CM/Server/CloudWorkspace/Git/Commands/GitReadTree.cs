@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Codice.Utils.Buffers;
 
 namespace Codice.CM.Server.CloudWorkspace.Git.Commands
