@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
-using Mono.Terminal;
 using Newtonsoft.Json;
 using Terminal.Gui;
 
 using Codice.CM.Common.Serialization;
-using Codice.CM.Server.Shell.HtopStatsCommand;
+using static Codice.CM.Server.Shell.HtopStatsCommand;
 using Codice.CM.Server.Shell;
 using Codice.CM.Server.WatchDog;
 
