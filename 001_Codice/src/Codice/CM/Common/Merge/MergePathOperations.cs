@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
 
-using PlasticPipe5.Codice.CM.Common.Tree;
+using Codice.CM.Common.Tree;
 
-namespace PlasticPipe5.Codice.CM.Common.Merge
+namespace Codice.CM.Common.Merge
 {
     /// <summary>
     /// Class with different operations on paths

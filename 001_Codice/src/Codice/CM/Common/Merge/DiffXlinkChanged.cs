@@ -1,8 +1,8 @@
 using System;
 
-using PlasticPipe5.Codice.CM.Common.Tree;
+using Codice.CM.Common.Tree;
 
-namespace PlasticPipe5.Codice.CM.Common.Merge
+namespace Codice.CM.Common.Merge
 {
     [Serializable]
     public class DiffXlinkChanged : DiffChanged
