@@ -92,6 +92,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 csetsToDiff.SrcCsetId,
                 csetsToDiff.DstCsetId,
                 DiffModifiers.None,
+                null,
                 Guid.Empty,
                 user,
                 CmEnvironment.MachineName);

@@ -150,6 +150,7 @@ namespace Codice.CM.Server.CloudWorkspace
                 lastPublishedCsetId,
                 brHeadCset.ChangesetId,
                 DiffModifiers.ReturnForApplying | DiffModifiers.UseSecuredTrees,
+                null,
                 Constants.IMPLICIT_TRANSACTION,
                 user,
                 clientMachine).Diffs;
