@@ -5,6 +5,8 @@ using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
 
+using PlasticPipe.Certificates;
+
 namespace Codice.CM.Interfaces
 {
     public interface IForwardHandler

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 
+using PlasticPipe.Certificates;
+
 namespace Codice.CM.Interfaces
 {
     public interface IInfoHandler

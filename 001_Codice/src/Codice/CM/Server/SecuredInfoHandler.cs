@@ -3,6 +3,7 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 using Codice.CM.Server.SecurityManager;
 using Codice.CM.Server.SecurityManager.License;
+using PlasticPipe.Certificates;
 
 namespace Codice.CM.Server
 {

@@ -32,6 +32,7 @@ using Codice.CM.Common.Update;
 using Codice.CM.Common.CheckIn.Partial;
 using PlasticPipe;
 using PlasticPipe.Server;
+using PlasticPipe.Certificates;
 using Codice.Client.Common.Synchronization;
 using Codice.Utils.Compression;
 using Codice.CM.Common.License;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using PlasticPipe.Server;
+using PlasticPipe.Certificates;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Linq;
 
 using PlasticPipe.Server;
+using PlasticPipe.Certificates;
 
 using Codice.CM.Server;
 using Codice.CM.Common;

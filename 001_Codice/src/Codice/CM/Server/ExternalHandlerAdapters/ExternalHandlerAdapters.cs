@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
+using PlasticPipe.Certificates;
 
 namespace Codice.CM.Server.ExternalHandlerAdapters
 {

@@ -10,6 +10,9 @@ using System.Collections;
 
 namespace Codice.CM.Server.ExternalHandlerAdapters
 {
+    using Serialization = Codice.CM.Common.Serialization;
+    using Tree = Codice.CM.Common.Tree;
+
     /// <summary>
     /// Adapts the client-facing IItemHandler to IServerItemHandler. Every member is an explicit
     /// interface implementation, so it can only be reached through an IItemHandler reference. The
