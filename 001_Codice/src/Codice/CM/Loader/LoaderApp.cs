@@ -1063,8 +1063,8 @@ namespace Codice.CM.Loader
         static void CheckOSIsAllowed()
         {
             EnumEditionCapabilities osCapability =
-                ServerArguments.IsWindows() ? EnumEditionCapabilities.WIN_SERVER
-                : EnumEditionCapabilities.UNIX_SERVER;
+                ServerArguments.IsWindows() ? EnumEditionCapabilities.Windows
+                : EnumEditionCapabilities.OtherOS;
 
             if (EditionManager.Get().CheckCapability(osCapability))
                 return;
