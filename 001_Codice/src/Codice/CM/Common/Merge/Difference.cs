@@ -12,7 +12,9 @@ namespace Codice.CM.Common.Merge
             Added,
             Deleted,
             Moved,
-            Changed
+            Changed,
+            Unchanged,
+            Modified
         }
  
         public RevisionInfo Base { get { return mBaseRev; } }
