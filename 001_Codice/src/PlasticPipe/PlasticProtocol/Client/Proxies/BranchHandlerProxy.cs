@@ -14,10 +14,10 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// Each call sends one request message and fills a fresh response message; the proxy keeps
         /// no state beyond the target server and the transport.
         /// </summary>
-        public BranchHandlerProxy(PlasticServer server, IClientTransport clientTransport)
+        public BranchHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         #region IBranchHandler
@@ -31,7 +31,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             // InvokeMethod fills result in place, so the response object must exist before the
             // call and is read only after it returns.
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.CreateBranch, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.CreateBranch, input, result);
 
             return result.BranchInfo;
         }
@@ -50,7 +50,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             // Must use CreateBranchWithUtcTicks, not CreateBranch: the method id decides how the
             // server reads the message.
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.CreateBranchWithUtcTicks, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.CreateBranchWithUtcTicks, input, result);
 
             return result.BranchInfo;
         }
@@ -68,7 +68,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage result = new VoidMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.DeleteBranch, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.DeleteBranch, input, result);
         }
 
         void IBranchHandler.RenameBranch(
@@ -83,7 +83,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage result = new VoidMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.RenameBranch, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.RenameBranch, input, result);
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             BranchInfoResponseMessage result = new BranchInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetBranchInfoByGuid, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetBranchInfoByGuid, input, result);
 
             return result.BranchInfo;
         }
@@ -115,7 +115,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             BranchInfoResponseMessage result = new BranchInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetBranchInfoById, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetBranchInfoById, input, result);
 
             return result.BranchInfo;
         }
@@ -130,7 +130,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             BranchInfoResponseMessage result = new BranchInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetBranchInfoByName, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetBranchInfoByName, input, result);
 
             return result.BranchInfo;
         }
@@ -146,7 +146,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             BranchInfoArrayResponseMessage result = new BranchInfoArrayResponseMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetBranchList, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetBranchList, input, result);
 
             return result.BranchInfoArray;
         }
@@ -158,7 +158,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             BranchInfoResponseMessage result = new BranchInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetMainBranch, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetMainBranch, input, result);
 
             return result.BranchInfo;
         }
@@ -179,7 +179,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage result = new VoidMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.UpdateBranchHead, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.UpdateBranchHead, input, result);
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             BoolResponseMessage result = new BoolResponseMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.IsBranchEmpty, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.IsBranchEmpty, input, result);
 
             return result.Response;
         }
@@ -208,14 +208,14 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// <summary>
         /// Exposes the same transport instance this proxy sends through, not a new one.
         /// </summary>
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
-            return mClientTransport;
+            return mInvokeMethod;
         }
 
         #endregion
 
         PlasticServer mServer;
-        IClientTransport mClientTransport;
+        IInvokeMethod mInvokeMethod;
     }
 }

@@ -12,10 +12,10 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         ICacheHandler,
         IPlasticProtocolProxy
     {
-        public CacheHandlerProxy(PlasticServer server, IClientTransport clientTransport)
+        public CacheHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         #region ICacheHandler
@@ -38,7 +38,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             DataPacketMessage result = new DataPacketMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetObjectsDataFromCacheHandler, msg, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetObjectsDataFromCacheHandler, msg, result);
 
             // The packet is returned as received, with no unpacking by revision or type.
             return result.DataPacket;
@@ -48,14 +48,14 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
         #region IPlasticProtocolProxy
 
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
-            return mClientTransport;
+            return mInvokeMethod;
         }
 
         #endregion
 
         PlasticServer mServer;
-        IClientTransport mClientTransport;
+        IInvokeMethod mInvokeMethod;
     }
 }

@@ -13,10 +13,10 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// Forwards server information, license and benchmark requests; calls with no arguments
         /// still send a VoidMessage as input.
         /// </summary>
-        public InfoHandlerProxy(PlasticServer server, IClientTransport clientTransport)
+        public InfoHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         #region IInfoHandler
@@ -28,7 +28,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             LicenseDataResponseMessage result = new LicenseDataResponseMessage();
 
             // GetLiceseData is the method id's name as defined and must be used as written.
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetLiceseData, input, result);
 
             return result.LicenseData;
@@ -43,7 +43,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage input = new VoidMessage();
             ServerInstanceIdResponseMessage result = new ServerInstanceIdResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetServerInstanceId, input, result);
 
             return result.InstanceId;
@@ -58,7 +58,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage input = new VoidMessage();
             Int64ResponseMessage result = new Int64ResponseMessage();
 
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetUtcTimestamp, input, result);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetUtcTimestamp, input, result);
 
             return result.Response;
         }
@@ -74,7 +74,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             DataPacketMessage result = new DataPacketMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.NetworkBenchmarkDownload, input, result);
 
             return result.DataPacket;
@@ -89,7 +89,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             // NetworkBenchmarckUpload is the method id's name as defined; correcting the spelling
             // here alone would not compile.
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.NetworkBenchmarckUpload, input, result);
         }
 
@@ -103,7 +103,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage result = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.UpdateLicense, input, result);
         }
 
@@ -111,14 +111,14 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
         #region IPlasticProtocolProxy Members
 
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
-            return mClientTransport;
+            return mInvokeMethod;
         }
 
         #endregion
 
         PlasticServer mServer;
-        IClientTransport mClientTransport;
+        IInvokeMethod mInvokeMethod;
     }
 }

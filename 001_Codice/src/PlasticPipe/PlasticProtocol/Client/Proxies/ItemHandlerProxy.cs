@@ -12,7 +12,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
     /// <summary>
     /// Proxy that turns each IItemHandler call into one request/response exchange with mServer over
-    /// mClientTransport. Every method builds a request message, pairs it with an empty response
+    /// mInvokeMethod. Every method builds a request message, pairs it with an empty response
     /// message of the type the server's reply is read into, calls InvokeMethod, and then returns a
     /// field from that response. The request type, the PlasticMethods entry and the response type
     /// must match what the server expects for that method.
@@ -23,10 +23,10 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// Both references are stored as given and not checked here. Every call made later goes to
         /// this server over this transport, so a null here only shows up at the first remote call.
         /// </summary>
-        public ItemHandlerProxy(PlasticServer server, IClientTransport clientTransport)
+        public ItemHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         #region IItemHandler Members
@@ -44,7 +44,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             // The VoidMessage is passed only so the transport has somewhere to read the reply. No
             // value comes back, so the call returns once InvokeMethod returns.
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.ArchiveData, request, response);
         }
 
@@ -61,7 +61,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             // The response object must exist before the call, because InvokeMethod fills it in
             // place rather than returning a new one.
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.CalculateMerge, request, response);
 
             return response.MergeResult;
@@ -76,7 +76,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.ChangeRevisionType, request, response);
         }
 
@@ -95,7 +95,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             CheckInResultResponseMessage response = new CheckInResultResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.CheckIn, request, response);
 
             return response.CheckInResult;
@@ -115,7 +115,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             CheckInResultResponseMessage response = new CheckInResultResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.CheckInChangedTree, request, response);
 
             return response.CheckInResult;
@@ -131,7 +131,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ChangesetId = changesetId;
 
             BoolResponseMessage response = new BoolResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.DeleteChangeset, request, response);
 
             return response.Response;
@@ -150,7 +150,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Flags = flags;
 
             DiffResultResponseMessage response = new DiffResultResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.Diff, request, response);
 
             return response.DiffResult;
@@ -167,7 +167,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Query = query;
 
             ExecuteQueryResultResponseMessage response = new ExecuteQueryResultResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.ExecuteQuery, request, response);
 
             return response.QueryResult;
@@ -185,7 +185,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Queries = queries;
 
             QueryResultArrayResponseMessage response = new QueryResultArrayResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.ExecuteSimpleQueries, request, response);
 
             return response.QueryResults;
@@ -198,7 +198,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Query = query;
 
             QueryResultResponseMessage response = new QueryResultResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.ExecuteSimpleQuery, request, response);
 
             return response.QueryResult;
@@ -210,7 +210,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.RevisionInfo = revInfo;
 
             AnnotateNodeResponseMessage response = new AnnotateNodeResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetAnnotate, request, response);
 
             return response.Node;
@@ -227,7 +227,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.GUID = csGuid;
 
             ChangesetInfoResponseMessage response = new ChangesetInfoResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetChangesetInfoByGuid, request, response);
 
             return response.CsetInfo;
@@ -240,7 +240,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.CsetNumber = csNumber;
 
             ChangesetInfoResponseMessage response = new ChangesetInfoResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetChangesetInfoByNumber, request, response);
 
             return response.CsetInfo;
@@ -257,7 +257,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.GUIDS = csets;
 
             ChangesetInfoListResponseMessage response = new ChangesetInfoListResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetChangesetsInfoByGuid, request, response);
 
             return response.ChangesetsInfo;
@@ -276,7 +276,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.TreeOptions = options;
 
             SerializedTreeNodeResponseMessage response = new SerializedTreeNodeResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetChangesetTree, request, response);
 
             return response.TreeNode;
@@ -290,7 +290,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Options = options;
 
             SerializedTreeNodeResponseMessage response = new SerializedTreeNodeResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetChangesetTreeForRevision, request, response);
 
             return response.TreeNode;
@@ -307,7 +307,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ItemId = itemId;
 
             SerializedTreeNodeResponseMessage response = new SerializedTreeNodeResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetChangesetTreeForVirtualRevision, request, response);
 
             return response.TreeNode;
@@ -320,7 +320,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.BranchId = brId;
 
             ChangesetInfoResponseMessage response = new ChangesetInfoResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetFirstChangesetOnBranch, request, response);
 
             return response.CsetInfo;
@@ -333,7 +333,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ItemId = itemId;
 
             ItemInfoResponseMessage response = new ItemInfoResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetItemInfo, request, response);
 
             return response.ItemInfo;
@@ -346,7 +346,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.BranchId = brId;
 
             ChangesetInfoResponseMessage response = new ChangesetInfoResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetLastChangesetOnBranch, request, response);
 
             return response.CsetInfo;
@@ -365,7 +365,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.TreeOptions = options;
 
             SerializedSelectorContentResponseMessage response = new SerializedSelectorContentResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetLastChangesetTreeOnBranch, request, response);
 
             return response.SelectorContent;
@@ -378,7 +378,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ItemIds = itemIds;
 
             StringArrayResponseMessage response = new StringArrayResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetLastItemNames, request, response);
 
             return response.Response;
@@ -390,7 +390,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.RepName = repname;
 
             LockRuleResponseMessage response = new LockRuleResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetLockRule, request, response);
 
             return response.LockRule;
@@ -407,7 +407,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.FromUtcTicks = fromUtcTicks;
 
             MergeLinkListResponseMessage response = new MergeLinkListResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetMergeLinks, request, response);
 
             return response.MergeLinks;
@@ -424,7 +424,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Size = size;
 
             NewRepositoryIdsResponseMessage response = new NewRepositoryIdsResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetNewRepositoryIds, request, response);
 
             return response.NewRepositoryIds;
@@ -437,7 +437,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.BranchId = brId;
 
             ChangesetInfoListResponseMessage response = new ChangesetInfoListResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetNotMergedHeadsOnBranch, request, response);
 
             return response.ChangesetsInfo;
@@ -456,7 +456,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Segment = segment;
 
             DataPacketMessage response = new DataPacketMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetObjectData, request, response);
 
             return response.DataPacket;
@@ -469,7 +469,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ObjIds = objIds;
 
             GuidArrayResponseMessage response = new GuidArrayResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetObjectGuids, request, response);
 
             return response.GUIDs;
@@ -488,7 +488,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Segments = segments;
 
             DataPacketMessage response = new DataPacketMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetObjectsData, request, response);
 
             return response.DataPacket;
@@ -501,7 +501,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.BranchId = brId;
 
             ChangesetInfoResponseMessage response = new ChangesetInfoResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetParentChangesetForBranch, request, response);
 
             return response.CsetInfo;
@@ -514,7 +514,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.CsetId = csetId;
 
             SerializedTreeNodeResponseMessage response = new SerializedTreeNodeResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetPartialChangesetTree, request, response);
 
             return response.TreeNode;
@@ -538,7 +538,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.UtcEndTicks = utcEndTicks;
 
             BranchExplorerDataResponseMessage response = new BranchExplorerDataResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetBranchExplorer, request, response);
 
             return response.BranchExplorerData;
@@ -551,7 +551,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.DirectoryRevisionId = directoryRevisionId;
 
             ChildItemArrayResponseMessage response = new ChildItemArrayResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetRevisionChildren, request, response);
 
             return response.ChildItems;
@@ -564,7 +564,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ItemId = itemId;
 
             HistoryBaseArrayResponseMessage response = new HistoryBaseArrayResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetRevisionHistory, request, response);
 
             return response.History;
@@ -577,7 +577,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.RevisionId = revisionId;
 
             RevisionInfoResponseMessage response = new RevisionInfoResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetRevisionInfo, request, response);
 
             return response.RevisionInfo;
@@ -596,7 +596,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.MergeChangeType = changeType;
 
             SerializedRevisionMergesResponseMessage response = new SerializedRevisionMergesResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetRevisionMerges, request, response);
 
             return response.RevisionMerges;
@@ -613,7 +613,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ItemId = itemId;
 
             HistoryBaseArrayResponseMessage response = new HistoryBaseArrayResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetRevisionTree, request, response);
 
             return response.History;
@@ -631,7 +631,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Heads = heads;
 
             ChangesetInfoListResponseMessage response = new ChangesetInfoListResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.GetUnlinkedFromBaseChangesets, request, response);
 
             return response.ChangesetsInfo;
@@ -648,7 +648,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Comment = comment;
 
             MergeToResultResponseMessage response = new MergeToResultResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.MergeTo, request, response);
 
             return response.MergeToResult;
@@ -670,7 +670,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ObjIds = objIds;
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.RemoveFilesData, request, response);
         }
 
@@ -685,7 +685,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.UtcTimeTicks = utcTimeTicks;
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.ResetRepositoryDateIfEmpty, request, response);
         }
 
@@ -696,7 +696,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Spec = spec;
 
             RevisionInfoResponseMessage response = new RevisionInfoResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.ResolveRevSpec, request, response);
 
             return response.RevisionInfo;
@@ -714,7 +714,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Segment = segment;
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.SetObjectData, request, response);
         }
 
@@ -731,7 +731,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Segments = segment;
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.SetObjectsData, request, response);
         }
 
@@ -748,7 +748,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.TryCiSource = tryCiSource;
 
             CheckInExceptionArrayResponseMessage response = new CheckInExceptionArrayResponseMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.TryCheckIn, request, response);
 
             return response.CheckInExceptionArray;
@@ -761,7 +761,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.RevIds = revIds;
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.UnarchiveData, request, response);
         }
 
@@ -772,7 +772,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.RepObjectInfo = repObjInfo;
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, PlasticMethods.UpdateObject, request, response);
         }
 
@@ -784,14 +784,14 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// Hands out the same transport this proxy uses, not a copy, so anything done to it affects
         /// later calls made through this proxy.
         /// </summary>
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
-            return mClientTransport;
+            return mInvokeMethod;
         }
 
         #endregion
 
         PlasticServer mServer = null;
-        IClientTransport mClientTransport = null;
+        IInvokeMethod mInvokeMethod = null;
     }
 }

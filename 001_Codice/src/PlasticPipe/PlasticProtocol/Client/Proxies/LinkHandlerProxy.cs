@@ -15,11 +15,11 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// request through this same pair.
         /// </summary>
         private PlasticProtocol.Client.PlasticServer mServer;
-        private IClientTransport mClientTransport;
-        public LinkHandlerProxy(PlasticServer server, IClientTransport clientTransport)
+        private IInvokeMethod mInvokeMethod;
+        public LinkHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         #region ILinkHandler implementation
@@ -36,7 +36,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             // The call blocks until the reply has been read into the response object, so the value
             // returned below is filled only after this returns.
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.CreateLink, request, response);
 
             // This is the link as the server returns it, not the info passed in, so fields the
@@ -56,7 +56,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             // Nothing is returned; the empty reply only confirms that the server has handled the
             // request.
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.DeleteLink, request, response);
         }
 
@@ -79,7 +79,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             
             // The answer is computed entirely on the server; this proxy only forwards the ids and
             // the link name.
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.ExistsIntervalTo, request, response);
             
             return response.Response;
@@ -97,7 +97,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             // Only the id is sent, so whatever the server returns for an unknown id reaches the
             // caller unchanged.
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.GetLinkInfo, request, response);
 
             return response.LinkInfo;
@@ -114,7 +114,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.LinkName = lnkName;
             LinkInfoResponseMessage response = new LinkInfoResponseMessage();
 
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.GetLinkInfoByName, request, response);
 
             return response.LinkInfo;        
@@ -131,7 +131,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             
             // The whole list comes back in a single reply, so a repository with many links yields
             // one large response.
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.GetLinkList, request, response);
             
             return response.LinkInfoArray;
@@ -149,7 +149,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.DstObjId = dstObjId;
             BoolResponseMessage response = new BoolResponseMessage();
             
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.LinkExists, request, response);
             
             return response.Response;
@@ -169,7 +169,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.DstObjId = dstObjId;
             Int64ResponseMessage response = new Int64ResponseMessage();
             
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.LinkObjects, request, response);
             
             return response.Response;
@@ -194,7 +194,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             
             // The method id must match the message type; sending this request under LinkObjects
             // would not carry the time.
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.LinkObjectsWithUtcTimeTicks, request, response);
             
             return response.Response;
@@ -212,7 +212,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.NewName = newName;
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.RenameLink, request, response);
         }
 
@@ -229,19 +229,19 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.DstObjId = dstObjId;
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.UnlinkObjects, request, response);
         }
         #endregion
 
         /// <summary>
-        /// Returns the IClientTransport used by this handler.  
+        /// Returns the IInvokeMethod used by this handler.  
         /// </summary>
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
             // This exposes the transport the proxy was built with, so callers can reach the same
             // connection.
-            return mClientTransport;
+            return mInvokeMethod;
         }
     }
 }

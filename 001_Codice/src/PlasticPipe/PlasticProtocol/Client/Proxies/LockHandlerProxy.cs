@@ -16,11 +16,11 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// them.
         /// </summary>
         private PlasticProtocol.Client.PlasticServer mServer;
-        private IClientTransport mClientTransport;
-        public LockHandlerProxy(PlasticServer server, IClientTransport clientTransport)
+        private IInvokeMethod mInvokeMethod;
+        public LockHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         #region ILockHandler implementation
@@ -34,7 +34,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage request = new VoidMessage();
             LocksListResponseMessage response = new LocksListResponseMessage();
 
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.ListLocks, request, response);
 
             return response.Locks;
@@ -51,7 +51,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.WkName = wkName;
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.Lock, request, response);
         }
 
@@ -65,17 +65,17 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Locks = locks;
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.Unlock, request, response);
         }
         #endregion
 
         /// <summary>
-        /// Returns the IClientTransport used by this handler.  
+        /// Returns the IInvokeMethod used by this handler.  
         /// </summary>
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
-            return mClientTransport;
+            return mInvokeMethod;
         }
     }
 }

@@ -13,11 +13,11 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// The server and transport are set once in the constructor and used by every marker call.
         /// </summary>
         private PlasticProtocol.Client.PlasticServer mServer;
-        private IClientTransport mClientTransport;
-        public MarkerHandlerProxy(PlasticServer server, IClientTransport clientTransport)
+        private IInvokeMethod mInvokeMethod;
+        public MarkerHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         #region IMarkerHandler-CM implementation
@@ -34,7 +34,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             // values the server assigns come from the reply.
             MarkerInfoResponseMessage response = new MarkerInfoResponseMessage();
             
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.CreateMarker, request, response);
             
             return response.MarkerInfo;
@@ -53,7 +53,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.UtcTimeTicks = utcTimeTicks;
             MarkerInfoResponseMessage response = new MarkerInfoResponseMessage();
 
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.CreateMarkerWithUtcTimeTicks, request, response);
 
             return response.MarkerInfo;
@@ -69,7 +69,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.MarkerId = markerId;
             VoidMessage response = new VoidMessage();
             
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.DeleteMarker, request, response);
         }
 
@@ -84,7 +84,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.NewName = newName;
             VoidMessage response = new VoidMessage();
             
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.RenameMarker, request, response);
         }
 
@@ -100,7 +100,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.CsetId = csetId;
             VoidMessage response = new VoidMessage();
             
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.MarkChangeset, request, response);
         }
 
@@ -114,7 +114,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.MarkerId = markerId;
             MarkerInfoResponseMessage response = new MarkerInfoResponseMessage();
             
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.GetMarkerInfo, request, response);
             
             return response.MarkerInfo;
@@ -131,7 +131,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.MarkerName = markerName;
             MarkerInfoResponseMessage response = new MarkerInfoResponseMessage();
             
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.GetMarkerInfoByName, request, response);
             
             return response.MarkerInfo;        
@@ -148,7 +148,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             // field.
             MarkerInfoListResponseMessage response = new MarkerInfoListResponseMessage();
             
-            mClientTransport.InvokeMethod
+            mInvokeMethod.InvokeMethod
               (mServer, PlasticMethods.GetMarkerList, request, response);
             
             return response.MarkerInfoList;
@@ -156,11 +156,11 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         #endregion
 
         /// <summary>
-        /// Returns the IClientTransport used by this handler.  
+        /// Returns the IInvokeMethod used by this handler.  
         /// </summary>
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
-            return mClientTransport;
+            return mInvokeMethod;
         }
     }
 }

@@ -1,60 +1,67 @@
+using System;
+
+using Codice.CM.Interfaces;
+
 namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
-    public static class ProxyCreator {
-      /// <summary>
-      /// Builds the proxy for a service name; the names must match exactly, including case.
-      /// </summary>
-      public static object Create(
-          string objectName,
-          PlasticServer plasticServer,
-          IClientTransport clientTransport)
+    public static class ProxyCreator
+    {
+        /// <summary>
+        /// Builds the proxy for a handler interface. Each proxy gets the same server and invoker,
+        /// so all handlers made from one pair share one connection. An interface without a proxy
+        /// returns null rather than throwing, so callers must check the result.
+        /// </summary>
+        public static T Create<T>(
+            PlasticServer plasticServer,
+            IInvokeMethod invokeMethod) where T : class
         {
-            // Each proxy gets the same server and transport, so all handlers made from one pair
-            // share one connection.
-            switch (objectName)
-            {
-                case "RepositoryHandler" :   
-                    return new RepositoryHandlerProxy(plasticServer, clientTransport);
+            return Create(typeof(T), plasticServer, invokeMethod) as T;
+        }
 
-                case "BranchHandler" :
-                    return new BranchHandlerProxy(plasticServer, clientTransport);
+        static object Create(
+            Type handlerType,
+            PlasticServer plasticServer,
+            IInvokeMethod invokeMethod)
+        {
+            if (handlerType == typeof(IRepositoryHandler))
+                return new RepositoryHandlerProxy(plasticServer, invokeMethod);
 
-                case "TriggerHandler":
-                    return new TriggerHandlerProxy(plasticServer, clientTransport);
+            if (handlerType == typeof(IBranchHandler))
+                return new BranchHandlerProxy(plasticServer, invokeMethod);
 
-                case "LinkHandler":
-                    return new LinkHandlerProxy(plasticServer, clientTransport);
+            if (handlerType == typeof(ITriggerHandler))
+                return new TriggerHandlerProxy(plasticServer, invokeMethod);
 
-                case "AttributeHandler":
-                    return new AttributeHandlerProxy(plasticServer, clientTransport);
+            if (handlerType == typeof(ILinkHandler))
+                return new LinkHandlerProxy(plasticServer, invokeMethod);
 
-                case "MarkerHandler":
-                    return new MarkerHandlerProxy(plasticServer, clientTransport);
+            if (handlerType == typeof(IMarkerHandler))
+                return new MarkerHandlerProxy(plasticServer, invokeMethod);
 
-                case "LockHandler" :
-                    return new LockHandlerProxy(plasticServer, clientTransport);
+            if (handlerType == typeof(ILockHandler))
+                return new LockHandlerProxy(plasticServer, invokeMethod);
 
-                case "ReviewHandler" :
-                    return new ReviewHandlerProxy(plasticServer, clientTransport);
+            if (handlerType == typeof(IReviewHandler))
+                return new ReviewHandlerProxy(plasticServer, invokeMethod);
 
-                case "ItemHandler" :
-                    return new ItemHandlerProxy(plasticServer, clientTransport);
+            if (handlerType == typeof(IItemHandler))
+                return new ItemHandlerProxy(plasticServer, invokeMethod);
 
-                case "InfoHandler" :
-                    return new InfoHandlerProxy(plasticServer, clientTransport);
+            if (handlerType == typeof(IInfoHandler))
+                return new InfoHandlerProxy(plasticServer, invokeMethod);
 
-                case "SecurityHandler" :
-                    return new SecurityHandlerProxy(plasticServer, clientTransport);
+            if (handlerType == typeof(ISecurityHandler))
+                return new SecurityHandlerProxy(plasticServer, invokeMethod);
 
-                case "CacheHandler" :
-                    return new CacheHandlerProxy(plasticServer, clientTransport);
+            if (handlerType == typeof(ICacheHandler))
+                return new CacheHandlerProxy(plasticServer, invokeMethod);
 
-                case "ReplicationHandler":
-                    return new ReplicationHandlerProxy(plasticServer, clientTransport);
-            }
+            if (handlerType == typeof(IReplicationHandler))
+                return new ReplicationHandlerProxy(plasticServer, invokeMethod);
 
-            // An unknown name returns null rather than throwing, so callers must check the result
-            // before casting it.
+            if (handlerType == typeof(ISubscriptionHandler))
+                return new SubscriptionHandlerProxy(plasticServer, invokeMethod);
+
             return null;
         }
     }

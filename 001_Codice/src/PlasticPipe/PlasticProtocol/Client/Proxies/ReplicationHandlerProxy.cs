@@ -22,16 +22,16 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
                                           IPlasticProtocolProxy
     {
         PlasticServer mServer;
-        IClientTransport mClientTransport;
+        IInvokeMethod mInvokeMethod;
 
         /// <summary>
         /// Neither argument is checked here; a null server or transport only shows up on the first
         /// call.
         /// </summary>
-        public ReplicationHandlerProxy(PlasticServer server, IClientTransport clientTransport)
+        public ReplicationHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             // The request and the response message types must match what the server expects for
             // PlasticMethods.Cancel; a mismatch corrupts the unpacking rather than failing at
             // compile time, so change both sides together.
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.Cancel, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.Cancel, request, response);
         }
 
         SerializedBranchesCandidates IReplicationHandler.FilterBranchesCandidates(long repId, SerializedBranchesCandidates branchesCandidates)
@@ -57,7 +57,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.BranchesCandidates = branchesCandidates;
             
             SerializedBranchesCandidatesResponseMessage response = new SerializedBranchesCandidatesResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.FilterBranchesCandidates, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.FilterBranchesCandidates, request, response);
             
             // The value returned is whatever the transport deserialized into the response; if
             // InvokeMethod throws, no value is returned and the caller sees the exception.
@@ -70,7 +70,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Guid = tr;
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.Finish, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.Finish, request, response);
         }
 
         SerializedBranchesCandidates IReplicationHandler.GetBranchesCandidates(long repId, SerializedGuids branches, Guid excludedReplicationSource)
@@ -81,7 +81,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ExcludedReplicationSource = excludedReplicationSource;
 
             SerializedBranchesCandidatesResponseMessage response = new SerializedBranchesCandidatesResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetBranchesCandidates, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetBranchesCandidates, request, response);
 
             return response.BranchesCandidates;
         }
@@ -93,7 +93,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Filter = filter;
 
             SerializedBranchesHeadsResponseMessage response = new SerializedBranchesHeadsResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetBranchesHeads, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetBranchesHeads, request, response);
             
             return response.BranchesHeads;
         }
@@ -105,7 +105,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Guid = brId;
 
             ReplicatedBranchChangesetsResponseMessage response = new ReplicatedBranchChangesetsResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetChangesetsOnBranch, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetChangesetsOnBranch, request, response);
             
             return response.BranchChangesets;
         }
@@ -122,7 +122,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Guids = csGuids;
 
             SerializedGuidsResponseMessage response = new SerializedGuidsResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetExistingCsets, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetExistingCsets, request, response);
             
             return response.Guids;
         }
@@ -136,7 +136,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             requestMsg.ObjectsInfoRequest = request;
 
             SerializedSyncNewObjectsInfoResponseResponseMessage response = new SerializedSyncNewObjectsInfoResponseResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetNewObjectsInfo, requestMsg, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetNewObjectsInfo, requestMsg, response);
             
             return response.ObjectsInfoResponse;
         }
@@ -148,7 +148,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ObjId = objId;
             
             GuidMessage response = new GuidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetObjectGuid, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetObjectGuid, request, response);
             
             return response.Guid;
         }
@@ -160,7 +160,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Guid = objGuid;
             
             Int64ResponseMessage response = new Int64ResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetObjectId, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetObjectId, request, response);
             
             return response.Response;
         }
@@ -178,7 +178,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Size = size;
             
             ByteArrayMessage response = new ByteArrayMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetPackage, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetPackage, request, response);
             
             return response.ByteArray;
         }
@@ -192,7 +192,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.DstAuth = dstAuth;
             
             PendingChangesetsResponseMessage response = new PendingChangesetsResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetPendingChangesets, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetPendingChangesets, request, response);
             
             return response.PendingChangesets;
         }
@@ -203,7 +203,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Guid = tr;
 
             RevisionInfoArrayResponseMessage response = new RevisionInfoArrayResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetPushedFileRevisions, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetPushedFileRevisions, request, response);
 
             // RevisionInfos is dereferenced without a check, so a reply with no revision array
             // would throw a NullReferenceException here instead of returning null.
@@ -217,7 +217,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ObjIds = objIds;
             
             ReplicationSourceInfoListResponseMessage response = new ReplicationSourceInfoListResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetReplicationSourcesForObjects, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetReplicationSourcesForObjects, request, response);
             
             return response.ReplicationSourceList;
         }
@@ -239,7 +239,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Filter = filter;
 
             SerializedReplicationSyncStatusResponseMessage response = new SerializedReplicationSyncStatusResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetReplicationSyncStatus, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetReplicationSyncStatus, request, response);
 
             return response.ReplicationSyncStatus;
         }
@@ -250,7 +250,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Guid = tr;
 
             ReplicationStatusResponseMessage response = new ReplicationStatusResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.GetStatus, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.GetStatus, request, response);
             
             return response.ReplicationStatus;
         }
@@ -268,7 +268,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Timespan = timespan;
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.ImportPackage, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.ImportPackage, request, response);
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage request = new VoidMessage();
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.KeepTransactionAlive, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.KeepTransactionAlive, request, response);
         }
 
         void IReplicationHandler.ReplicationSetObjectData(Guid tr, long repId, DataPacket data)
@@ -291,7 +291,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Data = data;
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.ReplicationSetObjectData, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.ReplicationSetObjectData, request, response);
         }
 
         ReplicatedChangesetInfo IReplicationHandler.ResolveChangeset(long repId, Guid csId)
@@ -301,7 +301,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Guid = csId;
             
             ReplicatedChangesetInfoResponseMessage response = new ReplicatedChangesetInfoResponseMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.ResolveChangeset, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.ResolveChangeset, request, response);
             
             return response.ChangesetInfo;
         }
@@ -311,7 +311,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage request = new VoidMessage();
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.RestoreTransactionAlive, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.RestoreTransactionAlive, request, response);
         }
 
         /// <summary>
@@ -326,7 +326,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.Data = data;
 
             VoidMessage response = new VoidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.SendPackage, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.SendPackage, request, response);
         }
 
         /// <summary>
@@ -348,7 +348,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.TranslationTable = translationTable;
 
             GuidMessage response = new GuidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.StartFetch, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.StartFetch, request, response);
 
             return response.Guid;
         }
@@ -362,7 +362,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.ReplicationParameters = replicationParameters;
 
             GuidMessage response = new GuidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.StartGetPackage, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.StartGetPackage, request, response);
             
             return response.Guid;
         }
@@ -373,7 +373,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.RepId = repId;
 
             GuidMessage response = new GuidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.StartImportPackage, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.StartImportPackage, request, response);
             
             return response.Guid;
         }
@@ -399,7 +399,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.TranslationTable = translationTable;
 
             GuidMessage response = new GuidMessage();
-            mClientTransport.InvokeMethod(mServer, PlasticMethods.StartPush, request, response);
+            mInvokeMethod.Invoke(mServer, PlasticMethods.StartPush, request, response);
             
             return response.Guid;
         }
@@ -408,9 +408,9 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// Exposes the same transport instance this proxy sends through, so callers share the
         /// connection rather than opening a new one.
         /// </summary>
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
-            return mClientTransport;
+            return mInvokeMethod;
         }
     }
 }

@@ -16,10 +16,10 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
     {
         public RepositoryHandlerProxy(
             PlasticServer server,
-            IClientTransport clientTransport)
+            IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             // PlasticMethods.CreateRepository selects the server-side operation. The request type,
             // response type and method id must agree, or the server reply will not map onto the
             // response fields.
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.CreateRepository, 
                 request, 
@@ -60,7 +60,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             // response object to read the reply into.
             VoidMessage response = new VoidMessage();;
     
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.AddRepository, 
                 request, 
@@ -75,7 +75,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
     
             VoidMessage response = new VoidMessage();;
     
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.DeleteRepository, 
                 request, 
@@ -92,7 +92,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage response =
                 new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.RenameRepository, 
                 request, 
@@ -111,7 +111,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             RepositoryListInfoResponseMessage response =
                 new RepositoryListInfoResponseMessage();
             
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.GetRepositoryList, 
                 request, 
@@ -129,7 +129,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             RepositoryInfoResponseMessage response =
                 new RepositoryInfoResponseMessage();
             
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.GetRepositoryInfoByRepId, 
                 request, 
@@ -147,7 +147,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             RepositoryInfoResponseMessage response =
                 new RepositoryInfoResponseMessage();
             
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.GetRepositoryInfoByName, 
                 request, 
@@ -176,7 +176,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
     
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.RepCommitTransaction, 
                 request, 
@@ -191,7 +191,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
     
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.RepRollbackTransaction, 
                 request, 
@@ -205,7 +205,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             RepositoryServerInfoResponseMessage response =
                 new RepositoryServerInfoResponseMessage();
     
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.GetRepositoryServerInfo, 
                 request, 
@@ -225,7 +225,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             DbErrorListResponseMessage response =
                 new DbErrorListResponseMessage();
     
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.CheckRepositoryServerDB, 
                 request, 
@@ -243,7 +243,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             DbErrorListResponseMessage response =
                 new DbErrorListResponseMessage();
     
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.CheckRepositoryDB, 
                 request, 
@@ -263,7 +263,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             BoolResponseMessage response =
                 new BoolResponseMessage();
     
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.CheckConnection, 
                 request, 
@@ -281,7 +281,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             BoolResponseMessage response =
                 new BoolResponseMessage();
     
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.CheckConnectionToRepository, 
                 request, 
@@ -294,12 +294,12 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// Exposes the transport this proxy was built with, so callers can reuse the same
         /// connection.
         /// </summary>
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
-            return mClientTransport;
+            return mInvokeMethod;
         }
 
         PlasticServer mServer;
-        IClientTransport mClientTransport;
+        IInvokeMethod mInvokeMethod;
     }
 }

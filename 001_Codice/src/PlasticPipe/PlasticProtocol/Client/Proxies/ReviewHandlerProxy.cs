@@ -13,10 +13,10 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
     {
         public ReviewHandlerProxy(
             PlasticServer server,
-            IClientTransport clientTransport)
+            IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             ReviewCommentInfoResponseMessage response =
                 new ReviewCommentInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.CreateComment, 
                 request, 
@@ -56,7 +56,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             ReviewInfoResponseMessage response =
                 new ReviewInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer, 
                 PlasticMethods.CreateReview, 
                 request, 
@@ -74,7 +74,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.DeleteComment,
                 request,
@@ -89,7 +89,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.DeleteReview,
                 request,
@@ -108,7 +108,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             ReviewCommentInfoResponseMessage response =
                 new ReviewCommentInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.EditComment,
                 request,
@@ -126,7 +126,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             ReviewInfoResponseMessage response =
                     new ReviewInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.EditReview,
                 request,
@@ -148,7 +148,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             ObjectInRepInfoResponseMessage response =
                 new ObjectInRepInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetObjectFromId,
                 request,
@@ -160,12 +160,12 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// <summary>
         /// Returns the same transport instance used for every call from this proxy.
         /// </summary>
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
-            return mClientTransport;
+            return mInvokeMethod;
         }
 
         PlasticServer mServer;
-        IClientTransport mClientTransport;
+        IInvokeMethod mInvokeMethod;
     }
 }

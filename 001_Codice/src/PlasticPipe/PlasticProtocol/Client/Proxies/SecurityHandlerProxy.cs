@@ -14,16 +14,16 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
     public class SecurityHandlerProxy : ISecurityHandler, IPlasticProtocolProxy
     {
         PlasticServer mServer;
-        IClientTransport mClientTransport;
+        IInvokeMethod mInvokeMethod;
 
         /// <summary>
         /// Neither argument is checked here; a null server or transport only shows up when the
         /// first call reaches InvokeMethod.
         /// </summary>
-        public SecurityHandlerProxy(PlasticServer server, IClientTransport clientTransport)
+        public SecurityHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
-            mClientTransport = clientTransport;
+            mInvokeMethod = invokeMethod;
         }
 
         void ISecurityHandler.SetPermissions(
@@ -49,7 +49,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             // The PlasticMethods value picks the server operation, and the request and response
             // types must be the ones that operation expects on the wire. Pairing a method id with
             // the wrong message type breaks reading the reply, not the compile.
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.SetPermissions,
                 request,
@@ -64,7 +64,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.RemovePermissions,
                 request,
@@ -88,7 +88,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             CalculateAclResponseMessage response = new CalculateAclResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.CalculateAcl,
                 request,
@@ -108,7 +108,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.RemoveInheritance,
                 request,
@@ -128,7 +128,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.AddInheritance,
                 request,
@@ -151,7 +151,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.ReplaceInheritance,
                 request,
@@ -170,7 +170,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             Int64ResponseMessage response = new Int64ResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.SetOwner,
                 request,
@@ -186,7 +186,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SEIDMessage response = new SEIDMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetOwner,
                 request,
@@ -207,7 +207,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SecurityMemberArrayResponseMessage response = new SecurityMemberArrayResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetSecurityMembers,
                 request,
@@ -223,7 +223,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SecurityMemberArrayResponseMessage response = new SecurityMemberArrayResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetUsers,
                 request,
@@ -239,7 +239,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SecurityMemberArrayResponseMessage response = new SecurityMemberArrayResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetGroups,
                 request,
@@ -255,7 +255,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SecurityMemberResponseMessage response = new SecurityMemberResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetSecurityMemberFromName,
                 request,
@@ -274,7 +274,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SEIDArrayResponseMessage response = new SEIDArrayResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetActiveUsers,
                 request,
@@ -289,7 +289,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SEIDArrayResponseMessage response = new SEIDArrayResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetInactiveUsers,
                 request,
@@ -308,7 +308,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             Int32Message response = new Int32Message();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetMaxUsersNumber,
                 request,
@@ -328,7 +328,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.ActivateUser,
                 request,
@@ -342,7 +342,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             BoolResponseMessage response = new BoolResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.IsAdministrator,
                 request,
@@ -358,7 +358,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.DeactivateUser,
                 request,
@@ -377,7 +377,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.ChangeUserPassword,
                 request,
@@ -396,7 +396,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SEIDMessage response = new SEIDMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetSeid,
                 request,
@@ -412,7 +412,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             StringMessage response = new StringMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetNameFromSeid,
                 request,
@@ -433,7 +433,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SEIDMessage response = new SEIDMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetSeidFromName,
                 request,
@@ -460,7 +460,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SecuredPathInfoResponseMessage response = new SecuredPathInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.CreateSecuredPath,
                 request,
@@ -485,7 +485,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SecuredPathInfoResponseMessage response = new SecuredPathInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.UpdateSecuredPath,
                 request,
@@ -512,7 +512,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SecuredPathInfoListResponseMessage response = new SecuredPathInfoListResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetSecuredPaths,
                 request,
@@ -533,7 +533,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SecuredPathInfoResponseMessage response = new SecuredPathInfoResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetSecuredPath,
                 request,
@@ -550,7 +550,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             VoidMessage response = new VoidMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.DeleteSecuredPath,
                 request,
@@ -568,7 +568,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
             SecuredPathInfoListResponseMessage response = new SecuredPathInfoListResponseMessage();
 
-            mClientTransport.InvokeMethod(
+            mInvokeMethod.Invoke(
                 mServer,
                 PlasticMethods.GetAllSecuredPaths,
                 request,
@@ -581,9 +581,9 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         /// Returns the same transport every method here uses, so a caller can reach the connection
         /// this proxy talks through.
         /// </summary>
-        IClientTransport IPlasticProtocolProxy.GetTransport()
+        IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
-            return mClientTransport;
+            return mInvokeMethod;
         }
     }
 }

@@ -1,9 +1,9 @@
 using System;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Request to delete a repository, identified only by its repository id.
@@ -12,7 +12,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
     {
         public byte Version = 0;
 
-        public long RepId;
+        public RepId RepId;
 
         public void Serialize(PlasticBinaryWriter writer)
         {
@@ -24,7 +24,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepId = SerializedObjectManager.DeserializeRepId(reader);
         }
     }

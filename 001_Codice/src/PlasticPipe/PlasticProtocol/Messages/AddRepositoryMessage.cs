@@ -1,9 +1,9 @@
 using System;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Request to add a repository; the database name is written before the repository name, and
@@ -26,7 +26,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepositoryDb = reader.ReadString();
             RepName = reader.ReadString();
         }

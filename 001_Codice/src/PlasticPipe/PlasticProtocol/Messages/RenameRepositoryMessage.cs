@@ -1,9 +1,9 @@
 using System;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Request to rename a repository; the repository id comes first, then the new name.
@@ -12,7 +12,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
     {
         public byte Version = 0;
 
-        public long RepId;
+        public RepId RepId;
         public string NewName;
 
         public void Serialize(PlasticBinaryWriter writer)
@@ -25,7 +25,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             NewName = reader.ReadString();
         }

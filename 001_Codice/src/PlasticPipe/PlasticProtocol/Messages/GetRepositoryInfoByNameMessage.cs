@@ -1,14 +1,14 @@
 using System;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
-    /// Request to create a repository by name; only the version byte and the name go on the wire.
+    /// Request for repository info looked up by name; only the version byte and the name are sent.
     /// </summary>
-    public class CreateRepositoryMessage : INetworkMessage
+    public class GetRepositoryInfoByNameMessage : INetworkMessage
     {
         public byte Version = 0;
 
@@ -23,7 +23,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepName = reader.ReadString();
         }
     }
