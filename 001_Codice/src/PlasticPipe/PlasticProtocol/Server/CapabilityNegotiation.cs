@@ -8,7 +8,6 @@ using Codice.Utils.Buffers;
 
 using PlasticPipe.PlasticProtocol.Lz4;
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.SSL;
 
 namespace PlasticPipe.PlasticProtocol.Server
 {

@@ -79,6 +79,33 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
         {
             switch (handlerName)
             {
+                case "RepositoryHandler":
+                    return new RepositoryHandlerStub(
+                        (IServerRepositoryHandler)handler, getOrganizationId);
+                case "BranchHandler":
+                    return new BranchHandlerStub(
+                        (IServerBranchHandler)handler, getOrganizationId);
+                case "MarkerHandler":
+                    return new MarkerHandlerStub(
+                        (IServerMarkerHandler)handler, getOrganizationId);
+                case "TriggerHandler":
+                    return new TriggerHandlerStub(
+                        (IServerTriggerHandler)handler, getOrganizationId);
+                case "LinkHandler":
+                    return new LinkHandlerStub(
+                        (IServerLinkHandler)handler, getOrganizationId);
+                case "LockHandler":
+                    return new LockHandlerStub(
+                        (IServerLockHandler)handler, getOrganizationId);
+                case "ReviewHandler":
+                    return new ReviewHandlerStub(
+                        (IServerReviewHandler)handler, getOrganizationId);
+                case "InfoHandler":
+                    return new InfoHandlerStub(
+                        (IServerInfoHandler)handler, getOrganizationId);
+                case "SubscriptionHandler":
+                    return new SubscriptionHandlerStub(
+                        (IServerSubscriptionHandler)handler, getOrganizationId);
                 case "AttributeHandler":
                     return new AttributeHandlerStub(
                         (IServerAttributeHandler)handler, getOrganizationId);
