@@ -4,7 +4,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
 
-using PlasticPipe.Serialization;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using PlasticPipe.Serialization;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;

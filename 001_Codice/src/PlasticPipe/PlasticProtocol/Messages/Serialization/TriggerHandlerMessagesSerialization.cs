@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.Serialization;
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {
     public static class TriggerHandlerMessagesSerialization

@@ -103,6 +103,10 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                 case "InfoHandler":
                     return new InfoHandlerStub(
                         (IServerInfoHandler)handler, getOrganizationId);
+                case "SecurityHandler":
+                    return new SecurityHandlerStub(
+                        (IServerSecurityHandler)handler, getOrganizationId,
+                        mNegotiateActiveDirectory);
                 case "SubscriptionHandler":
                     return new SubscriptionHandlerStub(
                         (IServerSubscriptionHandler)handler, getOrganizationId);
