@@ -103,6 +103,9 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                 case "InfoHandler":
                     return new InfoHandlerStub(
                         (IServerInfoHandler)handler, getOrganizationId);
+                case "ItemHandler":
+                    return new ItemHandlerStub(
+                        (IServerItemHandler)handler, getOrganizationId);
                 case "SecurityHandler":
                     return new SecurityHandlerStub(
                         (IServerSecurityHandler)handler, getOrganizationId,
