@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 
 namespace PlasticPipe.Client
 {
@@ -9,22 +8,23 @@ namespace PlasticPipe.Client
     public interface IClientConnection
     {
         /// <summary>
-        /// The control time is stored and read back through GetControlTime.
+        /// The control time is stored and read back through GetControlTime; the pool uses it to
+        /// drop connections idle for too long.
         /// </summary>
         void SetControlTime(DateTime controlTime);
         DateTime GetControlTime();
 
-        System.IO.Stream GetStream();
-
-        byte[] GetBuffer();
-
         bool IsAlive();
+
         /// <summary>
-        /// Release and Cancel are separate ways to end use of the connection.
+        /// Release gives the connection back to its pool for reuse; Cancel drops it from the pool
+        /// and closes it; Close only closes the socket.
         /// </summary>
         void Release();
         void Cancel();
-        long GetWrittenBytes();
-        long GetReadBytes();
+        void Close();
+
+        long GetSentBytes();
+        long GetRecvBytes();
     }
 }

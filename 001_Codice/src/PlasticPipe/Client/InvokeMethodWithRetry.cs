@@ -4,7 +4,7 @@ using System.Threading;
 using System.Net.Sockets;
 using System.IO;
 
-using PlasticPipe.PlasticProtocol.Client.StartSsl;
+using static PlasticPipe.PlasticProtocol.Client.StartSsl;
 using static PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
 
 using Codice.CM.Common;

@@ -1,86 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+using Codice.LogWrapper;
+using Codice.Utils.Buffers;
+
+using PlasticPipe.Client;
+using PlasticPipe.PlasticProtocol.Messages;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
+
 namespace PlasticPipe.PlasticProtocol.Client
 {
-    public class ClientTransport : PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport
+    /// <summary>
+    /// Sends method calls to a server over pooled connections. A new connection negotiates its
+    /// capabilities (SSL, LZ4, protocol version) and gets the full call context first; later calls
+    /// on it send only the call context fields that changed.
+    /// </summary>
+    public class ClientTransport
     {
-        private readonly ClientTransport.ICallCtxMsgVersionSupportedByServer mCtxMsgVersionSupport;
-        private PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator mCtxMsgCreator;
-        private readonly PlasticPipe.Client.IConnectionCreator mConnectionCreator;
-        private readonly ClientTransport.ISslSupportByServer mSslSupport;
-        public static PlasticPipe.PlasticProtocol.Client.ClientTransport Create(ClientTransport.ISslSupportByServer support, ClientTransport.ICallCtxMsgVersionSupportedByServer ctxMsgVersionSupport)
+        public static ClientTransport Create(
+            ISslSupportByServer sslSupport,
+            ICallCtxMsgVersionSupportedByServer ctxMsgVersionSupport,
+            FlexibleBufferPool lz4BufferPool,
+            bool bCheckCertificateRevocation,
+            ClientSideNegotiateActiveDirectory negotiateActiveDirectory,
+            DnsResolveNameToIp dnsResolveNameToIp,
+            int connTimeoutMillisec,
+            IResolveCloudServer resolveCloudServer,
+            InUseConnections inUseConnections)
         {
-            return new PlasticPipe.PlasticProtocol.Client.ClientTransport(new ConnectionCreator(), support, new PlasticPipe.PlasticProtocol.Messages.CallCtxMessageObjCreator(), ctxMsgVersionSupport);
+            return new ClientTransport(
+                new ConnectionCreator(dnsResolveNameToIp),
+                sslSupport,
+                new CallCtxMessageObjCreator(),
+                ctxMsgVersionSupport,
+                lz4BufferPool,
+                bCheckCertificateRevocation,
+                negotiateActiveDirectory,
+                dnsResolveNameToIp,
+                connTimeoutMillisec,
+                resolveCloudServer,
+                inUseConnections);
         }
 
-        public static PlasticPipe.PlasticProtocol.Client.ClientTransport CreateForTesting(PlasticPipe.Client.IConnectionCreator connCreator, PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator creator, ClientTransport.ICallCtxMsgVersionSupportedByServer ctxMsgVersionSupport)
+        public static ClientTransport CreateForTesting(
+            IConnectionCreator connCreator,
+            ICallCtxMsgObjCreator ctxMsgCreator,
+            ICallCtxMsgVersionSupportedByServer ctxMsgVersionSupport)
         {
-            return new PlasticPipe.PlasticProtocol.Client.ClientTransport(connCreator, null, creator, ctxMsgVersionSupport);
+            return new ClientTransport(
+                connCreator, null, ctxMsgCreator, ctxMsgVersionSupport,
+                null, false, null, null, 0, null, null);
         }
 
-        public static PlasticPipe.PlasticProtocol.Client.ClientTransport CreateForTesting(PlasticPipe.Client.IConnectionCreator connCreator)
+        ClientTransport(
+            IConnectionCreator connCreator,
+            ISslSupportByServer sslSupport,
+            ICallCtxMsgObjCreator ctxMsgCreator,
+            ICallCtxMsgVersionSupportedByServer ctxMsgVersionSupport,
+            FlexibleBufferPool lz4BufferPool,
+            bool bCheckCertificateRevocation,
+            ClientSideNegotiateActiveDirectory negotiateActiveDirectory,
+            DnsResolveNameToIp dnsResolveNameToIp,
+            int connTimeoutMillisec,
+            IResolveCloudServer resolveCloudServer,
+            InUseConnections inUseConnections)
         {
-            return new PlasticPipe.PlasticProtocol.Client.ClientTransport(connCreator, null, new PlasticPipe.PlasticProtocol.Messages.CallCtxMessageObjCreator());
+            mConnectionCreator = connCreator;
+            mSslSupport = sslSupport;
+            mCtxMsgCreator = ctxMsgCreator;
+            mCtxMsgVersionSupport = ctxMsgVersionSupport;
+            mLz4BufferPool = lz4BufferPool;
+            mbCheckCertificateRevocation = bCheckCertificateRevocation;
+            mNegotiateActiveDirectory = negotiateActiveDirectory;
+            mDnsResolveNameToIp = dnsResolveNameToIp;
+            mConnTimeoutMillisec = connTimeoutMillisec;
+            mResolveCloudServer = resolveCloudServer;
+            mInUseConnections = inUseConnections;
         }
 
-        public static PlasticPipe.PlasticProtocol.Client.ClientTransport CreateForTesting(PlasticPipe.Client.IConnectionCreator connCreator, ClientTransport.ISslSupportByServer sslSupport)
+        /// <summary>
+        /// The response message is passed in and filled by the call. Getting a connection is
+        /// retried while InvokeMethodRetry judges the error recoverable; once the request has been
+        /// sent, an error reaches the caller.
+        /// </summary>
+        public void InvokeMethod(
+            PlasticServer server,
+            PlasticMethods method,
+            Credentials credentials,
+            INetworkMessage msg,
+            INetworkMessage response)
         {
-            return new PlasticPipe.PlasticProtocol.Client.ClientTransport(connCreator, sslSupport, new PlasticPipe.PlasticProtocol.Messages.CallCtxMessageObjCreator());
-        }
+            PlasticServer targetServer = ResolveCloudServer(server, ref credentials);
 
-        private ClientTransport(PlasticPipe.Client.IConnectionCreator connCreator, ClientTransport.ISslSupportByServer sslSupport, PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator ctxMsgCreator)
-            : this(connCreator, sslSupport, ctxMsgCreator, null)
-        {
-        }
+            int startTime = Environment.TickCount;
+            long sentBytes = 0;
+            long recvBytes = 0;
 
-        private ClientTransport(PlasticPipe.Client.IConnectionCreator connCreator, ClientTransport.ISslSupportByServer sslSupport, PlasticPipe.PlasticProtocol.Messages.ICallCtxMsgObjCreator ctxMsgCreator, ClientTransport.ICallCtxMsgVersionSupportedByServer ctxMsgSupport)
-        {
-            this.mConnectionCreator = connCreator;
-            this.mSslSupport = sslSupport;
-            this.mCtxMsgCreator = ctxMsgCreator;
-            this.mCtxMsgVersionSupport = ctxMsgSupport;
-        }
-
-        private static readonly Codice.LogWrapper.ILog mLog = Codice.LogWrapper.LogManager.GetLogger("PlasticPipe");
-        private ulong mTotalSentBytes = 0;
-        private ulong mTotalRecvBytes = 0;
-        private object mTransferLock = new object();
-        void PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport.InvokeMethod(PlasticServer server, PlasticPipe.PlasticProtocol.Messages.PlasticMethods method, PlasticPipe.PlasticProtocol.Messages.INetworkMessage msg, PlasticPipe.PlasticProtocol.Messages.INetworkMessage response)
-        {
-            // TickCount is in milliseconds and wraps around; the difference is used only for the
-            // debug log.
-            int read_start = System.Environment.TickCount;
-            long bytes_read = 0;
-            long bytes_sent = 0;
             try
             {
-                this.SendAndWait(server, method, msg, response, out bytes_sent, out bytes_read);
+                SendAndWait(
+                    targetServer, method, credentials, msg, response,
+                    out sentBytes, out recvBytes);
+            }
+            catch (CmOrganizationMigratedException)
+            {
+                if (mResolveCloudServer != null && server.IsCloud)
+                    mResolveCloudServer.OrganizationMigratedToNewLocation(server);
+
+                throw;
             }
             finally
             {
-                Codice.LogWrapper.ILog log = ClientTransport.mLog;
-                string format = "sentb:{0, 6}|recb:{1, 6}|prt:{2, 8}|{3}|{4}";
-                // This is logged from the finally block, so failed calls are logged as well, with
-                // whatever byte counts were reached.
-                object[] args = new object[] { bytes_sent, bytes_read, System.Environment.TickCount - read_start, method, server.GetOriginalUrl() };
-                log.DebugFormat(format, args);
-                // Totals are shared by concurrent calls, so they are updated under the same lock
-                // that the getters use.
+                mLog.DebugFormat("sentb:{0, 6}|recb:{1, 6}|prt:{2, 8}|{3}|{4}",
+                    sentBytes, recvBytes, Environment.TickCount - startTime,
+                    method, server.OriginalUrl);
+
                 lock (mTransferLock)
                 {
-                    mTotalRecvBytes += (ulong)bytes_read;
-                    mTotalSentBytes += (ulong)bytes_sent;
+                    mTotalSentBytes += (ulong)sentBytes;
+                    mTotalRecvBytes += (ulong)recvBytes;
                 }
             }
         }
 
-        ulong PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport.GetSentBytes()
+        public ulong GetSentBytes()
         {
-            lock(mTransferLock)
+            lock (mTransferLock)
             {
                 return mTotalSentBytes;
             }
         }
 
-        ulong PlasticPipe.PlasticProtocol.Client.Proxies.IClientTransport.GetRecvBytes()
+        public ulong GetRecvBytes()
         {
             lock (mTransferLock)
             {
@@ -88,458 +143,557 @@ namespace PlasticPipe.PlasticProtocol.Client
             }
         }
 
-        private void SendAndWait(PlasticServer plasticServer, PlasticPipe.PlasticProtocol.Messages.PlasticMethods method, PlasticPipe.PlasticProtocol.Messages.INetworkMessage msg, PlasticPipe.PlasticProtocol.Messages.INetworkMessage response, out long sentBytes, out long recvBytes)
+        /// <summary>
+        /// A cloud organization is served by its region's server; the resolver may also give the
+        /// credentials to use there.
+        /// </summary>
+        PlasticServer ResolveCloudServer(PlasticServer server, ref Credentials credentials)
         {
-            Codice.CM.Common.Serialization.PlasticBinaryWriter writer;
-            Codice.CM.Common.Serialization.PlasticBinaryReader reader;
-            long socketWrittenBytes;
-            long socketReadBytes;
-            bool bIsNewlyCreated;
-            ClientTransport.IPlasticProtocolClientConnection connection = this.GetConnection(plasticServer, out socketWrittenBytes, out socketReadBytes, out writer, out reader, out bIsNewlyCreated);
-            System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException> versionExceptions = new System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException>();
-            PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException ctxMsgException1 = null;
-            System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> ctxChanges = null;
+            if (!server.IsCloud || mResolveCloudServer == null)
+                return server;
+
+            string host;
+            int port;
+            Credentials regionCredentials;
+            string error;
+
+            if (!mResolveCloudServer.TryResolve(
+                    server, out host, out port, out regionCredentials, out error))
+            {
+                throw new CmException("CANNOT_RESOLVE_CLOUD_SERVER", string.Format(
+                    "Can't resolve the server of {0}: {1}", server.OriginalUrl, error));
+            }
+
+            server.SetHostAndPortForCloudServer(host, port);
+
+            if (regionCredentials != null)
+                credentials = regionCredentials;
+
+            return server;
+        }
+
+        void SendAndWait(
+            PlasticServer server,
+            PlasticMethods method,
+            Credentials credentials,
+            INetworkMessage msg,
+            INetworkMessage response,
+            out long sentBytes,
+            out long recvBytes)
+        {
+            IPlasticProtocolClientConnection conn = GetConnection(server);
+
+            long startSentBytes = conn.GetSentBytes();
+            long startRecvBytes = conn.GetRecvBytes();
+
+            List<CmCallContextChangeVersionNotSupportedException> changeVersionExceptions =
+                new List<CmCallContextChangeVersionNotSupportedException>();
+            CmCallContextMessageVersionNotSupportedException ctxMsgVersionException = null;
+            List<ICtxChangeMsg> ctxChanges = null;
+            bool bSendFullCallContext = conn.GetCallContext() == null;
+            bool bSuccess = false;
+
+            if (mInUseConnections != null)
+                mInUseConnections.Add(conn);
+
             try
             {
-                // Each pass writes a whole request; a version rejection makes the server skip that
-                // request's bytes, and the loop resends with the version the server named. Any
-                // other error ends the loop by throwing.
+                // Each pass writes a whole request. A version rejection makes the server drop
+                // that request's bytes, and the pass is repeated with the version the server
+                // named. Any other error ends the loop by throwing.
                 while (true)
                 {
-                    // Bytes already in the writer before this pass, so only this pass's bytes are
-                    // counted for the discard length.
-                    int originalBufferSize = writer.GetWrittenBytes();
-                    if (bIsNewlyCreated)
+                    PlasticBinaryWriter writer = conn.GetWriter();
+                    int writtenAtStart = writer.GetWrittenBytes();
+
+                    if (bSendFullCallContext)
                     {
-                        // After a context-message version rejection this flag is set again, so the
-                        // full context is resent with the version the server reported.
-                        this.SendCallContextOnConnectionCreation(plasticServer, writer, connection, ctxMsgException1); // This is to make sure that the server always has the CallContext information even after reconnecting
-                        bIsNewlyCreated = false;
+                        SendCallContext(server, credentials, writer, conn, ctxMsgVersionException);
+                        bSendFullCallContext = false;
                     }
-                    // Changes are collected only once per call, because collecting them also
-                    // records them as sent; a resend reuses the same list.
+
+                    // Collected once per call: collecting also records them as sent, so a resend
+                    // reuses the same list.
                     if (ctxChanges == null)
-                        ctxChanges = this.GetChangesInCallContext(connection);
-                    this.SerializeChangesInCallContext(plasticServer, writer, ctxChanges, versionExceptions);
-                    // Wire order for a request: optional full context, then context changes, then
-                    // the method byte, then the method body.
-                    writer.WriteByte((System.Byte)method);
+                        ctxChanges = GetChangesInCallContext(conn, credentials);
+
+                    SerializeChangesInCallContext(
+                        server, conn.ProtocolVersion, writer, ctxChanges, changeVersionExceptions);
+
+                    WriteMethod(writer, method, conn.ProtocolVersion);
                     msg.Serialize(writer);
                     writer.Flush();
-                    // Blocks until the server answers; reading errors are logged and rethrown.
-                    System.Byte responseCode = this.SafeReadByteResponseCode(reader, plasticServer, method);
-                    if (ClientTransport.IsSuccessfulResponse(responseCode))
+
+                    PlasticBinaryReader reader = conn.GetReader();
+                    byte responseCode = ReadResponseCode(reader, server, method);
+
+                    if (IsSuccessfulResponse(responseCode))
                     {
-                        this.SafeDeserializeResponse(reader, responseCode, response, plasticServer, method);
-                        break;
+                        DeserializeResponse(reader, responseCode, response, server, method);
+                        bSuccess = true;
+                        return;
                     }
-                    System.Exception ex = this.SafeDeserializeException(responseCode, reader, plasticServer, method);
-                    if (!ClientTransport.IsVersionException(ex))
+
+                    Exception ex = ExceptionSerialization.DeserializeErrorResponse(
+                        responseCode, conn.ProtocolVersion, reader);
+
+                    if (!IsVersionException(ex))
+                    {
+                        bSuccess = true;
                         throw ex;
-                    // Tells the server how many bytes of this pass to drop. For example, if the
-                    // buffer held 10 bytes before and 250 after, it is told to discard 240.
-                    ClientTransport.SendMessageToDiscardPendingInput(writer, writer.GetWrittenBytes() - originalBufferSize);
+                    }
+
+                    // Tells the server how many bytes of this pass to drop.
+                    SendMessageToDiscardPendingInput(
+                        writer, writer.GetWrittenBytes() - writtenAtStart);
                     writer.Flush();
-                    // Rejected change versions pile up across passes, so a later pass applies
-                    // every limit seen so far, not just the newest one.
-                    if (ex is PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException)
+
+                    if (ex is CmCallContextChangeVersionNotSupportedException)
                     {
-                        versionExceptions.Add(ex as PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException);
+                        changeVersionExceptions.Add(
+                            (CmCallContextChangeVersionNotSupportedException)ex);
                         continue;
                     }
-                    if (ex is PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException)
+
+                    if (ex is CmCallContextMessageVersionNotSupportedException)
                     {
-                        bIsNewlyCreated = true;
-                        ctxMsgException1 = ex as PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException;
+                        bSendFullCallContext = true;
+                        ctxMsgVersionException = (CmCallContextMessageVersionNotSupportedException)ex;
                         continue;
                     }
-                    // Method-version and method-not-found errors count as version exceptions, so
-                    // the discard sequence has been sent, but they are not retried.
+
+                    // Method version and method not found errors are not retried.
+                    bSuccess = true;
                     throw ex;
                 }
             }
             finally
             {
-                // Bytes are counted as the difference from the socket counters read when the
-                // connection was acquired; a new connection starts at zero, so the counts include
-                // negotiation bytes.
-                sentBytes = connection.GetWrittenBytes() - socketWrittenBytes;
-                recvBytes = connection.GetReadBytes() - socketReadBytes;
-                // The connection is released on success and on every exception.
-                connection.Release();
+                sentBytes = conn.GetSentBytes() - startSentBytes;
+                recvBytes = conn.GetRecvBytes() - startRecvBytes;
+
+                if (mInUseConnections != null)
+                    mInUseConnections.Remove(conn);
+
+                // A connection that answered, even with an error the server sent on purpose, is
+                // in a known state and goes back to the pool. One that failed halfway is dropped.
+                if (bSuccess)
+                    conn.Release();
+                else
+                    conn.Cancel();
             }
         }
 
-        private static bool IsSuccessfulResponse(byte responseCode)
+        IPlasticProtocolClientConnection GetConnection(PlasticServer server)
         {
-            // A response code with the top bit clear means success; when it is set, the rest of
-            // the code is handed to error deserialization.
-            return responseCode >> 7 == 0;
+            string methodUrl = server.OriginalUrl;
+            uint retryCount = 0;
+
+            while (true)
+            {
+                try
+                {
+                    IPlasticProtocolClientConnection result = DoGetConnection(server);
+
+                    if (retryCount > 0)
+                        InvokeMethodRetry.NotifySuccess(methodUrl, retryCount);
+
+                    InvokeMethodRetry.AddRecentConnection(server.Host);
+                    return result;
+                }
+                catch (Exception ex)
+                {
+                    if (!InvokeMethodRetry.HandleRetry(
+                            InvokeMethodRetry.RetryType.Read,
+                            ex, methodUrl, server, mDnsResolveNameToIp, retryCount))
+                        throw;
+
+                    retryCount++;
+                }
+            }
         }
 
-        private static bool IsVersionException(System.Exception e)
+        IPlasticProtocolClientConnection DoGetConnection(PlasticServer server)
         {
-            return (e is PlasticPipe.PlasticProtocol.Messages.MethodVersion.MethodVersionNotSupportedException || e is PlasticPipe.PlasticProtocol.Messages.MethodVersion.MethodNotFoundException || e is PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException) || e is PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException;
+            IClientConnection connection = ClientConnectionPool.GetConnection(
+                server, mConnectionCreator, mConnTimeoutMillisec, mbCheckCertificateRevocation);
+
+            IPlasticProtocolClientConnection result =
+                connection as IPlasticProtocolClientConnection;
+
+            if (result == null)
+            {
+                connection.Release();
+                throw new Exception(string.Format(
+                    "Unable to create a Plastic Protocol connection to {0}",
+                    server.OriginalUrl));
+            }
+
+            if (!result.IsNewlyCreated())
+                return result;
+
+            try
+            {
+                Negotiate(server, ref result);
+            }
+            catch
+            {
+                if (result != null)
+                    result.Cancel();
+
+                throw;
+            }
+
+            result.SetNegotiated();
+            return result;
         }
 
-        private byte SafeReadByteResponseCode(Codice.CM.Common.Serialization.PlasticBinaryReader reader, PlasticServer plasticServer, PlasticPipe.PlasticProtocol.Messages.PlasticMethods method)
+        /// <summary>
+        /// An ssl:// server is asked first for TLS from the start (its SSL port), then for an
+        /// upgrade to SSL during negotiation; what worked is remembered per server.
+        /// </summary>
+        void Negotiate(PlasticServer server, ref IPlasticProtocolClientConnection conn)
+        {
+            if (server.Protocol != PlasticProtocols.SslProtocol)
+            {
+                CapabilityNegotiation.Negotiate(
+                    mInUseConnections, server, conn, false,
+                    mLz4BufferPool, mbCheckCertificateRevocation);
+                return;
+            }
+
+            SslSupportedByServer sslSupported = mSslSupport == null ?
+                SslSupportedByServer.Unknown : mSslSupport.Get(server);
+
+            if (sslSupported == SslSupportedByServer.UpgradeToSsl)
+            {
+                CapabilityNegotiation.NegotiateStartSsl(
+                    mInUseConnections, server, conn, false,
+                    mLz4BufferPool, mbCheckCertificateRevocation);
+                return;
+            }
+
+            try
+            {
+                StartRemotingSsl(server, conn);
+                SetSslSupported(server, SslSupportedByServer.RemotingSsl);
+                return;
+            }
+            catch (StartSsl.StartSslException)
+            {
+                if (sslSupported == SslSupportedByServer.RemotingSsl)
+                    throw;
+
+                mLog.ErrorFormat("Failed to negotiate SSL with {0}. Will try starting a " +
+                    "TCP connection then switching to SSL", server.OriginalUrl);
+            }
+
+            // The failed socket is dropped, and the upgrade is tried on a new one.
+            conn.Cancel();
+            conn = null;
+
+            IClientConnection connection = ClientConnectionPool.GetConnection(
+                server, mConnectionCreator, mConnTimeoutMillisec, mbCheckCertificateRevocation);
+            conn = (IPlasticProtocolClientConnection)connection;
+
+            CapabilityNegotiation.NegotiateStartSsl(
+                mInUseConnections, server, conn, false,
+                mLz4BufferPool, mbCheckCertificateRevocation);
+
+            SetSslSupported(server, SslSupportedByServer.UpgradeToSsl);
+        }
+
+        void StartRemotingSsl(PlasticServer server, IPlasticProtocolClientConnection conn)
+        {
+            conn.StackStream(s => StartSsl.Start(server, s, mbCheckCertificateRevocation));
+
+            CapabilityNegotiation.Negotiate(
+                mInUseConnections, server, conn, false,
+                mLz4BufferPool, mbCheckCertificateRevocation);
+        }
+
+        void SetSslSupported(PlasticServer server, SslSupportedByServer supported)
+        {
+            if (mSslSupport == null)
+                return;
+
+            mSslSupport.Set(server, supported);
+        }
+
+        /// <summary>
+        /// Protocol version 0 sends the method as one byte of its version 0 id; later versions
+        /// send the 16-bit id.
+        /// </summary>
+        static void WriteMethod(
+            PlasticBinaryWriter writer, PlasticMethods method, byte protocolVersion)
+        {
+            if (protocolVersion > 0)
+            {
+                writer.WriteUInt16((ushort)method);
+                return;
+            }
+
+            PlasticMethodsVersion0 methodV0;
+            if (!ConvertPlasticMethods.TryToVersion0(method, out methodV0))
+            {
+                throw new MethodVersion.MethodNotFoundException((ushort)method);
+            }
+
+            writer.WriteByte((byte)methodV0);
+        }
+
+        void SendCallContext(
+            PlasticServer server,
+            Credentials credentials,
+            PlasticBinaryWriter writer,
+            IPlasticProtocolClientConnection conn,
+            CmCallContextMessageVersionNotSupportedException ctxVersionException)
+        {
+            ICmCallContextMessage ctxMsg = mCtxMsgCreator.CreateCtxMsg();
+
+            ctxMsg.Initialize(
+                CmCallContext.Current.GetCurrentTransaction(),
+                CmCallContext.Current.GetMachineName(),
+                CmCallContext.Current.GetOrganization(),
+                CmCallContext.SecurityContext.ctxNormal,
+                credentials,
+                string.Empty,
+                CmCallContext.Current.GetFullVersion(),
+                null);
+
+            // The version the server reported takes priority over a cached one and is cached per
+            // server for later connections.
+            if (ctxVersionException != null)
+            {
+                ctxMsg.SetVersion(ctxVersionException.MaxVersionSupported);
+
+                if (mCtxMsgVersionSupport != null)
+                    mCtxMsgVersionSupport.SetCallContextMsgSupportedVersion(
+                        server, ctxVersionException.MaxVersionSupported);
+            }
+            else
+            {
+                byte supportedVersion;
+                if (mCtxMsgVersionSupport != null &&
+                    mCtxMsgVersionSupport.GetCallContextMsgSupportedVersion(
+                        server, out supportedVersion))
+                    ctxMsg.SetVersion(supportedVersion);
+            }
+
+            ctxMsg.Serialize(writer);
+
+            mLog.Debug("CmCallContext sent to server on connection creation");
+
+            conn.SetCallContextSentToServer(new CallContextDataSentToServer(
+                ctxMsg.CurrentTransaction, ctxMsg.UserCredentials));
+        }
+
+        /// <summary>
+        /// Each detected change updates the connection's record at once, before the server has
+        /// accepted it; that is why a resend must not collect the changes again.
+        /// </summary>
+        List<ICtxChangeMsg> GetChangesInCallContext(
+            IPlasticProtocolClientConnection conn, Credentials credentials)
+        {
+            List<ICtxChangeMsg> result = new List<ICtxChangeMsg>();
+            CallContextDataSentToServer sent = conn.GetCallContext();
+
+            Guid currentTransaction = CmCallContext.Current.GetCurrentTransaction();
+
+            if (sent.TransactionChanged(currentTransaction))
+            {
+                ITransactionCtxChange trChange = mCtxMsgCreator.CreateTransCtxChangeMsg();
+                trChange.SetTransactionId(currentTransaction);
+                mLog.InfoFormat("CmCallContext CurrentTransaction changed and will be " +
+                    "sent to server {0}", currentTransaction);
+                sent.Update(currentTransaction);
+                result.Add(trChange);
+            }
+
+            if (sent.CredentialsChanged(credentials))
+            {
+                ICredsCtxChange credsChange = mCtxMsgCreator.CreateCredsCtxChangeMsg();
+                credsChange.SetUserCredentials(credentials);
+                mLog.InfoFormat("CmCallContext UserCredentials changed and will be " +
+                    "sent to server {0} {1}", credentials.Mode, credentials.User.Data);
+                sent.Update(credentials);
+                result.Add(credsChange);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Each change goes as the ChangeInCallContext method, the change kind and its body.
+        /// </summary>
+        void SerializeChangesInCallContext(
+            PlasticServer server,
+            byte protocolVersion,
+            PlasticBinaryWriter writer,
+            List<ICtxChangeMsg> changes,
+            List<CmCallContextChangeVersionNotSupportedException> exceptions)
+        {
+            foreach (ICtxChangeMsg change in changes)
+            {
+                WriteMethod(writer, PlasticMethods.ChangeInCallContext, protocolVersion);
+                writer.WriteByte((byte)change.GetType());
+
+                CmCallContextChangeVersionNotSupportedException versionException =
+                    CmCallContextChangeVersionNotSupportedException.Get(
+                        change.GetType(), exceptions);
+
+                byte supportedVersion;
+
+                if (versionException != null)
+                {
+                    change.SetVersion(versionException.MaxVersionSupported);
+
+                    if (mCtxMsgVersionSupport != null)
+                        mCtxMsgVersionSupport.SetChgMsgSupportedVersion(
+                            server, change.GetType(), versionException.MaxVersionSupported);
+                }
+                else if (mCtxMsgVersionSupport != null &&
+                    mCtxMsgVersionSupport.GetChgMsgSupportedVersion(
+                        server, change.GetType(), out supportedVersion))
+                {
+                    change.SetVersion(supportedVersion);
+                }
+
+                change.Serialize(writer);
+            }
+        }
+
+        /// <summary>
+        /// A response code with the top bit clear is the first byte of a successful response,
+        /// its message version.
+        /// </summary>
+        static bool IsSuccessfulResponse(byte responseCode)
+        {
+            return (responseCode & 0x80) == 0;
+        }
+
+        static bool IsVersionException(Exception e)
+        {
+            return e is MethodVersion.MethodVersionNotSupportedException ||
+                e is MethodVersion.MethodNotFoundException ||
+                e is CmCallContextChangeVersionNotSupportedException ||
+                e is CmCallContextMessageVersionNotSupportedException;
+        }
+
+        static byte ReadResponseCode(
+            PlasticBinaryReader reader, PlasticServer server, PlasticMethods method)
         {
             try
             {
                 return reader.ReadByte();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                Codice.LogWrapper.ILog log = ClientTransport.mLog;
-                string format = "There was a problem reading response code for {0} from {1}. {2}";
-                object[] args = new object[] { method.ToString(), plasticServer.GetOriginalUrl(), ex.Message };
-                log.ErrorFormat(format, args);
+                mLog.ErrorFormat("There was a problem reading response code for {0} from {1}. {2}",
+                    method, server.OriginalUrl, ex.Message);
                 throw;
             }
-        }
-        // Deserialize a successful response
-        private void SafeDeserializeResponse(Codice.CM.Common.Serialization.PlasticBinaryReader reader, byte responseCode, PlasticPipe.PlasticProtocol.Messages.INetworkMessage response, PlasticServer plasticServer, PlasticPipe.PlasticProtocol.Messages.PlasticMethods method)
-        {
-            try
-            {
-                // The low four bits of the response code are pushed back into the reader as the
-                // first byte the response sees, so they belong to the response body.
-                reader.AddPeekByte((byte)((int)responseCode & 15));
-                response.Deserialize(reader);
-            }
-            catch (System.Exception ex)
-            {
-                Codice.LogWrapper.ILog log = ClientTransport.mLog;
-                string format = "There was a problem deserializing method response for {0} from {1}. {2}";
-                object[] args = new object[] { method.ToString(), plasticServer.GetOriginalUrl(), ex.Message };
-                log.ErrorFormat(format, args);
-                throw;
-            }
-        }
-        // Deserialize a failed response
-        private System.Exception SafeDeserializeException(byte responseCode, Codice.CM.Common.Serialization.PlasticBinaryReader reader, PlasticServer plasticServer, PlasticPipe.PlasticProtocol.Messages.PlasticMethods method)
-        {
-            try
-            {
-                return PlasticPipe.PlasticProtocol.Messages.Serialization.ExceptionSerialization.DeserializeErrorResponse(responseCode, reader);
-            }
-            catch (System.Exception ex)
-            {
-                Codice.LogWrapper.ILog log = ClientTransport.mLog;
-                string format = "There was a problem deserializing exception response for {0} from {1}. {2}";
-                object[] args = new object[] { method.ToString(), plasticServer.GetOriginalUrl(), ex.Message };
-                log.ErrorFormat(format, args);
-                throw;
-            }
-        }
-
-        private static ClientTransport.IPlasticProtocolClientConnection DoGetConnection(PlasticServer plasticServer, PlasticPipe.Client.IConnectionCreator connCreator, out Codice.CM.Common.Serialization.PlasticBinaryReader reader, out Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
-        {
-            PlasticPipe.Client.IClientConnection connection = PlasticPipe.Client.ClientConnectionPool.GetConnection(plasticServer, connCreator);
-            // A pooled connection that cannot speak this protocol goes back to the pool before the
-            // exception is thrown.
-            if (!(connection is ClientTransport.IPlasticProtocolClientConnection))
-            {
-                connection.Release();
-                throw new System.Exception(string.Format("Unable to create a Plastic Protocol connection to {0}", plasticServer.GetOriginalUrl()));
-            }
-            ClientTransport.IPlasticProtocolClientConnection plasticProtocolClientConnection = connection as ClientTransport.IPlasticProtocolClientConnection;
-            reader = new Codice.CM.Common.Serialization.PlasticBinaryReader(plasticProtocolClientConnection.GetInputStream());
-            writer = new Codice.CM.Common.Serialization.PlasticBinaryWriter(plasticProtocolClientConnection.GetOutputStream());
-            return plasticProtocolClientConnection;
-        }
-
-        private ClientTransport.IPlasticProtocolClientConnection GetConnection(PlasticServer plasticServer, out long socketWrittenBytes, out long socketReadBytes, out Codice.CM.Common.Serialization.PlasticBinaryWriter writer, out Codice.CM.Common.Serialization.PlasticBinaryReader reader, out bool bIsNewlyCreated)
-        {
-            ClientTransport.IPlasticProtocolClientConnection result = ClientTransport.DoGetConnection(plasticServer, this.mConnectionCreator, out reader, out writer);
-            // Only a new connection needs SSL or capability setup and the initial context. A
-            // reused one keeps its socket counters as the baseline.
-            if (!result.IsNewlyCreated())
-            {
-                socketWrittenBytes = result.GetWrittenBytes();
-                socketReadBytes = result.GetReadBytes();
-                bIsNewlyCreated = false;
-                return result;
-            }
-            socketWrittenBytes = 0L;
-            socketReadBytes = 0L;
-            // Protocols other than SSL and TCP get no negotiation here.
-            if (plasticServer.Protocol == PlasticProtocols.SslProtocol)
-            {
-                this.StartSslConnection(plasticServer, ref result, ref reader, ref writer);
-            }
-            else
-            {
-                if (plasticServer.Protocol == PlasticProtocols.TcpProtocol)
-                {
-                    CapabilityNegotiation.Negotiate(plasticServer, result, ref reader, ref writer);
-                }
-            }
-            bIsNewlyCreated = true;
-            return result;
-        }
-
-        private static void SendMessageToDiscardPendingInput(Codice.CM.Common.Serialization.PlasticBinaryWriter writer, long bytesToDiscard)
-        {
-            writer.WriteBytes(PlasticPipe.PlasticProtocol.Messages.InputDiscarder.DiscardSequence);
-            writer.WriteLong(bytesToDiscard);
-        }
-
-        private void SendCallContextOnConnectionCreation(PlasticServer server, Codice.CM.Common.Serialization.PlasticBinaryWriter writer, ClientTransport.IPlasticProtocolClientConnection conn, PlasticPipe.PlasticProtocol.Messages.CmCallContextMessageVersionNotSupportedException ctxVersionException)
-        {
-            PlasticPipe.PlasticProtocol.Messages.ICmCallContextMessage cmCallContextMessage = this.mCtxMsgCreator.CreateCtxMsg();
-            // The full context is taken from the current thread's CmCallContext. Here the string
-            // argument is empty and the last argument is zero.
-            cmCallContextMessage.Initialize(Codice.CM.Common.CmCallContext.Get().CurrentTransaction, Codice.CM.Common.CmCallContext.Get().MachineName, string.Empty, Codice.CM.Common.CmCallContext.Get().SecurityCtx, Codice.CM.Common.CmCallContext.Get().UserCredentials, Codice.CM.Common.CmCallContext.Get().Version, 0);
-            if (ctxVersionException != null)
-            {
-                // The version reported by the server takes priority over a cached one and is
-                // cached per server for later connections.
-                cmCallContextMessage.SetVersion(ctxVersionException.MaxVersionSupported); // Update message to reflect the version that is supported by the server
-                if (this.mCtxMsgVersionSupport != null)
-                {
-                    this.mCtxMsgVersionSupport.SetCallContextMsgSupportedVersion(server, ctxVersionException.MaxVersionSupported);
-                }
-            }
-            else
-            {
-                if (this.mCtxMsgVersionSupport != null)
-                {
-                    byte callContextMsgSupportedVersion;
-                    if (this.mCtxMsgVersionSupport.GetCallContextMsgSupportedVersion(server, out callContextMsgSupportedVersion))
-                        cmCallContextMessage.SetVersion(callContextMsgSupportedVersion); // Update message to reflect the version that is supported by the server
-                }
-            }
-            cmCallContextMessage.Serialize(writer);
-            ClientTransport.mLog.Debug("CmCallContext sent to server on connection creation");
-            // Records what was sent, so later calls send only the fields that changed since.
-            conn.SetCallContextSentToServer(cmCallContextMessage.CurrentTransaction, cmCallContextMessage.SecurityCtx, cmCallContextMessage.UserCredentials);
-        }
-
-        private System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> GetChangesInCallContext(ClientTransport.IPlasticProtocolClientConnection conn)
-        {
-            System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> list = new System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg>();
-            // Each detected change updates the connection's record right away, before the server
-            // has accepted it. That is why the retry loop must not collect changes again.
-            if (conn.GetCallContext().TransactionChanged())
-            {
-                PlasticPipe.PlasticProtocol.Messages.ITransactionCtxChange trCtxChangeMsg = this.mCtxMsgCreator.CreateTransCtxChangeMsg();
-                trCtxChangeMsg.SetTransactionId(Codice.CM.Common.CmCallContext.Get().CurrentTransaction);
-                ClientTransport.mLog.InfoFormat("CmCallContext CurrentTransaction changed and will be sent to server {0}", new object[]
-                {
-                    trCtxChangeMsg.GetTransactionId()
-                });
-                conn.GetCallContext().Update(trCtxChangeMsg.GetTransactionId());
-                list.Add(trCtxChangeMsg);
-            }
-            if (conn.GetCallContext().SecurityCtxChanged())
-            {
-                PlasticPipe.PlasticProtocol.Messages.ISecCtxChange securityCtxChange = this.mCtxMsgCreator.CreateSecurityCtxChangeMsg();
-                securityCtxChange.SetSecurityCtx(Codice.CM.Common.CmCallContext.Get().SecurityCtx);
-                ClientTransport.mLog.InfoFormat("CmCallContext SecurityCtx changed and will be sent to server {0}", new object[]
-                {
-                    securityCtxChange.GetSecurityCtx()
-                });
-                conn.GetCallContext().Update(securityCtxChange.GetSecurityCtx());
-                list.Add(securityCtxChange);
-            }
-            if (conn.GetCallContext().CredentialsChanged())
-            {
-                PlasticPipe.PlasticProtocol.Messages.ICredsCtxChange credsCtxChangeMsg = this.mCtxMsgCreator.CreateCredsCtxChangeMsg();
-                credsCtxChangeMsg.SetUserCredentials(Codice.CM.Common.CmCallContext.Get().UserCredentials);
-                // Logs the credential mode and user data, but not the whole credentials object.
-                ClientTransport.mLog.InfoFormat("CmCallContext UserCredentials changed and will be sent to server {0} {1}", new object[]
-                {
-                    credsCtxChangeMsg.GetUserCredentials().Mode,
-                    credsCtxChangeMsg.GetUserCredentials().User.Data
-                });
-                conn.GetCallContext().Update(credsCtxChangeMsg.GetUserCredentials());
-                list.Add(credsCtxChangeMsg);
-            }
-            return list;
-        }
-
-        private void SerializeChangesInCallContext(PlasticServer server, Codice.CM.Common.Serialization.PlasticBinaryWriter writer, System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg> changes, System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException> exceptions)
-        {
-            using (System.Collections.Generic.List<PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg>.Enumerator enumerator = changes.GetEnumerator())
-            {
-                while (enumerator.MoveNext())
-                {
-                    PlasticPipe.PlasticProtocol.Messages.ICtxChangeMsg current = enumerator.Current;
-                    // Each change is framed by a zero byte and then the change type byte, ahead of
-                    // its body.
-                    writer.WriteByte(0);
-                    writer.WriteByte((System.Byte)current.GetType());
-                    // Looks up any rejection already received for this change type during this
-                    // call.
-                    PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException cmCallContextChangeVersionNotSupportedException = PlasticPipe.PlasticProtocol.Messages.CmCallContextChangeVersionNotSupportedException.Get(current.GetType(), exceptions);
-                    if (cmCallContextChangeVersionNotSupportedException != null)
-                    {
-                        current.SetVersion(cmCallContextChangeVersionNotSupportedException.MaxVersionSupported); // Update message to reflect the version that is supported by the server
-                        if (this.mCtxMsgVersionSupport != null)
-                            this.mCtxMsgVersionSupport.SetChgMsgSupportedVersion(server, current.GetType(), cmCallContextChangeVersionNotSupportedException.MaxVersionSupported);
-                    }
-                    else
-                    {
-                        byte chgMsgSupportedVersion;
-                        if (this.mCtxMsgVersionSupport != null && this.mCtxMsgVersionSupport.GetChgMsgSupportedVersion(server, current.GetType(), out chgMsgSupportedVersion))
-                        {
-                            current.SetVersion(chgMsgSupportedVersion); // Update message to reflect the version that is supported by the server
-                        }
-                    }
-                    current.Serialize(writer);
-                }
-            }
-        }
-
-        private void StartSslConnection(PlasticServer plasticServer, ref ClientTransport.IPlasticProtocolClientConnection conn, ref Codice.CM.Common.Serialization.PlasticBinaryReader reader, ref Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
-        {
-            ClientTransport.SslSupportedByServer sslSupportedByServer = ClientTransport.GetSslSupportedByServer(this.mSslSupport, plasticServer);
-            // A cached result picks the SSL method directly. Unknown, or no cache at all, tries
-            // remoting SSL first and then falls back.
-            if (sslSupportedByServer == ClientTransport.SslSupportedByServer.RemotingSsl)
-            {
-                this.StartRemotingSsl(plasticServer, conn, ref reader, ref writer);
-                return;
-            }
-            if (sslSupportedByServer == ClientTransport.SslSupportedByServer.UpgradeToSsl)
-            {
-                CapabilityNegotiation.NegotiateStartSsl(plasticServer, conn, ref reader, ref writer);
-                return;
-            }
-            // Any value besides the three handled here leaves the connection as it is, without
-            // SSL.
-            if (sslSupportedByServer != ClientTransport.SslSupportedByServer.Unknown)
-            {
-                return;
-            }
-            try
-            {
-                this.StartRemotingSsl(plasticServer, conn, ref reader, ref writer);
-                ClientTransport.SetSslSupportedByServer(this.mSslSupport, plasticServer, ClientTransport.SslSupportedByServer.RemotingSsl);
-            }
-            catch (StartSsl.StartSslException)
-            {
-                ClientTransport.mLog.ErrorFormat("Failed to negotiate remoting SSL with {0}. Will try starting a TCP connection then switching to SSL", new object[]
-                {
-                    plasticServer.GetOriginalUrl()
-                });
-                // The failed socket is cancelled rather than released, so it is not reused from
-                // the pool. The out parameters give the caller the replacement connection.
-                conn.Cancel();
-                conn = ClientTransport.DoGetConnection(plasticServer, this.mConnectionCreator, out reader, out writer);
-                // If the pool returns a connection that is already set up, no upgrade is attempted
-                // and nothing is cached.
-                if (conn.IsNewlyCreated())
-                {
-                    try
-                    {
-                        CapabilityNegotiation.NegotiateStartSsl(plasticServer, conn, ref reader, ref writer);
-                    }
-                    catch (StartSsl.StartSslException)
-                    {
-                        // If both SSL methods fail, the new connection is cancelled as well and
-                        // the error reaches the caller.
-                        conn.Cancel();
-                        throw;
-                    }
-                    ClientTransport.SetSslSupportedByServer(this.mSslSupport, plasticServer, ClientTransport.SslSupportedByServer.UpgradeToSsl);
-                }
-            }
-        }
-
-        private void StartRemotingSsl(PlasticServer plasticServer, ClientTransport.IPlasticProtocolClientConnection conn, ref Codice.CM.Common.Serialization.PlasticBinaryReader reader, ref Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
-        {
-            // All later traffic goes through the SSL stream, so the connection, writer and reader
-            // are all moved onto it before capability negotiation.
-            System.IO.Stream stream = StartSsl.Start(plasticServer, conn.GetStream());
-            conn.SetWrappedStream(stream);
-            writer = new Codice.CM.Common.Serialization.PlasticBinaryWriter(stream);
-            reader = new Codice.CM.Common.Serialization.PlasticBinaryReader(stream);
-            CapabilityNegotiation.Negotiate(plasticServer, conn, ref reader, ref writer);
         }
 
         /// <summary>
-        /// With no cache, the result is always Unknown, so every new SSL connection probes from
-        /// scratch.
+        /// The code already read is the message's version byte, so it is handed back to the
+        /// response ahead of the rest of the stream.
         /// </summary>
-        private static ClientTransport.SslSupportedByServer GetSslSupportedByServer(ClientTransport.ISslSupportByServer support, PlasticServer server)
+        static void DeserializeResponse(
+            PlasticBinaryReader reader,
+            byte responseCode,
+            INetworkMessage response,
+            PlasticServer server,
+            PlasticMethods method)
         {
-            if (support == null)
+            try
             {
-                return ClientTransport.SslSupportedByServer.Unknown;
+                response.Deserialize(new PlasticBinaryReader(
+                    new PushbackByteStream(responseCode, reader.GetInnerStream())));
             }
-            return support.Get(server);
+            catch (Exception ex)
+            {
+                mLog.ErrorFormat("There was a problem deserializing method response for {0} from {1}. {2}",
+                    method, server.OriginalUrl, ex.Message);
+                throw;
+            }
         }
 
-        private static void SetSslSupportedByServer(ClientTransport.ISslSupportByServer support, PlasticServer server, ClientTransport.SslSupportedByServer supportedByServer)
+        static void SendMessageToDiscardPendingInput(
+            PlasticBinaryWriter writer, long bytesToDiscard)
         {
-            if (support == null)
-            {
-                return;
-            }
-            support.Set(server, supportedByServer);
+            writer.WriteBytes(InputDiscarder.DiscardSequence);
+            writer.WriteInt64(bytesToDiscard);
         }
 
         /// <summary>
-        /// The transaction, security context and credentials that this connection last sent to the
-        /// server, compared against the current thread's CmCallContext.
+        /// The transaction and credentials a connection last sent to the server, compared with the
+        /// ones of the next call.
         /// </summary>
         public class CallContextDataSentToServer
         {
-            private System.Guid mSentTransaction;
-            private Codice.CM.Common.CmCallContext.SecurityContext mSentSecurityCtx;
-            private Codice.CM.Common.Credentials mSentCredentials;
-            public CallContextDataSentToServer(System.Guid trId, Codice.CM.Common.CmCallContext.SecurityContext securityCtx, Codice.CM.Common.Credentials creds)
+            public CallContextDataSentToServer(Guid trId, Credentials creds)
             {
-                this.mSentTransaction = trId;
-                this.mSentSecurityCtx = securityCtx;
-                this.mSentCredentials = creds;
+                mSentTransaction = trId;
+                mSentCredentials = creds;
             }
-            internal bool TransactionChanged()
+
+            internal bool TransactionChanged(Guid currentTransaction)
             {
-                return Codice.CM.Common.CmCallContext.Get().CurrentTransaction != this.mSentTransaction;
+                return currentTransaction != mSentTransaction;
             }
-            internal bool SecurityCtxChanged()
+
+            /// <summary>
+            /// Credentials are compared by mode and user only. No credentials for the call never
+            /// count as a change.
+            /// </summary>
+            internal bool CredentialsChanged(Credentials current)
             {
-                return Codice.CM.Common.CmCallContext.Get().SecurityCtx != this.mSentSecurityCtx;
-            }
-            internal bool CredentialsChanged()
-            {
-                // The same reference, or both null, means no change. Current credentials that are
-                // null are not counted as a change, so they are never sent.
-                if ((object)Codice.CM.Common.CmCallContext.Get().UserCredentials == (object)this.mSentCredentials)
+                if (ReferenceEquals(current, mSentCredentials) || current == null)
                     return false;
-                if (this.mSentCredentials == null)
+
+                if (mSentCredentials == null)
                     return true;
-                if (Codice.CM.Common.CmCallContext.Get().UserCredentials == null)
-                    return false;
-                // Credentials are compared only by mode and user data; other fields are ignored.
-                return this.mSentCredentials.Mode != Codice.CM.Common.CmCallContext.Get().UserCredentials.Mode || this.mSentCredentials.User.Data != Codice.CM.Common.CmCallContext.Get().UserCredentials.User.Data;
+
+                return mSentCredentials.Mode != current.Mode ||
+                    mSentCredentials.User.Data != current.User.Data;
             }
-            internal void Update(System.Guid trId)
+
+            internal void Update(Guid trId)
             {
-                this.mSentTransaction = trId;
+                mSentTransaction = trId;
             }
-            internal void Update(Codice.CM.Common.CmCallContext.SecurityContext securityCtx)
+
+            internal void Update(Credentials creds)
             {
-                this.mSentSecurityCtx = securityCtx;
+                mSentCredentials = creds;
             }
-            internal void Update(Codice.CM.Common.Credentials creds)
-            {
-                this.mSentCredentials = creds;
-            }
+
+            Guid mSentTransaction;
+            Credentials mSentCredentials;
         }
 
-        public interface IPlasticProtocolClientConnection : PlasticPipe.Client.IClientConnection
+        public interface IPlasticProtocolClientConnection : IClientConnection
         {
-            void SetCallContextSentToServer(System.Guid currentTransaction, Codice.CM.Common.CmCallContext.SecurityContext securityCtx, Codice.CM.Common.Credentials creds);
-            ClientTransport.CallContextDataSentToServer GetCallContext();
+            byte ProtocolVersion { get; set; }
+
+            PlasticBinaryReader GetReader();
+
+            PlasticBinaryWriter GetWriter();
+
+            /// <summary>
+            /// Puts a new layer (SSL, LZ4) over the connection's current stream; the reader and
+            /// writer given afterwards go through it.
+            /// </summary>
+            void StackStream(Func<Stream, Stream> createLayer);
+
             bool IsNewlyCreated();
-            System.IO.Stream GetInputStream();
-            System.IO.Stream GetOutputStream();
-            void SetWrappedStream(System.IO.Stream st);
-            System.IO.Stream GetNetworkStream();
+
+            void SetNegotiated();
+
+            CallContextDataSentToServer GetCallContext();
+
+            void SetCallContextSentToServer(CallContextDataSentToServer callContext);
         }
 
         public enum SslSupportedByServer
@@ -551,16 +705,150 @@ namespace PlasticPipe.PlasticProtocol.Client
 
         public interface ISslSupportByServer
         {
-            ClientTransport.SslSupportedByServer Get(PlasticServer server);
-            void Set(PlasticServer server, ClientTransport.SslSupportedByServer support);
+            SslSupportedByServer Get(PlasticServer server);
+            void Set(PlasticServer server, SslSupportedByServer support);
         }
 
         public interface ICallCtxMsgVersionSupportedByServer
         {
-            bool GetChgMsgSupportedVersion(PlasticServer server, PlasticPipe.PlasticProtocol.Messages.ChangeInCallContext msgType, out byte version);
-            void SetChgMsgSupportedVersion(PlasticServer server, PlasticPipe.PlasticProtocol.Messages.ChangeInCallContext msgType, byte version);
+            bool GetChgMsgSupportedVersion(
+                PlasticServer server, ChangeInCallContext msgType, out byte version);
+            void SetChgMsgSupportedVersion(
+                PlasticServer server, ChangeInCallContext msgType, byte version);
             bool GetCallContextMsgSupportedVersion(PlasticServer server, out byte version);
             void SetCallContextMsgSupportedVersion(PlasticServer server, byte version);
         }
+
+        /// <summary>
+        /// Maps a cloud organization's server to the server of its region.
+        /// </summary>
+        public interface IResolveCloudServer
+        {
+            bool TryResolve(
+                PlasticServer server,
+                out string host,
+                out int port,
+                out Credentials creds,
+                out string error);
+
+            void OrganizationMigratedToNewLocation(PlasticServer cloudServer);
+        }
+
+        /// <summary>
+        /// Client side of an Active Directory negotiation. The transport keeps it for the
+        /// connections it creates; no method call in this protocol version starts one.
+        /// </summary>
+        public class ClientSideNegotiateActiveDirectory
+        {
+        }
+
+        /// <summary>
+        /// Opens a TCP connection to the server's host and port.
+        /// </summary>
+        class ConnectionCreator : IConnectionCreator
+        {
+            internal ConnectionCreator(DnsResolveNameToIp dnsResolveNameToIp)
+            {
+                mDnsResolveNameToIp = dnsResolveNameToIp;
+            }
+
+            IClientConnection IConnectionCreator.CreateConnection(
+                PlasticServer url,
+                HostConnectionPool pool,
+                int connTimeoutMillisec,
+                bool bCheckSslCertificateRevocation)
+            {
+                IPAddress address = mDnsResolveNameToIp != null ?
+                    mDnsResolveNameToIp.Resolve(url.Host) :
+                    Dns.GetHostAddresses(url.Host)[0];
+
+                ReusableTcpClient client = ReusableTcpClient.ConnectTo(
+                    address, url.Port, url.Host, connTimeoutMillisec);
+
+                return new PlasticTcpConnection(pool, client, CURRENT_PROTOCOL_VERSION);
+            }
+
+            readonly DnsResolveNameToIp mDnsResolveNameToIp;
+        }
+
+        /// <summary>
+        /// Reads one byte already taken from the stream before the stream's own bytes.
+        /// </summary>
+        class PushbackByteStream : Stream
+        {
+            internal PushbackByteStream(byte first, Stream inner)
+            {
+                mFirst = first;
+                mInner = inner;
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (count == 0)
+                    return 0;
+
+                if (mbFirstRead)
+                    return mInner.Read(buffer, offset, count);
+
+                buffer[offset] = mFirst;
+                mbFirstRead = true;
+                return 1;
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                mInner.Write(buffer, offset, count);
+            }
+
+            public override void Flush()
+            {
+                mInner.Flush();
+            }
+
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return mInner.CanWrite; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+
+            public override long Position
+            {
+                get { throw new NotSupportedException(); }
+                set { throw new NotSupportedException(); }
+            }
+
+            public override long Seek(long offset, SeekOrigin origin)
+            {
+                throw new NotSupportedException();
+            }
+
+            public override void SetLength(long value)
+            {
+                throw new NotSupportedException();
+            }
+
+            readonly byte mFirst;
+            readonly Stream mInner;
+            bool mbFirstRead;
+        }
+
+        const byte CURRENT_PROTOCOL_VERSION = 1;
+
+        readonly IConnectionCreator mConnectionCreator;
+        readonly ISslSupportByServer mSslSupport;
+        readonly ICallCtxMsgObjCreator mCtxMsgCreator;
+        readonly ICallCtxMsgVersionSupportedByServer mCtxMsgVersionSupport;
+        readonly FlexibleBufferPool mLz4BufferPool;
+        readonly bool mbCheckCertificateRevocation;
+        readonly ClientSideNegotiateActiveDirectory mNegotiateActiveDirectory;
+        readonly DnsResolveNameToIp mDnsResolveNameToIp;
+        readonly int mConnTimeoutMillisec;
+        readonly IResolveCloudServer mResolveCloudServer;
+        readonly InUseConnections mInUseConnections;
+
+        ulong mTotalSentBytes;
+        ulong mTotalRecvBytes;
+        readonly object mTransferLock = new object();
+
+        static readonly ILog mLog = LogManager.GetLogger("PlasticPipe");
     }
 }
