@@ -110,6 +110,15 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                     return new SecurityHandlerStub(
                         (IServerSecurityHandler)handler, getOrganizationId,
                         mNegotiateActiveDirectory);
+                case "CacheHandler":
+                    return new CacheHandlerStub(
+                        (ICacheHandler)handler, getOrganizationId);
+                case "CloudWorkspaceHandler":
+                    return new CloudWorkspaceHandlerStub(
+                        (IServerCloudWorkspaceHandler)handler, getOrganizationId);
+                case "ReplicationHandler":
+                    return new ReplicationHandlerStub(
+                        (IServerReplicationHandler)handler, getOrganizationId);
                 case "SubscriptionHandler":
                     return new SubscriptionHandlerStub(
                         (IServerSubscriptionHandler)handler, getOrganizationId);

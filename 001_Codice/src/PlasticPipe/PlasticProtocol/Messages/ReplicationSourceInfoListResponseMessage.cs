@@ -1,11 +1,11 @@
 using System;
 using System.Collections;
 
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Common.Replication;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Carries a list of ReplicationSourceInfo objects; the wire form is written as a typed array,
@@ -29,7 +29,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             // Wrapped in an ArrayList so callers can modify the list after reading.
             ReplicationSourceList = new ArrayList(ObjectSerialization.DeserializeReplicationSourceInfoArray(reader));
         }

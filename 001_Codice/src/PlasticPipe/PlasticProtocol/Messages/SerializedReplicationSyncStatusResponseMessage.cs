@@ -1,8 +1,8 @@
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.Codice.CM.Common.Serialization.Replication;
+using Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Common.Serialization.Replication;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Response that wraps a SerializedReplicationSyncStatus, which writes and reads its own
@@ -22,7 +22,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             // An empty instance is built first because the status object reads its fields into
             // itself.
             ReplicationSyncStatus = new SerializedReplicationSyncStatus(null);

@@ -1,12 +1,13 @@
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     public class StartImportPackageMessage : INetworkMessage    
     {
         public byte Version = 0;
 
-        public long RepId;
+        public RepId RepId;
 
         public void Serialize(PlasticBinaryWriter writer)
         {
@@ -17,7 +18,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             RepId = SerializedObjectManager.DeserializeRepId(reader);
         }

@@ -1,9 +1,9 @@
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization;
 
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     public class PendingChangesetsResponseMessage : INetworkMessage   
     {
@@ -20,7 +20,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             PendingChangesets = ReplicationHandlerMessagesSerialization.PendingChangesetsSerializer.Deserialize(
                 reader);

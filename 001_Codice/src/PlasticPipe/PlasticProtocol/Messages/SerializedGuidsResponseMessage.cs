@@ -1,7 +1,7 @@
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.Codice.CM.Common.Serialization.Replication;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Common.Serialization.Replication;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     public class SerializedGuidsResponseMessage : INetworkMessage   
     {
@@ -18,7 +18,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             Guids = new SerializedGuids(null);
             Guids.Deserialize(reader);

@@ -1,8 +1,8 @@
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization.ReplicationHandlerMessagesSerialization;
+using Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization;
+using static PlasticPipe.PlasticProtocol.Messages.Serialization.ReplicationHandlerMessagesSerialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Response carrying a ReplicationStatus, encoded by ReplicationStatusSerializer after the
@@ -25,7 +25,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             ReplicationStatus = ReplicationStatusSerializer.
                 DeserializeReplicationStatus(reader);
         }

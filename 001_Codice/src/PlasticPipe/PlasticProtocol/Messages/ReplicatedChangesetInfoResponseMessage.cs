@@ -1,8 +1,8 @@
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization;
+using Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Response carrying one ReplicatedChangesetInfo; the serializer call order must match on both
@@ -24,7 +24,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             ChangesetInfo = ReplicatedChangesetInfoSerializer.Deserialize(reader);
         }
     }
