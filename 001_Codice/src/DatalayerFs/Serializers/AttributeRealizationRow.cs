@@ -1,0 +1,46 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace DatalayerFs.Serializers
+{
+    /// <summary>
+    /// One attribute value applied to an object.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    internal unsafe struct AttributeRealizationRow
+    {
+        internal const Int16 VERSION = 1;
+
+        internal int Id;
+        internal fixed byte Guid[16];
+        internal int OwnerId;
+        internal long Timestamp;
+        internal int AttributeId;
+        internal int SourceObject;
+        internal long ValueOffset;
+
+        internal const int StructSize = 48;
+        internal const int GUID_LENGTH = 16;
+
+        internal static readonly AttributeRealizationRow Empty = new AttributeRealizationRow { Id = -1 };
+
+        internal static bool IsEmpty(ref AttributeRealizationRow row)
+        {
+            return row.Id == Empty.Id;
+        }
+
+        internal static Guid GetGuid(ref AttributeRealizationRow row)
+        {
+            fixed (byte* guidPointer = row.Guid)
+                return ReadGuid.FromRowField(guidPointer);
+        }
+
+        internal static byte[] GetGuidArray(ref AttributeRealizationRow row)
+        {
+            byte[] result = new byte[16];
+            fixed (byte* guidPointer = row.Guid)
+                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+            return result;
+        }
+    }
+}

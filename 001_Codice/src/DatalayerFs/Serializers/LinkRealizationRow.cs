@@ -1,0 +1,66 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace DatalayerFs.Serializers
+{
+    /// <summary>
+    /// One link realization (a merge link between two changesets).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    internal unsafe struct LinkRealizationRow
+    {
+        internal const Int16 VERSION = 1;
+
+        internal int Id;
+        internal int LinkId;
+        internal int SrcId;
+        internal int DstId;
+        internal int OwnerId;
+        internal long Timestamp;
+        internal fixed byte Guid[16];
+
+        internal const int StructSize = 44;
+        internal const int GUID_LENGTH = 16;
+
+        internal LinkRealizationRow(
+            int id,
+            int linkId,
+            int srcId,
+            int dstId,
+            int ownerId,
+            long timestamp,
+            Guid guid)
+        {
+            this = default(LinkRealizationRow);
+            Id = id;
+            LinkId = linkId;
+            SrcId = srcId;
+            DstId = dstId;
+            OwnerId = ownerId;
+            Timestamp = timestamp;
+            fixed (byte* guidPointer = Guid)
+                WriteGuid.ToRowField(guid, guidPointer);
+        }
+
+        internal static readonly LinkRealizationRow Empty = new LinkRealizationRow { Id = -1 };
+
+        internal static bool IsEmpty(ref LinkRealizationRow row)
+        {
+            return row.Id == Empty.Id;
+        }
+
+        internal static Guid GetGuid(ref LinkRealizationRow row)
+        {
+            fixed (byte* guidPointer = row.Guid)
+                return ReadGuid.FromRowField(guidPointer);
+        }
+
+        internal static byte[] GetGuidArray(ref LinkRealizationRow row)
+        {
+            byte[] result = new byte[16];
+            fixed (byte* guidPointer = row.Guid)
+                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+            return result;
+        }
+    }
+}
