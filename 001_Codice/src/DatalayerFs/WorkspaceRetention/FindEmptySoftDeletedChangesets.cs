@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading;
 using System.Runtime.CompilerServices;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;

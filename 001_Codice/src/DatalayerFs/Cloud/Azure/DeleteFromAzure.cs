@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Codice.CM.Common;
 using Codice.CM.Server;
 using Codice.LogWrapper;

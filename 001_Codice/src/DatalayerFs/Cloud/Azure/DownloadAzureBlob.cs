@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Azure.Storage.Blobs;
 
 using Codice.CM.Common;

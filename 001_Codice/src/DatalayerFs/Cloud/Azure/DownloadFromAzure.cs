@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.PlasticCacheServer.Proxy;

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
 using System.Net;
 using System.Net.Http;
 using System.Text;
