@@ -4,7 +4,7 @@ using System.IO;
 using Codice.CM.Server;
 using Codice.LogWrapper;
 
-using DatalayerFs.Upgrades.UpgradeFile;
+using static DatalayerFs.Upgrades.UpgradeFile;
 
 namespace DatalayerFs
 {

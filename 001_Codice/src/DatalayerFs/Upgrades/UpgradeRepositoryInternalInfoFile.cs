@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using UpgradeFile;
+using static DatalayerFs.Upgrades.UpgradeFile;
 
 using Codice.CM.Common.Serialization;
 using Codice.CM.Server;

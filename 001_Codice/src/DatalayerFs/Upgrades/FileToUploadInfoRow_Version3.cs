@@ -1,0 +1,65 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace DatalayerFs.Upgrades
+{
+    /// <summary>
+    /// File-to-upload row of version 3 files: a 20-byte hash and its algorithm.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    internal unsafe struct FileToUploadInfoRow_Version3
+    {
+        internal const Int16 VERSION = 3;
+
+        internal fixed byte Id[16];
+        internal fixed byte Hash[20];
+        internal byte HashAlgorithm;
+        internal long TotalSize;
+        internal long Timestamp;
+        internal int NewRevisionId;
+        internal int NumSegments;
+
+        internal const int SIZE_OF = 61;
+        internal const int GUID_LENGTH = 16;
+        internal const int HASH_LENGTH = 20;
+
+        internal static readonly FileToUploadInfoRow_Version3 Empty = new FileToUploadInfoRow_Version3 { NewRevisionId = -1 };
+
+        internal static bool IsEmpty(ref FileToUploadInfoRow_Version3 row)
+        {
+            return row.NewRevisionId == Empty.NewRevisionId;
+        }
+
+        internal static Guid GetId(ref FileToUploadInfoRow_Version3 row)
+        {
+            fixed (byte* guidPointer = row.Id)
+                return ReadGuid.FromRowField(guidPointer);
+        }
+
+        internal static byte[] GetIdArray(ref FileToUploadInfoRow_Version3 row)
+        {
+            byte[] result = new byte[16];
+            fixed (byte* guidPointer = row.Id)
+                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+            return result;
+        }
+
+        internal static byte[] GetHash(ref FileToUploadInfoRow_Version3 row, int length)
+        {
+            byte[] result = new byte[length];
+            fixed (byte* hashPointer = row.Hash)
+                Marshal.Copy((IntPtr)hashPointer, result, 0, Math.Min(length, 20));
+            return result;
+        }
+
+        internal static void SetHash(ref FileToUploadInfoRow_Version3 row, byte[] hash)
+        {
+            fixed (byte* hashPointer = row.Hash)
+            {
+                new Span<byte>(hashPointer, 20).Clear();
+                if (hash != null)
+                    Marshal.Copy(hash, 0, (IntPtr)hashPointer, Math.Min(hash.Length, 20));
+            }
+        }
+    }
+}
