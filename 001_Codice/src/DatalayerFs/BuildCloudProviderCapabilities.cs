@@ -3,7 +3,6 @@ using Codice.LogWrapper;
 
 using DatalayerFs.Cloud;
 using DatalayerFs.Cloud.Azure;
-using DatalayerFs.Cloud.Metadata;
 
 namespace DatalayerFs
 {

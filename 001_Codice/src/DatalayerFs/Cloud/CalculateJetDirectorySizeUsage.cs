@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 
 using Codice.Client.Common;
-using Codice.Client.Common.FsReader;
+using static Codice.Client.Common.FsReader;
 using Codice.Client.Common.FsNodeReaders;
 using Codice.CM.Server.Usage;
 using Codice.LogWrapper;

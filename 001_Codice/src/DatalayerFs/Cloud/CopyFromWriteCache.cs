@@ -5,7 +5,7 @@ using System.IO;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.PlasticCacheServer;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.LogWrapper;
 
 namespace DatalayerFs.Cloud

@@ -5,7 +5,7 @@ using DatalayerFs.Serializers.Workspaces;
 
 using Codice.CM.Common;
 using Codice.CM.Data;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.Utils;
 
 namespace DatalayerFs.Cloud

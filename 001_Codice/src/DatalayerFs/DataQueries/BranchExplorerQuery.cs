@@ -5,7 +5,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.BranchExplorerData;
 using Codice.CM.Common.Replication;
 using Codice.CM.Data;
-using Codice.CM.Data.BranchNameResolver;
+using static Codice.CM.Data.BranchNameResolver;
 using DatalayerFs.Caches;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;

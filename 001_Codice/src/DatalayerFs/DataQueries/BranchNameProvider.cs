@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Data;
-using Codice.CM.Data.BranchNameResolver;
+using static Codice.CM.Data.BranchNameResolver;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Serialization.PacketFileReader;
+using static Codice.CM.Common.Serialization.PacketFileReader;
 using Codice.CM.Data;
 using DatalayerFs.Caches;
 using DatalayerFs;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Codice.CM.Common;
 using Codice.CM.Data;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.CM.PlasticCacheServer;
 using Azure.Storage.Blobs;
 using Codice.CM.Server;

@@ -8,7 +8,7 @@ using Google.Cloud.Storage.V1;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.PlasticCacheServer;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.CM.Server;
 using Codice.LogWrapper;
 

@@ -8,7 +8,7 @@ using Google.Apis.Auth.OAuth2;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.PlasticCacheServer;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.CM.Server;
 
 namespace DatalayerFs.Cloud.Google

@@ -16,7 +16,7 @@ using Newtonsoft.Json.Linq;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.PlasticCacheServer;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.CM.Server;
 
 namespace DatalayerFs.Cloud.Google

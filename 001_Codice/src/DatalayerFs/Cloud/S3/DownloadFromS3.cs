@@ -11,7 +11,7 @@ using Amazon.S3.Model;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.PlasticCacheServer;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.CM.Server;
 
 using Codice.LogWrapper;

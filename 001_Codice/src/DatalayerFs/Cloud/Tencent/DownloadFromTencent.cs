@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 using Codice.CM.Server;
 using Codice.CM.PlasticCacheServer;
-using Codice.CM.PlasticCacheServer.Proxy;
+using static Codice.CM.PlasticCacheServer.Proxy;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.LogWrapper;

@@ -7,7 +7,7 @@ namespace DatalayerFs.Serializers.Cleaning
     /// files only keep the rows that point to them. Items are repository objects too, so their ids
     /// go to the same set; changeset numbers are kept apart.
     /// </summary>
-    internal class ReferencedObjectsCache
+    public class ReferencedObjectsCache
     {
         internal void AddReferencedId(int id)
         {
