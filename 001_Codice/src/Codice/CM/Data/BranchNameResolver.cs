@@ -9,7 +9,7 @@ namespace Codice.CM.Data
     /// Builds full branch paths such as "/main/task" by following ParentBranchId up to a root,
     /// whose parent is -1.
     /// </summary>
-    public static partial class BranchNameResolver
+    public static class BranchNameResolver
     {
         /// <summary>
         /// Replaces each item's BranchName in place with its full path. Every item in the list must
