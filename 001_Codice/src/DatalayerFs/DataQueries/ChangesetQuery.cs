@@ -995,7 +995,7 @@ namespace DatalayerFs.DataQueries
             csetInfo.RootRevId = changeset.RootRevId;
             // bIsComplete is true only for the Completed state. Every other state maps to false.
             csetInfo.bIsComplete = changeset.State ==
-                (int) ChangesetRow.ChangesetState.Completed;
+                (int) ChangesetRow.ChangesetState.Complete;
             // TimeStamp is read as ticks. The resulting DateTime has Kind Unspecified.
             csetInfo.UtcTimeStamp = new DateTime(changeset.TimeStamp);
             csetInfo.GUID = ChangesetRow.GetGuid(ref changeset);
