@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// One attribute definition.
+    /// One attribute definition; its name is in the attribute names file.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     internal unsafe struct AttributeRow
@@ -14,10 +14,11 @@ namespace DatalayerFs.Serializers
         internal int Id;
         internal fixed byte Guid[16];
         internal int OwnerId;
+        internal int AclId;
         internal long Timestamp;
         internal long NameOffset;
 
-        internal const int StructSize = 40;
+        internal const int StructSize = 44;
         internal const int GUID_LENGTH = 16;
 
         internal static readonly AttributeRow Empty = new AttributeRow { Id = -1 };

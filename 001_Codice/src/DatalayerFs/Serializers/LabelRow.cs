@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// One label (marker) applied to a changeset.
+    /// One label (marker) applied to a changeset; its name is in the label names file.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     internal unsafe struct LabelRow
@@ -14,11 +14,12 @@ namespace DatalayerFs.Serializers
         internal int Id;
         internal fixed byte Guid[16];
         internal int OwnerId;
+        internal int AclId;
         internal long Timestamp;
         internal long NameOffset;
         internal int ChangesetId;
 
-        internal const int StructSize = 44;
+        internal const int StructSize = 48;
         internal const int GUID_LENGTH = 16;
 
         internal static readonly LabelRow Empty = new LabelRow { Id = -1 };

@@ -1,0 +1,10 @@
+namespace DatalayerFs
+{
+    /// <summary>
+    /// The link names file: version 1.
+    /// </summary>
+    internal static class LinkNamesFileSerializer
+    {
+        internal const short kFileSerializerType = 1;
+    }
+}

@@ -1,0 +1,11 @@
+namespace DatalayerFs
+{
+    /// <summary>
+    /// The replication log mapping data file: version 1, rows of several sizes (no row-size check).
+    /// </summary>
+    internal static class ReplicationLogMappingFileSerializer
+    {
+        internal const short kFileSerializerType = 1;
+        internal const int kMaxRowSize = -1;
+    }
+}
