@@ -11,11 +11,11 @@ namespace DatalayerFs.Serializers
     {
         internal const Int16 VERSION = 1;
 
+        internal int LinkRealizationId;
         internal int SourceRevisionId;
         internal int DestinationRevisionId;
         internal short Type;
         internal int DestinationChangesetId;
-        internal int LinkRealizationId;
 
         internal const int StructSize = 18;
 

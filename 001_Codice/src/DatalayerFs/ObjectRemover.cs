@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+
+namespace DatalayerFs
+{
+    /// <summary>
+    /// Deletes rows of a fixed-row data file in place: the row keeps its place and its first field
+    /// (its id) becomes -1, which every reader skips.
+    /// </summary>
+    internal static class ObjectRemover
+    {
+        internal static void Delete(long offset, IMemoryMappedStorageFile file)
+        {
+            DeleteMany(new List<long> { offset }, file);
+        }
+
+        internal static unsafe void DeleteMany(List<long> offsets, IMemoryMappedStorageFile file)
+        {
+            if (offsets.Count == 0)
+                return;
+
+            long length;
+            byte* start = file.AcquireEditPointer(out length);
+            try
+            {
+                foreach (long offset in offsets)
+                {
+                    if (offset < MemoryMappedStorageUtils.DATALAYER_FILE_HEADER_SIZE ||
+                        offset + sizeof(int) > length)
+                        continue;
+
+                    *(int*)(start + offset) = -1;
+                }
+            }
+            finally
+            {
+                file.ReleaseEditPointer();
+            }
+        }
+    }
+}
