@@ -1,6 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 
+using DatalayerFs.Serializers;
+
 namespace DatalayerFs.Upgrades
 {
     /// <summary>
