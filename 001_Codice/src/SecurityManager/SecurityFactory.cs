@@ -9,7 +9,7 @@ using Codice.CM.Server;
 using Codice.LogWrapper;
 using SecurityManager.License;
 using SecurityManager.Tokens;
-using SecurityManager.Tokens.PersonalAccessToken;
+using static SecurityManager.Tokens.PersonalAccessToken;
 
 namespace SecurityManager
 {

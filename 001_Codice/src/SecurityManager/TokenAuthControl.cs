@@ -1,6 +1,6 @@
 using System;
 
-using Codice.CM.Server.SystemRunner;
+using static Codice.CM.Server.SystemRunner;
 using Codice.LogWrapper;
 
 using SecurityManager.Tokens;

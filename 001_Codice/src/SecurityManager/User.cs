@@ -8,7 +8,7 @@ using Codice.CM.Data;
 using PlasticPipe.Server;
 
 using SecurityManager.Tokens;
-using SecurityManager.Tokens.PersonalAccessToken;
+using static SecurityManager.Tokens.PersonalAccessToken;
 using SecurityManager.Users;
 
 namespace SecurityManager

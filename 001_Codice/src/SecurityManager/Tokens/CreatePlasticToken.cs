@@ -6,7 +6,7 @@ using Microsoft.IdentityModel.Tokens;
 
 using Codice.CM.Common;
 using Codice.CM.Server;
-using Codice.CM.Server.Saml.SamlProvider;
+using static Codice.CM.Server.Saml.SamlProvider;
 
 namespace SecurityManager.Tokens
 {

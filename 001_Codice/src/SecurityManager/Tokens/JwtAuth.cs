@@ -8,7 +8,7 @@ using LitJWT.Algorithms;
 using Codice.CM.Common;
 using Codice.CM.Server;
 using Codice.CM.Server.Saml;
-using Codice.CM.Server.Saml.SamlProvider;
+using static Codice.CM.Server.Saml.SamlProvider;
 using Codice.Utils.Buffers;
 
 namespace SecurityManager.Tokens

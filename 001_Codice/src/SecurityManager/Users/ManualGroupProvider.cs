@@ -6,7 +6,7 @@ using Codice.CM.Common;
 using Codice.CM.Server;
 using System.Linq;
 using SecurityManager.Tokens;
-using SecurityManager.Tokens.PersonalAccessToken;
+using static SecurityManager.Tokens.PersonalAccessToken;
 
 namespace SecurityManager.Users
 {

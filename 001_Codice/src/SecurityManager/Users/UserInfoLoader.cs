@@ -15,7 +15,7 @@ using Codice.LogWrapper;
 using PlasticPipe.Server;
 using SecurityManager.CheckPerm;
 using SecurityManager.Tokens;
-using SecurityManager.Tokens.PersonalAccessToken;
+using static SecurityManager.Tokens.PersonalAccessToken;
 using SecurityManager.Users.GetSeid;
 
 namespace SecurityManager.Users

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using Codice.CM.Server.Cloud;
 using Codice.LogWrapper;
-using PlasticPipe.PlasticProtocol.Server.ConnectionFromClient;
+using static PlasticPipe.PlasticProtocol.Server.ConnectionFromClient;
 
 namespace Codice.CM.Server.AllowList
 {

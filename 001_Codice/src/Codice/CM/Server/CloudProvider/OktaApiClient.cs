@@ -6,7 +6,7 @@ using System.Text;
 using Newtonsoft.Json;
 
 using Codice.LogWrapper;
-using Codice.CM.Server.CloudProvider;
+using static Codice.CM.Server.CloudProvider.CloudProvider;
 
 namespace Codice.CM.Server.CloudProvider
 {

@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using Codice.CM.Common;
 using Codice.LogWrapper;
 
-using Codice.CM.Server.CloudProvider;
+using static Codice.CM.Server.CloudProvider.CloudProvider;
 using System.Net;
 
 namespace Codice.CM.Server.CloudProvider

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 
 using Codice.Utils;
 
+using static Codice.CM.Server.CloudProvider.CloudProvider;
+
 namespace Codice.CM.Server.CloudProvider
 {
     /// <summary>

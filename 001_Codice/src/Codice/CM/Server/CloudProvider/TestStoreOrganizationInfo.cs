@@ -1,3 +1,5 @@
+using static Codice.CM.Server.CloudProvider.CloudProvider;
+
 namespace Codice.CM.Server.CloudProvider
 {
     /// <summary>

@@ -5,6 +5,8 @@ using System.Text.Json;
 
 using Codice.LogWrapper;
 
+using static Codice.CM.Server.CloudProvider.CloudProvider;
+
 namespace Codice.CM.Server.CloudProvider
 {
     internal class UnityServicesUserApiClient : IGetUnityUserInfo

@@ -5,6 +5,8 @@ using Newtonsoft.Json;
 using Codice.LogWrapper;
 using System.Net;
 
+using static Codice.CM.Server.CloudProvider.CloudProvider;
+
 namespace Codice.CM.Server.CloudProvider
 {
     /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using Codice.LogWrapper;
 
-using PlasticPipe.PlasticProtocol.Server.ConnectionFromClient;
+using static PlasticPipe.PlasticProtocol.Server.ConnectionFromClient;
 
 namespace Codice.CM.Server.DenyAccess
 {

@@ -2,7 +2,7 @@ using System;
 using Codice.CM.Common;
 using Codice.LogWrapper;
 using SecurityManager.Tokens;
-using SecurityManager.Tokens.PersonalAccessToken;
+using static SecurityManager.Tokens.PersonalAccessToken;
 using Codice.Utils;
 
 namespace Codice.CM.Server.LdapProvider

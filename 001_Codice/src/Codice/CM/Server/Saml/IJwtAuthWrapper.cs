@@ -1,7 +1,7 @@
 using System;
 using Codice.CM.Common;
 using SecurityManager.Tokens;
-using SecurityManager.Tokens.JwtAuth;
+using static SecurityManager.Tokens.JwtAuth;
 
 namespace Codice.CM.Server.Saml
 {

@@ -2,7 +2,7 @@ using System;
 
 using SecurityManager.Tokens;
 using Codice.CM.Common;
-using Codice.CM.Server.Saml.SamlProvider;
+using static Codice.CM.Server.Saml.SamlProvider;
 
 namespace Codice.CM.Server.Saml
 {

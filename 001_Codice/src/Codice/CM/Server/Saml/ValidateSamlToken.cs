@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using SecurityManager.Tokens;
-using static SamlProvider;
+using static Codice.CM.Server.Saml.SamlProvider;
 
 namespace Codice.CM.Server.Saml
 {
