@@ -38,6 +38,8 @@ namespace Codice.CM.Server.umtool
         protected string mUsersFile = ProviderConfiguration.GetUsersFile();
 
         protected string mGroupsFile = ProviderConfiguration.GetGroupsFile();
+
+        protected const int ERROR = -1;
     }
 
     public abstract class RequireServerRestartBaseCommand : BaseCommand
