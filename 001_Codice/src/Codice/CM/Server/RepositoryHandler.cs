@@ -7,6 +7,7 @@ using Codice.Audit;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
+using Codice.Utils;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Server

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
+using Codice.Utils;
 
 namespace Codice.CM.Server
 {
