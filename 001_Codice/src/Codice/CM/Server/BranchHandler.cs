@@ -154,6 +154,8 @@ namespace Codice.CM.Server
 
             DataStoreFactory.Get().DeleteBranchFull(orgId, repId, branchId);
 
+            Cloud.ServerPartialUsage.RemoveBranch(orgId, repId);
+
             TrackEvent.TrackDeleteBranch(orgId, user, options);
 
             Audit.Log.Write(AuditEvent.BranchDelete, orgId, repId, user, clientMachine,

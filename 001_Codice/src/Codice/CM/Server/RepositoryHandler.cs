@@ -95,6 +95,8 @@ namespace Codice.CM.Server
             Audit.Log.Write(AuditEvent.RepositoryChange, orgId, repInfo.Id, user, clientMachine,
                 "New repository: {0} ({1})", repInfo.Name, repInfo.Id);
 
+            Cloud.ServerPartialUsage.RegisterRepository(orgId, repInfo.Id, type, Guid.Empty);
+
             TrackEvent.TrackCreateRepository(orgId, user, type);
 
             mLog.InfoFormat("Repository {0} created with id {1}", repInfo.Name, repInfo.Id);
