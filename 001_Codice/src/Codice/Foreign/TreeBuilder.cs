@@ -6,6 +6,7 @@ using LibGit2Sharp;
 
 using Codice.CM.Common.Serialization;
 using static Codice.Foreign.TreeForeignNode;
+using Mode = Codice.Foreign.TreeForeignNode.Mode;
 
 namespace Codice.Foreign
 {

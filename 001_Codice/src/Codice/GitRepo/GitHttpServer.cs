@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 
 using Codice.LogWrapper;
-using Codice.Security.Identity;
 using Codice.GitRepo.Config;
 using System.Diagnostics;
 using PlasticPipe.Server;

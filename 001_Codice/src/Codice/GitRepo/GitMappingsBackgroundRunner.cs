@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 
 using Codice.CM.Common;
-using Codice.Client.BaseCommands.BranchExplorer;
 using Codice.Client.BaseCommands.Merge;
 
 using Codice.Client.BaseCommands.Sync;

@@ -2,11 +2,7 @@ using PlasticPipe.Server;
 
 using Codice.LogWrapper;
 using Codice.CM.Interfaces;
-using Codice.CM.Common.JitSync.Info;
 using Codice.CM.Common;
-using Codice.CM.Server.JitSync;
-using Codice.CM.Common.JitSync;
-using Codice.CM.Server.Locks;
 
 namespace Codice.CM.Server
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.BranchExplorerData;
 using Codice.CM.Data;
-using Codice.CM.Data.ServerBranchExplorerData;
+using static Codice.CM.Data.ServerBranchExplorerData;
 using Codice.CM.Server.SecurityManager;
 
 namespace Codice.CM.Server

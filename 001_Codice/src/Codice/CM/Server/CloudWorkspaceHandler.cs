@@ -4,15 +4,12 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using Codice.CM.Common;
-using Codice.CM.Common.HealthCheck;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Workspaces;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
-using Codice.CM.ServerIntegration;
 using Codice.CM.Server.CloudWorkspace;
 using Codice.CM.Server.CloudWorkspace.Git;
-using Codice.CM.Server.CloudWorkspace.Protocol;
 using Codice.CM.Server.Diff;
 using Codice.CM.Server.Git;
 using Codice.CM.Server.Git.Lfs;
@@ -20,9 +17,7 @@ using Codice.CM.Server.Net;
 using Codice.CM.Triggers;
 using Codice.LogWrapper;
 using Codice.Utils.Buffers;
-using Codice.Utils.ResourcePool;
 using Codice.Utils.Serialization;
-using Codice.Utils.Serialization.MergeableSet;
 using Codice.Utils;
 
 namespace Codice.CM.Server

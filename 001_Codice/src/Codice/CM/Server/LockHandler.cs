@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
-using Codice.CM.Interfaces.Forms;
 using Codice.CM.Server.Cloud;
 using Codice.CM.Server.Lock;
 

@@ -1,7 +1,6 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
-using Codice.Server.Common.Locking;
 using Codice.Client.Common;
 using Codice.LogWrapper;
 

@@ -16,7 +16,6 @@ using Codice.CM.Server.Serialization.Replication;
 using Codice.CM.Server.Replication;
 using Codice.CM.Server.Cloud;
 
-using Codice.Client.BaseCommands.Replication;
 using Codice.Client.Common;
 using Codice.CM.Common.Serialization.Replication;
 using PlasticPipe.Server;

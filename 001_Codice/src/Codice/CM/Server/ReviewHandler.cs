@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
-using Codice.Logging;
-using Codice.Threading;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Merginfo;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Triggers;
 using Codice.CM.Interfaces;

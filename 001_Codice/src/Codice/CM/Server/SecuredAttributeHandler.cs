@@ -4,7 +4,6 @@ using System.Linq;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
-using Codice.Logger;
 using SecurityManager;
 
 namespace Codice.CM.Server

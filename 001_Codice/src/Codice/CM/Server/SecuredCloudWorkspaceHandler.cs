@@ -10,7 +10,7 @@ using Codice.CM.Interfaces;
 using Codice.CM.Data;
 
 using SecurityManager;
-using DefaultGroups;
+using static Codice.CM.Server.DefaultGroups;
 
 namespace Codice.CM.Server
 {

@@ -2,7 +2,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 using Codice.CM.Server.SecurityManager;
-using Codice.CM.Server.SecurityManager.License;
 
 namespace Codice.CM.Server
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using Codice.CM.Server.Configuration;
-using Codice.CM.Server.Handlers;
 
 namespace Codice.CM.Server
 {

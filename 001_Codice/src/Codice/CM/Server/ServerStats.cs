@@ -9,7 +9,7 @@ using Codice.Utils;
 
 using Codice.CM.Common.Serialization;
 using Codice.Utils.Buffers;
-using Codice.CM.PlasticCacheServer.ProxyLeastRecentlyUsed;
+using static Codice.CM.PlasticCacheServer.ProxyLeastRecentlyUsed;
 using Codice.CM.AuthWebDispatcher;
 using Codice.CM.Server.Interfaces;
 using System.Diagnostics;

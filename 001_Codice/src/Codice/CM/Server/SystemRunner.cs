@@ -36,10 +36,10 @@ using webadmin=global::WebAdmin.WebApi.Controllers.Authentication.Storage;
 using wbCtrl=global::WebAdmin.WorkbenchApi.Controllers;
 
 using Codice.GitRepo;
-using Codice.GitRepo.ValidateUser;
+using static Codice.GitRepo.ValidateUser;
 using Codice.GitRepo.Config;
 using Codice.GitRepo.PlasticRepoImpl;
-using Codice.GitRepo.GitMappingsCalculator;
+using static Codice.GitRepo.GitMappingsCalculator;
 
 using Codice.CM.Server.Cloud;
 using Codice.CM.Server.WebAdmin;

@@ -7,7 +7,6 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Data;
 
 using CodiceApp.EventTracking;
-using Codice.CM.Server.Konfigurat;
 using Codice.Client.Common.EventTracking;
 using CodiceApp.EventTracking.Plastic;
 

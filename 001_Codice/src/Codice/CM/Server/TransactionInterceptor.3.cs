@@ -8,7 +8,6 @@ using Codice.Utils;
 
 using Codice.CM.Interfaces;
 using Codice.CM.Common;
-using Codice.CM.Server.Connections;
 using CheckReadonlyModes = Codice.CM.Server.ReadonlyModes.CheckReadonlyModes;
 
 namespace Codice.CM.Server

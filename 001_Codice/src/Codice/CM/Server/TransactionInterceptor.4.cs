@@ -5,9 +5,7 @@ using System.Collections.Generic;
 using Codice.Utils;
 using Codice.LogWrapper;
 using Codice.CM.Common;
-using Codice.CM.DataEjector;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.DataEjector;
 using PlasticPipe.Server;
 
 namespace Codice.CM.Server

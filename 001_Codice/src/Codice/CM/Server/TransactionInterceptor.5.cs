@@ -2,15 +2,11 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Log;
-using Codice.Logmsg;
 using Codice.CM.Server;
-using Codice.CM.Server.ACL;
 using Codice.CM.Common.Security;
 
 using PlasticPipe.Server;
 
-using Codice.CM.ServerInterface.TransactionLayer;
 
 namespace Codice.CM.Server
 {

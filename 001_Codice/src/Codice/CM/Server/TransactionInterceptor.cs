@@ -10,8 +10,7 @@ using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.GarbageCollection;
-using Codice.CM.Server.PerfCounters.BlobPerformance;
+using static Codice.CM.Server.PerfCounters.BlobPerformance;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Server

@@ -2,14 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using Codice.Attributes;
 using Codice.CM.Common;
-using Codice.CM.Common.Mergebot;
 using Codice.CM.Common.Replication;
 using Codice.CM.Interfaces;
-using Codice.Logger;
-using Codice.Notifications;
-using Codice.Queue;
 using Codice.Utils;
 
 using PlasticPipe.Server;

@@ -10,7 +10,6 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 
 using Codice.CM.Server.Configuration;
-using Codice.CM.Server.Logging;
 using Codice.CM.Server.Replication;
 using Codice.Utils;
 

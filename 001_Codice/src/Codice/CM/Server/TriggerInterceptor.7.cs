@@ -8,30 +8,21 @@ using PlasticPipe.Server;
 
 using Codice.CM.Server;
 using Codice.CM.Common;
-using Codice.CM.Common.Attributes;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Tree.Partial;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.Diffs;
 using Codice.CM.Common.Locks;
 using Codice.CM.Common.Replication;
-using Codice.CM.Common.Tasks;
 using Codice.CM.Common.Triggers;
-using Codice.CM.Common.Reviews;
-using Codice.CM.Common.Userassigner;
 using Codice.CM.Common.Workspaces;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.Reviews;
 using Codice.CM.Server.Security;
 using Codice.CM.Server.Replication;
 using Codice.CM.Server.Serialization.Replication;
-using Codice.CM.Server.Subscriptions;
-using Codice.CM.Server.Userassigner;
 using Codice.CM.Triggers;
 using Codice.LogWrapper;
-using Codice.CM.Server.Tasks;
 using Codice.Utils;
 
 namespace Codice.CM.Server

@@ -6,7 +6,7 @@ using Codice.CM.Common.Tree;
 using Codice.CM.Data;
 using Codice.CM.Triggers;
 using Codice.Client.Common;
-using PlasticGui.UnityUrl;
+using static PlasticGui.UnityUrl;
 
 namespace Codice.CM.Server
 {

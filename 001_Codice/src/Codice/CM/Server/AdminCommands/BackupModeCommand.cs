@@ -1,7 +1,6 @@
 using System;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Log;
 using Codice.CM.Data;
 using Codice.CM.Server.ReadOnly;
 using Codice.LogWrapper;

@@ -4,7 +4,7 @@ using System.Net;
 using System.Net.Http;
 using Codice.LogWrapper;
 using CodiceApp.EventTracking;
-using CodiceApp.EventTracking.EventSender;
+using static CodiceApp.EventTracking.EventSender;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

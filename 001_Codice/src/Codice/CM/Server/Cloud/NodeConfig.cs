@@ -2,7 +2,6 @@ using System.IO;
 using Google.Cloud.PubSub.V1;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Config;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Server.Cloud

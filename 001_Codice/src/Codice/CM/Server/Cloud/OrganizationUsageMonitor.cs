@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Codice.CM.Common;
-using Codice.CM.CloudAuth;
 using Codice.CM.Server.Usage;
 using DatalayerFs;
 

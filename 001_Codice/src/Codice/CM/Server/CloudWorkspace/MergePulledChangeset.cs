@@ -9,7 +9,6 @@ using Codice.CM.Common.Workspaces;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
-using Codice.CM.Server.Dispatcher;
 
 namespace Codice.CM.Server.CloudWorkspace
 {

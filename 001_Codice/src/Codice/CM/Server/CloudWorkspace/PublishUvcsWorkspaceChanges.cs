@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Threading;
 
 using Codice.CM.Common;
-using Codice.CM.Common.BranchExplorer;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.CM.Server.Diff;
-using Codice.CM.Server.Dispatcher;
-using Codice.CM.Server.Workbench;
 
 namespace Codice.CM.Server.CloudWorkspace
 {

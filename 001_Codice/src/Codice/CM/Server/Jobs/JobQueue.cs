@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 using Codice.CM.Data;
 using Codice.LogWrapper;
-using WaitForSingleRunningInstance;
+using static Codice.CM.Server.WaitForSingleRunningInstance;
 
 namespace Codice.CM.Server.Jobs
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Codice.CM.Common;
-using Codice.CM.Server.BL;
 
 namespace Codice.CM.Server.Lock
 {

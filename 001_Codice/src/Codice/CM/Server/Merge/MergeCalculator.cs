@@ -3,7 +3,6 @@ using Codice.CM.Common.Checkin.Partial;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
 using Codice.CM.Data;
-using Codice.CM.Server.DataService;
 using System.Collections.Generic;
 using System.Linq;
 

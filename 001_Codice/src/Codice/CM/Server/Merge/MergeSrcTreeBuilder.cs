@@ -1,6 +1,5 @@
 using System;
 
-using Codice.Client.BaseCommands.MergeCommon;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;

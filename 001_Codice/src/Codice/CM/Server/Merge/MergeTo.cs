@@ -2,11 +2,7 @@ using Codice.LogWrapper;
 using System;
 using System.Collections.Generic;
 
-using Codice.Client.BaseCommands.ChangeUtils;
 using Codice.Client.BaseCommands.Merge;
-using Codice.Client.BaseCommands.Merge.MergeTo.Differ;
-using Codice.Client.BaseCommands.Merge.Xlink;
-using Codice.Client.BaseCommands.Xlink;
 using Codice.Client.Common.Xlinks;
 using Codice.CM.Common;
 using Codice.CM.Common.Encryption;
@@ -17,9 +13,6 @@ using Codice.CM.SemanticMerge.MultiFile;
 using Codice.CM.Server.Checkin;
 using Codice.CM.Server.Merge.MultiFile;
 using Codice.CM.Server.MergeRules;
-using Codice.Merge.Common.CherryPick.Merges;
-using Codice.Merge.Common.LauncherTop;
-using Codice.Models.Merge;
 using Codice.Utils;
 
 using Codice.Client.Commands;

@@ -11,7 +11,6 @@ using Codice.CM.Common.Tree;
 using Codice.CM.Common.Tree.Partial;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.Merge.MergeToCheckin;
 
 namespace Codice.CM.Server.Merge
 {

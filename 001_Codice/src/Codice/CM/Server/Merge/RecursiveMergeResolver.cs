@@ -10,7 +10,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Xml;
 using Codice.CM.Server.Diff;
 
 namespace Codice.CM.Server.Merge

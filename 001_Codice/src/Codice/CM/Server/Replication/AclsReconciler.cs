@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.LogWrapper;
 using Codice.CM.Server.Serialization.Replication;
-using Codice.CM.Serialization;
 using Codice.CM.Data;
 
 namespace Codice.CM.Server.Replication

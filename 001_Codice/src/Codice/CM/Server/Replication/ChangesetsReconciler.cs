@@ -8,7 +8,6 @@ using Codice.CM.Server.Serialization.Replication;
 using Codice.LogWrapper;
 using Codice.CM.Data;
 using Codice.CM.Data.Replication;
-using Codice.CM.Server.Logging;
 
 namespace Codice.CM.Server.Replication
 {

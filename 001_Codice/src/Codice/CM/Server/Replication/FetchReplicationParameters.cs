@@ -3,7 +3,6 @@ using System;
 using log4net;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Log;
 using Codice.CM.Common.Replication;
 using Codice.CM.Interfaces;
 using Codice.LogWrapper;

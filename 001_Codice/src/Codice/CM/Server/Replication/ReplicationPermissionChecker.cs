@@ -1,5 +1,4 @@
 using Codice.CM.Common;
-using Codice.CM.Common.Db;
 using Codice.CM.Data;
 using SecurityManager;
 

@@ -3,7 +3,8 @@ using System.Globalization;
 using System.IO;
 
 using Codice.CM.Data;
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using Codice.CM.Server.WatchDog;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 
 namespace Codice.CM.Server.Shell
 {

@@ -1,7 +1,8 @@
 using System;
 using System.Threading;
 
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using Codice.CM.Server.WatchDog;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 
 using Codice.Client.Common;
 using Codice.CM.Common;

@@ -1,4 +1,5 @@
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using Codice.CM.Server.WatchDog;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 
 using SecurityManager.CheckPerm;
 

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Data;
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using Codice.CM.Server.WatchDog;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 
 namespace Codice.CM.Server.Shell
 {

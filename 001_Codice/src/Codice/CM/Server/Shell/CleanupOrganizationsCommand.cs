@@ -1,6 +1,6 @@
 using Codice.CM.Data;
 using Codice.CM.Server.WatchDog;
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 using System;
 using System.Collections.Generic;
 

@@ -5,7 +5,8 @@ using System.IO;
 using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Data;
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using Codice.CM.Server.WatchDog;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 
 namespace Codice.CM.Server.Shell
 {

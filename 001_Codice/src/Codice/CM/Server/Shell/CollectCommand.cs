@@ -1,7 +1,7 @@
 using System;
 
 using Codice.CM.Server.WatchDog;
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 
 namespace Codice.CM.Server.Shell
 {

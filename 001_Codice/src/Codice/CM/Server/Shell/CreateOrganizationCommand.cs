@@ -1,5 +1,5 @@
 using Codice.CM.Server.WatchDog;
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 using System;
 
 namespace Codice.CM.Server.Shell

@@ -1,6 +1,6 @@
 using Codice.CM.Common;
 using Codice.CM.Server.WatchDog;
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 using Codice.LogWrapper;
 using Codice.Utils;
 

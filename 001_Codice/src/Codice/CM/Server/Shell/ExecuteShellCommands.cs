@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using Codice.CM.Server.WatchDog;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 
 namespace Codice.CM.Server.Shell
 {

@@ -1,5 +1,6 @@
 using Codice.CM.Server.Cloud;
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using Codice.CM.Server.WatchDog;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 
 using DatalayerFs;
 using DatalayerFs.Cloud;

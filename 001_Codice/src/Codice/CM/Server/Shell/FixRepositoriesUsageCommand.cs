@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 using Codice.CM.Data;
 using Codice.CM.Server.WatchDog;
-using Codice.CM.Server.WatchDog.ProcessChannel;
+using static Codice.CM.Server.WatchDog.ProcessChannel;
 
 namespace Codice.CM.Server.Shell
 {

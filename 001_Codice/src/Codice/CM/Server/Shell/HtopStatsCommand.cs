@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Server.WatchDog;
 using PlasticPipe.Server;
-using PlasticPipe.Server.MonitorStats;
+using static PlasticPipe.Server.MonitorStats;
 
 namespace Codice.CM.Server.Shell
 {

@@ -5,8 +5,6 @@ using Codice.LogWrapper;
 using Newtonsoft.Json;
 using PlasticPipe.Server;
 using Codice.CM.Common;
-using Codice.CM.Server.LifeCycle;
-using PlasticPipe.Messages;
 
 using log4net.Core;
 

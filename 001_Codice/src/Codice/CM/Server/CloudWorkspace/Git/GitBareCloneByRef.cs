@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 
 using Codice.CM.Common.Logging;
 using Codice.CM.Server.CloudWorkspace.Git;
-using Codice.CM.Server.SyncInventoryServer;
 using Codice.LogWrapper;
 using Codice.Utils.Buffers;
 

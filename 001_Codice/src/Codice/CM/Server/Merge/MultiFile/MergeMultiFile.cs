@@ -8,7 +8,6 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
 using Codice.CM.SemanticMerge.TextComparer;
-using Codice.CM.SemanticMerge.Utils;
 using Codice.CM.Server;
 using Codice.CM.Server.Diff;
 using Codice.LogWrapper;

@@ -11,7 +11,6 @@ using Codice.CM.Server;
 using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
 using Codice.CM.SemanticMerge.TextComparer;
-using Codice.CM.SemanticMerge.Utils;
 using Codice.Utils;
 
 namespace Codice.CM.Server.Merge.MultiFile

@@ -9,7 +9,6 @@ using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Common.Replication;
 using Codice.CM.Data;
 using Codice.CM.Data.Replication;
-using Codice.CM.Common.Replication.PushPull;
 
 namespace Codice.CM.Server.Replication.Clone
 {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 
 using Codice.Client.Common;
 using Codice.CM.Common;
-using Codice.CM.Common.Md5;
 using Codice.CM.Common.Replication;
-using Codice.CM.Common.Server;
 using Codice.CM.Common.Tree;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;

@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 
 using Codice.Utils;
-using Codice.CM.Server.Protocol;
 
 namespace Codice.CM.Server.Serialization.Replication
 {

@@ -4,7 +4,6 @@ using System.Threading;
 using Codice.CM.Common;
 using Codice.CM.Server;
 using Codice.GitRepo.Data;
-using Codice.GitRepo.Data.Download;
 
 namespace Codice.Client.BaseCommands.Sync.Pull.Data
 {

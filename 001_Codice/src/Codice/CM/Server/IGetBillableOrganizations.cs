@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Codice.CM.Server
+{
+    public interface IGetBillableOrganizations
+    {
+        List<BillableOrganization> GetBillableOrganizations();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Codice.CM.Server
+{
+    public interface IMergeRequestEnabledForOrganization
+    {
+        bool IsEnabled(uint orgId);
+    }
+}
