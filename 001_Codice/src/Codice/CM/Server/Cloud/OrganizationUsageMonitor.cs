@@ -660,7 +660,7 @@ namespace Codice.CM.Server.Cloud
                     result.Add(projectId, usageDelta);
                 }
 
-                bool isOnline = afterRepositoryUsage.Status == (byte)RepositoryStatus.Online;
+                bool isOnline = afterRepositoryUsage.Status == (byte)RepositoryUsageStatus.Active;
 
                 RepositoryUsageStatusKey key = afterRepositoryUsage.GetStatusKey();
 
@@ -673,14 +673,14 @@ namespace Codice.CM.Server.Cloud
                 // An online repository that is now offline or deleted is matched, so its storage
                 // drop is counted.
                 if (!isOnline && beforeUsageByKeyAndStatus.TryGetValue(new RepositoryUsageStatusKey(
-                        repId, projectId, (byte)RepositoryStatus.Online), out beforeRepositoryUsage))
+                        repId, projectId, (byte)RepositoryUsageStatus.Active), out beforeRepositoryUsage))
                 {
                     usageDelta.Add(GetUpdateForRepo(beforeRepositoryUsage, afterRepositoryUsage));
                     continue;
                 }
 
                 if (isOnline && beforeUsageByKeyAndStatus.TryGetValue(
-                        new RepositoryUsageStatusKey(repId, projectId, (byte)RepositoryStatus.Offline),
+                        new RepositoryUsageStatusKey(repId, projectId, (byte)RepositoryUsageStatus.Moved),
                         out beforeRepositoryUsage))
                 {
                     usageDelta.Add(GetUpdateForRepo(beforeRepositoryUsage, afterRepositoryUsage));
@@ -706,19 +706,19 @@ namespace Codice.CM.Server.Cloud
         static UsageUpdate GetUpdateForRepo(
             RepositoryUsage before, RepositoryUsage after)
         {
-            bool wasOnline = before.Status == (byte)RepositoryStatus.Online;
+            bool wasOnline = before.Status == (byte)RepositoryUsageStatus.Active;
 
             switch (after.Status)
             {
-                case (byte)RepositoryStatus.Online:
+                case (byte)RepositoryUsageStatus.Active:
                     return new UsageUpdate(
                         after.StorageBytes,
                         (long)after.StorageBytes - (long)before.StorageBytes,
                         after.SentBytes,
                         (long)after.SentBytes - (long)before.SentBytes);
 
-                case (byte)RepositoryStatus.Offline:
-                case (byte)RepositoryStatus.Deleted:
+                case (byte)RepositoryUsageStatus.Moved:
+                case (byte)RepositoryUsageStatus.Deleted:
                     return new UsageUpdate(
                         0,
                         wasOnline ? -(long)before.StorageBytes : 0,

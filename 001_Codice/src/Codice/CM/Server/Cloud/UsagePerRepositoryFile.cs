@@ -209,7 +209,7 @@ namespace Codice.CM.Server.Cloud
                 if (!repositoryUsage.RepId.Equals(repId))
                     continue;
 
-                if (repositoryUsage.Status != (byte)RepositoryStatus.Active)
+                if (repositoryUsage.Status != (byte)RepositoryUsageStatus.Active)
                     continue;
 
                 return repositoryUsage;

@@ -7,6 +7,72 @@ using Codice.CM.Server.Cloud;
 namespace Codice.CM.Server.Usage
 {
     /// <summary>
+    /// Accumulated usage of an organization, one entry per repository and project, plus the
+    /// traffic that belongs to no repository and the size of the repositories database.
+    /// </summary>
+    public class OrganizationUsagePerRepository
+    {
+        public ulong RepositoriesDatabaseSize;
+
+        public ulong NoRepositoryRelatedSentBytes;
+        public ulong NoRepositoryRelatedReceivedBytes;
+        public ulong NoRepositoryRelatedIgnoredSentBytes;
+        public ulong NoRepositoryRelatedIgnoredReceivedBytes;
+
+        public List<RepositoryUsage> RepositoryUsages = new List<RepositoryUsage>();
+
+        /// <summary>
+        /// RepositoryUsage is a struct, so copying the list copies the entries.
+        /// </summary>
+        public OrganizationUsagePerRepository Clone()
+        {
+            OrganizationUsagePerRepository result = (OrganizationUsagePerRepository)MemberwiseClone();
+            result.RepositoryUsages = new List<RepositoryUsage>(RepositoryUsages);
+            return result;
+        }
+
+        /// <summary>
+        /// The repositories database plus the storage of the active, tracked repositories.
+        /// </summary>
+        public ulong CalculateVcsStorageSizeBytes()
+        {
+            ulong result = RepositoriesDatabaseSize;
+
+            foreach (RepositoryUsage repUsage in RepositoryUsages)
+            {
+                if (!repUsage.HasToTrackUsage)
+                    continue;
+
+                if (repUsage.Status != (byte)RepositoryUsageStatus.Active)
+                    continue;
+
+                result += repUsage.StorageBytes;
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Every byte sent: the traffic of no repository plus that of each tracked repository,
+        /// whatever its status, because moved and deleted entries keep their past traffic.
+        /// </summary>
+        public ulong CalculateVcsNetworkOutboundBytes()
+        {
+            ulong result = NoRepositoryRelatedSentBytes;
+
+            foreach (RepositoryUsage repUsage in RepositoryUsages)
+            {
+                if (!repUsage.HasToTrackUsage)
+                    continue;
+
+                result += repUsage.SentBytes;
+            }
+
+            return result;
+        }
+    }
+
+    /// <summary>
     /// Per-repository figures taken from the database. AppendDbUsage applies them to active
     /// entries.
     /// </summary>
