@@ -660,6 +660,11 @@ namespace Codice.CM.Server.Cloud.OrganizationMoving
             void Write(OutgoingOrganizationQueues organizationQueues);
         }
 
+        public interface IHasBlobsInCollaborate
+        {
+            bool HasBlobsInCollaborate(uint orgId);
+        }
+
         /// <summary>
         /// These names build the share-folder lock paths. Every instance must use the same names to
         /// share the locks.

@@ -9,8 +9,6 @@ using Codice.CM.Server.Cloud.OrganizationMoving.Api;
 using Codice.CM.Server.ReadOnly;
 using Codice.CM.Server.Devops;
 using Codice.Utils;
-using ServerMetadataCommon.OrganizationMoving;
-using UnityOrganizationData.OrganizationMoving;
 
 namespace Codice.CM.Server.Cloud.OrganizationMoving
 {
