@@ -1,3 +1,4 @@
+using System;
 using Microsoft.AspNetCore.Mvc;
 
 namespace WebAdmin.WorkbenchApi.Controllers

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Partial;

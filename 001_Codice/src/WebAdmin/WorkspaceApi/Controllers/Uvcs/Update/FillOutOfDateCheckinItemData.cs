@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 
