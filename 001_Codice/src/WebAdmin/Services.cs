@@ -28,6 +28,7 @@ using WebAdmin.WebApi.Controllers.Authentication;
 using WebAdmin.WebApi.Controllers.Authentication.Storage;
 using WebAdmin.WebApi.Controllers.Authentication.Storage.ApiKeys;
 using WebAdmin.WebApi.Controllers.Queries;
+using WebAdmin.WebApi.Controllers.Queries.Impl;
 using WebAdmin.WebApi.Controllers.Checkin;
 using WebAdmin.WebUI.Controllers.ModelBuilder;
 using WebAdmin.CloudApi.Controllers;
