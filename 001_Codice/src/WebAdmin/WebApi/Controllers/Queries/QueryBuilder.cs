@@ -726,7 +726,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
         }
 
         /// <summary>
-        /// With filter None only the date range applies. Otherwise the filter is ANDed with the
+        /// With filter All only the date range applies. Otherwise the filter is ANDed with the
         /// date range, or used alone when neither date is given.
         /// </summary>
         static GenericCondition BuildCodeReviewCondition(
@@ -735,7 +735,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             CodeReviewFilter filter,
             SEID currentUserSeid)
         {
-            if (filter == CodeReviewFilter.None)
+            if (filter == CodeReviewFilter.All)
             {
                 return BuildDateIntervalCondition(
                     start, end, EnumQueryAttributeType.Date);
