@@ -98,7 +98,7 @@ namespace WebAdmin.DevOps.Controllers.Plugs
         static PlugModel BuildPlugModel(PlugConfig plug, bool isBuiltIn, List<string> runningPlugs)
         {
             var plugStatus = runningPlugs.Contains(plug.Name) ?
-                WebAdmin.DevOps.Models.PlugStatus.Working : WebAdmin.DevOps.Models.PlugStatus.Stopped;
+                WebAdmin.DevOps.Models.PlugStatus.Connected : WebAdmin.DevOps.Models.PlugStatus.NotConnected;
 
             return new PlugModel(plug.Name, plug.Plug, isBuiltIn, plugStatus);
         }
