@@ -1,5 +1,4 @@
 using WebAdmin.CloudApi.Models.Responses;
-using WebAdmin.CloudApi.Services;
 
 namespace WebAdmin.CloudApi.Controllers
 {

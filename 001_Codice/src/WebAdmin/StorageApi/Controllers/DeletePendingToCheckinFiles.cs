@@ -9,7 +9,6 @@ using Codice.CM.Server;
 
 using WebAdmin.WebApi.Controllers.Queries;
 using PlasticPipe.Server;
-using Codice.CM.WebAdmin.Core;
 
 
 namespace WebAdmin.StorageApi.Controllers

@@ -8,7 +8,6 @@ using Codice.CM.Server;
 using Codice.LogWrapper;
 using WebAdmin.WebApi.Controllers.Queries;
 using PlasticPipe.Server;
-using Codice.CM.WebAdmin.Core;
 
 
 namespace WebAdmin.StorageApi.Controllers

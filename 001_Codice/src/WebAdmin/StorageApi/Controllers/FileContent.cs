@@ -19,7 +19,6 @@ using WebAdmin.WebApi.Controllers.Authentication;
 using WebAdmin.WebApi.Controllers.Authentication.Storage;
 using WebAdmin.WebApi.Controllers.Queries;
 using PlasticPipe.Server;
-using Codice.CM.WebAdmin.Core;
 
 
 namespace WebAdmin.StorageApi.Controllers

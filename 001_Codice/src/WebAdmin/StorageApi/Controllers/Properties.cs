@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using PlasticPipe.Server;
-using Codice.CM.WebAdmin.Core;
 using WebAdmin.WebApi.Controllers.Queries;
 
 

@@ -9,7 +9,6 @@ using Codice.CM.Server;
 using Codice.Utils;
 using WebAdmin.StorageApi.Controllers.Models;
 using PlasticPipe.Server;
-using Codice.CM.WebAdmin.Core;
 using WebAdmin.WebApi.Controllers.Queries;
 
 

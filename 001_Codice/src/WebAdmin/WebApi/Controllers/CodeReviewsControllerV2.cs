@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 using PlasticPipe.Server;
 using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.WebApi.Models;
-using WebAdmin.WebApi.Models.Translator;
 
 namespace WebAdmin.WebApi.Controllers
 {

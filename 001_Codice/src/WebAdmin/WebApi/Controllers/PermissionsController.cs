@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Mvc;
 using Codice.CM.Common;
 using PlasticPipe.Server;
 
-using WebAdmin.WebApi.Filters;
 using WebAdmin.WebApi.Models;
 
 namespace WebAdmin.WebApi.Controllers

@@ -8,9 +8,7 @@ using Microsoft.AspNetCore.Mvc;
 
 using PlasticPipe.Server;
 
-using WebAdmin.WebApi.Filters.MethodCall;
 using WebAdmin.WebApi.Models;
-using WebAdmin.WebApi.WebApiOps;
 
 namespace WebAdmin.WebApi.Controllers
 {

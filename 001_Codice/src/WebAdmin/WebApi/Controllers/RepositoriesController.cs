@@ -15,7 +15,6 @@ using PlasticGui.WebApi.Responses;
 using PlasticPipe.Server;
 
 using WebAdmin.WebApi;
-using WebAdmin.WebApi.Controllers.OperationsHelpers.PermissionsEditor;
 using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.WebApi.Models;
 using WebAdmin.WebApi.Requests;

@@ -8,10 +8,7 @@ using Microsoft.AspNetCore.Mvc;
 using Codice.CM.Common;
 using PlasticGui;
 
-using WebAdmin.BuildRevisionRest;
-using WebAdmin.Modules.CallContext;
 using WebAdmin.WebApi.Exceptions;
-using WebAdmin.RestApi.Authentication;
 using WebAdmin.Services;
 using WebAdmin.WebApi.Models;
 using WebAdmin.WebApi.Requests;

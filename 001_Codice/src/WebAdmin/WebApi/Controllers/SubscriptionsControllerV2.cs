@@ -8,7 +8,6 @@ using Microsoft.Net.Http.Headers;
 
 using Codice.CM.Common;
 
-using WebAdmin.Modules.CallContext;
 using WebAdmin.WebApi.Models;
 using WebAdmin.Services;
 

@@ -6,7 +6,6 @@ using Codice.CM.Common;
 
 using WebAdmin.CloudApi.Controllers;
 using WebAdmin.CloudApi.Models.Responses;
-using WebAdmin.Modules.CallContext;
 
 namespace WebAdmin.WebApi.Controllers
 {

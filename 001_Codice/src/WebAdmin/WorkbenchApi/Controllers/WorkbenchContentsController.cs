@@ -15,7 +15,6 @@ using WebAdmin.WebApi.Controllers;
 using WebAdmin.WebApi.Controllers.Authentication;
 using WebAdmin.WebApi.Controllers.Authentication.Storage;
 using WebAdmin.WebApi.Controllers.Queries;
-using WebAdmin.WebApi.Helpers;
 using WebAdmin.WorkbenchApi.Controllers.Models.Responses;
 
 namespace WebAdmin.WorkbenchApi.Controllers

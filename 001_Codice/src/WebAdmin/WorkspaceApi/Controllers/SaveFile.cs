@@ -24,9 +24,8 @@ using WebAdmin.WorkspaceApi.Controllers.Models.Requests;
 using WebAdmin.WorkspaceApi.Controllers.Models.Responses;
 using WebAdmin.WorkspaceApi.Controllers.Uvcs;
 using WebAdmin.WorkspaceApi.Controllers.Uvcs.Tree;
-using WebAdmin.WorkspaceApi.Controllers.Storage;
 
-using Checkin = WebAdmin.WorkspaceApi.Controllers.Storage.Checkin;
+using Checkin = WebAdmin.StorageApi.Controllers.Checkin;
 
 namespace WebAdmin.WorkspaceApi.Controllers
 {

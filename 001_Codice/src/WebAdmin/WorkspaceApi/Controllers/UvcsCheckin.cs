@@ -14,7 +14,6 @@ using Codice.CM.Server.Storage;
 
 using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.WorkspaceApi.Controllers.Uvcs;
-using WebAdmin.WorkspaceApi.Controllers.Uvcs.ChangedTree;
 using WebAdmin.WorkspaceApi.Controllers.Uvcs.CheckIn;
 using WebAdmin.WorkspaceApi.Controllers.Uvcs.Status;
 using WebAdmin.WorkspaceApi.Controllers.Uvcs.Tree;

@@ -19,7 +19,6 @@ using Codice.Utils;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
-using WebAdmin.Base;
 using WebAdmin.WebApi.Controllers;
 using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.WorkspaceApi.Controllers.Models;
@@ -70,7 +69,7 @@ namespace WebAdmin.WorkspaceApi.Controllers
                 // Only the first connection is used for the rest of the update.
                 WorkspaceUvcsConnectionMetadata wkConnection = uvcsConnections[0];
 
-                if (wkConnection.Metadata.WorkspaceType == Uvcs.WorkspaceType.FullWorkspace)
+                if (wkConnection.Metadata.WorkspaceType == Codice.CM.Common.Workspaces.UvcsConnectionWorkspaceType.Standard)
                 {
                     return BuildProblemResult.FromBadRequestMessage("The update is supported only on partial workspaces");
                 }

@@ -13,7 +13,6 @@ using Codice.Utils;
 using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Controllers.Queries;
-using WebAdmin.WorkspaceApi.Controllers.Exception;
 using WebAdmin.WorkspaceApi.Controllers.Models.Responses;
 using WebAdmin.WorkspaceApi.Controllers.Uvcs.Update;
 

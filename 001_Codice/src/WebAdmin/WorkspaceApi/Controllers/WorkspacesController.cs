@@ -12,9 +12,6 @@ using PlasticPipe.Server;
 
 using WebAdmin.Attributes;
 using WebAdmin.Controllers;
-using WebAdmin.DiffLinesService;
-using WebAdmin.FileUtils;
-using WebAdmin.Filters;
 using WebAdmin.WebApi;
 using WebAdmin.WebApi.Controllers;
 using WebAdmin.WebApi.Controllers.Queries;

@@ -14,10 +14,8 @@ using Codice.LogWrapper;
 
 using Codice.CM.Server.Admin;
 using Codice.CM.Server.WebSockets;
-using Codice.CM.Server.WebAdmin.Licensing;
 
 using WebAdmin;
-using WebAdmin.Exceptions;
 
 using PlasticPipe.Server;
 using Microsoft.AspNetCore.Mvc;

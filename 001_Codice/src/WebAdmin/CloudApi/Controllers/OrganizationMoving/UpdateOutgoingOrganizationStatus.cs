@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using Codice.CM.Server.Cloud.OrganizationMoving;
 using Codice.CM.Server.ReadOnly;
 
-using WebAdmin.CloudApi.Controllers.OrgSchema;
-using WebAdmin.CloudApi.Dto;
 
 using static Codice.CM.Server.Cloud.OrganizationMoving.OutgoingOrganizationInfo;
 using WebAdmin.CloudApi.Models.Requests;

@@ -15,7 +15,7 @@ namespace WebAdmin.Monitor.Controllers.PerformanceCounters
             PerformanceCountersModel result = new PerformanceCountersModel();
             result.AvailablePerformanceCounters = new System.Collections.Generic.List<PerformanceCounter>();
 
-            System.Collections.Generic.List<string> pcounters = PerformanceCounters.Get().List();
+            System.Collections.Generic.List<string> pcounters = Codice.CM.Server.PerformanceCounters.Get().List();
 
             foreach (string name in pcounters)
             {
@@ -24,7 +24,7 @@ namespace WebAdmin.Monitor.Controllers.PerformanceCounters
                 pc.Name = name;
                 // Each counter is looked up again by name, and its values are read now, at build
                 // time.
-                IPerformanceCounter serverPC = PerformanceCounters.Get().Find(name);
+                IPerformanceCounter serverPC = Codice.CM.Server.PerformanceCounters.Get().Find(name);
                 pc.Values = serverPC.GetValues();
 
                 result.AvailablePerformanceCounters.Add(pc);

@@ -32,7 +32,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             }, false);
         }
 
-        internal static void RunForOrganization(string organization, SEID seid, PlasticMethodCall methodCall, Action call, bool needsTransaction)
+        internal static void RunForOrganization(string organization, SEID seid, PlasticMethodCall methodCall, Action call, bool needsTransaction = false)
         {
             RunForOrganization(organization, seid, methodCall, () =>
             {
@@ -41,7 +41,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             }, needsTransaction);
         }
 
-        internal static T RunForOrganization<T>(string organization, SEID seid, PlasticMethodCall methodCall, Func<T> call, bool needsTransaction)
+        internal static T RunForOrganization<T>(string organization, SEID seid, PlasticMethodCall methodCall, Func<T> call, bool needsTransaction = false)
         {
             // An empty Guid means no explicit transaction. A new Guid makes RunCall create, commit
             // or roll back a transaction under that id.

@@ -11,6 +11,7 @@ using Codice.Utils;
 using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Models;
+using WebAdmin.WebApi.Controllers.Queries.Impl;
 
 namespace WebAdmin.WebApi.Controllers.Queries
 {

@@ -6,10 +6,10 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
-using Codice.CM.ServerDiff;
 using Codice.Utils;
 using PlasticPipe.Server;
 using WebAdmin.WebApi.Models;
+using WebAdmin.WebApi.Controllers.Queries.Impl;
 
 namespace WebAdmin.WebApi.Controllers.Queries
 {

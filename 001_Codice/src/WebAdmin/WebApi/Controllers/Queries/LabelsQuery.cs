@@ -16,7 +16,7 @@ using Codice.Utils;
 using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Models;
-using WebAdmin.WebApi.Models.Errors;
+using WebAdmin.WebApi.Controllers.Queries.Impl;
 using WebAdmin.WebApi.Requests;
 
 namespace WebAdmin.WebApi.Controllers.Queries

@@ -12,7 +12,6 @@ using PlasticPipe.Server;
 
 using SecurityManager;
 
-using WebAdmin.WebApi.Filters.ExceptionFilter;
 using WebAdmin.WebApi.Models;
 using WebAdmin.WebApi.Requests;
 

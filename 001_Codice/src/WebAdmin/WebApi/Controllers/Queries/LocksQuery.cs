@@ -17,8 +17,6 @@ using Codice.CM.Server.MacroOperation;
 
 using PlasticPipe.Server;
 
-using WebAdmin.WebApi.Common;
-using WebAdmin.WebApi.Filters.ExceptionFilter;
 using WebAdmin.WebApi.Models;
 
 namespace WebAdmin.WebApi.Controllers.Queries

@@ -5,7 +5,7 @@ using Codice.CM.Common;
 using SecurityManager;
 using WebAdmin.WebApi.Models;
 using PlasticPipe.Server;
-using static WebAdmin.WebApi.Controllers.RepositoriesQuery;
+using static WebAdmin.WebApi.Controllers.Queries.RepositoriesQuery;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using SecurityManager.CheckPerm;
