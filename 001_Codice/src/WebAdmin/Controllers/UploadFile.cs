@@ -561,7 +561,7 @@ namespace WebAdmin.Controllers
         /// Returns the revision id of an existing record for dataId, so repeated uploads of the
         /// same data share one revision id.
         /// </summary>
-        private static int SaveNewFileToUpload(
+        internal static int SaveNewFileToUpload(
             uint orgId,
             RepId repId,
             Guid dataId,

@@ -125,8 +125,8 @@ namespace WebAdmin.WorkspaceApi.Controllers
             // everything else enBinary.
             node.CheckinData.Type = WellKnownFileTypes.GetFileType(
                 name, Path.GetExtension(name)) == FileType.Text
-                    ? EnumRevisionType.enText
-                    : EnumRevisionType.enBinary;
+                    ? EnumRevisionType.enTextFile
+                    : EnumRevisionType.enBinaryFile;
 
             return node;
         }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using WebAdminStrings;
 
 namespace WebAdmin.CloudApi.Models.Responses
 {

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using WebAdminStrings;
 
 namespace WebAdmin.CloudApi.Models.Responses
 {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 
 using Codice.CM.Server;
+using Codice.Utils;
 
 namespace WebAdmin.WebApi.Controllers.Authentication.Storage
 {
