@@ -11,6 +11,7 @@ using Codice.Utils.Buffers;
 using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Controllers.Queries;
+using Codice.CM.Common.Serialization;
 
 namespace WebAdmin.Controllers
 {

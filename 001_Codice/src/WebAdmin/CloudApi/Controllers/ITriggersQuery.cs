@@ -7,6 +7,8 @@ using PlasticPipe.Server;
 using WebAdmin.CloudApi.Models.Requests;
 using WebAdmin.CloudApi.Models.Responses;
 
+using TriggerInfo = WebAdmin.CloudApi.Models.Responses.TriggerInfo;
+
 namespace WebAdmin.CloudApi.Controllers
 {
     public interface ITriggersQuery

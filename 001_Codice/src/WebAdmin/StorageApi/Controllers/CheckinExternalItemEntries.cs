@@ -10,6 +10,7 @@ using Codice.CM.Server;
 using Codice.CM.Data;
 using Codice.CM.Server.Checkin;
 using Codice.CM.Common.Merge;
+using Codice.CM.Server.Merge;
 using Codice.Utils;
 
 using PlasticPipe.Server;

@@ -5,6 +5,7 @@ using Codice.CM.Common;
 using Codice.CM.Data;
 using PlasticPipe.Server;
 using WebAdmin.WebApi.Controllers.Queries;
+using Codice.CM.Server;
 
 
 namespace WebAdmin.StorageApi.Controllers

@@ -11,6 +11,8 @@ using PlasticPipe.Server;
 using WebAdmin.WebApi.Controllers.Find;
 using WebAdmin.WebApi.Controllers.Queries;
 
+using FindSeidResolver = WebAdmin.WebApi.Controllers.Find.FindSeidResolver;
+
 namespace WebAdmin.WebApi.Controllers
 {
     /// <summary>

@@ -19,6 +19,8 @@ using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.WebApi.Models;
 using WebAdmin.WebApi.Requests;
 
+using ErrorResponse = WebAdmin.WebApi.Models.ErrorResponse;
+
 namespace WebAdmin.WebApi.Controllers
 {
     /// <summary>

@@ -282,7 +282,7 @@ namespace WebAdmin.WebApi.Controllers
                 // must stay formatted identically on both sides or the issued link will not
                 // authenticate.
                 string token = mTokenBuilder.BuildDownloadToken(
-                    orgName, seid.Data, repoName, revisionId.ToString(), Storage.SecretToken.Get(), expirationTimeSpan);
+                    orgName, seid.Data, repoName, revisionId.ToString(), Authentication.Storage.SecretToken.Get(), expirationTimeSpan);
 
                 var revisionDownloadUrlModel = new RevisionDownloadUrlModel
                 {

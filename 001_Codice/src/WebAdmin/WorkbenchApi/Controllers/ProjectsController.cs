@@ -7,6 +7,7 @@ using WebAdmin.WebApi.Controllers;
 using WebAdmin.WorkbenchApi.Controllers.Models;
 using WebAdmin.WorkbenchApi.Controllers.Models.Requests;
 using WebAdmin.WorkbenchApi.Controllers.Models.Responses;
+using Microsoft.AspNetCore.Http;
 
 namespace WebAdmin.WorkbenchApi.Controllers
 {

@@ -7,6 +7,7 @@ using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.WorkspaceApi.Controllers.Models.Requests;
+using WebAdmin.WorkspaceApi.Controllers.Uvcs;
 
 namespace WebAdmin.WorkspaceApi.Controllers
 {

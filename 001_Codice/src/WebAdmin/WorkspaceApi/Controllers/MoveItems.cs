@@ -11,6 +11,7 @@ using PlasticPipe.Server;
 using WebAdmin.WorkspaceApi.Controllers.Models.Requests;
 using WebAdmin.WebApi.Controllers.Queries;
 using Codice.CM.Common.Tree;
+using WebAdmin.WorkspaceApi.Controllers.Uvcs;
 
 namespace WebAdmin.WorkspaceApi.Controllers
 {

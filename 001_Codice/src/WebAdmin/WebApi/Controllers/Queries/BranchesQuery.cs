@@ -375,9 +375,9 @@ namespace WebAdmin.WebApi.Controllers.Queries
             int lastStatus = (int)CommentsQuery.CodeReviewStatuses.Reviewed;
             foreach (ReviewInfo reviewInfo in reviewInfos)
             {
-                if (reviewInfo.StatusId.Equals(CodeReviewStatus.ReworkRequired))
+                if (reviewInfo.StatusId == (int)CodeReviewStatus.ReworkRequired)
                     return (int)CommentsQuery.CodeReviewStatuses.ReworkRequired;
-                if (reviewInfo.StatusId.Equals(CodeReviewStatus.UnderReview))
+                if (reviewInfo.StatusId == (int)CodeReviewStatus.UnderReview)
                     lastStatus = (int)CommentsQuery.CodeReviewStatuses.UnderReview;
             }
 

@@ -14,6 +14,8 @@ using PlasticPipe.Server;
 using WebAdmin.WebApi.Models;
 using WebAdmin.WebApi.Responses;
 
+using RevisionInfo = Codice.CM.Common.RevisionInfo;
+
 namespace WebAdmin.WebApi.Controllers.Queries
 {
     /// <summary>

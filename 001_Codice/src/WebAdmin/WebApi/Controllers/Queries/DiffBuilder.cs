@@ -20,6 +20,9 @@ using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Models;
 
+using RevisionInfo = Codice.CM.Common.RevisionInfo;
+using RevisionType = WebAdmin.WebApi.Models.RevisionType;
+
 namespace WebAdmin.WebApi.Controllers.Queries
 {
     /// <summary>

@@ -14,6 +14,8 @@ using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Models;
 
+using RevisionInfo = Codice.CM.Common.RevisionInfo;
+
 namespace WebAdmin.WebApi.Controllers.Queries.Impl
 {
     public class AnnotateQuery : IAnnotateQuery
