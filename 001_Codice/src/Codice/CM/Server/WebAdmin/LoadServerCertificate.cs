@@ -20,7 +20,7 @@ namespace Codice.CM.Server.WebAdmin
             // Uses the first endpoint that is not plain; when none matches, no certificate is
             // returned.
             EndPoint serverEndpoint = NetworkConfiguration.Load(networkConfigFile)
-                .Find(e => e.Security != EndPoint.SecurityType.Plain);
+                .Find(e => e.Security != EndPoint.SecurityType.None);
 
             return LoadCertificateFromEndpoint(serverEndpoint);
         }

@@ -12,7 +12,6 @@ using Microsoft.Net.Http.Headers;
 
 using Codice.LogWrapper;
 
-using Codice.CM.Server.Admin;
 using Codice.CM.Server.WebSockets;
 
 using WebAdmin;
@@ -238,7 +237,7 @@ namespace Codice.CM.Server.WebAdmin
             app.MapWhen(context => Router.IsWebSocketRoute(context), config =>
             {
                 // This handler never calls next, so the branch ends every socket request here.
-                config.Use(async (context, next) =>
+                config.Use(async (HttpContext context, Func<Task> next) =>
                 {
                     System.Net.WebSockets.WebSocket webSocket =
                         await context.WebSockets.AcceptWebSocketAsync();
