@@ -9,7 +9,7 @@ using Codice.CM.Common;
 using PlasticGui;
 
 using WebAdmin.WebApi.Exceptions;
-using WebAdmin.Services;
+using static WebAdmin.Services;
 using WebAdmin.WebApi.Models;
 using WebAdmin.WebApi.Requests;
 using WebAdmin.Attributes;

@@ -9,7 +9,7 @@ using Microsoft.Net.Http.Headers;
 using Codice.CM.Common;
 
 using WebAdmin.WebApi.Models;
-using WebAdmin.Services;
+using static WebAdmin.Services;
 
 namespace WebAdmin.WebApi.Controllers
 {

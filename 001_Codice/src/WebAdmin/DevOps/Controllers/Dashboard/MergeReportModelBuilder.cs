@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Codice.CM.Server.Devops.MergeReport;
+using static Codice.CM.Server.Devops.MergeReport;
 
 using WebAdmin.DevOps.Models;
 

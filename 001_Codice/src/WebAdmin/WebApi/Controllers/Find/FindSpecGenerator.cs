@@ -1,7 +1,7 @@
 using Codice.Client.Common;
 using Codice.Client.Common.Specs.Generators;
 using Codice.CM.Common;
-using Codice.CM.Common.AttributeChecker;
+using static Codice.CM.Common.AttributeChecker;
 
 namespace WebAdmin.WebApi.Controllers.Find
 {

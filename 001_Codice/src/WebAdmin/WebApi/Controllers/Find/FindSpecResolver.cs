@@ -1,6 +1,6 @@
 using Codice.Client.Common;
 using Codice.CM.Common;
-using Codice.CM.Common.AttributeChecker;
+using static Codice.CM.Common.AttributeChecker;
 using Codice.CM.Server;
 
 using PlasticPipe.Server;

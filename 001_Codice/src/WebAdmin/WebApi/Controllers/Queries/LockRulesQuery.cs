@@ -4,7 +4,7 @@ using Codice.CM.Common;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.CM.Server.Lock;
-using Codice.CM.Server.Lock.LockRulesFile;
+using static Codice.CM.Server.Lock.LockRulesFile;
 using Codice.Notification;
 using Codice.Utils;
 

@@ -111,8 +111,8 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
         public void EditLocks(string orgName, RepId repId, long[] itemIds, long[] holderBranchIds, EditLockTypeModel editLockTypeModel, SEID user, PlasticMethodCall methodCall)
         {
-            // Any value other than Remove means Release.
-            EditLockType editLockType = (editLockTypeModel == EditLockTypeModel.Remove) ? EditLockType.Remove : EditLockType.Release;
+            // Any value other than Delete means Release.
+            EditLockType editLockType = (editLockTypeModel == EditLockTypeModel.Delete) ? EditLockType.Remove : EditLockType.Release;
             uint orgId = Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), orgName);
             Guid trId = Constants.IMPLICIT_TRANSACTION;
             string clientMachine = CmEnvironment.MachineName;

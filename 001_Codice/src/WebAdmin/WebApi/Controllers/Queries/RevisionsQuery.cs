@@ -23,6 +23,7 @@ using Codice.Client.Common;
 using Codice.Utils;
 using UnityOrPlastic.Update;
 using Codice.Utils.Buffers;
+using WebAdmin.WebApi.Models;
 
 namespace WebAdmin.WebApi.Controllers.Queries
 {

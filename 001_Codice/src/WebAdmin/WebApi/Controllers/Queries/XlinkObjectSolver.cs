@@ -9,6 +9,7 @@ using Codice.CM.Server;
 using Codice.Utils;
 
 using PlasticPipe.Server;
+using Common = Codice.CM.Common;
 
 namespace WebAdmin.WebApi.Controllers.Queries
 {

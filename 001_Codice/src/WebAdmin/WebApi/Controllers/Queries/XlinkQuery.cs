@@ -12,6 +12,7 @@ using PlasticPipe.Server;
 using TreeNode = Codice.CM.Common.Tree.TreeNode;
 using Codice.Client.Commands.Xlinks;
 using Codice.Client.Common;
+using Common = Codice.CM.Common;
 
 namespace WebAdmin.WebApi.Controllers.Queries
 {
