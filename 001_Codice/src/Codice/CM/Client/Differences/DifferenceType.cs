@@ -1,0 +1,10 @@
+namespace Codice.CM.Client.Differences
+{
+    public enum DifferenceType
+    {
+        Added,
+        Removed,
+        Replaced,
+        Equal
+    }
+}
