@@ -9,9 +9,7 @@ using Codice.Utils;
 
 using Codice.CM.Common;
 
-using Codice.Client.BaseCommands.BranchExplorer;
 using Codice.Client.Common;
-using Codice.Client.Common.BranchAndChangeset;
 
 using Newtonsoft.Json;
 
