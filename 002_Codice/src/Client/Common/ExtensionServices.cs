@@ -4,6 +4,7 @@ using Codice.Utils;
 using System;
 using System.IO;
 using System.Text;
+using System.Web;
 
 namespace Codice.Client.Common {
     public class ExtensionServices {
