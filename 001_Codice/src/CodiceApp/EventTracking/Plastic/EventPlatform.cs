@@ -1,0 +1,10 @@
+namespace CodiceApp.EventTracking.Plastic
+{
+    public enum EventPlatform
+    {
+        Unknown,
+        Windows,
+        Linux,
+        MacOS
+    }
+}

@@ -1,0 +1,7 @@
+namespace CodiceApp.EventTracking.Plastic
+{
+    public enum EventType : short
+    {
+        Exception = 1
+    }
+}
