@@ -3,7 +3,7 @@ using System.IO;
 using System.Net.Sockets;
 
 using Codice.CM.Common;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace Codice.Client.Common
 {

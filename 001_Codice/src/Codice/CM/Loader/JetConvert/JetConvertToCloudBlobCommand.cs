@@ -14,7 +14,7 @@ using Azure.Storage.Blobs;
 
 using Codice.CM.Common;
 using Codice.CM.Server;
-using Codice.CM.Server.SilentActiveAlertChannel;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 using Codice.LogWrapper;
 
 using DatalayerFs;
@@ -23,7 +23,7 @@ using DatalayerFs.Cloud.Azure;
 using DatalayerFs.Cloud.Google;
 using DatalayerFs.Cloud.S3;
 using DatalayerFs.Cloud.Tencent;
-using DatalayerFs.Cloud.UploadWriteCacheToCloud;
+using static DatalayerFs.Cloud.UploadWriteCacheToCloud;
 using DatalayerFs.FindConditions;
 
 namespace Codice.CM.Loader.JetConvert

@@ -5,7 +5,7 @@ using DatalayerFs;
 using DatalayerFs.DataQueries.Replication;
 using DatalayerFs.Serializers;
 
-using Codice.CM.Server.SilentActiveAlertChannel;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 
 namespace Codice.CM.Loader.JetConvert
 {

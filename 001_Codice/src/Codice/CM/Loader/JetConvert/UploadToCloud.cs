@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
-using DatalayerFs.Cloud.UploadWriteCacheToCloud;
+using static DatalayerFs.Cloud.UploadWriteCacheToCloud;
 
 using Codice.CM.Common;
 using Codice.LogWrapper;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Codice.CM.Common;
 using Codice.CM.Server;
-using Codice.CM.Server.SilentActiveAlertChannel;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 using DatalayerFs;
 using DatalayerFs.Serializers;
 

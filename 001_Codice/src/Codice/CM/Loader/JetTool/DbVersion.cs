@@ -1,6 +1,6 @@
 using System;
 
-using Codice.CM.Server.SilentActiveAlertChannel;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 
 using DatalayerFs;
 using DatalayerFs.Serializers;

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 using Codice.CM.Common.Serialization;
-using Codice.CM.Server.SilentActiveAlertChannel;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 
 using DatalayerFs;
 using DatalayerFs.Serializers;

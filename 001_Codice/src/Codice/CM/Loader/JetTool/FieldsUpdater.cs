@@ -3,7 +3,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
 
-using Codice.CM.Server.SilentActiveAlertChannel;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 
 using DatalayerFs;
 using DatalayerFs.Serializers;

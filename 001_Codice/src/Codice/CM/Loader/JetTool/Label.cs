@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 
 using Codice.CM.Common.Serialization;
-using Codice.CM.Server.SilentActiveAlertChannel;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 using DatalayerFs;
 using DatalayerFs.Serializers;
 

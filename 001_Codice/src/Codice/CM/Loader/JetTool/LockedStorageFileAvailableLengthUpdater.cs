@@ -4,7 +4,7 @@ using System.IO;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Server.SilentActiveAlertChannel;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 using DatalayerFs;
 using DatalayerFs.Serializers;
 

@@ -1,5 +1,6 @@
+using System.Collections.Generic;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Server.SilentActiveAlertChannel;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 using DatalayerFs;
 using DatalayerFs.Serializers;
 

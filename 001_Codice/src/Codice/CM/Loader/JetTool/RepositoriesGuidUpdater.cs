@@ -1,5 +1,7 @@
+using System;
+using System.Collections.Generic;
 using Codice.CM.Common;
-using Codice.CM.Server.SilentActiveAlertChannel;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 using DatalayerFs;
 
 namespace Codice.CM.Loader.JetTool

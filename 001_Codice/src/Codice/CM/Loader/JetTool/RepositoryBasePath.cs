@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Codice.CM.Loader.JetTool
 {
     internal static class RepositoryBasePath

@@ -1,4 +1,5 @@
-using Codice.CM.Server.SilentActiveAlertChannel;
+using System.Collections.Generic;
+using static Codice.CM.Server.SilentActiveAlertChannel;
 using Codice.Utils;
 using DatalayerFs;
 using DatalayerFs.Serializers;

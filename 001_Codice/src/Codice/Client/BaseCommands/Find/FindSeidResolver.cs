@@ -1,5 +1,5 @@
 using Codice.CM.Common;
-using Codice.CM.Common.AttributeChecker;
+using static Codice.CM.Common.AttributeChecker;
 using Codice.Client.Common;
 
 namespace Codice.Client.BaseCommands.Find
