@@ -12,6 +12,12 @@ namespace Codice.CM.Common
 		/// nombre de una tabla)</summary>
 		public string ObjectName;
 		public GenericCondition Conditions;
+		public string OrderByFieldName;
+		public EnumQueryAttributeType OrderByFieldType;
+		public OrderType OrderByType;
+		/// <summary>0 means no limit.</summary>
+		public uint Limit;
+		public uint Offset;
 
 		public Query CloneConditions()
 		{
