@@ -9,6 +9,8 @@ namespace Codice.CM.Common
         /// Enterprise is 0 and Team is 1; the numeric values are part of the contract.
         /// </summary>
         Enterprise = 0,
-        Team = 1
+        Team = 1,
+        Cloud = 2,
+        Dvcs = 3
     }
 }

@@ -13,6 +13,8 @@ namespace Codice.CM.Common
         public string ClientName;
         public DateTime GenerationDate;
         public long Features;
+        public int FloatingLeaseTimeInMinutes;
+        public short MajorVersionSupported;
 
         public bool IsEnabled(Features feature)
         {

@@ -1,27 +1,25 @@
 using System;
+using System.Collections.Generic;
 
 namespace Codice.CM.Common
 {
     /// <summary>
-    /// The lock server, rules and head requirement are fixed at construction and are read-only
-    /// afterwards.
+    /// The lock rules of a repository: the rules themselves and the branches they do
+    /// not apply to (null when none are excluded).
     /// </summary>
     [Serializable]
     public class LockRule
     {
-        public string LockServer { get { return mLockServer; } }
         public string Rules { get { return mRules; } }
-        public bool RequireHead { get { return mRequireHead; } }
+        public List<string> ExcludedBranches { get { return mExcludedBranches; } }
 
-        public LockRule(string lockServer, string rules, bool requireHead)
+        public LockRule(string rules, List<string> excludedBranches)
         {
-            mLockServer = lockServer;
             mRules = rules;
-            mRequireHead = requireHead;
+            mExcludedBranches = excludedBranches;
         }
 
-        string mLockServer;
         string mRules;
-        bool mRequireHead;
+        List<string> mExcludedBranches;
     }
 }

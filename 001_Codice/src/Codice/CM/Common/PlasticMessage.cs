@@ -15,14 +15,12 @@ namespace Codice.CM.Common
 		{
 			get
 			{
-				string sBase = Localization.GetString(mKey);
+				// There is no message table for these keys: the key is shown with its
+				// arguments after it.
+				if (mMsgArgs == null || mMsgArgs.Length == 0)
+					return mKey;
 
-				// With null arguments the localized text is returned as is, so braces in it are
-				// not read as format placeholders.
-				if (mMsgArgs == null)
-					return sBase;
-				else
-					return String.Format(sBase, mMsgArgs);
+				return mKey + ": " + String.Join(", ", mMsgArgs);
 			}
 		}
 
