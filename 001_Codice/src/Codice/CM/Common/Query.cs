@@ -12,6 +12,11 @@ namespace Codice.CM.Common
 		/// nombre de una tabla)</summary>
 		public string ObjectName;
 		public GenericCondition Conditions;
+		public uint Offset;
+		public uint Limit;
+		public string OrderByFieldName;
+		public EnumQueryAttributeType OrderByFieldType;
+		public OrderType OrderByType;
 
 		public Query CloneConditions()
 		{
