@@ -11,6 +11,7 @@ using Codice.Utils.Buffers;
 using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Controllers.Queries;
+using Codice.CM.Common.Serialization;
 
 namespace WebAdmin.Controllers
 {
@@ -561,7 +562,7 @@ namespace WebAdmin.Controllers
         /// Returns the revision id of an existing record for dataId, so repeated uploads of the
         /// same data share one revision id.
         /// </summary>
-        private static int SaveNewFileToUpload(
+        internal static int SaveNewFileToUpload(
             uint orgId,
             RepId repId,
             Guid dataId,

@@ -7,6 +7,7 @@ using Codice.Audit;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
+using Codice.Utils;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Server
@@ -93,6 +94,8 @@ namespace Codice.CM.Server
 
             Audit.Log.Write(AuditEvent.RepositoryChange, orgId, repInfo.Id, user, clientMachine,
                 "New repository: {0} ({1})", repInfo.Name, repInfo.Id);
+
+            Cloud.ServerPartialUsage.RegisterRepository(orgId, repInfo.Id, type, Guid.Empty);
 
             TrackEvent.TrackCreateRepository(orgId, user, type);
 

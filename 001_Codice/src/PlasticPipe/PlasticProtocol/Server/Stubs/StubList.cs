@@ -79,6 +79,49 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
         {
             switch (handlerName)
             {
+                case "RepositoryHandler":
+                    return new RepositoryHandlerStub(
+                        (IServerRepositoryHandler)handler, getOrganizationId);
+                case "BranchHandler":
+                    return new BranchHandlerStub(
+                        (IServerBranchHandler)handler, getOrganizationId);
+                case "MarkerHandler":
+                    return new MarkerHandlerStub(
+                        (IServerMarkerHandler)handler, getOrganizationId);
+                case "TriggerHandler":
+                    return new TriggerHandlerStub(
+                        (IServerTriggerHandler)handler, getOrganizationId);
+                case "LinkHandler":
+                    return new LinkHandlerStub(
+                        (IServerLinkHandler)handler, getOrganizationId);
+                case "LockHandler":
+                    return new LockHandlerStub(
+                        (IServerLockHandler)handler, getOrganizationId);
+                case "ReviewHandler":
+                    return new ReviewHandlerStub(
+                        (IServerReviewHandler)handler, getOrganizationId);
+                case "InfoHandler":
+                    return new InfoHandlerStub(
+                        (IServerInfoHandler)handler, getOrganizationId);
+                case "ItemHandler":
+                    return new ItemHandlerStub(
+                        (IServerItemHandler)handler, getOrganizationId);
+                case "SecurityHandler":
+                    return new SecurityHandlerStub(
+                        (IServerSecurityHandler)handler, getOrganizationId,
+                        mNegotiateActiveDirectory);
+                case "CacheHandler":
+                    return new CacheHandlerStub(
+                        (ICacheHandler)handler, getOrganizationId);
+                case "CloudWorkspaceHandler":
+                    return new CloudWorkspaceHandlerStub(
+                        (IServerCloudWorkspaceHandler)handler, getOrganizationId);
+                case "ReplicationHandler":
+                    return new ReplicationHandlerStub(
+                        (IServerReplicationHandler)handler, getOrganizationId);
+                case "SubscriptionHandler":
+                    return new SubscriptionHandlerStub(
+                        (IServerSubscriptionHandler)handler, getOrganizationId);
                 case "AttributeHandler":
                     return new AttributeHandlerStub(
                         (IServerAttributeHandler)handler, getOrganizationId);
