@@ -1,5 +1,4 @@
 using PlasticPipe;
-using PlasticPipe.Abstraction;
 
 namespace Codice.CM.Common.Encryption
 {

@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 
-using Codice.CM.Common.Checksum;
 using Codice.CM.Common.Serialization;
-using PlasticPipe.Callbacks;
 using Codice.Utils.Buffers;
 using RijndaelManaged = System.Security.Cryptography.RijndaelManaged;
 
