@@ -125,18 +125,18 @@ namespace Codice.CM.Common.Serialization.Replication
 
         protected RevisionInfo ReadRevInfoAndChildren(IList children)
         {
-            // Version 0 packages were written without workspace uniqueness in the hash, so the
-            // hash option has to follow the package version.
+            // Version 0 packages hold hashes as strings and later versions in binary form, so
+            // the hash option has to follow the package version.
             RevisionInfo result = mSerMgr.DeserializeRevisionInfo(
                 false, mPackageVersion < 1 ?
-                SerializeHashInfo.Options.NoOptions :
-                SerializeHashInfo.Options.HashIncludeWorkspaceUniqueness,
+                SerializeHashInfo.Options.None :
+                SerializeHashInfo.Options.UseBinary,
                 mReader);
 
             // Every revision takes the repository id of the package source.
             result.RepId = mRepSource.RepId;
 
-            if (result.Type != RevisionInfo.Types.DirectoryRevision)
+            if (result.Type != EnumRevisionType.enDirectory)
                 return result;
 
             uint childrenCnt = ReadCount();
