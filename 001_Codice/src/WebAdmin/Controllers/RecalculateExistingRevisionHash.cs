@@ -1,6 +1,7 @@
 using System;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using Compression = Codice.CM.Common.Compression;
 using Codice.CM.Data;
 using Codice.CM.Server;
 using Codice.Utils;

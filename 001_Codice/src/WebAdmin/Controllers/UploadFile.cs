@@ -12,6 +12,7 @@ using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Controllers.Queries;
 using Codice.CM.Common.Serialization;
+using Compression = Codice.CM.Common.Compression;
 
 namespace WebAdmin.Controllers
 {

@@ -14,6 +14,8 @@ namespace Codice.CM.Common
         /// No compression or encryption. The segment is sent as is.
         /// </summary>
         None = 0,
+        COMPRESSION_NONE = None,
+        enNone = None,
         /// <summary>
         /// Gzip std compression. Information about the file is attached so
         /// that it can be read from systems like Unix.

@@ -26,11 +26,13 @@ namespace Codice.CM.Common
         public uint Id
         {
             get { return mId; }
+            set { mId = value; }
         }
 
         public uint DeprecatedModuleId
         {
             get { return mDeprecatedModuleId; }
+            set { mDeprecatedModuleId = value; }
         }
 
         public bool Equals(RepId other)
@@ -60,7 +62,7 @@ namespace Codice.CM.Common
             return string.Format("{0}_{1}", mId, mDeprecatedModuleId);
         }
 
-        readonly uint mId;
-        readonly uint mDeprecatedModuleId;
+        uint mId;
+        uint mDeprecatedModuleId;
     }
 }

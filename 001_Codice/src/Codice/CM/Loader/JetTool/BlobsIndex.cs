@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using Codice.CM.Server;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using Compression = Codice.CM.Common.Compression;
 using Codice.Utils.Buffers;
 using DatalayerFs;
 using DatalayerFs.Serializers;

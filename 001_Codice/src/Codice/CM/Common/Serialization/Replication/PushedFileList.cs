@@ -42,7 +42,7 @@ namespace Codice.CM.Common.Serialization.Replication
                 som.SerializeRevisionInfo(
                     blob.SrcRevInfo,
                     false, /*winfo*/
-                    false, /* acls */
+                    SerializeHashInfo.Options.None,
                     bw);
             }
 
@@ -82,7 +82,7 @@ namespace Codice.CM.Common.Serialization.Replication
 
                 blob.SrcRevInfo = som.DeserializeRevisionInfo(
                     false, /*winfo*/
-                    false, /*acls*/
+                    SerializeHashInfo.Options.None,
                     br);
 
                 mData.Add(blob);
