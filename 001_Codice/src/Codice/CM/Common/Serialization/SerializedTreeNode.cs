@@ -1,83 +1,75 @@
 using System;
-using System.Runtime.Serialization;
+using System.Collections.Generic;
 
-using PlasticPipe5.Codice.LogWrapper;
+using Codice.CM.Common.Tree;
+using Codice.CM.Common.Tree.Partial;
 
-using PlasticPipe5.Codice.CM.Common.Tree;
-using PlasticPipe5.Codice.CM.Common.Tree.Partial;
-
-namespace PlasticPipe5.Codice.CM.Common.Serialization
+namespace Codice.CM.Common.Serialization
 {
-    [Serializable]
     public class SerializedTreeNode : SerializationBase
     {
-        protected SerializedTreeNode(SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
-        }
-
-        public SerializedTreeNode(long repId, TreeNode data)
+        public SerializedTreeNode(
+            TreeNode data,
+            bool bIncludeRevGuids,
+            SerializeHashInfo.Options hashInfoSerializationOptions)
         {
             mData = data;
-            mRepId = repId;
+            mbIncludeRevGuids = bIncludeRevGuids;
+            mHashInfoSerializationOptions = hashInfoSerializationOptions;
         }
-
 
         public TreeNode Data 
         { 
             get { return mData; } 
         }
 
-        public long RepId
-        {
-            get { return mRepId; }
-        }
-
-        public void InitializeForAgregation()
-        {
-            mbSerializeOnSink = false;
-        }
-
         /// <summary>
-        /// Layout: a short marker (-1 for no tree, 0 otherwise), the repository id, the node tree
-        /// depth-first, then the SEID table gathered while writing the tree. Deserialize must read
-        /// these parts in the same order.
+        /// Layout: a short marker (-1 for no tree, 0 otherwise), the node tree
+        /// depth-first with the repository of each revision, then the SEID table
+        /// gathered while writing the tree. Deserialize must read these parts in the
+        /// same order.
         /// </summary>
         public override void Serialize(PlasticBinaryWriter bw)
         {
             if (mData == null)
             {
-                bw.WriteShort(-1);
+                bw.WriteInt16(-1);
                 return;
             }
 
-            bw.WriteShort(0);
+            bw.WriteInt16(0);
 
-            // Very important! We have to reinitialize tables here!
-            System.Collections.Hashtable seidsTable = new System.Collections.Hashtable();
+            // The table is rebuilt for every tree, so indexes start at 0 in each package.
+            Dictionary<SEID, short> seidIndex = new Dictionary<SEID, short>();
 
             SerializedObjectManager serializatorManager =
-                new SerializedObjectManager(seidsTable, false, true);
+                new SerializedObjectManager(seidIndex, true, true);
 
-            SerializationHelper serializeHelper = new SerializationHelper();
+            SerializeTreeNode(
+                mData, mbIncludeRevGuids, mHashInfoSerializationOptions,
+                serializatorManager, bw);
 
-            bw.WriteLong(mRepId);
-            SerializeTreeNode(mData, serializatorManager, bw);
-            serializeHelper.SerializeSEIDHashtable(seidsTable, bw);
+            SerializeSeids.SerializeSeidIndexCache(seidIndex, bw);
         }
 
         internal static void SerializeTreeNode(
-            TreeNode node, SerializedObjectManager serializator, PlasticBinaryWriter writer)
+            TreeNode node,
+            bool bIncludeRevGuids,
+            SerializeHashInfo.Options hashInfoSerializationOptions,
+            SerializedObjectManager serializator,
+            PlasticBinaryWriter writer)
         {
             TreeNodeType type = GetNodeType(node);
 
-            SerializeFields(node, type, serializator, writer);
+            SerializeFields(
+                node, type, bIncludeRevGuids, hashInfoSerializationOptions,
+                serializator, writer);
 
             // Reference data is written after the common fields and before the child count, which
             // is where InstanceTreeNode reads it.
             if (type == TreeNodeType.Reference)
             {
-                writer.WriteLong(((ReferenceTreeNode)node).RevId);
+                writer.WriteInt64(((ReferenceTreeNode)node).RevId);
 
                 writer.WriteByte((byte)((ReferenceTreeNode)node).RevType);
             }
@@ -89,32 +81,42 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization
             // the recursion depth matches the tree depth.
             uint childrenCount = (uint)node.ChildrenCount;
 
-            writer.WriteUint(childrenCount);
+            writer.WriteUInt32(childrenCount);
 
             if (childrenCount == 0)
                 return;
 
             foreach (TreeNode child in node.Children)
             {
-                SerializeTreeNode(child, serializator, writer);
+                SerializeTreeNode(
+                    child, bIncludeRevGuids, hashInfoSerializationOptions,
+                    serializator, writer);
             }
         }
 
         internal static void SerializeFields(
-            TreeNode node, SerializedObjectManager serializator, PlasticBinaryWriter writer)
+            TreeNode node,
+            bool bIncludeRevGuids,
+            SerializeHashInfo.Options hashInfoSerializationOptions,
+            SerializedObjectManager serializator,
+            PlasticBinaryWriter writer)
         {
             string name = string.IsNullOrEmpty(node.Name) ?
                 string.Empty : node.Name;
 
-            SerializeFields(name, node.RevInfo, node.ItemFSProtection, serializator, writer);
+            SerializeFields(
+                name, node.RevInfo, node.ItemFSProtection,
+                bIncludeRevGuids, hashInfoSerializationOptions, serializator, writer);
         }
 
         /// <summary>
-        /// Writes the name with its kind prefix. The public overload above writes the bare name.
+        /// Writes the name with its kind prefix. The overload above writes the bare name.
         /// </summary>
         static void SerializeFields(
             TreeNode node,
             TreeNodeType type,
+            bool bIncludeRevGuids,
+            SerializeHashInfo.Options hashInfoSerializationOptions,
             SerializedObjectManager serializator,
             PlasticBinaryWriter writer)
         {
@@ -132,21 +134,25 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization
             if (type == TreeNodeType.Reference)
                 name = AppendPreffix(name, REF_PREFFIX);
 
-            SerializeFields(name, node.RevInfo, node.ItemFSProtection, serializator, writer);
+            SerializeFields(
+                name, node.RevInfo, node.ItemFSProtection,
+                bIncludeRevGuids, hashInfoSerializationOptions, serializator, writer);
         }
 
         static void SerializeFields(
             string name,
             RevisionInfo revInfo,
             int itemFSprotection,
+            bool bIncludeRevGuids,
+            SerializeHashInfo.Options hashInfoSerializationOptions,
             SerializedObjectManager serializator,
             PlasticBinaryWriter writer)
         {
             writer.WriteString(name);
 
-            // Write the item ifromation
-            writer.WriteInt(itemFSprotection);
-            serializator.SerializeRevisionInfo(revInfo, writer);
+            writer.WriteInt32(itemFSprotection);
+            serializator.SerializeRevisionInfo(
+                revInfo, bIncludeRevGuids, hashInfoSerializationOptions, writer);
         }
 
         public override void Deserialize(PlasticBinaryReader br)
@@ -158,39 +164,34 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization
                 return;
             }
 
-            int t1 = System.Environment.TickCount;
-
-            // Very important! We have to reinitialize tables here!
-            System.Collections.Hashtable seidsTable = new System.Collections.Hashtable();
+            int t1 = Environment.TickCount;
 
             SerializedObjectManager serializatorManager =
-                new SerializedObjectManager(seidsTable, false, true);
+                new SerializedObjectManager(new Dictionary<SEID, short>(), true, true);
 
-            SerializationHelper serializeHelper = new SerializationHelper();
+            mData = DeserializeTreeNode(
+                mbIncludeRevGuids, mHashInfoSerializationOptions, br, serializatorManager);
 
-            mRepId = br.ReadInt64();
-            mData =  DeserializeTreeNode(br, serializatorManager);
             // The SEID array comes after the whole tree, so owners can be resolved only once every
             // node has been read.
-            SEID[] seids = SerializedSecurityObjectManager.DeserializeSEIDArray(br);
-            ResolveFieldDependencies(mData, seids, mRepId, serializeHelper);
-            mLog.InfoFormat("Time deserializing TreeNode package {0} ms", System.Environment.TickCount - t1);
+            SEID[] seids = SerializeSeids.DeserializeSeidArray(br);
+            ResolveOwners(mData, seids);
+
+            mLog.InfoFormat("Time deserializing TreeNode package {0} ms", Environment.TickCount - t1);
         }
 
         /// <summary>
         /// The repository id is stored once per package and copied into every node's revision info
-        /// here. Nodes without revision info are skipped.
+        /// here, together with its owner. Nodes without revision info are skipped.
         /// </summary>
         internal static void ResolveFieldDependencies(
             TreeNode node,
             SEID[] seids,
-            long repId,
-            SerializationHelper serializatorHelper)
+            RepId repId)
         {
             if (node.RevInfo != null)
             {
-                node.RevInfo.Owner =  
-                    serializatorHelper.ResolveSEIDField(node.RevInfo.Owner, seids);
+                node.RevInfo.Owner = SerializeSeids.ResolveSeidField(node.RevInfo.Owner, seids);
                 node.RevInfo.RepId = repId;
             }
 
@@ -199,30 +200,46 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization
 
             foreach (TreeNode child in node.Children)
             {
-                ResolveFieldDependencies(child, seids, repId, serializatorHelper);
+                ResolveFieldDependencies(child, seids, repId);
             }
         }
 
-        internal static TreeNode DeserializeTreeNode(PlasticBinaryReader reader, 
+        static void ResolveOwners(TreeNode node, SEID[] seids)
+        {
+            if (node.RevInfo != null)
+                node.RevInfo.Owner = SerializeSeids.ResolveSeidField(node.RevInfo.Owner, seids);
+
+            if (!node.HasChildren)
+                return;
+
+            foreach (TreeNode child in node.Children)
+            {
+                ResolveOwners(child, seids);
+            }
+        }
+
+        internal static TreeNode DeserializeTreeNode(
+            bool bIncludeRevGuids,
+            SerializeHashInfo.Options hashInfoSerializationOptions,
+            PlasticBinaryReader reader, 
             SerializedObjectManager serializator)
         {
-            string name = 
-                reader.ReadString();
+            string name = reader.ReadString();
 
             int itemfsprot = reader.ReadInt32();
 
-            RevisionInfo revInfo = 
-                (RevisionInfo)serializator.DeserializeRevisionInfo(reader);
+            RevisionInfo revInfo = serializator.DeserializeRevisionInfo(
+                bIncludeRevGuids, hashInfoSerializationOptions, reader);
 
             TreeNode node = InstanceTreeNode(
                  reader, name, revInfo, itemfsprot);
 
             uint childrenCount = reader.ReadUInt32();
 
-            // The count is unsigned, and i is compared to it as a long, so there is no sign issue.
-            for (int i = 0; i < childrenCount; i++)
+            for (uint i = 0; i < childrenCount; i++)
             {
-                TreeNode child = DeserializeTreeNode(reader, serializator);
+                TreeNode child = DeserializeTreeNode(
+                    bIncludeRevGuids, hashInfoSerializationOptions, reader, serializator);
                 node.AddChildWithoutChecks(child);
             }
 
@@ -285,11 +302,6 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization
             return name.StartsWith(REF_PREFFIX);
         }
 
-        static bool IsSpecialNode(string name)
-        {
-            return (name.IndexOf(SPECIAL_NODE_KEY) != -1);
-        }
-
         static string GetCleanName(string name, string preffix)
         {
             string noPreffixName = name.Substring(preffix.Length);
@@ -309,9 +321,8 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization
         }
 
         TreeNode mData;
-        long mRepId;
-
-        const string SPECIAL_NODE_KEY = @"\:/";
+        readonly bool mbIncludeRevGuids;
+        readonly SerializeHashInfo.Options mHashInfoSerializationOptions;
 
         const string XLINK_PREFFIX = @"xlink\:/";
         const string REF_PREFFIX = @"ref\:/";
