@@ -1,7 +1,5 @@
 using System;
 
-using Codice.CM.Common.Xlinks;
-
 
 namespace Codice.CM.Common.Tree
 {
