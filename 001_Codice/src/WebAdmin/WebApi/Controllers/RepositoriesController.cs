@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Text;
 
@@ -12,10 +15,11 @@ using PlasticGui.WebApi.Responses;
 using PlasticPipe.Server;
 
 using WebAdmin.WebApi;
-using WebAdmin.WebApi.Controllers.OperationsHelpers.PermissionsEditor;
 using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.WebApi.Models;
 using WebAdmin.WebApi.Requests;
+
+using ErrorResponse = WebAdmin.WebApi.Models.ErrorResponse;
 
 namespace WebAdmin.WebApi.Controllers
 {

@@ -1,10 +1,14 @@
 using System;
+using System.Runtime.Serialization;
 using System.Collections;
+
+using Codice.CM.Common.Merge;
+using Codice.LogWrapper;
 
 namespace Codice.CM.Common.Serialization
 {
     [Serializable]
-    public class MergeConflictArray : IList, ICollection, IEnumerable
+    public class MergeConflictArray : SerializationBase, IList, ICollection, IEnumerable
     {
         ArrayList mData = null;
 
@@ -19,6 +23,25 @@ namespace Codice.CM.Common.Serialization
         }
 
         public ArrayList Data { get { return mData; } }
+
+        /// <summary>
+        /// Uses the latest layout of SerializeMergeResult, the one every message reads.
+        /// </summary>
+        public override void Serialize(PlasticBinaryWriter bw)
+        {
+            SerializeMergeResult.SerializeMergeConflictArrayLatestFormat(this, bw);
+        }
+
+        public override void Deserialize(PlasticBinaryReader br)
+        {
+            if (br == null)
+            {
+                mData = new ArrayList();
+                return;
+            }
+
+            mData = SerializeMergeResult.DeserializeMergeConflictArrayLatestFormat(br).Data;
+        }
 
         #region IList Members
         public bool IsReadOnly { get { return mData.IsReadOnly; } }
