@@ -5,6 +5,7 @@ using System.Threading;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Partial;
+using Codice.CM.Common.Update;
 using Codice.CM.Common.Update.Partial;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;

@@ -4,6 +4,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Partial;
 using Codice.CM.Common.Tree;
+using Codice.CM.Common.Update;
 using Codice.CM.Common.Update.Partial;
 
 namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Update

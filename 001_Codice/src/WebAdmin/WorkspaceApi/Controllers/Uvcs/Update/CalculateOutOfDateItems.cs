@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Partial;
+using Codice.CM.Common.Update;
 using Codice.CM.Common.Update.Partial;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Workspaces;
