@@ -1,0 +1,36 @@
+using System.IO;
+using System.Threading;
+
+namespace Codice.Utils
+{
+    /// <summary>
+    /// Copies the whole content of a directory (files and subdirectories) into another one,
+    /// creating the subdirectories as it goes. The destination directory itself must exist.
+    /// </summary>
+    public static class CopyDirectoryRecurse
+    {
+        public static void Copy(
+            string sourcePath,
+            string destinationPath,
+            CancellationToken cancellationToken = default)
+        {
+            foreach (string file in Directory.GetFiles(sourcePath))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+
+                File.Copy(file, Path.Combine(destinationPath, Path.GetFileName(file)));
+            }
+
+            foreach (string directory in Directory.GetDirectories(sourcePath))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+
+                string destinationDirectory =
+                    Path.Combine(destinationPath, Path.GetFileName(directory));
+
+                Directory.CreateDirectory(destinationDirectory);
+                Copy(directory, destinationDirectory, cancellationToken);
+            }
+        }
+    }
+}
