@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.Merge.Difference;
+using static Codice.CM.Common.Merge.Difference;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Partial;
 using Codice.CM.Common.Tree;
