@@ -913,7 +913,7 @@ namespace Codice.CM.Common.Update.Partial
                     localNode.ItemFSProtection,
                     cmPath,
                     localParent.RevInfo.ItemId,
-                    DiffNodeStatus.Removed);
+                    DiffNodeStatus.Deleted);
 
                 // The xlink delete carries the local revision so the removed item can be
                 // identified.
@@ -927,7 +927,7 @@ namespace Codice.CM.Common.Update.Partial
                 localNode.ItemFSProtection,
                 cmPath,
                 localParent.RevInfo.ItemId,
-                DiffNodeStatus.Removed);
+                DiffNodeStatus.Deleted);
         }
 
         static DiffChanged BuildFileChangedDiff(
