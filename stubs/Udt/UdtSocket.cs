@@ -90,6 +90,11 @@ namespace PlasticPipe.Udt
             mSocket.EndSend(asyncResult);
         }
 
+        public void SetLingerOption(LingerOption lingerOption)
+        {
+            mSocket.LingerState = lingerOption;
+        }
+
         public void SetSocketOption(UDTOpt option, int value)
         {
             switch (option)

@@ -1,16 +1,17 @@
-using Codice.CM.Common;
+using System;
 using Codice.CM.Common.Serialization;
+
+using Codice.CM.Common;
 using Codice.CM.Interfaces;
+
 using PlasticPipe.PlasticProtocol.Messages;
 
 namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
     /// <summary>
-    /// Forwards cached object data requests to the server in a single call.
+    /// Client side of ICacheHandler: asks a cache server for object data.
     /// </summary>
-    public class CacheHandlerProxy :
-        ICacheHandler,
-        IPlasticProtocolProxy
+    public class CacheHandlerProxy : ICacheHandler, IPlasticProtocolProxy
     {
         public CacheHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
@@ -18,44 +19,29 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             mInvokeMethod = invokeMethod;
         }
 
-        #region ICacheHandler
-
-        /// <summary>
-        /// All four arguments go into one message untouched; matching revIds, types and segments up
-        /// is not checked here.
-        /// </summary>
-        DataPacket ICacheHandler.GetObjectsData(
-            RepositoryInfo repInfo,
-            LongArray revIds,
-            EnumDataType[] types,
-            ULongArray segments)
+        DataPacket ICacheHandler.GetObjectsData(string server, RepId repId, long[] revIds, EnumDataType[] types, ulong[] segments)
         {
-            GetObjectsDataFromCacheHandlerMessage msg = new GetObjectsDataFromCacheHandlerMessage();
-            msg.RepInfo = repInfo;
-            msg.RevIds = revIds;
-            msg.Types = types;
-            msg.Segments = segments;
+            GetObjectsDataFromCacheHandlerMessage request = new GetObjectsDataFromCacheHandlerMessage();
+            request.Server = server;
+            request.RepId = repId;
+            request.RevIds = revIds;
+            request.Types = types;
+            request.Segments = segments;
 
-            DataPacketMessage result = new DataPacketMessage();
+            DataPacketMessage response = new DataPacketMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.GetObjectsDataFromCacheHandler, msg, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetObjectsDataFromCacheHandler, request, response);
 
-            // The packet is returned as received, with no unpacking by revision or type.
-            return result.DataPacket;
+            return response.DataPacket;
         }
-
-        #endregion
-
-        #region IPlasticProtocolProxy
 
         IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
             return mInvokeMethod;
         }
 
-        #endregion
-
-        PlasticServer mServer;
-        IInvokeMethod mInvokeMethod;
+        readonly PlasticServer mServer;
+        readonly IInvokeMethod mInvokeMethod;
     }
 }

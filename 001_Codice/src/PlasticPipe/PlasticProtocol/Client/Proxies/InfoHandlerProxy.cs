@@ -1,124 +1,164 @@
-using Codice.CM.Common;
+using System;
 using Codice.CM.Common.Serialization;
+using PlasticPipe.Certificates;
+
+using Codice.CM.Common;
 using Codice.CM.Interfaces;
+
 using PlasticPipe.PlasticProtocol.Messages;
 
 namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
-    public class InfoHandlerProxy :
-        IInfoHandler,
-        IPlasticProtocolProxy
+    /// <summary>
+    /// Client side of IInfoHandler: each call is one request and response with the server.
+    /// </summary>
+    public class InfoHandlerProxy : IInfoHandler, IPlasticProtocolProxy
     {
-        /// <summary>
-        /// Forwards server information, license and benchmark requests; calls with no arguments
-        /// still send a VoidMessage as input.
-        /// </summary>
         public InfoHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
             mInvokeMethod = invokeMethod;
         }
 
-        #region IInfoHandler
-
-        LicenseData IInfoHandler.GetLicenseData()
-        {
-            VoidMessage input = new VoidMessage();
-
-            LicenseDataResponseMessage result = new LicenseDataResponseMessage();
-
-            // GetLiceseData is the method id's name as defined and must be used as written.
-            mInvokeMethod.Invoke(
-                mServer, PlasticMethods.GetLiceseData, input, result);
-
-            return result.LicenseData;
-        }
-
-        /// <summary>
-        /// Typed object because ServerInstanceIdResponseMessage supplies the id; callers should
-        /// treat it as opaque.
-        /// </summary>
         object IInfoHandler.GetServerInstanceId()
         {
-            VoidMessage input = new VoidMessage();
-            ServerInstanceIdResponseMessage result = new ServerInstanceIdResponseMessage();
+            VoidMessage request = new VoidMessage();
+
+            ServerInstanceIdResponseMessage response = new ServerInstanceIdResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer, PlasticMethods.GetServerInstanceId, input, result);
+                mServer, PlasticMethods.GetServerInstanceId, request, response);
 
-            return result.InstanceId;
+            return response.InstanceId;
         }
 
-        /// <summary>
-        /// Server clock as a long taken straight from the response, with no conversion on this
-        /// side.
-        /// </summary>
         long IInfoHandler.GetUtcTimestamp()
         {
-            VoidMessage input = new VoidMessage();
-            Int64ResponseMessage result = new Int64ResponseMessage();
+            VoidMessage request = new VoidMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.GetUtcTimestamp, input, result);
-
-            return result.Response;
-        }
-
-        /// <summary>
-        /// Size is requested in megabytes, so 5 asks the server for a packet of about 5 MB; the
-        /// value is sent without a range check.
-        /// </summary>
-        DataPacket IInfoHandler.NetworkBenchmarkDownload(int packetSizeInMBytes)
-        {
-            Int32Message input = new Int32Message();
-            input.Int32 = packetSizeInMBytes;
-
-            DataPacketMessage result = new DataPacketMessage();
+            Int64ResponseMessage response = new Int64ResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer, PlasticMethods.NetworkBenchmarkDownload, input, result);
+                mServer, PlasticMethods.GetUtcTimestamp, request, response);
 
-            return result.DataPacket;
+            return response.Response;
+        }
+
+        DataPacket IInfoHandler.NetworkBenchmarkDownload(int packetSizeInMBytes)
+        {
+            Int32Message request = new Int32Message();
+            request.Int32 = packetSizeInMBytes;
+
+            DataPacketMessage response = new DataPacketMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.NetworkBenchmarkDownload, request, response);
+
+            return response.DataPacket;
         }
 
         void IInfoHandler.NetworkBenchmarkUpload(DataPacket dataPacket)
         {
-            DataPacketMessage input = new DataPacketMessage();
-            input.DataPacket = dataPacket;
+            DataPacketMessage request = new DataPacketMessage();
+            request.DataPacket = dataPacket;
 
-            VoidMessage result = new VoidMessage();
+            VoidMessage response = new VoidMessage();
 
-            // NetworkBenchmarckUpload is the method id's name as defined; correcting the spelling
-            // here alone would not compile.
             mInvokeMethod.Invoke(
-                mServer, PlasticMethods.NetworkBenchmarckUpload, input, result);
+                mServer, PlasticMethods.NetworkBenchmarckUpload, request, response);
         }
 
-        /// <summary>
-        /// The raw license bytes are passed through unchanged to the server.
-        /// </summary>
+        LicenseData IInfoHandler.GetLicenseData()
+        {
+            VoidMessage request = new VoidMessage();
+
+            LicenseDataResponseMessage response = new LicenseDataResponseMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetLiceseData, request, response);
+
+            return response.LicenseData;
+        }
+
         void IInfoHandler.UpdateLicense(byte[] licenseData)
         {
-            UpdateLicenseMessage input = new UpdateLicenseMessage();
-            input.LicenseData = licenseData;
+            UpdateLicenseMessage request = new UpdateLicenseMessage();
+            request.LicenseData = licenseData;
 
-            VoidMessage result = new VoidMessage();
+            VoidMessage response = new VoidMessage();
 
             mInvokeMethod.Invoke(
-                mServer, PlasticMethods.UpdateLicense, input, result);
+                mServer, PlasticMethods.UpdateLicense, request, response);
         }
 
-        #endregion
+        void IInfoHandler.SetServerEncryption(string server, EnumCompressionType encryption, string password)
+        {
+            SetServerEncryptionMessage request = new SetServerEncryptionMessage();
+            request.Server = server;
+            request.Encryption = encryption;
+            request.Password = password;
 
-        #region IPlasticProtocolProxy Members
+            VoidMessage response = new VoidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.SetServerEncryption, request, response);
+        }
+
+        void IInfoHandler.InstallServerCertificate(PlasticCertInfo cert, bool addToStore)
+        {
+            InstallServerCertificateMessage request = new InstallServerCertificateMessage();
+            request.CertificateInfo = cert;
+            request.AddToStore = addToStore;
+
+            VoidMessage response = new VoidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.InstallServerCertificate, request, response);
+        }
+
+        string IInfoHandler.ExecuteAdminCommand(string command)
+        {
+            StringMessage request = new StringMessage();
+            request.Str = command;
+
+            StringMessage response = new StringMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.ExecuteAdminCommand, request, response);
+
+            return response.Str;
+        }
+
+        WebadminAddress IInfoHandler.GetWebadminPortAndProtocol()
+        {
+            VoidMessage request = new VoidMessage();
+
+            WebadminAddressMessage response = new WebadminAddressMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetWebadminPortAndProtocol, request, response);
+
+            return response.WebadminAddress;
+        }
+
+        string IInfoHandler.GetCustomClientMessage()
+        {
+            VoidMessage request = new VoidMessage();
+
+            StringMessage response = new StringMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetCustomClientMessage, request, response);
+
+            return response.Str;
+        }
 
         IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
             return mInvokeMethod;
         }
 
-        #endregion
-
-        PlasticServer mServer;
-        IInvokeMethod mInvokeMethod;
+        readonly PlasticServer mServer;
+        readonly IInvokeMethod mInvokeMethod;
     }
 }

@@ -1,4 +1,4 @@
-namespace PlasticPipe5.PlasticPipe.Certificates
+namespace PlasticPipe.Certificates
 {
     static class HashComparer
     {
