@@ -1,221 +1,229 @@
 using System;
+using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
+
 using PlasticPipe.PlasticProtocol.Messages;
 
 namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
-    public partial class BranchHandlerProxy :
-        IBranchHandler,
-        IPlasticProtocolProxy
+    /// <summary>
+    /// Client side of IBranchHandler: each call is one request and response with the server.
+    /// </summary>
+    public class BranchHandlerProxy : IBranchHandler, IPlasticProtocolProxy
     {
-        /// <summary>
-        /// Each call sends one request message and fills a fresh response message; the proxy keeps
-        /// no state beyond the target server and the transport.
-        /// </summary>
         public BranchHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
             mInvokeMethod = invokeMethod;
         }
 
-        #region IBranchHandler
+        bool IBranchHandler.CheckBranchExists(BranchInfo info)
+        {
+            CheckBranchExistsMessage request = new CheckBranchExistsMessage();
+            request.BranchInfo = info;
+
+            BoolResponseMessage response = new BoolResponseMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.CheckBranchExists, request, response);
+
+            return response.Response;
+        }
 
         BranchInfo IBranchHandler.CreateBranch(BranchInfo info)
         {
-            CreateBranchMessage input = new CreateBranchMessage();
-            input.BranchInfo = info;
+            CreateBranchMessage request = new CreateBranchMessage();
+            request.BranchInfo = info;
 
-            BranchInfoResponseMessage result = new BranchInfoResponseMessage();
+            BranchInfoResponseMessage response = new BranchInfoResponseMessage();
 
-            // InvokeMethod fills result in place, so the response object must exist before the
-            // call and is read only after it returns.
-            mInvokeMethod.Invoke(mServer, PlasticMethods.CreateBranch, input, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.CreateBranch, request, response);
 
-            return result.BranchInfo;
+            return response.BranchInfo;
         }
 
-        /// <summary>
-        /// Variant that also carries a caller-supplied UTC tick count, sent as its own method so
-        /// the other overload's message shape stays unchanged.
-        /// </summary>
         BranchInfo IBranchHandler.CreateBranch(BranchInfo info, ulong utcTimeTicks)
         {
-            CreateBranchWithUtcTimeTicksMessage input = new CreateBranchWithUtcTimeTicksMessage();
-            input.BranchInfo = info;
-            input.UtcTimeTicks = utcTimeTicks;
+            CreateBranchWithUtcTimeTicksMessage request = new CreateBranchWithUtcTimeTicksMessage();
+            request.BranchInfo = info;
+            request.UtcTimeTicks = utcTimeTicks;
 
-            BranchInfoResponseMessage result = new BranchInfoResponseMessage();
+            BranchInfoResponseMessage response = new BranchInfoResponseMessage();
 
-            // Must use CreateBranchWithUtcTicks, not CreateBranch: the method id decides how the
-            // server reads the message.
-            mInvokeMethod.Invoke(mServer, PlasticMethods.CreateBranchWithUtcTicks, input, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.CreateBranchWithUtcTicks, request, response);
 
-            return result.BranchInfo;
+            return response.BranchInfo;
         }
 
-        /// <summary>
-        /// No value comes back; a failure can surface only through whatever InvokeMethod raises.
-        /// </summary>
-        void IBranchHandler.DeleteBranch(
-            long repId,
-            long branchId)
+        void IBranchHandler.DeleteBranch(RepId repId, long branchId, DeleteBranchOptions options)
         {
-            DeleteBranchMessage input = new DeleteBranchMessage();
-            input.RepId = repId;
-            input.BranchId = branchId;
+            DeleteBranchMessage request = new DeleteBranchMessage();
+            request.RepId = repId;
+            request.BranchId = branchId;
+            request.Options = options;
 
-            VoidMessage result = new VoidMessage();
+            VoidMessage response = new VoidMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.DeleteBranch, input, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.DeleteBranch, request, response);
         }
 
-        void IBranchHandler.RenameBranch(
-            long repId,
-            long branchId,
-            string newName)
+        BranchInfo IBranchHandler.GetBranchInfo(RepId repId, Guid brGuid)
         {
-            RenameBranchMessage input = new RenameBranchMessage();
-            input.RepId = repId;
-            input.BranchId = branchId;
-            input.NewName = newName;
+            GetBranchInfoByGuidMessage request = new GetBranchInfoByGuidMessage();
+            request.RepId = repId;
+            request.GUID = brGuid;
 
-            VoidMessage result = new VoidMessage();
+            BranchInfoResponseMessage response = new BranchInfoResponseMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.RenameBranch, input, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetBranchInfoByGuid, request, response);
+
+            return response.BranchInfo;
         }
 
-        /// <summary>
-        /// GUID lookup; the id and name overloads below each map to a different method id and
-        /// message type.
-        /// </summary>
-        BranchInfo IBranchHandler.GetBranchInfo(
-            long repId,
-            Guid brGuid)
+        BranchInfo IBranchHandler.GetBranchInfo(RepId repId, long branchId)
         {
-            GetBranchInfoByGuidMessage input = new GetBranchInfoByGuidMessage();
-            input.RepId = repId;
-            input.GUID = brGuid;
+            GetBranchInfoByIdMessage request = new GetBranchInfoByIdMessage();
+            request.RepId = repId;
+            request.BranchId = branchId;
 
-            BranchInfoResponseMessage result = new BranchInfoResponseMessage();
+            BranchInfoResponseMessage response = new BranchInfoResponseMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.GetBranchInfoByGuid, input, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetBranchInfoById, request, response);
 
-            return result.BranchInfo;
+            return response.BranchInfo;
         }
 
-        BranchInfo IBranchHandler.GetBranchInfo(
-            long repId,
-            long branchId)
+        BranchInfo IBranchHandler.GetBranchInfoByName(RepId repId, string brName)
         {
-            GetBranchInfoByIdMessage input = new GetBranchInfoByIdMessage();
-            input.RepId = repId;
-            input.BranchId = branchId;
+            GetBranchInfoByNameMessage request = new GetBranchInfoByNameMessage();
+            request.RepId = repId;
+            request.BranchName = brName;
 
-            BranchInfoResponseMessage result = new BranchInfoResponseMessage();
+            BranchInfoResponseMessage response = new BranchInfoResponseMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.GetBranchInfoById, input, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetBranchInfoByName, request, response);
 
-            return result.BranchInfo;
+            return response.BranchInfo;
         }
 
-        BranchInfo IBranchHandler.GetBranchInfoByName(
-            long repId,
-            string brName)
+        List<BranchInfo> IBranchHandler.GetBranchInfos(RepId repId, List<long> branchIds)
         {
-            GetBranchInfoByNameMessage input = new GetBranchInfoByNameMessage();
-            input.RepId = repId;
-            input.BranchName = brName;
+            GetBranchInfosMessage request = new GetBranchInfosMessage();
+            request.RepId = repId;
+            request.BranchIds = branchIds;
 
-            BranchInfoResponseMessage result = new BranchInfoResponseMessage();
+            BranchInfoListResponseMessage response = new BranchInfoListResponseMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.GetBranchInfoByName, input, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetBranchInfos, request, response);
 
-            return result.BranchInfo;
+            return response.BranchInfoList;
         }
 
-        /// <summary>
-        /// Returns the array exactly as the response message holds it; no copy or null check is
-        /// made here.
-        /// </summary>
-        BranchInfo[] IBranchHandler.GetBranchList(long repId)
+        BranchInfo[] IBranchHandler.GetBranchList(RepId repId)
         {
-            GetBranchListMessage input = new GetBranchListMessage();
-            input.RepId = repId;
+            GetBranchListMessage request = new GetBranchListMessage();
+            request.RepId = repId;
 
-            BranchInfoArrayResponseMessage result = new BranchInfoArrayResponseMessage();
+            BranchInfoArrayResponseMessage response = new BranchInfoArrayResponseMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.GetBranchList, input, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetBranchList, request, response);
 
-            return result.BranchInfoArray;
+            return response.BranchInfoArray;
         }
 
-        BranchInfo IBranchHandler.GetMainBranch(long repId)
+        BranchInfo IBranchHandler.GetMainBranch(RepId repId)
         {
-            GetMainBranchMessage input = new GetMainBranchMessage();
-            input.RepId = repId;
+            GetMainBranchMessage request = new GetMainBranchMessage();
+            request.RepId = repId;
 
-            BranchInfoResponseMessage result = new BranchInfoResponseMessage();
+            BranchInfoResponseMessage response = new BranchInfoResponseMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.GetMainBranch, input, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetMainBranch, request, response);
 
-            return result.BranchInfo;
+            return response.BranchInfo;
         }
 
-        /// <summary>
-        /// Branch and changeset ids are passed through unchecked; any validation is left to the
-        /// server.
-        /// </summary>
-        void IBranchHandler.UpdateBranchHead(
-            long repId,
-            long branchId,
-            long changesetId)
+        bool IBranchHandler.IsBranchEmpty(RepId repId, long branchId)
         {
-            UpdateBranchHeadMessage input = new UpdateBranchHeadMessage();
-            input.RepId = repId;
-            input.BranchId = branchId;
-            input.ChangesetId = changesetId;
+            IsBranchEmptyMessage request = new IsBranchEmptyMessage();
+            request.RepId = repId;
+            request.BranchId = branchId;
 
-            VoidMessage result = new VoidMessage();
+            BoolResponseMessage response = new BoolResponseMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.UpdateBranchHead, input, result);
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.IsBranchEmpty, request, response);
+
+            return response.Response;
         }
 
-        /// <summary>
-        /// The answer travels as a BoolResponseMessage, so the result is whatever that message
-        /// carried.
-        /// </summary>
-        bool IBranchHandler.IsBranchEmpty(
-            long repId,
-            long branchId)
+        void IBranchHandler.RenameBranch(RepId repId, long branchId, string newName)
         {
-            IsBranchEmptyMessage input = new IsBranchEmptyMessage();
-            input.RepId = repId;
-            input.BranchId = branchId;
+            RenameBranchMessage request = new RenameBranchMessage();
+            request.RepId = repId;
+            request.BranchId = branchId;
+            request.NewName = newName;
 
-            BoolResponseMessage result = new BoolResponseMessage();
+            VoidMessage response = new VoidMessage();
 
-            mInvokeMethod.Invoke(mServer, PlasticMethods.IsBranchEmpty, input, result);
-
-            return result.Response;
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.RenameBranch, request, response);
         }
 
-        #endregion
+        void IBranchHandler.UpdateBranchHead(RepId repId, long branchId, long changesetId)
+        {
+            UpdateBranchHeadMessage request = new UpdateBranchHeadMessage();
+            request.RepId = repId;
+            request.BranchId = branchId;
+            request.ChangesetId = changesetId;
 
-        #region IPlasticProtocolProxy
+            VoidMessage response = new VoidMessage();
 
-        /// <summary>
-        /// Exposes the same transport instance this proxy sends through, not a new one.
-        /// </summary>
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.UpdateBranchHead, request, response);
+        }
+
+        void IBranchHandler.HideBranches(RepId repId, List<long> branchIds)
+        {
+            HideBranchesMessage request = new HideBranchesMessage();
+            request.RepId = repId;
+            request.BranchIds = branchIds;
+
+            VoidMessage response = new VoidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.HideBranches, request, response);
+        }
+
+        void IBranchHandler.UnhideBranches(RepId repId, List<long> branchIds)
+        {
+            UnhideBranchesMessage request = new UnhideBranchesMessage();
+            request.RepId = repId;
+            request.BranchIds = branchIds;
+
+            VoidMessage response = new VoidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.UnhideBranches, request, response);
+        }
+
         IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
             return mInvokeMethod;
         }
 
-        #endregion
-
-        PlasticServer mServer;
-        IInvokeMethod mInvokeMethod;
+        readonly PlasticServer mServer;
+        readonly IInvokeMethod mInvokeMethod;
     }
 }

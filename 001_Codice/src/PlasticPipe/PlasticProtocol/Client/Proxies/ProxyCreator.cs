@@ -35,6 +35,9 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             if (handlerType == typeof(ILinkHandler))
                 return new LinkHandlerProxy(plasticServer, invokeMethod);
 
+            if (handlerType == typeof(IAttributeHandler))
+                return new AttributeHandlerProxy(plasticServer, invokeMethod);
+
             if (handlerType == typeof(IMarkerHandler))
                 return new MarkerHandlerProxy(plasticServer, invokeMethod);
 

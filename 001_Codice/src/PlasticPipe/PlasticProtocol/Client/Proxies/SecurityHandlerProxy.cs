@@ -1,38 +1,25 @@
-using PlasticPipe.PlasticProtocol.Messages;
+using System;
+using System.Collections.Generic;
+
 using Codice.CM.Common;
-using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
+
+using PlasticPipe.PlasticProtocol.Messages;
 
 namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {
     /// <summary>
-    /// Client-side implementation of ISecurityHandler: every member builds one request message,
-    /// sends it through the transport to mServer, and copies the result fields out of the reply. No
-    /// state is cached between calls, so each call is one round trip and two calls may see
-    /// different server state.
+    /// Client side of ISecurityHandler: each call is one request and response with the server.
     /// </summary>
     public class SecurityHandlerProxy : ISecurityHandler, IPlasticProtocolProxy
     {
-        PlasticServer mServer;
-        IInvokeMethod mInvokeMethod;
-
-        /// <summary>
-        /// Neither argument is checked here; a null server or transport only shows up when the
-        /// first call reaches InvokeMethod.
-        /// </summary>
         public SecurityHandlerProxy(PlasticServer server, IInvokeMethod invokeMethod)
         {
             mServer = server;
             mInvokeMethod = invokeMethod;
         }
 
-        void ISecurityHandler.SetPermissions(
-            ObjectInfo obj,
-            SEID seid,
-            Permissions granted,
-            Permissions denied,
-            Permissions overrideGranted,
-            Permissions overrideDenied)
+        void ISecurityHandler.SetPermissions(ObjectInfo obj, SEID seid, Permissions granted, Permissions denied, Permissions overrideGranted, Permissions overrideDenied)
         {
             SetPermissionsMessage request = new SetPermissionsMessage();
             request.ObjInfo = obj;
@@ -42,18 +29,10 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             request.PermissionsOverrideGranted = overrideGranted;
             request.PermissionsOverrideDenied = overrideDenied;
 
-            // Operations with no result still pass a VoidMessage, because InvokeMethod always
-            // takes a response object to fill in.
             VoidMessage response = new VoidMessage();
 
-            // The PlasticMethods value picks the server operation, and the request and response
-            // types must be the ones that operation expects on the wire. Pairing a method id with
-            // the wrong message type breaks reading the reply, not the compile.
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.SetPermissions,
-                request,
-                response);
+                mServer, PlasticMethods.SetPermissions, request, response);
         }
 
         void ISecurityHandler.RemovePermissions(ObjectInfo obj, SEID seid)
@@ -61,45 +40,13 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             RemovePermissionsMessage request = new RemovePermissionsMessage();
             request.ObjInfo = obj;
             request.SEID = seid;
-            
+
             VoidMessage response = new VoidMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.RemovePermissions,
-                request,
-                response);
+                mServer, PlasticMethods.RemovePermissions, request, response);
         }
 
-        /// <summary>
-        /// The three out values are copied from one reply after InvokeMethod returns, so the ACL,
-        /// the calculated entries and the owner flag all come from the same server answer. If
-        /// InvokeMethod throws, the out values are never assigned and the caller gets the
-        /// exception.
-        /// </summary>
-        void ISecurityHandler.CalculateAcl(
-            ObjectInfo obj,
-            out AclInfo aclInfo,
-            out AclEntry[] calculatedPermissions,
-            out bool bIsOwner)
-        {
-            CalculateAclMessage request = new CalculateAclMessage();
-            request.ObjInfo = obj;
-
-            CalculateAclResponseMessage response = new CalculateAclResponseMessage();
-
-            mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.CalculateAcl,
-                request,
-                response);
-
-            aclInfo = response.AclInfo;
-            calculatedPermissions = response.CalculatedPermissions;
-            bIsOwner = response.IsOwner;
-        }
-
-        // AddInheritance & RemoveInheritance
         void ISecurityHandler.RemoveInheritance(ObjectInfo obj, bool bCopy)
         {
             RemoveInheritanceMessage request = new RemoveInheritanceMessage();
@@ -109,16 +56,9 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage response = new VoidMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.RemoveInheritance,
-                request,
-                response);
+                mServer, PlasticMethods.RemoveInheritance, request, response);
         }
 
-        /// <summary>
-        /// parentAclOwnerObj is sent as a separate field from obj, so the object and the one whose
-        /// ACL it inherits are passed independently. bClearPermissions is sent as is.
-        /// </summary>
         void ISecurityHandler.AddInheritance(ObjectInfo obj, ObjectInfo parentAclOwnerObj, bool bClearPermissions)
         {
             AddInheritanceMessage request = new AddInheritanceMessage();
@@ -129,20 +69,10 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage response = new VoidMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.AddInheritance,
-                request,
-                response);
+                mServer, PlasticMethods.AddInheritance, request, response);
         }
 
-        /// <summary>
-        /// Three objects travel in one request: the object being changed and the source and
-        /// destination objects of the inheritance being replaced.
-        /// </summary>
-        void ISecurityHandler.ReplaceInheritance(
-            ObjectInfo obj,
-            ObjectInfo srcObj,
-            ObjectInfo dstObj)
+        void ISecurityHandler.ReplaceInheritance(ObjectInfo obj, ObjectInfo srcObj, ObjectInfo dstObj)
         {
             ReplaceInheritanceMessage request = new ReplaceInheritanceMessage();
             request.ObjInfo = obj;
@@ -152,16 +82,9 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage response = new VoidMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.ReplaceInheritance,
-                request,
-                response);
+                mServer, PlasticMethods.ReplaceInheritance, request, response);
         }
 
-        /// <summary>
-        /// The long returned is the raw value from the server's Int64 reply; this class gives it no
-        /// meaning.
-        /// </summary>
         long ISecurityHandler.SetOwner(ObjectInfo obj, SEID owner)
         {
             SetOwnerMessage request = new SetOwnerMessage();
@@ -171,10 +94,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             Int64ResponseMessage response = new Int64ResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.SetOwner,
-                request,
-                response);
+                mServer, PlasticMethods.SetOwner, request, response);
 
             return response.Response;
         }
@@ -187,19 +107,21 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SEIDMessage response = new SEIDMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetOwner,
-                request,
-                response);
+                mServer, PlasticMethods.GetOwner, request, response);
 
             return response.SEID;
         }
 
         /// <summary>
-        /// GetSecurityMembers, GetUsers and GetGroups send the same request type with the pattern
-        /// and differ only in the method id, so the server decides which kinds of member match. The
-        /// pattern is passed unchanged; this side gives no meaning to empty or null.
+        /// The protocol has no request for this check, so it is answered as a method the server
+        /// does not serve.
         /// </summary>
+        bool ISecurityHandler.CheckPermission(ObjectInfo obj, SEID seid, Permissions permissions)
+        {
+            throw new MethodVersion.MethodNotFoundException(
+                (ushort)PlasticMethods.Unknow);
+        }
+
         SecurityMember[] ISecurityHandler.GetSecurityMembers(string pattern)
         {
             GetSecurityMembersFromPattern request = new GetSecurityMembersFromPattern();
@@ -208,10 +130,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SecurityMemberArrayResponseMessage response = new SecurityMemberArrayResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetSecurityMembers,
-                request,
-                response);
+                mServer, PlasticMethods.GetSecurityMembers, request, response);
 
             return response.SecMemberArray;
         }
@@ -224,10 +143,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SecurityMemberArrayResponseMessage response = new SecurityMemberArrayResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetUsers,
-                request,
-                response);
+                mServer, PlasticMethods.GetUsers, request, response);
 
             return response.SecMemberArray;
         }
@@ -240,10 +156,21 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SecurityMemberArrayResponseMessage response = new SecurityMemberArrayResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetGroups,
-                request,
-                response);
+                mServer, PlasticMethods.GetGroups, request, response);
+
+            return response.SecMemberArray;
+        }
+
+        SecurityMember[] ISecurityHandler.GetGroupMembers(string name, bool solveGroupMembersRecursively)
+        {
+            GetGroupSecurityMembers request = new GetGroupSecurityMembers();
+            request.GroupName = name;
+            request.SolveGroupMembersRecursively = solveGroupMembersRecursively;
+
+            SecurityMemberArrayResponseMessage response = new SecurityMemberArrayResponseMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetGroupSecurityMembers, request, response);
 
             return response.SecMemberArray;
         }
@@ -256,18 +183,11 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SecurityMemberResponseMessage response = new SecurityMemberResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetSecurityMemberFromName,
-                request,
-                response);
+                mServer, PlasticMethods.GetSecurityMemberFromName, request, response);
 
             return response.SecurityMember;
         }
 
-        /// <summary>
-        /// Active and inactive user lists both take an empty VoidMessage as request and get back a
-        /// SEID array; only the method id tells them apart.
-        /// </summary>
         SEID[] ISecurityHandler.GetActiveUsers()
         {
             VoidMessage request = new VoidMessage();
@@ -275,10 +195,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SEIDArrayResponseMessage response = new SEIDArrayResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetActiveUsers,
-                request,
-                response);
+                mServer, PlasticMethods.GetActiveUsers, request, response);
 
             return response.SEIDArray;
         }
@@ -290,18 +207,11 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SEIDArrayResponseMessage response = new SEIDArrayResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetInactiveUsers,
-                request,
-                response);
+                mServer, PlasticMethods.GetInactiveUsers, request, response);
 
             return response.SEIDArray;
         }
 
-        /// <summary>
-        /// The method id here is PlasticMethods.GetMaxUsersNumber, which is spelled differently
-        /// from the member name.
-        /// </summary>
         int ISecurityHandler.GetMaxUserNumber()
         {
             VoidMessage request = new VoidMessage();
@@ -309,18 +219,11 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             Int32Message response = new Int32Message();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetMaxUsersNumber,
-                request,
-                response);
+                mServer, PlasticMethods.GetMaxUsersNumber, request, response);
 
             return response.Int32;
         }
 
-        /// <summary>
-        /// ActivateUser, IsAdministrator and DeactivateUser all send a bare SEIDMessage; the same
-        /// message type is also used as a reply elsewhere in this class.
-        /// </summary>
         void ISecurityHandler.ActivateUser(SEID seid)
         {
             SEIDMessage request = new SEIDMessage();
@@ -329,10 +232,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage response = new VoidMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.ActivateUser,
-                request,
-                response);
+                mServer, PlasticMethods.ActivateUser, request, response);
         }
 
         bool ISecurityHandler.IsAdministrator(SEID seid)
@@ -343,10 +243,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             BoolResponseMessage response = new BoolResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.IsAdministrator,
-                request,
-                response);
+                mServer, PlasticMethods.IsAdministrator, request, response);
 
             return response.Response;
         }
@@ -359,16 +256,9 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage response = new VoidMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.DeactivateUser,
-                request,
-                response);
+                mServer, PlasticMethods.DeactivateUser, request, response);
         }
 
-        /// <summary>
-        /// Only the old and new passwords are sent; no user is named, so the server applies the
-        /// change to the user behind the connection.
-        /// </summary>
         void ISecurityHandler.ChangeUserPassword(string oldPassword, string newPassword)
         {
             ChangeUserPasswordMessage request = new ChangeUserPasswordMessage();
@@ -378,16 +268,35 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage response = new VoidMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.ChangeUserPassword,
-                request,
-                response);
+                mServer, PlasticMethods.ChangeUserPassword, request, response);
         }
 
-        /// <summary>
-        /// User name and password are sent together in one request, and the reply holds the
-        /// resulting SEID.
-        /// </summary>
+        OidcSignInInfo ISecurityHandler.GetOidcSignInUrl(Guid state)
+        {
+            GuidMessage request = new GuidMessage();
+            request.Guid = state;
+
+            OidcSignInInfoMessage response = new OidcSignInInfoMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetOidcSignInUrl, request, response);
+
+            return response.SignInInfo;
+        }
+
+        SamlSignOnInfo ISecurityHandler.GetSamlSignOnInfo(Guid id)
+        {
+            GuidMessage request = new GuidMessage();
+            request.Guid = id;
+
+            SamlSignOnInfoMessage response = new SamlSignOnInfoMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetSamlSignOnInfo, request, response);
+
+            return response.SignOnInfo;
+        }
+
         SEID ISecurityHandler.GetSEID(string user, string password)
         {
             GetSEIDMessage request = new GetSEIDMessage();
@@ -397,10 +306,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SEIDMessage response = new SEIDMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetSeid,
-                request,
-                response);
+                mServer, PlasticMethods.GetSeid, request, response);
 
             return response.SEID;
         }
@@ -413,18 +319,24 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             StringMessage response = new StringMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetNameFromSeid,
-                request,
-                response);
+                mServer, PlasticMethods.GetNameFromSeid, request, response);
 
             return response.Str;
         }
 
-        /// <summary>
-        /// bIsGroup is sent with the name so the server can tell a user from a group that share the
-        /// same name.
-        /// </summary>
+        string[] ISecurityHandler.GetNamesFromSEIDs(SEID[] seids)
+        {
+            GetNamesFromSEIDsMessage request = new GetNamesFromSEIDsMessage();
+            request.SEIDArray = seids;
+
+            StringArrayResponseMessage response = new StringArrayResponseMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetNamesFromSeids, request, response);
+
+            return response.Response;
+        }
+
         SEID ISecurityHandler.GetSEIDFromName(string name, bool bIsGroup)
         {
             GetSEIDFromNameMessage request = new GetSEIDFromNameMessage();
@@ -434,23 +346,12 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SEIDMessage response = new SEIDMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetSeidFromName,
-                request,
-                response);
+                mServer, PlasticMethods.GetSeidFromName, request, response);
 
             return response.SEID;
         }
 
-        /// <summary>
-        /// brIds is forwarded as the given LongArray; the reply carries the SecuredPathInfo the
-        /// server created.
-        /// </summary>
-        SecuredPathInfo ISecurityHandler.CreateSecuredPath(
-            long repId,
-            string path,
-            string tag,
-            LongArray brIds)
+        SecuredPathInfo ISecurityHandler.CreateSecuredPath(RepId repId, string path, string tag, long[] brIds)
         {
             CreateSecuredPathMessage request = new CreateSecuredPathMessage();
             request.RepId = repId;
@@ -461,22 +362,12 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SecuredPathInfoResponseMessage response = new SecuredPathInfoResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.CreateSecuredPath,
-                request,
-                response);
+                mServer, PlasticMethods.CreateSecuredPath, request, response);
 
             return response.SecuredPathInfo;
         }
 
-        /// <summary>
-        /// Only the branch id list can be changed through this call; path and tag are set at
-        /// creation.
-        /// </summary>
-        SecuredPathInfo ISecurityHandler.UpdateSecuredPath(
-            long repId,
-            long secPathId,
-            LongArray brIds)
+        SecuredPathInfo ISecurityHandler.UpdateSecuredPath(RepId repId, long secPathId, long[] brIds)
         {
             UpdateSecuredPathMessage request = new UpdateSecuredPathMessage();
             request.RepId = repId;
@@ -486,23 +377,12 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SecuredPathInfoResponseMessage response = new SecuredPathInfoResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.UpdateSecuredPath,
-                request,
-                response);
+                mServer, PlasticMethods.UpdateSecuredPath, request, response);
 
             return response.SecuredPathInfo;
         }
 
-        /// <summary>
-        /// Path, tag and branch ids are forwarded as filters. Whatever the server returns,
-        /// including an empty list, goes to the caller unchanged.
-        /// </summary>
-        System.Collections.Generic.IList<SecuredPathInfo> ISecurityHandler.GetSecuredPaths(
-            long repId,
-            string path,
-            string tag,
-            LongArray brIds)
+        IList<SecuredPathInfo> ISecurityHandler.GetSecuredPaths(RepId repId, string path, string tag, long[] brIds)
         {
             GetSecuredPathsMessage request = new GetSecuredPathsMessage();
             request.RepId = repId;
@@ -513,19 +393,12 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SecuredPathInfoListResponseMessage response = new SecuredPathInfoListResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetSecuredPaths,
-                request,
-                response);
+                mServer, PlasticMethods.GetSecuredPaths, request, response);
 
             return response.SecPathInfoList;
         }
 
-        /// <summary>
-        /// The secured path is addressed by repository id plus secured path id; both are sent in
-        /// every get, update and delete.
-        /// </summary>
-        SecuredPathInfo ISecurityHandler.GetSecuredPath(long repId, long secPathId)
+        SecuredPathInfo ISecurityHandler.GetSecuredPath(RepId repId, long secPathId)
         {
             GetSecuredPathMessage request = new GetSecuredPathMessage();
             request.RepId = repId;
@@ -534,15 +407,12 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SecuredPathInfoResponseMessage response = new SecuredPathInfoResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetSecuredPath,
-                request,
-                response);
+                mServer, PlasticMethods.GetSecuredPath, request, response);
 
             return response.SecuredPathInfo;
         }
 
-        void ISecurityHandler.DeleteSecuredPath(long repId, long secPathId)
+        void ISecurityHandler.DeleteSecuredPath(RepId repId, long secPathId)
         {
             DeleteSecuredPathMessage request = new DeleteSecuredPathMessage();
             request.RepId = repId;
@@ -551,17 +421,10 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             VoidMessage response = new VoidMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.DeleteSecuredPath,
-                request,
-                response);
+                mServer, PlasticMethods.DeleteSecuredPath, request, response);
         }
 
-        /// <summary>
-        /// Needs only the repository id, unlike GetSecuredPaths, which also sends path, tag and
-        /// branch filters.
-        /// </summary>
-        System.Collections.Generic.IList<SecuredPathInfo> ISecurityHandler.GetAllSecuredPaths(long repId)
+        IList<SecuredPathInfo> ISecurityHandler.GetAllSecuredPaths(RepId repId)
         {
             GetAllSecuredPathsMessage request = new GetAllSecuredPathsMessage();
             request.RepId = repId;
@@ -569,21 +432,134 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             SecuredPathInfoListResponseMessage response = new SecuredPathInfoListResponseMessage();
 
             mInvokeMethod.Invoke(
-                mServer,
-                PlasticMethods.GetAllSecuredPaths,
-                request,
-                response);
+                mServer, PlasticMethods.GetAllSecuredPaths, request, response);
 
             return response.SecPathInfoList;
         }
 
-        /// <summary>
-        /// Returns the same transport every method here uses, so a caller can reach the connection
-        /// this proxy talks through.
-        /// </summary>
+        AccessTokenInfo ISecurityHandler.CreateAccessToken(string description, TimeSpan? lifetime)
+        {
+            CreateAccessTokenMessage request = new CreateAccessTokenMessage();
+            request.Description = description;
+            request.Lifetime = lifetime;
+
+            AccessTokenInfoResponseMessage response = new AccessTokenInfoResponseMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.CreateAccessToken, request, response);
+
+            return response.AccessTokenInfo;
+        }
+
+        List<AccessTokenInfo> ISecurityHandler.ListAccessTokens(ListAccessTokensOptions options)
+        {
+            ListAccessTokensMessage request = new ListAccessTokensMessage();
+            request.Options = options;
+
+            AccessTokenInfoListResponseMessage response = new AccessTokenInfoListResponseMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.ListAccessTokens, request, response);
+
+            return response.AccessTokenInfoList;
+        }
+
+        SEID ISecurityHandler.RevealAccessToken(Guid accessTokenId)
+        {
+            GuidMessage request = new GuidMessage();
+            request.Guid = accessTokenId;
+
+            SEIDMessage response = new SEIDMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.RevealAccessToken, request, response);
+
+            return response.SEID;
+        }
+
+        void ISecurityHandler.RevokeAccessToken(Guid accessTokenId)
+        {
+            GuidMessage request = new GuidMessage();
+            request.Guid = accessTokenId;
+
+            VoidMessage response = new VoidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.RevokeAccessToken, request, response);
+        }
+
+        void ISecurityHandler.AddSeidsToAccessTokenAllowlist(List<SEID> seid)
+        {
+            SEIDArrayMessage request = new SEIDArrayMessage();
+            request.SEIDArray = seid.ToArray();
+
+            VoidMessage response = new VoidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.AddSeidsToAccessTokenAllowlist, request, response);
+        }
+
+        void ISecurityHandler.RemoveSeidsFromAccessTokenAllowlist(List<SEID> seid)
+        {
+            SEIDArrayMessage request = new SEIDArrayMessage();
+            request.SEIDArray = seid.ToArray();
+
+            VoidMessage response = new VoidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.RemoveSeidsFromAccessTokenAllowlist, request, response);
+        }
+
+        List<SEID> ISecurityHandler.GetAccessTokenAllowlist()
+        {
+            VoidMessage request = new VoidMessage();
+
+            SEIDArrayResponseMessage response = new SEIDArrayResponseMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetAccessTokenAllowlist, request, response);
+
+            return new List<SEID>(response.SEIDArray);
+        }
+
+        long ISecurityHandler.GetLastTreesSecurityModifiedTime(RepId repId)
+        {
+            GetLastTreesSecurityModifiedTimeMessage request = new GetLastTreesSecurityModifiedTimeMessage();
+            request.RepId = repId;
+
+            Int64ResponseMessage response = new Int64ResponseMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.GetLastTreesSecurityModifiedTime, request, response);
+
+            return response.Response;
+        }
+
+        void ISecurityHandler.CalculateAcl(
+            ObjectInfo obj,
+            out AclInfo aclInfo,
+            out AclEntry[] calculatedPermissions,
+            out bool bIsOwner)
+        {
+            CalculateAclMessage request = new CalculateAclMessage();
+            request.ObjInfo = obj;
+
+            CalculateAclResponseMessage response = new CalculateAclResponseMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.CalculateAcl, request, response);
+
+            aclInfo = response.AclInfo;
+            calculatedPermissions = response.CalculatedPermissions;
+            bIsOwner = response.IsOwner;
+        }
+
         IInvokeMethod IPlasticProtocolProxy.GetInvokeMethod()
         {
             return mInvokeMethod;
         }
+
+        readonly PlasticServer mServer;
+        readonly IInvokeMethod mInvokeMethod;
     }
 }
