@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using PlasticPipe.Server;
-using Codice.CM.WebAdmin.Core;
 using WebAdmin.WebApi.Controllers.Queries;
+using Codice.CM.Server;
 
 
 namespace WebAdmin.StorageApi.Controllers

@@ -8,9 +8,8 @@ using Microsoft.Net.Http.Headers;
 
 using Codice.CM.Common;
 
-using WebAdmin.Modules.CallContext;
 using WebAdmin.WebApi.Models;
-using WebAdmin.Services;
+using static WebAdmin.Services;
 
 namespace WebAdmin.WebApi.Controllers
 {
