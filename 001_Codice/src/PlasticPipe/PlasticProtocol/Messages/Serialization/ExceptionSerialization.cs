@@ -3,8 +3,6 @@ using System;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common;
 using Codice.Utils.Buffers;
-using PlasticPipe.PlasticProtocol.Messages.Serialization.CmCallContextServerMessages;
-using PlasticPipe.PlasticProtocol.Messages.ServerEvents;
 
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {

@@ -1,7 +1,6 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Serialization.Protocol;
 
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {

@@ -2,7 +2,7 @@ using System;
 
 using Codice.CM.Common.Serialization;
 
-using MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {
