@@ -44,12 +44,18 @@ namespace PlasticPipe.Client
 
         /// <summary>
         /// Pending writes are flushed before the buffered layer is removed, so nothing written
-        /// before the new layer goes through it.
+        /// before the new layer goes through it. Bytes already read ahead would be lost, so the
+        /// switch is refused while there are any.
         /// </summary>
         void ClientTransport.IPlasticProtocolClientConnection.StackStream(
             Func<Stream, Stream> createLayer)
         {
-            Stream buffered = mStreamStack.Top();
+            PlasticBufferedStream buffered = (PlasticBufferedStream)mStreamStack.Top();
+
+            if (buffered.GetBufferedBytesLeftToRead() > 0)
+                throw new IOException(
+                    "Can't switch the connection stream: there are bytes pending to be read");
+
             buffered.Flush();
             mStreamStack.Unstack();
 
