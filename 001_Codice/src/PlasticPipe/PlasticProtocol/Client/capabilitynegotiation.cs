@@ -185,7 +185,7 @@ namespace PlasticPipe.PlasticProtocol.Client
                         // the server waits for it.
                         conn.StackStream(s => new PlasticLz4Stream(s, lz4BufferPool));
                         // confirm back to server        
-                        conn.GetWriter().WriteByte((byte)Messages.NegotiationCommand.Command.ServerReadyCommunicationStartLz4);
+                        conn.GetWriter().WriteByte((byte)Messages.NegotiationCommand.Command.Ok);
                         conn.GetWriter().Flush();
                         break;
                     case Messages.NegotiationCommand.Command.NoCommand:
@@ -213,8 +213,8 @@ namespace PlasticPipe.PlasticProtocol.Client
             PlasticBinaryWriter writer,
             byte clientProtocolVersion)
         {
-            writer.WriteByte((byte)Messages.NegotiationCommand.Command.QuerySupported);
-            writer.WriteByte((byte)Messages.NegotiationCommand.Command.MaxVersionSupportedByServer);
+            writer.WriteByte((byte)Messages.NegotiationCommand.Command.SupportsCommand);
+            writer.WriteByte((byte)Messages.NegotiationCommand.Command.NegotiateProtocolVersion);
             writer.Flush();
 
             // A false reply means the server cannot answer this query, so the client falls back to
@@ -227,7 +227,7 @@ namespace PlasticPipe.PlasticProtocol.Client
                 return 0;
             }
 
-            writer.WriteByte((byte)Messages.NegotiationCommand.Command.MaxVersionSupportedByServer);
+            writer.WriteByte((byte)Messages.NegotiationCommand.Command.NegotiateProtocolVersion);
             writer.WriteByte(clientProtocolVersion);
             writer.Flush();
 
@@ -260,7 +260,7 @@ namespace PlasticPipe.PlasticProtocol.Client
                 return;
             }
 
-            writer.WriteByte((byte)Messages.NegotiationCommand.Command.QuerySupported);
+            writer.WriteByte((byte)Messages.NegotiationCommand.Command.SupportsCommand);
             writer.WriteByte((byte)Messages.NegotiationCommand.Command.ServerActivateRetryWrite);
             writer.Flush();
 

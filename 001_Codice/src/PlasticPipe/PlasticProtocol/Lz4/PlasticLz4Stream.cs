@@ -97,7 +97,7 @@ namespace PlasticPipe.PlasticProtocol.Lz4
             CurrentReadChunk result = new CurrentReadChunk();
             result.Read = 0;
 
-            byte[] read = bufferPool.TakeBuffer(size);
+            byte[] read = bufferPool.TakeBufferUsingConfiguredWaitTime(size);
             byte[] uncompressBuf = null;
 
             try
@@ -114,7 +114,7 @@ namespace PlasticPipe.PlasticProtocol.Lz4
 
                 stopWatch.Start();
 
-                uncompressBuf = bufferPool.TakeBuffer(MB * 5);
+                uncompressBuf = bufferPool.TakeBufferUsingConfiguredWaitTime(MB * 5);
                 int notcompressedbytes = 0;
 
                 notcompressedbytes = Uncompress(read, uncompressBuf, 0, size, uncompressBuf.Length);
@@ -164,7 +164,7 @@ namespace PlasticPipe.PlasticProtocol.Lz4
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            byte[] compressed = mBufferPool.TakeBuffer(count);
+            byte[] compressed = mBufferPool.TakeBufferUsingConfiguredWaitTime(count);
             try
             {
                 mCompressStopwatch.Start();
@@ -195,7 +195,7 @@ namespace PlasticPipe.PlasticProtocol.Lz4
             int bufferCount,
             FlexibleBufferPool bufferPool)
         {
-            byte[] data = bufferPool.TakeBuffer(header.Length + bufferCount);
+            byte[] data = bufferPool.TakeBufferUsingConfiguredWaitTime(header.Length + bufferCount);
             try
             {
                 System.Buffer.BlockCopy(header, 0, data, 0, header.Length);

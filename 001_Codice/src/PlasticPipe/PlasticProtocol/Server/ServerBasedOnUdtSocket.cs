@@ -248,8 +248,8 @@ namespace PlasticPipe.PlasticProtocol.Server
         /// </summary>
         void StartProcessMessage(IServerSideSocket socket)
         {
-            ConnectionFromClient.ConnectionFromClient connection =
-                ConnectionFromClient.ConnectionFromClient.Create(
+            ConnectionFromClient connection =
+                ConnectionFromClient.Create(
                     socket,
                     mStubList,
                     mCompressionBufferPool,
