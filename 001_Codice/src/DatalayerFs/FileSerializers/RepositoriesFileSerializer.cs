@@ -1,11 +1,15 @@
+using System.Runtime.CompilerServices;
+
+using DatalayerFs.Serializers;
+
 namespace DatalayerFs
 {
     /// <summary>
-    /// The repositories data file: version 3, rows of several sizes (no row-size check).
+    /// The repositories data file: version 3, rows of RepositoryRow.
     /// </summary>
     internal static class RepositoriesFileSerializer
     {
         internal const short kFileSerializerType = 3;
-        internal const int kMaxRowSize = -1;
+        internal static readonly int kMaxRowSize = Unsafe.SizeOf<RepositoryRow>();
     }
 }

@@ -1,57 +1,76 @@
 using System;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Mount;
+using System.Runtime.InteropServices;
 
 namespace DatalayerFs.Serializers
 {
-    internal struct RepositoryRow
+    /// <summary>
+    /// One repository of an organization's repositories file: the row layout of version 3 files
+    /// (RepositoryRow_Version3). A module has a parent repository; a top repository has
+    /// RepId.Invalid as parent. The name is in the repository names file.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    internal unsafe struct RepositoryRow
     {
-        /// <summary>
-        /// Id is rebuilt from RepDbId and RepModuleId on every read, so it is never stored on its
-        /// own.
-        /// </summary>
-        internal RepId Id { get { return new RepId(RepDbId, RepModuleId); } }
-        internal int RepDbId { get; set; }
-        internal int RepModuleId { get; set; }
-        internal int OldOrMonWid { get; set; }
-        internal int State { get; set; }
-        internal int Type { get; set; }
-        internal string Name { get; set; }
-        internal int NameSeid { get; set; }
-        internal int InfoSeid { get; set; }
-        internal long LastModified { get; set; }
+        internal uint Id;
+        internal uint DeprecatedModuleId;
+        internal fixed byte Guid[16];
+        internal long TimeStamp;
+        internal uint ParentId;
+        internal uint ParentDeprecatedModuleId;
+        internal int OwnerId;
+        internal uint NameOffset;
+        internal byte Type;
+        internal RepositoryState State;
 
-        /// <summary>
-        /// New rows always start in the non-deleted state. The last-modified time is kept as ticks.
-        /// </summary>
-        internal static RepositoryRow CreateNew(int repId, int repModuleId, string name, int nameSeid, RepositoryInfo repInfo, DateTime lastModified)
+        internal RepositoryRow(
+            uint id,
+            uint deprecatedModuleId,
+            System.Guid guid,
+            long timeStamp,
+            uint parentId,
+            uint parentDeprecatedModuleId,
+            int ownerId,
+            uint nameOffset,
+            byte type,
+            RepositoryState state)
         {
-            RepositoryRow result = new RepositoryRow();
+            this = default(RepositoryRow);
+            Id = id;
+            DeprecatedModuleId = deprecatedModuleId;
+            TimeStamp = timeStamp;
+            ParentId = parentId;
+            ParentDeprecatedModuleId = parentDeprecatedModuleId;
+            OwnerId = ownerId;
+            NameOffset = nameOffset;
+            Type = type;
+            State = state;
 
-            result.RepDbId = repId;
-            result.RepModuleId = repModuleId;
-            result.OldOrMonWid = repInfo.OldOrMountId.ToInt32();
-            result.State = RepositoryState_NonDeleted;
-            result.Type = (int)repInfo.Type;
-            result.Name = name;
-            result.NameSeid = nameSeid;
-            result.InfoSeid = repInfo.InfoSeid;
-            result.LastModified = lastModified.Ticks;
-
-            return result;
+            fixed (byte* guidPointer = Guid)
+                WriteGuid.ToRowField(guid, guidPointer);
         }
 
-        /// <summary>
-        /// A row equal to the default struct counts as empty. The type cache relies on this to tell
-        /// that ReadFirst found no row.
-        /// </summary>
+        internal static readonly RepositoryRow Empty = new RepositoryRow(
+            RepId.Invalid.Id, RepId.Invalid.DeprecatedModuleId, System.Guid.Empty, 0,
+            RepId.Invalid.Id, RepId.Invalid.DeprecatedModuleId, -1, 0, 0, RepositoryState.Available);
+
         internal static bool IsEmpty(ref RepositoryRow candidate)
         {
-            return candidate.Equals(new RepositoryRow());
+            return candidate.Id == Empty.Id && candidate.DeprecatedModuleId == Empty.DeprecatedModuleId;
         }
 
-        internal const int RepositoryState_NonDeleted = 0;
-        internal const int RepositoryState_Deleted = 1;
+        internal static bool HasParent(ref RepositoryRow row)
+        {
+            return row.ParentId != RepId.Invalid.Id || row.ParentDeprecatedModuleId != RepId.Invalid.DeprecatedModuleId;
+        }
+
+        internal static System.Guid GetGuid(ref RepositoryRow row)
+        {
+            fixed (byte* guidPointer = row.Guid)
+                return ReadGuid.FromRowField(guidPointer);
+        }
+
+        internal const int StructSize = 50;
     }
 }
