@@ -30,7 +30,7 @@ namespace DatalayerFs.Serializers
         /// </summary>
         internal static void ReadBufferedBlob(PlasticBinaryReader reader, long offset, ref BlobRow blob)
         {
-            reader.BaseStream.Seek(offset, SeekOrigin.Begin);
+            reader.GetInnerStream().Seek(offset, SeekOrigin.Begin);
 
             blob.Compression = reader.ReadInt16();
             blob.IsLast = reader.ReadBoolean();
@@ -169,7 +169,7 @@ namespace DatalayerFs.Serializers
                 {
                     foreach (long offset in fileOffsets)
                     {
-                        reader.BaseStream.Seek(
+                        reader.GetInnerStream().Seek(
                             GetFileOffset(offset, storageFiles.BlobDataFileSize) + sizeof(short) + sizeof(bool),
                             SeekOrigin.Begin);
 

@@ -4,36 +4,42 @@ using Codice.CM.Common;
 
 namespace DatalayerFs.Serializers
 {
+    /// <summary>
+    /// One SEID (user or group) of a SEID file, with the id that the other rows use for it.
+    /// Stored as: IsActive (bool), IsGroup (bool), Id (Int32), Data (string), so the activation
+    /// flag sits at the start of the row.
+    /// </summary>
     internal struct SeidRow
     {
-        internal int Seid { get; private set; }
-        internal SEID Data { get; private set; }
-        internal DateTime Time { get; private set; }
+        internal int Id;
+        internal string Data;
+        internal bool IsGroup;
+        internal bool IsActive;
 
-        /// <summary>
-        /// CreateNew stamps the row with the local current time. Use CreateFrom to keep a time that
-        /// is already known.
-        /// </summary>
-        internal static SeidRow CreateNew(int seid, SEID data)
+        internal SeidRow(int id, string data, bool isGroup, bool isActive)
         {
-            SeidRow result = new SeidRow();
-
-            result.Seid = seid;
-            result.Data = data;
-            result.Time = DateTime.Now;
-
-            return result;
+            Id = id;
+            Data = data;
+            IsGroup = isGroup;
+            IsActive = isActive;
         }
 
-        internal static SeidRow CreateFrom(int seid, SEID data, DateTime time)
+        internal static readonly SeidRow Empty = new SeidRow(-1, null, false, false);
+
+        internal static bool IsEmpty(ref SeidRow row)
         {
-            SeidRow result = new SeidRow();
+            return row.Id == Empty.Id;
+        }
 
-            result.Seid = seid;
-            result.Data = data;
-            result.Time = time;
+        /// <summary>
+        /// The SEID of the row, or null for an empty row.
+        /// </summary>
+        internal static SEID BuildSeid(SeidRow row)
+        {
+            if (IsEmpty(ref row))
+                return null;
 
-            return result;
+            return new SEID(row.Data, row.IsGroup);
         }
     }
 }
