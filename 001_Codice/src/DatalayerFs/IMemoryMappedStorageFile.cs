@@ -8,6 +8,8 @@ namespace DatalayerFs
     /// </summary>
     public unsafe interface IMemoryMappedStorageFile
     {
+        string FilePath { get; }
+
         void Close();
 
         long GetLengthForTesting();

@@ -1,10 +1,13 @@
 using System.Collections.Generic;
+using System.IO;
+
+using Codice.CM.Common.Serialization;
 
 namespace DatalayerFs
 {
     /// <summary>
-    /// Deletes rows of a fixed-row data file in place: the row keeps its place and its first field
-    /// (its id) becomes -1, which every reader skips.
+    /// Deletes rows of a data file in place: the row keeps its place and its first field (its id)
+    /// becomes -1, which every reader skips.
     /// </summary>
     internal static class ObjectRemover
     {
@@ -34,6 +37,31 @@ namespace DatalayerFs
             finally
             {
                 file.ReleaseEditPointer();
+            }
+        }
+
+        internal static void Delete(long offset, LockedStorageFile file)
+        {
+            DeleteMany(new List<long> { offset }, file);
+        }
+
+        internal static void DeleteMany(List<long> offsets, LockedStorageFile file)
+        {
+            if (offsets.Count == 0)
+                return;
+
+            PlasticBinaryWriter writer = file.AcquireBinaryWriterForEditFixedLengthFields();
+            try
+            {
+                foreach (long offset in offsets)
+                {
+                    writer.GetInnerStream().Seek(offset, SeekOrigin.Begin);
+                    writer.WriteInt32(-1);
+                }
+            }
+            finally
+            {
+                file.ReleaseBinaryWriterForEditFixedLengthFields(writer);
             }
         }
     }

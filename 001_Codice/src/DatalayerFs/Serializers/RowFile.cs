@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace DatalayerFs.Serializers
 {
-    internal delegate bool RowPredicate<T>(ref T row) where T : unmanaged;
+    internal delegate bool RowPredicate<T>(ref T row) where T : struct;
 
-    internal delegate void RowUpdater<T>(ref T row) where T : unmanaged;
+    internal delegate void RowUpdater<T>(ref T row) where T : struct;
 
     /// <summary>
     /// Scans and edits a memory-mapped data file of fixed-size rows of T, laid out one after the
@@ -233,7 +233,7 @@ namespace DatalayerFs.Serializers
     /// <summary>
     /// A condition given as a predicate, for the readers and writers that filter by a plain value.
     /// </summary>
-    internal class PredicateCondition<T> : IFindCondition<T> where T : unmanaged
+    internal class PredicateCondition<T> : IFindCondition<T> where T : struct
     {
         internal PredicateCondition(RowPredicate<T> predicate)
         {

@@ -1,17 +1,18 @@
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// One trigger of the repositories triggers file: its event, position and script.
+    /// One trigger of the repositories triggers file (version 2 rows): Int32 Id, OwnerId, AclId
+    /// and Position, bytes Type and EventType, strings Name, Path and Filter, byte RepositoryType.
     /// </summary>
     internal struct TriggerRow
     {
         internal int Id;
-        internal int AclId;
         internal int OwnerId;
+        internal int AclId;
         internal int Position;
-        internal int Type;
-        internal int EventType;
-        internal int RepositoryType;
+        internal byte Type;
+        internal byte EventType;
+        internal byte RepositoryType;
         internal string Name;
         internal string Path;
         internal string Filter;

@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using System.Linq;
+
+using Codice.CM.Common.Serialization;
+
+namespace DatalayerFs.Serializers
+{
+    /// <summary>
+    /// Reads MoveRealizationRow rows from a move realizations file: Int32 Id, OwnerId, ItemId,
+    /// SrcRevId and DstRevId, strings SrcPath and DstPath, Int64 Timestamp and 16 guid bytes.
+    /// </summary>
+    internal static class MoveRealizationReader
+    {
+        internal static void ReadRow(ref MoveRealizationRow row, PlasticBinaryReader reader)
+        {
+            row.Id = reader.ReadInt32();
+            row.OwnerId = reader.ReadInt32();
+            row.ItemId = reader.ReadInt32();
+            row.SrcRevId = reader.ReadInt32();
+            row.DstRevId = reader.ReadInt32();
+            row.SrcPath = reader.ReadString();
+            row.DstPath = reader.ReadString();
+            row.Timestamp = reader.ReadInt64();
+            row.Guid = reader.ReadBytes(16);
+        }
+
+        internal static List<MoveRealizationRow> Read(IFindCondition<MoveRealizationRow> condition, LockedStorageFile file)
+        {
+            return LockedRowFile<MoveRealizationRow>.Read(condition, file, ReadRow, IsLive);
+        }
+
+        internal static List<MoveRealizationRow> ReadAll(LockedStorageFile file)
+        {
+            return Read(null, file);
+        }
+
+        internal static List<long> ReadOffsets(IFindCondition<MoveRealizationRow> condition, LockedStorageFile file)
+        {
+            return LockedRowFile<MoveRealizationRow>.ReadWithOffsets(condition, file, ReadRow, IsLive)
+                .Select(r => r.Offset).ToList();
+        }
+
+        internal static bool IsLive(ref MoveRealizationRow row)
+        {
+            return row.Id != -1;
+        }
+    }
+}
