@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// The permissions one SEID has in an ACL.
+    /// The permissions (Permissions flags) that one SEID is granted and denied in an ACL.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     internal unsafe struct AclEntryRow
@@ -14,10 +14,10 @@ namespace DatalayerFs.Serializers
         internal int Id;
         internal int AclId;
         internal int SeidId;
-        internal uint Granted;
-        internal uint Denied;
-        internal uint OverrideGranted;
-        internal uint OverrideDenied;
+        internal int Granted;
+        internal int Denied;
+        internal int OverrideGranted;
+        internal int OverrideDenied;
 
         internal const int StructSize = 28;
 
