@@ -15,10 +15,8 @@ namespace DatalayerFs.Serializers
         internal byte ObjectType;
         internal int ObjectId;
         internal byte Reason;
-        internal int RepId;
-        internal int RepDeprecatedModuleId;
 
-        internal const int StructSize = 18;
+        internal const int StructSize = 10;
 
         internal ObjectSubscriptionRow(
             int userId,

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// A user subscription to a repository object.
+    /// The notification subscription of a user to a repository, and its type.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     internal unsafe struct SubscriptionRow
@@ -12,13 +12,9 @@ namespace DatalayerFs.Serializers
         internal const Int16 VERSION = 1;
 
         internal int UserId;
-        internal int RepId;
-        internal int RepDeprecatedModuleId;
         internal byte Type;
-        internal byte ObjectType;
-        internal int ObjectId;
 
-        internal const int StructSize = 18;
+        internal const int StructSize = 5;
 
         internal static readonly SubscriptionRow Empty = new SubscriptionRow { UserId = -1 };
 

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// A workspace object shared with a user.
+    /// A workspace repository shared with a user, under a name of the workspace share names file.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     internal unsafe struct WorkspaceShareRow
@@ -12,12 +12,11 @@ namespace DatalayerFs.Serializers
         internal const Int16 VERSION = 1;
 
         internal int UserId;
-        internal int RepId;
-        internal int RepDeprecatedModuleId;
-        internal byte ObjectType;
-        internal int ObjectId;
+        internal uint RepId;
+        internal uint RepDeprecatedModuleId;
+        internal long NameOffset;
 
-        internal const int StructSize = 17;
+        internal const int StructSize = 20;
 
         internal static readonly WorkspaceShareRow Empty = new WorkspaceShareRow { UserId = -1 };
 
