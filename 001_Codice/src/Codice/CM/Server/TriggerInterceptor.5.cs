@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using PlasticPipe.Server;
+using PlasticPipe.Certificates;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
@@ -10,7 +11,6 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 
 using Codice.CM.Server.Configuration;
-using Codice.CM.Server.Logging;
 using Codice.CM.Server.Replication;
 using Codice.Utils;
 
