@@ -40,6 +40,11 @@ namespace DatalayerFs
             }
         }
 
+        internal static void DeleteMany(List<int> offsets, IMemoryMappedStorageFile file)
+        {
+            DeleteMany(offsets.ConvertAll(o => (long)o), file);
+        }
+
         internal static void Delete(long offset, LockedStorageFile file)
         {
             DeleteMany(new List<long> { offset }, file);

@@ -94,7 +94,7 @@ namespace DatalayerFs.Serializers
         }
     }
 
-    internal static class AccessTokenWriter
+    internal static partial class AccessTokenWriter
     {
         internal static unsafe void Write(
             Guid id,
