@@ -6,22 +6,22 @@ using Codice.CM.Common.Serialization;
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// Reads MoveRealizationRow rows from a move realizations file: Int32 Id, OwnerId, ItemId,
-    /// SrcRevId and DstRevId, strings SrcPath and DstPath, Int64 Timestamp and 16 guid bytes.
+    /// Reads MoveRealizationRow rows from a move realizations file: Int32 Id, 16 guid bytes, Int32
+    /// OwnerId, ItemId, SrcRevId and DstRevId, Int64 Timestamp, then strings SrcPath and DstPath.
     /// </summary>
     internal static class MoveRealizationReader
     {
         internal static void ReadRow(ref MoveRealizationRow row, PlasticBinaryReader reader)
         {
             row.Id = reader.ReadInt32();
+            row.Guid = reader.ReadBytes(16);
             row.OwnerId = reader.ReadInt32();
             row.ItemId = reader.ReadInt32();
             row.SrcRevId = reader.ReadInt32();
             row.DstRevId = reader.ReadInt32();
+            row.Timestamp = reader.ReadInt64();
             row.SrcPath = reader.ReadString();
             row.DstPath = reader.ReadString();
-            row.Timestamp = reader.ReadInt64();
-            row.Guid = reader.ReadBytes(16);
         }
 
         internal static List<MoveRealizationRow> Read(IFindCondition<MoveRealizationRow> condition, LockedStorageFile file)

@@ -22,14 +22,14 @@ namespace DatalayerFs.Serializers
         internal static void WriteRow(ref MoveRealizationRow row, PlasticBinaryWriter writer)
         {
             writer.WriteInt32(row.Id);
+            writer.WriteBytes(row.Guid ?? new byte[16], 0, 16);
             writer.WriteInt32(row.OwnerId);
             writer.WriteInt32(row.ItemId);
             writer.WriteInt32(row.SrcRevId);
             writer.WriteInt32(row.DstRevId);
+            writer.WriteInt64(row.Timestamp);
             writer.WriteString(row.SrcPath ?? string.Empty);
             writer.WriteString(row.DstPath ?? string.Empty);
-            writer.WriteInt64(row.Timestamp);
-            writer.WriteBytes(row.Guid ?? new byte[16], 0, 16);
         }
     }
 }
