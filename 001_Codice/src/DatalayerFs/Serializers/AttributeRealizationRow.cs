@@ -4,7 +4,8 @@ using System.Runtime.InteropServices;
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// One attribute value applied to an object.
+    /// One attribute value set on an object; the value is in the attribute values file (ValueOffset,
+    /// -1: none). Owner and ACL sit where AclObjectRow reads them.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     internal unsafe struct AttributeRealizationRow
@@ -14,12 +15,13 @@ namespace DatalayerFs.Serializers
         internal int Id;
         internal fixed byte Guid[16];
         internal int OwnerId;
+        internal int AclId;
         internal long Timestamp;
         internal int AttributeId;
         internal int SourceObject;
         internal long ValueOffset;
 
-        internal const int StructSize = 48;
+        internal const int StructSize = 52;
         internal const int GUID_LENGTH = 16;
 
         internal static readonly AttributeRealizationRow Empty = new AttributeRealizationRow { Id = -1 };

@@ -129,6 +129,7 @@ namespace DatalayerFs.Serializers
             AttributeRealizationRow row = new AttributeRealizationRow();
             row.Id = id;
             row.OwnerId = ownerId;
+            row.AclId = -1;
             row.Timestamp = timestamp;
             row.AttributeId = attributeId;
             row.SourceObject = sourceObjectId;

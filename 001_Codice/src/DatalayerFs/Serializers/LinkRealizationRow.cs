@@ -4,7 +4,8 @@ using System.Runtime.InteropServices;
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// One link realization (a merge link between two changesets).
+    /// One link realization (a link such as a merge between two objects); the owner sits where
+    /// AclObjectRow reads it.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     internal unsafe struct LinkRealizationRow
@@ -12,12 +13,12 @@ namespace DatalayerFs.Serializers
         internal const Int16 VERSION = 1;
 
         internal int Id;
+        internal fixed byte Guid[16];
+        internal int OwnerId;
+        internal long Timestamp;
         internal int LinkId;
         internal int SrcId;
         internal int DstId;
-        internal int OwnerId;
-        internal long Timestamp;
-        internal fixed byte Guid[16];
 
         internal const int StructSize = 44;
         internal const int GUID_LENGTH = 16;
