@@ -7,6 +7,7 @@ using Codice.CM.Server;
 using Codice.LogWrapper;
 using PlasticPipe.Server;
 using Codice.Audit;
+using Codice.CM.Common.Tree;
 
 namespace SecurityManager.CheckPerm
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.CheckPermission;
+using static SecurityManager.CheckPerm.CheckPermission;
 using Codice.CM.Server;
 using PlasticPipe.Server;
 using Codice.LogWrapper;

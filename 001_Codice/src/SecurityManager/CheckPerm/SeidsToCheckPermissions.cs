@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using CheckPermission;
+using static SecurityManager.CheckPerm.CheckPermission;
 
 namespace SecurityManager.CheckPerm
 {

@@ -4,17 +4,13 @@ using System.Linq;
 using System.Collections.Generic;
 
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.Credentials;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tokens;
 using Codice.CM.Data;
 using Codice.CM.Server;
 
-using mod = Codice.Client.Common.MonoToDotNet;
 
-using GluonCheck = Codice.Client.Common.GluonCheck;
-using GluonCommand = Codice.Client.BaseCommands.GluonCommand;
 
 namespace SecurityManager.Tokens
 {

@@ -6,7 +6,7 @@ using System.Threading;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Server;
-using Codice.SecurityManager;
+using SecurityManager;
 using Microsoft.IdentityModel.JsonWebTokens;
 
 namespace SecurityManager.Tokens

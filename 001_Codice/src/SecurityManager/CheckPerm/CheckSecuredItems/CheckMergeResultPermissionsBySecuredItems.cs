@@ -2,7 +2,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
-using CheckPermission;
+using static SecurityManager.CheckPerm.CheckPermission;
 using System.Collections.Generic;
 
 namespace SecurityManager.CheckPerm.CheckSecuredItems

@@ -1,6 +1,6 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
-using CheckPermission;
+using static SecurityManager.CheckPerm.CheckPermission;
 using System.Collections.Generic;
 
 namespace SecurityManager.CheckPerm.CheckSecuredItems

@@ -1,7 +1,7 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
-using CheckPermission;
+using static SecurityManager.CheckPerm.CheckPermission;
 using System.Collections.Generic;
 
 namespace SecurityManager.CheckPerm.CheckSecuredItems

@@ -1,6 +1,6 @@
 using Codice.CM.Common;
 
-using CheckPermission;
+using static SecurityManager.CheckPerm.CheckPermission;
 
 namespace SecurityManager.CheckPerm.SecuredPathPrunedTrees
 {

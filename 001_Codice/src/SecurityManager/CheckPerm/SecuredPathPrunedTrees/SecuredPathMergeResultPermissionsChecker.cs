@@ -6,7 +6,7 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 using Codice.LogWrapper;
 
-using CheckPermission;
+using static SecurityManager.CheckPerm.CheckPermission;
 
 namespace SecurityManager.CheckPerm.SecuredPathPrunedTrees
 {

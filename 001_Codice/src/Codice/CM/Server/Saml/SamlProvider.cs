@@ -6,7 +6,7 @@ using System.Net.Http;
 using System.Security.Claims;
 
 using Codice.CM.Common;
-using Codice.CM.Server.SecurityManager.Tokens;
+using SecurityManager.Tokens;
 
 using SecurityManager;
 using SecurityManager.Tokens;
