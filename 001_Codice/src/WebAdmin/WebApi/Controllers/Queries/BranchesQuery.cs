@@ -11,6 +11,7 @@ using Codice.Utils;
 using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Models;
+using WebAdmin.WebApi.Controllers.Queries.Impl;
 
 namespace WebAdmin.WebApi.Controllers.Queries
 {
@@ -374,9 +375,9 @@ namespace WebAdmin.WebApi.Controllers.Queries
             int lastStatus = (int)CommentsQuery.CodeReviewStatuses.Reviewed;
             foreach (ReviewInfo reviewInfo in reviewInfos)
             {
-                if (reviewInfo.StatusId.Equals(CodeReviewStatus.ReworkRequired))
+                if (reviewInfo.StatusId == (int)CodeReviewStatus.ReworkRequired)
                     return (int)CommentsQuery.CodeReviewStatuses.ReworkRequired;
-                if (reviewInfo.StatusId.Equals(CodeReviewStatus.UnderReview))
+                if (reviewInfo.StatusId == (int)CodeReviewStatus.UnderReview)
                     lastStatus = (int)CommentsQuery.CodeReviewStatuses.UnderReview;
             }
 
