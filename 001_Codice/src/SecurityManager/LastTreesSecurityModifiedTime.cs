@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Data;
-using Codice.CM.Data.Index;
 using Codice.CM.Server;
 
 using SEIDConsts = Codice.CM.Common.SEIDConsts;

@@ -5,15 +5,12 @@ using System.Linq;
 using PlasticPipe.Server;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Acl;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
-using Codice.CM.Common.Extensions;
 using Codice.CM.Server.Saml;
 using Codice.CM.Server.Oidc;
 using Codice.Utils;
-using Codice.CM.Server.Authz;
 using SecurityManager.License;
 using Codice.CM.Server.UpProvider;
 using System.Collections.Concurrent;

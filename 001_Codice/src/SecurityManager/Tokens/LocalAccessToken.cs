@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Codice.Client.BaseCommands;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Tokens;
 using Codice.CM.Data;
 using Codice.CM.Server;
 
