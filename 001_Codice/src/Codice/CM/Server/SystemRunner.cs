@@ -61,7 +61,7 @@ using Codice.CM.Data;
 using Codice.Utils;
 using Codice.Utils.Buffers;
 
-using Codice.Client.BaseCommands.Sync.Xlinks.Git.Translators.RepositoryTranslator;
+using static Codice.Client.BaseCommands.Sync.Xlinks.Git.Translators.RepositoryTranslator;
 
 using WatchdogMessage=Codice.CM.Server.WatchDog.WatchdogMessage;
 using EndPoint = Codice.CM.Server.Configuration.NetworkConfiguration.EndPoint;
