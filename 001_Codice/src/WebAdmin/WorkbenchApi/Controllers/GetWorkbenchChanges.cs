@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
@@ -92,6 +94,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 csetsToDiff.SrcCsetId,
                 csetsToDiff.DstCsetId,
                 DiffModifiers.None,
+                null,
                 Guid.Empty,
                 user,
                 CmEnvironment.MachineName);
