@@ -4,7 +4,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.BranchExplorerData;
 using Codice.CM.Data;
 using static Codice.CM.Data.ServerBranchExplorerData;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 
 namespace Codice.CM.Server
 {

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 using Codice.Audit;
 using Codice.LogWrapper;
 

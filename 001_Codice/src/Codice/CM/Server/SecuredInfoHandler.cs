@@ -1,7 +1,7 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 using PlasticPipe.Certificates;
 
 namespace Codice.CM.Server

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 using Codice.CM.Interfaces;
 using PlasticPipe.Server;
 

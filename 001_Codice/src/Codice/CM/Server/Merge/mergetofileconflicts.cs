@@ -9,6 +9,7 @@ using Codice.Utils;
 using Codice.LogWrapper;
 using Codice.CM.Client.Differences;
 using Codice.CM.Client.Differences.Merge;
+using FileConflict = Codice.CM.Common.Merge.FileConflict;
 using Codice.CM.SemanticMerge;
 
 namespace Codice.CM.Server.Merge

@@ -6,7 +6,7 @@ using Codice.CM.Common.Serialization.Replication;
 
 using Codice.CM.Data;
 using Codice.CM.Server.Replication.Clone;
-using Codice.CM.Server.SecurityManager;
+using SecurityManager;
 
 namespace Codice.CM.Server.Replication
 {

@@ -8,7 +8,7 @@ namespace Codice.CM.Server.Shell
 {
     internal static class CleanupOrganizationsCommand
     {
-        internal static void Run(Line line, ProcessChannel.ProcessChannel channel)
+        internal static void Run(Line line, ProcessChannel channel)
         {
             ProcessChannelPrinter channelPrinter = new ProcessChannelPrinter(line.Id, line.Command, channel);
 

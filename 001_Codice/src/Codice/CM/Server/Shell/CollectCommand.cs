@@ -7,7 +7,7 @@ namespace Codice.CM.Server.Shell
 {
     internal static class CollectCommand
     {
-        internal static void Run(Line line, ProcessChannel.ProcessChannel channel)
+        internal static void Run(Line line, ProcessChannel channel)
         {
             ProcessChannelPrinter channelPrinter = new ProcessChannelPrinter(line.Id, line.Command, channel);
 

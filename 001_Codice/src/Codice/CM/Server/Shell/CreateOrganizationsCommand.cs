@@ -10,7 +10,7 @@ namespace Codice.CM.Server.Shell
     {
         internal static void Run(
             Codice.CM.Server.WatchDog.ProcessChannel.Line line,
-            Codice.CM.Server.WatchDog.ProcessChannel.ProcessChannel channel)
+            Codice.CM.Server.WatchDog.ProcessChannel channel)
         {
             ProcessChannelPrinter printer = new ProcessChannelPrinter(
                 line.Id, line.Command, channel);

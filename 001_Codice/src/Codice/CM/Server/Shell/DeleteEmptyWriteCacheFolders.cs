@@ -1,6 +1,6 @@
 using ILog = Codice.LogWrapper.ILog;
 using LogManager = Codice.LogWrapper.LogManager;
-using ProcessChannelPrinter = Codice.CM.Server.WatchDog.ProcessChannel.ProcessChannelPrinter;
+using ProcessChannelPrinter = Codice.CM.Server.Shell.ProcessChannelPrinter;
 
 using System;
 using System.IO;
@@ -33,7 +33,7 @@ namespace Codice.CM.Server.Shell
 
         internal static void Delete(
             Codice.CM.Server.WatchDog.ProcessChannel.Line line,
-            Codice.CM.Server.WatchDog.ProcessChannel.ProcessChannel channel
+            Codice.CM.Server.WatchDog.ProcessChannel channel
         )
         {
             ProcessChannelPrinter printer =

@@ -19,9 +19,9 @@ namespace Codice.CM.Server.Shell
     {
         internal static void Delete(
             Codice.CM.Server.WatchDog.ProcessChannel.Line line,
-            Codice.CM.Server.WatchDog.ProcessChannel.ProcessChannel channel)
+            Codice.CM.Server.WatchDog.ProcessChannel channel)
         {
-            var printer = new Codice.CM.Server.WatchDog.ProcessChannel.ProcessChannelPrinter(
+            var printer = new Codice.CM.Server.Shell.ProcessChannelPrinter(
                 line.Id, line.Command, channel);
 
             // The argument is the backup base path. Only emptiness is checked, so a relative path

@@ -14,7 +14,7 @@ namespace Codice.CM.Server.Shell
         /// </summary>
         internal static bool Execute(
             Codice.CM.Server.WatchDog.ProcessChannel.Line line,
-            Codice.CM.Server.WatchDog.ProcessChannel.ProcessChannel channel,
+            Codice.CM.Server.WatchDog.ProcessChannel channel,
             Action stopMainLoop,
             ShellChannel.ChannelId channelId,
             List<RunningSocketBasedServer> socketServers)
