@@ -11,8 +11,6 @@ using Codice.CM.Server.Settings;
 using Codice.LogWrapper;
 using Codice.Utils;
 using System;
-using x_plastic_agent.UvcsNet;
-using x_plastic_agent.UvcsNet.Server;
 
 namespace Codice.CM.Server
 {

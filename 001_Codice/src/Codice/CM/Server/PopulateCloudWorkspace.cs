@@ -8,8 +8,6 @@ using Codice.LogWrapper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using x_plastic_agent.UvcsNet;
-using x_plastic_agent.UvcsNet.Server;
 
 namespace Codice.CM.Server
 {

@@ -27,7 +27,6 @@ using Codice.CM.Common.Utils.PathMatcher;
 using Codice.CM.Common.Csharp;
 using Codice.LogWrapper;
 using Codice.CM.Common.Tokens;
-using CmRpc;
 using Codice.CM.Common.Update;
 using Codice.CM.Common.CheckIn.Partial;
 using PlasticPipe;

@@ -9,7 +9,6 @@ using Codice.CM.Interfaces;
 
 using PlasticPipe.Server;
 
-using WajbotCommon;
 
 namespace Codice.CM.Server
 {

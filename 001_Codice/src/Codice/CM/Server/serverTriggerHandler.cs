@@ -11,7 +11,6 @@ using log4net;
 
 using PlasticPipe.Server;
 
-using ErrorManager;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization.Replication;
@@ -32,12 +31,9 @@ using Codice.CM.Server.SerializationHandlers;
 
 using SecurityManager;
 
-using ServerUispec;
 using Codice.CM.ConfigureHelper;
 using Codice.CM.Common.Merge;
 using Codice.ProcessUtils;
-using Primitives;
-using WorkspaceEngine;
 
 namespace Codice.CM.Server
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using ExternalHandlersServerAdapters;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;

@@ -11,7 +11,6 @@ using Codice.CM.Server.Store;
 using Codice.CM.Server.Transactions;
 using Codice.LogWrapper;
 using Codice.Utils;
-using UnityVersionControl.Server.Cloud.Policies;
 
 namespace Codice.CM.Server.Lock
 {

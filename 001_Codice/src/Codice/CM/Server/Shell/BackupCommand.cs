@@ -11,7 +11,6 @@ using Codice.CM.Data;
 using DatalayerFs;
 using DatalayerFs.Backup;
 using DatalayerFs.Backup.Scheduler.Storage;
-using PlasticSCM.Shared.DataStorage.Definition;
 
 namespace Codice.CM.Server.Shell
 {
