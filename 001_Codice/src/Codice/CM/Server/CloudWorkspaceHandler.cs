@@ -17,7 +17,6 @@ using Codice.CM.Server.Net;
 using Codice.CM.Triggers;
 using Codice.LogWrapper;
 using Codice.Utils.Buffers;
-using Codice.Utils.Serialization;
 using Codice.Utils;
 
 namespace Codice.CM.Server

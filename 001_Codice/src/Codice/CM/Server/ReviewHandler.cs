@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Triggers;
 using Codice.CM.Interfaces;
 
 using Codice.CM.Data;

@@ -9,8 +9,6 @@ using System.Threading;
 using Codice.Utils;
 using Codice.LogWrapper;
 using Codice.CM.Common;
-using Codice.CM.Common.Logging;
-using Codice.CM.Common.Security;
 
 namespace Codice.CM.Server
 {

@@ -10,8 +10,6 @@ using Codice.Utils;
 using Codice.CM.Common.Serialization;
 using Codice.Utils.Buffers;
 using static Codice.CM.PlasticCacheServer.ProxyLeastRecentlyUsed;
-using Codice.CM.AuthWebDispatcher;
-using Codice.CM.Server.Interfaces;
 using System.Diagnostics;
 using static PlasticPipe.Server.ConnectionFromClientList;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Server;
-using Codice.CM.Common.Security;
 
 using PlasticPipe.Server;
 

@@ -7,37 +7,19 @@ using Codice;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;
 using Codice.Client.Common.Threading;
-using Codice.Client.Common.TreeGrouping;
-using Codice.Client.Common.ServerPath;
 
 using Codice.CM.Common;
 using Codice.CM.Server;
-using Codice.CM.Common.Info;
 using Codice.CM.Common.Mount;
-using Codice.CM.Common.Locks;
 using Codice.Utils;
-using Codice.Utils.Certificates;
-using Codice.Utils.Stream;
-using Codice.Utils.DataSize;
 using Codice.Utils.Buffers;
-using Codice.Transport.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Utils.PathMatcher;
-using Codice.CM.Common.Csharp;
 using Codice.LogWrapper;
-using Codice.CM.Common.Tokens;
 using Codice.CM.Common.Update;
-using Codice.CM.Common.CheckIn.Partial;
 using PlasticPipe;
 using PlasticPipe.Server;
 using PlasticPipe.Certificates;
-using Codice.Client.Common.Synchronization;
-using Codice.Utils.Compression;
-using Codice.CM.Common.License;
-using Codice.CM.Common.Crypto;
-using Codice.Utils.Serialization;
-using Codice.Utils.TLS;
 
 namespace Codice.CM.Server
 {

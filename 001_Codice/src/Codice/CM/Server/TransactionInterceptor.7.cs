@@ -9,7 +9,6 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization.Replication;
-using Codice.CM.Common.Triggers;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Workspaces;
 using Codice.CM.Interfaces;

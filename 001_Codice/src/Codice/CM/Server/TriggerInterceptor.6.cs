@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Workspaces;
 using Codice.CM.Data;
-using Codice.CM.DataAccess;
 using Codice.CM.Interfaces;
 
 using PlasticPipe.Server;

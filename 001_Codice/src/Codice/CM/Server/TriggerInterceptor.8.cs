@@ -9,30 +9,12 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Update;
-using Codice.CM.Common.UbpId;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.Cloud.RetryCalls;
-using Codice.CM.Server.Communications;
-using Codice.CM.Server.Data;
-using Codice.CM.Server.Locking;
-using Codice.CM.Server.Locking.Sql;
-using Codice.CM.Server.Locking.Xml;
 using Codice.CM.Server.Replication;
-using Codice.CM.Server.Replication.Common;
-using Codice.CM.Server.Replication.Symbols;
-using Codice.CM.Server.Replication.XmlGitSync;
-using Codice.CM.Server.Replication.XmlGitSync.Git;
-using Codice.CM.Server.Replication.XmlGitSync.Git.SSH;
-using Codice.CM.Server.Review;
-using Codice.CM.Server.Security;
-using Codice.CM.ServerEvents;
 using Codice.LogWrapper;
 using GlobalConfig=Codice.Client.Common.GlobalConfig;
 using PlasticPipe.Server;
-using PlasticPipe.Signature;
 using Codice.CM.Server.Devops;
-using Codice.CM.Server.Monitoring;
-using Codice.CM.Server.Sync;
 
 namespace Codice.CM.Server
 {

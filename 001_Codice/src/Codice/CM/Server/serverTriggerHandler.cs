@@ -14,26 +14,18 @@ using PlasticPipe.Server;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization.Replication;
-using Codice.CM.DiffFileObjects;
-using Codice.CM.DiffObjects;
 
 using Codice.CM.Interfaces;
 
 using Codice.CM.Triggers;
-using Codice.CM.Triggers.Deploy;
-using Codice.CM.Triggers.DoNotFailError;
-using Codice.CM.Triggers.Notify;
 
-using Codice.CM.Server.PlasticNotifications;
 
 using Codice.CM.Server.Serialization.Replication;
-using Codice.CM.Server.SerializationHandlers;
 
 using SecurityManager;
 
 using Codice.CM.ConfigureHelper;
 using Codice.CM.Common.Merge;
-using Codice.ProcessUtils;
 
 namespace Codice.CM.Server
 {

@@ -5,9 +5,7 @@ using System.Linq;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.Triggers;
 using Codice.CM.Data;
-using Codice.CM.Server.Store;
 using Codice.CM.Server.Transactions;
 using Codice.LogWrapper;
 using Codice.Utils;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using Codice.CM.Common.Logging;
 using Codice.CM.Server.CloudWorkspace.Git;
 using Codice.LogWrapper;
 using Codice.Utils.Buffers;
