@@ -42,7 +42,7 @@ namespace WebAdmin.CloudApi.Controllers
             // The same method call object is passed to authentication and then to the erase
             // operation.
             PlasticMethodCall requestMethodCall =
-                PlasticMethodCallHttpContextStorage.GetPlasticMethodCallFromHttContext(
+                PlasticMethodCallHttpContextStorage.GetPlasticMethodCallFromHttpContext(
                     this.HttpContext);
 
             // Authentication runs before any repository lookup, so no lookup happens for a caller
@@ -93,7 +93,7 @@ namespace WebAdmin.CloudApi.Controllers
                 return Json(new ErrorResponse("InvalidInput", "Invalid request"));
 
             PlasticMethodCall requestMethodCall =
-                PlasticMethodCallHttpContextStorage.GetPlasticMethodCallFromHttContext(
+                PlasticMethodCallHttpContextStorage.GetPlasticMethodCallFromHttpContext(
                     this.HttpContext);
 
             if (!mRequestAuthentication.FromContextForOrganization(

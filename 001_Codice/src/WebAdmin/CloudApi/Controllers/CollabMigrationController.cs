@@ -66,7 +66,7 @@ namespace WebAdmin.CloudApi.Controllers
                 // Authentication sits inside the try, so an exception it throws also becomes an
                 // ApiError reply.
                 PlasticMethodCall requestMethodCall =
-                    PlasticMethodCallHttpContextStorage.GetPlasticMethodCallFromHttContext(
+                    PlasticMethodCallHttpContextStorage.GetPlasticMethodCallFromHttpContext(
                         this.HttpContext);
 
                 SEID seid = mAuthenticateRequest.Authenticate(
@@ -102,7 +102,7 @@ namespace WebAdmin.CloudApi.Controllers
                 Array.Empty<string>());
 
             PlasticMethodCall requestMethodCall =
-                PlasticMethodCallHttpContextStorage.GetPlasticMethodCallFromHttContext(
+                PlasticMethodCallHttpContextStorage.GetPlasticMethodCallFromHttpContext(
                     this.HttpContext);
 
             if (!mAuthenticatePlasticCloudRequest.FromContextForOrganization(

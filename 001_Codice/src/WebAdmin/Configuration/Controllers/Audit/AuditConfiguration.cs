@@ -10,9 +10,11 @@ namespace WebAdmin.Configuration.Controllers.Audit
         {
             ServerConfigData serverConf = ServerConfigDataFile.Load(serverConfFilePath);
 
-            AuditConfigurationModel model = new AuditConfigurationModel();
-            // The stored integer is cast to the enum without a range check.
-            model.Level = (AuditLevel)serverConf.AuditLogLevel;
+            AuditConfigurationModel model = new AuditConfigurationModel
+            {
+                // The stored integer is cast to the enum without a range check.
+                Level = (AuditLevel)serverConf.AuditLogLevel
+            };
             model.LogFile = serverConf.AuditLogFile;
             model.MaxLogFileSizeInMB = serverConf.AuditLogMaxSizeInMB;
             model.MaxLogFiles = serverConf.AuditLogMaxFiles;
@@ -43,8 +45,8 @@ namespace WebAdmin.Configuration.Controllers.Audit
         {
             errorMessage = string.Empty;
 
-            // A log file is required only while auditing is on. With level No, any LogFile passes.
-            if (model.Level == AuditLevel.No)
+            // A log file is required only while auditing is on. With Level0, any LogFile passes.
+            if (model.Level == AuditLevel.Level0)
                 return true;
 
             if (!string.IsNullOrEmpty(model.LogFile))

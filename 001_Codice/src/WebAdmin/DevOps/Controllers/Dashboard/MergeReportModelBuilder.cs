@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using static Codice.CM.Server.Devops.MergeReport;
+using Codice.CM.Server.Devops;
 
 using WebAdmin.DevOps.Models;
 
