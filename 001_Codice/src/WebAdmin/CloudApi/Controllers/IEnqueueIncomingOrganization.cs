@@ -12,6 +12,6 @@ namespace WebAdmin.CloudApi.Controllers
     /// </summary>
     public interface IEnqueueIncomingOrganization
     {
-        (ErrorResponse, HttpStatusCode) Enqueue(MoveOrganizationInRequest request);
+        (ErrorResponse response, HttpStatusCode httpStatus) Enqueue(MoveOrganizationInRequest request);
     }
 }

@@ -12,6 +12,6 @@ namespace WebAdmin.CloudApi.Controllers
     /// </summary>
     public interface IEnqueueOutgoingOrganization
     {
-        (ErrorResponse, HttpStatusCode) Enqueue(MoveOrganizationOutRequest request);
+        (ErrorResponse response, HttpStatusCode httpStatus) Enqueue(MoveOrganizationOutRequest request);
     }
 }

@@ -13,6 +13,6 @@ namespace WebAdmin.CloudApi.Controllers
         /// <summary>
         /// Asynchronous, and the result is an error body plus an HTTP status code.
         /// </summary>
-        Task<(ErrorResponse, HttpStatusCode)> Update(AddOutgoingOrganizationHistoryEntryRequest request);
+        Task<(ErrorResponse response, HttpStatusCode httpStatus)> Update(AddOutgoingOrganizationHistoryEntryRequest request);
     }
 }

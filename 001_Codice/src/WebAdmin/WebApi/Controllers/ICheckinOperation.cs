@@ -1,4 +1,5 @@
 using Codice.CM.Common;
+using Codice.CM.Common.Checkin;
 
 using PlasticPipe.Server;
 

@@ -21,9 +21,8 @@ namespace WebAdmin.WebApi.Controllers
             int childrenLimit,
             bool includeLocks);
 
-        (
-            ItemModel[],
-            int)[] Search(string organization,
+        (ItemModel[] List, int Total)[] Search(
+            string organization,
             string repoName,
             RepId repId,
             string name,

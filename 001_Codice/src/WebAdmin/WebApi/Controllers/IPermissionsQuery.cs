@@ -40,8 +40,7 @@ namespace WebAdmin.WebApi.Controllers
             SEID seid,
             PlasticMethodCall methodCall,
             out ObjectInfo objectInfo,
-            out Dictionary<SEID,
-            PermissionsModel> permissionsModels,
+            out Dictionary<SEID, PermissionsModel> permissionsModels,
             out HashSet<string> invalidSEIDs);
 
         void ReplacePermissions(

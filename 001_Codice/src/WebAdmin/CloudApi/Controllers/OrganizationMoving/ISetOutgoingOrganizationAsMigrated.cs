@@ -12,6 +12,6 @@ namespace WebAdmin.CloudApi.Controllers.OrganizationMoving
         /// <summary>
         /// Asynchronous, and failure is reported as an error body with an HTTP status code.
         /// </summary>
-        Task<(ErrorResponse, HttpStatusCode)> SetAsync(uint organizationId, string destinationNodeName);
+        Task<(ErrorResponse response, HttpStatusCode httpStatus)> SetAsync(uint organizationId, string destinationNodeName);
     }
 }

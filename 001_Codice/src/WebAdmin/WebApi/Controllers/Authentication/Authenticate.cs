@@ -110,7 +110,7 @@ namespace WebAdmin.WebApi.Controllers.Authentication
             return result;
         }
 
-        (string result, string user)? IAuthentication.RefreshFromUserAndToken(
+        (string newAccessToken, string refreshToken)? IAuthentication.RefreshFromUserAndToken(
             string organization, string user, string token, PlasticMethodCall methodCall)
         {
             // Windows and NameID modes have no token-based SEIDs, so refreshing is refused there.
@@ -132,7 +132,7 @@ namespace WebAdmin.WebApi.Controllers.Authentication
             return (seidAccessToken, seidAccessToken);
         }
 
-        (string result, string user)? IAuthentication.RefreshFromToken(
+        (string newAccessToken, string refreshToken)? IAuthentication.RefreshFromToken(
             string organization, string token, PlasticMethodCall methodCall)
         {
             if (string.IsNullOrEmpty(token))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Checkin;
 using Codice.CM.Common.Tree;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;

@@ -151,7 +151,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 ParentRevision = historyRev.ParentRevisionId,
                 Revision = historyRev.Id,
                 Type = historyRev.ParentRevisionId == -1 ?
-                    HistoryType.Created : HistoryType.Modified,
+                    HistoryType.Added : HistoryType.Changed,
                 Size = historyRev.Size,
             };
         }

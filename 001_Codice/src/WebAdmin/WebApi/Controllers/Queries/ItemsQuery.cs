@@ -92,7 +92,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
         /// <param name="childrenLimit">Limit fot children of path tree node.</param>
         /// <param name="includeLocks">If true, include lock information in results.</param>
         /// <returns>Non-null tuple if repo found. Item1 is item search result(or null if no items) and Item2 is total item count(-1 if repository not found).</returns>
-        (ItemModel[], int)[] IItemsQuery.Search(string organization, string repoName, RepId repId, string name, string type, string path, string[] searchTerms, int offset, int limit, SEID seid, PlasticMethodCall methodCall, int childrenOffset, int childrenLimit, bool includeLocks)
+        (ItemModel[] List, int Total)[] IItemsQuery.Search(string organization, string repoName, RepId repId, string name, string type, string path, string[] searchTerms, int offset, int limit, SEID seid, PlasticMethodCall methodCall, int childrenOffset, int childrenLimit, bool includeLocks)
         {
             uint orgId = Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization);
             Guid trId = Constants.IMPLICIT_TRANSACTION;

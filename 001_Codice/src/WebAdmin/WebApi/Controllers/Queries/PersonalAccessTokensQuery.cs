@@ -123,7 +123,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
                     CmEnvironment.MachineName));
         }
 
-        (List<string> users, List<string> groups) IPersonalAccessTokensQuery.GetAllowlist(
+        (List<string> UsersAllowed, List<string> GroupsAllowed) IPersonalAccessTokensQuery.GetAllowlist(
             string organization, SEID seid, PlasticMethodCall methodCall)
         {
             uint orgId = Organizations.GetOrganizationIdFromName(
@@ -163,7 +163,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             return (users, groups);
         }
 
-        (List<string> users, List<string> groups) IPersonalAccessTokensQuery.ModifyAllowlist(
+        (List<string> UsersAllowed, List<string> GroupsAllowed) IPersonalAccessTokensQuery.ModifyAllowlist(
             string organization, List<string> usersToRemove, List<string> groupsToRemove,
             List<string> usersToAdd, List<string> groupsToAdd, SEID seid, PlasticMethodCall methodCall)
         {
