@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Http;
 using Codice.CM.Common;
 using PlasticPipe.Server;
 
-using WebAdmin.Services.Contract.Authentication;
 
 namespace WebAdmin.WebApi.Controllers.Authentication
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using WebAdmin.Services.Contract.Authentication;
+using Microsoft.IdentityModel.Tokens;
 
 namespace WebAdmin.WebApi.Controllers.Authentication
 {
@@ -30,7 +30,8 @@ namespace WebAdmin.WebApi.Controllers.Authentication
             return SecurityManager.Tokens.CreateHmacJwt.Create(
                 claims,
                 SecurityManager.Tokens.CreateHmacJwt.BuildKeylessCredentials(
-                    GetKeyBytes(secretKey)));
+                    GetKeyBytes(secretKey)),
+                null);
         }
 
         string ITokenBuilder.BuildAccessToken(
@@ -117,6 +118,15 @@ namespace WebAdmin.WebApi.Controllers.Authentication
                 SecurityManager.Tokens.CreateHmacJwt.BuildKeylessCredentials(
                     GetKeyBytes(secretKey)),
                 DateTimeOffset.UtcNow.Add(expiration));
+        }
+
+        /// <summary>
+        /// The key that validates the tokens built here: the same secret bytes they are signed
+        /// with.
+        /// </summary>
+        internal static SecurityKey GetSecurityKey(string secretKey)
+        {
+            return new SymmetricSecurityKey(GetKeyBytes(secretKey));
         }
 
         /// <summary>
