@@ -10,6 +10,8 @@ using PlasticPipe.Server;
 
 using WebAdmin.WebApi.Models;
 
+using ListAccessTokensOptions = WebAdmin.WebApi.Models.ListAccessTokensOptions;
+
 namespace WebAdmin.WebApi.Controllers
 {
     /// <summary>

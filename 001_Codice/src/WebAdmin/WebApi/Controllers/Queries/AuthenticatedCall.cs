@@ -32,20 +32,20 @@ namespace WebAdmin.WebApi.Controllers.Queries
             }, false);
         }
 
-        internal static void RunForOrganization(string organization, SEID seid, PlasticMethodCall methodCall, Action call, bool needsTransaction = false)
+        internal static void RunForOrganization(string organization, SEID seid, PlasticMethodCall methodCall, Action call, bool needsTransaction = false, bool doWriteLog = true)
         {
             RunForOrganization(organization, seid, methodCall, () =>
             {
                 call();
                 return true;
-            }, needsTransaction);
+            }, needsTransaction, doWriteLog);
         }
 
-        internal static T RunForOrganization<T>(string organization, SEID seid, PlasticMethodCall methodCall, Func<T> call, bool needsTransaction = false)
+        internal static T RunForOrganization<T>(string organization, SEID seid, PlasticMethodCall methodCall, Func<T> call, bool needsTransaction = false, bool doWriteLog = true)
         {
             // An empty Guid means no explicit transaction. A new Guid makes RunCall create, commit
             // or roll back a transaction under that id.
-            return RunCall(organization, seid, seid, methodCall, call, needsTransaction ? Guid.NewGuid() : Guid.Empty);
+            return RunCall(organization, seid, seid, methodCall, call, needsTransaction ? Guid.NewGuid() : Guid.Empty, doWriteLog);
         }
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             return RunCall(organization, seid, seid, methodCall, call, trId);
         }
 
-        private static T RunCall<T>(string organization, SEID user, SEID author, PlasticMethodCall methodCall, Func<T> call, Guid trId)
+        private static T RunCall<T>(string organization, SEID user, SEID author, PlasticMethodCall methodCall, Func<T> call, Guid trId, bool doWriteLog = true)
         {
             // The previous context is captured so that the finally block can put it back, which
             // lets these calls nest.
@@ -84,8 +84,10 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 if (trId != Guid.Empty)
                     transactionManager.Explicit.CreateInternalWithTrId(trId);
 
-                PlasticPipe.LogInit.SetCallerInfo(
-                    organization, trId, user, Codice.Utils.CmEnvironment.MachineName);
+                // Without doWriteLog the log context of the enclosing call is left as it is.
+                if (doWriteLog)
+                    PlasticPipe.LogInit.SetCallerInfo(
+                        organization, trId, user, Codice.Utils.CmEnvironment.MachineName);
 
                 T result = call();
 
@@ -107,7 +109,8 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 // the call context never leak into the next call on this thread.
                 CallLog.UnregisterMethodCallFromCurrentThread();
 
-                PlasticPipe.LogInit.CleanCallerInfo();
+                if (doWriteLog)
+                    PlasticPipe.LogInit.CleanCallerInfo();
 
                 CmCallContext.Current.Set(prevCmCallContext);
             }

@@ -11,6 +11,8 @@ using Microsoft.AspNetCore.Http;
 using PlasticPipe.Server;
 using WebAdmin.WebApi.Models;
 
+using ListAccessTokensOptions = WebAdmin.WebApi.Models.ListAccessTokensOptions;
+
 namespace WebAdmin.WebApi.Controllers.Queries
 {
     public class PersonalAccessTokensQuery : IPersonalAccessTokensQuery
