@@ -5,6 +5,7 @@ using System.Net.Http;
 using Newtonsoft.Json;
 
 using Codice.Client.IssueTracker;
+using Codice.Client.IssueTracker.Axosoft;
 using Codice.Client.IssueTracker.Jira;
 using Codice.Client.IssueTracker.Mantis;
 using Codice.Client.IssueTracker.Polarion.Data;
@@ -36,6 +37,7 @@ namespace IssueTrackerHost
             bool bOk = true;
             bOk &= Check("Jira", LoadFromJira(task), task);
             bOk &= Check("Mantis", LoadFromMantis(task), task);
+            bOk &= Check("Axosoft", LoadFromAxosoft(task), task);
             bOk &= Check("Polarion", LoadFromPolarion(task), task);
 
             return bOk ? 0 : 1;
@@ -70,6 +72,24 @@ namespace IssueTrackerHost
                 Set(configuration, "Mantis Base URL", server.BaseUrl);
 
                 return LoadTask(factory, configuration, "scm" + task.Id);
+            }
+        }
+
+        static PlasticTask LoadFromAxosoft(TrackerTask task)
+        {
+            using (AxosoftStandIn server = new AxosoftStandIn("ann", "secret", "client", "s3cr3t"))
+            {
+                server.AddItem("tasks", int.Parse(task.Id), task);
+
+                IPlasticIssueTrackerExtensionFactory factory = new AxosoftExtensionFactory();
+                IssueTrackerConfiguration stored = factory.GetConfiguration(null);
+                Set(stored, "Axosoft Root URL", server.BaseUrl);
+                Set(stored, "User", "ann");
+                Set(stored, "Password", "secret");
+                Set(stored, "Client ID", "client");
+                Set(stored, "Client secret", "s3cr3t");
+
+                return LoadTask(factory, factory.GetConfiguration(stored), "task" + task.Id);
             }
         }
 
