@@ -15,12 +15,7 @@ namespace Codice.Utils.Unix
 
         public static bool IsSymbolicLink(string path)
         {
-            FileSystemInfo info = new FileInfo(path);
-
-            if (!info.Exists && Directory.Exists(path))
-                info = new DirectoryInfo(path);
-
-            return info.LinkTarget != null;
+            return new FileInfo(path).LinkTarget != null;
         }
 
         public static string GetSymbolicLinkTarget(string path)
