@@ -572,7 +572,7 @@ namespace Codice.CM.Loader.Shell.Htop
 
                 // These handlers use mUpdater, which Run assigns after Create returns. They can
                 // only fire inside Application.Run, by which time it is set.
-                StatusBar statusBar = new StatusBar(
+                StatusBar statusBar = new StatusBar(new StatusItem[] {
                     new StatusItem(Key.Esc, "~ESC~ Quit", () =>
                     {
                         // Setting Running to false ends Application.Run, and only after the user
@@ -580,14 +580,14 @@ namespace Codice.CM.Loader.Shell.Htop
                         if (Quit())
                             top.Running = false;
                     }),
-                    new StatusItem(Key.ControlP, "~Ctrl-P~ Toggle Pause", () =>
+                    new StatusItem(Key.CtrlMask | Key.P, "~Ctrl-P~ Toggle Pause", () =>
                     {
                         mUpdater.TogglePause();
                     }),
                     new StatusItem(Key.F5, "~F5~ Refresh", () =>
                     {
                         mUpdater.Refresh();
-                    }));
+                    }) });
 
                 top.Add(statusBar);
             }
@@ -616,7 +616,7 @@ namespace Codice.CM.Loader.Shell.Htop
                             }),
                         }),
                     new MenuBarItem ("_Sort", new MenuItem [] {
-                        new MenuItem ("Method stats", new MenuBarItem (new MenuItem [] {
+                        new MenuBarItem ("Method stats", new MenuItem [] {
                             new MenuItem ("Hour request count", "", () =>
                             {
                                 mMethodStastsSortOrder = MethodStatsSortOrder.LastHourRequestCount;
@@ -641,7 +641,7 @@ namespace Codice.CM.Loader.Shell.Htop
                             {
                                 mMethodStastsSortOrder = MethodStatsSortOrder.LastMinAvg;
                             }),
-                            }))
+                            })
                     })
                 });
                 return menu;
