@@ -4,6 +4,7 @@ using System.IO;
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Server;
+using Codice.Utils;
 using PlasticPipe.Server;
 
 using WebAdmin.Controllers;

@@ -274,10 +274,13 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 StatusId = (int)model.Status,
                 TargetType = (ObjectType)model.Object.Type,
                 TargetId = targetId.Value,
-                Assignee = string.IsNullOrEmpty(model.Assignee)
-                    ? null
-                    : mSeidNameResolver.ResolveSeidFromName(organization, model.Assignee),
             };
+
+            if (!string.IsNullOrEmpty(model.Assignee))
+            {
+                review.SetLegacyAssignee(
+                    mSeidNameResolver.ResolveSeidFromName(organization, model.Assignee));
+            }
 
             ReviewInfo created = AuthenticatedCall.RunForOrganization(
                 organization, seid, methodCall,
