@@ -19,11 +19,11 @@ LOADER = "001_Codice/src/Codice/CM/Loader/LoaderApp.cs"
 
 
 def write_sections(left_by_part):
-    for name in sorted(os.listdir(PARTS)):
-        if not name.endswith(".props"):
-            continue
-        part = name[:-6]
-        path = os.path.join(PARTS, name)
+    # A file that a part adds without Part metadata is left out from the csproj's own section,
+    # which comes after all the parts.
+    targets = [(n[:-6], os.path.join(PARTS, n)) for n in sorted(os.listdir(PARTS))
+               if n.endswith(".props")] + [("", PROJ)]
+    for part, path in targets:
         text = open(path).read()
         head, rest = text.split(BEGIN, 1)
         first_line, rest = rest.split("\n", 1)
@@ -57,7 +57,7 @@ def build():
 
 
 NOT_GLOBBED = [
-    (r"\.\d\.cs$", "a twin of X.cs: the build compiles one copy, the fullest"),
+    (r"\.\d\.cs$", "a twin of X.cs (or a piece of it): the build compiles one copy, the fullest"),
     (r"^006_PlasticPipe5/src/PlasticPipe/", "older copy of the protocol messages that 001 holds"),
     (r"^006_PlasticPipe5/src/PlasticPipe5/Codice/Nunit/", "older test helpers, not part of the program"),
     (r"^006_PlasticPipe5/", "older copy in PlasticPipe5.* namespaces; 001 holds the file at the same path, or it is not joined yet"),
@@ -82,7 +82,7 @@ def main():
     while True:
         by_part = {}
         for f in left:
-            by_part.setdefault(parts.get(f, "Core"), set()).add(f)
+            by_part.setdefault(parts.get(f, ""), set()).add(f)
         write_sections(by_part)
         code, errors, out = build()
         new = set(errors) - left
