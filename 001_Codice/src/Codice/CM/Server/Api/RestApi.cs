@@ -38,7 +38,7 @@ namespace Codice.CM.Server.Api
 
                 // Success is judged from the error code in the response body, not from the HTTP
                 // status.
-                if (response.Error != RegisterEventsResponse.ErrorCode.NoError)
+                if (response.Error != RegisterEventsResponse.ErrorCode.Ok)
                 {
                     mLog.DebugFormat("Could not send event. Server returned error code {0} ({1}): {2}",
                         response.ErrorCodeValue, response.Error, response.Message);
