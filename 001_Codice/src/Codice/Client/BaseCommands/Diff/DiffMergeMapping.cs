@@ -4,6 +4,8 @@ using Codice.CM.Common;
 
 namespace Codice.Client.BaseCommands.Diff
 {
+    using Merge = Codice.CM.Common.Merge;
+
     /// <summary>
     /// Maps diff entries to the revision merges that touched their item. This lets a diff report
     /// copies, replacements and merges. The parameterless constructor leaves the merges null, so
