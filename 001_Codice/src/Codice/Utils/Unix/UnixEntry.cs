@@ -3,19 +3,11 @@ using System;
 namespace Codice.Utils.Unix
 {
     /// <summary>
-    /// An entry of a directory as Unix sees it: a symbolic link is reported as such, not as
-    /// the file or directory it points at. Mode holds the permission bits (st_mode & 07777).
+    /// One file system entry as lstat sees it: a symbolic link is described itself, not its
+    /// target. Mode holds the permission bits.
     /// </summary>
     public class UnixEntry
     {
-        public string Name { get; }
-        public string FullPath { get; }
-        public bool IsDirectory { get; }
-        public bool IsSymbolicLink { get; }
-        public int Mode { get; }
-        public long Size { get; }
-        public DateTime LastWriteTimeUtc { get; }
-
         public UnixEntry(
             string name,
             string fullPath,
@@ -23,7 +15,8 @@ namespace Codice.Utils.Unix
             bool bIsSymbolicLink,
             int mode,
             long size,
-            DateTime lastWriteTimeUtc)
+            DateTime lastWriteTimeUtc,
+            DateTime lastAccessTimeUtc)
         {
             Name = name;
             FullPath = fullPath;
@@ -32,6 +25,26 @@ namespace Codice.Utils.Unix
             Mode = mode;
             Size = size;
             LastWriteTimeUtc = lastWriteTimeUtc;
+            LastAccessTimeUtc = lastAccessTimeUtc;
+        }
+
+        public string Name { get; }
+        public string FullPath { get; }
+        public bool IsDirectory { get; }
+        public bool IsSymbolicLink { get; }
+        public int Mode { get; }
+        public long Size { get; }
+        public DateTime LastWriteTimeUtc { get; }
+        public DateTime LastAccessTimeUtc { get; }
+
+        public long LastWriteTimeSeconds
+        {
+            get { return new DateTimeOffset(LastWriteTimeUtc).ToUnixTimeSeconds(); }
+        }
+
+        public long LastAccessTimeSeconds
+        {
+            get { return new DateTimeOffset(LastAccessTimeUtc).ToUnixTimeSeconds(); }
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.Merge.Difference;
+using static Codice.CM.Common.Merge.Difference;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Partial;
 using Codice.CM.Common.Tree;
@@ -913,7 +913,7 @@ namespace Codice.CM.Common.Update.Partial
                     localNode.ItemFSProtection,
                     cmPath,
                     localParent.RevInfo.ItemId,
-                    DiffNodeStatus.Removed);
+                    DiffNodeStatus.Deleted);
 
                 // The xlink delete carries the local revision so the removed item can be
                 // identified.
@@ -927,7 +927,7 @@ namespace Codice.CM.Common.Update.Partial
                 localNode.ItemFSProtection,
                 cmPath,
                 localParent.RevInfo.ItemId,
-                DiffNodeStatus.Removed);
+                DiffNodeStatus.Deleted);
         }
 
         static DiffChanged BuildFileChangedDiff(
