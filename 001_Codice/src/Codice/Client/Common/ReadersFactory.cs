@@ -20,7 +20,7 @@ namespace Codice.Client.Common
             return GetConsoleReader(encoding);
         }
 
-        public static IConsoleReader GetConsoleReader(Encoding encoding)
+        public static IConsoleReader GetConsoleReader(Encoding encoding = null)
         {
             return new ShellConsoleReader(encoding);
         }
