@@ -7,7 +7,7 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
 using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
-using Codice.CM.SemanticMerge.TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.CM.Server;
 using Codice.CM.Server.Diff;
 using Codice.LogWrapper;

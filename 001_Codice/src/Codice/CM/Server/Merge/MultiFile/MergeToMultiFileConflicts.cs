@@ -10,7 +10,7 @@ using Codice.CM.Client.Differences;
 using Codice.CM.Server;
 using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
-using Codice.CM.SemanticMerge.TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.Utils;
 
 namespace Codice.CM.Server.Merge.MultiFile
