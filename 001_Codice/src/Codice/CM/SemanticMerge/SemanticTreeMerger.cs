@@ -168,7 +168,27 @@ namespace Codice.CM.SemanticMerge
                 dstNode.Declaration.Text = text;
         }
 
+        /// <summary>
+        /// The blank lines and indentation before a declaration change when its neighbours
+        /// move, so they are merged apart from the declaration itself; the destination's win
+        /// unless only the source changed them.
+        /// </summary>
         string Merge3(string baseText, string srcText, string dstText)
+        {
+            string baseLead, srcLead, dstLead;
+            string baseRest = SplitLeadingSpaces(baseText, out baseLead);
+            string srcRest = SplitLeadingSpaces(srcText, out srcLead);
+            string dstRest = SplitLeadingSpaces(dstText, out dstLead);
+
+            string rest = Merge3Core(baseRest, srcRest, dstRest, true);
+            if (rest == null)
+                return null;
+
+            string lead = Merge3Core(baseLead, srcLead, dstLead, false) ?? dstLead;
+            return lead + rest;
+        }
+
+        string Merge3Core(string baseText, string srcText, string dstText, bool useTextMerge)
         {
             if (SameText(srcText, baseText))
                 return dstText;
@@ -176,10 +196,22 @@ namespace Codice.CM.SemanticMerge
             if (SameText(dstText, baseText) || SameText(srcText, dstText))
                 return srcText;
 
-            if (mMergeText == null)
+            if (!useTextMerge || mMergeText == null)
                 return null;
 
             return mMergeText(baseText, srcText, dstText);
+        }
+
+        static string SplitLeadingSpaces(string text, out string lead)
+        {
+            text = text ?? string.Empty;
+
+            int i = 0;
+            while (i < text.Length && char.IsWhiteSpace(text[i]))
+                i++;
+
+            lead = text.Substring(0, i);
+            return text.Substring(i);
         }
 
         void ApplySrcMove(Entry baseEntry, Entry srcEntry, Entry dstEntry)
@@ -282,7 +314,10 @@ namespace Codice.CM.SemanticMerge
 
         bool SameText(string text1, string text2)
         {
-            return TextComparer.StandardCompare(text1, text2, mCompareOptions);
+            return TextComparer.StandardCompare(
+                (text1 ?? string.Empty).TrimStart(),
+                (text2 ?? string.Empty).TrimStart(),
+                mCompareOptions);
         }
 
         void AddConflict(Conflict.ConflictType type, Entry baseEntry, Entry srcEntry, Entry dstEntry)
