@@ -11,8 +11,9 @@ namespace Codice.CM.SemanticMerge
 {
     /// <summary>
     /// Parses C with libclang (through ClangSharp). Namespaces, structs, unions and linkage
-    /// blocks are containers; functions, variables, typedefs, enums and macros are leaves. Only
-    /// the declarations of the file itself are kept, not those of the headers it includes.
+    /// blocks are containers (ContainerKinds); functions, variables, typedefs, enums and macros
+    /// are leaves. Only the declarations of the file itself are kept, not those of the headers
+    /// it includes. Comments on the line a declaration starts or ends on go with it.
     /// </summary>
     public class CParserSyntaxTreeBuilder : IParser
     {
@@ -41,17 +42,23 @@ namespace Codice.CM.SemanticMerge
                     throw new InvalidOperationException(string.Format(
                         "libclang couldn't parse '{0}': {1}", fileName, error));
 
+                ClangSharp.TranslationUnit translationUnit =
+                    ClangSharp.TranslationUnit.GetOrCreate(unit);
+
                 try
                 {
-                    List<SpanNode> declarations = new List<SpanNode>();
-                    AddChildren(declarations, unit.Cursor, content.Length);
+                    List<Node> nodes = new List<Node>();
+                    List<Node> allNodes = new List<Node>();
+                    AddChildren(nodes, allNodes, unit.Cursor, content.Length);
+
+                    new CommentAttacher(allNodes).Attach(translationUnit.GetComments());
 
                     return new SpanTreeBuilder(content).Build(
-                        fileName, declarations, GetErrors(unit));
+                        fileName, ToSpanNodes(nodes), GetErrors(unit));
                 }
                 finally
                 {
-                    unit.Dispose();
+                    translationUnit.Dispose();
                 }
             }
             finally
@@ -61,7 +68,8 @@ namespace Codice.CM.SemanticMerge
             }
         }
 
-        static void AddChildren(List<SpanNode> declarations, CXCursor parent, int contentLength)
+        static void AddChildren(
+            List<Node> nodes, List<Node> allNodes, CXCursor parent, int contentLength)
         {
             List<CXCursor> children = new List<CXCursor>();
 
@@ -81,34 +89,55 @@ namespace Codice.CM.SemanticMerge
                 if (!child.Location.IsFromMainFile)
                     continue;
 
-                string kind = GetKind(child.kind);
-                if (kind == null)
+                if (GetKind(child.kind) == null)
                     continue;
 
-                uint start = GetOffset(child.Extent.Start);
-                uint end = GetOffset(child.Extent.End);
+                uint startLine, startColumn, endLine, endColumn;
+                uint start = GetOffset(child.Extent.Start, out startLine, out startColumn);
+                uint end = GetOffset(child.Extent.End, out endLine, out endColumn);
 
                 if (end > contentLength || end < start)
                     continue;
 
-                SpanNode node = new SpanNode();
-                node.Kind = kind;
+                Node node = new Node();
+                node.CursorKind = child.kind;
                 node.Identifier = child.Spelling.ToString();
                 node.Start = (int)start;
                 node.End = (int)end;
-                node.IsContainer = IsContainer(child.kind);
+                node.LocationSpan = new LocationSpan(
+                    (int)startLine - 1, (int)startColumn - 1, (int)endLine - 1, (int)endColumn - 1);
 
-                if (node.IsContainer)
-                    AddChildren(node.Children, child, contentLength);
+                if (ContainerKinds.Contains(child.kind))
+                    AddChildren(node.Children, allNodes, child, contentLength);
 
-                declarations.Add(node);
+                nodes.Add(node);
+                allNodes.Add(node);
             }
         }
 
-        static uint GetOffset(CXSourceLocation location)
+        static List<SpanNode> ToSpanNodes(List<Node> nodes)
+        {
+            List<SpanNode> result = new List<SpanNode>();
+
+            foreach (Node node in nodes)
+            {
+                SpanNode spanNode = new SpanNode();
+                spanNode.Kind = GetKind(node.CursorKind);
+                spanNode.Identifier = node.Identifier;
+                spanNode.Start = node.Start;
+                spanNode.End = node.End;
+                spanNode.IsContainer = ContainerKinds.Contains(node.CursorKind);
+                spanNode.Children = ToSpanNodes(node.Children);
+                result.Add(spanNode);
+            }
+
+            return result;
+        }
+
+        static uint GetOffset(CXSourceLocation location, out uint line, out uint column)
         {
             CXFile file;
-            uint line, column, offset;
+            uint offset;
             location.GetFileLocation(out file, out line, out column, out offset);
             return offset;
         }
@@ -121,7 +150,10 @@ namespace Codice.CM.SemanticMerge
             {
                 using (CXDiagnostic diagnostic = unit.GetDiagnostic(i))
                 {
-                    if (diagnostic.Severity < CXDiagnosticSeverity.CXDiagnostic_Error)
+                    // A lone file is parsed without its include paths: a header that isn't
+                    // found (a fatal error) or an error inside one doesn't make the file wrong.
+                    if (diagnostic.Severity != CXDiagnosticSeverity.CXDiagnostic_Error ||
+                        !diagnostic.Location.IsFromMainFile)
                         continue;
 
                     CXFile file;
@@ -137,15 +169,6 @@ namespace Codice.CM.SemanticMerge
             }
 
             return result;
-        }
-
-        static bool IsContainer(CXCursorKind kind)
-        {
-            return kind == CXCursorKind.CXCursor_Namespace
-                || kind == CXCursorKind.CXCursor_StructDecl
-                || kind == CXCursorKind.CXCursor_UnionDecl
-                || kind == CXCursorKind.CXCursor_ClassDecl
-                || kind == CXCursorKind.CXCursor_LinkageSpec;
         }
 
         static string GetKind(CXCursorKind kind)
