@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.BranchExplorerData;
+using static Codice.CM.Common.BranchExplorerData;
 using Codice.CM.Data;
 using static Codice.CM.Data.ServerBranchExplorerData;
 using SecurityManager;

@@ -7,7 +7,6 @@ using Codice.CM.Data;
 using Codice.Utils;
 using Codice.CM.Server.Diff;
 using Codice.CM.SEIDInfo;
-using SecurityManager = Codice.CM.Server.SecurityManagement.SecurityManager;
 using Codice.LogWrapper;
 
 namespace Codice.CM.Server

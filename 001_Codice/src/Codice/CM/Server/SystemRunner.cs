@@ -50,8 +50,6 @@ using Codice.CM.Server.Jobs;
 using Codice.CM.Server.Shell;
 using Codice.CM.Server.MergeRules;
 using Codice.CM.Server.WatchDog;
-using Codice.CM.Server.Reload;
-using Codice.CM.Server.Upgrade;
 using Codice.CM.Server.WebSockets;
 using Codice.CM.Server.ReadOnly;
 using Codice.CM.Server.Datadog;
@@ -63,9 +61,7 @@ using Codice.Utils.Buffers;
 
 using static Codice.Client.BaseCommands.Sync.Xlinks.Git.Translators.RepositoryTranslator;
 
-using WatchdogMessage=Codice.CM.Server.WatchDog.WatchdogMessage;
 using EndPoint = Codice.CM.Server.Configuration.NetworkConfiguration.EndPoint;
-using Diff = Codice.CM.Server.Configuration.NetworkConfiguration.Diff;
 using SecurityManager.Tokens;
 using System.Net.Sockets;
 using PlasticPipe;
@@ -1034,7 +1030,7 @@ namespace Codice.CM.Server
             StopNetwork(new List<RunningSocketBasedServer>());
         }
 
-        internal void ReloadNetworkConf(Diff diff)
+        internal void ReloadNetworkConf(Configuration.NetworkConfiguration.Diff diff)
         {
             // Stops come first, so ports freed by removed endpoints are available to the endpoints
             // started at the end of this method.
@@ -1467,7 +1463,7 @@ namespace Codice.CM.Server
                     List<EndPoint> loadedEndpoints = Configuration.NetworkConfiguration.Load(
                         mNetworkConfPath);
 
-                    Diff currentlyConfiguredDiff = Diff.Create(
+                    Configuration.NetworkConfiguration.Diff currentlyConfiguredDiff = Configuration.NetworkConfiguration.Diff.Create(
                         mCurrentlyConfiguredEndpoints,
                         loadedEndpoints);
 
@@ -1489,7 +1485,7 @@ namespace Codice.CM.Server
                     // different SSL, IP or socket settings then shows up as something to change.
                     // An unchanged file that still differs from what is running also produces work
                     // here.
-                    Diff diff = Diff.Create(runningEndpoints, loadedEndpoints);
+                    Configuration.NetworkConfiguration.Diff diff = Configuration.NetworkConfiguration.Diff.Create(runningEndpoints, loadedEndpoints);
 
                     if (diff.NothingChanged())
                     {

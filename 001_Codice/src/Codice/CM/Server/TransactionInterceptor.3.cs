@@ -8,7 +8,7 @@ using Codice.Utils;
 
 using Codice.CM.Interfaces;
 using Codice.CM.Common;
-using CheckReadonlyModes = Codice.CM.Server.ReadonlyModes.CheckReadonlyModes;
+using CheckReadonlyModes = Codice.CM.Server.CheckReadonlyModes;
 
 namespace Codice.CM.Server
 {

@@ -207,7 +207,7 @@ namespace Codice.CM.Server
         /// Returns null when the trigger no longer exists.
         /// </summary>
         Codice.CM.Common.SEID SecurityManager.Owner.IGetTriggerOwner.GetOwner(
-            uint orgId, Security.SOTTrigger sot)
+            uint orgId, SOTTrigger sot)
         {
             Codice.CM.Common.TriggerInfo updatableTrigger =
                 Data.DataQueryFactory.Get().GetTrigger(orgId, sot.ObjId);

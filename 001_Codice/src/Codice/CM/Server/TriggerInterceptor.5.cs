@@ -14,7 +14,6 @@ using Codice.CM.Server.Configuration;
 using Codice.CM.Server.Replication;
 using Codice.Utils;
 
-using CmThreadContext = Codice.CM.Common.ThreadContext;
 
 namespace Codice.CM.Server
 {

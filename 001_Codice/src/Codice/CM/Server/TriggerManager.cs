@@ -16,7 +16,7 @@ using Codice.CM.Server.Triggers;
 using Codice.CM.Triggers;
 using Codice.LogWrapper;
 
-using SecurityFactory = Codice.CM.Server.SecurityManager.SecurityFactory;
+using SecurityFactory = SecurityManager.SecurityFactory;
 
 namespace Codice.CM.Server
 {

@@ -7,7 +7,6 @@ using Codice.CM.Common.Mount;
 using Codice.CM.Data;
 using Codice.CM.Server.Checkin;
 
-using SecurityManager = GluonCM.Server.Splitter.Security.SecurityManager;
 
 namespace Codice.CM.Server.Merge
 {

@@ -1,4 +1,3 @@
-using DatalayerFs = Codice.CM.Data.FileSystemDatalayer;
 
 using System;
 using System.Collections.Generic;
