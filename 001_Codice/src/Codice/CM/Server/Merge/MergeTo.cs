@@ -18,7 +18,6 @@ using Codice.Utils;
 using Codice.Client.Commands;
 using Codice.Client.BaseCommands;
 using Codice.Client.Commands.WkTree;
-using Codice.CM.Server.Data;
 using Codice.CM.Server;
 using Codice.Server;
 

@@ -163,7 +163,7 @@ namespace Codice.CM.Server.Shell
             uint orgId,
             RepId repId,
             Guid repGuid,
-            Common.Acl projectAcl)
+            Acl projectAcl)
         {
             if (projectAcl.Entries == null)
             {

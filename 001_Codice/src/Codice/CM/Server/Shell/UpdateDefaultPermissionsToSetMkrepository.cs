@@ -152,7 +152,7 @@ namespace Codice.CM.Server.Shell
         /// gets mkrepository. If there are no Developers entries at all, the owner entry is still
         /// added.
         /// </summary>
-        static bool TryUpdateCloudOrganizationAcl(uint orgId, Common.Acl orgAcl)
+        static bool TryUpdateCloudOrganizationAcl(uint orgId, Acl orgAcl)
         {
             if (orgAcl.Entries == null)
             {
@@ -278,7 +278,7 @@ namespace Codice.CM.Server.Shell
         /// is added once.
         /// </summary>
         static bool TryUpdateProjectAcl(
-            uint orgId, RepId repId, Common.Acl projectAcl)
+            uint orgId, RepId repId, Acl projectAcl)
         {
             if (projectAcl.Entries == null)
             {

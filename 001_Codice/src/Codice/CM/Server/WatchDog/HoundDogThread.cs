@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 
 using Codice.LogWrapper;
+using Codice.Utils;
 
 using Newtonsoft.Json;
 
