@@ -12,10 +12,15 @@ using Codice.GitRepo.Data;
 using Codice.GitRepo.Data.Upload;
 using Codice.Utils;
 
-namespace Codice.Client.BaseCommands.Sync.Pull.Upload
+namespace Codice.Client.BaseCommands.Sync.Pull.Data
 {
     public static class GitDataUploader
     {
+        public interface IPlasticOperations
+        {
+            List<long> GetNewRepositoryIds(int size);
+        }
+
         internal static void UploadChangedData(
             RepositoryInfo repInfo,
             HashAlgorithmType hashAlgorithmType,
