@@ -9,7 +9,7 @@ using Codice.Utils;
 
 using Codice.CM.Common.Serialization;
 using Codice.Utils.Buffers;
-using static Codice.CM.PlasticCacheServer.ProxyLeastRecentlyUsed;
+using Codice.CM.PlasticCacheServer;
 using System.Diagnostics;
 using static PlasticPipe.Server.ConnectionFromClientList;
 
