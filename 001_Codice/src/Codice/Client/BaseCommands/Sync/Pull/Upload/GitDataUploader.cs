@@ -90,10 +90,5 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
 
             FileUploader.UploadData(repInfo, hashAlgorithmType, newData);
         }
-
-        public interface IPlasticOperations
-        {
-            List<long> GetNewRepositoryIds(int size);
-        }
     }
 }
