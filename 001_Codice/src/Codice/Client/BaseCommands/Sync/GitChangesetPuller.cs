@@ -18,7 +18,6 @@ using CmChangedNode = Codice.CM.Common.Tree.ChangedNode;
 using ForeignTree = Codice.Foreign.TreeForeignNode;
 using Codice.Foreign.Git.Lfs;
 using System.IO;
-using Codice.Client.BaseCommands.Sync.Pull.Trees.Partial;
 
 namespace Codice.Client.BaseCommands.Sync
 {

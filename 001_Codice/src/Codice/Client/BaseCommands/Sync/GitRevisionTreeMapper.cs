@@ -10,7 +10,6 @@ using CmXlinkTreeNode = Codice.CM.Common.Tree.XlinkTreeNode;
 using ForeignTree = Codice.Foreign.TreeForeignNode;
 using PartialCmTreeNode = Codice.CM.Common.Tree.Partial.ReferenceTreeNode;
 using Codice.Foreign;
-using Codice.Client.BaseCommands.Sync.Pull.Trees.Partial;
 
 namespace Codice.Client.BaseCommands.Sync
 {
