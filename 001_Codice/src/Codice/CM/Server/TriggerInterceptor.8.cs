@@ -12,7 +12,6 @@ using Codice.CM.Common.Update;
 using Codice.CM.Interfaces;
 using Codice.CM.Server.Replication;
 using Codice.LogWrapper;
-using GlobalConfig=Codice.Client.Common.GlobalConfig;
 using PlasticPipe.Server;
 using Codice.CM.Server.Devops;
 
