@@ -92,6 +92,11 @@ namespace Codice.CM.Common.Serialization
             Write(buffer);
         }
 
+        public void WriteBytes(ReadOnlySpan<byte> buffer)
+        {
+            Write(buffer);
+        }
+
         public void WriteBytes(byte[] buffer, int index, int count)
         {
             Write(buffer, index, count);
