@@ -23,6 +23,16 @@ namespace Codice.CM.Common
             mDeprecatedModuleId = deprecatedModuleId;
         }
 
+        public RepId(ulong id)
+            : this(checked((uint)id))
+        {
+        }
+
+        public RepId(ulong id, ulong deprecatedModuleId)
+            : this(checked((uint)id), checked((uint)deprecatedModuleId))
+        {
+        }
+
         public uint Id
         {
             get { return mId; }
