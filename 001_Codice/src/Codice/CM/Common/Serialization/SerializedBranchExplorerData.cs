@@ -8,7 +8,6 @@ using System.Data;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 
-using mod = Codice.Client.Common.MonoToDotNet;
 
 using Codice.LogWrapper;
 
