@@ -94,7 +94,7 @@ namespace Codice.CM.Common
 		public HashInfo Hash;
 		public long Changeset;
 
-		public bool CheckedOut 
+		public virtual bool CheckedOut 
 		{ 
 			get	{ return bCheckedOut; }
 			set { bCheckedOut = value; }

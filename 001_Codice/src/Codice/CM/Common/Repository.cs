@@ -180,6 +180,8 @@ namespace Codice.CM.Common
 	[System.Serializable]
 	public class ChangesetInfo : RepObjectInfo
 	{
+		public const long NO_CHANGESET_ID = -1;
+
 		public long ChangesetId;
 		public long BranchId;
 

@@ -25,6 +25,7 @@ namespace Codice.CM.Common
         public SEID Assignee
         {
             get { return mAssignee; }
+            set { mAssignee = value; }
         }
 
         public bool IsMergeRequest

@@ -4,6 +4,7 @@ using System.IO;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using Compression = Codice.CM.Common.Compression;
 using Codice.CM.Data;
 using Codice.Utils;
 using Codice.Utils.Buffers;

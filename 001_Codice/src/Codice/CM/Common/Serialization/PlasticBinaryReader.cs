@@ -41,6 +41,89 @@ namespace Codice.CM.Common.Serialization
             return (int)mCounter.ReadBytes;
         }
 
+        public long Position
+        {
+            get { return mCounter.Inner.Position; }
+            set { mCounter.Inner.Position = value; }
+        }
+
+        public long Seek(long offset, SeekOrigin origin)
+        {
+            return mCounter.Inner.Seek(offset, origin);
+        }
+
+        public override bool ReadBoolean()
+        {
+            try { return base.ReadBoolean(); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
+        public override byte ReadByte()
+        {
+            try { return base.ReadByte(); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
+        public override byte[] ReadBytes(int count)
+        {
+            try { return base.ReadBytes(count); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
+        public override short ReadInt16()
+        {
+            try { return base.ReadInt16(); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
+        public override ushort ReadUInt16()
+        {
+            try { return base.ReadUInt16(); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
+        public override int ReadInt32()
+        {
+            try { return base.ReadInt32(); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
+        public override uint ReadUInt32()
+        {
+            try { return base.ReadUInt32(); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
+        public override long ReadInt64()
+        {
+            try { return base.ReadInt64(); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
+        public override ulong ReadUInt64()
+        {
+            try { return base.ReadUInt64(); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
+        public override string ReadString()
+        {
+            try { return base.ReadString(); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
+        /// <summary>
+        /// The stream ended before what was being read, for example because the peer
+        /// closed the connection.
+        /// </summary>
+        public class EofException : EndOfStreamException
+        {
+            public EofException(EndOfStreamException inner)
+                : base(inner.Message, inner)
+            {
+            }
+        }
+
         readonly ByteCountingStream mCounter;
     }
 }

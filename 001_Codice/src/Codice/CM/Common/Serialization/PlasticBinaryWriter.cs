@@ -42,6 +42,32 @@ namespace Codice.CM.Common.Serialization
             return (int)mCounter.WrittenBytes;
         }
 
+        public long Position
+        {
+            get { return mCounter.Inner.Position; }
+            set { mCounter.Inner.Position = value; }
+        }
+
+        public long Seek(long offset, SeekOrigin origin)
+        {
+            Flush();
+            return mCounter.Inner.Seek(offset, origin);
+        }
+
+        /// <summary>
+        /// Writes out what is pending, down to the disk when it is a file, and closes.
+        /// </summary>
+        public void CloseFile()
+        {
+            Flush();
+
+            FileStream fileStream = mCounter.Inner as FileStream;
+            if (fileStream != null)
+                fileStream.Flush(true);
+
+            Close();
+        }
+
         public void WriteInt64(long value)
         {
             Write(value);

@@ -4,6 +4,7 @@ using System.IO;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using Compression = Codice.CM.Common.Compression;
 using Codice.Utils.Buffers;
 using DatalayerFs;
 using DatalayerFs.Serializers;
