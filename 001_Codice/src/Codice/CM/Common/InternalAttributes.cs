@@ -3,42 +3,45 @@ using System;
 namespace Codice.CM.Common
 {
     /// <summary>
-    /// Attributes the server keeps for itself on repository objects. Each has a fixed GUID, the
-    /// same on every server so replicated realizations keep their meaning, and a name starting
-    /// with '@'. They are hidden from users: attribute lists leave them out and no user
-    /// attribute may take their names.
+    /// Attributes the server itself keeps on repository objects (hidden branches,
+    /// repository hashing algorithm, security timestamps, workbench state). Each has
+    /// a fixed name and GUID; users cannot create attributes with either.
     /// </summary>
     public static class InternalAttributes
     {
         public class InternalAttribute
         {
-            public readonly Guid Guid;
-            public readonly string Name;
-
-            internal InternalAttribute(Guid guid, string name)
+            internal InternalAttribute(string name, Guid guid)
             {
-                Guid = guid;
-                Name = name;
+                mName = name;
+                mGuid = guid;
             }
+
+            public string Name { get { return mName; } }
+
+            public Guid Guid { get { return mGuid; } }
+
+            readonly string mName;
+            readonly Guid mGuid;
         }
 
         public static readonly InternalAttribute HiddenBranch = new InternalAttribute(
-            new Guid("6e0e16cc-4d68-4f10-adb1-e630db4c6ad9"), "@HIDDEN_BRANCH");
+            "@HIDDEN_BRANCH", new Guid("5a36ae4c-1e57-4f06-817f-2dfb9fb7c99a"));
 
         public static readonly InternalAttribute RepositoryHashingAlgorithm = new InternalAttribute(
-            new Guid("461e3e41-eb09-4072-b061-d66abd72fac2"), "@REPOSITORY_HASHING_ALGORITHM");
+            "@REPOSITORY_HASHING_ALGORITHM", new Guid("324027c4-ed33-4dab-981d-890b4b54d882"));
 
         public static readonly InternalAttribute TreesSecurityTimestamp = new InternalAttribute(
-            new Guid("7fec8359-c6fb-4f51-8806-960c3055544e"), "@TREES_SECURITY_TIMESTAMP");
-
-        public static readonly InternalAttribute WorkbenchCheckinGate = new InternalAttribute(
-            new Guid("8d5dbf84-60fb-4164-b326-57f448bcb2a2"), "@WORKBENCH_CHECKIN_GATE");
+            "@TREES_SECURITY_TIMESTAMP", new Guid("b54a8364-1f41-4a4a-9d30-71dfdae6fcf6"));
 
         public static readonly InternalAttribute WorkbenchSyncChangeset = new InternalAttribute(
-            new Guid("c438b27e-cef3-4867-b05e-1ab6f93e5f6d"), "@WORKBENCH_SYNC_CHANGESET");
+            "@WORKBENCH_SYNC_CHANGESET", new Guid("27b1a820-28d3-4bd2-9af7-d75c5efd010e"));
 
         public static readonly InternalAttribute WorkbenchVerifiedChangeset = new InternalAttribute(
-            new Guid("cf76e6a2-4864-4328-9266-d7831e120138"), "@WORKBENCH_VERIFIED_CHANGESET");
+            "@WORKBENCH_VERIFIED_CHANGESET", new Guid("9e9861b1-166b-49ce-af4d-d9a24b796762"));
+
+        public static readonly InternalAttribute WorkbenchCheckinGate = new InternalAttribute(
+            "@WORKBENCH_CHECKIN_GATE", new Guid("57734646-8626-43a2-99c0-ff5d3b813a94"));
 
         public static bool IsInternal(Guid guid)
         {
@@ -70,9 +73,9 @@ namespace Codice.CM.Common
             HiddenBranch,
             RepositoryHashingAlgorithm,
             TreesSecurityTimestamp,
-            WorkbenchCheckinGate,
             WorkbenchSyncChangeset,
-            WorkbenchVerifiedChangeset
+            WorkbenchVerifiedChangeset,
+            WorkbenchCheckinGate
         };
     }
 }
