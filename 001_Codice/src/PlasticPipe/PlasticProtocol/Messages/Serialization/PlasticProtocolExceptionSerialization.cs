@@ -21,7 +21,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 // The header is always written with protocol version 0, whatever the caller
                 // passes. Only the MethodNotFound body below depends on the caller's version.
                 ExceptionTypeAndVersionSerialization.SerializeVersionAndType(
-                    protocolVersion: 0,
+                    version: 0,
                     PlasticExceptionType.MethodVersionNotSupportedException,
                     writer);
 
@@ -33,7 +33,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             if (e is MethodNotFoundException)
             {
                 ExceptionTypeAndVersionSerialization.SerializeVersionAndType(
-                    protocolVersion: 0,
+                    version: 0,
                     PlasticExceptionType.MethodNotFoundException,
                     writer);
 
@@ -45,7 +45,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             if (e is CmCallContextChangeVersionNotSupportedException)
             {
                 ExceptionTypeAndVersionSerialization.SerializeVersionAndType(
-                    protocolVersion: 0,
+                    version: 0,
                     PlasticExceptionType.CallContextChangeVersionNotSupportedException,
                     writer);
 
@@ -57,7 +57,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             if (e is CmCallContextMessageVersionNotSupportedException)
             {
                 ExceptionTypeAndVersionSerialization.SerializeVersionAndType(
-                    protocolVersion: 0,
+                    version: 0,
                     PlasticExceptionType.CmCallContextMessageVersionNotSupportedException,
                     writer);
 
