@@ -7,7 +7,6 @@ namespace PlasticPipe.PlasticProtocol.Messages
     public static class MethodVersion
     {
         public const byte Version0 = 0;
-        public const byte Version1 = 1;
         public const byte Version2 = 2;
 
         public static void Serialize(PlasticBinaryWriter writer, byte version)
