@@ -1,4 +1,3 @@
-using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 
@@ -12,11 +11,9 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
     /// </summary>
     internal class CacheHandlerStub : IStub
     {
-        internal CacheHandlerStub(ICacheHandler handler,
-            IGetOrganizationId getOrganizationId)
+        internal CacheHandlerStub(ICacheHandler handler)
         {
             mCacheHandler = handler;
-            mGetOrganizationId = getOrganizationId;
             mMethodRange = new MethodRange();
             mMethodRange.Begin = PlasticMethods.GetObjectsDataFromCacheHandler;
             mMethodRange.End = PlasticMethods.GetObjectsDataFromCacheHandler;
@@ -63,13 +60,7 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
             return rspMessage;
         }
 
-        uint GetOrgId()
-        {
-            return mGetOrganizationId.Get(CmCallContext.Current.GetOrganization());
-        }
-
         readonly MethodRange mMethodRange;
         readonly ICacheHandler mCacheHandler;
-        readonly IGetOrganizationId mGetOrganizationId;
     }
 }

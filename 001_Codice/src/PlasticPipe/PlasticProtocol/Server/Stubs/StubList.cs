@@ -111,8 +111,7 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                         (IServerSecurityHandler)handler, getOrganizationId,
                         mNegotiateActiveDirectory);
                 case "CacheHandler":
-                    return new CacheHandlerStub(
-                        (ICacheHandler)handler, getOrganizationId);
+                    return new CacheHandlerStub((ICacheHandler)handler);
                 case "CloudWorkspaceHandler":
                     return new CloudWorkspaceHandlerStub(
                         (IServerCloudWorkspaceHandler)handler, getOrganizationId);
