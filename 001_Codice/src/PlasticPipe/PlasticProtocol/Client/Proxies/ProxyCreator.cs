@@ -62,6 +62,9 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             if (handlerType == typeof(IReplicationHandler))
                 return new ReplicationHandlerProxy(plasticServer, invokeMethod);
 
+            if (handlerType == typeof(IForwardHandler))
+                return new ForwardHandlerProxy(plasticServer, invokeMethod);
+
             if (handlerType == typeof(ISubscriptionHandler))
                 return new SubscriptionHandlerProxy(plasticServer, invokeMethod);
 

@@ -118,6 +118,8 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                 case "ReplicationHandler":
                     return new ReplicationHandlerStub(
                         (IServerReplicationHandler)handler, getOrganizationId);
+                case "ForwardHandler":
+                    return new ForwardHandlerStub((IForwardHandler)handler);
                 case "SubscriptionHandler":
                     return new SubscriptionHandlerStub(
                         (IServerSubscriptionHandler)handler, getOrganizationId);
