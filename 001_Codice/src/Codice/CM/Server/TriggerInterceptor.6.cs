@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Workspaces;
 using Codice.CM.Data;
-using Codice.CM.DataAccess;
 using Codice.CM.Interfaces;
 
 using PlasticPipe.Server;
 
-using WajbotCommon;
 
 namespace Codice.CM.Server
 {
