@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Codice.CM.Common.Merge;
+using Codice.CM.Common.Purge;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 
