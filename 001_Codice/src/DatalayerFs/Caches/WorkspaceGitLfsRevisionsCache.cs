@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 
-using DatalayerFs.Files;
 using DatalayerFs.Serializers.Workspaces.GitConnection;
 
 namespace DatalayerFs.Caches

@@ -8,7 +8,6 @@ using Codice.CM.Server.ReadOnly;
 using Codice.CM.Server.Usage;
 using DatalayerFs.Caches;
 using DatalayerFs.Cloud.Google;
-using DatalayerFs.DiskUsageCalculator;
 using DatalayerFs.Serializers;
 using Codice.CM.Server.Cloud;
 

@@ -13,7 +13,6 @@ using Codice.CM.Server;
 using DatalayerFs.Caches;
 using DatalayerFs.DataQueries;
 using DatalayerFs.DiskFreeSpace;
-using DatalayerFs.DiskUsageCalculator;
 using DatalayerFs.Serializers;
 using Codice.CM.Server.Cloud;
 using Codice.Utils.Buffers;

@@ -1,6 +1,5 @@
 using Codice.CM.Common;
 using DatalayerFs.Caches;
-using DatalayerFs.Dtos;
 using DatalayerFs.DataQueries;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;

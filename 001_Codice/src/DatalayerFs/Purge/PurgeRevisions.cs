@@ -12,8 +12,6 @@ using DatalayerFs.Caches;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;
 using DatalayerFs.Serializers.Names;
-using DatalayerFs.Serializers.Vigilant;
-using DatalayerFs.Serializers.Vigilant.Dtos;
 
 using Codice.LogWrapper;
 using Codice.CM.Common.Serialization;

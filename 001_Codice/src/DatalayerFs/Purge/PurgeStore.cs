@@ -11,7 +11,6 @@ using Codice.CM.Server.Cloud;
 using DatalayerFs.Caches;
 using DatalayerFs.Serializers;
 using DatalayerFs.Serializers.Names;
-using DatalayerFs.Serializers.Vigilant.Dtos;
 
 namespace DatalayerFs.Purge
 {

@@ -1,4 +1,3 @@
-using DatalayerFs.Serializers.Trigger;
 using Reader = Codice.CM.Common.Serialization.PlasticBinaryReader;
 using Writer = Codice.CM.Common.Serialization.PlasticBinaryWriter;
 using DatalayerFs.Serializers;
