@@ -11,7 +11,7 @@ namespace DatalayerFs.Serializers
     {
         internal int RevisionId;
         internal ChildType ChildType;
-        internal int NameOffset;
+        internal uint NameOffset;
         internal ushort FSProtection;
 
         internal const int StructSize = 11;
