@@ -11,33 +11,21 @@ using log4net;
 
 using PlasticPipe.Server;
 
-using ErrorManager;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization.Replication;
-using Codice.CM.DiffFileObjects;
-using Codice.CM.DiffObjects;
 
 using Codice.CM.Interfaces;
 
 using Codice.CM.Triggers;
-using Codice.CM.Triggers.Deploy;
-using Codice.CM.Triggers.DoNotFailError;
-using Codice.CM.Triggers.Notify;
 
-using Codice.CM.Server.PlasticNotifications;
 
 using Codice.CM.Server.Serialization.Replication;
-using Codice.CM.Server.SerializationHandlers;
 
 using SecurityManager;
 
-using ServerUispec;
 using Codice.CM.ConfigureHelper;
 using Codice.CM.Common.Merge;
-using Codice.ProcessUtils;
-using Primitives;
-using WorkspaceEngine;
 
 namespace Codice.CM.Server
 {
