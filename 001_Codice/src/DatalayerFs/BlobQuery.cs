@@ -9,6 +9,7 @@ using DatalayerFs.Caches;
 using DatalayerFs.Caches.Loaders;
 using DatalayerFs.Serializers;
 using DatalayerFs.Serializers.Workspaces;
+using UvcsConnection = DatalayerFs.Serializers.Workspaces.UvcsConnection;
 
 namespace DatalayerFs
 {

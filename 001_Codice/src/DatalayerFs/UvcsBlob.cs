@@ -1,4 +1,5 @@
 using DatalayerFs.Serializers.Workspaces;
+using UvcsConnection = DatalayerFs.Serializers.Workspaces.UvcsConnection;
 
 namespace DatalayerFs
 {
