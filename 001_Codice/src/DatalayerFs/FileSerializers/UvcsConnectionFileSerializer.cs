@@ -1,11 +1,15 @@
+using System.Runtime.CompilerServices;
+
+using DatalayerFs.Serializers;
+
 namespace DatalayerFs
 {
     /// <summary>
-    /// The uvcs connection data file: version 1, rows of several sizes (no row-size check).
+    /// The uvcs connection data file: version 1, rows of UvcsConnectionRow.
     /// </summary>
     internal static class UvcsConnectionFileSerializer
     {
         internal const short kFileSerializerType = 1;
-        internal const int kMaxRowSize = -1;
+        internal static readonly int kMaxRowSize = Unsafe.SizeOf<UvcsConnectionRow>();
     }
 }
