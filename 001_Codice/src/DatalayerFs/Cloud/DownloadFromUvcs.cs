@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 using DatalayerFs.Caches;
 using DatalayerFs.Serializers.Workspaces;
+using UvcsConnection = DatalayerFs.Serializers.Workspaces.UvcsConnection;
 
 using Codice.CM.Common;
 using Codice.CM.Data;

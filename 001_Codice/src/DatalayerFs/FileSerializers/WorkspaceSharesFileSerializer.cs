@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 
 using DatalayerFs.Serializers;
+using DatalayerFs.Serializers.Workspaces;
 
 namespace DatalayerFs
 {

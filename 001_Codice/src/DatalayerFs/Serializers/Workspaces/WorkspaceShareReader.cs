@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 
-namespace DatalayerFs.Serializers
+using DatalayerFs.Serializers;
+
+namespace DatalayerFs.Serializers.Workspaces
 {
     /// <summary>
     /// Reads WorkspaceShareRow rows. A deleted row keeps its place with a UserId of -1.

@@ -1,7 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace DatalayerFs.Serializers
+using DatalayerFs.Serializers;
+
+namespace DatalayerFs.Serializers.Workspaces
 {
     /// <summary>
     /// A workspace repository shared with a user, under a name of the workspace share names file.

@@ -2,7 +2,9 @@ using System;
 
 using Codice.CM.Common;
 
-namespace DatalayerFs.Serializers
+using DatalayerFs.Serializers;
+
+namespace DatalayerFs.Serializers.Workspaces
 {
     /// <summary>
     /// Writes and edits UvcsConnectionRow rows. Every change also sets the time of last write.

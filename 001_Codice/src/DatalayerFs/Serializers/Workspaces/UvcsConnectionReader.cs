@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-namespace DatalayerFs.Serializers
+using DatalayerFs.Serializers;
+
+namespace DatalayerFs.Serializers.Workspaces
 {
     /// <summary>
     /// Reads UvcsConnectionRow rows. A deleted connection has an empty id.

@@ -1,7 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace DatalayerFs.Serializers
+using DatalayerFs.Serializers;
+
+namespace DatalayerFs.Serializers.Workspaces
 {
     /// <summary>
     /// A connection of a workspace to a version control repository: its name, path and target
