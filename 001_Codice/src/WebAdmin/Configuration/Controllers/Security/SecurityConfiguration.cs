@@ -1,5 +1,4 @@
 using AdminConsolePwd;
-using AdminConsolePwd.Cryptoservices;
 
 using Codice.CM.Common;
 
