@@ -112,7 +112,7 @@ namespace Novell.Directory.Ldap
             }
             catch (Exception e)
             {
-                throw ToLdapException(e);
+                throw Fail(e);
             }
         }
 
@@ -181,7 +181,7 @@ namespace Novell.Directory.Ldap
             }
             catch (Exception e)
             {
-                throw ToLdapException(e);
+                throw Fail(e);
             }
 
             return new LdapSearchResults(entries, null);
@@ -249,6 +249,23 @@ namespace Novell.Directory.Ldap
             {
                 // The platform's library keeps its own referral setting.
             }
+        }
+
+        /// <summary>
+        /// A session the server dropped is closed here, so Connected turns false and the next
+        /// user reconnects, as with a closed socket.
+        /// </summary>
+        LdapException Fail(Exception e)
+        {
+            LdapException result = ToLdapException(e);
+
+            if (result.ResultCode == LdapException.ServerDown ||
+                result.ResultCode == LdapException.ConnectError)
+            {
+                Disconnect();
+            }
+
+            return result;
         }
 
         static void CheckServerIsReachable(string host, int port)
@@ -338,10 +355,11 @@ namespace Novell.Directory.Ldap
                     e);
             }
 
-            return new LdapException(e.Message, LdapException.ConnectError, null, e);
+            return new LdapException(e.Message, OTHER_ERROR, null, e);
         }
 
         const int CONNECT_TIMEOUT_MS = 10000;
+        const int OTHER_ERROR = 80;
 
         Sdp.LdapConnection mConnection;
     }
