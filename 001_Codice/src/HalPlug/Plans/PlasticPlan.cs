@@ -1,6 +1,6 @@
 namespace HalPlug.Plans
 {
-    using HalPlug.Actions.BuildActions;
+    using static HalPlug.Actions.BuildActions;
     using HalPlug.Actions.Commands;
     using HalPlug.Checks;
     using HalBot.Messages;
