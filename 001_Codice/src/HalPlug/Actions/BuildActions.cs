@@ -41,7 +41,7 @@ namespace HalPlug.Actions
                 // changes.
                 incidents.AddIncident(
                     phase,
-                    buildResult ? HalPlug.Plans.IncidentSeverity.Information : HalPlug.Plans.IncidentSeverity.Error,
+                    buildResult ? HalPlug.Plans.IncidentSeverity.SUCCESS : HalPlug.Plans.IncidentSeverity.FAILURE,
                     string.Format("scmSpec {0} build {1}", scmSpec, buildNumber));
 
                 return buildResult;
@@ -163,7 +163,7 @@ namespace HalPlug.Actions
                 // the spec is recorded, without the build number.
                 incidents.AddIncident(
                     phase,
-                    buildResult ? HalPlug.Plans.IncidentSeverity.Information : HalPlug.Plans.IncidentSeverity.Error,
+                    buildResult ? HalPlug.Plans.IncidentSeverity.SUCCESS : HalPlug.Plans.IncidentSeverity.FAILURE,
                     string.Format("scmSpec {0}", specToSwitch, string.Empty));
 
                 return buildResult;
@@ -227,7 +227,7 @@ namespace HalPlug.Actions
 
                 incidents.AddIncident(
                     HalPlug.Plans.Phase.BuildRelease,
-                    buildResult ? HalPlug.Plans.IncidentSeverity.Information : HalPlug.Plans.IncidentSeverity.Error,
+                    buildResult ? HalPlug.Plans.IncidentSeverity.SUCCESS : HalPlug.Plans.IncidentSeverity.FAILURE,
                     string.Format("scmSpec {0} build {1}", scmSpec, buildNumber)
                 );
 
@@ -261,7 +261,7 @@ namespace HalPlug.Actions
 
                 incidents.AddIncident(
                     phase,
-                    buildResult ? HalPlug.Plans.IncidentSeverity.Information : HalPlug.Plans.IncidentSeverity.Error,
+                    buildResult ? HalPlug.Plans.IncidentSeverity.SUCCESS : HalPlug.Plans.IncidentSeverity.FAILURE,
                     string.Format("branch {0} build mac {1}", specToSwitch, buildNumber));
 
                 // A failed launch records only the launch incident. No wait is attempted.

@@ -2,6 +2,7 @@ namespace HalPlug.Plans
 {
     using static HalPlug.Actions.BuildActions;
     using HalPlug.Actions.Commands;
+    using Commands = HalPlug.Actions.Commands;
     using HalPlug.Checks;
     using HalBot.Messages;
 

@@ -1,4 +1,3 @@
-using Codice.CM.Server.BuiltInCm;
 
 namespace Codice.CM.Server.Devops
 {

@@ -1,6 +1,4 @@
-using Codice.CM.Biz;
 using Codice.CM.Common;
-using Codice.CM.Common.Ecp;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Serialization;
