@@ -111,14 +111,15 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                         (IServerSecurityHandler)handler, getOrganizationId,
                         mNegotiateActiveDirectory);
                 case "CacheHandler":
-                    return new CacheHandlerStub(
-                        (ICacheHandler)handler, getOrganizationId);
+                    return new CacheHandlerStub((ICacheHandler)handler);
                 case "CloudWorkspaceHandler":
                     return new CloudWorkspaceHandlerStub(
                         (IServerCloudWorkspaceHandler)handler, getOrganizationId);
                 case "ReplicationHandler":
                     return new ReplicationHandlerStub(
                         (IServerReplicationHandler)handler, getOrganizationId);
+                case "ForwardHandler":
+                    return new ForwardHandlerStub((IForwardHandler)handler);
                 case "SubscriptionHandler":
                     return new SubscriptionHandlerStub(
                         (IServerSubscriptionHandler)handler, getOrganizationId);
