@@ -58,11 +58,6 @@ namespace Codice.CM.SemanticMerge
 
                 return result;
             }
-
-            public bool CompareComments
-            {
-                get { return (TokenTypes & TextDiffTokenTypes.COMMENTS) != 0; }
-            }
         }
 
         public static bool StandardCompare(string text1, string text2, CompareOptions options)
