@@ -50,6 +50,7 @@ namespace Codice.CM.SemanticMerge
                     List<Node> nodes = new List<Node>();
                     List<Node> allNodes = new List<Node>();
                     AddChildren(nodes, allNodes, unit.Cursor, content.Length);
+                    ExtendOverSemicolons(allNodes, translationUnit);
 
                     new CommentAttacher(allNodes).Attach(translationUnit.GetComments());
 
@@ -112,6 +113,29 @@ namespace Codice.CM.SemanticMerge
 
                 nodes.Add(node);
                 allNodes.Add(node);
+            }
+        }
+
+        /// <summary>
+        /// libclang leaves the ';' that ends a declaration out of its extent: it is taken in when
+        /// only spaces or tabs stand between them.
+        /// </summary>
+        static void ExtendOverSemicolons(
+            List<Node> nodes, ClangSharp.TranslationUnit translationUnit)
+        {
+            string source = translationUnit.AsciiSource;
+
+            foreach (Node node in nodes)
+            {
+                int index = node.End;
+
+                while (index < source.Length && (source[index] == ' ' || source[index] == '\t'))
+                    index++;
+
+                if (index >= source.Length || source[index] != ';')
+                    continue;
+
+                node.End = index + 1;
             }
         }
 
