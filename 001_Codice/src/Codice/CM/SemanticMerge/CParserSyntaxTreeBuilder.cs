@@ -54,8 +54,14 @@ namespace Codice.CM.SemanticMerge
 
                     new CommentAttacher(allNodes).Attach(translationUnit.GetComments());
 
-                    return new SpanTreeBuilder(content).Build(
-                        fileName, ToSpanNodes(nodes), GetErrors(unit));
+                    List<SpanNode> declarations = ToSpanNodes(nodes);
+                    AddConditionalDirectives(declarations, content);
+
+                    TreeNode result = new SpanTreeBuilder(content).Build(
+                        fileName, declarations, GetErrors(unit));
+
+                    new ConditionalDirectiveConverter().ConvertToContainerDeclaration(result);
+                    return result;
                 }
                 finally
                 {
@@ -139,6 +145,80 @@ namespace Codice.CM.SemanticMerge
             }
         }
 
+        /// <summary>
+        /// libclang gives no cursor for #if, #ifdef, #ifndef, #elif, #else and #endif: their
+        /// lines are read from the source and placed among the declarations around them, so
+        /// ConditionalDirectiveConverter can turn each block into a container. A directive inside
+        /// a function or variable stays part of its text.
+        /// </summary>
+        static void AddConditionalDirectives(List<SpanNode> declarations, string content)
+        {
+            int lineStart = 0;
+
+            while (lineStart < content.Length)
+            {
+                int lineEnd = content.IndexOf('\n', lineStart);
+                if (lineEnd == -1)
+                    lineEnd = content.Length;
+
+                SpanNode directive = ReadConditionalDirective(content, lineStart, lineEnd);
+                if (directive != null)
+                    AddDirective(declarations, directive);
+
+                lineStart = lineEnd + 1;
+            }
+        }
+
+        static SpanNode ReadConditionalDirective(string content, int lineStart, int lineEnd)
+        {
+            int index = lineStart;
+            while (index < lineEnd && (content[index] == ' ' || content[index] == '\t'))
+                index++;
+
+            if (index >= lineEnd || content[index] != '#')
+                return null;
+
+            int start = index++;
+            while (index < lineEnd && (content[index] == ' ' || content[index] == '\t'))
+                index++;
+
+            int nameStart = index;
+            while (index < lineEnd && char.IsLetter(content[index]))
+                index++;
+
+            string name = content.Substring(nameStart, index - nameStart);
+            if (!CONDITIONAL_DIRECTIVES.Contains(name))
+                return null;
+
+            int end = lineEnd;
+            if (end > start && content[end - 1] == '\r')
+                end--;
+
+            SpanNode result = new SpanNode();
+            result.Kind = name;
+            result.Identifier = content.Substring(start, end - start).Trim();
+            result.Start = start;
+            result.End = end;
+            result.IsPreprocessorDirective = true;
+            return result;
+        }
+
+        static void AddDirective(List<SpanNode> declarations, SpanNode directive)
+        {
+            foreach (SpanNode declaration in declarations)
+            {
+                if (directive.Start < declaration.Start || directive.End > declaration.End)
+                    continue;
+
+                if (declaration.IsContainer)
+                    AddDirective(declaration.Children, directive);
+
+                return;
+            }
+
+            declarations.Add(directive);
+        }
+
         static List<SpanNode> ToSpanNodes(List<Node> nodes)
         {
             List<SpanNode> result = new List<SpanNode>();
@@ -217,6 +297,11 @@ namespace Codice.CM.SemanticMerge
                 default: return null;
             }
         }
+
+        static readonly HashSet<string> CONDITIONAL_DIRECTIVES = new HashSet<string>
+        {
+            "if", "ifdef", "ifndef", "elif", "else", "endif"
+        };
 
         static string GetExtension(string fileName)
         {

@@ -14,6 +14,7 @@ namespace Codice.CM.SemanticMerge
         internal int Start;
         internal int End;
         internal bool IsContainer;
+        internal bool IsPreprocessorDirective;
         internal string Body;
         internal List<SpanNode> Children = new List<SpanNode>();
     }

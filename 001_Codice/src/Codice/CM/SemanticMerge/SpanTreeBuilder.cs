@@ -76,6 +76,12 @@ namespace Codice.CM.SemanticMerge
                     node.Identifier, node.Kind, null, null, null,
                     span, header, footer, start, node.End);
             }
+            else if (node.IsPreprocessorDirective)
+            {
+                declaration = new PreprocessorDirectiveDeclaration(
+                    node.Identifier, node.Kind, null, null, null,
+                    span, Substring(start, node.End), start, node.End);
+            }
             else if (node.Body != null)
             {
                 declaration = new BodyDeclaration(
@@ -89,7 +95,8 @@ namespace Codice.CM.SemanticMerge
                     span, Substring(start, node.End), start, node.End);
             }
 
-            declaration.Kind = node.Kind;
+            if (!node.IsPreprocessorDirective)
+                declaration.Kind = node.Kind;
 
             TreeNode result = new TreeNode(declaration);
             AddChildren(result, children);
