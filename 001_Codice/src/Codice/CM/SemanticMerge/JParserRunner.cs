@@ -77,7 +77,7 @@ namespace Codice.CM.SemanticMerge
 
         private static string GetJavaParserDirectoryPath()
         {
-            return Config.GetAppPath();
+            return ApplicationLocation.GetAppPath();
         }
 
         private static bool IsSupportedVersion(string jvmPath)
