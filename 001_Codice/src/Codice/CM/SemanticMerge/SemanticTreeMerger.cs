@@ -243,6 +243,36 @@ namespace Codice.CM.SemanticMerge
             dstEntry.Parent.RemoveChild(dstEntry.Node);
             Insert(targetParent.Node, srcEntry, dstEntry.Node);
             dstEntry.Parent = targetParent.Node;
+
+            TakeLeadingSpaces(dstEntry.Node, srcEntry.Node);
+        }
+
+        /// <summary>
+        /// A moved declaration takes the spacing before it from the side that moved it, as that
+        /// spacing goes with its new neighbours.
+        /// </summary>
+        static void TakeLeadingSpaces(TreeNode dstNode, TreeNode srcNode)
+        {
+            ContainerDeclaration dstContainer = dstNode.Declaration as ContainerDeclaration;
+            ContainerDeclaration srcContainer = srcNode.Declaration as ContainerDeclaration;
+
+            string srcLead;
+            string dstLead;
+
+            if (dstContainer != null && srcContainer != null)
+            {
+                SplitLeadingSpaces(srcContainer.Header, out srcLead);
+                dstContainer.Header = srcLead + SplitLeadingSpaces(dstContainer.Header, out dstLead);
+                dstContainer.Text = dstContainer.Header + dstContainer.Footer;
+                return;
+            }
+
+            if (dstContainer != null || srcContainer != null)
+                return;
+
+            SplitLeadingSpaces(srcNode.Declaration.Text, out srcLead);
+            dstNode.Declaration.Text =
+                srcLead + SplitLeadingSpaces(dstNode.Declaration.Text, out dstLead);
         }
 
         void ApplySrcAdditions(TreeNode srcNode)
