@@ -1,20 +1,23 @@
 #!/usr/bin/env python3
 """Brings into the build every first-commit file that compiles, and leaves out the rest.
 
-Starts from every file that the parts' globs (build/Server/parts/*.props) name, builds, and
-leaves out each file that the compiler reports an error in; repeats until the build is green.
+Starts from every file that the parts' globs (build/Server/parts/*.props) name, and leaves out
+each file that has a compile error (build/CompileCheck reports them all at once, method bodies
+included); repeats until none has, then builds and repeats the same until the build is green.
 The files left out are written into the left-out section of their part's props file, and
 listed in build/left-out.txt, which README's "Left out of the build" points to.
 
     python3 build/leftout.py            # from the project root
 """
-import json, os, re, subprocess, sys
+import json, os, re, subprocess, sys, tempfile
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 PROJ = os.path.join(ROOT, "build", "Server", "Server.csproj")
 PARTS = os.path.join(ROOT, "build", "Server", "parts")
 BEGIN, END = "<!-- left-out:begin", "<!-- left-out:end -->"
 ERROR = re.compile(r"^\s*(.+?\.cs)\(\d+,\d+\): error (CS\d+)", re.M)
+TESTS = os.path.join(ROOT, "tests", "Server.Tests", "Server.Tests.csproj")
+CHECK = os.path.join(ROOT, "build", "CompileCheck")
 LOADER = "001_Codice/src/Codice/CM/Loader/LoaderApp.cs"
 
 
@@ -38,15 +41,49 @@ def write_sections(left_by_part):
         open(path, "w").write(head + BEGIN + first_line + "\n" + body + "  " + END + tail)
 
 
-def compile_items():
-    out = subprocess.run(["dotnet", "msbuild", PROJ, "-getItem:Compile"],
+def evaluate():
+    out = subprocess.run(["dotnet", "msbuild", PROJ, "-t:ResolveAssemblyReferences",
+                          "-getItem:Compile", "-getItem:ReferencePath",
+                          "-getProperty:DefineConstants"],
                          capture_output=True, text=True, cwd=ROOT).stdout
-    items = json.loads(out)["Items"]["Compile"]
-    return {os.path.relpath(i["FullPath"], ROOT): i.get("Part", "") for i in items}
+    data = json.loads(out)
+    parts = {os.path.relpath(i["FullPath"], ROOT): i.get("Part", "")
+             for i in data["Items"]["Compile"]}
+    references = [i["FullPath"] for i in data["Items"]["ReferencePath"]]
+    return parts, references, data["Properties"]["DefineConstants"]
 
 
-def build():
-    r = subprocess.run(["dotnet", "build", PROJ, "--no-restore", "-v", "q", "-clp:NoSummary",
+def check(files, references, symbols):
+    """Every error of the files at once, method bodies included (build/CompileCheck)."""
+    tmp = tempfile.mkdtemp()
+    refs, srcs = os.path.join(tmp, "refs"), os.path.join(tmp, "files")
+    open(refs, "w").write("\n".join(references))
+    open(srcs, "w").write("\n".join(os.path.join(ROOT, f) for f in files))
+    out = subprocess.run(["dotnet", "run", "--project", CHECK, "-v", "q", "--", refs, srcs,
+                          symbols], capture_output=True, text=True, cwd=ROOT).stdout
+    errors = {}
+    for m in ERROR.finditer(out):
+        f = os.path.relpath(os.path.abspath(m.group(1)), ROOT)
+        errors.setdefault(f, set()).add(m.group(2))
+    return errors
+
+
+def write_test_section(files):
+    text = open(TESTS).read()
+    head, rest = text.split(BEGIN, 1)
+    first_line, rest = rest.split("\n", 1)
+    tail = rest.split(END, 1)[1]
+    body = ""
+    if files:
+        body = "  <ItemGroup>\n" + "".join(
+            '    <Compile Remove="%s" />\n' % os.path.relpath(os.path.join(ROOT, f),
+                                                             os.path.dirname(TESTS))
+            for f in sorted(files)) + "  </ItemGroup>\n"
+    open(TESTS, "w").write(head + BEGIN + first_line + "\n" + body + "  " + END + tail)
+
+
+def build(project=PROJ):
+    r = subprocess.run(["dotnet", "build", project, "--no-restore", "-v", "q", "-clp:NoSummary",
                         "-p:TreatWarningsAsErrors=false"],
                        capture_output=True, text=True, cwd=ROOT)
     errors = {}
@@ -77,8 +114,15 @@ def reason(f, parts, left):
 
 def main():
     write_sections({})
-    parts = compile_items()
+    parts, references, symbols = evaluate()
     left = set()
+    while True:
+        errors = check([f for f in parts if f not in left], references, symbols)
+        print("left out %d, erroring now %d (bodies included)" % (len(left), len(errors)),
+              flush=True)
+        if not errors:
+            break
+        left |= set(errors)
     while True:
         by_part = {}
         for f in left:
@@ -93,6 +137,19 @@ def main():
             sys.stdout.write(out[-4000:])
             sys.exit("build fails with errors outside source files")
         left |= new
+    write_test_section(())
+    left_tests = set()
+    while True:
+        code, errors, out = build(TESTS)
+        if code == 0:
+            break
+        new = set(errors) - left_tests
+        if not new:
+            sys.stdout.write(out[-4000:])
+            sys.exit("the tests fail to build with errors outside test files")
+        left_tests |= new
+        write_test_section(left_tests)
+        print("tests left out: %s" % ", ".join(sorted(new)), flush=True)
     tracked = subprocess.run(["git", "ls-files", "--", "0*.cs"], capture_output=True,
                              text=True, cwd=ROOT).stdout.split()
     with open(os.path.join(ROOT, "build", "left-out.txt"), "w") as h:
