@@ -67,15 +67,6 @@ namespace Codice.CM.Common
         }
 
         /// <summary>
-        /// Like ToString, with the server as users write it (a cloud organization by
-        /// its name rather than its id).
-        /// </summary>
-        public string ToDisplayString()
-        {
-            return Name + "@" + Codice.Client.Common.ResolveServer.ToDisplayString(Server);
-        }
-
-        /// <summary>
         /// This spec's Server is passed first, then the other one.
         /// </summary>
         bool IsSameServer(string server)
