@@ -1,13 +1,13 @@
 using System;
 using System.Collections;
 
-using PlasticPipe5.Codice.Utils;
+using Codice.Utils;
 
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Replication;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
+namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {
     public static class QuerySerialization
     {

@@ -4,17 +4,17 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Merge; 
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.Codice.CM.Common.Tree;
-using PlasticPipe5.Codice.CM.Interfaces;
+using Codice.CM.Common;
+using Codice.CM.Common.Merge; 
+using Codice.CM.Common.Serialization;
+using Codice.CM.Common.Tree;
+using Codice.CM.Interfaces;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
+namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {
     public static class ItemHandlerMessagesSerialization
     {
-        public static void SerializeRevSpec(PlasticPipe5.Codice.CM.Common.RevSpec revSpec, PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
+        public static void SerializeRevSpec(Codice.CM.Common.RevSpec revSpec, Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
             // Null and empty are both written as an empty string, so a null path reads back as
             // empty. The same applies to the label and branch names.
@@ -44,9 +44,9 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 SerializedObjectManager.SerializeRepSpec(revSpec.repSpec, writer);
         }
 
-        public static PlasticPipe5.Codice.CM.Common.RevSpec DeserializeRevSpec(PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader)
+        public static Codice.CM.Common.RevSpec DeserializeRevSpec(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            var revSpec = new PlasticPipe5.Codice.CM.Common.RevSpec();
+            var revSpec = new Codice.CM.Common.RevSpec();
 
             revSpec.cmPath = reader.ReadString();
 
@@ -123,7 +123,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
 
         public static class Checkin
         {
-            public static void SerializeCheckinSource(PlasticPipe5.Codice.CM.Common.CheckinSource ciSource, PlasticBinaryWriter writer)
+            public static void SerializeCheckinSource(Codice.CM.Common.CheckinSource ciSource, PlasticBinaryWriter writer)
             {
                 ciSource.pendingMergeLinks.Serialize(writer);
                 writer.WriteString(ciSource.comment);
@@ -132,9 +132,9 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 writer.WriteLong(ciSource.newCsetId);
             }
 
-            public static PlasticPipe5.Codice.CM.Common.CheckinSource DeserializeCheckinSource(PlasticBinaryReader reader)
+            public static Codice.CM.Common.CheckinSource DeserializeCheckinSource(PlasticBinaryReader reader)
             {
-                var ciSource = new PlasticPipe5.Codice.CM.Common.CheckinSource();
+                var ciSource = new Codice.CM.Common.CheckinSource();
 
                 // The wrapper is created empty and then filled from the stream. It must be read
                 // first, matching the writer's order.
@@ -177,7 +177,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 return ciResult;
             }
 
-            public static void SerializeTryCheckinSource(PlasticPipe5.Codice.CM.Common.TryCheckinSource ciSource, PlasticBinaryWriter writer)
+            public static void SerializeTryCheckinSource(Codice.CM.Common.TryCheckinSource ciSource, PlasticBinaryWriter writer)
             {
                 ciSource.pendingMergeLinks.Serialize(writer);
 
@@ -186,9 +186,9 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 writer.WriteBool(ciSource.bCheckChanged);
             }
 
-            public static PlasticPipe5.Codice.CM.Common.TryCheckinSource DeserializeTryCheckinSource(PlasticBinaryReader reader)
+            public static Codice.CM.Common.TryCheckinSource DeserializeTryCheckinSource(PlasticBinaryReader reader)
             {
-                var ciSource = new PlasticPipe5.Codice.CM.Common.TryCheckinSource();
+                var ciSource = new Codice.CM.Common.TryCheckinSource();
 
                 var pendingMergeLinks = new SerializedPendingMergeLinks((PendingMergeLink[])null);
                 pendingMergeLinks.Deserialize(reader);
@@ -239,7 +239,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                     return new CheckinException(id, null);
 
                 // An exception that is not a CmException becomes null through the as cast.
-                var exception = PlasticExceptionSerialization.DeserializePlasticException(reader) as PlasticPipe5.Codice.CM.Common.CmException;
+                var exception = PlasticExceptionSerialization.DeserializePlasticException(reader) as Codice.CM.Common.CmException;
 
                 return new CheckinException(id, exception);
             }
@@ -341,7 +341,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 // this class are built with flags that keep this off for data infos.
                 if (manager.HasToSerializeSeid())
                 {
-                    dirInfo.Owner = new PlasticPipe5.Codice.CM.Common.SEID(reader.ReadInt16().ToString(), false);
+                    dirInfo.Owner = new Codice.CM.Common.SEID(reader.ReadInt16().ToString(), false);
                 }
 
                 dirInfo.bLastSegment = reader.ReadBoolean();
@@ -380,7 +380,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 
                 if (manager.HasToSerializeSeid()) 
                 {
-                    objInfo.Owner = new PlasticPipe5.Codice.CM.Common.SEID(reader.ReadInt16().ToString(), false);
+                    objInfo.Owner = new Codice.CM.Common.SEID(reader.ReadInt16().ToString(), false);
                 }
                 objInfo.bBinary = reader.ReadBoolean();
                 objInfo.bLastSegment = reader.ReadBoolean();
@@ -683,7 +683,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                     writer.WriteString(hsRevision.Hash);
             }
 
-            static void DeserializeHistoryRevision(HistoryRevision hsRevision, PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader)
+            static void DeserializeHistoryRevision(HistoryRevision hsRevision, Codice.CM.Common.Serialization.PlasticBinaryReader reader)
             {
                 hsRevision.ParentRevisionId = reader.ReadInt64();
                 hsRevision.BranchId = reader.ReadInt64();
@@ -857,13 +857,13 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 writer.WriteInt(mergeTree.DeleteDeleteWarnings.Count);
                 for (int i = 0; i < mergeTree.DeleteDeleteWarnings.Count; i++)
                 {
-                    SerializeDeleteDeleteWarning((PlasticPipe5.Codice.CM.Common.Merge.DeleteDeleteWarning)(mergeTree.DeleteDeleteWarnings[i]), writer);
+                    SerializeDeleteDeleteWarning((Codice.CM.Common.Merge.DeleteDeleteWarning)(mergeTree.DeleteDeleteWarnings[i]), writer);
                 }
 
                 writer.WriteInt(mergeTree.PathInConflicWarnings.Count);
                 for (int i = 0; i < mergeTree.PathInConflicWarnings.Count; i++)
                 {
-                    SerializePathInConflictWarning((PlasticPipe5.Codice.CM.Common.Merge.PathInConflictWarning)(mergeTree.PathInConflicWarnings[i]), writer);
+                    SerializePathInConflictWarning((Codice.CM.Common.Merge.PathInConflictWarning)(mergeTree.PathInConflicWarnings[i]), writer);
                 }
             }
 
@@ -930,7 +930,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
             /// Each warning has its own manager and SEID table, so the owner indexes are local to
             /// this warning.
             /// </summary>
-            static void SerializeDeleteDeleteWarning(PlasticPipe5.Codice.CM.Common.Merge.DeleteDeleteWarning warning, PlasticBinaryWriter writer)
+            static void SerializeDeleteDeleteWarning(Codice.CM.Common.Merge.DeleteDeleteWarning warning, PlasticBinaryWriter writer)
             {
                 var onDeserializeOwners = new Hashtable();
                 var objectManager = new SerializedObjectManager(onDeserializeOwners, true, true);
@@ -941,7 +941,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 serializationHelper.SerializeSEIDHashtable(onDeserializeOwners, writer);
             }
 
-            static PlasticPipe5.Codice.CM.Common.Merge.DeleteDeleteWarning DeserializeDeleteDeleteWarning(PlasticBinaryReader reader)
+            static Codice.CM.Common.Merge.DeleteDeleteWarning DeserializeDeleteDeleteWarning(PlasticBinaryReader reader)
             {
                 var objectManager = new SerializedObjectManager(null, true, true);
                 var srcDelete = (DiffChanged)
@@ -956,10 +956,10 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 serializationHelper.ResolveSEIDFielsDifference(srcDelete, seids);
                 serializationHelper.ResolveSEIDFielsDifference(dstDelete, seids);
 
-                return new PlasticPipe5.Codice.CM.Common.Merge.DeleteDeleteWarning(srcDelete, dstDelete);
+                return new Codice.CM.Common.Merge.DeleteDeleteWarning(srcDelete, dstDelete);
             }
 
-            static void SerializePathInConflictWarning(PlasticPipe5.Codice.CM.Common.Merge.PathInConflictWarning warning, PlasticBinaryWriter writer)
+            static void SerializePathInConflictWarning(Codice.CM.Common.Merge.PathInConflictWarning warning, PlasticBinaryWriter writer)
             {
                 var onDeserializeOwners = new Hashtable();
                 var objectManager = new SerializedObjectManager(onDeserializeOwners, true, true);
@@ -973,10 +973,10 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 writer.WriteBool(warning.IsApplyOperation);
             }
 
-            static PlasticPipe5.Codice.CM.Common.Merge.PathInConflictWarning DeserializePathInConflictWarning(PlasticBinaryReader reader)
+            static Codice.CM.Common.Merge.PathInConflictWarning DeserializePathInConflictWarning(PlasticBinaryReader reader)
             {
                 var objectManager = new SerializedObjectManager(null, true, true);
-                var diff = (PlasticPipe5.Codice.CM.Common.Merge.Difference) 
+                var diff = (Codice.CM.Common.Merge.Difference) 
                     objectManager.DeserializeDifference(reader);
 
                 var serializationHelper = new SerializationHelper();
@@ -996,7 +996,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
             /// onDeserializeOwners while writing, so the table is only complete after the nodes.
             /// </summary>
             public static void SerializeAnnotateNode(AnnotateNode annNode,
-                PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
+                Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
             {
                 var onDeserializeOwners = new Hashtable();
                 SerializedObjectManager manager =
@@ -1015,7 +1015,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
             /// the owners are patched afterwards.
             /// </summary>
             public static AnnotateNode DeserializeAnnotateNode(
-                PlasticPipe5.Codice.CM.Common.Serialization.PlasticBinaryReader reader)
+                Codice.CM.Common.Serialization.PlasticBinaryReader reader)
             {
                 SerializedObjectManager manager =
                     new SerializedObjectManager(null, true, true);
