@@ -1,7 +1,8 @@
 namespace HalPlug.Plans
 {
-    using HalPlug.Actions.BuildActions;
+    using static HalPlug.Actions.BuildActions;
     using HalPlug.Actions.Commands;
+    using Commands = HalPlug.Actions.Commands;
     using HalPlug.Checks;
     using HalBot.Messages;
 
