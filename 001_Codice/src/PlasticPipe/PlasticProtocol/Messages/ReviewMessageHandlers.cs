@@ -31,7 +31,8 @@ namespace PlasticPipe.PlasticProtocol.Messages
             ReviewInfoSerialization.Serialize(
                 ReviewInfo,
                 writer,
-                GetOptions(Version));
+                GetOptions(Version),
+                null);
         }
 
         public void Deserialize(PlasticBinaryReader reader)
@@ -40,7 +41,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             // Version 0 carries no such byte, so the field is set to 0.
             MaxResponseVersion = (Version >= 1) ? reader.ReadByte() : (byte)0;
             RepId = SerializedObjectManager.DeserializeRepId(reader);
-            ReviewInfo = ReviewInfoSerialization.Deserialize(reader, GetOptions(Version));
+            ReviewInfo = ReviewInfoSerialization.Deserialize(reader, GetOptions(Version), null);
         }
 
         /// <summary>
@@ -137,7 +138,8 @@ namespace PlasticPipe.PlasticProtocol.Messages
                 writer,
                 ReviewInfoSerialization.Options.SerializeFIdAssignee
                     | ReviewInfoSerialization.Options.SerializeAssignee
-                    | ReviewInfoSerialization.Options.UseInt32ForTargetType);
+                    | ReviewInfoSerialization.Options.UseInt32ForTargetType,
+                null);
         }
 
         public void Deserialize(PlasticBinaryReader reader)
@@ -148,7 +150,8 @@ namespace PlasticPipe.PlasticProtocol.Messages
                 reader,
                 ReviewInfoSerialization.Options.SerializeFIdAssignee
                     | ReviewInfoSerialization.Options.SerializeAssignee
-                    | ReviewInfoSerialization.Options.UseInt32ForTargetType);
+                    | ReviewInfoSerialization.Options.UseInt32ForTargetType,
+                null);
         }
     }
 
@@ -234,13 +237,14 @@ namespace PlasticPipe.PlasticProtocol.Messages
             ReviewInfoSerialization.Serialize(
                 ReviewInfo,
                 writer,
-                GetOptions(Version));
+                GetOptions(Version),
+                null);
         }
 
         public void Deserialize(PlasticBinaryReader reader)
         {
             Version = MethodVersion.DeserializeCheckVersion(reader, 0, 2);
-            ReviewInfo = ReviewInfoSerialization.Deserialize(reader, GetOptions(Version));
+            ReviewInfo = ReviewInfoSerialization.Deserialize(reader, GetOptions(Version), null);
         }
 
         /// <summary>
