@@ -12,12 +12,18 @@ namespace Codice.CM.Server.Devops
 
         Task<string> GetIssueUrl(string issueTrackerName, string projectKey, string taskNumber);
 
-        Task<string> GetIssueFieldValue(string issueTrackerName, string projectKey, string taskNumber, string fieldName);
+        Task<string> GetIssueFieldValue(
+            string issueTrackerName, string projectKey, string taskNumber, string fieldName);
 
-        Task SetIssueFieldValue(string issueTrackerName, string projectKey, string taskNumber, string fieldName, string newValue);
+        Task SetIssueFieldValue(
+            string issueTrackerName, string projectKey, string taskNumber, string fieldName,
+            string newValue);
 
-        Task CreateRelease(string issueTrackerName, string projectKey, string releaseName, string releaseComment, List<string> taskNumbers);
+        Task CreateRelease(
+            string issueTrackerName, string projectKey, string releaseName, string releaseComment,
+            List<string> taskNumbers);
 
-        Task<List<string>> GetReleaseTasks(string issueTrackerName, string projectKey, string releaseName);
+        Task<List<string>> GetReleaseTasks(
+            string issueTrackerName, string projectKey, string releaseName);
     }
 }

@@ -9,9 +9,13 @@ namespace Codice.CM.Server.Devops
     {
         Task NotifyNewChangesets(string repoName, string branchName);
 
-        Task NotifyBranchAttributeChanged(string repoName, int branchId, string branchName, string attributeName, string attributeValue, string branchOwner, string branchComment);
+        Task NotifyBranchAttributeChanged(
+            string repoName, int branchId, string branchName, string attributeName,
+            string attributeValue, string branchOwner, string branchComment);
 
-        Task NotifyCodeReviewStatusChanged(string repoName, int branchId, string branchName, string branchOwner, string branchComment, int reviewId, string reviewTitle, string reviewStatus);
+        Task NotifyCodeReviewStatusChanged(
+            string repoName, int branchId, string branchName, string branchOwner,
+            string branchComment, int reviewId, string reviewTitle, string reviewStatus);
 
         Task NotifyRepositoryRenamed(string oldName, string newName);
     }

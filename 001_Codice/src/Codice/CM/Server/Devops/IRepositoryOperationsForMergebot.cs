@@ -12,19 +12,24 @@ namespace Codice.CM.Server.Devops
     /// </summary>
     internal interface IRepositoryOperationsForMergebot
     {
-        Task<string> GetBranchAttributeValue(string repoName, string branchName, string attributeName);
+        Task<string> GetBranchAttributeValue(
+            string repoName, string branchName, string attributeName);
 
-        Task ChangeBranchAttributeValue(string repoName, string branchName, string attributeName, string attributeValue);
+        Task ChangeBranchAttributeValue(
+            string repoName, string branchName, string attributeName, string attributeValue);
 
         Task<string> GetChangesetAttributeValue(string repoName, int csetId, string attributeName);
 
-        Task ChangeChangesetAttributeValue(string repoName, int csetId, string attributeName, string attributeValue);
+        Task ChangeChangesetAttributeValue(
+            string repoName, int csetId, string attributeName, string attributeValue);
 
         Task CreateLabel(string repoName, string labelName, int csetId, string comment);
 
-        Task<bool> TryCreateAttribute(string repoName, string attributeName, string attributeComment);
+        Task<bool> TryCreateAttribute(
+            string repoName, string attributeName, string attributeComment);
 
-        Task<global::TrunkBot.Branch> GetBranch(string repoName, string branchName, CancellationToken ct);
+        Task<global::TrunkBot.Branch> GetBranch(
+            string repoName, string branchName, CancellationToken ct);
 
         Task<string> GetBranchName(string repoName, int branchId, CancellationToken ct);
 
@@ -38,29 +43,43 @@ namespace Codice.CM.Server.Devops
 
         Task<ChangesetModel> GetChangeset(string repoName, int changesetId, CancellationToken ct);
 
-        Task<List<global::TrunkBot.Branch>> FindResolvedBranches(string repository, string prefix, string statusAttributeName, string resolvedStatusAttributeValue, CancellationToken ct);
+        Task<List<global::TrunkBot.Branch>> FindResolvedBranches(
+            string repository, string prefix, string statusAttributeName,
+            string resolvedStatusAttributeValue, CancellationToken ct);
 
-        Task<List<global::TrunkBot.BranchWithReview>> FindPendingBranchesWithReviews(string repository, string prefix, string statusAttributeName, string mergedStatusAttributeValue, CancellationToken ct);
+        Task<List<global::TrunkBot.BranchWithReview>> FindPendingBranchesWithReviews(
+            string repository, string prefix, string statusAttributeName,
+            string mergedStatusAttributeValue, CancellationToken ct);
 
         Task<List<Label>> FindLabelsBetweenDate(string repoName, DateTime start, DateTime end);
 
-        Task<Label> FindLastPublishedLabel(string repoName, string prefix, string plasticPublishedAttrName, string publishedStatusAttrValue);
+        Task<Label> FindLastPublishedLabel(
+            string repoName, string prefix, string plasticPublishedAttrName,
+            string publishedStatusAttrValue);
 
         Task<bool> ExistsAttributeName(string repository, string attributeName);
 
-        Task<Label> FindMostRecentLabel(string repository, DateTime limitQuerySince, string pattern);
+        Task<Label> FindMostRecentLabel(
+            string repository, DateTime limitQuerySince, string pattern);
 
         Task<Label> FindLastLabelInBranch(string repoName, string branchName, string prefix);
 
-        Task<List<string>> FindIntegratedBranchesFromDate(string repoName, string branchName, DateTime date);
+        Task<List<string>> FindIntegratedBranchesFromDate(
+            string repoName, string branchName, DateTime date);
 
-        Task<MergeToResponse> MergeBranchTo(string repoName, string sourceBranch, string destinationBranch, string comment, MergeToOptions options, EncryptionType encryptionType, string encryptionPassword);
+        Task<MergeToResponse> MergeBranchTo(
+            string repoName, string sourceBranch, string destinationBranch, string comment,
+            MergeToOptions options, EncryptionType encryptionType, string encryptionPassword);
 
-        Task<MergeToResponse> MergeShelveTo(string repoName, int shelveId, string destinationBranch, string comment, MergeToOptions options, EncryptionType encryptionType, string encryptionPassword);
+        Task<MergeToResponse> MergeShelveTo(
+            string repoName, int shelveId, string destinationBranch, string comment,
+            MergeToOptions options, EncryptionType encryptionType, string encryptionPassword);
 
         Task DeleteShelve(string repoName, int shelveId);
 
-        Task<bool> IsMergeAllowed(string repoName, string sourceBranchName, string destinationBranchName, CancellationToken ct);
+        Task<bool> IsMergeAllowed(
+            string repoName, string sourceBranchName, string destinationBranchName,
+            CancellationToken ct);
 
         Task<List<string>> DiffShelve(string repoName, int shelveId);
 
