@@ -701,7 +701,7 @@ namespace TrunkBot
 
         bool IsBotBranch(string repository, string branchName)
         {
-            if (!IsSame(repository, mConfig.Repository))
+            if (!IsSame(repository, mConfig.Repository) || IsSame(branchName, mConfig.TrunkBranch))
                 return false;
 
             return GetTaskNumber(branchName) != null;
