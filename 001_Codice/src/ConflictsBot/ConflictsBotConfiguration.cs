@@ -15,7 +15,8 @@ namespace ConflictsBot
     ///   "notifier_group": { "plug": "slack", "user_profile_field": "slack.id",
     ///     "fixed_recipients": "#builds" }
     /// }
-    /// The server URLs are those of the server the bot runs in; in-process they are empty.
+    /// The server URLs are for a bot run as its own process; in the server they are empty and
+    /// unused.
     /// </summary>
     internal class ConflictsBotConfiguration
     {
@@ -29,8 +30,6 @@ namespace ConflictsBot
         internal string NotifierPlugName;
         internal string UserProfileField;
         internal string[] FixedRecipients;
-        internal string RestApiServerUrl;
-        internal string WebSocketServerUrl;
 
         internal static ConflictsBotConfiguration BuildFromString(
             string configString, string restApiServerUrl, string webSocketServerUrl)
@@ -52,8 +51,6 @@ namespace ConflictsBot
             result.FixedRecipients = (GetString(notifier, "fixed_recipients") ?? string.Empty)
                 .Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(r => r.Trim()).ToArray();
-            result.RestApiServerUrl = restApiServerUrl;
-            result.WebSocketServerUrl = webSocketServerUrl;
             return result;
         }
 

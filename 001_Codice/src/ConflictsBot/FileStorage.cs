@@ -32,14 +32,6 @@ namespace ConflictsBot
             }
         }
 
-        internal List<string> GetReadyBranches()
-        {
-            lock (mLock)
-            {
-                return Read().Select(l => l.Substring(l.LastIndexOf(SEPARATOR) + 1)).ToList();
-            }
-        }
-
         internal void RenameRepository(string oldName, string newName)
         {
             lock (mLock)
