@@ -54,7 +54,7 @@ namespace CookComputing.XmlRpc
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, mUrl))
             {
                 request.Content = new StringContent(
-                    new XDocument(new XDeclaration("1.0", "utf-8", null), call).ToString(),
+                    call.ToString(SaveOptions.DisableFormatting),
                     Encoding.UTF8, "text/xml");
 
                 NetworkCredential credential = mCredentials?.GetCredential(new Uri(mUrl), "Basic");
