@@ -6,6 +6,6 @@ namespace DatalayerFs
     /// </summary>
     internal static class MemoryMappedStorageUtils
     {
-        internal const long DATALAYER_FILE_HEADER_SIZE = MemoryMappedStorageFile.DataOffset;
+        internal const long DATALAYER_FILE_HEADER_SIZE = sizeof(short) + sizeof(long);
     }
 }
