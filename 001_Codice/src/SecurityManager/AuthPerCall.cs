@@ -107,7 +107,7 @@ namespace SecurityManager
                 SecurityFactory.ValidateCredentials(
                     orgId, callingUser, bAllowInactiveAdministrator);
 
-            if (tokenValidation == TokenValidationResult.Valid)
+            if (tokenValidation == TokenValidationResult.Ok)
                 return;
 
             if (tokenValidation == TokenValidationResult.Expired)

@@ -25,7 +25,7 @@ namespace SecurityManager
             if (jwtToken == null)
                 return false;
 
-            if (JwtTokenValidator.GetTokenType(jwtToken) != JwtTokenType.System)
+            if (JwtTokenValidator.GetTokenType(jwtToken) != JwtTokenValidator.TokenType.Plastic)
                 return false;
 
             return string.Equals(jwtToken.Subject, SEIDConsts.SYSTEM_SEID.Data,

@@ -58,7 +58,7 @@ namespace SecurityManager.License
             if (currentLicense == null)
                 throw new Exception(LICENSE_NOT_FOUND);
 
-            return currentLicense.Edition == Edition.Cloud;
+            return (Edition)currentLicense.Edition == Edition.Cloud;
         }
 
         public static bool IsDvcsEdition()
@@ -69,7 +69,7 @@ namespace SecurityManager.License
             if (currentLicense == null)
                 throw new Exception(LICENSE_NOT_FOUND);
 
-            return currentLicense.Edition == Edition.Dvcs;
+            return (Edition)currentLicense.Edition == Edition.Dvcs;
         }
 
         /// <summary>

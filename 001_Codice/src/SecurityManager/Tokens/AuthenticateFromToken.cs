@@ -307,12 +307,12 @@ namespace SecurityManager.Tokens
             var createdAt = DateTimeOffset.UtcNow;
             seid = createPlasticToken.CreateWithCustomExpiration(
                 resolvedUser,
-                authentication: null,
-                authenticationLabel: null,
+                renewal: null,
+                provider: null,
                 createdAt,
                 GetInternalTokenExpiration.FromValidTo(jwt.ValidTo, createdAt),
-                compressToken: false,
-                asLocal: false);
+                includeTokenHeader: false,
+                bEncryptRenewal: false);
 
             return TokenValidationResult.Ok;
         }
@@ -344,12 +344,12 @@ namespace SecurityManager.Tokens
             var createdAt = DateTimeOffset.UtcNow;
             seid = createPlasticToken.CreateWithCustomExpiration(
                 resolvedUser,
-                authentication: null,
-                authenticationLabel: null,
+                renewal: null,
+                provider: null,
                 createdAt,
                 GetInternalTokenExpiration.FromValidTo(jwt.ValidTo, createdAt),
-                compressToken: false,
-                asLocal: false);
+                includeTokenHeader: false,
+                bEncryptRenewal: false);
 
             return TokenValidationResult.Ok;
         }

@@ -44,7 +44,7 @@ namespace SecurityManager.Tokens
 
         /// <summary>
         /// Expired counts alongside Ok, so callers may read the claims of an expired token. Every
-        /// other result, such as InvalidSignature or UserDoesNotMatch, does not.
+        /// other result, such as Invalid or UserDoesNotMatch, does not.
         /// </summary>
         public static bool CanJwtPayloadBeTrusted(TokenValidationResult validationResult)
         {
@@ -385,7 +385,7 @@ namespace SecurityManager.Tokens
 
         /// <summary>
         /// Every failure other than expiry, including malformed input, is reported as
-        /// InvalidSignature.
+        /// Invalid.
         /// </summary>
         private static TokenValidationResult DecodeResultToValidationResult(DecodeResult result)
         {
@@ -395,7 +395,7 @@ namespace SecurityManager.Tokens
                 return TokenValidationResult.Expired;
             }
 
-            return TokenValidationResult.InvalidSignature;
+            return TokenValidationResult.Invalid;
         }
 
         readonly JwtEncoder mJwtEncoder;

@@ -221,7 +221,7 @@ namespace Codice.CM.Server.AdProvider
             DateTimeOffset now = DateTimeOffset.UtcNow;
             SupportedTokenVersion version = mTokenVersionSupportedByClient.Get(clientBuildNumber);
 
-            return version == SupportedTokenVersion.V3 ?
+            return version == SupportedTokenVersion.V1 ?
                 mAuthTokenV4.CreateWithExpiration(seid.Data, password, null, now, (now.AddYears(8) - now)) :
                 mAuthTokenV4.Create(seid.Data, password, null, now);
         }

@@ -348,7 +348,7 @@ namespace Codice.CM.Server.LdapProvider
             SupportedTokenVersion clientSupportedToken =
                 getTokenVersionSupportedByClient.Get(clientBuildNumber);
 
-            if (clientSupportedToken == SupportedTokenVersion.LegacyToken)
+            if (clientSupportedToken == SupportedTokenVersion.V1)
             {
                 // Legacy tokens last eight calendar years from now, about 2922 days. Measuring it
                 // as AddYears(8) - now counts the leap days.

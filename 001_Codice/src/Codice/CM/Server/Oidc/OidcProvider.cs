@@ -345,7 +345,7 @@ namespace Codice.CM.Server.Oidc
 
             // The type is checked before expiry, so only an expired access token raises the expiry
             // exception that lets the client renew.
-            if (JwtTokenValidator.GetTokenType(jwtSecToken) != TokenType.AccessToken)
+            if (JwtTokenValidator.GetTokenType(jwtSecToken) != JwtTokenValidator.TokenType.Plastic)
                 throw new CmInvalidCredentialsException();
 
             if (result == TokenValidationResult.Expired)
@@ -610,7 +610,7 @@ namespace Codice.CM.Server.Oidc
             if (!JwtTokenValidator.CanPayloadBeTrusted(result) || jwtSecToken == null)
                 return false;
 
-            if (JwtTokenValidator.GetTokenType(jwtSecToken) != TokenType.AccessToken)
+            if (JwtTokenValidator.GetTokenType(jwtSecToken) != JwtTokenValidator.TokenType.Plastic)
                 return false;
 
             if (result == TokenValidationResult.Expired)

@@ -24,13 +24,13 @@ namespace Codice.CM.Server.Saml
                 encodedSamlToken,
                 out Microsoft.IdentityModel.JsonWebTokens.JsonWebToken token);
 
-            if (result != TokenValidationResult.Valid || token == null)
+            if (result != TokenValidationResult.Ok || token == null)
                 return result;
 
-            TokenType tokenType = JwtTokenValidator.GetTokenType(token);
+            JwtTokenValidator.TokenType tokenType = JwtTokenValidator.GetTokenType(token);
 
             // A valid signature alone is not enough; other token types are rejected.
-            if (tokenType != TokenType.Session)
+            if (tokenType != JwtTokenValidator.TokenType.Plastic)
                 return TokenValidationResult.Invalid;
 
             // Parse throws on a missing or malformed claim instead of returning Invalid.
