@@ -33,7 +33,7 @@ namespace Codice.CM.Server.Merge.MultiFile
             if (mergeConflicts == null)
                 return null;
 
-            Settings settings = new Settings(TextDiffTokenTypes.ALL, false);
+            TextComparer.Settings settings = new TextComparer.Settings(TextDiffTokenTypes.ALL, false);
             var cancelToken = new CancelToken();
 
             // These collections are shared and filled in place by the stages:

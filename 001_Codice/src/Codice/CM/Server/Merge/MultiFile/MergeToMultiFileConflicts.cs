@@ -111,7 +111,7 @@ namespace Codice.CM.Server.Merge.MultiFile
                 resultEncodings,
                 language,
                 ComparisonMethodTypes.IgnoreEolWhiteSpaces,
-                new Settings(TextDiffTokenTypes.ALL, false));
+                new TextComparer.Settings(TextDiffTokenTypes.ALL, false));
         }
 
         static void ApplyMultiFileConflictResult(
