@@ -78,6 +78,23 @@ namespace Server.Tests.Security
         }
 
         [Fact]
+        public void TokenHeaderDecodesFromBase64Url()
+        {
+            string header = BuildEncoder(mKey).Encode(
+                new Claims { Subject = "alice" }, DateTimeOffset.UtcNow.AddMinutes(5)).Split('.')[0];
+
+            byte[] bytes = new byte[Base64.GetMaxBase64DecodeLength(header.Length)];
+            int written;
+            Assert.True(Base64.TryFromBase64Chars(header, bytes, out written));
+            Assert.Equal("{\"alg\":\"HS256\",\"typ\":\"JWT\"}",
+                System.Text.Encoding.UTF8.GetString(bytes, 0, written));
+
+            Assert.True(Base64.TryFromBase64Chars("-_8", bytes, out written));
+            Assert.Equal(new byte[] { 0xFB, 0xFF }, bytes[..written]);
+            Assert.False(Base64.TryFromBase64Chars("abcde", bytes, out written));
+        }
+
+        [Fact]
         public void TextThatIsNoTokenIsRefused()
         {
             Claims claims;
