@@ -192,7 +192,7 @@ namespace SecurityManager.Users.GetSeid
         {
             DateTime utcNow = DateTime.UtcNow;
 
-            CallContext callContext = CallLog.GetMethodCallRegisteredOnCurrentThread();
+            PlasticMethodCall callContext = CallLog.GetMethodCallRegisteredOnCurrentThread();
             IPAddress source = callContext?.ClientIp ?? IPAddress.Loopback;
 
             if (!mGetSeidTimeProtection.IsGetSeidAttemptValidForPeriod(source, user, utcNow))
