@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Codice.CM.Common.Connection;
 using Codice.LogWrapper;
 using Codice.Utils;
 
