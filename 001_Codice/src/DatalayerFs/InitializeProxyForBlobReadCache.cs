@@ -23,7 +23,7 @@ namespace DatalayerFs
             string lruFilePath = Path.Combine(fsConf.CloudBlobReadCachePath, OBJECT_STORE_READ_CACHE_LRU_FILE_NAME);
 
             // The list is filled from the saved file before any background task is given lru.
-            LoadLruCacheFromDisk.Run(lruFilePath, lru);
+            StoreProxyLeastRecentlyUsed.FromDisk(lruFilePath, lru);
 
             // The lock and reset control stay null on a single-instance server, and the save and
             // clean tasks get them that way.

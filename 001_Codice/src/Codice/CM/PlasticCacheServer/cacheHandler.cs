@@ -114,7 +114,7 @@ namespace Codice.CM.PlasticCacheServer
                     try
                     {
                         IInfoHandler serverInfo = ServiceLocator
-                            .GetServiceLocallyOrRemotely<IInfoHandler>(server, "InfoHandler");
+                            .GetServiceLocallyOrRemotely<IInfoHandler>(server, "InfoHandler", null);
 
                         if (serverInfo == null)
                             return false;
@@ -234,7 +234,7 @@ namespace Codice.CM.PlasticCacheServer
                 EnumDataType[] types)
             {
                 IItemHandler itemHandler = ServiceLocator.GetServiceLocallyOrRemotely
-                    <IItemHandler>(server, "ItemHandler");
+                    <IItemHandler>(server, "ItemHandler", null);
 
                 return itemHandler.GetObjectsData(repId, revIds, types, segments);
             }

@@ -58,7 +58,9 @@ namespace Codice.CM.PlasticCacheServer
                 TimeSpan.FromMinutes(10),
                 TimeSpan.FromMinutes(10),
                 TimeSpan.FromHours(10),
-                TimeSpan.FromHours(8));
+                TimeSpan.FromHours(8),
+                null,
+                null);
 
             // The handler needs the LRU and the auto-clean task, so both are created first.
             mCacheHandler = new CacheHandler(
@@ -151,12 +153,12 @@ namespace Codice.CM.PlasticCacheServer
             
             // The saved LRU file is loaded before the periodic disk refresh and the periodic save
             // start.
-            LoadLruCacheFromDisk.Run(lruFilePath, mLru);
+            StoreProxyLeastRecentlyUsed.FromDisk(lruFilePath, mLru);
             mAutoRefreshLru = AutoRefreshProxyLeastRecentlyUsedFromDisk.StartNew(
                 mDataPath, mLru, TimeSpan.FromHours(8));
 
             mAutoSaveLru = AutoSaveStoreProxyLeastRecentlyUsed.StartNew(
-                lruFilePath, mLru, TimeSpan.FromMinutes(3));
+                lruFilePath, mLru, TimeSpan.FromMinutes(3), null, null);
         }
 
         /// <summary>

@@ -142,7 +142,7 @@ namespace Codice.Server.ConfigureServer
             configInfo.bMustConfigureEdition = (licenseData == null);
             configInfo.LicenseEdition = (licenseData == null) ?
                 InteractiveConfiguration.GetLicenseEdition(consoleReader) :
-                licenseData.Edition;
+                (Edition)licenseData.Edition;
 
             configInfo.ServerConfig = InteractiveConfiguration.GetConfiguration(
                 consoleReader,

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Codice.CM.Common.Serialization;
 using static Codice.CM.Server.SilentActiveAlertChannel;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Codice.CM.Common;
 using static Codice.CM.Server.SilentActiveAlertChannel;
 using DatalayerFs;

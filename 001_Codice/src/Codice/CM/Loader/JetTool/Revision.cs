@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using static Codice.CM.Server.SilentActiveAlertChannel;
 using Codice.Utils;
 using DatalayerFs;
