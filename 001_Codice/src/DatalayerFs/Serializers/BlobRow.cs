@@ -15,5 +15,10 @@ namespace DatalayerFs.Serializers
         /// Compression type, last flag and length: the bytes before the data.
         /// </summary>
         internal const int HeaderSize = 7;
+
+        /// <summary>
+        /// A blob with no data, for a blob that has nothing stored on disk.
+        /// </summary>
+        internal static readonly BlobRow Empty = new BlobRow { Data = new byte[0] };
     }
 }

@@ -7,6 +7,7 @@ using Codice.CM.Server.Cloud;
 using Codice.Utils;
 using Codice.Utils.Buffers;
 using DatalayerFs;
+using DatalayerFs.Cloud;
 using DatalayerFs.Serializers;
 
 namespace Codice.CM.Loader.JetConvert
@@ -76,10 +77,10 @@ namespace Codice.CM.Loader.JetConvert
             {
                 foreach (BlobIndex request in fileRequests)
                 {
-                    long blobFileOffset = BlobReader.GetFileOffset(
+                    long blobFileOffset = DatalayerFs.Serializers.BlobReader.GetFileOffset(
                         request.Offset, storageFiles.BlobDataFileSize);
 
-                    BlobReader.ReadBufferedBlob(reader, blobFileOffset, ref blob);
+                    DatalayerFs.Serializers.BlobReader.ReadBufferedBlob(reader, blobFileOffset, ref blob);
 
                     // Must run before the next read overwrites the shared buffer. The upload then
                     // uses the cached file's path, so the cache write has to come first.

@@ -7,6 +7,8 @@ using DatalayerFs.Serializers;
 
 using static Codice.CM.Server.SilentActiveAlertChannel;
 
+using IdGuidRow = Codice.CM.Loader.JetTool.DuplicatedGuid.IdGuidRow;
+
 namespace Codice.CM.Loader.JetConvert
 {
     /// <summary>

@@ -76,8 +76,7 @@ namespace Codice.CM.Loader.JetConvert
             string filePath)
         {
             UploadRequest request = new UploadRequest(
-                orgId, repId, revId, segment, filePath,
-                isBufferedRequest: true);
+                orgId, repId, revId, segment, filePath);
 
             lock (mSyncLock)
             {

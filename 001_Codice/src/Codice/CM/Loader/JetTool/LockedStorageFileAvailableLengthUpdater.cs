@@ -505,8 +505,8 @@ namespace Codice.CM.Loader.JetTool
 
                         for (int iChild = 0; iChild < numChildren; iChild++)
                         {
-                            DatalayerFs.Serializers.Tree.ChildItemRow* pChildRow =
-                                (DatalayerFs.Serializers.Tree.ChildItemRow*)(pData + offset);
+                            DatalayerFs.Serializers.ChildItemRow* pChildRow =
+                                (DatalayerFs.Serializers.ChildItemRow*)(pData + offset);
 
                             // The offset moves past the row before the row is edited. pChildRow
                             // already points at it.
@@ -520,7 +520,7 @@ namespace Codice.CM.Loader.JetTool
 
                             // For Xlink children a non-negative RevisionId is shifted by 8 like an
                             // offset. Other child types keep their RevisionId.
-                            if (pChildRow->ChildType == DatalayerFs.Serializers.Tree.ChildType.Xlink
+                            if (pChildRow->ChildType == DatalayerFs.Serializers.ChildType.Xlink
                                 && pChildRow->RevisionId >= 0)
                             {
                                 pChildRow->RevisionId += LENGTH_FIELD_SIZE;

@@ -23,7 +23,7 @@ namespace Codice.CM.Loader.JetTool
                 1,
                 SilentActiveAlertTopic.Instance);
 
-            InfoFileData infoData = InfoFileSerializer.Read(file);
+            InfoData infoData = InfoFileSerializer.Read(file);
 
             int oldOwnerId = infoData.OwnerId;
 
