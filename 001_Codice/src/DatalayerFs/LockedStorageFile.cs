@@ -7,6 +7,7 @@ using Codice.CM.Common.Serialization;
 using Codice.LogWrapper;
 using Codice.CM.Server;
 using Codice.CM.Common;
+using Codice.Utils;
 using System.Security.Cryptography;
 
 using DatalayerFs.Upgrades;

@@ -5,15 +5,12 @@ using System.Linq;
 
 using Codice.Client.Common.Threading;
 using Codice.CM.Common;
-using Codice.CM.Common.Info;
 using Codice.CM.Data;
 using Codice.CM.Server;
 using Codice.CM.Server.Cloud;
-using Codice.Logm;
 using DatalayerFs.Caches;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;
-using MemoryMapped;
 
 namespace DatalayerFs.Transactions
 {

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Location;
 using Codice.CM.Server;
-using Codice.CM.Server.GluonMailRegistry;
 
-using Codice.Client.Commands.Mount;
 
 namespace Codice.Client.Common
 {
