@@ -28,7 +28,11 @@ namespace Codice.CM.Common
         enDirectory = 0,
         enTextFile = 1,
         enBinaryFile = 2,
-        enSymLink = 3
+        enSymLink = 3,
+        /// <summary>
+        /// A node that stands for no revision of its own (absent on one side).
+        /// </summary>
+        enNone = 255
     };
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace Codice.CM.Common.Checkin.Partial.ConflictCheckers
         internal static bool IsChanged(
             RevisionInfo headRev, RevisionInfo rev)
         {
-            if (rev == null || rev.Type == RevisionType.Absent)
+            if (rev == null || rev.Type == EnumRevisionType.enNone)
                 return false;
 
             return !headRev.Id.Equals(rev.Id);
