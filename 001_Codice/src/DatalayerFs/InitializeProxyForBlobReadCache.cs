@@ -2,6 +2,7 @@ using System.IO;
 
 using Codice.CM.PlasticCacheServer;
 using Codice.CM.Server;
+using Codice.Utils;
 
 namespace DatalayerFs
 {

@@ -10,6 +10,7 @@ using Codice.CM.Common;
 using System.Security.Cryptography;
 
 using DatalayerFs.Upgrades;
+using Codice.Utils;
 using static DatalayerFs.Upgrades.UpgradeFile;
 
 namespace DatalayerFs

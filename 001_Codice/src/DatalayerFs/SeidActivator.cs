@@ -10,6 +10,7 @@ using Codice.LogWrapper;
 using DatalayerFs.Caches;
 using DatalayerFs.FindConditions;
 using DatalayerFs.Serializers;
+using Codice.Utils;
 
 namespace DatalayerFs
 {

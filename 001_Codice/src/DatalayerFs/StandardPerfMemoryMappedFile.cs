@@ -9,6 +9,7 @@ using Codice.CM.Common;
 using Codice.CM.Server;
 
 using DatalayerFs.Upgrades;
+using Codice.Utils;
 using static DatalayerFs.Upgrades.UpgradeFile;
 
 namespace DatalayerFs

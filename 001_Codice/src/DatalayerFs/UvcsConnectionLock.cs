@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 
 using Codice.CM.Common;
 using Codice.CM.Server;
+using Codice.Utils;
 
 namespace DatalayerFs
 {

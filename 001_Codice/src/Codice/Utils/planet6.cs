@@ -51,6 +51,7 @@ namespace CodiceApp.EventTracking.Plastic
         PlasticLicenseCancelInvalidate = 14,
         PlasticDashboardRedirect = 29,
         PlasticCloudEditionPurchase = 33,
+        PlasticArchive = 34,
         PlasticTextFileDiff = 15,
         PlasticSemanticFileDiff = 16,
         PlasticImageDiff = 17,

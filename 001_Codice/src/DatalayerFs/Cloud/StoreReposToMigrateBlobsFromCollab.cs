@@ -6,6 +6,7 @@ using System.Text;
 using Codice.CM.Common;
 using Codice.CM.Server;
 using Codice.LogWrapper;
+using Codice.Utils;
 
 namespace DatalayerFs.Cloud
 {

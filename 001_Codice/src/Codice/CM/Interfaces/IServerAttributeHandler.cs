@@ -6,7 +6,7 @@ using Codice.CM.Common;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerAttributeHandler
+    public interface IServerAttributeHandler : Codice.CM.Server.ICmService
     {
         AttributeInfo CreateAttribute(
             uint orgId,

@@ -5,7 +5,7 @@ using Codice.CM.Common;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerBranchHandler
+    public interface IServerBranchHandler : Codice.CM.Server.ICmService
     {
         BranchInfo CreateBranch(
             uint orgId,

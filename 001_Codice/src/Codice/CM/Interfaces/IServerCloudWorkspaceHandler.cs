@@ -7,7 +7,7 @@ using Codice.CM.Common.Workspaces;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerCloudWorkspaceHandler
+    public interface IServerCloudWorkspaceHandler : Codice.CM.Server.ICmService
     {
         RepId CreateWorkspace(
             uint orgId,

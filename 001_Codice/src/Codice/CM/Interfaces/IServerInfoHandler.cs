@@ -8,7 +8,7 @@ using PlasticPipe.Certificates;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerInfoHandler
+    public interface IServerInfoHandler : Codice.CM.Server.ICmService
     {
         object GetServerInstanceId(
             uint orgId,

@@ -9,7 +9,7 @@ using Codice.CM.Common.Tree;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerItemHandler
+    public interface IServerItemHandler : Codice.CM.Server.ICmService
     {
         object ExecuteSimpleQuery(
             uint orgId,

@@ -5,7 +5,7 @@ using Codice.CM.Common;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerLinkHandler
+    public interface IServerLinkHandler : Codice.CM.Server.ICmService
     {
         LinkInfo GetLinkInfo(
             uint orgId,

@@ -5,7 +5,7 @@ using Codice.CM.Common;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerLockHandler
+    public interface IServerLockHandler : Codice.CM.Server.ICmService
     {
         void UnLock(
             uint orgId,

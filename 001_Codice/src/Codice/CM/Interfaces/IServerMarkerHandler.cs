@@ -5,7 +5,7 @@ using Codice.CM.Common;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerMarkerHandler
+    public interface IServerMarkerHandler : Codice.CM.Server.ICmService
     {
         bool CheckMarkerExists(
             uint orgId,

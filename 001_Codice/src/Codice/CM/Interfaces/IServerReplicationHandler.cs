@@ -8,7 +8,7 @@ using Codice.CM.Common.Serialization;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerReplicationHandler
+    public interface IServerReplicationHandler : Codice.CM.Server.ICmService
     {
         Guid StartGetPackage(
             uint orgId,

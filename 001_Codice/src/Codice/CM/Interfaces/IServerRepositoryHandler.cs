@@ -7,7 +7,7 @@ using Codice.Utils;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerRepositoryHandler
+    public interface IServerRepositoryHandler : Codice.CM.Server.ICmService
     {
         bool CheckRepositoryExists(
             uint orgId,

@@ -5,7 +5,7 @@ using Codice.CM.Common;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerReviewHandler
+    public interface IServerReviewHandler : Codice.CM.Server.ICmService
     {
         ReviewInfo CreateReview(
             uint orgId,

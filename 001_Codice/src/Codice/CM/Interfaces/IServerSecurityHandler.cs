@@ -5,7 +5,7 @@ using Codice.CM.Common;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerSecurityHandler
+    public interface IServerSecurityHandler : Codice.CM.Server.ICmService
     {
         void SetPermissions(
             uint orgId,

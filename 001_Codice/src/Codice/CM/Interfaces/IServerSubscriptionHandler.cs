@@ -5,7 +5,7 @@ using Codice.CM.Common;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerSubscriptionHandler
+    public interface IServerSubscriptionHandler : Codice.CM.Server.ICmService
     {
         SubscriptionInfo CreateSubscription(
             uint orgId,

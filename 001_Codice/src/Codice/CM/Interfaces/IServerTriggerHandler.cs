@@ -5,7 +5,7 @@ using Codice.CM.Common;
 
 namespace Codice.CM.Interfaces
 {
-    public interface IServerTriggerHandler
+    public interface IServerTriggerHandler : Codice.CM.Server.ICmService
     {
         TriggerInfo CreateTrigger(
             uint orgId,

@@ -23,7 +23,7 @@ namespace Codice.CM.Server
         internal static List<string> LoadRulesFromTree(
             uint orgId,
             RepId repId,
-            Tree.TreeNode tree,
+            Common.Tree.TreeNode tree,
             string rulesFileName,
             StringComparison nameComparison,
             SEID user)
@@ -32,7 +32,7 @@ namespace Codice.CM.Server
                 return null;
 
             // The child is matched by name using the given comparison.
-            Tree.TreeNode rulesNode = tree.GetChildByName(
+            Common.Tree.TreeNode rulesNode = tree.GetChildByName(
                 rulesFileName.AsSpan(), nameComparison);
 
             if (rulesNode == null || rulesNode.RevInfo == null)

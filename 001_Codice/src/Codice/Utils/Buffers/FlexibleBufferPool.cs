@@ -125,6 +125,11 @@ namespace Codice.Utils.Buffers
             return pool.WaitTimeToCreateANewBuffer;
         }
 
+        public byte[] TakeBuffer(int size)
+        {
+            return TakeBufferUsingConfiguredWaitTime(size);
+        }
+
         public byte[] TakeBufferUsingConfiguredWaitTime(int size)
         {
             // Any value below -1 means "use the pool's configured wait".

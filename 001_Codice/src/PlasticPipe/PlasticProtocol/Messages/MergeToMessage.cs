@@ -71,7 +71,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             mergeSource.wkChanges = new Codice.CM.Common.Tree.ChangedNode(
                 "",
                 fakeRev,
-                TreeNodeStatus.Unchanged);
+                TreeNodeStatus.Normal);
         }
 
         public void Deserialize(PlasticBinaryReader reader)

@@ -82,7 +82,7 @@ namespace Codice.CM.Common.Tree
         /// This is null on a node that never had children or after ClearChildren, so check
         /// HasChildren before enumerating.
         /// </summary>
-        public System.Collections.IEnumerable Children
+        public IEnumerable<TreeNode> Children
         {
             get { return mChildren; }
         }

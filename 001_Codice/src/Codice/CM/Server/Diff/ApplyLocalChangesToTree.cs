@@ -53,7 +53,7 @@ namespace Codice.CM.Server.Diff
         static readonly ILog mLog = LogManager.GetLogger("Diff");
 
         /// <summary>
-        /// Every node starts as NotChanged, keeping its name, revision info and file-system
+        /// Every node starts as Normal, keeping its name, revision info and file-system
         /// protection. An xlink is carried over from either an xlink node or an existing
         /// ChangedNode.
         /// </summary>
@@ -62,7 +62,7 @@ namespace Codice.CM.Server.Diff
             TreeNode TreeOperations.INodeCreator.InstanceNode(TreeNode node)
             {
                 ChangedNode result = new ChangedNode(
-                    node.Name, node.RevInfo, TreeNodeStatus.NotChanged);
+                    node.Name, node.RevInfo, TreeNodeStatus.Normal);
                 result.ItemFSProtection = node.ItemFSProtection;
 
                 if (XlinkTreeNode.IsXlinkNode(node))

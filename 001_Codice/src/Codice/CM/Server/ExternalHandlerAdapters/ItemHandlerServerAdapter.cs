@@ -111,7 +111,7 @@ namespace Codice.CM.Server.ExternalHandlerAdapters
         /// </summary>
         CheckInResult Codice.CM.Interfaces.IItemHandler.CheckIn(
             RepId repId, long brId,
-            Tree.ChangedNode changedTree,
+            Common.Tree.ChangedNode changedTree,
             CheckinSource ciSource, CheckinOptions options)
         {
             // The two CheckIn overloads are the only members that also forward
@@ -195,8 +195,8 @@ namespace Codice.CM.Server.ExternalHandlerAdapters
             RepId repId,
             long srcCsetId,
             long dstCsetId,
-            Tree.ChangedNode srcChangedTree,
-            Tree.ChangedNode dstChangedTree,
+            Common.Tree.ChangedNode srcChangedTree,
+            Common.Tree.ChangedNode dstChangedTree,
             DiffModifiers flags,
             MergeCloakedInfo cloakedInfo)
         {
@@ -409,7 +409,7 @@ namespace Codice.CM.Server.ExternalHandlerAdapters
         /// cloakedRules, mountPath and cloakedOptions are forwarded as received. The adapter
         /// applies none of the rules itself.
         /// </summary>
-        Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetCloakedTree(
+        Common.Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetCloakedTree(
             RepId repId, long csetNumber, string cmpath,
             TreeOptions treeOptions, List<string> cloakedRules,
             string mountPath, CloakedOptions cloakedOptions)
@@ -426,7 +426,7 @@ namespace Codice.CM.Server.ExternalHandlerAdapters
                 CmCallContext.Current.GetMachineName());
         }
 
-        Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetCloakedTreeForRevisionByRevSpec(
+        Common.Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetCloakedTreeForRevisionByRevSpec(
             RepId repId, RevSpec revSpec, string cmPath,
             TreeOptions treeOptions, List<string> cloakedRules,
             string mountPath, CloakedOptions cloakedOptions)
@@ -503,7 +503,7 @@ namespace Codice.CM.Server.ExternalHandlerAdapters
                 CmCallContext.Current.GetMachineName());
         }
 
-        Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetTree(
+        Common.Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetTree(
             RepId repId, long csetNumber, string cmpath, TreeOptions options)
         {
             return mServerItemHandler.GetChangesetTree(
@@ -516,7 +516,7 @@ namespace Codice.CM.Server.ExternalHandlerAdapters
                 CmCallContext.Current.GetMachineName());
         }
 
-        Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetTreeForRevision(
+        Common.Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetTreeForRevision(
             RepId repId, long revId, TreeOptions options)
         {
             return mServerItemHandler.GetChangesetTreeForRevision(
@@ -529,7 +529,7 @@ namespace Codice.CM.Server.ExternalHandlerAdapters
                 CmCallContext.Current.GetMachineName());
         }
 
-        Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetTreeForRevisionByRevSpec(
+        Common.Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetTreeForRevisionByRevSpec(
             RepId repId, RevSpec revSpec, TreeOptions options)
         {
             return mServerItemHandler.GetChangesetTreeForRevisionByRevSpec(
@@ -545,7 +545,7 @@ namespace Codice.CM.Server.ExternalHandlerAdapters
         /// <summary>
         /// No RepId is passed. Only mergeSource and itemId are sent alongside the context values.
         /// </summary>
-        Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetTreeForVirtualRevision(
+        Common.Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetChangesetTreeForVirtualRevision(
             MergeSource mergeSource, long itemId)
         {
             return mServerItemHandler.GetChangesetTreeForVirtualRevision(
@@ -779,7 +779,7 @@ namespace Codice.CM.Server.ExternalHandlerAdapters
                 CmCallContext.Current.GetMachineName());
         }
 
-        Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetPartialChangesetTree(
+        Common.Tree.TreeNode Codice.CM.Interfaces.IItemHandler.GetPartialChangesetTree(
             RepId repId, long csetId)
         {
             return mServerItemHandler.GetPartialChangesetTree(

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Text;
 
+using Codice.Utils;
+
 namespace Codice.CM.Server.Locator
 {
     public class MultiInstanceServerId : ServerId.IProvider

@@ -61,7 +61,7 @@ namespace Codice.CM.Server.Lock
 
             // Tree order follows this array: index 0 is the destination head, index 1 the source
             // head.
-            Tree.TreeNode[] unlockedTrees = DataQueryFactory.Get().GetChangesetTrees(
+            Common.Tree.TreeNode[] unlockedTrees = DataQueryFactory.Get().GetChangesetTrees(
                 orgId, repId, new long[] {
                     destinationBranch.Changeset, lockSourceBranch.Changeset }, "/", trId);
 
@@ -686,7 +686,7 @@ namespace Codice.CM.Server.Lock
             BranchInfo branch,
             Guid trId)
         {
-            Tree.TreeNode branchHeadRevision = DataQueryFactory.Get()
+            Common.Tree.TreeNode branchHeadRevision = DataQueryFactory.Get()
                 .GetChangesetTree(
                     orgId, repId, branch.Changeset, false, "/", trId);
 

@@ -207,9 +207,9 @@ namespace Codice.CM.Server.Merge
             // Both nodes share the source revision and point at each other. Only the destination
             // receives the children.
             srcMvNode = new ChangedNode(
-                srcNode.Name, srcNode.RevInfo, TreeNodeStatus.Moved_Src);
+                srcNode.Name, srcNode.RevInfo, TreeNodeStatus.MovedSrc);
             dstMvNode = new ChangedNode(
-                newName, srcNode.RevInfo, TreeNodeStatus.Moved_Dst);
+                newName, srcNode.RevInfo, TreeNodeStatus.MovedDst);
 
             srcMvNode.SetMoveReference(dstMvNode);
             dstMvNode.SetMoveReference(srcMvNode);

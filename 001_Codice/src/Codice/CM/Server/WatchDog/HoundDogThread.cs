@@ -9,6 +9,7 @@ using Codice.LogWrapper;
 using Newtonsoft.Json;
 
 using PlasticPipe.Server;
+using Codice.Utils;
 
 namespace Codice.CM.Server.WatchDog
 {

@@ -136,7 +136,7 @@ namespace Codice.Client.BaseCommands.Merge
             IResolveXlinkChangeset xlinkCsetResolver)
         {
             // An added xlink has no base, so 0 is used as its base changeset.
-            return srcDiff.Status == Codice.CM.Common.Merge.Difference.DiffNodeStatus.ADDED ?
+            return srcDiff.Status == Codice.CM.Common.Merge.Difference.DiffNodeStatus.Added ?
                 0 :
                 xlinkCsetResolver.Resolve(repInfo, srcDiff.BaseXlink);
         }

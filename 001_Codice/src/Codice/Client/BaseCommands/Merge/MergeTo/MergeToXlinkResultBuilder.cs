@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.Merge.Difference;
+using static Codice.CM.Common.Merge.Difference;
 using Codice.CM.Common.Tree;
 
 namespace Codice.Client.BaseCommands.Merge.MergeTo
@@ -35,13 +35,13 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                     conflict.Dst.ItemFSProtection,
                     conflict.Dst.Path,
                     conflict.Dst.ParentItemId,
-                    DiffNodeStatus.CHANGED,
+                    DiffNodeStatus.Changed,
                     conflict.Dst.Xlink,
                     conflict.Dst.BaseItemFSProtection);
             }
 
             // No Dst and no base means the xlink was added. It gets a fixed changeset GUID and
-            // status ADDED with no previous xlink.
+            // status Added with no previous xlink.
             if (conflict.Src.BaseXlink == null)
             {
                 return new DiffXlinkChanged(
@@ -49,7 +49,7 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                     conflict.Src.ItemFSProtection,
                     conflict.Src.Path,
                     conflict.Src.ParentItemId,
-                    DiffNodeStatus.ADDED);
+                    DiffNodeStatus.Added);
             }
 
             return new DiffXlinkChanged(
@@ -57,7 +57,7 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                     conflict.Src.ItemFSProtection,
                     conflict.Src.Path,
                     conflict.Src.ParentItemId,
-                    DiffNodeStatus.CHANGED,
+                    DiffNodeStatus.Changed,
                     conflict.Src.Xlink,
                     conflict.Src.BaseItemFSProtection);
         }
