@@ -11,6 +11,7 @@ using Codice.Utils;
 using System.Security.Cryptography;
 
 using DatalayerFs.Upgrades;
+using Codice.Utils;
 using static DatalayerFs.Upgrades.UpgradeFile;
 
 namespace DatalayerFs
