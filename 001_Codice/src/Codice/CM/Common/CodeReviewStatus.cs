@@ -8,5 +8,8 @@ namespace Codice.CM.Common
         UnderReview,
         Reviewed,
         ReworkRequired,
+        // A reviewer's own states, after the review's: not reviewed yet, and changes asked.
+        Pending,
+        RequestChanges,
     }
 }

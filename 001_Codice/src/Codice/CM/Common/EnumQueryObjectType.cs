@@ -39,6 +39,8 @@ namespace Codice.CM.Common
         Review,
         ReviewComment,
 
-        SecuredPath
+        SecuredPath,
+
+        ChangeReviewComment
     }
 }

@@ -30,6 +30,11 @@ namespace Codice.CM.Common
         rmbranch,
         rmlabel,
         rmattribute,
-        mvbranch
+        mvbranch,
+        checkout,
+        uncheckout,
+        editplastic,
+        editmerge,
+        editdiff
     }
 }

@@ -28,7 +28,9 @@ namespace Codice.CM.Common
         enDirectory = 0,
         enTextFile = 1,
         enBinaryFile = 2,
-        enSymLink = 3
+        enSymLink = 3,
+        // A revision whose type is not known yet.
+        enNone = -1
     };
 
     /// <summary>

@@ -4,7 +4,7 @@ namespace Codice.CM.Common
     public enum SEIDWorkingMode : byte
     {
         /// <summary>
-        /// Values are explicit and out of declaration order. 6 is unused, and NameWorkingMode is
+        /// Values are explicit and out of declaration order. NameWorkingMode is
         /// the zero member.
         /// </summary>
         NameWorkingMode = 0,
@@ -16,6 +16,7 @@ namespace Codice.CM.Common
         SSOWorkingMode = 7,
         OIDCWorkingMode = 8,
         SAMLWorkingMode = 9,
+        OnlySecondaryAuthentication = 6,
         // Please note that there is null checking to assign the working 
         // mode because of that the first value should have the value 0
     }

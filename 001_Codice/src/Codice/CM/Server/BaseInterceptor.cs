@@ -144,16 +144,18 @@ namespace Codice.CM.Server
         /// <summary>
         /// Handlers that were never chained stay null and are skipped.
         /// </summary>
-        void InitService(ICmService srv)
+        void InitService(object handler)
         {
+            ICmService srv = handler as ICmService;
             if (srv == null)
                 return;
 
             srv.InitService();
         }
 
-        void ShutdownService(ICmService srv)
+        void ShutdownService(object handler)
         {
+            ICmService srv = handler as ICmService;
             if (srv == null)
                 return;
 

@@ -549,7 +549,7 @@ namespace Codice.CM.Server
 
             return revInfo != null &&
                     revInfo.Size == 0 &&
-                    revInfo.Type != EnumRevisionType.Symlink;
+                    revInfo.Type != EnumRevisionType.enSymLink;
         }
 
         /// <summary>

@@ -435,7 +435,7 @@ namespace Codice.CM.Server
             {
                 int legacyCleanedLocksCount = 0;
 
-                if (editLockType == EditLockType.Unlock ||
+                if (editLockType == EditLockType.UnlockLegacy ||
                     editLockType == EditLockType.Checkin ||
                     editLockType == EditLockType.Undo ||
                     editLockType == EditLockType.Release ||
@@ -457,7 +457,7 @@ namespace Codice.CM.Server
                 // An Unlock that legacy entries did not fully cover cannot be applied to smart
                 // locks, so the caller is told to upgrade. This is thrown before the smart file is
                 // read, so an Unlock never reaches the loop below.
-                if (editLockType == EditLockType.Unlock)
+                if (editLockType == EditLockType.UnlockLegacy)
                 {
                     TrackEvent.TrackLockErrorUsingClientLegacyVersion(organization, user);
                     throw new Exception(

@@ -97,7 +97,7 @@ namespace Codice.CM.Server
             List<FileNodeEntry> fileNodes)
         {
             // New root for MainBranch, with the rev info corresponding to the branch created by RepositoryCreation
-            var changedRoot = new ChangedNode(string.Empty, rootCloudWkRev, TreeNodeStatus.Checkedout);
+            var changedRoot = new ChangedNode(string.Empty, rootCloudWkRev, TreeNodeStatus.Normal);
             changedRoot.CheckedOut = true;
             changedRoot.CheckinData = new CheckinItemData();
             changedRoot.CheckinData.Type = EnumRevisionType.enDirectory;
@@ -128,7 +128,7 @@ namespace Codice.CM.Server
                     var node2Create = new ChangedNode(
                         child.Name,
                         CreateRevisionToAdd(repId, brId, mItemIdCounter--, type),
-                        TreeNodeStatus.New);
+                        TreeNodeStatus.Added);
                     node2Create.CheckedOut = true;
                     node2Create.CheckinData = new CheckinItemData();
                     node2Create.CheckinData.Type = type;

@@ -353,7 +353,7 @@ namespace Codice.CM.Server
             rootItem.Id = query.GetNextRepositoryObjectId(orgId, repId);
             rootItem.RepId = repId;
             rootItem.Owner = owner;
-            rootItem.Type = EnumItemType.Directory;
+            rootItem.Type = EnumItemType.enDirectory;
 
             creator.CreateItems(orgId, repId, new List<ItemInfo> { rootItem }, trId);
 

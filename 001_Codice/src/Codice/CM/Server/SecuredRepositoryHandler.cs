@@ -307,7 +307,7 @@ namespace Codice.CM.Server
             return repInfo;
         }
 
-        static void CheckRepositoryPermission(
+        internal static void CheckRepositoryPermission(
             uint orgId, RepId repId, Permissions permission, SEID user, string clientMachine)
         {
             if (SecurityManager.SecurityFactory.GetCheckPermission(orgId).CheckRepositoryPermission(

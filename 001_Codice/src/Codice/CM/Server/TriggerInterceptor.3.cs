@@ -46,7 +46,7 @@ namespace Codice.CM.Server
             if (ServerConf.Get().IsMultiInstanceServer() &&
                 !MultiIntanceRunningOperation.IsKnownOperation(trId))
             {
-                IForwardHandler[] fwds =
+                IEnumerable<IForwardHandler> fwds =
                     ServiceGarage.Get().GetForwardServiceFromOtherInstances();
 
                 // The loop stops at the first instance that returns true. The remaining instances
@@ -103,7 +103,7 @@ namespace Codice.CM.Server
             if (ServerConf.Get().IsMultiInstanceServer() &&
                 !MultiIntanceRunningOperation.IsKnownOperation(trId))
             {
-                IForwardHandler[] fwds =
+                IEnumerable<IForwardHandler> fwds =
                     ServiceGarage.Get().GetForwardServiceFromOtherInstances();
 
                 // As with commit, only the first claiming instance rolls the transaction back.

@@ -246,7 +246,7 @@ namespace Codice.CM.Server
             if (ServerConf.Get().IsMultiInstanceServer() &&
                 !MultiIntanceRunningOperation.IsKnownOperation(trId))
             {
-                IForwardHandler[] forwardsHandlers =
+                IEnumerable<IForwardHandler> forwardsHandlers =
                     ServiceGarage.Get().GetForwardServiceFromOtherInstances();
 
                 // The first instance that accepts the id ends the call. If the list is empty or no
@@ -292,7 +292,7 @@ namespace Codice.CM.Server
             if (ServerConf.Get().IsMultiInstanceServer() &&
                 !MultiIntanceRunningOperation.IsKnownOperation(tr))
             {
-                IForwardHandler[] forwardsHandlers =
+                IEnumerable<IForwardHandler> forwardsHandlers =
                     ServiceGarage.Get().GetForwardServiceFromOtherInstances();
 
                 foreach (IForwardHandler forwardHandler in forwardsHandlers)
@@ -545,7 +545,7 @@ namespace Codice.CM.Server
             if (ServerConf.Get().IsMultiInstanceServer() &&
                 !string.IsNullOrEmpty(server))
             {
-                IForwardHandler[] forwardsHandlers =
+                IEnumerable<IForwardHandler> forwardsHandlers =
                     ServiceGarage.Get().GetForwardServiceFromOtherInstances();
 
                 foreach (IForwardHandler forwardHandler in forwardsHandlers)
@@ -681,7 +681,7 @@ namespace Codice.CM.Server
             // instance is skipped, so all of them end up configured alike.
             if (ServerConf.Get().IsMultiInstanceServer())
             {
-                IForwardHandler[] forwardsHandlers =
+                IEnumerable<IForwardHandler> forwardsHandlers =
                     ServiceGarage.Get().GetForwardServiceFromOtherInstances();
 
                 foreach (IForwardHandler forwardHandler in forwardsHandlers)
@@ -707,7 +707,7 @@ namespace Codice.CM.Server
 
             if (ServerConf.Get().IsMultiInstanceServer())
             {
-                IForwardHandler[] forwardsHandlers =
+                IEnumerable<IForwardHandler> forwardsHandlers =
                     ServiceGarage.Get().GetForwardServiceFromOtherInstances();
 
                 foreach (IForwardHandler forwardHandler in forwardsHandlers)
@@ -933,7 +933,7 @@ namespace Codice.CM.Server
             if (ServerConf.Get().IsMultiInstanceServer() &&
                 !PendingTriggerCache.Get().Contains(triggerTrId))
             {
-                IForwardHandler[] forwardsHandlers =
+                IEnumerable<IForwardHandler> forwardsHandlers =
                     ServiceGarage.Get().GetForwardServiceFromOtherInstances();
 
                 // The first instance that accepts ends the call. If none accepts, the trigger is

@@ -413,7 +413,7 @@ namespace Codice.CM.Server
                     repId,
                     reviewId,
                     status,
-                    currentReview.MergeRequestStatus == MergeRequestStatus.Undefined ||
+                    currentReview.MergeRequestStatus == MergeRequestStatus.None ||
                     currentReview.MergeRequestStatus == status ?
                         string.Empty :
                         BuildTimelineCommentText.ForMergeRequestStatusChange(
@@ -1187,10 +1187,10 @@ namespace Codice.CM.Server
             }
             catch (CmSecurityException cmsex)
             {
-                // No repository exists yet, so RepId.Invalid is reported together with the Cloud
+                // No repository exists yet, so RepId.Invalid is reported together with the WorkspaceStorage
                 // repository type.
                 OnSecurityException(orgId, RepId.Invalid,
-                    RepositoryType.Cloud, cmsex, user, clientMachine);
+                    RepositoryType.WorkspaceStorage, cmsex, user, clientMachine);
                 throw;
             }
         }
@@ -1208,7 +1208,7 @@ namespace Codice.CM.Server
             }
             catch (CmSecurityException cmsex)
             {
-                OnSecurityException(orgId, repId, RepositoryType.Cloud,
+                OnSecurityException(orgId, repId, RepositoryType.WorkspaceStorage,
                     cmsex, user, clientMachine);
                 throw;
             }
@@ -1234,7 +1234,7 @@ namespace Codice.CM.Server
             {
                 // Listing spans the organization, so there is no single repository id to report.
                 OnSecurityException(orgId, RepId.Invalid,
-                    RepositoryType.Cloud, cmsex, user, clientMachine);
+                    RepositoryType.WorkspaceStorage, cmsex, user, clientMachine);
                 throw;
             }
         }
@@ -1261,7 +1261,7 @@ namespace Codice.CM.Server
             {
                 // The failure is attributed to callingUser, the user making the call, not to the
                 // users being shared with.
-                OnSecurityException(orgId, repId, RepositoryType.Cloud,
+                OnSecurityException(orgId, repId, RepositoryType.WorkspaceStorage,
                     cmsex, callingUser, clientMachine);
                 throw;
             }
@@ -1287,7 +1287,7 @@ namespace Codice.CM.Server
             catch (CmSecurityException cmsex)
             {
                 // As in ShareWorkspace, the failure is attributed to callingUser.
-                OnSecurityException(orgId, repId, RepositoryType.Cloud,
+                OnSecurityException(orgId, repId, RepositoryType.WorkspaceStorage,
                     cmsex, callingUser, clientMachine);
                 throw;
             }
@@ -1311,7 +1311,7 @@ namespace Codice.CM.Server
                 // Shares are gathered across the organization for this user, so RepId.Invalid is
                 // reported.
                 OnSecurityException(orgId, RepId.Invalid,
-                    RepositoryType.Cloud, cmsex, user, clientMachine);
+                    RepositoryType.WorkspaceStorage, cmsex, user, clientMachine);
                 throw;
             }
         }
@@ -1332,7 +1332,7 @@ namespace Codice.CM.Server
             }
             catch (CmSecurityException cmsex)
             {
-                OnSecurityException(orgId, repId, RepositoryType.Cloud,
+                OnSecurityException(orgId, repId, RepositoryType.WorkspaceStorage,
                     cmsex, user, clientMachine);
                 throw;
             }

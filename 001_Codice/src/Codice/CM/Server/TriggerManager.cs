@@ -997,7 +997,7 @@ namespace Codice.CM.Server
             {
                 ObjectSubscriptionInfo objectSubscription = objectSubscriptions[mail];
                 // Entries with an Undefined reason are left out of the variable.
-                if (objectSubscription.Reason == ObjectSubscriptionReason.Undefined)
+                if (objectSubscription.Reason == ObjectSubscriptionReason.UserIsUnsubscribed)
                     continue;
 
                 string mailName = CheckSubscriber(
@@ -1459,7 +1459,7 @@ namespace Codice.CM.Server
             // An explicit, defined type from the caller is used as given; otherwise it is derived
             // from the repository.
             if (!repositoryType.HasValue ||
-                repositoryType.Value == RepositoryType.Undefined)
+                repositoryType.Value == RepositoryType.Unknown)
             {
                 // Without a known repository, the trigger lookup falls back to the VCS repository
                 // type.

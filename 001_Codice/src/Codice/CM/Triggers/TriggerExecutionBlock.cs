@@ -18,7 +18,7 @@ namespace Codice.CM.Triggers
         public readonly Dictionary<string, string> Variables = new Dictionary<string, string>();
         public readonly Dictionary<string, string> TriggerVariables = new Dictionary<string, string>();
 
-        public TriggerExecutionBlock(string filter, Guid projectGuid, string repName, Guid repGuid, object rawInput)
+        public TriggerExecutionBlock(string filter, Guid projectGuid, string repName, Guid repGuid, object rawInput = null)
         {
             TriggerFilter = filter;
             ProjectGuid = projectGuid;

@@ -193,7 +193,7 @@ namespace Codice.CM.Server.Checkin
             {
                 // Only regular merges count; links of any other merge type never mark requests or
                 // hide branches.
-                if (pendingMergeLink.MergeType != MergeType.Regular)
+                if (pendingMergeLink.MergeType != MergeType.Merge)
                     continue;
 
                 long branchId = DataQueryFactory.Get().GetBranchIdByChangesetId(

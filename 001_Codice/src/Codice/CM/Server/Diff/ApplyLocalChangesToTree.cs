@@ -62,7 +62,7 @@ namespace Codice.CM.Server.Diff
             TreeNode TreeOperations.INodeCreator.InstanceNode(TreeNode node)
             {
                 ChangedNode result = new ChangedNode(
-                    node.Name, node.RevInfo, TreeNodeStatus.NotChanged);
+                    node.Name, node.RevInfo, TreeNodeStatus.Normal);
                 result.ItemFSProtection = node.ItemFSProtection;
 
                 if (XlinkTreeNode.IsXlinkNode(node))

@@ -92,7 +92,7 @@ namespace Codice.CM.Server.Merge
             RevisionInfo newRevInfo, Xlink newXlink, int newItemFSProtection,
             ChangedNode tree)
         {
-            if (newRevInfo != null && newRevInfo.Type == EnumRevisionType.DIRECTORY)
+            if (newRevInfo != null && newRevInfo.Type == EnumRevisionType.enDirectory)
             {
                 // Shouldn't happen as we can't replace a directory with a directory. The client side would also
                 // fail when building the safecut tree so it makes sense to catch it on the server side.

@@ -77,7 +77,7 @@ namespace Codice.CM.Server.Merge
                     mergeSource.repInfo.Name);
 
             // If merge was not ready, just exit
-            if (calcMergeResult.Result.ResultStatus != MergeResultStatus.Ok)
+            if (calcMergeResult.Result.ResultStatus != MergeResultStatus.AncestorCalculated)
                 return calcMergeResult;
 
             if (MergeOptionsChecker.IsOptionSet(mergeSource.mergeOptions,

@@ -151,7 +151,7 @@ namespace Codice.CM.Server.Merge
 
         ICommonAncestor<long> BuildCommonAncestorCalculator()
         {
-            if (mStrategy == MergeStrategy.WeightBased)
+            if (mStrategy == MergeStrategy.Weight)
                 return new WeightCommonAncestor<long>(GetCommonAncestorProvider());
 
             return new RecursiveCommonAncestor<long>(GetCommonAncestorProvider());

@@ -420,7 +420,7 @@ namespace Codice.CM.Server.Merge
             TreeNode tree = mTreeProvider.GetTreeForRevision(
                 orgId, revInfo.RepId, revInfo.Id, revInfo.ItemId, trId, user, clientMachine);
 
-            if (revInfo.Type != RevisionInfo.RevisionType.DIRECTORY)
+            if (revInfo.Type != EnumRevisionType.enDirectory)
                 return tree;
 
             InitializeLoadedTwiceFilter(resultTree);

@@ -733,7 +733,7 @@ namespace Codice.CM.Server.Merge
             if (xlinkChange != null)
                 return new XlinkTreeNode(new TreeNode(name, null, rm.ItemFSProtection), xlinkChange.Xlink);
 
-            if (rm.RevInfo.Type != RevisionInfo.RevType.UNKNOWN_TYPE)
+            if (rm.RevInfo.Type != EnumRevisionType.enNone)
                 return new TreeNode(name, rm.RevInfo, rm.ItemFSProtection);
 
             if (deletedRestorer.IsPreviouslyDeletedItem(rm.ItemId))

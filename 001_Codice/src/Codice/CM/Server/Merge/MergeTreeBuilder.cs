@@ -37,10 +37,10 @@ namespace Codice.CM.Server.Merge
 
         public TreeNode InstanceNode(TreeNode node)
         {
-            // Copies name, revision and protection into a new ChangedNode with Unset status. An
+            // Copies name, revision and protection into a new ChangedNode with Normal status. An
             // xlink is carried over whether the source node is an XlinkTreeNode or already a
             // ChangedNode.
-            ChangedNode result = new ChangedNode(node.Name, node.RevInfo, TreeNodeStatus.Unset);
+            ChangedNode result = new ChangedNode(node.Name, node.RevInfo, TreeNodeStatus.Normal);
 
             result.ItemFSProtection = node.ItemFSProtection;
 
@@ -510,7 +510,7 @@ namespace Codice.CM.Server.Merge
 
             // Files are returned as loaded. Directory trees are passed through the filter, which
             // is built once from the result tree's finder.
-            if (revInfo.Type != EnumRevType.Dir)
+            if (revInfo.Type != EnumRevisionType.enDirectory)
                 return tree;
 
             InitializeLoadedTwiceFilter(resultTree);

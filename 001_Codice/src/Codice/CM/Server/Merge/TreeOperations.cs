@@ -155,7 +155,7 @@ namespace Codice.CM.Server.Merge
         {
             // Directory revisions are left untouched; a warning is logged and no exception is
             // thrown.
-            if (newRevInfo != null && newRevInfo.Type == RevisionInfo.RevType.Directory)
+            if (newRevInfo != null && newRevInfo.Type == EnumRevisionType.enDirectory)
             {
                 mLog.WarnFormat("Directory revision can't be replaced (Item:{0}).", path);
                 return;

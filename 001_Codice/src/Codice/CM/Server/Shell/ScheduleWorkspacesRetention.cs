@@ -99,7 +99,7 @@ namespace Codice.CM.Server.Shell
             uint orgId, List<Workspace> workspaces, bool isPreviewMode, bool isReportNeeded)
         {
             List<RepId> repsInOrg = RepositoryQueryFactory.Get().GetRepIdList(
-                orgId, RepositoryType.Workspace);
+                orgId, RepositoryType.WorkspaceStorage);
             if (repsInOrg.Count == 0)
             {
                 return;

@@ -226,7 +226,7 @@ namespace Codice.CM.Server.Shell
         {
             try
             {
-                List<RepId> repIds = Datalayer.Fs().GetAllRepositoryIds(orgId, RepositoryType.Path);
+                List<RepId> repIds = Datalayer.Fs().GetAllRepositoryIds(orgId, RepositoryType.Project);
                 bool bUpdatedOrganizationPermissions = false;
 
                 foreach (RepId repId in repIds)
