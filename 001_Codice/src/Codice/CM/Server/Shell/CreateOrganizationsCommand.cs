@@ -1,3 +1,4 @@
+using System;
 using Codice.CM.Common;
 using Codice.CM.Server.WatchDog;
 using static Codice.CM.Server.WatchDog.ProcessChannel;

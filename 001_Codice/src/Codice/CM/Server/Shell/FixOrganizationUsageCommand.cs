@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Codice.CM.Server.Cloud;
 using Codice.CM.Server.WatchDog;
 using static Codice.CM.Server.WatchDog.ProcessChannel;
