@@ -68,14 +68,14 @@ namespace Codice.Utils
             mStream = null;
         }
 
-        public static void Lock(FileStream stream)
+        public static void Lock(Stream stream)
         {
-            TryLock(stream, Timeout.Infinite);
+            TryLock((FileStream)stream, Timeout.Infinite);
         }
 
-        public static void UnLock(FileStream stream)
+        public static void UnLock(Stream stream)
         {
-            stream.Unlock(0, 1);
+            ((FileStream)stream).Unlock(0, 1);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Codice.CM.Common.Serialization;
 using Codice.LogWrapper;
+using Codice.Utils;
 
 namespace Codice.CM.Server
 {

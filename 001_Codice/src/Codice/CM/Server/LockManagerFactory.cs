@@ -1,6 +1,7 @@
 using System.IO;
 
 using Codice.CM.Server.Cloud;
+using Codice.Utils;
 
 namespace Codice.CM.Server
 {

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using Codice.LogWrapper;
 
 using Codice.CM.Common;
+using Codice.Utils;
 
 namespace Codice.CM.Server
 {

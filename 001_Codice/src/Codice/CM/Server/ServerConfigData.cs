@@ -312,6 +312,12 @@ namespace Codice.CM.Server
 		[DefaultValue(false)]
 		public bool IsMultiInstanceServer;
 
+		[DefaultValue(false)]
+		public bool IsCollabMigrationServer;
+
+		[DefaultValue("")]
+		public string CollabImportMappingsDir = "";
+
 		[DefaultValue(null)]
 		public string NodeName;
 

@@ -30,7 +30,7 @@ namespace Codice.CM.Server
 
         public static void CreateReview(uint orgId, RepId repId, SEID user)
         {
-            DoTrackEventFromContextInfo(orgId, repId, EventName.PlasticCreateReview, () => { return null; }, user);
+            DoTrackEventFromContextInfo(orgId, repId, EventName.PlasticCreateCodeReview, () => { return null; }, user);
         }
 
         public static void DeleteChangeset(uint orgId, RepId repId, SEID user)
@@ -43,7 +43,7 @@ namespace Codice.CM.Server
             DoTrackEventFromContextInfo(
                 orgId,
                 repId,
-                EventName.PlasticArchive,
+                EventName.PlasticFeatureUse,
                 () => { return "feature=archive"; },
                 user);
         }
@@ -57,7 +57,7 @@ namespace Codice.CM.Server
             DoTrackEventFromContextInfo(
                 orgId,
                 repId,
-                EventName.PlasticArchive,
+                EventName.PlasticFeatureUse,
                 () => { return "feature=unarchive"; },
                 user);
         }

@@ -12,6 +12,7 @@ using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using static Codice.CM.Server.PerfCounters.BlobPerformance;
 using Codice.LogWrapper;
+using Codice.CM.Server.PerfCounters;
 
 namespace Codice.CM.Server
 {

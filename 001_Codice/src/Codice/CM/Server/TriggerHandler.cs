@@ -1,3 +1,5 @@
+using SMEncryption = Codice.CM.Server;
+
 namespace Codice.CM.Server
 {
     /// <summary>
@@ -61,7 +63,7 @@ namespace Codice.CM.Server
 
             // Secrets are encrypted only in paths of server-side web triggers.
             if (!IsClientSideTrigger(trigger.Type) &&
-                Triggers.TriggerProcess.IsWebTrigger(trigger.Path))
+                Codice.CM.Triggers.TriggerProcess.IsWebTrigger(trigger.Path))
             {
                 trigger.Path = SMEncryption.EncryptWebTriggerSecretsInPath.EncryptSecrets(
                     trigger.Path,
@@ -138,7 +140,7 @@ namespace Codice.CM.Server
                 // or an earlier update, so it is not encrypted again. When no trigger holds the
                 // slot, any web path is encrypted.
                 if (trigger.Path != (existing?.Path) &&
-                    Triggers.TriggerProcess.IsWebTrigger(trigger.Path))
+                    Codice.CM.Triggers.TriggerProcess.IsWebTrigger(trigger.Path))
                 {
                     trigger.Path = SMEncryption.EncryptWebTriggerSecretsInPath.EncryptSecrets(
                         trigger.Path,

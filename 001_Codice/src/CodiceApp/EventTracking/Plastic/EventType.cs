@@ -2,6 +2,7 @@ namespace CodiceApp.EventTracking.Plastic
 {
     public enum EventType : short
     {
+        Use = 0,
         Exception = 1
     }
 }

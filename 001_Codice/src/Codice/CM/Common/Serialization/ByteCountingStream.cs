@@ -140,7 +140,12 @@ namespace Codice.CM.Common.Serialization
         }
 
         readonly Stream mInner;
-        readonly bool mbLeaveOpen;
+        internal bool LeaveOpen
+        {
+            set { mbLeaveOpen = value; }
+        }
+
+        bool mbLeaveOpen;
         long mReadBytes;
         long mWrittenBytes;
     }

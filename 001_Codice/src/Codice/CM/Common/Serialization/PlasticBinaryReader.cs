@@ -31,6 +31,17 @@ namespace Codice.CM.Common.Serialization
             mCounter = counter;
         }
 
+        /// <summary>
+        /// Closes the reader; with bLeaveStreamOpen the stream it reads stays open for its owner.
+        /// </summary>
+        public void Close(bool bLeaveStreamOpen)
+        {
+            if (bLeaveStreamOpen)
+                mCounter.LeaveOpen = true;
+
+            Close();
+        }
+
         public Stream GetInnerStream()
         {
             return mCounter.Inner;

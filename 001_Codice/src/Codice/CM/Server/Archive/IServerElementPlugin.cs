@@ -502,13 +502,13 @@ namespace Codice.CM.Server.Archive
             try
             {
                 List<Codice.CM.Common.RepId> repIds =
-                    repositoriesQuery.GetRepIdList(orgId);
+                    repositoriesQuery.GetRepIdList(orgId, null);
                 foreach (Codice.CM.Common.RepId repId in repIds)
                 {
                     try
                     {
                         Codice.CM.Common.ChangesetInfo cs = dataQuery.FindChangesetByNumber(
-                            orgId, repId, 0);
+                            orgId, repId, 0, Codice.CM.Common.Constants.IMPLICIT_TRANSACTION);
                         if (cs == null)
                             continue;
                         Codice.CM.Common.AttributeInfo attributeInfo = dataQuery
@@ -725,7 +725,7 @@ namespace Codice.CM.Server.Archive
 
         static string BuildZipFileNameFromOrgId(uint orgId)
         {
-            return Cloud.OrganizationFolder.Get(orgId) + ".zip";
+            return DatalayerFs.Cloud.OrganizationFolder.Get(orgId) + ".zip";
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.IO;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.LogWrapper;
+using Codice.Utils;
 
 namespace Codice.CM.Server.Lock
 {

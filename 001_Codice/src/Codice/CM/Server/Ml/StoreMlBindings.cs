@@ -8,6 +8,7 @@ using Codice.CM.Server.Cloud;
 using Codice.LogWrapper;
 using Codice.Utils;
 using Codice.Utils.Buffers;
+using DatalayerFs.Cloud;
 
 namespace Codice.CM.Server.Ml
 {

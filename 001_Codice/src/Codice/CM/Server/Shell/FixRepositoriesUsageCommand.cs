@@ -51,7 +51,7 @@ namespace Codice.CM.Server.Shell
 
                     // Every repository id found here is kept; usage records for ids not in this
                     // list are the broken ones.
-                    List<Codice.CM.Common.RepId> repIds = Datalayer.Fs().GetAllRepositoryIds(orgId);
+                    List<Codice.CM.Common.RepId> repIds = Datalayer.Fs().GetAllRepositoryIds(orgId, null);
                     channelPrinter.Print(
                         "Found {0} accessible repositories. Checking organization repository usage...", repIds.Count);
 

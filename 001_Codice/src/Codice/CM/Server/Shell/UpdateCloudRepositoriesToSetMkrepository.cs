@@ -142,7 +142,7 @@ namespace Codice.CM.Server.Shell
                 DataStoreFactory.GetAclStore().UpdateAcl(
                     orgId, projectAcl, Constants.IMPLICIT_TRANSACTION);
 
-                SecurityManager.AclStore.Get().Clear(orgId, new SOTRepository(repInfo.Id));
+                SecurityManager.AclStore.Clear(orgId, new SOTRepository(repInfo.Id));
                 return true;
             }
             catch (Exception ex)

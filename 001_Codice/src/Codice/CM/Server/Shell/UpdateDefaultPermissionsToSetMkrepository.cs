@@ -77,7 +77,7 @@ namespace Codice.CM.Server.Shell
                     }
 
                     // Every organization that is not Cloud goes down the Unity path.
-                    if (currentOrgType == Organizations.Type.Cloud)
+                    if (currentOrgType == Organizations.Type.cloud)
                     {
                         if (UpdateCloudOrganizationPermissions(orgId, applyUpdate))
                         {
@@ -134,7 +134,7 @@ namespace Codice.CM.Server.Shell
                 aclStore.UpdateAcl(orgId, orgAcl, Constants.IMPLICIT_TRANSACTION);
                 // Clears the cached server-level ACL of this organization so the new grant takes
                 // effect.
-                SecurityManager.AclStore.Get().Clear(
+                SecurityManager.AclStore.Clear(
                     orgId, new SOTRepositoryServer());
                 return true;
             }
@@ -257,7 +257,7 @@ namespace Codice.CM.Server.Shell
                     DataStoreFactory.GetAclStore().UpdateAcl(
                         orgId, projectAcl, Constants.IMPLICIT_TRANSACTION);
 
-                    SecurityManager.AclStore.Get().Clear(
+                    SecurityManager.AclStore.Clear(
                         orgId, new SOTRepository(repId));
                 }
 

@@ -155,7 +155,7 @@ namespace Codice.CM.Server.Shell
                 return;
 
             // Repositories are listed only after the organization files pass.
-            var repIdList = RepositoryQueryFactory.Get().GetRepIdList(orgId);
+            var repIdList = RepositoryQueryFactory.Get().GetRepIdList(orgId, null);
 
             for (int i = 0; i < repIdList.Count; i++)
             {
