@@ -79,7 +79,7 @@ namespace Codice.CM.Server
             SEID user,
             string clientMachine)
         {
-            return Codice.CM.Server.SecurityManager.License.LicenseManagerFactory
+            return SecurityManager.License.LicenseManagerFactory
                 .Get().GetLicense(true);
         }
 
@@ -89,7 +89,7 @@ namespace Codice.CM.Server
             SEID user,
             string clientMachine)
         {
-            Codice.CM.Server.SecurityManager.License.LicenseManagerFactory
+            SecurityManager.License.LicenseManagerFactory
                 .Get().UpdateLicense(licenseData);
         }
 

@@ -104,7 +104,7 @@ namespace Codice.CM.Server
 
                 // Any security level other than None needs a certificate, and it has to be set
                 // before Start.
-                if (endPoint.Security != NetworkConfiguration.EndPoint.SecurityLevel.None)
+                if (endPoint.Security != NetworkConfiguration.EndPoint.SecurityType.None)
                 {
                     System.Security.Cryptography.X509Certificates.X509Certificate cert =
                         LoadCertificateOrCreateSelfSigned(endPoint.SslPfxFile,

@@ -67,6 +67,8 @@ using System.Net.Sockets;
 using PlasticPipe;
 using Codice.CM.Server.Settings;
 using Codice.CM.Server.VcsAccess;
+using Codice.CM.Server.Locator;
+using Codice.CM.Server.Lock;
 
 namespace Codice.CM.Server
 {
@@ -215,7 +217,7 @@ namespace Codice.CM.Server
 
         public void Init(bool bInitInSeparateThread, Action stopMainLoop)
         {
-            TempPath.SetTempPathSetting(ServerConf.Get().GetTmpPath);
+            TempPath.SetTempPathSetting(ServerConf.Get().GetTmpPath());
 
             if (ServerConf.Get().IsMultiInstanceServer())
             {
@@ -225,7 +227,7 @@ namespace Codice.CM.Server
 
                 // Cleans multi-instance operations every 3600000 ms, which is one hour.
                 ActivityScheduler.Get().RegisterActivity(
-                    new Codice.CM.Server.MultiInstance.MultiIntanceRunningOperation.Cleaner(),
+                    new Codice.CM.Server.MultiIntanceRunningOperation.Cleaner(),
                     3600000, "Clean multi instance operations");
             }
 
@@ -349,8 +351,8 @@ namespace Codice.CM.Server
                     mDenyAccessToUser,
                     new IPEndPoint(IPAddress.Loopback, 8084),
                     new SocketSettings(),
-                    isStats: true,
-                    bNoDelay: false,
+                    true,
+                    false,
                     mAcceptLoopParams);
 
                 server.Start();
@@ -365,7 +367,7 @@ namespace Codice.CM.Server
                     },
                     server));
 
-                SecurityFactory.SetAsLocalOnlyServerEdition();
+                SecurityManager.SecurityFactory.SetAsLocalOnlyServerEdition();
 
                 UserCreationControl.SetAsLocalOnlyServerEdition();
 
