@@ -13,6 +13,12 @@ namespace Codice.CM.Common
         }
 
         public CmItemLoadedTwiceOnTreeException(
+            object itemId, string pathInConflict1, string pathInConflict2)
+            : this(itemId.ToString(), pathInConflict1, pathInConflict2)
+        {
+        }
+
+        public CmItemLoadedTwiceOnTreeException(
             string itemId, string pathInConflict1, string pathInConflict2)
             : base("ITEM_LOADED_TWICE_ON_TREE", itemId, pathInConflict1, pathInConflict2)
         {

@@ -1263,7 +1263,7 @@ namespace Codice.CM.Server
                 foreach (TreeNode childNode in currentNode.Children)
                 {
                     if (childNode.RevInfo != null &&
-                        childNode.RevInfo.Type != QueryCache.ObjectType.Dir)
+                        childNode.RevInfo.Type != EnumRevisionType.enDirectory)
                     {
                         cache[childNode.RevInfo.ItemId] = childNode.RevInfo.Id;
                         continue;

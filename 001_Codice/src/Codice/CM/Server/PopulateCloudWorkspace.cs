@@ -115,7 +115,7 @@ namespace Codice.CM.Server
             while (nodesToProcess.Count > 0)
             {
                 var node = nodesToProcess.Dequeue();
-                foreach (var child in node.Node.Children)
+                foreach (TreeNode child in node.Node.Children)
                 {
                     if (XlinkTreeNode.IsXlinkNode(child))
                         throw new NotSupportedException("Xlinks are not currently supported " +

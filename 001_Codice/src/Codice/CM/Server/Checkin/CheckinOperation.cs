@@ -570,7 +570,7 @@ namespace Codice.CM.Server.Checkin
             CmAssert.AssertIsNotNull(itemInfo, "Checkin: The item does not exist");
 
             // The root of a changeset must be a directory.
-            if (itemInfo.Type != (int)ItemType.Directory)
+            if (itemInfo.Type != EnumItemType.enDirectory)
                 throw new CmException("NO_ROOT_REVISION", revInfo.Id);
         }
 

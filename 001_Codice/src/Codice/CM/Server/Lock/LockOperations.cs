@@ -61,7 +61,7 @@ namespace Codice.CM.Server.Lock
 
             // Tree order follows this array: index 0 is the destination head, index 1 the source
             // head.
-            Tree.TreeNode[] unlockedTrees = DataQueryFactory.Get().GetChangesetTrees(
+            Codice.CM.Common.Tree.TreeNode[] unlockedTrees = DataQueryFactory.Get().GetChangesetTrees(
                 orgId, repId, new long[] {
                     destinationBranch.Changeset, lockSourceBranch.Changeset }, "/", trId);
 
@@ -92,44 +92,27 @@ namespace Codice.CM.Server.Lock
                     != lockSourceBranchTreeNode.Tree.RevInfo.Id)
                 {
                     itemsToLock.Add(new SmartLockItem(
-                        itemGuid:
                             itemGuids[i],
-                        itemId:
                             item.ItemId,
-                        dstBranchId:
                             destinationBranch.Id,
-                        dstRevisionId:
                             destinationBranchTreeNode.Tree.RevInfo.Id,
-                        holderBranchId:
                             lockSource.BranchId,
-                        holderRevisionId:
                             lockSourceBranchTreeNode.Tree.RevInfo.Id,
-                        owner:
                             user.Data,
-                        status:
                             SmartLockItem.LockStatus.Retained,
-                        cmPath:
                             lockSourceBranchTreeNode.Path,
-                        workspaceName:
                             lockSource.WorkspaceName,
-                        workspaceGuid:
                             lockSource.WorkspaceGuid,
-                        utcTicks:
                             utcTicks,
-                        holderBranchIdAtCreation:
                             lockSource.BranchId,
-                        ownerAtCreation:
                             user.Data,
-                        utcTicksAtCreation:
                             utcTicks,
-                        workspaceNameAtCreation:
                             lockSource.WorkspaceName,
-                        workspaceGuidAtCreation:
                             lockSource.WorkspaceGuid));
                 }
             }
 
-            ILockManager lockManager = LockManagerFactory.GetLockManager();
+            LockItemsManager lockManager = LockManagerFactory.GetLockManager();
 
             lockManager.CreateSmartLocks(
                 organization, orgId, repId, destinationBranch.Id,
@@ -605,17 +588,17 @@ namespace Codice.CM.Server.Lock
                 }
 
                 smartLocks.Add(SmartLockItem.BuildAsLocked(
-                    itemGuid: itemGuids[i],
-                    itemId: item.ItemId,
-                    dstBranchId: dstBrId,
-                    dstRevId: dstRevId,
-                    holderBranchId: holderBrId,
-                    holderRevId: item.LoadedRevId,
-                    owner: user,
-                    cmPath: item.CmPath,
-                    wkName: wkName,
-                    wkGuid: wkGuid,
-                    utcTicks: utcTicks));
+                    itemGuids[i],
+                    item.ItemId,
+                    dstBrId,
+                    dstRevId,
+                    holderBrId,
+                    item.LoadedRevId,
+                    user,
+                    item.CmPath,
+                    wkName,
+                    wkGuid,
+                    utcTicks));
             }
 
             return smartLocks;
@@ -686,7 +669,7 @@ namespace Codice.CM.Server.Lock
             BranchInfo branch,
             Guid trId)
         {
-            Tree.TreeNode branchHeadRevision = DataQueryFactory.Get()
+            Codice.CM.Common.Tree.TreeNode branchHeadRevision = DataQueryFactory.Get()
                 .GetChangesetTree(
                     orgId, repId, branch.Changeset, false, "/", trId);
 

@@ -83,7 +83,7 @@ namespace Codice.CM.Server.Lock
                 if (!currentNode.HasChildren)
                     continue;
 
-                foreach (var child in currentNode.Children)
+                foreach (TreeNode child in currentNode.Children)
                 {
                     stack.Push(child);
                 }

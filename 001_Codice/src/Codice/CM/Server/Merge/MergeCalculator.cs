@@ -299,7 +299,7 @@ namespace Codice.CM.Server.Merge
                 if (change.OnlyChangedItemFsProtection)
                     continue;
 
-                if (!lockedItemIds.Contains(change.ItemId))
+                if (!lockedItemIds.Contains((long)change.ItemId))
                     continue;
 
                 result.Add(change);

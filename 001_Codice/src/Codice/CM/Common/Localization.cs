@@ -6,9 +6,9 @@ using System.Threading;
 using System.Resources;
 using System.Reflection;
 
-using PlasticPipe5.Codice.Utils;
+using Codice.Utils;
 
-namespace PlasticPipe5.Codice.CM.Common
+namespace Codice.CM.Common
 {
 	/// <summary>
 	/// Process-wide holder of the interface culture and of one ResourceManager per resource name;
