@@ -590,7 +590,7 @@ namespace Codice.CM.Server.Merge
                     if (!ShelveCopiedChecker.IsPromotedShelveCopiedFile(fileConflict))
                         continue;
 
-                    if (fileConflict.Src.Status == EnumDiffNodeStatus.Unchanged)
+                    if (fileConflict.Src.Status == Difference.DiffNodeStatus.Unchanged)
                         continue;
 
                     // Add throws if two solved conflicts share a destination item id.
@@ -622,7 +622,7 @@ namespace Codice.CM.Server.Merge
                         continue;
 
                     // Unchanged sources produced no revision that could have caused the conflict.
-                    if (fileConflict.Src.Status == EnumDiffNodeStatus.Unchanged)
+                    if (fileConflict.Src.Status == Difference.DiffNodeStatus.Unchanged)
                         continue;
 
                     itemRevIds.Add(
