@@ -43,7 +43,7 @@ namespace Codice.CM.Server
             DoTrackEventFromContextInfo(
                 orgId,
                 repId,
-                EventName.PlasticArchive,
+                EventName.PlasticFeatureUse,
                 () => { return "feature=archive"; },
                 user);
         }
@@ -57,7 +57,7 @@ namespace Codice.CM.Server
             DoTrackEventFromContextInfo(
                 orgId,
                 repId,
-                EventName.PlasticArchive,
+                EventName.PlasticFeatureUse,
                 () => { return "feature=unarchive"; },
                 user);
         }
