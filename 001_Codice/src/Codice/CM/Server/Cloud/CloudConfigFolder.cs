@@ -1,6 +1,7 @@
 using System;
 
 using System.IO;
+using DatalayerFs.Cloud;
 
 namespace Codice.CM.Server.Cloud
 {

@@ -10,6 +10,7 @@ using Codice.CM.Server.Usage;
 using DatalayerFs;
 
 using Codice.LogWrapper;
+using Codice.Utils;
 
 namespace Codice.CM.Server.Cloud
 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 
 using PlasticPipe.Server;
+using Codice.Utils;
 
 namespace Codice.CM.Server.ReadOnly
 {

@@ -6,6 +6,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Interfaces;
 using Codice.LogWrapper;
+using Codice.CM.Data;
 
 namespace Codice.CM.Server.Replication
 {

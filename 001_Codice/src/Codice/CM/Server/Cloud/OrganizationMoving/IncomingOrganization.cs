@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Newtonsoft.Json;
+using Codice.Utils;
 
 namespace Codice.CM.Server.Cloud.OrganizationMoving
 {

@@ -11,6 +11,7 @@ using Codice.Client.BaseCommands;
 using DatalayerFs.OrganizationMoving;
 
 using ICSharpCode.SharpZipLib.Tar;
+using DatalayerFs.Cloud;
 
 namespace Codice.CM.Server.Cloud.OrganizationMoving
 {

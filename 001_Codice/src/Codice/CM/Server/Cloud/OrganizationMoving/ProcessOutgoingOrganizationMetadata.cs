@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
@@ -9,6 +12,7 @@ using Codice.CM.Server.Cloud.OrganizationMoving.Api;
 using Codice.CM.Server.ReadOnly;
 using Codice.CM.Server.Devops;
 using Codice.Utils;
+using DatalayerFs.Cloud;
 
 namespace Codice.CM.Server.Cloud.OrganizationMoving
 {

@@ -48,7 +48,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
                 allowedGitProtocols);
 
             GitProcessHandle handle = await GitProcessRunner.StartAsync(
-                command, bufferPool, redirectStdIn: true, ct)
+                command, bufferPool, redirectStdin: true, ct)
                 .ConfigureAwait(false);
 
             Task? writerTask = null;

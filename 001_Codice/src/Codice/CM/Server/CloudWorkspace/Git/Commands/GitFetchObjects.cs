@@ -44,7 +44,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
                 gitCommand, bufferPool, true, ct).ConfigureAwait(false);
             try
             {
-                byte[] buffer = bufferPool.TakeBuffer(WRITE_BUFFER_SIZE);
+                byte[] buffer = bufferPool.TakeBufferUsingConfiguredWaitTime(WRITE_BUFFER_SIZE);
                 try
                 {
                     int filled = 0;

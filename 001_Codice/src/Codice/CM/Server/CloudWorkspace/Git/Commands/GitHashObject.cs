@@ -70,7 +70,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
             FlexibleBufferPool bufferPool,
             CancellationToken ct)
         {
-            byte[] buffer = bufferPool.TakeBuffer(4 * 1024);
+            byte[] buffer = bufferPool.TakeBufferUsingConfiguredWaitTime(4 * 1024);
             try
             {
                 for (int i = 0; i < diskPaths.Count; i++)
@@ -82,7 +82,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
                         bufferPool.ReturnBuffer(buffer);
                         // The buffer is swapped for a larger pooled one only when a path does not
                         // fit.
-                        buffer = bufferPool.TakeBuffer(byteCount);
+                        buffer = bufferPool.TakeBufferUsingConfiguredWaitTime(byteCount);
                     }
 
                     int pathLength = Encoding.UTF8.GetBytes(diskPaths[i], 0, diskPaths[i].Length, buffer, 0);

@@ -30,15 +30,15 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
         internal GitCommand(
             string workingDirectory,
             IReadOnlyList<string> args,
-            GitCredentials? credentials,
-            IReadOnlyDictionary<string, string> extraEnv,
-            string allowedProtocols)
+            GitCredentials? credentials = null,
+            IReadOnlyDictionary<string, string> extraEnv = null,
+            string allowedGitProtocols = null)
         {
             WorkingDirectory = workingDirectory;
             Args = args;
             Credentials = credentials;
             ExtraEnv = extraEnv;
-            AllowedProtocols = allowedProtocols;
+            AllowedProtocols = allowedGitProtocols;
         }
     }
 

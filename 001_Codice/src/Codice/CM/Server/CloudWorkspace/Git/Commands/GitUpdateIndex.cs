@@ -36,19 +36,17 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
             GitCommand gitCommand = new GitCommand(
                 workingDirectory,
                 arguments,
-                defaultCredentials: null,
-                rebaseApplyExpectedRoot: null,
                 allowedGitProtocols: allowedGitProtocols);
 
             await using GitProcessHandle handle = await GitProcessRunner.StartAsync(
                 gitCommand,
                 bufferPool,
-                configureTempDir: true,
+                true,
                 ct).ConfigureAwait(false);
 
             // One pooled buffer is reused for every record and grown only when a record needs more
             // room than it holds.
-            byte[] stdinBuffer = bufferPool.TakeBuffer(INITIAL_BUFFER_SIZE);
+            byte[] stdinBuffer = bufferPool.TakeBufferUsingConfiguredWaitTime(INITIAL_BUFFER_SIZE);
             try
             {
                 foreach (string fileToDelete in filesToDelete)
@@ -60,7 +58,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
                     if (requiredSize > stdinBuffer.Length)
                     {
                         bufferPool.ReturnBuffer(stdinBuffer);
-                        stdinBuffer = bufferPool.TakeBuffer(requiredSize);
+                        stdinBuffer = bufferPool.TakeBufferUsingConfiguredWaitTime(requiredSize);
                     }
 
                     // Fully copy the whole expression at once.
@@ -89,7 +87,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
                     if (requiredSize > stdinBuffer.Length)
                     {
                         bufferPool.ReturnBuffer(stdinBuffer);
-                        stdinBuffer = bufferPool.TakeBuffer(requiredSize);
+                        stdinBuffer = bufferPool.TakeBufferUsingConfiguredWaitTime(requiredSize);
                     }
 
                     int byteWritten = 0;

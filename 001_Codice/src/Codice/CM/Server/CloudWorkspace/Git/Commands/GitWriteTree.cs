@@ -28,14 +28,12 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
             GitCommand gitCommand = new GitCommand(
                 workingDirectory,
                 arguments,
-                defaultCredentials: null,
-                rebaseApplyExpectedRoot: null,
                 allowedGitProtocols: allowedGitProtocols);
 
             GitRunResult result = await GitProcessRunner.RunAsync(
                 gitCommand,
                 bufferPool,
-                configureTempDir: true,
+                true,
                 ct).ConfigureAwait(false);
 
             // Git prints the tree id followed by a newline; Trim drops the newline so only the id
