@@ -11,5 +11,9 @@ namespace Codice.CM.Common
         None = 0,
         SkipCheckMergeNeeded = 1 << 0,
         ForceUpdateHead = 1 << 1,
+        IgnoreUnchangedContent = 1 << 2,
+        PreserveMovedAndRenamedBranches = 1 << 3,
+        PullChanges = 1 << 4,
+        LogicalChange = 1 << 5,
     }
 }

@@ -99,7 +99,8 @@ namespace Codice.CM.Common.Replication
         public enum RequestSource : short
         {
             Server = 0,
-            Client = 1
+            Client = 1,
+            PROTECTED_REPOSITORY = 2
         };
         public EnumReplicationStatus Status;
         public long Progress;

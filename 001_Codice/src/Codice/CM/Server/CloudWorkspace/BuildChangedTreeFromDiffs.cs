@@ -264,7 +264,7 @@ namespace Codice.CM.Server.CloudWorkspace
             cidata.Type = revInfo.Type;
             cidata.ItemFSProtection = itemFSProtection;
 
-            if (revInfo.Type == ObjectInfo.Types.DIRECTORY)
+            if (revInfo.Type == EnumRevisionType.enDirectory)
                 return cidata;
 
             cidata.Hash = revInfo.Hash;

@@ -26,7 +26,7 @@ namespace Codice.CM.Server.CloudWorkspace
             var diffData = DiffOperation.Diff(
                 orgId, repId, baseCsetId, headCset,
                 null, null, "/",
-                DiffModifiers.None, null, Guid.Empty, user, clientMachine);
+                DiffModifiers.None, null, null, Guid.Empty, user, clientMachine);
 
             return diffData.DiffResult.Diffs;
         }

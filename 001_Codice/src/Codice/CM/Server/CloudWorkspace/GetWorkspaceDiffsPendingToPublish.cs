@@ -43,9 +43,9 @@ namespace Codice.CM.Server.CloudWorkspace
 
             ChangesetInfo headCset = dataQuery.FindChangesetByNumber(orgId, repId, headCsetId, Guid.Empty);
             // Diffs the whole tree from the last synced changeset to the head.
-            DiffResultInfo headDiff = DiffOperation.Diff(orgId, repId,
+            DiffOperation.Result headDiff = DiffOperation.Diff(orgId, repId,
                 lastSyncedCsetId, headCset, null, null,
-                "/", DiffModifiers.None, null, Guid.Empty,
+                "/", DiffModifiers.None, null, null, Guid.Empty,
                 user, clientMachine);
 
             return headDiff.DiffResult.Diffs;

@@ -249,7 +249,7 @@ namespace Codice.CM.Server.CloudWorkspace
             return node.CheckedOut
                 && !node.Added
                 && node.RevInfo != null
-                && node.RevInfo.Type != Common.EnumRevType.enDirectory;
+                && node.RevInfo.Type != Common.EnumRevisionType.enDirectory;
         }
 
         static string GetRepositoryName(uint orgId, Common.RepId repId)

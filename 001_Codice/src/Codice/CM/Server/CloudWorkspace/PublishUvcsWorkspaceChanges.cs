@@ -239,7 +239,7 @@ namespace Codice.CM.Server.CloudWorkspace
             return DiffOperation.Diff(
                 orgId, repId, baseCsetId, cset,
                 null, null,
-                "/", DiffModifiers.ReturnForApplying, null,
+                "/", DiffModifiers.ReturnForApplying, null, null,
                 Constants.IMPLICIT_TRANSACTION,
                 user, clientMachine).DiffResult.Diffs;
         }

@@ -106,7 +106,7 @@ namespace Codice.CM.Server.Jobs
 
                 Admission admission = keyOrNull.HasValue
                     ? mExclusionTable.Admit(request, keyOrNull.Value)
-                    : Admission.StartNow;
+                    : Admission.Start;
 
                 // From here on the reservation is owned by
                 // the returned chained job or, if the key

@@ -29,7 +29,7 @@ namespace Codice.CM.Server.Locator
             orgId = 0;
 
             // Gives false with orgId 0 when no organization source is configured.
-            var getOrgId = Organizations.GetIfConfigured();
+            IGetOrganizationId getOrgId = Organizations.GetIfConfigured();
 
             if (getOrgId == null)
                 return false;

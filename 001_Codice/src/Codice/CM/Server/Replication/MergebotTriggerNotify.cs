@@ -6,6 +6,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Data;
+using Codice.CM.Server.Serialization.Replication;
 using Codice.CM.Server.Devops;
 using SecurityManager;
 
