@@ -1123,6 +1123,12 @@ namespace DatalayerFs { public class FsDatalayer {
             mStorageFiles );
     }
 
+    public bool HasBlobsInCollaborate(uint orgId)
+    {
+        return DatalayerFs.Cloud.SearchRepositoriesWithCollabBlobs.HasBlobsInCollaborate(
+            orgId, mStorageFiles );
+    }
+
     public bool HasPendingContentInCloudWriteCache(uint orgId)
     {
         // The null-conditional operator yields null when no write cache is running, and comparing

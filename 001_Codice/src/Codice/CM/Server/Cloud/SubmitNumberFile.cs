@@ -170,7 +170,7 @@ namespace Codice.CM.Server.Cloud
         private static void WriteNumbers(Numbers numbers)
         {
             WriteAtomically(
-                CloudConfigFolder.GetSubmitNumbersFilePath(ensureIsCreated: true),
+                CloudConfigFolder.GetSubmitNumbersFilePath(ensureDirectoryExists: true),
                 Format(numbers.Floor) + Environment.NewLine + Format(numbers.HighWaterMark));
         }
 

@@ -25,7 +25,7 @@ namespace Codice.CM.Server.Replication
             // The organization is parsed from the server string once and reused for every call.
             mOrganization = ServerOrganizationParser.GetOrganizationFromServer(repInfo.Server);
             mReplHandler = ServiceLocator.GetServiceLocallyOrRemotely<IReplicationHandler>(
-                mRepInfo.Server, "ReplicationHandler");
+                mRepInfo.Server, "ReplicationHandler", ServiceGarage.Get());
         }
 
         List<BranchHead> IReplicationSyncProvider.GetBranchesHeads(BranchesFilter filter)
@@ -52,7 +52,7 @@ namespace Codice.CM.Server.Replication
                     mRepInfo.Id,
                     new SerializedGuids(csetGuids)));
 
-            return guids == null ? null : guids.Data;
+            return guids == null ? null : new List<Guid>(guids.Data);
         }
 
         List<BranchCandidates> IReplicationSyncProvider.FilterCandidates(

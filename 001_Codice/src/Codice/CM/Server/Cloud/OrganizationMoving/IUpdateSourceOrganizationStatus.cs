@@ -12,8 +12,8 @@ namespace Codice.CM.Server.Cloud.OrganizationMoving
             uint orgId,
             string sourceNodeUri,
             IncomingOrganizationInfo.IncomingStatus newStatus,
-            string message,
-            bool failOnError,
+            string outgoingOrganizationErrors,
+            bool cancelOnConnectivityLost,
             CancellationToken cancellationToken);
     }
 }

@@ -226,11 +226,11 @@ namespace Codice.CM.Server.Cloud.OrganizationMoving
                                 Environment.NewLine,
                                 e.StackTrace);
 
-                            // allowReconnect is false once shutdown has been requested and true
+                            // hasErrors is false once shutdown has been requested and true
                             // for an ordinary processing error.
                             mIncomingOrganization.Queue.CancelProcessingOrganizationMetadata(
                                 next.OrganizationId,
-                                allowReconnect: !cancellationToken.IsCancellationRequested);
+                                hasErrors: !cancellationToken.IsCancellationRequested);
                         }
                     }
                 }
@@ -328,7 +328,7 @@ namespace Codice.CM.Server.Cloud.OrganizationMoving
 
                             mIncomingOrganization.Queue.CancelProcessingOrganizationData(
                                 next.OrganizationId,
-                                allowReconnect: !cancellationToken.IsCancellationRequested);
+                                hasErrors: !cancellationToken.IsCancellationRequested);
                         }
                     }
                 }

@@ -305,7 +305,7 @@ namespace Codice.CM.Server.Cloud.OrganizationMoving
                     organizationId, jetOrganizationDirPath, operationId);
 
                 string cloudConfigOrganizationDirPath =
-                    Codice.Client.BaseCommands.CloudConfigFolder.GetCloudConfigFolderForOrganization(organizationId);
+                    Codice.CM.Server.Cloud.CloudConfigFolder.GetCloudConfigFolderForOrganization(organizationId);
 
                 // Existing cloud config for the organization is replaced wholesale, not merged.
                 if (Directory.Exists(cloudConfigOrganizationDirPath))
