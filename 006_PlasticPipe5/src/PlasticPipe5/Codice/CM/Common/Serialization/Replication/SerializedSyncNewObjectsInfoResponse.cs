@@ -1,10 +1,10 @@
 using System;
 using System.Runtime.Serialization;
 
-using Codice.CM.Common.Replication;
-using Codice.LogWrapper;
+using PlasticPipe5.Codice.CM.Common.Replication;
+using PlasticPipe5.Codice.LogWrapper;
 
-namespace Codice.CM.Common.Serialization.Replication
+namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
 {
     /// <summary>
     /// Binary form of a SyncNewObjectsInfoResponse: a short marker, the known branches, the new
