@@ -45,7 +45,7 @@ namespace Codice.CM.Server.Replication.Hydrate
         }
         static bool IsFile(TreeNode child)
         {
-            return child.RevInfo != null && child.RevInfo.Type != RevisionInfoType.Directory;
+            return child.RevInfo != null && child.RevInfo.Type != EnumRevisionType.enDirectory;
         }
     }
 }
