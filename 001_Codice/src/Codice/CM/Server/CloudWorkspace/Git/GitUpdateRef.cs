@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
+using Codice.CM.Server.CloudWorkspace.Git.Commands;
 using Codice.Utils.Buffers;
 
 namespace Codice.CM.Server.CloudWorkspace.Git
