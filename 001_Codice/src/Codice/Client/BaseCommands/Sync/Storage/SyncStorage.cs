@@ -41,6 +41,21 @@ namespace Codice.Client.BaseCommands.Sync.Storage
         public void SaveGitPulledChangesetMapping(long csetId, GitCommit commit)
         {
             mChangesetStorage.SaveMapping(csetId, commit.Revision);
+            SaveExtendedGitCommitInfo(csetId, commit);
+        }
+
+        /// <summary>
+        /// Gives back to an exported commit the author and committer it was pulled with, so that
+        /// it hashes to the same git revision. Changesets never pulled keep what they have.
+        /// </summary>
+        public void ReadExtendedGitCommitInfo(long csetId, GitCommit commit)
+        {
+            string[] fields;
+            if (!GetExtendedCommitInfo().TryGetValue(csetId, out fields))
+                return;
+
+            commit.SetAuthorInfo(fields[1], fields[2], ParseTimestamp(fields[3]));
+            commit.SetCommitterInfo(fields[4], fields[5], ParseTimestamp(fields[6]));
         }
 
         public void SaveGitPushedChangesetMapping(long csetId, string commitSha)
@@ -119,6 +134,65 @@ namespace Codice.Client.BaseCommands.Sync.Storage
             mReferenceStorage = new ReferenceStorage(mRepStorageFolder);
         }
 
+        void SaveExtendedGitCommitInfo(long csetId, GitCommit commit)
+        {
+            GitCommit.UserInfo author = commit.AuthorInfo;
+            GitCommit.UserInfo committer = commit.CommitterInfo ?? author;
+
+            if (author == null)
+                return;
+
+            string[] fields = new string[] {
+                csetId.ToString(),
+                author.Name, author.Email, FormatTimestamp(author.Timestamp),
+                committer.Name, committer.Email, FormatTimestamp(committer.Timestamp) };
+
+            File.AppendAllText(
+                Path.Combine(mRepStorageFolder, EXTENDED_COMMIT_INFO_FILE),
+                string.Join(EXTENDED_INFO_SEPARATOR, fields) + Environment.NewLine);
+
+            GetExtendedCommitInfo()[csetId] = fields;
+        }
+
+        Dictionary<long, string[]> GetExtendedCommitInfo()
+        {
+            if (mExtendedCommitInfo != null)
+                return mExtendedCommitInfo;
+
+            mExtendedCommitInfo = new Dictionary<long, string[]>();
+
+            string file = Path.Combine(mRepStorageFolder, EXTENDED_COMMIT_INFO_FILE);
+            if (!File.Exists(file))
+                return mExtendedCommitInfo;
+
+            // A changeset pulled again keeps the last line written for it.
+            foreach (string line in File.ReadAllLines(file))
+            {
+                string[] fields = line.Split(EXTENDED_INFO_SEPARATOR);
+                long csetId;
+
+                if (fields.Length != 7 || !long.TryParse(fields[0], out csetId))
+                    throw WrongFormatExceptionBuilder.BuildException(EXTENDED_COMMIT_INFO_FILE, line);
+
+                mExtendedCommitInfo[csetId] = fields;
+            }
+
+            return mExtendedCommitInfo;
+        }
+
+        static string FormatTimestamp(DateTimeOffset timestamp)
+        {
+            return timestamp.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        static DateTimeOffset ParseTimestamp(string timestamp)
+        {
+            return DateTimeOffset.Parse(
+                timestamp,
+                System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.RoundtripKind);
+        }
+
         void LoadMappings()
         {
             mChangesetStorage.Initialize();
@@ -130,6 +204,10 @@ namespace Codice.Client.BaseCommands.Sync.Storage
         readonly ChangesetStorage mChangesetStorage;
         readonly ReferenceStorage mReferenceStorage;
 
+        Dictionary<long, string[]> mExtendedCommitInfo;
+
         const string OBJECTS_FOLDER = "objects";
+        const string EXTENDED_COMMIT_INFO_FILE = "extended.commit.info.conf";
+        const char EXTENDED_INFO_SEPARATOR = '\t';
     }
 }

@@ -1,4 +1,4 @@
-using Codice.Client.Commands.Tree;
+using Codice.CM.Common.Tree;
 using Codice.CM.Common;
 
 namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
@@ -10,7 +10,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
     internal static class GitNodeTypeComparer
     {
         internal static bool AreCompatibleNodeTypes(
-            TreeChangedNode first, TreeChangedNode second)
+            TreeNode first, TreeNode second)
         {
             if (first.IsDirectory() != second.IsDirectory())
                 return false;
@@ -21,7 +21,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
             return IsSymLink(first) == IsSymLink(second);
         }
 
-        static bool IsSymLink(TreeChangedNode node)
+        static bool IsSymLink(TreeNode node)
         {
             return node.RevInfo != null && node.RevInfo.Type == EnumRevisionType.enSymLink;
         }
