@@ -203,7 +203,13 @@ namespace Codice.CM.Common
             None = 0,
             UseBinary = 1,
             FailIfXxHash128OrNewer = 2,
-            FailIfSha256OrNewer = 4
+            FailIfSha256OrNewer = 4,
+            // Names the protocol messages use for the same formats.
+            NONE = None,
+            StringHash = None,
+            BinaryHash = UseBinary,
+            BYTE_LENGTH_COLLECTION = UseBinary,
+            Sha1Hash = UseBinary | FailIfXxHash128OrNewer
         }
     }
 }

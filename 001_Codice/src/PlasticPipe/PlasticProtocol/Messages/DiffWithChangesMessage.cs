@@ -53,7 +53,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             if (!bHasCloakedInfo)
                 return;
 
-            Serialization.SerializeMergeSource.
+            Codice.CM.Common.Serialization.SerializeMergeSource.
                 SerializeMergeCloakedInfo(CloakedInfo, writer);
         }
 
@@ -105,7 +105,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             if (!reader.ReadBoolean())
                 return;
 
-            CloakedInfo = Serialization.SerializeMergeSource.
+            CloakedInfo = Codice.CM.Common.Serialization.SerializeMergeSource.
                 DeserializeMergeCloakedInfo(reader);
         }
 

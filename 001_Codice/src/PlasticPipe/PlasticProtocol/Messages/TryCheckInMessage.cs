@@ -29,8 +29,8 @@ namespace PlasticPipe.PlasticProtocol.Messages
                 SerializedTreeChangedNode node = new SerializedTreeChangedNode(
                         RepId,
                         ChangedTree,
-                        serializeHashes: true,
-                        support64BitHashFormat: Version >= 2,
+                        true,
+                        Version >= 2,
                         Version >= 2 ? SerializeHashInfo.Options.BYTE_LENGTH_COLLECTION : SerializeHashInfo.Options.NONE);
 
                 node.Serialize(writer);
@@ -86,8 +86,8 @@ namespace PlasticPipe.PlasticProtocol.Messages
                 SerializedTreeChangedNode node = new SerializedTreeChangedNode(
                         RepId.Invalid,
                         data: null,
-                        serializeHashes: true,
-                        support64BitHashFormat: Version >= 2,
+                        true,
+                        Version >= 2,
                         Version >= 2 ? SerializeHashInfo.Options.BYTE_LENGTH_COLLECTION : SerializeHashInfo.Options.NONE);
 
                 node.Deserialize(reader);

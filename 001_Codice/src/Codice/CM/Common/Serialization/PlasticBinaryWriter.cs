@@ -78,6 +78,26 @@ namespace Codice.CM.Common.Serialization
             Write(value);
         }
 
+        public void WriteLong(long value)
+        {
+            Write(value);
+        }
+
+        public void WriteUlong(ulong value)
+        {
+            Write(value);
+        }
+
+        public void WriteInt(int value)
+        {
+            Write(value);
+        }
+
+        public void WriteShort(short value)
+        {
+            Write(value);
+        }
+
         public void WriteInt32(int value)
         {
             Write(value);

@@ -483,7 +483,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
                 // The manager fills this table with owners while the items are written. That is
                 // why the SEID table is written after the array.
-                var onDeserializeOwners = new Hashtable();
+                var onDeserializeOwners = new Dictionary<SEID, short>();
                 var objectManager = new SerializedObjectManager(onDeserializeOwners, true, true);
 
                 writer.WriteInt(hsArray.Length);
@@ -932,7 +932,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             /// </summary>
             static void SerializeDeleteDeleteWarning(Codice.CM.Common.Merge.DeleteDeleteWarning warning, PlasticBinaryWriter writer)
             {
-                var onDeserializeOwners = new Hashtable();
+                var onDeserializeOwners = new Dictionary<SEID, short>();
                 var objectManager = new SerializedObjectManager(onDeserializeOwners, true, true);
                 objectManager.SerializeDifference(warning.SrcDelete, writer);
                 objectManager.SerializeDifference(warning.DstDelete, writer);
@@ -961,7 +961,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             static void SerializePathInConflictWarning(Codice.CM.Common.Merge.PathInConflictWarning warning, PlasticBinaryWriter writer)
             {
-                var onDeserializeOwners = new Hashtable();
+                var onDeserializeOwners = new Dictionary<SEID, short>();
                 var objectManager = new SerializedObjectManager(onDeserializeOwners, true, true);
                 objectManager.SerializeDifference(warning.Diff, writer);
 
@@ -998,7 +998,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             public static void SerializeAnnotateNode(AnnotateNode annNode,
                 Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
             {
-                var onDeserializeOwners = new Hashtable();
+                var onDeserializeOwners = new Dictionary<SEID, short>();
                 SerializedObjectManager manager =
                     new SerializedObjectManager(
                         onDeserializeOwners, true, true);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 
 using Codice.Utils;
 
@@ -531,7 +532,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         public static void SerializeAttributeInfoArray(AttributeInfo[] attInfos,
            PlasticBinaryWriter writer)
         {
-            Hashtable seidHash = new Hashtable();
+            var seidHash = new Dictionary<SEID, short>();
 
             SerializedObjectManager manager = new SerializedObjectManager(
                 seidHash, true, true);
@@ -584,7 +585,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         public static void SerializeLinkRealizationInfoArray(
             LinkRealizationInfo[] lnkInfos, PlasticBinaryWriter writer)
         {
-            Hashtable seidHash = new Hashtable();
+            var seidHash = new Dictionary<SEID, short>();
 
             SerializedObjectManager manager = new SerializedObjectManager(
                 seidHash, true, true);
@@ -640,7 +641,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         public static void SerializeMergeLinkRealizationInfoArray(
             MergeLinkRealizationInfo[] mergeLinks, PlasticBinaryWriter writer)
         {
-            Hashtable seidHash = new Hashtable();
+            var seidHash = new Dictionary<SEID, short>();
 
             SerializedObjectManager manager = new SerializedObjectManager(
                 seidHash, true, true);
@@ -694,7 +695,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         {
             writer.WriteInt(remInfos.Length);
 
-            Hashtable seidHash = new Hashtable();
+            var seidHash = new Dictionary<SEID, short>();
 
             SerializedObjectManager manager = new SerializedObjectManager(
                 seidHash, true, true);
@@ -748,7 +749,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         {
             writer.WriteInt(mvInfos.Length);
 
-            Hashtable seidHash = new Hashtable();
+            var seidHash = new Dictionary<SEID, short>();
 
             SerializedObjectManager manager = new SerializedObjectManager(
                 seidHash, true, true);
@@ -802,7 +803,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         public static void SerializeReplicationLogEntryInfoArray(
            ReplicationLogEntryInfo[] logInfos, PlasticBinaryWriter writer)
         {
-            Hashtable seidHash = new Hashtable();
+            var seidHash = new Dictionary<SEID, short>();
 
             SerializedObjectManager manager = new SerializedObjectManager(
                 seidHash, true, true);
@@ -854,7 +855,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         public static void SerializeReviewInfoArray(
             ReviewInfo[] rvwInfos, PlasticBinaryWriter writer)
         {
-            Hashtable seidHash = new Hashtable();
+            var seidHash = new Dictionary<SEID, short>();
 
             SerializedObjectManager manager = new SerializedObjectManager(
                 seidHash, true, true);
@@ -909,7 +910,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         public static void SerializeReviewCommentInfoArray(
             ReviewCommentInfo[] commentsInfo, PlasticBinaryWriter writer)
         {
-            Hashtable seidHash = new Hashtable();
+            var seidHash = new Dictionary<SEID, short>();
 
             SerializedObjectManager manager = new SerializedObjectManager(
                 seidHash, true, true);
@@ -962,7 +963,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         public static void SerializeExtendedSecuredPathInfoArray(
             ExtendedSecuredPathInfo[] pathInfos, PlasticBinaryWriter writer)
         {
-            Hashtable seidHash = new Hashtable();
+            var seidHash = new Dictionary<SEID, short>();
 
             SerializedObjectManager manager = new SerializedObjectManager(
                 seidHash, true, true);

@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
 
-using PlasticPipe5.Codice.CM.Common.Merge;
+using System.Collections.Generic;
 
-namespace PlasticPipe5.Codice.CM.Common.Serialization
+using Codice.CM.Common.Merge;
+
+namespace Codice.CM.Common.Serialization
 {
     public class SerializationHelper
     {
@@ -151,15 +153,11 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization
         }
 
         public void SerializeSEIDHashtable(
-            Hashtable SEIDCache, PlasticBinaryWriter writer)
+            Dictionary<SEID, short> SEIDCache, PlasticBinaryWriter writer)
         {
-            object[] sortedSEIDs = GetSortedListFromCache(SEIDCache);
-
             // Writes the table in index order so the reader can rebuild the array that owner
             // indices point into.
-            writer.WriteInt(sortedSEIDs.Length);
-            foreach (SEID seid in sortedSEIDs)
-                SerializedSecurityObjectManager.SerializeSEID(seid, writer);
+            SerializeSeids.SerializeSeidIndexCache(SEIDCache, writer);
         }
     }
 }
