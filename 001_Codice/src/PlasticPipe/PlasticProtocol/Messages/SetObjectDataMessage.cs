@@ -27,7 +27,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             ObjId = reader.ReadInt64();
-            Data = ItemHandlerMessagesSerialization.Data.DeserializeSingleBaseObjectDataInfo(reader, null);
+            Data = ItemHandlerMessagesSerialization.Data.DeserializeSingleBaseObjectDataInfo(reader);
             Segment = reader.ReadUInt64();
         }
     }

@@ -26,7 +26,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             ObjIds = LongArray.Deserialize(reader);
-            Data = ItemHandlerMessagesSerialization.Data.DeserializeBaseObjectDataInfoArray(reader, null);
+            Data = ItemHandlerMessagesSerialization.Data.DeserializeBaseObjectDataInfoArray(reader);
             Segments = ULongArray.Deserialize(reader);
         }
     }

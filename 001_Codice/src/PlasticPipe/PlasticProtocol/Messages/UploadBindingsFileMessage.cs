@@ -30,7 +30,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             // The cast requires an ObjectDataInfoWithSize, and any other decoded type throws
             // InvalidCastException.
             File = (ObjectDataInfoWithSize)ItemHandlerMessagesSerialization.Data.DeserializeSingleBaseObjectDataInfo(
-                reader, null);
+                reader);
         }
     }
 }

@@ -99,7 +99,7 @@ namespace Codice.CM.Common.Serialization
         {
             // The repository Id is read as an index into repInfos, as with SEIDs; an out-of-range
             // Id gives null.
-            int nOldPosition = (int) repInfo.Id;
+            int nOldPosition = (int) repInfo.Id.Id;
 
             if (nOldPosition < 0 || nOldPosition >= repInfos.Length)
             {

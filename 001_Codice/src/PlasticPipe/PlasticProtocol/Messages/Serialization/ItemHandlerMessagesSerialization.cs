@@ -149,13 +149,12 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 return ciSource;
             }
 
-            public static void SerializeCheckInResult(CheckInResult ciResult, PlasticBinaryWriter writer)
+            public static void SerializeCheckInResult(CheckInResult ciResult,
+                bool bIncludeRevGuids, SerializeHashInfo.Options hashOptions, PlasticBinaryWriter writer)
             {
-                // A null tree is sent as a placeholder node with id -1, so the reader can always
-                // deserialize a tree. A null therefore comes back as that placeholder, not as
-                // null.
-                var resultTree = ciResult.Tree != null ?
-                    ciResult.Tree : new SerializedTreeNode(-1, (TreeNode)null);
+                // A null tree is sent as the no-tree marker, so the reader can always
+                // deserialize a tree.
+                var resultTree = new SerializedTreeNode(ciResult.Tree, bIncludeRevGuids, hashOptions);
 
                 resultTree.Serialize(writer);
 
@@ -164,12 +163,14 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 writer.WriteString(ciResult.CreatedChangesets);
             }
 
-            public static CheckInResult DeserializeCheckInResult(PlasticBinaryReader reader)
+            public static CheckInResult DeserializeCheckInResult(
+                bool bIncludeRevGuids, SerializeHashInfo.Options hashOptions, PlasticBinaryReader reader)
             {
                 var ciResult = new CheckInResult();
 
-                ciResult.Tree = new SerializedTreeNode(-1, (TreeNode)null);
-                ciResult.Tree.Deserialize(reader);
+                var resultTree = new SerializedTreeNode(null, bIncludeRevGuids, hashOptions);
+                resultTree.Deserialize(reader);
+                ciResult.Tree = resultTree.Data;
 
                 ciResult.HasAfterTrigger = reader.ReadBoolean();
                 ciResult.CreatedChangesetId = reader.ReadInt64();
@@ -219,7 +220,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 if (ciExcept.Exception == null)
                     return;
 
-                PlasticExceptionSerialization.SerializePlasticException(ciExcept.Exception, writer);
+                PlasticExceptionSerialization.SerializeCmException(ciExcept.Exception, writer);
             }
 
             public static CheckinException DeserializeCheckInException(PlasticBinaryReader reader)
@@ -239,7 +240,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                     return new CheckinException(id, null);
 
                 // An exception that is not a CmException becomes null through the as cast.
-                var exception = PlasticExceptionSerialization.DeserializePlasticException(reader) as Codice.CM.Common.CmException;
+                var exception = PlasticExceptionSerialization.DeserializeCmException(reader);
 
                 return new CheckinException(id, exception);
             }
@@ -473,7 +474,9 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             /// A null array is written as length 0. The reader returns null for 0, so an empty
             /// array comes back as null.
             /// </summary>
-            public static void SerializeHistoryBaseArray(HistoryBase[] hsArray, PlasticBinaryWriter writer)
+            public static void SerializeHistoryBaseArray(HistoryBase[] hsArray,
+                bool bIncludeGuids, bool bIncludeDataStatus, SerializeHashInfo.Options hashOptions,
+                PlasticBinaryWriter writer)
             {
                 if (hsArray == null)
                 {
@@ -490,7 +493,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
                 for (int i = 0; i < hsArray.Length; i++)
                 {
-                    SerializeHistoryBase(objectManager, hsArray[i], writer);
+                    SerializeHistoryBase(objectManager, hsArray[i], bIncludeGuids, bIncludeDataStatus, hashOptions, writer);
                 }
 
                 var serializationHelper = new SerializationHelper();
@@ -498,7 +501,9 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                     (onDeserializeOwners, writer);
             }
 
-            public static HistoryBase[] DeserializeHistoryBaseArray(PlasticBinaryReader reader)
+            public static HistoryBase[] DeserializeHistoryBaseArray(
+                bool bIncludeGuids, bool bIncludeDataStatus, SerializeHashInfo.Options hashOptions,
+                PlasticBinaryReader reader)
             {
                 int arrayLength = ReadLength(reader);
 
@@ -513,7 +518,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
                 for (int i = 0; i < arrayLength; i++)
                 {
-                    historyList.Add(DeserializeHistoryBase(objectManager, reader));
+                    historyList.Add(DeserializeHistoryBase(objectManager, bIncludeGuids, bIncludeDataStatus, hashOptions, reader));
                 }
 
                 var outHistoryArray = historyList.ToArray();
@@ -546,7 +551,9 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 HistoryLink = 5,
             }
 
-            static void SerializeHistoryBase(SerializedObjectManager manager, HistoryBase hsBase, PlasticBinaryWriter writer)
+            static void SerializeHistoryBase(SerializedObjectManager manager, HistoryBase hsBase,
+                bool bIncludeGuids, bool bIncludeDataStatus, SerializeHashInfo.Options hashOptions,
+                PlasticBinaryWriter writer)
             {
                 // The rep-object header is written even for a null item. The reader recognises
                 // null from the header by the id -5.
@@ -572,7 +579,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 if (hsBase is HistoryRevision)
                 {
                     writer.WriteByte((byte)EnumHistoryTypes.HistoryRevision);
-                    SerializeHistoryRevision((HistoryRevision)hsBase, writer);
+                    SerializeHistoryRevision((HistoryRevision)hsBase, bIncludeGuids, bIncludeDataStatus, hashOptions, writer);
                     return;
                 }
 
@@ -600,7 +607,9 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 writer.WriteByte((byte)EnumHistoryTypes.HistoryBase);
             }
 
-            static HistoryBase DeserializeHistoryBase(SerializedObjectManager manager, PlasticBinaryReader reader)
+            static HistoryBase DeserializeHistoryBase(SerializedObjectManager manager,
+                bool bIncludeGuids, bool bIncludeDataStatus, SerializeHashInfo.Options hashOptions,
+                PlasticBinaryReader reader)
             {
                 HistoryBase hsBase = new HistoryBase();
                 manager.DeserializeRepObjectInfo(hsBase, reader);
@@ -626,7 +635,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
                     case EnumHistoryTypes.HistoryRevision:
                         outHistory = new HistoryRevision();
-                        DeserializeHistoryRevision((HistoryRevision)outHistory, reader);
+                        DeserializeHistoryRevision((HistoryRevision)outHistory, bIncludeGuids, bIncludeDataStatus, hashOptions, reader);
                         break;
 
                     case EnumHistoryTypes.HistoryMarker:
@@ -668,30 +677,42 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 hsBranch.ParentBranchId = reader.ReadInt64();
             }
 
-            static void SerializeHistoryRevision(HistoryRevision hsRevision, PlasticBinaryWriter writer)
+            static void SerializeHistoryRevision(HistoryRevision hsRevision,
+                bool bIncludeGuids, bool bIncludeDataStatus, SerializeHashInfo.Options hashOptions,
+                PlasticBinaryWriter writer)
             {
                 writer.WriteLong(hsRevision.ParentRevisionId);
                 writer.WriteLong(hsRevision.BranchId);
                 writer.WriteLong(hsRevision.ChangeSet);
                 writer.WriteLong(hsRevision.Size);
 
-                writer.WriteShort((short) hsRevision.Type);
-                // Null is written as empty, so a null hash reads back as an empty string.
-                if (hsRevision.Hash == null)
-                    writer.WriteString(string.Empty);
-                else
-                    writer.WriteString(hsRevision.Hash);
+                writer.WriteShort((short) hsRevision.IType);
+                SerializeHashInfo.Serialize(hsRevision.Hash, hashOptions, writer);
+
+                if (bIncludeGuids)
+                    SerializedObjectManager.SerializeGUID(hsRevision.GUID, writer);
+
+                if (bIncludeDataStatus)
+                    writer.WriteByte((byte)hsRevision.DataStatus);
             }
 
-            static void DeserializeHistoryRevision(HistoryRevision hsRevision, Codice.CM.Common.Serialization.PlasticBinaryReader reader)
+            static void DeserializeHistoryRevision(HistoryRevision hsRevision,
+                bool bIncludeGuids, bool bIncludeDataStatus, SerializeHashInfo.Options hashOptions,
+                Codice.CM.Common.Serialization.PlasticBinaryReader reader)
             {
                 hsRevision.ParentRevisionId = reader.ReadInt64();
                 hsRevision.BranchId = reader.ReadInt64();
                 hsRevision.ChangeSet = reader.ReadInt64();
                 hsRevision.Size = reader.ReadInt64();
 
-                hsRevision.Type = (EnumRevisionType) reader.ReadInt16();
-                hsRevision.Hash = reader.ReadString();
+                hsRevision.IType = reader.ReadInt16();
+                hsRevision.Hash = SerializeHashInfo.Deserialize(hashOptions, reader);
+
+                if (bIncludeGuids)
+                    hsRevision.GUID = SerializedObjectManager.DeserializeGUID(reader);
+
+                if (bIncludeDataStatus)
+                    hsRevision.DataStatus = (HistoryRevision.DataAvailability)reader.ReadByte();
             }
 
             static void SerializeHistoryMarker(HistoryMarker hsMarker, PlasticBinaryWriter writer)
@@ -749,17 +770,29 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
         public static class Merge
         {
-            public static void SerializeMergeToResult(MergeToResult mergeToResult, PlasticBinaryWriter writer)
+            public static void SerializeMergeToResult(MergeToResult mergeToResult,
+                bool bMergeLink, bool bRevisionObjects, bool bMergeFromTo,
+                SerializeHashInfo.Options hashOptions, PlasticBinaryWriter writer)
             {
-                SerializeMergeResult(mergeToResult.MergeResult, writer);
+                if (!bMergeLink && !bRevisionObjects && !bMergeFromTo)
+                    SerializeMergeResult(mergeToResult.MergeResult, writer);
+                else
+                    Codice.CM.Common.Serialization.SerializeMergeResult.Serialize(
+                        mergeToResult.MergeResult, bMergeFromTo, bRevisionObjects, hashOptions, writer);
                 writer.WriteLong(mergeToResult.CreatedChangesetId);
             }
 
-            public static MergeToResult DeserializeMergeToResult(PlasticBinaryReader reader)
+            public static MergeToResult DeserializeMergeToResult(
+                bool bMergeLink, bool bRevisionObjects, bool bMergeFromTo,
+                SerializeHashInfo.Options hashOptions, PlasticBinaryReader reader)
             {
                 var mergeToResult = new MergeToResult();
 
-                mergeToResult.MergeResult = DeserializeMergeResult(reader);
+                if (!bMergeLink && !bRevisionObjects && !bMergeFromTo)
+                    mergeToResult.MergeResult = DeserializeMergeResult(reader);
+                else
+                    mergeToResult.MergeResult = Codice.CM.Common.Serialization.SerializeMergeResult.Deserialize(
+                        bMergeFromTo, bRevisionObjects, hashOptions, reader);
                 mergeToResult.CreatedChangesetId = reader.ReadInt64();
 
                 return mergeToResult;
@@ -934,8 +967,8 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             {
                 var onDeserializeOwners = new Dictionary<SEID, short>();
                 var objectManager = new SerializedObjectManager(onDeserializeOwners, true, true);
-                objectManager.SerializeDifference(warning.SrcDelete, writer);
-                objectManager.SerializeDifference(warning.DstDelete, writer);
+                objectManager.SerializeDifference(warning.SrcDelete, false, SerializeHashInfo.Options.None, writer);
+                objectManager.SerializeDifference(warning.DstDelete, false, SerializeHashInfo.Options.None, writer);
 
                 var serializationHelper = new SerializationHelper();
                 serializationHelper.SerializeSEIDHashtable(onDeserializeOwners, writer);
@@ -945,9 +978,9 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             {
                 var objectManager = new SerializedObjectManager(null, true, true);
                 var srcDelete = (DiffChanged)
-                    objectManager.DeserializeDifference(reader);
+                    objectManager.DeserializeDifference(false, SerializeHashInfo.Options.None, reader);
                 var dstDelete = (DiffChanged)
-                    objectManager.DeserializeDifference(reader);
+                    objectManager.DeserializeDifference(false, SerializeHashInfo.Options.None, reader);
 
                 var serializationHelper = new SerializationHelper();
                 SEID[] seids = SerializedSecurityObjectManager.DeserializeSEIDArray(reader);
@@ -963,7 +996,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             {
                 var onDeserializeOwners = new Dictionary<SEID, short>();
                 var objectManager = new SerializedObjectManager(onDeserializeOwners, true, true);
-                objectManager.SerializeDifference(warning.Diff, writer);
+                objectManager.SerializeDifference(warning.Diff, false, SerializeHashInfo.Options.None, writer);
 
                 var serializationHelper = new SerializationHelper();
                 serializationHelper.SerializeSEIDHashtable
@@ -977,7 +1010,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             {
                 var objectManager = new SerializedObjectManager(null, true, true);
                 var diff = (Codice.CM.Common.Merge.Difference) 
-                    objectManager.DeserializeDifference(reader);
+                    objectManager.DeserializeDifference(false, SerializeHashInfo.Options.None, reader);
 
                 var serializationHelper = new SerializationHelper();
                 SEID[] seids = SerializedSecurityObjectManager.DeserializeSEIDArray(reader);
@@ -989,6 +1022,137 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             }
         }
 
+        public static class Lock
+        {
+            const char WK_ID_SEPARATOR = ':';
+
+            /// <summary>
+            /// Readers older than the workspace GUID field get it inside the name, as
+            /// "name:guid"; an empty GUID leaves the name alone.
+            /// </summary>
+            public static string AppendWkIdToName(string wkName, Guid wkGuid)
+            {
+                if (wkGuid == Guid.Empty)
+                    return wkName;
+
+                return string.Concat(wkName, WK_ID_SEPARATOR, wkGuid.ToString());
+            }
+
+            public static void SerializeLockRepSource(LockRepSource source, PlasticBinaryWriter writer)
+            {
+                writer.WriteLong(source.BranchId);
+                writer.WriteString(source.WorkspaceName ?? string.Empty);
+                SerializeLockRepItemArray(source.LockItems, writer);
+            }
+
+            public static LockRepSource DeserializeLockRepSource(PlasticBinaryReader reader)
+            {
+                LockRepSource source = new LockRepSource();
+                source.BranchId = reader.ReadInt64();
+                source.WorkspaceName = reader.ReadString();
+                source.LockItems = DeserializeLockRepItemArray(reader);
+                return source;
+            }
+
+            /// <summary>
+            /// The workspace GUID travels on its own from version 2; version 1 carries it inside
+            /// the workspace name.
+            /// </summary>
+            public static void SerializeExtendedLockRepSource(
+                ExtendedLockRepSource source, byte version, PlasticBinaryWriter writer)
+            {
+                writer.WriteLong(source.BranchId);
+
+                if (version < 2)
+                {
+                    writer.WriteString(AppendWkIdToName(
+                        source.WorkspaceName ?? string.Empty, source.WorkspaceGuid));
+                }
+                else
+                {
+                    writer.WriteString(source.WorkspaceName ?? string.Empty);
+                    SerializedObjectManager.SerializeGUID(source.WorkspaceGuid, writer);
+                }
+
+                ExtendedLockRepItem[] items = source.LockItems ?? new ExtendedLockRepItem[0];
+                writer.WriteInt(items.Length);
+                foreach (ExtendedLockRepItem item in items)
+                {
+                    writer.WriteLong(item.ItemId);
+                    writer.WriteLong(item.LoadedRevId);
+                    writer.WriteLong(item.CopiedRevId);
+                    writer.WriteString(item.CmPath ?? string.Empty);
+                }
+            }
+
+            public static ExtendedLockRepSource DeserializeExtendedLockRepSource(
+                PlasticBinaryReader reader, byte version)
+            {
+                ExtendedLockRepSource source = new ExtendedLockRepSource();
+                source.BranchId = reader.ReadInt64();
+                source.WorkspaceName = reader.ReadString();
+
+                if (version < 2)
+                {
+                    string[] parts = source.WorkspaceName.Split(WK_ID_SEPARATOR);
+                    Guid wkGuid;
+                    if (parts.Length == 2 && Guid.TryParse(parts[1], out wkGuid))
+                    {
+                        source.WorkspaceName = parts[0];
+                        source.WorkspaceGuid = wkGuid;
+                    }
+                }
+                else
+                {
+                    source.WorkspaceGuid = SerializedObjectManager.DeserializeGUID(reader);
+                }
+
+                int count = ReadLength(reader);
+                source.LockItems = new ExtendedLockRepItem[count];
+                for (int i = 0; i < count; i++)
+                {
+                    long itemId = reader.ReadInt64();
+                    long loadedRevId = reader.ReadInt64();
+                    long copiedRevId = reader.ReadInt64();
+                    source.LockItems[i] = new ExtendedLockRepItem(
+                        itemId, loadedRevId, copiedRevId, reader.ReadString());
+                }
+
+                return source;
+            }
+
+            public static void SerializeLockRepItemArray(LockRepItem[] items, PlasticBinaryWriter writer)
+            {
+                if (items == null)
+                {
+                    writer.WriteInt(0);
+                    return;
+                }
+
+                writer.WriteInt(items.Length);
+                foreach (LockRepItem item in items)
+                {
+                    writer.WriteLong(item.ItemId);
+                    writer.WriteLong(item.RevId);
+                    writer.WriteString(item.CmPath ?? string.Empty);
+                }
+            }
+
+            public static LockRepItem[] DeserializeLockRepItemArray(PlasticBinaryReader reader)
+            {
+                int count = ReadLength(reader);
+                LockRepItem[] items = new LockRepItem[count];
+                for (int i = 0; i < count; i++)
+                {
+                    long itemId = reader.ReadInt64();
+                    long revId = reader.ReadInt64();
+                    items[i] = new LockRepItem(itemId, revId, reader.ReadString());
+                }
+
+                return items;
+            }
+        }
+
         public static class Annotate
         {
             /// <summary>
@@ -996,6 +1160,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             /// onDeserializeOwners while writing, so the table is only complete after the nodes.
             /// </summary>
             public static void SerializeAnnotateNode(AnnotateNode annNode,
+                bool bIncludeGuid, SerializeHashInfo.Options hashOptions,
                 Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
             {
                 var onDeserializeOwners = new Dictionary<SEID, short>();
@@ -1004,7 +1169,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                         onDeserializeOwners, true, true);
 
                 DoSerializeAnnotateNode(
-                    manager, annNode, writer);
+                    manager, annNode, bIncludeGuid, hashOptions, writer);
 
                 SerializationHelper serHelper = new SerializationHelper();
                 serHelper.SerializeSEIDHashtable(onDeserializeOwners, writer);
@@ -1015,12 +1180,13 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             /// the owners are patched afterwards.
             /// </summary>
             public static AnnotateNode DeserializeAnnotateNode(
+                bool bIncludeGuid, SerializeHashInfo.Options hashOptions,
                 Codice.CM.Common.Serialization.PlasticBinaryReader reader)
             {
                 SerializedObjectManager manager =
                     new SerializedObjectManager(null, true, true);
 
-                var rootNode = DoDeserializeAnnotateNode(manager, reader);
+                var rootNode = DoDeserializeAnnotateNode(manager, bIncludeGuid, hashOptions, reader);
 
                 SerializationHelper serHelper = new SerializationHelper();
                 SEID[] seids =
@@ -1035,6 +1201,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             static void DoSerializeAnnotateNode(
                 SerializedObjectManager manager, AnnotateNode annNode,
+                bool bIncludeGuid, SerializeHashInfo.Options hashOptions,
                 PlasticBinaryWriter writer)
             {
                 // All distinct revision infos are written up front, so node records only carry ids
@@ -1045,7 +1212,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
                 foreach (var item in allRevInfos)
                 {
-                    manager.SerializeRevisionInfo(item, writer);
+                    manager.SerializeRevisionInfo(item, bIncludeGuid, hashOptions, writer);
                 }
 
                 // Depth-first walk that writes each distinct revision once as id, ancestor count,
@@ -1118,10 +1285,12 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             }
 
             static AnnotateNode DoDeserializeAnnotateNode(
-                SerializedObjectManager manager, PlasticBinaryReader reader)
+                SerializedObjectManager manager,
+                bool bIncludeGuid, SerializeHashInfo.Options hashOptions,
+                PlasticBinaryReader reader)
             {
                 var revInfos = ReadRevisionInfos(
-                    manager, reader);
+                    manager, bIncludeGuid, hashOptions, reader);
 
                 // we've deserialized an unexisting node
                 if (revInfos.Count == 0)
@@ -1202,7 +1371,9 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             /// Duplicate revision ids on the stream make the dictionary Add throw.
             /// </summary>
             static Dictionary<long, RevisionInfo> ReadRevisionInfos(
-                SerializedObjectManager manager, PlasticBinaryReader reader)
+                SerializedObjectManager manager,
+                bool bIncludeGuid, SerializeHashInfo.Options hashOptions,
+                PlasticBinaryReader reader)
             {
                 int revisionsLen = ReadLength(reader);
                 var revisionsDict = new Dictionary<long, RevisionInfo>();
@@ -1210,7 +1381,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 for (int i = 0; i < revisionsLen; i++)
                 {
                     RevisionInfo revInfo =
-                        manager.DeserializeRevisionInfo(reader) as RevisionInfo;
+                        manager.DeserializeRevisionInfo(bIncludeGuid, hashOptions, reader);
 
                     revisionsDict.Add(revInfo.Id, revInfo);
                 }
