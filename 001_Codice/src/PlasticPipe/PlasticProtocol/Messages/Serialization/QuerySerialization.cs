@@ -12,7 +12,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {
     public static class QuerySerialization
     {
-        public static void SerializeQuery(Query q, PlasticBinaryWriter writer)
+        public static void SerializeQuery(Query q, PlasticBinaryWriter writer, byte version)
         {
             writer.WriteInt(q.Repositories.Count);
 
@@ -35,9 +35,19 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             writer.WriteByte((byte)q.ObjectType);
 
             SerializeGenericCondition(q.Conditions, writer);
+
+            // Ordering and paging travel from version 1.
+            if (version < 1)
+                return;
+
+            writer.WriteString(q.OrderByFieldName ?? string.Empty);
+            writer.WriteByte((byte)q.OrderByFieldType);
+            writer.WriteByte((byte)q.OrderByType);
+            writer.WriteUInt32(q.Limit);
+            writer.WriteUInt32(q.Offset);
         }
 
-        public static Query DeserializeQuery(PlasticBinaryReader reader)
+        public static Query DeserializeQuery(PlasticBinaryReader reader, byte version)
         {
             int repNum = reader.ReadInt32();
 
@@ -54,7 +64,43 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             result.ObjectType = (EnumQueryObjectType)reader.ReadByte();
 
             result.Conditions = DeserializeGenericCondition(reader);
+
+            if (version < 1)
+                return result;
+
+            string orderByFieldName = reader.ReadString();
+            result.OrderByFieldName = orderByFieldName.Length == 0 ? null : orderByFieldName;
+            result.OrderByFieldType = (EnumQueryAttributeType)reader.ReadByte();
+            result.OrderByType = (OrderType)reader.ReadByte();
+            result.Limit = reader.ReadUInt32();
+            result.Offset = reader.ReadUInt32();
             return result;
+        }
+
+        /// <summary>
+        /// Revision GUIDs from version 1, binary hashes from 4, xxHash128 from 5, SHA-256 from 6.
+        /// </summary>
+        static SerializeHashInfo.Options GetHashInfoOptions(byte version)
+        {
+            SerializeHashInfo.Options hashOptions = SerializeHashInfo.Options.None;
+
+            if (version >= 4)
+                hashOptions |= SerializeHashInfo.Options.UseBinary;
+
+            if (version < 5)
+                hashOptions |= SerializeHashInfo.Options.FailIfXxHash128OrNewer;
+
+            if (version < 6)
+                hashOptions |= SerializeHashInfo.Options.FailIfSha256OrNewer;
+
+            return hashOptions;
+        }
+
+        static ReviewInfoSerialization.Options GetReviewOptions(byte version)
+        {
+            return version >= 3 ?
+                ReviewInfoSerialization.QUERY_SERIALIZATION_V3 :
+                ReviewInfoSerialization.QUERY_SERIALIZATION_V2;
         }
 
         static void SerializeGenericCondition(GenericCondition cond, PlasticBinaryWriter writer)
@@ -284,13 +330,17 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         }
 
         public static void SerializeQueryResult(object result, 
-            PlasticBinaryWriter writer, EnumQueryObjectType type)
+            PlasticBinaryWriter writer, EnumQueryObjectType type, byte version)
         {
             writer.WriteByte((byte)type);
 
             if (type == EnumQueryObjectType.Revision)
             {
-                ((RevisionInfoArray)result).Serialize(writer);
+                List<RevisionInfo> revisions = result is RevisionInfoArray ?
+                    ((RevisionInfoArray)result).Data :
+                    result == null ? null : new List<RevisionInfo>(ConvertToArray<RevisionInfo>(result));
+
+                new RevisionInfoArray(revisions, version >= 1, GetHashInfoOptions(version)).Serialize(writer);
                 return;
             }
 
@@ -365,14 +415,14 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             if (type == EnumQueryObjectType.RemovedRealization)
             {
                 SerializeRemovedRealizationInfoArray(
-                    ConvertToArray<RemovedRealizationInfo>(result), writer);
+                    ConvertToArray<RemovedRealizationInfo>(result), GetHashInfoOptions(version), writer);
                 return;
             }
 
             if (type == EnumQueryObjectType.MoveRealization)
             {
                 SerializeMoveRealizationInfoArray(
-                    ConvertToArray<MoveRealizationInfo>(result), writer);
+                    ConvertToArray<MoveRealizationInfo>(result), GetHashInfoOptions(version), writer);
                 return;
             }
 
@@ -392,7 +442,11 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             if (type == EnumQueryObjectType.Review)
             {
-                SerializeReviewInfoArray(ConvertToArray<ReviewInfo>(result), writer);
+                if (version >= 2)
+                    ReviewInfoListSerialization.Serialize(
+                        ConvertToArray<ReviewInfo>(result), writer, GetReviewOptions(version));
+                else
+                    SerializeReviewInfoArray(ConvertToArray<ReviewInfo>(result), writer);
             }
 
             if (type == EnumQueryObjectType.ReviewComment)
@@ -419,13 +473,14 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             return null;
         }
 
-        public static object DeserializeQueryResult(PlasticBinaryReader reader)
+        public static object DeserializeQueryResult(PlasticBinaryReader reader, byte version)
         {
             EnumQueryObjectType objectType = (EnumQueryObjectType)reader.ReadByte();
 
             if (objectType == EnumQueryObjectType.Revision)
             {
-                RevisionInfoArray result = new RevisionInfoArray(null);
+                RevisionInfoArray result = new RevisionInfoArray(
+                    null, version >= 1, GetHashInfoOptions(version));
                 result.Deserialize(reader);
                 return result;
             }
@@ -491,12 +546,12 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             if (objectType == EnumQueryObjectType.RemovedRealization)
             {
-                return new ArrayList(DeserializeRemovedRealizationInfoArray(reader));
+                return new ArrayList(DeserializeRemovedRealizationInfoArray(GetHashInfoOptions(version), reader));
             }
 
             if (objectType == EnumQueryObjectType.MoveRealization)
             {
-                return new ArrayList(DeserializeMoveRealizationInfoArray(reader));
+                return new ArrayList(DeserializeMoveRealizationInfoArray(GetHashInfoOptions(version), reader));
             }
 
             if (objectType == EnumQueryObjectType.ReplicationLog)
@@ -512,6 +567,10 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             if (objectType == EnumQueryObjectType.Review)
             {
+                if (version >= 2)
+                    return new ArrayList(ReviewInfoListSerialization.Deserialize(
+                        reader, GetReviewOptions(version)));
+
                 return new ArrayList(DeserializeReviewInfoArray(reader));
             }
 
@@ -691,7 +750,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         }
 
         public static void SerializeRemovedRealizationInfoArray(
-            RemovedRealizationInfo[] remInfos, PlasticBinaryWriter writer)
+            RemovedRealizationInfo[] remInfos, SerializeHashInfo.Options hashOptions, PlasticBinaryWriter writer)
         {
             writer.WriteInt(remInfos.Length);
 
@@ -702,7 +761,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             for (int i = 0; i < remInfos.Length; i++)
             {
-                SerializeRemovedRealizationInfo(manager, remInfos[i], writer);
+                SerializeRemovedRealizationInfo(manager, remInfos[i], hashOptions, writer);
             }
 
             SerializationHelper helper = new SerializationHelper();
@@ -711,7 +770,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         }
 
         public static RemovedRealizationInfo[] DeserializeRemovedRealizationInfoArray(
-            PlasticBinaryReader reader)
+            SerializeHashInfo.Options hashOptions, PlasticBinaryReader reader)
         {
             int count = reader.ReadInt32();
 
@@ -722,7 +781,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 new System.Collections.Generic.List<RemovedRealizationInfo>();
             for (int i = 0; i < count; i++)
             {
-                remInfoList.Add(DeserializeRemovedRealizationInfo(manager, reader));
+                remInfoList.Add(DeserializeRemovedRealizationInfo(manager, hashOptions, reader));
             }
             RemovedRealizationInfo[] remInfos = remInfoList.ToArray();
 
@@ -745,7 +804,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         }
 
         public static void SerializeMoveRealizationInfoArray(
-            MoveRealizationInfo[] mvInfos, PlasticBinaryWriter writer)
+            MoveRealizationInfo[] mvInfos, SerializeHashInfo.Options hashOptions, PlasticBinaryWriter writer)
         {
             writer.WriteInt(mvInfos.Length);
 
@@ -756,7 +815,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             for (int i = 0; i < mvInfos.Length; i++)
             {
-                SerializeMoveRealizationInfo(manager, mvInfos[i], writer);
+                SerializeMoveRealizationInfo(manager, mvInfos[i], hashOptions, writer);
             }
 
             SerializationHelper helper = new SerializationHelper();
@@ -765,7 +824,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         }
 
         public static MoveRealizationInfo[] DeserializeMoveRealizationInfoArray(
-            PlasticBinaryReader reader)
+            SerializeHashInfo.Options hashOptions, PlasticBinaryReader reader)
         {
             int count = reader.ReadInt32();
 
@@ -776,7 +835,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 new System.Collections.Generic.List<MoveRealizationInfo>();
             for (int i = 0; i < count; i++)
             {
-                mvInfoList.Add(DeserializeMoveRealizationInfo(manager, reader));
+                mvInfoList.Add(DeserializeMoveRealizationInfo(manager, hashOptions, reader));
             }
             MoveRealizationInfo[] mvInfos = mvInfoList.ToArray();
 
@@ -864,7 +923,8 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             for (int i = 0; i < rvwInfos.Length; i++)
             {
-                manager.SerializeReviewInfo(rvwInfos[i], writer);
+                ReviewInfoSerialization.Serialize(
+                    rvwInfos[i], writer, ReviewInfoSerialization.QUERY_SERIALIZATION_V0_AND_V1, seidHash);
             }
 
             SerializationHelper helper = new SerializationHelper();
@@ -884,8 +944,8 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 new System.Collections.Generic.List<ReviewInfo>();
             for (int i = 0; i < count; i++)
             {
-                rvwInfoList.Add(manager.DeserializeReviewInfo(reader)
-                    as ReviewInfo);
+                rvwInfoList.Add(ReviewInfoSerialization.Deserialize(
+                    reader, ReviewInfoSerialization.QUERY_SERIALIZATION_V0_AND_V1, null));
             }
             ReviewInfo[] rvwInfos = rvwInfoList.ToArray();
 
@@ -1123,6 +1183,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         private static void SerializeRemovedRealizationInfo(
             SerializedObjectManager manager,
             RemovedRealizationInfo remInfo,
+            SerializeHashInfo.Options hashOptions,
             PlasticBinaryWriter writer)
         {
             manager.SerializeRepObjectInfo(remInfo, writer);
@@ -1131,12 +1192,13 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 return;
 
             writer.WriteLong(remInfo.ItemId);
-            manager.SerializeRevisionInfo(remInfo.DirRev, writer);
+            manager.SerializeRevisionInfo(remInfo.DirRev, false, hashOptions, writer);
             writer.WriteString(remInfo.CmPath);
         }
 
         static RemovedRealizationInfo DeserializeRemovedRealizationInfo(
             SerializedObjectManager manager,
+            SerializeHashInfo.Options hashOptions,
             PlasticBinaryReader reader)
         {
             RemovedRealizationInfo remInfo = new RemovedRealizationInfo();
@@ -1147,7 +1209,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 return null;
 
             remInfo.ItemId = reader.ReadInt64();
-            remInfo.DirRev = manager.DeserializeRevisionInfo(reader) as
+            remInfo.DirRev = manager.DeserializeRevisionInfo(false, hashOptions, reader) as
                 RevisionInfo;
             remInfo.CmPath = reader.ReadString();
 
@@ -1157,6 +1219,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         private static void SerializeMoveRealizationInfo(
             SerializedObjectManager manager,
             MoveRealizationInfo mvInfo,
+            SerializeHashInfo.Options hashOptions,
             PlasticBinaryWriter writer)
         {
             manager.SerializeRepObjectInfo(mvInfo, writer);
@@ -1165,14 +1228,15 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 return;
 
             writer.WriteLong(mvInfo.ItemId);
-            manager.SerializeRevisionInfo(mvInfo.SrcDirRev, writer);
+            manager.SerializeRevisionInfo(mvInfo.SrcDirRev, false, hashOptions, writer);
             writer.WriteString(mvInfo.SrcCmPath);
-            manager.SerializeRevisionInfo(mvInfo.DstDirRev, writer);
+            manager.SerializeRevisionInfo(mvInfo.DstDirRev, false, hashOptions, writer);
             writer.WriteString(mvInfo.DstCmPath);
         }
 
         static MoveRealizationInfo DeserializeMoveRealizationInfo(
             SerializedObjectManager manager,
+            SerializeHashInfo.Options hashOptions,
             PlasticBinaryReader reader)
         {
             MoveRealizationInfo mvInfo = new MoveRealizationInfo();
@@ -1183,10 +1247,10 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 return null;
 
             mvInfo.ItemId = reader.ReadInt64();
-            mvInfo.SrcDirRev = manager.DeserializeRevisionInfo(reader) as
+            mvInfo.SrcDirRev = manager.DeserializeRevisionInfo(false, hashOptions, reader) as
                 RevisionInfo;
             mvInfo.SrcCmPath = reader.ReadString();
-            mvInfo.DstDirRev = manager.DeserializeRevisionInfo(reader) as
+            mvInfo.DstDirRev = manager.DeserializeRevisionInfo(false, hashOptions, reader) as
                 RevisionInfo;
             mvInfo.DstCmPath = reader.ReadString();
 
