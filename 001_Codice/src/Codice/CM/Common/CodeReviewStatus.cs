@@ -8,5 +8,8 @@ namespace Codice.CM.Common
         UnderReview,
         Reviewed,
         ReworkRequired,
+        // The names a reviewer's own status goes by.
+        Pending = UnderReview,
+        RequestChanges = ReworkRequired,
     }
 }

@@ -5,6 +5,11 @@ namespace Codice.CM.Common
     [Serializable]
     public class ObjectInfo
     {
+        /// <summary>
+        /// The id a serialized object header carries when the object itself is null.
+        /// </summary>
+        public const long UnknownId = -5;
+
         public long FIdOwner;
         public SEID Owner;
 

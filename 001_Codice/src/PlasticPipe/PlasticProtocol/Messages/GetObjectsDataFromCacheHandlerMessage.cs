@@ -30,7 +30,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
                 // Version 0 readers expect a full RepositoryInfo. Only Server and Id are read
                 // back, so the non-empty name and the other fields are just filler.
                 RepositoryInfo repInfo = new RepositoryInfo(RepId, "not_empty_needed_but_not_used", 
-                    Server, Guid.Empty, RepositoryType.Dev, null);
+                    Server, Guid.Empty, RepositoryType.VCS, null);
 
                 ObjectSerialization.SerializeRepositoryInfo(repInfo, false, writer);
             }

@@ -63,7 +63,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             // The GUID is split into two longs stored in Id and ItemId of a placeholder revision.
             // GetTriggerTransactionFromMergeSource joins them back.
             RevisionInfo fakeRev = new RevisionInfo();
-            ConfigurationSection.GuidToLongs(
+            Codice.CM.Data.GUIDStorer.GuidToLongs(
                 triggersGuid,
                 out fakeRev.Id, out fakeRev.ItemId);
 
@@ -71,7 +71,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             mergeSource.wkChanges = new Codice.CM.Common.Tree.ChangedNode(
                 "",
                 fakeRev,
-                TreeNodeStatus.Unchanged);
+                TreeNodeStatus.Normal);
         }
 
         public void Deserialize(PlasticBinaryReader reader)
@@ -126,7 +126,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
             RevisionInfo fakeRev = mergeSource.wkChanges.RevInfo;
 
-            return ConfigurationSection.GuidFromLongs(
+            return Codice.CM.Data.GUIDStorer.GuidFromLongs(
                 fakeRev.Id, fakeRev.ItemId);
         }
 

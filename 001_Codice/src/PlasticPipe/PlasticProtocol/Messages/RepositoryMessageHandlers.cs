@@ -288,7 +288,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
                 writer.WriteInt16(SerializeSeids.GetOrAddSeidIndexFromCache(repInfo.Owner, SEIDCache));
 
-                // Version 0 has no type byte. The reader falls back to RepositoryType.Regular for
+                // Version 0 has no type byte. The reader falls back to RepositoryType.VCS for
                 // it.
                 if (version == 0)
                     continue;
@@ -326,7 +326,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
                 RepositoryType repType;
                 if (version == 0)
-                    repType = RepositoryType.Regular;
+                    repType = RepositoryType.VCS;
                 else
                     repType = (RepositoryType)reader.ReadByte();
 

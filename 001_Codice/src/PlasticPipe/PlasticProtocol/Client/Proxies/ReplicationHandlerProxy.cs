@@ -358,11 +358,11 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             return response.BranchesCandidates;
         }
 
-        SerializedSyncNewObjectsInfoResponse IReplicationHandler.GetNewObjectsInfo(RepId repId, SerializedSyncNewObjectsInfoRequest request)
+        SerializedSyncNewObjectsInfoResponse IReplicationHandler.GetNewObjectsInfo(RepId repId, SerializedSyncNewObjectsInfoRequest objectsInfoRequest)
         {
             GetNewObjectsInfoMessage request = new GetNewObjectsInfoMessage();
             request.RepId = repId;
-            request.ObjectsInfoRequest = request;
+            request.ObjectsInfoRequest = objectsInfoRequest;
 
             SerializedSyncNewObjectsInfoResponseResponseMessage response = new SerializedSyncNewObjectsInfoResponseResponseMessage();
 

@@ -1,5 +1,6 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using PlasticPipe.Certificates;
 
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {

@@ -895,7 +895,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             // When the type was not sent, it defaults to Development.
             RepositoryType type = bDeserializeRepositoryType ?
-                (RepositoryType)reader.ReadByte() : RepositoryType.Development;
+                (RepositoryType)reader.ReadByte() : RepositoryType.VCS;
 
             return RepositoryInfo.CreateRepositoryInfoFromNetwork(
                 repId, name, server, guid, type, owner);

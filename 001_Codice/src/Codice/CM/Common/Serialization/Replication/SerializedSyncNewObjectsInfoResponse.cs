@@ -1,10 +1,10 @@
 using System;
 using System.Runtime.Serialization;
 
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.LogWrapper;
+using Codice.CM.Common.Replication;
+using Codice.LogWrapper;
 
-namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
+namespace Codice.CM.Common.Serialization.Replication
 {
     /// <summary>
     /// Binary form of a SyncNewObjectsInfoResponse: a short marker, the known branches, the new
@@ -17,11 +17,6 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
         const short VALID_DATA = 0;
 
         SyncNewObjectsInfoResponse mData = null;
-
-        protected SerializedSyncNewObjectsInfoResponse(SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
-        }
 
         public SerializedSyncNewObjectsInfoResponse(SyncNewObjectsInfoResponse data)
         {

@@ -1,10 +1,10 @@
 using System;
 using System.Runtime.Serialization;
 
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.LogWrapper;
+using Codice.CM.Common.Replication;
+using Codice.LogWrapper;
 
-namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
+namespace Codice.CM.Common.Serialization.Replication
 {
     /// <summary>
     /// Binary form of a ReplicationSyncStatus: a short marker, the source info, the pending
@@ -20,11 +20,6 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
         const short VALID_DATA = 0;
 
         ReplicationSyncStatus mData = null;
-
-        protected SerializedReplicationSyncStatus(SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
-        }
 
         public SerializedReplicationSyncStatus(ReplicationSyncStatus data)
         {
@@ -47,7 +42,7 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
 
             SerializedSyncObjectManager serializator = new SerializedSyncObjectManager();
 
-            ReplicationSourceSerializer.SerializeReplicationSourceInfo(bw, mData.Source);
+            ReplicationSourceInfoSerializer.SerializeReplicationSourceInfo(bw, mData.Source);
 
             SerializePendingBranches(bw, serializator);
 
@@ -93,7 +88,7 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
 
             SerializedSyncObjectManager serializator = new SerializedSyncObjectManager();
 
-            mData.Source = ReplicationSourceSerializer.
+            mData.Source = ReplicationSourceInfoSerializer.
                 DeserializeReplicationSourceInfo(br);
 
             DeserializePendingBranches(br, serializator);
