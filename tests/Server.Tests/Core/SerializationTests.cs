@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+using Xunit;
+
+namespace Server.Tests.Core
+{
+    public class SerializationTests
+    {
+        [Fact]
+        public void RepIdAndBranchInfoRoundTripAsTheMessagesWriteThem()
+        {
+            RepId repId = new RepId(7, 2);
+            BranchInfo branch = new BranchInfo("/main/task001")
+            {
+                Id = 42,
+                Comment = null,
+                RepId = repId,
+                ParentBranch = 3,
+                Changeset = 18,
+                UtcTimeStamp = new DateTime(2026, 12, 13, 10, 0, 0, DateTimeKind.Utc)
+            };
+
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            SerializedObjectManager manager = new SerializedObjectManager(null, true, false);
+            SerializedObjectManager.SerializeRepId(repId, writer);
+            manager.SerializeBranchInfo(branch, writer);
+            manager.SerializeBranchInfo(null, writer);
+            writer.Flush();
+
+            stream.Position = 0;
+            PlasticBinaryReader reader = new PlasticBinaryReader(stream);
+            Assert.Equal(repId, SerializedObjectManager.DeserializeRepId(reader));
+
+            BranchInfo read = (BranchInfo)manager.DeserializeBranchInfo(reader);
+            Assert.Equal(42, read.Id);
+            Assert.Equal(string.Empty, read.Comment);
+            Assert.Equal(repId, read.RepId);
+            Assert.Equal("/main/task001", read.Name);
+            Assert.Equal(3, read.ParentBranch);
+            Assert.Equal(18, read.Changeset);
+            Assert.Equal(branch.UtcTimeStamp.Ticks, read.UtcTimeStamp.Ticks);
+
+            Assert.Null(manager.DeserializeBranchInfo(reader));
+            Assert.Equal(stream.Length, stream.Position);
+        }
+    }
+}
