@@ -1,0 +1,10 @@
+using System;
+
+namespace Codice.CM.Common
+{
+    [Serializable]
+    public class AttributeSpec : RepObjectSpec
+    {
+        public string Name;
+    }
+}

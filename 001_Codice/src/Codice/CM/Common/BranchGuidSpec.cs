@@ -1,0 +1,10 @@
+using System;
+
+namespace Codice.CM.Common
+{
+    [Serializable]
+    public class BranchGuidSpec : BranchSpec
+    {
+        public Guid brGuid;
+    }
+}

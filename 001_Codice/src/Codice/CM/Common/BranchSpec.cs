@@ -1,0 +1,12 @@
+using System;
+
+namespace Codice.CM.Common
+{
+    [Serializable]
+    public class BranchSpec : RepObjectSpec
+    {
+        public BranchSpec()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Codice.CM.Common
+{
+    public enum FileType
+    {
+        Unknown,
+        Text,
+        Binary
+    }
+}

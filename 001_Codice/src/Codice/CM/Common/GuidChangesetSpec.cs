@@ -1,0 +1,10 @@
+using System;
+
+namespace Codice.CM.Common
+{
+    [Serializable]
+    public class GuidChangesetSpec : ChangesetSpec
+    {
+        public Guid csGuid;
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Codice.CM.Common
+{
+    [Serializable]
+    public class ItemSpec : RepObjectSpec
+    {
+        public ItemSpec()
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Codice.CM.Common
+{
+    [Serializable]
+    public class RevIdUserRevSpec : BaseRevSpec
+    {
+        public long RevisionId = -1;
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Codice.CM.Common
+{
+    [Serializable]
+    public class ShelveSpec : RepObjectSpec
+    {
+        public long shNumber = -1;
+    }
+}
