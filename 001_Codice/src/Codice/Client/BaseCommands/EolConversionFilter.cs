@@ -2,7 +2,6 @@ using System;
 using System.IO;
 
 using Codice.Client.BaseCommands.Config;
-using Codice.Client.BaseCommands.Matcher;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.CM.Common;

@@ -4,7 +4,6 @@ using System.Text;
 
 using Codice.Client.Common;
 using Codice.Client.BaseCommands.Config;
-using Codice.Client.BaseCommands.Matcher;
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Matcher;

@@ -3,7 +3,6 @@ using System.Xml.Serialization;
 using Codice.CM.Common.Matcher;
 
 using Codice.Client.BaseCommands.Config;
-using Codice.Client.BaseCommands.Matcher;
 
 namespace Codice.Client.BaseCommands
 {

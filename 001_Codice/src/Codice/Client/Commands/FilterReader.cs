@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using Codice.CM.Common.Matcher;
-using Codice.Client.Commands.Matcher;
 
 namespace Codice.Client.Commands
 {

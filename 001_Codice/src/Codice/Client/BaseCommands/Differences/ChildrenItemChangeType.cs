@@ -10,6 +10,7 @@ namespace Codice.Client.BaseCommands.Differences
         Added,
         ModifiedFilePerm,
         ModifiedRevisionId,
-        ModifiedXlinkTarget
+        ModifiedXlinkTarget,
+        Undefined
     }
 }

@@ -1,5 +1,3 @@
-using Codice.FS;
-
 namespace Codice.Client.BaseCommands.Unix
 {
     public static class UnixBaseServices
