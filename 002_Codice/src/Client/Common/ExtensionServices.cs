@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Web;
+using HttpUtility = System.Web.HttpUtility;
 
 namespace Codice.Client.Common {
     public class ExtensionServices {

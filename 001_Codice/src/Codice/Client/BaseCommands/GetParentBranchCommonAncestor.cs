@@ -97,7 +97,7 @@ namespace Codice.Client.BaseCommands
             if (mergeResult == null)
                 return false;
 
-            return mergeResult.ResultStatus == MergeResultStatus.Successful ||
+            return mergeResult.ResultStatus == MergeResultStatus.AncestorCalculated ||
                    mergeResult.ResultStatus == MergeResultStatus.MergeNotNeeded ||
                    mergeResult.ResultStatus == MergeResultStatus.MergeNotNeededAlreadyConnected;
         }

@@ -1,6 +1,8 @@
 using Codice.CM.Common;
 using Codice.Client.Common;
 
+using PlasticPipe;
+
 namespace Codice.Client.Common
 {
     public static class ResolveServer

@@ -1,5 +1,7 @@
 using Codice.CM.Common;
 
+using PlasticPipe;
+
 namespace Codice.Client.Common
 {
     public class ServerProfile

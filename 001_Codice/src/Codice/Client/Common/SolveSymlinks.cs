@@ -1,6 +1,7 @@
 using System.IO;
 using System.Collections.Generic;
 
+using Codice.CM.Common.Util;
 using Codice.Utils;
 
 namespace Codice.Client.Common

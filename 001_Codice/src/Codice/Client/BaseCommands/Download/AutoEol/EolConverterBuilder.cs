@@ -29,7 +29,7 @@ namespace Codice.Client.BaseCommands.Download.AutoEol
         {
             EncodingType encodingType = EncodingManager.GetEncodingFromBOM(data, dataLength);
 
-            if (encodingType == EncodingType.Unknown)
+            if (encodingType == EncodingType.None)
             {
                 converter = null;
                 return false;
