@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Matcher;
 using Codice.Client.BaseCommands.Config;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.LogWrapper;
 using Codice.Utils;
