@@ -488,7 +488,7 @@ namespace Codice.Client.BaseCommands.Annotate
 
         /// <summary>
         /// Projects the node's mapping onto the ancestor's lines. Entry i is the result line for
-        /// ancestor line i, or -1 where a diff that isn't Equal sits. lineDisplacement converts an
+        /// ancestor line i, or -1 where a replaced or removed line sits. lineDisplacement converts an
         /// ancestor index into a node index.
         /// </summary>
         protected static List<int> CalculateAncestorMapping(
@@ -519,7 +519,7 @@ namespace Codice.Client.BaseCommands.Annotate
 
             for (int i = 0; i < ancestorLines; i++)
             {
-                if (i == nextDiffPosition && diffType != DifferenceType.Equal)
+                if (i == nextDiffPosition && diffType != DifferenceType.Added)
                 {
                     ancestorMapping.Add(-1);
 
@@ -542,7 +542,7 @@ namespace Codice.Client.BaseCommands.Annotate
                     ancestorMapping.Add(-1);
                 }
 
-                if (i == nextDiffPosition && diffType == DifferenceType.Equal)
+                if (i == nextDiffPosition && diffType == DifferenceType.Added)
                 {
                     GetNextAvailableDiff(
                         diffs, i + 1, ref diffIndex, ref lineDisplacement, ref diffType, out nextDiffPosition);
@@ -554,7 +554,7 @@ namespace Codice.Client.BaseCommands.Annotate
 
         /// <summary>
         /// Moves diffIndex to the next diff whose 0-based base position is at or after
-        /// basePosistion. lineDisplacement rises by one for each Equal diff stepped past. Past the
+        /// basePosistion. lineDisplacement rises by one for each Added diff stepped past. Past the
         /// last diff the position becomes int.MaxValue, so no later line matches.
         /// </summary>
         static void GetNextAvailableDiff(
@@ -567,7 +567,7 @@ namespace Codice.Client.BaseCommands.Annotate
         {
             do
             {
-                if (diffIndex != -1 && diffType == DifferenceType.Equal)
+                if (diffIndex != -1 && diffType == DifferenceType.Added)
                     lineDisplacement++;
 
                 diffIndex++;
