@@ -7,6 +7,7 @@ using System.Threading;
 using Codice.CM.Daemon;
 using Codice.CM.PlasticCacheServer;
 using Codice.CM.Server;
+using Codice.CM.Server.Alerts;
 using Codice.Server.ConfigureServer;
 using static Codice.CM.Server.Organizations;
 using Codice.LogWrapper;
@@ -110,10 +111,10 @@ namespace Codice.CM.Loader
             string[] subcommandArgs = sargs.SubcommandArguments;
 
             if (subcommand == LoaderSubcommand.Configure)
-                return ConfigureLoader.Configure(subcommandArgs);
+                return Codice.Server.ConfigureServer.ConfigureLoader.Configure(subcommandArgs);
 
             if (subcommand == LoaderSubcommand.GetSecurityConfig)
-                return ConfigureLoader.GetSecurityConfig(subcommandArgs);
+                return Codice.Server.ConfigureServer.ConfigureLoader.GetSecurityConfig(subcommandArgs);
 
             if (subcommand == LoaderSubcommand.Shell)
                 return Shell.Shell.Run();
