@@ -10,6 +10,7 @@ using Codice.Utils;
 using Newtonsoft.Json;
 
 using PlasticPipe.Server;
+using Codice.Utils;
 
 namespace Codice.CM.Server.WatchDog
 {
