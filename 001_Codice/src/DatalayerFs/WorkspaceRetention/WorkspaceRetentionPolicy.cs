@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Namespaces;
 using Codice.LogWrapper;
 
 using DatalayerFs.DataQueries;

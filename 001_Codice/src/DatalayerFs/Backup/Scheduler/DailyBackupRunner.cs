@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Codice.CM.Common.Repositories;
 using Codice.CM.Server;
 using Codice.LogWrapper;
 using DatalayerFs.Backup.Scheduler.Algorithm;
