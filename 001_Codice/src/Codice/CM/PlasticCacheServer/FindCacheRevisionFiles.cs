@@ -7,7 +7,8 @@ namespace Codice.CM.PlasticCacheServer
     /// <summary>
     /// Finds the cache files of the given revisions under a repository folder: every segment
     /// (&lt;hex id&gt;-&lt;segment&gt;) and the file without a segment (&lt;hex id&gt;), as
-    /// CacheRevisionPath lays them out. Revisions with no file are left out of the result.
+    /// CacheRevisionPath lays them out; writers' temporary files are not included. Revisions with
+    /// no file are left out of the result.
     /// </summary>
     public static class FindCacheRevisionFiles
     {
@@ -41,6 +42,10 @@ namespace Codice.CM.PlasticCacheServer
 
                 foreach (string file in Directory.GetFiles(pair.Key))
                 {
+                    // A writer's temporary file is not a cached revision yet.
+                    if (file.EndsWith(CacheTmpFilePath.EXTENSION, StringComparison.Ordinal))
+                        continue;
+
                     string hexId = CacheRevisionPath.GetRevisionHexIdFromPath(
                         file.AsSpan()).ToString();
 
