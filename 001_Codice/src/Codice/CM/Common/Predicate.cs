@@ -33,8 +33,8 @@ namespace Codice.CM.Common
         }
 
 
-        public Predicate(string field, string op, object value1, object value2) :
-            this(op, value1, value2)
+        public Predicate(string field, string operatorString, object v1, object v2) :
+            this(operatorString, v1, v2)
         {
            FieldName = field;
         }        

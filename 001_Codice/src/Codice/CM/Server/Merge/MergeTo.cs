@@ -183,7 +183,7 @@ namespace Codice.CM.Server.Merge
             // The head is read after the checkin. If the new changeset and the head diverge, the
             // branch has two heads and the status asks for a further merge.
             long brHeadCsetId = Codice.CM.Data.DataQueryFactory.Get().GetLastChangesetOnBranch(orgId, source.repInfo.Id, source.dstBrId);
-            if (!MergeNeededChecker.IsMergeNeeded(orgId, source.repInfo.Id, mergeToResultToReturn.CreatedChangesetId, brHeadCsetId, dstBranchId))
+            if (!MergeNeededChecker.IsMergeNeeded(orgId, source.repInfo.Id, mergeToResultToReturn.CreatedChangesetId, brHeadCsetId, dstBranchId, new PendingMergeLink[0], MergeNeededChecker.DefaultConnectionsProvider))
             {
                 return mergeToResultToReturn;
             }
@@ -202,7 +202,7 @@ namespace Codice.CM.Server.Merge
         {
             return encryptionSettings != null &&
                 !string.IsNullOrEmpty(encryptionSettings.Password) &&
-                encryptionSettings.EncryptionType != EncryptionType.None;
+                encryptionSettings.EncryptionType != EnumCompressionType.None;
         }
 
         /// <summary>

@@ -61,7 +61,7 @@ namespace Codice.CM.Server.Merge
                     // Requests with no review info, or not marked merged, get no comment.
                     if (reviewInfo != null && reviewInfo.MergeRequestStatus == MergeRequestStatus.Merged)
                     {
-                        CodeReviewCommentInfo timelineComment =
+                        long timelineCommentId =
                             SecurityManager.SecurityFactory.GetObjectCreator().CreateCodeReviewComment(
                                 orgId,
                                 repId,
