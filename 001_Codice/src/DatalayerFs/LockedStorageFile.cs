@@ -7,9 +7,11 @@ using Codice.CM.Common.Serialization;
 using Codice.LogWrapper;
 using Codice.CM.Server;
 using Codice.CM.Common;
+using Codice.Utils;
 using System.Security.Cryptography;
 
 using DatalayerFs.Upgrades;
+using Codice.Utils;
 using static DatalayerFs.Upgrades.UpgradeFile;
 
 namespace DatalayerFs

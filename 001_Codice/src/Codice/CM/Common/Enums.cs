@@ -29,8 +29,10 @@ namespace Codice.CM.Common
         enTextFile = 1,
         enBinaryFile = 2,
         enSymLink = 3,
-        // A revision whose type is not known yet.
-        enNone = -1
+        /// <summary>
+        /// A node that stands for no revision of its own (absent on one side).
+        /// </summary>
+        enNone = 255
     };
 
     /// <summary>

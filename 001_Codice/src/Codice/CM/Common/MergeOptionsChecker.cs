@@ -1,7 +1,8 @@
 namespace Codice.CM.Common
 {
     /// <summary>
-    /// Tells whether a MergeOptions value carries a given flag.
+    /// Tells which MergeOptions flags are set. A combined option counts as set only when all of
+    /// its bits are.
     /// </summary>
     public static class MergeOptionsChecker
     {
@@ -15,11 +16,6 @@ namespace Codice.CM.Common
             return IsOptionSet(options, MergeOptions.Manual);
         }
 
-        public static bool IsInterval(MergeOptions options)
-        {
-            return IsOptionSet(options, MergeOptions.Interval);
-        }
-
         public static bool IsCherrypick(MergeOptions options)
         {
             return IsOptionSet(options, MergeOptions.Cherrypick);
@@ -28,6 +24,11 @@ namespace Codice.CM.Common
         public static bool IsSubstractive(MergeOptions options)
         {
             return IsOptionSet(options, MergeOptions.Subtractive);
+        }
+
+        public static bool IsInterval(MergeOptions options)
+        {
+            return IsOptionSet(options, MergeOptions.Interval);
         }
 
         public static bool IsForced(MergeOptions options)
