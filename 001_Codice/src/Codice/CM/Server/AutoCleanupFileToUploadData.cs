@@ -195,7 +195,7 @@ namespace Codice.CM.Server
             // Every file-to-upload entry is deleted, but file data is removed only for revisions
             // that do not exist yet.
             List<long> revIdsToDelete =
-                filesToDelete.Select(f => f.NewRevisionId).ToList();
+                filesToDelete.Select(f => (long)f.NewRevisionId).ToList();
 
             var existingRevIds =
                 DataQueryFactory.Get().GetExistingRevisions(

@@ -19,6 +19,8 @@ using Codice.LogWrapper;
 using Codice.Utils.Buffers;
 using Codice.Utils;
 
+using GitCredentials = Codice.CM.Server.Git.GitCredentials;
+
 namespace Codice.CM.Server
 {
     /// <summary>

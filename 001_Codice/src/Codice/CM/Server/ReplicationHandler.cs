@@ -1040,7 +1040,7 @@ namespace Codice.CM.Server
         /// </summary>
         static ChangesetInfo[] FilterExistingCsets(
             ChangesetInfo[] csets,
-            List<Guid> existingCsets)
+            IList<Guid> existingCsets)
         {
             if (existingCsets == null || existingCsets.Count == 0)
                 return csets;

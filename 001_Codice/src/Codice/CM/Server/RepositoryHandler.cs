@@ -247,23 +247,7 @@ namespace Codice.CM.Server
         public void SetRepositoryHashingAlgorithm(
             uint orgId, RepId repId, HashAlgorithmType algorithm, SEID user, string clientMachine)
         {
-            IDataStore store = DataStoreFactory.Get();
-
-            long attrId = store.GetInternalAttributeIdFromGuidOrCreateNew(
-                orgId,
-                repId,
-                InternalAttributes.RepositoryHashingAlgorithm.Name,
-                InternalAttributes.RepositoryHashingAlgorithm.Guid,
-                user);
-
-            store.CreateOrUpdateValueForAttributeRealization(
-                orgId,
-                repId,
-                attrId,
-                DataQueryFactory.Get().GetChangesetZeroObjectId(orgId, repId),
-                algorithm.ToString(),
-                user,
-                SystemDateTime.GetFullTimestamp());
+            Codice.CM.Server.SetRepositoryHashingAlgorithm.Set(orgId, repId, algorithm, user);
         }
 
         public void RepCommitTransaction(uint orgId, Guid trId, SEID user, string clientMachine)
@@ -321,6 +305,38 @@ namespace Codice.CM.Server
         public SEIDWorkingMode GetWorkingMode(uint orgId, SEID user, string clientMachine)
         {
             return SecurityManager.SecurityFactory.GetWorkingMode(orgId);
+        }
+
+        /// <summary>
+        /// A cloud workspace keeps its data in a WorkspaceStorage repository of its own. The
+        /// workspace name lives in the workspace share, so the repository takes a unique name
+        /// and two users can own workspaces with the same name.
+        /// </summary>
+        internal static RepId CreateWorkspaceRepository(
+            uint orgId, string workspaceName, SEID author, SEID user, string clientMachine)
+        {
+            Guid repGuid = Guid.NewGuid();
+
+            RepositoryInfo repInfo = new RepositoryHandler().CreateRepositoryWithGuid(
+                orgId, repGuid.ToString(), repGuid, RepositoryType.WorkspaceStorage,
+                author, user, clientMachine);
+
+            mLog.InfoFormat("Workspace {0} stored in repository {1}", workspaceName, repInfo.Id);
+
+            return repInfo.Id;
+        }
+
+        /// <summary>
+        /// Returns false, instead of throwing, when the repository no longer exists.
+        /// </summary>
+        internal static bool TryDeleteWorkspaceRepository(
+            uint orgId, RepId repId, SEID user, string clientMachine)
+        {
+            if (RepositoryQueryFactory.Get().GetRepositoryInfo(orgId, repId) == null)
+                return false;
+
+            new RepositoryHandler().DeleteRepository(orgId, repId, user, clientMachine);
+            return true;
         }
 
         static RepositoryInfo GetExistingRepository(uint orgId, RepId repId)

@@ -264,7 +264,7 @@ namespace Codice.CM.Server.Diff
             TreeNode clone = CloneTree.ShallowCloneNode<TreeNode>(node);
             // The clone takes the source's children, so later removals and replacements change the
             // clone and leave the source node as it was.
-            TreeNodeServer.SetChildren(clone, node, preserveOwnerHashcode: true);
+            TreeNodeServer.SetChildren(clone, node, bCloneList: true);
             clonedNodes.Add(clone);
             return clone;
         }

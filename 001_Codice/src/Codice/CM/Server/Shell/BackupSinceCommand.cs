@@ -48,7 +48,7 @@ namespace Codice.CM.Server.Shell
                     // a partially written schedule.
                     fsDatalayer.GenerateBackupScheduleForAllActiveSinceDateOnTmpFile(
                         utcActiveSinceDate: parameters.ActiveSinceDateUtc,
-                        utcStartDateTime: parameters.BackupStartDateUtc,
+                        utcBackupDateTime: parameters.BackupStartDateUtc,
                         backupWindowSpan: parameters.BackupWindowSpan,
                         timeFrameBucketSizeMinutes: parameters.TimeFrameBucketSizeMinutes,
                         backupStoredScheduleTmpFile);
