@@ -766,7 +766,7 @@ namespace Codice.CM.Server
             if (!ServerConf.Get().IsCloud2())
                 return false;
 
-            return SecurityFactory.IsUserContainedOn(orgId, user, Cloud.Seids.Administrators);
+            return SecurityFactory.IsUserContainedOn(orgId, user, DefaultGroups.Cloud.Seids.Administrators);
         }
 
         /// <summary>

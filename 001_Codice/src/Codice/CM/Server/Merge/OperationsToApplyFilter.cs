@@ -105,8 +105,8 @@ namespace Codice.CM.Server.Merge
             {
                 // Both the source and the destination diff of each warning are removed. The helper
                 // receives mbMultipleDiffsPerItem to decide whether more than one match goes.
-                RemoveSolvedConflictFromPending(mResult.DeletesToApply, deleteWarn.SrcDelete);
-                RemoveSolvedConflictFromPending(mResult.DeletesToApply, deleteWarn.DstDelete);
+                RemoveSolvedConflictFromPending(mResult.DeletesToApply, (DiffChanged)deleteWarn.SrcDelete);
+                RemoveSolvedConflictFromPending(mResult.DeletesToApply, (DiffChanged)deleteWarn.DstDelete);
             }
 
             FillItemIdsFromDifferenceList(mResult.DiscardedDeletesWarnings, itemsToExclude);

@@ -105,7 +105,7 @@ namespace Codice.CM.Server.Shell
         {
             // Without organizations configured, the whole server is checked as the single
             // organization 0.
-            var organizations = Codice.CM.Server.Shell.Organizations.GetIfConfigured();
+            var organizations = Codice.CM.Server.Organizations.GetIfConfigured();
             var organizationIdList = organizations != null
                 ? organizations.GetAllOrganizationIds()
                 : new System.Collections.Generic.List<uint> { 0 };
