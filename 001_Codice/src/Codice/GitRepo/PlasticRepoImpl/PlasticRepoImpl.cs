@@ -114,7 +114,7 @@ namespace Codice.GitRepo.PlasticRepoImpl
                 marker,
                 timestamp,
                 SEIDConsts.EVERYBODY_SEID,
-                new SEID(owner));
+                new SEID(owner, false));
         }
 
         readonly RepId mRepId;
@@ -341,7 +341,7 @@ namespace Codice.GitRepo.PlasticRepoImpl
                      CheckinOptions.IgnoreUnchangedContent | CheckinOptions.PreserveMovedAndRenamedBranches,
                      false,
                      false,
-                     new SEID(owner),
+                     new SEID(owner, false),
                      transactionId,
                      SEIDConsts.EVERYBODY_SEID,
                      string.Empty,
@@ -388,7 +388,7 @@ namespace Codice.GitRepo.PlasticRepoImpl
                      rootRevId,
                      ciSource,
                      CheckinOptions.IgnoreUnchangedContent | CheckinOptions.PreserveMovedAndRenamedBranches,
-                     new SEID(owner),
+                     new SEID(owner, false),
                      transactionId,
                      SEIDConsts.EVERYBODY_SEID
                 );
@@ -432,7 +432,7 @@ namespace Codice.GitRepo.PlasticRepoImpl
         {
             // Only regular repositories are listed.
             return RepositoryQueryFactory.Get().GetAllRepositories(
-                mOrgId, RepositoryType.Regular).ToArray();
+                mOrgId, RepositoryType.VCS).ToArray();
         }
 
         RepositoryInfo IGitRepoRepositories.GetRepositoryInfo(string name)
