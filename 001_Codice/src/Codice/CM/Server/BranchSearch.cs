@@ -6,9 +6,8 @@ using Codice.CM.Data;
 namespace Codice.CM.Server
 {
     /// <summary>
-    /// Finds a branch by its full name ("/main/task1"), one level at a time from the top-level
-    /// branch down. Returns null when any level is missing; the branch found carries its full
-    /// name.
+    /// Finds a branch by its full name ("/main/task"), one level at a time from the top-level
+    /// branch down. Returns null when any level is missing.
     /// </summary>
     public static class BranchSearch
     {
@@ -18,13 +17,12 @@ namespace Codice.CM.Server
             if (string.IsNullOrEmpty(branchName))
                 return null;
 
-            string[] levels = branchName.Split(
-                new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-
             BranchInfo current = null;
             long parentId = -1;
+            string fullName = string.Empty;
 
-            foreach (string level in levels)
+            foreach (string level in branchName.Split(
+                new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 current = query.GetBranchByNameAndParent(orgId, repId, level, parentId);
 
@@ -32,10 +30,11 @@ namespace Codice.CM.Server
                     return null;
 
                 parentId = current.Id;
+                fullName += "/" + level;
             }
 
             if (current != null)
-                current.Name = "/" + string.Join("/", levels);
+                current.Name = fullName;
 
             return current;
         }

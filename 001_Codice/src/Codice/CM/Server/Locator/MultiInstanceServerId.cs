@@ -3,6 +3,8 @@ using System.IO;
 using System.Text;
 using Codice.Utils;
 
+using Codice.Utils;
+
 namespace Codice.CM.Server.Locator
 {
     public class MultiInstanceServerId : ServerId.IProvider

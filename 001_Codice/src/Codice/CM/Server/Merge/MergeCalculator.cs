@@ -77,7 +77,7 @@ namespace Codice.CM.Server.Merge
                     mergeSource.repInfo.Name);
 
             // If merge was not ready, just exit
-            if (calcMergeResult.Result.ResultStatus != MergeResultStatus.Ok)
+            if (calcMergeResult.Result.ResultStatus != MergeResultStatus.AncestorCalculated)
                 return calcMergeResult;
 
             if (MergeOptionsChecker.IsOptionSet(mergeSource.mergeOptions,
@@ -299,7 +299,7 @@ namespace Codice.CM.Server.Merge
                 if (change.OnlyChangedItemFsProtection)
                     continue;
 
-                if (!lockedItemIds.Contains(change.ItemId))
+                if (!lockedItemIds.Contains((long)change.ItemId))
                     continue;
 
                 result.Add(change);
