@@ -9,7 +9,7 @@ namespace Codice.CM.Server.VcsAccess
 {
     // Gets the credentials of the VCS connections, from two sources: those stored in Integration
     // Manager, and those held in a Build Automation workspace.
-    internal class VcsAccessClient : IGetVcsAccess
+    internal class VcsAccessClient : IGetVcsAccess, IGetVcsAccessInfo
     {
         // A token might expire between the cache and the Git fetch that uses it, so a cached
         // token is dropped a minute before its expiration.
@@ -70,6 +70,15 @@ namespace Codice.CM.Server.VcsAccess
 
             credential = cacheEntry.Credential;
             return true;
+        }
+
+        VcsAccessInfo IGetVcsAccessInfo.GetAccessInfo(
+            string organizationId, Guid projectId, Guid connectionId)
+        {
+            VcsAccessCredential credential = ((IGetVcsAccess)this).GetCredential(
+                organizationId, projectId, connectionId);
+
+            return new VcsAccessInfo(credential.ProviderType, credential.Url, credential.Token);
         }
 
         VcsAccessCredential IGetVcsAccess.GetCredential(

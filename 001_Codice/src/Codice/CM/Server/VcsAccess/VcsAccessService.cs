@@ -97,6 +97,18 @@ namespace Codice.CM.Server.VcsAccess
             return getVcsAccess != null;
         }
 
+        /// <summary>
+        /// The same client, seen as the provider type, url and token of a connection.
+        /// </summary>
+        internal static bool TryGet(out IGetVcsAccessInfo getAccessInfo)
+        {
+            IGetVcsAccess getVcsAccess;
+            TryGet(out getVcsAccess);
+
+            getAccessInfo = getVcsAccess as IGetVcsAccessInfo;
+            return getAccessInfo != null;
+        }
+
         internal static void SetForTesting(IGetVcsAccess getVcsAccess)
         {
             mGetVcsAccess = getVcsAccess;

@@ -12,6 +12,14 @@ namespace Codice.Client.BaseCommands.Sync
             mPendingThreads = new CountdownEvent(numThreads);
         }
 
+        /// <summary>
+        /// Starts a new round: the barrier waits again for as many threads as it was built for.
+        /// </summary>
+        public void Reset()
+        {
+            mPendingThreads.Reset();
+        }
+
         public void AddFinishedThread()
         {
             mPendingThreads.Signal();
