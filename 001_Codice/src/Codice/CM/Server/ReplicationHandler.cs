@@ -533,7 +533,7 @@ namespace Codice.CM.Server
                 return pendingChanges;
 
             pendingChanges.Outgoing = FilterExistingCsets(
-                    pendingChanges.Outgoing, existingCsetsFromDest.Data);
+                    pendingChanges.Outgoing, new List<Guid>(existingCsetsFromDest.Data));
 
             return pendingChanges;
         }
