@@ -252,7 +252,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
             internal static void SaveFilesData(
                 uint orgId, RepId repId, List<ObjectData> data)
             {
-                BlobStore blobStore = DataStoreFactory.GetBlobStore();
+                IBlobStore blobStore = DataStoreFactory.GetBlobStore();
                 blobStore.SaveFilesData(orgId, repId, data);
             }
         }
