@@ -97,7 +97,7 @@ namespace WebAdmin.WebApi.Controllers
                         Codice.CM.Server.Organizations.GetOrganizationIdFromName(
                             Codice.CM.Server.Organizations.GetIfConfigured(), organization), mergeSource, comment,
                             bIsShelveMergeTo ? Guid.Empty : triggersGuid,
-                            encryptionSettings, Constants.IMPLICIT_TRANSACTION, seid, Codice.Utils.CmEnvironment.MachineName));
+                            encryptionSettings, Constants.IMPLICIT_TRANSACTION, seid, Codice.CM.Common.CmEnvironment.MachineName));
 
                 MergeToResponse mergeToResponse = GetResponseFromMergeToResult(mergeToResult, bIsShelveMergeTo);
 
@@ -110,7 +110,7 @@ namespace WebAdmin.WebApi.Controllers
                     () => GetTriggerHandler().ExecuteAfterTrigger(
                         Codice.CM.Server.Organizations.GetOrganizationIdFromName(
                             Codice.CM.Server.Organizations.GetIfConfigured(), organization),
-                        triggersGuid, Constants.IMPLICIT_TRANSACTION, seid, Codice.Utils.CmEnvironment.MachineName));
+                        triggersGuid, Constants.IMPLICIT_TRANSACTION, seid, Codice.CM.Common.CmEnvironment.MachineName));
 
                 return mergeToResponse;
             }
@@ -146,7 +146,7 @@ namespace WebAdmin.WebApi.Controllers
                            Codice.CM.Server.Organizations.GetOrganizationIdFromName(
                                Codice.CM.Server.Organizations.GetIfConfigured(),organization),
                            repInfo, src, dst, rules,
-                           Constants.IMPLICIT_TRANSACTION, seid, Codice.Utils.CmEnvironment.MachineName, mergeRuleOperations));
+                           Constants.IMPLICIT_TRANSACTION, seid, Codice.CM.Common.CmEnvironment.MachineName, mergeRuleOperations));
 
             return new MergeToAllowedResponse()
             {

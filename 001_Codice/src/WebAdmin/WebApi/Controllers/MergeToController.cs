@@ -119,7 +119,7 @@ namespace WebAdmin.WebApi.Controllers
                         Codice.CM.Server.Organizations.GetOrganizationIdFromName(
                         Codice.CM.Server.Organizations.GetIfConfigured(), orgName),
                         mergeSource,
-                        Constants.IMPLICIT_TRANSACTION, user, Codice.Utils.CmEnvironment.MachineName));
+                        Constants.IMPLICIT_TRANSACTION, user, Codice.CM.Common.CmEnvironment.MachineName));
 
                 bool hasConflictsThatCannotBeSolved = false;
                 // The solvability check runs only when the calculation produced a conflict list.

@@ -37,7 +37,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                         DeleteBranchOptions.IncludeChangesets,
                         Constants.IMPLICIT_TRANSACTION,
                         user,
-                        Codice.Utils.CmEnvironment.MachineName);
+                        Codice.CM.Common.CmEnvironment.MachineName);
                 },
                 /* isWrite */ false);
         }

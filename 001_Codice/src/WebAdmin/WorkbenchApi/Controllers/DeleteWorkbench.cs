@@ -32,7 +32,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                         orgId,
                         workbenchRepId,
                         user,
-                        Codice.Utils.CmEnvironment.MachineName);
+                        Codice.CM.Common.CmEnvironment.MachineName);
                 },
                 /* isWrite */ false);
         }

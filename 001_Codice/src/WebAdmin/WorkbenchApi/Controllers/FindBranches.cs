@@ -123,7 +123,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                     branchGuid,
                     Constants.IMPLICIT_TRANSACTION,
                     user,
-                    Codice.Utils.CmEnvironment.MachineName);
+                    Codice.CM.Common.CmEnvironment.MachineName);
             }
             catch (CmSecurityAclException)
             {
@@ -141,7 +141,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 workbenchRepId,
                 Constants.IMPLICIT_TRANSACTION,
                 user,
-                Codice.Utils.CmEnvironment.MachineName);
+                Codice.CM.Common.CmEnvironment.MachineName);
 
             WorkbenchBranchesResponse response = new WorkbenchBranchesResponse();
 

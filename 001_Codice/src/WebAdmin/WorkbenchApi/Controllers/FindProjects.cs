@@ -76,7 +76,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 orgId,
                 RepositoryType.Project,
                 user,
-                Codice.Utils.CmEnvironment.MachineName);
+                Codice.CM.Common.CmEnvironment.MachineName);
 
             // The handler list still contains deleted repositories; they are dropped here.
             foreach (RepositoryInfo repositoryInfo in projectList)

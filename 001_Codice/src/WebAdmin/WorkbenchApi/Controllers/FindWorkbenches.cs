@@ -88,7 +88,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 orgId,
                 RepositoryType.Workbench,
                 user,
-                Codice.Utils.CmEnvironment.MachineName);
+                Codice.CM.Common.CmEnvironment.MachineName);
 
             foreach (RepositoryInfo repositoryInfo in workbenchList)
             {
@@ -161,7 +161,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 orgId,
                 workbenchGuid,
                 user,
-                Codice.Utils.CmEnvironment.MachineName);
+                Codice.CM.Common.CmEnvironment.MachineName);
 
             if (workbenchInfo == null)
                 return null;
@@ -291,7 +291,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 orgId,
                 uvcsConnectionInfo.TargetRepId,
                 user,
-                Codice.Utils.CmEnvironment.MachineName);
+                Codice.CM.Common.CmEnvironment.MachineName);
 
             // Each unresolved step writes a placeholder and returns, so the remaining VCS fields
             // stay unset.
@@ -314,7 +314,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 uvcsConnectionInfo.TargetId,
                 Constants.IMPLICIT_TRANSACTION,
                 user,
-                Codice.Utils.CmEnvironment.MachineName);
+                Codice.CM.Common.CmEnvironment.MachineName);
 
             if (uvcsBranch == null)
             {
@@ -336,7 +336,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 uvcsConnectionInfo.LoadedChangesetId,
                 Constants.IMPLICIT_TRANSACTION,
                 user,
-                Codice.Utils.CmEnvironment.MachineName);
+                Codice.CM.Common.CmEnvironment.MachineName);
 
             if (uvcsChangesetInfo == null)
             {

@@ -272,8 +272,8 @@ namespace WebAdmin.WorkspaceApi.Controllers
             result.Id = uvcsConnection.Id;
             result.Name = uvcsConnection.Name;
             result.Path = uvcsConnection.Path;
-            // Any workspace type other than Regular is reported as partial.
-            result.IsPartial = (WorkspaceType) uvcsConnection.WorkspaceType != WorkspaceType.Regular;
+            // Any workspace type other than Standard is reported as partial.
+            result.IsPartial = uvcsConnection.WorkspaceType != UvcsConnectionWorkspaceType.Standard;
 
             result.Target = new WorkspaceResponse.UvcsConnection.ConnectionTarget();
             result.Target.Server = uvcsConnection.TargetServer;

@@ -5,10 +5,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters;
 using System.Runtime.Serialization.Formatters.Binary;
 
-using Codice.Client.Common.Serialization;
 using Codice.CM.Common.Serialization;
-
-using mod = Codice.Client.Common.MonoToDotNet;
 
 using Codice.LogWrapper;
 

@@ -53,11 +53,11 @@ namespace WebAdmin.CloudApi.Controllers.CloudOrganization
             // applied.
             byte? repoTypeFilter = repoType switch
             {
-                RepoType.Vcs => (byte)RepositoryType.Vcs,
-                RepoType.Workspace => (byte)RepositoryType.Workspace,
-                RepoType.BuildArtifacts => (byte)RepositoryType.BuildArtifact,
+                RepoType.Vcs => (byte)RepositoryType.VCS,
+                RepoType.Workspace => (byte)RepositoryType.WorkspaceStorage,
+                RepoType.BuildArtifacts => (byte)RepositoryType.BuildArtifacts,
                 RepoType.BuildCache => (byte)RepositoryType.BuildCache,
-                RepoType.Assets => (byte)RepositoryType.Asset,
+                RepoType.Assets => (byte)RepositoryType.AssetsStorage,
                 RepoType.Project => (byte)RepositoryType.Project,
                 RepoType.UnityPipeline => (byte)RepositoryType.UnityPipeline,
                 RepoType.Workbench => (byte)RepositoryType.Workbench,
@@ -86,11 +86,11 @@ namespace WebAdmin.CloudApi.Controllers.CloudOrganization
 
                     RepType = repoUsage.RepositoryType switch
                     {
-                        (byte)RepositoryType.Vcs => RepoType.Vcs,
-                        (byte)RepositoryType.Workspace => RepoType.Workspace,
-                        (byte)RepositoryType.BuildArtifact => RepoType.BuildArtifacts,
+                        (byte)RepositoryType.VCS => RepoType.Vcs,
+                        (byte)RepositoryType.WorkspaceStorage => RepoType.Workspace,
+                        (byte)RepositoryType.BuildArtifacts => RepoType.BuildArtifacts,
                         (byte)RepositoryType.BuildCache => RepoType.BuildCache,
-                        (byte)RepositoryType.Asset => RepoType.Assets,
+                        (byte)RepositoryType.AssetsStorage => RepoType.Assets,
                         (byte)RepositoryType.Project => RepoType.Project,
                         (byte)RepositoryType.UnityPipeline => RepoType.UnityPipeline,
                         (byte)RepositoryType.Workbench => RepoType.Workbench,

@@ -44,7 +44,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                 delegate
                 {
                     return GetSecurityHandler().GetSEIDFromName(mOrgId, userName, false, mSeid,
-                        Codice.Utils.CmEnvironment.MachineName);
+                        Codice.CM.Common.CmEnvironment.MachineName);
                 }
             );
         }

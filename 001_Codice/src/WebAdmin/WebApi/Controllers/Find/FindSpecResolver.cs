@@ -115,7 +115,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                     {
                         return GetItemHandler().GetChangesetInfo(orgId, repId,
                             ((GuidChangesetSpec)spec).csGuid, trId, seid,
-                            Codice.Utils.CmEnvironment.MachineName);
+                            Codice.CM.Common.CmEnvironment.MachineName);
                     }
                 );
             }
@@ -126,7 +126,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                 delegate
                 {
                     return GetItemHandler().GetChangesetInfo(orgId, repId, 
-                        spec.csNumber, trId, seid, Codice.Utils.CmEnvironment.MachineName);
+                        spec.csNumber, trId, seid, Codice.CM.Common.CmEnvironment.MachineName);
                 }
             );
         }
@@ -147,7 +147,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                     {
                         return GetBranchHandler().GetBranchInfo(orgId, repId,
                             ((BranchGuidSpec)spec).brGuid, trId, seid,
-                            Codice.Utils.CmEnvironment.MachineName);
+                            Codice.CM.Common.CmEnvironment.MachineName);
                     }
                 );
             }
@@ -159,7 +159,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                 {
                     return GetBranchHandler().GetBranchInfoByName(orgId, repId,
                         ((BranchNameSpec)spec).brName, trId, seid,
-                        Codice.Utils.CmEnvironment.MachineName);
+                        Codice.CM.Common.CmEnvironment.MachineName);
                 }
             );
         }
@@ -176,7 +176,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                 {
                     return GetMarkerHandler().GetMarkerInfoByName(orgId, repId,
                         spec.markerName, trId, seid,
-                        Codice.Utils.CmEnvironment.MachineName);
+                        Codice.CM.Common.CmEnvironment.MachineName);
                 }
             );
         }
@@ -195,7 +195,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                 {
                     return GetItemHandler().GetChangesetInfo(orgId, repId,
                         -spec.shNumber, trId, seid,
-                        Codice.Utils.CmEnvironment.MachineName);
+                        Codice.CM.Common.CmEnvironment.MachineName);
                 }
             );
         }
@@ -212,7 +212,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                 {
                     return GetAttributeHandler().GetAttributeInfoByName(orgId, repId,
                         spec.Name, trId, seid,
-                        Codice.Utils.CmEnvironment.MachineName);
+                        Codice.CM.Common.CmEnvironment.MachineName);
                 }
             );
         }
@@ -234,7 +234,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                     {
                         return GetItemHandler().GetRevisionInfo(orgId, repId,
                             ((RevIdUserRevSpec)spec).RevisionId, trId, seid,
-                            Codice.Utils.CmEnvironment.MachineName);
+                            Codice.CM.Common.CmEnvironment.MachineName);
                     }
                 );
             }
@@ -250,7 +250,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                 {
                     return GetItemHandler().ResolveRevSpec(orgId, repId,
                         (RevSpec)spec, trId, seid,
-                        Codice.Utils.CmEnvironment.MachineName);
+                        Codice.CM.Common.CmEnvironment.MachineName);
                 }
             );
         }
@@ -266,7 +266,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                 delegate
                 {
                     return GetLinkHandler().GetLinkInfoByName(orgId, repId, 
-                        spec.lnkName, trId, seid, Codice.Utils.CmEnvironment.MachineName);
+                        spec.lnkName, trId, seid, Codice.CM.Common.CmEnvironment.MachineName);
                 }
             );
         }
@@ -286,7 +286,7 @@ namespace WebAdmin.WebApi.Controllers.Find
                 delegate
                 {
                     return GetSecurityHandler().GetSecuredPaths(orgId, repId, spec.path, spec.tag, spec.branches, trId, seid,
-                        Codice.Utils.CmEnvironment.MachineName);
+                        Codice.CM.Common.CmEnvironment.MachineName);
                 }
             );
             

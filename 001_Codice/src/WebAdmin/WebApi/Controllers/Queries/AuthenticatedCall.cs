@@ -87,7 +87,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 // Without doWriteLog the log context of the enclosing call is left as it is.
                 if (doWriteLog)
                     PlasticPipe.LogInit.SetCallerInfo(
-                        organization, trId, user, Codice.Utils.CmEnvironment.MachineName);
+                        organization, trId, user, Codice.CM.Common.CmEnvironment.MachineName);
 
                 T result = call();
 

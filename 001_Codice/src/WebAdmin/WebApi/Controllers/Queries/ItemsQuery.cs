@@ -44,7 +44,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
             uint orgId = Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization);
             Guid trId = Constants.IMPLICIT_TRANSACTION;
-            string clientMachine = Codice.Utils.CmEnvironment.MachineName;
+            string clientMachine = Codice.CM.Common.CmEnvironment.MachineName;
             // The tree is fetched recursively, but only the root and its direct children go into
             // the model.
             TreeNode tree = AuthenticatedCall.RunForOrganization(organization, seid, methodCall, () => GetItemHandler()
@@ -96,7 +96,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
         {
             uint orgId = Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization);
             Guid trId = Constants.IMPLICIT_TRANSACTION;
-            string clientMachine = Codice.Utils.CmEnvironment.MachineName;
+            string clientMachine = Codice.CM.Common.CmEnvironment.MachineName;
 
             long csetId = GetChangesetId(organization, repId, name, type, seid, methodCall);
             if (csetId == -1)
@@ -206,7 +206,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 recursive ? Codice.CM.Common.TreeOptions.Recursive : Codice.CM.Common.TreeOptions.None,
                 Constants.IMPLICIT_TRANSACTION,
                 seid,
-                Codice.Utils.CmEnvironment.MachineName));
+                Codice.CM.Common.CmEnvironment.MachineName));
             // A missing tree and a tree with no children both yield null, not zero counts.
             if (tree == null || !tree.HasChildren)
             {
@@ -275,7 +275,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
                     repObjectInfo: repObjectInfo,
                     trans: Constants.IMPLICIT_TRANSACTION,
                     seid: seid,
-                    clientMachineName: Codice.Utils.CmEnvironment.MachineName));
+                    clientMachineName: Codice.CM.Common.CmEnvironment.MachineName));
         }
 
         private static ItemModel GetTreeItemModel(
@@ -325,7 +325,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
                                 changesetIds: changesets.ToList(),
                                 Constants.IMPLICIT_TRANSACTION,
                                 seid,
-                                Codice.Utils.CmEnvironment.MachineName));
+                                Codice.CM.Common.CmEnvironment.MachineName));
 
             ItemModel nodeItemModel = GetNodeItemModel(organization, repoName, seidNameResolver, seid, tree, owners, branchNames, methodCall, changesetInfos, locks);
             // The root's Item is replaced by the requested path; children keep their bare names.
@@ -426,7 +426,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             }
 
             uint orgId = Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization);
-            string clientMachine = Codice.Utils.CmEnvironment.MachineName;
+            string clientMachine = Codice.CM.Common.CmEnvironment.MachineName;
 
             // Existence is checked first so that a missing target repository returns the
             // placeholders.

@@ -24,6 +24,7 @@ using Codice.Utils;
 using UnityOrPlastic.Update;
 using Codice.Utils.Buffers;
 using WebAdmin.WebApi.Models;
+using RevisionInfo = Codice.CM.Common.RevisionInfo;
 
 namespace WebAdmin.WebApi.Controllers.Queries
 {
