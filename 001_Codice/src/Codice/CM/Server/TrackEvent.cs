@@ -388,7 +388,7 @@ namespace Codice.CM.Server
             string organization,
             SEID user,
             string featureName,
-            string extraInfo)
+            string extraInfo = null)
         {
             DoTrackEvent(
                 organization,
@@ -505,7 +505,7 @@ namespace Codice.CM.Server
         static string GetExtraInfo(
             string organization,
             string user,
-            string extraInfo)
+            string extraInfo = null)
         {
             string eventData = string.Format("organization={0}:user={1}", organization, user);
 

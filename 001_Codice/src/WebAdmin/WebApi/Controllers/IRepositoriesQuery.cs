@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Replication;
-using Codice.Models;
 using Codice.Utils;
 
 using PlasticPipe.Server;

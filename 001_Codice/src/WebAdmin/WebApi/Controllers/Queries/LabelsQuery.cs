@@ -10,7 +10,6 @@ using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.LogWrapper;
-using Codice.Notification;
 using Codice.Utils;
 
 using PlasticPipe.Server;

@@ -5,7 +5,6 @@ using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.CM.Server.Lock;
 using static Codice.CM.Server.Lock.LockRulesFile;
-using Codice.Notification;
 using Codice.Utils;
 
 using PlasticPipe.Server;
