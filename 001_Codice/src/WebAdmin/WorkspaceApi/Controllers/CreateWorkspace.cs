@@ -67,7 +67,7 @@ namespace WebAdmin.WorkspaceApi.Controllers
                     RepositoryQueryFactory.Get().GetRepositoryGuid(orgId, defaultWkspRepId));
             }
 
-            CreateUvcsConnection uvcsConnectionReq = createRequest.UvcsConnection;
+            CreateWorkspaceRequest.CreateUvcsConnection uvcsConnectionReq = createRequest.UvcsConnection;
 
             // The target repository and branch are resolved before the workspace is created. So a
             // missing branch throws before anything is created.
