@@ -3,7 +3,7 @@ namespace Codice.CM.Common
     /// <summary>
     /// Gets a set of operator to manage change types.
     /// </summary>
-    public class ChangeTypesOperator
+    public static class ChangeTypesOperator
     {
         public static bool IsEmpty(ChangeTypes types)
         {
@@ -24,7 +24,7 @@ namespace Codice.CM.Common
             return ((types & matchTo) == matchTo);
         }
 
-        public static bool ContainsAny(ChangeTypes types, ChangeTypes matchTo)
+        public static bool ContainsAny(this ChangeTypes types, ChangeTypes matchTo)
         {
             return ((types & matchTo) != ChangeTypes.None);
         }

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Codice.CM.Common.Log;
 
 namespace WebAdmin.WebApi.Requests
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 using Codice.CM.Data;
