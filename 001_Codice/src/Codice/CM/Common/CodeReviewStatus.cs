@@ -8,8 +8,8 @@ namespace Codice.CM.Common
         UnderReview,
         Reviewed,
         ReworkRequired,
-        // The names a reviewer's own status goes by.
-        Pending = UnderReview,
-        RequestChanges = ReworkRequired,
+        // A reviewer's own states, after the review's: not reviewed yet, and changes asked.
+        Pending,
+        RequestChanges,
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Text;
+using Codice.Utils;
+
+using Codice.Utils;
 
 namespace Codice.CM.Server.Locator
 {

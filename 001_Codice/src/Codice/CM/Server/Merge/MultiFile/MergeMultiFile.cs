@@ -7,7 +7,7 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
 using Codice.CM.SemanticMerge;
 using Codice.CM.SemanticMerge.MultiFile;
-using Codice.CM.SemanticMerge.TextComparer;
+using static Codice.CM.SemanticMerge.TextComparer;
 using Codice.CM.Server;
 using Codice.CM.Server.Diff;
 using Codice.LogWrapper;
@@ -33,7 +33,7 @@ namespace Codice.CM.Server.Merge.MultiFile
             if (mergeConflicts == null)
                 return null;
 
-            Settings settings = new Settings(TextDiffTokenTypes.ALL, false);
+            TextComparer.Settings settings = new TextComparer.Settings(TextDiffTokenTypes.ALL, false);
             var cancelToken = new CancelToken();
 
             // These collections are shared and filled in place by the stages:
