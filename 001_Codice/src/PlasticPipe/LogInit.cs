@@ -60,6 +60,11 @@ namespace PlasticPipe
             InitLogJustWithThId("NetworkThread-");
         }
 
+        internal static void InitLogForTubeServerThread()
+        {
+            InitLogJustWithThId("TubeServer-");
+        }
+
         internal static void InitLogForReceiveAsyncThread()
         {
             InitLogJustWithThId("A-");

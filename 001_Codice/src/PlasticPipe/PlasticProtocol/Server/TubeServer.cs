@@ -218,7 +218,6 @@ namespace PlasticPipe.PlasticProtocol.Server
                 ConnectionFromClient conn = ConnectionFromClient.Create(
                     new ServerSideSocket(tubeSocket),
                     mStubList,
-                    true,
                     mLz4BufferPool,
                     mCheckNetworkAllowList,
                     mDenyAccessToUser);
