@@ -177,6 +177,14 @@ namespace PlasticPipe.Server
         /// <summary>
         /// Name and id are set together under the lock, so readers never see one without the other.
         /// </summary>
+        /// <summary>
+        /// For callers that know only the name: the id stays 0, as CallLog leaves it.
+        /// </summary>
+        public void SetOrganization(string organization)
+        {
+            SetOrganization(organization, 0);
+        }
+
         public void SetOrganization(string organization, uint orgId)
         {
             lock (mSyncLock)

@@ -39,7 +39,7 @@ namespace WebAdmin.Controllers
             string path = AuthenticatedCall.RunForOrganization(organization,
                 seid,
                 methodCall,
-                () => DataFromDB.WriteToTemporaryFile(orgId, repId, revId),
+                () => DataFromDB.WriteToTemporaryFile(orgId, repId, revId, seid),
                 true);
 
             // The temporary file path is opened here; the returned FileStreamResult owns and
@@ -80,7 +80,7 @@ namespace WebAdmin.Controllers
                 seid,
                 methodCall,
                 () => DataFromDB.WriteRangeToTemporaryFile(orgId, repId, revId,
-                    firstSegment, lastSegment, firstSegmentOffset, lastSegmentDataSize),
+                    firstSegment, lastSegment, firstSegmentOffset, lastSegmentDataSize, seid),
                 true);
 
             return BuildFileStreamResult(File.OpenRead(path), contentType);
@@ -110,7 +110,7 @@ namespace WebAdmin.Controllers
             string path = AuthenticatedCall.RunForOrganization(organization,
                 seid,
                 methodCall,
-                () => DataFromDB.WriteSegmentToTemporaryFile(orgId, repId, revId, (ulong)segment),
+                () => DataFromDB.WriteSegmentToTemporaryFile(orgId, repId, revId, (ulong)segment, seid),
                 true);
 
             return BuildFileStreamResult(File.OpenRead(path), contentType);
