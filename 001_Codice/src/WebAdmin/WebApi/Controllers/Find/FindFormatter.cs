@@ -414,21 +414,21 @@ namespace WebAdmin.WebApi.Controllers.Find
                         // owner resolver, so their owners are filled in the same batch.
                         output.Add("base",
                             FormatChangeset(
-                                merge.BaseObject,
+                                merge.BaseObject as ChangesetExtendedInfo,
                                 mObjectFieldsCache[EnumQueryObjectType.Changeset],
                                 ownerResolver));
                         break;
                     case "src":
                         output.Add("src",
                             FormatChangeset(
-                                merge.SourceObject,
+                                merge.SourceObject as ChangesetExtendedInfo,
                                 mObjectFieldsCache[EnumQueryObjectType.Changeset],
                                 ownerResolver));
                         break;
                     case "dst":
                         output.Add("dst",
                             FormatChangeset(
-                                merge.DestinationObject,
+                                merge.DestinationObject as ChangesetExtendedInfo,
                                 mObjectFieldsCache[EnumQueryObjectType.Changeset],
                                 ownerResolver));
                         break;

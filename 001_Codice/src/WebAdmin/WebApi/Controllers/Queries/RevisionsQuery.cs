@@ -21,7 +21,6 @@ using WebAdmin.WebApi.Exceptions;
 using Codice.CM.Interfaces;
 using Codice.Client.Common;
 using Codice.Utils;
-using UnityOrPlastic.Update;
 using Codice.Utils.Buffers;
 using WebAdmin.WebApi.Models;
 using RevisionInfo = Codice.CM.Common.RevisionInfo;
@@ -412,12 +411,12 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 {
                     Condition condition = new Condition()
                     {
-                        Conditions = new List<GenericCondition>()
+                        Conditions = new System.Collections.ArrayList()
                         {
                             new Predicate("=", (short)EnumRevisionType.enBinaryFile) { FieldType = EnumQueryAttributeType.RevisionType },
                             new Predicate(">", 0L) { FieldType = EnumQueryAttributeType.RevisionSize }
                         },
-                        Operators = new List<string>() { "AND" }
+                        Operators = new System.Collections.ArrayList() { "AND" }
                     };
 
                     Query query = new Query
