@@ -5,7 +5,6 @@ using Codice.CM.Common;
 using Codice.CM.Server;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
-using Codice.CM.Server.Seid;
 using Codice.Utils;
 using Codice.Utils.Buffers;
 using PlasticPipe.Server;

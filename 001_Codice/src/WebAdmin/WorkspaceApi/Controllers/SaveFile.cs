@@ -15,7 +15,6 @@ using Codice.CM.Data;
 using Codice.CM.Server;
 using Codice.CM.Server.Checkin;
 using Codice.CM.Server.Merge;
-using Codice.CM.Server.Storage;
 
 using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.Controllers;

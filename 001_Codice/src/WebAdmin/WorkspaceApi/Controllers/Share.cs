@@ -4,16 +4,13 @@ using Microsoft.AspNetCore.Mvc;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Trace;
 using Codice.CM.Interfaces;
 
 using Codice.CM.Server;
 
 using Codice.CM.Data;
-using Codice.CM.Data.Organization;
 
 using Codice.CM.SEIDInfo;
-using Codice.Security;
 
 using WebAdmin.WebApi.Controllers.Queries;
 using Codice.Utils;

@@ -10,7 +10,6 @@ using Codice.CM.Common.Tree;
 using Codice.CM.Common.Tree.Partial;
 using Codice.CM.Data;
 using Codice.CM.Server;
-using Codice.CM.Server.Storage;
 
 using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.WorkspaceApi.Controllers.Uvcs;

@@ -11,10 +11,7 @@ using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using PlasticPipe.Server;
-using Codice.Client.BaseCommands.BranchExplorer;
-using Codice.Client.BaseCommands.TreeDisplay;
 using Codice.Client.Common.EventTracking;
-using Codice.Client.Common.Servers;
 using Codice.Utils;
 
 using Microsoft.AspNetCore.Http;

@@ -5,7 +5,6 @@ using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
-using Codice.CM.Server.Mapping;
 using Codice.Utils;
 using DatalayerFs;
 using WebAdmin.CloudApi.Models.Responses;

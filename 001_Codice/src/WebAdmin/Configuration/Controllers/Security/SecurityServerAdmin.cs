@@ -1,7 +1,6 @@
 using Codice.CM.Common;
 
 using SecurityManager;
-using SecurityManager.ChangeRepOwner;
 
 namespace WebAdmin.Configuration.Controllers.Security
 {

@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using Codice.CM.Common;
 using Codice.CM.Server;
 using Codice.CM.Server.Devops;
-using Codice.CM.Server.Devops.Plastic;
 using Codice.LogWrapper;
 
 using WebAdmin.DevOps.Controllers.Dashboard;

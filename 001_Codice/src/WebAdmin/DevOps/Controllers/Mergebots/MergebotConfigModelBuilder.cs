@@ -4,7 +4,6 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 
 using Codice.CM.Server.Devops;
-using Codice.CM.Server.Devops.Plastic;
 
 using WebAdmin.DevOps.Models;
 

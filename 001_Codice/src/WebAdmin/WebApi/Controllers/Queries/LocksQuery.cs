@@ -7,13 +7,9 @@ using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.CM.Common.Tree.Partial;
 using Codice.CM.Common.Tree;
-using Codice.CM.WorkspaceServer.Cache.Common;
 using Codice.LogWrapper;
-using Codice.Notification;
 using Codice.Utils;
-using Codice.Client.BaseCommands.Branch;
 using Codice.CM.Common.Mount;
-using Codice.CM.Server.MacroOperation;
 
 using PlasticPipe.Server;
 

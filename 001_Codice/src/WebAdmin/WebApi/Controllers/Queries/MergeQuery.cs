@@ -1,4 +1,3 @@
-using Codice.CM.Client.Commands;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization.Replication;
 using PlasticPipe.Server;

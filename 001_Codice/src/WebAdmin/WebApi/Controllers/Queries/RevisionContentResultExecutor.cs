@@ -20,7 +20,6 @@ using Codice.CM.Server;
 using Microsoft.Net.Http.Headers;
 using Codice.Utils;
 using Codice.Utils.Buffers;
-using Codice.Utils.Time;
 using Codice.LogWrapper;
 
 namespace WebAdmin.WebApi.Controllers.Queries
