@@ -50,9 +50,9 @@ namespace WebAdmin.WebApi.Controllers.Queries
             if (result != null)
                 return new SubscriptionModel((SubscriptionTypeEnum)result.SubscriptionType);
 
-            // Callers always get a model: having no subscription is reported as the Undefined
+            // Callers always get a model: having no subscription is reported as the None
             // type, never as null.
-            return new SubscriptionModel((SubscriptionTypeEnum)SubscriptionType.Undefined);
+            return new SubscriptionModel((SubscriptionTypeEnum)SubscriptionType.None);
         }
 
         SubscriptionModel ISubscriptionsQuery.UpdateSubscription(
@@ -180,7 +180,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
             // Only an Undefined reason throws; every other failure in this method is reported as
             // null.
-            if (reason == ObjectSubscriptionReason.Undefined)
+            if (!Enum.IsDefined(typeof(ObjectSubscriptionReason), reason))
                 throw new ArgumentException("Invalid reason");
 
             ObjectSubscriptionInfo info;
