@@ -10,7 +10,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
-using Codice.CM.Common.Merge.Entries;
 using Codice.CM.Server;
 using Codice.CM.Server.Merge;
 using Codice.CM.Data;
@@ -259,7 +258,7 @@ namespace WebAdmin.StorageApi.Controllers
             // created changeset number.
             if (resultCsetGuid == Guid.Empty)
             {
-                ChangesetData csData = DataQueryFactory.Get().FindChangesetByNumber(
+                ChangesetInfo csData = DataQueryFactory.Get().FindChangesetByNumber(
                     orgId,
                     repId,
                     checkinResult.CreatedChangesetId,

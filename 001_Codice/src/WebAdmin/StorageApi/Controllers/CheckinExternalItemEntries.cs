@@ -202,7 +202,7 @@ namespace WebAdmin.StorageApi.Controllers
 
             if (resultCsetGuid == Guid.Empty)
             {
-                ChangesetData csData = DataQueryFactory.Get().FindChangesetByNumber(
+                ChangesetInfo csData = DataQueryFactory.Get().FindChangesetByNumber(
                     orgId,
                     repId,
                     createdChangesetId,
@@ -259,7 +259,7 @@ namespace WebAdmin.StorageApi.Controllers
             }
 
             // One repository object id is reserved for the new revision's data.
-            long[] ids = DataQueryFactory.Get().GetNextRepositoryObjectIds(orgId, repId, 1);
+            List<long> ids = DataQueryFactory.Get().GetNextRepositoryObjectIds(orgId, repId, 1);
             long revId = ids[0];
 
             string fileName = TempPath.GetTempFilePath();
@@ -283,7 +283,7 @@ namespace WebAdmin.StorageApi.Controllers
                 // The stream is rewound so the upload reads from the first byte.
                 outStream.Seek(0, SeekOrigin.Begin);
 
-                int segments = UploadFile.GetSegmentsCount(buffCount);
+                ulong segments = UploadFile.GetSegmentsCount(buffCount);
 
                 HashInfo hashInfo = UploadFile.StoreFromDataStream(
                     orgId,

@@ -270,12 +270,12 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
             AuthenticatedCall.RunForOrganization(organization, seid, methodCall, () => GetItemHandler()
                 .UpdateObject(
-                    organizationId: Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization),
-                    repId: repId,
-                    repObjectInfo: repObjectInfo,
-                    trans: Constants.IMPLICIT_TRANSACTION,
-                    seid: seid,
-                    clientMachineName: Codice.CM.Common.CmEnvironment.MachineName));
+                    Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization),
+                    repId,
+                    repObjectInfo,
+                    Constants.IMPLICIT_TRANSACTION,
+                    seid,
+                    Codice.CM.Common.CmEnvironment.MachineName));
         }
 
         private static ItemModel GetTreeItemModel(
@@ -322,7 +322,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             List<ChangesetInfo> changesetInfos = AuthenticatedCall.RunForOrganization(organization, seid, methodCall, () => GetItemHandler()
                 .GetChangesetsInfo(Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization),
                                 repId,
-                                changesetIds: changesets.ToList(),
+                                changesets.ToList(),
                                 Constants.IMPLICIT_TRANSACTION,
                                 seid,
                                 Codice.CM.Common.CmEnvironment.MachineName));
@@ -388,7 +388,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 Type = GetRevisionType(node),
 
                 Lock = lockInfos
-                    .Where(info => info.ItemId == node.ItemId)
+                    .Where(info => info.ItemId == node.RevInfo.ItemId)
                     .Select(info => LocksQuery.ToLockModel(info, new Dictionary<long, BranchInfo>()))
                     .FirstOrDefault(),
             };
