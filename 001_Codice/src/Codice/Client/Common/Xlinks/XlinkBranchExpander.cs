@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
@@ -27,6 +26,15 @@ namespace Codice.Client.Common.Xlinks
             BranchInfo Create(BranchInfo branchInfo);
         }
 
+        /// <summary>
+        /// Records the rule from a container branch to the branch the xlink at xlinkCmPath
+        /// expands to.
+        /// </summary>
+        public interface IExpansionRulesUpdater
+        {
+            void UpdateExpansionRule(string xlinkCmPath, ExpansionRule newRule);
+        }
+
         public interface IGetChangesetInfo
         {
             ChangesetInfo GetChangesetById(RepId repId, long changesetId);
@@ -34,28 +42,23 @@ namespace Codice.Client.Common.Xlinks
         }
 
         /// <summary>
-        /// branchNameRegex, when not empty, limits the expansion to container branches whose
-        /// name matches it; other branches get null. A dry run looks the branch up but creates
-        /// none. When a branch is found or created, and newRules is given, the rule from the
-        /// container branch to it is added there.
+        /// A dry run looks the branch up but creates none. When a branch is found or created,
+        /// and rulesUpdater is given, the rule from the container branch to it is handed to it
+        /// with the xlink's path.
         /// </summary>
         public static BranchInfo GetXlinkExpansionBranchInfo(
             RepositoryInfo xlinkRepInfo,
-            string branchNameRegex,
+            string xlinkCmPath,
             Xlink xlink,
             long xlinkCsetId,
             BranchInfo containerBranch,
             BranchInfo containerRuleBranch,
             bool bDryRun,
-            IList<ExpansionRule> newRules,
+            IExpansionRulesUpdater rulesUpdater,
             IGetBranchInfo getBranchInfo,
             ICreateBranch createBranch,
             IGetChangesetInfo getChangesetInfo)
         {
-            if (!string.IsNullOrEmpty(branchNameRegex)
-                && !Regex.IsMatch(containerBranch.Name, branchNameRegex))
-                return null;
-
             RepId xlinkRepId = xlinkRepInfo.Id;
 
             BranchInfo result = FindRuleTarget(
@@ -69,8 +72,9 @@ namespace Codice.Client.Common.Xlinks
                     xlinkRepId, containerBranch.Name, xlinkCsetId,
                     getBranchInfo, createBranch, getChangesetInfo);
 
-            if (result != null && newRules != null)
-                AddRule(newRules, containerRuleBranch.GUID, result.GUID);
+            if (result != null && rulesUpdater != null)
+                rulesUpdater.UpdateExpansionRule(
+                    xlinkCmPath, BuildRule(containerRuleBranch.GUID, result.GUID));
 
             return result;
         }
@@ -128,18 +132,12 @@ namespace Codice.Client.Common.Xlinks
             return createBranch.Create(newBranch);
         }
 
-        static void AddRule(IList<ExpansionRule> rules, Guid containerBranch, Guid targetBranch)
+        static ExpansionRule BuildRule(Guid containerBranch, Guid targetBranch)
         {
-            foreach (ExpansionRule rule in rules)
-            {
-                if (rule.Branch == containerBranch)
-                    return;
-            }
-
-            ExpansionRule newRule = new ExpansionRule();
-            newRule.Branch = containerBranch;
-            newRule.TargetBranch = targetBranch;
-            rules.Add(newRule);
+            ExpansionRule result = new ExpansionRule();
+            result.Branch = containerBranch;
+            result.TargetBranch = targetBranch;
+            return result;
         }
     }
 }
