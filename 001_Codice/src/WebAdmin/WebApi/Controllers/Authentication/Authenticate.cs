@@ -245,7 +245,7 @@ namespace WebAdmin.WebApi.Controllers.Authentication
                 token, out JsonWebToken jsonWebToken);
 
             // Download and upload tokens need a strictly OK validation result.
-            if (valResult != TokenValidationResult.OK)
+            if (valResult != TokenValidationResult.Ok)
                 return null;
 
             if (jsonWebToken == null)
@@ -292,7 +292,7 @@ namespace WebAdmin.WebApi.Controllers.Authentication
             TokenValidationResult valResult = jwtTokenValidator.Validate(
                 token, out JsonWebToken jsonWebToken);
 
-            if (valResult != TokenValidationResult.OK)
+            if (valResult != TokenValidationResult.Ok)
                 return null;
 
             if (jsonWebToken == null)
@@ -384,9 +384,9 @@ namespace WebAdmin.WebApi.Controllers.Authentication
 
         static bool IsTokenBasedAuthMode(SEIDWorkingMode workingMode)
         {
-            // Every mode other than Windows and NameID counts as token based, including any added
+            // Every mode other than Windows (AD) and NameID counts as token based, including any added
             // later.
-            return workingMode != SEIDWorkingMode.WindowsWorkingMode &&
+            return workingMode != SEIDWorkingMode.ADWorkingMode &&
                    workingMode != SEIDWorkingMode.NameIDWorkingMode;
         }
 

@@ -933,7 +933,7 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Update
 
             // Gets the changed node for the destination parent from the workspace and changed
             // trees. Its Item2 is the node that receives the moved entry.
-            Tuple<TreeNode, WorkspaceTreeChangedNode> result = TreeOperations.GetNodesFromPath(
+            (TreeNode, WorkspaceTreeChangedNode) result = TreeOperations.GetNodesFromPath(
                 dstParentPath,
                 wkTree,
                 chgTree,
