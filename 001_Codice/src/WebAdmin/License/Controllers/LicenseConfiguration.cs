@@ -64,7 +64,7 @@ namespace WebAdmin.License.Controllers
         /// </summary>
         static LicenseType GetLicenseType(LicenseData licenseData)
         {
-            if (licenseData.LicenseType == Codice.Utils.LicensingUtils.LicenseType.Perpetual)
+            if (licenseData.LicenseType == Codice.CM.Common.EnumLicenseType.eltUnlimited)
                 return LicenseType.Perpetual;
 
             return LicenseType.Subscription;

@@ -687,11 +687,11 @@ namespace WebAdmin.WebApi.Controllers
                 // non-empty, so exactly one lookup happens.
                 if (!string.IsNullOrEmpty(request.User))
                 {
-                    seid = usersQuery.GetSeidFromName(organization, request.User, isGroup: false);
+                    seid = usersQuery.GetSeidFromName(organization, request.User, false);
                 }
                 if (!string.IsNullOrEmpty(request.Group))
                 {
-                    seid = usersQuery.GetSeidFromName(organization, request.Group, isGroup: true);
+                    seid = usersQuery.GetSeidFromName(organization, request.Group, true);
                 }
 
                 // Null means the name did not resolve in this organization. The caller collects

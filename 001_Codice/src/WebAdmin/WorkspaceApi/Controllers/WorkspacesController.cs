@@ -241,7 +241,7 @@ namespace WebAdmin.WorkspaceApi.Controllers
 
                 // Directory revisions have no content to return. This check comes before tracking,
                 // so rejected requests are not counted.
-                if (revisionInfo.Type == Codice.Client.BaseCommands.ObjectInfoType.Directory)
+                if (revisionInfo.Type == EnumRevisionType.enDirectory)
                 {
                     return BuildProblemResult.FromBadRequestMessage(
                         "A directory revision content cannot be read.");
