@@ -88,7 +88,7 @@ namespace WebAdmin.WorkspaceApi.Controllers
                 var wkConnectionMetadata = wkUvcsConnections[0];
 
                 // Heavy checked-out workspaces are rejected before any tree is loaded.
-                if (wkConnectionMetadata.Metadata.WorkspaceType == WorkspaceType.HeavyCheckedOut)
+                if (wkConnectionMetadata.Metadata.WorkspaceType == Codice.CM.Common.Workspaces.UvcsConnectionWorkspaceType.Standard)
                 {
                     return BuildProblemResult.FromBadRequestMessage(
                         "The update is supported only on partial workspaces");

@@ -99,7 +99,7 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.CheckIn
             {
                 // UnityVcs workspaces check in on the loaded changeset with a single attempt and
                 // no head retries.
-                if (uvcsConnection.Metadata.WorkspaceType == WorkspaceType.UnityVcs)
+                if (uvcsConnection.Metadata.WorkspaceType == Codice.CM.Common.Workspaces.UvcsConnectionWorkspaceType.Standard)
                 {
                     StandardCheckin(cloudOrgId, cloudWkRepId, chgTree, comment, coBranch, uvcsConnection,
                         localChgFinder, alreadyUploadedRevisionIds, updateMetadataTrId, user);
