@@ -1,4 +1,5 @@
 using Codice.CM.SemanticMerge;
+using Codice.CM.Common.Merge;
 
 namespace XDiffGui.Semantic
 {

@@ -4,6 +4,7 @@ using System.IO;
 
 using Codice.CM.Common.Matcher;
 using Codice.Client.Commands.Matcher;
+using StoredRulesFormat = Codice.CM.Common.Matcher.StoredRulesFormat;
 
 namespace Codice.Client.Commands
 {
