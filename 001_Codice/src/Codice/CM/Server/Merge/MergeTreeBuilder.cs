@@ -510,7 +510,7 @@ namespace Codice.CM.Server.Merge
 
             // Files are returned as loaded. Directory trees are passed through the filter, which
             // is built once from the result tree's finder.
-            if (revInfo.Type != EnumRevType.Dir)
+            if (revInfo.Type != EnumRevisionType.enDirectory)
                 return tree;
 
             InitializeLoadedTwiceFilter(resultTree);

@@ -44,7 +44,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
             uint orgId = Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization);
             Guid trId = Constants.IMPLICIT_TRANSACTION;
-            string clientMachine = Codice.Utils.CmEnvironment.MachineName;
+            string clientMachine = Codice.CM.Common.CmEnvironment.MachineName;
             // The tree is fetched recursively, but only the root and its direct children go into
             // the model.
             TreeNode tree = AuthenticatedCall.RunForOrganization(organization, seid, methodCall, () => GetItemHandler()
@@ -96,7 +96,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
         {
             uint orgId = Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization);
             Guid trId = Constants.IMPLICIT_TRANSACTION;
-            string clientMachine = Codice.Utils.CmEnvironment.MachineName;
+            string clientMachine = Codice.CM.Common.CmEnvironment.MachineName;
 
             long csetId = GetChangesetId(organization, repId, name, type, seid, methodCall);
             if (csetId == -1)
@@ -206,7 +206,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 recursive ? Codice.CM.Common.TreeOptions.Recursive : Codice.CM.Common.TreeOptions.None,
                 Constants.IMPLICIT_TRANSACTION,
                 seid,
-                Codice.Utils.CmEnvironment.MachineName));
+                Codice.CM.Common.CmEnvironment.MachineName));
             // A missing tree and a tree with no children both yield null, not zero counts.
             if (tree == null || !tree.HasChildren)
             {
@@ -270,12 +270,12 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
             AuthenticatedCall.RunForOrganization(organization, seid, methodCall, () => GetItemHandler()
                 .UpdateObject(
-                    organizationId: Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization),
-                    repId: repId,
-                    repObjectInfo: repObjectInfo,
-                    trans: Constants.IMPLICIT_TRANSACTION,
-                    seid: seid,
-                    clientMachineName: Codice.Utils.CmEnvironment.MachineName));
+                    Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization),
+                    repId,
+                    repObjectInfo,
+                    Constants.IMPLICIT_TRANSACTION,
+                    seid,
+                    Codice.CM.Common.CmEnvironment.MachineName));
         }
 
         private static ItemModel GetTreeItemModel(
@@ -322,10 +322,10 @@ namespace WebAdmin.WebApi.Controllers.Queries
             List<ChangesetInfo> changesetInfos = AuthenticatedCall.RunForOrganization(organization, seid, methodCall, () => GetItemHandler()
                 .GetChangesetsInfo(Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization),
                                 repId,
-                                changesetIds: changesets.ToList(),
+                                changesets.ToList(),
                                 Constants.IMPLICIT_TRANSACTION,
                                 seid,
-                                Codice.Utils.CmEnvironment.MachineName));
+                                Codice.CM.Common.CmEnvironment.MachineName));
 
             ItemModel nodeItemModel = GetNodeItemModel(organization, repoName, seidNameResolver, seid, tree, owners, branchNames, methodCall, changesetInfos, locks);
             // The root's Item is replaced by the requested path; children keep their bare names.
@@ -388,7 +388,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 Type = GetRevisionType(node),
 
                 Lock = lockInfos
-                    .Where(info => info.ItemId == node.ItemId)
+                    .Where(info => info.ItemId == node.RevInfo.ItemId)
                     .Select(info => LocksQuery.ToLockModel(info, new Dictionary<long, BranchInfo>()))
                     .FirstOrDefault(),
             };
@@ -426,7 +426,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             }
 
             uint orgId = Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization);
-            string clientMachine = Codice.Utils.CmEnvironment.MachineName;
+            string clientMachine = Codice.CM.Common.CmEnvironment.MachineName;
 
             // Existence is checked first so that a missing target repository returns the
             // placeholders.
