@@ -103,13 +103,27 @@ NOT_GLOBBED = [
 ]
 
 
+def kept_out_by_parts():
+    text = ""
+    for name in os.listdir(PARTS):
+        if name.endswith(".props"):
+            t = open(os.path.join(PARTS, name)).read()
+            text += re.sub(BEGIN + r".*?" + re.escape(END), "", t, flags=re.S)
+    return text
+
+
 def reason(f, parts, left):
     if f in left:
         return "does not compile yet: uses types or members that no compiled file declares"
+    if f.replace("001_Codice/src/", "$(Src)", 1) in KEPT_OUT or "$(Top)" + f in KEPT_OUT:
+        return "a second copy of a class that another file holds; its part builds the fullest"
     for pattern, why in NOT_GLOBBED:
         if re.search(pattern, f):
             return why
     return "in no part of the build"
+
+
+KEPT_OUT = ""
 
 
 def main():
@@ -150,6 +164,8 @@ def main():
         left_tests |= new
         write_test_section(left_tests)
         print("tests left out: %s" % ", ".join(sorted(new)), flush=True)
+    global KEPT_OUT
+    KEPT_OUT = kept_out_by_parts()
     tracked = subprocess.run(["git", "ls-files", "--", "0*.cs"], capture_output=True,
                              text=True, cwd=ROOT).stdout.split()
     with open(os.path.join(ROOT, "build", "left-out.txt"), "w") as h:
