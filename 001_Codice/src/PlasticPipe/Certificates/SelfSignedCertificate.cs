@@ -63,7 +63,7 @@ namespace PlasticPipe.Certificates
             if (!certInfo.Exists)
             {
                 DoCreateWithFallback(
-                    fullPath, SafeGetHostName.Get(), "<certificate-password>");
+                    fullPath, SafeGetHostName.Get(), "r9sSf31aXt");
                 return;
             }
 
@@ -78,7 +78,7 @@ namespace PlasticPipe.Certificates
                 return;
 
             DoCreateWithFallback(
-                fullPath, SafeGetHostName.Get(), "<certificate-password>");
+                fullPath, SafeGetHostName.Get(), "r9sSf31aXt");
         }
 
         static bool TryDeleteFile(string fullPath)

@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+
+using Codice.Accelerator.Common;
+using Codice.Accelerator.Interfaces;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Server;
+using Codice.CM.Server.Configuration;
+using Codice.Utils.Buffers;
+using PlasticPipe;
+using PlasticPipe.Client;
+using PlasticPipe.PlasticProtocol.Client;
+using PlasticPipe.PlasticProtocol.Messages;
+using PlasticPipe.PlasticProtocol.Server;
+using PlasticPipe.PlasticProtocol.Server.Stubs;
+using Xunit;
+
+namespace Server.Tests.Network
+{
+    // The server as StartPlasticProtocolServer starts it, one plain and one SSL endpoint on
+    // 127.0.0.1, and the client transport that one server uses to call another.
+    public class PlasticProtocolTests : IDisposable
+    {
+        public PlasticProtocolTests()
+        {
+            // The per-call security checks (SecurityManager.AuthPerCall) don't compile yet.
+            PlasticPipe.Server.AuthPerCall.DisableAuthPerCall();
+
+            StubList stubList = new StubList();
+            stubList.RegisterHandler("KeyValueHandler", new KeyValueIds(), null);
+
+            mPort = FreePort();
+            mSslPort = FreePort();
+
+            mServers = StartPlasticProtocolServer.StartEndpoints(
+                stubList,
+                new List<NetworkConfiguration.EndPoint>
+                {
+                    new NetworkConfiguration.EndPoint { Port = mPort, BindTo = "127.0.0.1" },
+                    new NetworkConfiguration.EndPoint
+                    {
+                        Port = mSslPort, BindTo = "127.0.0.1",
+                        Security = NetworkConfiguration.EndPoint.SecurityType.Ssl
+                    }
+                },
+                null, null, AcceptLoopParams.None);
+        }
+
+        public void Dispose()
+        {
+            foreach (RunningSocketBasedServer server in mServers)
+                server.Server.Stop();
+        }
+
+        [Theory]
+        [InlineData("{0}", true)]
+        [InlineData("{0}", false)]
+        [InlineData("ssl://{1}", true)]
+        public void CallReachesTheHandlerStubAndReturnsItsAnswer(string url, bool bLz4)
+        {
+            GetNewValueIdsResponseMessage response = new GetNewValueIdsResponseMessage();
+
+            NewTransport(bLz4).InvokeMethod(
+                Server(url), PlasticMethods.GetNewValueIds, Creds(),
+                new GetNewValueIdsMessage { Organization = "org", NamespaceName = "ns", Count = 3, User = Creds().User },
+                response);
+
+            Assert.Equal(new List<uint> { 100, 101, 102 }, response.Values);
+        }
+
+        [Fact]
+        public void ErrorsReachTheCallerAndTheConnectionServesOn()
+        {
+            ClientTransport transport = NewTransport(true);
+
+            // No stub claims the method: the server answers with an error.
+            Assert.ThrowsAny<Exception>(() => transport.InvokeMethod(
+                Server("{0}"), PlasticMethods.GetServerInstanceId, Creds(),
+                new VoidMessage(), new Int64ResponseMessage()));
+
+            // A message version the stub doesn't know.
+            Assert.ThrowsAny<Exception>(() => transport.InvokeMethod(
+                Server("{0}"), PlasticMethods.GetNewValueIds, Creds(),
+                new GetNewValueIdsMessage { Version = 9, User = Creds().User },
+                new GetNewValueIdsResponseMessage()));
+
+            // A client that drops its connection halfway through a request.
+            using (TcpClient dropped = new TcpClient("127.0.0.1", mPort))
+                dropped.GetStream().Write(new byte[] { 1, 2, 3 }, 0, 3);
+
+            GetNewValueIdsResponseMessage response = new GetNewValueIdsResponseMessage();
+            transport.InvokeMethod(
+                Server("{0}"), PlasticMethods.GetNewValueIds, Creds(),
+                new GetNewValueIdsMessage { Count = 1, User = Creds().User }, response);
+            Assert.Equal(new List<uint> { 100 }, response.Values);
+        }
+
+        static ClientTransport NewTransport(bool bLz4)
+        {
+            return ClientTransport.Create(
+                new SslSupportedByServer(), new CallContextMsgSupportByServer(),
+                bLz4 ? FlexibleBufferPool.Shared : null, false,
+                new ClientTransport.ClientSideNegotiateActiveDirectory(),
+                new DnsResolveNameToIp(), 5000, null, null);
+        }
+
+        PlasticServer Server(string url)
+        {
+            return PlasticServer.ParseForTesting(string.Format(
+                url, "127.0.0.1:" + mPort, "127.0.0.1:" + mSslPort));
+        }
+
+        static Credentials Creds()
+        {
+            return new Credentials(new SEID("tester", false), SEIDWorkingMode.NameWorkingMode);
+        }
+
+        static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        // No key-value handler of the tree compiles yet: this one hands out consecutive ids.
+        class KeyValueIds : IKeyValueHandler
+        {
+            public List<uint> GetNewValueIds(string organization, string namespaceName, int count, SEID user)
+            {
+                List<uint> result = new List<uint>();
+                for (uint i = 0; i < count; i++)
+                    result.Add(100 + i);
+                return result;
+            }
+
+            public List<ValueInfo> GetKeyValues(string o, string n, List<UInt128> k, SEID u) { throw new NotSupportedException(); }
+            public DataPacket GetValuesData(string o, string n, List<uint> i, List<ulong> s, SEID u) { throw new NotSupportedException(); }
+            public void SetValuesData(string o, string n, DataPacket p, SEID u) { throw new NotSupportedException(); }
+            public void SetKeyValues(string o, string n, List<UInt128> k, List<ValueInfo> v, SEID u) { throw new NotSupportedException(); }
+            public void DeleteKeys(string o, string n, List<UInt128> k, SEID u) { throw new NotSupportedException(); }
+            public void SetKeyValuesWithData(string o, string n, List<UInt128> k, List<int> s, List<ulong> h, DataPacket p, SEID u) { throw new NotSupportedException(); }
+            public ValuesInfosWithData GetKeyValuesWithData(string o, string n, List<UInt128> k, SEID u) { throw new NotSupportedException(); }
+        }
+
+        readonly int mPort;
+        readonly int mSslPort;
+        readonly List<RunningSocketBasedServer> mServers;
+    }
+}
