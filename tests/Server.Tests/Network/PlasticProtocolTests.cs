@@ -11,6 +11,7 @@ using Codice.CM.Server;
 using Codice.CM.Server.Configuration;
 using Codice.Utils.Buffers;
 using PlasticPipe;
+using PlasticPipe.Certificates;
 using PlasticPipe.Client;
 using PlasticPipe.PlasticProtocol.Client;
 using PlasticPipe.PlasticProtocol.Messages;
@@ -58,17 +59,32 @@ namespace Server.Tests.Network
         [Theory]
         [InlineData("{0}", true)]
         [InlineData("{0}", false)]
-        [InlineData("ssl://{1}", true)]
         public void CallReachesTheHandlerStubAndReturnsItsAnswer(string url, bool bLz4)
         {
-            GetNewValueIdsResponseMessage response = new GetNewValueIdsResponseMessage();
+            Assert.Equal(new List<uint> { 100, 101, 102 }, GetNewValueIds(NewTransport(bLz4), url));
+        }
 
-            NewTransport(bLz4).InvokeMethod(
+        [Fact]
+        public void SslServesACallOnceTheUserAcceptsTheSelfSignedCertificate()
+        {
+            ClientTransport transport = NewTransport(true);
+
+            CmServerCertificateException e = Assert.Throws<CmServerCertificateException>(
+                () => GetNewValueIds(transport, "ssl://{1}"));
+
+            ServerCertificateInstaller.InstallServerCertificate(e.Certificate, false);
+
+            Assert.Equal(new List<uint> { 100, 101, 102 }, GetNewValueIds(transport, "ssl://{1}"));
+        }
+
+        List<uint> GetNewValueIds(ClientTransport transport, string url)
+        {
+            GetNewValueIdsResponseMessage response = new GetNewValueIdsResponseMessage();
+            transport.InvokeMethod(
                 Server(url), PlasticMethods.GetNewValueIds, Creds(),
                 new GetNewValueIdsMessage { Organization = "org", NamespaceName = "ns", Count = 3, User = Creds().User },
                 response);
-
-            Assert.Equal(new List<uint> { 100, 101, 102 }, response.Values);
+            return response.Values;
         }
 
         [Fact]
@@ -91,11 +107,7 @@ namespace Server.Tests.Network
             using (TcpClient dropped = new TcpClient("127.0.0.1", mPort))
                 dropped.GetStream().Write(new byte[] { 1, 2, 3 }, 0, 3);
 
-            GetNewValueIdsResponseMessage response = new GetNewValueIdsResponseMessage();
-            transport.InvokeMethod(
-                Server("{0}"), PlasticMethods.GetNewValueIds, Creds(),
-                new GetNewValueIdsMessage { Count = 1, User = Creds().User }, response);
-            Assert.Equal(new List<uint> { 100 }, response.Values);
+            Assert.Equal(new List<uint> { 100, 101, 102 }, GetNewValueIds(transport, "{0}"));
         }
 
         static ClientTransport NewTransport(bool bLz4)
