@@ -90,24 +90,39 @@ namespace Server.Tests.Network
         [Fact]
         public void ErrorsReachTheCallerAndTheConnectionServesOn()
         {
+            // A client that drops its connection halfway through its capabilities.
+            using (TcpClient dropped = new TcpClient("127.0.0.1", mPort))
+                dropped.GetStream().Write(new byte[] { 1, 2, 3 }, 0, 3);
+
             ClientTransport transport = NewTransport(true);
 
             // No stub claims the method: the server answers with an error.
-            Assert.ThrowsAny<Exception>(() => transport.InvokeMethod(
+            Assert.Throws<MethodVersion.MethodNotFoundException>(() => transport.InvokeMethod(
                 Server("{0}"), PlasticMethods.GetServerInstanceId, Creds(),
                 new VoidMessage(), new Int64ResponseMessage()));
 
             // A message version the stub doesn't know.
-            Assert.ThrowsAny<Exception>(() => transport.InvokeMethod(
+            Assert.Throws<MethodVersion.MethodVersionNotSupportedException>(() => transport.InvokeMethod(
                 Server("{0}"), PlasticMethods.GetNewValueIds, Creds(),
                 new GetNewValueIdsMessage { Version = 9, User = Creds().User },
                 new GetNewValueIdsResponseMessage()));
 
-            // A client that drops its connection halfway through a request.
-            using (TcpClient dropped = new TcpClient("127.0.0.1", mPort))
-                dropped.GetStream().Write(new byte[] { 1, 2, 3 }, 0, 3);
-
             Assert.Equal(new List<uint> { 100, 101, 102 }, GetNewValueIds(transport, "{0}"));
+        }
+
+        [Fact]
+        public void AClientOfANewerProtocolIsToldTheServersVersion()
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", mPort))
+            {
+                NetworkStream stream = client.GetStream();
+                ClientCapabilitiesMessage.CreateForClient.Create(
+                    2, ClientCapabilitiesMessage.BasicClientCapabilities.None,
+                    ClientCapabilitiesMessage.ZipOptions.None).Write(new PlasticBinaryWriter(stream));
+
+                Assert.Equal((int)NegotiationCommand.Command.MaxVersionSupportedByServer, stream.ReadByte());
+                Assert.Equal(1, stream.ReadByte());
+            }
         }
 
         static ClientTransport NewTransport(bool bLz4)

@@ -73,7 +73,7 @@ namespace PlasticPipe.PlasticProtocol.Server
                     "supported version by the server [{2}].",
                     clientProtocolVersion, clientAddress, protocolVersion);
 
-                SendSupportedVersion(writer, clientAddress);
+                SendSupportedVersion(writer, clientAddress, protocolVersion);
             }
 
             NegotiateServerCommands(
@@ -303,7 +303,7 @@ namespace PlasticPipe.PlasticProtocol.Server
             writer.Flush();
         }
 
-        static void SendSupportedVersion(PlasticBinaryWriter writer, string clientAddress)
+        static void SendSupportedVersion(PlasticBinaryWriter writer, string clientAddress, byte protocolVersion)
         {
             try
             {
@@ -311,7 +311,7 @@ namespace PlasticPipe.PlasticProtocol.Server
                 // The client will decide if his max version is supported.
                 writer = StreamStack.GetNonBufferedWriter(writer);
                 writer.WriteByte(2);
-                writer.WriteByte(0);
+                writer.WriteByte(protocolVersion);
                 writer.Flush();
             }
             catch (Exception e)
