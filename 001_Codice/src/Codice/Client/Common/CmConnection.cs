@@ -1,20 +1,14 @@
 using PlasticPipe;
 
-using Codice.CM.Client.Classic;
 using Codice.CM.Common;
 using Codice.CM.Common.CloudRegion;
-using Codice.CM.Common.DTO;
 using Codice.CM.Common.Mount;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.Client.Commands;
-using Codice.Client.Common.Authentication;
-using Codice.Client.Common.FsNodeReaders.ChangeLoaders;
-using Codice.Client.Common.Mount;
 using Codice.Client.Common.Threading;
 using Codice.Client.Common.Connection.ServerAlias;
 using Codice.Client.Common.Connection;
-using Codice.Client.Commands.UnityOrgs;
 
 namespace Codice.Client.Common
 {
@@ -49,6 +43,18 @@ namespace Codice.Client.Common
 
         public void EndNonTransactionCall(CmCallContext contextBackup)
         {
+        }
+
+        public IItemHandler GetItemHandler(string server)
+        {
+            return ServiceLocator.GetServiceLocallyOrRemotely<IItemHandler>(
+                server, "ItemHandler", ServiceGarage.Get());
+        }
+
+        public IBranchHandler GetBranchHandler(string server)
+        {
+            return ServiceLocator.GetServiceLocallyOrRemotely<IBranchHandler>(
+                server, "BranchHandler", ServiceGarage.Get());
         }
 
         internal BuildPlasticServer GetBuildPlasticServer()

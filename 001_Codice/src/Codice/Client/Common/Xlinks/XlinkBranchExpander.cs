@@ -27,6 +27,14 @@ namespace Codice.Client.Common.Xlinks
             BranchInfo Create(BranchInfo branchInfo);
         }
 
+        /// <summary>
+        /// Takes the rule from a container branch to the branch found or created for it.
+        /// </summary>
+        public interface IExpansionRulesUpdater
+        {
+            void UpdateExpansionRule(string xlinkCmPath, ExpansionRule newRule);
+        }
+
         public interface IGetChangesetInfo
         {
             ChangesetInfo GetChangesetById(RepId repId, long changesetId);
@@ -35,9 +43,10 @@ namespace Codice.Client.Common.Xlinks
 
         /// <summary>
         /// branchNameRegex, when not empty, limits the expansion to container branches whose
-        /// name matches it; other branches get null. A dry run looks the branch up but creates
-        /// none. When a branch is found or created, and newRules is given, the rule from the
-        /// container branch to it is added there.
+        /// name matches it; other branches get null. Only with bCreateIfMissing is a missing
+        /// branch created (MergeTo relies on getting one); else it is only looked up. When a
+        /// branch is found or created, and rulesUpdater is given, the rule from the container
+        /// branch to it is handed to it (with no path: the expander is given none).
         /// </summary>
         public static BranchInfo GetXlinkExpansionBranchInfo(
             RepositoryInfo xlinkRepInfo,
@@ -46,8 +55,8 @@ namespace Codice.Client.Common.Xlinks
             long xlinkCsetId,
             BranchInfo containerBranch,
             BranchInfo containerRuleBranch,
-            bool bDryRun,
-            IList<ExpansionRule> newRules,
+            bool bCreateIfMissing,
+            IExpansionRulesUpdater rulesUpdater,
             IGetBranchInfo getBranchInfo,
             ICreateBranch createBranch,
             IGetChangesetInfo getChangesetInfo)
@@ -64,13 +73,14 @@ namespace Codice.Client.Common.Xlinks
             if (result == null)
                 result = getBranchInfo.ByName(xlinkRepId, containerBranch.Name);
 
-            if (result == null && !bDryRun)
+            if (result == null && bCreateIfMissing)
                 result = CreateExpansionBranch(
                     xlinkRepId, containerBranch.Name, xlinkCsetId,
                     getBranchInfo, createBranch, getChangesetInfo);
 
-            if (result != null && newRules != null)
-                AddRule(newRules, containerRuleBranch.GUID, result.GUID);
+            if (result != null && rulesUpdater != null)
+                rulesUpdater.UpdateExpansionRule(
+                    string.Empty, BuildRule(containerRuleBranch.GUID, result.GUID));
 
             return result;
         }
@@ -128,18 +138,12 @@ namespace Codice.Client.Common.Xlinks
             return createBranch.Create(newBranch);
         }
 
-        static void AddRule(IList<ExpansionRule> rules, Guid containerBranch, Guid targetBranch)
+        static ExpansionRule BuildRule(Guid containerBranch, Guid targetBranch)
         {
-            foreach (ExpansionRule rule in rules)
-            {
-                if (rule.Branch == containerBranch)
-                    return;
-            }
-
-            ExpansionRule newRule = new ExpansionRule();
-            newRule.Branch = containerBranch;
-            newRule.TargetBranch = targetBranch;
-            rules.Add(newRule);
+            ExpansionRule result = new ExpansionRule();
+            result.Branch = containerBranch;
+            result.TargetBranch = targetBranch;
+            return result;
         }
     }
 }
