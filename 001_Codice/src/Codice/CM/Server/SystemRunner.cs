@@ -547,7 +547,7 @@ namespace Codice.CM.Server
                     new GetRunningInstances(),
                     mActiveAlertChannel.CreateTopic("Jobs"));
 
-                JobService.Set(mJobQueue, runJob);
+                JobService.Set(mJobQueue);
             }
 
             mAutoCleanupFileToUploadData = AutoCleanupFileToUploadData.StartNew(

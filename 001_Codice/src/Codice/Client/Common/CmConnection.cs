@@ -57,6 +57,18 @@ namespace Codice.Client.Common
                 server, "BranchHandler", ServiceGarage.Get());
         }
 
+        public IRepositoryHandler GetRepositoryHandler(string server)
+        {
+            return ServiceLocator.GetServiceLocallyOrRemotely<IRepositoryHandler>(
+                server, "RepositoryHandler", ServiceGarage.Get());
+        }
+
+        public IInfoHandler GetInfoHandler(string server)
+        {
+            return ServiceLocator.GetServiceLocallyOrRemotely<IInfoHandler>(
+                server, "InfoHandler", ServiceGarage.Get());
+        }
+
         internal BuildPlasticServer GetBuildPlasticServer()
         {
             return ServiceLocator.GetBuildPlasticServer();
