@@ -7,6 +7,8 @@ using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Codice.Client.Commands;
 using Codice.Client.Common.Threading;
+using Codice.Client.Common.Connection.ServerAlias;
+using Codice.Client.Common.Connection;
 
 namespace Codice.Client.Common
 {
@@ -41,6 +43,30 @@ namespace Codice.Client.Common
 
         public void EndNonTransactionCall(CmCallContext contextBackup)
         {
+        }
+
+        public IItemHandler GetItemHandler(string server)
+        {
+            return ServiceLocator.GetServiceLocallyOrRemotely<IItemHandler>(
+                server, "ItemHandler", ServiceGarage.Get());
+        }
+
+        public IBranchHandler GetBranchHandler(string server)
+        {
+            return ServiceLocator.GetServiceLocallyOrRemotely<IBranchHandler>(
+                server, "BranchHandler", ServiceGarage.Get());
+        }
+
+        public IRepositoryHandler GetRepositoryHandler(string server)
+        {
+            return ServiceLocator.GetServiceLocallyOrRemotely<IRepositoryHandler>(
+                server, "RepositoryHandler", ServiceGarage.Get());
+        }
+
+        public IInfoHandler GetInfoHandler(string server)
+        {
+            return ServiceLocator.GetServiceLocallyOrRemotely<IInfoHandler>(
+                server, "InfoHandler", ServiceGarage.Get());
         }
 
         internal BuildPlasticServer GetBuildPlasticServer()

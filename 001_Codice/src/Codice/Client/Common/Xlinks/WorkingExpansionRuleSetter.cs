@@ -5,22 +5,20 @@ using Codice.CM.Common.Tree;
 namespace Codice.Client.Common.Xlinks
 {
     /// <summary>
-    /// The expansion rules of an xlink hold at most one rule per container branch.
+    /// An xlink's expansion rules hold one rule per container branch: the working one.
     /// </summary>
     public static class WorkingExpansionRuleSetter
     {
-        /// <summary>
-        /// True when a rule takes the same container branch to the same target branch.
-        /// </summary>
-        public static bool ContainsExpansionRule(IList<ExpansionRule> rules, ExpansionRule rule)
+        public static bool ContainsExpansionRule(
+            IList<ExpansionRule> rules, ExpansionRule rule)
         {
             if (rules == null)
                 return false;
 
             foreach (ExpansionRule existing in rules)
             {
-                if (existing.Branch == rule.Branch &&
-                    existing.TargetBranch == rule.TargetBranch)
+                if (existing.Branch == rule.Branch
+                    && existing.TargetBranch == rule.TargetBranch)
                     return true;
             }
 
@@ -28,8 +26,8 @@ namespace Codice.Client.Common.Xlinks
         }
 
         /// <summary>
-        /// A new list where newRule replaces the rule of its container branch, or is added. The
-        /// list given is left as it is.
+        /// Returns a new list: the given rules less any other rule for the same container branch,
+        /// plus newRule.
         /// </summary>
         public static IList<ExpansionRule> SetWorkingExpansionRule(
             IList<ExpansionRule> rules, ExpansionRule newRule)

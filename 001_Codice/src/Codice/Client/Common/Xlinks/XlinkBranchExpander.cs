@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
@@ -27,8 +28,7 @@ namespace Codice.Client.Common.Xlinks
         }
 
         /// <summary>
-        /// Records the rule from a container branch to the branch the xlink at xlinkCmPath
-        /// expands to.
+        /// Takes the rule from a container branch to the branch found or created for it.
         /// </summary>
         public interface IExpansionRulesUpdater
         {
@@ -42,23 +42,29 @@ namespace Codice.Client.Common.Xlinks
         }
 
         /// <summary>
-        /// A dry run looks the branch up but creates none. When a branch is found or created,
-        /// and rulesUpdater is given, the rule from the container branch to it is handed to it
-        /// with the xlink's path.
+        /// branchNameRegex, when not empty, limits the expansion to container branches whose
+        /// name matches it; other branches get null. Only with bCreateIfMissing is a missing
+        /// branch created (MergeTo relies on getting one); else it is only looked up. When a
+        /// branch is found or created, and rulesUpdater is given, the rule from the container
+        /// branch to it is handed to it (with no path: the expander is given none).
         /// </summary>
         public static BranchInfo GetXlinkExpansionBranchInfo(
             RepositoryInfo xlinkRepInfo,
-            string xlinkCmPath,
+            string branchNameRegex,
             Xlink xlink,
             long xlinkCsetId,
             BranchInfo containerBranch,
             BranchInfo containerRuleBranch,
-            bool bDryRun,
+            bool bCreateIfMissing,
             IExpansionRulesUpdater rulesUpdater,
             IGetBranchInfo getBranchInfo,
             ICreateBranch createBranch,
             IGetChangesetInfo getChangesetInfo)
         {
+            if (!string.IsNullOrEmpty(branchNameRegex)
+                && !Regex.IsMatch(containerBranch.Name, branchNameRegex))
+                return null;
+
             RepId xlinkRepId = xlinkRepInfo.Id;
 
             BranchInfo result = FindRuleTarget(
@@ -67,14 +73,14 @@ namespace Codice.Client.Common.Xlinks
             if (result == null)
                 result = getBranchInfo.ByName(xlinkRepId, containerBranch.Name);
 
-            if (result == null && !bDryRun)
+            if (result == null && bCreateIfMissing)
                 result = CreateExpansionBranch(
                     xlinkRepId, containerBranch.Name, xlinkCsetId,
                     getBranchInfo, createBranch, getChangesetInfo);
 
             if (result != null && rulesUpdater != null)
                 rulesUpdater.UpdateExpansionRule(
-                    xlinkCmPath, BuildRule(containerRuleBranch.GUID, result.GUID));
+                    string.Empty, BuildRule(containerRuleBranch.GUID, result.GUID));
 
             return result;
         }
