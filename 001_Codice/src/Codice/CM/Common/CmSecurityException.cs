@@ -43,6 +43,20 @@ namespace Codice.CM.Common
     }
 
     [Serializable]
+    public class CmRepoSecurityException : CmSecurityAclException
+    {
+        public CmRepoSecurityException(string perms, string repName, RepId repId)
+            : base("SECURITY_NO_PERM_FOR_REPO_OPERATION", perms, repName, repId)
+        {
+        }
+
+        public CmRepoSecurityException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+    }
+
+    [Serializable]
     public class CmAuthenticationException : CmException
     {
         public CmAuthenticationException(string message, params object[] param)

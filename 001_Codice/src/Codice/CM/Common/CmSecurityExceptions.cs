@@ -36,4 +36,18 @@ namespace Codice.CM.Common
         {
         }
     }
+
+    [Serializable]
+    public class CmInvalidCredentialsException : CmAuthenticationException
+    {
+        public CmInvalidCredentialsException(params object[] param)
+            : base("INVALID_CREDENTIALS", param)
+        {
+        }
+
+        public CmInvalidCredentialsException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+    }
 }

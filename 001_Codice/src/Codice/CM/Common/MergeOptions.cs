@@ -8,12 +8,13 @@ namespace Codice.CM.Common
     public enum MergeOptions : uint
     {
         /// <summary>
-        /// No member is zero, so an unset value matches no named flag. Bits 3, 9 to 11 and 14 to 20
+        /// No member is zero, so an unset value matches no named flag. Bits 10, 11 and 14 to 20
         /// are free, and GetOnlyCommonAncestor uses bit 8.
         /// </summary>
         Recursive = 1 << 0,
         Weight    = 1 << 1,
         Manual    = 1 << 2,
+        ApplyInWorkspace = 1 << 3,
         Merge     = 1 << 4,
         Cherrypick = 1 << 5,
         Subtractive = 1 << 6,
@@ -25,6 +26,7 @@ namespace Codice.CM.Common
         StartingMerge = 1 << 23,
         EnsureNoDstChanges = 1 << 25,
         GetOnlyCommonAncestor = 1 << 8,
+        CheckoutChanges = 1 << 9,
         CreateShelve = 1 << 24,
         SolveConflictsInServer = 1 << 26,
         SkipMergeRulesCheck = 1 << 27,

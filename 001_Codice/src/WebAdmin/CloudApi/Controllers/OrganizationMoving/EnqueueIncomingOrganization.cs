@@ -68,7 +68,7 @@ namespace WebAdmin.CloudApi.Controllers.OrganizationMoving
 
             IncomingOrganization.IncomingQueue.EnqueueResult enqueueResult =
                 incomingQueue.EnqueueForMetadataProcessing(enqueueRequest);
-            if (enqueueResult != IncomingOrganization.IncomingQueue.EnqueueResult.Ok)
+            if (enqueueResult != IncomingOrganization.IncomingQueue.EnqueueResult.Enqueued)
             {
                 ErrorResponse incomingResponse = BuildErrorResponse(enqueueResult);
                 return (incomingResponse, HttpStatusCode.BadRequest);

@@ -42,7 +42,7 @@ namespace WebAdmin.CloudApi.Controllers.OrganizationMoving
 
             OutgoingOrganization.OutgoingQueue.EnqueueResult enqueueResult =
                 outgoingQueue.EnqueueForMetadataProcessing(enqueueRequest);
-            if (enqueueResult != OutgoingOrganization.OutgoingQueue.EnqueueResult.Ok)
+            if (enqueueResult != OutgoingOrganization.OutgoingQueue.EnqueueResult.Enqueued)
             {
                 ErrorResponse response = BuildErrorResponse(enqueueResult);
                 return (response, HttpStatusCode.BadRequest);

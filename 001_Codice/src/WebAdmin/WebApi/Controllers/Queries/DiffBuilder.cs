@@ -669,7 +669,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             long parentSrcCsetId,
             long parentDstCsetId)
         {
-            // For a DividerChange entry the data comes from Left, otherwise from Right. Either way
+            // For an OnlyLeft entry the data comes from Left, otherwise from Right. Either way
             // it must be xlink data, or the cast throws.
             var xlink = (CodeReviewXlinkData)GetCodeReviewData(diffViewEntry);
 
@@ -774,12 +774,12 @@ namespace WebAdmin.WebApi.Controllers.Queries
         }
 
         /// <summary>
-        /// A DividerChange entry describes its item through the left side. All other kinds use the
+        /// An OnlyLeft entry describes its item through the left side. All other kinds use the
         /// right side.
         /// </summary>
         static CodeReviewData GetCodeReviewData(DiffViewEntry diffViewEntry)
         {
-            return diffViewEntry.Type == DivergenceType.DividerChange
+            return diffViewEntry.Type == EnumCodeReviewEntryType.OnlyLeft
                 ? diffViewEntry.Left
                 : diffViewEntry.Right;
         }
