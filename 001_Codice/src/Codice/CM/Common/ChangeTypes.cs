@@ -4,7 +4,7 @@ namespace Codice.CM.Common
 {
     /// <summary>
     /// Each member is its own bit, so states combine; None (zero) means no bit set, and the next
-    /// free bit is 65536.
+    /// free bit is 131072.
     /// </summary>
     [Flags]
     public enum ChangeTypes
@@ -26,5 +26,6 @@ namespace Codice.CM.Common
         HiddenChanged = 8192,
         UpToDate = 16384,
         MovedSrc = 32768,
+        GarbageCopied = 65536,
     }
 }

@@ -124,7 +124,7 @@ namespace WebAdmin.GalviLio.Controllers
             // Without a default project there is no admin group, and the call at 117 runs on
             // behalf of the system SEID instead.
             SEID adminGroup = request.DefaultProject == null
-                ? null : new SEID(request.DefaultProject.DefaultGroups.Admin, isGroup: true);
+                ? null : new SEID(request.DefaultProject.DefaultGroups.Admin, bIsGroup: true);
 
             IServerRepositoryHandler repositoryHandler = GetRepositoryHandler();
             IServerSecurityHandler securityHandler = GetSecurityHandler();
@@ -174,7 +174,7 @@ namespace WebAdmin.GalviLio.Controllers
                         return organizationId;
                     }
 
-                    SEID readWriteGroup = new SEID(request.DefaultProject.DefaultGroups.ReadWrite, isGroup: true);
+                    SEID readWriteGroup = new SEID(request.DefaultProject.DefaultGroups.ReadWrite, bIsGroup: true);
 
                     // The project repository takes the Unity project id as its GUID, so
                     // UnityProjectId must be set. The read-only group name at 456 is derived from
@@ -310,7 +310,7 @@ namespace WebAdmin.GalviLio.Controllers
             ReloadUsersAndGroups(request.OrganizationName);
 
             SEID adminGroup = request.DefaultProject == null
-                ? null : new SEID(request.DefaultProject.GroupNames.Admin, isGroup: true);
+                ? null : new SEID(request.DefaultProject.GroupNames.Admin, bIsGroup: true);
 
             IServerRepositoryHandler repositoryHandler = GetRepositoryHandler();
             IServerSecurityHandler securityHandler = GetSecurityHandler();
@@ -336,7 +336,7 @@ namespace WebAdmin.GalviLio.Controllers
 
                     // On rollback the organization owner is a user, not a group.
                     securityHandler.SetOwner(organizationId, repServerInfo,
-                        new SEID(request.Owner, isGroup: false),
+                        new SEID(request.Owner, bIsGroup: false),
                         This_is_not_a_read_only_operation_CCFE1CE0_section, systemSeid, methodCall.ClientAddress);
 
                     if (request.DefaultProject == null)
@@ -350,7 +350,7 @@ namespace WebAdmin.GalviLio.Controllers
                         return organizationId;
                     }
 
-                    SEID readWriteGroup = new SEID(request.DefaultProject.GroupNames.ReadWrite, isGroup: true);
+                    SEID readWriteGroup = new SEID(request.DefaultProject.GroupNames.ReadWrite, bIsGroup: true);
 
                     // The project is found by the Unity project id that ToUnity used as its GUID,
                     // so UnityProjectId must be set.
@@ -535,7 +535,7 @@ namespace WebAdmin.GalviLio.Controllers
         /// </summary>
         static SEID GetReadOnlyGroup(RepositoryInfo projectRepo)
         {
-            return new SEID(projectRepo.GUID.ToString() + "-ro", isGroup: true);
+            return new SEID(projectRepo.GUID.ToString() + "-ro", bIsGroup: true);
         }
 
         /// <summary>

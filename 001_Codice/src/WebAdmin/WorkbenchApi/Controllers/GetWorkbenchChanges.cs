@@ -169,7 +169,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
             uint orgId, RepId workbenchRepId, long srcCsetId, long dstCsetId)
         {
             var changesetsInfo = DataQueryFactory.Get().FindChangesetsByNumber(
-                orgId, workbenchRepId, new() { srcCsetId, dstCsetId });
+                orgId, workbenchRepId, new List<long> { srcCsetId, dstCsetId });
 
             return new(
                 srcCsetId,

@@ -34,6 +34,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 orgId,
                 workbenchRepId,
                 out long baseChangesetId,
+                out string _,
                 out long wkCurrentChangesetId);
 
             List<Codice.CM.Common.Merge.Difference> diffs =
@@ -154,11 +155,11 @@ namespace WebAdmin.WorkbenchApi.Controllers
                     user,
                     CmEnvironment.MachineName);
 
-                return PublishResult.BuildWithoutConflict(changesetInfoGuid);
+                return PublishResult.BuildOnTargetBranch(changesetInfoGuid);
             }
             catch (CmException ex) when (ex.KeyMessage == "BRANCH_PROMOTE_CONFLICT")
             {
-                return PublishResult.BuildWithConflict(
+                return PublishResult.BuildOnSubbranch(
                     changesetInfoGuid,
                     coBranch.BranchName);
             }

@@ -90,7 +90,7 @@ namespace WebAdmin.WebApi.Controllers.Authentication
                 }
 
                 // Any exception from here on is caught below and reported as false.
-                SecurityManager.SecurityFactory.CheckUserCanLogin(orgId, seid);
+                SecurityManager.SecurityFactory.CheckUserCanLogin(orgId, seid, methodCall);
 
                 FillAutenticationInfoOnMethodCall(organization, seid, methodCall);
                 return true;
@@ -161,7 +161,7 @@ namespace WebAdmin.WebApi.Controllers.Authentication
                 if (seid == null)
                     seid = new SEID(jwtToken.Subject, false, token);
 
-                SecurityManager.SecurityFactory.CheckUserCanLogin(orgId, seid);
+                SecurityManager.SecurityFactory.CheckUserCanLogin(orgId, seid, methodCall);
 
                 FillAutenticationInfoOnMethodCall(organization, seid, methodCall);
                 return true;
@@ -280,7 +280,7 @@ namespace WebAdmin.WebApi.Controllers.Authentication
                 SEIDConsts.EVERYBODY_SEID,
                 methodCall,
                 () => SecurityManager.SecurityFactory.GetUser(orgId)
-                    .GetSeid(user, password));
+                    .GetSeid(user, password, 0));
         }
 
         /// <summary>

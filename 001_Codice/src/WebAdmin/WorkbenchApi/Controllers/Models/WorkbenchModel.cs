@@ -40,7 +40,10 @@ namespace WebAdmin.WorkbenchApi.Controllers.Models
         {
             Published,
             Verified,
-            Dirty
+            Dirty,
+            Syncing,
+            Ready,
+            PendingChanges
         }
     }
 }

@@ -23,6 +23,9 @@ namespace WebAdmin.WorkspaceApi.Controllers.Models.Responses
         Controlled = 0x20,
         Copied = 0x40,
         Replaced = 0x80,
-        Moved = 0x100
+        Moved = 0x100,
+        UnchangedFile = 0x200,
+        Branched = 0x400,
+        Merged = 0x800
     }
 }
