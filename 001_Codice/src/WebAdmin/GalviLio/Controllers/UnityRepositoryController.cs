@@ -396,7 +396,7 @@ namespace WebAdmin.GalviLio.Controllers
 
             uint organizationId;
             if (registeredOrganizations == null ||
-                !registeredOrganizations.TryGetOrganizationId(
+                !((IGetOrganizationId)registeredOrganizations).TryGetOrganizationId(
                     genesisOrganizationId,
                     out organizationId))
             {
@@ -408,7 +408,7 @@ namespace WebAdmin.GalviLio.Controllers
             if (organizationId == 0)
                 return NotFound();
 
-            bool hasOrganizationType = registeredOrganizations.TryGetOrganizationType(
+            bool hasOrganizationType = ((IGetOrganizationType)registeredOrganizations).TryGetOrganizationType(
                 organizationId,
                 out Organizations.Type organizationType);
 

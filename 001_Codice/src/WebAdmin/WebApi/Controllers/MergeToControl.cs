@@ -11,7 +11,7 @@ using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.WebApi.Responses;
 
 using WebAdmin.WebApi.Requests;
-using Codice.CM.Server.Trigger;
+using Codice.CM.Server.Triggers;
 
 namespace WebAdmin.WebApi.Controllers
 {

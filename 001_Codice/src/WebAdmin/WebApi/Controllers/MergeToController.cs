@@ -8,7 +8,7 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
 using Codice.CM.Server.Merge;
 using Codice.CM.Server.MergeRules;
-using Codice.CM.Server.Trigger;
+using Codice.CM.Server.Triggers;
 using PlasticPipe.Server;
 using WebAdmin.WebApi.Controllers.Queries;
 using WebAdmin.WebApi.Models;

@@ -162,7 +162,7 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs
                 failedCheckouts);
         }
 
-        static void ApplyChanged(
+        internal static void ApplyChanged(
             uint orgId,
             List<string> changedPaths,
             RepId cloudWkRepId,
@@ -307,7 +307,7 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs
                 user);
         }
 
-        static void ApplyAdded(
+        internal static void ApplyAdded(
             uint cloudOrgId,
             List<(string Path, EnumRevisionType DataType, int? FsProtection)> addedItems,
             RepId cloudWkRepId,
@@ -353,7 +353,7 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs
                 user);
         }
 
-        static void ApplyDeleted(
+        internal static void ApplyDeleted(
             uint cloudOrgId,
             List<string> deletedPaths,
             RepId cloudWkRepId,
