@@ -2,6 +2,7 @@ using System.Collections;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
+using Codice.CM.Common.Serialization;
 
 namespace Codice.CM.Server.Merge
 {
