@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using Codice.CM.Common.Matcher;
-using Codice.Client.Commands.Matcher;
-using StoredRulesFormat = Codice.CM.Common.Matcher.StoredRulesFormat;
 
 namespace Codice.Client.Commands
 {
