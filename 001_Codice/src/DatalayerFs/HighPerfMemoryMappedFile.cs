@@ -21,11 +21,6 @@ namespace DatalayerFs
     /// </summary>
     unsafe class HighPerfMemoryMappedFile : IMemoryMappedStorageFile
     {
-        public string FilePath
-        {
-            get { return mFilePath; }
-        }
-
         internal HighPerfMemoryMappedFile(string path, short fsVersion, int structSize, IList<UpgradeFile.IUpgradeVersion> upgrades, IActiveAlertTopic metadataAlertTopic)
         {
             mFilePath = path;

@@ -45,7 +45,8 @@ namespace DatalayerFs
             StorageFiles storageFiles,
             Codice.CM.Server.Throttle throttle,
             FlexibleBufferPool bufferPool,
-            TimeSpan failedHydrationRetryDelay)
+            TimeSpan failedHydrationRetryDelay,
+            int[] downloadRetryWaitMsecs)
         {
             mGitLfsClient = gitLfsClient;
             mGetGitCredentials = getGitCredentials;
@@ -56,6 +57,7 @@ namespace DatalayerFs
             mThrottle = throttle;
             mBufferPool = bufferPool;
             mFailedHydrationRetryDelay = failedHydrationRetryDelay;
+            mDownloadRetryWaitMsecs = downloadRetryWaitMsecs;
         }
 
         // Hydrates the specified nodes. This method blocks until the Git LFS
@@ -780,10 +782,10 @@ namespace DatalayerFs
                             "Revision {0}@{1}@{2} download from Git LFS failed, " +
                             "retry {3}/{4} after {5}ms. Error: {6}",
                             revId, repId, orgId, retry + 1, MAX_DOWNLOAD_RETRIES,
-                            DOWNLOAD_RETRY_WAIT_MSECS[retry], ex.Message);
+                            mDownloadRetryWaitMsecs[retry], ex.Message);
 
                         await Task.Delay(
-                            DOWNLOAD_RETRY_WAIT_MSECS[retry],
+                            mDownloadRetryWaitMsecs[retry],
                             ct)
                             .ConfigureAwait(false);
 
@@ -949,7 +951,7 @@ namespace DatalayerFs
         /// </summary>
         const int MAX_SEGMENT_SIZE = 4 * 1024 * 1024;
         const int MAX_DOWNLOAD_RETRIES = 5;
-        static readonly int[] DOWNLOAD_RETRY_WAIT_MSECS = { 500, 1000, 2000, 5000, 10000 };
+        internal static readonly int[] DOWNLOAD_RETRY_WAIT_MSECS = { 500, 1000, 2000, 5000, 10000 };
 
         readonly object mLock = new object();
         readonly HashSet<HydrationRequest> mInFlightRevisions = new HashSet<HydrationRequest>();
@@ -971,6 +973,7 @@ namespace DatalayerFs
         readonly Codice.CM.Server.Throttle mThrottle;
         readonly FlexibleBufferPool mBufferPool;
         readonly TimeSpan mFailedHydrationRetryDelay;
+        readonly int[] mDownloadRetryWaitMsecs;
 
         // How long a request waits for hydration to complete
         static readonly TimeSpan HYDRATION_WAIT_TIMEOUT = TimeSpan.FromMinutes(5);

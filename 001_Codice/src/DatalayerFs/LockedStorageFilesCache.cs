@@ -32,8 +32,8 @@ namespace DatalayerFs
         }
 
         internal LockedStorageFile Get(
-            string path, short fsVersion, string jetBasePath, bool skipCreation,
-            IList<IUpgradeVersion> upgrades)
+            string path, short fsVersion, string jetBasePath, bool skipCreation = false,
+            IList<IUpgradeVersion> upgrades = null)
         {
             lock (mLock)
             {
@@ -64,7 +64,7 @@ namespace DatalayerFs
         }
 
         internal LockedStorageFile TryGet(
-            string path, short fsVersion, string jetBasePath, IList<IUpgradeVersion> upgrades)
+            string path, short fsVersion, string jetBasePath, IList<IUpgradeVersion> upgrades = null)
         {
             lock (mLock)
             {

@@ -42,7 +42,7 @@ namespace DatalayerFs
             short fsVersion,
             int structSize,
             string jetBasePath,
-            IList<IUpgradeVersion> upgrades)
+            IList<IUpgradeVersion> upgrades = null)
         {
             lock (mLock)
             {
@@ -75,7 +75,7 @@ namespace DatalayerFs
             short fsVersion,
             int structSize,
             string jetBasePath,
-            IList<IUpgradeVersion> upgrades)
+            IList<IUpgradeVersion> upgrades = null)
         {
             lock (mLock)
             {

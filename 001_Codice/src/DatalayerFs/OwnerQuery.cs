@@ -68,10 +68,10 @@ namespace DatalayerFs
         SEID IOwnerQuery.GetRepositoryOwner(uint orgId, RepId repId)
         {
             RepositoryRow repositoryRow = RepositoryReader.ReadFirst(new FindByRepositoryIdAndState(
-                    repId.Id, repId.DeprecatedModuleId, RepositoryState.Alive),
+                    repId.Id, repId.DeprecatedModuleId, RepositoryState.Available),
                 mStorageFiles.GetRepositoriesFile(orgId));
 
-            // Null when no repository with this id is in the Alive state.
+            // Null when no repository with this id is in the Available state.
             return RepositoryRow.IsEmpty(ref repositoryRow) ?
                 null : mSeidCache.GetRepositoriesSeid(orgId, repositoryRow.OwnerId);
         }

@@ -44,7 +44,7 @@ namespace DatalayerFs
 
             // Only the Alive repository row is updated.
             RepositoryWriter.UpdateOwner(new FindByRepositoryIdAndState(
-                    repId.Id, repId.DeprecatedModuleId, RepositoryState.Alive),
+                    repId.Id, repId.DeprecatedModuleId, RepositoryState.Available),
                 ownerId, mStorageFiles.GetRepositoriesFile(orgId));
 
             return ownerId;

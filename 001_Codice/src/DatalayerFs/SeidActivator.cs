@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 using Codice.CM.Common;
@@ -456,7 +457,7 @@ namespace DatalayerFs
                 mStorageFiles.GetRepositoriesSeidFile(orgId));
 
             RepId[] repIdList = RepositoryQuery.GetRepIdList(
-                orgId, null, mStorageFiles);
+                orgId, null, mStorageFiles).ToArray();
 
             foreach (RepId repId in repIdList)
             {
@@ -513,7 +514,7 @@ namespace DatalayerFs
 
             AddSeids(seidRowsContent.Seids, cachedSeids, activeUsers, inactiveUsers);
 
-            RepId[] repIdList = RepositoryQuery.GetRepIdList(orgId, null, storageFiles);
+            RepId[] repIdList = RepositoryQuery.GetRepIdList(orgId, null, storageFiles).ToArray();
 
             foreach (RepId repId in repIdList)
             {

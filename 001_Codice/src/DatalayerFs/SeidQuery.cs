@@ -141,7 +141,7 @@ namespace DatalayerFs
                 mSeidCache.GetAllSeidsForRepositories(orgId);
 
             RepId[] repIdList = RepositoryQuery.GetRepIdList(
-                orgId, null, mStorageFiles);
+                orgId, null, mStorageFiles).ToArray();
 
             foreach (RepId repId in repIdList)
             {

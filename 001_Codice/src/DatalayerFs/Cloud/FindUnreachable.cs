@@ -52,13 +52,13 @@ namespace DatalayerFs.Cloud
 
             // Both active and deleted repositories are subtracted, so only ids unknown to either
             // query remain.
-            HashSet<RepId> allRepositoriesIds = RepositoryQuery.GetRepIdList(orgId, null, storageFiles);
+            HashSet<RepId> allRepositoriesIds = new HashSet<RepId>(RepositoryQuery.GetRepIdList(orgId, null, storageFiles));
             foreach (RepId repId in allRepositoriesIds)
             {
                 repIds.Remove(repId);
             }
 
-            HashSet<RepId> allDeletedRepositoriesIds = RepositoryQuery.GetDeletedRepIdList(orgId, null, storageFiles);
+            HashSet<RepId> allDeletedRepositoriesIds = new HashSet<RepId>(RepositoryQuery.GetDeletedRepIdList(orgId, null, storageFiles));
             foreach (RepId repId in allDeletedRepositoriesIds)
             {
                 repIds.Remove(repId);

@@ -22,7 +22,7 @@ namespace DatalayerFs.Serializers
         internal int OwnerId;
         internal uint NameOffset;
         internal byte Type;
-        internal RepositoryState State;
+        internal byte State;
 
         internal RepositoryRow(
             uint id,
@@ -45,7 +45,7 @@ namespace DatalayerFs.Serializers
             OwnerId = ownerId;
             NameOffset = nameOffset;
             Type = type;
-            State = state;
+            State = (byte)state;
 
             fixed (byte* guidPointer = Guid)
                 WriteGuid.ToRowField(guid, guidPointer);
