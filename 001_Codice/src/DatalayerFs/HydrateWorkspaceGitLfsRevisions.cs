@@ -494,6 +494,7 @@ namespace DatalayerFs
                     mGetBlobStore(),
                     mThrottle,
                     mBufferPool,
+                    mDownloadRetryWaitMsecs,
                     (segment) =>
                     {
                         SignalSegmentCompleted(revKey, segment);
@@ -592,6 +593,7 @@ namespace DatalayerFs
             IBlobStore blobStore,
             Codice.CM.Server.Throttle throttle,
             FlexibleBufferPool bufferPool,
+            int[] downloadRetryWaitMsecs,
             Action<ulong> onSegmentSaved,
             Action onSavedSegmentsDiscarded,
             CancellationToken ct)
@@ -782,10 +784,10 @@ namespace DatalayerFs
                             "Revision {0}@{1}@{2} download from Git LFS failed, " +
                             "retry {3}/{4} after {5}ms. Error: {6}",
                             revId, repId, orgId, retry + 1, MAX_DOWNLOAD_RETRIES,
-                            mDownloadRetryWaitMsecs[retry], ex.Message);
+                            downloadRetryWaitMsecs[retry], ex.Message);
 
                         await Task.Delay(
-                            mDownloadRetryWaitMsecs[retry],
+                            downloadRetryWaitMsecs[retry],
                             ct)
                             .ConfigureAwait(false);
 
@@ -851,7 +853,7 @@ namespace DatalayerFs
             GitLfsPointer objInfo)
         {
             byte[] hash = contentHash.GetHashAndReset();
-            ReadOnlySpan<byte> expectedHash = objInfo.Oid.Hash.AsSpan();
+            ReadOnlySpan<byte> expectedHash = objInfo.Oid.Hash;
 
             // Compares the raw SHA-256 digest bytes with the pointer's oid.
             if (hash.AsSpan().SequenceEqual(expectedHash))

@@ -13,6 +13,13 @@ namespace Codice.CM.Common
         AssetsStorage = 5,
         Project = 6,
         UnityPipeline = 7,
-        Workbench = 8
+        Workbench = 8,
+        /// <summary>
+        /// Kinds the storage layer writes on its own repository rows: Branch for storage found
+        /// without internal info, Wheel and ShortCut for mount points inside a module path.
+        /// </summary>
+        Branch = 9,
+        Wheel = 10,
+        ShortCut = 11
     }
 }
