@@ -111,7 +111,7 @@ namespace DatalayerFs.Cloud
                     repId,
                     rev.Id,
                     rev.Size,
-                    GetHexHash(&rev.Hash.FixedElementField),
+                    GetHexHash(rev.Hash),
                     repoBaseUrl,
                     writeCacheRepoPath,
                     readCacheRepoPath,

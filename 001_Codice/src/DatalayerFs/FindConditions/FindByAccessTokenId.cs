@@ -18,7 +18,7 @@ namespace DatalayerFs.FindConditions
         {
             // Id is a fixed buffer inside the row, so it is pinned to be viewed as a 16-byte span
             // for the compare.
-            fixed (byte* x = current.Id)
+            fixed (byte* x = &current.Id.FixedElementField)
             {
                 return mId.Span.SequenceEqual(new ReadOnlySpan<byte>(x, 16));
             }

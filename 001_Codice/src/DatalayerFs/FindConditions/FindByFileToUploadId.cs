@@ -26,7 +26,7 @@ namespace DatalayerFs.FindConditions
         unsafe bool IFindCondition<FileToUploadInfoRow>.Matches(
             ref FileToUploadInfoRow current)
         {
-            fixed (byte* ptr = &current.Id.FixedElementField)
+            fixed (byte* ptr = current.Id)
             {
                 return (mIdLow == *(long*)ptr) && (mIdHigh == *(long*)(ptr + 8));
             }

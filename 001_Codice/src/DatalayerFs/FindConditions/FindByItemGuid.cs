@@ -23,7 +23,7 @@ namespace DatalayerFs.FindConditions
 
         unsafe bool IFindCondition<ItemRow>.Matches(ref ItemRow current)
         {
-            fixed (byte* guidPtr = &current.Guid.FixedElementField)
+            fixed (byte* guidPtr = current.Guid)
             {
                 // Stops at the first differing byte.
                 for (int i = 0; i < mTargetGuid.Length; i++)

@@ -179,7 +179,7 @@ namespace DatalayerFs.FindConditions
             if (current.State != mState)
                 return false;
 
-            fixed (byte* guidBytes = &current.Guid.FixedElementField)
+            fixed (byte* guidBytes = current.Guid)
             {
                 // Compares raw bytes in ToByteArray order against the stored Guid.
                 return new ReadOnlySpan<byte>(mGuid).SequenceEqual(new ReadOnlySpan<byte>(guidBytes, 16));

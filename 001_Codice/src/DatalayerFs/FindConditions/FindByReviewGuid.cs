@@ -15,7 +15,7 @@ namespace DatalayerFs.FindConditions
 
         unsafe bool IFindCondition<ReviewRow>.Matches(ref ReviewRow current)
         {
-            fixed (byte* bytePointer = &current.Guid.FixedElementField)
+            fixed (byte* bytePointer = current.Guid)
             {
                 // Compares byte by byte and stops at the first difference; all bytes must be equal
                 // for a match.

@@ -23,7 +23,7 @@ namespace DatalayerFs.FindConditions
     {
       Guid rowPurgeId;
       // The fixed statement pins the row field so the pointer stays valid while the Guid is read.
-      fixed (byte* fixedPurgeId = &row.PurgeId.FixedElementField)
+      fixed (byte* fixedPurgeId = row.PurgeId)
       {
         rowPurgeId = Serializers.ReadGuid.FromRowField(fixedPurgeId);
       }
@@ -46,7 +46,7 @@ namespace DatalayerFs.FindConditions
 
     unsafe bool Serializers.IFindCondition<Serializers.PurgeFileTypeRow>.Matches(ref Serializers.PurgeFileTypeRow row)
     {
-      fixed (byte* rowPurgeId = &row.PurgeId.FixedElementField)
+      fixed (byte* rowPurgeId = row.PurgeId)
       {
         // Compares the 16 raw bytes of the row field with the output of Guid.ToByteArray. A row
         // matches only if it stores the id in that same byte order.
@@ -106,7 +106,7 @@ namespace DatalayerFs.FindConditions
 
     unsafe bool Serializers.IFindCondition<Serializers.PurgeRevisionRow>.Matches(ref Serializers.PurgeRevisionRow row)
     {
-      fixed (byte* rowPurgeId = &row.PurgeId.FixedElementField)
+      fixed (byte* rowPurgeId = row.PurgeId)
       {
         return new ReadOnlySpan<byte>(mPurgeIdByteArrayToLookFor)
           .SequenceEqual(new ReadOnlySpan<byte>(rowPurgeId, 16));

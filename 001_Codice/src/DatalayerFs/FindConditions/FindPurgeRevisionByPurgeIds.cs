@@ -24,7 +24,7 @@ namespace DatalayerFs.FindConditions
 
             // The fixed buffer has to be pinned to take its address. The Guid is copied out inside
             // the block, so no pointer outlives the pin.
-            fixed (byte* purgeIdBytes = &row.PurgeId.FixedElementField)
+            fixed (byte* purgeIdBytes = row.PurgeId)
             {
                 purgeId = ReadGuid.FromRowField(purgeIdBytes);
             }
@@ -51,7 +51,7 @@ namespace DatalayerFs.FindConditions
 
             Guid purgeId;
 
-            fixed (byte* purgeIdBytes = &row.PurgeId.FixedElementField)
+            fixed (byte* purgeIdBytes = row.PurgeId)
             {
                 purgeId = ReadGuid.FromRowField(purgeIdBytes);
             }
@@ -77,7 +77,7 @@ namespace DatalayerFs.FindConditions
             if (!row.IsPurged.Equals(mbIsPurged))
                 return false;
 
-            fixed (byte* purgeIdBytes = &row.PurgeId.FixedElementField)
+            fixed (byte* purgeIdBytes = row.PurgeId)
             {
                 return new ReadOnlySpan<byte>(mPurgeIdByteArrayToLookFor)
                     .SequenceEqual(new ReadOnlySpan<byte>(purgeIdBytes, 16));
@@ -98,7 +98,7 @@ namespace DatalayerFs.FindConditions
         unsafe bool IFindCondition<PurgeRevisionRow>.Matches(ref PurgeRevisionRow row)
         {
             Guid purgeId;
-            fixed (byte* purgeIdBytes = &row.PurgeId.FixedElementField)
+            fixed (byte* purgeIdBytes = row.PurgeId)
             {
                 purgeId = ReadGuid.FromRowField(purgeIdBytes);
             }

@@ -35,7 +35,7 @@ namespace DatalayerFs.FindConditions
             {
                 // Pins the row's fixed Guid buffer to read it by pointer, then compares byte by
                 // byte and stops at the first difference.
-                fixed (byte* ptr = &current.Guid.FixedElementField)
+                fixed (byte* ptr = current.Guid)
                 {
                     byte* curGuidPtr = ptr;
 

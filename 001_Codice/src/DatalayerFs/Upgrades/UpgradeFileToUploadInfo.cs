@@ -185,20 +185,20 @@ namespace DatalayerFs.Upgrades
 
                 // The source is reached through a ref that may point into movable memory, so its
                 // fixed buffer must be pinned. result is a local and needs no pinning.
-                fixed (byte* fileIdPtr = &entry.Id.FixedElementField)
+                fixed (byte* fileIdPtr = entry.Id)
                 {
                     var span = new Span<byte>(fileIdPtr, StorageUtils.FILE_ID_SIZE);
-                    var resultSpan = new Span<byte>(&result.Id.FixedElementField, StorageUtils.FILE_ID_SIZE);
+                    var resultSpan = new Span<byte>(result.Id, StorageUtils.FILE_ID_SIZE);
                     
                     span.CopyTo(resultSpan);
                 }
 
                 // Version 2 rows carry a hash of SHA2_20SIZE bytes, and exactly that many bytes
                 // are copied.
-                fixed (byte * fileIdPtr = &entry.Hash.FixedElementField)
+                fixed (byte * fileIdPtr = entry.Hash)
                 {
                     var span = new Span<byte>(fileIdPtr, HashAlgorithms.SHA2_20SIZE);
-                    var resultSpan = new Span<byte>(&result.Hash.FixedElementField, HashAlgorithms.SHA2_20SIZE);
+                    var resultSpan = new Span<byte>(result.Hash, HashAlgorithms.SHA2_20SIZE);
 
                     span.CopyTo(resultSpan);
                 }
@@ -290,21 +290,21 @@ namespace DatalayerFs.Upgrades
                 // unchanged.
                 result.HashAlgorithm = entry.HashAlgorithm;
 
-                fixed (byte* fileIdPtr = &entry.Id.FixedElementField)
+                fixed (byte* fileIdPtr = entry.Id)
                 {
                     var span = new Span<byte>(fileIdPtr, StorageUtils.FILE_ID_SIZE);
-                    var resultSpan = new Span<byte>(&result.Id.FixedElementField, StorageUtils.FILE_ID_SIZE);
+                    var resultSpan = new Span<byte>(result.Id, StorageUtils.FILE_ID_SIZE);
                     
                     span.CopyTo(resultSpan);
                 }
 
-                fixed (byte * hashPtr = &entry.Hash.FixedElementField)
+                fixed (byte * hashPtr = entry.Hash)
                 {
                     var span = new Span<byte>(hashPtr, HashAlgorithms.SHA2_20SIZE);
                     // The destination span covers the full SHA2_256SIZE field, while the source
                     // holds SHA2_20SIZE bytes. CopyTo fills the front of the field and throws if
                     // the destination is shorter.
-                    var resultSpan = new Span<byte>(&result.Hash.FixedElementField, HashAlgorithms.SHA2_256SIZE);
+                    var resultSpan = new Span<byte>(result.Hash, HashAlgorithms.SHA2_256SIZE);
 
                     // Clearing first keeps every byte past the copied prefix at zero.
                     resultSpan.Clear();

@@ -104,19 +104,19 @@ namespace DatalayerFs.Upgrades
 
                 // The fixed statement pins the buffer inside the ref parameter so a raw pointer to
                 // it can back a Span.
-                fixed (byte* pGuidV1 = &revisionVersion1.Guid.FixedElementField)
+                fixed (byte* pGuidV1 = revisionVersion1.Guid)
                 {
                     Span<byte> guidV1 = new(pGuidV1, RevisionRow_Version1.GUID_LENGTH);
-                    Span<byte> guidV2 = new(&rev.Guid.FixedElementField, RevisionRow_Version2.GUID_LENGTH);
+                    Span<byte> guidV2 = new(rev.Guid, RevisionRow_Version2.GUID_LENGTH);
                     // Span.CopyTo throws if the destination is shorter than the source, so the
                     // GUID lengths of both layouts must stay compatible.
                     guidV1.CopyTo(guidV2);
                 }
 
-                fixed (byte* pHashV1 = &revisionVersion1.Hash.FixedElementField)
+                fixed (byte* pHashV1 = revisionVersion1.Hash)
                 {
                     Span<byte> hashV1 = new(pHashV1, RevisionRow_Version2.HASH_LENGTH);
-                    Span<byte> hashV2 = new(&rev.Hash.FixedElementField, RevisionRow_Version2.HASH_LENGTH);
+                    Span<byte> hashV2 = new(rev.Hash, RevisionRow_Version2.HASH_LENGTH);
                     hashV1.CopyTo(hashV2);
                 }
 
@@ -188,17 +188,17 @@ namespace DatalayerFs.Upgrades
                     HashAlgorithm = (short) revisionVersion2.HashAlgorithm
                 };
 
-                fixed (byte* pGuidV2 = &revisionVersion2.Guid.FixedElementField)
+                fixed (byte* pGuidV2 = revisionVersion2.Guid)
                 {
                     Span<byte> guidV2 = new(pGuidV2, RevisionRow_Version2.GUID_LENGTH);
-                    Span<byte> guidV3 = new(&rev.Guid.FixedElementField, RevisionRow_Version2.GUID_LENGTH);
+                    Span<byte> guidV3 = new(rev.Guid, RevisionRow_Version2.GUID_LENGTH);
                     guidV2.CopyTo(guidV3);
                 }
 
-                fixed (byte* pHashV2 = &revisionVersion2.Hash.FixedElementField)
+                fixed (byte* pHashV2 = revisionVersion2.Hash)
                 {
                     Span<byte> hashV2 = new(pHashV2, RevisionRow_Version2.HASH_LENGTH);
-                    Span<byte> hashV3 = new(&rev.Hash.FixedElementField, RevisionRow_Version3.HASH_LENGTH);
+                    Span<byte> hashV3 = new(rev.Hash, RevisionRow_Version3.HASH_LENGTH);
                     // Clearing first guarantees any bytes of the version 3 hash beyond the copied
                     // length are zero rather than leftover data.
                     hashV3.Clear();

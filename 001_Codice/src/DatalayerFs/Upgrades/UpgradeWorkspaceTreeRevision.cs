@@ -102,10 +102,10 @@ namespace DatalayerFs.Upgrades
 
                 // Pins the hash buffer of the ref parameter so it can be wrapped in a Span for the
                 // copy.
-                fixed (byte* pHashV1 = &entry.Hash.FixedElementField)
+                fixed (byte* pHashV1 = entry.Hash)
                 {
                     Span<byte> hashV1 = new(pHashV1, WorkspaceTreeRevisionRow_Version1.HASH_LENGTH);
-                    Span<byte> hashV2 = new(&wktRev.Hash.FixedElementField, WorkspaceTreeRevisionRow_Version2.HASH_LENGTH);
+                    Span<byte> hashV2 = new(wktRev.Hash, WorkspaceTreeRevisionRow_Version2.HASH_LENGTH);
                     // CopyTo throws if the version 2 hash buffer is shorter than the version 1
                     // one.
                     hashV1.CopyTo(hashV2);
@@ -184,10 +184,10 @@ namespace DatalayerFs.Upgrades
                 };
 
                 // The hash is carried over byte for byte into the version 3 buffer.
-                fixed (byte* pHashV2 = &entry.Hash.FixedElementField)
+                fixed (byte* pHashV2 = entry.Hash)
                 {
                     Span<byte> hashV2 = new(pHashV2, WorkspaceTreeRevisionRow_Version3.HASH_LENGTH);
-                    Span<byte> hashV3 = new(&wktRev.Hash.FixedElementField, WorkspaceTreeRevisionRow_Version3.HASH_LENGTH);
+                    Span<byte> hashV3 = new(wktRev.Hash, WorkspaceTreeRevisionRow_Version3.HASH_LENGTH);
                     hashV2.CopyTo(hashV3);
                 }
 
@@ -265,19 +265,19 @@ namespace DatalayerFs.Upgrades
 
                 // The identifier buffer is pinned and copied byte for byte; CopyTo throws if the
                 // version 4 buffer is shorter.
-                fixed (byte* pGuidV3 = &entry.Guid.FixedElementField)
+                fixed (byte* pGuidV3 = entry.Guid)
                 {
                     Span<byte> guidV3 = new(pGuidV3, WorkspaceTreeRevisionRow_Version3.GUID_LENGTH);
-                    Span<byte> guidV4 = new(&wktRev.Guid.FixedElementField, WorkspaceTreeRevisionRow_Version4.GUID_LENGTH);
+                    Span<byte> guidV4 = new(wktRev.Guid, WorkspaceTreeRevisionRow_Version4.GUID_LENGTH);
                     guidV3.CopyTo(guidV4);
                 }
 
                 // The hash is copied last; the scalar fields were already set by the initializer
                 // above.
-                fixed (byte* pHashV3 = &entry.Hash.FixedElementField)
+                fixed (byte* pHashV3 = entry.Hash)
                 {
                     Span<byte> hashV3 = new(pHashV3, WorkspaceTreeRevisionRow_Version4.HASH_LENGTH);
-                    Span<byte> hashV4 = new(&wktRev.Hash.FixedElementField, WorkspaceTreeRevisionRow_Version4.HASH_LENGTH);
+                    Span<byte> hashV4 = new(wktRev.Hash, WorkspaceTreeRevisionRow_Version4.HASH_LENGTH);
                     hashV3.CopyTo(hashV4);
                 }
                 return wktRev;
