@@ -222,7 +222,7 @@ namespace DatalayerFs
 
             foreach (RevisionInfo revInfo in revs)
             {
-                if (revInfo.Size == 0 || revInfo.Type == RevisionType.Directory)
+                if (revInfo.Size == 0 || revInfo.Type == EnumRevisionType.enDirectory)
                     continue;
 
                 dataRequest.objId = revInfo.Id;

@@ -4,6 +4,7 @@ using System.Threading;
 
 using Codice.CM.Common;
 using Codice.CM.Server.Cloud;
+using DatalayerFs.Cloud;
 using Codice.LogWrapper;
 using PlasticPipe.Server;
 

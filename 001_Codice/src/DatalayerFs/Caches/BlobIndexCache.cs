@@ -75,8 +75,8 @@ namespace DatalayerFs.Caches
             if (bIsMultiInstanceServer)
             {
                 return new CacheUpdateLoader<DataRequest, long>(
-                    updateFileGetter: () => storageFiles.TryGetRepositoryBlobIndexFile(orgId, repId),
-                    loader: new BlobIndexUpdateLoader());
+                    () => storageFiles.TryGetRepositoryBlobIndexFile(orgId, repId),
+                    new BlobIndexUpdateLoader());
             }
 
             return new RepositoryCacheInitializationLoader<DataRequest, long>(

@@ -58,8 +58,8 @@ namespace DatalayerFs.Caches
             if (bIsMultiInstanceServer)
             {
                 return new CacheUpdateLoader<int, int>(
-                    updateFileGetter: () => storageFiles.TryGetRepositoryBlobReferencesFile(orgId, repId),
-                    loader: new BlobReferenceUpdateLoader());
+                    () => storageFiles.TryGetRepositoryBlobReferencesFile(orgId, repId),
+                    new BlobReferenceUpdateLoader());
             }
 
             return new RepositoryCacheInitializationLoader<int, int>(

@@ -683,7 +683,7 @@ namespace DatalayerFs.DataQueries
             if (!allCompleted)
                 FilterBranchesWithIncompleteHead(branches, fetchedCsets);
 
-            // Any other field, or OrderType.NONE, leaves the rows in read order here.
+            // Any other field, or OrderType.None, leaves the rows in read order here.
             if (orderByField != EnumQueryAttributeType.BranchName)
                 SortByBranchRowFields(branches, orderByField, orderByType, fetchedCsets);
 
@@ -1149,7 +1149,7 @@ namespace DatalayerFs.DataQueries
             OrderType type,
             IEnumerable<ChangesetRow> headChangesets)
         {
-            if (type == OrderType.NONE)
+            if (type == OrderType.None)
                 return;
 
             switch (field)

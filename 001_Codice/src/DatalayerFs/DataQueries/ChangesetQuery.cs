@@ -1306,7 +1306,7 @@ namespace DatalayerFs.DataQueries
         {
             // NoOrder keeps the reader's order. Any field other than Id, Date or ChangesetId also
             // leaves the list unchanged.
-            if (type == OrderType.NoOrder)
+            if (type == OrderType.None)
                 return;
 
             switch (field)

@@ -362,7 +362,7 @@ namespace DatalayerFs.DataQueries
             OrderType type)
         {
             // NoOrder keeps the order in which the rows were read.
-            if (type == OrderType.NoOrder)
+            if (type == OrderType.None)
                 return;
 
             // Only Date sorts rows. Other fields leave the order as read.
@@ -374,7 +374,7 @@ namespace DatalayerFs.DataQueries
             List<MarkerExtendedInfo> list,
             OrderType type)
         {
-            if (type == OrderType.NoOrder)
+            if (type == OrderType.None)
                 return;
 
             // string.CompareTo compares using the current culture.

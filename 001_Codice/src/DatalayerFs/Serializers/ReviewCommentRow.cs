@@ -71,6 +71,16 @@ namespace DatalayerFs.Serializers
                 return ReadGuid.FromRowField(guidPointer);
         }
 
+        internal bool IsEmpty()
+        {
+            return IsEmpty(ref this);
+        }
+
+        internal Guid GetGuid()
+        {
+            return GetGuid(ref this);
+        }
+
         internal static byte[] GetGuidArray(ref ReviewCommentRow row)
         {
             byte[] result = new byte[16];

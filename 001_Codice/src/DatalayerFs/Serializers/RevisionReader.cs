@@ -48,6 +48,14 @@ namespace DatalayerFs.Serializers
         }
 
         /// <summary>
+        /// The row at one data offset; -1 or a deleted row gives RevisionRow.Empty.
+        /// </summary>
+        internal static RevisionRow ReadFromIndex(long offset, IMemoryMappedStorageFile file)
+        {
+            return ReadFromIndexes(new long[] { offset }, file)[0];
+        }
+
+        /// <summary>
         /// Offsets, inside the revisions index file, of the entries of the given revisions.
         /// </summary>
         internal static List<long> ReadIndexOffsets(HashSet<int> revIds, IMemoryMappedStorageFile indexFile)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Codice.CM.Server;
+using Codice.CM.Server.ReadOnly;
 using Codice.LogWrapper;
 using DatalayerFs.Backup.Scheduler.Algorithm;
 using DatalayerFs.Backup.Scheduler.Storage;

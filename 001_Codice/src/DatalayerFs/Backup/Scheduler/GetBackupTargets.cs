@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 
 using Codice.CM.Common;
-using Codice.CM.Common.DataManager;
 using Codice.CM.Server;
 using Codice.LogWrapper;
 using DatalayerFs.Backup.Scheduler.Algorithm;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Codice.CM.Data;
 using DatalayerFs.Serializers;

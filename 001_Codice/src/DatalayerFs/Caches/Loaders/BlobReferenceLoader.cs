@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Codice.Utils;
 using DatalayerFs.Serializers;

@@ -81,6 +81,16 @@ namespace Codice.CM.Common.Serialization
             catch (EndOfStreamException ex) { throw new EofException(ex); }
         }
 
+        /// <summary>
+        /// Reads exactly count bytes into buffer from index on, the counterpart of
+        /// PlasticBinaryWriter.WriteBytes(buffer, index, count).
+        /// </summary>
+        public void ReadBytes(byte[] buffer, int index, int count)
+        {
+            try { BaseStream.ReadExactly(buffer, index, count); }
+            catch (EndOfStreamException ex) { throw new EofException(ex); }
+        }
+
         public override short ReadInt16()
         {
             try { return base.ReadInt16(); }
