@@ -108,7 +108,7 @@ namespace DatalayerFs.Cloud
             List<long> revIds = revs
                 .Where(rev =>
                     rev.Size > 0 &&
-                    rev.Type != RevisionInfo.RevisionType.Directory)
+                    rev.Type != EnumRevisionType.enDirectory)
                 .Select(rev => rev.Id)
                 .ToList();
 
