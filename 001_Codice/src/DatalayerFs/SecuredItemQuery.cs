@@ -166,7 +166,7 @@ namespace DatalayerFs
             // -1 marks a row without a tag.
             IEnumerable<long> tagOffsets = securedItems
                 .Where(r => r.TagOffset != -1)
-                .Select(r => r.TagOffset);
+                .Select(r => (long)r.TagOffset);
 
             // This skips opening the tags file when no row carries a tag.
             if (!tagOffsets.Any())

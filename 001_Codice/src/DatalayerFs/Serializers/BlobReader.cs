@@ -145,35 +145,36 @@ namespace DatalayerFs.Serializers
         }
 
         /// <summary>
-        /// The bytes the blobs of the given revisions take in the blob data files, headers
-        /// included.
+        /// The bytes the blobs of each given revision take in the blob data files, headers
+        /// included, keyed by revision id; a revision without blobs is left out.
         /// </summary>
-        internal static long GetBlobDataSizeFromRevisions(
+        internal static Dictionary<int, long> GetBlobDataSizeFromRevisions(
             uint orgId, RepId repId, HashSet<int> revIds, StorageFiles storageFiles)
         {
-            List<long> offsets = ReadAll(storageFiles.GetRepositoryBlobIndexFile(orgId, repId))
+            List<BlobIndex> indexes = ReadAll(storageFiles.GetRepositoryBlobIndexFile(orgId, repId))
                 .Where(e => revIds.Contains(e.ObjectId) && e.Offset >= 0)
-                .Select(e => e.Offset)
                 .ToList();
 
-            long result = 0;
+            Dictionary<int, long> result = new Dictionary<int, long>();
 
-            foreach (IGrouping<uint, long> fileOffsets in offsets.GroupBy(
-                o => GetFileNumber(o, storageFiles.BlobDataFileSize)))
+            foreach (IGrouping<uint, BlobIndex> fileIndexes in indexes.GroupBy(
+                e => GetFileNumber(e.Offset, storageFiles.BlobDataFileSize)))
             {
-                LockedStorageFile dataFile = storageFiles.GetRepositoryBlobDataFile(orgId, repId, fileOffsets.Key);
+                LockedStorageFile dataFile = storageFiles.GetRepositoryBlobDataFile(orgId, repId, fileIndexes.Key);
 
                 long fileSize;
                 PlasticBinaryReader reader = dataFile.AcquireBinaryReader(out fileSize);
                 try
                 {
-                    foreach (long offset in fileOffsets)
+                    foreach (BlobIndex index in fileIndexes)
                     {
                         reader.GetInnerStream().Seek(
-                            GetFileOffset(offset, storageFiles.BlobDataFileSize) + sizeof(short) + sizeof(bool),
+                            GetFileOffset(index.Offset, storageFiles.BlobDataFileSize) + sizeof(short) + sizeof(bool),
                             SeekOrigin.Begin);
 
-                        result += BlobRow.HeaderSize + reader.ReadInt32();
+                        long size;
+                        result.TryGetValue(index.ObjectId, out size);
+                        result[index.ObjectId] = size + BlobRow.HeaderSize + reader.ReadInt32();
                     }
                 }
                 finally

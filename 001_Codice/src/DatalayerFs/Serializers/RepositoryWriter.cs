@@ -45,7 +45,7 @@ namespace DatalayerFs.Serializers
         {
             RowFile<RepositoryRow>.Update(condition, file, RepositoryReader.IsLive, (ref RepositoryRow r) =>
             {
-                r.State = state;
+                r.State = (byte)state;
                 r.TimeStamp = timestamp;
             });
         }

@@ -320,7 +320,7 @@ namespace DatalayerFs.Transactions
             if (!System.IO.File.Exists(outFilePath))
                 LockedStorageFile.Create(outFilePath, 1);
 
-            IMemoryMappedStorageFile transactedFile = LockedStorageFile.Build(
+            LockedStorageFile transactedFile = LockedStorageFile.Build(
                 outFilePath, 1, SilentActiveAlertChannel.SilentActiveAlertTopic.Instance);
 
             MoveRealizationWriter.Write(moveRealization, transactedFile);
