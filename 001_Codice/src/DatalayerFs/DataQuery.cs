@@ -479,7 +479,7 @@ namespace DatalayerFs
                         orgId, repId, query.Conditions, query.Limit, query.Offset,
                         mBranchNameProvider, mStorageFiles, mSeidCache, mBlobIndexCache);
                 case EnumQueryObjectType.SecuredPath:
-                    ISecuredPathQuery securedPathQuery = new SecuredPathQuery(mStorageFiles, mSeidCache);
+                    SecuredPathQuery securedPathQuery = new SecuredPathQuery(mStorageFiles, mSeidCache);
                     return securedPathQuery.FindExtendedSecuredPaths(
                         orgId, repId, query.Conditions, query.Limit, query.Offset, mBranchNameProvider);
                 case EnumQueryObjectType.ReplicationSource:
