@@ -1109,7 +1109,7 @@ namespace DatalayerFs
         {
             // No minimum changeset is passed, so the branch's changesets are not filtered by the
             // owning server.
-            return BranchQuery.GetChangesetsOnBranch(orgId, repId, (int)brId, minCSetNotOwnedByOtherServerId: null, mStorageFiles, mSeidCache, mBlobIndexCache);
+            return BranchQuery.GetChangesetsOnBranch(orgId, repId, (int)brId, null, mStorageFiles, mSeidCache, mBlobIndexCache);
         }
 
         FileToUploadInfo IDataQuery.GetFileToUploadInfo(uint orgId, RepId repId, Guid fileToUploadId)

@@ -12,8 +12,8 @@ namespace DatalayerFs.Serializers
         internal const Int16 VERSION = 1;
 
         internal fixed byte PurgeId[16];
-        internal int RepId;
-        internal int RepModuleId;
+        internal uint RepId;
+        internal uint RepModuleId;
         internal long StartTimeStamp;
         internal long CalculationTimeStamp;
         internal long EndTimeStamp;
@@ -25,8 +25,8 @@ namespace DatalayerFs.Serializers
 
         internal PurgeRow(
             Guid purgeId,
-            int repId,
-            int repModuleId,
+            uint repId,
+            uint repModuleId,
             long creationTimeUtc,
             long scheduleTimeUtc,
             long endTimeUtc,

@@ -42,7 +42,7 @@ namespace DatalayerFs.Upgrades
                 StandardPerfMemoryMappedFile srcFile = MemoryMappedStorageFile.BuildStandard(
                     srcPath,
                     BASE_FILE_VERSION,
-                    BASE_LENGTH_OF,
+                    (int)BASE_LENGTH_OF,
                     bIsMultiInstance,
                     shareFolder,
                     null,
@@ -52,7 +52,7 @@ namespace DatalayerFs.Upgrades
                 StandardPerfMemoryMappedFile dstFile = MemoryMappedStorageFile.BuildStandard(
                     dstPath,
                     TARGET_FILE_VERSION,
-                    TARGET_LENGTH_OF,
+                    (int)TARGET_LENGTH_OF,
                     false,
                     shareFolder,
                     null,

@@ -48,7 +48,7 @@ namespace DatalayerFs.Upgrades
                 var srcReviewFile = MemoryMappedStorageFile.BuildStandard(
                     srcPath,
                     REVIEW_BASE_FILE_VERSION,
-                    REVIEW_SOURCE_LENGTH_OF,
+                    (int)REVIEW_SOURCE_LENGTH_OF,
                     bIsMultiInstance,
                     shareFolder,
                     null,
@@ -57,7 +57,7 @@ namespace DatalayerFs.Upgrades
                 var dstReviewFile = MemoryMappedStorageFile.BuildStandard(
                     dstPath,
                     REVIEW_TARGET_FILE_VERSION,
-                    REVIEW_TARGET_LENGTH_OF,
+                    (int)REVIEW_TARGET_LENGTH_OF,
                     false,
                     shareFolder,
                     null,
