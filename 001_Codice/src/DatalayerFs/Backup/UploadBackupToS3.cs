@@ -271,7 +271,7 @@ namespace DatalayerFs.Backup
                 );
 
                 request.Marker = response.NextMarker;
-            } while (response.IsTruncated);
+            } while (response.IsTruncated == true);
 
             return result;
         }

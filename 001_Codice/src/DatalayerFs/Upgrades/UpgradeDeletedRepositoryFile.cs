@@ -27,7 +27,7 @@ namespace DatalayerFs.Upgrades
             /// TargetVersion.
             /// </summary>
             public new short BaseVersion { get { return DeletedRepositoryRow_Version1.VERSION; } }
-            public new short TargetVersion { get { return DeletedRepositoryRow_Version2.VERSION; } }
+            public new short TargetVersion { get { return 2; } }
 #pragma warning restore 109 // enable the warning in the rest of the code
 
             void UpgradeFile.IUpgradeVersion.UpgradeContent(

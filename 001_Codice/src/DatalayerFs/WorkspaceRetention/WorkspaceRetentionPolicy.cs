@@ -5,6 +5,7 @@ using System.Threading;
 
 using Codice.CM.Common;
 using Codice.LogWrapper;
+using Codice.CM.Server;
 
 using DatalayerFs.DataQueries;
 using DatalayerFs.Caches;

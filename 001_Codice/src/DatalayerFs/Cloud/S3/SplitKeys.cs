@@ -9,7 +9,7 @@ namespace DatalayerFs.Cloud.S3
         /// Yields chunks of at most 'of' items; 'of' must be positive, or the loop never advances.
         /// </summary>
         internal static IEnumerable<IEnumerable<T>> InChunks<T>
-            (IEnumerable<T> originalCollection, int of)
+            (this IEnumerable<T> originalCollection, int of)
         {
             while(originalCollection.Any())
             {
