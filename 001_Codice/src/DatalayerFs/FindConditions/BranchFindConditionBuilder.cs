@@ -4,7 +4,6 @@ using Codice.CM.Common;
 
 using DatalayerFs.Serializers;
 using DatalayerFs.DataQueries;
-using Codice.CM.Common.Query.Engines;
 using Codice.CM.Common.Serialization;
 using DatalayerFs.Serializers.Names;
 

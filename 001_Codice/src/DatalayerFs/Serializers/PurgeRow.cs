@@ -45,7 +45,7 @@ namespace DatalayerFs.Serializers
             Status = status;
         }
 
-        internal static readonly PurgeRow Empty = new PurgeRow { RepId = -1 };
+        internal static readonly PurgeRow Empty = new PurgeRow { RepId = uint.MaxValue };
 
         internal static bool IsEmpty(ref PurgeRow row)
         {

@@ -71,7 +71,7 @@ namespace DatalayerFs.Serializers
         /// </summary>
         internal static void DeletePurge(Guid purgeId, IMemoryMappedStorageFile file)
         {
-            Update(purgeId, file, null, (ref PurgeRow r) => r.RepId = -1);
+            Update(purgeId, file, null, (ref PurgeRow r) => r.RepId = uint.MaxValue);
         }
 
         static bool Update(Guid purgeId, IMemoryMappedStorageFile file, RowPredicate<PurgeRow> when, RowUpdater<PurgeRow> change)
