@@ -29,8 +29,8 @@ namespace Codice.CM.Loader.JetTool
                 {
                     // Only rows with state 0 or 1 are printed; any other state is skipped without
                     // output.
-                    if (repositoryRow.State != RepositoryState.Available &&
-                        repositoryRow.State != RepositoryState.Deleted)
+                    if (repositoryRow.State != 0 &&
+                        repositoryRow.State != 1)
                         continue;
 
                     // A nonzero DeprecatedModuleId gives a two-part RepId; zero means the
@@ -57,8 +57,8 @@ namespace Codice.CM.Loader.JetTool
 
                 foreach (RepositoryRow repositoryRow in repositoryRows)
                 {
-                    if (repositoryRow.State != RepositoryState.Available &&
-                       repositoryRow.State != RepositoryState.Deleted)
+                    if (repositoryRow.State != 0 &&
+                       repositoryRow.State != 1)
                         continue;
 
                     RepId repId =  repositoryRow.DeprecatedModuleId != 0 ?
