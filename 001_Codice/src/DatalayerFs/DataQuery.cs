@@ -479,7 +479,7 @@ namespace DatalayerFs
                         orgId, repId, query.Conditions, query.Limit, query.Offset,
                         mBranchNameProvider, mStorageFiles, mSeidCache, mBlobIndexCache);
                 case EnumQueryObjectType.SecuredPath:
-                    ISecuredPathQuery securedPathQuery = new SecuredPathQuery(mStorageFiles, mSeidCache);
+                    SecuredPathQuery securedPathQuery = new SecuredPathQuery(mStorageFiles, mSeidCache);
                     return securedPathQuery.FindExtendedSecuredPaths(
                         orgId, repId, query.Conditions, query.Limit, query.Offset, mBranchNameProvider);
                 case EnumQueryObjectType.ReplicationSource:
@@ -1109,7 +1109,7 @@ namespace DatalayerFs
         {
             // No minimum changeset is passed, so the branch's changesets are not filtered by the
             // owning server.
-            return BranchQuery.GetChangesetsOnBranch(orgId, repId, (int)brId, minCSetNotOwnedByOtherServerId: null, mStorageFiles, mSeidCache, mBlobIndexCache);
+            return BranchQuery.GetChangesetsOnBranch(orgId, repId, (int)brId, null, mStorageFiles, mSeidCache, mBlobIndexCache);
         }
 
         FileToUploadInfo IDataQuery.GetFileToUploadInfo(uint orgId, RepId repId, Guid fileToUploadId)
