@@ -650,7 +650,7 @@ namespace DatalayerFs.Purge
             for (int i = 0; i < purges.Count; i++)
             {
                 PurgeRow lPurgeRow = purges[i];
-                result.Add(ReadGuid.FromRowField(lPurgeRow.Id));
+                result.Add(ReadGuid.FromRowField(lPurgeRow.PurgeId));
             }
 
             return result;
@@ -665,7 +665,7 @@ namespace DatalayerFs.Purge
                 // Indexer assignment means a repeated purge id keeps the status of its last row
                 // instead of throwing.
                 result[
-                    ReadGuid.FromRowField(lPurgeRow.Id)] =
+                    ReadGuid.FromRowField(lPurgeRow.PurgeId)] =
                         lPurgeRow.Status == (byte)PurgeStatus.PurgeCompleted;
             }
 
