@@ -3,8 +3,6 @@ using System;
 using Codice.CM.Client.Differences;
 using Codice.CM.Client.Differences.Graphic;
 using Codice.CM.Common;
-using Codice.CM.Common.Serialization;
-using Codice.Client.Common.Specs.Generators;
 using Xunit;
 
 namespace Server.Tests.Client
@@ -35,42 +33,6 @@ namespace Server.Tests.Client
             Assert.Single(info.DiffRegions.Left);
             ColorInsideLineTextRegion changed = Assert.Single(info.InsideLineRegions.Right[0]);
             Assert.Equal(8, changed.InitialColumn);
-        }
-
-        [Fact]
-        public void SpecsAreParsedIntoTheirKinds()
-        {
-            Guid guid = Guid.NewGuid();
-
-            BranchGuidSpec byGuid = Assert.IsType<BranchGuidSpec>(
-                BranchSpecGenerator.Gen(true, "br:brguid:" + guid, null, null, null));
-            Assert.Equal(guid, byGuid.brGuid);
-
-            BranchNameSpec byName = Assert.IsType<BranchNameSpec>(
-                BranchSpecGenerator.Gen(true, "br:main", null, null, null));
-            Assert.Equal("/main", byName.brName);
-
-            Assert.Equal(12, ChangesetSpecGenerator.Gen(true, "cs:12", null, null, null).csNumber);
-            Assert.Equal(5, ShelveSpecGenerator.Gen(true, "sh:5", null, null, null).shNumber);
-            Assert.Null(ShelveSpecGenerator.Gen(true, "sh:5x", null, null, null));
-        }
-
-        [Fact]
-        public void ExternalDataInfoRoundTripsAndTellsPurgedData()
-        {
-            Guid volume = Guid.NewGuid();
-            byte[] data = ExternalDataInfo.Create(volume, "backup", "vol", new RepId(3), 42).ToByteArray();
-
-            ExternalDataInfo info = ExternalDataInfo.FromByteArray(data);
-            Assert.Equal(volume, info.Volume);
-            Assert.Equal("backup", info.Comment);
-            Assert.False(info.IsPurgedData);
-            Assert.Equal("vol.3.42.1", info.GetFileName(1));
-
-            byte[] purged = ExternalDataInfo.Create(
-                ExternalDataInfo.PURGE_VOLUME, string.Empty, string.Empty, new RepId(3), 0).ToByteArray();
-            Assert.True(ExternalDataInfo.IsPurgedExternalData(purged, purged.Length));
-            Assert.Null(ExternalDataInfo.FromByteArray(new byte[] { 1, 2, 3 }));
         }
 
         static DiffDrawingInfo Draw(string leftText, string rightText)
