@@ -135,6 +135,26 @@ namespace SecurityManager
             return null;
         }
 
+        /// <summary>
+        /// The web admin's checks read the session tokens that CreatePlasticToken issues through
+        /// JwtAuth, which shares its key. Without token authentication nothing is a token.
+        /// </summary>
+        public static bool IsAuthToken(string password)
+        {
+            return mJwtAuth != null && mJwtAuth.IsToken(password);
+        }
+
+        public static TokenValidationResult ValidateUserToken(SEID seid, out JwtAuth.Token token)
+        {
+            return mJwtAuth.TryValidateSeid(seid, out token);
+        }
+
+        public static TokenValidationResult TryValidateUserTokenNoSeid(
+            string token, out JwtAuth.Token jwtToken)
+        {
+            return mJwtAuth.TryValidateStringToken(token, out jwtToken);
+        }
+
         internal static JwtTokenValidator GetJwtTokenValidator()
         {
             return mJwtTokenValidator;
@@ -234,8 +254,10 @@ namespace SecurityManager
             CreatePlasticToken createPlasticToken,
             JwtTokenValidator jwtTokenValidator,
             AuthTokenV4 authTokenV4,
-            LdapTokensV1 ldapTokensV1)
+            LdapTokensV1 ldapTokensV1,
+            JwtAuth jwtAuth)
         {
+            mJwtAuth = jwtAuth;
             mAuthTokenV4 = authTokenV4;
             mCreatePlasticToken = createPlasticToken;
             mJwtTokenValidator = jwtTokenValidator;
@@ -483,6 +505,7 @@ namespace SecurityManager
             mCreatePlasticToken = null;
             mJwtTokenValidator = null;
             mLdapTokensV1 = null;
+            mJwtAuth = null;
             mActiveAlertChannel = null;
             mIsLocalOnlyEditionServer = false;
         }
@@ -523,6 +546,7 @@ namespace SecurityManager
         static volatile CreatePlasticToken mCreatePlasticToken;
         static volatile JwtTokenValidator mJwtTokenValidator;
         static volatile LdapTokensV1 mLdapTokensV1;
+        static volatile JwtAuth mJwtAuth;
 
         static volatile IActiveAlertChannel mActiveAlertChannel;
 

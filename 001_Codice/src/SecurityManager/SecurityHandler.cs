@@ -760,7 +760,7 @@ namespace SecurityManager
             }
 
             throw new CmAuthenticationMismatchException(
-                SEIDWorkingMode.SAML20WorkingMode, ServerConf.Get().GetSEIDWorkingMode());
+                SEIDWorkingMode.SAMLWorkingMode, ServerConf.Get().GetSEIDWorkingMode());
         }
 
         SEID IServerSecurityHandler.GetSEID(

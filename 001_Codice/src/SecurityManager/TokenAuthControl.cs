@@ -37,11 +37,11 @@ namespace SecurityManager
             {
                 mLog.Debug("TokenAuthControl: tokenPrivateKey is empty. Disabling token authentication.");
                 // Only the validator is registered here. The token creators are left null.
-                SecurityFactory.SetTokenImplementations(null, jwtTokenValidator, null, null);
+                SecurityFactory.SetTokenImplementations(null, jwtTokenValidator, null, null, null);
                 return;
             }
 
-            // All three token kinds use the primary key. Only AuthTokenV4 also receives the
+            // All token kinds use the primary key. Only AuthTokenV4 also receives the
             // secondary key.
             AuthTokenV4 authTokenV4 = new AuthTokenV4(
                 tokenPrivateKey,
@@ -54,7 +54,8 @@ namespace SecurityManager
                 "Token expiration: {0}", tokenExpiration);
 
             SecurityFactory.SetTokenImplementations(
-                plasticToken, jwtTokenValidator, authTokenV4, ldapToken);
+                plasticToken, jwtTokenValidator, authTokenV4, ldapToken,
+                new JwtAuth(tokenPrivateKey, tokenExpiration));
         }
 
         static readonly ILog mLog = LogManager.GetLogger("TokenAuthControl");

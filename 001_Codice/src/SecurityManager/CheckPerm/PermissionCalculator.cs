@@ -165,8 +165,8 @@ namespace SecurityManager.CheckPerm
 
             static bool ContainsOverriddePermissions(Permission permissions)
             {
-                return permissions.OverrideDenied != Permissions.none ||
-                    permissions.OverrideGranted != Permissions.none;
+                return permissions.OverrideDenied != Permissions.NO_PERMISSIONS ||
+                    permissions.OverrideGranted != Permissions.NO_PERMISSIONS;
             }
 
             static Permission GetInheritedPermissions(

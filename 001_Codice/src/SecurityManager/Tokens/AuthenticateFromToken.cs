@@ -131,7 +131,7 @@ namespace SecurityManager.Tokens
 
             // The SEID is built before validation because Validate checks the token against it; it
             // is cleared again on any failure.
-            seid = new SEID(user, isLocal: false, tokenString: token);
+            seid = new SEID(user, false, token);
 
             TokenValidationResult result = authTokenV4.Validate(seid, DateTimeOffset.UtcNow);
 
@@ -200,7 +200,7 @@ namespace SecurityManager.Tokens
                 // The renewed SEID replaces the expired token, so the result is Ok even though the
                 // presented token had expired.
                 seid = renewPersonalAccessToken.Renew(
-                    organizationId, new SEID(jwt.Subject, isLocal: false), keyId);
+                    organizationId, new SEID(jwt.Subject, false), keyId);
 
                 return TokenValidationResult.Ok;
             }
@@ -275,7 +275,7 @@ namespace SecurityManager.Tokens
 
             // Personal tokens are used directly as the session token, unlike web and partner
             // tokens, which are exchanged for an internal one.
-            seid = new SEID(jwt.Subject, isLocal: false, tokenString: token);
+            seid = new SEID(jwt.Subject, false, token);
             return TokenValidationResult.Ok;
         }
 
