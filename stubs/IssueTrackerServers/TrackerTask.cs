@@ -8,5 +8,6 @@ namespace IssueTrackerServers
         public string Description;
         public string Status;
         public string Owner;
+        public string Resolution;
     }
 }
