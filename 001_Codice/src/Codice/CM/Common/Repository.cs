@@ -175,6 +175,33 @@ namespace Codice.CM.Common
 		{
 			return RepositorySpec.BuildFromNameAndResolvedServer(Name, Server);
 		}
+
+		/// <summary>
+		/// A repository deleted on the cloud keeps its row under its name with this prefix, the
+		/// same mark the storage puts on a deleted repository's folder.
+		/// </summary>
+		public const string DELETED_NAME_PREFIX = "deleted_";
+
+		public static bool IsDeleted(RepositoryInfo repInfo)
+		{
+			return repInfo != null && IsDeleted(repInfo.Name);
+		}
+
+		public static bool IsDeleted(string repositoryName)
+		{
+			return repositoryName != null && repositoryName.StartsWith(DELETED_NAME_PREFIX, StringComparison.Ordinal);
+		}
+
+		public static string GetRepoCleanNameIfDeleted(RepositoryInfo repInfo)
+		{
+			return GetRepoCleanNameIfDeleted(repInfo.Name);
+		}
+
+		public static string GetRepoCleanNameIfDeleted(string repositoryName)
+		{
+			return IsDeleted(repositoryName) ?
+				repositoryName.Substring(DELETED_NAME_PREFIX.Length) : repositoryName;
+		}
 	}
 
 	[System.Serializable]
