@@ -193,8 +193,8 @@ namespace DatalayerFs.DataQueries
         }
 
         /// <summary>
-        /// The realizations that end at the changeset object or start or end at it, plus those
-        /// that start or end at one of them (a merge from an interval of the changeset).
+        /// The realizations that start or end at the changeset object, plus those that start or
+        /// end at one of them (a merge from an interval of the changeset).
         /// </summary>
         internal static List<int> GetDeletableLinkRealizationIds(
             uint orgId, RepId repId, int csetObjId, StorageFiles storageFiles)
