@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Server.Tests.DevOps
 {
+    [Collection("SlackApiBaseUri")]
     public class SlackPlugTests
     {
         [Fact]
