@@ -15,6 +15,7 @@ using PlasticPipe;
 using PlasticPipe.Server;
 
 using SecurityManager;
+using Locator = Codice.CM.Server.Locator;
 
 namespace DatalayerFs
 {

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.BranchExplorerData;
+using static Codice.CM.Common.BranchExplorerData;
+using MergeLink = Codice.CM.Common.BranchExplorerData.MergeLink;
 using Codice.CM.Common.Replication;
 using Codice.CM.Data;
 using static Codice.CM.Data.BranchNameResolver;

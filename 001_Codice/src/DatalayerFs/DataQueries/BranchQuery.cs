@@ -998,7 +998,7 @@ namespace DatalayerFs.DataQueries
 
                 // Only completed heads that lie on the branch itself are reported. A head
                 // changeset on a different branch is skipped.
-                if (cset.State != ChangesetState.Complete)
+                if (cset.State != (byte)ChangesetRow.ChangesetState.Complete)
                     continue;
 
                 if (cset.BranchId != branch.Id)

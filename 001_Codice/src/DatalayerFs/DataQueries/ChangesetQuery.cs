@@ -1012,7 +1012,7 @@ namespace DatalayerFs.DataQueries
             // The oldest changeset on the branch is taken as its first one, and the branch parent
             // is that changeset's parent. Example: if the oldest is 12 with parent 8, changeset 8
             // is returned.
-            IFindCondition<ChangesetRow> condition = new SelectOldestChangesetInBranch(
+            ISelectFunction<ChangesetRow> condition = new SelectOldestChangesetInBranch(
                 branch.Id);
 
             IMemoryMappedStorageFile changesetsFile =

@@ -15,7 +15,7 @@ using DatalayerFs.Serializers;
 using DatalayerFs.Serializers.Workspaces.GitConnection;
 using DatalayerFs.Serializers.Workspaces.UvcsConnection;
 
-using UvcsBlob = Codice.CM.Common.Blob;
+using UvcsBlob = DatalayerFs.UvcsBlob;
 using IndexGitLfsRevisions = DatalayerFs.Caches.WorkspaceGitLfsRevisionsCache.RepositoryIndex;
 using GitLfsRevWriter = DatalayerFs.Serializers.Workspaces.GitConnection.GitLfsRevisionWriter;
 using BlobMappingWriter = DatalayerFs.Serializers.Workspaces.UvcsConnection.BlobMappingWriter;

@@ -20,7 +20,7 @@ namespace DatalayerFs.FindConditions
         {
             // Only open changesets match, so a changeset with this number in any other state, such
             // as soft-deleted, is not found.
-            return current.ChangesetId == mTargetCsetId && current.State == ObjectState.Open;
+            return current.ChangesetId == mTargetCsetId && current.State == (byte)ChangesetRow.ChangesetState.Complete;
         }
 
         int mTargetCsetId;
@@ -64,7 +64,7 @@ namespace DatalayerFs.FindConditions
     {
         bool IFindCondition<ChangesetRow>.Matches(ref ChangesetRow current)
         {
-            return current.State == ObjectState.SoftDeleted;
+            return current.State == (byte)ChangesetRow.ChangesetState.SoftDeleted;
         }
     }
 

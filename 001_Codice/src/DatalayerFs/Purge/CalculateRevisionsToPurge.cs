@@ -439,7 +439,7 @@ namespace DatalayerFs.Purge
 
                     // Only changesets that are not Complete are collected; the set holds changeset
                     // ids.
-                    if (row.State == (int)EnumChangesetState.Complete)
+                    if (row.State == (int)ChangesetRow.ChangesetState.Complete)
                         continue;
 
                     revisionIdsToKeep.Add(row.ChangesetId);
@@ -1363,7 +1363,7 @@ namespace DatalayerFs.Purge
                         continue;
                     if(current.ChangesetId < 0)
                         continue;
-                    if (current.State != (int)EnumChangesetState.Complete)
+                    if (current.State != (int)ChangesetRow.ChangesetState.Complete)
                         continue;
                     if (current.TimeStamp < maxTimestampForPrune)
                         continue;

@@ -135,7 +135,7 @@ namespace DatalayerFs.Purge
 
                 // Only rows not yet purged, so a resumed run skips chunks that already finished.
                 List<PurgeRevisionRow> purgeRevs = PurgeRevisionReader.ReadAll(
-                    new FindPurgeRevisionByPurgeIdAndIsPurged(purgeId, isPurged: false),
+                    new FindPurgeRevisionByPurgeIdAndIsPurged(purgeId, bIsPurged: false),
                     mStorageFiles.GetPurgeRevisionsFile(orgId));
 
                 // Revisions whose data is external are dropped. Without an injected cache, a new
@@ -147,7 +147,7 @@ namespace DatalayerFs.Purge
                     mBlobIndexCache ?? BlobIndexCache.Build(
                         mStorageFiles,
                         new CachesContainer(),
-                        isMultiSite: ServerConf.Get().IsMultiInstanceServer()));
+                        bIsMultiInstanceServer: ServerConf.Get().IsMultiInstanceServer()));
 
                 // Marker payload that FromStore writes in place of the purged data.
                 byte[] purgedDataStream = ExternalDataInfo.Create(

@@ -147,7 +147,7 @@ namespace DatalayerFs.Purge
                 creationTimeUtc: 0,
                 scheduleTimeUtc: 0,
                 endTimeUtc: 0,
-                ownerSeid: seidStore.GetOrCreateRepositoriesSeid(orgId, owner),
+                ownerSeid: seidStore.GetOrCreateRepositoriesSeid(orgId, owner, UserCreationControl.Active.DontForce),
                 status: (int)PurgeStatus.DiscoverRevisionsQueued);
 
             PurgeWriter.Write(purge, storageFiles.GetPurgesFile(orgId));

@@ -29,6 +29,7 @@ namespace Codice.CM.Common
         enTextFile = 1,
         enBinaryFile = 2,
         enSymLink = 3,
+        enXLink = 4,
         /// <summary>
         /// A node that stands for no revision of its own (absent on one side).
         /// </summary>

@@ -20,6 +20,11 @@ namespace Codice.CM.Common
         /// </summary>
         Branch = 9,
         Wheel = 10,
-        ShortCut = 11
+        ShortCut = 11,
+        /// <summary>
+        /// Kinds whose own trees-security timestamp the security manager keeps.
+        /// </summary>
+        NonSmartReplica = 12,
+        Smart = 13
     }
 }

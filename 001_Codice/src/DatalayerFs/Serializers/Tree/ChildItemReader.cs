@@ -184,7 +184,7 @@ namespace DatalayerFs.Serializers.Tree
             RevisionInfo revInfo = new RevisionInfo();
             revInfo.Id = childItem.RevisionId;
             revInfo.Type = childItem.ChildType == ChildType.Directory ?
-                EnumRevisionType.Directory : EnumRevisionType.File;
+                EnumRevisionType.enDirectory : EnumRevisionType.enTextFile;
 
             // Add throws on a duplicate RevisionId within the same block.
             nameOffsets.Add(childItem.RevisionId, childItem.NameOffset);

@@ -4,7 +4,7 @@ namespace Codice.CM.Common.Purge
     public enum PurgeStatus : byte
     {
         /// <summary>
-        /// Not flags: values run 0 to 7, with CalculationQueued as the zero default.
+        /// Not flags: values run 0 to 9, with CalculationQueued as the zero default.
         /// </summary>
         CalculationQueued = 0,
         CalculatingRevisions = 1,
@@ -13,6 +13,14 @@ namespace Codice.CM.Common.Purge
         Purging = 4,
         PurgeCompleted = 5,
         PurgeFailed = 6,
-        Deleting = 7
+        Deleting = 7,
+        /// <summary>
+        /// Names the purge code also uses: a new request waits in the calculation queue, and a
+        /// request marked for deletion reads as deleted.
+        /// </summary>
+        DiscoverRevisionsQueued = CalculationQueued,
+        Deleted = Deleting,
+        OnRetry = 8,
+        DiscoverRevisionsFailed = 9
     }
 }
