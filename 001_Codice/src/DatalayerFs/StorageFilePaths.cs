@@ -213,6 +213,14 @@ namespace DatalayerFs
         }
 
         /// <summary>
+        /// Same layout, prefix and suffix under another base folder, blobs included.
+        /// </summary>
+        internal StorageFilePaths WithBasePath(string basePath)
+        {
+            return new StorageFilePaths(basePath, basePath, mPrefix, mSuffix);
+        }
+
+        /// <summary>
         /// Returns the root-level path of a prefixed name and may rename an unprefixed file to it.
         /// Example: with prefix "a_" and suffix "_b", "x.dat" resolves to base/a_x.dat_b. If only
         /// base/x.dat exists and there is no unprefixed "repositories" folder, x.dat is moved to

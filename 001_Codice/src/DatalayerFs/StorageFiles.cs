@@ -53,6 +53,17 @@ namespace DatalayerFs
             mLockedFilesCache = new LockedStorageFilesCache(jetMode, shareFolder, metadataAlertTopic);
 
             UseOrganizations = bUseOrganizations;
+            mShareFolder = shareFolder;
+            mMetadataAlertTopic = metadataAlertTopic;
+        }
+
+        /// <summary>
+        /// The same settings over another base folder, where the cleaner writes its copies.
+        /// </summary>
+        internal StorageFiles BuildForBasePath(string basePath)
+        {
+            return new StorageFiles(mFilePaths.WithBasePath(basePath), mBlobDataFileMaxSize,
+                mJetMode, mShareFolder, UseOrganizations, mMetadataAlertTopic);
         }
 
         /// <summary>
@@ -1346,6 +1357,8 @@ namespace DatalayerFs
         readonly StorageFilePaths mFilePaths;
         readonly long mBlobDataFileMaxSize;
         readonly JetMode mJetMode;
+        readonly Codice.CM.Server.ShareFolder mShareFolder;
+        readonly Codice.CM.Server.IActiveAlertTopic mMetadataAlertTopic;
 
         const ulong MIN_DISK_FREE_SPACE_IN_MB = 100;
         /// <summary>

@@ -75,12 +75,12 @@ namespace DatalayerFs.Serializers.Cleaning
             {
                 AclInheritanceEntryRow* appendPtr = (AclInheritanceEntryRow*)(appendPool + appendEnd);
 
-                // Same scheme with 12-byte rows, deleted when EntryId is negative.
+                // Same scheme with 12-byte rows, deleted when Id is negative.
                 for (long rowPos = 10; rowPos < poolEnd; rowPos += 12)
                 {
                     AclInheritanceEntryRow readRow = *(AclInheritanceEntryRow*)(pool + rowPos);
 
-                    if (readRow.EntryId < 0)
+                    if (readRow.Id < 0)
                         continue;
 
                     *appendPtr = readRow;
