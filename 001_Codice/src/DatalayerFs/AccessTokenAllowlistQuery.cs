@@ -50,6 +50,30 @@ namespace DatalayerFs
                 ).ToList();
         }
 
+        List<SEID> IAccessTokenAllowListQuery.GetAllowedUsers(uint orgId)
+        {
+            return GetAllowed(orgId, false);
+        }
+
+        List<SEID> IAccessTokenAllowListQuery.GetAllowedGroups(uint orgId)
+        {
+            return GetAllowed(orgId, true);
+        }
+
+        /// <summary>
+        /// The everybody entry alone, as GetAllowedSeids returns it for an allowlist not set up,
+        /// allows everybody, which is told by null.
+        /// </summary>
+        List<SEID> GetAllowed(uint orgId, bool bGroups)
+        {
+            List<SEID> allowed = ((IAccessTokenAllowListQuery)this).GetAllowedSeids(orgId);
+
+            if (allowed.Count == 1 && allowed[0].Equals(SEIDConsts.EVERYBODY_SEID))
+                return null;
+
+            return allowed.Where(s => s.IsGroup == bGroups).ToList();
+        }
+
         readonly StorageFiles mStorageFiles;
         readonly SeidCache mSeidCache;
     }

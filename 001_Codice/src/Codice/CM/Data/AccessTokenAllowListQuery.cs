@@ -10,6 +10,13 @@ namespace Codice.CM.Data
     public interface IAccessTokenAllowListQuery
     {
         List<SEID> GetAllowedSeids(uint orgId);
+
+        /// <summary>
+        /// The allowed users and groups apart. Both are null when everybody is allowed.
+        /// </summary>
+        List<SEID> GetAllowedUsers(uint orgId);
+
+        List<SEID> GetAllowedGroups(uint orgId);
     }
 
     public interface IAccessTokenAllowListStore

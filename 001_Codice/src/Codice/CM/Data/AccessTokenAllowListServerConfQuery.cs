@@ -30,5 +30,15 @@ namespace Codice.CM.Data
 
             return allowedSeids;
         }
+
+        List<SEID> IAccessTokenAllowListQuery.GetAllowedUsers(uint orgId)
+        {
+            return ServerConf.Get().GetAccessTokenAllowedUsers();
+        }
+
+        List<SEID> IAccessTokenAllowListQuery.GetAllowedGroups(uint orgId)
+        {
+            return ServerConf.Get().GetAccessTokenAllowedGroups();
+        }
     }
 }
