@@ -54,7 +54,7 @@ namespace Codice.Client.Common
         static bool TryGetProjectName(
             RepositorySpec repSpec, out string projectName)
         {
-            projectName = CloudProjectRepository.
+            projectName = CloudProject.
                 GetProjectName(repSpec.Name);
 
             if (string.IsNullOrEmpty(projectName))

@@ -1,9 +1,7 @@
-using Codice.Client.Commands.CheckIn;
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.Utils;
 using Codice.LogWrapper;
-using PlasticLock;
 
 namespace Codice.Client.BaseCommands.Config
 {

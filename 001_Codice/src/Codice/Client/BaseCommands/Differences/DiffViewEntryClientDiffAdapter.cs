@@ -3,7 +3,6 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
 
 using Codice.Client.Common;
-using Codice.Client.Common.WorkingTree;
 
 using WorkspacePath = Codice.Client.Common.WorkspacePath;
 using System;
