@@ -1,6 +1,5 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Serialization.AST;
 using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Interfaces;
 using Codice.Utils;
