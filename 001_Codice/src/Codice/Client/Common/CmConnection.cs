@@ -69,6 +69,33 @@ namespace Codice.Client.Common
                 server, "InfoHandler", ServiceGarage.Get());
         }
 
+        /// <summary>
+        /// The proxy (cache) server is reached with the credentials of the current call, so the
+        /// server those credentials authenticate against does not change the handler.
+        /// </summary>
+        public ICacheHandler GetCacheHandler(string cacheServer, string authServer)
+        {
+            return ServiceLocator.GetServiceLocallyOrRemotely<ICacheHandler>(
+                cacheServer, "CacheHandler", ServiceGarage.Get());
+        }
+
+        /// <summary>
+        /// Calls to other servers carry the credentials of the call being served; null when the
+        /// call has none.
+        /// </summary>
+        public Credentials GetRemoteCreds(string server)
+        {
+            return CmCallContext.Current.GetCredentials();
+        }
+
+        /// <summary>
+        /// The user of this process's calls is the one of the call being served, which the call
+        /// context already holds: there is no other default user to set.
+        /// </summary>
+        public void InitCallContextWithDefaultUser()
+        {
+        }
+
         internal BuildPlasticServer GetBuildPlasticServer()
         {
             return ServiceLocator.GetBuildPlasticServer();

@@ -11,8 +11,9 @@ using Codice.Utils.Buffers;
 namespace Codice.Client.BaseCommands.Download
 {
     /// <summary>
-    /// Downloads the files of one server and repository pair. Small files are grouped into batches
-    /// fetched in one request; big and raw-mode files are fetched segment by segment. The work runs
+    /// Downloads the files of one server and repository pair, through the cache server when one is
+    /// configured (see RevisionDataHandler). Small files are grouped into batches fetched in one
+    /// request; big and raw-mode files are fetched segment by segment. The work runs
     /// on a DownloaderThreadPool and Flush waits for it. Files the server returned no data for are
     /// kept as missing until the FileDownloader asks for them.
     /// </summary>
@@ -303,7 +304,8 @@ namespace Codice.Client.BaseCommands.Download
             HashSet<DownloadFileInfo> pending = new HashSet<DownloadFileInfo>(smallFiles);
             List<DownloadFileInfo> written = new List<DownloadFileInfo>();
 
-            DataPacket packet = mPacketDownloader.GetSmallFilesData(GetDistinctRevIds(smallFiles));
+            DataPacket packet = RevisionDataHandler.GetRevisionsData(
+                mServer, mRepId, GetDistinctRevIds(smallFiles), mPacketDownloader);
 
             if (packet != null)
             {
@@ -537,7 +539,8 @@ namespace Codice.Client.BaseCommands.Download
         {
             data = new PacketFileReader.FileData();
 
-            DataPacket packet = mPacketDownloader.GetSegmentData(fileInfo.RevIdToDownload, segment);
+            DataPacket packet = RevisionDataHandler.GetRevisionData(
+                mServer, mRepId, fileInfo.RevIdToDownload, segment, mPacketDownloader);
 
             if (packet == null)
                 return false;
