@@ -253,7 +253,14 @@ namespace Codice.Client.BaseCommands.Download
             }
             finally
             {
-                CloseWriter(fileInfo, writer, bMissing);
+                if (CloseWriter(fileInfo, writer, bMissing) && bMissing)
+                {
+                    AddMissingFilesToDownload(new List<DownloadMissingFilesDataSource>
+                    {
+                        new DownloadMissingFilesDataSource(
+                            mServer, mRepId, new List<DownloadFileInfo> { fileInfo })
+                    });
+                }
             }
         }
 
@@ -409,7 +416,7 @@ namespace Codice.Client.BaseCommands.Download
             }
             catch (Exception ex)
             {
-                // Runs while flushing, after the downloads ended: the error stays on the file.
+                // A failure closing the file is kept as the error of that file.
                 SetFileError(fileInfo, ex);
             }
             finally
@@ -437,17 +444,7 @@ namespace Codice.Client.BaseCommands.Download
                     return true;
                 }
 
-                ObjectDataWriter writer = OpenWriter(fileInfo);
-                try
-                {
-                    WriteData(fileInfo, data, bAppend: true, offset: 0,
-                        bLast: true, writer: writer);
-                    writer.Close();
-                }
-                finally
-                {
-                    writer.ReleaseLock();
-                }
+                WriteFile(fileInfo, data);
 
                 if (!fileInfo.IsCorrect)
                     return false;
@@ -509,18 +506,24 @@ namespace Codice.Client.BaseCommands.Download
             }
         }
 
-        void WriteSymlink(DownloadFileInfo fileInfo, PacketFileReader.FileData data)
+        void WriteFile(DownloadFileInfo fileInfo, PacketFileReader.FileData data)
         {
             ObjectDataWriter writer = OpenWriter(fileInfo);
             try
             {
                 WriteData(fileInfo, data, bAppend: true, offset: 0, bLast: true, writer: writer);
-                writer.Close();
             }
             finally
             {
+                // Closed also when the write failed, so the file is not left held.
+                writer.Close();
                 writer.ReleaseLock();
             }
+        }
+
+        void WriteSymlink(DownloadFileInfo fileInfo, PacketFileReader.FileData data)
+        {
+            WriteFile(fileInfo, data);
 
             string target = File.ReadAllText(fileInfo.outputfile, Encoding.UTF8);
             File.Delete(fileInfo.outputfile);

@@ -49,7 +49,7 @@ namespace Codice.Client.Common.EventTracking
 
             // Outside the cloud edition, or for a server that is neither cloud nor local-only,
             // there is no fallback and no organization is reported.
-            if (!EditionToken.IsCloudEdition() || !plasticServer.IsLocalOnly)
+            if (!SecurityManager.License.LicenseFeaturesChecker.IsCloudEdition() || !plasticServer.IsLocalOnly)
             {
                 mLog.DebugFormat("Rep '{0}' is not a local server. Organization can't be retrieved.", repSpec);
                 return null;
