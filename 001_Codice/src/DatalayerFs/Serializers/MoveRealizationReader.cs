@@ -11,6 +11,16 @@ namespace DatalayerFs.Serializers
     /// </summary>
     internal static class MoveRealizationReader
     {
+        /// <summary>
+        /// Reads the row at the reader's position and leaves the reader after it.
+        /// </summary>
+        internal static MoveRealizationRow ReadNext(PlasticBinaryReader reader)
+        {
+            MoveRealizationRow row = new MoveRealizationRow();
+            ReadRow(ref row, reader);
+            return row;
+        }
+
         internal static void ReadRow(ref MoveRealizationRow row, PlasticBinaryReader reader)
         {
             row.Id = reader.ReadInt32();

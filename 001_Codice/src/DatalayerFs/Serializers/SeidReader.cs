@@ -18,6 +18,16 @@ namespace DatalayerFs.Serializers
             internal DateTime LastWriteUtcTime;
         }
 
+        /// <summary>
+        /// Reads the row at the reader's position and leaves the reader after it.
+        /// </summary>
+        internal static SeidRow ReadNext(PlasticBinaryReader reader)
+        {
+            SeidRow row = new SeidRow();
+            ReadRow(ref row, reader);
+            return row;
+        }
+
         internal static void ReadRow(ref SeidRow row, PlasticBinaryReader reader)
         {
             row.IsActive = reader.ReadBoolean();

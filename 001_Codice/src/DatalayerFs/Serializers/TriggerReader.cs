@@ -9,6 +9,16 @@ namespace DatalayerFs.Serializers
     /// </summary>
     internal static class TriggerReader
     {
+        /// <summary>
+        /// Reads the row at the reader's position and leaves the reader after it.
+        /// </summary>
+        internal static TriggerRow ReadNext(PlasticBinaryReader reader)
+        {
+            TriggerRow row = new TriggerRow();
+            ReadRow(ref row, reader);
+            return row;
+        }
+
         internal static void ReadRow(ref TriggerRow row, PlasticBinaryReader reader)
         {
             row.Id = reader.ReadInt32();

@@ -57,7 +57,7 @@ namespace DatalayerFs.WorkspaceRetention
 
             IMemoryMappedStorageFile changesetsFile = storageFiles.GetRepositoryChangesetsFile(orgId, workspaceRepId);
 
-            List<ChangesetRow> nonGarbageChangesets = ChangesetReader.Read(new FindOnlyCompleteChangesets(includeGarbage: false), changesetsFile);
+            List<ChangesetRow> nonGarbageChangesets = ChangesetReader.Read(new FindOnlyCompleteChangesets(bIncludeShelves: false), changesetsFile);
 
             // The oldest changeset is never soft-deleted and the newest numRevisionsToKeep keep
             // their revisions, so with numRevisionsToKeep 10 nothing happens until there are at
