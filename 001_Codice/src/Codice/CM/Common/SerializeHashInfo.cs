@@ -209,6 +209,8 @@ namespace Codice.CM.Common
             StringHash = None,
             BinaryHash = UseBinary,
             BYTE_LENGTH_COLLECTION = UseBinary,
+            // The replication package writer's name for the binary record its reader expects.
+            DoNotClone = UseBinary,
             Sha1Hash = UseBinary | FailIfXxHash128OrNewer
         }
     }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 using Codice.CM.Common;
 using Codice.CM.SEIDInfo;
@@ -45,7 +46,7 @@ namespace Codice.CM.ConfigureHelper
             string languageAnswer = GetValidValue(
                 ConfigureHelperLocalization.GetString(ConfigureHelperLocalization.Name.ConfiguringLanguage),
                 ConfigureHelperLocalization.GetString(ConfigureHelperLocalization.Name.ChooseLanguage),
-                Localization.GetAvailableCultures(),
+                Localization.GetAvailableCultures().Cast<string>(),
                 consoleReader);
 
             // The menu returns the displayed culture text, which is mapped back to a culture id
@@ -259,19 +260,19 @@ namespace Codice.CM.ConfigureHelper
         }
 
         /// <summary>
-        /// allowEmptyValue lets only an exact empty string through, and a null read still enters
+        /// isOptional lets only an exact empty string through, and a null read still enters
         /// the retry loop. Passwords are read through ConsoleUtils.ReadPassword, not through
         /// consoleReader.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static string GetValue(string message, bool allowEmptyValue, bool isPassword,
+        public static string GetValue(string message, bool isOptional, bool isPassword,
             IConsoleReader consoleReader)
         {
             System.Console.Write(message + ": ");
             string value = ReadLine(isPassword, consoleReader);
 
-            if (allowEmptyValue && value != null && value == string.Empty)
+            if (isOptional && value != null && value == string.Empty)
                 return string.Empty;
 
             while (string.IsNullOrEmpty(value))

@@ -98,7 +98,7 @@ namespace Codice.CM.Server.Devops
             /// </summary>
             IIssueTrackerPlugService IGetPlugServicesForOrganization.GetIssueTrackerPlugServiceForOrganization(uint orgId)
             {
-                PlugsRegistry externalPlugs = mExternalPlugs.GetPlugsPerOrganization(orgId);
+                PlugsRegistryPerOrganization.Plugs externalPlugs = mExternalPlugs.GetPlugsPerOrganization(orgId);
 
                 return new IssueTrackerPlugService.ForInstanceWithExternalPlugs(
                     mPlugInstances.GetOrganizationPlugs(orgId),
@@ -109,7 +109,7 @@ namespace Codice.CM.Server.Devops
 
             INotifierPlugService IGetPlugServicesForOrganization.GetNotifierPlugServiceForOrganization(uint orgId)
             {
-                PlugsRegistry externalPlugs = mExternalPlugs.GetPlugsPerOrganization(orgId);
+                PlugsRegistryPerOrganization.Plugs externalPlugs = mExternalPlugs.GetPlugsPerOrganization(orgId);
 
                 return new NotifierPlugService.ForInstanceWithExternalPlugs(
                     mPlugInstances.GetOrganizationPlugs(orgId),
@@ -120,7 +120,7 @@ namespace Codice.CM.Server.Devops
 
             IContinuousIntegrationPlugService IGetPlugServicesForOrganization.GetContinuousIntegrationPlugServiceForOrganization(uint orgId)
             {
-                PlugsRegistry externalPlugs = mExternalPlugs.GetPlugsPerOrganization(orgId);
+                PlugsRegistryPerOrganization.Plugs externalPlugs = mExternalPlugs.GetPlugsPerOrganization(orgId);
 
                 return new ContinuousIntegrationPlugService.ForInstanceWithExternalPlugs(
                     mPlugInstances.GetOrganizationPlugs(orgId),

@@ -8,6 +8,9 @@ namespace Codice.CM.Server.WebSockets
         Trigger,
         NotifierPlug,
         IssueTrackerPlug,
-        CIPlug
+        CIPlug,
+        // The names the register protocol uses for a trigger connection.
+        TriggerPlug = Trigger,
+        MergeTrigger = Trigger
     }
 }

@@ -13,6 +13,13 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
     /// </summary>
     public class SecurityHandlerStub : IStub
     {
+        /// <summary>
+        /// Password handed to GetSEID once the caller's identity comes from an Active Directory
+        /// negotiation: the SEID provider resolves the user's SID instead of checking a password.
+        /// </summary>
+        public const string PasswordUsedByGetSeidWithSecureActiveDirectoryToResolveSID =
+            "<negotiated-active-directory-identity>";
+
         internal SecurityHandlerStub(IServerSecurityHandler handler,
             IGetOrganizationId getOrganizationId,
             INegotiateActiveDirectory negotiateActiveDirectory)
