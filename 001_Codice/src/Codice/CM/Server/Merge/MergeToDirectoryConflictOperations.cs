@@ -64,14 +64,14 @@ namespace Codice.CM.Server.Merge
             TreeNode deletedNode = deletedRestorer.GetPreviouslyDeleteTree(
                 movedOp.ItemId);
 
-            // The restored node is added at the move's destination path and parent, with the moved
-            // item's protection.
+            // The delete is undone at the move's destination path and parent, with the moved
+            // item's protection, so the item comes back there.
             return new DiffChanged(
                 deletedNode.RevInfo,
                 movedOp.ItemFSProtection,
                 movedOp.DstPath,
                 movedOp.DstParentItemId,
-                Difference.DiffNodeStatus.Added);
+                Difference.DiffNodeStatus.Deleted);
         }
 
         private static void AddRangeToDifferencesList(List<Difference> result, IList itemsToAdd)

@@ -85,11 +85,24 @@ namespace Codice.CM.Server.Merge
                 conflict, deletedRestorer, opsToApply, opsToUndo);
 
             // Undoing a destination add, move or change takes nothing from the source; undoing a
-            // destination delete brings the item back.
+            // destination delete brings the item back, unless the source's own operation on that
+            // item is applied too and tells how it came back.
+            HashSet<object> appliedItems = new HashSet<object>();
+            foreach (Difference op in opsToApply)
+            {
+                if (op != null)
+                    appliedItems.Add(op.ItemId);
+            }
+
             foreach (Difference op in opsToUndo)
             {
-                if (op != null && op.Status == Difference.DiffNodeStatus.Deleted)
-                    AddRestored(op, result, treeProvider);
+                if (op == null || op.Status != Difference.DiffNodeStatus.Deleted)
+                    continue;
+
+                if (appliedItems.Contains(op.ItemId))
+                    continue;
+
+                AddRestored(op, result, treeProvider);
             }
 
             foreach (Difference op in opsToApply)
