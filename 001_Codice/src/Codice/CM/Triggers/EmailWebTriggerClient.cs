@@ -11,13 +11,13 @@ namespace Codice.CM.Triggers
     /// <summary>
     /// Email web trigger: the payload is the list of recipients ("a@x.com, b@y.com"), and the
     /// trigger's message is mailed to them through the machine's SMTP relay. The first line of
-    /// the message is the subject.
+    /// the message is the subject. Mail does not go over HTTP, so the shared HttpClient the other
+    /// web trigger clients get is not used here.
     /// </summary>
     internal class EmailWebTriggerClient : IWebTriggerClient
     {
         internal EmailWebTriggerClient(HttpClient httpClient, TimeSpan timeout)
         {
-            mHttpClient = httpClient;
             mTimeout = timeout;
         }
 
@@ -72,7 +72,6 @@ namespace Codice.CM.Triggers
             return end < 0 ? text : text.Substring(0, end);
         }
 
-        readonly HttpClient mHttpClient;
         readonly TimeSpan mTimeout;
 
         const string SMTP_RELAY_HOST = "localhost";
