@@ -8,7 +8,6 @@ using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
-using Codice.CM.Server.Rpc;
 using Codice.LogWrapper;
 using PlasticPipe.Server;
 

@@ -70,6 +70,20 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 /* isWrite */ false);
         }
 
+        /// <summary>
+        /// For callers already inside the organization's call context, such as the creation job.
+        /// Null when the workbench has no VCS connection.
+        /// </summary>
+        internal static WorkbenchModel FromRepository(
+            uint orgId,
+            Guid? projectGuid,
+            RepositoryInfo workbenchInfo,
+            SEID user)
+        {
+            TryResolveWorkbenchModel(orgId, projectGuid, workbenchInfo, user, out WorkbenchModel workbench);
+            return workbench;
+        }
+
         static WorkbenchesResponse ListWorkbenches(
             uint orgId,
             Guid? projectGuid,

@@ -25,7 +25,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
         /// branch's own work shows.
         /// </summary>
         internal static ChangesModel ForBranch(
-          string organization, RepId workbenchRepId, Guid branch, SEID user, PlasticMethodCall methodCall)
+          string organization, RepId workbenchRepId, Guid branch, bool includeSyncExcludedItems, SEID user, PlasticMethodCall methodCall)
         {
             // The organization id is resolved outside the authenticated call and captured by the
             // delegate below.
@@ -37,7 +37,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 ChangesetsToDiff csetsToDiff =
                       GetChangesetIdsFromBranch(orgId, workbenchRepId, branch);
 
-                return Diff(orgId, workbenchRepId, csetsToDiff, user);
+                return Diff(orgId, workbenchRepId, csetsToDiff, includeSyncExcludedItems, user);
             });
         }
 
@@ -46,7 +46,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
         /// thrown naming the missing one.
         /// </summary>
         internal static ChangesModel ForChangesets(
-          string organization, RepId workbenchRepId, Guid srcCsetGuid, Guid dstCsetGuid, SEID user, PlasticMethodCall methodCall)
+          string organization, RepId workbenchRepId, Guid srcCsetGuid, Guid dstCsetGuid, bool includeSyncExcludedItems, SEID user, PlasticMethodCall methodCall)
         {
             uint orgId =
               Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization);
@@ -56,7 +56,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 ChangesetsToDiff csetsToDiff =
                   GetChangesetIdsFromGuids(orgId, workbenchRepId, srcCsetGuid, dstCsetGuid);
 
-                return Diff(orgId, workbenchRepId, csetsToDiff, user);
+                return Diff(orgId, workbenchRepId, csetsToDiff, includeSyncExcludedItems, user);
             });
         }
 
@@ -64,7 +64,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
         /// Diffs from the last synced changeset up to the head of the main branch.
         /// </summary>
         internal static ChangesModel ForWorkbench(
-          string organization, RepId workbenchRepId, SEID user, PlasticMethodCall methodCall)
+          string organization, RepId workbenchRepId, bool includeSyncExcludedItems, SEID user, PlasticMethodCall methodCall)
         {
             uint orgId =
               Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), organization);
@@ -74,7 +74,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 ChangesetsToDiff csetsToDiff =
                   GetChangesetIdsFromWorkbench(orgId, workbenchRepId);
 
-                return Diff(orgId, workbenchRepId, csetsToDiff, user);
+                return Diff(orgId, workbenchRepId, csetsToDiff, includeSyncExcludedItems, user);
             });
         }
 
@@ -86,6 +86,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
             uint orgId,
             RepId workbenchRepId,
             ChangesetsToDiff csetsToDiff,
+            bool includeSyncExcludedItems,
             SEID user)
         {
             DiffResult result = GetItemHandler().Diff(
@@ -94,7 +95,7 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 csetsToDiff.SrcCsetId,
                 csetsToDiff.DstCsetId,
                 DiffModifiers.None,
-                null,
+                includeSyncExcludedItems ? null : SyncExcludedItems.Paths,
                 Guid.Empty,
                 user,
                 CmEnvironment.MachineName);

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using PlasticPipe.Server;
 using WebAdmin.WebApi.Controllers;
-using WebAdmin.WebApi.Helpers;
 using WebAdmin.WorkbenchApi.Controllers.Models;
 using WebAdmin.WorkbenchApi.Controllers.Models.Requests;
 using WebAdmin.WorkbenchApi.Controllers.Models.Responses;

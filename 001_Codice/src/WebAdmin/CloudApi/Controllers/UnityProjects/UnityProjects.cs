@@ -11,7 +11,6 @@ using Codice.Utils;
 
 using WebAdmin.CloudApi.Models.Responses;
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticDataModule;
 using PlasticPipe.Server;
 using WebAdmin.WebApi.Controllers.Queries;
 
