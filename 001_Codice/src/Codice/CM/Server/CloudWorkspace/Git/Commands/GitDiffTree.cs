@@ -24,7 +24,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
         /// Streams diff-tree output between two commits and returns entries sorted ordinally by
         /// path, with submodule records skipped.
         /// </summary>
-        internal static async Task<List<GitDiffEntry>> RunAsync(
+        internal static Task<List<GitDiffEntry>> RunAsync(
             string gitRepositoryPath,
             string baseSha,
             string headSha,
@@ -32,7 +32,26 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
             FlexibleBufferPool bufferPool,
             CancellationToken ct = default(CancellationToken))
         {
-            List<string> arguments = new List<string>(6);
+            return RunAsync(
+                gitRepositoryPath, baseSha, headSha, Array.Empty<string>(), false,
+                allowedGitProtocols, bufferPool, ct);
+        }
+
+        /// <summary>
+        /// Leaves out the excluded paths, given relative to the repository root, and everything
+        /// below them; bIgnoreCase matches them ignoring case.
+        /// </summary>
+        internal static async Task<List<GitDiffEntry>> RunAsync(
+            string gitRepositoryPath,
+            string baseSha,
+            string headSha,
+            IReadOnlyList<string> excludedPaths,
+            bool bIgnoreCase,
+            string allowedGitProtocols,
+            FlexibleBufferPool bufferPool,
+            CancellationToken ct = default(CancellationToken))
+        {
+            List<string> arguments = new List<string>(7 + excludedPaths.Count);
             arguments.Add("diff-tree");
             arguments.Add("-r");
             arguments.Add("-z");
@@ -41,6 +60,17 @@ namespace Codice.CM.Server.CloudWorkspace.Git.Commands
             arguments.Add("-M100%");
             arguments.Add(baseSha);
             arguments.Add(headSha);
+
+            if (excludedPaths.Count > 0)
+            {
+                // Exclude-only pathspecs apply to the whole tree.
+                string magic = bIgnoreCase ? ":(top,literal,icase,exclude)" : ":(top,literal,exclude)";
+
+                arguments.Add("--");
+
+                foreach (string excludedPath in excludedPaths)
+                    arguments.Add(magic + excludedPath);
+            }
 
             GitCommand gitCommand = new GitCommand(
                 gitRepositoryPath,
