@@ -193,7 +193,7 @@ namespace Codice.CM.Server.CloudWorkspace
 
         /// <summary>
         /// Calculates the merge and fills mergeSource.PreviousSolvedConflicts with automatic
-        /// resolutions. KeepDestination refuses any conflict instead of choosing sides.
+        /// resolutions. Fail refuses any conflict instead of choosing sides.
         /// </summary>
         static MergeResult SolveConflicts(
             uint orgId,
@@ -228,7 +228,7 @@ namespace Codice.CM.Server.CloudWorkspace
             if (!mergeResult.ResultConflicts.HasConflicts())
                 return mergeResult;
 
-            if (resolution == WorkbenchMergeResolution.KeepDestination)
+            if (resolution == WorkbenchMergeResolution.Fail)
             {
                 throw new CmException(
                     "WORKBENCH_UPDATE_FOUND_CONFLICTS",
