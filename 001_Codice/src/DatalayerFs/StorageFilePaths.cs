@@ -89,6 +89,7 @@ namespace DatalayerFs
 
         const string BLOBS_INDEX_FILE                   = "blobs.idx";
         const string BLOBS_REFERENCES_FILE              = "blobreferences.dat";
+        const string COLLAB_REVISION_BLOBS_FILE         = "collabrevisionblobs.dat";
         const string PENDING_BLOBS_LIST_FILE            = "pendingblobs.dat";
         const string FILE_TO_UPLOAD_INFO_FILE           = "filetoupload.dat";
         const string BLOBS_DATA_NAME_WITHOUT_EXTENSION  = "blobs";
@@ -653,6 +654,12 @@ namespace DatalayerFs
         {
             return GetRepositoryFilePath(
                 orgId, repId, mBlobPath, mPrefix, mSuffix, BLOB_STORAGE_NAME, BLOBS_REFERENCES_FILE);
+        }
+
+        internal string GetRepositoryCollabRevisionBlobsFile(uint orgId, RepId repId)
+        {
+            return GetRepositoryFilePath(
+                orgId, repId, mBlobPath, mPrefix, mSuffix, BLOB_STORAGE_NAME, COLLAB_REVISION_BLOBS_FILE);
         }
 
         public string GetRepositoryFileToUploadInfoFile(uint orgId, RepId repId)

@@ -776,6 +776,14 @@ namespace DatalayerFs
                 mFilePaths.GetBaseDirectory());
         }
 
+        internal IMemoryMappedStorageFile GetRepositoryCollabRevisionBlobsFile(uint orgId, RepId repId)
+        {
+            return mMemoryFilesCache.Get(mFilePaths.GetRepositoryCollabRevisionBlobsFile(orgId, repId),
+                CollabRevisionBlobsFileSerializer.kFileSerializerType,
+                CollabRevisionBlobsFileSerializer.kMaxRowSize,
+                mFilePaths.GetBaseDirectory());
+        }
+
         /// <summary>
         /// The Get and TryGet forms both pass UpgradeFileToUploadInfo.Upgrades, so a file is
         /// upgraded whichever form opens it first.

@@ -471,6 +471,7 @@ namespace DatalayerFs.Caches
             WorkspaceUvcsBlobMapping,
             BlobReference,
             WorkspaceGitLfsRevisions,
+            CollabRevisions,
         }
 
         internal enum OrganizationCache

@@ -118,7 +118,7 @@ namespace DatalayerFs.Cloud
                 // A regular segment may arrive for an object and segment that the index holds as
                 // external (archived) data. It then replaces that data, so the index entry and the
                 // read-cache copy are dropped.
-                if (fileData.DataType == DataObjectType.enRegular && cache.Contains(dataRequest))
+                if (fileData.DataType == RevisionDataType.DataInDB && cache.Contains(dataRequest))
                 {
                     archivedDataIds.Add(fileData.FIdObject);
                     archivedDataSegments.Add(fileData.Segment);
@@ -386,7 +386,7 @@ namespace DatalayerFs.Cloud
                 string path = CacheFile.Write(
                     writeCachePathToUse,
                     segment.RevId,
-                    (int)CompressionConfigCalculator.COMPRESSION_TYPE.enExternalAttributes,
+                    (int)EnumCompressionType.NoneExternal,
                     segment.Segment,
                     segment.bLast,
                     extData,

@@ -97,7 +97,7 @@ namespace DatalayerFs.Cloud
                 UsagePerRepositoryFile.GetOrganizationUsage(orgId);
 
             RepositoryUsage repositoryUsageForRepId = organizationUsagePerRepository.RepositoryUsages.Find(
-                usage => usage.RepId.Equals(repId) && usage.Status == RepositoryUsageStatus.Normal);
+                usage => usage.RepId.Equals(repId) && usage.Status == (byte)RepositoryUsageStatus.Active);
 
             if (!repositoryUsageForRepId.RepId.Equals(repId))
                 return null;

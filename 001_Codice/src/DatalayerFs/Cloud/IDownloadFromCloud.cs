@@ -13,7 +13,7 @@ namespace DatalayerFs.Cloud
     /// </summary>
     internal interface IDownloadFromCloud
     {
-        DownloadResult Download(
+        Proxy.DownloadResult Download(
             uint orgId,
             RepId repId,
             List<DataObjIdPlusSegment> requests,

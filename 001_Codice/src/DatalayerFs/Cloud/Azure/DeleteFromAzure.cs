@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -245,6 +246,10 @@ internal sealed class DeleteFromAzure
         // 4096 + GetBlobMetadataSize(40).
         return (ulong)(blob.Properties.ContentLength ?? 0) + BlobMetadata.GetBlobMetadataSize((ushort)blob.Name.Length);
     }
+
+    readonly string mServerId;
+    readonly Throttle mThrottle;
+    readonly BlobServiceClient mClient;
 
     const int mCleanupBlobsBatchSize = 1000;
 

@@ -1,6 +1,10 @@
+using System;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using Azure;
 using Azure.Storage.Blobs;
+using Azure.Storage.Blobs.Models;
 
 using Codice.CM.Common;
 using Codice.CM.Data;
@@ -84,6 +88,73 @@ internal static partial class DownloadAzureBlob
         uploadToDestination.Upload(orgId, repId, request.ObjId, request.Segment, data.SegmentPathInDisk);
 
         return true;
+    }
+
+    /// <summary>
+    /// Throttled download of one blob into cacheRepoPath: the cache header built from the blob
+    /// metadata, then the blob data. A missing blob returns DownloadSegmentResult.Failed.
+    /// </summary>
+    static async Task<DownloadSegmentResult> DownloadBlobAsync(
+        RepId repId,
+        DataObjIdPlusSegment request,
+        string cacheRepoPath,
+        string blobKey,
+        Throttle throttle,
+        BlobContainerClient containerClient,
+        CancellationToken cancellationToken)
+    {
+        await throttle.WaitAsync(cancellationToken).ConfigureAwait(false);
+        string tmpPathToWrite = null;
+        try
+        {
+            BlobClient blobClient = containerClient.GetBlobClient(blobKey);
+
+            BlobProperties properties;
+            try
+            {
+                properties = (await blobClient.GetPropertiesAsync(
+                    cancellationToken: cancellationToken).ConfigureAwait(false)).Value;
+            }
+            catch (RequestFailedException ex) when (ex.Status == 404)
+            {
+                mLog.DebugFormat("The segment {0} of revision {1} at repository {2} doesn't exist.",
+                    request.Segment, request.ObjId, repId);
+                return DownloadSegmentResult.Failed;
+            }
+
+            short compression = BlobMetadata.GetCompressionFromMetadataValue(properties.Metadata["compression"]);
+            bool isLast = BlobMetadata.GetIsLastFromMetadataValue(properties.Metadata["islast"]);
+            int dataSize = (int)properties.ContentLength;
+
+            string pathToWrite = CacheRevisionPath.GetFullPathToWrite(
+                cacheRepoPath, request.ObjId, (long)request.Segment);
+            tmpPathToWrite = CacheTmpFilePath.GetForRevision(pathToWrite);
+
+            await using (FileStream fs = new FileStream(tmpPathToWrite, FileMode.Create, FileAccess.Write))
+            {
+                SegmentInCacheMetadataHeader.Write(
+                    request.ObjId, compression, request.Segment, isLast, dataSize, fs);
+
+                if (dataSize > 0)
+                    await blobClient.DownloadToAsync(fs, cancellationToken).ConfigureAwait(false);
+            }
+
+            await MoveFile.WithRetriesAsync(tmpPathToWrite, pathToWrite, 5, CancellationToken.None).ConfigureAwait(false);
+
+            return new DownloadSegmentResult(pathToWrite, dataSize);
+        }
+        catch (Exception ex) when (tmpPathToWrite != null)
+        {
+            bool bDeleted = await TryDeleteFile.WithRetriesAsync(tmpPathToWrite, 5).ConfigureAwait(false);
+            mLog.ErrorFormat("Error getting data of {0} - {1}. The read-cache file {2} {3}.",
+                blobKey, ex.Message, tmpPathToWrite,
+                bDeleted ? "was deleted" : "cannot be deleted (corrupted file left on it)");
+            throw;
+        }
+        finally
+        {
+            throttle.Release();
+        }
     }
 
     static readonly ILog mLog = LogManager.GetLogger("datalayerfs");

@@ -107,7 +107,7 @@ namespace DatalayerFs.Cloud.Google
             try
             {
                 string readCacheFilePath = CacheRevisionPath.GetFullPathToWrite(
-                    readCacheRepoPath, request.ObjId, request.Segment);
+                    readCacheRepoPath, request.ObjId, (long)request.Segment);
 
                 tmpReadCacheFilePath = CacheTmpFilePath.GetForRevision(readCacheFilePath);
 
@@ -159,7 +159,7 @@ namespace DatalayerFs.Cloud.Google
                     tmpReadCacheFilePath, readCacheFilePath, 5, cancellationToken).ConfigureAwait(false);
 
                 // The LRU is charged for the payload plus the header bytes.
-                readCacheLru.Use(orgFolder, repId, request.ObjId, request.Segment,
+                readCacheLru.Use(orgFolder, repId, request.ObjId, (long)request.Segment,
                     DateTime.UtcNow, dataSize + CACHE_HEADERS_SIZE);
 
                 return dataSize;

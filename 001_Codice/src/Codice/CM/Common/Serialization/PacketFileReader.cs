@@ -198,6 +198,15 @@ namespace Codice.CM.Common.Serialization
         public ulong segment;
         public bool bLastSegment;
         public byte[] Data;
+
+        /// <summary>
+        /// Archived (and purged) segments hold an ExternalDataInfo under the NoneExternal
+        /// compression (256) instead of their data.
+        /// </summary>
+        public bool IsArchivedData()
+        {
+            return compression == (short)EnumCompressionType.NoneExternal;
+        }
     }
 
     public bool Eof()

@@ -15,7 +15,7 @@ namespace Codice.CM.Server.Devops
 
             return Path.Combine(
                 devopsBasePath,
-                OrganizationFolder.Get(orgId));
+                DatalayerFs.Cloud.OrganizationFolder.Get(orgId));
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace Codice.CM.Server.Devops
         /// </summary>
         public static string Get()
         {
-            if (Cloud.Organizations.GetIfConfigured() != null)
+            if (Organizations.GetIfConfigured() != null)
                 return Path.Combine(ServerConf.Get().GetCloudConfigPath(), DEVOPS_FOLDER);
 
             string devopsOldPath = Path.Combine(ServerPath.Get(), DEVOPS_FOLDER);

@@ -8,6 +8,7 @@ namespace Codice.CM.Server.Usage
     /// </summary>
     public class OrganizationDbSize
     {
+        public uint OrganizationId;
         public ulong RepositoriesUsedSizeInB;
         public List<RepositoryDbSize> RepositoryDbSizes = new List<RepositoryDbSize>();
     }
