@@ -113,7 +113,7 @@ namespace Codice.CM.Server.Cloud
                 child.Name,
                 child.FileRevisionId,
                 child.ItemFSProtection,
-                child.IsDirectory ? EnumRevisionType.enDirectory : EnumRevisionType.enFile);
+                child.IsDirectory ? EnumRevisionType.enDirectory : EnumRevisionType.enTextFile);
         }
 
         RevisionInfo GetNewRevision(long revId)
