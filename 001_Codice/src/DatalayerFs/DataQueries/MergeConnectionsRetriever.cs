@@ -30,8 +30,9 @@ namespace DatalayerFs.DataQueries
         /// </summary>
         internal MergeConnectionsData GetMergeConnections(MergeOptions options)
         {
+            // Shelves are loaded too, so a merge from a shelve finds its changeset in the graph.
             List<ChangesetRow> rows = ChangesetReader.Read(
-                new FindOnlyCompleteChangesets(false),
+                new FindOnlyCompleteChangesets(true),
                 mStorageFiles.GetRepositoryChangesetsFile(mOrgId, mRepId));
 
             List<MergeChangeset> changesets = new List<MergeChangeset>(rows.Count);
