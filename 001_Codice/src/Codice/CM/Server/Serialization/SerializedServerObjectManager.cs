@@ -35,6 +35,47 @@ namespace Codice.CM.Server.Serialization
                 writer.WriteInt64(parent.AclId);
         }
 
+        /// <summary>
+        /// Reads what SerializeACL wrote. The creators come back as the replicated kinds, since the
+        /// object ids they carry belong to the repository the package was written from; a creator
+        /// of another kind comes back null.
+        /// </summary>
+        public static Acl DeserializeACL(PlasticBinaryReader reader)
+        {
+            Acl acl = new Acl();
+            acl.CreatorObject = DeserializeCreator(reader);
+
+            acl.AclId = reader.ReadInt64();
+
+            int entriesCount = reader.ReadInt32();
+            acl.Entries = new AclEntry[entriesCount];
+            for (int i = 0; i < entriesCount; i++)
+                acl.Entries[i] = SecurityHandlerMessagesSerialization.DeserializeAclEntry(reader);
+
+            int inheritanceCount = reader.ReadInt32();
+            acl.Inheritance = new AclInheritanceEntry[inheritanceCount];
+            for (int i = 0; i < inheritanceCount; i++)
+            {
+                acl.Inheritance[i] = new AclInheritanceEntry();
+                acl.Inheritance[i].AclId = reader.ReadInt64();
+            }
+
+            return acl;
+        }
+
+        static SOT DeserializeCreator(PlasticBinaryReader reader)
+        {
+            byte kind = reader.ReadByte();
+
+            if (kind == CREATOR_REP_OBJECT)
+                return new SOTReplicatedRepObject(reader.ReadInt64());
+
+            if (kind == CREATOR_REPOSITORY)
+                return new SOTReplicatedRepository();
+
+            return null;
+        }
+
         static void SerializeCreator(SOT creator, PlasticBinaryWriter writer)
         {
             SOTRepObject repObject = creator as SOTRepObject;
@@ -45,7 +86,15 @@ namespace Codice.CM.Server.Serialization
                 return;
             }
 
-            if (creator is SOTRepository)
+            SOTReplicatedRepObject replicatedRepObject = creator as SOTReplicatedRepObject;
+            if (replicatedRepObject != null)
+            {
+                writer.WriteByte(CREATOR_REP_OBJECT);
+                writer.WriteInt64(replicatedRepObject.ObjId);
+                return;
+            }
+
+            if (creator is SOTRepository || creator is SOTReplicatedRepository)
             {
                 writer.WriteByte(CREATOR_REPOSITORY);
                 return;

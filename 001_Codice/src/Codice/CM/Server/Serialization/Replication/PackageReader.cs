@@ -8,11 +8,14 @@ using Codice.CM.Common.Serialization.Replication;
 
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
 
+using Codice.CM.Server.Serialization;
+
 namespace Codice.CM.Server.Serialization.Replication
 {
     /// <summary>
     /// Reads the object sections of a replication package written by PackageWriter. Each section
-    /// is read with the deserializer that mirrors the serializer the writer used for it.
+    /// is read with the deserializer that mirrors the serializer the writer used for it. Tree nodes
+    /// and ACLs have their own readers.
     /// </summary>
     public class PackageReader : BasePackageReader
     {
@@ -70,7 +73,61 @@ namespace Codice.CM.Server.Serialization.Replication
             return result;
         }
 
+        /// <summary>
+        /// Reads the tree nodes section: each revision, and for directories the child records
+        /// PackageWriter.SerializeTreeNode wrote after it. Each child gets its directory revision
+        /// id set. An absent section gives empty lists.
+        /// </summary>
+        public IList ReadTreeNodes(out IList children)
+        {
+            try
+            {
+                if (!SetStreamPosition(ObjectIndex.TreeNodes))
+                {
+                    children = new List<ChildItem>();
+                    return new List<RevisionInfo>();
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new CmException(
+                    "REPLICATION_DATA_CORRUPTED", ex.Message + ". ReadTreeNodes error");
+            }
+
+            return ReadRevInfosAndChildren(out children);
+        }
+
+        /// <summary>
+        /// Reads the ACLs section written through SerializedServerObjectManager.SerializeACL.
+        /// </summary>
+        public IList ReadACLs()
+        {
+            uint count = ReadCount(ObjectIndex.ACLs);
+
+            List<Acl> result = new List<Acl>((int)count);
+
+            try
+            {
+                for (uint i = 0; i < count; i++)
+                    result.Add(SerializedServerObjectManager.DeserializeACL(mReader));
+            }
+            catch (Exception ex)
+            {
+                throw new CmException(
+                    "REPLICATION_DATA_CORRUPTED", ex.Message + ". ReadACLs error");
+            }
+
+            return result;
+        }
+
+        protected override ChildItem ReadChildItem(PlasticBinaryReader reader)
+        {
+            return mChildSerializer.ReadChildAsChildItem(reader);
+        }
+
         readonly Dictionary<ObjectIndex, DeserializeObject> mDeserializers;
+
+        readonly ChildItemSerializer mChildSerializer = new ChildItemSerializer();
 
         readonly SerializedObjectManager mSerializator =
             new SerializedObjectManager(null, false, false);
