@@ -24,14 +24,19 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             mInvokeMethod = invokeMethod;
         }
 
-        /// <summary>
-        /// Starting a package, a fetch or a push has no request message in this protocol
-        /// version: the server answers them as methods it does not serve, and so does the proxy.
-        /// </summary>
         Guid IReplicationHandler.StartGetPackage(RepositoryInfo repInfo, Guid branch, ReplicationParameters replicationParameters)
         {
-            throw new MethodVersion.MethodNotFoundException(
-                (ushort)PlasticMethods.StartGetPackage);
+            StartGetPackageMessage request = new StartGetPackageMessage();
+            request.RepInfo = repInfo;
+            request.Branch = branch;
+            request.ReplicationParameters = replicationParameters;
+
+            GuidMessage response = new GuidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.StartGetPackage, request, response);
+
+            return response.Guid;
         }
 
         Guid IReplicationHandler.StartImportPackage(RepId repId)
@@ -61,6 +66,10 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
                 mServer, PlasticMethods.ImportPackage, request, response);
         }
 
+        /// <summary>
+        /// Starting a fetch or a push has no request message in this protocol version: the server
+        /// answers them as methods it does not serve, and so does the proxy.
+        /// </summary>
         Guid IReplicationHandler.StartFetch(RepositoryInfo srcRepInfo, BranchInfo srcBranchInfo, RepId dstRepId, Credentials srcAuth, bool bFetchACLs, EnumReplicationSEIDTranslationMode translationMode, SEIDTranslationTable translationTable)
         {
             throw new MethodVersion.MethodNotFoundException(

@@ -102,6 +102,9 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                 case PlasticMethods.StartImportPackage:
                     return StartImportPackage(reader, finished);
 
+                case PlasticMethods.StartGetPackage:
+                    return StartGetPackage(reader, finished);
+
                 case PlasticMethods.GetMaxPackageVersionSupported:
                     return GetMaxPackageVersionSupported(reader, finished);
 
@@ -469,6 +472,28 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                 CmCallContext.Current.GetCurrentTransaction(),
                 CmCallContext.Current.GetUser(),
                 CmCallContext.Current.GetMachineName());
+            return rspMessage;
+        }
+
+        INetworkMessage StartGetPackage(
+            PlasticBinaryReader reader, IStubReadFinished finished)
+        {
+            StartGetPackageMessage requestMsg = new StartGetPackageMessage();
+            requestMsg.Deserialize(reader);
+            finished.Notify();
+
+            // The message carries no package version limit, so the server maximum (-1) applies.
+            GuidMessage rspMessage = new GuidMessage();
+            rspMessage.Guid = mReplicationHandler.StartGetPackage(
+                GetOrgId(),
+                requestMsg.RepInfo,
+                requestMsg.Branch,
+                requestMsg.ReplicationParameters,
+                -1,
+                CmCallContext.Current.GetCurrentTransaction(),
+                CmCallContext.Current.GetCredentials(),
+                CmCallContext.Current.GetMachineName(),
+                CmCallContext.Current.GetFullVersion());
             return rspMessage;
         }
 

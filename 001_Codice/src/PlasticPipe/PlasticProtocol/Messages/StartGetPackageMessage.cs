@@ -1,10 +1,10 @@
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization;
 
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     public class StartGetPackageMessage: INetworkMessage 
     {
@@ -18,7 +18,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
         {
             MethodVersion.Serialize(writer, Version);
 
-            ObjectSerialization.SerializeRepositoryInfo(RepInfo, writer);
+            ObjectSerialization.SerializeRepositoryInfo(RepInfo, false, writer);
             SerializedObjectManager.SerializeGUID(Branch, writer);
 
             ReplicationParametersSerializer.SerializeReplicationParameters(
@@ -27,9 +27,9 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
-            RepInfo = ObjectSerialization.DeserializeRepositoryInfo(reader);
+            RepInfo = ObjectSerialization.DeserializeRepositoryInfo(false, reader);
             Branch = SerializedObjectManager.DeserializeGUID(reader);
 
             ReplicationParameters = ReplicationParametersSerializer.DeserializeReplicationParameters(
