@@ -280,6 +280,9 @@ namespace Codice.CM.Server.Replication
             if (IsCanceled())
                 return;
 
+            // The package has been imported whole, so its file is no longer needed.
+            reader.DisposePackage();
+
             lock (mStatusLock)
             {
                 mStatus.Info = mReplicatedData;

@@ -66,20 +66,43 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
                 mServer, PlasticMethods.ImportPackage, request, response);
         }
 
-        /// <summary>
-        /// Starting a fetch or a push has no request message in this protocol version: the server
-        /// answers them as methods it does not serve, and so does the proxy.
-        /// </summary>
         Guid IReplicationHandler.StartFetch(RepositoryInfo srcRepInfo, BranchInfo srcBranchInfo, RepId dstRepId, Credentials srcAuth, bool bFetchACLs, EnumReplicationSEIDTranslationMode translationMode, SEIDTranslationTable translationTable)
         {
-            throw new MethodVersion.MethodNotFoundException(
-                (ushort)PlasticMethods.StartFetch);
+            StartFetchMessage request = new StartFetchMessage();
+            request.SrcRepInfo = srcRepInfo;
+            request.SrcBranchInfo = srcBranchInfo;
+            request.DstRepId = dstRepId;
+            request.SrcAuth = srcAuth;
+            request.FetchAcls = bFetchACLs;
+            request.TranslationMode = translationMode;
+            request.TranslationTable = translationTable;
+
+            GuidMessage response = new GuidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.StartFetch, request, response);
+
+            return response.Guid;
         }
 
         Guid IReplicationHandler.StartPush(RepId srcRepId, BranchInfo srcBranchInfo, RepositoryInfo dstRepInfo, Credentials dstAuth, bool bFetchACLs, bool bCheckConflicts, EnumReplicationSEIDTranslationMode translationMode, SEIDTranslationTable translationTable)
         {
-            throw new MethodVersion.MethodNotFoundException(
-                (ushort)PlasticMethods.StartPush);
+            StartPushMessage request = new StartPushMessage();
+            request.SrcRepId = srcRepId;
+            request.SrcBranchInfo = srcBranchInfo;
+            request.DstRepInfo = dstRepInfo;
+            request.DstAuth = dstAuth;
+            request.FetchAcls = bFetchACLs;
+            request.CheckConflicts = bCheckConflicts;
+            request.TranslationMode = translationMode;
+            request.TranslationTable = translationTable;
+
+            GuidMessage response = new GuidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.StartPush, request, response);
+
+            return response.Guid;
         }
 
         PendingChangesets IReplicationHandler.GetPendingChangesets(RepId srcRepId, Guid srcBranch, RepositoryInfo dstRepInfo, Credentials dstAuth)

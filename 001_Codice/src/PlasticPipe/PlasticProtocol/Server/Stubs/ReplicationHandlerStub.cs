@@ -105,6 +105,12 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                 case PlasticMethods.StartGetPackage:
                     return StartGetPackage(reader, finished);
 
+                case PlasticMethods.StartFetch:
+                    return StartFetch(reader, finished);
+
+                case PlasticMethods.StartPush:
+                    return StartPush(reader, finished);
+
                 case PlasticMethods.GetMaxPackageVersionSupported:
                     return GetMaxPackageVersionSupported(reader, finished);
 
@@ -490,6 +496,55 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                 requestMsg.Branch,
                 requestMsg.ReplicationParameters,
                 -1,
+                CmCallContext.Current.GetCurrentTransaction(),
+                CmCallContext.Current.GetCredentials(),
+                CmCallContext.Current.GetMachineName(),
+                CmCallContext.Current.GetFullVersion());
+            return rspMessage;
+        }
+
+        INetworkMessage StartFetch(
+            PlasticBinaryReader reader, IStubReadFinished finished)
+        {
+            StartFetchMessage requestMsg = new StartFetchMessage();
+            requestMsg.Deserialize(reader);
+            finished.Notify();
+
+            GuidMessage rspMessage = new GuidMessage();
+            rspMessage.Guid = mReplicationHandler.StartFetch(
+                GetOrgId(),
+                requestMsg.SrcRepInfo,
+                requestMsg.SrcBranchInfo,
+                requestMsg.DstRepId,
+                requestMsg.SrcAuth,
+                requestMsg.FetchAcls ? FetchOptions.FetchAcls : FetchOptions.None,
+                requestMsg.TranslationMode,
+                requestMsg.TranslationTable,
+                CmCallContext.Current.GetCurrentTransaction(),
+                CmCallContext.Current.GetCredentials(),
+                CmCallContext.Current.GetMachineName(),
+                CmCallContext.Current.GetFullVersion());
+            return rspMessage;
+        }
+
+        INetworkMessage StartPush(
+            PlasticBinaryReader reader, IStubReadFinished finished)
+        {
+            StartPushMessage requestMsg = new StartPushMessage();
+            requestMsg.Deserialize(reader);
+            finished.Notify();
+
+            GuidMessage rspMessage = new GuidMessage();
+            rspMessage.Guid = mReplicationHandler.StartPush(
+                GetOrgId(),
+                requestMsg.SrcRepId,
+                requestMsg.SrcBranchInfo,
+                requestMsg.DstRepInfo,
+                requestMsg.DstAuth,
+                requestMsg.FetchAcls,
+                requestMsg.CheckConflicts,
+                requestMsg.TranslationMode,
+                requestMsg.TranslationTable,
                 CmCallContext.Current.GetCurrentTransaction(),
                 CmCallContext.Current.GetCredentials(),
                 CmCallContext.Current.GetMachineName(),

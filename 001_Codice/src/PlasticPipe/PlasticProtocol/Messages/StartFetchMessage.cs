@@ -1,10 +1,10 @@
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization;
 
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     public class StartFetchMessage : INetworkMessage 
     {
@@ -12,9 +12,9 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public RepositoryInfo SrcRepInfo;
         public BranchInfo SrcBranchInfo;
-        public long DstRepId;
+        public RepId DstRepId;
 
-        public SerializedCredentials SrcAuth;
+        public Credentials SrcAuth;
 
         public bool FetchAcls;
 
@@ -25,37 +25,36 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
         {
             MethodVersion.Serialize(writer, Version);
 
-            ObjectSerialization.SerializeRepositoryInfo(SrcRepInfo, writer);
+            ObjectSerialization.SerializeRepositoryInfo(SrcRepInfo, false, writer);
             ObjectSerialization.SerializeSingleBranchInfo(SrcBranchInfo, writer);
 
             SerializedObjectManager.SerializeRepId(DstRepId, writer);
 
-            SrcAuth.Serialize(writer);
+            SerializedSecurityObjectManager.SerializeCredentials(SrcAuth, writer);
 
             writer.WriteBool(FetchAcls);
             writer.WriteByte((byte)TranslationMode);
-            ReplicationHandlerMessagesSerialization.TranslationTableSerializer.SerializeSEIDTranslationTable(
+            SerializedSecurityObjectManager.SerializeSEIDTranslationTable(
                 TranslationTable, writer);
         }
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
-            SrcRepInfo = ObjectSerialization.DeserializeRepositoryInfo(reader);
+            SrcRepInfo = ObjectSerialization.DeserializeRepositoryInfo(false, reader);
             SrcBranchInfo = ObjectSerialization.DeserializeSingleBranchInfo(reader);
 
             DstRepId = SerializedObjectManager.DeserializeRepId(reader);
 
-            SrcAuth = new SerializedCredentials(null);
-            SrcAuth.Deserialize(reader);
+            SrcAuth = SerializedSecurityObjectManager.DeserializeCredentials(reader);
 
             FetchAcls = reader.ReadBoolean();
 
             TranslationMode = (EnumReplicationSEIDTranslationMode)
                 reader.ReadByte();
 
-            TranslationTable = ReplicationHandlerMessagesSerialization.TranslationTableSerializer.
+            TranslationTable = SerializedSecurityObjectManager.
                 DeserializeSEIDTranslationTable(reader);
         }
     }

@@ -1,19 +1,19 @@
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Replication;
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization;
 
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     public class StartPushMessage : INetworkMessage 
     {
         public byte Version = 0;
 
-        public long SrcRepId;
+        public RepId SrcRepId;
         public BranchInfo SrcBranchInfo;
         public RepositoryInfo DstRepInfo;
-        public SerializedCredentials DstAuth;
+        public Credentials DstAuth;
 
         public bool FetchAcls;
         public bool CheckConflicts;
@@ -28,28 +28,27 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
             SerializedObjectManager.SerializeRepId(SrcRepId, writer);
             ObjectSerialization.SerializeSingleBranchInfo(SrcBranchInfo, writer);
             ObjectSerialization.SerializeRepositoryInfo(
-                DstRepInfo, writer);
+                DstRepInfo, false, writer);
 
-            DstAuth.Serialize(writer);
+            SerializedSecurityObjectManager.SerializeCredentials(DstAuth, writer);
 
             writer.WriteBool(FetchAcls);
             writer.WriteBool(CheckConflicts);
 
             writer.WriteByte((byte)TranslationMode);
-            ReplicationHandlerMessagesSerialization.TranslationTableSerializer.SerializeSEIDTranslationTable(
+            SerializedSecurityObjectManager.SerializeSEIDTranslationTable(
                 TranslationTable, writer);
         }
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             SrcRepId = SerializedObjectManager.DeserializeRepId(reader);
             SrcBranchInfo = ObjectSerialization.DeserializeSingleBranchInfo(reader);
 
-            DstRepInfo = ObjectSerialization.DeserializeRepositoryInfo(reader);
-            DstAuth = new SerializedCredentials(null);
-            DstAuth.Deserialize(reader);
+            DstRepInfo = ObjectSerialization.DeserializeRepositoryInfo(false, reader);
+            DstAuth = SerializedSecurityObjectManager.DeserializeCredentials(reader);
 
             FetchAcls = reader.ReadBoolean();
             CheckConflicts = reader.ReadBoolean();
@@ -57,7 +56,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
             TranslationMode = (EnumReplicationSEIDTranslationMode)
                 reader.ReadByte();
 
-            TranslationTable = ReplicationHandlerMessagesSerialization.TranslationTableSerializer.
+            TranslationTable = SerializedSecurityObjectManager.
                 DeserializeSEIDTranslationTable(reader);
         }
     }
