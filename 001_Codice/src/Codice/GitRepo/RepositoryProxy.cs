@@ -77,7 +77,7 @@ namespace Codice.GitRepo
 
             try
             {
-                using (var objdb = new ObjectDatabase(packpath))
+                using (var objdb = new PackObjectDatabase(packpath))
                 {
                     var package = new GitPackage(objdb);
                     CommitList commitList = package.ReadPackage(
@@ -269,7 +269,8 @@ namespace Codice.GitRepo
                         mChangesetPullerOperations,
                         mDiffOptions,
                         new StatusContainer(),
-                        SyncCommit.PlasticOwnerType.Author);
+                        SyncCommit.PlasticOwnerType.Author,
+                        new string[0]);
 
                     var treeMapper = new GitPushTreeMapper(
                         gitRevisionStorage,

@@ -31,7 +31,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
             if (revInfo == null)
                 return null;
 
-            if (revInfo.Type == RevisionInfo.ChangeType.deleted)
+            if (revInfo.Type == EnumRevisionType.enNone)
                 return null;
 
             if (mFilesByRevIdCache.TryGetValue(revInfo.Id, out string path))

@@ -66,6 +66,20 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
             return result;
         }
 
+        /// <summary>
+        /// The plastic tree of the revision a git object was pulled into; null when the object
+        /// was never pulled or its tree is not stored.
+        /// </summary>
+        public TreeNode GetPlasticTreeNode(string gitRevision)
+        {
+            long revId = mRevisionTranslator.GetRevisionId(gitRevision);
+
+            if (revId == -1)
+                return null;
+
+            return mRevisionTreeRetriever.GetTreeNode(revId);
+        }
+
         TreeForeignNode BuildReferenceChild(TreeNode child)
         {
             if (XlinkTreeNode.IsXlinkNode(child))

@@ -83,7 +83,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
                 return null;
 
             if (deleted.RevInfo.Type == EnumRevisionType.enSymLink ||
-                deleted.RevInfo.Type == EnumRevisionType.none)
+                deleted.RevInfo.Type == EnumRevisionType.enNone)
                 return null;
 
             bool isTxtFile = deleted.RevInfo.Type == EnumRevisionType.enTextFile;
