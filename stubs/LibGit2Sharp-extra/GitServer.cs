@@ -182,13 +182,31 @@ namespace LibGit2Sharp
                 capabilities.Contains("side-band") ? SMALL_BAND : 0;
             bool bProgress = band != 0 && !capabilities.Contains("no-progress");
 
+            // The progress comes from another thread; once the pack is ready no more is sent.
+            object progressLock = new object();
             PackBuilderProgress progress = delegate(string message)
             {
-                if (bProgress)
-                    PktLine.WriteBand(output, 2, Encoding.UTF8.GetBytes(message), 0, Encoding.UTF8.GetByteCount(message));
+                lock (progressLock)
+                {
+                    if (!bProgress)
+                        return;
+
+                    byte[] data = Encoding.UTF8.GetBytes(message);
+                    PktLine.WriteBand(output, 2, data, 0, data.Length);
+                }
             };
 
-            string packFile = proxy.GetPackFile(wants, common, progress);
+            string packFile;
+            try
+            {
+                packFile = proxy.GetPackFile(wants, common, progress);
+            }
+            finally
+            {
+                lock (progressLock)
+                    bProgress = false;
+            }
+
             try
             {
                 SendPack(output, packFile, band);
