@@ -57,7 +57,7 @@ namespace WebAdmin.CloudApi.Controllers.CollabMigration
                 organization, SEIDConsts.EVERYBODY_SEID, methodCall, () =>
             {
                 RepositoryStoreFactory.Get().EraseJetRepository(orgId, repInfo.Id);
-            }, skipArchiveCheck: true);
+            });
 
             return new ErrorResponse();
         }
@@ -67,8 +67,7 @@ namespace WebAdmin.CloudApi.Controllers.CollabMigration
         {
             return AuthenticatedCall.RunForOrganization(
                 organization, SEIDConsts.EVERYBODY_SEID, methodCall, () =>
-                RepositoryQueryFactory.Get().GetRepositoryInfoByGuid(orgId, guid),
-                skipArchiveCheck: true);
+                RepositoryQueryFactory.Get().GetRepositoryInfoByGuid(orgId, guid));
         }
 
         static readonly ILog mLog = LogManager.GetLogger("CollabMigration");

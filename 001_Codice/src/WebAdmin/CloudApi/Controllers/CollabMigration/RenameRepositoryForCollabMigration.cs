@@ -40,8 +40,7 @@ namespace WebAdmin.CloudApi.Controllers.CollabMigration
             // detect name clashes.
             List<RepositoryInfo> repos = AuthenticatedCall.RunForOrganization(
                 organization, SEIDConsts.EVERYBODY_SEID, methodCall, () =>
-                RepositoryQueryFactory.Get().GetAllRepositories(orgId, null),
-                skipArchiveCheck: true);
+                RepositoryQueryFactory.Get().GetAllRepositories(orgId, null));
 
             RepositoryInfo targetRep = repos.Find(
                 (RepositoryInfo r) => r.GUID.Equals(repoGuidValue));
@@ -69,7 +68,7 @@ namespace WebAdmin.CloudApi.Controllers.CollabMigration
                 {
                     RepositoryStoreFactory.Get().RenameRepository(
                         orgId, targetRep.Id, newName);
-                }, skipArchiveCheck: true);
+                });
 
             return new ErrorResponse();
         }
