@@ -18,7 +18,15 @@ namespace LibGit2Sharp
         /// </summary>
         internal static string ReceiveAndIndex(Stream input, string folder)
         {
-            NativeIndexer indexer = new NativeIndexer(folder);
+            return ReceiveAndIndex(input, folder, null);
+        }
+
+        /// <summary>
+        /// progress gets the total and received object counts as the pack arrives.
+        /// </summary>
+        internal static string ReceiveAndIndex(Stream input, string folder, Action<long, long> progress)
+        {
+            NativeIndexer indexer = new NativeIndexer(folder, progress);
             try
             {
                 PackBoundaryReader reader = new PackBoundaryReader(input, indexer);
@@ -156,8 +164,13 @@ namespace LibGit2Sharp
 
         class NativeIndexer : IDisposable
         {
-            internal NativeIndexer(string folder)
+            internal NativeIndexer(string folder, Action<long, long> progress)
             {
+                mProgress = progress;
+                // Zeroed, so the counters read before the first append are 0.
+                for (int i = 0; i < STATS_SIZE; i++)
+                    Marshal.WriteByte(mStats, i, 0);
+
                 Check(mNew(out mHandle, folder, 0, IntPtr.Zero, IntPtr.Zero), "git_indexer_new");
             }
 
@@ -171,6 +184,10 @@ namespace LibGit2Sharp
                 }
 
                 Check(mAppend(mHandle, chunk, (UIntPtr)count, mStats), "git_indexer_append");
+
+                // total_objects and received_objects lead git_indexer_progress.
+                if (mProgress != null)
+                    mProgress((uint)Marshal.ReadInt32(mStats, 0), (uint)Marshal.ReadInt32(mStats, 8));
             }
 
             internal void Commit()
@@ -237,6 +254,7 @@ namespace LibGit2Sharp
             delegate void IndexerFree(IntPtr indexer);
 
             IntPtr mHandle;
+            readonly Action<long, long> mProgress;
             readonly IntPtr mStats = Marshal.AllocHGlobal(STATS_SIZE);
 
             // git_indexer_progress: seven unsigned ints and a size_t, with room to spare.

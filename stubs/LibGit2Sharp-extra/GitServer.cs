@@ -382,7 +382,7 @@ namespace LibGit2Sharp
         /// pkt-line framing: four hex digits with the length of the line, those four included;
         /// "0000" is the flush packet.
         /// </summary>
-        static class PktLine
+        internal static class PktLine
         {
             internal static string Read(Stream input)
             {
