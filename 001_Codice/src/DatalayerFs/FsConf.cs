@@ -74,6 +74,11 @@ namespace DatalayerFs
         public string CloudPrivateKeyFile_Google;
         public string CloudBucket_Google;
         public string CloudBucketForArchivingOrgs_Google;
+        /// <summary>
+        /// Google buckets that hold the blobs of repositories migrated from Collaborate, searched in
+        /// this order. Read from a comma-separated jet.conf value.
+        /// </summary>
+        public string[] CloudCollabBuckets_Google = new string[0];
         public bool CloudUseHttpApi_Google;
         public string CloudSecretId_Tencent;
         public string CloudSecretKey_Tencent;

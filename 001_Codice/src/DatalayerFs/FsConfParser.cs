@@ -417,6 +417,11 @@ namespace DatalayerFs
                 {
                     config.CloudBucketForArchivingOrgs_Google = value;
                 }
+                if (params_.TryGetValue(GOOGLE_CLOUD_COLLAB_BUCKETS_KEY, out value))
+                {
+                    config.CloudCollabBuckets_Google = value.Split(
+                        ',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                }
                 if (params_.TryGetValue(GOOGLE_CLOUD_PRIVATE_KEY_FILE, out value))
                 {
                     config.CloudPrivateKeyFile_Google = value;
@@ -877,6 +882,7 @@ namespace DatalayerFs
         internal const string GOOGLE_CLOUD_PRIVATE_KEY_FILE = "googlecloudprivatekeyfile";
         internal const string GOOGLE_CLOUD_BUCKET_KEY = "googlecloudbucket";
         internal const string GOOGLE_CLOUD_ARCHIVING_ORGS_BUCKET_KEY = "googlecloudarchivingorgsbucket";
+        internal const string GOOGLE_CLOUD_COLLAB_BUCKETS_KEY = "googlecloudcollabbuckets";
         internal const string SERVER_ID_KEY = "serverid";
         const string GOOGLE_CLOUD_USE_HTTP_API = "googlecloudusehttpapi";
         internal const string IS_50K_USERS_TEST = "50kuserstest";

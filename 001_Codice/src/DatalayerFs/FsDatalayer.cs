@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace DatalayerFs { public class FsDatalayer {
+namespace DatalayerFs { public partial class FsDatalayer {
     readonly FsConf mFsConf;
     readonly StorageFiles mStorageFiles;
     readonly Codice.CM.Server.ShareFolder mShareFolder;
