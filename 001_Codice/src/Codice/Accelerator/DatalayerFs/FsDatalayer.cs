@@ -14,6 +14,9 @@ using DatalayerFs;
 using DatalayerFs.Cloud;
 using JetBrains.Annotations;
 
+using CloudBlobQuery = Codice.Accelerator.DatalayerFs.Cloud.CloudBlobQuery;
+using CloudBlobStore = Codice.Accelerator.DatalayerFs.Cloud.CloudBlobStore;
+
 namespace Codice.Accelerator.DatalayerFs
 {
     /// <summary>
@@ -180,7 +183,8 @@ namespace Codice.Accelerator.DatalayerFs
                 mUploadWriteCacheToCloud = UploadWriteCacheToCloud.StartNew(
                     fsConf.CloudBlobWriteCachePath,
                     mProxy,
-                    uploadToCloud);
+                    uploadToCloud,
+                    true);
             }
 
             if (!string.IsNullOrEmpty(fsConf.CloudBlobDeleteRequestsStoragePath))

@@ -9,6 +9,8 @@ using Codice.CM.Data;
 using Codice.CM.PlasticCacheServer;
 using Codice.CM.Server;
 
+using IBlobQuery = Codice.Accelerator.Data.IBlobQuery;
+
 namespace Codice.Accelerator.DatalayerFs.Cloud
 {
     /// <summary>
@@ -57,7 +59,8 @@ namespace Codice.Accelerator.DatalayerFs.Cloud
                 new RepId(namespaceId),
                 readRequests,
                 mDownloadFromServer,
-                resultSaver);
+                resultSaver,
+                null);
         }
 
         readonly Proxy mReadCache;
@@ -79,7 +82,8 @@ namespace Codice.Accelerator.DatalayerFs.Cloud
                 RepId repId,
                 List<DataObjIdPlusSegment> requests,
                 string readCacheRepPath,
-                ProxyLeastRecentlyUsed readCacheLru)
+                ProxyLeastRecentlyUsed readCacheLru,
+                SEID user)
             {
                 string writeCacheRepPath = CacheRepositoryPath.Get(
                     server,
