@@ -24,14 +24,19 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             mInvokeMethod = invokeMethod;
         }
 
-        /// <summary>
-        /// Starting a package, a fetch or a push has no request message in this protocol
-        /// version: the server answers them as methods it does not serve, and so does the proxy.
-        /// </summary>
         Guid IReplicationHandler.StartGetPackage(RepositoryInfo repInfo, Guid branch, ReplicationParameters replicationParameters)
         {
-            throw new MethodVersion.MethodNotFoundException(
-                (ushort)PlasticMethods.StartGetPackage);
+            StartGetPackageMessage request = new StartGetPackageMessage();
+            request.RepInfo = repInfo;
+            request.Branch = branch;
+            request.ReplicationParameters = replicationParameters;
+
+            GuidMessage response = new GuidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.StartGetPackage, request, response);
+
+            return response.Guid;
         }
 
         Guid IReplicationHandler.StartImportPackage(RepId repId)
@@ -63,14 +68,41 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
 
         Guid IReplicationHandler.StartFetch(RepositoryInfo srcRepInfo, BranchInfo srcBranchInfo, RepId dstRepId, Credentials srcAuth, bool bFetchACLs, EnumReplicationSEIDTranslationMode translationMode, SEIDTranslationTable translationTable)
         {
-            throw new MethodVersion.MethodNotFoundException(
-                (ushort)PlasticMethods.StartFetch);
+            StartFetchMessage request = new StartFetchMessage();
+            request.SrcRepInfo = srcRepInfo;
+            request.SrcBranchInfo = srcBranchInfo;
+            request.DstRepId = dstRepId;
+            request.SrcAuth = srcAuth;
+            request.FetchAcls = bFetchACLs;
+            request.TranslationMode = translationMode;
+            request.TranslationTable = translationTable;
+
+            GuidMessage response = new GuidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.StartFetch, request, response);
+
+            return response.Guid;
         }
 
         Guid IReplicationHandler.StartPush(RepId srcRepId, BranchInfo srcBranchInfo, RepositoryInfo dstRepInfo, Credentials dstAuth, bool bFetchACLs, bool bCheckConflicts, EnumReplicationSEIDTranslationMode translationMode, SEIDTranslationTable translationTable)
         {
-            throw new MethodVersion.MethodNotFoundException(
-                (ushort)PlasticMethods.StartPush);
+            StartPushMessage request = new StartPushMessage();
+            request.SrcRepId = srcRepId;
+            request.SrcBranchInfo = srcBranchInfo;
+            request.DstRepInfo = dstRepInfo;
+            request.DstAuth = dstAuth;
+            request.FetchAcls = bFetchACLs;
+            request.CheckConflicts = bCheckConflicts;
+            request.TranslationMode = translationMode;
+            request.TranslationTable = translationTable;
+
+            GuidMessage response = new GuidMessage();
+
+            mInvokeMethod.Invoke(
+                mServer, PlasticMethods.StartPush, request, response);
+
+            return response.Guid;
         }
 
         PendingChangesets IReplicationHandler.GetPendingChangesets(RepId srcRepId, Guid srcBranch, RepositoryInfo dstRepInfo, Credentials dstAuth)
