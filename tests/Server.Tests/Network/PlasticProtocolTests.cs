@@ -27,7 +27,8 @@ namespace Server.Tests.Network
     {
         public PlasticProtocolTests()
         {
-            // The per-call security checks (SecurityManager.AuthPerCall) don't compile yet.
+            // The layer alone: the per-call security checks (SecurityManager.AuthPerCall) are
+            // the start's (Start/StartTests).
             PlasticPipe.Server.AuthPerCall.DisableAuthPerCall();
 
             StubList stubList = new StubList();
@@ -154,7 +155,7 @@ namespace Server.Tests.Network
             return port;
         }
 
-        // No key-value handler of the tree compiles yet: this one hands out consecutive ids.
+        // The layer alone, without the key-value store: this handler hands out consecutive ids.
         class KeyValueIds : IKeyValueHandler
         {
             public List<uint> GetNewValueIds(string organization, string namespaceName, int count, SEID user)

@@ -252,6 +252,11 @@ namespace Codice.CM.Server
 
             Organizations organizations = Organizations.GetIfConfigured();
 
+            // A server without organizations keeps its repositories in organization 0; its
+            // storage is set up on the first start (CreateRepositoriesData does nothing later).
+            if (organizations == null)
+                Codice.CM.Data.RepositoryStoreFactory.Get().CreateRepositoriesData(0);
+
             StoreMergeRulesService.Initialize(organizations);
 
             StoreOrganizationSettingsService.Initialize(organizations);
