@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+using Codice.CM.Common;
+using Codice.CM.Loader;
+using Codice.CM.Server;
+using PlasticPipe;
+using Xunit;
+
+namespace Server.Tests.Start
+{
+    // One server for the tests of the "Server" collection, started as LoaderApp.Main starts it in
+    // its smoke-test mode, behind the licence check: ServerConf.UnitTesting is the code's own test
+    // path, and it loads the unit-testing licence. Its storage is a folder of its own.
+    public sealed class StartedServer : IDisposable
+    {
+        public StartedServer()
+        {
+            ServerConf.UnitTesting = true;
+
+            Dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+            string commFile = Path.Combine(Dir, "comm");
+            mStopFile = Path.Combine(Dir, "stop");
+            File.WriteAllText(commFile, string.Empty);
+
+            Port = FreePort();
+            WebAdminPort = FreePort();
+
+            mServer = new Thread(() => mExitCode = LoaderApp.Main(new[] {
+                "--testmode", "--port=" + Port, "--sslport=" + FreePort(),
+                "--webadminport=" + WebAdminPort, "--websocketport=" + FreePort(),
+                "--commfile=" + commFile, "--stopfile=" + mStopFile,
+                "--dbpath=" + Path.Combine(Dir, "jet") }));
+            mServer.IsBackground = true;
+            mServer.Start();
+
+            // The server deletes the communication file once its Init has returned.
+            for (int i = 0; i < 600 && File.Exists(commFile) && mServer.IsAlive; i++)
+                Thread.Sleep(100);
+
+            if (File.Exists(commFile))
+                throw new Exception("The server did not start: exit code " + mExitCode);
+        }
+
+        public string Dir { get; }
+        public int Port { get; }
+        public int WebAdminPort { get; }
+
+        // A handler of the running server, called through the network layer as one server calls
+        // another, with the credentials of the user the tests run as (NameWorkingMode).
+        public T Remote<T>() where T : class
+        {
+            CmCallContext.Current.SetCredentials(new Credentials(
+                new SEID(Environment.UserName, false), SEIDWorkingMode.NameWorkingMode));
+            return ServiceLocator.GetRemoteService<T>(
+                PlasticServer.ParseForTesting("127.0.0.1:" + Port));
+        }
+
+        public int Stop()
+        {
+            File.WriteAllText(mStopFile, string.Empty);
+            mServer.Join(TimeSpan.FromSeconds(60));
+            return mExitCode;
+        }
+
+        // The server stops on its stop file and Main returns 0.
+        public void Dispose()
+        {
+            if (mServer.IsAlive && Stop() != 0)
+                throw new Exception("The server did not stop cleanly: exit code " + mExitCode);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        readonly Thread mServer;
+        readonly string mStopFile;
+        int mExitCode = -1;
+    }
+
+    [CollectionDefinition("Server")]
+    public class ServerCollection : ICollectionFixture<StartedServer>
+    {
+    }
+}
