@@ -23,6 +23,8 @@ namespace Server.Tests.Network
 {
     // The server as StartPlasticProtocolServer starts it, one plain and one SSL endpoint on
     // 127.0.0.1, and the client transport that one server uses to call another.
+    // In the collection of the started server: its stop closes the process's client connections.
+    [Collection("Server")]
     public class PlasticProtocolTests : IDisposable
     {
         public PlasticProtocolTests()
@@ -55,6 +57,7 @@ namespace Server.Tests.Network
         {
             foreach (RunningSocketBasedServer server in mServers)
                 server.Server.Stop();
+            PlasticPipe.Server.AuthPerCall.EnableAuthPerCall();
         }
 
         [Theory]
