@@ -29,10 +29,13 @@ namespace Server.Tests.Start
 
             Port = FreePort();
             WebAdminPort = FreePort();
+            GitTcpPort = FreePort();
+            GitHttpPort = FreePort();
 
             mServer = new Thread(() => mExitCode = LoaderApp.Main(new[] {
                 "--testmode", "--port=" + Port, "--sslport=" + FreePort(),
                 "--webadminport=" + WebAdminPort, "--websocketport=" + FreePort(),
+                "--git-tcp-port=" + GitTcpPort, "--git-http-port=" + GitHttpPort,
                 "--commfile=" + commFile, "--stopfile=" + mStopFile,
                 "--dbpath=" + Path.Combine(Dir, "jet") }));
             mServer.IsBackground = true;
@@ -49,6 +52,8 @@ namespace Server.Tests.Start
         public string Dir { get; }
         public int Port { get; }
         public int WebAdminPort { get; }
+        public int GitTcpPort { get; }
+        public int GitHttpPort { get; }
 
         // A handler of the running server, called through the network layer as one server calls
         // another, with the credentials of the user the tests run as (NameWorkingMode).
