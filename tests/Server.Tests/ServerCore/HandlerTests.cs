@@ -2,7 +2,9 @@ using System;
 using System.Linq;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
+using Codice.Utils;
 using Server.Tests.Start;
 using Xunit;
 
@@ -78,6 +80,52 @@ namespace Server.Tests.ServerCore
             attributes.AddAttributesToObjects(rep.Id, status.Id, new[] { main.Id }, new[] { "open" });
 
             Assert.Contains("open", attributes.GetValuesForAttribute(rep.Id, "status").Cast<object>().Select(v => v.ToString()));
+        }
+
+        [Fact]
+        public void CheckinAddsAFileInANewChangesetOnTheBranch()
+        {
+            RepositoryInfo rep = NewRepository();
+            long mainId = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id;
+
+            long csetId = CheckIn(rep, mainId, 0, "a.txt", "hello\n");
+
+            IItemHandler items = mServer.Remote<IItemHandler>();
+            Assert.Equal(csetId, items.GetLastChangesetOnBranch(rep.Id, mainId).ChangesetId);
+            TreeNode tree = items.GetChangesetTree(rep.Id, csetId, "/", TreeOptions.Recursive);
+            Assert.NotNull(tree.GetChildByName("a.txt", StringComparison.Ordinal));
+        }
+
+        // A checkin as a client makes it: the file's data stored under a new revision id, then
+        // the changed tree (the root with the added or checked-out file) checked in over its parent.
+        long CheckIn(RepositoryInfo rep, long branchId, long parentCset, string name, string content)
+        {
+            IItemHandler items = mServer.Remote<IItemHandler>();
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(content);
+            long revId = Convert.ToInt64(items.GetNewRepositoryIds(rep.Id, 1)[0]);
+            items.SetObjectData(rep.Id, revId, new ObjectDataInfo { Data = data, bLastSegment = true }, 0);
+
+            TreeNode parent = items.GetChangesetTree(rep.Id, parentCset, "/", TreeOptions.Recursive);
+            TreeNode existing = parent.GetChildByName(name, StringComparison.Ordinal);
+
+            ChangedNode file = new ChangedNode(name, existing?.RevInfo,
+                existing == null ? TreeNodeStatus.Added : TreeNodeStatus.Normal);
+            file.CheckedOut = existing != null;
+            file.CheckinData = new CheckinItemData
+            {
+                Type = EnumRevisionType.enTextFile,
+                Size = data.Length,
+                NewId = revId,
+                Hash = new HashInfo(HashAlgorithmType.Md5, CryptoServices.ComputeHash(HashAlgorithmType.Md5, data))
+            };
+
+            ChangedNode root = new ChangedNode(parent.Name, parent.RevInfo, TreeNodeStatus.Normal);
+            root.CheckinData = new CheckinItemData { Type = EnumRevisionType.enDirectory, Hash = parent.RevInfo.Hash };
+            root.AddChildWithoutChecks(file);
+
+            return items.CheckIn(rep.Id, branchId, root,
+                new CheckinSource { comment = "add " + name, parentCset = parentCset },
+                CheckinOptions.None).CreatedChangesetId;
         }
 
         RepositoryInfo NewRepository()

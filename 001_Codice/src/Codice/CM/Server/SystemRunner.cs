@@ -320,6 +320,7 @@ namespace Codice.CM.Server
 
             StartConnectionCollectorIfNeeded();
 
+            SerializedTreeChangedNode.SetNodeCreator(new ServerTreeNodeCreator());
             mStubList = InitStubList(serviceGarage, Organizations.GetIfConfigured());
 
             string basePath = organizations == null ?
