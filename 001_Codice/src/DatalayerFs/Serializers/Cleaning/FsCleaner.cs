@@ -22,6 +22,8 @@ namespace DatalayerFs.Serializers.Cleaning
                 Directory.Delete(cleanBasePath, true);
 
             StorageFiles cleanFiles = storageFiles.BuildForBasePath(cleanBasePath);
+            // The copies are created only inside database folders that exist.
+            Directory.CreateDirectory(cleanFiles.Paths.GetRepositoriesDirectory(orgId));
             List<KeyValuePair<string, string>> cleaned = new List<KeyValuePair<string, string>>();
 
             try
@@ -37,6 +39,7 @@ namespace DatalayerFs.Serializers.Cleaning
                     RepId repId = new RepId(row.Id, row.DeprecatedModuleId);
 
                     mLog.InfoFormat("Cleaning repository {0} of organization {1}", repId, orgId);
+                    Directory.CreateDirectory(cleanFiles.Paths.GetRepositoryBaseMetadataPath(orgId, repId));
                     CleanRepository(orgId, repId, storageFiles, cleanFiles, cleaned);
                 }
 
