@@ -25,6 +25,8 @@ namespace Codice.CM.Server
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void InitService()
         {
+            if (mChained is ICmService)
+                ((ICmService)mChained).InitService();
         }
 
         public void ShutdownService()

@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Codice.CM.Common;
+using Codice.CM.Interfaces;
+using Codice.CM.Server.Devops;
+using Newtonsoft.Json.Linq;
+using Server.Tests.Start;
+using WebAdmin.WebApi.Controllers.Authentication.Storage.ApiKeys;
+using Xunit;
+
+namespace Server.Tests.DevOps
+{
+    // The started server runs DevOps in process mode (EnableDevOps, not EnableCloudDevOps): plug and
+    // mergebot programs connect back to ws://localhost:<web admin port>/plug with a connection key
+    // stored under the server's devops folder.
+    [Collection("Server")]
+    public class PlugSocketTests
+    {
+        public PlugSocketTests(StartedServer server)
+        {
+            mServer = server;
+        }
+
+        [Fact]
+        public async Task AMergebotOnThePlugSocketIsToldOfARepositoryRename()
+        {
+            string key = NewConnectionKey();
+            try
+            {
+                using (ClientWebSocket socket = await Connect())
+                {
+                    await Send(socket, new JObject(
+                        new JProperty("action", "login"), new JProperty("key", key)));
+                    await Send(socket, new JObject(
+                        new JProperty("action", "register"), new JProperty("type", "trigger"),
+                        new JProperty("eventlist", new JArray("repositoryRenamed"))));
+
+                    IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+                    string name = "bot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                    RepositoryInfo repository = repositories.CreateRepository(name, RepositoryType.VCS);
+
+                    // The register message is handled after the send returns: rename until heard.
+                    Task<string> received = Receive(socket);
+                    for (int i = 0; i < 50 && !received.IsCompleted; i++)
+                    {
+                        repositories.RenameRepository(repository.Id, name + "-" + i);
+                        await Task.WhenAny(received, Task.Delay(200));
+                    }
+
+                    JObject trigger = JObject.Parse(await received);
+                    Assert.Equal("repositoryRenamed", (string)trigger["event"]);
+                    Assert.StartsWith(name + "-", (string)trigger["properties"]["newName"]);
+                }
+            }
+            finally
+            {
+                File.Delete(KeyFile(key));
+            }
+        }
+
+        [Theory]
+        [InlineData("{\"action\":\"login\",\"key\":\"no-such-key\"}", "authentication failed.")]
+        [InlineData("{\"action\":\"register\",\"type\":\"trigger\"}", "first message must be a login message.")]
+        public async Task ThePlugSocketClosesOnAClientThatIsNotLoggedIn(string first, string reason)
+        {
+            using (ClientWebSocket socket = await Connect())
+            {
+                await socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(first)),
+                    WebSocketMessageType.Text, true, CancellationToken.None);
+
+                WebSocketReceiveResult result = await socket.ReceiveAsync(
+                    new ArraySegment<byte>(new byte[1024]), new CancellationTokenSource(10000).Token);
+
+                Assert.Equal(WebSocketCloseStatus.ProtocolError, result.CloseStatus);
+                Assert.Equal(reason, result.CloseStatusDescription);
+            }
+        }
+
+        async Task<ClientWebSocket> Connect()
+        {
+            ClientWebSocket socket = new ClientWebSocket();
+            await socket.ConnectAsync(
+                new Uri("ws://localhost:" + mServer.WebAdminPort + "/plug"), CancellationToken.None);
+            return socket;
+        }
+
+        static string NewConnectionKey()
+        {
+            string key = Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.GetDirectoryName(KeyFile(key)));
+            File.WriteAllText(KeyFile(key), string.Empty);
+            return key;
+        }
+
+        static string KeyFile(string key)
+        {
+            return new ConnApiKeyFolder(DevopsStoragePath.Get()).GetFilePath(0, key);
+        }
+
+        static Task Send(ClientWebSocket socket, JObject message)
+        {
+            return socket.SendAsync(
+                new ArraySegment<byte>(Encoding.UTF8.GetBytes(message.ToString())),
+                WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+
+        static async Task<string> Receive(ClientWebSocket socket)
+        {
+            byte[] buffer = new byte[8192];
+            WebSocketReceiveResult result = await socket.ReceiveAsync(
+                new ArraySegment<byte>(buffer), new CancellationTokenSource(30000).Token);
+            return Encoding.UTF8.GetString(buffer, 0, result.Count);
+        }
+
+        readonly StartedServer mServer;
+    }
+}
