@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 
 using Codice.CM.Common;
+using Codice.CM.Daemon.Worker;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Loader;
@@ -102,6 +103,115 @@ namespace Server.Tests.Start
             finally
             {
                 Organizations.ResetAfterTesting();
+            }
+        }
+
+        [Fact]
+        public void ConsoleModeInitsAnswersStatsAndStopsOnShutdown()
+        {
+            RecordingRunner runner = new RecordingRunner();
+            string commFile = Path.Combine(mServer.Dir, "console-comm");
+            string pidPath = Path.Combine(mServer.Dir, "pids");
+            File.WriteAllText(commFile, string.Empty);
+
+            string output = RunLoader("LaunchConsole", "stats\nshutdown\nhelp\n", runner, commFile,
+                pidPath, -1, new ServerStatsPrinter(new ConsolePrinter()), SilentActiveAlertChannel.Instance);
+            Type("netrestart", out bool bExit);
+
+            Assert.Equal("Init CleanUp", runner.Calls);
+            Assert.False(File.Exists(commFile));
+            Assert.Equal(Environment.ProcessId.ToString(),
+                File.ReadAllText(Path.Combine(pidPath, Environment.ProcessId.ToString())).Trim());
+            Assert.Contains("USER STATS", output);
+            Assert.EndsWith("No more requests in process, closing" + Environment.NewLine, output);
+        }
+
+        [Fact]
+        public void SmokeTestModeDeletesTheCommFileAfterInitAndStopsOnTheStopFile()
+        {
+            RecordingRunner runner = new RecordingRunner();
+            string commFile = Path.Combine(mServer.Dir, "smoke-comm");
+            string stopFile = Path.Combine(mServer.Dir, "smoke-stop");
+            File.WriteAllText(commFile, string.Empty);
+            File.WriteAllText(stopFile, string.Empty);
+            runner.OnInit = () =>
+            {
+                Assert.False(File.Exists(stopFile), "a stop file left from before is removed first");
+                new System.Threading.Timer(_ => File.WriteAllText(stopFile, "stop"), null, 700, -1);
+            };
+
+            RunLoader("LaunchSmokeTestMode", string.Empty, runner, commFile, stopFile);
+
+            Assert.Equal("Init CleanUp", runner.Calls);
+            Assert.False(File.Exists(commFile));
+            Assert.False(File.Exists(stopFile));
+
+            RecordingRunner noStopFile = new RecordingRunner();
+            TargetInvocationException e = Assert.Throws<TargetInvocationException>(() =>
+                RunLoader("LaunchSmokeTestMode", string.Empty, noStopFile, commFile, null));
+            Assert.Contains("--stopfile", e.InnerException.Message);
+            Assert.Equal("CleanUp", noStopFile.Calls);
+        }
+
+        [Fact]
+        public void DaemonHostInitsTheRunnerWithItsPidFileAndCleansUpWhenTheRunnerStopsIt()
+        {
+            RecordingRunner runner = new RecordingRunner();
+            string pidFile = Path.Combine(mServer.Dir, "daemon", "plasticd.lock");
+            bool bPidFileWritten = false;
+            runner.OnInit = () => bPidFileWritten = File.Exists(pidFile);
+
+            // The daemon's host runs until the runner calls its stop action, as the shell's
+            // shutdown does.
+            runner.StopAfterInit = true;
+            DotNetService.Launch(runner, pidFile, false);
+
+            Assert.Equal("Init CleanUp", runner.Calls);
+            Assert.True(runner.bInitInSeparateThread);
+            Assert.True(bPidFileWritten);
+            Assert.False(File.Exists(pidFile));
+        }
+
+        static string RunLoader(string method, string input, params object[] args)
+        {
+            TextReader oldIn = Console.In;
+            TextWriter oldOut = Console.Out;
+            StringWriter output = new StringWriter();
+            try
+            {
+                Console.SetIn(new StringReader(input));
+                Console.SetOut(output);
+                typeof(LoaderApp).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, args);
+            }
+            finally
+            {
+                Console.SetIn(oldIn);
+                Console.SetOut(oldOut);
+            }
+            return output.ToString();
+        }
+
+        // The runner the loader's loops drive; the started server's own runner is already running.
+        class RecordingRunner : ISystemRunner
+        {
+            internal string Calls = string.Empty;
+            internal Action OnInit;
+            internal bool StopAfterInit;
+            internal bool bInitInSeparateThread;
+
+            public void Init(bool bInitInSeparateThread, Action stopMainLoop)
+            {
+                Calls = (Calls + " Init").Trim();
+                this.bInitInSeparateThread = bInitInSeparateThread;
+                OnInit?.Invoke();
+                if (StopAfterInit)
+                    stopMainLoop();
+            }
+
+            public void CleanUp()
+            {
+                Calls = (Calls + " CleanUp").Trim();
             }
         }
 

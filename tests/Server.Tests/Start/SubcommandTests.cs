@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
 
+using Codice.CM.Common;
+using Codice.CM.Data;
+using Codice.CM.Interfaces;
 using Codice.CM.Loader;
+using Codice.CM.Server;
 using Xunit;
 
 namespace Server.Tests.Start
@@ -134,10 +139,49 @@ namespace Server.Tests.Start
         }
 
         [Fact]
-        public void AuthModeTranslatorShowsItsUsage()
+        public void AuthModeTranslatorRenamesTheUsersOfTheStorageThatJetConfNames()
         {
-            Assert.Equal(1, Run(string.Empty, out string output, "authmodetranslator"));
-            Assert.Contains("listusers", output);
+            mServer.Remote<IRepositoryHandler>().CreateRepository(
+                "users" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+            string copy = Path.Combine(mServer.Dir, "translated");
+            CopyFolder(Path.Combine(mServer.Dir, "jet"), copy);
+            string translations = Path.Combine(mServer.Dir, "translations.txt");
+            File.WriteAllText(translations, "# old||new\n" + Environment.UserName + "||jdoe\n");
+
+            try
+            {
+                using (KeepFiles("jet.conf"))
+                {
+                    File.AppendAllText(Path.Combine(Bin, "jet.conf"), "\nbasepath=" + copy + "\n");
+
+                    Assert.Equal(0, Run(string.Empty, out string before, "authmodetranslator", "listusers"));
+                    Assert.Contains(Environment.UserName, before);
+
+                    Assert.Equal(0, Run(string.Empty, out string updated, "authmodetranslator", "updateusers", translations));
+                    Assert.Contains("Updated '" + Environment.UserName + "' -> 'jdoe'.", updated);
+
+                    Assert.Equal(0, Run(string.Empty, out string after, "authmodetranslator", "listusers"));
+                    Assert.Contains("jdoe", after);
+                }
+            }
+            finally
+            {
+                // The subcommand sets up the storage from jet.conf: the started server's is set back.
+                Datalayer.SetDatalayerParameters(
+                    Path.Combine(mServer.Dir, "jet"), null, null, SilentActiveAlertChannel.Instance);
+            }
+
+            Assert.Equal(1, Run(string.Empty, out string usage, "authmodetranslator"));
+            Assert.Contains("updateusers <file_path>", usage);
+        }
+
+        static void CopyFolder(string source, string destination)
+        {
+            foreach (string dir in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
+                Directory.CreateDirectory(dir.Replace(source, destination));
+            Directory.CreateDirectory(destination);
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+                File.Copy(file, file.Replace(source, destination));
         }
 
         [Fact]
@@ -145,6 +189,24 @@ namespace Server.Tests.Start
         {
             Assert.Equal(0, Run(string.Empty, out string output, "jetconvert"));
             Assert.Contains("plasticd jetconvert upload --cloudconf=", output);
+        }
+
+        [Fact]
+        public void JetConvertShrinkRefusesAMissingSourceOrANonEmptyDestination()
+        {
+            string source = Path.Combine(mServer.Dir, "shrink", "blobs");
+            string destination = Path.Combine(mServer.Dir, "shrink", "out");
+
+            Assert.Equal(1, Run(string.Empty, out string missing, "jetconvert", "shrink",
+                "--blobssource=" + source, "--blobsdestination=" + destination));
+            Assert.Contains("is not a valid jet 'blobs' directory to shrink", missing);
+
+            Directory.CreateDirectory(source);
+            Directory.CreateDirectory(destination);
+            File.WriteAllText(Path.Combine(destination, "left"), string.Empty);
+            Assert.Equal(1, Run(string.Empty, out string notEmpty, "jetconvert", "shrink",
+                "--blobssource=" + source, "--blobsdestination=" + destination));
+            Assert.Contains("is not empty", notEmpty);
         }
 
         [Fact]
@@ -161,6 +223,37 @@ namespace Server.Tests.Start
 
                 Assert.Equal(0, Run(string.Empty, out string output, "upgradeconf"));
                 Assert.Contains(port.ToString(), Read("network.conf"));
+            }
+        }
+
+        [Fact]
+        public void WebAdminOpensTheBrowserOnTheConfiguredWebAdminPort()
+        {
+            // xdg-open, which the subcommand runs, stands here as a script that keeps the URL.
+            string dir = Path.Combine(mServer.Dir, "browser");
+            string opened = Path.Combine(dir, "opened");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "xdg-open"), "#!/bin/sh\necho \"$1\" > '" + opened + "'\n");
+            File.SetUnixFileMode(Path.Combine(dir, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+
+            string path = Environment.GetEnvironmentVariable("PATH");
+            // The subcommand reads the server's configuration again: the started server's is set back.
+            FieldInfo conf = typeof(ServerConf).GetField("mInstance", BindingFlags.NonPublic | BindingFlags.Static);
+            object keptConf = conf.GetValue(null);
+            try
+            {
+                Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
+                Assert.Equal(0, Run(string.Empty, out string output, "webadmin"));
+                for (int i = 0; i < 50 && !File.Exists(opened); i++)
+                    System.Threading.Thread.Sleep(100);
+
+                Assert.Equal("http://127.0.0.1:" + ServerConf.Get().GetWebAdminToolPort(),
+                    File.ReadAllText(opened).Trim());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                conf.SetValue(null, keptConf);
             }
         }
 
