@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 using Codice.CM.Common;
 using Codice.CM.Daemon.Worker;
@@ -9,6 +11,7 @@ using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Loader;
 using Codice.CM.Server;
+using Codice.CM.Server.PerfCounters;
 using Xunit;
 
 namespace Server.Tests.Start
@@ -42,6 +45,24 @@ namespace Server.Tests.Start
         {
             Assert.Contains(expected, Type(command, out bool bExit));
             Assert.False(bExit);
+        }
+
+        [Fact]
+        public void PerfPrintsACounterThatCleanPerfSetsBackToZero()
+        {
+            BlobPerformance.Counter.LogWriteTime(Environment.TickCount - 5000);
+
+            Assert.Contains("BlobPerformance", Type("perfcounters", out bool bExit));
+            Assert.True(WriteSeconds(Type("perf BlobPerformance", out bExit)) >= 5);
+
+            Type("cleanperf  BlobPerformance ", out bExit);
+            Assert.True(WriteSeconds(Type("perf BlobPerformance", out bExit)) < 5);
+        }
+
+        static float WriteSeconds(string perf)
+        {
+            return float.Parse(Regex.Match(perf, @"DataObjectWriteTime\s+([0-9.]+) s").Groups[1].Value,
+                CultureInfo.InvariantCulture);
         }
 
         [Theory]

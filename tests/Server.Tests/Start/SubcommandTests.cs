@@ -23,15 +23,20 @@ namespace Server.Tests.Start
             mServer = server;
         }
 
-        [Fact]
-        public void ConfigureWritesServerConfAndNetworkConf()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ConfigureWritesServerConfAndNetworkConf(bool bInteractive)
         {
             int port = StartedServer.FreePort();
 
             using (KeepFiles("server.conf", "network.conf", "plasticd.lic"))
             {
-                Assert.Equal(0, Run(string.Empty, out string output, "configure",
-                    "--language=en", "--workingmode=NameWorkingMode", "--port=" + port));
+                // Interactive: edition, language, port, SSL port, working mode, licence token.
+                Assert.Equal(0, bInteractive ?
+                    Run("1\n1\n" + port + "\n" + (port + 1) + "\n1\n\n", out string asked, "configure") :
+                    Run(string.Empty, out string output, "configure",
+                        "--language=en", "--workingmode=NameWorkingMode", "--port=" + port));
 
                 Assert.Contains("<WorkingMode>NameWorkingMode</WorkingMode>", Read("server.conf"));
                 Assert.Contains(port.ToString(), Read("network.conf"));
@@ -55,12 +60,15 @@ namespace Server.Tests.Start
             }
         }
 
-        [Fact]
-        public void GetSecurityConfigPrintsTheConfigOfTheChosenWorkingMode()
+        [Theory]
+        [InlineData("1\n", "::389:::")]
+        [InlineData("3\nldap.local\n\nexample.com\nadmin\nsecret\n2\n", "LDAP:ldap.local:389:admin:")]
+        public void GetSecurityConfigPrintsTheConfigOfTheChosenWorkingMode(string answers, string config)
         {
-            Assert.Equal(0, Run("1\n", out string output, "getsecurityconfig"));
-            Assert.Contains("1. NameWorkingMode", output);
-            Assert.EndsWith("::389:::" + Environment.NewLine, output);
+            Assert.Equal(0, Run(answers, out string output, "getsecurityconfig"));
+            Assert.Contains("3. LDAPWorkingMode", output);
+            Assert.Contains(config, output);
+            Assert.DoesNotContain(":secret:", output);
         }
 
         [Fact]
