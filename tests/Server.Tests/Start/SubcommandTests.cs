@@ -76,7 +76,7 @@ namespace Server.Tests.Start
         {
             StringWriter output = new StringWriter();
             ShellInput input = new ShellInput(output, mServer.Port,
-                "gcinfo", "nosuchcommand", "exit");
+                "help", "gcinfo", "nosuchcommand", "exit");
 
             TextReader oldIn = Console.In;
             TextWriter oldOut = Console.Out;
@@ -95,6 +95,8 @@ namespace Server.Tests.Start
 
             Assert.Equal(0, result);
             Assert.Contains(Environment.MachineName + ":" + mServer.Port + "> ", output.ToString());
+            Assert.Contains("Server commands:", output.ToString());
+            Assert.Contains("'shutdown' performs a controlled stop", output.ToString());
             Assert.Contains("Gen0", output.ToString());
             Assert.Contains("'nosuchcommand' is not recognized as a server command", output.ToString());
         }
