@@ -270,7 +270,8 @@ namespace Server.Tests.Start
         [Fact]
         public void TheLoaderStopsWithExitCode1OnALeftoverSqlConfigOrANonNumericSleep()
         {
-            Assert.Equal(1, Run(string.Empty, out string sql, "--dbconffile=db.conf"));
+            Assert.Equal(1, Run(string.Empty, out string sql, "--dbconffile=db.conf", "--console"));
+            Assert.Contains("SQL backends are not supported", sql);
             Assert.Equal(1, Run(string.Empty, out string sleep, "--sleep=soon", "authtoken"));
             Assert.Contains("soon", sleep);
         }
