@@ -77,6 +77,7 @@ namespace Server.Tests.Start
         {
             if (mServer.IsAlive && Stop() != 0)
                 throw new Exception("The server did not stop cleanly: exit code " + mExitCode);
+            Directory.Delete(Dir, true);
         }
 
         public static int FreePort()
