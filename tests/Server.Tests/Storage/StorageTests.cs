@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Loader;
@@ -40,6 +41,106 @@ namespace Server.Tests.Storage
                 Assert.Equal("a task", read.Comment);
             });
             Assert.True(File.Exists(Path.Combine(JetDir, "rep_" + rep.Id.Id, "branches", "names.dat")));
+        }
+
+        [Fact]
+        public void FileDataSetThroughTheItemHandlerReadsBackAfterTheDatalayerReloads()
+        {
+            RepositoryInfo rep = CreateRepository("blob");
+            byte[] content = System.Text.Encoding.UTF8.GetBytes("file content " + rep.Id.Id);
+
+            SetData(rep.Id, 7, content);
+
+            WithJetConf(string.Empty, () => Assert.Equal(content, GetData(rep.Id, 7)));
+        }
+
+        [Fact]
+        public void WithAzureInJetConfTheFileDataGoesToTheBlobContainerAndReadsBackFromIt()
+        {
+            string connection = Emulators.AzuriteConnectionString();
+            string serverId = "srv" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var container = new Azure.Storage.Blobs.BlobServiceClient(connection).GetBlobContainerClient(serverId);
+
+            CloudRoundTrip(serverId, "cloudconnectionstringazure=" + connection + "\n",
+                () => container.Exists().Value && container.GetBlobs().Any());
+        }
+
+        [Fact]
+        public void WithS3InJetConfTheFileDataGoesToTheBucketAndReadsBackFromIt()
+        {
+            string endpoint = Emulators.S3rverEndpoint("jetbucket");
+            var s3 = new Amazon.S3.AmazonS3Client("S3RVER", "S3RVER",
+                new Amazon.S3.AmazonS3Config { ServiceURL = endpoint, ForcePathStyle = true });
+
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", endpoint);
+            try
+            {
+                CloudRoundTrip("srv" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                    "cloudaccesskeyids3=S3RVER\ncloudsecretaccesskeys3=S3RVER\n" +
+                    "cloudregions3=us-east-1\ncloudbuckets3=jetbucket\n",
+                    () => s3.ListObjectsV2Async(new Amazon.S3.Model.ListObjectsV2Request
+                        { BucketName = "jetbucket" }).Result.S3Objects?.Count > 0);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", null);
+            }
+        }
+
+        // With the provider's lines in jet.conf, data set through the item handler goes to the
+        // write cache, is uploaded (bUploaded turns true, the write cache empties), and reads back
+        // from the cloud.
+        void CloudRoundTrip(string serverId, string providerLines, Func<bool> bUploaded)
+        {
+            string writeCache = Path.Combine(mServer.Dir, "writecache-" + serverId);
+
+            WithJetConf(
+                "serverid=" + serverId + "\n" + providerLines +
+                "cloudblobwritecache=" + writeCache + "\n" +
+                "cloudblobreadcache=" + Path.Combine(mServer.Dir, "readcache-" + serverId) + "\n" +
+                "cloudblobdeleterequestsstoragepath=" + Path.Combine(mServer.Dir, "deletes-" + serverId) + "\n",
+                () =>
+                {
+                    RepositoryInfo rep = CreateRepository("cloud");
+                    byte[] content = System.Text.Encoding.UTF8.GetBytes("cloud content " + serverId);
+                    SetData(rep.Id, 7, content);
+
+                    Assert.True(Poll(bUploaded));
+                    Assert.True(Poll(() => !Directory.EnumerateFiles(writeCache, "*", SearchOption.AllDirectories).Any()));
+                    Assert.Equal(content, GetData(rep.Id, 7));
+                });
+        }
+
+        static bool Poll(Func<bool> condition)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                if (condition())
+                    return true;
+                System.Threading.Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        void SetData(RepId repId, long revId, byte[] content)
+        {
+            mServer.Remote<IItemHandler>().SetObjectData(repId, revId,
+                new ObjectDataInfo { Id = revId, Data = content, bLastSegment = true }, 0);
+        }
+
+        byte[] GetData(RepId repId, long revId)
+        {
+            DataPacket packet = mServer.Remote<IItemHandler>().GetObjectsData(
+                repId, new[] { revId }, new[] { EnumDataType.enData }, new ulong[] { 0 });
+            PacketFileReader reader = packet.GetReader();
+            try
+            {
+                return reader.Eof() ? null : reader.ReadFileData().Data;
+            }
+            finally
+            {
+                reader.CloseRead();
+            }
         }
 
         [Fact]
