@@ -111,6 +111,66 @@ namespace Server.Tests.Storage
                 });
         }
 
+        [Fact]
+        public void TwoCloudProvidersInJetConfFailTheReloadAndTheStoragePutBackServesAgain()
+        {
+            string confPath = ServerConf.Get().GetFsConfFilePath();
+            string original = File.ReadAllText(confPath);
+            try
+            {
+                File.WriteAllText(confPath, original + "basepath=" + JetDir + "\nserverid=srv2\n" +
+                    "cloudconnectionstringazure=" + Emulators.AzuriteConnectionString() + "\n" +
+                    "cloudaccesskeyids3=S3RVER\ncloudsecretaccesskeys3=S3RVER\ncloudregions3=us-east-1\ncloudbuckets3=b\n");
+
+                Exception error = Assert.ThrowsAny<Exception>(() => Datalayer.Reload(SilentActiveAlertChannel.Instance));
+                Assert.Contains("More than one cloud provider", error.Message);
+            }
+            finally
+            {
+                File.WriteAllText(confPath, original);
+                Datalayer.SetDatalayerParameters(JetDir, null, null, SilentActiveAlertChannel.Instance);
+            }
+
+            Assert.NotNull(CreateRepository("after"));
+        }
+
+        [Fact]
+        public void AJetConfLineThatDoesNotParseGivesTheDefaultsForTheWholeFile()
+        {
+            string conf = Path.Combine(mServer.Dir, "bad-jet.conf");
+            File.WriteAllText(conf, "basepath=/elsewhere\nmaxcachedtrees=many\n");
+
+            Assert.Equal("/default", DatalayerFs.FsConfParser.ParseFile(conf, "/default").BasePath);
+        }
+
+        [Fact]
+        public void JettoolReadsTheRevisionsTheServerWroteAndUsageNeedsAPath()
+        {
+            RepositoryInfo rep = CreateRepository("jettool");
+
+            string output = Run(() => LoaderApp.Main(new[] { "jettool", "lookfordeletedrevs", Path.Combine(JetDir, "rep_" + rep.Id.Id) }), 0);
+            Assert.Contains("TOTAL deleted revisions: 0", output);
+
+            Assert.Contains("dataintegrity <repobasepath>", Run(() => LoaderApp.Main(new[] { "jettool", "dataintegrity" }), 1));
+        }
+
+        static string Run(Func<int> main, int expectedExitCode)
+        {
+            TextWriter oldOut = Console.Out;
+            StringWriter output = new StringWriter();
+            try
+            {
+                Console.SetOut(output);
+                int exitCode = main();
+                Assert.True(expectedExitCode == exitCode, exitCode + ": " + output);
+            }
+            finally
+            {
+                Console.SetOut(oldOut);
+            }
+            return output.ToString();
+        }
+
         static bool Poll(Func<bool> condition)
         {
             for (int i = 0; i < 300; i++)
@@ -152,7 +212,8 @@ namespace Server.Tests.Storage
 
             string branchesFile = Path.Combine(JetDir, "rep_" + rep.Id.Id, "branches", "branches.dat");
 
-            Assert.DoesNotContain(branchesFile, Shell(command));
+            Shell(command);
+            Assert.False(File.Exists(report));
 
             ZeroRows(branchesFile);
 

@@ -4,7 +4,8 @@ using System.Runtime.InteropServices;
 namespace DatalayerFs.Serializers
 {
     /// <summary>
-    /// One revision of the revisions data file. The same layout as RevisionRow_Version3.
+    /// One revision of the revisions data file: 74 bytes, as the integrity check and jettool read
+    /// it, the hash algorithm in one byte.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     internal unsafe struct RevisionRow
@@ -18,10 +19,10 @@ namespace DatalayerFs.Serializers
         internal int ChangesetId;
         internal byte Type;
         internal long Size;
-        internal short HashAlgorithm;
+        internal byte HashAlgorithm;
         internal fixed byte Hash[32];
 
-        internal const int StructSize = 75;
+        internal const int StructSize = 74;
         internal const int GUID_LENGTH = 16;
         internal const int HASH_LENGTH = 32;
 

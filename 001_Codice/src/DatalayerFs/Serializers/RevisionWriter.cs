@@ -133,7 +133,7 @@ namespace DatalayerFs.Serializers
             row.ChangesetId = (int)rev.Changeset;
             row.Type = (byte)rev.Type;
             row.Size = rev.Size;
-            row.HashAlgorithm = (short)rev.Hash.HashAlgorithm;
+            row.HashAlgorithm = (byte)rev.Hash.HashAlgorithm;
 
             unsafe
             {
