@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Purge;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
@@ -201,6 +203,44 @@ namespace Server.Tests.Storage
             {
                 reader.CloseRead();
             }
+        }
+
+        [Fact]
+        public void WithDeletionOnScheduleADeletedRepositoryIsKeptUntilTheSchedulerErasesItsFolder()
+        {
+            WithJetConf("deletereposonschedule=true\ndeletereposonschedulegraceperioddays=-9127\n", () =>
+            {
+                RepositoryInfo rep = CreateRepository("sched");
+                string repDir = Path.Combine(JetDir, "rep_" + rep.Id.Id);
+
+                mServer.Remote<IRepositoryHandler>().DeleteRepository(rep.Id);
+
+                Assert.DoesNotContain(rep.Name, mServer.Remote<IRepositoryHandler>()
+                    .GetRepositoryList(RepositoryType.VCS).Select(r => r.Name));
+                Assert.True(Poll(() => !Directory.Exists(repDir)));
+            });
+        }
+
+        // The protocol serves no purge calls (the cloud web API does), so the request goes to the
+        // running server's purge store, as its item handler puts it; the server's queues calculate
+        // and run it.
+        [Fact]
+        public void APurgeRequestIsCalculatedByTheServerQueuesAndThenRuns()
+        {
+            RepositoryInfo rep = CreateRepository("purge");
+            Guid purgeId = Guid.NewGuid();
+
+            PurgeStoreFactory.Get().SavePurgeRequest(0, rep.Id, purgeId, new List<PurgeFileTypeRequest> {
+                new PurgeFileTypeRequest(".txt", DateTime.UtcNow.AddDays(1)) }, new SEID(Environment.UserName, false));
+
+            Assert.True(Poll(() => PurgeStatusOf(purgeId) == PurgeStatus.ReadyToPurge), PurgeStatusOf(purgeId).ToString());
+            Assert.True(PurgeStoreFactory.Get().RunPurgeRequest(0, purgeId, DateTime.UtcNow));
+            Assert.True(Poll(() => PurgeStatusOf(purgeId) == PurgeStatus.PurgeCompleted), PurgeStatusOf(purgeId).ToString());
+        }
+
+        static PurgeStatus PurgeStatusOf(Guid purgeId)
+        {
+            return PurgeQueryFactory.Get().GetPurgeReport(0, purgeId, PurgeReportOptions.None).Status;
         }
 
         [Fact]
