@@ -205,6 +205,27 @@ namespace Server.Tests.Storage
             }
         }
 
+        [Theory]
+        [InlineData("find branch where name = 'found'", "/main/found")]
+        [InlineData("find branch where name like 'fo%' and comment = 'to find'", "/main/found")]
+        [InlineData("find branch where not name = 'found' and comment = 'to find'", null)]
+        public void AFindQueryRunsThroughTheServerFindConditions(string find, string expected)
+        {
+            RepositoryInfo rep = CreateRepository("find");
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            branches.CreateBranch(new BranchInfo("found")
+            {
+                RepId = rep.Id, ParentBranch = branches.GetMainBranch(rep.Id).BranchId, Changeset = 0, Comment = "to find"
+            });
+
+            Query query = Codice.Client.BaseCommands.Find.FindQueryParser.Parse(
+                find + " on repositories '" + rep.Name + "'", null, null);
+            var found = ((System.Collections.IList)mServer.Remote<IItemHandler>().ExecuteSimpleQuery(rep.Id, query))
+                .Cast<BranchInfo>().Select(b => b.BranchName).ToList();
+
+            Assert.Equal(expected == null ? new string[0] : new[] { expected }, found);
+        }
+
         [Fact]
         public void WithDeletionOnScheduleADeletedRepositoryIsKeptUntilTheSchedulerErasesItsFolder()
         {
