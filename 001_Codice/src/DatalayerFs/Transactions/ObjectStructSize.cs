@@ -71,7 +71,10 @@ namespace DatalayerFs.Transactions
             8 + // CreationDate
             1;  // Type
 
-        private const int REVISION_STRUCT_SIZE = 74;
+        /// <summary>
+        /// The version 3 revision row (RevisionRow): 4 + 16 + 4 + 4 + 4 + 1 + 8 + 2 + 32 = 75 bytes.
+        /// </summary>
+        private const int REVISION_STRUCT_SIZE = 75;
 
         /// <summary>
         /// 8 + 8 + 4 + 8 + 8 + 4 + 8 + 4 = 52 bytes.

@@ -31,7 +31,8 @@ namespace Codice.CM.Server
     /// item chain, so it works on the data as stored and leaves permissions to
     /// SecuredItemHandler.
     /// </summary>
-    public class ItemHandler : IChain, IServerItemHandler, ICmService
+    public class ItemHandler : IChain, IServerItemHandler, ICmService,
+        SecurityManager.Owner.IGetRepObjectOwner
     {
         public void Chain(object dst, string interfaceName)
         {
@@ -45,7 +46,14 @@ namespace Codice.CM.Server
             if (mbIsInitialized)
                 return;
 
+            SecurityManager.SecurityFactory.RegisterGetRepObjectOwner(this);
             mbIsInitialized = true;
+        }
+
+        SEID SecurityManager.Owner.IGetRepObjectOwner.GetOwner(
+            uint orgId, SOTRepObject rep, ObjectType type, Guid trId)
+        {
+            return DataQueryFactory.GetOwnerQuery().GetRepObjectOwner(orgId, rep.RepId, rep.ObjId);
         }
 
         public void ShutdownService()

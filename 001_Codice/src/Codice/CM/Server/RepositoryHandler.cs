@@ -17,7 +17,8 @@ namespace Codice.CM.Server
     /// repositories, and the repository server itself. The last handler of the repository chain,
     /// so it does the data changes and leaves permissions to SecuredRepositoryHandler.
     /// </summary>
-    public class RepositoryHandler : IChain, IServerRepositoryHandler, ICmService
+    public class RepositoryHandler : IChain, IServerRepositoryHandler, ICmService,
+        SecurityManager.Owner.IGetRepositoryOwner
     {
         public void Chain(object dst, string interfaceName)
         {
@@ -31,7 +32,13 @@ namespace Codice.CM.Server
             if (mbIsInitialized)
                 return;
 
+            SecurityManager.SecurityFactory.RegisterGetRepositoryOwner(this);
             mbIsInitialized = true;
+        }
+
+        SEID SecurityManager.Owner.IGetRepositoryOwner.GetOwner(uint orgId, SOTRepository rep)
+        {
+            return DataQueryFactory.GetOwnerQuery().GetRepositoryOwner(orgId, rep.RepId);
         }
 
         public void ShutdownService()

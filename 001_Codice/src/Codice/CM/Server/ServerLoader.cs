@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.IO;
+using System.Runtime.Loader;
 
 using Codice.LogWrapper;
 
@@ -117,8 +118,11 @@ namespace Codice.CM.Server
             // Unlike Chains, Objects is not checked for null.
             foreach (ObjectConfig s in config.Objects)
             {
-                // Assembly names resolve against ServerPath.Get().
-                Assembly sAssembly = Assembly.LoadFrom(Path.Combine(
+                // Assembly names resolve against ServerPath.Get(), in the load context of the
+                // loader's own assembly, so a server loaded in a context of its own loads its
+                // components there.
+                Assembly sAssembly = AssemblyLoadContext.GetLoadContext(
+                    typeof(ComponentLoader).Assembly).LoadFromAssemblyPath(Path.Combine(
                     ServerPath.Get(), s.Assembly));
                 // A duplicate name makes Add throw. A class that is not found, or is not an
                 // ICmService, is stored as null and fails only when it is used.

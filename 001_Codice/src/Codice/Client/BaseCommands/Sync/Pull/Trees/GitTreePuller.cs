@@ -72,6 +72,9 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
             TreeChangedNode chgTree = new TreeChangedNode(
                 plasticParentTree.Name, plasticParentTree.RevInfo, TreeNodeStatus.Normal);
             chgTree.ItemFSProtection = plasticParentTree.ItemFSProtection;
+            // The checkin reads the root's check-in data.
+            chgTree.CheckinData = new CheckinItemData();
+            chgTree.CheckinData.Type = EnumRevisionType.enDirectory;
 
             if (!differ.DiffDirectory(gitTree, plasticParentTree, chgTree))
             {

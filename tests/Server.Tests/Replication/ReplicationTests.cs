@@ -1,0 +1,179 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Threading;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Replication;
+using Codice.CM.Interfaces;
+using Codice.CM.Server;
+using PlasticPipe;
+using Server.Tests.Start;
+using Xunit;
+
+namespace Server.Tests.Replication
+{
+    [Collection("Server")]
+    public class ReplicationTests
+    {
+        public ReplicationTests(StartedServer server)
+        {
+            mServer = server;
+        }
+
+        [Fact]
+        public void ABranchPushedToAnotherServerIsPulledBack()
+        {
+            using (SecondServer other = new SecondServer())
+            {
+                IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+                RepositoryInfo src = repositories.CreateRepository(NewName("src"), RepositoryType.VCS);
+                BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(src.Id);
+                GitPushCommit(mServer.GitTcpPort, src.Name, "a.txt", "one");
+                ChangesetInfo head = LastChangeset(mServer.Port, src.Id);
+                Assert.Equal(1, head.ChangesetId);
+
+                RepositoryInfo dst = Remote<IRepositoryHandler>(other.Port)
+                    .CreateRepository(NewName("dst"), RepositoryType.VCS);
+                dst.SetExplicitResolvedServer("127.0.0.1:" + other.Port);
+
+                IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
+                ReplicationStatus pushed = Wait(replication, replication.StartPush(
+                    src.Id, main, dst, Credentials(), false, true,
+                    EnumReplicationSEIDTranslationMode.estmCopy, null));
+                Assert.Null(pushed.ErrorException);
+
+                BranchInfo dstMain = Remote<IBranchHandler>(other.Port).GetMainBranch(dst.Id);
+                Assert.Equal(head.GUID, LastChangeset(other.Port, dst.Id).GUID);
+
+                RepositoryInfo back = repositories.CreateRepository(NewName("back"), RepositoryType.VCS);
+                ReplicationStatus pulled = Wait(replication, replication.StartFetch(
+                    dst, dstMain, back.Id, Credentials(), false,
+                    EnumReplicationSEIDTranslationMode.estmCopy, null));
+                Assert.Null(pulled.ErrorException);
+                Assert.Equal(head.GUID, LastChangeset(mServer.Port, back.Id).GUID);
+            }
+        }
+
+        static ChangesetInfo LastChangeset(int port, RepId repId)
+        {
+            BranchInfo main = Remote<IBranchHandler>(port).GetMainBranch(repId);
+            return Remote<IItemHandler>(port).GetLastChangesetOnBranch(repId, main.Id);
+        }
+
+        // A commit pushed with Debian's git to the server's git server, which imports it as a
+        // changeset on /main.
+        static void GitPushCommit(int gitPort, string repository, string file, string content)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "git-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Git(dir, "init -q -b master");
+            File.WriteAllText(Path.Combine(dir, file), content);
+            Git(dir, "add .");
+            Git(dir, "-c user.name=tester -c user.email=tester@localhost commit -q -m " + file);
+            Git(dir, "-c pack.window=0 push -q git://127.0.0.1:" + gitPort + "/" + repository + " master");
+        }
+
+        static void Git(string dir, string args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("git", args);
+            info.WorkingDirectory = dir;
+            info.RedirectStandardError = true;
+            using (Process git = Process.Start(info))
+            {
+                string error = git.StandardError.ReadToEnd();
+                Assert.True(git.WaitForExit(60000), "git " + args);
+                Assert.True(git.ExitCode == 0, "git " + args + ": " + error);
+            }
+        }
+
+        static ReplicationStatus Wait(IReplicationHandler replication, Guid tr)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                ReplicationStatus status = replication.GetStatus(tr);
+                if (status.Status == EnumReplicationStatus.OperationFinished ||
+                    status.Status == EnumReplicationStatus.Error ||
+                    status.Status == EnumReplicationStatus.OperationAbandoned)
+                    return status;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("replication " + tr);
+        }
+
+        static Credentials Credentials()
+        {
+            return new Credentials(
+                new SEID(Environment.UserName, false), SEIDWorkingMode.NameWorkingMode);
+        }
+
+        static T Remote<T>(int port) where T : class
+        {
+            return ServiceLocator.GetRemoteService<T>(
+                PlasticServer.ParseForTesting("127.0.0.1:" + port));
+        }
+
+        static string NewName(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+
+        // A second instance of the server in this process: a second copy of the server's assembly
+        // in a collectible load context of its own (its own statics), started as StartedServer
+        // starts the first, on its own ports and storage.
+        sealed class SecondServer : IDisposable
+        {
+            public SecondServer()
+            {
+                string dir = Path.Combine(Path.GetTempPath(), "server2-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(dir);
+                string commFile = Path.Combine(dir, "comm");
+                mStopFile = Path.Combine(dir, "stop");
+                File.WriteAllText(commFile, string.Empty);
+                Port = StartedServer.FreePort();
+
+                mContext = new AssemblyLoadContext("server2", isCollectible: true);
+                Assembly server = mContext.LoadFromAssemblyPath(
+                    typeof(Codice.CM.Loader.LoaderApp).Assembly.Location);
+                server.GetType("Codice.CM.Server.ServerConf")
+                    .GetProperty("UnitTesting").SetValue(null, true);
+                MethodInfo main = server.GetType("Codice.CM.Loader.LoaderApp").GetMethod("Main");
+
+                string[] args = {
+                    "--testmode", "--port=" + Port, "--sslport=" + StartedServer.FreePort(),
+                    "--webadminport=" + StartedServer.FreePort(),
+                    "--websocketport=" + StartedServer.FreePort(),
+                    "--git-tcp-port=" + StartedServer.FreePort(),
+                    "--git-http-port=" + StartedServer.FreePort(),
+                    "--commfile=" + commFile, "--stopfile=" + mStopFile,
+                    "--dbpath=" + Path.Combine(dir, "jet") };
+                mThread = new Thread(() => mExitCode = (int)main.Invoke(null, new object[] { args }));
+                mThread.IsBackground = true;
+                mThread.Start();
+
+                for (int i = 0; i < 600 && File.Exists(commFile) && mThread.IsAlive; i++)
+                    Thread.Sleep(100);
+                if (File.Exists(commFile))
+                    throw new Exception("The second server did not start: exit code " + mExitCode);
+            }
+
+            public int Port { get; }
+
+            public void Dispose()
+            {
+                File.WriteAllText(mStopFile, string.Empty);
+                mThread.Join(TimeSpan.FromSeconds(60));
+                mContext.Unload();
+            }
+
+            readonly AssemblyLoadContext mContext;
+            readonly Thread mThread;
+            readonly string mStopFile;
+            int mExitCode = -1;
+        }
+
+        readonly StartedServer mServer;
+    }
+}
