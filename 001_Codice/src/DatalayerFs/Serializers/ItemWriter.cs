@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
@@ -16,6 +17,9 @@ namespace DatalayerFs.Serializers
             for (int i = 0; i < items.Count; i++)
             {
                 ItemInfo item = items[i];
+                // A new item gets its GUID here, as the store gives new branches theirs.
+                if (item.GUID == Guid.Empty)
+                    item.GUID = Guid.NewGuid();
 
                 rows[i].Id = (int)item.Id;
                 rows[i].OwnerId = ownerIds[i];

@@ -126,6 +126,10 @@ namespace DatalayerFs.Serializers
 
         static RevisionRow BuildRow(RevisionInfo rev)
         {
+            // A new revision gets its GUID here, as the store gives new branches theirs.
+            if (rev.GUID == Guid.Empty)
+                rev.GUID = Guid.NewGuid();
+
             RevisionRow row = new RevisionRow();
             row.Id = (int)rev.Id;
             row.ItemId = (int)rev.ItemId;

@@ -72,9 +72,9 @@ namespace DatalayerFs.Transactions
             1;  // Type
 
         /// <summary>
-        /// The version 3 revision row (RevisionRow): 4 + 16 + 4 + 4 + 4 + 1 + 8 + 2 + 32 = 75 bytes.
+        /// The revision row the transaction writes (RevisionRow).
         /// </summary>
-        private const int REVISION_STRUCT_SIZE = 75;
+        private const int REVISION_STRUCT_SIZE = Serializers.RevisionRow.StructSize;
 
         /// <summary>
         /// 8 + 8 + 4 + 8 + 8 + 4 + 8 + 4 = 52 bytes.

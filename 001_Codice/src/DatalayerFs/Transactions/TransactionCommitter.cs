@@ -28,10 +28,10 @@ namespace DatalayerFs.Transactions
         const int HEADER_SIZE = 10;
         /// <summary>
         /// Stride of one revision row in the staged revisions file. CommitRevisionsData copies a
-        /// RevisionRow at each step, so the two must agree. For example, an end offset of 232 holds
-        /// (232 - 10) / 74 = 3 rows.
+        /// RevisionRow at each step, so the two must agree. For example, an end offset of 235 holds
+        /// (235 - 10) / 75 = 3 rows.
         /// </summary>
-        const int REVISION_ROW_SIZE = 74;
+        const int REVISION_ROW_SIZE = RevisionRow.StructSize;
         /// <summary>
         /// 1024 * 1024 * 100 = 104,857,600 bytes.
         /// </summary>

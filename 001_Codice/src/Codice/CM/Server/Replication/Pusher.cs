@@ -308,6 +308,10 @@ namespace Codice.CM.Server.Replication
             foreach (ReplicatedSEID seid in reader.ReadObjects(ObjectIndex.SEIDs))
                 mSeidTranslator.AddSeid(mOrgId, seid);
 
+            // The pushed users exist in the repository before the objects they own are written.
+            DataStoreFactory.GetSeidStore().CreateSeidsForPush(
+                mOrgId, mRepId, new List<SEID>(mSeidTranslator.GetDstSeids()));
+
             mCsetTranslator = mObjTranslator.ReconcileObjectIds();
             mSeidTranslator.SetTranslatorForNullOwnerProtection(mObjTranslator, mCsetTranslator);
 
