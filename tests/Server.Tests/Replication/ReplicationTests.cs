@@ -57,6 +57,54 @@ namespace Server.Tests.Replication
             }
         }
 
+        [Theory]
+        [InlineData("git")]
+        [InlineData("http")]
+        public void GitClonesARepositoryFromTheGitServer(string protocol)
+        {
+            RepositoryInfo rep = mServer.Remote<IRepositoryHandler>()
+                .CreateRepository(NewName("git"), RepositoryType.VCS);
+            GitPushCommit(mServer.GitTcpPort, rep.Name, "a.txt", "one");
+
+            int port = protocol == "git" ? mServer.GitTcpPort : mServer.GitHttpPort;
+            string dir = Path.Combine(Path.GetTempPath(), "clone-" + Guid.NewGuid().ToString("N"));
+            Git(Path.GetTempPath(), "clone -q " + protocol + "://127.0.0.1:" + port + "/" + rep.Name + " " + dir);
+
+            Assert.Equal("one", File.ReadAllText(Path.Combine(dir, "a.txt")));
+        }
+
+        [Fact]
+        public void ARepositoryIsNotReplicatedIntoItself()
+        {
+            RepositoryInfo rep = mServer.Remote<IRepositoryHandler>()
+                .CreateRepository(NewName("same"), RepositoryType.VCS);
+            BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id);
+            IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
+
+            CmException error = Assert.ThrowsAny<CmException>(() => replication.StartFetch(
+                rep, main, rep.Id, Credentials(), false,
+                EnumReplicationSEIDTranslationMode.estmCopy, null));
+            Assert.Contains("ERROR_CANT_REPLICATE_SAME_REPOSITORY", error.Message);
+        }
+
+        [Fact]
+        public void APushToARepositoryTheDestinationLacksEndsInError()
+        {
+            RepositoryInfo src = mServer.Remote<IRepositoryHandler>()
+                .CreateRepository(NewName("src"), RepositoryType.VCS);
+            BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(src.Id);
+            RepositoryInfo missing = new RepositoryInfo(RepId.Invalid, NewName("missing"),
+                "127.0.0.1:" + mServer.Port, Guid.Empty, RepositoryType.VCS, null);
+            IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
+
+            ReplicationStatus status = Wait(replication, replication.StartPush(
+                src.Id, main, missing, Credentials(), false, true,
+                EnumReplicationSEIDTranslationMode.estmCopy, null));
+
+            Assert.Equal(EnumReplicationStatus.Error, status.Status);
+            Assert.NotNull(status.ErrorException);
+        }
+
         static ChangesetInfo LastChangeset(int port, RepId repId)
         {
             BranchInfo main = Remote<IBranchHandler>(port).GetMainBranch(repId);
