@@ -31,7 +31,7 @@ namespace Server.Tests.Replication
                 IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
                 RepositoryInfo src = repositories.CreateRepository(NewName("src"), RepositoryType.VCS);
                 BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(src.Id);
-                GitPushCommit(mServer.GitTcpPort, src.Name, "a.txt", "one");
+                GitPushCommits(mServer.GitTcpPort, src.Name, "one");
                 ChangesetInfo head = LastChangeset(mServer.Port, src.Id);
                 Assert.Equal(1, head.ChangesetId);
 
@@ -64,13 +64,27 @@ namespace Server.Tests.Replication
         {
             RepositoryInfo rep = mServer.Remote<IRepositoryHandler>()
                 .CreateRepository(NewName("git"), RepositoryType.VCS);
-            GitPushCommit(mServer.GitTcpPort, rep.Name, "a.txt", "one");
+            GitPushCommits(mServer.GitTcpPort, rep.Name, "one", "two");
 
             int port = protocol == "git" ? mServer.GitTcpPort : mServer.GitHttpPort;
             string dir = Path.Combine(Path.GetTempPath(), "clone-" + Guid.NewGuid().ToString("N"));
             Git(Path.GetTempPath(), "clone -q " + protocol + "://127.0.0.1:" + port + "/" + rep.Name + " " + dir);
 
-            Assert.Equal("one", File.ReadAllText(Path.Combine(dir, "a.txt")));
+            Assert.Equal("two", File.ReadAllText(Path.Combine(dir, "a.txt")));
+        }
+
+        [Fact]
+        public void EachPushedGitCommitBecomesAChangesetOnMain()
+        {
+            RepositoryInfo rep = mServer.Remote<IRepositoryHandler>()
+                .CreateRepository(NewName("git"), RepositoryType.VCS);
+
+            GitPushCommits(mServer.GitTcpPort, rep.Name, "one", "two");
+
+            ChangesetInfo head = LastChangeset(mServer.Port, rep.Id);
+            Assert.Equal(2, head.ChangesetId);
+            Assert.Equal(1, head.ParentId);
+            Assert.Equal("two", head.Comment.Trim());
         }
 
         [Fact]
@@ -111,16 +125,19 @@ namespace Server.Tests.Replication
             return Remote<IItemHandler>(port).GetLastChangesetOnBranch(repId, main.Id);
         }
 
-        // A commit pushed with Debian's git to the server's git server, which imports it as a
-        // changeset on /main.
-        static void GitPushCommit(int gitPort, string repository, string file, string content)
+        // Commits of a.txt, one per content, pushed with Debian's git to the server's git
+        // server, which imports each as a changeset on /main.
+        static void GitPushCommits(int gitPort, string repository, params string[] contents)
         {
             string dir = Path.Combine(Path.GetTempPath(), "git-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Git(dir, "init -q -b master");
-            File.WriteAllText(Path.Combine(dir, file), content);
-            Git(dir, "add .");
-            Git(dir, "-c user.name=tester -c user.email=tester@localhost commit -q -m " + file);
+            foreach (string content in contents)
+            {
+                File.WriteAllText(Path.Combine(dir, "a.txt"), content);
+                Git(dir, "add .");
+                Git(dir, "-c user.name=tester -c user.email=tester@localhost commit -q -m " + content);
+            }
             Git(dir, "-c pack.window=0 push -q git://127.0.0.1:" + gitPort + "/" + repository + " master");
         }
 
