@@ -23,6 +23,11 @@ namespace Server.Tests.Start
 
             Dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
+            // The temp folder of this test process: the servers' shell channels live under it, so
+            // those of other processes on the machine are not listed to the shell.
+            string temp = Path.Combine(Dir, "tmp");
+            Directory.CreateDirectory(temp);
+            Environment.SetEnvironmentVariable("TMPDIR", temp);
             string commFile = Path.Combine(Dir, "comm");
             mStopFile = Path.Combine(Dir, "stop");
             File.WriteAllText(commFile, string.Empty);
