@@ -53,7 +53,7 @@ namespace SecurityManager.Tokens
             // The token type is checked before expiry, so a non-access token is Invalid even when
             // it is also expired.
             if (JwtTokenValidator.GetTokenType(jwtToken) !=
-                JwtTokenValidator.TokenType.Unity)
+                JwtTokenValidator.TokenType.Plastic)
             {
                 return TokenValidationResult.Invalid;
             }

@@ -17,7 +17,8 @@ namespace Codice.CM.Server
     /// repositories, and the repository server itself. The last handler of the repository chain,
     /// so it does the data changes and leaves permissions to SecuredRepositoryHandler.
     /// </summary>
-    public class RepositoryHandler : IChain, IServerRepositoryHandler, ICmService
+    public class RepositoryHandler : IChain, IServerRepositoryHandler, ICmService,
+        SecurityManager.Owner.IGetRepositoryOwner, SecurityManager.Owner.IGetRepObjectOwner
     {
         public void Chain(object dst, string interfaceName)
         {
@@ -31,7 +32,20 @@ namespace Codice.CM.Server
             if (mbIsInitialized)
                 return;
 
+            SecurityManager.SecurityFactory.RegisterGetRepositoryOwner(this);
+            SecurityManager.SecurityFactory.RegisterGetRepObjectOwner(this);
             mbIsInitialized = true;
+        }
+
+        SEID SecurityManager.Owner.IGetRepositoryOwner.GetOwner(uint orgId, SOTRepository rep)
+        {
+            return DataQueryFactory.GetOwnerQuery().GetRepositoryOwner(orgId, rep.RepId);
+        }
+
+        SEID SecurityManager.Owner.IGetRepObjectOwner.GetOwner(
+            uint orgId, SOTRepObject rep, ObjectType type, Guid trId)
+        {
+            return DataQueryFactory.GetOwnerQuery().GetRepObjectOwner(orgId, rep.RepId, rep.ObjId);
         }
 
         public void ShutdownService()

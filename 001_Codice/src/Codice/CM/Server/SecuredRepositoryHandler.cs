@@ -25,10 +25,14 @@ namespace Codice.CM.Server
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void InitService()
         {
+            if (mChained is ICmService)
+                ((ICmService)mChained).InitService();
         }
 
         public void ShutdownService()
         {
+            if (mChained is ICmService)
+                ((ICmService)mChained).ShutdownService();
         }
 
         public bool CheckRepositoryExists(
