@@ -78,6 +78,16 @@ namespace Server.Tests.Security
         }
 
         [Fact]
+        public void PersonalAccessTokensAreRefusedWhileTheServerConfLeavesThemOff()
+        {
+            ISecurityHandler security = mServer.Remote<ISecurityHandler>();
+
+            Exception refused = Record.Exception(() => security.CreateAccessToken("ci", TimeSpan.FromHours(1)));
+
+            Assert.Contains("ACCESS_TOKENS_NOT_ENABLED", refused?.Message);
+        }
+
+        [Fact]
         public void UmtoolCreatesAUserAndAGroupAndListsThem()
         {
             Ok("createuser", "alice", "alicepwd");
