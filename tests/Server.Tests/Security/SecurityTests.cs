@@ -88,6 +88,21 @@ namespace Server.Tests.Security
         }
 
         [Fact]
+        public void ASecuredPathIsCreatedListedAndDeleted()
+        {
+            IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+            ISecurityHandler security = mServer.Remote<ISecurityHandler>();
+            RepositoryInfo repository = repositories.CreateRepository(
+                "sp" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+
+            SecuredPathInfo secured = security.CreateSecuredPath(repository.Id, "/secret", "t", null);
+
+            Assert.Equal(new[] { "/secret" }, security.GetAllSecuredPaths(repository.Id).Select(p => p.Path));
+            security.DeleteSecuredPath(repository.Id, secured.Id);
+            Assert.Empty(security.GetAllSecuredPaths(repository.Id));
+        }
+
+        [Fact]
         public void UmtoolCreatesAUserAndAGroupAndListsThem()
         {
             Ok("createuser", "alice", "alicepwd");
