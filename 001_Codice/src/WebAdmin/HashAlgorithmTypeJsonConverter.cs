@@ -47,6 +47,8 @@ namespace WebAdmin
                     return "sha256";
                 case HashAlgorithmType.GitSha1Oid:
                     return "gitoid";
+                case HashAlgorithmType.Unknown:
+                    return "unknown";
                 default:
                     // Throws on values with no named member, so any new member needs a case here.
                     throw new System.ArgumentOutOfRangeException(

@@ -19,25 +19,23 @@ namespace Codice.CM.Common
         public PredicateValue Object1;
         public PredicateValue Object2;       
 
-        public Predicate(string op, object value1) : this(op, value1, null)
+        public Predicate(string op, object value1) : this(null, op, value1, null)
         {}
 
-        public Predicate(string op, object value1, object value2)
+        public Predicate(string field, string operatorString, object v1) :
+            this(field, operatorString, v1, null)
+        {}
+
+        public Predicate(string field, string operatorString, object v1, object v2)
         {
-            Operator = op;
-            Object1 = new PredicateValue(value1);
-            // A null value2 leaves Object2 null, which makes isBetween false, so a between query
+            FieldName = field;
+            Operator = operatorString;
+            Object1 = new PredicateValue(v1);
+            // A null v2 leaves Object2 null, which makes isBetween false, so a between query
             // needs a non-null upper limit.
-            if (value2 != null)
-                Object2 = new PredicateValue(value2);
+            if (v2 != null)
+                Object2 = new PredicateValue(v2);
         }
-
-
-        public Predicate(string field, string operatorString, object v1, object v2) :
-            this(operatorString, v1, v2)
-        {
-           FieldName = field;
-        }        
 
         /// <summary>
         /// Determines if the operator is between. In that case Object2 is not null and provides the upper limit for the query

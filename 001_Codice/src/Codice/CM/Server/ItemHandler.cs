@@ -66,7 +66,21 @@ namespace Codice.CM.Server
         public object ExecuteSimpleQuery(
             uint orgId, RepId repId, Query query, Guid trId, SEID user, string clientMachine)
         {
-            return DataQueryFactory.Get().GetObjectsForRepositoryQuery(orgId, repId, query);
+            return ToQueryResult(query,
+                DataQueryFactory.Get().GetObjectsForRepositoryQuery(orgId, repId, query));
+        }
+
+        // Changesets and labels go to their callers, and through the protocol, in their
+        // extended-info arrays.
+        static object ToQueryResult(Query query, IList result)
+        {
+            if (query.ObjectType == EnumQueryObjectType.Changeset)
+                return new ChangesetExtendedInfoArray(result);
+
+            if (query.ObjectType == EnumQueryObjectType.Marker)
+                return new MarkerExtendedInfoArray(result);
+
+            return result;
         }
 
         /// <summary>
@@ -91,7 +105,7 @@ namespace Codice.CM.Server
             IList result = DataQueryFactory.Get().GetObjectsForRepositoryQuery(orgId, repId, query);
 
             QueryResultWithOffset queryResult = new QueryResultWithOffset();
-            queryResult.Result = result;
+            queryResult.Result = ToQueryResult(query, result);
             queryResult.EnumQueryDirection = direction;
 
             int count = result == null ? 0 : result.Count;

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+
+using Server.Tests.Start;
+using WebAdmin.Configuration.Controllers;
+using Xunit;
+
+namespace Server.Tests.WebAdmin
+{
+    // The admin pages of the started server's web admin, behind its cookie sign-in. The first
+    // visit sets the admin password (webadmin.conf beside the server); the tests start without
+    // that file and put back what was there.
+    [Collection("Server")]
+    public class AdminPagesTests : IDisposable
+    {
+        public AdminPagesTests(StartedServer server)
+        {
+            mServer = server;
+            mWebAdminFile = ConfigurationFiles.GetWebAdminFilePath();
+            if (File.Exists(mWebAdminFile))
+            {
+                mOldWebAdminFile = File.ReadAllText(mWebAdminFile);
+                File.Delete(mWebAdminFile);
+            }
+            mClient = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
+            {
+                BaseAddress = new Uri("http://127.0.0.1:" + server.WebAdminPort)
+            };
+        }
+
+        public void Dispose()
+        {
+            mClient.Dispose();
+            if (mOldWebAdminFile != null)
+                File.WriteAllText(mWebAdminFile, mOldWebAdminFile);
+            else
+                File.Delete(mWebAdminFile);
+        }
+
+        [Theory]
+        [InlineData("/configuration/network", "Network")]
+        [InlineData("/license", "License")]
+        [InlineData("/monitor/performance", "Performance")]
+        [InlineData("/devops/dashboard", "DevOps")]
+        public void AnAdminPageRendersItsViewOnceTheAdminIsSignedIn(string page, string title)
+        {
+            SetPasswordAndSignIn("s3cret-pass");
+
+            (HttpStatusCode status, string html) = Get(page);
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains(title, Regex.Match(html, "<title>(.*)</title>").Groups[1].Value);
+        }
+
+        [Fact]
+        public void AnAdminPageAsksForTheFirstPasswordBeforeAnySignIn()
+        {
+            (HttpStatusCode status, string html) = Get("/configuration/network");
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains("action=\"/account/register", html);
+        }
+
+        [Fact]
+        public void TheSignInRefusesAWrongPassword()
+        {
+            SetPasswordAndSignIn("s3cret-pass");
+            Get("/account/logout");
+
+            string html = Post("/account/login", new Dictionary<string, string> {
+                ["Password"] = "wrong", ["RememberMe"] = "false" });
+
+            Assert.Contains("Invalid password.", html);
+            Assert.Contains("action=\"/account/login", Get("/configuration/network").Item2);
+        }
+
+        void SetPasswordAndSignIn(string password)
+        {
+            Post("/account/register", new Dictionary<string, string> {
+                ["Password"] = password, ["ConfirmPassword"] = password, ["RememberMe"] = "false" });
+            Assert.True(File.Exists(mWebAdminFile));
+        }
+
+        // Posts a form the way the page's own form does, with its anti-forgery token.
+        string Post(string page, Dictionary<string, string> fields)
+        {
+            string form = Get(page).Item2;
+            fields["__RequestVerificationToken"] = Regex.Match(
+                form, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+            HttpResponseMessage response = mClient.PostAsync(page, new FormUrlEncodedContent(fields)).Result;
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        (HttpStatusCode, string) Get(string page)
+        {
+            HttpResponseMessage response = mClient.GetAsync(page).Result;
+            return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
+        }
+
+        readonly StartedServer mServer;
+        readonly HttpClient mClient;
+        readonly string mWebAdminFile;
+        readonly string mOldWebAdminFile;
+    }
+}

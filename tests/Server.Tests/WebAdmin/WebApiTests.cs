@@ -1,0 +1,177 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+
+using Codice.CM.Server;
+using Server.Tests.Start;
+using Xunit;
+
+namespace Server.Tests.WebAdmin
+{
+    // The REST API that the started server hosts on its web admin port. The calls authenticate
+    // as the user the tests run as by impersonation (Basic base64(user:secret)), whose secret
+    // the server's configuration holds; the tests set it and put it back.
+    [Collection("Server")]
+    public class WebApiTests : IDisposable
+    {
+        public WebApiTests(StartedServer server)
+        {
+            mServer = server;
+            mConf = ServerConf.Get().GetServerConfigData();
+            mOldSecret = mConf.WebApiImpersonationSecretKey;
+            mConf.WebApiImpersonationSecretKey = SECRET;
+            mImpersonation = "Basic " + Convert.ToBase64String(
+                Encoding.UTF8.GetBytes(Environment.UserName + ":" + SECRET));
+        }
+
+        public void Dispose()
+        {
+            mConf.WebApiImpersonationSecretKey = mOldSecret;
+        }
+
+        [Fact]
+        public void HealthAnswersTheServerVersionWithoutCredentials()
+        {
+            (HttpStatusCode status, JsonElement body) = Call(HttpMethod.Get, "/api/v1/health", null, null);
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            Assert.False(string.IsNullOrEmpty(body.GetProperty("version").GetString()));
+        }
+
+        [Theory]
+        [InlineData("/api/v1/repos", null)]
+        [InlineData("/api/v1/repos", "Basic d3Jvbmc6c2VjcmV0")]
+        [InlineData("/api/v2/organizations/local/repositories/default/branches/1", null)]
+        [InlineData("/api/v1/repos", "Bearer nobody:nopassword")]
+        public void ACallWithoutValidCredentialsIsUnauthorized(string path, string auth)
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, Call(HttpMethod.Get, path, null, auth).Item1);
+        }
+
+        [Fact]
+        public void RepositoriesAreCreatedAndListed()
+        {
+            string repo = NewRepository();
+
+            JsonElement list = Get("/api/v1/repos");
+
+            Assert.Contains(repo, list.EnumerateArray().Select(r => r.GetProperty("name").GetString()));
+        }
+
+        [Fact]
+        public void BranchesAreCreatedAndListed()
+        {
+            string repo = NewRepository();
+
+            (HttpStatusCode status, JsonElement created) = Call(HttpMethod.Post,
+                "/api/v1/repos/" + repo + "/branches", "{\"name\":\"/main/task1\",\"changeset\":0}", mImpersonation);
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            Assert.Contains("/main/task1", Get("/api/v1/repos/" + repo + "/branches")
+                .EnumerateArray().Select(b => b.GetProperty("name").GetString()));
+        }
+
+        [Fact]
+        public void ChangesetsOfANewRepositoryHoldTheFirstOne()
+        {
+            string repo = NewRepository();
+
+            JsonElement changesets = Get("/api/v1/repos/" + repo + "/changesets");
+
+            Assert.Contains(0L, changesets.EnumerateArray().Select(c => c.GetProperty("changesetId").GetInt64()));
+        }
+
+        [Fact]
+        public void LabelsAreCreatedAndRead()
+        {
+            string repo = NewRepository();
+
+            (HttpStatusCode status, JsonElement _) = Call(HttpMethod.Post,
+                "/api/v1/repos/" + repo + "/labels", "{\"name\":\"BL001\",\"changeset\":0}", mImpersonation);
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            Assert.Equal("BL001", Get("/api/v1/repos/" + repo + "/labels/BL001").GetProperty("name").GetString());
+        }
+
+        [Fact]
+        public void ItemsOfTheMainBranchListTheRoot()
+        {
+            string repo = NewRepository();
+
+            (HttpStatusCode status, JsonElement _) = Call(HttpMethod.Get,
+                "/api/v1/repos/" + repo + "/branch/main/items/", null, mImpersonation);
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+        }
+
+        [Fact]
+        public void AV2CallAuthenticatesWithAnApiKeyItCreated()
+        {
+            string repo = NewRepository();
+            long mainId = Get("/api/v1/repos/" + repo + "/main-branch").GetProperty("id").GetInt64();
+            (HttpStatusCode status, JsonElement key) = Call(HttpMethod.Post,
+                "/api/v2/organizations/local/api-keys/", "{\"description\":\"tests\"}", mImpersonation);
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+
+            (status, JsonElement branch) = Call(HttpMethod.Get,
+                "/api/v2/organizations/local/repositories/" + repo + "/branches/" + mainId, null,
+                "ApiKey " + key.GetProperty("key").GetString());
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            Assert.Equal("/main", branch.GetProperty("name").GetString());
+        }
+
+        [Fact]
+        public void SwaggerServesTheV1Document()
+        {
+            (HttpStatusCode status, JsonElement doc) = Call(HttpMethod.Get, "/swagger/v1/swagger.json", null, null);
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            Assert.True(doc.GetProperty("paths").TryGetProperty("/api/v1/repos", out _));
+        }
+
+        string NewRepository()
+        {
+            string name = "web" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            (HttpStatusCode status, JsonElement _) = Call(HttpMethod.Post,
+                "/api/v1/organizations/local/repos", "{\"name\":\"" + name + "\"}", mImpersonation);
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            return name;
+        }
+
+        JsonElement Get(string path)
+        {
+            (HttpStatusCode status, JsonElement body) = Call(HttpMethod.Get, path, null, mImpersonation);
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            return body;
+        }
+
+        (HttpStatusCode, JsonElement) Call(HttpMethod method, string path, string json, string auth)
+        {
+            using HttpClient client = new HttpClient();
+            HttpRequestMessage request = new HttpRequestMessage(
+                method, "http://127.0.0.1:" + mServer.WebAdminPort + path);
+            if (auth != null)
+                request.Headers.TryAddWithoutValidation("Authorization", auth);
+            if (json != null)
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+
+            HttpResponseMessage response = client.Send(request);
+            string text = mLastText = response.Content.ReadAsStringAsync().Result;
+            JsonElement body = default;
+            if (response.Content.Headers.ContentType?.MediaType?.Contains("json") == true && text.Length > 0)
+                body = JsonDocument.Parse(text).RootElement;
+            return (response.StatusCode, body);
+        }
+
+        const string SECRET = "web-api-tests";
+        readonly StartedServer mServer;
+        readonly ServerConfigData mConf;
+        readonly string mOldSecret;
+        readonly string mImpersonation;
+        string mLastText;
+    }
+}
