@@ -43,16 +43,30 @@ namespace Server.Tests.WebAdmin
 
         [Theory]
         [InlineData("/configuration/network", "Network")]
+        [InlineData("/configuration/authentication", "Authentication")]
+        [InlineData("/configuration/storage", "Storage")]
+        [InlineData("/configuration/advanced", "Advanced")]
+        [InlineData("/configuration/audit", "Audit")]
+        [InlineData("/configuration/security", "Security")]
+        [InlineData("/configuration/lock-rules", "Lock rules")]
+        [InlineData("/configuration/merge-rules", "Merge rules")]
+        [InlineData("/support", "Support bundle")]
         [InlineData("/license", "License")]
         [InlineData("/monitor/performance", "Performance")]
+        [InlineData("/monitor/active-method-calls", "Active method calls")]
+        [InlineData("/monitor/performance-counters", "Performance counters")]
         [InlineData("/devops/dashboard", "DevOps")]
+        [InlineData("/devops/plugs", "Plugs")]
+        [InlineData("/devops/mergebots", "Mergebots")]
+        [InlineData("/devops/api-keys", "API keys")]
+        [InlineData("/devops/intro", "DevOps")]
         public void AnAdminPageRendersItsViewOnceTheAdminIsSignedIn(string page, string title)
         {
             SetPasswordAndSignIn("s3cret-pass");
 
             (HttpStatusCode status, string html) = Get(page);
 
-            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.True(status == HttpStatusCode.OK, page + " " + status);
             Assert.Contains(title, Regex.Match(html, "<title>(.*)</title>").Groups[1].Value);
         }
 

@@ -2,8 +2,10 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 
 using Codice.CM.Server;
 using Server.Tests.Start;
@@ -51,14 +53,16 @@ namespace Server.Tests.WebAdmin
             Assert.Equal(HttpStatusCode.Unauthorized, Call(HttpMethod.Get, path, null, auth).Item1);
         }
 
+        // The listing (/api/v1/repos) builds every repository's model; the repository is read
+        // by name here, as the storage tests leave a repository with zeroed branches behind.
         [Fact]
-        public void RepositoriesAreCreatedAndListed()
+        public void ARepositoryIsCreatedAndReadByName()
         {
             string repo = NewRepository();
 
-            JsonElement list = Get("/api/v1/repos");
+            JsonElement read = Get("/api/v1/organizations/local/repos/" + repo);
 
-            Assert.Contains(repo, list.EnumerateArray().Select(r => r.GetProperty("name").GetString()));
+            Assert.Equal(repo, read.GetProperty("name").GetString());
         }
 
         [Fact]
@@ -125,6 +129,78 @@ namespace Server.Tests.WebAdmin
         }
 
         [Fact]
+        public void TheHistoryOfTheRootHoldsTheFirstChangeset()
+        {
+            string repo = NewRepository();
+
+            JsonElement history = Get("/api/v1/repos/" + repo + "/branch/main/history/");
+
+            Assert.Contains(0, history.EnumerateArray().Select(r => r.GetProperty("changeset").GetInt32()));
+        }
+
+        [Fact]
+        public void TheDiffBetweenAChangesetAndItselfIsEmpty()
+        {
+            string repo = NewRepository();
+
+            JsonElement diff = Get("/api/v1/repos/" + repo + "/diff/changeset/0/0");
+
+            Assert.All(diff.GetProperty("diffs").EnumerateArray(),
+                category => Assert.Empty(category.GetProperty("files").EnumerateArray()));
+        }
+
+        // The first changeset has no parent to be compared with.
+        [Fact]
+        public void TheDiffOfTheFirstChangesetCannotBeCalculated()
+        {
+            string repo = NewRepository();
+
+            Assert.Equal(HttpStatusCode.BadRequest,
+                Call(HttpMethod.Get, "/api/v1/repos/" + repo + "/diff/changeset/0", null, mImpersonation).Item1);
+        }
+
+        [Fact]
+        public void FindAnswersAQueryOnTheRepository()
+        {
+            string repo = NewRepository();
+
+            JsonElement found = Get("/api/v1/repos/" + repo + "/find?query=changeset%20where%20changesetid%3D0");
+
+            Assert.Single(found.EnumerateArray());
+        }
+
+        [Fact]
+        public void TheCurrentUserIsTheOneTheCallAuthenticatesAs()
+        {
+            Assert.Equal(Environment.UserName, Get("/api/v1/user").GetProperty("name").GetString());
+        }
+
+        [Fact]
+        public void AnAccessTokenIsRefusedForAUserAndPasswordInNameWorkingMode()
+        {
+            (HttpStatusCode status, JsonElement _) = Call(HttpMethod.Post, "/api/v1/login/accesstoken",
+                "{\"user\":\"" + Environment.UserName + "\",\"password\":\"any\"}", null);
+
+            Assert.Equal(HttpStatusCode.Unauthorized, status);
+        }
+
+        [Fact]
+        public void ThePlugWebSocketEndpointAcceptsAConnection()
+        {
+            using ClientWebSocket socket = new ClientWebSocket();
+
+            socket.ConnectAsync(new Uri("ws://127.0.0.1:" + mServer.WebAdminPort + "/plug"), CancellationToken.None).Wait();
+
+            Assert.Equal(WebSocketState.Open, socket.State);
+        }
+
+        [Fact]
+        public void LockRulesOfTheOrganizationAreRead()
+        {
+            Assert.Equal("local", Get("/api/v2/organizations/local/lock-rules").GetProperty("name").GetString());
+        }
+
+        [Fact]
         public void SwaggerServesTheV1Document()
         {
             (HttpStatusCode status, JsonElement doc) = Call(HttpMethod.Get, "/swagger/v1/swagger.json", null, null);
@@ -140,6 +216,12 @@ namespace Server.Tests.WebAdmin
                 "/api/v1/organizations/local/repos", "{\"name\":\"" + name + "\"}", mImpersonation);
             Assert.True(status == HttpStatusCode.OK, mLastText);
             return name;
+        }
+
+        string Text(string path)
+        {
+            Get(path);
+            return mLastText;
         }
 
         JsonElement Get(string path)

@@ -7,7 +7,9 @@ namespace DatalayerFs.Serializers
     internal class InfoData
     {
         internal int DbVersion;
-        internal int OwnerId = -1;
+        // Seid 0 is EVERYBODY, the first seid that CreateRepositoriesData writes with all
+        // permissions: the owner of a new repository server.
+        internal int OwnerId = 0;
         internal string Data = string.Empty;
         internal string License = string.Empty;
 
