@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Text.RegularExpressions;
 
 using Server.Tests.Start;
 using WebAdmin.Configuration.Controllers;
+using WebAdmin.License.Controllers;
 using Xunit;
 
 namespace Server.Tests.WebAdmin
@@ -90,6 +92,30 @@ namespace Server.Tests.WebAdmin
 
             Assert.Contains("Invalid password.", html);
             Assert.Contains("action=\"/account/login", Get("/configuration/network").Item2);
+        }
+
+        // The upload only replaces the file; the licence in force is the one loaded at the start.
+        [Fact]
+        public void AnUploadedLicenceReplacesTheLicenceFile()
+        {
+            SetPasswordAndSignIn("s3cret-pass");
+            string licence = LicenseFiles.GetLicenseFilePath();
+            string old = File.Exists(licence) ? File.ReadAllText(licence) : null;
+            try
+            {
+                MultipartFormDataContent form = new MultipartFormDataContent();
+                form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes("uploaded licence")), "file", "plasticd.lic");
+
+                Assert.Equal(HttpStatusCode.OK, mClient.PostAsync("/license/upload", form).Result.StatusCode);
+                Assert.Equal("uploaded licence", File.ReadAllText(licence));
+            }
+            finally
+            {
+                if (old != null)
+                    File.WriteAllText(licence, old);
+                else
+                    File.Delete(licence);
+            }
         }
 
         void SetPasswordAndSignIn(string password)

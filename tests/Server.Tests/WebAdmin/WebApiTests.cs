@@ -201,6 +201,36 @@ namespace Server.Tests.WebAdmin
         }
 
         [Fact]
+        public void MergeToIsCheckedBetweenABranchAndItsParent()
+        {
+            string repo = NewRepository();
+            Call(HttpMethod.Post, "/api/v1/repos/" + repo + "/branches", "{\"name\":\"/main/task2\",\"changeset\":0}", mImpersonation);
+
+            JsonElement allowed = Get("/api/v1/repos/" + repo + "/mergeto/allowed/main/task2?to=main");
+
+            Assert.False(string.IsNullOrEmpty(allowed.GetProperty("result").GetString()));
+        }
+
+        [Fact]
+        public void TriggersCodeReviewsAndSubscriptionsAreListed()
+        {
+            string repo = NewRepository();
+
+            Assert.Equal(JsonValueKind.Array, Get("/api/v1/triggers").GetProperty("triggers").ValueKind);
+            Assert.Empty(Get("/api/v1/repos/" + repo + "/codereviews").EnumerateArray());
+            Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Get,
+                "/api/v2/organizations/local/subscriptions", null, mImpersonation).Item1);
+        }
+
+        // Workspaces are off in the server's configuration.
+        [Fact]
+        public void TheWorkspacesApiIsNotFoundWhileWorkspacesAreDisabled()
+        {
+            Assert.Equal(HttpStatusCode.NotFound,
+                Call(HttpMethod.Get, "/api/v1/workspaces", null, mImpersonation).Item1);
+        }
+
+        [Fact]
         public void SwaggerServesTheV1Document()
         {
             (HttpStatusCode status, JsonElement doc) = Call(HttpMethod.Get, "/swagger/v1/swagger.json", null, null);
