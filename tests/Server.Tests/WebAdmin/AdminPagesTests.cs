@@ -82,6 +82,16 @@ namespace Server.Tests.WebAdmin
         }
 
         [Fact]
+        public void TheFirstPasswordIsNotSetWhenItsConfirmationDiffers()
+        {
+            string html = Post("/account/register", new Dictionary<string, string> {
+                ["Password"] = "one-pass", ["ConfirmPassword"] = "other-pass", ["RememberMe"] = "false" });
+
+            Assert.Contains("do not match", html);
+            Assert.False(File.Exists(mWebAdminFile));
+        }
+
+        [Fact]
         public void TheSignInRefusesAWrongPassword()
         {
             SetPasswordAndSignIn("s3cret-pass");

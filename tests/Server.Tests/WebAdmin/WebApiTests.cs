@@ -230,6 +230,63 @@ namespace Server.Tests.WebAdmin
                 Call(HttpMethod.Get, "/api/v1/workspaces", null, mImpersonation).Item1);
         }
 
+        [Theory]
+        [InlineData("bad:name")]
+        [InlineData("bad@name")]
+        public void ARepositoryNameWithAForbiddenCharacterIsRefused(string name)
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, Call(HttpMethod.Post, "/api/v1/organizations/local/repos",
+                "{\"name\":\"" + name + "\"}", mImpersonation).Item1);
+        }
+
+        [Fact]
+        public void AnUnknownRepositoryIsNotFound()
+        {
+            Assert.Equal(HttpStatusCode.NotFound, Call(HttpMethod.Get,
+                "/api/v1/repos/no-such-repo/branches", null, mImpersonation).Item1);
+        }
+
+        // The checks a checkin request goes through before anything is written.
+        [Theory]
+        [InlineData("main", "{\"changes\":[]}", HttpStatusCode.BadRequest)]
+        [InlineData("nobranch", "{\"changesetId\":0,\"changes\":[]}", HttpStatusCode.NotFound)]
+        [InlineData("main", "{\"changesetId\":99,\"changes\":[]}", HttpStatusCode.NotFound)]
+        [InlineData("main", "{\"changesetId\":0,\"changes\":[]}", HttpStatusCode.BadRequest)]
+        [InlineData("main", "{\"changesetId\":0,\"changes\":[{\"changeType\":\"renamed\",\"itemType\":\"dir\",\"path\":\"/a\"}]}", HttpStatusCode.BadRequest)]
+        [InlineData("main", "{\"changesetId\":0,\"changes\":[{\"changeType\":\"added\",\"itemType\":\"folder\",\"path\":\"/a\"}]}", HttpStatusCode.BadRequest)]
+        public void AnInvalidCheckinRequestIsRefused(string branch, string body, HttpStatusCode expected)
+        {
+            string repo = NewRepository();
+
+            Assert.Equal(expected, Call(HttpMethod.Post,
+                "/api/v1/organizations/local/repos/" + repo + "/branch/" + branch + "/checkin", body, mImpersonation).Item1);
+        }
+
+        [Theory]
+        [InlineData("branches", "{\"name\":\"/main/v2\",\"changeset\":0}", "/main/v2")]
+        [InlineData("labels", "{\"name\":\"BLV2\",\"changeset\":0}", "BLV2")]
+        public void V2CreatesAnObjectAndAnswersItWithCreated(string objects, string body, string name)
+        {
+            string repo = NewRepository();
+            string path = "/api/v2/organizations/local/repositories/" + repo + "/" + objects;
+
+            (HttpStatusCode status, JsonElement created) = Call(HttpMethod.Post, path, body, mImpersonation);
+
+            Assert.True(status == HttpStatusCode.Created, mLastText);
+            Assert.Equal(name, created.GetProperty("name").GetString());
+            Assert.Contains("\"" + name + "\"", Text(path));
+        }
+
+        [Fact]
+        public void V2AnswersAnUnknownRepositoryWithNotFoundProblem()
+        {
+            (HttpStatusCode status, JsonElement problem) = Call(HttpMethod.Get,
+                "/api/v2/organizations/local/repositories/no-such-repo/branches", null, mImpersonation);
+
+            Assert.Equal(HttpStatusCode.NotFound, status);
+            Assert.Equal(404, problem.GetProperty("status").GetInt32());
+        }
+
         [Fact]
         public void SwaggerServesTheV1Document()
         {
