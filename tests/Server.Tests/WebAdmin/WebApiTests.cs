@@ -129,6 +129,24 @@ namespace Server.Tests.WebAdmin
         }
 
         [Fact]
+        public void ACheckinAddsADirectoryThatItemsHistoryDiffAndFindShow()
+        {
+            string repo = NewRepository();
+
+            (HttpStatusCode status, JsonElement cset) = Call(HttpMethod.Post,
+                "/api/v1/organizations/local/repos/" + repo + "/branch/main/checkin",
+                "{\"comment\":\"add src\",\"changesetId\":0,\"changes\":[{\"changeType\":\"added\"," +
+                "\"itemType\":\"dir\",\"path\":\"/src\",\"content\":\"" + Guid.Empty + "\"}]}", mImpersonation);
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            int id = cset.GetProperty("changesetId").GetInt32();
+
+            Assert.Contains("\"src\"", Text("/api/v1/repos/" + repo + "/branch/main/items/"));
+            Assert.Contains("add src", Text("/api/v1/repos/" + repo + "/branch/main/history/src"));
+            Assert.Contains("/src", Text("/api/v1/repos/" + repo + "/diff/changeset/" + id));
+            Assert.Contains("add src", Text("/api/v1/repos/" + repo + "/find?query=changeset%20where%20changesetid%3D" + id));
+        }
+
+        [Fact]
         public void TheHistoryOfTheRootHoldsTheFirstChangeset()
         {
             string repo = NewRepository();
