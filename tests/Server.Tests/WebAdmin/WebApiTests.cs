@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -144,6 +146,34 @@ namespace Server.Tests.WebAdmin
             Assert.Contains("add src", Text("/api/v1/repos/" + repo + "/branch/main/history/src"));
             Assert.Contains("/src", Text("/api/v1/repos/" + repo + "/diff/changeset/" + id));
             Assert.Contains("add src", Text("/api/v1/repos/" + repo + "/find?query=changeset%20where%20changesetid%3D" + id));
+        }
+
+        [Fact]
+        public void AnUploadedFileIsCheckedInReadBackAndAnnotated()
+        {
+            string repo = NewRepository();
+            string org = "/api/v1/organizations/local/repos/" + repo;
+            byte[] content = Encoding.UTF8.GetBytes("first line\n");
+            string upload = Post(org + "/fileUpload", "{}").GetProperty("fileUploadId").GetString();
+
+            HttpRequestMessage chunk = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + mServer.WebAdminPort +
+                org + "/fileUpload/" + upload + "?segment=0&md5=" + Convert.ToHexString(MD5.HashData(content)));
+            chunk.Headers.TryAddWithoutValidation("Authorization", mImpersonation);
+            chunk.Content = new ByteArrayContent(content);
+            chunk.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            using (HttpClient client = new HttpClient())
+                Assert.Equal(HttpStatusCode.NoContent, client.Send(chunk).StatusCode);
+
+            Post(org + "/branch/main/checkin", "{\"comment\":\"add a\",\"changesetId\":0," +
+                "\"fileUploadId\":\"" + upload + "\",\"changes\":[{\"changeType\":\"added\",\"itemType\":\"text\"," +
+                "\"path\":\"/a.txt\",\"content\":\"" + upload + "\",\"hash\":{\"algorithm\":\"md5\",\"value\":\"" +
+                Convert.ToHexString(MD5.HashData(content)) + "\"}}]}");
+
+            long revision = Get("/api/v1/repos/" + repo + "/branch/main/items/a.txt").GetProperty("revision").GetInt64();
+
+            Assert.Equal("first line\n", Text("/api/v1/repos/" + repo + "/revisions/" + revision + "/data"));
+            Assert.Equal(1, Post("/api/v1/repos/" + repo + "/revisions/" + revision + "/annotate", "{}")
+                .EnumerateArray().Single().GetProperty("changeset").GetInt32());
         }
 
         [Fact]
@@ -306,6 +336,36 @@ namespace Server.Tests.WebAdmin
         }
 
         [Fact]
+        public void UsersListTheCaller()
+        {
+            Assert.Contains(Environment.UserName, Get("/api/v1/users").EnumerateArray()
+                .Select(u => u.GetProperty("name").GetString()));
+        }
+
+        // Personal access tokens need a token-based working mode; the server runs in NameWorkingMode.
+        [Fact]
+        public void PersonalAccessTokensAreNotAvailableInNameWorkingMode()
+        {
+            Assert.Equal(HttpStatusCode.NotImplemented,
+                Call(HttpMethod.Get, "/api/v1/personal-access-tokens", null, mImpersonation).Item1);
+        }
+
+        // The cloud and Unity APIs are served on Cloud2 servers only.
+        [Fact]
+        public void TheCloudApiIsNotServedOnAServerOfItsOwn()
+        {
+            Assert.Equal(HttpStatusCode.NotFound,
+                Call(HttpMethod.Get, "/cloudapi/v1/organizations", null, mImpersonation).Item1);
+        }
+
+        [Fact]
+        public void TheWebUiHostPageCarriesTheServerVersion()
+        {
+            Assert.Contains("version: \"" + Get("/api/v1/health").GetProperty("version").GetString(),
+                Call(HttpMethod.Get, "/webui", null, null).Item1 == HttpStatusCode.OK ? mLastText : "");
+        }
+
+        [Fact]
         public void SwaggerServesTheV1Document()
         {
             (HttpStatusCode status, JsonElement doc) = Call(HttpMethod.Get, "/swagger/v1/swagger.json", null, null);
@@ -321,6 +381,13 @@ namespace Server.Tests.WebAdmin
                 "/api/v1/organizations/local/repos", "{\"name\":\"" + name + "\"}", mImpersonation);
             Assert.True(status == HttpStatusCode.OK, mLastText);
             return name;
+        }
+
+        JsonElement Post(string path, string json)
+        {
+            (HttpStatusCode status, JsonElement body) = Call(HttpMethod.Post, path, json, mImpersonation);
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            return body;
         }
 
         string Text(string path)
