@@ -365,13 +365,15 @@ namespace Server.Tests.WebAdmin
                 Call(HttpMethod.Get, "/webui", null, null).Item1 == HttpStatusCode.OK ? mLastText : "");
         }
 
-        [Fact]
-        public void SwaggerServesTheV1Document()
+        [Theory]
+        [InlineData("v1", "/api/v1/repos")]
+        [InlineData("internal", "/api/v1/repos")]
+        public void SwaggerServesItsDocuments(string document, string path)
         {
-            (HttpStatusCode status, JsonElement doc) = Call(HttpMethod.Get, "/swagger/v1/swagger.json", null, null);
+            (HttpStatusCode status, JsonElement doc) = Call(HttpMethod.Get, "/swagger/" + document + "/swagger.json", null, null);
 
             Assert.True(status == HttpStatusCode.OK, mLastText);
-            Assert.True(doc.GetProperty("paths").TryGetProperty("/api/v1/repos", out _));
+            Assert.True(doc.GetProperty("paths").TryGetProperty(path, out _));
         }
 
         string NewRepository()
