@@ -1,0 +1,433 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+
+using Codice.CM.Server;
+using Server.Tests.Start;
+using Xunit;
+
+namespace Server.Tests.WebAdmin
+{
+    // The REST API that the started server hosts on its web admin port. The calls authenticate
+    // as the user the tests run as by impersonation (Basic base64(user:secret)), whose secret
+    // the server's configuration holds; the tests set it and put it back.
+    [Collection("Server")]
+    public class WebApiTests : IDisposable
+    {
+        public WebApiTests(StartedServer server)
+        {
+            mServer = server;
+            mConf = ServerConf.Get().GetServerConfigData();
+            mOldSecret = mConf.WebApiImpersonationSecretKey;
+            mConf.WebApiImpersonationSecretKey = SECRET;
+            mImpersonation = "Basic " + Convert.ToBase64String(
+                Encoding.UTF8.GetBytes(Environment.UserName + ":" + SECRET));
+        }
+
+        public void Dispose()
+        {
+            mConf.WebApiImpersonationSecretKey = mOldSecret;
+        }
+
+        [Fact]
+        public void HealthAnswersTheServerVersionWithoutCredentials()
+        {
+            (HttpStatusCode status, JsonElement body) = Call(HttpMethod.Get, "/api/v1/health", null, null);
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            Assert.False(string.IsNullOrEmpty(body.GetProperty("version").GetString()));
+        }
+
+        [Theory]
+        [InlineData("/api/v1/repos", null)]
+        [InlineData("/api/v1/repos", "Basic d3Jvbmc6c2VjcmV0")]
+        [InlineData("/api/v2/organizations/local/repositories/default/branches/1", null)]
+        [InlineData("/api/v1/repos", "Bearer nobody:nopassword")]
+        public void ACallWithoutValidCredentialsIsUnauthorized(string path, string auth)
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, Call(HttpMethod.Get, path, null, auth).Item1);
+        }
+
+        // The listing (/api/v1/repos) builds every repository's model; the repository is read
+        // by name here, as the storage tests leave a repository with zeroed branches behind.
+        [Fact]
+        public void ARepositoryIsCreatedAndReadByName()
+        {
+            string repo = NewRepository();
+
+            JsonElement read = Get("/api/v1/organizations/local/repos/" + repo);
+
+            Assert.Equal(repo, read.GetProperty("name").GetString());
+        }
+
+        [Fact]
+        public void BranchesAreCreatedAndListed()
+        {
+            string repo = NewRepository();
+
+            (HttpStatusCode status, JsonElement created) = Call(HttpMethod.Post,
+                "/api/v1/repos/" + repo + "/branches", "{\"name\":\"/main/task1\",\"changeset\":0}", mImpersonation);
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            Assert.Contains("/main/task1", Get("/api/v1/repos/" + repo + "/branches")
+                .EnumerateArray().Select(b => b.GetProperty("name").GetString()));
+        }
+
+        [Fact]
+        public void ChangesetsOfANewRepositoryHoldTheFirstOne()
+        {
+            string repo = NewRepository();
+
+            JsonElement changesets = Get("/api/v1/repos/" + repo + "/changesets");
+
+            Assert.Contains(0L, changesets.EnumerateArray().Select(c => c.GetProperty("changesetId").GetInt64()));
+        }
+
+        [Fact]
+        public void LabelsAreCreatedAndRead()
+        {
+            string repo = NewRepository();
+
+            (HttpStatusCode status, JsonElement _) = Call(HttpMethod.Post,
+                "/api/v1/repos/" + repo + "/labels", "{\"name\":\"BL001\",\"changeset\":0}", mImpersonation);
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            Assert.Equal("BL001", Get("/api/v1/repos/" + repo + "/labels/BL001").GetProperty("name").GetString());
+        }
+
+        [Fact]
+        public void ItemsOfTheMainBranchListTheRoot()
+        {
+            string repo = NewRepository();
+
+            (HttpStatusCode status, JsonElement _) = Call(HttpMethod.Get,
+                "/api/v1/repos/" + repo + "/branch/main/items/", null, mImpersonation);
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+        }
+
+        [Fact]
+        public void AV2CallAuthenticatesWithAnApiKeyItCreated()
+        {
+            string repo = NewRepository();
+            long mainId = Get("/api/v1/repos/" + repo + "/main-branch").GetProperty("id").GetInt64();
+            (HttpStatusCode status, JsonElement key) = Call(HttpMethod.Post,
+                "/api/v2/organizations/local/api-keys/", "{\"description\":\"tests\"}", mImpersonation);
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+
+            (status, JsonElement branch) = Call(HttpMethod.Get,
+                "/api/v2/organizations/local/repositories/" + repo + "/branches/" + mainId, null,
+                "ApiKey " + key.GetProperty("key").GetString());
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            Assert.Equal("/main", branch.GetProperty("name").GetString());
+        }
+
+        [Fact]
+        public void ACheckinAddsADirectoryThatItemsHistoryDiffAndFindShow()
+        {
+            string repo = NewRepository();
+
+            (HttpStatusCode status, JsonElement cset) = Call(HttpMethod.Post,
+                "/api/v1/organizations/local/repos/" + repo + "/branch/main/checkin",
+                "{\"comment\":\"add src\",\"changesetId\":0,\"changes\":[{\"changeType\":\"added\"," +
+                "\"itemType\":\"dir\",\"path\":\"/src\",\"content\":\"" + Guid.Empty + "\"}]}", mImpersonation);
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            int id = cset.GetProperty("changesetId").GetInt32();
+
+            Assert.Contains("\"src\"", Text("/api/v1/repos/" + repo + "/branch/main/items/"));
+            Assert.Contains("add src", Text("/api/v1/repos/" + repo + "/branch/main/history/src"));
+            Assert.Contains("/src", Text("/api/v1/repos/" + repo + "/diff/changeset/" + id));
+            Assert.Contains("add src", Text("/api/v1/repos/" + repo + "/find?query=changeset%20where%20changesetid%3D" + id));
+        }
+
+        [Fact]
+        public void AnUploadedFileIsCheckedInReadBackAndAnnotated()
+        {
+            string repo = NewRepository();
+            string org = "/api/v1/organizations/local/repos/" + repo;
+            byte[] content = Encoding.UTF8.GetBytes("first line\n");
+            string upload = Post(org + "/fileUpload", "{}").GetProperty("fileUploadId").GetString();
+
+            HttpRequestMessage chunk = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + mServer.WebAdminPort +
+                org + "/fileUpload/" + upload + "?segment=0&md5=" + Convert.ToHexString(MD5.HashData(content)));
+            chunk.Headers.TryAddWithoutValidation("Authorization", mImpersonation);
+            chunk.Content = new ByteArrayContent(content);
+            chunk.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            using (HttpClient client = new HttpClient())
+                Assert.Equal(HttpStatusCode.NoContent, client.Send(chunk).StatusCode);
+
+            Post(org + "/branch/main/checkin", "{\"comment\":\"add a\",\"changesetId\":0," +
+                "\"fileUploadId\":\"" + upload + "\",\"changes\":[{\"changeType\":\"added\",\"itemType\":\"text\"," +
+                "\"path\":\"/a.txt\",\"content\":\"" + upload + "\",\"hash\":{\"algorithm\":\"md5\",\"value\":\"" +
+                Convert.ToHexString(MD5.HashData(content)) + "\"}}]}");
+
+            long revision = Get("/api/v1/repos/" + repo + "/branch/main/items/a.txt").GetProperty("revision").GetInt64();
+
+            Assert.Equal("first line\n", Text("/api/v1/repos/" + repo + "/revisions/" + revision + "/data"));
+            Assert.Equal(1, Post("/api/v1/repos/" + repo + "/revisions/" + revision + "/annotate", "{}")
+                .EnumerateArray().Single().GetProperty("changeset").GetInt32());
+        }
+
+        [Fact]
+        public void TheHistoryOfTheRootHoldsTheFirstChangeset()
+        {
+            string repo = NewRepository();
+
+            JsonElement history = Get("/api/v1/repos/" + repo + "/branch/main/history/");
+
+            Assert.Contains(0, history.EnumerateArray().Select(r => r.GetProperty("changeset").GetInt32()));
+        }
+
+        [Fact]
+        public void TheDiffBetweenAChangesetAndItselfIsEmpty()
+        {
+            string repo = NewRepository();
+
+            JsonElement diff = Get("/api/v1/repos/" + repo + "/diff/changeset/0/0");
+
+            Assert.All(diff.GetProperty("diffs").EnumerateArray(),
+                category => Assert.Empty(category.GetProperty("files").EnumerateArray()));
+        }
+
+        // The first changeset has no parent to be compared with.
+        [Fact]
+        public void TheDiffOfTheFirstChangesetCannotBeCalculated()
+        {
+            string repo = NewRepository();
+
+            Assert.Equal(HttpStatusCode.BadRequest,
+                Call(HttpMethod.Get, "/api/v1/repos/" + repo + "/diff/changeset/0", null, mImpersonation).Item1);
+        }
+
+        [Fact]
+        public void FindAnswersAQueryOnTheRepository()
+        {
+            string repo = NewRepository();
+
+            JsonElement found = Get("/api/v1/repos/" + repo + "/find?query=changeset%20where%20changesetid%3D0");
+
+            Assert.Single(found.EnumerateArray());
+        }
+
+        [Fact]
+        public void TheCurrentUserIsTheOneTheCallAuthenticatesAs()
+        {
+            Assert.Equal(Environment.UserName, Get("/api/v1/user").GetProperty("name").GetString());
+        }
+
+        [Fact]
+        public void AnAccessTokenIsRefusedForAUserAndPasswordInNameWorkingMode()
+        {
+            (HttpStatusCode status, JsonElement _) = Call(HttpMethod.Post, "/api/v1/login/accesstoken",
+                "{\"user\":\"" + Environment.UserName + "\",\"password\":\"any\"}", null);
+
+            Assert.Equal(HttpStatusCode.Unauthorized, status);
+        }
+
+        [Fact]
+        public void ThePlugWebSocketEndpointAcceptsAConnection()
+        {
+            using ClientWebSocket socket = new ClientWebSocket();
+
+            socket.ConnectAsync(new Uri("ws://127.0.0.1:" + mServer.WebAdminPort + "/plug"), CancellationToken.None).Wait();
+
+            Assert.Equal(WebSocketState.Open, socket.State);
+        }
+
+        [Fact]
+        public void LockRulesOfTheOrganizationAreRead()
+        {
+            Assert.Equal("local", Get("/api/v2/organizations/local/lock-rules").GetProperty("name").GetString());
+        }
+
+        [Fact]
+        public void MergeToIsCheckedBetweenABranchAndItsParent()
+        {
+            string repo = NewRepository();
+            Call(HttpMethod.Post, "/api/v1/repos/" + repo + "/branches", "{\"name\":\"/main/task2\",\"changeset\":0}", mImpersonation);
+
+            JsonElement allowed = Get("/api/v1/repos/" + repo + "/mergeto/allowed/main/task2?to=main");
+
+            Assert.False(string.IsNullOrEmpty(allowed.GetProperty("result").GetString()));
+        }
+
+        [Fact]
+        public void TriggersCodeReviewsAndSubscriptionsAreListed()
+        {
+            string repo = NewRepository();
+
+            Assert.Equal(JsonValueKind.Array, Get("/api/v1/triggers").GetProperty("triggers").ValueKind);
+            Assert.Empty(Get("/api/v1/repos/" + repo + "/codereviews").EnumerateArray());
+            Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Get,
+                "/api/v2/organizations/local/subscriptions", null, mImpersonation).Item1);
+        }
+
+        // Workspaces are off in the server's configuration.
+        [Fact]
+        public void TheWorkspacesApiIsNotFoundWhileWorkspacesAreDisabled()
+        {
+            Assert.Equal(HttpStatusCode.NotFound,
+                Call(HttpMethod.Get, "/api/v1/workspaces", null, mImpersonation).Item1);
+        }
+
+        [Theory]
+        [InlineData("bad:name")]
+        [InlineData("bad@name")]
+        public void ARepositoryNameWithAForbiddenCharacterIsRefused(string name)
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, Call(HttpMethod.Post, "/api/v1/organizations/local/repos",
+                "{\"name\":\"" + name + "\"}", mImpersonation).Item1);
+        }
+
+        [Fact]
+        public void AnUnknownRepositoryIsNotFound()
+        {
+            Assert.Equal(HttpStatusCode.NotFound, Call(HttpMethod.Get,
+                "/api/v1/repos/no-such-repo/branches", null, mImpersonation).Item1);
+        }
+
+        // The checks a checkin request goes through before anything is written.
+        [Theory]
+        [InlineData("main", "{\"changes\":[]}", HttpStatusCode.BadRequest)]
+        [InlineData("nobranch", "{\"changesetId\":0,\"changes\":[]}", HttpStatusCode.NotFound)]
+        [InlineData("main", "{\"changesetId\":99,\"changes\":[]}", HttpStatusCode.NotFound)]
+        [InlineData("main", "{\"changesetId\":0,\"changes\":[]}", HttpStatusCode.BadRequest)]
+        [InlineData("main", "{\"changesetId\":0,\"changes\":[{\"changeType\":\"renamed\",\"itemType\":\"dir\",\"path\":\"/a\"}]}", HttpStatusCode.BadRequest)]
+        [InlineData("main", "{\"changesetId\":0,\"changes\":[{\"changeType\":\"added\",\"itemType\":\"folder\",\"path\":\"/a\"}]}", HttpStatusCode.BadRequest)]
+        public void AnInvalidCheckinRequestIsRefused(string branch, string body, HttpStatusCode expected)
+        {
+            string repo = NewRepository();
+
+            Assert.Equal(expected, Call(HttpMethod.Post,
+                "/api/v1/organizations/local/repos/" + repo + "/branch/" + branch + "/checkin", body, mImpersonation).Item1);
+        }
+
+        [Theory]
+        [InlineData("branches", "{\"name\":\"/main/v2\",\"changeset\":0}", "/main/v2")]
+        [InlineData("labels", "{\"name\":\"BLV2\",\"changeset\":0}", "BLV2")]
+        public void V2CreatesAnObjectAndAnswersItWithCreated(string objects, string body, string name)
+        {
+            string repo = NewRepository();
+            string path = "/api/v2/organizations/local/repositories/" + repo + "/" + objects;
+
+            (HttpStatusCode status, JsonElement created) = Call(HttpMethod.Post, path, body, mImpersonation);
+
+            Assert.True(status == HttpStatusCode.Created, mLastText);
+            Assert.Equal(name, created.GetProperty("name").GetString());
+            Assert.Contains("\"" + name + "\"", Text(path));
+        }
+
+        [Fact]
+        public void V2AnswersAnUnknownRepositoryWithNotFoundProblem()
+        {
+            (HttpStatusCode status, JsonElement problem) = Call(HttpMethod.Get,
+                "/api/v2/organizations/local/repositories/no-such-repo/branches", null, mImpersonation);
+
+            Assert.Equal(HttpStatusCode.NotFound, status);
+            Assert.Equal(404, problem.GetProperty("status").GetInt32());
+        }
+
+        [Fact]
+        public void UsersListTheCaller()
+        {
+            Assert.Contains(Environment.UserName, Get("/api/v1/users").EnumerateArray()
+                .Select(u => u.GetProperty("name").GetString()));
+        }
+
+        // Personal access tokens need a token-based working mode; the server runs in NameWorkingMode.
+        [Fact]
+        public void PersonalAccessTokensAreNotAvailableInNameWorkingMode()
+        {
+            Assert.Equal(HttpStatusCode.NotImplemented,
+                Call(HttpMethod.Get, "/api/v1/personal-access-tokens", null, mImpersonation).Item1);
+        }
+
+        // The cloud and Unity APIs are served on Cloud2 servers only.
+        [Fact]
+        public void TheCloudApiIsNotServedOnAServerOfItsOwn()
+        {
+            Assert.Equal(HttpStatusCode.NotFound,
+                Call(HttpMethod.Get, "/cloudapi/v1/organizations", null, mImpersonation).Item1);
+        }
+
+        [Fact]
+        public void TheWebUiHostPageCarriesTheServerVersion()
+        {
+            Assert.Contains("version: \"" + Get("/api/v1/health").GetProperty("version").GetString(),
+                Call(HttpMethod.Get, "/webui", null, null).Item1 == HttpStatusCode.OK ? mLastText : "");
+        }
+
+        [Theory]
+        [InlineData("v1", "/api/v1/repos")]
+        [InlineData("internal", "/api/v1/repos")]
+        public void SwaggerServesItsDocuments(string document, string path)
+        {
+            (HttpStatusCode status, JsonElement doc) = Call(HttpMethod.Get, "/swagger/" + document + "/swagger.json", null, null);
+
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            Assert.True(doc.GetProperty("paths").TryGetProperty(path, out _));
+        }
+
+        string NewRepository()
+        {
+            string name = "web" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            (HttpStatusCode status, JsonElement _) = Call(HttpMethod.Post,
+                "/api/v1/organizations/local/repos", "{\"name\":\"" + name + "\"}", mImpersonation);
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            return name;
+        }
+
+        JsonElement Post(string path, string json)
+        {
+            (HttpStatusCode status, JsonElement body) = Call(HttpMethod.Post, path, json, mImpersonation);
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            return body;
+        }
+
+        string Text(string path)
+        {
+            Get(path);
+            return mLastText;
+        }
+
+        JsonElement Get(string path)
+        {
+            (HttpStatusCode status, JsonElement body) = Call(HttpMethod.Get, path, null, mImpersonation);
+            Assert.True(status == HttpStatusCode.OK, mLastText);
+            return body;
+        }
+
+        (HttpStatusCode, JsonElement) Call(HttpMethod method, string path, string json, string auth)
+        {
+            using HttpClient client = new HttpClient();
+            HttpRequestMessage request = new HttpRequestMessage(
+                method, "http://127.0.0.1:" + mServer.WebAdminPort + path);
+            if (auth != null)
+                request.Headers.TryAddWithoutValidation("Authorization", auth);
+            if (json != null)
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+
+            HttpResponseMessage response = client.Send(request);
+            string text = mLastText = response.Content.ReadAsStringAsync().Result;
+            JsonElement body = default;
+            if (response.Content.Headers.ContentType?.MediaType?.Contains("json") == true && text.Length > 0)
+                body = JsonDocument.Parse(text).RootElement;
+            return (response.StatusCode, body);
+        }
+
+        const string SECRET = "web-api-tests";
+        readonly StartedServer mServer;
+        readonly ServerConfigData mConf;
+        readonly string mOldSecret;
+        readonly string mImpersonation;
+        string mLastText;
+    }
+}
