@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using Codice.Utils;
@@ -94,6 +95,44 @@ namespace Server.Tests.ServerCore
             Assert.Equal(csetId, items.GetLastChangesetOnBranch(rep.Id, mainId).ChangesetId);
             TreeNode tree = items.GetChangesetTree(rep.Id, csetId, "/", TreeOptions.Recursive);
             Assert.NotNull(tree.GetChildByName("a.txt", StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void DiffAnnotateAndHistoryShowTheCheckedInChanges()
+        {
+            RepositoryInfo rep = NewRepository();
+            long mainId = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id;
+            long cs1 = CheckIn(rep, mainId, 0, "a.txt", "one\n");
+            long cs2 = CheckIn(rep, mainId, cs1, "a.txt", "one\ntwo\n");
+            IItemHandler items = mServer.Remote<IItemHandler>();
+
+            DiffResult diff = items.Diff(rep.Id, cs1, cs2, DiffModifiers.None);
+            RevisionInfo rev = items.GetChangesetTree(rep.Id, cs2, "/", TreeOptions.Recursive)
+                .GetChildByName("a.txt", StringComparison.Ordinal).RevInfo;
+            AnnotateNode annotate = items.GetAnnotate(rev);
+            HistoryBase[] history = items.GetRevisionHistory(rep.Id, rev.ItemId);
+
+            Assert.Equal("/a.txt", Assert.Single(diff.Diffs).Path);
+            Assert.Equal(rev.Id, annotate.RevInfo.Id);
+            Assert.Equal(new[] { cs1, cs2 }, history.OfType<HistoryRevision>().Select(h => h.ChangeSet).ToArray());
+        }
+
+        [Fact]
+        public void MergeToBringsABranchChangeIntoMain()
+        {
+            RepositoryInfo rep = NewRepository();
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            long mainId = branches.GetMainBranch(rep.Id).Id;
+            long cs1 = CheckIn(rep, mainId, 0, "a.txt", "one\n");
+            BranchInfo task = branches.CreateBranch(new BranchInfo("task") { RepId = rep.Id, ParentBranch = mainId });
+            long taskCset = CheckIn(rep, task.Id, cs1, "b.txt", "two\n");
+
+            MergeToResult result = mServer.Remote<IItemHandler>().MergeTo(
+                new MergeSource { repInfo = rep, srcCsetId = taskCset, dstCsetId = cs1, dstBrId = mainId }, "merge task", Guid.Empty);
+
+            TreeNode tree = mServer.Remote<IItemHandler>().GetChangesetTree(
+                rep.Id, result.CreatedChangesetId, "/", TreeOptions.Recursive);
+            Assert.NotNull(tree.GetChildByName("b.txt", StringComparison.Ordinal));
         }
 
         // A checkin as a client makes it: the file's data stored under a new revision id, then

@@ -400,6 +400,14 @@ namespace Codice.CM.Server
                 -1, true, rootRevision.Id, InternalGuids.ChangesetZero, owner, trId);
 
             DataStoreFactory.Get().UpdateBranchHead(orgId, repId, mainBranch.Id, csetId, trId);
+
+            // The link types that merges, cherry-picks and intervals are recorded with.
+            creator.CreateLink(orgId, repId, InternalNames.MergeLink, string.Empty, InternalGuids.MergeLink, owner, trId);
+            creator.CreateLink(orgId, repId, InternalNames.CherryPickLink, string.Empty, InternalGuids.CherryPickLink, owner, trId);
+            creator.CreateLink(orgId, repId, InternalNames.IntervalCherryPickLink, string.Empty, InternalGuids.IntervalCherryPickLink, owner, trId);
+            creator.CreateLink(orgId, repId, InternalNames.CherryPickSubtractiveLink, string.Empty, InternalGuids.CherryPickSubtractiveLink, owner, trId);
+            creator.CreateLink(orgId, repId, InternalNames.IntervalCherryPickSubtractiveLink, string.Empty, InternalGuids.IntervalCherryPickSubtractiveLink, owner, trId);
+            creator.CreateLink(orgId, repId, InternalNames.IntervalLink, string.Empty, InternalGuids.IntervalLink, owner, trId);
         }
 
         const string MAIN_BRANCH_NAME = "main";

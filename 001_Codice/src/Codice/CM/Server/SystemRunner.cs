@@ -259,6 +259,8 @@ namespace Codice.CM.Server
 
             StoreMergeRulesService.Initialize(organizations);
 
+            StoreLockRulesService.Initialize(organizations);
+
             StoreOrganizationSettingsService.Initialize(organizations);
 
             OrganizationChecker.Initialize(organizations);
