@@ -137,7 +137,7 @@ namespace Server.Tests.ServerCore
 
         // A checkin as a client makes it: the file's data stored under a new revision id, then
         // the changed tree (the root with the added or checked-out file) checked in over its parent.
-        long CheckIn(RepositoryInfo rep, long branchId, long parentCset, string name, string content)
+        internal long CheckIn(RepositoryInfo rep, long branchId, long parentCset, string name, string content)
         {
             IItemHandler items = mServer.Remote<IItemHandler>();
             byte[] data = System.Text.Encoding.UTF8.GetBytes(content);
@@ -167,7 +167,7 @@ namespace Server.Tests.ServerCore
                 CheckinOptions.None).CreatedChangesetId;
         }
 
-        RepositoryInfo NewRepository()
+        internal RepositoryInfo NewRepository()
         {
             return mServer.Remote<IRepositoryHandler>().CreateRepository(NewName(), RepositoryType.VCS);
         }
