@@ -200,6 +200,9 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                 case PlasticMethods.EditLockedItems:
                     return EditLockedItems(reader, finished);
 
+                case PlasticMethods.LockItems:
+                    return LockItems(reader, finished);
+
                 case PlasticMethods.GetRevisionMerges:
                     return GetRevisionMerges(reader, finished);
 
@@ -1231,6 +1234,26 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                 requestMsg.RepId,
                 requestMsg.NewRule,
                 requestMsg.DryRun,
+                CmCallContext.Current.GetCurrentTransaction(),
+                CmCallContext.Current.GetUser(),
+                CmCallContext.Current.GetMachineName());
+
+            return new VoidMessage();
+        }
+
+        INetworkMessage LockItems(
+            PlasticBinaryReader reader, IStubReadFinished finished)
+        {
+            LockItemsMessage requestMsg = new LockItemsMessage();
+            requestMsg.Deserialize(reader);
+            finished.Notify();
+
+            mItemHandler.LockExtendedItems(
+                GetOrgId(),
+                requestMsg.RepId,
+                Codice.CM.Server.Lock.LockRepSourceUpgrader.UpgradeLockRepSourceToExtendedLockRepSource(
+                    requestMsg.LockSource),
+                LockOptions.None,
                 CmCallContext.Current.GetCurrentTransaction(),
                 CmCallContext.Current.GetUser(),
                 CmCallContext.Current.GetMachineName());
