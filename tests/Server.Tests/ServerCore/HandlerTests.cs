@@ -21,7 +21,7 @@ namespace Server.Tests.ServerCore
         }
 
         [Fact]
-        public void RepositoryIsRenamedAndDeleted()
+        public void RepositoryIsRenamedAndDeletedAndTheDeletionAudited()
         {
             IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
             RepositoryInfo rep = repositories.CreateRepository(NewName(), RepositoryType.VCS);
@@ -32,6 +32,7 @@ namespace Server.Tests.ServerCore
 
             repositories.DeleteRepository(rep.Id);
             Assert.DoesNotContain(newName, repositories.GetRepositoryList(RepositoryType.VCS).Select(r => r.Name));
+            Assert.Contains("Repository deleted: " + newName, ReadShared(System.IO.Path.Combine(AppContext.BaseDirectory, "audit.log")));
         }
 
         [Fact]
@@ -135,6 +136,35 @@ namespace Server.Tests.ServerCore
             Assert.NotNull(tree.GetChildByName("b.txt", StringComparison.Ordinal));
         }
 
+        [Fact]
+        public void MergeOfTheSameFileChangedOnBothBranchesReportsAConflict()
+        {
+            RepositoryInfo rep = NewRepository();
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            long mainId = branches.GetMainBranch(rep.Id).Id;
+            long cs1 = CheckIn(rep, mainId, 0, "a.txt", "one\n");
+            BranchInfo task = branches.CreateBranch(new BranchInfo("task") { RepId = rep.Id, ParentBranch = mainId });
+            long taskCset = CheckIn(rep, task.Id, cs1, "a.txt", "task\n");
+            long cs2 = CheckIn(rep, mainId, cs1, "a.txt", "main\n");
+
+            MergeResult result = mServer.Remote<IItemHandler>().CalculateMerge(
+                new MergeSource { repInfo = rep, srcCsetId = taskCset, dstCsetId = cs2, dstBrId = mainId });
+
+            Assert.Equal(new[] { cs1 }, result.AncestorCsetIds);
+            Assert.Equal(1, result.ResultConflicts.FileConflicts.Count);
+        }
+
+        [Fact]
+        public void CheckinOverAParentThatIsNoLongerTheHeadIsRefused()
+        {
+            RepositoryInfo rep = NewRepository();
+            long mainId = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id;
+            long cs1 = CheckIn(rep, mainId, 0, "a.txt", "one\n");
+            CheckIn(rep, mainId, cs1, "a.txt", "two\n");
+
+            Assert.Throws<CmMergeNeededException>(() => CheckIn(rep, mainId, cs1, "a.txt", "three\n"));
+        }
+
         // A checkin as a client makes it: the file's data stored under a new revision id, then
         // the changed tree (the root with the added or checked-out file) checked in over its parent.
         internal long CheckIn(RepositoryInfo rep, long branchId, long parentCset, string name, string content)
@@ -165,6 +195,13 @@ namespace Server.Tests.ServerCore
             return items.CheckIn(rep.Id, branchId, root,
                 new CheckinSource { comment = "add " + name, parentCset = parentCset },
                 CheckinOptions.None).CreatedChangesetId;
+        }
+
+        static string ReadShared(string path)
+        {
+            using (var reader = new System.IO.StreamReader(new System.IO.FileStream(
+                path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)))
+                return reader.ReadToEnd();
         }
 
         internal RepositoryInfo NewRepository()

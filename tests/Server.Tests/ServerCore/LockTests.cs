@@ -23,16 +23,8 @@ namespace Server.Tests.ServerCore
         {
             RepositoryInfo rep = mHandlers.NewRepository();
             long mainId = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id;
-            long cs1 = mHandlers.CheckIn(rep, mainId, 0, "a.bin", "a");
-            RevisionInfo rev = mServer.Remote<IItemHandler>().GetChangesetTree(rep.Id, cs1, "/", TreeOptions.Recursive)
-                .GetChildByName("a.bin", StringComparison.Ordinal).RevInfo;
 
-            mServer.Remote<IItemHandler>().AddLockRule(rep.Id, "*.bin", false);
-            mServer.Remote<IItemHandler>().LockItems(rep.Id, new LockRepSource
-            {
-                BranchId = mainId, WorkspaceName = "wk",
-                LockItems = new[] { new LockRepItem(rev, "/a.bin") }
-            });
+            Lock(rep, mainId, "wk");
 
             ILockHandler locks = mServer.Remote<ILockHandler>();
             LockInfo held = Assert.Single(locks.ListLocks(rep.Id, mainId, ListLockOptions.OnlyLocked));
@@ -40,6 +32,35 @@ namespace Server.Tests.ServerCore
 
             locks.UnLock(new[] { new LockItem(held.ItemGuid, held.CmPath) });
             Assert.Empty(locks.ListLocks(rep.Id, mainId, ListLockOptions.OnlyLocked));
+        }
+
+        [Fact]
+        public void FileLockedFromOneWorkspaceCannotBeLockedFromAnother()
+        {
+            RepositoryInfo rep = mHandlers.NewRepository();
+            long mainId = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id;
+            RevisionInfo rev = Lock(rep, mainId, "wk1");
+
+            Assert.Throws<CmException>(() => mServer.Remote<IItemHandler>().LockItems(rep.Id, new LockRepSource
+            {
+                BranchId = mainId, WorkspaceName = "wk2", LockItems = new[] { new LockRepItem(rev, "/a.bin") }
+            }));
+        }
+
+        // a.bin checked in on the branch under a lock rule for *.bin, then locked from the workspace.
+        RevisionInfo Lock(RepositoryInfo rep, long branchId, string workspace)
+        {
+            IItemHandler items = mServer.Remote<IItemHandler>();
+            long cs1 = mHandlers.CheckIn(rep, branchId, 0, "a.bin", "a");
+            RevisionInfo rev = items.GetChangesetTree(rep.Id, cs1, "/", TreeOptions.Recursive)
+                .GetChildByName("a.bin", StringComparison.Ordinal).RevInfo;
+
+            items.AddLockRule(rep.Id, "*.bin", false);
+            items.LockItems(rep.Id, new LockRepSource
+            {
+                BranchId = branchId, WorkspaceName = workspace, LockItems = new[] { new LockRepItem(rev, "/a.bin") }
+            });
+            return rev;
         }
 
         readonly StartedServer mServer;
