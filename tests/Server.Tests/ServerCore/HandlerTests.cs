@@ -5,6 +5,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
+using Codice.CM.Server;
 using Codice.Utils;
 using Server.Tests.Start;
 using Xunit;
@@ -32,7 +33,7 @@ namespace Server.Tests.ServerCore
 
             repositories.DeleteRepository(rep.Id);
             Assert.DoesNotContain(newName, repositories.GetRepositoryList(RepositoryType.VCS).Select(r => r.Name));
-            Assert.Contains("Repository deleted: " + newName, ReadShared(System.IO.Path.Combine(AppContext.BaseDirectory, "audit.log")));
+            Assert.Contains("Repository deleted: " + newName, ReadAuditLog("Repository deleted: " + newName));
         }
 
         [Fact]
@@ -165,6 +166,18 @@ namespace Server.Tests.ServerCore
             Assert.Throws<CmMergeNeededException>(() => CheckIn(rep, mainId, cs1, "a.txt", "three\n"));
         }
 
+        [Fact]
+        public void AUserTheServerDoesNotKnowCannotDeleteARepository()
+        {
+            RepositoryInfo rep = NewRepository();
+            IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+            CmCallContext.Current.SetCredentials(new Credentials(
+                new SEID("someoneelse", false), SEIDWorkingMode.NameWorkingMode));
+
+            Assert.Throws<CmUserUnknownException>(() => repositories.DeleteRepository(rep.Id));
+            Assert.Equal(rep.GUID, mServer.Remote<IRepositoryHandler>().GetRepositoryInfo(rep.Name).GUID);
+        }
+
         // A checkin as a client makes it: the file's data stored under a new revision id, then
         // the changed tree (the root with the added or checked-out file) checked in over its parent.
         internal long CheckIn(RepositoryInfo rep, long branchId, long parentCset, string name, string content)
@@ -197,11 +210,18 @@ namespace Server.Tests.ServerCore
                 CheckinOptions.None).CreatedChangesetId;
         }
 
-        static string ReadShared(string path)
+        // The audit log is written by its own appender, in the server's folder: waits for the line.
+        static string ReadAuditLog(string line)
         {
-            using (var reader = new System.IO.StreamReader(new System.IO.FileStream(
-                path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)))
-                return reader.ReadToEnd();
+            string path = System.IO.Path.Combine(AppContext.BaseDirectory, "audit.log");
+            string text = string.Empty;
+            for (int i = 0; i < 50 && !text.Contains(line); i++, System.Threading.Thread.Sleep(100))
+            {
+                using (var reader = new System.IO.StreamReader(new System.IO.FileStream(
+                    path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)))
+                    text = reader.ReadToEnd();
+            }
+            return text;
         }
 
         internal RepositoryInfo NewRepository()

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 using Codice.CM.Common;
@@ -9,13 +11,29 @@ using Xunit;
 
 namespace Server.Tests.ServerCore
 {
+    // Lock rules (lock.conf) and locks (smartlocks/) live in the server's configuration folder,
+    // the test bin folder: each test releases its locks and puts lock.conf back.
     [Collection("Server")]
-    public class LockTests
+    public class LockTests : IDisposable
     {
         public LockTests(StartedServer server)
         {
             mServer = server;
             mHandlers = new HandlerTests(server);
+            mLockConf = File.Exists(LockConfPath) ? File.ReadAllText(LockConfPath) : null;
+        }
+
+        public void Dispose()
+        {
+            ILockHandler locks = mServer.Remote<ILockHandler>();
+            List<LockInfo> held = locks.ListAllLocks(ListLockOptions.OnlyLocked);
+            if (held.Count > 0)
+                locks.UnLock(held.Select(l => new LockItem(l.ItemGuid, l.CmPath)).ToArray());
+
+            if (mLockConf == null)
+                File.Delete(LockConfPath);
+            else
+                File.WriteAllText(LockConfPath, mLockConf);
         }
 
         [Fact]
@@ -63,6 +81,9 @@ namespace Server.Tests.ServerCore
             return rev;
         }
 
+        static readonly string LockConfPath = Path.Combine(AppContext.BaseDirectory, "lock.conf");
+
+        readonly string mLockConf;
         readonly StartedServer mServer;
         readonly HandlerTests mHandlers;
     }
