@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 
 using Codice.Client.BaseCommands.Find;
@@ -75,6 +76,51 @@ namespace Server.Tests.ServerCore
             IList found = FindInRepository(rep, "find branch where name = 'task7'");
 
             Assert.Equal("/main/task7", Assert.IsType<BranchInfo>(Assert.Single(found.Cast<object>())).Name);
+        }
+
+        [Fact]
+        public void InfoHandlerTellsTheServerInstanceTimeAndWebAdminPort()
+        {
+            IInfoHandler info = mServer.Remote<IInfoHandler>();
+
+            Assert.NotNull(info.GetServerInstanceId());
+            Assert.InRange(new DateTime(info.GetUtcTimestamp(), DateTimeKind.Utc), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
+            // With an SSL port, the web admin is served over HTTPS on its own SSL port.
+            Assert.Equal(Codice.CM.Server.ServerConf.Get().GetWebAdminToolSslPort(), info.GetWebadminPortAndProtocol().Port);
+        }
+
+        [Fact]
+        public void BranchIsRenamedHiddenFromFindAndDeleted()
+        {
+            RepositoryInfo rep = mHandlers.NewRepository();
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            BranchInfo task = branches.CreateBranch(new BranchInfo("task") { RepId = rep.Id, ParentBranch = branches.GetMainBranch(rep.Id).Id });
+
+            branches.RenameBranch(rep.Id, task.Id, "/main/done");
+            branches.HideBranches(rep.Id, new List<long> { task.Id });
+            Assert.Empty(FindInRepository(rep, "find branch where name = 'done'"));
+            branches.UnhideBranches(rep.Id, new List<long> { task.Id });
+            Assert.Single(FindInRepository(rep, "find branch where name = 'done'"));
+
+            branches.DeleteBranch(rep.Id, task.Id, DeleteBranchOptions.None);
+            Assert.DoesNotContain("/main/done", branches.GetBranchList(rep.Id).Select(b => b.Name));
+        }
+
+        [Fact]
+        public void LabelIsRenamedMovedToAnotherChangesetAndDeleted()
+        {
+            RepositoryInfo rep = mHandlers.NewRepository();
+            long mainId = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id;
+            long cs1 = mHandlers.CheckIn(rep, mainId, 0, "a.txt", "a");
+            IMarkerHandler markers = mServer.Remote<IMarkerHandler>();
+            MarkerInfo label = markers.CreateMarker(rep.Id, new MarkerInfo { RepId = rep.Id, Name = "BL1", Changeset = 0 });
+
+            markers.RenameMarker(rep.Id, label.Id, "BL2");
+            markers.MarkChangeset(rep.Id, label.Id, cs1);
+            Assert.Equal(cs1, markers.GetMarkerInfoByName(rep.Id, "BL2").Changeset);
+
+            markers.DeleteMarker(rep.Id, label.Id);
+            Assert.Empty(markers.GetMarkerList(rep.Id));
         }
 
         // The administrator is the repository server's owner; the user the tests run as is not.
