@@ -2,8 +2,10 @@ using System;
 using System.Linq;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
+using Codice.CM.Server;
 using Codice.Utils;
 using Server.Tests.Start;
 using Xunit;
@@ -20,7 +22,7 @@ namespace Server.Tests.ServerCore
         }
 
         [Fact]
-        public void RepositoryIsRenamedAndDeleted()
+        public void RepositoryIsRenamedAndDeletedAndTheDeletionAudited()
         {
             IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
             RepositoryInfo rep = repositories.CreateRepository(NewName(), RepositoryType.VCS);
@@ -31,6 +33,7 @@ namespace Server.Tests.ServerCore
 
             repositories.DeleteRepository(rep.Id);
             Assert.DoesNotContain(newName, repositories.GetRepositoryList(RepositoryType.VCS).Select(r => r.Name));
+            Assert.Contains("Repository deleted: " + newName, ReadAuditLog("Repository deleted: " + newName));
         }
 
         [Fact]
@@ -96,9 +99,88 @@ namespace Server.Tests.ServerCore
             Assert.NotNull(tree.GetChildByName("a.txt", StringComparison.Ordinal));
         }
 
+        [Fact]
+        public void DiffAnnotateAndHistoryShowTheCheckedInChanges()
+        {
+            RepositoryInfo rep = NewRepository();
+            long mainId = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id;
+            long cs1 = CheckIn(rep, mainId, 0, "a.txt", "one\n");
+            long cs2 = CheckIn(rep, mainId, cs1, "a.txt", "one\ntwo\n");
+            IItemHandler items = mServer.Remote<IItemHandler>();
+
+            DiffResult diff = items.Diff(rep.Id, cs1, cs2, DiffModifiers.None);
+            RevisionInfo rev = items.GetChangesetTree(rep.Id, cs2, "/", TreeOptions.Recursive)
+                .GetChildByName("a.txt", StringComparison.Ordinal).RevInfo;
+            AnnotateNode annotate = items.GetAnnotate(rev);
+            HistoryBase[] history = items.GetRevisionHistory(rep.Id, rev.ItemId);
+
+            Assert.Equal("/a.txt", Assert.Single(diff.Diffs).Path);
+            Assert.Equal(rev.Id, annotate.RevInfo.Id);
+            Assert.Equal(new[] { cs1, cs2 }, history.OfType<HistoryRevision>().Select(h => h.ChangeSet).ToArray());
+        }
+
+        [Fact]
+        public void MergeToBringsABranchChangeIntoMain()
+        {
+            RepositoryInfo rep = NewRepository();
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            long mainId = branches.GetMainBranch(rep.Id).Id;
+            long cs1 = CheckIn(rep, mainId, 0, "a.txt", "one\n");
+            BranchInfo task = branches.CreateBranch(new BranchInfo("task") { RepId = rep.Id, ParentBranch = mainId });
+            long taskCset = CheckIn(rep, task.Id, cs1, "b.txt", "two\n");
+
+            MergeToResult result = mServer.Remote<IItemHandler>().MergeTo(
+                new MergeSource { repInfo = rep, srcCsetId = taskCset, dstCsetId = cs1, dstBrId = mainId }, "merge task", Guid.Empty);
+
+            TreeNode tree = mServer.Remote<IItemHandler>().GetChangesetTree(
+                rep.Id, result.CreatedChangesetId, "/", TreeOptions.Recursive);
+            Assert.NotNull(tree.GetChildByName("b.txt", StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void MergeOfTheSameFileChangedOnBothBranchesReportsAConflict()
+        {
+            RepositoryInfo rep = NewRepository();
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            long mainId = branches.GetMainBranch(rep.Id).Id;
+            long cs1 = CheckIn(rep, mainId, 0, "a.txt", "one\n");
+            BranchInfo task = branches.CreateBranch(new BranchInfo("task") { RepId = rep.Id, ParentBranch = mainId });
+            long taskCset = CheckIn(rep, task.Id, cs1, "a.txt", "task\n");
+            long cs2 = CheckIn(rep, mainId, cs1, "a.txt", "main\n");
+
+            MergeResult result = mServer.Remote<IItemHandler>().CalculateMerge(
+                new MergeSource { repInfo = rep, srcCsetId = taskCset, dstCsetId = cs2, dstBrId = mainId });
+
+            Assert.Equal(new[] { cs1 }, result.AncestorCsetIds);
+            Assert.Equal(1, result.ResultConflicts.FileConflicts.Count);
+        }
+
+        [Fact]
+        public void CheckinOverAParentThatIsNoLongerTheHeadIsRefused()
+        {
+            RepositoryInfo rep = NewRepository();
+            long mainId = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id;
+            long cs1 = CheckIn(rep, mainId, 0, "a.txt", "one\n");
+            CheckIn(rep, mainId, cs1, "a.txt", "two\n");
+
+            Assert.Throws<CmMergeNeededException>(() => CheckIn(rep, mainId, cs1, "a.txt", "three\n"));
+        }
+
+        [Fact]
+        public void AUserTheServerDoesNotKnowCannotDeleteARepository()
+        {
+            RepositoryInfo rep = NewRepository();
+            IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+            CmCallContext.Current.SetCredentials(new Credentials(
+                new SEID("someoneelse", false), SEIDWorkingMode.NameWorkingMode));
+
+            Assert.Throws<CmUserUnknownException>(() => repositories.DeleteRepository(rep.Id));
+            Assert.Equal(rep.GUID, mServer.Remote<IRepositoryHandler>().GetRepositoryInfo(rep.Name).GUID);
+        }
+
         // A checkin as a client makes it: the file's data stored under a new revision id, then
         // the changed tree (the root with the added or checked-out file) checked in over its parent.
-        long CheckIn(RepositoryInfo rep, long branchId, long parentCset, string name, string content)
+        internal long CheckIn(RepositoryInfo rep, long branchId, long parentCset, string name, string content)
         {
             IItemHandler items = mServer.Remote<IItemHandler>();
             byte[] data = System.Text.Encoding.UTF8.GetBytes(content);
@@ -128,7 +210,21 @@ namespace Server.Tests.ServerCore
                 CheckinOptions.None).CreatedChangesetId;
         }
 
-        RepositoryInfo NewRepository()
+        // The audit log is written by its own appender, in the server's folder: waits for the line.
+        static string ReadAuditLog(string line)
+        {
+            string path = System.IO.Path.Combine(AppContext.BaseDirectory, "audit.log");
+            string text = string.Empty;
+            for (int i = 0; i < 50 && !text.Contains(line); i++, System.Threading.Thread.Sleep(100))
+            {
+                using (var reader = new System.IO.StreamReader(new System.IO.FileStream(
+                    path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)))
+                    text = reader.ReadToEnd();
+            }
+            return text;
+        }
+
+        internal RepositoryInfo NewRepository()
         {
             return mServer.Remote<IRepositoryHandler>().CreateRepository(NewName(), RepositoryType.VCS);
         }
