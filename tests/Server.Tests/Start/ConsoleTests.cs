@@ -155,13 +155,17 @@ namespace Server.Tests.Start
             string stopFile = Path.Combine(mServer.Dir, "smoke-stop");
             File.WriteAllText(commFile, string.Empty);
             File.WriteAllText(stopFile, string.Empty);
+            // Held in a variable the runner's closure keeps alive: a timer nothing holds may be
+            // collected before it fires.
+            System.Threading.Timer stopper = null;
             runner.OnInit = () =>
             {
                 Assert.False(File.Exists(stopFile), "a stop file left from before is removed first");
-                new System.Threading.Timer(_ => File.WriteAllText(stopFile, "stop"), null, 700, -1);
+                stopper = new System.Threading.Timer(_ => File.WriteAllText(stopFile, "stop"), null, 700, -1);
             };
 
             RunLoader("LaunchSmokeTestMode", string.Empty, runner, commFile, stopFile);
+            stopper.Dispose();
 
             Assert.Equal("Init CleanUp", runner.Calls);
             Assert.False(File.Exists(commFile));

@@ -28,10 +28,8 @@ namespace DatalayerFs.Serializers
 
                 unsafe
                 {
-                    // A new item without a GUID gets one, as DataStore gives the objects it creates.
                     fixed (byte* guid = rows[i].Guid)
-                        WriteGuid.ToRowField(
-                            item.GUID == System.Guid.Empty ? System.Guid.NewGuid() : item.GUID, guid);
+                        WriteGuid.ToRowField(item.GUID, guid);
                 }
             }
 

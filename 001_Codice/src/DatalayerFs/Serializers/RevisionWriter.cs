@@ -141,8 +141,7 @@ namespace DatalayerFs.Serializers
 
             unsafe
             {
-                // A new revision without a GUID gets one, as DataStore gives the objects it creates.
-                WriteGuid.ToRowField(rev.GUID == Guid.Empty ? Guid.NewGuid() : rev.GUID, row.Guid);
+                WriteGuid.ToRowField(rev.GUID, row.Guid);
 
                 ReadOnlySpan<byte> hash = rev.Hash.Hash;
                 hash.Slice(0, Math.Min(hash.Length, RevisionRow.HASH_LENGTH))
