@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -63,6 +65,69 @@ namespace Server.Tests.DevOps
             }
         }
 
+        [Fact]
+        public async Task TheWebApiAsksAnIssueTrackerPlugOnThePlugSocketForAFieldValue()
+        {
+            string key = NewConnectionKey();
+            string userKey = NewUserKey();
+            try
+            {
+                using (ClientWebSocket socket = await Connect())
+                using (HttpClient http = new HttpClient())
+                {
+                    await Send(socket, new JObject(
+                        new JProperty("action", "login"), new JProperty("key", key)));
+                    await Send(socket, new JObject(
+                        new JProperty("action", "register"), new JProperty("type", "issuetrackerplug"),
+                        new JProperty("name", "tracker")));
+                    http.DefaultRequestHeaders.Add("Authorization", "ApiKey " + userKey);
+                    string issues = "http://localhost:" + mServer.WebAdminPort + "/api/v1/issues/tracker/";
+
+                    // The register message is handled after the send returns.
+                    for (int i = 0; i < 50 && !(await http.GetStringAsync(issues + "checkconnection")).Contains("True"); i++)
+                        await Task.Delay(100);
+
+                    Task<string> answer = http.GetStringAsync(issues + "PRJ/7/status");
+
+                    JObject request = JObject.Parse(await Receive(socket));
+                    Assert.Equal("getFieldValue", (string)request["action"]);
+                    Assert.Equal("7", (string)request["taskNumber"]);
+                    await Send(socket, new JObject(
+                        new JProperty("requestId", request["requestId"]), new JProperty("value", "Open")));
+
+                    Assert.Equal("Open", (string)JObject.Parse(await answer)["value"]);
+                }
+            }
+            finally
+            {
+                File.Delete(KeyFile(key));
+                File.Delete(UserKeyFile(userKey));
+            }
+        }
+
+        // A valid key asking for a tracker no plug registered gets 404; an unknown key gets 401.
+        [Theory]
+        [InlineData(true, HttpStatusCode.NotFound)]
+        [InlineData(false, HttpStatusCode.Unauthorized)]
+        public async Task TheWebApiRefusesAnUnknownKeyOrAnUnconnectedTracker(bool validKey, HttpStatusCode status)
+        {
+            string userKey = validKey ? NewUserKey() : "no-such-key";
+            try
+            {
+                using (HttpClient http = new HttpClient())
+                {
+                    http.DefaultRequestHeaders.Add("Authorization", "ApiKey " + userKey);
+                    HttpResponseMessage response = await http.GetAsync("http://localhost:" +
+                        mServer.WebAdminPort + "/api/v1/issues/nosuchtracker/PRJ/7/status");
+                    Assert.Equal(status, response.StatusCode);
+                }
+            }
+            finally
+            {
+                File.Delete(UserKeyFile(userKey));
+            }
+        }
+
         [Theory]
         [InlineData("{\"action\":\"login\",\"key\":\"no-such-key\"}", "authentication failed.")]
         [InlineData("{\"action\":\"register\",\"type\":\"trigger\"}", "first message must be a login message.")]
@@ -95,6 +160,22 @@ namespace Server.Tests.DevOps
             Directory.CreateDirectory(Path.GetDirectoryName(KeyFile(key)));
             File.WriteAllText(KeyFile(key), string.Empty);
             return key;
+        }
+
+        // A user key of the web API, as the web admin's API keys page stores it.
+        static string NewUserKey()
+        {
+            string key = Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.GetDirectoryName(UserKeyFile(key)));
+            File.WriteAllText(UserKeyFile(key), new JObject(
+                new JProperty("key", key), new JProperty("seid", Environment.UserName)).ToString());
+            return key;
+        }
+
+        static string UserKeyFile(string key)
+        {
+            return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(KeyFile(key))),
+                "user", key + ".key");
         }
 
         static string KeyFile(string key)
