@@ -31,38 +31,38 @@ namespace Server.Tests.DevOps
         [Fact]
         public async Task AMergebotOnThePlugSocketIsToldOfARepositoryRename()
         {
-            string key = NewConnectionKey();
-            try
-            {
-                using (ClientWebSocket socket = await Connect())
-                {
-                    await Send(socket, new JObject(
-                        new JProperty("action", "login"), new JProperty("key", key)));
-                    await Send(socket, new JObject(
-                        new JProperty("action", "register"), new JProperty("type", "trigger"),
-                        new JProperty("eventlist", new JArray("repositoryRenamed"))));
+            IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+            string name = "bot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            RepositoryInfo repository = repositories.CreateRepository(name, RepositoryType.VCS);
+            int i = 0;
 
-                    IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
-                    string name = "bot" + Guid.NewGuid().ToString("N").Substring(0, 8);
-                    RepositoryInfo repository = repositories.CreateRepository(name, RepositoryType.VCS);
+            JObject trigger = await HearMergebotEvent("repositoryRenamed",
+                () => repositories.RenameRepository(repository.Id, name + "-" + i++));
 
-                    // The register message is handled after the send returns: rename until heard.
-                    Task<string> received = Receive(socket);
-                    for (int i = 0; i < 50 && !received.IsCompleted; i++)
-                    {
-                        repositories.RenameRepository(repository.Id, name + "-" + i);
-                        await Task.WhenAny(received, Task.Delay(200));
-                    }
+            Assert.Equal("repositoryRenamed", (string)trigger["event"]);
+            Assert.StartsWith(name + "-", (string)trigger["properties"]["newName"]);
+        }
 
-                    JObject trigger = JObject.Parse(await received);
-                    Assert.Equal("repositoryRenamed", (string)trigger["event"]);
-                    Assert.StartsWith(name + "-", (string)trigger["properties"]["newName"]);
-                }
-            }
-            finally
-            {
-                File.Delete(KeyFile(key));
-            }
+        [Fact]
+        public async Task AMergebotOnThePlugSocketIsToldOfABranchAttributeChange()
+        {
+            string name = "bot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            RepositoryInfo repository = mServer.Remote<IRepositoryHandler>().CreateRepository(
+                name, RepositoryType.VCS);
+            BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(repository.Id);
+            IAttributeHandler attributes = mServer.Remote<IAttributeHandler>();
+            AttributeInfo status = attributes.CreateAttribute(
+                repository.Id, new AttributeInfo { Name = "status" });
+
+            JObject trigger = await HearMergebotEvent("branchAttributeChanged",
+                () => attributes.AddAttributesToObjects(
+                    repository.Id, status.Id, new[] { main.Id }, new[] { "resolved" }));
+
+            Assert.Equal("branchAttributeChanged", (string)trigger["event"]);
+            Assert.Equal(name, (string)trigger["properties"]["repository"]);
+            Assert.Equal("/main", (string)trigger["properties"]["branchFullName"]);
+            Assert.Equal("status", (string)trigger["properties"]["attributeName"]);
+            Assert.Equal("resolved", (string)trigger["properties"]["attributeValue"]);
         }
 
         [Fact]
@@ -143,6 +143,37 @@ namespace Server.Tests.DevOps
 
                 Assert.Equal(WebSocketCloseStatus.ProtocolError, result.CloseStatus);
                 Assert.Equal(reason, result.CloseStatusDescription);
+            }
+        }
+
+        // A mergebot registered for the event; the register message is handled after the send
+        // returns, so the change is made again until the mergebot hears of it.
+        async Task<JObject> HearMergebotEvent(string eventName, Action change)
+        {
+            string key = NewConnectionKey();
+            try
+            {
+                using (ClientWebSocket socket = await Connect())
+                {
+                    await Send(socket, new JObject(
+                        new JProperty("action", "login"), new JProperty("key", key)));
+                    await Send(socket, new JObject(
+                        new JProperty("action", "register"), new JProperty("type", "trigger"),
+                        new JProperty("eventlist", new JArray(eventName))));
+
+                    Task<string> received = Receive(socket);
+                    for (int i = 0; i < 50 && !received.IsCompleted; i++)
+                    {
+                        change();
+                        await Task.WhenAny(received, Task.Delay(200));
+                    }
+
+                    return JObject.Parse(await received);
+                }
+            }
+            finally
+            {
+                File.Delete(KeyFile(key));
             }
         }
 
