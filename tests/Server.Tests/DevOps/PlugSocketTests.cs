@@ -66,6 +66,25 @@ namespace Server.Tests.DevOps
         }
 
         [Fact]
+        public async Task AMergebotOnThePlugSocketIsToldOfABranchReviewStatus()
+        {
+            string name = "bot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            RepositoryInfo repository = mServer.Remote<IRepositoryHandler>().CreateRepository(
+                name, RepositoryType.VCS);
+            BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(repository.Id);
+            IReviewHandler reviews = mServer.Remote<IReviewHandler>();
+
+            JObject trigger = await HearMergebotEvent("codeReviewChanged",
+                () => reviews.CreateReview(repository.Id, new ReviewInfo {
+                    Title = "Check it", StatusId = 1, TargetId = main.Id, TargetType = ObjectType.Branch }));
+
+            Assert.Equal("codeReviewChanged", (string)trigger["event"]);
+            Assert.Equal("/main", (string)trigger["properties"]["branchFullName"]);
+            Assert.Equal("Check it", (string)trigger["properties"]["codeReviewTitle"]);
+            Assert.Equal("Reviewed", (string)trigger["properties"]["codeReviewStatus"]);
+        }
+
+        [Fact]
         public async Task TheWebApiAsksAnIssueTrackerPlugOnThePlugSocketForAFieldValue()
         {
             string key = NewConnectionKey();
