@@ -18,7 +18,7 @@ namespace Codice.CM.Server
     /// so it does the data changes and leaves permissions to SecuredRepositoryHandler.
     /// </summary>
     public class RepositoryHandler : IChain, IServerRepositoryHandler, ICmService,
-        SecurityManager.Owner.IGetRepositoryOwner, SecurityManager.Owner.IGetRepObjectOwner
+        SecurityManager.Owner.IGetRepositoryOwner
     {
         public void Chain(object dst, string interfaceName)
         {
@@ -33,19 +33,12 @@ namespace Codice.CM.Server
                 return;
 
             SecurityManager.SecurityFactory.RegisterGetRepositoryOwner(this);
-            SecurityManager.SecurityFactory.RegisterGetRepObjectOwner(this);
             mbIsInitialized = true;
         }
 
         SEID SecurityManager.Owner.IGetRepositoryOwner.GetOwner(uint orgId, SOTRepository rep)
         {
             return DataQueryFactory.GetOwnerQuery().GetRepositoryOwner(orgId, rep.RepId);
-        }
-
-        SEID SecurityManager.Owner.IGetRepObjectOwner.GetOwner(
-            uint orgId, SOTRepObject obj, ObjectType type, Guid trId)
-        {
-            return DataQueryFactory.GetOwnerQuery().GetRepObjectOwner(orgId, obj.RepId, obj.ObjId);
         }
 
         public void ShutdownService()

@@ -31,6 +31,8 @@ namespace Codice.CM.Server
 
         public void ShutdownService()
         {
+            if (mChained is ICmService)
+                ((ICmService)mChained).ShutdownService();
         }
 
         public bool CheckRepositoryExists(
