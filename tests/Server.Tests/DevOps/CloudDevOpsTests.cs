@@ -10,7 +10,9 @@ using System.Threading.Tasks;
 using Codice.CM.Loader;
 using Codice.CM.Server;
 using Codice.CM.Server.Devops;
+using BambooServer;
 using IssueTrackerServers;
+using JenkinsServer;
 using Newtonsoft.Json.Linq;
 using Server.Tests.Start;
 using Xunit;
@@ -35,6 +37,51 @@ namespace Server.Tests.DevOps
         [Fact]
         public async Task TheWebApiReadsAndChangesAnIssueThroughAJiraPlugBuiltAtTheStart()
         {
+            await WithWebApi(async (http, api) =>
+            {
+                string status = api + "issues/" + mServer.PlugNames["jira"] + "/PRJ/7/status";
+
+                Assert.Contains("\"Open\"", await http.GetStringAsync(status));
+
+                HttpResponseMessage set = await http.PutAsync(status, new StringContent(
+                    "{\"newValue\":\"Done\"}", Encoding.UTF8, "application/json"));
+                Assert.True(set.IsSuccessStatusCode, await set.Content.ReadAsStringAsync());
+                Assert.Equal("Done", mServer.Jira.GetIssue("PRJ-7").Status);
+            });
+        }
+
+        [Theory]
+        [InlineData("bamboo", "PRJ-CI")]
+        [InlineData("jenkins", "app")]
+        public async Task TheWebApiLaunchesAPlanAndReadsItsResultThroughACiPlugBuiltAtTheStart(
+            string plug, string plan)
+        {
+            await WithWebApi(async (http, api) =>
+            {
+                string ci = api + "ci/" + mServer.PlugNames[plug] + "/";
+                HttpResponseMessage launch = await http.PostAsync(ci + plan, new StringContent(
+                    "{\"objectSpec\":\"br:/main/scm7@repo\",\"comment\":\"build it\"}",
+                    Encoding.UTF8, "application/json"));
+                string body = await launch.Content.ReadAsStringAsync();
+                Assert.True(launch.IsSuccessStatusCode, body);
+                string status = ci + plan + "/" + (string)JObject.Parse(body)["value"];
+
+                Assert.False(Read(await http.GetStringAsync(status), "isFinished"));
+
+                if (plug == "bamboo")
+                    mServer.Bamboo.RunQueuedBuilds();
+                else
+                    mServer.Jenkins.RunQueuedBuilds();
+
+                body = await http.GetStringAsync(status);
+                Assert.True(Read(body, "isFinished"));
+                Assert.True(Read(body, "succeeded"));
+            });
+        }
+
+        // The web API called with a user API key, as the web admin's API keys page stores it.
+        async Task WithWebApi(Func<HttpClient, string, Task> calls)
+        {
             string key = Guid.NewGuid().ToString("N");
             string keyFile = Path.Combine(DevopsStoragePath.Get(), "config", "apikeys", "user", key + ".key");
             Directory.CreateDirectory(Path.GetDirectoryName(keyFile));
@@ -45,21 +92,18 @@ namespace Server.Tests.DevOps
                 using (HttpClient http = new HttpClient())
                 {
                     http.DefaultRequestHeaders.Add("Authorization", "ApiKey " + key);
-                    string status = "http://localhost:" + mServer.WebAdminPort + "/api/v1/issues/" +
-                        mServer.JiraPlugName + "/PRJ/7/status";
-
-                    Assert.Contains("\"Open\"", await http.GetStringAsync(status));
-
-                    HttpResponseMessage set = await http.PutAsync(status, new StringContent(
-                        "{\"newValue\":\"Done\"}", Encoding.UTF8, "application/json"));
-                    Assert.True(set.IsSuccessStatusCode, await set.Content.ReadAsStringAsync());
-                    Assert.Equal("Done", mServer.Jira.GetIssue("PRJ-7").Status);
+                    await calls(http, "http://localhost:" + mServer.WebAdminPort + "/api/v1/");
                 }
             }
             finally
             {
                 File.Delete(keyFile);
             }
+        }
+
+        static bool Read(string json, string name)
+        {
+            return (bool)JObject.Parse(json).GetValue(name, StringComparison.OrdinalIgnoreCase);
         }
 
         readonly CloudDevOpsServer mServer;
@@ -72,6 +116,10 @@ namespace Server.Tests.DevOps
             Jira = new JiraStandIn("ann", "secret");
             Jira.AddIssue("PRJ-7", new TrackerTask { Title = "Fix it", Status = "Open" });
             Jira.AddTransition("Resolve", "Done");
+            Bamboo = new BambooRestStandIn("ann", "secret");
+            Bamboo.AddPlan("PRJ-CI", variables => variables["plasticscm.objectspec"] == "br:/main/scm7@repo");
+            Jenkins = new JenkinsStandIn("ann", "secret");
+            Jenkins.AddJob("app", parameters => parameters["PLASTICSCM_OBJECTSPEC"] == "br:/main/scm7@repo");
 
             ServerConf.UnitTesting = true;
             string dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
@@ -84,10 +132,10 @@ namespace Server.Tests.DevOps
                     "  <CloudDevOpsAllowedInternalNetworks>127.0.0.1</CloudDevOpsAllowedInternalNetworks>\n" +
                     "</ServerConfigData>"));
 
-            JiraPlugName = "jira" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            PlugConfigStorage.SavePlug(DevopsStoragePath.Get(), new PlugConfig {
-                Name = JiraPlugName, Plug = "jira", Type = PlugType.IssueTracker, ApiKey = "", Start = true,
-                Configuration = "{\"url\":\"" + Jira.BaseUrl + "\",\"user\":\"ann\",\"password\":\"secret\"}" });
+            // The plugs the server builds at its start, stored as the web admin's DevOps pages store them.
+            SavePlug("jira", PlugType.IssueTracker, Jira.BaseUrl);
+            SavePlug("bamboo", PlugType.ContinuousIntegration, Bamboo.BaseUrl + "/");
+            SavePlug("jenkins", PlugType.ContinuousIntegration, Jenkins.BaseUrl);
 
             string commFile = Path.Combine(dir, "comm");
             mStopFile = Path.Combine(dir, "stop");
@@ -112,15 +160,29 @@ namespace Server.Tests.DevOps
         }
 
         public JiraStandIn Jira { get; }
-        public string JiraPlugName { get; }
+        public BambooRestStandIn Bamboo { get; }
+        public JenkinsStandIn Jenkins { get; }
+        public Dictionary<string, string> PlugNames { get; } = new Dictionary<string, string>();
         public int WebAdminPort { get; }
 
         public void Dispose()
         {
-            PlugConfigStorage.DeletePlug(DevopsStoragePath.Get(), JiraPlugName);
+            foreach (string name in PlugNames.Values)
+                PlugConfigStorage.DeletePlug(DevopsStoragePath.Get(), name);
             File.WriteAllText(mStopFile, string.Empty);
             mServer.Join(TimeSpan.FromSeconds(60));
             Jira.Dispose();
+            Bamboo.Dispose();
+            Jenkins.Dispose();
+        }
+
+        // The devops folder is shared by the servers of the machine: each plug gets a name of its own.
+        void SavePlug(string plug, PlugType type, string url)
+        {
+            PlugNames[plug] = plug + Guid.NewGuid().ToString("N").Substring(0, 8);
+            PlugConfigStorage.SavePlug(DevopsStoragePath.Get(), new PlugConfig {
+                Name = PlugNames[plug], Plug = plug, Type = type, ApiKey = "", Start = true,
+                Configuration = "{\"url\":\"" + url + "\",\"user\":\"ann\",\"password\":\"secret\"}" });
         }
 
         readonly string mStopFile;
