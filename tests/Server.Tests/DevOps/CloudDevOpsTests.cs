@@ -15,6 +15,7 @@ using IssueTrackerServers;
 using JenkinsServer;
 using Newtonsoft.Json.Linq;
 using Server.Tests.Start;
+using TeamCityServer;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -53,6 +54,7 @@ namespace Server.Tests.DevOps
         [Theory]
         [InlineData("bamboo", "PRJ-CI")]
         [InlineData("jenkins", "app")]
+        [InlineData("teamcity", "Prj_Ci")]
         public async Task TheWebApiLaunchesAPlanAndReadsItsResultThroughACiPlugBuiltAtTheStart(
             string plug, string plan)
         {
@@ -68,10 +70,7 @@ namespace Server.Tests.DevOps
 
                 Assert.False(Read(await http.GetStringAsync(status), "isFinished"));
 
-                if (plug == "bamboo")
-                    mServer.Bamboo.RunQueuedBuilds();
-                else
-                    mServer.Jenkins.RunQueuedBuilds();
+                mServer.RunQueuedBuilds[plug]();
 
                 body = await http.GetStringAsync(status);
                 Assert.True(Read(body, "isFinished"));
@@ -120,6 +119,11 @@ namespace Server.Tests.DevOps
             Bamboo.AddPlan("PRJ-CI", variables => variables["plasticscm.objectspec"] == "br:/main/scm7@repo");
             Jenkins = new JenkinsStandIn("ann", "secret");
             Jenkins.AddJob("app", parameters => parameters["PLASTICSCM_OBJECTSPEC"] == "br:/main/scm7@repo");
+            TeamCity = new TeamCityStandIn("ann", "secret");
+            TeamCity.AddBuildType("Prj_Ci", properties => properties["env.PLASTICSCM_OBJECTSPEC"] == "br:/main/scm7@repo");
+            RunQueuedBuilds = new Dictionary<string, Action> {
+                { "bamboo", Bamboo.RunQueuedBuilds }, { "jenkins", Jenkins.RunQueuedBuilds },
+                { "teamcity", TeamCity.RunQueuedBuilds } };
 
             ServerConf.UnitTesting = true;
             string dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
@@ -136,6 +140,7 @@ namespace Server.Tests.DevOps
             SavePlug("jira", PlugType.IssueTracker, Jira.BaseUrl);
             SavePlug("bamboo", PlugType.ContinuousIntegration, Bamboo.BaseUrl + "/");
             SavePlug("jenkins", PlugType.ContinuousIntegration, Jenkins.BaseUrl);
+            SavePlug("teamcity", PlugType.ContinuousIntegration, TeamCity.BaseUrl + "/");
 
             string commFile = Path.Combine(dir, "comm");
             mStopFile = Path.Combine(dir, "stop");
@@ -162,6 +167,8 @@ namespace Server.Tests.DevOps
         public JiraStandIn Jira { get; }
         public BambooRestStandIn Bamboo { get; }
         public JenkinsStandIn Jenkins { get; }
+        public TeamCityStandIn TeamCity { get; }
+        public Dictionary<string, Action> RunQueuedBuilds { get; }
         public Dictionary<string, string> PlugNames { get; } = new Dictionary<string, string>();
         public int WebAdminPort { get; }
 
@@ -174,6 +181,7 @@ namespace Server.Tests.DevOps
             Jira.Dispose();
             Bamboo.Dispose();
             Jenkins.Dispose();
+            TeamCity.Dispose();
         }
 
         // The devops folder is shared by the servers of the machine: each plug gets a name of its own.
