@@ -15,6 +15,8 @@ using IssueTrackerServers;
 using JenkinsServer;
 using Newtonsoft.Json.Linq;
 using Server.Tests.Start;
+using SlackServer;
+using SmtpServer;
 using TeamCityServer;
 using Xunit;
 using Xunit.Abstractions;
@@ -78,6 +80,31 @@ namespace Server.Tests.DevOps
             });
         }
 
+        [Theory]
+        [InlineData("slack", "#builds")]
+        [InlineData("email", "ann@example.com")]
+        public async Task TheWebApiNotifiesThroughANotifierPlugBuiltAtTheStart(string plug, string recipient)
+        {
+            await WithWebApi(async (http, api) =>
+            {
+                HttpResponseMessage notify = await http.PostAsync(api + "notify/" + mServer.PlugNames[plug],
+                    new StringContent(new JObject(new JProperty("message", "main is green"),
+                        new JProperty("recipients", new JArray(recipient))).ToString(),
+                        Encoding.UTF8, "application/json"));
+                Assert.True(notify.IsSuccessStatusCode, await notify.Content.ReadAsStringAsync());
+            });
+
+            if (plug == "slack")
+            {
+                Assert.Equal(new[] { "main is green" }, mServer.Slack.GetMessages("C0000001"));
+                return;
+            }
+
+            SmtpStandIn.Message mail = Assert.Single(mServer.Smtp.GetMessages());
+            Assert.Equal(new[] { recipient }, mail.Recipients);
+            Assert.Contains("main is green", mail.Data);
+        }
+
         // The web API called with a user API key, as the web admin's API keys page stores it.
         async Task WithWebApi(Func<HttpClient, string, Task> calls)
         {
@@ -121,6 +148,11 @@ namespace Server.Tests.DevOps
             Jenkins.AddJob("app", parameters => parameters["PLASTICSCM_OBJECTSPEC"] == "br:/main/scm7@repo");
             TeamCity = new TeamCityStandIn("ann", "secret");
             TeamCity.AddBuildType("Prj_Ci", properties => properties["env.PLASTICSCM_OBJECTSPEC"] == "br:/main/scm7@repo");
+            Slack = new SlackWebApiStandIn("xoxb-1");
+            Slack.AddChannel("C0000001", "builds");
+            mSlackApiBaseUri = global::SlackPlug.SlackNotification.ApiBaseUri;
+            global::SlackPlug.SlackNotification.ApiBaseUri = new Uri(Slack.BaseUrl + SlackWebApiStandIn.API_PATH);
+            Smtp = new SmtpStandIn();
             RunQueuedBuilds = new Dictionary<string, Action> {
                 { "bamboo", Bamboo.RunQueuedBuilds }, { "jenkins", Jenkins.RunQueuedBuilds },
                 { "teamcity", TeamCity.RunQueuedBuilds } };
@@ -137,10 +169,13 @@ namespace Server.Tests.DevOps
                     "</ServerConfigData>"));
 
             // The plugs the server builds at its start, stored as the web admin's DevOps pages store them.
-            SavePlug("jira", PlugType.IssueTracker, Jira.BaseUrl);
-            SavePlug("bamboo", PlugType.ContinuousIntegration, Bamboo.BaseUrl + "/");
-            SavePlug("jenkins", PlugType.ContinuousIntegration, Jenkins.BaseUrl);
-            SavePlug("teamcity", PlugType.ContinuousIntegration, TeamCity.BaseUrl + "/");
+            SavePlug("jira", PlugType.IssueTracker, Server(Jira.BaseUrl));
+            SavePlug("bamboo", PlugType.ContinuousIntegration, Server(Bamboo.BaseUrl + "/"));
+            SavePlug("jenkins", PlugType.ContinuousIntegration, Server(Jenkins.BaseUrl));
+            SavePlug("teamcity", PlugType.ContinuousIntegration, Server(TeamCity.BaseUrl + "/"));
+            SavePlug("slack", PlugType.Notifier, "{\"slackToken\":\"xoxb-1\"}");
+            SavePlug("email", PlugType.Notifier,
+                "{\"smtpServer\":\"127.0.0.1\",\"port\":" + Smtp.Port + ",\"sender\":\"bot@example.com\"}");
 
             string commFile = Path.Combine(dir, "comm");
             mStopFile = Path.Combine(dir, "stop");
@@ -168,6 +203,8 @@ namespace Server.Tests.DevOps
         public BambooRestStandIn Bamboo { get; }
         public JenkinsStandIn Jenkins { get; }
         public TeamCityStandIn TeamCity { get; }
+        public SlackWebApiStandIn Slack { get; }
+        public SmtpStandIn Smtp { get; }
         public Dictionary<string, Action> RunQueuedBuilds { get; }
         public Dictionary<string, string> PlugNames { get; } = new Dictionary<string, string>();
         public int WebAdminPort { get; }
@@ -182,19 +219,28 @@ namespace Server.Tests.DevOps
             Bamboo.Dispose();
             Jenkins.Dispose();
             TeamCity.Dispose();
+            global::SlackPlug.SlackNotification.ApiBaseUri = mSlackApiBaseUri;
+            Slack.Dispose();
+            Smtp.Dispose();
         }
 
         // The devops folder is shared by the servers of the machine: each plug gets a name of its own.
-        void SavePlug(string plug, PlugType type, string url)
+        void SavePlug(string plug, PlugType type, string configuration)
         {
             PlugNames[plug] = plug + Guid.NewGuid().ToString("N").Substring(0, 8);
             PlugConfigStorage.SavePlug(DevopsStoragePath.Get(), new PlugConfig {
                 Name = PlugNames[plug], Plug = plug, Type = type, ApiKey = "", Start = true,
-                Configuration = "{\"url\":\"" + url + "\",\"user\":\"ann\",\"password\":\"secret\"}" });
+                Configuration = configuration });
+        }
+
+        static string Server(string url)
+        {
+            return "{\"url\":\"" + url + "\",\"user\":\"ann\",\"password\":\"secret\"}";
         }
 
         readonly string mStopFile;
         readonly Thread mServer;
+        readonly Uri mSlackApiBaseUri;
     }
 
     [CollectionDefinition("CloudDevOpsServer")]
