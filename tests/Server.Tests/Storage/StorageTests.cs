@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Purge;
+using Codice.CM.Common.Serialization;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Loader;
@@ -43,6 +46,225 @@ namespace Server.Tests.Storage
         }
 
         [Fact]
+        public void FileDataSetThroughTheItemHandlerReadsBackAfterTheDatalayerReloads()
+        {
+            RepositoryInfo rep = CreateRepository("blob");
+            byte[] content = System.Text.Encoding.UTF8.GetBytes("file content " + rep.Id.Id);
+
+            SetData(rep.Id, 7, content);
+
+            WithJetConf(string.Empty, () => Assert.Equal(content, GetData(rep.Id, 7)));
+        }
+
+        [Fact]
+        public void WithAzureInJetConfTheFileDataGoesToTheBlobContainerAndReadsBackFromIt()
+        {
+            string connection = Emulators.AzuriteConnectionString();
+            string serverId = "srv" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var container = new Azure.Storage.Blobs.BlobServiceClient(connection).GetBlobContainerClient(serverId);
+
+            CloudRoundTrip(serverId, "cloudconnectionstringazure=" + connection + "\n",
+                () => container.Exists().Value && container.GetBlobs().Any());
+        }
+
+        [Fact]
+        public void WithS3InJetConfTheFileDataGoesToTheBucketAndReadsBackFromIt()
+        {
+            string endpoint = Emulators.S3rverEndpoint("jetbucket");
+            var s3 = new Amazon.S3.AmazonS3Client("S3RVER", "S3RVER",
+                new Amazon.S3.AmazonS3Config { ServiceURL = endpoint, ForcePathStyle = true });
+
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", endpoint);
+            try
+            {
+                CloudRoundTrip("srv" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                    "cloudaccesskeyids3=S3RVER\ncloudsecretaccesskeys3=S3RVER\n" +
+                    "cloudregions3=us-east-1\ncloudbuckets3=jetbucket\n",
+                    () => s3.ListObjectsV2Async(new Amazon.S3.Model.ListObjectsV2Request
+                        { BucketName = "jetbucket" }).Result.S3Objects?.Count > 0);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", null);
+            }
+        }
+
+        // With the provider's lines in jet.conf, data set through the item handler goes to the
+        // write cache, is uploaded (bUploaded turns true, the write cache empties), and reads back
+        // from the cloud.
+        void CloudRoundTrip(string serverId, string providerLines, Func<bool> bUploaded)
+        {
+            string writeCache = Path.Combine(mServer.Dir, "writecache-" + serverId);
+
+            WithJetConf(
+                "serverid=" + serverId + "\n" + providerLines +
+                "cloudblobwritecache=" + writeCache + "\n" +
+                "cloudblobreadcache=" + Path.Combine(mServer.Dir, "readcache-" + serverId) + "\n" +
+                "cloudblobdeleterequestsstoragepath=" + Path.Combine(mServer.Dir, "deletes-" + serverId) + "\n",
+                () =>
+                {
+                    RepositoryInfo rep = CreateRepository("cloud");
+                    byte[] content = System.Text.Encoding.UTF8.GetBytes("cloud content " + serverId);
+                    SetData(rep.Id, 7, content);
+
+                    Assert.True(Poll(bUploaded));
+                    Assert.True(Poll(() => !Directory.EnumerateFiles(writeCache, "*", SearchOption.AllDirectories).Any()));
+                    Assert.Equal(content, GetData(rep.Id, 7));
+                });
+        }
+
+        [Fact]
+        public void TwoCloudProvidersInJetConfFailTheReloadAndTheStoragePutBackServesAgain()
+        {
+            string confPath = ServerConf.Get().GetFsConfFilePath();
+            string original = File.ReadAllText(confPath);
+            try
+            {
+                File.WriteAllText(confPath, original + "basepath=" + JetDir + "\nserverid=srv2\n" +
+                    "cloudconnectionstringazure=" + Emulators.AzuriteConnectionString() + "\n" +
+                    "cloudaccesskeyids3=S3RVER\ncloudsecretaccesskeys3=S3RVER\ncloudregions3=us-east-1\ncloudbuckets3=b\n");
+
+                Exception error = Assert.ThrowsAny<Exception>(() => Datalayer.Reload(SilentActiveAlertChannel.Instance));
+                Assert.Contains("More than one cloud provider", error.Message);
+            }
+            finally
+            {
+                File.WriteAllText(confPath, original);
+                Datalayer.SetDatalayerParameters(JetDir, null, null, SilentActiveAlertChannel.Instance);
+            }
+
+            Assert.NotNull(CreateRepository("after"));
+        }
+
+        [Fact]
+        public void AJetConfLineThatDoesNotParseGivesTheDefaultsForTheWholeFile()
+        {
+            string conf = Path.Combine(mServer.Dir, "bad-jet.conf");
+            File.WriteAllText(conf, "basepath=/elsewhere\nmaxcachedtrees=many\n");
+
+            Assert.Equal("/default", DatalayerFs.FsConfParser.ParseFile(conf, "/default").BasePath);
+        }
+
+        [Fact]
+        public void JettoolReadsTheRevisionsTheServerWroteAndUsageNeedsAPath()
+        {
+            RepositoryInfo rep = CreateRepository("jettool");
+
+            string output = Run(() => LoaderApp.Main(new[] { "jettool", "lookfordeletedrevs", Path.Combine(JetDir, "rep_" + rep.Id.Id) }), 0);
+            Assert.Contains("TOTAL deleted revisions: 0", output);
+
+            Assert.Contains("dataintegrity <repobasepath>", Run(() => LoaderApp.Main(new[] { "jettool", "dataintegrity" }), 1));
+        }
+
+        static string Run(Func<int> main, int expectedExitCode)
+        {
+            TextWriter oldOut = Console.Out;
+            StringWriter output = new StringWriter();
+            try
+            {
+                Console.SetOut(output);
+                int exitCode = main();
+                Assert.True(expectedExitCode == exitCode, exitCode + ": " + output);
+            }
+            finally
+            {
+                Console.SetOut(oldOut);
+            }
+            return output.ToString();
+        }
+
+        static bool Poll(Func<bool> condition)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                if (condition())
+                    return true;
+                System.Threading.Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        void SetData(RepId repId, long revId, byte[] content)
+        {
+            mServer.Remote<IItemHandler>().SetObjectData(repId, revId,
+                new ObjectDataInfo { Id = revId, Data = content, bLastSegment = true }, 0);
+        }
+
+        byte[] GetData(RepId repId, long revId)
+        {
+            DataPacket packet = mServer.Remote<IItemHandler>().GetObjectsData(
+                repId, new[] { revId }, new[] { EnumDataType.enData }, new ulong[] { 0 });
+            PacketFileReader reader = packet.GetReader();
+            try
+            {
+                return reader.Eof() ? null : reader.ReadFileData().Data;
+            }
+            finally
+            {
+                reader.CloseRead();
+            }
+        }
+
+        [Theory]
+        [InlineData("find branch where name = 'found'", "/main/found")]
+        [InlineData("find branch where name like 'fo%' and comment = 'to find'", "/main/found")]
+        [InlineData("find branch where not name = 'found' and comment = 'to find'", null)]
+        public void AFindQueryRunsThroughTheServerFindConditions(string find, string expected)
+        {
+            RepositoryInfo rep = CreateRepository("find");
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            branches.CreateBranch(new BranchInfo("found")
+            {
+                RepId = rep.Id, ParentBranch = branches.GetMainBranch(rep.Id).BranchId, Changeset = 0, Comment = "to find"
+            });
+
+            Query query = Codice.Client.BaseCommands.Find.FindQueryParser.Parse(
+                find + " on repositories '" + rep.Name + "'", null, null);
+            var found = ((System.Collections.IList)mServer.Remote<IItemHandler>().ExecuteSimpleQuery(rep.Id, query))
+                .Cast<BranchInfo>().Select(b => b.BranchName).ToList();
+
+            Assert.Equal(expected == null ? new string[0] : new[] { expected }, found);
+        }
+
+        [Fact]
+        public void WithDeletionOnScheduleADeletedRepositoryIsKeptUntilTheSchedulerErasesItsFolder()
+        {
+            WithJetConf("deletereposonschedule=true\ndeletereposonschedulegraceperioddays=-9127\n", () =>
+            {
+                RepositoryInfo rep = CreateRepository("sched");
+                string repDir = Path.Combine(JetDir, "rep_" + rep.Id.Id);
+
+                mServer.Remote<IRepositoryHandler>().DeleteRepository(rep.Id);
+
+                Assert.DoesNotContain(rep.Name, mServer.Remote<IRepositoryHandler>()
+                    .GetRepositoryList(RepositoryType.VCS).Select(r => r.Name));
+                Assert.True(Poll(() => !Directory.Exists(repDir)));
+            });
+        }
+
+        // The protocol serves no purge calls (the cloud web API does), so the request goes to the
+        // running server's purge store, as its item handler puts it; the server's queues calculate
+        // and run it.
+        [Fact]
+        public void APurgeRequestIsCalculatedByTheServerQueuesAndThenRuns()
+        {
+            RepositoryInfo rep = CreateRepository("purge");
+            Guid purgeId = Guid.NewGuid();
+
+            PurgeStoreFactory.Get().SavePurgeRequest(0, rep.Id, purgeId, new List<PurgeFileTypeRequest> {
+                new PurgeFileTypeRequest(".txt", DateTime.UtcNow.AddDays(1)) }, new SEID(Environment.UserName, false));
+
+            Assert.True(Poll(() => PurgeStatusOf(purgeId) == PurgeStatus.ReadyToPurge), PurgeStatusOf(purgeId).ToString());
+            Assert.True(PurgeStoreFactory.Get().RunPurgeRequest(0, purgeId, DateTime.UtcNow));
+            Assert.True(Poll(() => PurgeStatusOf(purgeId) == PurgeStatus.PurgeCompleted), PurgeStatusOf(purgeId).ToString());
+        }
+
+        static PurgeStatus PurgeStatusOf(Guid purgeId)
+        {
+            return PurgeQueryFactory.Get().GetPurgeReport(0, purgeId, PurgeReportOptions.None).Status;
+        }
+
+        [Fact]
         public void VerifyJetIntegrityFromTheShellReportsAZeroedRowOnlyOnceTheFileIsCorrupt()
         {
             RepositoryInfo rep = CreateRepository("verify");
@@ -51,7 +273,8 @@ namespace Server.Tests.Storage
 
             string branchesFile = Path.Combine(JetDir, "rep_" + rep.Id.Id, "branches", "branches.dat");
 
-            Assert.DoesNotContain(branchesFile, Shell(command));
+            Shell(command);
+            Assert.False(File.Exists(report));
 
             ZeroRows(branchesFile);
 

@@ -126,6 +126,10 @@ namespace DatalayerFs.Serializers
 
         static RevisionRow BuildRow(RevisionInfo rev)
         {
+            // A new revision gets its GUID here, as the store gives new branches theirs.
+            if (rev.GUID == Guid.Empty)
+                rev.GUID = Guid.NewGuid();
+
             RevisionRow row = new RevisionRow();
             row.Id = (int)rev.Id;
             row.ItemId = (int)rev.ItemId;
@@ -133,7 +137,7 @@ namespace DatalayerFs.Serializers
             row.ChangesetId = (int)rev.Changeset;
             row.Type = (byte)rev.Type;
             row.Size = rev.Size;
-            row.HashAlgorithm = (short)rev.Hash.HashAlgorithm;
+            row.HashAlgorithm = (byte)rev.Hash.HashAlgorithm;
 
             unsafe
             {

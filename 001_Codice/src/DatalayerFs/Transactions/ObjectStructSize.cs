@@ -71,7 +71,10 @@ namespace DatalayerFs.Transactions
             8 + // CreationDate
             1;  // Type
 
-        private const int REVISION_STRUCT_SIZE = 74;
+        /// <summary>
+        /// The revision row the transaction writes (RevisionRow).
+        /// </summary>
+        private const int REVISION_STRUCT_SIZE = Serializers.RevisionRow.StructSize;
 
         /// <summary>
         /// 8 + 8 + 4 + 8 + 8 + 4 + 8 + 4 = 52 bytes.

@@ -1,0 +1,244 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Threading;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Replication;
+using Codice.CM.Interfaces;
+using Codice.CM.Server;
+using PlasticPipe;
+using Server.Tests.Start;
+using Xunit;
+
+namespace Server.Tests.Replication
+{
+    [Collection("Server")]
+    public class ReplicationTests
+    {
+        public ReplicationTests(StartedServer server)
+        {
+            mServer = server;
+        }
+
+        [Fact]
+        public void ABranchPushedToAnotherServerIsPulledBack()
+        {
+            using (SecondServer other = new SecondServer())
+            {
+                IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+                RepositoryInfo src = repositories.CreateRepository(NewName("src"), RepositoryType.VCS);
+                BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(src.Id);
+                GitPushCommits(mServer.GitTcpPort, src.Name, "one");
+                ChangesetInfo head = LastChangeset(mServer.Port, src.Id);
+                Assert.Equal(1, head.ChangesetId);
+
+                RepositoryInfo dst = Remote<IRepositoryHandler>(other.Port)
+                    .CreateRepository(NewName("dst"), RepositoryType.VCS);
+                dst.SetExplicitResolvedServer("127.0.0.1:" + other.Port);
+
+                IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
+                ReplicationStatus pushed = Wait(replication, replication.StartPush(
+                    src.Id, main, dst, Credentials(), false, true,
+                    EnumReplicationSEIDTranslationMode.estmCopy, null));
+                Assert.Null(pushed.ErrorException);
+
+                BranchInfo dstMain = Remote<IBranchHandler>(other.Port).GetMainBranch(dst.Id);
+                Assert.Equal(head.GUID, LastChangeset(other.Port, dst.Id).GUID);
+
+                RepositoryInfo back = repositories.CreateRepository(NewName("back"), RepositoryType.VCS);
+                ReplicationStatus pulled = Wait(replication, replication.StartFetch(
+                    dst, dstMain, back.Id, Credentials(), false,
+                    EnumReplicationSEIDTranslationMode.estmCopy, null));
+                Assert.Null(pulled.ErrorException);
+                Assert.Equal(head.GUID, LastChangeset(mServer.Port, back.Id).GUID);
+            }
+        }
+
+        [Theory]
+        [InlineData("git")]
+        [InlineData("http")]
+        public void GitClonesARepositoryFromTheGitServer(string protocol)
+        {
+            RepositoryInfo rep = mServer.Remote<IRepositoryHandler>()
+                .CreateRepository(NewName("git"), RepositoryType.VCS);
+            GitPushCommits(mServer.GitTcpPort, rep.Name, "one", "two");
+
+            int port = protocol == "git" ? mServer.GitTcpPort : mServer.GitHttpPort;
+            string dir = Path.Combine(Path.GetTempPath(), "clone-" + Guid.NewGuid().ToString("N"));
+            Git(Path.GetTempPath(), "clone -q " + protocol + "://127.0.0.1:" + port + "/" + rep.Name + " " + dir);
+
+            Assert.Equal("two", File.ReadAllText(Path.Combine(dir, "a.txt")));
+        }
+
+        [Fact]
+        public void EachPushedGitCommitBecomesAChangesetOnMain()
+        {
+            RepositoryInfo rep = mServer.Remote<IRepositoryHandler>()
+                .CreateRepository(NewName("git"), RepositoryType.VCS);
+
+            GitPushCommits(mServer.GitTcpPort, rep.Name, "one", "two");
+
+            ChangesetInfo head = LastChangeset(mServer.Port, rep.Id);
+            Assert.Equal(2, head.ChangesetId);
+            Assert.Equal(1, head.ParentId);
+            Assert.Equal("two", head.Comment.Trim());
+        }
+
+        [Fact]
+        public void ARepositoryIsNotReplicatedIntoItself()
+        {
+            RepositoryInfo rep = mServer.Remote<IRepositoryHandler>()
+                .CreateRepository(NewName("same"), RepositoryType.VCS);
+            BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id);
+            IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
+
+            CmException error = Assert.ThrowsAny<CmException>(() => replication.StartFetch(
+                rep, main, rep.Id, Credentials(), false,
+                EnumReplicationSEIDTranslationMode.estmCopy, null));
+            Assert.Contains("ERROR_CANT_REPLICATE_SAME_REPOSITORY", error.Message);
+        }
+
+        [Fact]
+        public void APushToARepositoryTheDestinationLacksEndsInError()
+        {
+            RepositoryInfo src = mServer.Remote<IRepositoryHandler>()
+                .CreateRepository(NewName("src"), RepositoryType.VCS);
+            BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(src.Id);
+            RepositoryInfo missing = new RepositoryInfo(RepId.Invalid, NewName("missing"),
+                "127.0.0.1:" + mServer.Port, Guid.Empty, RepositoryType.VCS, null);
+            IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
+
+            ReplicationStatus status = Wait(replication, replication.StartPush(
+                src.Id, main, missing, Credentials(), false, true,
+                EnumReplicationSEIDTranslationMode.estmCopy, null));
+
+            Assert.Equal(EnumReplicationStatus.Error, status.Status);
+            Assert.NotNull(status.ErrorException);
+        }
+
+        static ChangesetInfo LastChangeset(int port, RepId repId)
+        {
+            BranchInfo main = Remote<IBranchHandler>(port).GetMainBranch(repId);
+            return Remote<IItemHandler>(port).GetLastChangesetOnBranch(repId, main.Id);
+        }
+
+        // Commits of a.txt, one per content, pushed with Debian's git to the server's git
+        // server, which imports each as a changeset on /main.
+        static void GitPushCommits(int gitPort, string repository, params string[] contents)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "git-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Git(dir, "init -q -b master");
+            foreach (string content in contents)
+            {
+                File.WriteAllText(Path.Combine(dir, "a.txt"), content);
+                Git(dir, "add .");
+                Git(dir, "-c user.name=tester -c user.email=tester@localhost commit -q -m " + content);
+            }
+            Git(dir, "-c pack.window=0 push -q git://127.0.0.1:" + gitPort + "/" + repository + " master");
+        }
+
+        static void Git(string dir, string args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("git", args);
+            info.WorkingDirectory = dir;
+            info.RedirectStandardError = true;
+            using (Process git = Process.Start(info))
+            {
+                string error = git.StandardError.ReadToEnd();
+                Assert.True(git.WaitForExit(60000), "git " + args);
+                Assert.True(git.ExitCode == 0, "git " + args + ": " + error);
+            }
+        }
+
+        static ReplicationStatus Wait(IReplicationHandler replication, Guid tr)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                ReplicationStatus status = replication.GetStatus(tr);
+                if (status.Status == EnumReplicationStatus.OperationFinished ||
+                    status.Status == EnumReplicationStatus.Error ||
+                    status.Status == EnumReplicationStatus.OperationAbandoned)
+                    return status;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("replication " + tr);
+        }
+
+        static Credentials Credentials()
+        {
+            return new Credentials(
+                new SEID(Environment.UserName, false), SEIDWorkingMode.NameWorkingMode);
+        }
+
+        static T Remote<T>(int port) where T : class
+        {
+            return ServiceLocator.GetRemoteService<T>(
+                PlasticServer.ParseForTesting("127.0.0.1:" + port));
+        }
+
+        static string NewName(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+
+        // A second instance of the server in this process: a second copy of the server's assembly
+        // in a collectible load context of its own (its own statics), started as StartedServer
+        // starts the first, on its own ports and storage.
+        sealed class SecondServer : IDisposable
+        {
+            public SecondServer()
+            {
+                string dir = Path.Combine(Path.GetTempPath(), "server2-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(dir);
+                string commFile = Path.Combine(dir, "comm");
+                mStopFile = Path.Combine(dir, "stop");
+                File.WriteAllText(commFile, string.Empty);
+                Port = StartedServer.FreePort();
+
+                mContext = new AssemblyLoadContext("server2", isCollectible: true);
+                Assembly server = mContext.LoadFromAssemblyPath(
+                    typeof(Codice.CM.Loader.LoaderApp).Assembly.Location);
+                server.GetType("Codice.CM.Server.ServerConf")
+                    .GetProperty("UnitTesting").SetValue(null, true);
+                MethodInfo main = server.GetType("Codice.CM.Loader.LoaderApp").GetMethod("Main");
+
+                string[] args = {
+                    "--testmode", "--port=" + Port, "--sslport=" + StartedServer.FreePort(),
+                    "--webadminport=" + StartedServer.FreePort(),
+                    "--websocketport=" + StartedServer.FreePort(),
+                    "--git-tcp-port=" + StartedServer.FreePort(),
+                    "--git-http-port=" + StartedServer.FreePort(),
+                    "--commfile=" + commFile, "--stopfile=" + mStopFile,
+                    "--dbpath=" + Path.Combine(dir, "jet") };
+                mThread = new Thread(() => mExitCode = (int)main.Invoke(null, new object[] { args }));
+                mThread.IsBackground = true;
+                mThread.Start();
+
+                for (int i = 0; i < 600 && File.Exists(commFile) && mThread.IsAlive; i++)
+                    Thread.Sleep(100);
+                if (File.Exists(commFile))
+                    throw new Exception("The second server did not start: exit code " + mExitCode);
+            }
+
+            public int Port { get; }
+
+            public void Dispose()
+            {
+                File.WriteAllText(mStopFile, string.Empty);
+                mThread.Join(TimeSpan.FromSeconds(60));
+                mContext.Unload();
+            }
+
+            readonly AssemblyLoadContext mContext;
+            readonly Thread mThread;
+            readonly string mStopFile;
+            int mExitCode = -1;
+        }
+
+        readonly StartedServer mServer;
+    }
+}
