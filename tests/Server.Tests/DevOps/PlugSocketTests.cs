@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -29,37 +31,119 @@ namespace Server.Tests.DevOps
         [Fact]
         public async Task AMergebotOnThePlugSocketIsToldOfARepositoryRename()
         {
+            IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+            string name = "bot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            RepositoryInfo repository = repositories.CreateRepository(name, RepositoryType.VCS);
+            int i = 0;
+
+            JObject trigger = await HearMergebotEvent("repositoryRenamed",
+                () => repositories.RenameRepository(repository.Id, name + "-" + i++));
+
+            Assert.Equal("repositoryRenamed", (string)trigger["event"]);
+            Assert.StartsWith(name + "-", (string)trigger["properties"]["newName"]);
+        }
+
+        [Fact]
+        public async Task AMergebotOnThePlugSocketIsToldOfABranchAttributeChange()
+        {
+            string name = "bot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            RepositoryInfo repository = mServer.Remote<IRepositoryHandler>().CreateRepository(
+                name, RepositoryType.VCS);
+            BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(repository.Id);
+            IAttributeHandler attributes = mServer.Remote<IAttributeHandler>();
+            AttributeInfo status = attributes.CreateAttribute(
+                repository.Id, new AttributeInfo { Name = "status" });
+
+            JObject trigger = await HearMergebotEvent("branchAttributeChanged",
+                () => attributes.AddAttributesToObjects(
+                    repository.Id, status.Id, new[] { main.Id }, new[] { "resolved" }));
+
+            Assert.Equal("branchAttributeChanged", (string)trigger["event"]);
+            Assert.Equal(name, (string)trigger["properties"]["repository"]);
+            Assert.Equal("/main", (string)trigger["properties"]["branchFullName"]);
+            Assert.Equal("status", (string)trigger["properties"]["attributeName"]);
+            Assert.Equal("resolved", (string)trigger["properties"]["attributeValue"]);
+        }
+
+        [Fact]
+        public async Task AMergebotOnThePlugSocketIsToldOfABranchReviewStatus()
+        {
+            string name = "bot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            RepositoryInfo repository = mServer.Remote<IRepositoryHandler>().CreateRepository(
+                name, RepositoryType.VCS);
+            BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(repository.Id);
+            IReviewHandler reviews = mServer.Remote<IReviewHandler>();
+
+            JObject trigger = await HearMergebotEvent("codeReviewChanged",
+                () => reviews.CreateReview(repository.Id, new ReviewInfo {
+                    Title = "Check it", StatusId = 1, TargetId = main.Id, TargetType = ObjectType.Branch }));
+
+            Assert.Equal("codeReviewChanged", (string)trigger["event"]);
+            Assert.Equal("/main", (string)trigger["properties"]["branchFullName"]);
+            Assert.Equal("Check it", (string)trigger["properties"]["codeReviewTitle"]);
+            Assert.Equal("Reviewed", (string)trigger["properties"]["codeReviewStatus"]);
+        }
+
+        [Fact]
+        public async Task TheWebApiAsksAnIssueTrackerPlugOnThePlugSocketForAFieldValue()
+        {
             string key = NewConnectionKey();
+            string userKey = NewUserKey();
             try
             {
                 using (ClientWebSocket socket = await Connect())
+                using (HttpClient http = new HttpClient())
                 {
                     await Send(socket, new JObject(
                         new JProperty("action", "login"), new JProperty("key", key)));
                     await Send(socket, new JObject(
-                        new JProperty("action", "register"), new JProperty("type", "trigger"),
-                        new JProperty("eventlist", new JArray("repositoryRenamed"))));
+                        new JProperty("action", "register"), new JProperty("type", "issuetrackerplug"),
+                        new JProperty("name", "tracker")));
+                    http.DefaultRequestHeaders.Add("Authorization", "ApiKey " + userKey);
+                    string issues = "http://localhost:" + mServer.WebAdminPort + "/api/v1/issues/tracker/";
 
-                    IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
-                    string name = "bot" + Guid.NewGuid().ToString("N").Substring(0, 8);
-                    RepositoryInfo repository = repositories.CreateRepository(name, RepositoryType.VCS);
+                    // The register message is handled after the send returns.
+                    for (int i = 0; i < 50 && !(await http.GetStringAsync(issues + "checkconnection")).Contains("True"); i++)
+                        await Task.Delay(100);
 
-                    // The register message is handled after the send returns: rename until heard.
-                    Task<string> received = Receive(socket);
-                    for (int i = 0; i < 50 && !received.IsCompleted; i++)
-                    {
-                        repositories.RenameRepository(repository.Id, name + "-" + i);
-                        await Task.WhenAny(received, Task.Delay(200));
-                    }
+                    Task<string> answer = http.GetStringAsync(issues + "PRJ/7/status");
 
-                    JObject trigger = JObject.Parse(await received);
-                    Assert.Equal("repositoryRenamed", (string)trigger["event"]);
-                    Assert.StartsWith(name + "-", (string)trigger["properties"]["newName"]);
+                    JObject request = JObject.Parse(await Receive(socket));
+                    Assert.Equal("getFieldValue", (string)request["action"]);
+                    Assert.Equal("7", (string)request["taskNumber"]);
+                    await Send(socket, new JObject(
+                        new JProperty("requestId", request["requestId"]), new JProperty("value", "Open")));
+
+                    Assert.Equal("Open", (string)JObject.Parse(await answer)["value"]);
                 }
             }
             finally
             {
                 File.Delete(KeyFile(key));
+                File.Delete(UserKeyFile(userKey));
+            }
+        }
+
+        // A valid key asking for a tracker no plug registered gets 404; an unknown key gets 401.
+        [Theory]
+        [InlineData(true, HttpStatusCode.NotFound)]
+        [InlineData(false, HttpStatusCode.Unauthorized)]
+        public async Task TheWebApiRefusesAnUnknownKeyOrAnUnconnectedTracker(bool validKey, HttpStatusCode status)
+        {
+            string userKey = validKey ? NewUserKey() : "no-such-key";
+            try
+            {
+                using (HttpClient http = new HttpClient())
+                {
+                    http.DefaultRequestHeaders.Add("Authorization", "ApiKey " + userKey);
+                    HttpResponseMessage response = await http.GetAsync("http://localhost:" +
+                        mServer.WebAdminPort + "/api/v1/issues/nosuchtracker/PRJ/7/status");
+                    Assert.Equal(status, response.StatusCode);
+                }
+            }
+            finally
+            {
+                File.Delete(UserKeyFile(userKey));
             }
         }
 
@@ -81,6 +165,37 @@ namespace Server.Tests.DevOps
             }
         }
 
+        // A mergebot registered for the event; the register message is handled after the send
+        // returns, so the change is made again until the mergebot hears of it.
+        async Task<JObject> HearMergebotEvent(string eventName, Action change)
+        {
+            string key = NewConnectionKey();
+            try
+            {
+                using (ClientWebSocket socket = await Connect())
+                {
+                    await Send(socket, new JObject(
+                        new JProperty("action", "login"), new JProperty("key", key)));
+                    await Send(socket, new JObject(
+                        new JProperty("action", "register"), new JProperty("type", "trigger"),
+                        new JProperty("eventlist", new JArray(eventName))));
+
+                    Task<string> received = Receive(socket);
+                    for (int i = 0; i < 50 && !received.IsCompleted; i++)
+                    {
+                        change();
+                        await Task.WhenAny(received, Task.Delay(200));
+                    }
+
+                    return JObject.Parse(await received);
+                }
+            }
+            finally
+            {
+                File.Delete(KeyFile(key));
+            }
+        }
+
         async Task<ClientWebSocket> Connect()
         {
             ClientWebSocket socket = new ClientWebSocket();
@@ -95,6 +210,22 @@ namespace Server.Tests.DevOps
             Directory.CreateDirectory(Path.GetDirectoryName(KeyFile(key)));
             File.WriteAllText(KeyFile(key), string.Empty);
             return key;
+        }
+
+        // A user key of the web API, as the web admin's API keys page stores it.
+        static string NewUserKey()
+        {
+            string key = Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.GetDirectoryName(UserKeyFile(key)));
+            File.WriteAllText(UserKeyFile(key), new JObject(
+                new JProperty("key", key), new JProperty("seid", Environment.UserName)).ToString());
+            return key;
+        }
+
+        static string UserKeyFile(string key)
+        {
+            return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(KeyFile(key))),
+                "user", key + ".key");
         }
 
         static string KeyFile(string key)

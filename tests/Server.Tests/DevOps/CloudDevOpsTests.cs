@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Codice.CM.Loader;
+using Codice.CM.Server;
+using Codice.CM.Server.Devops;
+using BambooServer;
+using IssueTrackerServers;
+using JenkinsServer;
+using Newtonsoft.Json.Linq;
+using Server.Tests.Start;
+using SlackServer;
+using SmtpServer;
+using TeamCityServer;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+[assembly: TestCollectionOrderer("Server.Tests.DevOps.CloudDevOpsServerLast", "Server.Tests")]
+
+namespace Server.Tests.DevOps
+{
+    // In-process DevOps from the start: a server started as StartedServer starts it, but with
+    // EnableCloudDevOps and 127.0.0.1 among its allowed internal networks, builds the plugs stored
+    // under its devops folder (PlugInstanceService) and the web API reaches them by name.
+    [Collection("CloudDevOpsServer")]
+    public class CloudDevOpsTests
+    {
+        public CloudDevOpsTests(CloudDevOpsServer server)
+        {
+            mServer = server;
+        }
+
+        [Fact]
+        public async Task TheWebApiReadsAndChangesAnIssueThroughAJiraPlugBuiltAtTheStart()
+        {
+            await WithWebApi(async (http, api) =>
+            {
+                string status = api + "issues/" + mServer.PlugNames["jira"] + "/PRJ/7/status";
+
+                Assert.Contains("\"Open\"", await http.GetStringAsync(status));
+
+                HttpResponseMessage set = await http.PutAsync(status, new StringContent(
+                    "{\"newValue\":\"Done\"}", Encoding.UTF8, "application/json"));
+                Assert.True(set.IsSuccessStatusCode, await set.Content.ReadAsStringAsync());
+                Assert.Equal("Done", mServer.Jira.GetIssue("PRJ-7").Status);
+            });
+        }
+
+        [Theory]
+        [InlineData("bamboo", "PRJ-CI")]
+        [InlineData("jenkins", "app")]
+        [InlineData("teamcity", "Prj_Ci")]
+        public async Task TheWebApiLaunchesAPlanAndReadsItsResultThroughACiPlugBuiltAtTheStart(
+            string plug, string plan)
+        {
+            await WithWebApi(async (http, api) =>
+            {
+                string ci = api + "ci/" + mServer.PlugNames[plug] + "/";
+                HttpResponseMessage launch = await http.PostAsync(ci + plan, new StringContent(
+                    "{\"objectSpec\":\"br:/main/scm7@repo\",\"comment\":\"build it\"}",
+                    Encoding.UTF8, "application/json"));
+                string body = await launch.Content.ReadAsStringAsync();
+                Assert.True(launch.IsSuccessStatusCode, body);
+                string status = ci + plan + "/" + (string)JObject.Parse(body)["value"];
+
+                Assert.False(Read(await http.GetStringAsync(status), "isFinished"));
+
+                mServer.RunQueuedBuilds[plug]();
+
+                body = await http.GetStringAsync(status);
+                Assert.True(Read(body, "isFinished"));
+                Assert.True(Read(body, "succeeded"));
+            });
+        }
+
+        [Theory]
+        [InlineData("slack", "#builds")]
+        [InlineData("email", "ann@example.com")]
+        public async Task TheWebApiNotifiesThroughANotifierPlugBuiltAtTheStart(string plug, string recipient)
+        {
+            await WithWebApi(async (http, api) =>
+            {
+                HttpResponseMessage notify = await http.PostAsync(api + "notify/" + mServer.PlugNames[plug],
+                    new StringContent(new JObject(new JProperty("message", "main is green"),
+                        new JProperty("recipients", new JArray(recipient))).ToString(),
+                        Encoding.UTF8, "application/json"));
+                Assert.True(notify.IsSuccessStatusCode, await notify.Content.ReadAsStringAsync());
+            });
+
+            if (plug == "slack")
+            {
+                Assert.Equal(new[] { "main is green" }, mServer.Slack.GetMessages("C0000001"));
+                return;
+            }
+
+            SmtpStandIn.Message mail = Assert.Single(mServer.Smtp.GetMessages());
+            Assert.Equal(new[] { recipient }, mail.Recipients);
+            Assert.Contains("main is green", mail.Data);
+        }
+
+        // The web API called with a user API key, as the web admin's API keys page stores it.
+        async Task WithWebApi(Func<HttpClient, string, Task> calls)
+        {
+            string key = Guid.NewGuid().ToString("N");
+            string keyFile = Path.Combine(DevopsStoragePath.Get(), "config", "apikeys", "user", key + ".key");
+            Directory.CreateDirectory(Path.GetDirectoryName(keyFile));
+            File.WriteAllText(keyFile, new JObject(
+                new JProperty("key", key), new JProperty("seid", Environment.UserName)).ToString());
+            try
+            {
+                using (HttpClient http = new HttpClient())
+                {
+                    http.DefaultRequestHeaders.Add("Authorization", "ApiKey " + key);
+                    await calls(http, "http://localhost:" + mServer.WebAdminPort + "/api/v1/");
+                }
+            }
+            finally
+            {
+                File.Delete(keyFile);
+            }
+        }
+
+        static bool Read(string json, string name)
+        {
+            return (bool)JObject.Parse(json).GetValue(name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        readonly CloudDevOpsServer mServer;
+    }
+
+    public sealed class CloudDevOpsServer : IDisposable
+    {
+        public CloudDevOpsServer()
+        {
+            Jira = new JiraStandIn("ann", "secret");
+            Jira.AddIssue("PRJ-7", new TrackerTask { Title = "Fix it", Status = "Open" });
+            Jira.AddTransition("Resolve", "Done");
+            Bamboo = new BambooRestStandIn("ann", "secret");
+            Bamboo.AddPlan("PRJ-CI", variables => variables["plasticscm.objectspec"] == "br:/main/scm7@repo");
+            Jenkins = new JenkinsStandIn("ann", "secret");
+            Jenkins.AddJob("app", parameters => parameters["PLASTICSCM_OBJECTSPEC"] == "br:/main/scm7@repo");
+            TeamCity = new TeamCityStandIn("ann", "secret");
+            TeamCity.AddBuildType("Prj_Ci", properties => properties["env.PLASTICSCM_OBJECTSPEC"] == "br:/main/scm7@repo");
+            Slack = new SlackWebApiStandIn("xoxb-1");
+            Slack.AddChannel("C0000001", "builds");
+            mSlackApiBaseUri = global::SlackPlug.SlackNotification.ApiBaseUri;
+            global::SlackPlug.SlackNotification.ApiBaseUri = new Uri(Slack.BaseUrl + SlackWebApiStandIn.API_PATH);
+            Smtp = new SmtpStandIn();
+            RunQueuedBuilds = new Dictionary<string, Action> {
+                { "bamboo", Bamboo.RunQueuedBuilds }, { "jenkins", Jenkins.RunQueuedBuilds },
+                { "teamcity", TeamCity.RunQueuedBuilds } };
+
+            ServerConf.UnitTesting = true;
+            string dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+
+            string conf = Path.Combine(dir, "server.conf");
+            File.WriteAllText(conf, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "server.conf"))
+                .Replace("</ServerConfigData>",
+                    "  <EnableCloudDevOps>true</EnableCloudDevOps>\n" +
+                    "  <CloudDevOpsAllowedInternalNetworks>127.0.0.1</CloudDevOpsAllowedInternalNetworks>\n" +
+                    "</ServerConfigData>"));
+
+            // The plugs the server builds at its start, stored as the web admin's DevOps pages store them.
+            SavePlug("jira", PlugType.IssueTracker, Server(Jira.BaseUrl));
+            SavePlug("bamboo", PlugType.ContinuousIntegration, Server(Bamboo.BaseUrl + "/"));
+            SavePlug("jenkins", PlugType.ContinuousIntegration, Server(Jenkins.BaseUrl));
+            SavePlug("teamcity", PlugType.ContinuousIntegration, Server(TeamCity.BaseUrl + "/"));
+            SavePlug("slack", PlugType.Notifier, "{\"slackToken\":\"xoxb-1\"}");
+            SavePlug("email", PlugType.Notifier,
+                "{\"smtpServer\":\"127.0.0.1\",\"port\":" + Smtp.Port + ",\"sender\":\"bot@example.com\"}");
+
+            string commFile = Path.Combine(dir, "comm");
+            mStopFile = Path.Combine(dir, "stop");
+            File.WriteAllText(commFile, string.Empty);
+            WebAdminPort = StartedServer.FreePort();
+
+            mServer = new Thread(() => LoaderApp.Main(new[] {
+                "--testmode", "--configfile=" + conf, "--port=" + StartedServer.FreePort(),
+                "--sslport=" + StartedServer.FreePort(), "--webadminport=" + WebAdminPort,
+                "--websocketport=" + StartedServer.FreePort(),
+                "--git-tcp-port=" + StartedServer.FreePort(), "--git-http-port=" + StartedServer.FreePort(),
+                "--commfile=" + commFile, "--stopfile=" + mStopFile,
+                "--dbpath=" + Path.Combine(dir, "jet") }));
+            mServer.IsBackground = true;
+            mServer.Start();
+
+            for (int i = 0; i < 600 && File.Exists(commFile) && mServer.IsAlive; i++)
+                Thread.Sleep(100);
+
+            if (File.Exists(commFile))
+                throw new Exception("The server with in-process DevOps did not start");
+        }
+
+        public JiraStandIn Jira { get; }
+        public BambooRestStandIn Bamboo { get; }
+        public JenkinsStandIn Jenkins { get; }
+        public TeamCityStandIn TeamCity { get; }
+        public SlackWebApiStandIn Slack { get; }
+        public SmtpStandIn Smtp { get; }
+        public Dictionary<string, Action> RunQueuedBuilds { get; }
+        public Dictionary<string, string> PlugNames { get; } = new Dictionary<string, string>();
+        public int WebAdminPort { get; }
+
+        public void Dispose()
+        {
+            foreach (string name in PlugNames.Values)
+                PlugConfigStorage.DeletePlug(DevopsStoragePath.Get(), name);
+            File.WriteAllText(mStopFile, string.Empty);
+            mServer.Join(TimeSpan.FromSeconds(60));
+            Jira.Dispose();
+            Bamboo.Dispose();
+            Jenkins.Dispose();
+            TeamCity.Dispose();
+            global::SlackPlug.SlackNotification.ApiBaseUri = mSlackApiBaseUri;
+            Slack.Dispose();
+            Smtp.Dispose();
+        }
+
+        // The devops folder is shared by the servers of the machine: each plug gets a name of its own.
+        void SavePlug(string plug, PlugType type, string configuration)
+        {
+            PlugNames[plug] = plug + Guid.NewGuid().ToString("N").Substring(0, 8);
+            PlugConfigStorage.SavePlug(DevopsStoragePath.Get(), new PlugConfig {
+                Name = PlugNames[plug], Plug = plug, Type = type, ApiKey = "", Start = true,
+                Configuration = configuration });
+        }
+
+        static string Server(string url)
+        {
+            return "{\"url\":\"" + url + "\",\"user\":\"ann\",\"password\":\"secret\"}";
+        }
+
+        readonly string mStopFile;
+        readonly Thread mServer;
+        readonly Uri mSlackApiBaseUri;
+    }
+
+    [CollectionDefinition("CloudDevOpsServer")]
+    public class CloudDevOpsServerCollection : ICollectionFixture<CloudDevOpsServer>
+    {
+    }
+
+    // A server's stop shuts the process's client connection pool for good, so this second
+    // server runs after all the other tests; the rest keep xunit's default order.
+    public class CloudDevOpsServerLast : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
+        {
+            return mDefault.OrderTestCollections(collections)
+                .OrderBy(c => c.DisplayName == "CloudDevOpsServer" ? 1 : 0);
+        }
+
+        readonly DefaultTestCollectionOrderer mDefault = new DefaultTestCollectionOrderer();
+    }
+}
