@@ -214,12 +214,19 @@ namespace Server.Tests.Replication
                     "--git-http-port=" + StartedServer.FreePort(),
                     "--commfile=" + commFile, "--stopfile=" + mStopFile,
                     "--dbpath=" + Path.Combine(dir, "jet") };
+                // Its shell channel is named after the process, as the first server's: it is made
+                // and deleted under a temp folder of its own, so the first server's stays.
+                mTemp = Path.Combine(dir, "tmp");
+                Directory.CreateDirectory(mTemp);
+                string temp = Environment.GetEnvironmentVariable("TMPDIR");
+                Environment.SetEnvironmentVariable("TMPDIR", mTemp);
                 mThread = new Thread(() => mExitCode = (int)main.Invoke(null, new object[] { args }));
                 mThread.IsBackground = true;
                 mThread.Start();
 
                 for (int i = 0; i < 600 && File.Exists(commFile) && mThread.IsAlive; i++)
                     Thread.Sleep(100);
+                Environment.SetEnvironmentVariable("TMPDIR", temp);
                 if (File.Exists(commFile))
                     throw new Exception("The second server did not start: exit code " + mExitCode);
             }
@@ -228,14 +235,18 @@ namespace Server.Tests.Replication
 
             public void Dispose()
             {
+                string temp = Environment.GetEnvironmentVariable("TMPDIR");
+                Environment.SetEnvironmentVariable("TMPDIR", mTemp);
                 File.WriteAllText(mStopFile, string.Empty);
                 mThread.Join(TimeSpan.FromSeconds(60));
+                Environment.SetEnvironmentVariable("TMPDIR", temp);
                 mContext.Unload();
             }
 
             readonly AssemblyLoadContext mContext;
             readonly Thread mThread;
             readonly string mStopFile;
+            readonly string mTemp;
             int mExitCode = -1;
         }
 

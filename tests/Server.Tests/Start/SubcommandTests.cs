@@ -187,11 +187,13 @@ namespace Server.Tests.Start
 
         static void CopyFolder(string source, string destination)
         {
-            foreach (string dir in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
-                Directory.CreateDirectory(dir.Replace(source, destination));
+            // The running server may add folders meanwhile: each file's folder is made as it goes.
             Directory.CreateDirectory(destination);
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(source, destination)));
                 File.Copy(file, file.Replace(source, destination));
+            }
         }
 
         [Fact]
