@@ -152,6 +152,7 @@ namespace Server.Tests.Storage
 
             string output = Run(() => LoaderApp.Main(new[] { "jettool", "lookfordeletedrevs", Path.Combine(JetDir, "rep_" + rep.Id.Id) }), 0);
             Assert.Contains("TOTAL deleted revisions: 0", output);
+            Run(() => LoaderApp.Main(new[] { "jettool", "validaterevisionindex", Path.Combine(JetDir, "rep_" + rep.Id.Id) }), 0);
 
             Assert.Contains("dataintegrity <repobasepath>", Run(() => LoaderApp.Main(new[] { "jettool", "dataintegrity" }), 1));
         }

@@ -33,7 +33,9 @@ namespace Codice.CM.Loader.JetTool
         private const string REVISIONS_DATA_FILE = "revisions.dat";
         private const string REVISIONS_INDEX_FILE = "revisions.idx";
         private const int REVISIONS_ENTRIES_INITIAL_LENGTH = 3;
-        private const int REVISIONS_INDEX_ENTRIES_INITIAL_LENGTH = 1;
+        // Passed as the file's format version: the index is on version 3 since its upgrades
+        // (UpgradeRevision.IndexUpgrades); its rows kept their layout.
+        private const int REVISIONS_INDEX_ENTRIES_INITIAL_LENGTH = 3;
 
         /// <summary>
         /// Accepts either one repository directory or a directory containing several. In the second
