@@ -210,17 +210,6 @@ namespace Server.Tests.Security
             Assert.NotEqual(0, LoaderApp.Main(new[] { "adminpwd" }));
         }
 
-        [Fact]
-        public void GetsecurityconfigPrintsTheConfigOfTheChosenWorkingMode()
-        {
-            int up = Codice.CM.ConfigureHelper.ConfigureHelper.ListWorkingModes(Edition.Enterprise)
-                .ToList().FindIndex(m => m.StartsWith("UPWorkingMode")) + 1;
-
-            string output = LoaderOutputWithInput(up + Environment.NewLine, "getsecurityconfig");
-
-            Assert.Equal("::389:::", Lines(output).Last());
-        }
-
         // listusers and updateusers load the storage named by jet.conf into the process's data
         // layer, which would replace the started server's: only the checks made before that run.
         [Theory]

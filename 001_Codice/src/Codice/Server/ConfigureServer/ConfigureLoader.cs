@@ -71,6 +71,9 @@ namespace Codice.Server.ConfigureServer
         {
             try
             {
+                // Its questions are the server's, in the server's language, as configure asks them.
+                InitLocalization();
+
                 IConsoleReader consoleReader = ReadersFactory.GetConsoleReader();
 
                 string workingMode = ConfigureHelper.GetWorkingMode(Edition.Enterprise, consoleReader);
