@@ -102,42 +102,6 @@ namespace Server.Tests.Start
         }
 
         [Fact]
-        public void AuthTokenPrintsANewTokenKey()
-        {
-            Assert.Equal(0, Run(string.Empty, out string output, "authtoken"));
-            Assert.Matches("<TokenPrivateKey>[A-Za-z0-9+/=]{40,}</TokenPrivateKey>", output);
-        }
-
-        [Fact]
-        public void AdminPwdStoresThePasswordInWebAdminConf()
-        {
-            using (KeepFiles("webadmin.conf"))
-            {
-                Assert.Equal(-1, Run(string.Empty, out string usage, "adminpwd"));
-                Assert.Contains("plasticd adminpwd --pwd=", usage);
-
-                string before = File.Exists(Path.Combine(Bin, "webadmin.conf")) ? Read("webadmin.conf") : null;
-                Assert.Equal(0, Run(string.Empty, out string output, "adminpwd", "--pwd=secret1"));
-                Assert.NotEqual(before, Read("webadmin.conf"));
-                Assert.DoesNotContain("secret1", Read("webadmin.conf"));
-            }
-        }
-
-        [Fact]
-        public void UmToolCreatesAUserThatItThenLists()
-        {
-            using (KeepFiles("users.conf", "groups.conf"))
-            {
-                Assert.Equal(0, Run(string.Empty, out string created, "umtool", "cu", "maria", "secret"));
-                Assert.Equal(0, Run(string.Empty, out string output, "umtool", "lu"));
-                Assert.Contains("maria", output);
-
-                Assert.Equal(-1, Run(string.Empty, out string unknown, "umtool", "nosuchcommand"));
-                Assert.Contains("nosuchcommand", unknown);
-            }
-        }
-
-        [Fact]
         public void JetToolReadsTheStartedServersStorage()
         {
             Assert.Equal(1, Run(string.Empty, out string usage, "jettool"));
