@@ -33,12 +33,13 @@ namespace Server.Tests.Start
             File.WriteAllText(commFile, string.Empty);
 
             Port = FreePort();
+            SslPort = FreePort();
             WebAdminPort = FreePort();
             GitTcpPort = FreePort();
             GitHttpPort = FreePort();
 
             mServer = new Thread(() => mExitCode = LoaderApp.Main(new[] {
-                "--testmode", "--port=" + Port, "--sslport=" + FreePort(),
+                "--testmode", "--port=" + Port, "--sslport=" + SslPort,
                 "--webadminport=" + WebAdminPort, "--websocketport=" + FreePort(),
                 "--git-tcp-port=" + GitTcpPort, "--git-http-port=" + GitHttpPort,
                 "--commfile=" + commFile, "--stopfile=" + mStopFile,
@@ -56,6 +57,7 @@ namespace Server.Tests.Start
 
         public string Dir { get; }
         public int Port { get; }
+        public int SslPort { get; }
         public int WebAdminPort { get; }
         public int GitTcpPort { get; }
         public int GitHttpPort { get; }
