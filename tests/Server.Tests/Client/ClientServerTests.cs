@@ -40,6 +40,17 @@ namespace Server.Tests.Client
         }
 
         [Fact]
+        public void UnknownRepositorySpecIsRefusedByTheServer()
+        {
+            string name = "missing" + Guid.NewGuid().ToString("N");
+
+            CmException error = Assert.Throws<CmException>(() => new RepositorySpecResolver().GetRepInfo(
+                RepositorySpec.BuildFromNameAndResolvedServer(name, Server)));
+
+            Assert.Contains(name, error.Message);
+        }
+
+        [Fact]
         public void ChangesetDiffListsTheChangedFile()
         {
             RepositoryInfo rep = mCore.NewRepository();

@@ -14,7 +14,8 @@ namespace Server.Tests.Client
         public void CharacterInsideACommentIsSkippedAndTheOneOutsideFound()
         {
             string source = "int a; /* b; */\n";
-            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".c");
+            // In the test folder: the temp folder is the started server's, gone once its tests end.
+            string path = Path.Combine(System.AppContext.BaseDirectory, Path.GetRandomFileName() + ".c");
             File.WriteAllText(path, source);
             try
             {
