@@ -27,6 +27,7 @@ namespace Server.Tests.Start
             // those of other processes on the machine are not listed to the shell.
             string temp = Path.Combine(Dir, "tmp");
             Directory.CreateDirectory(temp);
+            mTemp = Environment.GetEnvironmentVariable("TMPDIR");
             Environment.SetEnvironmentVariable("TMPDIR", temp);
             string commFile = Path.Combine(Dir, "comm");
             mStopFile = Path.Combine(Dir, "stop");
@@ -84,6 +85,7 @@ namespace Server.Tests.Start
         {
             if (mServer.IsAlive && Stop() != 0)
                 throw new Exception("The server did not stop cleanly: exit code " + mExitCode);
+            Environment.SetEnvironmentVariable("TMPDIR", mTemp);
             Directory.Delete(Dir, true);
         }
 
@@ -98,6 +100,7 @@ namespace Server.Tests.Start
 
         readonly Thread mServer;
         readonly string mStopFile;
+        readonly string mTemp;
         int mExitCode = -1;
     }
 
