@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
-using System.Runtime.Loader;
 using System.Threading;
 
 using Codice.CM.Common;
@@ -183,71 +181,6 @@ namespace Server.Tests.Replication
         static string NewName(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
-
-        // A second instance of the server in this process: a second copy of the server's assembly
-        // in a collectible load context of its own (its own statics), started as StartedServer
-        // starts the first, on its own ports and storage.
-        sealed class SecondServer : IDisposable
-        {
-            public SecondServer()
-            {
-                string dir = Path.Combine(Path.GetTempPath(), "server2-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(dir);
-                string commFile = Path.Combine(dir, "comm");
-                mStopFile = Path.Combine(dir, "stop");
-                File.WriteAllText(commFile, string.Empty);
-                Port = StartedServer.FreePort();
-
-                mContext = new AssemblyLoadContext("server2", isCollectible: true);
-                Assembly server = mContext.LoadFromAssemblyPath(
-                    typeof(Codice.CM.Loader.LoaderApp).Assembly.Location);
-                server.GetType("Codice.CM.Server.ServerConf")
-                    .GetProperty("UnitTesting").SetValue(null, true);
-                MethodInfo main = server.GetType("Codice.CM.Loader.LoaderApp").GetMethod("Main");
-
-                string[] args = {
-                    "--testmode", "--port=" + Port, "--sslport=" + StartedServer.FreePort(),
-                    "--webadminport=" + StartedServer.FreePort(),
-                    "--websocketport=" + StartedServer.FreePort(),
-                    "--git-tcp-port=" + StartedServer.FreePort(),
-                    "--git-http-port=" + StartedServer.FreePort(),
-                    "--commfile=" + commFile, "--stopfile=" + mStopFile,
-                    "--dbpath=" + Path.Combine(dir, "jet") };
-                // Its shell channel is named after the process, as the first server's: it is made
-                // and deleted under a temp folder of its own, so the first server's stays.
-                mTemp = Path.Combine(dir, "tmp");
-                Directory.CreateDirectory(mTemp);
-                string temp = Environment.GetEnvironmentVariable("TMPDIR");
-                Environment.SetEnvironmentVariable("TMPDIR", mTemp);
-                mThread = new Thread(() => mExitCode = (int)main.Invoke(null, new object[] { args }));
-                mThread.IsBackground = true;
-                mThread.Start();
-
-                for (int i = 0; i < 600 && File.Exists(commFile) && mThread.IsAlive; i++)
-                    Thread.Sleep(100);
-                Environment.SetEnvironmentVariable("TMPDIR", temp);
-                if (File.Exists(commFile))
-                    throw new Exception("The second server did not start: exit code " + mExitCode);
-            }
-
-            public int Port { get; }
-
-            public void Dispose()
-            {
-                string temp = Environment.GetEnvironmentVariable("TMPDIR");
-                Environment.SetEnvironmentVariable("TMPDIR", mTemp);
-                File.WriteAllText(mStopFile, string.Empty);
-                mThread.Join(TimeSpan.FromSeconds(60));
-                Environment.SetEnvironmentVariable("TMPDIR", temp);
-                mContext.Unload();
-            }
-
-            readonly AssemblyLoadContext mContext;
-            readonly Thread mThread;
-            readonly string mStopFile;
-            readonly string mTemp;
-            int mExitCode = -1;
         }
 
         readonly StartedServer mServer;

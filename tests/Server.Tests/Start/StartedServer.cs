@@ -86,7 +86,18 @@ namespace Server.Tests.Start
             if (mServer.IsAlive && Stop() != 0)
                 throw new Exception("The server did not stop cleanly: exit code " + mExitCode);
             Environment.SetEnvironmentVariable("TMPDIR", mTemp);
-            Directory.Delete(Dir, true);
+            // Threads of the stopped server may still be closing files under it for a moment.
+            for (int i = 0; Directory.Exists(Dir); i++)
+            {
+                try
+                {
+                    Directory.Delete(Dir, true);
+                }
+                catch (IOException) when (i < 50)
+                {
+                    Thread.Sleep(100);
+                }
+            }
         }
 
         public static int FreePort()
