@@ -56,7 +56,10 @@ namespace Server.Tests.Start
             Environment.SetEnvironmentVariable("TMPDIR", mTemp);
             mThread = new Thread(() => mExitCode = (int)main.Invoke(null, new object[] { args }));
             mThread.IsBackground = true;
-            mThread.Start();
+            // The thread carries the load context as its contextual one: what the server loads by
+            // name (its web host's controllers, handlers) comes from its own copy.
+            using (mContext.EnterContextualReflection())
+                mThread.Start();
 
             for (int i = 0; i < 600 && File.Exists(commFile) && mThread.IsAlive; i++)
                 Thread.Sleep(100);
