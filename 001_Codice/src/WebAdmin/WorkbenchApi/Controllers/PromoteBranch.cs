@@ -60,6 +60,10 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 headch,
                 Constants.IMPLICIT_TRANSACTION);
 
+            // A promote onto the main branch opens the checkin gate that publishing checks.
+            WorkbenchCheckinGateAttribute.UpdateAfterPromote(
+                orgId, workbenchRepId, changeset.BranchId, user);
+
             // The branch is read from the head changeset instead of the promoted id, so the
             // response describes where the head now lives.
             BranchInfo branchInfo = DataQueryFactory.Get().GetBranchInfo(

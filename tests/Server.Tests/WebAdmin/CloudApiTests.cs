@@ -1,0 +1,177 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.Json;
+
+using Server.Tests.Start;
+using Xunit;
+
+namespace Server.Tests.WebAdmin
+{
+    // The APIs that a Cloud2 server maps (cloud, Unity) and those that settings switch on
+    // (storage, workspaces, workbenches), over HTTP on the second server's web port.
+    [Collection("Server")]
+    public class CloudApiTests : IClassFixture<CloudServer>
+    {
+        public CloudApiTests(StartedServer server, CloudServer cloud)
+        {
+            mCloud = cloud;
+        }
+
+        // The organization's storage is made with it: the cloud API lists its repositories.
+        [Fact]
+        public void AnOrganizationCreatedThroughTheUnityApiIsServedByTheCloudApi()
+        {
+            mCloud.CreateOrganization(100004343, "4343");
+
+            JsonElement repos = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get,
+                "/cloudapi/v1/organizations/4343/repos", null);
+
+            Assert.Empty(repos.EnumerateArray());
+        }
+
+        [Fact]
+        public void TheCloudApiListsTheRepositoriesOfAnOrganization()
+        {
+            string repo = mCloud.NewRepository();
+
+            JsonElement repos = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get,
+                "/cloudapi/v1/organizations/" + CloudServer.ORG + "/repos", null);
+
+            Assert.Contains(repo, repos.EnumerateArray().Select(r => r.GetProperty("name").GetString()));
+        }
+
+        [Fact]
+        public void TheStorageApiBranchesARepositoryFromItsFirstChangeset()
+        {
+            string guid = RepositoryGuid(mCloud.NewRepository());
+            Guid branch = Guid.NewGuid();
+
+            JsonElement created = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post,
+                CloudServer.Org("/storage/" + guid + "/branch"), "{\"branchGuid\":\"" + branch + "\",\"comment\":\"storage\"}");
+
+            Assert.Equal("/" + branch, created.GetProperty("name").GetString());
+            Assert.Equal("storage", created.GetProperty("comment").GetString());
+        }
+
+        [Fact]
+        public void AWorkspaceLinkedToARepositoryIsCreatedAndListed()
+        {
+            string repo = mCloud.NewRepository();
+
+            string guid = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, CloudServer.Org("/workspaces"),
+                "{\"name\":\"ws-" + repo + "\",\"uvcsConnection\":{\"name\":\"c\",\"targetServer\":\"" + CloudServer.ORG +
+                "@127.0.0.1:" + mCloud.Server.Port + "\",\"targetRepositoryName\":\"" + repo +
+                "\",\"targetBranchName\":\"/main\"}}").GetProperty("guid").GetString();
+
+            JsonElement workspace = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, CloudServer.Org("/workspaces"), null)
+                .GetProperty("workspaces").EnumerateArray().Single(w => w.GetProperty("guid").GetString() == guid);
+            Assert.Equal(repo, workspace.GetProperty("uvcsConnections")[0]
+                .GetProperty("target").GetProperty("repositoryName").GetString());
+        }
+
+        // The creation of a workbench is a job; the directory saved on a branch of it, promoted to
+        // its main branch, is published to the linked repository by another job.
+        [Fact]
+        public void AWorkbenchCreatedByAJobPublishesAPromotedDirectoryToItsRepository()
+        {
+            string repo = mCloud.NewRepository();
+            string workbench = NewWorkbench(repo);
+
+            string branch = mCloud.Expect(HttpStatusCode.Created, HttpMethod.Post, workbench + "/branches",
+                "{\"name\":\"task\"}").GetProperty("branchGuid").GetString();
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, workbench + "/items",
+                "{\"branchGuid\":\"" + branch + "\",\"dirs\":[\"/src\"]}");
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, workbench + "/branches/" + branch + "/promote", null);
+
+            JsonElement published = mCloud.WaitForJob(mCloud.Expect(HttpStatusCode.Accepted, HttpMethod.Post,
+                workbench + "/changes/publish", "{\"comment\":\"published\"}"));
+
+            Assert.True(published.GetProperty("status").GetString() == "completed", mCloud.LastText);
+            JsonElement root = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get,
+                CloudServer.Org("/repos/" + repo + "/branch/main/items/"), null);
+            Assert.Equal("published", root.GetProperty("comment").GetString());
+            Assert.Equal("src", root.GetProperty("children")[0].GetProperty("item").GetString());
+        }
+
+        // Only changes promoted to the workbench's main branch are published.
+        [Fact]
+        public void PublishingFailsWhileNoPromoteOpenedTheCheckinGate()
+        {
+            string workbench = NewWorkbench(mCloud.NewRepository());
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, workbench + "/items", "{\"dirs\":[\"/src\"]}");
+
+            JsonElement published = mCloud.WaitForJob(mCloud.Expect(HttpStatusCode.Accepted, HttpMethod.Post,
+                workbench + "/changes/publish", "{\"comment\":\"published\"}"));
+
+            Assert.Equal("failed", published.GetProperty("status").GetString());
+            Assert.Equal("WORKSPACE_CHECKIN_GATE_CHECK_FAILED", published.GetProperty("error").GetString());
+        }
+
+        [Theory]
+        [InlineData("/cloudapi/v1/organizations/4242/repos", "GET", null, HttpStatusCode.Unauthorized)]
+        [InlineData("/cloudapi/v1/organizations/4242/repos", "GET", "wrong-key", HttpStatusCode.Unauthorized)]
+        [InlineData("/unity/api/v1/organizations/4242/reset-permissions", "POST", "wrong-key", HttpStatusCode.Forbidden)]
+        public void TheCloudAndUnityApisRefuseACallWithoutTheCloudKey(
+            string path, string method, string key, HttpStatusCode expected)
+        {
+            Assert.Equal(expected, mCloud.Call(new HttpMethod(method), path, null, key).Item1);
+        }
+
+        [Theory]
+        [InlineData("{\"id\":100005555,\"owner\":\"o\",\"unityOrgId\":\"0555\"}")]
+        [InlineData("{\"id\":5555,\"owner\":\"o\",\"unityOrgId\":\"5555\"}")]
+        public void AUnityOrganizationWithAnInvalidIdIsRefused(string body)
+        {
+            Assert.Equal(HttpStatusCode.BadRequest,
+                mCloud.Call(HttpMethod.Post, "/unity/api/v1/organizations", body).Item1);
+        }
+
+        // The storage API checks the branch guid before it looks the repository up.
+        [Theory]
+        [InlineData(true, "{\"comment\":\"c\"}", HttpStatusCode.BadRequest)]
+        [InlineData(false, "{\"branchGuid\":\"0b6f0a4c-5d1e-4c2b-9a8f-2c7d3e4f5a6b\"}", HttpStatusCode.NotFound)]
+        public void TheStorageApiRefusesABranchWithoutGuidOrRepository(bool bKnownRepository, string body, HttpStatusCode expected)
+        {
+            string guid = bKnownRepository ? RepositoryGuid(mCloud.NewRepository()) : Guid.NewGuid().ToString();
+
+            Assert.Equal(expected, mCloud.Call(HttpMethod.Post, CloudServer.Org("/storage/" + guid + "/branch"), body).Item1);
+        }
+
+        [Fact]
+        public void AWorkspaceConnectionWithoutTargetServerIsRefused()
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, mCloud.Call(HttpMethod.Post, CloudServer.Org("/workspaces"),
+                "{\"name\":\"ws\",\"uvcsConnection\":{\"targetRepositoryName\":\"r\",\"targetBranchName\":\"/main\"}}").Item1);
+        }
+
+        [Fact]
+        public void AWorkbenchOfAnUnknownProjectIsNotFound()
+        {
+            Assert.Equal(HttpStatusCode.NotFound, mCloud.Call(HttpMethod.Post,
+                CloudServer.Org("/projects/" + Guid.NewGuid() + "/workbenches"), "{\"name\":\"wb\"}").Item1);
+        }
+
+        string NewWorkbench(string repo)
+        {
+            string project = mCloud.Expect(HttpStatusCode.Created, HttpMethod.Post, CloudServer.Org("/projects"),
+                "{\"name\":\"p-" + repo + "\"}").GetProperty("guid").GetString();
+
+            JsonElement created = mCloud.WaitForJob(mCloud.Expect(HttpStatusCode.Accepted, HttpMethod.Post,
+                CloudServer.Org("/projects/" + project + "/workbenches"), "{\"name\":\"wb\",\"vcsRepository\":\"" + repo + "\"}"));
+
+            Assert.True(created.GetProperty("status").GetString() == "completed", mCloud.LastText);
+            return CloudServer.Org("/projects/" + project + "/workbenches/" +
+                created.GetProperty("result").GetProperty("workbenchGuid").GetString());
+        }
+
+        string RepositoryGuid(string repo)
+        {
+            return mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, CloudServer.Org("/repos/" + repo), null)
+                .GetProperty("guid").GetString();
+        }
+
+        readonly CloudServer mCloud;
+    }
+}
