@@ -9,6 +9,9 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 
+using Codice.CM.Common;
+using Codice.CM.Common.Tree;
+using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using Server.Tests.Start;
 using Xunit;
@@ -374,6 +377,67 @@ namespace Server.Tests.WebAdmin
 
             Assert.True(status == HttpStatusCode.OK, mLastText);
             Assert.True(doc.GetProperty("paths").TryGetProperty(path, out _));
+        }
+
+        // A merge-to that creates a shelve: the shelve is found by a query and deleted by its id.
+        [Fact]
+        public void AShelveCreatedByAMergeToIsFoundAndDeleted()
+        {
+            string repo = NewRepository();
+            Post("/api/v1/repos/" + repo + "/branches", "{\"name\":\"/main/task\",\"changeset\":0}");
+            Post("/api/v1/organizations/local/repos/" + repo + "/branch/main/checkin",
+                "{\"comment\":\"add src\",\"changesetId\":0,\"changes\":[{\"changeType\":\"added\"," +
+                "\"itemType\":\"dir\",\"path\":\"/src\",\"content\":\"" + Guid.Empty + "\"}]}");
+
+            int shelve = Post("/api/v1/repos/" + repo + "/mergeto", "{\"sourceType\":\"Branch\",\"source\":\"main\"," +
+                "\"destination\":\"main/task\",\"comment\":\"shelved\",\"createShelve\":true}").GetProperty("changesetNumber").GetInt32();
+
+            string find = "/api/v1/repos/" + repo + "/find?query=shelve%20where%20shelveid%3D" + shelve;
+            Assert.Equal("shelved", Get(find).EnumerateArray().Single().GetProperty("comment").GetString());
+            Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Delete,
+                "/api/v1/repos/" + repo + "/shelve/" + shelve, null, mImpersonation).Item1);
+            Assert.Empty(Get(find).EnumerateArray());
+        }
+
+        // Shelve ids start at 2.
+        [Fact]
+        public void AShelveIdBelowTwoIsRefused()
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, Call(HttpMethod.Delete,
+                "/api/v1/repos/" + NewRepository() + "/shelve/1", null, mImpersonation).Item1);
+        }
+
+        // No API creates an xlink: it is checked in through the server's own checkin, as the
+        // storage API's checkin does. Its spec is read back, its changeset resolved on this server.
+        [Theory]
+        [InlineData("lib", HttpStatusCode.OK)]
+        [InlineData("src", HttpStatusCode.BadRequest)]
+        public void AnXlinkOfAChangesetIsReadBack(string path, HttpStatusCode expected)
+        {
+            string target = NewRepository();
+            string repo = NewRepository();
+            IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+            RepositoryInfo repoInfo = repositories.GetRepositoryInfo(repo);
+            SEID seid = new SEID(Environment.UserName, false);
+            ChangedNode changed = Codice.CM.Server.Merge.ChangedTreeOperations.BuildChangedNode(
+                global::WebAdmin.WorkspaceApi.Controllers.GetWorkingTree.FromChangesetId(0, repoInfo.Id, 0, seid));
+            Codice.CM.Server.Merge.ChangedTreeOperations.AddNode("/lib", null, new Xlink
+            {
+                GUID = Guid.NewGuid(),
+                Name = "lib",
+                Root = "/",
+                ChangesetGuid = mServer.Remote<IItemHandler>().GetChangesetInfo(repositories.GetRepositoryInfo(target).Id, 0).GUID,
+                RepSpec = RepositorySpec.BuildFromNameAndResolvedServer(target, "127.0.0.1:" + mServer.Port),
+                RelativeServer = true
+            }, 0, changed);
+            long changeset = global::WebAdmin.StorageApi.Controllers.Checkin.PerformCheckin(
+                0, repoInfo.Id, mServer.Remote<IBranchHandler>().GetMainBranch(repoInfo.Id).Id, 0, Guid.Empty,
+                "xlink", changed, false, seid, seid, Environment.MachineName).CreatedChangesetId;
+
+            Assert.Equal(expected, Call(HttpMethod.Get,
+                "/api/v1/repos/" + repo + "/xlinks/" + changeset + "/" + path, null, mImpersonation).Item1);
+            if (expected == HttpStatusCode.OK)
+                Assert.StartsWith("xlink:cs:0@" + target + "@", mLastText);
         }
 
         string NewRepository()
