@@ -153,6 +153,46 @@ namespace Server.Tests.WebAdmin
                 CloudServer.Org("/projects/" + Guid.NewGuid() + "/workbenches"), "{\"name\":\"wb\"}").Item1);
         }
 
+        [Fact]
+        public void AnOrganizationCreatedThroughTheCloudApiIsReadBack()
+        {
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, "/cloudapi/v1/organizations",
+                "{\"id\":100007777,\"name\":\"acme\",\"owner\":\"" + Environment.UserName + "\"}");
+
+            JsonElement read = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, "/cloudapi/v1/organizations/acme", null);
+
+            Assert.Equal(100007777u, read.GetProperty("id").GetUInt32());
+        }
+
+        [Fact]
+        public void TheUsageOfAnOrganizationIsCalculatedAndItsSubmitNumberRaised()
+        {
+            string org = "/cloudapi/v1/organizations/" + CloudServer.ORG;
+
+            JsonElement usage = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, "/cloudapi/v1/organizations/calculate-usage",
+                "{\"organizationNames\":[\"" + CloudServer.ORG + "\"]}").GetProperty("organizationUsages");
+            long before = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, org + "/usage/submit-number", null)
+                .GetProperty("submitNumber").GetInt64();
+
+            Assert.Equal(CloudServer.ORG, usage.GetProperty(CloudServer.ORG).GetProperty("organizationName").GetString());
+            Assert.Equal(before + 1, mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, org + "/usage/submit-number/raise", null)
+                .GetProperty("submitNumber").GetInt64());
+        }
+
+        // The cloud API answers its errors in the body, with the error's code.
+        [Theory]
+        [InlineData("GET", "/cloudapi/v1/organizations/nosuchorg", null, "OrganizationNotFound")]
+        [InlineData("POST", "/cloudapi/v1/organizations", "{\"id\":100004242,\"name\":\"4242\"}", "OrganizationAlreadyExists")]
+        [InlineData("DELETE", "/cloudapi/v1/organizations/4242?confirm=other", null, "InvalidInput")]
+        [InlineData("POST", "/cloudapi/v1/organizations/4242/groups/developers", null, "Forbidden")]
+        public void TheCloudApiAnswersARefusedOrganizationCallWithItsErrorCode(
+            string method, string path, string body, string errorCode)
+        {
+            JsonElement error = mCloud.Expect(HttpStatusCode.OK, new HttpMethod(method), path, body);
+
+            Assert.Equal(errorCode, error.GetProperty("error").GetProperty("errorCode").GetString());
+        }
+
         string NewWorkbench(string repo)
         {
             string project = mCloud.Expect(HttpStatusCode.Created, HttpMethod.Post, CloudServer.Org("/projects"),
