@@ -273,12 +273,15 @@ namespace Server.Tests.WebAdmin
                 "/api/v2/organizations/local/subscriptions", null, mImpersonation).Item1);
         }
 
-        // Workspaces are off in the server's configuration.
-        [Fact]
-        public void TheWorkspacesApiIsNotFoundWhileWorkspacesAreDisabled()
+        // Workspaces, workbenches and the storage API are off in the server's configuration.
+        // (With the setting on, these answer 200, 200 and 400 for the missing branch guid.)
+        [Theory]
+        [InlineData("GET", "/api/v1/workspaces", null)]
+        [InlineData("GET", "/api/v1/projects", null)]
+        [InlineData("POST", "/api/v1/storage/0b6f0a4c-5d1e-4c2b-9a8f-2c7d3e4f5a6b/branch", "{}")]
+        public void AnApiIsNotFoundWhileItsSettingIsOff(string method, string path, string body)
         {
-            Assert.Equal(HttpStatusCode.NotFound,
-                Call(HttpMethod.Get, "/api/v1/workspaces", null, mImpersonation).Item1);
+            Assert.Equal(HttpStatusCode.NotFound, Call(new HttpMethod(method), path, body, mImpersonation).Item1);
         }
 
         [Theory]
