@@ -95,6 +95,24 @@ namespace Server.Tests.WebAdmin
             Assert.Equal("src", root.GetProperty("children")[0].GetProperty("item").GetString());
         }
 
+        // A changeset checked in on the linked repository is pulled into the workbench by a job.
+        [Fact]
+        public void AWorkbenchUpdateJobPullsAChangesetOfItsRepository()
+        {
+            string repo = mCloud.NewRepository();
+            string workbench = NewWorkbench(repo);
+            string changeset = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, CloudServer.Org("/repos/" + repo + "/branch/main/checkin"),
+                "{\"comment\":\"add docs\",\"changesetId\":0,\"changes\":[{\"changeType\":\"added\"," +
+                "\"itemType\":\"dir\",\"path\":\"/docs\",\"content\":\"" + Guid.Empty + "\"}]}").GetProperty("guid").GetString();
+
+            JsonElement updated = mCloud.WaitForJob(mCloud.Expect(HttpStatusCode.Accepted, HttpMethod.Post,
+                workbench + "/changes/update", "{}"));
+
+            Assert.True(updated.GetProperty("status").GetString() == "completed", mCloud.LastText);
+            Assert.Equal(changeset, updated.GetProperty("result").GetProperty("vcsLoadedChangeset").GetString());
+            Assert.Contains("\"docs\"", mCloud.Call(HttpMethod.Get, workbench + "/trees/", null).Item1 + mCloud.LastText);
+        }
+
         // Only changes promoted to the workbench's main branch are published.
         [Fact]
         public void PublishingFailsWhileNoPromoteOpenedTheCheckinGate()
