@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
-using System.Runtime.Loader;
 using System.Text;
 using System.Text.Json;
 
@@ -20,42 +18,23 @@ namespace Server.Tests.WebAdmin
     {
         public CloudServer()
         {
-            // The web host finds its controllers by assembly name: it must find the second copy
-            // of the server, the one whose statics this server's are, not the first.
-            Assembly loaded = null;
-            AssemblyLoadEventHandler onLoad = (sender, args) =>
-            {
-                if (args.LoadedAssembly.GetName().Name == "plasticd")
-                    loaded = args.LoadedAssembly;
-            };
-            IDisposable scope = null;
-            AppDomain.CurrentDomain.AssemblyLoad += onLoad;
-            try
-            {
-                Server = new SecondServer(
-                    serverConf: "<ServerType>Cloud2</ServerType>" +
-                        "<TokenPrivateKey>cloud-server-tests-token-private-key</TokenPrivateKey>" +
-                        "<SecurityConfig>" + KEY + " http://127.0.0.1:" + StartedServer.FreePort() + "/</SecurityConfig>" +
-                        "<WebApiImpersonationSecretKey>" + SECRET + "</WebApiImpersonationSecretKey>" +
-                        "<StorageApiEnabled>true</StorageApiEnabled>" +
-                        "<WorkspacesEnabled>true</WorkspacesEnabled>" +
-                        "<WorkbenchesEnabled>true</WorkbenchesEnabled>",
-                    prepare: dir =>
-                    {
-                        scope = AssemblyLoadContext.EnterContextualReflection(loaded);
-                        string organizations = Path.Combine(dir, "organizations.conf");
-                        File.WriteAllText(organizations, string.Empty);
-                        string conf = Path.Combine(dir, "server.conf");
-                        File.WriteAllText(conf, File.ReadAllText(conf).Replace("</ServerConfigData>",
-                            "<OrganizationsConfigFilePath>" + organizations + "</OrganizationsConfigFilePath>" +
-                            "<CloudConfigPath>" + Path.Combine(dir, "cloud") + "</CloudConfigPath>\n</ServerConfigData>"));
-                    });
-            }
-            finally
-            {
-                scope?.Dispose();
-                AppDomain.CurrentDomain.AssemblyLoad -= onLoad;
-            }
+            Server = new SecondServer(
+                serverConf: "<ServerType>Cloud2</ServerType>" +
+                    "<TokenPrivateKey>cloud-server-tests-token-private-key</TokenPrivateKey>" +
+                    "<SecurityConfig>" + KEY + " http://127.0.0.1:" + StartedServer.FreePort() + "/</SecurityConfig>" +
+                    "<WebApiImpersonationSecretKey>" + SECRET + "</WebApiImpersonationSecretKey>" +
+                    "<StorageApiEnabled>true</StorageApiEnabled>" +
+                    "<WorkspacesEnabled>true</WorkspacesEnabled>" +
+                    "<WorkbenchesEnabled>true</WorkbenchesEnabled>",
+                prepare: dir =>
+                {
+                    string organizations = Path.Combine(dir, "organizations.conf");
+                    File.WriteAllText(organizations, string.Empty);
+                    string conf = Path.Combine(dir, "server.conf");
+                    File.WriteAllText(conf, File.ReadAllText(conf).Replace("</ServerConfigData>",
+                        "<OrganizationsConfigFilePath>" + organizations + "</OrganizationsConfigFilePath>" +
+                        "<CloudConfigPath>" + Path.Combine(dir, "cloud") + "</CloudConfigPath>\n</ServerConfigData>"));
+                });
 
             CreateOrganization(ORG_ID, ORG);
         }
