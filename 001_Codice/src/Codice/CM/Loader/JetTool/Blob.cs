@@ -27,6 +27,11 @@ namespace Codice.CM.Loader.JetTool
             var blobsIndexFilePath = Path.Combine(repBasePath, BLOBS_DATA_NAME_WITHOUT_EXTENSION, BLOBS_INDEX_FILENAME);
             var indices = new List<BlobIndex>();
 
+            // The datalayer writes the index with the repository's first blob: none yet, no
+            // blobs.
+            if (!File.Exists(blobsIndexFilePath))
+                return indices;
+
             int offset = HEADER_SIZE_IN_BYTES;
             byte[] buffer = File.ReadAllBytes(blobsIndexFilePath);
 

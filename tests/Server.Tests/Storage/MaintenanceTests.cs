@@ -1,0 +1,142 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+using Codice.CM.Common;
+using Codice.CM.Data;
+using Codice.CM.Interfaces;
+using Codice.CM.Server;
+using Server.Tests.ServerCore;
+using Server.Tests.Start;
+using Xunit;
+
+namespace Server.Tests.Storage
+{
+    // The storage's maintenance jobs on the started server: backups, workspace retention and the
+    // jettool commands.
+    [Collection("Server")]
+    public class MaintenanceTests
+    {
+        public MaintenanceTests(StartedServer server)
+        {
+            mServer = server;
+        }
+
+        // The shell's backupall schedules every repository of the organizations file for now; the
+        // daily backup scheduler that jet.conf turns on runs the schedule (its thread's step once
+        // its start delay is over) and uploads each repository to the cloud target jet.conf names.
+        [Fact]
+        public void ABackupScheduledFromTheShellIsUploadedByTheDailyScheduler()
+        {
+            RepositoryInfo rep = NewRepository("backup");
+            new HandlerTests(mServer).CheckIn(rep, MainBranch(rep), 0, "a.txt", "backed up\n");
+            string serverId = "bak" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string connection = Emulators.AzuriteConnectionString();
+            string organizations = Path.Combine(mServer.Dir, "organizations.conf");
+            File.WriteAllText(organizations, string.Empty);
+
+            string confPath = ServerConf.Get().GetFsConfFilePath();
+            string original = File.ReadAllText(confPath);
+            Organizations.InitForTesting(organizations);
+            try
+            {
+                File.WriteAllText(confPath, original + "basepath=" + JetDir + "\nenabledailybackups=true\n");
+                Datalayer.Reload(SilentActiveAlertChannel.Instance);
+                // The backup queue reads the target from jet.conf as each backup starts.
+                File.AppendAllText(confPath, "serverid=" + serverId + "\ncloudconnectionstringazure=" + connection + "\n");
+
+                DateTime now = DateTime.UtcNow;
+                string shell = (string)typeof(StorageTests).GetMethod("Shell", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { "backupall " + now.ToString("yyyy/MM/dd HH:mm") + " 0:15 15 -Execute" });
+                Assert.Contains("Schedule information at", shell);
+
+                object scheduler = Field(Datalayer_Fs(), "mBackupScheduler");
+                scheduler.GetType().GetMethod("ProcessTodayBackups", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(scheduler, new object[] { now });
+
+                var container = new Azure.Storage.Blobs.BlobServiceClient(connection).GetBlobContainerClient(serverId);
+                Func<string, bool> uploaded = suffix =>
+                    container.Exists().Value && container.GetBlobs().Any(b => b.Name.EndsWith(suffix));
+                Assert.True(Poll(() => uploaded("changesets/changesets.dat") && uploaded("repositories.dat")));
+            }
+            finally
+            {
+                Organizations.ResetAfterTesting();
+                File.WriteAllText(confPath, original);
+                Datalayer.SetDatalayerParameters(JetDir, null, null, SilentActiveAlertChannel.Instance);
+            }
+        }
+
+        // jettool dataintegrity on a copy of a repository: a repository without blobs yet has no
+        // blobs.idx; once its index is gone the revisions whose data it held are reported.
+        [Fact]
+        public void JetToolDataIntegrityReportsTheRevisionsWhoseBlobsAreMissing()
+        {
+            string empty = CopyRepository(NewRepository("nodata"));
+            Assert.Contains("Total: 0 revs without data (of 0 file revs)", JetTool(0, "dataintegrity", empty));
+
+            RepositoryInfo rep = NewRepository("data");
+            new HandlerTests(mServer).CheckIn(rep, MainBranch(rep), 0, "a.txt", "data\n");
+            string copy = CopyRepository(rep);
+            Assert.Contains("Total: 0 revs without data (of 1 file revs)", JetTool(0, "dataintegrity", copy));
+
+            File.Delete(Path.Combine(copy, "blobs", "blobs.idx"));
+            string output = JetTool(0, "dataintegrity", copy);
+            Assert.Contains("Total: 1 revs without data (of 1 file revs)", output);
+            Assert.Contains("Branch '/main' (Id:" + MainBranch(rep) + ")", output);
+        }
+
+        static string JetTool(int expectedExitCode, params string[] args)
+        {
+            Assert.Equal(expectedExitCode, SubcommandTests.Run(string.Empty, out string output,
+                new[] { "jettool" }.Concat(args).ToArray()));
+            return output;
+        }
+
+        // The server's files are copied while it runs: the tools read the copy.
+        string CopyRepository(RepositoryInfo rep)
+        {
+            string source = Path.Combine(JetDir, "rep_" + rep.Id.Id);
+            string destination = Path.Combine(mServer.Dir, "copies", "rep_" + rep.Id.Id);
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(source, destination)));
+                File.Copy(file, file.Replace(source, destination));
+            }
+            return destination;
+        }
+
+        static object Datalayer_Fs()
+        {
+            return typeof(Datalayer).GetMethod("Fs", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        }
+
+        static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+        }
+
+        static bool Poll(Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+                System.Threading.Thread.Sleep(100);
+            return condition();
+        }
+
+        long MainBranch(RepositoryInfo rep)
+        {
+            return mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).BranchId;
+        }
+
+        RepositoryInfo NewRepository(string prefix)
+        {
+            return mServer.Remote<IRepositoryHandler>().CreateRepository(
+                prefix + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+        }
+
+        string JetDir { get { return Path.Combine(mServer.Dir, "jet"); } }
+
+        readonly StartedServer mServer;
+    }
+}
