@@ -68,6 +68,34 @@ namespace Server.Tests.Storage
             }
         }
 
+        // With workspaces on (server.conf), the datalayer starts the retention scheduler, and a
+        // commit on a workspace schedules it: past the newest 10 changesets, the older ones but
+        // the first are soft-deleted.
+        [Fact]
+        public void WithWorkspacesOnACommitOnAWorkspaceSoftDeletesItsOldChangesets()
+        {
+            ServerConf.Get().GetServerConfigData().WorkspacesEnabled = true;
+            try
+            {
+                Datalayer.SetDatalayerParameters(JetDir, null, null, SilentActiveAlertChannel.Instance);
+                RepositoryInfo workspace = mServer.Remote<IRepositoryHandler>().CreateRepository(
+                    "wk" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.WorkspaceStorage);
+                HandlerTests core = new HandlerTests(mServer);
+                long changeset = 0;
+                for (int i = 0; i < 13; i++)
+                    changeset = core.CheckIn(workspace, MainBranch(workspace), changeset, "a.txt", "v" + i + "\n");
+
+                string repDir = Path.Combine(JetDir, "rep_" + workspace.Id.Id);
+                Assert.True(Poll(() => JetTool(0, "lookfordeletedcsets", repDir).Contains("TOTAL deleted changesets: 3")));
+                Assert.Contains("csId:1, parent:0", JetTool(0, "lookfordeletedcsets", repDir));
+            }
+            finally
+            {
+                ServerConf.Get().GetServerConfigData().WorkspacesEnabled = false;
+                Datalayer.SetDatalayerParameters(JetDir, null, null, SilentActiveAlertChannel.Instance);
+            }
+        }
+
         // jettool dataintegrity on a copy of a repository: a repository without blobs yet has no
         // blobs.idx; once its index is gone the revisions whose data it held are reported.
         [Fact]
