@@ -86,8 +86,11 @@ namespace Server.Tests.Storage
                     changeset = core.CheckIn(workspace, MainBranch(workspace), changeset, "a.txt", "v" + i + "\n");
 
                 string repDir = Path.Combine(JetDir, "rep_" + workspace.Id.Id);
-                Assert.True(Poll(() => JetTool(0, "lookfordeletedcsets", repDir).Contains("TOTAL deleted changesets: 3")));
+                // It runs after each commit, each run on the changesets there are by then.
+                Assert.True(Poll(() => JetTool(0, "lookfordeletedcsets", repDir).Contains("csId:2, parent:0")),
+                    JetTool(0, "lookfordeletedcsets", repDir));
                 Assert.Contains("csId:1, parent:0", JetTool(0, "lookfordeletedcsets", repDir));
+                Assert.DoesNotContain("csId:4,", JetTool(0, "lookfordeletedcsets", repDir));
             }
             finally
             {
@@ -113,6 +116,26 @@ namespace Server.Tests.Storage
             string output = JetTool(0, "dataintegrity", copy);
             Assert.Contains("Total: 1 revs without data (of 1 file revs)", output);
             Assert.Contains("Branch '/main' (Id:" + MainBranch(rep) + ")", output);
+        }
+
+        // The checks on a copy of a repository with one checkin, or with none yet: the files
+        // that the datalayer writes on first use (blobs, trees, reviews) are not there yet.
+        [Theory]
+        [InlineData("duplicatedguids", true, "Checked 10 guids")]
+        [InlineData("listsequences", true, "acl.id: 1")]
+        [InlineData("blobindexintegrity", true, "0 entries of 0")]
+        [InlineData("validatetreerevs", false, "0 missing revisions for 1 child entries")]
+        [InlineData("testchildrenread", false, "ReadFromMemoryMappedViewPointers. Time:")]
+        [InlineData("validatecsetowners", false, "List of owners:")]
+        public void JetToolChecksARepositoryWhateverFilesItHasYet(string command, bool bEmpty, string expected)
+        {
+            RepositoryInfo rep = NewRepository("tool");
+            if (!bEmpty)
+                new HandlerTests(mServer).CheckIn(rep, MainBranch(rep), 0, "a.txt", "checked\n");
+
+            string output = JetTool(0, command, CopyRepository(rep));
+            Assert.Contains(expected, output);
+            Assert.DoesNotContain("Missing owner", output);
         }
 
         static string JetTool(int expectedExitCode, params string[] args)

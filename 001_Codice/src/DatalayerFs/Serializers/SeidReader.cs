@@ -30,9 +30,9 @@ namespace DatalayerFs.Serializers
 
         internal static void ReadRow(ref SeidRow row, PlasticBinaryReader reader)
         {
-            row.IsActive = reader.ReadBoolean();
-            row.IsGroup = reader.ReadBoolean();
             row.Id = reader.ReadInt32();
+            row.IsGroup = reader.ReadBoolean();
+            row.IsActive = reader.ReadBoolean();
             row.Data = reader.ReadString();
         }
 

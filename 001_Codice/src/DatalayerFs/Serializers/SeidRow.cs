@@ -6,8 +6,8 @@ namespace DatalayerFs.Serializers
 {
     /// <summary>
     /// One SEID (user or group) of a SEID file, with the id that the other rows use for it.
-    /// Stored as: IsActive (bool), IsGroup (bool), Id (Int32), Data (string), so the activation
-    /// flag sits at the start of the row.
+    /// Stored as: Id (Int32), IsGroup (bool), IsActive (bool), Data (string), as jettool reads
+    /// it.
     /// </summary>
     internal struct SeidRow
     {

@@ -35,7 +35,7 @@ namespace DatalayerFs.Serializers
             PlasticBinaryWriter writer = file.AcquireBinaryWriterForEditFixedLengthFields();
             try
             {
-                writer.GetInnerStream().Seek(offset, SeekOrigin.Begin);
+                writer.GetInnerStream().Seek(offset + sizeof(int) + sizeof(bool), SeekOrigin.Begin);
                 writer.WriteBool(isActive);
             }
             finally
@@ -72,9 +72,9 @@ namespace DatalayerFs.Serializers
 
         internal static void WriteRow(ref SeidRow row, PlasticBinaryWriter writer)
         {
-            writer.WriteBool(row.IsActive);
-            writer.WriteBool(row.IsGroup);
             writer.WriteInt32(row.Id);
+            writer.WriteBool(row.IsGroup);
+            writer.WriteBool(row.IsActive);
             writer.WriteString(row.Data);
         }
 

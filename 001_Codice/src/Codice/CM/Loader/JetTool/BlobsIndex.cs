@@ -778,6 +778,10 @@ namespace Codice.CM.Loader.JetTool
         {
             string indexFilePath = GetBlobIndexFilePath(repBasePath);
 
+            // The datalayer writes the index with the repository's first blob.
+            if (!File.Exists(indexFilePath))
+                return new List<RowWithOffset<BlobIndex>>();
+
             IMemoryMappedStorageFile blobIndexFile =
                 MemoryMappedStorageFile.Build(
                      indexFilePath,

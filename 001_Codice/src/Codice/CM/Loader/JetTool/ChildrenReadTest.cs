@@ -11,14 +11,14 @@ using DatalayerFs.Serializers.Tree;
 namespace Codice.CM.Loader.JetTool
 {
     /// <summary>
-    /// Times five ways of walking trees/tree.dat. Each one counts directory revisions and child
+    /// Times five ways of walking trees/trees.dat. Each one counts directory revisions and child
     /// entries, so the counts printed for each method can be compared.
     /// </summary>
     static class ChildrenReadTest
     {
         internal static void ReadChildren(string basePath)
         {
-            string treePath = Path.Combine(basePath, "trees", "tree.dat");
+            string treePath = Path.Combine(basePath, "trees", "trees.dat");
 
             // Each reader scans the whole file in turn, so the later runs may find it already in
             // the OS file cache.
@@ -122,10 +122,11 @@ namespace Codice.CM.Loader.JetTool
                     {
                         for (int i = 0; i < numChildren; i++)
                         {
-                            br.ReadInt32();
-                            br.ReadInt64();
+                            // A ChildItemRow: revision id, child type, name offset, protection.
                             br.ReadInt32();
                             br.ReadByte();
+                            br.ReadUInt32();
+                            br.ReadUInt16();
                             childrenEntries++;
                         }
                     }
@@ -144,7 +145,7 @@ namespace Codice.CM.Loader.JetTool
             // 10000 children.
             ChildItemRow[] childItemRows = new ChildItemRow[10000];
 
-            using (MemoryMappedFile mmf = MemoryMappedFile.CreateFromFile(path, FileMode.Open, "name", 0,
+            using (MemoryMappedFile mmf = MemoryMappedFile.CreateFromFile(path, FileMode.Open, null, 0,
                 MemoryMappedFileAccess.Read))
             {
                 // Offset 0 and size 0 map the whole file.
@@ -190,7 +191,7 @@ namespace Codice.CM.Loader.JetTool
 
             Type TChildItemRow = typeof(ChildItemRow);
 
-            using (MemoryMappedFile mmf = MemoryMappedFile.CreateFromFile(path, FileMode.Open, "name", 0,
+            using (MemoryMappedFile mmf = MemoryMappedFile.CreateFromFile(path, FileMode.Open, null, 0,
                 MemoryMappedFileAccess.Read))
             {
                 using (MemoryMappedViewAccessor viewAccesor = mmf.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read))

@@ -101,6 +101,10 @@ namespace Codice.CM.Loader.JetTool
         static unsafe void FindOnMemoryMappedFile(string filePath, short version, int structSize, ObjectType type,
             Dictionary<Guid, GuidInfo> guids)
         {
+            // The datalayer writes each file with its first row: one not written yet holds none.
+            if (!File.Exists(filePath))
+                return;
+
             IMemoryMappedStorageFile file = MemoryMappedStorageFile.Build(filePath, version, structSize,
                 JetMode.Standard, null, null, SilentActiveAlertTopic.Instance);
 
@@ -145,6 +149,10 @@ namespace Codice.CM.Loader.JetTool
         static unsafe void FindOnMoveRealizations(string repBasePath, Dictionary<Guid, GuidInfo> guids)
         {
             string filePath = Path.Combine(repBasePath, "items", "moverealizations.dat");
+
+            // The datalayer writes each file with its first row: one not written yet holds none.
+            if (!File.Exists(filePath))
+                return;
 
             LockedStorageFile file = LockedStorageFile.Build(filePath, 1, SilentActiveAlertTopic.Instance);
 
@@ -192,6 +200,10 @@ namespace Codice.CM.Loader.JetTool
         static unsafe void FindOnReferences(string repBasePath, Dictionary<Guid, GuidInfo> guids)
         {
             string filePath = Path.Combine(repBasePath, "replica", "references.dat");
+            // The datalayer writes each file with its first row: one not written yet holds none.
+            if (!File.Exists(filePath))
+                return;
+
             IMemoryMappedStorageFile file = MemoryMappedStorageFile.Build(filePath, 1, 21,
                 JetMode.Standard, null, null, SilentActiveAlertTopic.Instance);
 

@@ -22,8 +22,12 @@ namespace Codice.CM.Loader.JetTool
                 "secpathbranch.id"
             };
 
+            // secpathbranch.id is not among the sequences the datalayer writes now.
             foreach (string path in sequencesPath)
-                Console.WriteLine("{0}: {1}", path, Read(Path.Combine(repoBasePath, path)));
+            {
+                if (File.Exists(Path.Combine(repoBasePath, path)))
+                    Console.WriteLine("{0}: {1}", path, Read(Path.Combine(repoBasePath, path)));
+            }
         }
 
         /// <summary>

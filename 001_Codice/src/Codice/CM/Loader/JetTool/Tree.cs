@@ -230,6 +230,10 @@ namespace Codice.CM.Loader.JetTool
 
         static void ValidateRevisionsOnRepository(string repBasePath)
         {
+            // The datalayer writes the trees with the repository's first checkin.
+            if (!File.Exists(Path.Combine(repBasePath, "trees", "trees.idx")))
+                return;
+
             HashSet<int> revIds = Revision.LoadIndexedRevisionIds(repBasePath);
 
             List<IdOffsetIndexRow> childrenIndex = GetValidChildrenOffsets(repBasePath);
