@@ -119,7 +119,7 @@ namespace Server.Tests.Storage
         }
 
         // The checks on a copy of a repository with one checkin, or with none yet: the files
-        // that the datalayer writes on first use (blobs, trees, reviews) are not there yet.
+        // that the datalayer writes on first use (blobs, trees, reviews, acl entries) are not there yet.
         [Theory]
         [InlineData("duplicatedguids", true, "Checked 10 guids")]
         [InlineData("listsequences", true, "acl.id: 1")]
@@ -127,6 +127,7 @@ namespace Server.Tests.Storage
         [InlineData("validatetreerevs", false, "0 missing revisions for 1 child entries")]
         [InlineData("testchildrenread", false, "ReadFromMemoryMappedViewPointers. Time:")]
         [InlineData("validatecsetowners", false, "List of owners:")]
+        [InlineData("cleanaclentries", true, "No acl entries were clean.")]
         public void JetToolChecksARepositoryWhateverFilesItHasYet(string command, bool bEmpty, string expected)
         {
             RepositoryInfo rep = NewRepository("tool");

@@ -86,6 +86,13 @@ namespace Codice.CM.Loader.JetTool
 
             string aclEntriesPath = GetSecurityFilePath(repoPath, FILENAME_ACLENTRIES);
 
+            // The datalayer writes the file with the repository's first acl entry.
+            if (!File.Exists(aclEntriesPath))
+            {
+                Console.WriteLine("No acl entries were clean.");
+                return;
+            }
+
             DatalayerFs.IMemoryMappedStorageFile aclEntriesFile = MemoryMappedStorageFile.Build(
                 aclEntriesPath,
                 DATALAYER_FS_VERSION,
@@ -186,6 +193,9 @@ namespace Codice.CM.Loader.JetTool
                 }
 
                 string aclEntriesPath = GetSecurityFilePath(repoPath, FILENAME_ACLENTRIES);
+
+                if (!File.Exists(aclEntriesPath))
+                    return;
 
                 DatalayerFs.IMemoryMappedStorageFile aclEntriesFile = MemoryMappedStorageFile.Build(
                     aclEntriesPath,
