@@ -86,7 +86,9 @@ namespace Codice.CM.Server
 
         static void WriteDateTime(Stream stream, DateTime utcNow, string filePath)
         {
-            PlasticBinaryWriter lastWriteWriter = new PlasticBinaryWriter(stream);
+            // The stream stays open: its owner unlocks it before closing it.
+            PlasticBinaryWriter lastWriteWriter = new PlasticBinaryWriter(
+                stream, new System.Text.UTF8Encoding(false, true), true);
             try
             {
                 // A freshly opened stream is at position 0, so this overwrites the previous value.
