@@ -1,0 +1,86 @@
+using System;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Tree;
+using Codice.CM.Interfaces;
+using Codice.CM.Server;
+using PlasticPipe;
+using Server.Tests.Start;
+using Xunit;
+
+namespace Server.Tests.ServerCore
+{
+    // The server core's jobs that need a server of their own settings, each reached over the
+    // network on a second instance.
+    [Collection("Server")]
+    public class SecondServerTests
+    {
+        // The administrator is the repository server's owner: a user with the chgowner permission
+        // makes himself the owner, as a client's "set owner of the repository server" does. A
+        // server of its own, so the shared one keeps no administrator.
+        [Fact]
+        public void AdministratorPutsARepositoryInBackupModeWhereItRefusesWrites()
+        {
+            // A write waits this long for the backup to end before it is refused.
+            using (SecondServer server = new SecondServer(serverConf:
+                "<BackupFinishTimeoutForWriteOperationsMillis>500</BackupFinishTimeoutForWriteOperationsMillis>"))
+            {
+                SEID me = new SEID(Environment.UserName, false);
+                Remote<ISecurityHandler>(server.Port).SetOwner(new RepositoryServerInfo { ServerName = "127.0.0.1:" + server.Port }, me);
+                IRepositoryHandler repositories = Remote<IRepositoryHandler>(server.Port);
+                RepositoryInfo rep = repositories.CreateRepository(
+                    "adm" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+                IInfoHandler info = Remote<IInfoHandler>(server.Port);
+
+                info.ExecuteAdminCommand("backup enter " + rep.Name);
+                string status = info.ExecuteAdminCommand("backup status " + rep.Name);
+                Exception refused = Record.Exception(() => repositories.RenameRepository(rep.Id, rep.Name + "x"));
+                info.ExecuteAdminCommand("backup leave " + rep.Name);
+                repositories.RenameRepository(rep.Id, rep.Name + "y");
+
+                Assert.Equal("active", status);
+                Assert.Contains("BACKUP_IN_PROGRESS", Assert.IsAssignableFrom<CmException>(refused).Message);
+                Assert.Equal(rep.Name + "y", repositories.GetRepositoryInfo(rep.Id).Name);
+            }
+        }
+
+        // An instance of a multi-instance server serves the calls other instances forward to it
+        // (IForwardHandler, through its trigger interceptor): it answers only for the transactions
+        // that run on it.
+        [Fact]
+        public void ForwardedChangesetLookupIsAnsweredOnlyInATransactionRunningOnTheInstance()
+        {
+            using (SecondServer instance = new SecondServer(serverConf: "<IsMultiInstanceServer>true</IsMultiInstanceServer>"))
+            {
+                RepositoryInfo rep = Remote<IRepositoryHandler>(instance.Port).CreateRepository(
+                    "fwd" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+                long mainId = Remote<IBranchHandler>(instance.Port).GetMainBranch(rep.Id).Id;
+                IItemHandler items = Remote<IItemHandler>(instance.Port);
+                long rootRevId = items.GetChangesetTree(rep.Id, 0, "/", TreeOptions.Recursive).RevInfo.Id;
+                IForwardHandler forward = Remote<IForwardHandler>(instance.Port);
+
+                try
+                {
+                    CmCallContext.Current.SetCurrentTransaction(Guid.NewGuid());
+                    CheckInResult checkin = items.CheckIn(
+                        rep.Id, mainId, rootRevId, new CheckinSource { comment = "in a transaction", parentCset = 0 }, CheckinOptions.None);
+                    Assert.Equal(checkin.CreatedChangesetId, forward.TryGetChangesetInfo(rep.Id, checkin.CreatedChangesetId).ChangesetId);
+
+                    CmCallContext.Current.SetCurrentTransaction(Guid.NewGuid());
+                    Assert.Null(forward.TryGetChangesetInfo(rep.Id, checkin.CreatedChangesetId));
+                }
+                finally
+                {
+                    CmCallContext.Current.CleanCurrentTransaction();
+                }
+            }
+        }
+
+        static T Remote<T>(int port) where T : class
+        {
+            CmCallContext.Current.SetCredentials(new Credentials(
+                new SEID(Environment.UserName, false), SEIDWorkingMode.NameWorkingMode));
+            return ServiceLocator.GetRemoteService<T>(PlasticServer.ParseForTesting("127.0.0.1:" + port));
+        }
+    }
+}
