@@ -1,9 +1,13 @@
 using System;
+using System.IO;
+using System.Threading;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
+using Codice.CM.Server.WatchDog;
+using Newtonsoft.Json;
 using PlasticPipe;
 using Server.Tests.Start;
 using Xunit;
@@ -74,6 +78,33 @@ namespace Server.Tests.ServerCore
                     CmCallContext.Current.CleanCurrentTransaction();
                 }
             }
+        }
+
+        // The health snapshot the watchdog reads: written every 5 seconds, while the server runs,
+        // to hounddog.<pid>.json in the server's temp folder.
+        [Fact]
+        public void HoundDogSnapshotTellsTheWorkerThreadsAndTheCallsServed()
+        {
+            using (SecondServer server = new SecondServer(serverConf: "<EnableHoundDogThread>true</EnableHoundDogThread>"))
+            {
+                Remote<IRepositoryHandler>(server.Port).GetRepositoryList(RepositoryType.VCS);
+                string path = Path.Combine(server.Dir, "tmp", "hounddog." + Environment.ProcessId + ".json");
+
+                string snapshot = string.Empty;
+                for (int i = 0; i < 150 && !snapshot.Contains("GetRepositoryList"); i++, Thread.Sleep(100))
+                    snapshot = File.Exists(path) ? ReadShared(path) : string.Empty;
+
+                HoundDogInfo info = JsonConvert.DeserializeObject<HoundDogInfo>(snapshot);
+                Assert.True(info.ThreadsMax > 0);
+                Assert.Contains(info.MethodStats, m => m.MethodName.Contains("GetRepositoryList") && m.LastMinRequestCount > 0);
+            }
+        }
+
+        static string ReadShared(string path)
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(
+                path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                return reader.ReadToEnd();
         }
 
         static T Remote<T>(int port) where T : class

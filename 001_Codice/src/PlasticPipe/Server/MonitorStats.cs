@@ -432,8 +432,7 @@ namespace PlasticPipe.Server
         }
 
         /// <summary>
-        /// idx is cast straight to PlasticMethods, so entry idx is reported under the enum value
-        /// whose number equals idx. Numbers not defined in the enum are skipped.
+        /// One entry per PlasticMethods value, with the totals Add kept at that method's index.
         /// </summary>
         public MethodList GetMethodList(DateTime utcNow)
         {
@@ -446,12 +445,11 @@ namespace PlasticPipe.Server
             MethodList result = new MethodList();
             result.Items = new List<MethodInfo>(lastHourCalls.Length);
 
-            for (int idx = 0; idx < lastHourCalls.Length; idx++)
+            foreach (KeyValuePair<PlasticMethods, int> method in mPlasticMethodsIndex)
             {
-                PlasticMethods methodName = (PlasticMethods)idx;
-
-                if (!Enum.IsDefined(typeof(PlasticMethods), methodName))
-                    continue;
+                // Add keeps each method's totals at the method's index, not at its value.
+                int idx = method.Value;
+                PlasticMethods methodName = method.Key;
 
                 MethodInfo methodInfo = new MethodInfo();
 
