@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
@@ -15,7 +16,7 @@ using Xunit;
 namespace Server.Tests.ServerCore
 {
     // The server core's jobs that need a server of their own settings, each reached over the
-    // network on a second instance.
+    // network on a second instance, or the program run as its own process.
     [Collection("Server")]
     public class SecondServerTests
     {
@@ -97,6 +98,43 @@ namespace Server.Tests.ServerCore
                 HoundDogInfo info = JsonConvert.DeserializeObject<HoundDogInfo>(snapshot);
                 Assert.True(info.ThreadsMax > 0);
                 Assert.Contains(info.MethodStats, m => m.MethodName.Contains("GetRepositoryList") && m.LastMinRequestCount > 0);
+            }
+        }
+
+        // The alerts channel the watchdog reads, opened by the start from --alertsin/--alertsout:
+        // the program run as its own process raises "Node starting up!" on the Lifecycle topic,
+        // then refuses to run without a licence.
+        [Fact]
+        public void TheStartRaisesItsLifecycleAlertOnTheAlertsChannel()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "alerts-" + Guid.NewGuid().ToString("N"));
+            ProcessStartInfo start = new ProcessStartInfo("dotnet")
+            {
+                WorkingDirectory = AppContext.BaseDirectory,
+                RedirectStandardOutput = true,
+                RedirectStandardInput = true
+            };
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "plasticd.dll"), "--console",
+                "--alertsin=" + Path.Combine(dir, "in"), "--alertsout=" + Path.Combine(dir, "out") })
+                start.ArgumentList.Add(arg);
+            try
+            {
+                using (Process program = Process.Start(start))
+                {
+                    program.StandardOutput.ReadToEnd();
+                    Assert.True(program.WaitForExit(60000));
+                    Assert.Equal(1, program.ExitCode);
+                }
+
+                ProcessChannel.Line line = ProcessChannel.LineParser.Deserialize(
+                    Assert.Single(File.ReadAllLines(Path.Combine(dir, "out"))));
+                AlertTopicMessage alert = System.Text.Json.JsonSerializer.Deserialize<AlertTopicMessage>(line.ExtraInfo);
+                Assert.Equal("alerttopicmessage", line.Command);
+                Assert.Equal(("Lifecycle", "info", "Node starting up!"), (alert.Topic, alert.Severity, alert.Message));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
             }
         }
 
