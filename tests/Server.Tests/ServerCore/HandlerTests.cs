@@ -178,6 +178,19 @@ namespace Server.Tests.ServerCore
             Assert.Equal(rep.GUID, mServer.Remote<IRepositoryHandler>().GetRepositoryInfo(rep.Name).GUID);
         }
 
+        [Fact]
+        public void CheckinIsRefusedToAUserDeniedTheCheckinPermissionOnTheRepository()
+        {
+            RepositoryInfo rep = NewRepository();
+            long mainId = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id;
+
+            mServer.Remote<ISecurityHandler>().SetPermissions(rep, new SEID(Environment.UserName, false),
+                Permissions.NO_PERMISSIONS, Permissions.ci, Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS);
+
+            Assert.Throws<CmSecurityAclException>(() => CheckIn(rep, mainId, 0, "a.txt", "a"));
+            Assert.Equal(0, mServer.Remote<IItemHandler>().GetLastChangesetOnBranch(rep.Id, mainId).ChangesetId);
+        }
+
         // A checkin as a client makes it: the file's data stored under a new revision id, then
         // the changed tree (the root with the added or checked-out file) checked in over its parent.
         internal long CheckIn(RepositoryInfo rep, long branchId, long parentCset, string name, string content)
