@@ -105,14 +105,57 @@ namespace Server.Tests.DevOps
             Assert.Contains("main is green", mail.Data);
         }
 
+        // The trunk bot stored before the start works as the user of its API key: once a review
+        // of a task branch is reviewed, it merges the branch into main and marks it merged.
+        [Fact]
+        public async Task TheTrunkBotBuiltAtTheStartMergesAReviewedBranchIntoMain()
+        {
+            await WithWebApi(async (http, api) =>
+            {
+                string repo = api + "repos/" + mServer.TrunkBotRepository;
+                string org = api + "organizations/local/repos/" + mServer.TrunkBotRepository;
+                await Send(http, HttpMethod.Post, api + "organizations/local/repos",
+                    "{\"name\":\"" + mServer.TrunkBotRepository + "\"}");
+                await Send(http, HttpMethod.Post, repo + "/attributes", "{\"name\":\"status\",\"comment\":\"\"}");
+                long main = (long)(await Send(http, HttpMethod.Post, org + "/branch/main/checkin",
+                    Checkin(0, "/src")))["changesetId"];
+                await Send(http, HttpMethod.Post, repo + "/branches",
+                    "{\"name\":\"/main/task1\",\"changeset\":" + main + "}");
+                await Send(http, HttpMethod.Post, org + "/branch/main%2Ftask1/checkin", Checkin(main, "/doc"));
+
+                await Send(http, HttpMethod.Post, repo + "/codereview", "{\"title\":\"Check task1\"," +
+                    "\"status\":\"Reviewed\",\"object\":{\"type\":\"Branch\",\"spec\":\"/main/task1\"}}");
+
+                string status = repo + "/attributes/status/branch/main/task1";
+                for (int i = 0; i < 300 && !(await http.GetStringAsync(status)).Contains("merged"); i++)
+                    await Task.Delay(100);
+
+                Assert.Equal("merged", (string)JObject.Parse(await http.GetStringAsync(status))["value"]);
+                Assert.Contains("\"doc\"", await http.GetStringAsync(repo + "/branch/main/items/"));
+            });
+        }
+
+        static string Checkin(long parent, string dir)
+        {
+            return "{\"comment\":\"add " + dir + "\",\"changesetId\":" + parent + ",\"changes\":[{" +
+                "\"changeType\":\"added\",\"itemType\":\"dir\",\"path\":\"" + dir + "\"," +
+                "\"content\":\"" + Guid.Empty + "\"}]}";
+        }
+
+        static async Task<JObject> Send(HttpClient http, HttpMethod method, string url, string json)
+        {
+            HttpResponseMessage response = await http.SendAsync(new HttpRequestMessage(method, url) {
+                Content = new StringContent(json, Encoding.UTF8, "application/json") });
+            string body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, url + ": " + body);
+            return body.StartsWith("{") ? JObject.Parse(body) : new JObject();
+        }
+
         // The web API called with a user API key, as the web admin's API keys page stores it.
         async Task WithWebApi(Func<HttpClient, string, Task> calls)
         {
-            string key = Guid.NewGuid().ToString("N");
-            string keyFile = Path.Combine(DevopsStoragePath.Get(), "config", "apikeys", "user", key + ".key");
-            Directory.CreateDirectory(Path.GetDirectoryName(keyFile));
-            File.WriteAllText(keyFile, new JObject(
-                new JProperty("key", key), new JProperty("seid", Environment.UserName)).ToString());
+            string key = CloudDevOpsServer.SaveUserApiKey();
+            string keyFile = CloudDevOpsServer.UserApiKeyFile(key);
             try
             {
                 using (HttpClient http = new HttpClient())
@@ -158,6 +201,10 @@ namespace Server.Tests.DevOps
                 { "teamcity", TeamCity.RunQueuedBuilds } };
 
             ServerConf.UnitTesting = true;
+            // The licence manager outlives a server started before in this process, and with the
+            // licence it holds the new start would not load the testing licence's user limit into
+            // its settings (a limit of 0): the next start loads it anew.
+            SecurityManager.License.LicenseManagerFactory.ResetForTesting();
             string dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
 
@@ -176,6 +223,21 @@ namespace Server.Tests.DevOps
             SavePlug("slack", PlugType.Notifier, "{\"slackToken\":\"xoxb-1\"}");
             SavePlug("email", PlugType.Notifier,
                 "{\"smtpServer\":\"127.0.0.1\",\"port\":" + Smtp.Port + ",\"sender\":\"bot@example.com\"}");
+
+            // The trunk bot, stored as the web admin's mergebot pages store it, with the API key
+            // of the user the tests run as.
+            mBotKey = SaveUserApiKey();
+            TrunkBotRepository = "trunk" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            mTrunkBot = "trunkbot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            MergebotConfigStorage.SaveMergebot(DevopsStoragePath.Get(), new MergebotConfig {
+                Name = mTrunkBot, Type = "trunkbot", ApiKey = "", Start = true,
+                Configuration = new JObject(
+                    new JProperty("repository", TrunkBotRepository), new JProperty("trunk_branch", "/main"),
+                    new JProperty("branch_prefix", "task"), new JProperty("bot_user", mBotKey),
+                    new JProperty("plastic_group", JObject.Parse(
+                        "{\"is_approved_code_review_filter_enabled\":true,\"is_branch_attr_filter_enabled\":false," +
+                        "\"status_attribute_group\":{\"name\":\"status\",\"resolved_value\":\"resolved\"," +
+                        "\"testing_value\":\"testing\",\"failed_value\":\"failed\",\"merged_value\":\"merged\"}}"))).ToString() });
 
             string commFile = Path.Combine(dir, "comm");
             mStopFile = Path.Combine(dir, "stop");
@@ -208,11 +270,14 @@ namespace Server.Tests.DevOps
         public Dictionary<string, Action> RunQueuedBuilds { get; }
         public Dictionary<string, string> PlugNames { get; } = new Dictionary<string, string>();
         public int WebAdminPort { get; }
+        public string TrunkBotRepository { get; }
 
         public void Dispose()
         {
             foreach (string name in PlugNames.Values)
                 PlugConfigStorage.DeletePlug(DevopsStoragePath.Get(), name);
+            MergebotConfigStorage.DeleteMergebot(DevopsStoragePath.Get(), mTrunkBot);
+            File.Delete(UserApiKeyFile(mBotKey));
             File.WriteAllText(mStopFile, string.Empty);
             mServer.Join(TimeSpan.FromSeconds(60));
             Jira.Dispose();
@@ -233,12 +298,29 @@ namespace Server.Tests.DevOps
                 Configuration = configuration });
         }
 
+        // A user API key of the user the tests run as, as the web admin's API keys page stores it.
+        internal static string SaveUserApiKey()
+        {
+            string key = Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.GetDirectoryName(UserApiKeyFile(key)));
+            File.WriteAllText(UserApiKeyFile(key), new JObject(
+                new JProperty("key", key), new JProperty("seid", Environment.UserName)).ToString());
+            return key;
+        }
+
+        internal static string UserApiKeyFile(string key)
+        {
+            return Path.Combine(DevopsStoragePath.Get(), "config", "apikeys", "user", key + ".key");
+        }
+
         static string Server(string url)
         {
             return "{\"url\":\"" + url + "\",\"user\":\"ann\",\"password\":\"secret\"}";
         }
 
         readonly string mStopFile;
+        readonly string mBotKey;
+        readonly string mTrunkBot;
         readonly Thread mServer;
         readonly Uri mSlackApiBaseUri;
     }
