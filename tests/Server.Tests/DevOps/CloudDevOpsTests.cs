@@ -18,6 +18,7 @@ using Server.Tests.Start;
 using SlackServer;
 using SmtpServer;
 using TeamCityServer;
+using TtsServer;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -37,19 +38,21 @@ namespace Server.Tests.DevOps
             mServer = server;
         }
 
-        [Fact]
-        public async Task TheWebApiReadsAndChangesAnIssueThroughAJiraPlugBuiltAtTheStart()
+        [Theory]
+        [InlineData("jira")]
+        [InlineData("tts")]
+        public async Task TheWebApiReadsAndChangesAnIssueThroughAnIssueTrackerPlugBuiltAtTheStart(string plug)
         {
             await WithWebApi(async (http, api) =>
             {
-                string status = api + "issues/" + mServer.PlugNames["jira"] + "/PRJ/7/status";
+                string status = api + "issues/" + mServer.PlugNames[plug] + "/PRJ/7/status";
 
                 Assert.Contains("\"Open\"", await http.GetStringAsync(status));
 
                 HttpResponseMessage set = await http.PutAsync(status, new StringContent(
                     "{\"newValue\":\"Done\"}", Encoding.UTF8, "application/json"));
                 Assert.True(set.IsSuccessStatusCode, await set.Content.ReadAsStringAsync());
-                Assert.Equal("Done", mServer.Jira.GetIssue("PRJ-7").Status);
+                Assert.Contains("\"Done\"", await http.GetStringAsync(status));
             });
         }
 
@@ -77,6 +80,30 @@ namespace Server.Tests.DevOps
                 body = await http.GetStringAsync(status);
                 Assert.True(Read(body, "isFinished"));
                 Assert.True(Read(body, "succeeded"));
+            });
+        }
+
+        // The hal plug runs its server-upgrade plan through the Hal client; the plan's status
+        // carries the build's URL that the client gives.
+        [Fact]
+        public async Task TheWebApiRunsAPlanThroughTheHalPlugBuiltAtTheStart()
+        {
+            await WithWebApi(async (http, api) =>
+            {
+                string ci = api + "ci/" + mServer.PlugNames["hal"] + "/upgrade-server";
+                HttpResponseMessage launch = await http.PostAsync(ci, new StringContent(
+                    "{\"objectSpec\":\"cs:7@repo\",\"comment\":\"upgrade\",\"properties\":{}}",
+                    Encoding.UTF8, "application/json"));
+                string body = await launch.Content.ReadAsStringAsync();
+                Assert.True(launch.IsSuccessStatusCode, body);
+                string status = ci + "/" + (string)JObject.Parse(body)["value"];
+
+                for (int i = 0; i < 100 && !Read(body = await http.GetStringAsync(status), "isFinished"); i++)
+                    await Task.Delay(100);
+
+                Assert.True(Read(body, "succeeded"), body);
+                Assert.StartsWith("http://hal.example.com/builds/task/",
+                    (string)JObject.Parse(body).GetValue("explanation", StringComparison.OrdinalIgnoreCase));
             });
         }
 
@@ -185,6 +212,8 @@ namespace Server.Tests.DevOps
             Jira = new JiraStandIn("ann", "secret");
             Jira.AddIssue("PRJ-7", new TrackerTask { Title = "Fix it", Status = "Open" });
             Jira.AddTransition("Resolve", "Done");
+            Tts = new TtsStandIn("ann", "secret");
+            Tts.AddTask("7", "Fix it", "Open");
             Bamboo = new BambooRestStandIn("ann", "secret");
             Bamboo.AddPlan("PRJ-CI", variables => variables["plasticscm.objectspec"] == "br:/main/scm7@repo");
             Jenkins = new JenkinsStandIn("ann", "secret");
@@ -213,10 +242,20 @@ namespace Server.Tests.DevOps
                 .Replace("</ServerConfigData>",
                     "  <EnableCloudDevOps>true</EnableCloudDevOps>\n" +
                     "  <CloudDevOpsAllowedInternalNetworks>127.0.0.1</CloudDevOpsAllowedInternalNetworks>\n" +
+                    "  <HalbotAllowedOrganizations>@NO_ORGANIZATIONS@</HalbotAllowedOrganizations>\n" +
                     "</ServerConfigData>"));
 
             // The plugs the server builds at its start, stored as the web admin's DevOps pages store them.
             SavePlug("jira", PlugType.IssueTracker, Server(Jira.BaseUrl));
+            SavePlug("tts", PlugType.IssueTracker, Server(Tts.BaseUrl));
+            SavePlug("hal", PlugType.ContinuousIntegration, new JObject(
+                new JProperty("halClientExe", Path.Combine(StubsFolder(), "HalClient", "hal-client")),
+                new JProperty("halServer", "hal.example.com"), new JProperty("halServerExe", "halserver"),
+                new JProperty("loggerUrl", "http://hal.example.com/log"), new JProperty("plasticCliExe", "cm"),
+                new JProperty("checkConnectionMaxRetries", 1), new JProperty("checkConnectionRetryWaitMilliseconds", 1),
+                new JProperty("maxTestsFailuresThreshold", 1), new JProperty("defaultHardRetriesForTaskTests", 1),
+                new JProperty("defaultHardRetriesForReleaseTests", 1), new JProperty("minFreeSpaceRequiredAuxFolderMegaBytes", 1),
+                new JProperty("minFreeSpaceRequiredServerReleaseFolderMegaBytes", 1)).ToString());
             SavePlug("bamboo", PlugType.ContinuousIntegration, Server(Bamboo.BaseUrl + "/"));
             SavePlug("jenkins", PlugType.ContinuousIntegration, Server(Jenkins.BaseUrl));
             SavePlug("teamcity", PlugType.ContinuousIntegration, Server(TeamCity.BaseUrl + "/"));
@@ -262,6 +301,7 @@ namespace Server.Tests.DevOps
         }
 
         public JiraStandIn Jira { get; }
+        public TtsStandIn Tts { get; }
         public BambooRestStandIn Bamboo { get; }
         public JenkinsStandIn Jenkins { get; }
         public TeamCityStandIn TeamCity { get; }
@@ -281,6 +321,7 @@ namespace Server.Tests.DevOps
             File.WriteAllText(mStopFile, string.Empty);
             mServer.Join(TimeSpan.FromSeconds(60));
             Jira.Dispose();
+            Tts.Dispose();
             Bamboo.Dispose();
             Jenkins.Dispose();
             TeamCity.Dispose();
@@ -311,6 +352,15 @@ namespace Server.Tests.DevOps
         internal static string UserApiKeyFile(string key)
         {
             return Path.Combine(DevopsStoragePath.Get(), "config", "apikeys", "user", key + ".key");
+        }
+
+        // The stand-ins' folder of the source tree the tests were built from.
+        static string StubsFolder()
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs")))
+                dir = Path.GetDirectoryName(dir);
+            return Path.Combine(dir, "stubs");
         }
 
         static string Server(string url)
