@@ -162,6 +162,35 @@ namespace Server.Tests.DevOps
             });
         }
 
+        // The conflicts bot stored before the start tries the merge of a resolved task branch into
+        // main on a shelve and lists the branch as ready to merge.
+        [Fact]
+        public async Task TheConflictsBotBuiltAtTheStartFindsAResolvedBranchReadyToMerge()
+        {
+            await WithWebApi(async (http, api) =>
+            {
+                string repo = api + "repos/" + mServer.ConflictsBotRepository;
+                string org = api + "organizations/local/repos/" + mServer.ConflictsBotRepository;
+                await Send(http, HttpMethod.Post, api + "organizations/local/repos",
+                    "{\"name\":\"" + mServer.ConflictsBotRepository + "\"}");
+                await Send(http, HttpMethod.Post, repo + "/attributes", "{\"name\":\"status\",\"comment\":\"\"}");
+                long main = (long)(await Send(http, HttpMethod.Post, org + "/branch/main/checkin",
+                    Checkin(0, "/src")))["changesetId"];
+                await Send(http, HttpMethod.Post, repo + "/branches",
+                    "{\"name\":\"/main/task2\",\"changeset\":" + main + "}");
+                await Send(http, HttpMethod.Post, org + "/branch/main%2Ftask2/checkin", Checkin(main, "/doc"));
+
+                await Send(http, HttpMethod.Put, repo + "/attributes/status",
+                    "{\"targetType\":\"branch\",\"targetName\":\"/main/task2\",\"value\":\"resolved\"}");
+
+                for (int i = 0; i < 300 && !File.Exists(mServer.ConflictsBotReadyFile); i++)
+                    await Task.Delay(100);
+
+                Assert.EndsWith("|/main/task2", Assert.Single(File.ReadAllLines(mServer.ConflictsBotReadyFile)));
+                Assert.DoesNotContain("\"doc\"", await http.GetStringAsync(repo + "/branch/main/items/"));
+            });
+        }
+
         static string Checkin(long parent, string dir)
         {
             return "{\"comment\":\"add " + dir + "\",\"changesetId\":" + parent + ",\"changes\":[{" +
@@ -277,6 +306,17 @@ namespace Server.Tests.DevOps
                         "{\"is_approved_code_review_filter_enabled\":true,\"is_branch_attr_filter_enabled\":false," +
                         "\"status_attribute_group\":{\"name\":\"status\",\"resolved_value\":\"resolved\"," +
                         "\"testing_value\":\"testing\",\"failed_value\":\"failed\",\"merged_value\":\"merged\"}}"))).ToString() });
+            ConflictsBotRepository = "conflicts" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            mConflictsBot = "conflictsbot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            ConflictsBotReadyFile = Path.Combine(DevopsStoragePath.Get(), "builtin", "mergebots",
+                "conflictsbot", "config", "ready_to_merge." + mConflictsBot + ".txt");
+            MergebotConfigStorage.SaveMergebot(DevopsStoragePath.Get(), new MergebotConfig {
+                Name = mConflictsBot, Type = "conflictsbot", ApiKey = "", Start = true,
+                Configuration = new JObject(
+                    new JProperty("repository", ConflictsBotRepository), new JProperty("trunk_branch", "/main"),
+                    new JProperty("branch_prefix", "task"), new JProperty("bot_user", mBotKey),
+                    new JProperty("status_attribute_group", new JObject(new JProperty("name", "status"),
+                        new JProperty("resolved_value", "resolved"), new JProperty("failed_value", "failed")))).ToString() });
 
             string commFile = Path.Combine(dir, "comm");
             mStopFile = Path.Combine(dir, "stop");
@@ -311,12 +351,16 @@ namespace Server.Tests.DevOps
         public Dictionary<string, string> PlugNames { get; } = new Dictionary<string, string>();
         public int WebAdminPort { get; }
         public string TrunkBotRepository { get; }
+        public string ConflictsBotRepository { get; }
+        public string ConflictsBotReadyFile { get; }
 
         public void Dispose()
         {
             foreach (string name in PlugNames.Values)
                 PlugConfigStorage.DeletePlug(DevopsStoragePath.Get(), name);
             MergebotConfigStorage.DeleteMergebot(DevopsStoragePath.Get(), mTrunkBot);
+            MergebotConfigStorage.DeleteMergebot(DevopsStoragePath.Get(), mConflictsBot);
+            File.Delete(ConflictsBotReadyFile);
             File.Delete(UserApiKeyFile(mBotKey));
             File.WriteAllText(mStopFile, string.Empty);
             mServer.Join(TimeSpan.FromSeconds(60));
@@ -371,6 +415,7 @@ namespace Server.Tests.DevOps
         readonly string mStopFile;
         readonly string mBotKey;
         readonly string mTrunkBot;
+        readonly string mConflictsBot;
         readonly Thread mServer;
         readonly Uri mSlackApiBaseUri;
     }
