@@ -10,7 +10,9 @@ using System.Threading.Tasks;
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
 using Codice.CM.Server.Devops;
+using Codice.CM.Server;
 using Newtonsoft.Json.Linq;
+using PolarionWebServices;
 using Server.Tests.Start;
 using WebAdmin.WebApi.Controllers.Authentication.Storage.ApiKeys;
 using Xunit;
@@ -121,6 +123,52 @@ namespace Server.Tests.DevOps
             {
                 File.Delete(KeyFile(key));
                 File.Delete(UserKeyFile(userKey));
+            }
+        }
+
+        // Process mode: the server starts the polarion plug's program from its folder, the program
+        // connects back over /plug with its connection key and answers through Polarion's web
+        // services.
+        [Fact]
+        public async Task APolarionPlugProcessStartedByTheServerAnswersAnIssueStatus()
+        {
+            string devops = DevopsStoragePath.Get();
+            string definition = PlugDefinitionStorage.GetDefinitionFilePath(devops, "polarion");
+            string name = "polarion" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string key = NewConnectionKey();
+            string userKey = NewUserKey();
+            IDevopsPlugService plugs = ServiceGarage.Get().GetDevopsPlugService();
+
+            using (PolarionWebServicesStandIn polarion = new PolarionWebServicesStandIn("ann", "secret"))
+            using (HttpClient http = new HttpClient())
+            {
+                polarion.AddWorkItem("PRJ", "7", "Fix it", "open");
+                PlugDefinitionStorage.SavePlug(new PlugDefinition {
+                    Name = "polarion", Type = PlugType.IssueTracker, BuiltIn = true,
+                    Command = "${builtIn}/polarionplug" }, definition);
+                PlugConfigStorage.SavePlug(devops, new PlugConfig {
+                    Name = name, Plug = "polarion", Type = PlugType.IssueTracker, ApiKey = key,
+                    Configuration = "{\"url\":\"" + polarion.BaseUrl + "\",\"user\":\"ann\",\"password\":\"secret\"}" });
+                http.DefaultRequestHeaders.Add("Authorization", "ApiKey " + userKey);
+                string issues = "http://localhost:" + mServer.WebAdminPort + "/api/v1/issues/" + name + "/";
+                try
+                {
+                    plugs.StartPlug(0, name);
+
+                    for (int i = 0; i < 150 && !(await http.GetStringAsync(issues + "checkconnection")).Contains("True"); i++)
+                        await Task.Delay(100);
+
+                    Assert.Equal("open", (string)JObject.Parse(
+                        await http.GetStringAsync(issues + "PRJ/7/status"))["value"]);
+                }
+                finally
+                {
+                    plugs.StopPlug(0, name);
+                    PlugConfigStorage.DeletePlug(devops, name);
+                    PlugDefinitionStorage.DeletePlug(definition);
+                    File.Delete(KeyFile(key));
+                    File.Delete(UserKeyFile(userKey));
+                }
             }
         }
 
