@@ -191,6 +191,46 @@ namespace Server.Tests.DevOps
             });
         }
 
+        // Halbot, allowed by the server's halbot allow-list and started by the server's mergebot
+        // service once its repository exists, takes a resolved task branch whose Jira task is
+        // resolved, merges it into main (its build plan skipped by the branch's skip attribute)
+        // and marks the branch and the task merged.
+        [Fact]
+        public async Task HalbotBuiltAtTheStartMergesAResolvedTaskBranchIntoMain()
+        {
+            await WithWebApi(async (http, api) =>
+            {
+                string repo = api + "repos/" + mServer.HalBotRepository;
+                string org = api + "organizations/local/repos/" + mServer.HalBotRepository;
+                await Send(http, HttpMethod.Post, api + "organizations/local/repos",
+                    "{\"name\":\"" + mServer.HalBotRepository + "\"}");
+                foreach (string attribute in new[] { "status", "skipplan", "buildnumber" })
+                    await Send(http, HttpMethod.Post, repo + "/attributes", "{\"name\":\"" + attribute + "\",\"comment\":\"\"}");
+                long main = (long)(await Send(http, HttpMethod.Post, org + "/branch/main/checkin",
+                    Checkin(0, "/src")))["changesetId"];
+                await Send(http, HttpMethod.Post, repo + "/branches",
+                    "{\"name\":\"/main/task8\",\"changeset\":" + main + "}");
+                await Send(http, HttpMethod.Post, org + "/branch/main%2Ftask8/checkin", Checkin(main, "/doc"));
+                IDevopsMergebotService mergebots = ServiceGarage.Get().GetDevopsMergebotService();
+                mergebots.StartMergebot(0, string.Empty, mServer.HalBot);
+                Assert.Contains(mServer.HalBot, mergebots.GetRunningMergebots(0));
+
+                await Send(http, HttpMethod.Put, repo + "/attributes/skipplan",
+                    "{\"targetType\":\"branch\",\"targetName\":\"/main/task8\",\"value\":\"true\"}");
+                await Send(http, HttpMethod.Put, repo + "/attributes/status",
+                    "{\"targetType\":\"branch\",\"targetName\":\"/main/task8\",\"value\":\"resolved\"}");
+
+                string status = repo + "/attributes/status/branch/main/task8";
+                for (int i = 0; i < 600 && !(await http.GetStringAsync(status)).Contains("merged"); i++)
+                    await Task.Delay(100);
+
+                Assert.Equal("merged", (string)JObject.Parse(await http.GetStringAsync(status))["value"]);
+                Assert.Contains("\"doc\"", await http.GetStringAsync(repo + "/branch/main/items/"));
+                Assert.Equal("Done", mServer.Jira.GetIssue("PRJ-8").Status);
+                mergebots.StopMergebot(0, mServer.HalBot);
+            });
+        }
+
         static string Checkin(long parent, string dir)
         {
             return "{\"comment\":\"add " + dir + "\",\"changesetId\":" + parent + ",\"changes\":[{" +
@@ -241,6 +281,7 @@ namespace Server.Tests.DevOps
             Jira = new JiraStandIn("ann", "secret");
             Jira.AddIssue("PRJ-7", new TrackerTask { Title = "Fix it", Status = "Open" });
             Jira.AddTransition("Resolve", "Done");
+            Jira.AddIssue("PRJ-8", new TrackerTask { Title = "Add the docs", Status = "Resolved", Owner = "ann" });
             Tts = new TtsStandIn("ann", "secret");
             Tts.AddTask("7", "Fix it", "Open");
             Bamboo = new BambooRestStandIn("ann", "secret");
@@ -306,6 +347,29 @@ namespace Server.Tests.DevOps
                         "{\"is_approved_code_review_filter_enabled\":true,\"is_branch_attr_filter_enabled\":false," +
                         "\"status_attribute_group\":{\"name\":\"status\",\"resolved_value\":\"resolved\"," +
                         "\"testing_value\":\"testing\",\"failed_value\":\"failed\",\"merged_value\":\"merged\"}}"))).ToString() });
+            // Halbot keeps its branch queue per organization, not per bot: a queue left by an
+            // earlier run names a repository this server lacks.
+            DeleteHalBotQueue();
+            HalBotRepository = "hal" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            HalBot = "halbot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            MergebotConfigStorage.SaveMergebot(DevopsStoragePath.Get(), new MergebotConfig {
+                Name = HalBot, Type = "halbot", ApiKey = "", Start = false,
+                Configuration = new JObject(
+                    new JProperty("repository", HalBotRepository),
+                    new JProperty("plasticGroup", new JObject(
+                        new JProperty("botUser", mBotKey), new JProperty("trunkBranch", "/main"),
+                        new JProperty("buildNumberAttribute", "buildnumber"), new JProperty("plasticBranchPrefix", "task"),
+                        new JProperty("statusAttributeGroup", new JObject(new JProperty("statusAttribute", "status"),
+                            new JProperty("resolvedValue", "resolved"), new JProperty("failedValue", "failed"),
+                            new JProperty("mergedValue", "merged"))),
+                        new JProperty("skipPlanAttributeGroup", new JObject(new JProperty("skipPlanAttribute", "skipplan"))))),
+                    new JProperty("issuesGroup", new JObject(new JProperty("jira", new JObject(
+                        new JProperty("plugName", PlugNames["jira"]), new JProperty("projectKey", "PRJ"),
+                        new JProperty("fields", new JObject(new JProperty("title", "summary"),
+                            new JProperty("status", "status"), new JProperty("assigned", "assignee"))),
+                        new JProperty("statuses", new JObject(new JProperty("open", "Open"),
+                            new JProperty("resolved", "Resolved"), new JProperty("merged", "Done"))))))),
+                    new JProperty("ciGroup", new JObject(new JProperty("plug", PlugNames["hal"])))).ToString() });
             ConflictsBotRepository = "conflicts" + Guid.NewGuid().ToString("N").Substring(0, 8);
             mConflictsBot = "conflictsbot" + Guid.NewGuid().ToString("N").Substring(0, 8);
             ConflictsBotReadyFile = Path.Combine(DevopsStoragePath.Get(), "builtin", "mergebots",
@@ -352,6 +416,8 @@ namespace Server.Tests.DevOps
         public int WebAdminPort { get; }
         public string TrunkBotRepository { get; }
         public string ConflictsBotRepository { get; }
+        public string HalBotRepository { get; }
+        public string HalBot { get; }
         public string ConflictsBotReadyFile { get; }
 
         public void Dispose()
@@ -360,6 +426,8 @@ namespace Server.Tests.DevOps
                 PlugConfigStorage.DeletePlug(DevopsStoragePath.Get(), name);
             MergebotConfigStorage.DeleteMergebot(DevopsStoragePath.Get(), mTrunkBot);
             MergebotConfigStorage.DeleteMergebot(DevopsStoragePath.Get(), mConflictsBot);
+            MergebotConfigStorage.DeleteMergebot(DevopsStoragePath.Get(), HalBot);
+            DeleteHalBotQueue();
             File.Delete(ConflictsBotReadyFile);
             File.Delete(UserApiKeyFile(mBotKey));
             File.WriteAllText(mStopFile, string.Empty);
@@ -381,6 +449,13 @@ namespace Server.Tests.DevOps
             PlugConfigStorage.SavePlug(DevopsStoragePath.Get(), new PlugConfig {
                 Name = PlugNames[plug], Plug = plug, Type = type, ApiKey = "", Start = true,
                 Configuration = configuration });
+        }
+
+        static void DeleteHalBotQueue()
+        {
+            string queue = Path.Combine(DevopsStoragePath.Get(), "custom", "mergebots", "halbot");
+            if (Directory.Exists(queue))
+                Directory.Delete(queue, true);
         }
 
         // A user API key of the user the tests run as, as the web admin's API keys page stores it.
