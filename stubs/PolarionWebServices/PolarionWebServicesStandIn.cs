@@ -105,6 +105,7 @@ namespace PolarionWebServices
         static void Fault(HttpListenerResponse response, string message)
         {
             Reply(response, 500, "text/xml; charset=utf-8", new XElement(SOAP + "Envelope",
+                new XAttribute(XNamespace.Xmlns + "soapenv", SOAP.NamespaceName),
                 new XElement(SOAP + "Body", new XElement(SOAP + "Fault",
                     new XElement("faultcode", "soapenv:Server"),
                     new XElement("faultstring", message)))).ToString(SaveOptions.DisableFormatting));

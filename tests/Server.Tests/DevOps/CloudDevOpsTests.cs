@@ -231,6 +231,30 @@ namespace Server.Tests.DevOps
             });
         }
 
+        // A bot whose user API key does not exist is not started, and a name with no stored
+        // configuration is refused.
+        [Fact]
+        public void TheMergebotServiceStartsNoBotWithoutItsUserKeyOrItsConfiguration()
+        {
+            IDevopsMergebotService mergebots = ServiceGarage.Get().GetDevopsMergebotService();
+            string name = "trunkbot" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            MergebotConfigStorage.SaveMergebot(DevopsStoragePath.Get(), new MergebotConfig {
+                Name = name, Type = "trunkbot", ApiKey = "", Start = false,
+                Configuration = CloudDevOpsServer.TrunkBotConfiguration(mServer.TrunkBotRepository, "no-such-key") });
+            try
+            {
+                mergebots.StartMergebot(0, string.Empty, name);
+
+                Assert.DoesNotContain(name, mergebots.GetRunningMergebots(0));
+                Exception e = Assert.Throws<Exception>(() => mergebots.StartMergebot(0, string.Empty, "nosuchbot"));
+                Assert.Equal("The mergebot nosuchbot cannot be started because its configuration cannot be found.", e.Message);
+            }
+            finally
+            {
+                MergebotConfigStorage.DeleteMergebot(DevopsStoragePath.Get(), name);
+            }
+        }
+
         static string Checkin(long parent, string dir)
         {
             return "{\"comment\":\"add " + dir + "\",\"changesetId\":" + parent + ",\"changes\":[{" +
@@ -340,13 +364,7 @@ namespace Server.Tests.DevOps
             mTrunkBot = "trunkbot" + Guid.NewGuid().ToString("N").Substring(0, 8);
             MergebotConfigStorage.SaveMergebot(DevopsStoragePath.Get(), new MergebotConfig {
                 Name = mTrunkBot, Type = "trunkbot", ApiKey = "", Start = true,
-                Configuration = new JObject(
-                    new JProperty("repository", TrunkBotRepository), new JProperty("trunk_branch", "/main"),
-                    new JProperty("branch_prefix", "task"), new JProperty("bot_user", mBotKey),
-                    new JProperty("plastic_group", JObject.Parse(
-                        "{\"is_approved_code_review_filter_enabled\":true,\"is_branch_attr_filter_enabled\":false," +
-                        "\"status_attribute_group\":{\"name\":\"status\",\"resolved_value\":\"resolved\"," +
-                        "\"testing_value\":\"testing\",\"failed_value\":\"failed\",\"merged_value\":\"merged\"}}"))).ToString() });
+                Configuration = TrunkBotConfiguration(TrunkBotRepository, mBotKey) });
             // Halbot keeps its branch queue per organization, not per bot: a queue left by an
             // earlier run names a repository this server lacks.
             DeleteHalBotQueue();
@@ -449,6 +467,18 @@ namespace Server.Tests.DevOps
             PlugConfigStorage.SavePlug(DevopsStoragePath.Get(), new PlugConfig {
                 Name = PlugNames[plug], Plug = plug, Type = type, ApiKey = "", Start = true,
                 Configuration = configuration });
+        }
+
+        // A trunk bot that merges the task branches of the repository whose reviews are reviewed.
+        internal static string TrunkBotConfiguration(string repository, string botKey)
+        {
+            return new JObject(
+                new JProperty("repository", repository), new JProperty("trunk_branch", "/main"),
+                new JProperty("branch_prefix", "task"), new JProperty("bot_user", botKey),
+                new JProperty("plastic_group", JObject.Parse(
+                    "{\"is_approved_code_review_filter_enabled\":true,\"is_branch_attr_filter_enabled\":false," +
+                    "\"status_attribute_group\":{\"name\":\"status\",\"resolved_value\":\"resolved\"," +
+                    "\"testing_value\":\"testing\",\"failed_value\":\"failed\",\"merged_value\":\"merged\"}}"))).ToString();
         }
 
         static void DeleteHalBotQueue()
