@@ -139,16 +139,7 @@ namespace Server.Tests.DevOps
         {
             await WithWebApi(async (http, api) =>
             {
-                string repo = api + "repos/" + mServer.TrunkBotRepository;
-                string org = api + "organizations/local/repos/" + mServer.TrunkBotRepository;
-                await Send(http, HttpMethod.Post, api + "organizations/local/repos",
-                    "{\"name\":\"" + mServer.TrunkBotRepository + "\"}");
-                await Send(http, HttpMethod.Post, repo + "/attributes", "{\"name\":\"status\",\"comment\":\"\"}");
-                long main = (long)(await Send(http, HttpMethod.Post, org + "/branch/main/checkin",
-                    Checkin(0, "/src")))["changesetId"];
-                await Send(http, HttpMethod.Post, repo + "/branches",
-                    "{\"name\":\"/main/task1\",\"changeset\":" + main + "}");
-                await Send(http, HttpMethod.Post, org + "/branch/main%2Ftask1/checkin", Checkin(main, "/doc"));
+                string repo = await NewRepositoryWithTaskBranch(http, api, mServer.TrunkBotRepository, "task1", "status");
 
                 await Send(http, HttpMethod.Post, repo + "/codereview", "{\"title\":\"Check task1\"," +
                     "\"status\":\"Reviewed\",\"object\":{\"type\":\"Branch\",\"spec\":\"/main/task1\"}}");
@@ -169,16 +160,7 @@ namespace Server.Tests.DevOps
         {
             await WithWebApi(async (http, api) =>
             {
-                string repo = api + "repos/" + mServer.ConflictsBotRepository;
-                string org = api + "organizations/local/repos/" + mServer.ConflictsBotRepository;
-                await Send(http, HttpMethod.Post, api + "organizations/local/repos",
-                    "{\"name\":\"" + mServer.ConflictsBotRepository + "\"}");
-                await Send(http, HttpMethod.Post, repo + "/attributes", "{\"name\":\"status\",\"comment\":\"\"}");
-                long main = (long)(await Send(http, HttpMethod.Post, org + "/branch/main/checkin",
-                    Checkin(0, "/src")))["changesetId"];
-                await Send(http, HttpMethod.Post, repo + "/branches",
-                    "{\"name\":\"/main/task2\",\"changeset\":" + main + "}");
-                await Send(http, HttpMethod.Post, org + "/branch/main%2Ftask2/checkin", Checkin(main, "/doc"));
+                string repo = await NewRepositoryWithTaskBranch(http, api, mServer.ConflictsBotRepository, "task2", "status");
 
                 await Send(http, HttpMethod.Put, repo + "/attributes/status",
                     "{\"targetType\":\"branch\",\"targetName\":\"/main/task2\",\"value\":\"resolved\"}");
@@ -200,17 +182,8 @@ namespace Server.Tests.DevOps
         {
             await WithWebApi(async (http, api) =>
             {
-                string repo = api + "repos/" + mServer.HalBotRepository;
-                string org = api + "organizations/local/repos/" + mServer.HalBotRepository;
-                await Send(http, HttpMethod.Post, api + "organizations/local/repos",
-                    "{\"name\":\"" + mServer.HalBotRepository + "\"}");
-                foreach (string attribute in new[] { "status", "skipplan", "buildnumber" })
-                    await Send(http, HttpMethod.Post, repo + "/attributes", "{\"name\":\"" + attribute + "\",\"comment\":\"\"}");
-                long main = (long)(await Send(http, HttpMethod.Post, org + "/branch/main/checkin",
-                    Checkin(0, "/src")))["changesetId"];
-                await Send(http, HttpMethod.Post, repo + "/branches",
-                    "{\"name\":\"/main/task8\",\"changeset\":" + main + "}");
-                await Send(http, HttpMethod.Post, org + "/branch/main%2Ftask8/checkin", Checkin(main, "/doc"));
+                string repo = await NewRepositoryWithTaskBranch(
+                    http, api, mServer.HalBotRepository, "task8", "status", "skipplan", "buildnumber");
                 IDevopsMergebotService mergebots = ServiceGarage.Get().GetDevopsMergebotService();
                 mergebots.StartMergebot(0, string.Empty, mServer.HalBot);
                 Assert.Contains(mServer.HalBot, mergebots.GetRunningMergebots(0));
@@ -253,6 +226,24 @@ namespace Server.Tests.DevOps
             {
                 MergebotConfigStorage.DeleteMergebot(DevopsStoragePath.Get(), name);
             }
+        }
+
+        // A repository with the given attributes, a directory on main and a task branch off it
+        // that adds another: its URL in the web API.
+        static async Task<string> NewRepositoryWithTaskBranch(
+            HttpClient http, string api, string repository, string branch, params string[] attributes)
+        {
+            string repo = api + "repos/" + repository;
+            string org = api + "organizations/local/repos/" + repository;
+            await Send(http, HttpMethod.Post, api + "organizations/local/repos", "{\"name\":\"" + repository + "\"}");
+            foreach (string attribute in attributes)
+                await Send(http, HttpMethod.Post, repo + "/attributes", "{\"name\":\"" + attribute + "\",\"comment\":\"\"}");
+            long main = (long)(await Send(http, HttpMethod.Post, org + "/branch/main/checkin",
+                Checkin(0, "/src")))["changesetId"];
+            await Send(http, HttpMethod.Post, repo + "/branches",
+                "{\"name\":\"/main/" + branch + "\",\"changeset\":" + main + "}");
+            await Send(http, HttpMethod.Post, org + "/branch/main%2F" + branch + "/checkin", Checkin(main, "/doc"));
+            return repo;
         }
 
         static string Checkin(long parent, string dir)
