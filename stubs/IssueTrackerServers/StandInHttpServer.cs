@@ -34,6 +34,13 @@ namespace IssueTrackerServers
 
         protected abstract void Handle(HttpListenerRequest request, HttpListenerResponse response);
 
+        // A web socket request: a server that serves web sockets takes the connection over.
+        protected virtual void AcceptWebSocket(HttpListenerContext context)
+        {
+            Reply(context.Response, 400, "text/plain", "No web sockets here");
+            context.Response.Close();
+        }
+
         protected static void Reply(
             HttpListenerResponse response, int status, string contentType, string body)
         {
@@ -63,6 +70,12 @@ namespace IssueTrackerServers
                 catch (Exception)
                 {
                     return;
+                }
+
+                if (context.Request.IsWebSocketRequest)
+                {
+                    AcceptWebSocket(context);
+                    continue;
                 }
 
                 try

@@ -204,6 +204,35 @@ namespace Server.Tests.DevOps
             });
         }
 
+        // Halbot listens for commands through Slack's Socket Mode: a mention of it in a channel is
+        // acknowledged and answered in the channel.
+        [Fact]
+        public async Task HalbotAnswersACommandMentionedInSlack()
+        {
+            IDevopsMergebotService mergebots = ServiceGarage.Get().GetDevopsMergebotService();
+            mServer.Slack.AddChannel("C0000002", "hal");
+            int connections = mServer.Slack.SocketModeConnections;
+            mergebots.StartMergebot(0, string.Empty, mServer.HalBot);
+            try
+            {
+                // The hello comes 200 ms after the connection.
+                for (int i = 0; i < 100 && mServer.Slack.SocketModeConnections == connections; i++)
+                    await Task.Delay(100);
+                await Task.Delay(500);
+
+                mServer.Slack.MentionApp("C0000002", "U0000003", "<@UHAL> ping");
+
+                for (int i = 0; i < 100 && mServer.Slack.GetMessages("C0000002").Count == 0; i++)
+                    await Task.Delay(100);
+                Assert.StartsWith("Well yes, I'm here!", Assert.Single(mServer.Slack.GetMessages("C0000002")));
+                Assert.Single(mServer.Slack.GetAcknowledgedEnvelopes());
+            }
+            finally
+            {
+                mergebots.StopMergebot(0, mServer.HalBot);
+            }
+        }
+
         // A bot whose user API key does not exist is not started, and a name with no stored
         // configuration is refused.
         [Fact]
@@ -305,10 +334,12 @@ namespace Server.Tests.DevOps
             Jenkins.AddJob("app", parameters => parameters["PLASTICSCM_OBJECTSPEC"] == "br:/main/scm7@repo");
             TeamCity = new TeamCityStandIn("ann", "secret");
             TeamCity.AddBuildType("Prj_Ci", properties => properties["env.PLASTICSCM_OBJECTSPEC"] == "br:/main/scm7@repo");
-            Slack = new SlackWebApiStandIn("xoxb-1");
+            Slack = new SlackWebApiStandIn("xoxb-1", "xapp-1");
             Slack.AddChannel("C0000001", "builds");
             mSlackApiBaseUri = global::SlackPlug.SlackNotification.ApiBaseUri;
             global::SlackPlug.SlackNotification.ApiBaseUri = new Uri(Slack.BaseUrl + SlackWebApiStandIn.API_PATH);
+            mHalBotSlackBaseUri = global::HalBot.Slack.SlackApi.ApiUris.Base;
+            global::HalBot.Slack.SlackApi.ApiUris.Base = new Uri(Slack.BaseUrl);
             Smtp = new SmtpStandIn();
             RunQueuedBuilds = new Dictionary<string, Action> {
                 { "bamboo", Bamboo.RunQueuedBuilds }, { "jenkins", Jenkins.RunQueuedBuilds },
@@ -378,7 +409,9 @@ namespace Server.Tests.DevOps
                             new JProperty("status", "status"), new JProperty("assigned", "assignee"))),
                         new JProperty("statuses", new JObject(new JProperty("open", "Open"),
                             new JProperty("resolved", "Resolved"), new JProperty("merged", "Done"))))))),
-                    new JProperty("ciGroup", new JObject(new JProperty("plug", PlugNames["hal"])))).ToString() });
+                    new JProperty("ciGroup", new JObject(new JProperty("plug", PlugNames["hal"]))),
+                    new JProperty("slackbotCommandListenerGroup", new JObject(new JProperty("applicationToken", "xapp-1"),
+                        new JProperty("botToken", "xoxb-1"), new JProperty("botUid", "UHAL")))).ToString() });
             ConflictsBotRepository = "conflicts" + Guid.NewGuid().ToString("N").Substring(0, 8);
             mConflictsBot = "conflictsbot" + Guid.NewGuid().ToString("N").Substring(0, 8);
             ConflictsBotReadyFile = Path.Combine(DevopsStoragePath.Get(), "builtin", "mergebots",
@@ -447,6 +480,7 @@ namespace Server.Tests.DevOps
             Jenkins.Dispose();
             TeamCity.Dispose();
             global::SlackPlug.SlackNotification.ApiBaseUri = mSlackApiBaseUri;
+            global::HalBot.Slack.SlackApi.ApiUris.Base = mHalBotSlackBaseUri;
             Slack.Dispose();
             Smtp.Dispose();
         }
@@ -514,6 +548,7 @@ namespace Server.Tests.DevOps
         readonly string mConflictsBot;
         readonly Thread mServer;
         readonly Uri mSlackApiBaseUri;
+        readonly Uri mHalBotSlackBaseUri;
     }
 
     [CollectionDefinition("CloudDevOpsServer")]

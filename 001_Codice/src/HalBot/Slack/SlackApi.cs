@@ -89,15 +89,15 @@ namespace HalBot.Slack
             return httpRequestMessage;
         }
 
-        static class ApiUris
+        internal static class ApiUris
         {
             /// <summary>
             /// The relative paths start with "/", so they replace the base path rather than being
             /// appended to it.
             /// </summary>
-            internal static readonly Uri Base = new Uri("https://slack.com");
-            internal static readonly Uri OpenApplicationConnection = new Uri(Base, "/api/apps.connections.open");
-            internal static readonly Uri PostMessage = new Uri(Base, "/api/chat.postMessage");
+            internal static Uri Base = new Uri("https://slack.com");
+            internal static Uri OpenApplicationConnection => new Uri(Base, "/api/apps.connections.open");
+            internal static Uri PostMessage => new Uri(Base, "/api/chat.postMessage");
         }
     }
 }
