@@ -133,7 +133,8 @@ namespace Server.Tests.DevOps
         }
 
         // The trunk bot stored before the start works as the user of its API key: once a review
-        // of a task branch is reviewed, it merges the branch into main and marks it merged.
+        // of a task branch is reviewed, it merges the branch into a shelve, has the CI plug's plan
+        // build the shelve, checks the merge in on main and marks the branch merged.
         [Fact]
         public async Task TheTrunkBotBuiltAtTheStartMergesAReviewedBranchIntoMain()
         {
@@ -146,7 +147,10 @@ namespace Server.Tests.DevOps
 
                 string status = repo + "/attributes/status/branch/main/task1";
                 for (int i = 0; i < 300 && !(await http.GetStringAsync(status)).Contains("merged"); i++)
+                {
+                    mServer.Bamboo.RunQueuedBuilds();
                     await Task.Delay(100);
+                }
 
                 Assert.Equal("merged", (string)JObject.Parse(await http.GetStringAsync(status))["value"]);
                 Assert.Contains("\"doc\"", await http.GetStringAsync(repo + "/branch/main/items/"));
@@ -242,7 +246,7 @@ namespace Server.Tests.DevOps
             string name = "trunkbot" + Guid.NewGuid().ToString("N").Substring(0, 8);
             MergebotConfigStorage.SaveMergebot(DevopsStoragePath.Get(), new MergebotConfig {
                 Name = name, Type = "trunkbot", ApiKey = "", Start = false,
-                Configuration = CloudDevOpsServer.TrunkBotConfiguration(mServer.TrunkBotRepository, "no-such-key") });
+                Configuration = mServer.TrunkBotConfiguration(mServer.TrunkBotRepository, "no-such-key") });
             try
             {
                 mergebots.StartMergebot(0, string.Empty, name);
@@ -330,6 +334,7 @@ namespace Server.Tests.DevOps
             Tts.AddTask("7", "Fix it", "Open");
             Bamboo = new BambooRestStandIn("ann", "secret");
             Bamboo.AddPlan("PRJ-CI", variables => variables["plasticscm.objectspec"] == "br:/main/scm7@repo");
+            Bamboo.AddPlan("PRJ-MERGE", variables => variables["plasticscm.objectspec"].StartsWith("sh:"));
             Jenkins = new JenkinsStandIn("ann", "secret");
             Jenkins.AddJob("app", parameters => parameters["PLASTICSCM_OBJECTSPEC"] == "br:/main/scm7@repo");
             TeamCity = new TeamCityStandIn("ann", "secret");
@@ -494,12 +499,15 @@ namespace Server.Tests.DevOps
                 Configuration = configuration });
         }
 
-        // A trunk bot that merges the task branches of the repository whose reviews are reviewed.
-        internal static string TrunkBotConfiguration(string repository, string botKey)
+        // A trunk bot that merges the task branches of the repository whose reviews are reviewed,
+        // once the bamboo plug's plan has built the merge.
+        internal string TrunkBotConfiguration(string repository, string botKey)
         {
             return new JObject(
                 new JProperty("repository", repository), new JProperty("trunk_branch", "/main"),
                 new JProperty("branch_prefix", "task"), new JProperty("bot_user", botKey),
+                new JProperty("ci_group", new JObject(
+                    new JProperty("plug", PlugNames["bamboo"]), new JProperty("plan", "PRJ-MERGE"))),
                 new JProperty("plastic_group", JObject.Parse(
                     "{\"is_approved_code_review_filter_enabled\":true,\"is_branch_attr_filter_enabled\":false," +
                     "\"status_attribute_group\":{\"name\":\"status\",\"resolved_value\":\"resolved\"," +
