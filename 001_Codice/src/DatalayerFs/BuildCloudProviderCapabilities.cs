@@ -123,7 +123,7 @@ namespace DatalayerFs
                 mLog.InfoFormat("Cloud blobs: Google bucket {0}", fsConf.CloudBucket_Google);
 
                 GoogleCredential credential = GoogleCredential.FromFile(fsConf.CloudPrivateKeyFile_Google);
-                StorageClient client = StorageClient.Create(credential);
+                StorageClient client = GoogleConstants.BuildStorageClient(credential, fsConf.CloudBaseUri);
                 string bucket = fsConf.CloudBucket_Google;
 
                 DeleteFromGoogle deleter = new DeleteFromGoogle(serverId, bucket, delete, client);
@@ -138,7 +138,7 @@ namespace DatalayerFs
                 if (fsConf.CloudUseHttpApi_Google)
                 {
                     HttpClient httpClient = new HttpClient();
-                    httpClient.BaseAddress = new Uri(GoogleConstants.GOOGLE_API_BASE_URI);
+                    httpClient.BaseAddress = new Uri(GoogleConstants.GetApiBaseUri(fsConf.CloudBaseUri));
                     httpClients.Add(httpClient);
 
                     downloadFromCloud = new DownloadFromGoogleHttp(httpClient, serverId, bucket, download, credential);
@@ -155,7 +155,7 @@ namespace DatalayerFs
 
             TencentClient tencentClient = TencentClient.Build(
                 fsConf.CloudBucket_Tencent, fsConf.CloudRegion_Tencent,
-                fsConf.CloudSecretId_Tencent, fsConf.CloudSecretKey_Tencent);
+                fsConf.CloudSecretId_Tencent, fsConf.CloudSecretKey_Tencent, fsConf.CloudBaseUri);
 
             DeleteFromTencent tencentDeleter = new DeleteFromTencent(
                 serverId, delete, tencentClient, FlexibleBufferPool.Shared);

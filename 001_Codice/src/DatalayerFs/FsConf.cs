@@ -84,6 +84,11 @@ namespace DatalayerFs
         public string CloudSecretKey_Tencent;
         public string CloudBucket_Tencent;
         public string CloudRegion_Tencent;
+        /// <summary>
+        /// The root of the configured Google or Tencent API, such as "http://127.0.0.1:9000/", in
+        /// place of the provider's own host. Empty means the provider's host.
+        /// </summary>
+        public string CloudBaseUri;
 
         public bool EnableDailyBackups;
         public int MaxBackupsToKeep = 3;

@@ -385,6 +385,10 @@ namespace DatalayerFs
                 {
                     config.CloudBucket_Tencent = value;
                 }
+                if (params_.TryGetValue(CLOUD_BASE_URI, out value))
+                {
+                    config.CloudBaseUri = value;
+                }
                 if (params_.TryGetValue(CLOUD_GLOBAL_BLOB_THROTTLE_KEY, out value))
                 {
                     config.CloudGlobalBlobThrottle = int.Parse(value);
@@ -870,6 +874,8 @@ namespace DatalayerFs
         internal const string CLOUD_SECRET_KEY_TENCENT = "cloudsecretkeytencent";
         internal const string CLOUD_BUCKET_TENCENT = "cloudbuckettencent";
         internal const string CLOUD_REGION_TENCENT = "cloudregiontencent";
+
+        internal const string CLOUD_BASE_URI = "cloudbaseuri";
 
         internal const string CLOUD_GLOBAL_BLOB_THROTTLE_KEY = "cloudglobalblobthrottle";
         internal const string USE_ORGANIZATIONS = "useorganizations";

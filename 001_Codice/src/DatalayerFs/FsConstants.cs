@@ -66,6 +66,11 @@ namespace DatalayerFs
             internal const string OLD_KEY = FsConfParser.CLOUD_REGION_TENCENT;
         }
 
+        internal static class CloudBaseUri
+        {
+            internal const string OLD_KEY = FsConfParser.CLOUD_BASE_URI;
+        }
+
         internal static class JetCloudThrottle
         {
             internal const string OLD_KEY = FsConfParser.CLOUD_GLOBAL_BLOB_THROTTLE_KEY;

@@ -72,7 +72,7 @@ namespace DatalayerFs
                 if (mCollabHttpClient == null)
                 {
                     mCollabHttpClient = new HttpClient();
-                    mCollabHttpClient.BaseAddress = new Uri(GoogleConstants.GOOGLE_API_BASE_URI);
+                    mCollabHttpClient.BaseAddress = new Uri(GoogleConstants.GetApiBaseUri(mFsConf.CloudBaseUri));
                     // Kept in mHttpClients so that CloseAllFiles disposes it.
                     mHttpClients.Add(mCollabHttpClient);
                 }

@@ -31,7 +31,8 @@ namespace DatalayerFs.Backup
                 bucketName,
                 region,
                 secretId,
-                secretKey);
+                secretKey,
+                null);
 
             mBucketName = bucketName;
             // The throttle is used only when deleting a folder by prefix.

@@ -15,7 +15,9 @@ namespace DatalayerFs.Cloud
         public static void Write(
             long objectId, short compression, ulong segment, bool bIsLast, int dataSize, Stream stream)
         {
-            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            // The stream stays open: the callers write the segment's data after the header.
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(
+                stream, new System.Text.UTF8Encoding(false, true), true);
 
             try
             {

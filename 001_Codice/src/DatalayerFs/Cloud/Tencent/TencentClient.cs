@@ -25,7 +25,8 @@ namespace DatalayerFs.Cloud.Tencent
             string bucketName,
             string region,
             string secretId,
-            string secretKey)
+            string secretKey,
+            string baseUri)
         {
             HttpClient httpClient = null;
             try
@@ -34,8 +35,9 @@ namespace DatalayerFs.Cloud.Tencent
                 // Each request gets a 1-minute timeout.
                 httpClient.Timeout = TimeSpan.FromMinutes(1);
                 // The base address ends in '/', so object keys resolve as relative paths under the
-                // bucket host.
-                httpClient.BaseAddress = new Uri($"https://{bucketName}.cos.{region}.myqcloud.com/");
+                // bucket host, or under the jet.conf cloudbaseuri when one is given.
+                httpClient.BaseAddress = new Uri(string.IsNullOrEmpty(baseUri) ?
+                    $"https://{bucketName}.cos.{region}.myqcloud.com/" : baseUri);
 
                 // The secret key is kept as UTF-8 bytes for signing.
                 return new TencentClient(

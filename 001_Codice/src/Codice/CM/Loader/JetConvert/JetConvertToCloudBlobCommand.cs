@@ -302,7 +302,8 @@ namespace Codice.CM.Loader.JetConvert
                 GoogleCredential gcloudCredential = GoogleCredential.FromFile(
                     config.GetString(FsConstants.GoogleCloudPrivateKeyFile.OLD_KEY));
 
-                StorageClient client = StorageClient.Create(gcloudCredential);
+                StorageClient client = GoogleConstants.BuildStorageClient(
+                    gcloudCredential, config.GetString(FsConstants.CloudBaseUri.OLD_KEY));
                 cloudClientApi = client;
 
                 // Increase the HTTP timeout since we will
@@ -319,7 +320,8 @@ namespace Codice.CM.Loader.JetConvert
                     config.GetString(FsConstants.CloudBucketTencent.OLD_KEY),
                     config.GetString(FsConstants.CloudRegionTencent.OLD_KEY),
                     config.GetString(FsConstants.CloudSecretIdTencent.OLD_KEY),
-                    config.GetString(FsConstants.CloudSecretKeyTencent.OLD_KEY));
+                    config.GetString(FsConstants.CloudSecretKeyTencent.OLD_KEY),
+                    config.GetString(FsConstants.CloudBaseUri.OLD_KEY));
 
                 cloudClientApi = client;
                 return new UploadToTencent(serverIdValue, throttle, client);

@@ -1,0 +1,171 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Data;
+using Codice.CM.Interfaces;
+using Codice.CM.Server;
+using GoogleCloudStorageServer;
+using Server.Tests.Start;
+using TencentCosServer;
+using Xunit;
+
+namespace Server.Tests.Storage
+{
+    // The Google and Tencent blob providers, each the one provider of jet.conf, against their
+    // stand-ins (stubs/) through jet.conf's cloudbaseuri.
+    [Collection("Server")]
+    public class CloudProviderTests
+    {
+        public CloudProviderTests(StartedServer server)
+        {
+            mServer = server;
+        }
+
+        [Fact]
+        public void WithGoogleInJetConfTheFileDataGoesToTheBucketAndDownloadsFromIt()
+        {
+            using (var google = new GoogleCloudStorageStandIn("jetbucket"))
+            {
+                string keyFile = Path.Combine(mServer.Dir, "google-key-" + Guid.NewGuid().ToString("N") + ".json");
+                File.WriteAllText(keyFile, google.ServiceAccountKeyJson());
+
+                WriteThenReadFromTheCloud(
+                    "googlecloudbucket=jetbucket\ngooglecloudprivatekeyfile=" + keyFile + "\n" +
+                    "cloudbaseuri=" + google.BaseUrl + "/\n",
+                    () => google.ObjectNames("jetbucket").Count);
+            }
+        }
+
+        [Fact]
+        public void WithTencentInJetConfTheFileDataGoesToTheBucketAndDownloadsFromIt()
+        {
+            using (var cos = new TencentCosStandIn("AKIDjet", "secret"))
+            {
+                WriteThenReadFromTheCloud(TencentLines(cos, "secret"), () => cos.Keys().Count);
+            }
+        }
+
+        // The bucket refuses the request's signature: nothing is uploaded, the data stays in the
+        // write cache and is read from there.
+        [Fact]
+        public void ABucketThatAnswersAnErrorLeavesTheDataInTheWriteCache()
+        {
+            using (var cos = new TencentCosStandIn("AKIDjet", "secret"))
+            {
+                string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+                WithJetConf(CacheLines(id, "w") + TencentLines(cos, "another secret"), () =>
+                {
+                    RepositoryInfo rep = CreateRepository();
+                    byte[] content = Encoding.UTF8.GetBytes("refused " + id);
+                    SetData(rep.Id, 3, content);
+
+                    System.Threading.Thread.Sleep(3000);
+                    Assert.Empty(cos.Keys());
+                    Assert.NotEmpty(Directory.EnumerateFiles(Path.Combine(mServer.Dir, "w" + id), "*", SearchOption.AllDirectories));
+                    Assert.Equal(content, GetData(rep.Id, 3));
+                });
+            }
+        }
+
+        static string TencentLines(TencentCosStandIn cos, string secretKey)
+        {
+            return "cloudbuckettencent=jetbucket-1250000000\ncloudregiontencent=ap-guangzhou\n" +
+                "cloudsecretidtencent=AKIDjet\ncloudsecretkeytencent=" + secretKey + "\n" +
+                "cloudbaseuri=" + cos.BaseUrl + "/\n";
+        }
+
+        // Data set through the item handler is uploaded from the write cache (which empties);
+        // then, with new caches, it downloads back from the bucket.
+        void WriteThenReadFromTheCloud(string providerLines, Func<int> objectCount)
+        {
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            byte[] content = Encoding.UTF8.GetBytes("cloud content " + id);
+            RepositoryInfo rep = null;
+
+            WithJetConf(CacheLines(id, "w") + providerLines, () =>
+            {
+                rep = CreateRepository();
+                SetData(rep.Id, 7, content);
+
+                Assert.True(Poll(() => objectCount() > 0));
+                Assert.True(Poll(() => !Directory.EnumerateFiles(
+                    Path.Combine(mServer.Dir, "w" + id), "*", SearchOption.AllDirectories).Any()));
+            });
+
+            WithJetConf(CacheLines(id, "w2") + providerLines,
+                () => Assert.Equal(content, GetData(rep.Id, 7)));
+        }
+
+        string CacheLines(string id, string writeCache)
+        {
+            return "serverid=srv" + id + "\n" +
+                "cloudblobwritecache=" + Path.Combine(mServer.Dir, writeCache + id) + "\n" +
+                "cloudblobreadcache=" + Path.Combine(mServer.Dir, writeCache + "r" + id) + "\n" +
+                "cloudblobdeleterequestsstoragepath=" + Path.Combine(mServer.Dir, "d" + id) + "\n";
+        }
+
+        static bool Poll(Func<bool> condition)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(30);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end)
+                    return false;
+                System.Threading.Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        void SetData(RepId repId, long revId, byte[] content)
+        {
+            mServer.Remote<IItemHandler>().SetObjectData(repId, revId,
+                new ObjectDataInfo { Id = revId, Data = content, bLastSegment = true }, 0);
+        }
+
+        byte[] GetData(RepId repId, long revId)
+        {
+            PacketFileReader reader = mServer.Remote<IItemHandler>().GetObjectsData(
+                repId, new[] { revId }, new[] { EnumDataType.enData }, new ulong[] { 0 }).GetReader();
+            try
+            {
+                return reader.ReadFileData().Data;
+            }
+            finally
+            {
+                reader.CloseRead();
+            }
+        }
+
+        RepositoryInfo CreateRepository()
+        {
+            return mServer.Remote<IRepositoryHandler>().CreateRepository(
+                "cloud" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+        }
+
+        // The datalayer reloaded from the shipped jet.conf with the storage folder and the given
+        // lines; the file and the storage the start set up are put back afterwards.
+        void WithJetConf(string lines, Action action)
+        {
+            string conf = ServerConf.Get().GetFsConfFilePath();
+            string shipped = File.ReadAllText(conf);
+            string jet = Path.Combine(mServer.Dir, "jet");
+            try
+            {
+                File.WriteAllText(conf, shipped + "basepath=" + jet + "\n" + lines);
+                Datalayer.Reload(SilentActiveAlertChannel.Instance);
+                action();
+            }
+            finally
+            {
+                File.WriteAllText(conf, shipped);
+                Datalayer.SetDatalayerParameters(jet, null, null, SilentActiveAlertChannel.Instance);
+            }
+        }
+
+        readonly StartedServer mServer;
+    }
+}
