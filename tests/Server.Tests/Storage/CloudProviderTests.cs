@@ -71,6 +71,49 @@ namespace Server.Tests.Storage
             }
         }
 
+        // jetconvert upload, as its usage gives it, reads the storage through a jet.conf and
+        // uploads the blobs of its repositories' file revisions to the provider of --cloudconf.
+        [Fact]
+        public void JetconvertUploadPutsTheBlobsOfACheckedInFileInTheAzureContainer()
+        {
+            RepositoryInfo rep = CreateRepository();
+            var core = new Server.Tests.ServerCore.HandlerTests(mServer);
+            core.CheckIn(rep, mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id, 0, "a.txt", "to the cloud\n");
+
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string jetConf = Path.Combine(mServer.Dir, "jetconvert-" + id + ".conf");
+            File.WriteAllText(jetConf, "basepath=" + Path.Combine(mServer.Dir, "jet") + "\n");
+            string cloudConf = Path.Combine(mServer.Dir, "cloud-" + id + ".conf");
+            File.WriteAllText(cloudConf, "serverid=conv" + id + "\ncloudconnectionstringazure=" + Emulators.AzuriteConnectionString() + "\n");
+
+            RunLoader("jetconvert", "upload",
+                "--cloudconf=" + cloudConf, "--jetconf=" + jetConf, "--cachepath=" + Path.Combine(mServer.Dir, "stage" + id));
+            var container = new Azure.Storage.Blobs.BlobServiceClient(Emulators.AzuriteConnectionString())
+                .GetBlobContainerClient("conv" + id);
+            var blob = Assert.Single(container.GetBlobs(), b => b.Name.StartsWith("rep" + rep.Id + "/blobs/"));
+            Assert.Equal("to the cloud\n", container.GetBlobClient(blob.Name).DownloadContent().Value.Content.ToString());
+            Assert.False(Directory.Exists(Path.Combine(mServer.Dir, "stage" + id)));
+        }
+
+        // jetconvert shrink, run after the upload, copies a repository's blobs folder keeping only
+        // the blobs that are not file data (comments).
+        [Fact]
+        public void JetconvertShrinkKeepsTheCommentsAndDropsTheFileData()
+        {
+            RepositoryInfo rep = CreateRepository();
+            new Server.Tests.ServerCore.HandlerTests(mServer).CheckIn(
+                rep, mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id, 0, "kept.txt", "file data to drop\n");
+
+            string destination = Path.Combine(mServer.Dir, "shrunk" + rep.Id.Id);
+            RunLoader("jetconvert", "shrink",
+                "--blobssource=" + Path.Combine(mServer.Dir, "jet", "rep_" + rep.Id.Id, "blobs"),
+                "--blobsdestination=" + destination);
+
+            string blobs = Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(destination, "blobs.dat")));
+            Assert.Contains("add kept.txt", blobs);
+            Assert.DoesNotContain("file data to drop", blobs);
+        }
+
         static string TencentLines(TencentCosStandIn cos, string secretKey)
         {
             return "cloudbuckettencent=jetbucket-1250000000\ncloudregiontencent=ap-guangzhou\n" +
@@ -106,6 +149,23 @@ namespace Server.Tests.Storage
                 "cloudblobwritecache=" + Path.Combine(mServer.Dir, writeCache + id) + "\n" +
                 "cloudblobreadcache=" + Path.Combine(mServer.Dir, writeCache + "r" + id) + "\n" +
                 "cloudblobdeleterequestsstoragepath=" + Path.Combine(mServer.Dir, "d" + id) + "\n";
+        }
+
+        // Runs the program with the arguments; it must exit with 0.
+        static void RunLoader(params string[] args)
+        {
+            TextWriter stdout = Console.Out;
+            StringWriter output = new StringWriter();
+            try
+            {
+                Console.SetOut(output);
+                int exitCode = Codice.CM.Loader.LoaderApp.Main(args);
+                Assert.True(exitCode == 0, exitCode + ": " + output);
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
         }
 
         static bool Poll(Func<bool> condition)

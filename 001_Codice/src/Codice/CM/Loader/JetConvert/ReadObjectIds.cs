@@ -63,6 +63,11 @@ namespace Codice.CM.Loader.JetConvert
         unsafe static void ReadTable(
             HashSet<int> result, int structSize, IMemoryMappedStorageFile storageFile)
         {
+            // The storage makes a table's file when the repository first writes to it: a table
+            // with no file has no rows.
+            if (!File.Exists(storageFile.FilePath))
+                return;
+
             long fileSize;
             byte* fileMapPtr = storageFile.AcquireReadPointer(out fileSize);
 
