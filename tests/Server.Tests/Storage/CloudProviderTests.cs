@@ -72,27 +72,40 @@ namespace Server.Tests.Storage
         }
 
         // jetconvert upload, as its usage gives it, reads the storage through a jet.conf and
-        // uploads the blobs of its repositories' file revisions to the provider of --cloudconf.
+        // uploads the blobs of its repositories' file revisions to the provider of --cloudconf;
+        // from a storage with no repositories it has nothing to upload, and succeeds.
         [Fact]
         public void JetconvertUploadPutsTheBlobsOfACheckedInFileInTheAzureContainer()
         {
-            RepositoryInfo rep = CreateRepository();
-            var core = new Server.Tests.ServerCore.HandlerTests(mServer);
-            core.CheckIn(rep, mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id, 0, "a.txt", "to the cloud\n");
-
             string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var container = new Azure.Storage.Blobs.BlobServiceClient(Emulators.AzuriteConnectionString())
+                .GetBlobContainerClient("conv" + id);
+
+            string emptyStorage = Path.Combine(mServer.Dir, "empty" + id);
+            Directory.CreateDirectory(Path.Combine(emptyStorage, "repositories"));
+            DatalayerFs.MemoryMappedStorageFile.Create(Path.Combine(emptyStorage, "repositories", "repositories.dat"), 3);
+            JetconvertUpload(id, emptyStorage);
+            Assert.False(container.Exists().Value);
+
+            RepositoryInfo rep = CreateRepository();
+            new Server.Tests.ServerCore.HandlerTests(mServer).CheckIn(
+                rep, mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id, 0, "a.txt", "to the cloud\n");
+            JetconvertUpload(id, Path.Combine(mServer.Dir, "jet"));
+
+            var blob = Assert.Single(container.GetBlobs(), b => b.Name.StartsWith("rep" + rep.Id + "/blobs/"));
+            Assert.Equal("to the cloud\n", container.GetBlobClient(blob.Name).DownloadContent().Value.Content.ToString());
+            Assert.False(Directory.Exists(Path.Combine(mServer.Dir, "stage" + id)));
+        }
+
+        void JetconvertUpload(string id, string storage)
+        {
             string jetConf = Path.Combine(mServer.Dir, "jetconvert-" + id + ".conf");
-            File.WriteAllText(jetConf, "basepath=" + Path.Combine(mServer.Dir, "jet") + "\n");
+            File.WriteAllText(jetConf, "basepath=" + storage + "\n");
             string cloudConf = Path.Combine(mServer.Dir, "cloud-" + id + ".conf");
             File.WriteAllText(cloudConf, "serverid=conv" + id + "\ncloudconnectionstringazure=" + Emulators.AzuriteConnectionString() + "\n");
 
             RunLoader("jetconvert", "upload",
                 "--cloudconf=" + cloudConf, "--jetconf=" + jetConf, "--cachepath=" + Path.Combine(mServer.Dir, "stage" + id));
-            var container = new Azure.Storage.Blobs.BlobServiceClient(Emulators.AzuriteConnectionString())
-                .GetBlobContainerClient("conv" + id);
-            var blob = Assert.Single(container.GetBlobs(), b => b.Name.StartsWith("rep" + rep.Id + "/blobs/"));
-            Assert.Equal("to the cloud\n", container.GetBlobClient(blob.Name).DownloadContent().Value.Content.ToString());
-            Assert.False(Directory.Exists(Path.Combine(mServer.Dir, "stage" + id)));
         }
 
         // jetconvert shrink, run after the upload, copies a repository's blobs folder keeping only

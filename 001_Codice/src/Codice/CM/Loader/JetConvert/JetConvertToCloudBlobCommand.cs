@@ -132,7 +132,9 @@ namespace Codice.CM.Loader.JetConvert
                 elapsed.Stop();
                 // Reached only when Dump does not throw. On an exception this stays 0 and the
                 // failure is reported through waiter.Exception instead.
-                pendingFiles = Directory.GetFiles(writeCacheBasePath, "*", SearchOption.AllDirectories).Length;
+                // The staging folder is made with the first blob dumped: none means none pending.
+                pendingFiles = Directory.Exists(writeCacheBasePath) ?
+                    Directory.GetFiles(writeCacheBasePath, "*", SearchOption.AllDirectories).Length : 0;
             },
             delegate
             {
