@@ -2,10 +2,11 @@
 // storage client library and the storage's HTTP code make: the token for a service account's
 // signed assertion (POST /token), resumable and multipart uploads
 // (/upload/storage/v1/b/<bucket>/o), object metadata, media (alt=media, also under /download/)
-// and delete (/storage/v1/b/<bucket>/o/<name>), and listing by prefix. Objects are kept in
-// memory per bucket; only the buckets it was made with exist. It makes the service account's
-// key, and only requests with a token it issued for an assertion signed with that key, or with
-// such a signed token itself (self-signed JWT access), pass.
+// and delete (/storage/v1/b/<bucket>/o/<name>), and listing by prefix. An object's crc32c, when
+// sent, is checked against its data. Objects are kept in memory per bucket; only the buckets it
+// was made with exist. It makes the service account's key, and only requests with a token it
+// issued for an assertion signed with that key, or with such a signed token itself (self-signed
+// JWT access), pass.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -208,6 +209,13 @@ namespace GoogleCloudStorageServer
                     return;
             }
 
+            // A crc32c given with the object must match the data received.
+            if (metadata["crc32c"] != null && (string)metadata["crc32c"] != Crc32C(data))
+            {
+                Error(response, 400, "Provided CRC32C \"" + metadata["crc32c"] + "\" doesn't match calculated CRC32C");
+                return;
+            }
+
             string name = (string)metadata["name"] ?? query["name"];
             Store(response, bucket, objects, name, metadata, data);
         }
@@ -281,6 +289,20 @@ namespace GoogleCloudStorageServer
                 result["nextPageToken"] = names[PAGE_SIZE];
 
             Reply(response, 200, "application/json", result.ToString());
+        }
+
+        // CRC32C (Castagnoli, reflected polynomial 0x82F63B78), big-endian, in base64.
+        static string Crc32C(byte[] data)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in data)
+            {
+                crc ^= b;
+                for (int i = 0; i < 8; i++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0x82F63B78 : crc >> 1;
+            }
+            crc ^= 0xFFFFFFFF;
+            return Convert.ToBase64String(new[] { (byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc });
         }
 
         static List<byte[]> MultipartParts(string contentType, byte[] body)

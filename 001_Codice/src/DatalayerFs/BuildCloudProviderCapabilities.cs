@@ -141,8 +141,10 @@ namespace DatalayerFs
                     httpClient.BaseAddress = new Uri(GoogleConstants.GetApiBaseUri(fsConf.CloudBaseUri));
                     httpClients.Add(httpClient);
 
-                    downloadFromCloud = new DownloadFromGoogleHttp(httpClient, serverId, bucket, download, credential);
-                    uploadToCloud = new UploadToGoogleHttp(httpClient, serverId, bucket, upload, credential);
+                    // The HTTP calls ask the credential for a token themselves: it needs the scopes.
+                    GoogleCredential scoped = credential.CreateScoped(GoogleConstants.GoogleDefaultScopes);
+                    downloadFromCloud = new DownloadFromGoogleHttp(httpClient, serverId, bucket, download, scoped);
+                    uploadToCloud = new UploadToGoogleHttp(httpClient, serverId, bucket, upload, scoped);
                     return;
                 }
 

@@ -81,7 +81,8 @@ namespace DatalayerFs
                     mCollabHttpClient,
                     CollabBucketBaseUri.BuildForBuckets(mFsConf.CloudCollabBuckets_Google),
                     throttle,
-                    GoogleCredential.FromFile(mFsConf.CloudPrivateKeyFile_Google),
+                    GoogleCredential.FromFile(mFsConf.CloudPrivateKeyFile_Google)
+                        .CreateScoped(GoogleConstants.GoogleDefaultScopes),
                     BuildCollabBlobIndexCache(),
                     mFsConf.EnableCaches ?
                         mRevisionIndexCache :

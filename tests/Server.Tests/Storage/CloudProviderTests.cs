@@ -25,8 +25,11 @@ namespace Server.Tests.Storage
             mServer = server;
         }
 
-        [Fact]
-        public void WithGoogleInJetConfTheFileDataGoesToTheBucketAndDownloadsFromIt()
+        // Through the storage client library, or through the storage's own HTTP calls.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void WithGoogleInJetConfTheFileDataGoesToTheBucketAndDownloadsFromIt(bool bHttpApi)
         {
             using (var google = new GoogleCloudStorageStandIn("jetbucket"))
             {
@@ -35,7 +38,7 @@ namespace Server.Tests.Storage
 
                 WriteThenReadFromTheCloud(
                     "googlecloudbucket=jetbucket\ngooglecloudprivatekeyfile=" + keyFile + "\n" +
-                    "cloudbaseuri=" + google.BaseUrl + "/\n",
+                    "cloudbaseuri=" + google.BaseUrl + "/\ngooglecloudusehttpapi=" + bHttpApi + "\n",
                     () => google.ObjectNames("jetbucket").Count);
             }
         }
