@@ -130,6 +130,45 @@ namespace Server.Tests.Storage
             Assert.DoesNotContain("file data to drop", blobs);
         }
 
+        // The cloud settings the datalayer refuses on reload: a write cache with no provider to
+        // empty it, a provider with no folder for its delete requests, a server id that is no
+        // valid cloud folder name.
+        [Theory]
+        [InlineData(false, false, "srvok", "Cloud storage is not configured")]
+        [InlineData(true, false, "srvok", "jet.conf cloudblobdeleterequestsstoragepath is not correctly configured")]
+        [InlineData(true, true, "bad id", "The 'serverid' value in the jet.conf file is not a valid one: 'bad id'")]
+        public void JetConfCloudSettingsThatCannotWorkFailTheReload(
+            bool bProvider, bool bDeletesFolder, string serverId, string error)
+        {
+            using (var cos = new TencentCosStandIn("AKIDjet", "secret"))
+            {
+                string lines = "serverid=" + serverId + "\n" + (bProvider ?
+                    TencentLines(cos, "secret") :
+                    "cloudblobwritecache=" + Path.Combine(mServer.Dir, "wc" + Guid.NewGuid().ToString("N")) + "\n");
+                if (bDeletesFolder)
+                    lines += "cloudblobdeleterequestsstoragepath=" + Path.Combine(mServer.Dir, "dr" + Guid.NewGuid().ToString("N")) + "\n";
+
+                Exception e = Assert.ThrowsAny<Exception>(() => WithJetConf(lines, () => { }));
+                Assert.Contains(error, e.Message);
+            }
+            Assert.NotNull(CreateRepository());
+        }
+
+        // jetconvert upload refuses a --cloudconf without a valid server id, with no provider or
+        // with more than one.
+        [Theory]
+        [InlineData("googlecloudbucket=b\n", "requires setting a valid 'serverid'")]
+        [InlineData("serverid=srvok\n", "At least a cloud provider must be configured")]
+        [InlineData("serverid=srvok\ngooglecloudbucket=b\ncloudsecretidtencent=AKID\n", "More than one cloud provider defined")]
+        public void JetconvertUploadRefusesACloudConfThatCannotWork(string cloudConf, string error)
+        {
+            string file = Path.Combine(mServer.Dir, "cloudconf-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(file, cloudConf);
+
+            Exception e = Assert.ThrowsAny<Exception>(() => RunLoader("jetconvert", "upload", "--cloudconf=" + file));
+            Assert.Contains(error, e.Message);
+        }
+
         static string TencentLines(TencentCosStandIn cos, string secretKey)
         {
             return "cloudbuckettencent=jetbucket-1250000000\ncloudregiontencent=ap-guangzhou\n" +
