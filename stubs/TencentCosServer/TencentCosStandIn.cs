@@ -4,12 +4,10 @@
 // secret key the stand-in was made with; otherwise it answers 403. Objects are kept in memory.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web;
 
 using IssueTrackerServers;
 
@@ -46,7 +44,7 @@ namespace TencentCosServer
                 switch (request.HttpMethod)
                 {
                     case "PUT":
-                        using (MemoryStream data = new MemoryStream())
+                        using (var data = new System.IO.MemoryStream())
                         {
                             request.InputStream.CopyTo(data);
                             mObjects[key] = new StoredObject
@@ -89,7 +87,7 @@ namespace TencentCosServer
         // listed query parameters and the listed headers.
         bool IsSigned(HttpListenerRequest request)
         {
-            var auth = HttpUtility.ParseQueryString(request.Headers["Authorization"] ?? string.Empty);
+            var auth = System.Web.HttpUtility.ParseQueryString(request.Headers["Authorization"] ?? string.Empty);
             string keyTime = auth["q-key-time"];
             if (auth["q-sign-algorithm"] != "sha1" || auth["q-ak"] != mSecretId || keyTime == null ||
                 auth["q-signature"] == null)
@@ -100,7 +98,7 @@ namespace TencentCosServer
             if (times.Length != 2 || long.Parse(times[0]) > now + 60 || long.Parse(times[1]) < now)
                 return false;
 
-            var query = HttpUtility.ParseQueryString(request.Url.Query);
+            var query = System.Web.HttpUtility.ParseQueryString(request.Url.Query);
             string parameters = Join(auth["q-url-param-list"], name => query[name]);
             string headers = Join(auth["q-header-list"], name => name == "host" ? request.Url.Host : request.Headers[name]);
 

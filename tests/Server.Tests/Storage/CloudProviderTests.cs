@@ -209,18 +209,8 @@ namespace Server.Tests.Storage
         // Runs the program with the arguments; it must exit with 0.
         static void RunLoader(params string[] args)
         {
-            TextWriter stdout = Console.Out;
-            StringWriter output = new StringWriter();
-            try
-            {
-                Console.SetOut(output);
-                int exitCode = Codice.CM.Loader.LoaderApp.Main(args);
-                Assert.True(exitCode == 0, exitCode + ": " + output);
-            }
-            finally
-            {
-                Console.SetOut(stdout);
-            }
+            int exitCode = Server.Tests.Start.SubcommandTests.Run(string.Empty, out string output, args);
+            Assert.True(exitCode == 0, exitCode + ": " + output);
         }
 
         static bool Poll(Func<bool> condition)
@@ -235,48 +225,35 @@ namespace Server.Tests.Storage
             return true;
         }
 
-        void SetData(RepId repId, long revId, byte[] content)
-        {
-            mServer.Remote<IItemHandler>().SetObjectData(repId, revId,
-                new ObjectDataInfo { Id = revId, Data = content, bLastSegment = true }, 0);
-        }
+        void SetData(RepId repId, long revId, byte[] content) => mServer.Remote<IItemHandler>().SetObjectData(
+            repId, revId, new ObjectDataInfo { Id = revId, Data = content, bLastSegment = true }, 0);
 
         byte[] GetData(RepId repId, long revId)
         {
             PacketFileReader reader = mServer.Remote<IItemHandler>().GetObjectsData(
                 repId, new[] { revId }, new[] { EnumDataType.enData }, new ulong[] { 0 }).GetReader();
-            try
-            {
-                return reader.ReadFileData().Data;
-            }
-            finally
-            {
-                reader.CloseRead();
-            }
+            try { return reader.ReadFileData().Data; } finally { reader.CloseRead(); }
         }
 
         RepositoryInfo CreateRepository()
         {
-            return mServer.Remote<IRepositoryHandler>().CreateRepository(
-                "cloud" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+            return new Server.Tests.ServerCore.HandlerTests(mServer).NewRepository();
         }
 
-        // The datalayer reloaded from the shipped jet.conf with the storage folder and the given
-        // lines; the file and the storage the start set up are put back afterwards.
+        // The datalayer built, through the code's test path, from the shipped jet.conf with the
+        // storage folder and the given lines; the storage the start set up is put back afterwards.
         void WithJetConf(string lines, Action action)
         {
-            string conf = ServerConf.Get().GetFsConfFilePath();
-            string shipped = File.ReadAllText(conf);
             string jet = Path.Combine(mServer.Dir, "jet");
+            string conf = Path.Combine(mServer.Dir, "jet-" + Guid.NewGuid().ToString("N") + ".conf");
+            File.WriteAllText(conf, File.ReadAllText(ServerConf.Get().GetFsConfFilePath()) + lines);
             try
             {
-                File.WriteAllText(conf, shipped + "basepath=" + jet + "\n" + lines);
-                Datalayer.Reload(SilentActiveAlertChannel.Instance);
+                Datalayer.InitializeForTesting(DatalayerFs.FsConfParser.ParseFile(conf, jet));
                 action();
             }
             finally
             {
-                File.WriteAllText(conf, shipped);
                 Datalayer.SetDatalayerParameters(jet, null, null, SilentActiveAlertChannel.Instance);
             }
         }
