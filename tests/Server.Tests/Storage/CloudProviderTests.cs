@@ -33,13 +33,30 @@ namespace Server.Tests.Storage
         {
             using (var google = new GoogleCloudStorageStandIn("jetbucket"))
             {
-                string keyFile = Path.Combine(mServer.Dir, "google-key-" + Guid.NewGuid().ToString("N") + ".json");
-                File.WriteAllText(keyFile, google.ServiceAccountKeyJson());
-
-                WriteThenReadFromTheCloud(
-                    "googlecloudbucket=jetbucket\ngooglecloudprivatekeyfile=" + keyFile + "\n" +
-                    "cloudbaseuri=" + google.BaseUrl + "/\ngooglecloudusehttpapi=" + bHttpApi + "\n",
+                WriteThenReadFromTheCloud(GoogleLines(google, bHttpApi),
                     () => google.ObjectNames("jetbucket").Count);
+            }
+        }
+
+        // With deletion on schedule, erasing a deleted repository queues the deletion of its blobs,
+        // which the delete worker does in the bucket.
+        [Fact]
+        public void ADeletedRepositoryHasItsBlobsDeletedFromTheBucket()
+        {
+            using (var google = new GoogleCloudStorageStandIn("jetbucket"))
+            {
+                string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+                WithJetConf(CacheLines(id, "w") + GoogleLines(google, false) +
+                    "deletereposonschedule=true\ndeletereposonschedulegraceperioddays=-9127\n", () =>
+                {
+                    RepositoryInfo rep = CreateRepository();
+                    SetData(rep.Id, 5, Encoding.UTF8.GetBytes("to delete"));
+                    Assert.True(Poll(() => google.ObjectNames("jetbucket").Count == 1));
+
+                    mServer.Remote<IRepositoryHandler>().DeleteRepository(rep.Id);
+
+                    Assert.True(Poll(() => google.ObjectNames("jetbucket").Count == 0));
+                });
             }
         }
 
@@ -169,6 +186,14 @@ namespace Server.Tests.Storage
             Assert.Contains(error, e.Message);
         }
 
+        string GoogleLines(GoogleCloudStorageStandIn google, bool bHttpApi)
+        {
+            string keyFile = Path.Combine(mServer.Dir, "google-key-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(keyFile, google.ServiceAccountKeyJson());
+            return "googlecloudbucket=jetbucket\ngooglecloudprivatekeyfile=" + keyFile + "\n" +
+                "cloudbaseuri=" + google.BaseUrl + "/\ngooglecloudusehttpapi=" + bHttpApi + "\n";
+        }
+
         static string TencentLines(TencentCosStandIn cos, string secretKey)
         {
             return "cloudbuckettencent=jetbucket-1250000000\ncloudregiontencent=ap-guangzhou\n" +
@@ -198,8 +223,12 @@ namespace Server.Tests.Storage
                 () => Assert.Equal(content, GetData(rep.Id, 7)));
         }
 
+        // The cache and delete request folders, made as an administrator makes them.
         string CacheLines(string id, string writeCache)
         {
+            foreach (string folder in new[] { writeCache + id, writeCache + "r" + id, "d" + id })
+                Directory.CreateDirectory(Path.Combine(mServer.Dir, folder));
+
             return "serverid=srv" + id + "\n" +
                 "cloudblobwritecache=" + Path.Combine(mServer.Dir, writeCache + id) + "\n" +
                 "cloudblobreadcache=" + Path.Combine(mServer.Dir, writeCache + "r" + id) + "\n" +
