@@ -27,10 +27,14 @@ namespace TencentCosServer
                 return mObjects.Keys.ToList();
         }
 
+        // How many requests it refused for their signature.
+        public int Refused { get; private set; }
+
         protected override void Handle(HttpListenerRequest request, HttpListenerResponse response)
         {
             if (!IsSigned(request))
             {
+                Refused++;
                 Reply(response, 403, "application/xml",
                     "<Error><Code>SignatureDoesNotMatch</Code><Message>The signature does not match</Message></Error>");
                 return;

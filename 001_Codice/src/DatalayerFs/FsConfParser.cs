@@ -128,6 +128,11 @@ namespace DatalayerFs
                 linesToWrite.Add(string.Format(template, CLOUD_BUCKET_TENCENT, fsConf.CloudBucket_Tencent));
             }
 
+            if (!string.IsNullOrEmpty(fsConf.CloudBaseUri))
+            {
+                linesToWrite.Add(string.Format(template, CLOUD_BASE_URI, fsConf.CloudBaseUri));
+            }
+
             // A throttle of 0 is not written, so reading the file back yields FsConf's starting
             // value, which need not be 0.
             if (fsConf.CloudGlobalBlobThrottle != 0)
@@ -605,6 +610,11 @@ namespace DatalayerFs
             if (!string.IsNullOrEmpty(config.CloudBucket_Tencent))
             {
                 mLog.InfoFormat("{0}{1}{2}", CLOUD_BUCKET_TENCENT, KEY_VALUE_SEPARATOR, config.CloudBucket_Tencent);
+            }
+
+            if (!string.IsNullOrEmpty(config.CloudBaseUri))
+            {
+                mLog.InfoFormat("{0}{1}{2}", CLOUD_BASE_URI, KEY_VALUE_SEPARATOR, config.CloudBaseUri);
             }
 
             if (config.CloudGlobalBlobThrottle != 0)

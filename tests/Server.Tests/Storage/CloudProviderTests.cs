@@ -16,7 +16,8 @@ using Xunit;
 namespace Server.Tests.Storage
 {
     // The Google and Tencent blob providers, each the one provider of jet.conf, against their
-    // stand-ins (stubs/) through jet.conf's cloudbaseuri.
+    // stand-ins (stubs/) through jet.conf's cloudbaseuri; the cloud settings the datalayer
+    // refuses; jetconvert upload (to azurite) and shrink.
     [Collection("Server")]
     public class CloudProviderTests
     {
@@ -83,7 +84,7 @@ namespace Server.Tests.Storage
                     byte[] content = Encoding.UTF8.GetBytes("refused " + id);
                     SetData(rep.Id, 3, content);
 
-                    System.Threading.Thread.Sleep(3000);
+                    Assert.True(Poll(() => cos.Refused > 0));
                     Assert.Empty(cos.Keys());
                     Assert.NotEmpty(Directory.EnumerateFiles(Path.Combine(mServer.Dir, "w" + id), "*", SearchOption.AllDirectories));
                     Assert.Equal(content, GetData(rep.Id, 3));
