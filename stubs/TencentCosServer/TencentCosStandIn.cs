@@ -1,13 +1,15 @@
 // Stand-in for one Tencent Cloud Object Storage (COS) bucket's XML API, the calls the storage
-// makes on its objects: PUT (x-cos-meta-* headers kept), GET, HEAD and DELETE of /<key>. Every
-// request must carry the q-sign-algorithm=sha1 Authorization that COS checks, signed with the
-// secret key the stand-in was made with; otherwise it answers 403. Objects are kept in memory.
+// makes: PUT (x-cos-meta-* headers kept), GET, HEAD and DELETE of /<key>, listing by prefix
+// (GET /?prefix=&marker=) and deleting several keys (POST /?delete, its Content-MD5 checked).
+// Every request must carry the q-sign-algorithm=sha1 Authorization that COS checks, signed with
+// the secret key the stand-in was made with; otherwise it answers 403. Objects are kept in memory.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Xml.Linq;
 
 using IssueTrackerServers;
 
@@ -44,21 +46,23 @@ namespace TencentCosServer
 
             lock (mObjects)
             {
+                if (key.Length == 0)
+                {
+                    Bucket(request, response);
+                    return;
+                }
+
                 StoredObject stored;
                 switch (request.HttpMethod)
                 {
                     case "PUT":
-                        using (var data = new System.IO.MemoryStream())
+                        mObjects[key] = new StoredObject
                         {
-                            request.InputStream.CopyTo(data);
-                            mObjects[key] = new StoredObject
-                            {
-                                Data = data.ToArray(),
-                                Meta = request.Headers.AllKeys
-                                    .Where(h => h.StartsWith(META_PREFIX, StringComparison.OrdinalIgnoreCase))
-                                    .ToDictionary(h => h.ToLowerInvariant(), h => request.Headers[h])
-                            };
-                        }
+                            Data = Body(request),
+                            Meta = request.Headers.AllKeys
+                                .Where(h => h.StartsWith(META_PREFIX, StringComparison.OrdinalIgnoreCase))
+                                .ToDictionary(h => h.ToLowerInvariant(), h => request.Headers[h])
+                        };
                         response.StatusCode = 200;
                         return;
                     case "GET":
@@ -84,6 +88,42 @@ namespace TencentCosServer
             }
 
             Reply(response, 405, "application/xml", "<Error><Code>MethodNotAllowed</Code></Error>");
+        }
+
+        // The bucket's own calls: listing by prefix (a page of keys after the marker) and deleting
+        // the keys of a <Delete> document.
+        void Bucket(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            if (request.HttpMethod == "GET")
+            {
+                var query = System.Web.HttpUtility.ParseQueryString(request.Url.Query);
+                string prefix = query["prefix"] ?? string.Empty;
+                var keys = mObjects.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal) &&
+                    string.CompareOrdinal(k, query["marker"] ?? string.Empty) > 0)
+                    .OrderBy(k => k, StringComparer.Ordinal).Take(PAGE_SIZE + 1).ToList();
+                bool bTruncated = keys.Count > PAGE_SIZE;
+                keys = keys.Take(PAGE_SIZE).ToList();
+
+                Reply(response, 200, "application/xml", new XElement("ListBucketResult",
+                    new XElement("Prefix", prefix),
+                    new XElement("IsTruncated", bTruncated ? "true" : "false"),
+                    bTruncated ? new XElement("NextMarker", keys.Last()) : null,
+                    keys.Select(k => new XElement("Contents",
+                        new XElement("Key", k), new XElement("Size", mObjects[k].Data.Length)))).ToString());
+                return;
+            }
+
+            byte[] body = Body(request);
+            if (request.HttpMethod != "POST" || request.Url.Query != "?delete" ||
+                request.Headers["Content-MD5"] != Convert.ToBase64String(MD5.HashData(body)))
+            {
+                Reply(response, 400, "application/xml", "<Error><Code>InvalidRequest</Code></Error>");
+                return;
+            }
+
+            foreach (XElement key in XDocument.Load(new System.IO.MemoryStream(body)).Descendants("Key"))
+                mObjects.Remove(key.Value);
+            Reply(response, 200, "application/xml", "<DeleteResult/>");
         }
 
         // COS's sha1 request signature: the sign key is the HMAC of the key time under the secret
@@ -114,6 +154,15 @@ namespace TencentCosServer
             return Hex(HMACSHA1.HashData(signKey, Encoding.UTF8.GetBytes(toSign))) == auth["q-signature"];
         }
 
+        static byte[] Body(HttpListenerRequest request)
+        {
+            using (var data = new System.IO.MemoryStream())
+            {
+                request.InputStream.CopyTo(data);
+                return data.ToArray();
+            }
+        }
+
         static string Join(string names, Func<string, string> valueOf)
         {
             if (string.IsNullOrEmpty(names))
@@ -138,6 +187,7 @@ namespace TencentCosServer
         }
 
         const string META_PREFIX = "x-cos-meta-";
+        const int PAGE_SIZE = 1000;
 
         readonly string mSecretId;
         readonly byte[] mSecretKey;

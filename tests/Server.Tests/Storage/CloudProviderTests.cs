@@ -40,23 +40,30 @@ namespace Server.Tests.Storage
         }
 
         // With deletion on schedule, erasing a deleted repository queues the deletion of its blobs,
-        // which the delete worker does in the bucket.
-        [Fact]
-        public void ADeletedRepositoryHasItsBlobsDeletedFromTheBucket()
+        // which the delete worker does in the bucket (listing them, then deleting them).
+        [Theory]
+        [InlineData("google")]
+        [InlineData("tencent")]
+        public void ADeletedRepositoryHasItsBlobsDeletedFromTheBucket(string provider)
         {
             using (var google = new GoogleCloudStorageStandIn("jetbucket"))
+            using (var cos = new TencentCosStandIn("AKIDjet", "secret"))
             {
+                Func<int> objectCount = provider == "google" ?
+                    () => google.ObjectNames("jetbucket").Count : () => cos.Keys().Count;
                 string id = Guid.NewGuid().ToString("N").Substring(0, 8);
-                WithJetConf(CacheLines(id, "w") + GoogleLines(google, false) +
+                WithJetConf(CacheLines(id, "w") +
+                    (provider == "google" ? GoogleLines(google, false) : TencentLines(cos, "secret")) +
                     "deletereposonschedule=true\ndeletereposonschedulegraceperioddays=-9127\n", () =>
                 {
                     RepositoryInfo rep = CreateRepository();
                     SetData(rep.Id, 5, Encoding.UTF8.GetBytes("to delete"));
-                    Assert.True(Poll(() => google.ObjectNames("jetbucket").Count == 1));
+                    SetData(rep.Id, 6, Encoding.UTF8.GetBytes("to delete too"));
+                    Assert.True(Poll(() => objectCount() == 2));
 
                     mServer.Remote<IRepositoryHandler>().DeleteRepository(rep.Id);
 
-                    Assert.True(Poll(() => google.ObjectNames("jetbucket").Count == 0));
+                    Assert.True(Poll(() => objectCount() == 0));
                 });
             }
         }
