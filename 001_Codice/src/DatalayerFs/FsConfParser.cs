@@ -128,6 +128,11 @@ namespace DatalayerFs
                 linesToWrite.Add(string.Format(template, CLOUD_BUCKET_TENCENT, fsConf.CloudBucket_Tencent));
             }
 
+            if (!string.IsNullOrEmpty(fsConf.CloudBaseUri))
+            {
+                linesToWrite.Add(string.Format(template, CLOUD_BASE_URI, fsConf.CloudBaseUri));
+            }
+
             // A throttle of 0 is not written, so reading the file back yields FsConf's starting
             // value, which need not be 0.
             if (fsConf.CloudGlobalBlobThrottle != 0)
@@ -385,6 +390,10 @@ namespace DatalayerFs
                 {
                     config.CloudBucket_Tencent = value;
                 }
+                if (params_.TryGetValue(CLOUD_BASE_URI, out value))
+                {
+                    config.CloudBaseUri = value;
+                }
                 if (params_.TryGetValue(CLOUD_GLOBAL_BLOB_THROTTLE_KEY, out value))
                 {
                     config.CloudGlobalBlobThrottle = int.Parse(value);
@@ -601,6 +610,11 @@ namespace DatalayerFs
             if (!string.IsNullOrEmpty(config.CloudBucket_Tencent))
             {
                 mLog.InfoFormat("{0}{1}{2}", CLOUD_BUCKET_TENCENT, KEY_VALUE_SEPARATOR, config.CloudBucket_Tencent);
+            }
+
+            if (!string.IsNullOrEmpty(config.CloudBaseUri))
+            {
+                mLog.InfoFormat("{0}{1}{2}", CLOUD_BASE_URI, KEY_VALUE_SEPARATOR, config.CloudBaseUri);
             }
 
             if (config.CloudGlobalBlobThrottle != 0)
@@ -870,6 +884,8 @@ namespace DatalayerFs
         internal const string CLOUD_SECRET_KEY_TENCENT = "cloudsecretkeytencent";
         internal const string CLOUD_BUCKET_TENCENT = "cloudbuckettencent";
         internal const string CLOUD_REGION_TENCENT = "cloudregiontencent";
+
+        internal const string CLOUD_BASE_URI = "cloudbaseuri";
 
         internal const string CLOUD_GLOBAL_BLOB_THROTTLE_KEY = "cloudglobalblobthrottle";
         internal const string USE_ORGANIZATIONS = "useorganizations";

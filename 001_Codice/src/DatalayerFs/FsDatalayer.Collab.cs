@@ -72,7 +72,7 @@ namespace DatalayerFs
                 if (mCollabHttpClient == null)
                 {
                     mCollabHttpClient = new HttpClient();
-                    mCollabHttpClient.BaseAddress = new Uri(GoogleConstants.GOOGLE_API_BASE_URI);
+                    mCollabHttpClient.BaseAddress = new Uri(GoogleConstants.GetApiBaseUri(mFsConf.CloudBaseUri));
                     // Kept in mHttpClients so that CloseAllFiles disposes it.
                     mHttpClients.Add(mCollabHttpClient);
                 }
@@ -81,7 +81,8 @@ namespace DatalayerFs
                     mCollabHttpClient,
                     CollabBucketBaseUri.BuildForBuckets(mFsConf.CloudCollabBuckets_Google),
                     throttle,
-                    GoogleCredential.FromFile(mFsConf.CloudPrivateKeyFile_Google),
+                    GoogleCredential.FromFile(mFsConf.CloudPrivateKeyFile_Google)
+                        .CreateScoped(GoogleConstants.GoogleDefaultScopes),
                     BuildCollabBlobIndexCache(),
                     mFsConf.EnableCaches ?
                         mRevisionIndexCache :

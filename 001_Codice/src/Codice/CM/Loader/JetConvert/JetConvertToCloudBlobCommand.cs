@@ -132,7 +132,9 @@ namespace Codice.CM.Loader.JetConvert
                 elapsed.Stop();
                 // Reached only when Dump does not throw. On an exception this stays 0 and the
                 // failure is reported through waiter.Exception instead.
-                pendingFiles = Directory.GetFiles(writeCacheBasePath, "*", SearchOption.AllDirectories).Length;
+                // The staging folder is made with the first blob dumped: none means none pending.
+                pendingFiles = Directory.Exists(writeCacheBasePath) ?
+                    Directory.GetFiles(writeCacheBasePath, "*", SearchOption.AllDirectories).Length : 0;
             },
             delegate
             {
@@ -302,7 +304,8 @@ namespace Codice.CM.Loader.JetConvert
                 GoogleCredential gcloudCredential = GoogleCredential.FromFile(
                     config.GetString(FsConstants.GoogleCloudPrivateKeyFile.OLD_KEY));
 
-                StorageClient client = StorageClient.Create(gcloudCredential);
+                StorageClient client = GoogleConstants.BuildStorageClient(
+                    gcloudCredential, config.GetString(FsConstants.CloudBaseUri.OLD_KEY));
                 cloudClientApi = client;
 
                 // Increase the HTTP timeout since we will
@@ -319,7 +322,8 @@ namespace Codice.CM.Loader.JetConvert
                     config.GetString(FsConstants.CloudBucketTencent.OLD_KEY),
                     config.GetString(FsConstants.CloudRegionTencent.OLD_KEY),
                     config.GetString(FsConstants.CloudSecretIdTencent.OLD_KEY),
-                    config.GetString(FsConstants.CloudSecretKeyTencent.OLD_KEY));
+                    config.GetString(FsConstants.CloudSecretKeyTencent.OLD_KEY),
+                    config.GetString(FsConstants.CloudBaseUri.OLD_KEY));
 
                 cloudClientApi = client;
                 return new UploadToTencent(serverIdValue, throttle, client);
