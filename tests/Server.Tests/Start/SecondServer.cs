@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Threading;
@@ -9,10 +10,11 @@ namespace Server.Tests.Start
     // A second instance of the server in this process: a second copy of the server's assembly in a
     // collectible load context of its own (its own statics), started as StartedServer starts the
     // first, on its own ports and storage. serverConf, when given, is the text put before the end of
-    // a copy of the shipped server.conf; prepare, when given, fills its folder before the start.
+    // a copy of the shipped server.conf; prepare, when given, fills its folder before the start;
+    // extraArgs are more of the start's options.
     public sealed class SecondServer : IDisposable
     {
-        public SecondServer(string serverConf = null, Action<string> prepare = null)
+        public SecondServer(string serverConf = null, Action<string> prepare = null, params string[] extraArgs)
         {
             Dir = Path.Combine(Path.GetTempPath(), "server2-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
@@ -47,6 +49,7 @@ namespace Server.Tests.Start
                 args[args.Length - 1] = "--configfile=" + conf;
             }
             prepare?.Invoke(Dir);
+            args = args.Concat(extraArgs).ToArray();
 
             // Its shell channel is named after the process, as the first server's: it is made and
             // deleted under a temp folder of its own, so the first server's stays.
