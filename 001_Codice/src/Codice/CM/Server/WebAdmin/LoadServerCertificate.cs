@@ -96,6 +96,7 @@ namespace Codice.CM.Server.WebAdmin
         static readonly ILog mLog = LogManager.GetLogger("LoadServerCertificate");
 
         const string LegacyDefaultPfxFileName = "ssl-certificate.pfx";
-        const string LegacyDefaultPfxPasswordValue = "<default-pfx-password>";
+        // The password SelfSignedCertificate.Create gives the file it writes.
+        const string LegacyDefaultPfxPasswordValue = "r9sSf31aXt";
     }
 }

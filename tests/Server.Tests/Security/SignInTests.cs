@@ -1,0 +1,129 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+
+using Codice.CM.Common;
+using Codice.CM.Interfaces;
+using Codice.CM.Server;
+using OidcIssuer;
+using PlasticPipe;
+using Server.Tests.Start;
+using Xunit;
+
+namespace Server.Tests.Security
+{
+    /// <summary>
+    /// The sign-ins a client starts and a browser ends, on second servers in the OIDC and SAML
+    /// working modes, against stand-ins of the identity providers. The test is the browser: it
+    /// follows the sign-in link to the provider and hands the provider's answer to the web admin
+    /// callback's action, then the client picks the signed-in user up by the sign-in's state.
+    /// The action is called on the second server's copy of the web admin directly: over HTTP a
+    /// second server's web host finds the first copy's controllers (the default load context's).
+    /// </summary>
+    [Collection("Server")]
+    public class SignInTests
+    {
+        [Fact]
+        public void AnOidcSignInGivesATokenThatCallsAndABadIdTokenSignsNobodyIn()
+        {
+            using (OidcIssuerStandIn idp = new OidcIssuerStandIn("plastic", "s3cret", "Ana", "devs"))
+            using (SecondServer server = new SecondServer(OidcSettings(idp), WorkingMode("OIDCWorkingMode")))
+            {
+                Guid state = Guid.NewGuid();
+                OidcSignInInfo info = Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetOidcSignInUrl(state);
+                Assert.StartsWith(idp.AuthorizeUrl + "?client_id=plastic&state=" + state, info.SignInUrl);
+                Assert.IsType<CmOidcStateAuthenticationPendingException>(Record.Exception(
+                    () => Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID(state.ToString(), string.Empty)));
+
+                Assert.Equal("Ana", Callback(server, Browse(info.SignInUrl)));
+
+                SEID ana = Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID(state.ToString(), string.Empty);
+                Assert.Equal("ana", ana.Data);
+                ISecurityHandler security = As<ISecurityHandler>(server.Port, ana, SEIDWorkingMode.OIDCWorkingMode);
+                Assert.Equal("ana", security.GetNameFromSEID(ana));
+
+                idp.IdTokenLifetime = TimeSpan.FromMinutes(-5);
+                Guid expired = Guid.NewGuid();
+                string answer = Browse(Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode)
+                    .GetOidcSignInUrl(expired).SignInUrl);
+                Assert.Equal(typeof(CmInvalidCredentialsException).FullName,
+                    Record.Exception(() => Callback(server, answer)).InnerException.GetType().FullName);
+                Assert.IsAssignableFrom<CmAuthenticationException>(Record.Exception(
+                    () => Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID(expired.ToString(), string.Empty)));
+            }
+        }
+
+        internal static string OidcSettings(OidcIssuerStandIn idp)
+        {
+            return "<OidcSettings><ServerPublicUrl>127.0.0.1</ServerPublicUrl>" +
+                "<ProviderName>testidp</ProviderName><ClientId>plastic</ClientId>" +
+                "<ClientSecret>s3cret</ClientSecret><AuthorizeUrl>" + idp.AuthorizeUrl + "</AuthorizeUrl>" +
+                "<AccessTokenUrl>" + idp.TokenUrl + "</AccessTokenUrl><KeysUrl>" + idp.KeysUrl + "</KeysUrl>" +
+                "<Issuer>" + idp.BaseUrl + "</Issuer><UserInfoUrl>" + idp.UserInfoUrl + "</UserInfoUrl>" +
+                "<GroupsField>groups</GroupsField><UserDisplayNameClaim>name</UserDisplayNameClaim></OidcSettings>";
+        }
+
+        // The second server's copy of server.conf names the shared server's working mode and SSL
+        // web port: both are replaced. The signing keys the OIDC mode caches beside the server's
+        // assembly are another provider's: they go.
+        internal static Action<string> WorkingMode(string mode)
+        {
+            return dir =>
+            {
+                string conf = Path.Combine(dir, "server.conf");
+                string text = File.ReadAllText(conf).Replace(
+                    "<WorkingMode>NameWorkingMode</WorkingMode>", "<WorkingMode>" + mode + "</WorkingMode>");
+                text = Regex.Replace(text, "<WebAdminToolSslPort>\\d+</WebAdminToolSslPort>",
+                    "<WebAdminToolSslPort>" + StartedServer.FreePort() + "</WebAdminToolSslPort>");
+                File.WriteAllText(conf, text);
+                File.Delete(Path.Combine(AppContext.BaseDirectory, "oidc_signing_keys.json"));
+            };
+        }
+
+        // The browser at the provider: where the provider sends it back to.
+        static string Browse(string url)
+        {
+            using (HttpClient browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            using (HttpResponseMessage response = browser.GetAsync(url).Result)
+                return response.Headers.Location.ToString();
+        }
+
+        // The web admin's /account/oauth/{providerName}/callback: the user its page shows.
+        static string Callback(SecondServer server, string url)
+        {
+            Uri uri = new Uri(url);
+            Assert.Equal(ServerConf(server, "GetWebAdminToolSslPort"), uri.Port);
+            System.Collections.Specialized.NameValueCollection query = System.Web.HttpUtility.ParseQueryString(uri.Query);
+            Type controller = server.Assembly.GetType("WebAdmin.Controllers.AccountController");
+            object oidc = Activator.CreateInstance(
+                server.Assembly.GetType("WebAdmin.WebApi.Controllers.AuthenticateOidc"), true);
+            object result = controller.GetMethod("AuthorizeSessionCallback").Invoke(
+                Activator.CreateInstance(controller, oidc, null),
+                new object[] { uri.Segments[3].TrimEnd('/'), query["state"], query["code"], query["error"] });
+            object model = result.GetType().GetProperty("Model")?.GetValue(result);
+            return (string)model?.GetType().GetProperty("User").GetValue(model);
+        }
+
+        static object ServerConf(SecondServer server, string getter)
+        {
+            Type type = server.Assembly.GetType("Codice.CM.Server.ServerConf");
+            return type.GetMethod(getter).Invoke(type.GetMethod("Get").Invoke(null, null), null);
+        }
+
+        static ISecurityHandler Anonymous(int port, SEIDWorkingMode mode)
+        {
+            return As<ISecurityHandler>(port, new SEID(string.Empty, false), mode);
+        }
+
+        // Credentials go once per connection and user: each user's calls go under a name of
+        // their own.
+        static T As<T>(int port, SEID user, SEIDWorkingMode mode) where T : class
+        {
+            CmCallContext.Current.SetCredentials(new Credentials(user, mode));
+            return ServiceLocator.GetRemoteService<T>(PlasticServer.ParseForTesting(
+                (string.IsNullOrEmpty(user.Data) ? "127.0.0.1:" : "localhost:") + port));
+        }
+    }
+}
