@@ -1,14 +1,21 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Primitives;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using OidcIssuer;
 using PlasticPipe;
+using SamlIdp;
 using Server.Tests.Start;
 using Xunit;
 
@@ -53,6 +60,76 @@ namespace Server.Tests.Security
                 Assert.IsAssignableFrom<CmAuthenticationException>(Record.Exception(
                     () => Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID(expired.ToString(), string.Empty)));
             }
+        }
+
+        [Fact]
+        public void ASamlSignInGivesATokenThatCallsAndAResponseSignedByAnotherKeySignsNobodyIn()
+        {
+            using (SamlIdpStandIn idp = new SamlIdpStandIn("4f1c-oid", "Bea", "g-devs"))
+            using (SecondServer server = new SecondServer(SamlSettings(idp), WorkingMode("SAMLWorkingMode")))
+            {
+                idp.CallbackUrl = "https://127.0.0.1:" + ServerConf(server, "GetWebAdminToolSslPort") + "/account/saml-callback";
+                Guid id = Guid.NewGuid();
+                SamlSignOnInfo info = Anonymous(server.Port, SEIDWorkingMode.SAMLWorkingMode).GetSamlSignOnInfo(id);
+                Assert.StartsWith(idp.SignOnUrl + "?SAMLRequest=", info.SignOnUrl);
+
+                Assert.Equal("4f1c-oid", SamlCallback(server, PostedResponse(info.SignOnUrl)));
+
+                SEID bea = Anonymous(server.Port, SEIDWorkingMode.SAMLWorkingMode).GetSEID(id.ToString(), string.Empty);
+                Assert.Equal("4f1c-oid", bea.Data);
+                ISecurityHandler security = As<ISecurityHandler>(server.Port, bea, SEIDWorkingMode.SAMLWorkingMode);
+                Assert.Equal("Bea", security.GetNameFromSEID(bea));
+
+                idp.Certificate = SamlIdpStandIn.MakeCertificate();
+                Guid forged = Guid.NewGuid();
+                string response = PostedResponse(Anonymous(server.Port, SEIDWorkingMode.SAMLWorkingMode)
+                    .GetSamlSignOnInfo(forged).SignOnUrl);
+                Assert.NotNull(Record.Exception(() => SamlCallback(server, response)));
+                Assert.IsAssignableFrom<CmAuthenticationException>(Record.Exception(
+                    () => Anonymous(server.Port, SEIDWorkingMode.SAMLWorkingMode).GetSEID(forged.ToString(), string.Empty)));
+            }
+        }
+
+        static string SamlSettings(SamlIdpStandIn idp)
+        {
+            return "<SamlSettings><SignOnUrl>" + idp.SignOnUrl + "</SignOnUrl>" +
+                "<IdPMetadata>" + idp.MetadataUrl + "</IdPMetadata><Issuer>plastic-sp</Issuer>" +
+                "<GraphApiTenantId>tenant</GraphApiTenantId><GraphApiClientId>graph</GraphApiClientId>" +
+                "<GraphApiClientSecret>" + Codice.Utils.CryptoServices.GetCipherPassword("graphsecret") + "</GraphApiClientSecret>" +
+                "<GraphApiBaseUrl>" + idp.GraphBaseUrl + "</GraphApiBaseUrl>" +
+                "<GraphApiLoginUrl>" + idp.GraphLoginUrl + "</GraphApiLoginUrl></SamlSettings>";
+        }
+
+        // The browser at the provider: the SAMLResponse of the form it is told to post.
+        static string PostedResponse(string url)
+        {
+            using (HttpClient browser = new HttpClient())
+            {
+                string form = browser.GetStringAsync(url).Result;
+                return WebUtility.HtmlDecode(
+                    Regex.Match(form, "name=\"SAMLResponse\" value=\"([^\"]*)\"").Groups[1].Value);
+            }
+        }
+
+        // The web admin's POST /account/saml-callback: the user its page shows.
+        static string SamlCallback(SecondServer server, string samlResponse)
+        {
+            DefaultHttpContext http = new DefaultHttpContext();
+            http.Request.Method = "POST";
+            http.Request.ContentType = "application/x-www-form-urlencoded";
+            http.Request.Form = new FormCollection(
+                new Dictionary<string, StringValues> { { "SAMLResponse", samlResponse } });
+
+            object callback = Activator.CreateInstance(
+                server.Assembly.GetType("WebAdmin.WebApi.Controllers.AuthorizeSamlSessionCallback"),
+                Activator.CreateInstance(server.Assembly.GetType("WebAdmin.WebApi.Controllers.SamlConfigurationBuilder"),
+                    new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>()));
+            Type type = server.Assembly.GetType("WebAdmin.Controllers.AccountController");
+            object controller = Activator.CreateInstance(type, null, callback);
+            type.GetProperty("ControllerContext").SetValue(controller, new ControllerContext { HttpContext = http });
+            object result = type.GetMethod("AuthorizeSamlSessionCallback").Invoke(controller, null);
+            object model = result.GetType().GetProperty("Model")?.GetValue(result);
+            return (string)model?.GetType().GetProperty("User").GetValue(model);
         }
 
         internal static string OidcSettings(OidcIssuerStandIn idp)

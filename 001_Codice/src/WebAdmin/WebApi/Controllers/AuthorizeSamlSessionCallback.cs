@@ -69,10 +69,11 @@ namespace WebAdmin.WebApi.Controllers
             if (!is_state_valid)
                 return null;
 
+            // The signature is validated before the user is handed to the waiting client.
+            binding.Unbind(httpRequest.ToGenericHttpRequest(), saml2AuthnResponse);
+
             string seidWorkerData = ((SamlProvider)SecurityManager.SecurityFactory.
                     GetAuthProvider(string.Empty)).Authenticate(saml2AuthnResponse, state);
-
-            binding.Unbind(httpRequest.ToGenericHttpRequest(), saml2AuthnResponse);
 
             // The claims pass through ClaimsTransform.Transform before the principal is created
             // for this HttpContext.
