@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
@@ -87,7 +88,7 @@ namespace Server.Tests.Security
         }
 
         [Fact]
-        public void OnlyUsersOnTheAllowListCreateAccessTokensAndLifetimesStayUnderTheMaximum()
+        public void OnlyUsersOnTheAllowListCreateAccessTokensAndOnlyAnAdministratorChangesIt()
         {
             using (SecondServer server = new SecondServer(TokensOn, UpMode))
             {
@@ -100,6 +101,14 @@ namespace Server.Tests.Security
                     server.Port, SignIn(server.Port, "patuser", "patpwd"));
                 Assert.Contains("ACCESS_TOKEN_LIFETIME_EXCEEDS_MAXIMUM", Record.Exception(
                     () => security.CreateAccessToken("long", TimeSpan.FromDays(31)))?.Message);
+                // A new storage's owner is everybody, which makes nobody its administrator.
+                Assert.Contains("ONLY_ADMIN_CAN_EXECUTE_ADMIN_COMMAND", Record.Exception(
+                    () => security.AddSeidsToAccessTokenAllowlist(new List<SEID> { new SEID("other", false) }))?.Message);
+
+                Guid id = security.CreateAccessToken("mine", null).Id;
+                Assert.Equal(new[] { id }, security.ListAccessTokens(ListAccessTokensOptions.None).Select(t => t.Id));
+                Assert.Contains("ONLY_ADMIN_CAN_EXECUTE_ADMIN_COMMAND", Record.Exception(
+                    () => security.ListAccessTokens(ListAccessTokensOptions.AllUsers))?.Message);
             }
         }
 
