@@ -40,6 +40,9 @@ namespace OidcIssuer
         // The lifetime of the id_tokens it issues from now on; a negative one issues expired ones.
         public TimeSpan IdTokenLifetime { get; set; } = TimeSpan.FromMinutes(5);
 
+        // The expires_in of the access tokens it issues from now on, in seconds.
+        public int AccessTokenLifetime { get; set; } = 3600;
+
         protected override void Handle(HttpListenerRequest request, HttpListenerResponse response)
         {
             switch (request.Url.AbsolutePath)
@@ -118,7 +121,7 @@ namespace OidcIssuer
                 { "access_token", accessToken },
                 { "refresh_token", refreshToken },
                 { "token_type", "Bearer" },
-                { "expires_in", 3600 }
+                { "expires_in", AccessTokenLifetime }
             }));
         }
 

@@ -63,6 +63,28 @@ namespace Server.Tests.Security
         }
 
         [Fact]
+        public void AnExpiredOidcTokenIsRenewedWithTheProvidersRefreshToken()
+        {
+            using (OidcIssuerStandIn idp = new OidcIssuerStandIn("plastic", "s3cret", "Ana") { AccessTokenLifetime = 1 })
+            using (SecondServer server = new SecondServer(OidcSettings(idp), WorkingMode("OIDCWorkingMode")))
+            {
+                Guid state = Guid.NewGuid();
+                Callback(server, Browse(Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetOidcSignInUrl(state).SignInUrl));
+                SEID ana = Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID(state.ToString(), string.Empty);
+                System.Threading.Thread.Sleep(2000);
+
+                Assert.IsAssignableFrom<CmAuthenticationException>(Record.Exception(
+                    () => As<ISecurityHandler>(server.Port, ana, SEIDWorkingMode.OIDCWorkingMode).GetNameFromSEID(ana)));
+                idp.AccessTokenLifetime = 3600;
+                SEID renewed = Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID("ana", ana.Password);
+
+                Assert.NotEqual(ana.Password, renewed.Password);
+                Assert.Equal("ana", As<ISecurityHandler>(server.Port, renewed, SEIDWorkingMode.OIDCWorkingMode, "LOCALHOST")
+                    .GetNameFromSEID(renewed));
+            }
+        }
+
+        [Fact]
         public void ASamlSignInGivesATokenThatCallsAndAResponseSignedByAnotherKeySignsNobodyIn()
         {
             using (SamlIdpStandIn idp = new SamlIdpStandIn("4f1c-oid", "Bea", "g-devs"))
@@ -194,13 +216,14 @@ namespace Server.Tests.Security
             return As<ISecurityHandler>(port, new SEID(string.Empty, false), mode);
         }
 
-        // Credentials go once per connection and user: each user's calls go under a name of
-        // their own.
-        static T As<T>(int port, SEID user, SEIDWorkingMode mode) where T : class
+        // A connection sends its credentials again only when their user or mode changes: each
+        // user's calls go under a name of their own, and a renewed token under another spelling
+        // of it (connection pools are kept per spelling).
+        static T As<T>(int port, SEID user, SEIDWorkingMode mode, string host = "localhost") where T : class
         {
             CmCallContext.Current.SetCredentials(new Credentials(user, mode));
             return ServiceLocator.GetRemoteService<T>(PlasticServer.ParseForTesting(
-                (string.IsNullOrEmpty(user.Data) ? "127.0.0.1:" : "localhost:") + port));
+                (string.IsNullOrEmpty(user.Data) ? "127.0.0.1" : host) + ":" + port));
         }
     }
 }
