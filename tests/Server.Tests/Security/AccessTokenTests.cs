@@ -5,13 +5,14 @@ using System.Linq;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
-using Codice.CM.Loader;
 using Codice.CM.Server;
 using Codice.CM.Server.UpProvider;
 using Codice.Utils;
 using PlasticPipe;
 using Server.Tests.Start;
 using Xunit;
+
+using static Server.Tests.Security.SignInTests;
 
 namespace Server.Tests.Security
 {
@@ -24,42 +25,34 @@ namespace Server.Tests.Security
     {
         public AccessTokenTests()
         {
-            foreach (string file in mSavedFiles)
-                mSaved[file] = File.Exists(file) ? File.ReadAllText(file) : null;
-            Umtool("cu", "patuser", "patpwd");
-            Umtool("cu", "other", "otherpwd");
+            SecurityTests.Ok("cu", "patuser", "patpwd");
+            SecurityTests.Ok("cu", "other", "otherpwd");
         }
 
         public void Dispose()
         {
-            foreach (string file in mSavedFiles)
-            {
-                if (mSaved[file] == null)
-                    File.Delete(file);
-                else
-                    File.WriteAllText(file, mSaved[file]);
-            }
+            mKept.Dispose();
         }
 
         [Fact]
         public void APersonalAccessTokenIsIssuedUsedAndRefusedOnceRevoked()
         {
-            using (SecondServer server = new SecondServer(TokensOn, UpMode))
+            using (SecondServer server = new SecondServer(TokensOn, WorkingMode("UPWorkingMode")))
             {
                 SEID signedIn = SignIn(server.Port, "patuser", "patpwd");
-                ISecurityHandler security = Remote<ISecurityHandler>(server.Port, signedIn);
+                ISecurityHandler security = As<ISecurityHandler>(server.Port, signedIn, Up);
 
                 AccessTokenInfo info = security.CreateAccessToken("ci", TimeSpan.FromDays(1));
                 SEID token = security.RevealAccessToken(info.Id);
 
                 Assert.NotEqual(signedIn.Password, token.Password);
-                Assert.Equal("patuser", WithToken<ISecurityHandler>(server.Port, token)
+                Assert.Equal("patuser", As<ISecurityHandler>(server.Port, token, Up, "LOCALHOST")
                     .GetNameFromSEID(new SEID("patuser", false)));
                 // A token issued from an access token cannot issue more.
                 Assert.Contains("SECURITY_CANT_CREATE_ACCESS_TOKEN", Record.Exception(
-                    () => WithToken<ISecurityHandler>(server.Port, token).CreateAccessToken("x", null))?.Message);
+                    () => As<ISecurityHandler>(server.Port, token, Up, "LOCALHOST").CreateAccessToken("x", null))?.Message);
 
-                security = Remote<ISecurityHandler>(server.Port, signedIn);
+                security = As<ISecurityHandler>(server.Port, signedIn, Up);
                 security.RevokeAccessToken(info.Id);
                 Assert.Contains("SECURITY_ACCESS_TOKEN_DOES_NOT_EXIST",
                     Record.Exception(() => security.RevealAccessToken(info.Id))?.Message);
@@ -69,10 +62,10 @@ namespace Server.Tests.Security
         [Fact]
         public void AnExpiredAccessTokenIsNotRevealedNorRenewed()
         {
-            using (SecondServer server = new SecondServer(TokensOn, UpMode))
+            using (SecondServer server = new SecondServer(TokensOn, WorkingMode("UPWorkingMode")))
             {
                 SEID signedIn = SignIn(server.Port, "patuser", "patpwd");
-                ISecurityHandler security = Remote<ISecurityHandler>(server.Port, signedIn);
+                ISecurityHandler security = As<ISecurityHandler>(server.Port, signedIn, Up);
                 AccessTokenInfo info = security.CreateAccessToken("short", TimeSpan.FromSeconds(2));
                 SEID token = security.RevealAccessToken(info.Id);
 
@@ -80,25 +73,25 @@ namespace Server.Tests.Security
 
                 Assert.Contains("SECURITY_ACCESS_TOKEN_EXPIRED",
                     Record.Exception(() => security.RevealAccessToken(info.Id))?.Message);
-                Assert.NotNull(Record.Exception(() => WithToken<ISecurityHandler>(server.Port, token)
+                Assert.NotNull(Record.Exception(() => As<ISecurityHandler>(server.Port, token, Up, "LOCALHOST")
                     .GetNameFromSEID(new SEID("patuser", false))));
                 Assert.Contains("SECURITY_ACCESS_TOKEN_EXPIRED", Record.Exception(
-                    () => Remote<ISecurityHandler>(server.Port, null).GetSEID("patuser", token.Password))?.Message);
+                    () => Anonymous(server.Port, Up).GetSEID("patuser", token.Password))?.Message);
             }
         }
 
         [Fact]
         public void OnlyUsersOnTheAllowListCreateAccessTokensAndOnlyAnAdministratorChangesIt()
         {
-            using (SecondServer server = new SecondServer(TokensOn, UpMode))
+            using (SecondServer server = new SecondServer(TokensOn, WorkingMode("UPWorkingMode")))
             {
-                ISecurityHandler other = Remote<ISecurityHandler>(
-                    server.Port, SignIn(server.Port, "other", "otherpwd"));
+                ISecurityHandler other = As<ISecurityHandler>(
+                    server.Port, SignIn(server.Port, "other", "otherpwd"), Up);
                 Assert.Contains("SECURITY_CANT_CREATE_ACCESS_TOKEN",
                     Record.Exception(() => other.CreateAccessToken("no", null))?.Message);
 
-                ISecurityHandler security = Remote<ISecurityHandler>(
-                    server.Port, SignIn(server.Port, "patuser", "patpwd"));
+                ISecurityHandler security = As<ISecurityHandler>(
+                    server.Port, SignIn(server.Port, "patuser", "patpwd"), Up);
                 Assert.Contains("ACCESS_TOKEN_LIFETIME_EXCEEDS_MAXIMUM", Record.Exception(
                     () => security.CreateAccessToken("long", TimeSpan.FromDays(31)))?.Message);
                 // A new storage's owner is everybody, which makes nobody its administrator.
@@ -114,58 +107,18 @@ namespace Server.Tests.Security
 
         static SEID SignIn(int port, string user, string password)
         {
-            return Remote<ISecurityHandler>(port, null).GetSEID(
+            return Anonymous(port, Up).GetSEID(
                 user, CryptoServices.GetOneWayCipherPassword(password, false));
         }
 
-        // The connection pool resends credentials only when their user or mode changes: calls
-        // with a token of the same user go to the server under another name, on a connection of
-        // their own.
-        static T WithToken<T>(int port, SEID token) where T : class
-        {
-            CmCallContext.Current.SetCredentials(new Credentials(token, SEIDWorkingMode.UPWorkingMode));
-            return ServiceLocator.GetRemoteService<T>(
-                PlasticServer.ParseForTesting("localhost:" + port));
-        }
-
-        static T Remote<T>(int port, SEID user) where T : class
-        {
-            CmCallContext.Current.SetCredentials(new Credentials(
-                user ?? new SEID(string.Empty, false), SEIDWorkingMode.UPWorkingMode));
-            return ServiceLocator.GetRemoteService<T>(
-                PlasticServer.ParseForTesting("127.0.0.1:" + port));
-        }
-
-        static void Umtool(params string[] args)
-        {
-            TextWriter output = Console.Out;
-            Console.SetOut(TextWriter.Null);
-            try
-            {
-                Assert.Equal(0, LoaderApp.Main(new[] { "umtool" }.Concat(args).ToArray()));
-            }
-            finally
-            {
-                Console.SetOut(output);
-            }
-        }
-
-        // The copied server.conf names its working mode: the second server's is replaced.
-        static void UpMode(string dir)
-        {
-            string conf = Path.Combine(dir, "server.conf");
-            File.WriteAllText(conf, File.ReadAllText(conf).Replace(
-                "<WorkingMode>NameWorkingMode</WorkingMode>", "<WorkingMode>UPWorkingMode</WorkingMode>"));
-        }
+        const SEIDWorkingMode Up = SEIDWorkingMode.UPWorkingMode;
 
         const string TokensOn =
             "<AccessTokensSettings><Enabled>true</Enabled>" +
             "<AccessTokenLifespan>30.00:00:00</AccessTokenLifespan>" +
             "<AllowedUsers>patuser</AllowedUsers></AccessTokensSettings>";
 
-        readonly string[] mSavedFiles = {
-            ProviderConfiguration.GetUsersFile(), ProviderConfiguration.GetGroupsFile() };
-        readonly System.Collections.Generic.Dictionary<string, string> mSaved =
-            new System.Collections.Generic.Dictionary<string, string>();
+        readonly KeptFiles mKept = new KeptFiles(
+            ProviderConfiguration.GetUsersFile(), ProviderConfiguration.GetGroupsFile());
     }
 }

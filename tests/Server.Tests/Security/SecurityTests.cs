@@ -27,19 +27,11 @@ namespace Server.Tests.Security
         public SecurityTests(StartedServer server)
         {
             mServer = server;
-            foreach (string file in mSavedFiles)
-                mSaved[file] = File.Exists(file) ? File.ReadAllText(file) : null;
         }
 
         public void Dispose()
         {
-            foreach (string file in mSavedFiles)
-            {
-                if (mSaved[file] == null)
-                    File.Delete(file);
-                else
-                    File.WriteAllText(file, mSaved[file]);
-            }
+            mKept.Dispose();
         }
 
         [Fact]
@@ -227,7 +219,7 @@ namespace Server.Tests.Security
             return result;
         }
 
-        static void Ok(params string[] args)
+        internal static void Ok(params string[] args)
         {
             int result = 0;
             string output = Capture(null,
@@ -288,10 +280,8 @@ namespace Server.Tests.Security
         }
 
         readonly StartedServer mServer;
-        readonly string[] mSavedFiles = {
+        readonly KeptFiles mKept = new KeptFiles(
             ProviderConfiguration.GetUsersFile(), ProviderConfiguration.GetGroupsFile(),
-            ConfigFiles.DefaultWebAdminConfFile };
-        readonly System.Collections.Generic.Dictionary<string, string> mSaved =
-            new System.Collections.Generic.Dictionary<string, string>();
+            ConfigFiles.DefaultWebAdminConfFile);
     }
 }

@@ -32,6 +32,9 @@ namespace Server.Tests.Security
     [Collection("Server")]
     public class SignInTests
     {
+        const SEIDWorkingMode Oidc = SEIDWorkingMode.OIDCWorkingMode;
+        const SEIDWorkingMode Saml = SEIDWorkingMode.SAMLWorkingMode;
+
         [Fact]
         public void AnOidcSignInGivesATokenThatCallsAndABadIdTokenSignsNobodyIn()
         {
@@ -39,26 +42,26 @@ namespace Server.Tests.Security
             using (SecondServer server = new SecondServer(OidcSettings(idp), WorkingMode("OIDCWorkingMode")))
             {
                 Guid state = Guid.NewGuid();
-                OidcSignInInfo info = Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetOidcSignInUrl(state);
+                OidcSignInInfo info = Anonymous(server.Port, Oidc).GetOidcSignInUrl(state);
                 Assert.StartsWith(idp.AuthorizeUrl + "?client_id=plastic&state=" + state, info.SignInUrl);
                 Assert.IsType<CmOidcStateAuthenticationPendingException>(Record.Exception(
-                    () => Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID(state.ToString(), string.Empty)));
+                    () => Anonymous(server.Port, Oidc).GetSEID(state.ToString(), string.Empty)));
 
                 Assert.Equal("Ana", Callback(server, Browse(info.SignInUrl)));
 
-                SEID ana = Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID(state.ToString(), string.Empty);
+                SEID ana = Anonymous(server.Port, Oidc).GetSEID(state.ToString(), string.Empty);
                 Assert.Equal("ana", ana.Data);
-                ISecurityHandler security = As<ISecurityHandler>(server.Port, ana, SEIDWorkingMode.OIDCWorkingMode);
+                ISecurityHandler security = As<ISecurityHandler>(server.Port, ana, Oidc);
                 Assert.Equal("ana", security.GetNameFromSEID(ana));
 
                 idp.IdTokenLifetime = TimeSpan.FromMinutes(-5);
                 Guid expired = Guid.NewGuid();
-                string answer = Browse(Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode)
+                string answer = Browse(Anonymous(server.Port, Oidc)
                     .GetOidcSignInUrl(expired).SignInUrl);
                 Assert.Equal(typeof(CmInvalidCredentialsException).FullName,
                     Record.Exception(() => Callback(server, answer)).InnerException.GetType().FullName);
                 Assert.IsAssignableFrom<CmAuthenticationException>(Record.Exception(
-                    () => Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID(expired.ToString(), string.Empty)));
+                    () => Anonymous(server.Port, Oidc).GetSEID(expired.ToString(), string.Empty)));
             }
         }
 
@@ -69,17 +72,17 @@ namespace Server.Tests.Security
             using (SecondServer server = new SecondServer(OidcSettings(idp), WorkingMode("OIDCWorkingMode")))
             {
                 Guid state = Guid.NewGuid();
-                Callback(server, Browse(Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetOidcSignInUrl(state).SignInUrl));
-                SEID ana = Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID(state.ToString(), string.Empty);
+                Callback(server, Browse(Anonymous(server.Port, Oidc).GetOidcSignInUrl(state).SignInUrl));
+                SEID ana = Anonymous(server.Port, Oidc).GetSEID(state.ToString(), string.Empty);
                 System.Threading.Thread.Sleep(2000);
 
                 Assert.IsAssignableFrom<CmAuthenticationException>(Record.Exception(
-                    () => As<ISecurityHandler>(server.Port, ana, SEIDWorkingMode.OIDCWorkingMode).GetNameFromSEID(ana)));
+                    () => As<ISecurityHandler>(server.Port, ana, Oidc).GetNameFromSEID(ana)));
                 idp.AccessTokenLifetime = 3600;
-                SEID renewed = Anonymous(server.Port, SEIDWorkingMode.OIDCWorkingMode).GetSEID("ana", ana.Password);
+                SEID renewed = Anonymous(server.Port, Oidc).GetSEID("ana", ana.Password);
 
                 Assert.NotEqual(ana.Password, renewed.Password);
-                Assert.Equal("ana", As<ISecurityHandler>(server.Port, renewed, SEIDWorkingMode.OIDCWorkingMode, "LOCALHOST")
+                Assert.Equal("ana", As<ISecurityHandler>(server.Port, renewed, Oidc, "LOCALHOST")
                     .GetNameFromSEID(renewed));
             }
         }
@@ -92,23 +95,23 @@ namespace Server.Tests.Security
             {
                 idp.CallbackUrl = "https://127.0.0.1:" + ServerConf(server, "GetWebAdminToolSslPort") + "/account/saml-callback";
                 Guid id = Guid.NewGuid();
-                SamlSignOnInfo info = Anonymous(server.Port, SEIDWorkingMode.SAMLWorkingMode).GetSamlSignOnInfo(id);
+                SamlSignOnInfo info = Anonymous(server.Port, Saml).GetSamlSignOnInfo(id);
                 Assert.StartsWith(idp.SignOnUrl + "?SAMLRequest=", info.SignOnUrl);
 
                 Assert.Equal("4f1c-oid", SamlCallback(server, PostedResponse(info.SignOnUrl)));
 
-                SEID bea = Anonymous(server.Port, SEIDWorkingMode.SAMLWorkingMode).GetSEID(id.ToString(), string.Empty);
+                SEID bea = Anonymous(server.Port, Saml).GetSEID(id.ToString(), string.Empty);
                 Assert.Equal("4f1c-oid", bea.Data);
-                ISecurityHandler security = As<ISecurityHandler>(server.Port, bea, SEIDWorkingMode.SAMLWorkingMode);
+                ISecurityHandler security = As<ISecurityHandler>(server.Port, bea, Saml);
                 Assert.Equal("Bea", security.GetNameFromSEID(bea));
 
                 idp.Certificate = SamlIdpStandIn.MakeCertificate();
                 Guid forged = Guid.NewGuid();
-                string response = PostedResponse(Anonymous(server.Port, SEIDWorkingMode.SAMLWorkingMode)
+                string response = PostedResponse(Anonymous(server.Port, Saml)
                     .GetSamlSignOnInfo(forged).SignOnUrl);
                 Assert.NotNull(Record.Exception(() => SamlCallback(server, response)));
                 Assert.IsAssignableFrom<CmAuthenticationException>(Record.Exception(
-                    () => Anonymous(server.Port, SEIDWorkingMode.SAMLWorkingMode).GetSEID(forged.ToString(), string.Empty)));
+                    () => Anonymous(server.Port, Saml).GetSEID(forged.ToString(), string.Empty)));
             }
         }
 
@@ -211,7 +214,7 @@ namespace Server.Tests.Security
             return type.GetMethod(getter).Invoke(type.GetMethod("Get").Invoke(null, null), null);
         }
 
-        static ISecurityHandler Anonymous(int port, SEIDWorkingMode mode)
+        internal static ISecurityHandler Anonymous(int port, SEIDWorkingMode mode)
         {
             return As<ISecurityHandler>(port, new SEID(string.Empty, false), mode);
         }
@@ -219,7 +222,7 @@ namespace Server.Tests.Security
         // A connection sends its credentials again only when their user or mode changes: each
         // user's calls go under a name of their own, and a renewed token under another spelling
         // of it (connection pools are kept per spelling).
-        static T As<T>(int port, SEID user, SEIDWorkingMode mode, string host = "localhost") where T : class
+        internal static T As<T>(int port, SEID user, SEIDWorkingMode mode, string host = "localhost") where T : class
         {
             CmCallContext.Current.SetCredentials(new Credentials(user, mode));
             return ServiceLocator.GetRemoteService<T>(PlasticServer.ParseForTesting(

@@ -96,7 +96,6 @@ namespace Codice.CM.Server.WebAdmin
         static readonly ILog mLog = LogManager.GetLogger("LoadServerCertificate");
 
         const string LegacyDefaultPfxFileName = "ssl-certificate.pfx";
-        // The password SelfSignedCertificate.Create gives the file it writes.
-        const string LegacyDefaultPfxPasswordValue = "r9sSf31aXt";
+        const string LegacyDefaultPfxPasswordValue = "<default-pfx-password>";
     }
 }
