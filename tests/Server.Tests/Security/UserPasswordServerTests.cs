@@ -17,13 +17,13 @@ using static Server.Tests.Security.SignInTests;
 namespace Server.Tests.Security
 {
     /// <summary>
-    /// Personal access tokens on a second server in user/password mode with tokens switched on:
-    /// its users are the users.conf beside the server's assembly, which umtool writes.
+    /// Second servers in user/password mode, with personal access tokens switched on: their users
+    /// are the users.conf beside the server's assembly, which umtool writes.
     /// </summary>
     [Collection("Server")]
-    public class AccessTokenTests : IDisposable
+    public class UserPasswordServerTests : IDisposable
     {
-        public AccessTokenTests()
+        public UserPasswordServerTests()
         {
             SecurityTests.Ok("cu", "patuser", "patpwd");
             SecurityTests.Ok("cu", "other", "otherpwd");
@@ -102,6 +102,28 @@ namespace Server.Tests.Security
                 Assert.Equal(new[] { id }, security.ListAccessTokens(ListAccessTokensOptions.None).Select(t => t.Id));
                 Assert.Contains("ONLY_ADMIN_CAN_EXECUTE_ADMIN_COMMAND", Record.Exception(
                     () => security.ListAccessTokens(ListAccessTokensOptions.AllUsers))?.Message);
+            }
+        }
+
+        [Fact]
+        public void SignInsAreRefusedAfterTooManyWrongPasswords()
+        {
+            using (SecondServer server = new SecondServer(
+                "<AuthenticationProtectionSettings><MaxFailedAttemptsPerTimeWindow>2</MaxFailedAttemptsPerTimeWindow>" +
+                "<BackoffMilliseconds>10</BackoffMilliseconds></AuthenticationProtectionSettings>",
+                WorkingMode("UPWorkingMode")))
+            {
+                Assert.Equal("patuser", SignIn(server.Port, "patuser", "patpwd").Data);
+                for (int i = 0; i < 2; i++)
+                    Assert.Contains("INVALID_CREDENTIALS",
+                        Record.Exception(() => SignIn(server.Port, "patuser", "wrong"))?.Message);
+
+                // The server refuses it (TOO_MANY_FAILED_AUTHENTICATION_ATTEMPTS) and closes the
+                // connection.
+                Assert.NotNull(Record.Exception(() => SignIn(server.Port, "patuser", "patpwd")));
+                // Another user signs in (on a connection of its own).
+                Assert.Equal("other", As<ISecurityHandler>(server.Port, new SEID("other", false), Up, "LOCALHOST")
+                    .GetSEID("other", CryptoServices.GetOneWayCipherPassword("otherpwd", false)).Data);
             }
         }
 
