@@ -30,8 +30,13 @@ namespace Server.Tests.Security
     /// second server's web host finds the first copy's controllers (the default load context's).
     /// </summary>
     [Collection("Server")]
-    public class SignInTests
+    public class SignInTests : IClassFixture<SlapdFixture>
     {
+        public SignInTests(SlapdFixture slapd)
+        {
+            mSlapd = slapd;
+        }
+
         const SEIDWorkingMode Oidc = SEIDWorkingMode.OIDCWorkingMode;
         const SEIDWorkingMode Saml = SEIDWorkingMode.SAMLWorkingMode;
 
@@ -86,6 +91,43 @@ namespace Server.Tests.Security
                     .GetNameFromSEID(renewed));
             }
         }
+
+        [Fact]
+        public void AnOidcServerFindsItsUsersInTheLdapDirectoryItFallsBackOn()
+        {
+            using (OidcIssuerStandIn idp = new OidcIssuerStandIn("plastic", "s3cret", "Ana"))
+            using (SecondServer server = new SecondServer(
+                OidcSettings(idp).Replace("</OidcSettings>", LdapFallback + "</OidcSettings>") +
+                "<SecurityConfig>" + Codice.CM.ConfigureHelper.ConfigureHelper.BuildSecurityConfigString(
+                    "LDAP", "127.0.0.1", mSlapd.Port.ToString(), SlapdFixture.AdminDn,
+                    SlapdFixture.AdminPassword, "example.com") + "</SecurityConfig>",
+                WorkingMode("OIDCWorkingMode")))
+            {
+                Guid state = Guid.NewGuid();
+                Callback(server, Browse(Anonymous(server.Port, Oidc).GetOidcSignInUrl(state).SignInUrl));
+                SEID ana = Anonymous(server.Port, Oidc).GetSEID(state.ToString(), string.Empty);
+                ISecurityHandler security = As<ISecurityHandler>(server.Port, ana, Oidc);
+
+                // Ana signed in; Alice is only in the directory.
+                Assert.Equal("alice", security.GetSEIDFromName("Alice", false).Data);
+                Assert.Equal("Alice", security.GetNameFromSEID(new SEID("alice", false)));
+                Assert.Null(security.GetSEIDFromName("Nobody Here", false));
+            }
+        }
+
+        const string LdapFallback = "<LdapFallbackSettings><UserIdAttribute>uid</UserIdAttribute>" +
+            "<UserDisplayNameAttribute>cn</UserDisplayNameAttribute><GroupIdAttribute>cn</GroupIdAttribute>" +
+            "<GroupDisplayNameAttribute>cn</GroupDisplayNameAttribute>" +
+            "<EntryByIdFilter>(|(uid=%ID%)(cn=%ID%))</EntryByIdFilter><UserByIdFilter>(uid=%ID%)</UserByIdFilter>" +
+            "<GroupByIdFilter>(&amp;(objectClass=groupOfNames)(cn=%ID%))</GroupByIdFilter>" +
+            "<AllUsersFilter>(objectClass=inetOrgPerson)</AllUsersFilter>" +
+            "<UsersByPatternFilter>(&amp;(objectClass=inetOrgPerson)(cn=*%PATTERN%*))</UsersByPatternFilter>" +
+            "<UserByDisplayNameFilter>(&amp;(objectClass=inetOrgPerson)(cn=%DISPLAYNAME%))</UserByDisplayNameFilter>" +
+            "<AllGroupsFilter>(objectClass=groupOfNames)</AllGroupsFilter>" +
+            "<GroupsByPatternFilter>(&amp;(objectClass=groupOfNames)(cn=*%PATTERN%*))</GroupsByPatternFilter>" +
+            "<GroupByDisplayNameFilter>(&amp;(objectClass=groupOfNames)(cn=%DISPLAYNAME%))</GroupByDisplayNameFilter>" +
+            "<GroupsByMemberDnFilter>(&amp;(objectClass=groupOfNames)(member=%DN%))</GroupsByMemberDnFilter>" +
+            "</LdapFallbackSettings>";
 
         [Fact]
         public void ASamlSignInGivesATokenThatCallsAndAResponseSignedByAnotherKeySignsNobodyIn()
@@ -168,8 +210,8 @@ namespace Server.Tests.Security
         }
 
         // The second server's copy of server.conf names the shared server's working mode and SSL
-        // web port: both are replaced. The signing keys the OIDC mode caches beside the server's
-        // assembly are another provider's: they go.
+        // web port: both are replaced. The signing keys and user names the OIDC mode caches beside
+        // the server's assembly are another provider's: they go.
         internal static Action<string> WorkingMode(string mode)
         {
             return dir =>
@@ -181,6 +223,7 @@ namespace Server.Tests.Security
                     "<WebAdminToolSslPort>" + StartedServer.FreePort() + "</WebAdminToolSslPort>");
                 File.WriteAllText(conf, text);
                 File.Delete(Path.Combine(AppContext.BaseDirectory, "oidc_signing_keys.json"));
+                File.Delete(Path.Combine(AppContext.BaseDirectory, "userdisplaynamecache.dat"));
             };
         }
 
@@ -228,5 +271,7 @@ namespace Server.Tests.Security
             return ServiceLocator.GetRemoteService<T>(PlasticServer.ParseForTesting(
                 (string.IsNullOrEmpty(user.Data) ? "127.0.0.1" : host) + ":" + port));
         }
+
+        readonly SlapdFixture mSlapd;
     }
 }
