@@ -56,6 +56,9 @@ namespace Server.Tests.Security
                 security.RevokeAccessToken(info.Id);
                 Assert.Contains("SECURITY_ACCESS_TOKEN_DOES_NOT_EXIST",
                     Record.Exception(() => security.RevealAccessToken(info.Id))?.Message);
+                // Signing in with it renews it from the access token, which is gone.
+                Assert.Contains("SECURITY_ACCESS_TOKEN_DOES_NOT_EXIST", Record.Exception(
+                    () => Anonymous(server.Port, Up).GetSEID("patuser", token.Password))?.Message);
             }
         }
 
