@@ -117,7 +117,7 @@ namespace Server.Tests.Replication
             Assert.NotNull(status.ErrorException);
         }
 
-        static ChangesetInfo LastChangeset(int port, RepId repId)
+        internal static ChangesetInfo LastChangeset(int port, RepId repId)
         {
             BranchInfo main = Remote<IBranchHandler>(port).GetMainBranch(repId);
             return Remote<IItemHandler>(port).GetLastChangesetOnBranch(repId, main.Id);
@@ -125,7 +125,7 @@ namespace Server.Tests.Replication
 
         // Commits of a.txt, one per content, pushed with Debian's git to the server's git
         // server, which imports each as a changeset on /main.
-        static void GitPushCommits(int gitPort, string repository, params string[] contents)
+        internal static void GitPushCommits(int gitPort, string repository, params string[] contents)
         {
             string dir = Path.Combine(Path.GetTempPath(), "git-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -139,7 +139,7 @@ namespace Server.Tests.Replication
             Git(dir, "-c pack.window=0 push -q git://127.0.0.1:" + gitPort + "/" + repository + " master");
         }
 
-        static void Git(string dir, string args)
+        internal static void Git(string dir, string args)
         {
             ProcessStartInfo info = new ProcessStartInfo("git", args);
             info.WorkingDirectory = dir;
@@ -152,7 +152,7 @@ namespace Server.Tests.Replication
             }
         }
 
-        static ReplicationStatus Wait(IReplicationHandler replication, Guid tr)
+        internal static ReplicationStatus Wait(IReplicationHandler replication, Guid tr)
         {
             for (int i = 0; i < 600; i++)
             {
@@ -166,19 +166,19 @@ namespace Server.Tests.Replication
             throw new TimeoutException("replication " + tr);
         }
 
-        static Credentials Credentials()
+        internal static Credentials Credentials()
         {
             return new Credentials(
                 new SEID(Environment.UserName, false), SEIDWorkingMode.NameWorkingMode);
         }
 
-        static T Remote<T>(int port) where T : class
+        internal static T Remote<T>(int port) where T : class
         {
             return ServiceLocator.GetRemoteService<T>(
                 PlasticServer.ParseForTesting("127.0.0.1:" + port));
         }
 
-        static string NewName(string prefix)
+        internal static string NewName(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
         }

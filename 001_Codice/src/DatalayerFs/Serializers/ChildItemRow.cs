@@ -16,9 +16,10 @@ namespace DatalayerFs.Serializers
 
         internal const int StructSize = 11;
 
+        // -1 (no protection) is written as (ushort)-1.
         internal int GetIntFsProtection()
         {
-            return FSProtection;
+            return FSProtection == ushort.MaxValue ? -1 : FSProtection;
         }
     }
 }

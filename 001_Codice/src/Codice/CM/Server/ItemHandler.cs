@@ -1243,9 +1243,11 @@ namespace Codice.CM.Server
 
             TreeNode targetTree = query.GetChangesetTree(orgId, repId, csetId, false, "/", trId);
 
-            TreeNode parentTree = cset.ParentId < 0
-                ? null
-                : query.GetChangesetTree(orgId, repId, cset.ParentId, false, "/", trId);
+            // A changeset without parent (the root one) changed its whole tree.
+            if (cset.ParentId < 0)
+                return targetTree;
+
+            TreeNode parentTree = query.GetChangesetTree(orgId, repId, cset.ParentId, false, "/", trId);
 
             return PartialTreesBuilder.GetPartialTree(parentTree, targetTree);
         }

@@ -54,10 +54,12 @@ namespace Codice.GitRepo.Data
 
                         PacketFileReader.FileData segmentData;
                         int size;
-                        if (!ReadSegment(orgId, repId, request, user, buffer, out segmentData, out size))
+                        bool bUnsolved;
+                        if (!ReadSegment(orgId, repId, request, user, buffer, out segmentData, out size, out bUnsolved))
                         {
-                            // A revision without stored data (an empty file) leaves the file empty.
-                            if (segment == 0)
+                            // A revision without stored data (an empty file) leaves the file
+                            // empty; data the storage lacks (not replicated yet) is an error.
+                            if (segment == 0 && !bUnsolved)
                                 return;
 
                             throw new Exception(string.Format(
@@ -93,10 +95,12 @@ namespace Codice.GitRepo.Data
             SEID user,
             byte[] buffer,
             out PacketFileReader.FileData segmentData,
-            out int size)
+            out int size,
+            out bool bUnsolved)
         {
             segmentData = new PacketFileReader.FileData();
             size = 0;
+            bUnsolved = false;
 
             DataPacketBuilder packetBuilder = new DataPacketBuilder();
             try
@@ -111,6 +115,7 @@ namespace Codice.GitRepo.Data
                     packetBuilder.GetWriter().EndWrite();
                 }
 
+                bUnsolved = packetBuilder.Unsolved.Count > 0;
                 if (packetBuilder.GetWriter().IsEmpty())
                     return false;
 

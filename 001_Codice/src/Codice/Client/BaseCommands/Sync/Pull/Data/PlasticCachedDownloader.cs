@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 
@@ -65,6 +66,10 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
             }
 
             mRunningThreadsBarrier.WaitForThreadsFinish();
+
+            Exception error = mError.GetException();
+            if (error != null)
+                throw error;
         }
 
         /// <summary>
@@ -171,6 +176,11 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
                             mOrgId, mRepId, bigFile.RevId, bigFile.Path);
                 }
             }
+            catch (Exception ex)
+            {
+                // A failed download fails DownloadAll; the other thread goes on.
+                mError.SetFirstException(ex);
+            }
             finally
             {
                 mRunningThreadsBarrier.AddFinishedThread();
@@ -256,6 +266,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
             new RunningThreadsBarrier(mNumDownloaderThreads);
 
         TmpFiles mTmpFiles = new TmpFiles();
+        ThreadSafeException mError = new ThreadSafeException();
 
         object mSyncLock = new object();
         bool mbIsRunning;

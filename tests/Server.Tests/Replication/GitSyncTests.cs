@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Replication;
+using Codice.CM.Interfaces;
+using Server.Tests.Start;
+using Xunit;
+
+using static Server.Tests.Replication.ReplicationTests;
+
+namespace Server.Tests.Replication
+{
+    [Collection("Server")]
+    public class GitSyncTests
+    {
+        public GitSyncTests(StartedServer server)
+        {
+            mServer = server;
+        }
+
+        // A bare repository with two commits and an annotated tag is synced into a repository of
+        // the server through its git server (commits to changesets, the tag to a label); the
+        // repository's changesets, replicated into one that git never wrote, are exported back.
+        [Fact]
+        public void ABareRepositoryIsSyncedInAndExportedBack()
+        {
+            string bare = NewBareRepository("one", "two");
+            Git(bare, "-c user.name=tester -c user.email=tester@localhost tag -a v1 -m release master");
+
+            IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+            RepositoryInfo rep = repositories.CreateRepository(NewName("sync"), RepositoryType.VCS);
+            Git(bare, "-c pack.window=0 push -q " + GitUrl(rep) + " refs/heads/master refs/tags/v1");
+
+            ChangesetInfo head = LastChangeset(mServer.Port, rep.Id);
+            Assert.Equal(2, head.ChangesetId);
+            MarkerInfo label = mServer.Remote<IMarkerHandler>().GetMarkerInfoByName(rep.Id, "v1");
+            Assert.Equal(head.ChangesetId, label.Changeset);
+            Assert.Equal("release", label.Comment.Trim());
+
+            RepositoryInfo copy = repositories.CreateRepository(NewName("copy"), RepositoryType.VCS);
+            copy.SetExplicitResolvedServer("127.0.0.1:" + mServer.Port);
+            IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
+            ReplicationStatus pushed = Wait(replication, replication.StartPush(
+                rep.Id, mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id), copy,
+                Credentials(), false, true, EnumReplicationSEIDTranslationMode.estmCopy, null));
+            Assert.Null(pushed.ErrorException);
+
+            // The server maps the changesets git never wrote in the background.
+            for (int i = 0; i < 300 && !GitOutput(bare, "ls-remote " + GitUrl(copy)).Contains("refs/heads/master"); i++)
+                Thread.Sleep(100);
+            Git(bare, "fetch -q " + GitUrl(copy) + " master:refs/heads/exported");
+            Assert.Equal(GitOutput(bare, "rev-parse master^{tree}"),
+                GitOutput(bare, "rev-parse exported^{tree}"));
+            Assert.Equal("two", GitOutput(bare, "log -1 --format=%s exported"));
+        }
+
+        string GitUrl(RepositoryInfo rep)
+        {
+            return "git://127.0.0.1:" + mServer.GitTcpPort + "/" + rep.Name;
+        }
+
+        static string NewBareRepository(params string[] contents)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "gitsync-" + Guid.NewGuid().ToString("N"));
+            string work = Path.Combine(dir, "work");
+            string bare = Path.Combine(dir, "bare.git");
+            Directory.CreateDirectory(work);
+            Git(dir, "init -q --bare -b master " + bare);
+            Git(work, "init -q -b master");
+            foreach (string content in contents)
+            {
+                File.WriteAllText(Path.Combine(work, "a.txt"), content);
+                Git(work, "add .");
+                Git(work, "-c user.name=tester -c user.email=tester@localhost commit -q -m " + content);
+            }
+            Git(work, "push -q " + bare + " master");
+            return bare;
+        }
+
+        static string GitOutput(string dir, string args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("git", args);
+            info.WorkingDirectory = dir;
+            info.RedirectStandardOutput = true;
+            using (Process git = Process.Start(info))
+            {
+                string output = git.StandardOutput.ReadToEnd();
+                git.WaitForExit();
+                Assert.True(git.ExitCode == 0, "git " + args);
+                return output.Trim();
+            }
+        }
+
+        readonly StartedServer mServer;
+    }
+}
