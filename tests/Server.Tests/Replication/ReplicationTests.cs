@@ -174,6 +174,7 @@ namespace Server.Tests.Replication
 
         internal static T Remote<T>(int port) where T : class
         {
+            CmCallContext.Current.SetCredentials(Credentials());
             return ServiceLocator.GetRemoteService<T>(
                 PlasticServer.ParseForTesting("127.0.0.1:" + port));
         }

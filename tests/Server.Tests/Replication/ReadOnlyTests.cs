@@ -1,0 +1,72 @@
+using System;
+
+using Codice.CM.Common;
+using Codice.CM.Interfaces;
+using Server.Tests.Start;
+using Xunit;
+
+using static Server.Tests.Replication.ReplicationTests;
+
+namespace Server.Tests.Replication
+{
+    [Collection("Server")]
+    public class ReadOnlyTests
+    {
+        [Fact]
+        public void AWriteIsRefusedWhileTheServerIsReadOnly()
+        {
+            using (SecondServer other = NewServerOwnedByTheTestUser())
+            {
+                RepositoryInfo rep = Remote<IRepositoryHandler>(other.Port)
+                    .CreateRepository(NewName("ro"), RepositoryType.VCS);
+                IInfoHandler info = Remote<IInfoHandler>(other.Port);
+
+                info.ExecuteAdminCommand("readonly enter");
+                Assert.Equal("active", info.ExecuteAdminCommand("readonly status"));
+                Exception error = Assert.ThrowsAny<Exception>(() => ResetDate(other.Port, rep));
+                Assert.Contains("The server is in read-only mode", error.Message);
+
+                info.ExecuteAdminCommand("readonly leave");
+                ResetDate(other.Port, rep);
+            }
+        }
+
+        [Fact]
+        public void AWriteIsRefusedWhileItsRepositoryIsInBackupMode()
+        {
+            using (SecondServer other = NewServerOwnedByTheTestUser())
+            {
+                RepositoryInfo rep = Remote<IRepositoryHandler>(other.Port)
+                    .CreateRepository(NewName("bk"), RepositoryType.VCS);
+                RepositoryInfo otherRep = Remote<IRepositoryHandler>(other.Port)
+                    .CreateRepository(NewName("bk"), RepositoryType.VCS);
+                IInfoHandler info = Remote<IInfoHandler>(other.Port);
+
+                info.ExecuteAdminCommand("backup enter " + rep.Name);
+                Exception error = Assert.ThrowsAny<Exception>(() => ResetDate(other.Port, rep));
+                Assert.Contains("BACKUP_IN_PROGRESS", error.Message);
+                ResetDate(other.Port, otherRep);
+
+                info.ExecuteAdminCommand("backup leave " + rep.Name);
+                ResetDate(other.Port, rep);
+            }
+        }
+
+        // The administrator of a server is the owner of its repository server: the test user.
+        // A write waits 200 ms for a backup to end.
+        static SecondServer NewServerOwnedByTheTestUser()
+        {
+            SecondServer result = new SecondServer(serverConf:
+                "<BackupFinishTimeoutForWriteOperationsMillis>200</BackupFinishTimeoutForWriteOperationsMillis>");
+            Remote<ISecurityHandler>(result.Port).SetOwner(
+                Remote<IRepositoryHandler>(result.Port).GetRepositoryServerInfo(),
+                Credentials().User);
+            return result;
+        }
+
+        static void ResetDate(int port, RepositoryInfo rep)
+        {
+            Remote<IItemHandler>(port).ResetRepositoryDateIfEmpty(rep.Id, (ulong)DateTime.UtcNow.Ticks);
+        }
+    }
+}
