@@ -57,6 +57,24 @@ namespace Server.Tests.Replication
             Assert.Equal("two", GitOutput(bare, "log -1 --format=%s exported"));
         }
 
+        // A tag pushed again at another commit moves its label there.
+        [Fact]
+        public void ATagPushedAgainMovesItsLabel()
+        {
+            string bare = NewBareRepository("one", "two");
+            Git(bare, "tag v1 master~1");
+            RepositoryInfo rep = mServer.Remote<IRepositoryHandler>().CreateRepository(NewName("tag"), RepositoryType.VCS);
+            Git(bare, "-c pack.window=0 push -q " + GitUrl(rep) + " refs/heads/master refs/tags/v1");
+            IMarkerHandler markers = mServer.Remote<IMarkerHandler>();
+            Assert.Equal(1, markers.GetMarkerInfoByName(rep.Id, "v1").Changeset);
+
+            Git(bare, "tag -f v1 master");
+            Git(bare, "push -q -f " + GitUrl(rep) + " refs/tags/v1");
+
+            Assert.Equal(2, markers.GetMarkerInfoByName(rep.Id, "v1").Changeset);
+            Assert.Single(markers.GetMarkerList(rep.Id));
+        }
+
         string GitUrl(RepositoryInfo rep)
         {
             return "git://127.0.0.1:" + mServer.GitTcpPort + "/" + rep.Name;

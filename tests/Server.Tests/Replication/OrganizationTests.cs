@@ -5,6 +5,10 @@ using System.Threading;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
+using Codice.CM.Server;
+using Codice.CM.Server.Shell;
+using Codice.CM.Server.WatchDog;
+using PlasticPipe;
 using Server.Tests.Start;
 using Xunit;
 
@@ -17,18 +21,17 @@ namespace Server.Tests.Replication
     {
         // A cloud server in multi-organization mode: organizations.conf and the cloud folder in its
         // own folder, usage gathered every second.
-        internal static SecondServer NewCloudServer(string extraConf = "")
+        internal static SecondServer NewCloudServer(string organizationsConf = "")
         {
             string dir = Path.Combine(Path.GetTempPath(), "orgs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "organizations.conf"), string.Empty);
+            File.WriteAllText(Path.Combine(dir, "organizations.conf"), organizationsConf);
             return new SecondServer(
                 serverConf:
                     "<ServerType>Cloud2</ServerType>" +
                     "<OrganizationsConfigFilePath>" + Path.Combine(dir, "organizations.conf") + "</OrganizationsConfigFilePath>" +
                     "<CloudConfigPath>" + Path.Combine(dir, "cloud") + "</CloudConfigPath>" +
-                    "<CloudUsageUpdateFrequencyTimeSpan>00:00:01</CloudUsageUpdateFrequencyTimeSpan>" +
-                    extraConf);
+                    "<CloudUsageUpdateFrequencyTimeSpan>00:00:01</CloudUsageUpdateFrequencyTimeSpan>");
         }
 
         [Fact]
@@ -39,10 +42,9 @@ namespace Server.Tests.Replication
                 string output = Console(cloud, "createorganization", "acme", "7", "owner");
                 Assert.Contains("created successfully", output);
 
-                RepositoryInfo rep = InOrganization("acme", () =>
-                    Remote<IRepositoryHandler>(cloud.Port).CreateRepository(NewName("org"), RepositoryType.VCS));
+                RepositoryInfo rep = InOrganization("acme", () => NewRepository(cloud, "acme"));
                 Assert.Contains(InOrganization("acme", () =>
-                    Remote<IRepositoryHandler>(cloud.Port).GetRepositoryList(RepositoryType.VCS)), r => r.Name == rep.Name);
+                    Remote<IRepositoryHandler>(cloud, "acme").GetRepositoryList(RepositoryType.VCS)), r => r.Name == rep.Name);
 
                 // The usage monitor gathers what the storage counted for the organization.
                 dynamic usage = null;
@@ -64,6 +66,81 @@ namespace Server.Tests.Replication
                 method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
         }
 
+        [Fact]
+        public void OrganizationsThatCannotBeCreatedOrUsedAreRefused()
+        {
+            using (SecondServer cloud = NewCloudServer("off:8:disabled\n"))
+            {
+                Assert.Contains("FAILED. Usage", Console(cloud, "createorganization", "acme"));
+                Assert.Contains("created successfully", Console(cloud, "createorganization", "acme", "7", "owner"));
+                Assert.Contains("Error:", Console(cloud, "createorganization", "acme", "9", "owner"));
+                Assert.Contains("Error:", Console(cloud, "createorganization", "other", "7", "owner"));
+
+                Assert.Contains("ORGANIZATION_IS_DISABLED", Refused(cloud, "off"));
+                // An unknown organization fails the call context: the server closes the connection.
+                Assert.NotNull(Refused(cloud, "nowhere"));
+            }
+        }
+
+        // Switched from the server's shell: only the organization's writes are refused.
+        [Fact]
+        public void AWriteInAReadOnlyOrganizationIsRefused()
+        {
+            using (SecondServer cloud = NewCloudServer())
+            {
+                Console(cloud, "createorganization", "acme", "7", "owner");
+                Console(cloud, "createorganization", "beta", "8", "owner");
+                RepositoryInfo acme = InOrganization("acme", () => NewRepository(cloud, "acme"));
+                RepositoryInfo beta = InOrganization("beta", () => NewRepository(cloud, "beta"));
+
+                Assert.Contains("Read-only mode enabled", Shell(cloud, "organization-readonly enable acme"));
+                Exception error = Assert.ThrowsAny<Exception>(() => InOrganization("acme", () => ResetDate(cloud, "acme", acme)));
+                Assert.Contains("ORGANIZATION_READONLY_ENABLED", error.Message);
+                InOrganization("beta", () => ResetDate(cloud, "beta", beta));
+
+                Assert.Contains("Read-only mode disabled", Shell(cloud, "organization-readonly disable acme"));
+                InOrganization("acme", () => ResetDate(cloud, "acme", acme));
+            }
+        }
+
+        static RepositoryInfo NewRepository(SecondServer server, string organization)
+        {
+            return Remote<IRepositoryHandler>(server, organization).CreateRepository(NewName("org"), RepositoryType.VCS);
+        }
+
+        static bool ResetDate(SecondServer server, string organization, RepositoryInfo rep)
+        {
+            Remote<IItemHandler>(server, organization).ResetRepositoryDateIfEmpty(rep.Id, (ulong)DateTime.UtcNow.Ticks);
+            return true;
+        }
+
+        static string Refused(SecondServer server, string organization)
+        {
+            return Assert.ThrowsAny<Exception>(() => InOrganization(organization, () =>
+                Remote<IRepositoryHandler>(server, organization).GetRepositoryList(RepositoryType.VCS))).Message;
+        }
+
+        // A command of the server's shell, through the channel the server made in its temp folder.
+        static string Shell(SecondServer server, string command)
+        {
+            string temp = Environment.GetEnvironmentVariable("TMPDIR");
+            Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(server.Dir, "tmp"));
+            try
+            {
+                using (ProcessChannel channel = ShellChannel.Connect(
+                    new ShellChannel.ChannelId(Environment.ProcessId.ToString())))
+                {
+                    ShellChannel.WriteCommand(channel, command);
+                    Assert.True(ShellChannel.ReadResponse(channel, out string response));
+                    return response;
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TMPDIR", temp);
+            }
+        }
+
         // The loader's console command, as typed at the server's console.
         static string Console(SecondServer server, params string[] args)
         {
@@ -81,6 +158,15 @@ namespace Server.Tests.Replication
                 System.Console.SetOut(stdout);
             }
             return output.ToString();
+        }
+
+        // The client's connections are kept per server spec ("org@host:port"); the organization
+        // goes to the server with the first call on each.
+        static T Remote<T>(SecondServer server, string organization) where T : class
+        {
+            CmCallContext.Current.SetCredentials(Credentials());
+            return ServiceLocator.GetRemoteService<T>(PlasticServer.ParseForTesting(
+                organization + "@127.0.0.1:" + server.Port));
         }
 
         static T InOrganization<T>(string organization, Func<T> call)

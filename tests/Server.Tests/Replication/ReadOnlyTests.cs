@@ -52,6 +52,27 @@ namespace Server.Tests.Replication
             }
         }
 
+        [Fact]
+        public void AnAdminCommandOnAnUnknownActionOrRepositoryIsRefused()
+        {
+            using (SecondServer other = NewServerOwnedByTheTestUser())
+            {
+                RepositoryInfo rep = Remote<IRepositoryHandler>(other.Port)
+                    .CreateRepository(NewName("bk"), RepositoryType.VCS);
+                IInfoHandler info = Remote<IInfoHandler>(other.Port);
+
+                Assert.Contains("ADMIN_CMD_READONLY_INVALID_ACTION",
+                    Assert.ThrowsAny<Exception>(() => info.ExecuteAdminCommand("readonly sideways")).Message);
+                Assert.Contains("was not found",
+                    Assert.ThrowsAny<Exception>(() => info.ExecuteAdminCommand("backup enter nosuchrep")).Message);
+                Assert.Contains("is not valid for backup command",
+                    Assert.ThrowsAny<Exception>(() => info.ExecuteAdminCommand("backup sideways " + rep.Name)).Message);
+                Assert.Contains("ADMIN_COMMAND_NOT_VALID",
+                    Assert.ThrowsAny<Exception>(() => info.ExecuteAdminCommand("shutdown now")).Message);
+                Assert.Equal("inactive", info.ExecuteAdminCommand("readonly status"));
+            }
+        }
+
         // The administrator of a server is the owner of its repository server: the test user.
         // A write waits 200 ms for a backup to end.
         static SecondServer NewServerOwnedByTheTestUser()
