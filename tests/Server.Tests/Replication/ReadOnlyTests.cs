@@ -17,8 +17,7 @@ namespace Server.Tests.Replication
         {
             using (SecondServer other = NewServerOwnedByTheTestUser())
             {
-                RepositoryInfo rep = Remote<IRepositoryHandler>(other.Port)
-                    .CreateRepository(NewName("ro"), RepositoryType.VCS);
+                RepositoryInfo rep = NewRepository(other);
                 IInfoHandler info = Remote<IInfoHandler>(other.Port);
 
                 info.ExecuteAdminCommand("readonly enter");
@@ -36,10 +35,8 @@ namespace Server.Tests.Replication
         {
             using (SecondServer other = NewServerOwnedByTheTestUser())
             {
-                RepositoryInfo rep = Remote<IRepositoryHandler>(other.Port)
-                    .CreateRepository(NewName("bk"), RepositoryType.VCS);
-                RepositoryInfo otherRep = Remote<IRepositoryHandler>(other.Port)
-                    .CreateRepository(NewName("bk"), RepositoryType.VCS);
+                RepositoryInfo rep = NewRepository(other);
+                RepositoryInfo otherRep = NewRepository(other);
                 IInfoHandler info = Remote<IInfoHandler>(other.Port);
 
                 info.ExecuteAdminCommand("backup enter " + rep.Name);
@@ -57,8 +54,7 @@ namespace Server.Tests.Replication
         {
             using (SecondServer other = NewServerOwnedByTheTestUser())
             {
-                RepositoryInfo rep = Remote<IRepositoryHandler>(other.Port)
-                    .CreateRepository(NewName("bk"), RepositoryType.VCS);
+                RepositoryInfo rep = NewRepository(other);
                 IInfoHandler info = Remote<IInfoHandler>(other.Port);
 
                 Assert.Contains("ADMIN_CMD_READONLY_INVALID_ACTION",
@@ -83,6 +79,11 @@ namespace Server.Tests.Replication
                 Remote<IRepositoryHandler>(result.Port).GetRepositoryServerInfo(),
                 Credentials().User);
             return result;
+        }
+
+        static RepositoryInfo NewRepository(SecondServer server)
+        {
+            return Remote<IRepositoryHandler>(server.Port).CreateRepository(NewName("ro"), RepositoryType.VCS);
         }
 
         static void ResetDate(int port, RepositoryInfo rep)
