@@ -37,6 +37,19 @@ namespace LibGit2Sharp
                     orderedHeads.Add(head);
             }
 
+            // A commit belongs to the first head whose first-parent chain holds it: the commits a
+            // merge brings from another branch keep that branch's reference.
+            mFirstParentReferences.Clear();
+            foreach (PktRef head in orderedHeads)
+            {
+                for (Commit commit = LookupCommit(head.Id);
+                    commit != null && !mFirstParentReferences.ContainsKey(commit.Sha);
+                    commit = FirstParent(commit))
+                {
+                    mFirstParentReferences.Add(commit.Sha, head);
+                }
+            }
+
             foreach (PktRef head in orderedHeads)
                 AddReachableCommits(LookupCommit(head.Id), head, result);
 
@@ -59,6 +72,14 @@ namespace LibGit2Sharp
         public GitObject Lookup(ObjectId id, GitObjectType type)
         {
             return mDatabase.Lookup(id, type);
+        }
+
+        Commit FirstParent(Commit commit)
+        {
+            foreach (ObjectId parentId in commit.ParentIds)
+                return LookupCommit(parentId);
+
+            return null;
         }
 
         Commit Peel(ObjectId id)
@@ -88,8 +109,12 @@ namespace LibGit2Sharp
 
                 if (current.Value)
                 {
+                    PktRef commitReference;
+                    if (!mFirstParentReferences.TryGetValue(current.Key.Sha, out commitReference))
+                        commitReference = reference;
+
                     if (!result.Contains(current.Key.Sha))
-                        result.Add(current.Key, reference);
+                        result.Add(current.Key, commitReference);
                     continue;
                 }
 
@@ -113,5 +138,6 @@ namespace LibGit2Sharp
         readonly ObjectDatabase mDatabase;
         List<PktRef> mHeads = new List<PktRef>();
         List<PktRef> mTags = new List<PktRef>();
+        readonly Dictionary<string, PktRef> mFirstParentReferences = new Dictionary<string, PktRef>();
     }
 }

@@ -32,7 +32,7 @@ namespace Server.Tests.Replication
 
             IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
             RepositoryInfo rep = repositories.CreateRepository(NewName("sync"), RepositoryType.VCS);
-            Git(bare, "-c pack.window=0 push -q " + GitUrl(rep) + " refs/heads/master refs/tags/v1");
+            GitPush(bare, GitUrl(rep), "refs/heads/master refs/tags/v1");
 
             ChangesetInfo head = LastChangeset(mServer.Port, rep.Id);
             Assert.Equal(2, head.ChangesetId);
@@ -64,15 +64,57 @@ namespace Server.Tests.Replication
             string bare = NewBareRepository("one", "two");
             Git(bare, "tag v1 master~1");
             RepositoryInfo rep = mServer.Remote<IRepositoryHandler>().CreateRepository(NewName("tag"), RepositoryType.VCS);
-            Git(bare, "-c pack.window=0 push -q " + GitUrl(rep) + " refs/heads/master refs/tags/v1");
+            GitPush(bare, GitUrl(rep), "refs/heads/master refs/tags/v1");
             IMarkerHandler markers = mServer.Remote<IMarkerHandler>();
             Assert.Equal(1, markers.GetMarkerInfoByName(rep.Id, "v1").Changeset);
 
             Git(bare, "tag -f v1 master");
-            Git(bare, "push -q -f " + GitUrl(rep) + " refs/tags/v1");
+            GitPush(bare, GitUrl(rep), "refs/tags/v1");
 
             Assert.Equal(2, markers.GetMarkerInfoByName(rep.Id, "v1").Changeset);
             Assert.Single(markers.GetMarkerList(rep.Id));
+        }
+
+        // A merge exported back keeps both parents, its source first mapped.
+        [Fact]
+        public void AMergeIsExportedBackWithBothParents()
+        {
+            string bare = NewBareRepository("one");
+            string work = Path.Combine(Path.GetDirectoryName(bare), "work");
+            Git(work, "checkout -q -b feature");
+            Commit(work, "b.txt", "feature");
+            Git(work, "checkout -q master");
+            Commit(work, "a.txt", "two");
+            Git(work, "-c user.name=tester -c user.email=tester@localhost merge -q --no-ff -m merged feature");
+            RepositoryInfo rep = mServer.Remote<IRepositoryHandler>().CreateRepository(NewName("merge"), RepositoryType.VCS);
+            GitPush(work, GitUrl(rep), "master feature");
+
+            RepositoryInfo copy = mServer.Remote<IRepositoryHandler>().CreateRepository(NewName("copy"), RepositoryType.VCS);
+            copy.SetExplicitResolvedServer("127.0.0.1:" + mServer.Port);
+            IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
+            IBranchHandler branchHandler = mServer.Remote<IBranchHandler>();
+            BranchInfo[] branches = {
+                branchHandler.GetBranchInfoByName(rep.Id, "/main/feature"), branchHandler.GetMainBranch(rep.Id) };
+            foreach (BranchInfo branch in branches)
+            {
+                ReplicationStatus pushed = Wait(replication, replication.StartPush(rep.Id, branch, copy,
+                    Credentials(), false, true, EnumReplicationSEIDTranslationMode.estmCopy, null));
+                Assert.Null(pushed.ErrorException);
+            }
+
+            for (int i = 0; i < 300 && !GitOutput(bare, "ls-remote " + GitUrl(copy)).Contains("refs/heads/master"); i++)
+                Thread.Sleep(100);
+            Git(bare, "fetch -q " + GitUrl(copy) + " master:refs/heads/exported");
+            Assert.Equal(GitOutput(work, "rev-parse master^{tree}"), GitOutput(bare, "rev-parse exported^{tree}"));
+            Assert.Equal(GitOutput(work, "rev-parse master^2^{tree}"), GitOutput(bare, "rev-parse exported^2^{tree}"));
+            Assert.Equal(GitOutput(work, "log --format=%s master"), GitOutput(bare, "log --format=%s exported"));
+        }
+
+        static void Commit(string work, string file, string content)
+        {
+            File.WriteAllText(Path.Combine(work, file), content);
+            Git(work, "add .");
+            Git(work, "-c user.name=tester -c user.email=tester@localhost commit -q -m " + content);
         }
 
         string GitUrl(RepositoryInfo rep)
@@ -89,11 +131,7 @@ namespace Server.Tests.Replication
             Git(dir, "init -q --bare -b master " + bare);
             Git(work, "init -q -b master");
             foreach (string content in contents)
-            {
-                File.WriteAllText(Path.Combine(work, "a.txt"), content);
-                Git(work, "add .");
-                Git(work, "-c user.name=tester -c user.email=tester@localhost commit -q -m " + content);
-            }
+                Commit(work, "a.txt", content);
             Git(work, "push -q " + bare + " master");
             return bare;
         }

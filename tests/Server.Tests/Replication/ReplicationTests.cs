@@ -136,7 +136,25 @@ namespace Server.Tests.Replication
                 Git(dir, "add .");
                 Git(dir, "-c user.name=tester -c user.email=tester@localhost commit -q -m " + content);
             }
-            Git(dir, "-c pack.window=0 push -q git://127.0.0.1:" + gitPort + "/" + repository + " master");
+            GitPush(dir, "git://127.0.0.1:" + gitPort + "/" + repository, "master");
+        }
+
+        // The server refuses a push while it maps the repository's changesets in the background
+        // ("try again later"): the push is tried again, as a user would.
+        internal static void GitPush(string dir, string url, string refs)
+        {
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    Git(dir, "-c pack.window=0 push -q -f " + url + " " + refs);
+                    return;
+                }
+                catch (Exception e) when (i < 50 && e.Message.Contains("locked"))
+                {
+                    Thread.Sleep(100);
+                }
+            }
         }
 
         internal static void Git(string dir, string args)
