@@ -82,7 +82,8 @@ namespace Server.Tests.Replication
             }
         }
 
-        // Switched from the server's shell: only the organization's writes are refused.
+        // Switched from the server's shell: only the organization's writes are refused, and the
+        // server's own read-only mode goes before it.
         [Fact]
         public void AWriteInAReadOnlyOrganizationIsRefused()
         {
@@ -97,6 +98,12 @@ namespace Server.Tests.Replication
                 Exception error = Assert.ThrowsAny<Exception>(() => InOrganization("acme", () => ResetDate(cloud, "acme", acme)));
                 Assert.Contains("ORGANIZATION_READONLY_ENABLED", error.Message);
                 InOrganization("beta", () => ResetDate(cloud, "beta", beta));
+
+                // The server's read-only mode is checked first.
+                Assert.Contains("Read-only mode enabled", Shell(cloud, "server-readonly enable"));
+                error = Assert.ThrowsAny<Exception>(() => InOrganization("acme", () => ResetDate(cloud, "acme", acme)));
+                Assert.Contains("The server is in read-only mode", error.Message);
+                Assert.Contains("Read-only mode disabled", Shell(cloud, "server-readonly disable"));
 
                 Assert.Contains("Read-only mode disabled", Shell(cloud, "organization-readonly disable acme"));
                 InOrganization("acme", () => ResetDate(cloud, "acme", acme));
