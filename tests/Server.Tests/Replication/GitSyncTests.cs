@@ -30,8 +30,7 @@ namespace Server.Tests.Replication
             string bare = NewBareRepository("one", "two");
             Git(bare, "-c user.name=tester -c user.email=tester@localhost tag -a v1 -m release master");
 
-            IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
-            RepositoryInfo rep = repositories.CreateRepository(NewName("sync"), RepositoryType.VCS);
+            RepositoryInfo rep = mServer.Remote<IRepositoryHandler>().CreateRepository(NewName("sync"), RepositoryType.VCS);
             GitPush(bare, GitUrl(rep), "refs/heads/master refs/tags/v1");
 
             ChangesetInfo head = LastChangeset(mServer.Port, rep.Id);
@@ -40,18 +39,7 @@ namespace Server.Tests.Replication
             Assert.Equal(head.ChangesetId, label.Changeset);
             Assert.Equal("release", label.Comment.Trim());
 
-            RepositoryInfo copy = repositories.CreateRepository(NewName("copy"), RepositoryType.VCS);
-            copy.SetExplicitResolvedServer("127.0.0.1:" + mServer.Port);
-            IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
-            ReplicationStatus pushed = Wait(replication, replication.StartPush(
-                rep.Id, mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id), copy,
-                Credentials(), false, true, EnumReplicationSEIDTranslationMode.estmCopy, null));
-            Assert.Null(pushed.ErrorException);
-
-            // The server maps the changesets git never wrote in the background.
-            for (int i = 0; i < 300 && !GitOutput(bare, "ls-remote " + GitUrl(copy)).Contains("refs/heads/master"); i++)
-                Thread.Sleep(100);
-            Git(bare, "fetch -q " + GitUrl(copy) + " master:refs/heads/exported");
+            ExportThroughACopy(bare, rep, mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id));
             Assert.Equal(GitOutput(bare, "rev-parse master^{tree}"),
                 GitOutput(bare, "rev-parse exported^{tree}"));
             Assert.Equal("two", GitOutput(bare, "log -1 --format=%s exported"));
@@ -89,12 +77,21 @@ namespace Server.Tests.Replication
             RepositoryInfo rep = mServer.Remote<IRepositoryHandler>().CreateRepository(NewName("merge"), RepositoryType.VCS);
             GitPush(work, GitUrl(rep), "master feature");
 
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            ExportThroughACopy(bare, rep,
+                branches.GetBranchInfoByName(rep.Id, "/main/feature"), branches.GetMainBranch(rep.Id));
+            Assert.Equal(GitOutput(work, "rev-parse master^{tree}"), GitOutput(bare, "rev-parse exported^{tree}"));
+            Assert.Equal(GitOutput(work, "rev-parse master^2^{tree}"), GitOutput(bare, "rev-parse exported^2^{tree}"));
+            Assert.Equal(GitOutput(work, "log --format=%s master"), GitOutput(bare, "log --format=%s exported"));
+        }
+
+        // The branches are replicated into a new repository, whose changesets git never wrote; the
+        // server maps them in the background and its master is fetched into 'exported'.
+        void ExportThroughACopy(string bare, RepositoryInfo rep, params BranchInfo[] branches)
+        {
             RepositoryInfo copy = mServer.Remote<IRepositoryHandler>().CreateRepository(NewName("copy"), RepositoryType.VCS);
             copy.SetExplicitResolvedServer("127.0.0.1:" + mServer.Port);
             IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
-            IBranchHandler branchHandler = mServer.Remote<IBranchHandler>();
-            BranchInfo[] branches = {
-                branchHandler.GetBranchInfoByName(rep.Id, "/main/feature"), branchHandler.GetMainBranch(rep.Id) };
             foreach (BranchInfo branch in branches)
             {
                 ReplicationStatus pushed = Wait(replication, replication.StartPush(rep.Id, branch, copy,
@@ -105,9 +102,6 @@ namespace Server.Tests.Replication
             for (int i = 0; i < 300 && !GitOutput(bare, "ls-remote " + GitUrl(copy)).Contains("refs/heads/master"); i++)
                 Thread.Sleep(100);
             Git(bare, "fetch -q " + GitUrl(copy) + " master:refs/heads/exported");
-            Assert.Equal(GitOutput(work, "rev-parse master^{tree}"), GitOutput(bare, "rev-parse exported^{tree}"));
-            Assert.Equal(GitOutput(work, "rev-parse master^2^{tree}"), GitOutput(bare, "rev-parse exported^2^{tree}"));
-            Assert.Equal(GitOutput(work, "log --format=%s master"), GitOutput(bare, "log --format=%s exported"));
         }
 
         static void Commit(string work, string file, string content)
