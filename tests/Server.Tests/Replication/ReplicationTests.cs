@@ -117,7 +117,7 @@ namespace Server.Tests.Replication
             Assert.NotNull(status.ErrorException);
         }
 
-        static ChangesetInfo LastChangeset(int port, RepId repId)
+        internal static ChangesetInfo LastChangeset(int port, RepId repId)
         {
             BranchInfo main = Remote<IBranchHandler>(port).GetMainBranch(repId);
             return Remote<IItemHandler>(port).GetLastChangesetOnBranch(repId, main.Id);
@@ -125,7 +125,7 @@ namespace Server.Tests.Replication
 
         // Commits of a.txt, one per content, pushed with Debian's git to the server's git
         // server, which imports each as a changeset on /main.
-        static void GitPushCommits(int gitPort, string repository, params string[] contents)
+        internal static void GitPushCommits(int gitPort, string repository, params string[] contents)
         {
             string dir = Path.Combine(Path.GetTempPath(), "git-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -136,10 +136,28 @@ namespace Server.Tests.Replication
                 Git(dir, "add .");
                 Git(dir, "-c user.name=tester -c user.email=tester@localhost commit -q -m " + content);
             }
-            Git(dir, "-c pack.window=0 push -q git://127.0.0.1:" + gitPort + "/" + repository + " master");
+            GitPush(dir, "git://127.0.0.1:" + gitPort + "/" + repository, "master");
         }
 
-        static void Git(string dir, string args)
+        // The server refuses a push while it maps the repository's changesets in the background
+        // ("try again later"): the push is tried again, as a user would.
+        internal static void GitPush(string dir, string url, string refs)
+        {
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    Git(dir, "-c pack.window=0 push -q -f " + url + " " + refs);
+                    return;
+                }
+                catch (Exception e) when (i < 50 && e.Message.Contains("locked"))
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        internal static void Git(string dir, string args)
         {
             ProcessStartInfo info = new ProcessStartInfo("git", args);
             info.WorkingDirectory = dir;
@@ -152,7 +170,7 @@ namespace Server.Tests.Replication
             }
         }
 
-        static ReplicationStatus Wait(IReplicationHandler replication, Guid tr)
+        internal static ReplicationStatus Wait(IReplicationHandler replication, Guid tr)
         {
             for (int i = 0; i < 600; i++)
             {
@@ -166,19 +184,20 @@ namespace Server.Tests.Replication
             throw new TimeoutException("replication " + tr);
         }
 
-        static Credentials Credentials()
+        internal static Credentials Credentials()
         {
             return new Credentials(
                 new SEID(Environment.UserName, false), SEIDWorkingMode.NameWorkingMode);
         }
 
-        static T Remote<T>(int port) where T : class
+        internal static T Remote<T>(int port) where T : class
         {
+            CmCallContext.Current.SetCredentials(Credentials());
             return ServiceLocator.GetRemoteService<T>(
                 PlasticServer.ParseForTesting("127.0.0.1:" + port));
         }
 
-        static string NewName(string prefix)
+        internal static string NewName(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
