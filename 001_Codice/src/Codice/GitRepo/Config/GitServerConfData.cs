@@ -10,7 +10,7 @@ namespace Codice.GitRepo.Config
     /// <summary>
     /// The values of gitserver.conf, one "key=value" a line ('#' starts a comment):
     /// tcp.port, http.port, http.basicauth, export.repo (repeated; none exports every
-    /// repository), storage.basedirectory, txt.matchingmaxsize, mapping.interval (seconds),
+    /// repository), storage.basedirectory, txt.matchingmaxsize, mapping.interval (milliseconds),
     /// mapping.csetslimitbeforedumping, mapping.forcebranch (repeated),
     /// xlinks.skipunresolved, ignore.submoduleurl and ignore.xlinkrepo (repeated).
     /// A port of -1 leaves that protocol off.
