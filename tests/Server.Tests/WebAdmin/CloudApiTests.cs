@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -209,6 +210,24 @@ namespace Server.Tests.WebAdmin
             JsonElement error = mCloud.Expect(HttpStatusCode.OK, new HttpMethod(method), path, body);
 
             Assert.Equal(errorCode, error.GetProperty("error").GetProperty("errorCode").GetString());
+        }
+
+        // A disabled organization is erased: its storage and blobs go, and its name with them.
+        [Fact]
+        public void ADisabledOrganizationIsErasedWithItsStorage()
+        {
+            mCloud.CreateOrganization(100004545, "4545");
+            string org = "/cloudapi/v1/organizations/4545";
+            string storage = Path.Combine(mCloud.Server.Dir, "jet", "org_100004545");
+            Assert.True(Directory.Exists(storage));
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Patch, org, "{\"status\":\"disabled\"}");
+
+            JsonElement erased = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Delete, org + "?confirm=4545", null);
+
+            Assert.False(erased.TryGetProperty("error", out _), mCloud.LastText);
+            Assert.False(Directory.Exists(storage));
+            Assert.Equal("OrganizationNotFound", mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, org, null)
+                .GetProperty("error").GetProperty("errorCode").GetString());
         }
 
         string NewWorkbench(string repo)

@@ -13,7 +13,9 @@ namespace Server.Tests.WebAdmin
     // Unity APIs, with the storage API, workspaces and workbenches switched on by their settings.
     // Cloud2 needs a token key and the key that the cloud's calls carry (SecurityConfig; its
     // sign-in address points at a closed port here); its organizations are listed in a file of
-    // its own. The calls authenticate the user the tests run as by impersonation.
+    // its own. The calls authenticate the user the tests run as by impersonation. Its storage
+    // keeps the blobs in a cloud provider (Azure, on the azurite emulator): the jet.conf that
+    // --fsconffile names, as only cloud organizations can be erased.
     public sealed class CloudServer : IDisposable
     {
         public CloudServer()
@@ -34,12 +36,14 @@ namespace Server.Tests.WebAdmin
                     File.WriteAllText(conf, File.ReadAllText(conf).Replace("</ServerConfigData>",
                         "<OrganizationsConfigFilePath>" + organizations + "</OrganizationsConfigFilePath>" +
                         "<CloudConfigPath>" + Path.Combine(dir, "cloud") + "</CloudConfigPath>\n</ServerConfigData>"));
-                });
+                },
+                "--fsconffile=" + WriteJetConf());
 
             CreateOrganization(ORG_ID, ORG);
         }
 
         public SecondServer Server { get; }
+        public string JetDir { get; } = Path.Combine(Path.GetTempPath(), "cloudjet-" + Guid.NewGuid().ToString("N"));
         public string LastText { get; private set; }
 
         public void CreateOrganization(uint id, string unityOrgId)
@@ -109,6 +113,21 @@ namespace Server.Tests.WebAdmin
         public void Dispose()
         {
             Server.Dispose();
+            Directory.Delete(JetDir, true);
+        }
+
+        // The storage folder is the one --dbpath names; its blobs go to a container of their own.
+        string WriteJetConf()
+        {
+            Directory.CreateDirectory(JetDir);
+            string conf = Path.Combine(JetDir, "jet.conf");
+            File.WriteAllText(conf,
+                "enablecaches=true\nserverid=cloud" + Guid.NewGuid().ToString("N").Substring(0, 8) + "\n" +
+                "cloudconnectionstringazure=" + Storage.Emulators.AzuriteConnectionString() + "\n" +
+                "cloudblobwritecache=" + Path.Combine(JetDir, "writecache") + "\n" +
+                "cloudblobreadcache=" + Path.Combine(JetDir, "readcache") + "\n" +
+                "cloudblobdeleterequestsstoragepath=" + Path.Combine(JetDir, "deletes") + "\n");
+            return conf;
         }
 
         public const string ORG = "4242";
