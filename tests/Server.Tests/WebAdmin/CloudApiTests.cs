@@ -212,7 +212,8 @@ namespace Server.Tests.WebAdmin
             Assert.Equal(errorCode, error.GetProperty("error").GetProperty("errorCode").GetString());
         }
 
-        // A disabled organization is erased: its storage and blobs go, and its name with them.
+        // A disabled organization is erased: its storage folder and its blob container go, and its
+        // name with them.
         [Fact]
         public void ADisabledOrganizationIsErasedWithItsStorage()
         {
@@ -220,12 +221,19 @@ namespace Server.Tests.WebAdmin
             string org = "/cloudapi/v1/organizations/4545";
             string storage = Path.Combine(mCloud.Server.Dir, "jet", "org_100004545");
             Assert.True(Directory.Exists(storage));
+            var blobs = new Azure.Storage.Blobs.BlobServiceClient(Storage.Emulators.AzuriteConnectionString())
+                .GetBlobContainerClient("org-100004545");
+            blobs.CreateIfNotExists();
+            blobs.UploadBlob("blob", BinaryData.FromString("data"));
             mCloud.Expect(HttpStatusCode.OK, HttpMethod.Patch, org, "{\"status\":\"disabled\"}");
 
             JsonElement erased = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Delete, org + "?confirm=4545", null);
 
             Assert.False(erased.TryGetProperty("error", out _), mCloud.LastText);
             Assert.False(Directory.Exists(storage));
+            for (int i = 0; i < 100 && blobs.Exists().Value; i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.False(blobs.Exists().Value);
             Assert.Equal("OrganizationNotFound", mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, org, null)
                 .GetProperty("error").GetProperty("errorCode").GetString());
         }
