@@ -43,7 +43,6 @@ namespace Server.Tests.WebAdmin
         }
 
         public SecondServer Server { get; }
-        public string JetDir { get; } = Path.Combine(Path.GetTempPath(), "cloudjet-" + Guid.NewGuid().ToString("N"));
         public string LastText { get; private set; }
 
         public void CreateOrganization(uint id, string unityOrgId)
@@ -113,20 +112,22 @@ namespace Server.Tests.WebAdmin
         public void Dispose()
         {
             Server.Dispose();
-            Directory.Delete(JetDir, true);
         }
 
-        // The storage folder is the one --dbpath names; its blobs go to a container of their own.
-        string WriteJetConf()
+        // Without --fsconffile the server reads the jet.conf of its own folder, the first server's
+        // too; --dbpath names only the storage folder. This one's folder is under the first
+        // server's, which goes with it.
+        static string WriteJetConf()
         {
-            Directory.CreateDirectory(JetDir);
-            string conf = Path.Combine(JetDir, "jet.conf");
+            string dir = Path.Combine(Path.GetTempPath(), "cloudjet-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string conf = Path.Combine(dir, "jet.conf");
             File.WriteAllText(conf,
                 "enablecaches=true\nserverid=cloud" + Guid.NewGuid().ToString("N").Substring(0, 8) + "\n" +
                 "cloudconnectionstringazure=" + Storage.Emulators.AzuriteConnectionString() + "\n" +
-                "cloudblobwritecache=" + Path.Combine(JetDir, "writecache") + "\n" +
-                "cloudblobreadcache=" + Path.Combine(JetDir, "readcache") + "\n" +
-                "cloudblobdeleterequestsstoragepath=" + Path.Combine(JetDir, "deletes") + "\n");
+                "cloudblobwritecache=" + Path.Combine(dir, "writecache") + "\n" +
+                "cloudblobreadcache=" + Path.Combine(dir, "readcache") + "\n" +
+                "cloudblobdeleterequestsstoragepath=" + Path.Combine(dir, "deletes") + "\n");
             return conf;
         }
 
