@@ -203,6 +203,7 @@ namespace Server.Tests.WebAdmin
         [InlineData("GET", "/cloudapi/v1/organizations/nosuchorg", null, "OrganizationNotFound")]
         [InlineData("POST", "/cloudapi/v1/organizations", "{\"id\":100004242,\"name\":\"4242\"}", "OrganizationAlreadyExists")]
         [InlineData("DELETE", "/cloudapi/v1/organizations/4242?confirm=other", null, "InvalidInput")]
+        [InlineData("DELETE", "/cloudapi/v1/organizations/4242?confirm=4242", null, "Forbidden")]
         [InlineData("POST", "/cloudapi/v1/organizations/4242/groups/developers", null, "Forbidden")]
         public void TheCloudApiAnswersARefusedOrganizationCallWithItsErrorCode(
             string method, string path, string body, string errorCode)
