@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -202,6 +203,7 @@ namespace Server.Tests.WebAdmin
         [InlineData("GET", "/cloudapi/v1/organizations/nosuchorg", null, "OrganizationNotFound")]
         [InlineData("POST", "/cloudapi/v1/organizations", "{\"id\":100004242,\"name\":\"4242\"}", "OrganizationAlreadyExists")]
         [InlineData("DELETE", "/cloudapi/v1/organizations/4242?confirm=other", null, "InvalidInput")]
+        [InlineData("DELETE", "/cloudapi/v1/organizations/4242?confirm=4242", null, "Forbidden")]
         [InlineData("POST", "/cloudapi/v1/organizations/4242/groups/developers", null, "Forbidden")]
         public void TheCloudApiAnswersARefusedOrganizationCallWithItsErrorCode(
             string method, string path, string body, string errorCode)
@@ -209,6 +211,32 @@ namespace Server.Tests.WebAdmin
             JsonElement error = mCloud.Expect(HttpStatusCode.OK, new HttpMethod(method), path, body);
 
             Assert.Equal(errorCode, error.GetProperty("error").GetProperty("errorCode").GetString());
+        }
+
+        // A disabled organization is erased: its storage folder and its blob container go, and its
+        // name with them.
+        [Fact]
+        public void ADisabledOrganizationIsErasedWithItsStorage()
+        {
+            mCloud.CreateOrganization(100004545, "4545");
+            string org = "/cloudapi/v1/organizations/4545";
+            string storage = Path.Combine(mCloud.Server.Dir, "jet", "org_100004545");
+            Assert.True(Directory.Exists(storage));
+            var blobs = new Azure.Storage.Blobs.BlobServiceClient(Storage.Emulators.AzuriteConnectionString())
+                .GetBlobContainerClient("org-100004545");
+            blobs.CreateIfNotExists();
+            blobs.UploadBlob("blob", BinaryData.FromString("data"));
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Patch, org, "{\"status\":\"disabled\"}");
+
+            JsonElement erased = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Delete, org + "?confirm=4545", null);
+
+            Assert.False(erased.TryGetProperty("error", out _), mCloud.LastText);
+            Assert.False(Directory.Exists(storage));
+            for (int i = 0; i < 100 && blobs.Exists().Value; i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.False(blobs.Exists().Value);
+            Assert.Equal("OrganizationNotFound", mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, org, null)
+                .GetProperty("error").GetProperty("errorCode").GetString());
         }
 
         string NewWorkbench(string repo)

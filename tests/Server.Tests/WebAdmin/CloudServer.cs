@@ -13,7 +13,9 @@ namespace Server.Tests.WebAdmin
     // Unity APIs, with the storage API, workspaces and workbenches switched on by their settings.
     // Cloud2 needs a token key and the key that the cloud's calls carry (SecurityConfig; its
     // sign-in address points at a closed port here); its organizations are listed in a file of
-    // its own. The calls authenticate the user the tests run as by impersonation.
+    // its own. The calls authenticate the user the tests run as by impersonation. Its storage
+    // keeps the blobs in a cloud provider (Azure, on the azurite emulator): the jet.conf that
+    // --fsconffile names, as only cloud organizations can be erased.
     public sealed class CloudServer : IDisposable
     {
         public CloudServer()
@@ -34,7 +36,8 @@ namespace Server.Tests.WebAdmin
                     File.WriteAllText(conf, File.ReadAllText(conf).Replace("</ServerConfigData>",
                         "<OrganizationsConfigFilePath>" + organizations + "</OrganizationsConfigFilePath>" +
                         "<CloudConfigPath>" + Path.Combine(dir, "cloud") + "</CloudConfigPath>\n</ServerConfigData>"));
-                });
+                },
+                "--fsconffile=" + WriteJetConf());
 
             CreateOrganization(ORG_ID, ORG);
         }
@@ -109,6 +112,23 @@ namespace Server.Tests.WebAdmin
         public void Dispose()
         {
             Server.Dispose();
+        }
+
+        // Without --fsconffile the server reads the jet.conf of its own folder, the first server's
+        // too; --dbpath names only the storage folder. This one's folder is under the first
+        // server's, which goes with it.
+        static string WriteJetConf()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "cloudjet-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string conf = Path.Combine(dir, "jet.conf");
+            File.WriteAllText(conf,
+                "enablecaches=true\nserverid=cloud" + Guid.NewGuid().ToString("N").Substring(0, 8) + "\n" +
+                "cloudconnectionstringazure=" + Storage.Emulators.AzuriteConnectionString() + "\n" +
+                "cloudblobwritecache=" + Path.Combine(dir, "writecache") + "\n" +
+                "cloudblobreadcache=" + Path.Combine(dir, "readcache") + "\n" +
+                "cloudblobdeleterequestsstoragepath=" + Path.Combine(dir, "deletes") + "\n");
+            return conf;
         }
 
         public const string ORG = "4242";
