@@ -17,8 +17,9 @@ namespace PlasticPipe.PlasticProtocol.Server
     /// <summary>
     /// Serves one TCP endpoint on a background thread. When the accept loop ends without a stop
     /// request it is relaunched, and each accepted socket is handed to a ConnectionFromClient.
+    /// Once started it is registered in NetworkControl, which pauses, restarts and stops it.
     /// </summary>
-    public class ServerBasedOnTcpSocket : IPlasticProtocolServer
+    public class ServerBasedOnTcpSocket : IPlasticProtocolServer, INetworkControl
     {
         public ServerBasedOnTcpSocket(
             IStubList stubList,
@@ -45,6 +46,37 @@ namespace PlasticPipe.PlasticProtocol.Server
         void IPlasticProtocolServer.Start()
         {
             mThread = StartBackgroundThread(ThreadProc);
+            NetworkControl.Register(this);
+        }
+
+        /// <summary>
+        /// The paused flag is set before the listener is stopped, so the accept thread sees it and
+        /// waits for RestartAccept instead of relaunching.
+        /// </summary>
+        void INetworkControl.PauseAccept()
+        {
+            lock (mServerStoppedLock)
+            {
+                mbIsAcceptPaused = true;
+            }
+
+            mLog.InfoFormat("Port: {0}. Accept paused", mBindEndPoint.Port);
+
+            TryStopTcpListener(mListener);
+        }
+
+        void INetworkControl.RestartAccept()
+        {
+            lock (mServerStoppedLock)
+            {
+                mbIsAcceptPaused = false;
+                Monitor.PulseAll(mServerStoppedLock);
+            }
+        }
+
+        void INetworkControl.Stop()
+        {
+            ((IPlasticProtocolServer)this).Stop();
         }
 
         /// <summary>
@@ -96,9 +128,9 @@ namespace PlasticPipe.PlasticProtocol.Server
         void ThreadProc()
         {
             // Counts consecutive launches, including ones that threw, and is reset only when a run
-            // accepted a connection. With MaxAcceptLoopLaunchRetries = 3, launches #1 to #3 run,
-            // and the fourth pass gives 4 > 3, so StopMainLoopAction is invoked and the thread
-            // ends.
+            // accepted a connection or was paused. With MaxAcceptLoopLaunchRetries = 3, launches
+            // #1 to #3 run, and the fourth pass gives 4 > 3, so StopMainLoopAction is invoked and
+            // the thread ends.
             int retries = 0;
 
             while (true)
@@ -134,6 +166,22 @@ namespace PlasticPipe.PlasticProtocol.Server
                     if (IsServerStopped())
                     {
                         break;
+                    }
+
+                    // A pause spends no launch retry: the thread waits, and listens again on the
+                    // same endpoint once restarted.
+                    if (IsAcceptPaused())
+                    {
+                        TryStopTcpListener(mListener);
+                        mListener = null;
+                        retries = 0;
+
+                        if (!WaitForRestart())
+                        {
+                            break;
+                        }
+
+                        continue;
                     }
 
                     mLog.ErrorFormat(
@@ -212,7 +260,9 @@ namespace PlasticPipe.PlasticProtocol.Server
             uint totalAcceptedConnections = 0;
             uint lastAcceptedConnectionsOnError = 0;
 
-            while (true)
+            // Checked before each accept too, for a pause that came before this listener was
+            // assigned and so could not stop it.
+            while (!IsAcceptPaused())
             {
                 try
                 {
@@ -253,7 +303,7 @@ namespace PlasticPipe.PlasticProtocol.Server
                 }
                 catch (SocketException e)
                 {
-                    if (IsServerStopped())
+                    if (IsServerStopped() || IsAcceptPaused())
                     {
                         break;
                     }
@@ -285,7 +335,7 @@ namespace PlasticPipe.PlasticProtocol.Server
                 catch (Exception e)
                 {
                     // Any other exception ends the loop on its first occurrence.
-                    if (IsServerStopped())
+                    if (IsServerStopped() || IsAcceptPaused())
                     {
                         break;
                     }
@@ -399,8 +449,8 @@ namespace PlasticPipe.PlasticProtocol.Server
         }
 
         /// <summary>
-        /// The flag is written by the thread calling Stop and read by the accept thread, hence the
-        /// lock.
+        /// The flags are written by the thread calling Stop or PauseAccept and read by the accept
+        /// thread, hence the lock.
         /// </summary>
         bool IsServerStopped()
         {
@@ -415,6 +465,31 @@ namespace PlasticPipe.PlasticProtocol.Server
             lock (mServerStoppedLock)
             {
                 mbIsServerStopped = true;
+                Monitor.PulseAll(mServerStoppedLock);
+            }
+        }
+
+        bool IsAcceptPaused()
+        {
+            lock (mServerStoppedLock)
+            {
+                return mbIsAcceptPaused;
+            }
+        }
+
+        /// <summary>
+        /// Returns false when the server is stopped while paused.
+        /// </summary>
+        bool WaitForRestart()
+        {
+            lock (mServerStoppedLock)
+            {
+                while (mbIsAcceptPaused && !mbIsServerStopped)
+                {
+                    Monitor.Wait(mServerStoppedLock);
+                }
+
+                return !mbIsServerStopped;
             }
         }
 
@@ -427,6 +502,7 @@ namespace PlasticPipe.PlasticProtocol.Server
         readonly IPEndPoint mBindEndPoint;
 
         bool mbIsServerStopped = false;
+        bool mbIsAcceptPaused = false;
         object mServerStoppedLock = new object();
 
         Thread mThread;
