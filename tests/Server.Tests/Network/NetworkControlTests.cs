@@ -1,5 +1,6 @@
 using System;
 using System.Net.Sockets;
+using System.Threading;
 
 using Codice.CM.Interfaces;
 using Codice.CM.Server.Shell;
@@ -9,8 +10,9 @@ using Xunit;
 
 namespace Server.Tests.Network
 {
-    // The shell's netpause and netrestart, sent through the started server's shell channel, act
-    // on its TCP listener.
+    // The network control pauses and restarts the listeners: the shell's netpause and netrestart,
+    // sent through the started server's shell channel, on its TCP listener, and a second server's
+    // UDT listener.
     [Collection("Server")]
     public class NetworkControlTests
     {
@@ -38,6 +40,38 @@ namespace Server.Tests.Network
             }
 
             Assert.True(mServer.Remote<IRepositoryHandler>().CheckConnection());
+        }
+
+        [Fact]
+        public void NetworkControlPausesAndRestartsTheUdtListener()
+        {
+            int udtPort = StartedServer.FreePort();
+            using (SecondServer server = new SecondServer(extraArgs: "--udtport=" + udtPort))
+            {
+                Type networkControl = server.Assembly.GetType("PlasticPipe.Server.NetworkControl");
+                // The UDT stand-in carries the stream over TCP on the UDT port.
+                Assert.True(Connects(udtPort));
+
+                networkControl.GetMethod("PauseNetwork").Invoke(null, null);
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", udtPort));
+
+                networkControl.GetMethod("RestartNetwork").Invoke(null, null);
+                // The new accept thread listens a moment after the restart returns.
+                Assert.True(SpinWait.SpinUntil(() => Connects(udtPort), 5000));
+            }
+        }
+
+        static bool Connects(int port)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", port).Dispose();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         static string Send(string command)

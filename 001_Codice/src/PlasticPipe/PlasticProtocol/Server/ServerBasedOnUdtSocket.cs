@@ -17,9 +17,10 @@ namespace PlasticPipe.PlasticProtocol.Server
 {
     /// <summary>
     /// Serves one UDT endpoint with a single launch and no relaunch. Any failure ends listening on
-    /// this port.
+    /// this port. Once started it is registered in NetworkControl: a pause ends the accept thread
+    /// and a restart starts a new one on the same endpoint.
     /// </summary>
-    public class ServerBasedOnUdtSocket : IPlasticProtocolServer
+    public class ServerBasedOnUdtSocket : IPlasticProtocolServer, INetworkControl
     {
         public ServerBasedOnUdtSocket(
             IStubList stubList,
@@ -51,12 +52,61 @@ namespace PlasticPipe.PlasticProtocol.Server
             }
 
             mCancellationTokenSource = new CancellationTokenSource();
+            StartAcceptThread();
+            NetworkControl.Register(this);
+        }
+
+        void StartAcceptThread()
+        {
             mAcceptThread = new Thread(ThreadProc);
             mAcceptThread.IsBackground = true;
             mAcceptThread.Name = "ServerBasedOnUdtSocket_AcceptLoop";
             // The token is passed as the thread start state; ThreadProc unboxes it, so the state
             // must be a CancellationToken.
             mAcceptThread.Start(mCancellationTokenSource.Token);
+        }
+
+        /// <summary>
+        /// The paused flag is set before the listener is closed, so the accept thread ends without
+        /// logging an error, and it is joined, so RestartAccept can start a new one.
+        /// </summary>
+        void INetworkControl.PauseAccept()
+        {
+            if (mAcceptThread == null || mbIsAcceptPaused)
+            {
+                return;
+            }
+
+            mbIsAcceptPaused = true;
+
+            var udtSocket = GetUdtSocket();
+
+            if (udtSocket != null)
+            {
+                SetUdtSocket(null);
+                TryCloseUdtSocket(udtSocket);
+            }
+
+            mAcceptThread.Join();
+        }
+
+        /// <summary>
+        /// A stopped server is not started again.
+        /// </summary>
+        void INetworkControl.RestartAccept()
+        {
+            if (!mbIsAcceptPaused || mCancellationTokenSource.IsCancellationRequested)
+            {
+                return;
+            }
+
+            mbIsAcceptPaused = false;
+            StartAcceptThread();
+        }
+
+        void INetworkControl.Stop()
+        {
+            ((IPlasticProtocolServer)this).Stop();
         }
 
         void IPlasticProtocolServer.UpdateSocketSettings(SocketSettings socketSettings)
@@ -122,9 +172,14 @@ namespace PlasticPipe.PlasticProtocol.Server
                     return;
                 }
 
-                mLog.ErrorFormat(
-                    "Port: {0}. AcceptLoop exited unexpectedly",
-                    mBindEndPoint.Port);
+                // After a pause the socket is closed here too, in case the pause came before it
+                // was published.
+                if (!mbIsAcceptPaused)
+                {
+                    mLog.ErrorFormat(
+                        "Port: {0}. AcceptLoop exited unexpectedly",
+                        mBindEndPoint.Port);
+                }
 
                 SetUdtSocket(null);
                 TryCloseUdtSocket(listener);
@@ -167,7 +222,7 @@ namespace PlasticPipe.PlasticProtocol.Server
         /// </summary>
         void AcceptLoop(UdtSocket listener, CancellationToken ct)
         {
-            while (!ct.IsCancellationRequested)
+            while (!ct.IsCancellationRequested && !mbIsAcceptPaused)
             {
                 try
                 {
@@ -205,6 +260,11 @@ namespace PlasticPipe.PlasticProtocol.Server
                 }
                 catch (SocketException e)
                 {
+                    if (mbIsAcceptPaused)
+                    {
+                        break;
+                    }
+
                     mLog.ErrorFormat(
                         "Unexpected SocketException caught in the accept loop. Socket accept thread stopped: '{0}'. Error code: {1}",
                         e.Message, e.SocketErrorCode);
@@ -324,6 +384,8 @@ namespace PlasticPipe.PlasticProtocol.Server
         X509Certificate mX509Certificate;
 
         CancellationTokenSource mCancellationTokenSource;
+
+        volatile bool mbIsAcceptPaused;
 
         static readonly ILog mLog = LogManager.GetLogger("networkserver");
     }
