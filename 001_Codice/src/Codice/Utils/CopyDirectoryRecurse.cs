@@ -5,7 +5,8 @@ namespace Codice.Utils
 {
     /// <summary>
     /// Copies the whole content of a directory (files and subdirectories) into another one,
-    /// creating the subdirectories as it goes. The destination directory itself must exist.
+    /// creating the subdirectories as it goes and replacing the files already there (a re-sync
+    /// copies an organization over its earlier copy). The destination directory itself must exist.
     /// </summary>
     public static class CopyDirectoryRecurse
     {
@@ -18,7 +19,7 @@ namespace Codice.Utils
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                File.Copy(file, Path.Combine(destinationPath, Path.GetFileName(file)));
+                File.Copy(file, Path.Combine(destinationPath, Path.GetFileName(file)), true);
             }
 
             foreach (string directory in Directory.GetDirectories(sourcePath))

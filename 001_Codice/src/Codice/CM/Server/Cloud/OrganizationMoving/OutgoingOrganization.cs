@@ -395,6 +395,8 @@ namespace Codice.CM.Server.Cloud.OrganizationMoving
                         return;
 
                     org.Status = QueuedOrganizationStatus.Queued;
+                    // The picker waits out the cooldown from here before it retries.
+                    org.LastErrorDate = DateTime.UtcNow;
 
                     mOutgoingOrgQueuesFile.Write(queues);
 

@@ -1,0 +1,175 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+
+using CloudRegionService;
+using Server.Tests.Start;
+using Server.Tests.Storage;
+using Xunit;
+
+namespace Server.Tests.Replication
+{
+    // Organization moving between two cloud servers (Cloud2, multi-organization, moving switched
+    // on), each with its blobs in a container of azurite: the source bundles the organization's
+    // metadata into its container and asks the destination to take it in; the destination reports
+    // each step back to the source's web port, as its public address names it.
+    [Collection("Server")]
+    public class OrganizationMovingTests
+    {
+        [Fact]
+        public void AnOrganizationMovedToAnotherServerIsServedThere()
+        {
+            using (CloudRegionStandIn cloud = new CloudRegionStandIn(KEY))
+            using (Forwarder sourceAddress = new Forwarder())
+            using (SecondServer source = NewNode("nodeA", sourceAddress.Port, cloud.BaseUrl, out string sourceConfig))
+            using (SecondServer destination = NewNode("nodeB", StartedServer.FreePort(), cloud.BaseUrl, out string _))
+            {
+                sourceAddress.To = source.WebAdminPort;
+                Call(source, HttpMethod.Post, "/unity/api/v1/organizations", HttpStatusCode.OK,
+                    "{\"id\":" + ORG_ID + ",\"owner\":\"" + Environment.UserName + "\",\"unityOrgId\":\"" + ORG + "\"}");
+                string repo = "moved" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                Call(source, HttpMethod.Post, "/api/v1/organizations/" + ORG + "/repos", HttpStatusCode.OK,
+                    "{\"name\":\"" + repo + "\"}");
+                string changeset = Call(source, HttpMethod.Post,
+                    "/api/v1/organizations/" + ORG + "/repos/" + repo + "/branch/main/checkin", HttpStatusCode.OK,
+                    "{\"comment\":\"add docs\",\"changesetId\":0,\"changes\":[{\"changeType\":\"added\"," +
+                    "\"itemType\":\"dir\",\"path\":\"/docs\",\"content\":\"" + Guid.Empty + "\"}]}")
+                    .GetProperty("guid").GetString();
+
+                // The organization's config folder is made as its usage is first counted.
+                for (int i = 0; i < 100 && !Directory.Exists(Path.Combine(sourceConfig, DatalayerFs.Cloud.OrganizationFolder.Get(ORG_ID))); i++)
+                    Thread.Sleep(100);
+
+                // A move is asked for once the organization has been synced to the destination.
+                string move = "{\"organizationId\":" + ORG_ID + ",\"destinationNodeName\":\"nodeB\"," +
+                    "\"destinationNodeUri\":\"http://127.0.0.1:" + destination.WebAdminPort + "/\",\"goal\":\"";
+                Call(source, HttpMethod.Post, MOVE_OUT, HttpStatusCode.Created, move + "Sync\"}");
+                HttpStatusCode moved = HttpStatusCode.BadRequest;
+                JsonElement refusal = default;
+                for (int i = 0; i < 600 && moved != HttpStatusCode.Created; i++)
+                {
+                    Thread.Sleep(100);
+                    (moved, refusal) = Send(source, HttpMethod.Post, MOVE_OUT, move + "Move\"}");
+                }
+                Assert.True(moved == HttpStatusCode.Created, refusal.ToString());
+
+                string served = null;
+                for (int i = 0; i < 600 && served == null; i++)
+                {
+                    Thread.Sleep(100);
+                    (HttpStatusCode status, JsonElement body) = Send(destination, HttpMethod.Get,
+                        "/api/v1/organizations/" + ORG + "/repos/" + repo + "/changesets/1", null);
+                    if (status == HttpStatusCode.OK)
+                        served = body.GetProperty("guid").GetString();
+                }
+                Assert.Equal(changeset, served);
+                // The source told the cloud where the organization went.
+                Assert.Equal("nodeB", cloud.RegionOf(ORG));
+            }
+        }
+
+        // A Cloud2 server named `name` whose public web address is 127.0.0.1:publicPort, with its
+        // own jet.conf (blobs in azurite, in a container named after it) and organizations.
+        static SecondServer NewNode(string name, int publicPort, string cloudUrl, out string cloudConfig)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "move-" + Guid.NewGuid().ToString("N"));
+            foreach (string folder in new[] { "writecache", "readcache", "deletes" })
+                Directory.CreateDirectory(Path.Combine(dir, folder));
+            cloudConfig = Path.Combine(dir, "cloud");
+            File.WriteAllText(Path.Combine(dir, "organizations.conf"), string.Empty);
+            File.WriteAllText(Path.Combine(dir, "jet.conf"),
+                "serverid=" + name.ToLowerInvariant() + Guid.NewGuid().ToString("N").Substring(0, 8) + "\n" +
+                "cloudconnectionstringazure=" + Emulators.AzuriteConnectionString() + "\n" +
+                "cloudblobwritecache=" + Path.Combine(dir, "writecache") + "\n" +
+                "cloudblobreadcache=" + Path.Combine(dir, "readcache") + "\n" +
+                "cloudblobdeleterequestsstoragepath=" + Path.Combine(dir, "deletes") + "\n" +
+                "orgmovingminwritecachefreepercentagebeforepausing=0\n");
+            return new SecondServer(
+                "<ServerType>Cloud2</ServerType>" +
+                    "<TokenPrivateKey>organization-moving-tests-token-private-key</TokenPrivateKey>" +
+                    "<SecurityConfig>" + KEY + " " + cloudUrl + "/</SecurityConfig>" +
+                    "<WebApiImpersonationSecretKey>" + SECRET + "</WebApiImpersonationSecretKey>" +
+                    "<OrganizationsConfigFilePath>" + Path.Combine(dir, "organizations.conf") + "</OrganizationsConfigFilePath>" +
+                    "<CloudConfigPath>" + cloudConfig + "</CloudConfigPath>" +
+                    "<CloudUsageUpdateFrequencyTimeSpan>00:00:01</CloudUsageUpdateFrequencyTimeSpan>" +
+                    "<MoveOrganizationsSettings><Enabled>true</Enabled>" +
+                    "<MoveInMetadataDegreeOfParallelism>1</MoveInMetadataDegreeOfParallelism>" +
+                    "<MoveInDataDegreeOfParallelism>1</MoveInDataDegreeOfParallelism>" +
+                    "<MoveOutMetadataDegreeOfParalellism>1</MoveOutMetadataDegreeOfParalellism>" +
+                    "</MoveOrganizationsSettings>" +
+                    "<ServerPublicAccessInfo><ServerName>" + name + "</ServerName><DomainName>127.0.0.1</DomainName>" +
+                    "<WebAdminPort>" + publicPort + "</WebAdminPort></ServerPublicAccessInfo>",
+                null, "--fsconffile=" + Path.Combine(dir, "jet.conf"));
+        }
+
+        static JsonElement Call(SecondServer server, HttpMethod method, string path, HttpStatusCode expected, string json)
+        {
+            (HttpStatusCode status, JsonElement body) = Send(server, method, path, json);
+            Assert.True(status == expected, method + " " + path + " answered " + status + ": " + body);
+            return body;
+        }
+
+        static (HttpStatusCode, JsonElement) Send(SecondServer server, HttpMethod method, string path, string json)
+        {
+            using HttpClient client = new HttpClient();
+            HttpRequestMessage request = new HttpRequestMessage(
+                method, "http://127.0.0.1:" + server.WebAdminPort + path);
+            request.Headers.TryAddWithoutValidation("PlasticSCM-Cloud-Key", KEY);
+            request.Headers.TryAddWithoutValidation("Authorization", "Basic " +
+                Convert.ToBase64String(Encoding.UTF8.GetBytes(Environment.UserName + ":" + SECRET)));
+            if (json != null)
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+
+            HttpResponseMessage response = client.Send(request);
+            string text = response.Content.ReadAsStringAsync().Result;
+            JsonElement body = default;
+            if (response.Content.Headers.ContentType?.MediaType?.Contains("json") == true && text.Length > 0)
+                body = JsonDocument.Parse(text).RootElement;
+            return (response.StatusCode, body);
+        }
+
+        // The public address of a server whose web port is only known once it has started: each
+        // connection is carried to the port set in To.
+        sealed class Forwarder : IDisposable
+        {
+            internal Forwarder()
+            {
+                mListener = new TcpListener(IPAddress.Loopback, 0);
+                mListener.Start();
+                Port = ((IPEndPoint)mListener.LocalEndpoint).Port;
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        TcpClient inbound = await mListener.AcceptTcpClientAsync();
+                        TcpClient outbound = new TcpClient("127.0.0.1", To);
+                        _ = inbound.GetStream().CopyToAsync(outbound.GetStream());
+                        _ = outbound.GetStream().CopyToAsync(inbound.GetStream());
+                    }
+                });
+            }
+
+            internal int Port { get; }
+            internal int To { get; set; }
+
+            public void Dispose()
+            {
+                mListener.Stop();
+            }
+
+            readonly TcpListener mListener;
+        }
+
+        const string MOVE_OUT = "/cloudapi/v1/organization-moving/outgoing";
+        const string ORG = "4747";
+        const uint ORG_ID = 100004747;
+        const string KEY = "organization-moving-tests-key";
+        const string SECRET = "organization-moving-tests";
+    }
+}
