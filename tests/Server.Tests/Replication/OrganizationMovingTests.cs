@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -33,14 +35,23 @@ namespace Server.Tests.Replication
                 sourceAddress.To = source.WebAdminPort;
                 Call(source, HttpMethod.Post, "/unity/api/v1/organizations", HttpStatusCode.OK,
                     "{\"id\":" + ORG_ID + ",\"owner\":\"" + Environment.UserName + "\",\"unityOrgId\":\"" + ORG + "\"}");
-                string repo = "moved" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                string repo = "/api/v1/organizations/" + ORG + "/repos/moved" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 Call(source, HttpMethod.Post, "/api/v1/organizations/" + ORG + "/repos", HttpStatusCode.OK,
-                    "{\"name\":\"" + repo + "\"}");
-                string changeset = Call(source, HttpMethod.Post,
-                    "/api/v1/organizations/" + ORG + "/repos/" + repo + "/branch/main/checkin", HttpStatusCode.OK,
-                    "{\"comment\":\"add docs\",\"changesetId\":0,\"changes\":[{\"changeType\":\"added\"," +
-                    "\"itemType\":\"dir\",\"path\":\"/docs\",\"content\":\"" + Guid.Empty + "\"}]}")
-                    .GetProperty("guid").GetString();
+                    "{\"name\":\"" + repo.Substring(repo.LastIndexOf('/') + 1) + "\"}");
+                byte[] content = Encoding.UTF8.GetBytes("moved content\n");
+                string md5 = Convert.ToHexString(MD5.HashData(content));
+                string upload = Call(source, HttpMethod.Post, repo + "/fileUpload", HttpStatusCode.OK, "{}")
+                    .GetProperty("fileUploadId").GetString();
+                ByteArrayContent chunk = new ByteArrayContent(content);
+                chunk.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+                Assert.Equal(HttpStatusCode.NoContent, Send(source, HttpMethod.Post,
+                    repo + "/fileUpload/" + upload + "?segment=0&md5=" + md5, chunk).Item1);
+                string changeset = Call(source, HttpMethod.Post, repo + "/branch/main/checkin", HttpStatusCode.OK,
+                    "{\"comment\":\"add a\",\"changesetId\":0,\"fileUploadId\":\"" + upload + "\",\"changes\":[{" +
+                    "\"changeType\":\"added\",\"itemType\":\"text\",\"path\":\"/a.txt\",\"content\":\"" + upload +
+                    "\",\"hash\":{\"algorithm\":\"md5\",\"value\":\"" + md5 + "\"}}]}").GetProperty("guid").GetString();
+                long revision = Call(source, HttpMethod.Get, repo + "/branch/main/items/a.txt", HttpStatusCode.OK, null)
+                    .GetProperty("revision").GetInt64();
 
                 // The organization's config folder is made as its usage is first counted.
                 for (int i = 0; i < 100 && !Directory.Exists(Path.Combine(sourceConfig, DatalayerFs.Cloud.OrganizationFolder.Get(ORG_ID))); i++)
@@ -50,25 +61,26 @@ namespace Server.Tests.Replication
                 string move = "{\"organizationId\":" + ORG_ID + ",\"destinationNodeName\":\"nodeB\"," +
                     "\"destinationNodeUri\":\"http://127.0.0.1:" + destination.WebAdminPort + "/\",\"goal\":\"";
                 Call(source, HttpMethod.Post, MOVE_OUT, HttpStatusCode.Created, move + "Sync\"}");
-                HttpStatusCode moved = HttpStatusCode.BadRequest;
-                JsonElement refusal = default;
-                for (int i = 0; i < 600 && moved != HttpStatusCode.Created; i++)
+                (HttpStatusCode, string) moved = default;
+                for (int i = 0; i < 600 && moved.Item1 != HttpStatusCode.Created; i++)
                 {
                     Thread.Sleep(100);
-                    (moved, refusal) = Send(source, HttpMethod.Post, MOVE_OUT, move + "Move\"}");
+                    moved = Send(source, HttpMethod.Post, MOVE_OUT,
+                        new StringContent(move + "Move\"}", Encoding.UTF8, "application/json"));
                 }
-                Assert.True(moved == HttpStatusCode.Created, refusal.ToString());
+                Assert.True(moved.Item1 == HttpStatusCode.Created, moved.Item2);
 
-                string served = null;
-                for (int i = 0; i < 600 && served == null; i++)
+                // The destination serves the file's data, moved into its own container, and the
+                // changeset.
+                (HttpStatusCode, string) data = default;
+                for (int i = 0; i < 600 && data.Item1 != HttpStatusCode.OK; i++)
                 {
                     Thread.Sleep(100);
-                    (HttpStatusCode status, JsonElement body) = Send(destination, HttpMethod.Get,
-                        "/api/v1/organizations/" + ORG + "/repos/" + repo + "/changesets/1", null);
-                    if (status == HttpStatusCode.OK)
-                        served = body.GetProperty("guid").GetString();
+                    data = Send(destination, HttpMethod.Get, repo + "/revisions/" + revision + "/data", null);
                 }
-                Assert.Equal(changeset, served);
+                Assert.Equal("moved content\n", data.Item2);
+                Assert.Equal(changeset, Call(destination, HttpMethod.Get, repo + "/changesets/1", HttpStatusCode.OK, null)
+                    .GetProperty("guid").GetString());
                 // The source told the cloud where the organization went.
                 Assert.Equal("nodeB", cloud.RegionOf(ORG));
             }
@@ -110,12 +122,13 @@ namespace Server.Tests.Replication
 
         static JsonElement Call(SecondServer server, HttpMethod method, string path, HttpStatusCode expected, string json)
         {
-            (HttpStatusCode status, JsonElement body) = Send(server, method, path, json);
-            Assert.True(status == expected, method + " " + path + " answered " + status + ": " + body);
-            return body;
+            (HttpStatusCode status, string text) = Send(server, method, path,
+                json == null ? null : new StringContent(json, Encoding.UTF8, "application/json"));
+            Assert.True(status == expected, method + " " + path + " answered " + status + ": " + text);
+            return text.Length > 0 ? JsonDocument.Parse(text).RootElement : default;
         }
 
-        static (HttpStatusCode, JsonElement) Send(SecondServer server, HttpMethod method, string path, string json)
+        static (HttpStatusCode, string) Send(SecondServer server, HttpMethod method, string path, HttpContent content)
         {
             using HttpClient client = new HttpClient();
             HttpRequestMessage request = new HttpRequestMessage(
@@ -123,15 +136,10 @@ namespace Server.Tests.Replication
             request.Headers.TryAddWithoutValidation("PlasticSCM-Cloud-Key", KEY);
             request.Headers.TryAddWithoutValidation("Authorization", "Basic " +
                 Convert.ToBase64String(Encoding.UTF8.GetBytes(Environment.UserName + ":" + SECRET)));
-            if (json != null)
-                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            request.Content = content;
 
             HttpResponseMessage response = client.Send(request);
-            string text = response.Content.ReadAsStringAsync().Result;
-            JsonElement body = default;
-            if (response.Content.Headers.ContentType?.MediaType?.Contains("json") == true && text.Length > 0)
-                body = JsonDocument.Parse(text).RootElement;
-            return (response.StatusCode, body);
+            return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
         }
 
         // The public address of a server whose web port is only known once it has started: each
