@@ -86,6 +86,39 @@ namespace Server.Tests.Replication
             }
         }
 
+        // The source's queue takes a first sync only, of an organization it holds, once; the
+        // cloud key is checked first.
+        [Fact]
+        public void AMoveOutThatTheQueueCannotTakeIsRefused()
+        {
+            using (SecondServer source = NewNode("nodeA", StartedServer.FreePort(),
+                "http://127.0.0.1:" + StartedServer.FreePort(), out string _))
+            {
+                Call(source, HttpMethod.Post, "/unity/api/v1/organizations", HttpStatusCode.OK,
+                    "{\"id\":" + ORG_ID + ",\"owner\":\"" + Environment.UserName + "\",\"unityOrgId\":\"" + ORG + "\"}");
+                string move = ",\"destinationNodeName\":\"nodeB\",\"destinationNodeUri\":\"http://127.0.0.1:" +
+                    StartedServer.FreePort() + "/\",\"goal\":\"";
+
+                Assert.Equal("OrganizationNotFound", Refusal(source, "{\"organizationId\":7" + move + "Sync\"}"));
+                Assert.Equal("OrganizationNotInProgress", Refusal(source, "{\"organizationId\":" + ORG_ID + move + "Move\"}"));
+                Call(source, HttpMethod.Post, MOVE_OUT, HttpStatusCode.Created, "{\"organizationId\":" + ORG_ID + move + "Sync\"}");
+                Assert.Equal("OrganizationAlreadyInQueue", Refusal(source, "{\"organizationId\":" + ORG_ID + move + "Sync\"}"));
+
+                HttpRequestMessage wrongKey = new HttpRequestMessage(HttpMethod.Post,
+                    "http://127.0.0.1:" + source.WebAdminPort + MOVE_OUT);
+                wrongKey.Headers.TryAddWithoutValidation("PlasticSCM-Cloud-Key", "wrong");
+                wrongKey.Content = new StringContent("{\"organizationId\":" + ORG_ID + move + "Sync\"}", Encoding.UTF8, "application/json");
+                using (HttpClient client = new HttpClient())
+                    Assert.Equal(HttpStatusCode.Unauthorized, client.Send(wrongKey).StatusCode);
+            }
+        }
+
+        static string Refusal(SecondServer server, string json)
+        {
+            return Call(server, HttpMethod.Post, MOVE_OUT, HttpStatusCode.BadRequest, json)
+                .GetProperty("error").GetProperty("errorCode").GetString();
+        }
+
         // A Cloud2 server named `name` whose public web address is 127.0.0.1:publicPort, with its
         // own jet.conf (blobs in azurite, in a container named after it) and organizations.
         static SecondServer NewNode(string name, int publicPort, string cloudUrl, out string cloudConfig)

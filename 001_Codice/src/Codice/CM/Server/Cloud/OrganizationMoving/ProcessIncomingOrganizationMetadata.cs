@@ -318,7 +318,8 @@ namespace Codice.CM.Server.Cloud.OrganizationMoving
                 Codice.Utils.CopyDirectoryRecurse.Copy(
                     cloudConfigRootDirPath, cloudConfigOrganizationDirPath, cancellationToken);
 
-                string devopsRootDirPath = Path.Combine(bundleDirectoryPath, "devops", orgFolder);
+                // The source bundles the devops files inside the organization's cloud config.
+                string devopsRootDirPath = Path.Combine(cloudConfigRootDirPath, "devops", orgFolder);
                 // The devops section is optional. When the bundle lacks it, any existing devops
                 // directory for the organization is left untouched.
                 if (!Directory.Exists(devopsRootDirPath))
