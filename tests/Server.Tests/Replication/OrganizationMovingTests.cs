@@ -87,9 +87,10 @@ namespace Server.Tests.Replication
         }
 
         // The source's queue takes a first sync only, of an organization it holds, once; the
-        // cloud key is checked first.
+        // cloud key is checked first. A destination refuses an organization it already holds, and
+        // a request without the storage to read the bundle from.
         [Fact]
-        public void AMoveOutThatTheQueueCannotTakeIsRefused()
+        public void AMoveThatTheQueuesCannotTakeIsRefused()
         {
             using (SecondServer source = NewNode("nodeA", StartedServer.FreePort(),
                 "http://127.0.0.1:" + StartedServer.FreePort(), out string _))
@@ -99,10 +100,10 @@ namespace Server.Tests.Replication
                 string move = ",\"destinationNodeName\":\"nodeB\",\"destinationNodeUri\":\"http://127.0.0.1:" +
                     StartedServer.FreePort() + "/\",\"goal\":\"";
 
-                Assert.Equal("OrganizationNotFound", Refusal(source, "{\"organizationId\":7" + move + "Sync\"}"));
-                Assert.Equal("OrganizationNotInProgress", Refusal(source, "{\"organizationId\":" + ORG_ID + move + "Move\"}"));
+                Assert.Equal("OrganizationNotFound", Refusal(source, MOVE_OUT, "{\"organizationId\":7" + move + "Sync\"}"));
+                Assert.Equal("OrganizationNotInProgress", Refusal(source, MOVE_OUT, "{\"organizationId\":" + ORG_ID + move + "Move\"}"));
                 Call(source, HttpMethod.Post, MOVE_OUT, HttpStatusCode.Created, "{\"organizationId\":" + ORG_ID + move + "Sync\"}");
-                Assert.Equal("OrganizationAlreadyInQueue", Refusal(source, "{\"organizationId\":" + ORG_ID + move + "Sync\"}"));
+                Assert.Equal("OrganizationAlreadyInQueue", Refusal(source, MOVE_OUT, "{\"organizationId\":" + ORG_ID + move + "Sync\"}"));
 
                 HttpRequestMessage wrongKey = new HttpRequestMessage(HttpMethod.Post,
                     "http://127.0.0.1:" + source.WebAdminPort + MOVE_OUT);
@@ -110,12 +111,18 @@ namespace Server.Tests.Replication
                 wrongKey.Content = new StringContent("{\"organizationId\":" + ORG_ID + move + "Sync\"}", Encoding.UTF8, "application/json");
                 using (HttpClient client = new HttpClient())
                     Assert.Equal(HttpStatusCode.Unauthorized, client.Send(wrongKey).StatusCode);
+
+                string moveIn = ",\"organizationName\":\"" + ORG + "\",\"sourceNodeName\":\"nodeC\"," +
+                    "\"sourceNodeUri\":\"http://127.0.0.1:1/\",\"metadataBundleBlobKey\":\"bundle\",\"goal\":\"Sync\"";
+                string storage = ",\"storage\":{\"provider\":\"Azure\",\"credentials\":\"eA==\"}}";
+                Assert.Equal("OrganizationAlreadyExists", Refusal(source, MOVE_IN, "{\"organizationId\":" + ORG_ID + moveIn + storage));
+                Assert.Equal("InvalidInput", Refusal(source, MOVE_IN, "{\"organizationId\":7" + moveIn + "}"));
             }
         }
 
-        static string Refusal(SecondServer server, string json)
+        static string Refusal(SecondServer server, string path, string json)
         {
-            return Call(server, HttpMethod.Post, MOVE_OUT, HttpStatusCode.BadRequest, json)
+            return Call(server, HttpMethod.Post, path, HttpStatusCode.BadRequest, json)
                 .GetProperty("error").GetProperty("errorCode").GetString();
         }
 
@@ -208,6 +215,7 @@ namespace Server.Tests.Replication
         }
 
         const string MOVE_OUT = "/cloudapi/v1/organization-moving/outgoing";
+        const string MOVE_IN = "/cloudapi/v1/organization-moving/incoming";
         const string ORG = "4747";
         const uint ORG_ID = 100004747;
         const string KEY = "organization-moving-tests-key";
