@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Server.Tests.WebAdmin
 {
-    // The APIs that a Cloud2 server maps (cloud, Unity) and those that settings switch on
+    // The APIs that a Cloud2 server maps (cloud, GalviLio) and those that settings switch on
     // (storage, workspaces, workbenches), over HTTP on the second server's web port.
     [Collection("Server")]
     public class CloudApiTests : IClassFixture<CloudServer>

@@ -10,7 +10,7 @@ using Server.Tests.Start;
 namespace Server.Tests.WebAdmin
 {
     // A second server of the Cloud2 type (server.conf ServerType), the one that maps the cloud and
-    // Unity APIs, with the storage API, workspaces and workbenches switched on by their settings.
+    // GalviLio APIs, with the storage API, workspaces and workbenches switched on by their settings.
     // Cloud2 needs a token key and the key that the cloud's calls carry (SecurityConfig; its
     // sign-in address points at a closed port here); its organizations are listed in a file of
     // its own. The calls authenticate the user the tests run as by impersonation. Its storage

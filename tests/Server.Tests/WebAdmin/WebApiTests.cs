@@ -356,7 +356,7 @@ namespace Server.Tests.WebAdmin
                 Call(HttpMethod.Get, "/api/v1/personal-access-tokens", null, mImpersonation).Item1);
         }
 
-        // The cloud and Unity APIs are served on Cloud2 servers only.
+        // The cloud and GalviLio APIs are served on Cloud2 servers only.
         [Fact]
         public void TheCloudApiIsNotServedOnAServerOfItsOwn()
         {
