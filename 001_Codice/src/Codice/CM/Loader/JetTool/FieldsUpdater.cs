@@ -100,7 +100,7 @@ namespace Codice.CM.Loader.JetTool
 
                         Console.WriteLine(
                             "Updated changeset {0} root revision from {1} to {2}.",
-                            csetId, cset.ParentId, newRootRevId);
+                            csetId, cset.RootRevId, newRootRevId);
                         return;
                     }
 

@@ -237,10 +237,20 @@ namespace Codice.CM.Loader.JetTool
 
             // A missing "--keyfile" or "--bucket" setting throws KeyNotFoundException.
             GoogleCredential credential = GoogleCredential.FromFile(providerDetails["--keyfile"]);
-            StorageClient storage = StorageClient.Create(credential);
+            StorageClient storage = GoogleConstants.BuildStorageClient(credential, GetCloudBaseUri());
 
             // The semaphore allows at most 100 size requests in flight at once.
             return new GetDataSizeOnGoogle(providerDetails["--bucket"], new SemaphoreSlim(100), storage);
+        }
+
+        /// <summary>
+        /// The cloudbaseuri of the server's jet.conf, which the datalayer's Google provider takes
+        /// too; empty for the storage host.
+        /// </summary>
+        private static string GetCloudBaseUri()
+        {
+            return FsConfParser.ParseFile(ServerConf.Get().GetFsConfFilePath(),
+                DefaultJetStorageDirectoryPath.Get()).CloudBaseUri;
         }
 
         private static List<RevisionRow> GetSmallFileRevisions(string repBasePath)
@@ -318,7 +328,7 @@ namespace Codice.CM.Loader.JetTool
                 throw new NotSupportedException("Only google provider is currently supported");
 
             GoogleCredential credential = GoogleCredential.FromFile(providerDetails["--keyfile"]);
-            StorageClient storage = StorageClient.Create(credential);
+            StorageClient storage = GoogleConstants.BuildStorageClient(credential, GetCloudBaseUri());
 
             return new ExistsOnGoogle(
                 null,

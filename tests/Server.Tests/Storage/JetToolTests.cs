@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Replication;
+using Codice.CM.Interfaces;
+using Codice.CM.Loader.JetTool;
+using Codice.CM.Server;
+using DatalayerFs.Cloud.Google;
+using DatalayerFs.Serializers;
+using Google.Apis.Auth.OAuth2;
+using Google.Cloud.Storage.V1;
+using GoogleCloudStorageServer;
+using Server.Tests.ServerCore;
+using Server.Tests.Start;
+using Xunit;
+
+namespace Server.Tests.Storage
+{
+    // The jettool commands that edit a copy of a repository the started server wrote, or that
+    // read what a replication or a Google bucket holds.
+    [Collection("Server")]
+    public class JetToolTests
+    {
+        public JetToolTests(StartedServer server)
+        {
+            mServer = server;
+        }
+
+        // The field is set, then set again: the second run reads back the first value. Only the
+        // root revision field is what validatecsetrootrevs checks.
+        [Theory]
+        [InlineData("updatecsetrootrev", false, "Updated changeset 1 root revision from 9999 to 7.", 1)]
+        [InlineData("updatechangesetparentid", true,
+            "The parent of the changeset with object Id {0} has been changed from 9999 to 7.", 0)]
+        public void AChangesetFieldSetByJetToolIsReadBackOnTheNextRun(
+            string command, bool bByObjectId, string expected, int missingRootRevisions)
+        {
+            string copy = CopyRepository(RepositoryWithCheckins(1));
+            string file = Path.Combine(copy, "changesets", "changesets.dat");
+            // The second row, after the 10-byte header: the checkin's changeset.
+            int objectId = BitConverter.ToInt32(File.ReadAllBytes(file), 10 + ChangesetRow.StructSize);
+            string key = bByObjectId ? objectId.ToString() : "1";
+
+            JetTool(command, file, key, "9999");
+            Assert.Contains("TOTAL changesets with missing root revision: " + missingRootRevisions,
+                JetTool("validatecsetrootrevs", copy));
+            Assert.Contains(string.Format(expected, objectId), JetTool(command, file, key, "7"));
+        }
+
+        // Each checkin appends two blobs, the file's data and the comment: the entry at 52 is the
+        // second file revision's. Between the entries at 31 and 73 it is found again in blobs.dat.
+        [Fact]
+        public void ABlobIndexEntryRemovedByJetToolIsRestoredFromTheBlobData()
+        {
+            string copy = CopyRepository(RepositoryWithCheckins(3));
+
+            Assert.Contains("Deleted index entry at 52",
+                JetTool("rmblobindexentry", Path.Combine(copy, "blobs", "blobs.idx"), "52"));
+            Assert.Contains("Total: 1 revs without data (of 3 file revs)", JetTool("dataintegrity", copy));
+
+            Assert.Contains("Restored the blob index for 1 of 1 revisions",
+                JetTool("restoreblobindexentries", copy, "31", "73", "0", "100"));
+            Assert.Contains("Total: 0 revs without data (of 3 file revs)", JetTool("dataintegrity", copy));
+        }
+
+        // A fetch into another repository of the server writes the source it came from.
+        [Fact]
+        public void JetToolReadsAndRewritesTheReplicationSourcesThatAFetchWrote()
+        {
+            RepositoryInfo src = RepositoryWithCheckins(1);
+            RepositoryInfo dst = NewRepository("dst");
+            IReplicationHandler replication = mServer.Remote<IReplicationHandler>();
+            Guid tr = replication.StartFetch(src, mServer.Remote<IBranchHandler>().GetMainBranch(src.Id),
+                dst.Id, new Credentials(new SEID(Environment.UserName, false), SEIDWorkingMode.NameWorkingMode),
+                false, EnumReplicationSEIDTranslationMode.estmCopy, null);
+            Assert.True(Poll(() => replication.GetStatus(tr).Status == EnumReplicationStatus.OperationFinished));
+
+            string file = Path.Combine(CopyRepository(dst), "replica", "replicationsources.dat");
+            string read = JetTool("replicationsources", "read", file);
+            Assert.Contains(" " + src.Name + "@", read);
+            string server = read.Trim().Split('@')[1];
+
+            Assert.Contains("The server 'other:1' was not found",
+                JetTool("replicationsources", "replaceserver", file, "other:1", "moved:2"));
+            Assert.Contains("Updated the server '" + server + "' by 'moved:2'",
+                JetTool("replicationsources", "replaceserver", file, server, "moved:2"));
+            Assert.Contains(" " + src.Name + "@moved:2", JetTool("replicationsources", "read", file + ".new"));
+        }
+
+        // The bucket holds the first file revision's data, two bytes longer than the revision,
+        // and not the second's; jet.conf's cloudbaseuri points the commands at the stand-in.
+        [Theory]
+        [InlineData("clouddataintegrity", "Total: 1 revs without data (of 2 file revs)")]
+        [InlineData("cloudsmallfilessizeintegrity", "(Revision size: 3 bytes, Blob data size: 5 bytes)")]
+        public void JetToolChecksTheRevisionDataInTheGoogleBucketOfJetConf(string command, string expected)
+        {
+            RepositoryInfo rep = RepositoryWithCheckins(2);
+            string copy = CopyRepository(rep);
+            List<RevisionRow> files = Revision.LoadRevisions(copy).Where(r => r.Type != 0).OrderBy(r => r.Id).ToList();
+
+            using (var google = new GoogleCloudStorageStandIn("jetbucket"))
+            {
+                string keyFile = Path.Combine(mServer.Dir, "google-key-" + Guid.NewGuid().ToString("N") + ".json");
+                File.WriteAllText(keyFile, google.ServiceAccountKeyJson());
+                using (StorageClient client = GoogleConstants.BuildStorageClient(
+                    GoogleCredential.FromFile(keyFile), google.BaseUrl + "/"))
+                {
+                    client.UploadObject("jetbucket", GoogleBlobKey.GetFullKey(null, 5, rep.Id, files[0].Id, 0),
+                        null, new MemoryStream(Encoding.UTF8.GetBytes("v0\n++")));
+                }
+
+                string confPath = ServerConf.Get().GetFsConfFilePath();
+                string original = File.ReadAllText(confPath);
+                try
+                {
+                    File.WriteAllText(confPath, original + "cloudbaseuri=" + google.BaseUrl + "/\n");
+                    string output = JetTool(command, copy, "5", "google", "--bucket=jetbucket", "--keyfile=" + keyFile);
+                    Assert.Contains(expected, output);
+                    Assert.DoesNotContain("revision id: " + files[0].Id + " ", output);
+                }
+                finally
+                {
+                    File.WriteAllText(confPath, original);
+                }
+            }
+        }
+
+        static string JetTool(params string[] args)
+        {
+            int exitCode = SubcommandTests.Run(string.Empty, out string output, new[] { "jettool" }.Concat(args).ToArray());
+            Assert.True(exitCode == 0, exitCode + ": " + output);
+            return output;
+        }
+
+        static bool Poll(Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+                System.Threading.Thread.Sleep(100);
+            return condition();
+        }
+
+        // The server's files are copied while it runs: the tools edit the copy.
+        string CopyRepository(RepositoryInfo rep)
+        {
+            string source = Path.Combine(mServer.Dir, "jet", "rep_" + rep.Id.Id);
+            string destination = Path.Combine(mServer.Dir, "copies-" + Guid.NewGuid().ToString("N"), "rep_" + rep.Id.Id);
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(source, destination)));
+                File.Copy(file, file.Replace(source, destination));
+            }
+            return destination;
+        }
+
+        // a.txt checked in with "v0\n", "v1\n"... on /main.
+        RepositoryInfo RepositoryWithCheckins(int count)
+        {
+            RepositoryInfo rep = NewRepository("jettool");
+            long branch = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).BranchId;
+            HandlerTests core = new HandlerTests(mServer);
+            long changeset = 0;
+            for (int i = 0; i < count; i++)
+                changeset = core.CheckIn(rep, branch, changeset, "a.txt", "v" + i + "\n");
+            return rep;
+        }
+
+        RepositoryInfo NewRepository(string prefix)
+        {
+            return mServer.Remote<IRepositoryHandler>().CreateRepository(
+                prefix + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+        }
+
+        readonly StartedServer mServer;
+    }
+}
