@@ -51,6 +51,17 @@ namespace Server.Tests.Storage
             Assert.Contains(string.Format(expected, objectId), JetTool(command, file, key, "7"));
         }
 
+        // On a copy of the storage's repositories info file.
+        [Fact]
+        public void TheServerOwnerSetByJetToolIsReadBackOnTheNextRun()
+        {
+            string copy = Path.Combine(mServer.Dir, "info-" + Guid.NewGuid().ToString("N") + ".dat");
+            File.Copy(Path.Combine(mServer.Dir, "jet", "repositories", "info.dat"), copy);
+
+            JetTool("updateserverowner", copy, "41");
+            Assert.Contains("Update repositories owner id from 41 to 42", JetTool("updateserverowner", copy, "42"));
+        }
+
         // Each checkin appends two blobs, the file's data and the comment: the entry at 52 is the
         // second file revision's. Between the entries at 31 and 73 it is found again in blobs.dat.
         [Fact]
