@@ -51,6 +51,66 @@ namespace Server.Tests.Storage
             Assert.Contains(string.Format(expected, objectId), JetTool(command, file, key, "7"));
         }
 
+        // An edit on a copy of a repository with one checkin, then the command that reads the field
+        // back. In the arguments, {branch} is /main's id, {root} the checkin's root directory
+        // revision, {file} a.txt's revision and {object} the checkin's changeset row id; a path
+        // is under the copy.
+        [Theory]
+        [InlineData("updatebranchhead branches/branches.dat {branch} 99", "validatebranchheads .",
+            "Branch {branch} head 99 doesn't exist. The cset 1 is the valid head")]
+        [InlineData("updatechildrev . {root} {file} 99", "printdirchildren . {root}", "rev:99         name:a.txt")]
+        [InlineData("updatedbversion info.dat 5", "updatedbversion info.dat", "The current DB version is: 5")]
+        [InlineData("updatefileversion cset.id 2", "updatefileversion cset.id", "The current version is: 2")]
+        [InlineData("editsequence cset.id 77", "listsequences .", "cset.id: 77")]
+        [InlineData("updateobjectid cset.id 5 10", "listsequences .", "cset.id: 5")]
+        [InlineData("updateseiddata security/seids.dat 1 other", "listseids security/seids.dat", "\tother")]
+        [InlineData("updateseidactive security/seids.dat 1 false", "listseids security/seids.dat", "1\tFalse ")]
+        [InlineData("updatechangesetid changesets/changesets.dat {object} 9",
+            "updatecsetbranch changesets/changesets.dat 9 77", "Changeset branch updated (cs:9, br:77, offset:63")]
+        [InlineData("updaterevisionssize revisions/revisions.dat 7", "updaterevisionssize revisions/revisions.dat 8",
+            "revision with original size 7 updated to 8")]
+        public void AnEditByJetToolIsWhatTheCommandThatReadsTheFieldSees(string edit, string check, string expected)
+        {
+            RepositoryInfo rep = RepositoryWithCheckins(1);
+            string copy = CopyRepository(rep);
+            byte[] changesets = File.ReadAllBytes(Path.Combine(copy, "changesets", "changesets.dat"));
+            int row = 10 + ChangesetRow.StructSize;
+            Func<string, string> fill = text => text
+                .Replace("{branch}", mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).BranchId.ToString())
+                .Replace("{root}", BitConverter.ToInt32(changesets, row + ChangesetRow.RootRevIdOffset).ToString())
+                .Replace("{file}", Revision.LoadRevisions(copy).Single(r => r.Type != 0).Id.ToString())
+                .Replace("{object}", BitConverter.ToInt32(changesets, row).ToString());
+            Func<string, string[]> args = line => fill(line).Split(' ')
+                .Select((a, i) => i != 1 ? a : a == "." ? copy : Path.Combine(copy, a)).ToArray();
+
+            JetTool(args(edit));
+            Assert.Contains(fill(expected), JetTool(args(check)));
+        }
+
+        // The directory revision is looked up in the tree index first.
+        [Fact]
+        public void PrintDirChildrenReportsADirectoryRevisionThatTheTreeIndexLacks()
+        {
+            Assert.Contains("Dir 999999 offset -1 is not valid",
+                JetTool("printdirchildren", CopyRepository(RepositoryWithCheckins(1)), "999999"));
+        }
+
+        // A repository, or the storage with the repositories' own seids file.
+        [Theory]
+        [InlineData(false, 1)]
+        [InlineData(true, 2)]
+        public void DuplicatedSeidsLooksInTheSeidsFilesOfWhatItIsGiven(bool bStorage, int files)
+        {
+            string copy = CopyRepository(RepositoryWithCheckins(0));
+            if (bStorage)
+                File.Copy(Path.Combine(mServer.Dir, "jet", "repositories", "seids.dat"),
+                    Path.Combine(Directory.CreateDirectory(Path.Combine(copy, "..", "repositories")).FullName, "seids.dat"));
+
+            string output = JetTool("duplicatedseids", bStorage ? Path.GetDirectoryName(copy) : copy);
+            Assert.Equal(files, output.Split("No duplicated found").Length - 1);
+            Assert.Contains(Path.Combine(copy, "security", "seids.dat"), output);
+        }
+
         // On a copy of the storage's repositories info file.
         [Fact]
         public void TheServerOwnerSetByJetToolIsReadBackOnTheNextRun()

@@ -43,7 +43,7 @@ namespace Codice.CM.Loader.JetTool
 
             if (RepositoryBasePath.IsRepositoryPath(fullBasePath))
             {
-                FindDuplicatedOnFile(fullBasePath);
+                FindDuplicatedOnFile(GetRepositorySeidsFilePath(fullBasePath));
                 return;
             }
 

@@ -81,9 +81,9 @@ namespace Codice.CM.Loader.JetTool
                         byte* bytesPointer = treeDataFile.AcquireReadPointer(out bytesLength);
                         try
                         {
-                            // Offsets at or past the mapped length are reported instead of being
-                            // read.
-                            if (offset >= bytesLength)
+                            // A directory revision not in the index (-1) and offsets at or past
+                            // the mapped length are reported instead of being read.
+                            if (offset < 0 || offset >= bytesLength)
                             {
                                 Console.WriteLine($"Dir {dirRevId} offset {offset} is not valid");
                                 return;
