@@ -111,6 +111,63 @@ namespace Server.Tests.Storage
             Assert.Contains(Path.Combine(copy, "security", "seids.dat"), output);
         }
 
+        // The first label's name offset is moved off the start of its name (its low four bytes,
+        // at 36 in the row): the row is reported until it is deleted.
+        [Fact]
+        public void AWrongLabelIsReportedUntilJetToolDeletesItsRow()
+        {
+            RepositoryInfo rep = RepositoryWithCheckins(1);
+            IMarkerHandler markers = mServer.Remote<IMarkerHandler>();
+            markers.CreateMarker(rep.Id, new MarkerInfo { RepId = rep.Id, Name = "BL001", Changeset = 0 });
+            markers.CreateMarker(rep.Id, new MarkerInfo { RepId = rep.Id, Name = "BL002", Changeset = 1 });
+            string copy = CopyRepository(rep);
+            string labels = Path.Combine(copy, "labels", "labels.dat");
+
+            Assert.DoesNotContain("Wrong label", JetTool("validatelabelnames", copy));
+            JetTool("updateobjectid", labels, "11", (10 + 36).ToString());
+            string wrong = JetTool("validatelabelnames", copy);
+            Assert.Contains("[Label offset:10] Wrong label. Missing name with offset 11.", wrong);
+            Assert.DoesNotContain("[Label offset:58]", wrong);
+
+            Assert.Contains("Invalid label offset 11.", JetTool("rmlabelrow", labels, "11"));
+            Assert.Contains("entry at 10", JetTool("rmlabelrow", labels, "10"));
+            Assert.DoesNotContain("Wrong label", JetTool("validatelabelnames", copy));
+        }
+
+        // The repositories of the organizations file (an empty one: the storage's own) in a copy
+        // of the repositories list with one repository's folder.
+        [Theory]
+        [InlineData("types", "0,{0},VCS,Available\n")]
+        [InlineData("usage", "0,{0},VCS,Available,2,1,-1,1,-1\n")]
+        public void RepositoriesStatsListsTheRepositoriesOfEachOrganization(string kind, string expected)
+        {
+            RepositoryInfo rep = RepositoryWithCheckins(1);
+            string storage = Path.GetDirectoryName(CopyRepository(rep));
+            string list = Path.Combine(mServer.Dir, "jet", "repositories");
+            Directory.CreateDirectory(Path.Combine(storage, "repositories"));
+            foreach (string file in Directory.GetFiles(list))
+                File.Copy(file, Path.Combine(storage, "repositories", Path.GetFileName(file)));
+            string organizations = Path.Combine(storage, "organizations.conf");
+            File.WriteAllText(organizations, string.Empty);
+
+            string output = JetTool("repositoriesstats", kind, storage, organizations);
+            Assert.Contains(string.Format(expected, rep.Id.Id), output);
+        }
+
+        // Each object's data, from the blobs its index entries point at.
+        [Fact]
+        public void ExtractBlobsWritesEachObjectsDataToItsOwnFile()
+        {
+            string copy = CopyRepository(RepositoryWithCheckins(2));
+            string destination = Directory.CreateDirectory(Path.Combine(copy, "..", "extracted")).FullName;
+            List<RevisionRow> files = Revision.LoadRevisions(copy).Where(r => r.Type != 0).OrderBy(r => r.Id).ToList();
+
+            JetTool("extractblobs", copy, destination);
+
+            Assert.Equal("v0\n", File.ReadAllText(Path.Combine(destination, "blob" + files[0].Id)));
+            Assert.Equal("v1\n", File.ReadAllText(Path.Combine(destination, "blob" + files[1].Id)));
+        }
+
         // On a copy of the storage's repositories info file.
         [Fact]
         public void TheServerOwnerSetByJetToolIsReadBackOnTheNextRun()
