@@ -195,6 +195,20 @@ namespace Server.Tests.Storage
             Assert.Contains("Total: 0 revs without data (of 3 file revs)", JetTool("dataintegrity", copy));
         }
 
+        // The first entry's object id is set past the repository's object ids.
+        [Fact]
+        public void AWrongBlobIndexEntryIsFoundAndDeletedByJetTool()
+        {
+            string copy = CopyRepository(RepositoryWithCheckins(1));
+            JetTool("updateobjectid", Path.Combine(copy, "blobs", "blobs.idx"), "999999", "10");
+
+            string output = JetTool("rmwrongblobindexentries", copy);
+            Assert.Contains("Wrong index entry at 10 - Id:999999", output);
+            Assert.Contains("Deleted index entry at 10", output);
+            Assert.Contains("Total: 1 revs without data (of 1 file revs)", JetTool("dataintegrity", copy));
+            Assert.Contains(": 0 entries of 1", JetTool("blobindexintegrity", copy));
+        }
+
         // A fetch into another repository of the server writes the source it came from.
         [Fact]
         public void JetToolReadsAndRewritesTheReplicationSourcesThatAFetchWrote()
