@@ -168,6 +168,20 @@ namespace Server.Tests.Storage
             Assert.Equal("v1\n", File.ReadAllText(Path.Combine(destination, "blob" + files[1].Id)));
         }
 
+        // A permission denied on the repository's main branch.
+        [Fact]
+        public void PrintAclEntriesListsTheEntriesOfTheRepositoryObjects()
+        {
+            RepositoryInfo rep = RepositoryWithCheckins(0);
+            mServer.Remote<ISecurityHandler>().SetPermissions(mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id),
+                new SEID("jettooluser", false), Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS,
+                Permissions.ci, Permissions.NO_PERMISSIONS);
+
+            string output = JetTool("printaclentries", CopyRepository(rep));
+            Assert.Contains("jettooluser", output);
+            Assert.DoesNotContain("MISSING ACL", output);
+        }
+
         // On a copy of the storage's repositories info file.
         [Fact]
         public void TheServerOwnerSetByJetToolIsReadBackOnTheNextRun()
