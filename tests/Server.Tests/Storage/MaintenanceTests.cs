@@ -47,6 +47,7 @@ namespace Server.Tests.Storage
                 File.AppendAllText(confPath, "serverid=" + serverId + "\ncloudconnectionstringazure=" + connection + "\n");
 
                 DateTime now = DateTime.UtcNow;
+                ServerConf.Get().GetServerConfigData().WorkspacesEnabled = true;
                 string shell = (string)typeof(StorageTests).GetMethod("Shell", BindingFlags.NonPublic | BindingFlags.Static)
                     .Invoke(null, new object[] { "backupall " + now.ToString("yyyy/MM/dd HH:mm") + " 0:15 15 -Execute" });
                 Assert.Contains("Schedule information at", shell);
@@ -70,9 +71,49 @@ namespace Server.Tests.Storage
 
         // With workspaces on (server.conf), the datalayer starts the retention scheduler, and a
         // commit on a workspace schedules it: past the newest 10 changesets, the older ones but
-        // the first are soft-deleted.
+        // the first are soft-deleted, and deleted once their revisions are gone.
         [Fact]
         public void WithWorkspacesOnACommitOnAWorkspaceSoftDeletesItsOldChangesets()
+        {
+            WithWorkspaceRetention(true, (workspace, changeset, repDir) =>
+            {
+                // Each commit schedules a run on the changesets there are by then; once the queue
+                // is empty every run is over, whichever the checkins raced with.
+                string deleted = JetTool(0, "lookfordeletedcsets", repDir);
+                for (int i = 1; i <= 3; i++)
+                    Assert.Contains("csId:" + i + ", parent:0", deleted);
+                Assert.DoesNotContain("csId:4,", deleted);
+                Assert.NotNull(mServer.Remote<IItemHandler>().GetChangesetTree(
+                    workspace.Id, changeset, "/", TreeOptions.Recursive));
+            });
+        }
+
+        // A run while a checkin is in progress (its changeset not complete yet, its revisions
+        // written) leaves the revisions of that checkin alone. The checkins schedule no run here:
+        // the shell's schedule-workspaces-retention does, once the newest changeset is incomplete.
+        [Fact]
+        public void AWorkspaceRetentionRunLeavesTheRevisionsOfACheckinInProgress()
+        {
+            WithWorkspaceRetention(false, (workspace, changeset, repDir) =>
+            {
+                ChangesetInfo inProgress = mServer.Remote<IItemHandler>().GetChangesetInfo(workspace.Id, changeset);
+                Datalayer.GetTestOperationsExecutor().SetChangesetAsIncomplete(workspace.Id, (int)inProgress.Id);
+
+                ServerConf.Get().GetServerConfigData().WorkspacesEnabled = true;
+                string shell = (string)typeof(StorageTests).GetMethod("Shell", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { "schedule-workspaces-retention" });
+                Assert.True(shell.Contains("OK. Scheduled"), shell);
+                Assert.True(Poll(RetentionQueueIsEmpty));
+
+                string deleted = JetTool(0, "lookfordeletedrevs", repDir);
+                Assert.Contains("cset:2,", deleted);
+                Assert.DoesNotContain("cset:" + changeset + ",", deleted);
+            });
+        }
+
+        // Workspaces on for a datalayer with the retention scheduler; 13 checkins on a new
+        // workspace, each scheduling a run when bScheduleOnCommit; then waits for the queue.
+        void WithWorkspaceRetention(bool bScheduleOnCommit, Action<RepositoryInfo, long, string> check)
         {
             ServerConf.Get().GetServerConfigData().WorkspacesEnabled = true;
             try
@@ -80,17 +121,15 @@ namespace Server.Tests.Storage
                 Datalayer.SetDatalayerParameters(JetDir, null, null, SilentActiveAlertChannel.Instance);
                 RepositoryInfo workspace = mServer.Remote<IRepositoryHandler>().CreateRepository(
                     "wk" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.WorkspaceStorage);
+                ServerConf.Get().GetServerConfigData().WorkspacesEnabled = bScheduleOnCommit;
+
                 HandlerTests core = new HandlerTests(mServer);
                 long changeset = 0;
                 for (int i = 0; i < 13; i++)
                     changeset = core.CheckIn(workspace, MainBranch(workspace), changeset, "a.txt", "v" + i + "\n");
 
-                string repDir = Path.Combine(JetDir, "rep_" + workspace.Id.Id);
-                // It runs after each commit, each run on the changesets there are by then.
-                Assert.True(Poll(() => JetTool(0, "lookfordeletedcsets", repDir).Contains("csId:2, parent:0")),
-                    JetTool(0, "lookfordeletedcsets", repDir));
-                Assert.Contains("csId:1, parent:0", JetTool(0, "lookfordeletedcsets", repDir));
-                Assert.DoesNotContain("csId:4,", JetTool(0, "lookfordeletedcsets", repDir));
+                Assert.True(Poll(RetentionQueueIsEmpty));
+                check(workspace, changeset, Path.Combine(JetDir, "rep_" + workspace.Id.Id));
             }
             finally
             {
@@ -188,6 +227,13 @@ namespace Server.Tests.Storage
         }
 
         string JetDir { get { return Path.Combine(mServer.Dir, "jet"); } }
+
+        // Each scheduled run leaves a file in the queue until it is over.
+        bool RetentionQueueIsEmpty()
+        {
+            string queue = Path.Combine(JetDir, "workspacesretentionqueue");
+            return !Directory.Exists(queue) || Directory.GetFiles(queue).Length == 0;
+        }
 
         readonly StartedServer mServer;
     }

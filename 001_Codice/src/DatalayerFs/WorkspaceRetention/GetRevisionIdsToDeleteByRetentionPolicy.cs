@@ -49,7 +49,7 @@ namespace DatalayerFs.WorkspaceRetention
             involvedItemIds.UnionWith(candidateItemIds);
 
             Dictionary<int, List<RevisionRow>> revsByItemId = GetNonZeroCsetRevisionsByItemIdForItemIds(
-                involvedItemIds, revisionsFile);
+                involvedItemIds, csetsToKeepFromNewerToOlder[0].ChangesetId, revisionsFile);
 
             if (cancellationToken.IsCancellationRequested)
                 return false;
@@ -120,10 +120,12 @@ namespace DatalayerFs.WorkspaceRetention
 
         /// <summary>
         /// Groups live revisions by item. Rows with a negative id, rows for items outside itemIds,
-        /// and rows with changeset 0 are left out.
+        /// rows with changeset 0 and rows of changesets newer than newestCsetId (a checkin still
+        /// in progress, not complete when the changesets were read) are left out.
         /// </summary>
         private static unsafe Dictionary<int, List<RevisionRow>> GetNonZeroCsetRevisionsByItemIdForItemIds(
             HashSet<int> itemIds,
+            int newestCsetId,
             IMemoryMappedStorageFile revisionsFile)
         {
             long size;
@@ -152,6 +154,9 @@ namespace DatalayerFs.WorkspaceRetention
 
                     if (row.ChangesetId == 0)
                         continue; // skip derived revs at workspaces
+
+                    if (row.ChangesetId > newestCsetId)
+                        continue; // skip revs of a checkin in progress
 
                     if (!revsByItemId.TryGetValue(row.ItemId, out List<RevisionRow> rows))
                     {
