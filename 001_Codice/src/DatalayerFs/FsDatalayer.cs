@@ -1045,7 +1045,8 @@ namespace DatalayerFs { public partial class FsDatalayer {
         return DatalayerFs.OrganizationMoving.BuildDownloadMetadataBundle.Build(
             orgId,
             request,
-            mCloudDownloadBlobThrottle ?? mCloudGlobalBlobThrottle);
+            mCloudDownloadBlobThrottle ?? mCloudGlobalBlobThrottle,
+            mFsConf.CloudBaseUri);
     }
 
     public DatalayerFs.OrganizationMoving.SyncOrganizationData GetSyncOrganizationData(
@@ -1092,7 +1093,7 @@ namespace DatalayerFs { public partial class FsDatalayer {
             case (DatalayerFs.OrganizationMoving.SyncRequest.StorageProvider.Google):
                 // The one-minute timeout applies to each request made through this client.
                 // BaseAddress lets the migrator send paths relative to the storage endpoint.
-                HttpClient httpClient = new HttpClient() { Timeout = TimeSpan.FromMinutes(1), BaseAddress = new Uri("https://storage.googleapis.com/") };
+                HttpClient httpClient = new HttpClient() { Timeout = TimeSpan.FromMinutes(1), BaseAddress = new Uri(DatalayerFs.Cloud.Google.GoogleConstants.GetApiBaseUri(mFsConf.CloudBaseUri)) };
                 // The credential is narrowed to the default storage scopes before being handed to
                 // the migrator.
                 Google.Apis.Auth.OAuth2.GoogleCredential googleCredentials = Google.Apis.Auth.OAuth2.GoogleCredential.FromJson(decodedAuthentication);

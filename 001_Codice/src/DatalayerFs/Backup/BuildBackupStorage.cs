@@ -59,7 +59,8 @@ namespace DatalayerFs.Backup
                         fsConf.CloudBucket_Google,
                         fsConf.ServerId,
                         orgId,
-                        repId);
+                        repId,
+                        fsConf.CloudBaseUri);
             }
             if (!String.IsNullOrEmpty(fsConf.CloudSecretId_Tencent) &&
                 !String.IsNullOrEmpty(fsConf.CloudSecretKey_Tencent) &&
@@ -76,7 +77,8 @@ namespace DatalayerFs.Backup
                         fsConf.ServerId,
                         orgId,
                         repId,
-                        new Throttle(fsConf.CloudGlobalBlobThrottle));
+                        new Throttle(fsConf.CloudGlobalBlobThrottle),
+                        fsConf.CloudBaseUri);
             }
 
             return null;

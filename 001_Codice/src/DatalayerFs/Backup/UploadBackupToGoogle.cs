@@ -30,12 +30,13 @@ namespace DatalayerFs.Backup
             string googleCloudBucket,
             string serverId,
             uint orgId,
-            RepId repId)
+            RepId repId,
+            string cloudBaseUri)
         {
             // The key file is read once here, so a missing or unreadable file fails construction
             // rather than the first storage call.
-            mClient = StorageClient.Create(
-                    GoogleCredential.FromFile(googleCloudPrivateKeyFile));
+            mClient = GoogleConstants.BuildStorageClient(
+                    GoogleCredential.FromFile(googleCloudPrivateKeyFile), cloudBaseUri);
             mBucketName = googleCloudBucket;
             mRemoteBasePath = GetRemoteBasePath(serverId, orgId, repId);
         }

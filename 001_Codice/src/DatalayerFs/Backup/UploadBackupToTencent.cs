@@ -24,7 +24,8 @@ namespace DatalayerFs.Backup
             string serverId,
             uint orgId,
             RepId repId,
-            Throttle throttle)
+            Throttle throttle,
+            string cloudBaseUri)
         {
             // The secret key is kept on the client, and each operation signs its requests from it.
             mClient = TencentClient.Build(
@@ -32,7 +33,7 @@ namespace DatalayerFs.Backup
                 region,
                 secretId,
                 secretKey,
-                null);
+                cloudBaseUri);
 
             mBucketName = bucketName;
             // The throttle is used only when deleting a folder by prefix.

@@ -13,7 +13,8 @@ namespace DatalayerFs.OrganizationMoving
         public static IDownloadMetadataBundle Build(
             uint orgId,
             DownloadRequest downloadRequest,
-            Throttle downloadThrottle)
+            Throttle downloadThrottle,
+            string cloudBaseUri)
         {
             string googleCloudPrivateKeyContent = Encoding.UTF8.GetString(Convert.FromBase64String(downloadRequest.Base64Credentials));
 
@@ -25,7 +26,8 @@ namespace DatalayerFs.OrganizationMoving
                     googleCloudPrivateKeyContent,
                     downloadRequest.BucketName,
                     downloadRequest.BlobKey,
-                    downloadThrottle),
+                    downloadThrottle,
+                    cloudBaseUri),
                 DownloadRequest.StorageProvider.Azure => new DownloadMetadataBundleFromAzure(
                     googleCloudPrivateKeyContent,
                     downloadRequest.ServerId,

@@ -29,7 +29,8 @@ namespace DatalayerFs.OrganizationMoving
                     fsConf.CloudBucket_Google,
                     fsConf.ServerId,
                     orgId,
-                    uploadThrottle);
+                    uploadThrottle,
+                    fsConf.CloudBaseUri);
 
             throw new InvalidOperationException("Only Google and Azure are supported at the moment");
         }

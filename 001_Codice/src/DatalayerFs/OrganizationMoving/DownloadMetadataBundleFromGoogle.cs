@@ -11,7 +11,8 @@ namespace DatalayerFs.OrganizationMoving
         string googleCloudPrivateKeyContent,
         string bucketName,
         string metadataBundleBlobKey,
-        Throttle downloadThrottle) : IDownloadMetadataBundle
+        Throttle downloadThrottle,
+        string cloudBaseUri) : IDownloadMetadataBundle
     {
         async Task IDownloadMetadataBundle.DownloadAsync(
             string destinationFilePath,
@@ -30,7 +31,8 @@ namespace DatalayerFs.OrganizationMoving
                 GoogleCredential credential = await GoogleCredential
                     .FromFileAsync(tempCredentialsFilePath, cancellationToken);
 
-                StorageClient storageClient = await StorageClient.CreateAsync(credential);
+                StorageClient storageClient = DatalayerFs.Cloud.Google.GoogleConstants.BuildStorageClient(
+                    credential, cloudBaseUri);
 
                 // The throttle is taken only after authentication, so only the transfer counts
                 // against download concurrency.

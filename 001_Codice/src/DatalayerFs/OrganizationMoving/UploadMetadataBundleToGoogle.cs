@@ -20,7 +20,8 @@ namespace DatalayerFs.OrganizationMoving
         string bucketName,
         string serverId,
         uint orgId,
-        Throttle uploadThrottle) : IUploadMetadataBundle
+        Throttle uploadThrottle,
+        string cloudBaseUri) : IUploadMetadataBundle
     {
         async Task<UploadResult> IUploadMetadataBundle.UploadAsync(
             string bundlePath,
@@ -30,7 +31,7 @@ namespace DatalayerFs.OrganizationMoving
                 mGoogleCloudPrivateKeyFile, cancellationToken);
 
             GoogleCredential credential = GoogleCredential.FromJson(privateKeyContent);
-            StorageClient storageClient = await StorageClient.CreateAsync(credential);
+            StorageClient storageClient = GoogleConstants.BuildStorageClient(credential, cloudBaseUri);
 
             string blobKey = GoogleBlobKey.GetMetadataBundleKey(
                 mServerId, mOrgId, Path.GetFileName(bundlePath));

@@ -311,8 +311,8 @@ namespace Codice.CM.Server.Archive
                 ArchiveOrgResult result = null;
 
                 using (StorageClient client =
-                    StorageClient.Create(
-                        GoogleCredential.FromFile(fsConf.CloudPrivateKeyFile_Google)))
+                    DatalayerFs.Cloud.Google.GoogleConstants.BuildStorageClient(
+                        GoogleCredential.FromFile(fsConf.CloudPrivateKeyFile_Google), fsConf.CloudBaseUri))
                 {
                     for (short i = 1; i <= MAX_RETRIES; ++i)
                     {

@@ -251,7 +251,8 @@ namespace Codice.CM.Server.Archive
                 fsConf.CloudPrivateKeyFile_Google,
                 fsConf.CloudBucketForArchivingOrgs_Google,
                 filename,
-                downloadedZipFilePath);
+                downloadedZipFilePath,
+                fsConf.CloudBaseUri);
 
             if (!result.Success)
             {
@@ -637,7 +638,8 @@ namespace Codice.CM.Server.Archive
             string googlePrivateKeyFile,
             string googleArchivingBucketName,
             string zipFileName,
-            string downloadedZipFilePath)
+            string downloadedZipFilePath,
+            string cloudBaseUri)
         {
             try
             {
@@ -661,7 +663,7 @@ namespace Codice.CM.Server.Archive
             try
             {
                 UnarchiveOrgResult result = null;
-                using (var client = Google.Cloud.Storage.V1.StorageClient.Create(credential))
+                using (var client = DatalayerFs.Cloud.Google.GoogleConstants.BuildStorageClient(credential, cloudBaseUri))
                 {
                     for (short i = 1; i <= MAX_RETRIES; i++)
                     {
