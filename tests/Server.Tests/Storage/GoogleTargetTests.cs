@@ -3,10 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 
 using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Server;
+using DatalayerFs;
+using DatalayerFs.OrganizationMoving;
 using GoogleCloudStorageServer;
 using Server.Tests.ServerCore;
 using Server.Tests.Start;
@@ -15,8 +19,8 @@ using Xunit;
 
 namespace Server.Tests.Storage
 {
-    // The Google and Tencent callers beside the blob provider (backups), against their stand-ins
-    // (stubs/) at jet.conf's cloudbaseuri.
+    // The Google and Tencent callers beside the blob provider (backups, the organization move's
+    // metadata bundle), against their stand-ins (stubs/) at jet.conf's cloudbaseuri.
     [Collection("Server")]
     public class GoogleTargetTests
     {
@@ -60,8 +64,8 @@ namespace Server.Tests.Storage
                     File.AppendAllText(confPath, "serverid=bak\n" + target);
 
                     Call(typeof(StorageTests), null, "Shell", "backupall " + now.ToString("yyyy/MM/dd HH:mm") + " 0:15 15 -Execute");
-                    object fs = Call(typeof(Datalayer), null, "Fs");
-                    object scheduler = fs.GetType().GetField("mBackupScheduler", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(fs);
+                    object scheduler = typeof(FsDatalayer).GetField("mBackupScheduler", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .GetValue(Datalayer.Fs());
                     Call(scheduler.GetType(), scheduler, "ProcessTodayBackups", now);
 
                     Assert.True((bool)Call(typeof(CloudProviderTests), null, "Poll", (Func<bool>)(() =>
@@ -75,6 +79,74 @@ namespace Server.Tests.Storage
                     File.WriteAllText(confPath, original);
                     Datalayer.SetDatalayerParameters(jet, null, null, SilentActiveAlertChannel.Instance);
                 }
+            }
+        }
+
+        // With Google as jet.conf's provider, the metadata bundle of an organization moving out
+        // goes to the bucket at cloudbaseuri, and the destination reads it back from what the
+        // upload tells it.
+        [Fact]
+        public void AMovedOrganizationsMetadataBundleGoesThroughTheGoogleBucket()
+        {
+            using (var google = new GoogleCloudStorageStandIn("jetbucket"))
+            {
+                CloudProviderTests cloud = new CloudProviderTests(mServer);
+                string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+                string bundle = Path.Combine(mServer.Dir, "bundle-" + id);
+                File.WriteAllText(bundle, "metadata " + id);
+                string lines = (string)Call(typeof(CloudProviderTests), cloud, "CacheLines", id, "w") +
+                    (string)Call(typeof(CloudProviderTests), cloud, "GoogleLines", google, false);
+
+                Call(typeof(CloudProviderTests), cloud, "WithJetConf", lines, (Action)(() =>
+                {
+                    UploadResult uploaded = Datalayer.Fs().GetUploadMetadataBundle(5).UploadAsync(bundle, CancellationToken.None).Result;
+                    Assert.Equal(new[] { uploaded.BlobKey }, google.ObjectNames("jetbucket"));
+
+                    Datalayer.Fs().GetDownloadMetadataBundle(5, new DownloadRequest
+                    {
+                        Provider = DownloadRequest.StorageProvider.Google,
+                        BucketName = uploaded.BucketName,
+                        BlobKey = uploaded.BlobKey,
+                        Base64Credentials = uploaded.Base64Credentials
+                    }).DownloadAsync(bundle + ".back", CancellationToken.None).Wait();
+                    Assert.Equal("metadata " + id, File.ReadAllText(bundle + ".back"));
+                }));
+            }
+        }
+
+        // The move's copy of the blobs: a destination whose jet.conf names Google reads each
+        // segment under the source's keys in the bucket at cloudbaseuri and uploads it under its own.
+        [Fact]
+        public void AMovedOrganizationsBlobIsCopiedFromTheSourcesGoogleKey()
+        {
+            using (var google = new GoogleCloudStorageStandIn("jetbucket"))
+            {
+                CloudProviderTests cloud = new CloudProviderTests(mServer);
+                string source = Guid.NewGuid().ToString("N").Substring(0, 8);
+                string destination = Guid.NewGuid().ToString("N").Substring(0, 8);
+                string lines = (string)Call(typeof(CloudProviderTests), cloud, "GoogleLines", google, false);
+                RepositoryInfo rep = new HandlerTests(mServer).NewRepository();
+                Func<string, Func<bool>> stored = server => () => google.ObjectNames("jetbucket").Any(n => n.StartsWith(server + "/"));
+
+                Call(typeof(CloudProviderTests), cloud, "WithJetConf", Call(typeof(CloudProviderTests), cloud, "CacheLines", source, "w") + lines, (Action)(() =>
+                {
+                    Call(typeof(CloudProviderTests), cloud, "SetData", rep.Id, 7L, Encoding.UTF8.GetBytes("copied"));
+                    Assert.True((bool)Call(typeof(CloudProviderTests), null, "Poll", stored("srv" + source)));
+                }));
+                Call(typeof(CloudProviderTests), cloud, "WithJetConf", Call(typeof(CloudProviderTests), cloud, "CacheLines", destination, "w") + lines, (Action)(() =>
+                {
+                    SyncRequest request = new SyncRequest
+                    {
+                        Provider = SyncRequest.StorageProvider.Google,
+                        BucketName = "jetbucket",
+                        ServerId = "srv" + source,
+                        Base64Credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(google.ServiceAccountKeyJson()))
+                    };
+                    using (var copy = (DatalayerFs.Cloud.IMigrateFromForeignCloud)Call(typeof(FsDatalayer), Datalayer.Fs(), "BuildMigrateFromForeignCloud", request))
+                        Assert.Single(copy.MigrateAsync(0, rep.Id, new List<DataObjIdPlusSegment> { new DataObjIdPlusSegment(7, 0) },
+                            Path.Combine(mServer.Dir, "w" + destination, "copy"), CancellationToken.None).Result.RequestsThatReturnedData);
+                    Assert.True((bool)Call(typeof(CloudProviderTests), null, "Poll", stored("srv" + destination)), string.Join("\n", google.ObjectNames("jetbucket")));
+                }));
             }
         }
 
