@@ -150,6 +150,39 @@ namespace Server.Tests.Storage
             }
         }
 
+        // On a collab import node an organization's folder is zipped and uploaded to jet.conf's
+        // archiving bucket, reached at cloudbaseuri.
+        [Fact]
+        public void AnArchivedOrganizationsZipLandsInTheGoogleArchivingBucket()
+        {
+            using (var google = new GoogleCloudStorageStandIn("jetbucket"))
+            {
+                string jet = Path.Combine(mServer.Dir, "jet");
+                uint orgId = (uint)Random.Shared.Next(1000, 100000);
+                string orgDir = new StorageFilePaths(jet, null, null, null).GetOrganizationBasePath(orgId);
+                Directory.CreateDirectory(orgDir);
+                File.WriteAllText(Codice.CM.Server.Cloud.CloudConfigFolder.GetOrganizationFilePath(orgId, "usage.dat"), "usage");
+                string confPath = ServerConf.Get().GetFsConfFilePath();
+                string original = File.ReadAllText(confPath);
+                ServerConf.Get().GetServerConfigData().IsCollabMigrationServer = true;
+                try
+                {
+                    File.WriteAllText(confPath, original + "basepath=" + jet + "\ngooglecloudarchivingorgsbucket=jetbucket\n" +
+                        Call(typeof(CloudProviderTests), new CloudProviderTests(mServer), "GoogleLines", google, false));
+                    var result = Codice.CM.Server.Archive.ArchiveOrganization.Archive(null, orgId, null);
+                    Assert.True(result.Success, result.Message);
+                    Assert.Equal(new[] { Path.GetFileName(orgDir) + ".zip" }, google.ObjectNames("jetbucket"));
+                }
+                finally
+                {
+                    ServerConf.Get().GetServerConfigData().IsCollabMigrationServer = false;
+                    File.WriteAllText(confPath, original);
+                    Directory.Delete(orgDir, true);
+                    File.Delete(orgDir + ".zip");
+                }
+            }
+        }
+
         // A private helper of the tests beside this one, or of the code.
         static object Call(Type type, object target, string name, params object[] args)
         {
