@@ -20,7 +20,8 @@ using Xunit;
 namespace Server.Tests.Storage
 {
     // The Google and Tencent callers beside the blob provider (backups, the organization move's
-    // metadata bundle), against their stand-ins (stubs/) at jet.conf's cloudbaseuri.
+    // metadata bundle and blob copy, organization archiving), against their stand-ins (stubs/) at
+    // jet.conf's cloudbaseuri.
     [Collection("Server")]
     public class GoogleTargetTests
     {
