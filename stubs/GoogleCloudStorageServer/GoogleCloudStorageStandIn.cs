@@ -2,7 +2,7 @@
 // storage client library and the storage's HTTP code make: the token for a service account's
 // signed assertion (POST /token), resumable and multipart uploads
 // (/upload/storage/v1/b/<bucket>/o), object metadata, media (alt=media, also under /download/)
-// and delete (/storage/v1/b/<bucket>/o/<name>), and listing by prefix. An object's crc32c, when
+// and delete (/storage/v1/b/<bucket>/o/<name>), and listing by prefix and delimiter. An object's crc32c, when
 // sent, is checked against its data. Objects are kept in memory per bucket; only the buckets it
 // was made with exist. It makes the service account's key, and only requests with a token it
 // issued for an assertion signed with that key, or with such a signed token itself (self-signed
@@ -279,10 +279,22 @@ namespace GoogleCloudStorageServer
             string prefix = query["prefix"] ?? string.Empty;
             string pageToken = query["pageToken"];
 
-            var names = objects.Keys.Where(n => n.StartsWith(prefix, StringComparison.Ordinal) &&
-                (pageToken == null || string.CompareOrdinal(n, pageToken) >= 0)).Take(PAGE_SIZE + 1).ToList();
+            string delimiter = query["delimiter"];
+
+            // With a delimiter, the names holding it past the prefix are folded into their
+            // "folder" prefixes (up to and including the delimiter), listed apart from the items.
+            var matching = objects.Keys.Where(n => n.StartsWith(prefix, StringComparison.Ordinal) &&
+                (pageToken == null || string.CompareOrdinal(n, pageToken) >= 0));
+            var prefixes = string.IsNullOrEmpty(delimiter) ? new List<string>() : matching
+                .Where(n => n.IndexOf(delimiter, prefix.Length, StringComparison.Ordinal) >= 0)
+                .Select(n => n.Substring(0, n.IndexOf(delimiter, prefix.Length, StringComparison.Ordinal) + delimiter.Length))
+                .Distinct().ToList();
+            var names = matching.Where(n => string.IsNullOrEmpty(delimiter) ||
+                n.IndexOf(delimiter, prefix.Length, StringComparison.Ordinal) < 0).Take(PAGE_SIZE + 1).ToList();
 
             JObject result = new JObject(new JProperty("kind", "storage#objects"));
+            if (prefixes.Count > 0)
+                result["prefixes"] = new JArray(prefixes);
             if (names.Count > 0)
                 result["items"] = new JArray(names.Take(PAGE_SIZE).Select(n => objects[n].ToJson(bucket, n)));
             if (names.Count > PAGE_SIZE)
