@@ -194,7 +194,7 @@ namespace Server.Tests.Storage
             Assert.Contains(error, e.Message);
         }
 
-        string GoogleLines(GoogleCloudStorageStandIn google, bool bHttpApi)
+        internal string GoogleLines(GoogleCloudStorageStandIn google, bool bHttpApi)
         {
             string keyFile = Path.Combine(mServer.Dir, "google-key-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(keyFile, google.ServiceAccountKeyJson());
@@ -202,7 +202,7 @@ namespace Server.Tests.Storage
                 "cloudbaseuri=" + google.BaseUrl + "/\ngooglecloudusehttpapi=" + bHttpApi + "\n";
         }
 
-        static string TencentLines(TencentCosStandIn cos, string secretKey)
+        internal static string TencentLines(TencentCosStandIn cos, string secretKey)
         {
             return "cloudbuckettencent=jetbucket-1250000000\ncloudregiontencent=ap-guangzhou\n" +
                 "cloudsecretidtencent=AKIDjet\ncloudsecretkeytencent=" + secretKey + "\n" +
@@ -232,7 +232,7 @@ namespace Server.Tests.Storage
         }
 
         // The cache and delete request folders, made as an administrator makes them.
-        string CacheLines(string id, string writeCache)
+        internal string CacheLines(string id, string writeCache)
         {
             foreach (string folder in new[] { writeCache + id, writeCache + "r" + id, "d" + id })
                 Directory.CreateDirectory(Path.Combine(mServer.Dir, folder));
@@ -250,7 +250,7 @@ namespace Server.Tests.Storage
             Assert.True(exitCode == 0, exitCode + ": " + output);
         }
 
-        static bool Poll(Func<bool> condition)
+        internal static bool Poll(Func<bool> condition)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(30);
             while (!condition())
@@ -262,7 +262,7 @@ namespace Server.Tests.Storage
             return true;
         }
 
-        void SetData(RepId repId, long revId, byte[] content) => mServer.Remote<IItemHandler>().SetObjectData(
+        internal void SetData(RepId repId, long revId, byte[] content) => mServer.Remote<IItemHandler>().SetObjectData(
             repId, revId, new ObjectDataInfo { Id = revId, Data = content, bLastSegment = true }, 0);
 
         byte[] GetData(RepId repId, long revId)
@@ -279,7 +279,7 @@ namespace Server.Tests.Storage
 
         // The datalayer built, through the code's test path, from the shipped jet.conf with the
         // storage folder and the given lines; the storage the start set up is put back afterwards.
-        void WithJetConf(string lines, Action action)
+        internal void WithJetConf(string lines, Action action)
         {
             string jet = Path.Combine(mServer.Dir, "jet");
             string conf = Path.Combine(mServer.Dir, "jet-" + Guid.NewGuid().ToString("N") + ".conf");

@@ -43,8 +43,8 @@ namespace Server.Tests.Storage
                 HandlerTests core = new HandlerTests(mServer);
                 RepositoryInfo rep = core.NewRepository();
                 core.CheckIn(rep, mServer.Remote<Codice.CM.Interfaces.IBranchHandler>().GetMainBranch(rep.Id).BranchId, 0, "a.txt", "backup\n");
-                string target = (string)Call(typeof(CloudProviderTests), new CloudProviderTests(mServer),
-                    bGoogle ? "GoogleLines" : "TencentLines", bGoogle ? new object[] { google, false } : new object[] { cos, "secret" });
+                string target = bGoogle ? new CloudProviderTests(mServer).GoogleLines(google, false)
+                    : CloudProviderTests.TencentLines(cos, "secret");
                 Func<List<string>> names = bGoogle ? () => google.ObjectNames("jetbucket") : cos.Keys;
 
                 string jet = Path.Combine(mServer.Dir, "jet");
@@ -64,12 +64,12 @@ namespace Server.Tests.Storage
                     // Only the backup queue reads the target, from jet.conf as each backup starts.
                     File.AppendAllText(confPath, "serverid=bak\n" + target);
 
-                    Call(typeof(StorageTests), null, "Shell", "backupall " + now.ToString("yyyy/MM/dd HH:mm") + " 0:15 15 -Execute");
+                    StorageTests.Shell("backupall " + now.ToString("yyyy/MM/dd HH:mm") + " 0:15 15 -Execute");
                     object scheduler = typeof(FsDatalayer).GetField("mBackupScheduler", BindingFlags.NonPublic | BindingFlags.Instance)
                         .GetValue(Datalayer.Fs());
                     Call(scheduler.GetType(), scheduler, "ProcessTodayBackups", now);
 
-                    Assert.True((bool)Call(typeof(CloudProviderTests), null, "Poll", (Func<bool>)(() =>
+                    Assert.True(CloudProviderTests.Poll((Func<bool>)(() =>
                         names().Any(n => n.StartsWith("bak/rep_" + rep.Id.Id + "/backup/") && n.EndsWith("/changesets/changesets.dat")))),
                         string.Join("\n", names()));
                 }
@@ -95,10 +95,10 @@ namespace Server.Tests.Storage
                 string id = Guid.NewGuid().ToString("N").Substring(0, 8);
                 string bundle = Path.Combine(mServer.Dir, "bundle-" + id);
                 File.WriteAllText(bundle, "metadata " + id);
-                string lines = (string)Call(typeof(CloudProviderTests), cloud, "CacheLines", id, "w") +
-                    (string)Call(typeof(CloudProviderTests), cloud, "GoogleLines", google, false);
+                string lines = cloud.CacheLines(id, "w") +
+                    cloud.GoogleLines(google, false);
 
-                Call(typeof(CloudProviderTests), cloud, "WithJetConf", lines, (Action)(() =>
+                cloud.WithJetConf(lines, (Action)(() =>
                 {
                     UploadResult uploaded = Datalayer.Fs().GetUploadMetadataBundle(5).UploadAsync(bundle, CancellationToken.None).Result;
                     Assert.Equal(new[] { uploaded.BlobKey }, google.ObjectNames("jetbucket"));
@@ -125,16 +125,16 @@ namespace Server.Tests.Storage
                 CloudProviderTests cloud = new CloudProviderTests(mServer);
                 string source = Guid.NewGuid().ToString("N").Substring(0, 8);
                 string destination = Guid.NewGuid().ToString("N").Substring(0, 8);
-                string lines = (string)Call(typeof(CloudProviderTests), cloud, "GoogleLines", google, false);
+                string lines = cloud.GoogleLines(google, false);
                 RepositoryInfo rep = new HandlerTests(mServer).NewRepository();
                 Func<string, Func<bool>> stored = server => () => google.ObjectNames("jetbucket").Any(n => n.StartsWith(server + "/"));
 
-                Call(typeof(CloudProviderTests), cloud, "WithJetConf", Call(typeof(CloudProviderTests), cloud, "CacheLines", source, "w") + lines, (Action)(() =>
+                cloud.WithJetConf(cloud.CacheLines(source, "w") + lines, (Action)(() =>
                 {
-                    Call(typeof(CloudProviderTests), cloud, "SetData", rep.Id, 7L, Encoding.UTF8.GetBytes("copied"));
-                    Assert.True((bool)Call(typeof(CloudProviderTests), null, "Poll", stored("srv" + source)));
+                    cloud.SetData(rep.Id, 7L, Encoding.UTF8.GetBytes("copied"));
+                    Assert.True(CloudProviderTests.Poll(stored("srv" + source)));
                 }));
-                Call(typeof(CloudProviderTests), cloud, "WithJetConf", Call(typeof(CloudProviderTests), cloud, "CacheLines", destination, "w") + lines, (Action)(() =>
+                cloud.WithJetConf(cloud.CacheLines(destination, "w") + lines, (Action)(() =>
                 {
                     SyncRequest request = new SyncRequest
                     {
@@ -146,7 +146,7 @@ namespace Server.Tests.Storage
                     using (var copy = (DatalayerFs.Cloud.IMigrateFromForeignCloud)Call(typeof(FsDatalayer), Datalayer.Fs(), "BuildMigrateFromForeignCloud", request))
                         Assert.Single(copy.MigrateAsync(0, rep.Id, new List<DataObjIdPlusSegment> { new DataObjIdPlusSegment(7, 0) },
                             Path.Combine(mServer.Dir, "w" + destination, "copy"), CancellationToken.None).Result.RequestsThatReturnedData);
-                    Assert.True((bool)Call(typeof(CloudProviderTests), null, "Poll", stored("srv" + destination)), string.Join("\n", google.ObjectNames("jetbucket")));
+                    Assert.True(CloudProviderTests.Poll(stored("srv" + destination)), string.Join("\n", google.ObjectNames("jetbucket")));
                 }));
             }
         }
@@ -169,7 +169,7 @@ namespace Server.Tests.Storage
                 try
                 {
                     File.WriteAllText(confPath, original + "basepath=" + jet + "\ngooglecloudarchivingorgsbucket=jetbucket\n" +
-                        Call(typeof(CloudProviderTests), new CloudProviderTests(mServer), "GoogleLines", google, false));
+                        new CloudProviderTests(mServer).GoogleLines(google, false));
                     var result = Codice.CM.Server.Archive.ArchiveOrganization.Archive(null, orgId, null);
                     Assert.True(result.Success, result.Message);
                     Assert.Equal(new[] { Path.GetFileName(orgDir) + ".zip" }, google.ObjectNames("jetbucket"));
@@ -184,7 +184,7 @@ namespace Server.Tests.Storage
             }
         }
 
-        // A private helper of the tests beside this one, or of the code.
+        // A private member of the code.
         static object Call(Type type, object target, string name, params object[] args)
         {
             return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(target, args);

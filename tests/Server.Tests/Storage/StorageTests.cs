@@ -285,7 +285,7 @@ namespace Server.Tests.Storage
 
         // Runs the "shell" subcommand against the started server (this process's channel) and
         // returns what it printed.
-        static string Shell(string command)
+        internal static string Shell(string command)
         {
             ShellChannel.PurgeInactiveChannels();
             var channels = ShellChannel.GetAllChannels();
