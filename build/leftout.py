@@ -100,6 +100,7 @@ NOT_GLOBBED = [
     (r"^006_PlasticPipe5/", "older copy in PlasticPipe5.* namespaces; 001 holds the file at the same path, or it is not joined yet"),
     (r"^001_Codice/src/PolarionPlug/", "older copy of 003_PolarionPlug, which the build compiles"),
     (r"^00[2457]_\w+/src/(Utils|Client/Common|Common)/", "copy of a file that another numbered folder holds"),
+    (r"^003_PolarionPlug/Program\.cs$", "the polarion plug program's start (not a first-commit file): build/PolarionPlug builds it, not the server"),
 ]
 
 
