@@ -31,6 +31,10 @@ namespace Server.Tests.ServerCore
             repositories.RenameRepository(rep.Id, newName);
             Assert.Equal(rep.GUID, repositories.GetRepositoryInfo(newName).GUID);
 
+            CmException refused = Assert.Throws<CmException>(() => repositories.RenameRepository(rep.Id, string.Empty));
+            Assert.Equal(Assert.Throws<CmException>(() => repositories.CreateRepository(string.Empty, RepositoryType.VCS)).Message, refused.Message);
+            Assert.Contains(newName, repositories.GetRepositoryList(RepositoryType.VCS).Select(r => r.Name));
+
             repositories.DeleteRepository(rep.Id);
             Assert.DoesNotContain(newName, repositories.GetRepositoryList(RepositoryType.VCS).Select(r => r.Name));
             Assert.Contains("Repository deleted: " + newName, ReadAuditLog("Repository deleted: " + newName));

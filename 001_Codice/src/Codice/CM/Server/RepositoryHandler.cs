@@ -194,6 +194,9 @@ namespace Codice.CM.Server
         {
             RepositoryInfo repInfo = GetExistingRepository(orgId, repositoryId);
 
+            if (string.IsNullOrEmpty(newName))
+                throw new CmException("REP_NOT_FOUND", newName);
+
             if (RepositoryQueryFactory.Get().RepositoryExistsByName(orgId, newName))
             {
                 throw new CmException(
