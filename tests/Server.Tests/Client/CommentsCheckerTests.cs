@@ -21,15 +21,15 @@ namespace Server.Tests.Client
             {
                 using (CXIndex index = CXIndex.Create())
                 {
-                // libclang's crash handlers would take the runtime's own signals: off, as a host keeps them.
-                Clang.CrashRecovery = false;
-                using (TranslationUnit unit = TranslationUnit.GetOrCreate(
-                    CXTranslationUnit.Parse(index, path, new string[0], new CXUnsavedFile[0],
-                        CXTranslationUnit_Flags.CXTranslationUnit_None)))
-                {
-                    Assert.True(CommentsChecker.IsWithinComment(unit, source.IndexOf("b;")));
-                    Assert.Equal(5, CharacterFinder.FindOutsideCommentsInRange(unit, 0, source.Length, ';'));
-                }
+                    // libclang's crash handlers would take the runtime's own signals: off, as a host keeps them.
+                    Clang.CrashRecovery = false;
+                    using (TranslationUnit unit = TranslationUnit.GetOrCreate(
+                        CXTranslationUnit.Parse(index, path, new string[0], new CXUnsavedFile[0],
+                            CXTranslationUnit_Flags.CXTranslationUnit_None)))
+                    {
+                        Assert.True(CommentsChecker.IsWithinComment(unit, source.IndexOf("b;")));
+                        Assert.Equal(5, CharacterFinder.FindOutsideCommentsInRange(unit, 0, source.Length, ';'));
+                    }
                 }
             }
             finally

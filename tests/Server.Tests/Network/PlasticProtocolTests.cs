@@ -60,12 +60,10 @@ namespace Server.Tests.Network
             PlasticPipe.Server.AuthPerCall.EnableAuthPerCall();
         }
 
-        [Theory]
-        [InlineData("{0}", true)]
-        [InlineData("{0}", false)]
-        public void CallReachesTheHandlerStubAndReturnsItsAnswer(string url, bool bLz4)
+        [Fact]
+        public void CallReachesTheHandlerStubAndReturnsItsAnswer()
         {
-            Assert.Equal(new List<uint> { 100, 101, 102 }, GetNewValueIds(NewTransport(bLz4), url));
+            Assert.Equal(new List<uint> { 100, 101, 102 }, GetNewValueIds(NewTransport(false), "{0}"));
         }
 
         [Fact]

@@ -71,10 +71,14 @@ namespace Server.Tests.Start
         [InlineData("netpause")]
         public void AfterTheConsoleCommandAndNetrestartTheServerServesCalls(string command)
         {
+            string name = "console" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            mServer.Remote<IRepositoryHandler>().CreateRepository(name, RepositoryType.VCS);
+
             Type(command, out bool bExit);
             Type("netrestart", out bExit);
 
-            Assert.NotNull(mServer.Remote<IRepositoryHandler>().GetRepositoryList(RepositoryType.VCS));
+            Assert.Contains(name, mServer.Remote<IRepositoryHandler>()
+                .GetRepositoryList(RepositoryType.VCS).Select(r => r.Name));
         }
 
         [Fact]

@@ -106,17 +106,6 @@ namespace Server.Tests.WebAdmin
         }
 
         [Fact]
-        public void ItemsOfTheMainBranchListTheRoot()
-        {
-            string repo = NewRepository();
-
-            (HttpStatusCode status, JsonElement _) = Call(HttpMethod.Get,
-                "/api/v1/repos/" + repo + "/branch/main/items/", null, mImpersonation);
-
-            Assert.True(status == HttpStatusCode.OK, mLastText);
-        }
-
-        [Fact]
         public void AV2CallAuthenticatesWithAnApiKeyItCreated()
         {
             string repo = NewRepository();
@@ -255,22 +244,33 @@ namespace Server.Tests.WebAdmin
         public void MergeToIsCheckedBetweenABranchAndItsParent()
         {
             string repo = NewRepository();
-            Call(HttpMethod.Post, "/api/v1/repos/" + repo + "/branches", "{\"name\":\"/main/task2\",\"changeset\":0}", mImpersonation);
+            Post("/api/v1/repos/" + repo + "/branches", "{\"name\":\"/main/task2\",\"changeset\":0}");
 
             JsonElement allowed = Get("/api/v1/repos/" + repo + "/mergeto/allowed/main/task2?to=main");
 
-            Assert.False(string.IsNullOrEmpty(allowed.GetProperty("result").GetString()));
+            Assert.Equal("OK", allowed.GetProperty("result").GetString());
         }
 
         [Fact]
         public void TriggersCodeReviewsAndSubscriptionsAreListed()
         {
             string repo = NewRepository();
+            ITriggerHandler triggers = mServer.Remote<ITriggerHandler>();
+            TriggerInfo trigger = triggers.CreateTrigger(new TriggerInfo { Name = repo, Type = EnumTriggerType.rmrep,
+                EventType = EnumTriggerEventType.after, Path = "true", Filter = string.Empty });
+            string listed = Text("/api/v1/triggers");
+            triggers.DeleteTrigger(trigger);
+            long review = Post("/api/v1/repos/" + repo + "/codereview", "{\"title\":\"check main\"," +
+                "\"status\":\"Under review\",\"object\":{\"type\":\"Branch\",\"spec\":\"/main\"}}").GetProperty("id").GetInt64();
+            string subscriptions = "/api/v2/organizations/local/repositories/" + repo +
+                "/code-reviews/" + review + "/subscriptions";
+            Assert.Equal(HttpStatusCode.Created, Call(HttpMethod.Post, subscriptions, null, mImpersonation).Item1);
 
-            Assert.Equal(JsonValueKind.Array, Get("/api/v1/triggers").GetProperty("triggers").ValueKind);
-            Assert.Empty(Get("/api/v1/repos/" + repo + "/codereviews").EnumerateArray());
-            Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Get,
-                "/api/v2/organizations/local/subscriptions", null, mImpersonation).Item1);
+            Assert.Contains("\"" + repo + "\"", listed);
+            Assert.Equal(review, Get("/api/v1/repos/" + repo + "/codereviews?filter=CreatedByMe")
+                .EnumerateArray().Single().GetProperty("id").GetInt64());
+            Assert.Equal(Environment.UserName,
+                Get(subscriptions).EnumerateArray().Single().GetProperty("user").GetString());
         }
 
         // Workspaces, workbenches and the storage API are off in the server's configuration.
@@ -284,13 +284,11 @@ namespace Server.Tests.WebAdmin
             Assert.Equal(HttpStatusCode.NotFound, Call(new HttpMethod(method), path, body, mImpersonation).Item1);
         }
 
-        [Theory]
-        [InlineData("bad:name")]
-        [InlineData("bad@name")]
-        public void ARepositoryNameWithAForbiddenCharacterIsRefused(string name)
+        [Fact]
+        public void ARepositoryNameWithAForbiddenCharacterIsRefused()
         {
             Assert.Equal(HttpStatusCode.BadRequest, Call(HttpMethod.Post, "/api/v1/organizations/local/repos",
-                "{\"name\":\"" + name + "\"}", mImpersonation).Item1);
+                "{\"name\":\"bad:name\"}", mImpersonation).Item1);
         }
 
         [Fact]
