@@ -247,6 +247,12 @@ namespace LibGit2Sharp
                 if (bStateless)
                     return;
             }
+            else
+            {
+                // A stateless POST comes without the advertisement the GET gave, so the references
+                // are listed here: the proxy checks the push against them.
+                proxy.ListReferences();
+            }
 
             List<PktCommand> commands = new List<PktCommand>();
             HashSet<string> capabilities = new HashSet<string>();

@@ -29,7 +29,7 @@ namespace Server.Tests.Replication
                 IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
                 RepositoryInfo src = repositories.CreateRepository(NewName("src"), RepositoryType.VCS);
                 BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(src.Id);
-                GitPushCommits(mServer.GitTcpPort, src.Name, "one");
+                GitPushCommits("git", mServer.GitTcpPort, src.Name, "one");
                 ChangesetInfo head = LastChangeset(mServer.Port, src.Id);
                 Assert.Equal(1, head.ChangesetId);
 
@@ -62,7 +62,7 @@ namespace Server.Tests.Replication
         {
             RepositoryInfo rep = mServer.Remote<IRepositoryHandler>()
                 .CreateRepository(NewName("git"), RepositoryType.VCS);
-            GitPushCommits(mServer.GitTcpPort, rep.Name, "one", "two");
+            GitPushCommits("git", mServer.GitTcpPort, rep.Name, "one", "two");
 
             int port = protocol == "git" ? mServer.GitTcpPort : mServer.GitHttpPort;
             string dir = Path.Combine(Path.GetTempPath(), "clone-" + Guid.NewGuid().ToString("N"));
@@ -71,18 +71,28 @@ namespace Server.Tests.Replication
             Assert.Equal("two", File.ReadAllText(Path.Combine(dir, "a.txt")));
         }
 
-        [Fact]
-        public void EachPushedGitCommitBecomesAChangesetOnMain()
+        // Over http each POST of the push is served on its own, without the GET's advertisement.
+        [Theory]
+        [InlineData("git")]
+        [InlineData("http")]
+        public void EachPushedGitCommitBecomesAChangesetOnMain(string protocol)
         {
             RepositoryInfo rep = mServer.Remote<IRepositoryHandler>()
                 .CreateRepository(NewName("git"), RepositoryType.VCS);
+            int port = protocol == "git" ? mServer.GitTcpPort : mServer.GitHttpPort;
 
-            GitPushCommits(mServer.GitTcpPort, rep.Name, "one", "two");
+            GitPushCommits(protocol, port, rep.Name, "one", "two");
 
             ChangesetInfo head = LastChangeset(mServer.Port, rep.Id);
             Assert.Equal(2, head.ChangesetId);
             Assert.Equal(1, head.ParentId);
             Assert.Equal("two", head.Comment.Trim());
+
+            // A commit that does not build on the head is refused: the server asks for a merge.
+            Exception stale = Assert.ThrowsAny<Exception>(
+                () => GitPushCommits(protocol, port, rep.Name, "three"));
+            Assert.Contains("MERGE_NEEDED: /main#2", stale.Message);
+            Assert.Equal(2, LastChangeset(mServer.Port, rep.Id).ChangesetId);
         }
 
         [Fact]
@@ -125,7 +135,8 @@ namespace Server.Tests.Replication
 
         // Commits of a.txt, one per content, pushed with Debian's git to the server's git
         // server, which imports each as a changeset on /main.
-        internal static void GitPushCommits(int gitPort, string repository, params string[] contents)
+        internal static void GitPushCommits(
+            string protocol, int port, string repository, params string[] contents)
         {
             string dir = Path.Combine(Path.GetTempPath(), "git-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -136,7 +147,7 @@ namespace Server.Tests.Replication
                 Git(dir, "add .");
                 Git(dir, "-c user.name=tester -c user.email=tester@localhost commit -q -m " + content);
             }
-            GitPush(dir, "git://127.0.0.1:" + gitPort + "/" + repository, "master");
+            GitPush(dir, protocol + "://127.0.0.1:" + port + "/" + repository, "master");
         }
 
         // The server refuses a push while it maps the repository's changesets in the background
