@@ -97,11 +97,32 @@ NOT_GLOBBED = [
     (r"\.\d\.cs$", "a twin of X.cs (or a piece of it): the build compiles one copy, the fullest"),
     (r"^006_PlasticPipe5/src/PlasticPipe/", "older copy of the protocol messages that 001 holds"),
     (r"^006_PlasticPipe5/src/PlasticPipe5/Codice/Nunit/", "older test helpers, not part of the program"),
-    (r"^006_PlasticPipe5/", "older copy in PlasticPipe5.* namespaces; 001 holds the file at the same path, or it is not joined yet"),
+    (r"^006_PlasticPipe5/", "older copy in PlasticPipe5.* namespaces of classes that 001 holds, at the same path or in files of their own"),
     (r"^001_Codice/src/PolarionPlug/", "older copy of 003_PolarionPlug, which the build compiles"),
     (r"^00[2457]_\w+/src/(Utils|Client/Common|Common)/", "copy of a file that another numbered folder holds"),
     (r"^003_PolarionPlug/Program\.cs$", "the polarion plug program's start (not a first-commit file): build/PolarionPlug builds it, not the server"),
 ]
+
+
+P5 = "006_PlasticPipe5/src/PlasticPipe5/"
+MSG = P5 + "PlasticPipe/PlasticProtocol/Messages/"
+# 006 files that hold a class no compiled file declares, with what keeps each out.
+OLDER_COPIES = {
+    P5 + "Codice/CM/Common/Serialization/CryptoDataHandler.cs": "nothing calls it; 001 holds the newer CryptoDataHandler at the same path, over IDataDecryptor/IDataEncryptor, with no CypheredDataInfo",
+    P5 + "Codice/CM/Common/Serialization/DifferenceArray.cs": "nothing calls it; older protocol: SerializedObjectManager.SerializeDifference/DeserializeDifference now take the revision guid and hash options, and the SEID cache is a Dictionary<SEID, short>, not a Hashtable (SerializeMergeResult.SerializeDifferenceList does this work)",
+    P5 + "Codice/CM/Common/Serialization/MovedReferencesBuilder.cs": "nothing calls it; 001 holds the newer MovedReferencesBuilder at the same path, which pairs ChangedNodes and has no IMovedNode",
+    P5 + "Codice/CM/Common/Serialization/SerializedMergeSource.cs": "nothing calls it; older protocol: MergeSource.wkChanges is a ChangedNode now, not a SerializedTreeChangedNode, and SerializedObjectManager has no SerializeRepositoryInfo/DeserializeRepositoryInfo nor PlasticBinaryWriter a WriteUint",
+    P5 + "Codice/CM/Common/Serialization/SerializedRevisionMerges.cs": "nothing calls it; older copy of SerializeRevisionMerges, which the build compiles; it reads links with a SerializedObjectManager.DeserializeRepObjectInfo(reader) that returns the object, which no compiled file declares",
+    P5 + "Codice/CM/Common/WorkspaceRevisionInfo.cs": "nothing calls it; built from the older WorkspaceTreeNode, which stays out, and 001's WorkspaceTreeNode (Codice.Client.Commands.WkTree) has no Timestamp",
+    P5 + "Codice/CM/Common/WorkspaceTreeNode.cs": "nothing calls it; older copy of WorkspaceTreeNode, which 001 holds in Codice.Client.Commands.WkTree; in Codice.CM.Common it makes WorkspaceTreeNode ambiguous in UpdateProgress.cs",
+    P5 + "Codice/CM/Server/TreeChangedNode.cs": "nothing calls it; its ServerTreeNodeCreator is an older copy of the one 001 holds in ServerTreeNodeCreator.cs, and TreeMovedNode implements MovedReferencesBuilder.IMovedNode, which 001's MovedReferencesBuilder has not",
+    P5 + "PlasticPipe/Client/InvokeMethodRetry.cs": "older copy of InvokeMethodRetry, which 001 holds in InvokeMethodWithRetry.cs (its MethodRetryType is RetryType there); it takes .NET Remoting's IMethodMessage, which .NET lacks",
+    MSG + "Messages.cs": "001 holds 25 of its 26 messages in files of their own, so joined whole it declares them twice; the one 001 lacks, GetAttributeRealizationForValuesMessage, nothing calls",
+    MSG + "RepositoryMessages.cs": "001 holds 17 of its 24 messages in files of their own, so joined whole it declares them twice; the 7 that 001 lacks (LinkObjects, LinkObjectsWithUtcTimeTicks, UnlinkObjects, LinkExists, RenameLink, ExistsIntervalTo, Lock messages) nothing calls",
+    MSG + "Serialization/PlasticExceptionSerialization.cs": "001 holds the newer file at the same path; its TypeAndVersion, which nothing calls, is 001's ExceptionTypeAndVersionSerialization",
+    MSG + "Serialization/ReplicationHandlerMessagesSerialization.cs": "001 holds the newer file at the same path; its BranchesFilterSerializer and TranslationTableSerializer, which nothing calls, are SerializedSyncObjectManager.SerializeBranchesFilter and SerializedSecurityObjectManager.SerializeSEIDTranslationTable in 001",
+    MSG + "Serialization/RepositoryHandlerMessagesSerialization.cs": "nothing calls it; older copy of the repository list serialization that 001's RepositoryListInfoResponseMessage holds; it caches owners in a Hashtable where SerializationHelper.SerializeSEIDHashtable takes a Dictionary<SEID, short>, reads repository ids as long and builds RepositoryInfo without a RepositoryType",
+}
 
 
 def kept_out_by_parts():
@@ -118,6 +139,8 @@ def reason(f, parts, left):
         return "does not compile yet: uses types or members that no compiled file declares"
     if f.replace("001_Codice/src/", "$(Src)", 1) in KEPT_OUT or "$(Top)" + f in KEPT_OUT:
         return "a second copy of a class that another file holds; its part builds the fullest"
+    if f in OLDER_COPIES:
+        return OLDER_COPIES[f]
     for pattern, why in NOT_GLOBBED:
         if re.search(pattern, f):
             return why

@@ -1,7 +1,8 @@
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 using System;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Request to delete a link: the repository id, then the link id as a long.
@@ -10,7 +11,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
     {
         public byte Version = 0;
 
-        public long RepId;
+        public RepId RepId;
         public long LinkId;
 
         public void Serialize(PlasticBinaryWriter writer)
@@ -23,7 +24,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             // The read order must follow the write order, with the repository id before the link
             // id.

@@ -1,6 +1,6 @@
-using PlasticPipe5.Codice.CM.Common.Replication;
+using Codice.CM.Common.Replication;
 
-namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
+namespace Codice.CM.Common.Serialization.Replication
 {
     public class ReplicationSourceSerializer
     {
@@ -8,7 +8,7 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
             PlasticBinaryWriter writer,
             ReplicationOperationInfo replOpInfo)
         {
-            writer.WriteLong(replOpInfo.RepId);
+            SerializedObjectManager.SerializeRepId(replOpInfo.RepId, writer);
             writer.WriteBool(replOpInfo.bPackage);
 
             SerializeReplicationSourceInfo(writer, replOpInfo.Source);
@@ -28,7 +28,7 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
         {
             ReplicationOperationInfo replOpInfo = new ReplicationOperationInfo();
 
-            replOpInfo.RepId = reader.ReadInt64();
+            replOpInfo.RepId = SerializedObjectManager.DeserializeRepId(reader);
             replOpInfo.bPackage = reader.ReadBoolean();
 
             replOpInfo.Source = DeserializeReplicationSourceInfo(reader);

@@ -1,4 +1,4 @@
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     public class GetObjectIdMessage : GetChangesetsOnBranchMessage
     {

@@ -1,9 +1,9 @@
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Serialization;
-using PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
 using System;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Request to create a link in a repository: the repository id, then the link info.
@@ -12,7 +12,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
     {
         public byte Version = 0;
 
-        public long RepId;
+        public RepId RepId;
         public LinkInfo LinkInfo;
 
         public void Serialize(PlasticBinaryWriter writer)
@@ -27,7 +27,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             LinkInfo = ObjectSerialization.DeserializeSingleLinkInfo(reader);

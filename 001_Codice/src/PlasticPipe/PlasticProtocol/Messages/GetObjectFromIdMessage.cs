@@ -1,8 +1,9 @@
 using System;
 
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Request to fetch an object by id inside a repository.
@@ -10,7 +11,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
     public class GetObjectFromIdMessage : INetworkMessage
     {
         public byte Version = 0;
-        public long RepId;
+        public RepId RepId;
         public long ObjectId;
 
         public void Serialize(PlasticBinaryWriter writer)
@@ -24,7 +25,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepId = SerializedObjectManager.DeserializeRepId(reader);
             ObjectId = reader.ReadInt64();
         }

@@ -1,9 +1,9 @@
 using System;
 
-using PlasticPipe5.Codice.CM.Common;
-using PlasticPipe5.Codice.CM.Common.Serialization;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
 
-namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
+namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>
     /// Response describing an object in a repository, written field by field: repository id, object
@@ -28,7 +28,7 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             // A fresh instance is filled in the same order as the writes.
             ObjectInfo = new ObjectInRepInfo();
             ObjectInfo.RepId = SerializedObjectManager.DeserializeRepId(reader);

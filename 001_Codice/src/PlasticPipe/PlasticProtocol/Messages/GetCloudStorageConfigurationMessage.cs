@@ -1,8 +1,8 @@
 using System;
 
-using PlasticPipe.Messages.Serialization;
 using PlasticPipe.PlasticProtocol.Messages;
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
+using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 
 namespace PlasticPipe.PlasticProtocol.Messages
@@ -14,7 +14,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
     public class GetCloudStorageConfigurationMessage : INetworkMessage
     {
         public byte Version = 0;
-        public long RepId;
+        public RepId RepId;
 
         public void Serialize(Codice.CM.Common.Serialization.PlasticBinaryWriter writer)
         {
@@ -25,7 +25,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
             // Reads back exactly what Serialize wrote, version first.
-            Version = MethodVersion.Deserialize(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
             RepId = Codice.CM.Common.Serialization.SerializedObjectManager.DeserializeRepId(reader);
         }
     }

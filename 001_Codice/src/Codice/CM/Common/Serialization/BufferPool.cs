@@ -1,8 +1,8 @@
 using System.Collections;
 
-using PlasticPipe5.Codice.LogWrapper;
+using Codice.LogWrapper;
 
-namespace PlasticPipe5.Codice.CM.Common.Serialization
+namespace Codice.CM.Common.Serialization
 {
     /// <summary>
     /// Keeps a set of buffers for clients to get and release buffers.
