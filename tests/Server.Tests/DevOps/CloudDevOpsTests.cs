@@ -437,7 +437,7 @@ namespace Server.Tests.DevOps
             mServer = new Thread(() => LoaderApp.Main(new[] {
                 "--testmode", "--configfile=" + conf, "--port=" + StartedServer.FreePort(),
                 "--sslport=" + StartedServer.FreePort(), "--webadminport=" + WebAdminPort,
-                "--websocketport=" + StartedServer.FreePort(),
+                "--webadminsslport=" + StartedServer.FreePort(), "--websocketport=" + StartedServer.FreePort(),
                 "--git-tcp-port=" + StartedServer.FreePort(), "--git-http-port=" + StartedServer.FreePort(),
                 "--commfile=" + commFile, "--stopfile=" + mStopFile,
                 "--dbpath=" + Path.Combine(dir, "jet") }));

@@ -34,7 +34,7 @@ namespace Server.Tests.Start
 
             string[] args = {
                 "--testmode", "--port=" + Port, "--sslport=" + StartedServer.FreePort(),
-                "--webadminport=" + WebAdminPort,
+                "--webadminport=" + WebAdminPort, "--webadminsslport=" + StartedServer.FreePort(),
                 "--websocketport=" + StartedServer.FreePort(),
                 "--git-tcp-port=" + GitTcpPort,
                 "--git-http-port=" + StartedServer.FreePort(),

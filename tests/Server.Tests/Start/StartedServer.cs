@@ -36,12 +36,14 @@ namespace Server.Tests.Start
             Port = FreePort();
             SslPort = FreePort();
             WebAdminPort = FreePort();
+            WebAdminSslPort = FreePort();
             GitTcpPort = FreePort();
             GitHttpPort = FreePort();
 
             mServer = new Thread(() => mExitCode = LoaderApp.Main(new[] {
                 "--testmode", "--port=" + Port, "--sslport=" + SslPort,
-                "--webadminport=" + WebAdminPort, "--websocketport=" + FreePort(),
+                "--webadminport=" + WebAdminPort, "--webadminsslport=" + WebAdminSslPort,
+                "--websocketport=" + FreePort(),
                 "--git-tcp-port=" + GitTcpPort, "--git-http-port=" + GitHttpPort,
                 "--commfile=" + commFile, "--stopfile=" + mStopFile,
                 "--dbpath=" + Path.Combine(Dir, "jet") }));
@@ -60,6 +62,7 @@ namespace Server.Tests.Start
         public int Port { get; }
         public int SslPort { get; }
         public int WebAdminPort { get; }
+        public int WebAdminSslPort { get; }
         public int GitTcpPort { get; }
         public int GitHttpPort { get; }
 

@@ -81,6 +81,19 @@ namespace Server.Tests.WebAdmin
             Assert.Contains("action=\"/account/register", html);
         }
 
+        // Over HTTPS with the self-signed certificate the server makes (network.conf's SSL endpoint).
+        [Fact]
+        public void TheWebAdminAnswersOverItsHttpsPort()
+        {
+            using HttpClient https = new HttpClient(new HttpClientHandler {
+                ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
+
+            string html = https.GetStringAsync(
+                "https://127.0.0.1:" + mServer.WebAdminSslPort + "/configuration/network").Result;
+
+            Assert.Contains("action=\"/account/register", html);
+        }
+
         [Fact]
         public void TheFirstPasswordIsNotSetWhenItsConfirmationDiffers()
         {

@@ -194,7 +194,7 @@ namespace Codice.CM.Server
         /// <summary>
         /// Must match the password SelfSignedCertificate.Create uses for the file it writes.
         /// </summary>
-        const string SELF_SIGNED_CERTIFICATE_PASSWORD = "r9sSf31aXt";
+        internal const string SELF_SIGNED_CERTIFICATE_PASSWORD = "r9sSf31aXt";
 
         static readonly ILog mLog = LogManager.GetLogger("Daemon");
     }

@@ -200,7 +200,7 @@ namespace PlasticPipe.PlasticProtocol.Server
         {
             string pfxPath = SelfSignedCertificate.GetFullPathForPfx("ssl-certificate.pfx");
             SelfSignedCertificate.Create(pfxPath);
-            X509Certificate cert = PfxCertificate.Load(pfxPath, "<PFX_PASSWORD>");
+            X509Certificate cert = PfxCertificate.Load(pfxPath, Codice.CM.Server.StartPlasticProtocolServer.SELF_SIGNED_CERTIFICATE_PASSWORD);
             if (cert == null)
             {
                 mLog.Warn("Tube won't be initialized because the self-generated certificate was not created correctly");

@@ -41,7 +41,7 @@ namespace Codice.CM.Server.WebAdmin
                     string.IsNullOrEmpty(endpoint.SslPfxFile) ? "ssl-certificate.pfx" : endpoint.SslPfxFile);
 
                 string password = string.IsNullOrEmpty(endpoint.SslPfxFilePassword) ?
-                    "<default-pfx-password>" : CryptoServices.GetDecryptedPassword(endpoint.SslPfxFilePassword);
+                    StartPlasticProtocolServer.SELF_SIGNED_CERTIFICATE_PASSWORD : CryptoServices.GetDecryptedPassword(endpoint.SslPfxFilePassword);
 
                 // The self-signed certificate is only generated when the file is missing or empty,
                 // so an existing certificate is never overwritten.
@@ -77,7 +77,7 @@ namespace Codice.CM.Server.WebAdmin
             if (Path.GetFileName(certPath) != "ssl-certificate.pfx")
                 return false;
 
-            return password == "<default-pfx-password>";
+            return password == StartPlasticProtocolServer.SELF_SIGNED_CERTIFICATE_PASSWORD;
         }
 
         static readonly ILog mLog = LogManager.GetLogger("LoadServerCertificate");

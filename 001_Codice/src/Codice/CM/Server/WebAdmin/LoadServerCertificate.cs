@@ -96,6 +96,6 @@ namespace Codice.CM.Server.WebAdmin
         static readonly ILog mLog = LogManager.GetLogger("LoadServerCertificate");
 
         const string LegacyDefaultPfxFileName = "ssl-certificate.pfx";
-        const string LegacyDefaultPfxPasswordValue = "<default-pfx-password>";
+        const string LegacyDefaultPfxPasswordValue = StartPlasticProtocolServer.SELF_SIGNED_CERTIFICATE_PASSWORD;
     }
 }
