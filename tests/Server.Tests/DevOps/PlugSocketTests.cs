@@ -126,14 +126,13 @@ namespace Server.Tests.DevOps
             }
         }
 
-        // Process mode: the server starts the polarion plug's program from its folder, the program
-        // connects back over /plug with its connection key and answers through Polarion's web
-        // services.
+        // Process mode: the server starts the polarion plug's program, named by the built-in
+        // definition that ships in its devops folder, from its folder; the program connects back
+        // over /plug with its connection key and answers through Polarion's web services.
         [Fact]
         public async Task APolarionPlugProcessStartedByTheServerAnswersAnIssueStatus()
         {
             string devops = DevopsStoragePath.Get();
-            string definition = PlugDefinitionStorage.GetDefinitionFilePath(devops, "polarion");
             string name = "polarion" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string key = NewConnectionKey();
             string userKey = NewUserKey();
@@ -143,9 +142,6 @@ namespace Server.Tests.DevOps
             using (HttpClient http = new HttpClient())
             {
                 polarion.AddWorkItem("PRJ", "7", "Fix it", "open");
-                PlugDefinitionStorage.SavePlug(new PlugDefinition {
-                    Name = "polarion", Type = PlugType.IssueTracker, BuiltIn = true,
-                    Command = "${builtIn}/polarionplug" }, definition);
                 PlugConfigStorage.SavePlug(devops, new PlugConfig {
                     Name = name, Plug = "polarion", Type = PlugType.IssueTracker, ApiKey = key,
                     Configuration = "{\"url\":\"" + polarion.BaseUrl + "\",\"user\":\"ann\",\"password\":\"secret\"}" });
@@ -165,7 +161,6 @@ namespace Server.Tests.DevOps
                 {
                     plugs.StopPlug(0, name);
                     PlugConfigStorage.DeletePlug(devops, name);
-                    PlugDefinitionStorage.DeletePlug(definition);
                     File.Delete(KeyFile(key));
                     File.Delete(UserKeyFile(userKey));
                 }

@@ -6,7 +6,11 @@ using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 
+using Codice.CM.Server.Devops;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Server.Tests.Start;
+using WebAdmin.WebApi.Controllers.Authentication.Storage.ApiKeys;
 using WebAdmin.Configuration.Controllers;
 using WebAdmin.License.Controllers;
 using Xunit;
@@ -125,6 +129,33 @@ namespace Server.Tests.WebAdmin
                     File.WriteAllText(licence, old);
                 else
                     File.Delete(licence);
+            }
+        }
+
+        // The new plug form lists the built-in types that ship in the server's devops folder; a
+        // Jira plug posted through it is saved with the fields of the type's template and listed on
+        // the dashboard.
+        [Fact]
+        public void APlugMadeThroughTheNewPlugFormIsSavedWithItsTemplateFields()
+        {
+            SetPasswordAndSignIn("s3cret-pass");
+            string name = "jira" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            try
+            {
+                string dashboard = Post("/devops/plugs/new/jira", new Dictionary<string, string> {
+                    ["DisplayName"] = name, ["ApiKey"] = name, ["StartAutomatically"] = "false",
+                    ["url"] = "http://127.0.0.1:1/", ["user"] = "ann", ["password"] = "secret" });
+
+                Assert.Contains(name, dashboard);
+                PlugConfig plug = FindPlugConfig.Find(name, PlugConfigStorage.LoadAllPlugs(DevopsStoragePath.Get()));
+                Assert.Equal(PlugType.IssueTracker, plug.Type);
+                Assert.Equal("{\"url\":\"http://127.0.0.1:1/\",\"user\":\"ann\",\"password\":\"secret\"}",
+                    JObject.Parse(plug.Configuration).ToString(Formatting.None));
+            }
+            finally
+            {
+                PlugConfigStorage.DeletePlug(DevopsStoragePath.Get(), name);
+                File.Delete(new ConnApiKeyFolder(DevopsStoragePath.Get()).GetFilePath(0, name));
             }
         }
 
