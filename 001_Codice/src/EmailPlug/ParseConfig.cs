@@ -13,7 +13,8 @@ namespace EmailPlug
         {
             try
             {
-                Config result = JsonConvert.DeserializeObject<Config>(config);
+                Config result = JsonConvert.DeserializeObject<Config>(
+                    config, new Codice.CM.Server.Devops.BooleanConfigFieldJsonConverter());
 
                 if (result == null)
                     throw new Exception(string.Format("Config '{0}' is not valid", config));

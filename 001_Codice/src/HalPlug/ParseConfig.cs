@@ -12,7 +12,8 @@ namespace HalPlug
         {
             try
             {
-                Config result = Newtonsoft.Json.JsonConvert.DeserializeObject<Config>(config);
+                Config result = Newtonsoft.Json.JsonConvert.DeserializeObject<Config>(
+                    config, new Codice.CM.Server.Devops.BooleanConfigFieldJsonConverter());
 
                 // DeserializeObject can return null, for example for the JSON literal null, and
                 // nothing could be checked then.
