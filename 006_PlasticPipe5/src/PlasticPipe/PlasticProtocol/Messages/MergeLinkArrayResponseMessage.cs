@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
+using PlasticPipe.Messages.Serialization;
 using PlasticPipe.PlasticProtocol.Messages;
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
 
@@ -35,7 +36,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(Codice.CM.Common.Serialization.PlasticBinaryReader reader)
         {
-            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.Deserialize(reader);
 
             int count = reader.ReadInt32();
             // Rejects a negative count so a corrupt stream fails here instead of producing an

@@ -1,6 +1,6 @@
-using Codice.CM.Common.Replication;
+using PlasticPipe5.Codice.CM.Common.Replication;
 
-namespace Codice.CM.Common.Serialization.Replication
+namespace PlasticPipe5.Codice.CM.Common.Serialization.Replication
 {
     public class ReplicationSourceSerializer
     {
@@ -8,7 +8,7 @@ namespace Codice.CM.Common.Serialization.Replication
             PlasticBinaryWriter writer,
             ReplicationOperationInfo replOpInfo)
         {
-            SerializedObjectManager.SerializeRepId(replOpInfo.RepId, writer);
+            writer.WriteLong(replOpInfo.RepId);
             writer.WriteBool(replOpInfo.bPackage);
 
             SerializeReplicationSourceInfo(writer, replOpInfo.Source);
@@ -28,7 +28,7 @@ namespace Codice.CM.Common.Serialization.Replication
         {
             ReplicationOperationInfo replOpInfo = new ReplicationOperationInfo();
 
-            replOpInfo.RepId = SerializedObjectManager.DeserializeRepId(reader);
+            replOpInfo.RepId = reader.ReadInt64();
             replOpInfo.bPackage = reader.ReadBoolean();
 
             replOpInfo.Source = DeserializeReplicationSourceInfo(reader);

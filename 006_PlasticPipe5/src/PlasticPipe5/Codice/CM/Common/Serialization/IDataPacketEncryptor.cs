@@ -1,6 +1,6 @@
 using System;
 
-namespace Codice.CM.Common.Serialization
+namespace PlasticPipe5.Codice.CM.Common.Serialization
 {
     /// <summary>
     /// Process streams from the Server, so they can read and write file information

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace Codice.CM.Common.Serialization
+namespace PlasticPipe5.Codice.CM.Common.Serialization
 {
     /// <summary>
     /// Decrypts a data packet with the given compression or encryption type; returns a length and
