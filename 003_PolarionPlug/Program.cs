@@ -42,10 +42,8 @@ namespace PolarionPlug
                 PolarionClient client = PolarionClient.Build(
                     ParseConfig.Parse(File.ReadAllText(arguments.ConfigFilePath)));
 
-                using (ClientWebSocket socket = new ClientWebSocket())
+                using (ClientWebSocket socket = await Connect(new Uri(arguments.WebSocketUrl)))
                 {
-                    await socket.ConnectAsync(new Uri(arguments.WebSocketUrl), CancellationToken.None);
-
                     await Send(socket, new JObject(
                         new JProperty("action", "login"), new JProperty("key", arguments.ApiKey),
                         new JProperty("organization", arguments.Organization)));
@@ -65,6 +63,28 @@ namespace PolarionPlug
                 mLog.Error("The polarion plug stopped: " + e.Message);
                 Console.Error.WriteLine(e.Message);
                 return 1;
+            }
+        }
+
+        /// <summary>
+        /// The server may start its plugs before its web server listens: each refused try waits
+        /// and tries again, with a new socket, until the plug web socket answers.
+        /// </summary>
+        static async Task<ClientWebSocket> Connect(Uri server)
+        {
+            while (true)
+            {
+                ClientWebSocket socket = new ClientWebSocket();
+                try
+                {
+                    await socket.ConnectAsync(server, CancellationToken.None);
+                    return socket;
+                }
+                catch (WebSocketException)
+                {
+                    socket.Dispose();
+                    await Task.Delay(CONNECT_RETRY_DELAY_MS);
+                }
             }
         }
 
@@ -156,6 +176,8 @@ namespace PolarionPlug
                 return Encoding.UTF8.GetString(message.ToArray());
             }
         }
+
+        const int CONNECT_RETRY_DELAY_MS = 1000;
 
         static readonly ILog mLog = LogManager.GetLogger("polarionplug");
     }

@@ -128,9 +128,13 @@ namespace Server.Tests.DevOps
 
         // Process mode: the server starts the polarion plug's program, named by the built-in
         // definition that ships in its devops folder, from its folder; the program connects back
-        // over /plug with its connection key and answers through Polarion's web services.
-        [Fact]
-        public async Task APolarionPlugProcessStartedByTheServerAnswersAnIssueStatus()
+        // over /plug with its connection key and answers through Polarion's web services. Started
+        // from the dashboard on the running server, or stored to start automatically and started
+        // with a second server before its web server listens.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task APolarionPlugProcessStartedByTheServerAnswersAnIssueStatus(bool startAutomatically)
         {
             string devops = DevopsStoragePath.Get();
             string name = "polarion" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -144,12 +148,18 @@ namespace Server.Tests.DevOps
                 polarion.AddWorkItem("PRJ", "7", "Fix it", "open");
                 PlugConfigStorage.SavePlug(devops, new PlugConfig {
                     Name = name, Plug = "polarion", Type = PlugType.IssueTracker, ApiKey = key,
+                    Start = startAutomatically,
                     Configuration = "{\"url\":\"" + polarion.BaseUrl + "\",\"user\":\"ann\",\"password\":\"secret\"}" });
                 http.DefaultRequestHeaders.Add("Authorization", "ApiKey " + userKey);
-                string issues = "http://localhost:" + mServer.WebAdminPort + "/api/v1/issues/" + name + "/";
+                SecondServer server = null;
                 try
                 {
-                    plugs.StartPlug(0, name);
+                    if (startAutomatically)
+                        server = new SecondServer();
+                    else
+                        plugs.StartPlug(0, name);
+                    string issues = "http://localhost:" + (server?.WebAdminPort ?? mServer.WebAdminPort) +
+                        "/api/v1/issues/" + name + "/";
 
                     for (int i = 0; i < 150 && !(await http.GetStringAsync(issues + "checkconnection")).Contains("True"); i++)
                         await Task.Delay(100);
@@ -159,7 +169,10 @@ namespace Server.Tests.DevOps
                 }
                 finally
                 {
-                    plugs.StopPlug(0, name);
+                    if (startAutomatically)
+                        server?.Dispose();
+                    else
+                        plugs.StopPlug(0, name);
                     PlugConfigStorage.DeletePlug(devops, name);
                     File.Delete(KeyFile(key));
                     File.Delete(UserKeyFile(userKey));
