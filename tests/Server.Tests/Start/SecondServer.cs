@@ -70,21 +70,8 @@ namespace Server.Tests.Start
             if (File.Exists(commFile))
                 throw new Exception("The second server did not start: exit code " + mExitCode);
             // Its web server is started without waiting for it to listen.
-            for (int i = 0; i < 100 && !Listens(WebAdminPort); i++)
+            for (int i = 0; i < 100 && !Storage.Emulators.Listens(WebAdminPort); i++)
                 Thread.Sleep(100);
-        }
-
-        static bool Listens(int port)
-        {
-            try
-            {
-                using (new System.Net.Sockets.TcpClient("127.0.0.1", port))
-                    return true;
-            }
-            catch (System.Net.Sockets.SocketException)
-            {
-                return false;
-            }
         }
 
         public string Dir { get; }

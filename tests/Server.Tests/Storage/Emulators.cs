@@ -62,7 +62,7 @@ namespace Server.Tests.Storage
                 Thread.Sleep(100);
         }
 
-        static bool Listens(int port)
+        internal static bool Listens(int port)
         {
             try
             {
