@@ -11,14 +11,17 @@ using Codice.CM.Loader;
 using Codice.CM.Server;
 using Codice.CM.Server.Devops;
 using BambooServer;
+using ConflictsBot;
 using IssueTrackerServers;
 using JenkinsServer;
 using Newtonsoft.Json.Linq;
 using Server.Tests.Start;
+using Server.Tests.WebAdmin;
 using SlackServer;
 using SmtpServer;
 using TeamCityServer;
 using TtsServer;
+using WebAdmin.WebApi.Controllers.Authentication.Storage.ApiKeys;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -175,6 +178,52 @@ namespace Server.Tests.DevOps
                 Assert.EndsWith("|/main/task2", Assert.Single(File.ReadAllLines(mServer.ConflictsBotReadyFile)));
                 Assert.DoesNotContain("\"doc\"", await http.GetStringAsync(repo + "/branch/main/items/"));
             });
+        }
+
+        // The new mergebot form lists the conflicts bot type that ships beside trunkbot and
+        // halbot; a conflicts bot posted through it, with a Slack plug made by its own form as its
+        // notifier, is saved with a configuration the bot reads.
+        [Fact]
+        public void AConflictsBotMadeThroughTheNewMergebotFormIsSavedWithAConfigurationTheBotReads()
+        {
+            string slack = "slack" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string name = "conflicts" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string botKey = CloudDevOpsServer.SaveUserApiKey();
+            MergebotConfig bot = null;
+            using AdminPagesTests admin = new AdminPagesTests(mServer.WebAdminPort);
+            try
+            {
+                admin.SetPasswordAndSignIn("s3cret-pass");
+                Assert.Contains("Conflicts bot", admin.Get("/devops/mergebots/new/conflictsbot").Item2);
+                admin.Post("/devops/plugs/new/slack", new Dictionary<string, string> {
+                    ["DisplayName"] = slack, ["ApiKey"] = slack, ["StartAutomatically"] = "false",
+                    ["slackToken"] = "xoxb-1" });
+                string dashboard = admin.Post("/devops/mergebots/new/conflictsbot", new Dictionary<string, string> {
+                    ["DisplayName"] = name, ["repository"] = "code", ["trunk_branch"] = "/main",
+                    ["branch_prefix"] = "task", ["bot_user"] = botKey,
+                    ["status_attribute_group.name"] = "status", ["status_attribute_group.resolved_value"] = "resolved",
+                    ["status_attribute_group.failed_value"] = "failed", ["notifier_group.plug"] = slack,
+                    ["notifier_group.fixed_recipients"] = "#builds; #qa" });
+
+                Assert.Contains(name, dashboard);
+                bot = FindMergebotConfig.Find(name, MergebotConfigStorage.LoadAllMergebots(DevopsStoragePath.Get()));
+                Assert.Equal("conflictsbot", bot.Type);
+                ConflictsBotConfiguration config = ConflictsBotConfiguration.BuildFromString(bot.Configuration, null, null);
+                Assert.Equal(("code", "/main", "task", botKey, "status", "resolved", "failed", slack),
+                    (config.Repository, config.TrunkBranch, config.BranchPrefix, config.PlasticBotUserToken,
+                     config.StatusAttributeName, config.ResolvedValue, config.FailedValue, config.NotifierPlugName));
+                Assert.Equal(new[] { "#builds", "#qa" }, config.FixedRecipients);
+            }
+            finally
+            {
+                ServiceGarage.Get().GetDevopsPlugService().StopPlug(0, slack);
+                MergebotConfigStorage.DeleteMergebot(DevopsStoragePath.Get(), name);
+                PlugConfigStorage.DeletePlug(DevopsStoragePath.Get(), slack);
+                File.Delete(new ConnApiKeyFolder(DevopsStoragePath.Get()).GetFilePath(0, slack));
+                if (bot != null)
+                    File.Delete(new ConnApiKeyFolder(DevopsStoragePath.Get()).GetFilePath(0, bot.ApiKey));
+                File.Delete(CloudDevOpsServer.UserApiKeyFile(botKey));
+            }
         }
 
         // Halbot, allowed by the server's halbot allow-list and started by the server's mergebot

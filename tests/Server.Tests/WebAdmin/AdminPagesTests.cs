@@ -23,9 +23,14 @@ namespace Server.Tests.WebAdmin
     [Collection("Server")]
     public class AdminPagesTests : IDisposable
     {
-        public AdminPagesTests(StartedServer server)
+        public AdminPagesTests(StartedServer server) : this(server.WebAdminPort)
         {
             mServer = server;
+        }
+
+        // Signed in to another server's web admin by the DevOps form tests, which dispose it.
+        internal AdminPagesTests(int webAdminPort)
+        {
             mWebAdminFile = ConfigurationFiles.GetWebAdminFilePath();
             if (File.Exists(mWebAdminFile))
             {
@@ -34,7 +39,7 @@ namespace Server.Tests.WebAdmin
             }
             mClient = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
             {
-                BaseAddress = new Uri("http://127.0.0.1:" + server.WebAdminPort)
+                BaseAddress = new Uri("http://127.0.0.1:" + webAdminPort)
             };
         }
 
@@ -172,7 +177,7 @@ namespace Server.Tests.WebAdmin
             }
         }
 
-        void SetPasswordAndSignIn(string password)
+        internal void SetPasswordAndSignIn(string password)
         {
             Post("/account/register", new Dictionary<string, string> {
                 ["Password"] = password, ["ConfirmPassword"] = password, ["RememberMe"] = "false" });
@@ -180,7 +185,7 @@ namespace Server.Tests.WebAdmin
         }
 
         // Posts a form the way the page's own form does, with its anti-forgery token.
-        string Post(string page, Dictionary<string, string> fields)
+        internal string Post(string page, Dictionary<string, string> fields)
         {
             string form = Get(page).Item2;
             fields["__RequestVerificationToken"] = Regex.Match(
@@ -189,7 +194,7 @@ namespace Server.Tests.WebAdmin
             return response.Content.ReadAsStringAsync().Result;
         }
 
-        (HttpStatusCode, string) Get(string page)
+        internal (HttpStatusCode, string) Get(string page)
         {
             HttpResponseMessage response = mClient.GetAsync(page).Result;
             return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
