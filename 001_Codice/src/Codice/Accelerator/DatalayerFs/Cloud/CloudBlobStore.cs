@@ -79,7 +79,7 @@ namespace Codice.Accelerator.DatalayerFs.Cloud
                     // The upload reads the file just written, so it must follow CacheFile.Write.
                     mUploadToCloud.Upload(orgId, repId, fileData.objId, fileData.segment, filename);
 
-                    partialSizeMetadata += (uint)length;
+                    partialSizeMetadata = (uint)length;
                     // Usage counts per-blob metadata as well as data, which grows with the object
                     // id, the segment and the prefix length.
                     partialSizeMetadata += CalculateBlobMetadataLength.Calculate(fileData.objId, fileData.segment, orgIdRepidPrefixLength);
