@@ -250,6 +250,10 @@ namespace Codice.Accelerator.DatalayerFs
             try
             {
                 writer.CloseFile();
+
+                // Records the edition time for other instances; null in single-instance mode.
+                if (mLastEditionTimestamp != null)
+                    mLastEditionTimestamp.Write(DateTime.UtcNow);
             }
             finally
             {
