@@ -90,7 +90,7 @@ namespace Codice.Audit
             int lastEnter = text.LastIndexOfAny(new char[] { '\r', '\n' });
 
             if (lastEnter == -1)
-                return "";
+                return text;
 
             return text.Substring(lastEnter + 1);
         }
