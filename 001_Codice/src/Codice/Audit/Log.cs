@@ -116,7 +116,11 @@ namespace Codice.Audit
 
             byte[] source = Encoding.UTF8.GetBytes(target);
 
-            byte[] hash = mHasher.ComputeHash(source);
+            byte[] hash;
+            lock (mHasherLock)
+            {
+                hash = mHasher.ComputeHash(source);
+            }
             return System.Convert.ToBase64String(hash);
         }
 
@@ -132,6 +136,7 @@ namespace Codice.Audit
 
         private static System.Globalization.CultureInfo mFormatter = null;
         private static System.Security.Cryptography.HashAlgorithm mHasher = null;
+        private static readonly object mHasherLock = new object();
 
         public int Level;
 
@@ -297,7 +302,8 @@ namespace Codice.Audit
                     {
                         mLogBackend.CloseLog();
                         mSignal.Reset();
-                        mSignal.WaitOne();
+                        if (mLogEntries.IsEmpty && !mFinished)
+                            mSignal.WaitOne();
                     }
                 }
                 catch (ThreadAbortException)
