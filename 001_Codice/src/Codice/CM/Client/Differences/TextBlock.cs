@@ -89,7 +89,7 @@ namespace Codice.CM.Client.Differences
                 return false;
             for (int i = 0; i < NumElements; ++i)
             {
-                if (GetElement(i) != block.GetElement(i))
+                if (!object.Equals(GetElement(i), block.GetElement(i)))
                     return false;
             }
             return true;
