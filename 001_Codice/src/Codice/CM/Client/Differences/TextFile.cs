@@ -323,7 +323,7 @@ namespace Codice.CM.Client.Differences
 
             for (; i < numLines; i++)
             {
-                mLines.RemoveAt(initialPosition++);
+                mLines.RemoveAt(initialPosition);
             }
         }
 
