@@ -46,11 +46,11 @@ namespace Codice.CM.Client.Differences
         // Public Methods ---------------------------------------------------
 
         /// <summary>
-        /// Returns the hash code of the line content.
+        /// Returns the hash code of the comparable line content.
         /// </summary>
         public override int GetHashCode()
         {
-            return Content.GetHashCode();
+            return GetComparisonHashCode();
         }
 
         /// <summary>
