@@ -263,13 +263,15 @@ namespace Codice.CM.Common.Checkin.Partial
                 }
 
                 // An xlink that is neither added nor deleted counts only when normal and checked
-                // out. The entry pairs the workspace xlink with the new one.
+                // out. The entry pairs the workspace xlink, or the node's own when there is none,
+                // with the new one.
                 if (!chg.Normal || !chg.CheckedOut)
                     return;
 
                 MountPointId parentKey = mountId;
+                X wkXlink;
                 diffTree.Changed.Add(new DiffXlinkChanged(
-                        wkXlinkByMountId[parentKey],
+                        wkXlinkByMountId.TryGetValue(parentKey, out wkXlink) ? wkXlink : chg.Xlink,
                         itemFsProtection, cmPath,
                         parentChgItemId,
                         DiffNodeStatus.Changed,
