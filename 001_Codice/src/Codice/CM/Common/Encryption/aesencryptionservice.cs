@@ -105,7 +105,14 @@ namespace Codice.CM.Common.Encryption
             byte[] data = GetDecryptionBuffer(size);
             try
             {
-                reader.Read(data, 0, size);
+                int read = 0;
+                while (read < size)
+                {
+                    int count = reader.Read(data, read, size - read);
+                    if (count == 0)
+                        throw new EndOfStreamException();
+                    read += count;
+                }
                 return Decrypt(data, size, encryption, decryptedDataBuffer);
             }
             finally
