@@ -55,6 +55,8 @@ namespace Codice.CM.Common.Matcher
                 .Replace("|", @"\|")
                 .Replace("#", @"\#")
                 .Replace("+", @"\+")
+                .Replace("$", @"\$")
+                .Replace("^", @"\^")
                 .Replace("?", ".");
         }
     }
