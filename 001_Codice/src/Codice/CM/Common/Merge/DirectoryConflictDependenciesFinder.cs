@@ -136,7 +136,7 @@ namespace Codice.CM.Common.Merge
 
         /// <summary>
         /// Breadth-first search. Each parent found is queued so that its own missing parent is
-        /// found in turn. The Contains check stops duplicates.
+        /// found in turn. A parent found again is moved to the end instead of duplicated.
         /// </summary>
         static void FillDependencies(
             Queue<Difference> candiates,
@@ -159,9 +159,10 @@ namespace Codice.CM.Common.Merge
                     loadedChecker);
 
                 // Add the parent as dependency
-                if (parent == null || dependencies.Added.Contains(parent))
+                if (parent == null)
                     continue;
 
+                dependencies.Added.Remove(parent);
                 dependencies.Added.Add(parent);
                 candiates.Enqueue(parent);
             }
