@@ -216,7 +216,7 @@ namespace Codice.CM.Common.Merge
         public int Count()
         {
             return 
-                GetAllDirectoryConflicts().Count
+                GetAllDirectoryConflictsWithoutXlinkConflicts().Count
                 + mFileConflicts.Count
                 + mReadonlyXlinkConflicts.Count
                 + mWritableXlinkConflicts.Count;
