@@ -25,7 +25,7 @@ namespace Codice.CM.Common.Partial
     {
         public bool Equals(FullyCheckedDirectory x, FullyCheckedDirectory y)
         {
-            return x.ItemId == y.ItemId && x.MountId == y.MountId;
+            return x.ItemId == y.ItemId && object.Equals(x.MountId, y.MountId);
         }
 
         /// <summary>
