@@ -229,7 +229,9 @@ namespace Codice.CM.Common
             if (string.Compare(fieldName, "mergerequeststatus", true) == 0)
                 orderByFieldType = EnumQueryAttributeType.ReviewMergeRequestStatus;
             if (string.Compare(fieldName, "modifieddate", true) == 0)
-                orderByFieldType = EnumQueryAttributeType.ReviewModifiedDate;
+                orderByFieldType = objectType == EnumQueryObjectType.ChangeReviewComment
+                    ? EnumQueryAttributeType.CommentModifiedDate
+                    : EnumQueryAttributeType.ReviewModifiedDate;
             if (string.Compare(fieldName, "labelname", true) == 0)
                 orderByFieldType = EnumQueryAttributeType.MarkerName;
 
