@@ -123,8 +123,10 @@ namespace Codice.CM.Common.Serialization
                         }
 
                         log.ErrorFormat(
-                            "Error {0} while uncompressing, continuing.", result);
-                        return true;
+                            "Error {0} while uncompressing.", result);
+                        FlexibleBufferPool.Shared.ReturnBuffer(outData);
+                        throw new InvalidDataException(
+                            string.Format("Error {0} while uncompressing.", result));
                     }
 
                     break;
