@@ -92,6 +92,8 @@ namespace Codice.CM.Common.Serialization
 
         public void InitFromBuffer(byte[] buffer)
         {
+            ReleaseBuffer();
+            mBufferAllocated = false;
             mBuffer = buffer;
             mSize = buffer.Length;
         }
