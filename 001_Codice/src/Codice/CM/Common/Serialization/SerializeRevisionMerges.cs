@@ -71,7 +71,11 @@ namespace Codice.CM.Common.Serialization
             {
                 MergeLinkRealizationInfo link = ReadLink(br, serializator);
                 // Add throws on a repeated Id; the writer emits each Id once. ReadLink can return
-                // null for the -5 marker, and link.Id then throws.
+                // null for the -5 marker, and that link is skipped.
+                if (link == null)
+                {
+                    continue;
+                }
                 links.Add(link.Id, link);
             }
 
