@@ -186,12 +186,12 @@ namespace Codice.CM.Common.Tree
 
             var result = new System.Collections.Generic.List<T>();
 
-            // No segments were requested, for example only "/", so the root is the single result.
-            if (pathsTree.IsLeaf)
-            {
+            // A requested "/" gives the root, and with no other segments it is the single result.
+            if (pathsTree.IsPathEnd)
                 result.Add(chgTree);
+
+            if (pathsTree.IsLeaf)
                 return result;
-            }
 
             var openPaths = new System.Collections.Generic.Queue<PathCandidate<T>>();
             openPaths.Enqueue(new PathCandidate<T>(chgTree, pathsTree));
@@ -221,13 +221,13 @@ namespace Codice.CM.Common.Tree
                     continue;
 
                 // The last segment of a requested path was matched. The matched node's subtree is
-                // not searched further. A requested path that is a prefix of another one, such as
-                // "/a" with "/a/b", yields only the deeper matches.
-                if (cmPathChild.IsLeaf)
-                {
+                // searched further only when a longer requested path continues below it, so
+                // "/a" with "/a/b" yields both matches.
+                if (cmPathChild.IsPathEnd)
                     result.Add(chgNodeChild);
+
+                if (cmPathChild.IsLeaf)
                     continue;
-                }
 
                 openPaths.Enqueue(new PathCandidate<T>(chgNodeChild, cmPathChild));
             }
@@ -251,6 +251,8 @@ namespace Codice.CM.Common.Tree
             {
                 head = head.AddChild(cmPathPart, pathComparer);
             }
+
+            head.IsPathEnd = true;
         }
 
         /// <summary>
@@ -311,6 +313,8 @@ namespace Codice.CM.Common.Tree
                 return mChildren.TryGetValue(name, out childPathNode);
             }
             System.Collections.Generic.Dictionary<string, PathTreeNode> mChildren;
+
+            internal bool IsPathEnd;
         }
     }
 }
