@@ -236,6 +236,8 @@ namespace Codice.CM.Common.Tree
                 parent.RemoveChildByReference(node);
                 movedSrcParent.RemoveChildByReference(movedSrcNode);
                 movedSrcParent.AddChildWithoutChecks(node);
+                parentNodeCache.SetNodeParent(node, movedSrcParent);
+                parent = movedSrcParent;
             }
 
             node.Reset();
