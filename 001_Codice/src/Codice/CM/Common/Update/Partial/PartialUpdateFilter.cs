@@ -46,14 +46,14 @@ namespace Codice.CM.Common.Update.Partial
             {
                 HashSet<object> selectedItems = itemsCache.GetSelectedItemsByMount(outOfDateItemsByMount.Mount.Id);
 
-                // With no selection for the mount, changes, deletes and moves are dropped, and
-                // Added is left as it is.
+                // With no selection for the mount, changes, deletes, adds and moves are dropped.
                 if (selectedItems == null)
                 {
                     bHasChanges = true;
 
                     outOfDateItemsByMount.Changed.Clear();
                     outOfDateItemsByMount.Deleted.Clear();
+                    outOfDateItemsByMount.Added.Clear();
                     outOfDateItemsByMount.Moved.Clear();
 
                     continue;
