@@ -41,10 +41,10 @@ namespace Codice.CM.Common.Update.Partial
              {
                  node = parent;
 
-                 if (!mParentsCache.TryGetParent(node, out parent))
+                 if (XlinkTreeNode.IsXlinkNode(node))
                      break;
 
-                 if (XlinkTreeNode.IsXlinkNode(parent))
+                 if (!mParentsCache.TryGetParent(node, out parent))
                      break;
 
                  result = "/" + node.Name + result;
