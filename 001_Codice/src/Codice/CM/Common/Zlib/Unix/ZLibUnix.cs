@@ -11,7 +11,7 @@ namespace Codice.CM.Common.Zlib.Unix
     {
         public string ZlibVersion()
         {
-            return zlibVersion();
+            return Marshal.PtrToStringAnsi(zlibVersion());
         }
 
         public ZLibError Compress(byte[] dest, ref int destLength, byte[] source, int sourceLength)
@@ -52,7 +52,7 @@ namespace Codice.CM.Common.Zlib.Unix
         }
 
         [DllImport("z")]
-        private static extern string zlibVersion();
+        private static extern IntPtr zlibVersion();
 
         [DllImport("z")]
         private static extern ZLibError compress(

@@ -11,7 +11,7 @@ namespace Codice.CM.Common.Zlib.Win
     {
         public string ZlibVersion()
         {
-            return zlibVersion();
+            return Marshal.PtrToStringAnsi(zlibVersion());
         }
 
         public ZLibError Compress(byte[] dest, ref int destLength, byte[] source, int sourceLength)
@@ -31,7 +31,7 @@ namespace Codice.CM.Common.Zlib.Win
         }
 
         [DllImport("zlib64")]
-        private static extern string zlibVersion();
+        private static extern System.IntPtr zlibVersion();
 
         /// <summary>
         /// destLength is in/out: the dest capacity on entry and the bytes written on return.
