@@ -16,6 +16,14 @@ namespace Codice.CM.Common.Zlib.Unix
 
         public ZLibError Compress(byte[] dest, ref int destLength, byte[] source, int sourceLength)
         {
+            if (use_64bit_signature)
+            {
+                long localDestLength64 = destLength;
+                ZLibError result64 = compress64(dest, ref localDestLength64, source, sourceLength);
+                destLength = (int)localDestLength64;
+                return result64;
+            }
+
             int localDestLength = destLength;
             ZLibError result = compress(dest, ref localDestLength, source, sourceLength);
             destLength = localDestLength;
@@ -25,6 +33,14 @@ namespace Codice.CM.Common.Zlib.Unix
         public ZLibError Compress2(
             byte[] dest, ref int destLength, byte[] source, int sourceLength, ZLibCompressionLevel level)
         {
+            if (use_64bit_signature)
+            {
+                long localDestLength64 = destLength;
+                ZLibError result64 = compress2_64(dest, ref localDestLength64, source, sourceLength, level);
+                destLength = (int)localDestLength64;
+                return result64;
+            }
+
             int localDestLength = destLength;
             ZLibError result = compress2(dest, ref localDestLength, source, sourceLength, level);
             destLength = localDestLength;
@@ -61,6 +77,14 @@ namespace Codice.CM.Common.Zlib.Unix
         [DllImport("z")]
         private static extern ZLibError compress2(
             byte[] dest, ref int destLength, byte[] source, int sourceLength, ZLibCompressionLevel level);
+
+        [DllImport("z", EntryPoint = "compress")]
+        private static extern ZLibError compress64(
+            byte[] dest, ref long destLength, byte[] source, long sourceLength);
+
+        [DllImport("z", EntryPoint = "compress2")]
+        private static extern ZLibError compress2_64(
+            byte[] dest, ref long destLength, byte[] source, long sourceLength, ZLibCompressionLevel level);
 
         [DllImport("z", EntryPoint = "uncompress")]
         private static extern ZLibError uncompress64(
