@@ -647,13 +647,14 @@ namespace Codice.CM.ConfigureHelper
         }
 
         /// <summary>
-        /// The server translator is not rebuilt here; its language stays whatever mLanguage held at
-        /// its first use.
+        /// The server translator is not rebuilt here; it is rebuilt in the new language on its
+        /// next use.
         /// </summary>
         public static void SetLanguage(string language)
         {
             mLanguage = language;
             mTranslator = null;
+            TranslatorForServer.mTranslatorForServer = null;
         }
 
         /// <summary>
@@ -705,13 +706,13 @@ namespace Codice.CM.ConfigureHelper
         }
 
         /// <summary>
-        /// Created on the first Get and reused afterwards.
+        /// Created on the first Get and reused until SetLanguage clears it.
         /// </summary>
         class TranslatorForServer
         {
             Dictionary<Name, string> mTranslations;
 
-            static TranslatorForServer mTranslatorForServer;
+            internal static TranslatorForServer mTranslatorForServer;
 
             internal static TranslatorForServer Get()
             {
