@@ -27,6 +27,9 @@ namespace Codice.CM.Data
 
             foreach (IBranchNameResolverData branch in branches)
             {
+                if (branch == null)
+                    continue;
+
                 branch.BranchName = ResolveBranchName(branch, branchesById, fullNamesByIdCache);
             }
         }
@@ -156,6 +159,9 @@ namespace Codice.CM.Data
 
             foreach (IBranchNameResolverData branch in branches)
             {
+                if (branch == null)
+                    continue;
+
                 if (branch.ParentBranchId == -1)
                     continue;
 
