@@ -18,6 +18,7 @@ namespace Codice.CM.Loader.JetConvert
     {
         private const int DEFAULT_MAX_BUCKET_REQUESTS = 250;
         private const int MAX_ALLOWED_BUCKET_REQUESTS = 5000;
+        private const int FAILED_UPLOAD_RETRY_DELAY_MS = 1000;
 
         static readonly ILog mLog = LogManager.GetLogger("datalayerfs");
 
@@ -191,6 +192,15 @@ namespace Codice.CM.Loader.JetConvert
                         return;
 
                     mPending.AddRange(uploadResult.FailedRequests);
+
+                    // Failed requests are retried after a pause; Stop wakes this wait.
+                    if (uploadResult.FailedRequests.Count > 0)
+                    {
+                        Monitor.Wait(mSyncLock, FAILED_UPLOAD_RETRY_DELAY_MS);
+
+                        if (mbIsFinished)
+                            return;
+                    }
                 }
             }
 
