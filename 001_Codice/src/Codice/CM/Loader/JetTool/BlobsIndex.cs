@@ -306,7 +306,7 @@ namespace Codice.CM.Loader.JetTool
                             continue;
                         }
 
-                        if (indexOffset > blobIndexFileSize)
+                        if (indexOffset + sizeof(int) > blobIndexFileSize)
                         {
                             Console.WriteLine(
                                 "The index offset {0} is outside the file",
@@ -624,7 +624,6 @@ namespace Codice.CM.Loader.JetTool
                     }
 
                     segmentOffsets.Add(currentBlobOffset);
-                    totalSize += sizeToRead;
 
                     blobFileReader.Read(
                         compressedBytesBuffer, 0, sizeToRead);
@@ -632,6 +631,8 @@ namespace Codice.CM.Loader.JetTool
                     if (compressionMethod ==
                         EnumCompressionType.COMPRESSION_NONE)
                     {
+                        totalSize += sizeToRead;
+
                         md5Hash.TransformBlock(
                             compressedBytesBuffer, 0,
                             sizeToRead, null, 0);
@@ -641,6 +642,8 @@ namespace Codice.CM.Loader.JetTool
                         int uncompressedSize = Compression.Uncompress(
                             compressionMethod, compressedBytesBuffer,
                             sizeToRead, uncompressedBytesBuffer);
+
+                        totalSize += uncompressedSize;
 
                         md5Hash.TransformBlock(
                             uncompressedBytesBuffer, 0,
@@ -923,7 +926,8 @@ namespace Codice.CM.Loader.JetTool
 
         /// <summary>
         /// Valid means an object id from -1 up to the next repository object id inclusive, a
-        /// non-negative segment, a positive data offset and a type of 0, 1 or 2.
+        /// non-negative segment, a positive data offset or the -1 generated marker, and a type of
+        /// 0, 1 or 2.
         /// </summary>
         static bool IsValidEntry(RowWithOffset<BlobIndex> entry, int maxObjId)
         {
@@ -933,7 +937,7 @@ namespace Codice.CM.Loader.JetTool
             if (entry.Row.Segment < 0)
                 return false;
 
-            if (entry.Row.Offset <= 0)
+            if (entry.Row.Offset <= 0 && entry.Row.Offset != BLOB_GENERATED_INDEX_OFFSET)
                 return false;
 
             return entry.Row.Type == 0
