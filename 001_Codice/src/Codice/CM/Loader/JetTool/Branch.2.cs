@@ -70,7 +70,7 @@ namespace Codice.CM.Loader.JetTool
                 if (head == -1)
                 {
                     Console.WriteLine(" No valid head has been found for the branch.");
-                    return;
+                    continue;
                 }
                 Console.WriteLine(" The cset {0} is the valid head", head);
             }
