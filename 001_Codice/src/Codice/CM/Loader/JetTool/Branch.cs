@@ -80,7 +80,7 @@ namespace Codice.CM.Loader.JetTool
                 if (validHead == -1)
                 {
                     Console.WriteLine(" No valid head has been found for the branch.");
-                    return;
+                    continue;
                 }
                 Console.WriteLine(" The cset {0} is the valid head", validHead);
             }
