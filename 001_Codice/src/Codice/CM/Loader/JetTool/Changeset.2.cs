@@ -251,10 +251,10 @@ namespace Codice.CM.Loader.JetTool
                             continue;
 
                         // The "previous" values come from the record 53 bytes before this one: its
-                        // first int and the int 36 bytes into it.
+                        // first int and the int 36 bytes into it. The first record has none, so -1 is shown.
                         Console.WriteLine("Deleted changeset at {0} (previous objid:{1}, csetId:{2}) - csId:{3}, parent:{4}, rootrev:{5}, branch:{6}, date:{7}, state:{8}",
-                            iFilePos, *(int*)(pRead + (iFilePos - 53)),
-                            *(int*)(pRead + (iFilePos - 53) + 36),
+                            iFilePos, iFilePos >= 63 ? *(int*)(pRead + (iFilePos - 53)) : -1,
+                            iFilePos >= 63 ? *(int*)(pRead + (iFilePos - 53) + 36) : -1,
                             row.ChangesetId, row.ParentId, row.RootRevId, row.BranchId,
                             new DateTime(row.TimeStamp), (ChangesetRow.ChangesetState)row.State);
                         deletedCsets++;
