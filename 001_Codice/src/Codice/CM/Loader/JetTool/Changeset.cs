@@ -261,8 +261,8 @@ namespace Codice.CM.Loader.JetTool
                             Console.WriteLine(
                                 "Deleted changeset at {0} (previous objid:{1}, csetId:{2}) - csId:{3}, parent:{4}, rootrev:{5}, branch:{6}, date:{7}, state:{8}",
                                 position,
-                                *(int*)(pStart + position - 53),
-                                *(int*)(pStart + position - 53 + 36),
+                                position >= 10 + 53 ? (object)*(int*)(pStart + position - 53) : "none",
+                                position >= 10 + 53 ? (object)*(int*)(pStart + position - 53 + 36) : "none",
                                 pChangesetRow->ChangesetId,
                                 pChangesetRow->ParentId,
                                 pChangesetRow->RootRevId,
