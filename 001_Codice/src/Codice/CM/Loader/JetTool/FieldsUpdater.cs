@@ -134,7 +134,7 @@ namespace Codice.CM.Loader.JetTool
                     long end = br.ReadInt64();
 
                     start = br.BaseStream.Position;
-                    while (br.BaseStream.Position < end)
+                    while (start < end)
                     {
                         br.BaseStream.Position = start;
                         int obj = br.ReadInt32();
