@@ -103,10 +103,13 @@ namespace Codice.CM.Loader.JetTool
 
                 reader.ReadBytes(16); // ignore old guid
 
-                // The output stays in repository.dat.new next to the original.
+                // The output is written to repository.dat.new and then replaces the original.
                 writer.Write(guid.ToByteArray());
                 writer.Write(reader.ReadString()); // reponame
             }
+
+            File.Move(dataFilePath, dataFilePath + BACKUP_EXTENSION);
+            File.Move(newDataFile, dataFilePath);
         }
     }
 }
