@@ -224,7 +224,7 @@ namespace Codice.CM.Loader.JetTool
                         {
                             // The first int of the preceding row is its Id. For a deleted row at
                             // 158, it is read from 158 - 74 = 84.
-                            int prevRow = *(int*)(dataPtr + offset - REVISION_ROW_SIZE);
+                            int prevRow = offset > HEADER_SIZE ? *(int*)(dataPtr + offset - REVISION_ROW_SIZE) : -1;
                             Console.WriteLine(
                                 "Deleted revision at {0} (previous revid:{1}) - type:{2}, item:{3}, cset:{4}, parent:{5}, size:{6}", 
                                 offset, prevRow, row.Type, row.ItemId, row.ChangesetId, row.ParentId, row.Size);
