@@ -65,14 +65,14 @@ namespace Codice.CM.Loader.JetTool
             {
                 writer.WriteInt16(idxFileData.Version);
                 writer.WriteInt64(idxFileData.DataOffset);
-                // Entries follow list order, so entry i gets offset 10 + i * 74; for example, the
-                // third row (i = 2) gets 158.
+                // Entries follow list order, so entry i gets offset 10 + i * 61; for example, the
+                // third row (i = 2) gets 132.
                 for (int rev = 0; rev < oldRevisions.Count; rev++)
                 {
                     writer.WriteInt32(oldRevisions[rev].Id);
                     writer.WriteInt64(idOffset);
 
-                    idOffset += 74;
+                    idOffset += 61;
                 }
 
                 // Pads with zeroes up to the original file length, so the file never shrinks; if
