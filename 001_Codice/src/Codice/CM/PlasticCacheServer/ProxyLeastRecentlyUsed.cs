@@ -154,12 +154,12 @@ namespace Codice.CM.PlasticCacheServer
                     // Used after baseDate since the snapshot, so the entry is kept.
                     if (e.LastUtcUseTicks > baseDateTicks)
                     {
-                        mData.TryAdd(entry.Key, entry);
+                        mData.TryAdd(e.Key, e);
                     }
                     else
                     {
                         hasEntryChanges = true;
-                        diskUsedSizeInBytes -= entry.SizeInBytes;
+                        diskUsedSizeInBytes -= e.SizeInBytes;
                     }
                 }
             }
