@@ -47,12 +47,12 @@ namespace Codice.CM.SemanticMerge
 
         /// <summary>
         /// Captures the digits after a double quote, either a single number or groups of two dotted
-        /// parts, when followed by '_' or a closing quote. For "1.8.0_40" it captures "1.8.0".
+        /// parts, when followed by '_', '-' or a closing quote. For "1.8.0_40" it captures "1.8.0".
         /// Returns an empty string when nothing matches.
         /// </summary>
         private static string TryExtractVersion(string line)
         {
-            var r = new Regex("\"(?<version>[0-9]+(\\.[0-9]+\\.[0-9]+)*)(?=_|\")");
+            var r = new Regex("\"(?<version>[0-9]+(\\.[0-9]+\\.[0-9]+)*)(?=_|-|\")");
             Match m = r.Match(line);
 
             return m.Groups["version"].ToString();
