@@ -69,15 +69,17 @@ namespace Codice.CM.Server.Archive
             {
                 // A WebRequest can be sent only once, so every attempt builds a fresh request and
                 // writes its body again.
-                WebRequest request = BuildRequest(
-                    securityInfo.Token,
-                    securityInfo.Uri,
-                    callbackUri,
-                    bOperationSucceded,
-                    operationMessage);
+                WebRequest request = null;
 
                 try
                 {
+                    request = BuildRequest(
+                        securityInfo.Token,
+                        securityInfo.Uri,
+                        callbackUri,
+                        bOperationSucceded,
+                        operationMessage);
+
                     using (WebResponse response = request.GetResponse())
                     using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                     {
@@ -104,7 +106,9 @@ namespace Codice.CM.Server.Archive
                 {
                     mLog.ErrorFormat(
                         "Try {0}: Error on callback notification for org [{1}] to [{2}]: {3}",
-                        i, orgId, request.RequestUri.AbsolutePath, ex.Message);
+                        i, orgId,
+                        request != null ? request.RequestUri.AbsolutePath : callbackUri,
+                        ex.Message);
                 }
 
                 Thread.Sleep(i * WAIT_TIME_BETWEEN_RETRIES_MILLIS);
