@@ -39,12 +39,12 @@ namespace Codice.CM.Server
                 // The flag is set before the socket closes, so the exception from the blocked
                 // receive is treated as a stop and logged at Info, not as a setup warning.
                 mbFinished = true;
-            }
 
-            if (mUdpSocket != null)
-            {
-                mUdpSocket.Close();
-                mUdpSocket = null;
+                if (mUdpSocket != null)
+                {
+                    mUdpSocket.Close();
+                    mUdpSocket = null;
+                }
             }
         }
 
@@ -86,7 +86,18 @@ namespace Codice.CM.Server
                 // never listens.
                 IPEndPoint localEp = new(IPAddress.Any, AUTODISCOVERY_PORT);
 
-                mUdpSocket = new UdpClient(localEp);
+                UdpClient udpSocket = new(localEp);
+
+                lock (mLock)
+                {
+                    if (mbFinished)
+                    {
+                        udpSocket.Close();
+                        return;
+                    }
+
+                    mUdpSocket = udpSocket;
+                }
 
                 mLog.DebugFormat("AutoDiscovery::Service Listening {0}/UDP", AUTODISCOVERY_PORT);
 
