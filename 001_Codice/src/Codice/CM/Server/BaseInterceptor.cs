@@ -97,6 +97,7 @@ namespace Codice.CM.Server
             InitService(mReviewHandler);
             InitService(mLockHandler);
             InitService(mCloudWorkspaceHandler);
+            InitService(mSubscriptionHandler);
         }
 
         public virtual void ShutdownService()
