@@ -45,10 +45,10 @@ namespace Codice.CM.Server
             uint orgId, SEID reviewer, CodeReviewStatus status,
             string statusChangeComment, SEID user)
         {
-            // A reviewer asking for changes on their own entry gets a status comment; when someone
-            // else sets RequestChanges, the entry reads as a re-requested review naming the
+            // A reviewer changing their own entry gets a status comment; when someone
+            // else sets it back to Pending, the entry reads as a re-requested review naming the
             // reviewer.
-            if (status == CodeReviewStatus.RequestChanges
+            if (status == CodeReviewStatus.Pending
                 && !reviewer.Equals(user))
             {
                 var security = SecurityFactory.GetUser(orgId);
