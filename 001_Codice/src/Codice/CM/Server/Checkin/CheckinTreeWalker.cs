@@ -486,7 +486,7 @@ namespace Codice.CM.Server.Checkin
 
                             loadedNodesForMoved.SetLoadedNode(
                                 chgChild.RevInfo.ItemId,
-                                serverChildrenMatcher.GetAndRemoveChildForChanged(chgNode));
+                                serverChildrenMatcher.GetAndRemoveChildForChanged(chgChild));
                         }
                         continue;
                     }
@@ -499,7 +499,7 @@ namespace Codice.CM.Server.Checkin
                         pendings.Enqueue(
                             new DeletedPendingDirNodes(
                                 chgChild,
-                                serverChildrenMatcher.GetAndRemoveChildForChanged(chgNode)));
+                                serverChildrenMatcher.GetAndRemoveChildForChanged(chgChild)));
                     }
                 }
             }
