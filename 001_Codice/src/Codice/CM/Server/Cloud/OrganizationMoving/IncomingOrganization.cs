@@ -331,8 +331,7 @@ namespace Codice.CM.Server.Cloud.OrganizationMoving
                         QueuedOrganizationPriorityComparer comparer = new QueuedOrganizationPriorityComparer(DateTime.UtcNow, mCooldownPeriodToAllowRetryingAfterAnError);
                         queues.DataQueue.Sort(comparer);
 
-                        // Same selection as the metadata stage, but without the permit top-up
-                        // after a start.
+                        // Same selection and permit top-up after a start as the metadata stage.
                         QueuedOrganization nextOrgToProcess = queues.DataQueue.FirstOrDefault(o => !mInDataProgress.Contains(o.OrganizationId));
 
                         if (nextOrgToProcess == null)
@@ -360,6 +359,13 @@ namespace Codice.CM.Server.Cloud.OrganizationMoving
                         mIncomingOrgQueuesFile.Write(queues);
 
                         mInDataProgress.Add(nextOrgToProcess.OrganizationId);
+
+                        int missingSemaphoreCount = queues.DataQueue.Count -
+                            (mInDataProgress.Count + mOrgsInDataQueue.CurrentCount);
+                        if (missingSemaphoreCount > 0)
+                        {
+                            mOrgsInDataQueue.Release(missingSemaphoreCount);
+                        }
 
                         return nextOrgToProcess;
                     }
