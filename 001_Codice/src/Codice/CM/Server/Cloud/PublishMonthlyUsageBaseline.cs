@@ -348,13 +348,19 @@ namespace Codice.CM.Server.Cloud
                         if (!UsagePerRepositoryFile.HasOrganizationUsage(billableOrganization.OrgId))
                             continue;
 
+                        long organizationStart = fileStream.Position;
+
                         int written = WriteOrganization(billableOrganization, writer);
 
                         // Zero written means reading that organization failed. Entries it wrote
-                        // before failing stay in the file but are not counted, so the publisher,
-                        // which reads by count, stops before the end of the file.
+                        // before failing are cut off, so the publisher, which reads by count,
+                        // only sees the counted entries.
                         if (written == 0)
+                        {
+                            writer.Flush();
+                            fileStream.SetLength(organizationStart);
                             continue;
+                        }
 
                         readOrgs++;
                         entryCount += written;
