@@ -387,7 +387,7 @@ namespace Codice.CM.Server.Cloud
         {
             int startTimeInMs = Environment.TickCount;
 
-            using (FileStream stream = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write))
+            using (FileStream stream = new FileStream(file, FileMode.Create, FileAccess.Write))
             {
                 using (BinaryWriter writer = new BinaryWriter(stream))
                 {
