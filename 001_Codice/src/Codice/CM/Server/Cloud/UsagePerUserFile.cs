@@ -198,7 +198,7 @@ namespace Codice.CM.Server.Cloud
         static void WriteOrganizationUsage(OrganizationUsagePerUser usage, string file)
         {
             int startTimeInMs = Environment.TickCount;
-            using (FileStream stream = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write))
+            using (FileStream stream = new FileStream(file, FileMode.Create, FileAccess.Write))
             {
                 using (BinaryWriter writer = new BinaryWriter(stream))
                 {
