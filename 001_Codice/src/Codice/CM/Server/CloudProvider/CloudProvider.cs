@@ -1625,7 +1625,7 @@ namespace Codice.CM.Server.CloudProvider
 
                 Write(
                     mAuthProvidersConfFilePath,
-                    orgInfo.AuthProviders,
+                    orgInfo.AuthProviders ?? new List<OrganizationInfo.AuthProvider>(),
                     AuthProviderToString);
             }
 
