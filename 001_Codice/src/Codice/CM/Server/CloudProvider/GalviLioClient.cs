@@ -75,9 +75,9 @@ namespace Codice.CM.Server.CloudProvider
             request.ContentType = "application/x-www-form-urlencoded";
 
             var postData =
-                   $"grant_type=refresh_token&refresh_token={refreshToken}" +
-                   $"&client_id={ssoConfiguration.ClientId}" +
-                   $"&client_secret={ssoConfiguration.ClientSecret}";
+                   $"grant_type=refresh_token&refresh_token={WebUtility.UrlEncode(refreshToken)}" +
+                   $"&client_id={WebUtility.UrlEncode(ssoConfiguration.ClientId)}" +
+                   $"&client_secret={WebUtility.UrlEncode(ssoConfiguration.ClientSecret)}";
 
             byte[] data = Encoding.UTF8.GetBytes(postData);
             request.ContentLength = data.Length;

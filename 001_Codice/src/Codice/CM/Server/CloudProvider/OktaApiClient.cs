@@ -39,8 +39,8 @@ namespace Codice.CM.Server.CloudProvider
             request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(
                 Encoding.ASCII.GetBytes($"{ssoConfiguration.ClientId}:{ssoConfiguration.ClientSecret}")));
 
-            var postData = $"grant_type=refresh_token&redirect_uri={ssoConfiguration.RedirectUri}"+
-                   $"&scope=offline_access&refresh_token={refreshToken}";
+            var postData = $"grant_type=refresh_token&redirect_uri={WebUtility.UrlEncode(ssoConfiguration.RedirectUri)}"+
+                   $"&scope=offline_access&refresh_token={WebUtility.UrlEncode(refreshToken)}";
 
             byte[] bytes = Encoding.UTF8.GetBytes(postData);
             request.ContentLength = bytes.Length;
