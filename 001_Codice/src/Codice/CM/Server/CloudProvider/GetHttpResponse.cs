@@ -24,6 +24,9 @@ namespace Codice.CM.Server.CloudProvider
             }
             catch (WebException ex)
             {
+                if (ex.Response == null)
+                    throw;
+
                 // Error statuses throw WebException, but its response still carries the provider's
                 // JSON body.
                 using (WebResponse response = ex.Response)

@@ -115,6 +115,9 @@ namespace Codice.CM.Server.CloudProvider
             }
             catch (WebException ex)
             {
+                if (ex.Response == null)
+                    throw;
+
                 using (WebResponse response = ex.Response)
                 {
                     return ReadResponse<T>(response);
