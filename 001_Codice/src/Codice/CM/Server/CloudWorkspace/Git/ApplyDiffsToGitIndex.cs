@@ -526,7 +526,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
             // Three checks: the prefix must match, the path must not be the repository root
             // itself, and a separator must follow the prefix so that a sibling such as "repo2" is
             // rejected. This assumes repoPath has no trailing separator.
-            if (!resolvedPath.StartsWith(repoPath, StringComparison.OrdinalIgnoreCase)
+            if (!resolvedPath.StartsWith(repoPath, StringComparison.Ordinal)
                 || resolvedPath.Length == repoPath.Length
                 || resolvedPath[repoPath.Length] != Path.DirectorySeparatorChar)
             {
