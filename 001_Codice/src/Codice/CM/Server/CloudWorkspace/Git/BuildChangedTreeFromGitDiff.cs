@@ -92,9 +92,10 @@ namespace Codice.CM.Server.CloudWorkspace.Git
                 ApplyDelete(
                     directoryNode, nodeName, parentsCache,
                     dirsWithRemovedChildren);
-                ApplyRevision(
-                    directoryNode, nodeName, entry.NewMode, checkinData,
-                    parentsCache);
+                ChangedNode addedNode = AddChild(
+                    directoryNode, nodeName, bIsDirectory: false, parentsCache);
+                addedNode.CheckedOut = true;
+                addedNode.CheckinData = BuildCheckinData(checkinData, entry.NewMode, addedNode);
                 return;
             }
 
