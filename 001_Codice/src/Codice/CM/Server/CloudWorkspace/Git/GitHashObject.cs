@@ -29,7 +29,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
             args.Add("--stdin-paths");
             GitCommand command = new GitCommand(workingDirectory, args);
 
-            GitProcessHandle handle = await GitProcessRunner.StartAsync(command, bufferPool, captureStdout: true, ct).ConfigureAwait(false);
+            GitProcessHandle handle = await GitProcessRunner.StartAsync(command, bufferPool, true, ct).ConfigureAwait(false);
             try
             {
                 // 41 ≈ 40 hex chars + LF; overshoots on small batches, doubles cleanly on big ones.
