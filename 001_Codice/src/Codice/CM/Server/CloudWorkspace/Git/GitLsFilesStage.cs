@@ -18,6 +18,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
             List<string> args = new List<string>(4);
             args.Add("ls-files");
             args.Add("--stage");
+            args.Add("-z");
             // The "--" makes pathSpec always a path, even when it begins with "-".
             args.Add("--");
             args.Add(pathSpec);
@@ -39,7 +40,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
             int lineStart = 0;
             while (lineStart < text.Length)
             {
-                int lineEnd = text.IndexOf('\n', lineStart);
+                int lineEnd = text.IndexOf('\0', lineStart);
                 if (lineEnd == -1)
                     lineEnd = text.Length;
 
@@ -53,7 +54,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
 
                     string mode = text.Substring(lineStart, firstSpace - lineStart);
                     string sha = text.Substring(firstSpace + 1, secondSpace - firstSpace - 1);
-                    // The path runs up to the LF, taken as-is; without -z, git may quote unusual
+                    // The path runs up to the NUL, taken as-is; with -z, git does not quote
                     // paths.
                     string path = text.Substring(tab + 1, lineEnd - tab - 1);
 
