@@ -141,7 +141,8 @@ namespace Codice.CM.Server
 
             var result = new CloudWorkspaceList();
             result.Workspaces = new List<CloudWorkspaceInfo>(workspaceRepositories.Count);
-            // Total is the full number of matching workspaces, not the size of a page.
+            // Total is the full number of matching workspaces, not the size of a page: offset and
+            // count are applied by SecuredCloudWorkspaceHandler, after its visibility filter.
             result.Total = workspaceRepositories.Count;
 
             if (workspaceRepositories.Count == 0)
@@ -239,7 +240,7 @@ namespace Codice.CM.Server
 
             SecurityManager.AclStore.Clear(orgId, new SOTRepository(repId));
             SecurityManager.LastTreesSecurityModifiedTime.UpdateForRepository(
-                orgId, repId, SystemDateTime.GetFullTimestamp(), RepositoryType.WorkspaceStorage);
+                orgId, repId, SystemDateTime.GetFullTimestamp(), repInfo.Type);
         }
 
         List<WorkspaceShareInfo> IServerCloudWorkspaceHandler.GetWorkspaceSharesForCallingUser(
