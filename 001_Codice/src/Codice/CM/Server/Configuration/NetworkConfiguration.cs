@@ -131,7 +131,8 @@ namespace Codice.CM.Server.Configuration
             try
             {
                 string configFileJson = File.ReadAllText(configurationFile);
-                return JsonConvert.DeserializeObject<List<EndPoint>>(configFileJson, mSerializerSettings);
+                return JsonConvert.DeserializeObject<List<EndPoint>>(configFileJson, mSerializerSettings)
+                    ?? new List<EndPoint>();
             }
             catch (Exception ex)
             {
