@@ -127,7 +127,7 @@ namespace Codice.CM.Server.Devops
             private static string SerializeXlinkChangeset(
                 MergeToXlinkChangeset changeset)
             {
-                return changeset.ChangesetId + CHANGESET_REPO_NAME_SEPARATOR + changeset.RepositoryName;
+                return changeset.ChangesetId.ToString() + CHANGESET_REPO_NAME_SEPARATOR + changeset.RepositoryName;
             }
 
             /// <summary>
