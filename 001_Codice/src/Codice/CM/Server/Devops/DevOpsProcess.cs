@@ -131,7 +131,7 @@ namespace Codice.CM.Server.Devops
             {
                 Thread.Sleep(gracePeriodMs);
                 List<Info> diedPlugs = processesAttemptedToStart
-                    .Where(plug => plug.Process.HasExited)
+                    .Where(plug => plug.Process != null && plug.Process.HasExited)
                     .ToList();
 
                 if (diedPlugs.Count == 0)
