@@ -62,8 +62,7 @@ namespace JiraPlug
         }
 
         /// <summary>
-        /// A refused update is logged and reported as false; it doesn't stop the status change
-        /// that follows it.
+        /// A refused update is logged and reported as false.
         /// </summary>
         internal static async Task<bool> TryUpdateFieldAsync(
             string url, string accessToken,

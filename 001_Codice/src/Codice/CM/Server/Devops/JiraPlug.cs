@@ -72,9 +72,11 @@ namespace Codice.CM.Server.Devops
                     await JiraRestClient.TryUpdateFieldAsync(
                         mUrl, mAccessToken, projectKey, taskNumber, fieldUpdate, mHttpClient);
                 }
-
-                await JiraRestClient.PerformStatusTransitionAsync(
-                    mUrl, mAccessToken, projectKey, taskNumber, newValue, mHttpClient);
+                else
+                {
+                    await JiraRestClient.PerformStatusTransitionAsync(
+                        mUrl, mAccessToken, projectKey, taskNumber, newValue, mHttpClient);
+                }
             }
             finally
             {
