@@ -210,7 +210,10 @@ namespace Codice.CM.Server.Diff
                     user);
             }
 
-            // Every call that gets past the early return above goes through permission pruning.
+            if (!bPruneTrees)
+                return result;
+
+            // Permission pruning runs only when it was requested.
             RepositoryType repType =
                 RepositoryQueryFactory.Get().GetRepositoryTypeByRepId(orgId, repId);
 
