@@ -123,13 +123,15 @@ namespace Codice.CM.Server.Diff
             // Adds are computed only after every move is known, because moved items must be
             // skipped there.
             CalcualteAddedDifferences();
-            mDeleted=GetCleanListOfDeleted(allDeleted);
+            List<DiffChanged> cleanDeleted = GetCleanListOfDeleted(allDeleted);
 
             DiffPathsConverter.ConvertSourceMovesToDestinationPath(
                 mMoved, mMovedByItem, srcParents);
 
             DiffPathsConverter.ConvertDeletesToDestinationPath(
-                mDeleted, mMovedByItem, srcParents);
+                cleanDeleted, mMovedByItem, srcParents);
+
+            mDeleted.AddRange(cleanDeleted);
 
             // Per-diff working state is released. IsMoved must not be used after this point.
             mPotentialDelete=null;
