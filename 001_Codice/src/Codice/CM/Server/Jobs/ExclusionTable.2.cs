@@ -45,7 +45,9 @@ namespace Codice.CM.Server.Jobs
             lock (mLock)
             {
                 mActive.Remove(jobId);
-                mBusyKeys.Remove(key);
+                if (mBusyKeys.Remove(key, out var parkedJobs) && parkedJobs != null)
+                    foreach (var job in parkedJobs)
+                        RemoveParkedId(job.JobId);
             }
         }
 
