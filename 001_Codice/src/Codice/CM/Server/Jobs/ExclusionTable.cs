@@ -52,7 +52,12 @@ namespace Codice.CM.Server.Jobs
             lock (mLock)
             {
                 mActive.Remove(jobId);
-                mBusyKeys.Remove(key);
+
+                if (!mBusyKeys.Remove(key, out Queue<JobRequest> parkedJobs) || parkedJobs == null)
+                    return;
+
+                foreach (JobRequest parked in parkedJobs)
+                    RemoveParkedId(parked.JobId);
             }
         }
 
