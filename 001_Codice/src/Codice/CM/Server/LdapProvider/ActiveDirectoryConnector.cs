@@ -166,7 +166,11 @@ namespace Codice.CM.Server.LdapProvider
                     if (member == null)
                         continue;
 
-                    LdapEntry memberEntry = LdapOperations.ReadDn(member, mSearchConstraints, mConnection.Get());
+                    LdapEntry memberEntry;
+                    lock (mConnectionLock)
+                    {
+                        memberEntry = LdapOperations.ReadDn(member, mSearchConstraints, mConnection.Get());
+                    }
 
                     // Member DNs that cannot be read are dropped, so the result can be shorter
                     // than the member list.
