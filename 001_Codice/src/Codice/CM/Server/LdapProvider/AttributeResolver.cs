@@ -384,7 +384,7 @@ namespace Codice.CM.Server.LdapProvider
             AppendObjectClassFilter(sb, LDAPGroupTypes);
             // LDAP membership can sit under any of the member attributes, so the DN is OR-ed
             // across all of them, e.g. (|(uniquemember=DN)(memberUid=DN)(member=DN)).
-            AppendLdapMembersFilter(LDAPGroupMembers, entry.Dn, sb);
+            AppendLdapMembersFilter(LDAPGroupMembers, EscapeDistinguishedName(entry.Dn), sb);
             sb.Append(")");
 
             return sb.ToString();
