@@ -149,6 +149,8 @@ namespace Codice.CM.Server
                 internalServices.Add(new ServiceConfig(ATTRIBUTE_HANDLER_NAME, "AttributeHandler"));
                 internalServices.Add(new ServiceConfig(REVIEW_HANDLER_NAME, "ReviewHandler"));
                 internalServices.Add(new ServiceConfig(LOCK_HANDLER_NAME, "LockHandler"));
+                internalServices.Add(new ServiceConfig(CLOUD_WORKSPACE_HANDLER_NAME, "CloudWorkspaceHandler"));
+                internalServices.Add(new ServiceConfig(SUBSCRIPTION_HANDLER_NAME, "SubscriptionHandler"));
 
                 if (hasReplication)
                 {
