@@ -85,7 +85,7 @@ namespace Codice.CM.Server.Lock
                     continue;
                 }
 
-                if (existingTrFile.EndsWith(trFileName))
+                if (Path.GetFileName(existingTrFile) == trFileName)
                 {
                     repLocks.TrLocks = trLocks.Locks;
                     continue;
