@@ -131,6 +131,8 @@ namespace Codice.CM.Server
 
             // Read before deletion because the audit entry needs the label's name afterwards.
             MarkerInfo mkInfo = DataQueryFactory.Get().FindMarkerById(orgId, repId, markerId);
+            if (mkInfo == null)
+                throw new CmException("LB_NOT_FOUND");
 
             DataStoreFactory.Get().DeleteMarkerFull(orgId, repId, markerId);
 
@@ -155,6 +157,8 @@ namespace Codice.CM.Server
 
             // The old name is fetched before the rename for the audit entry.
             MarkerInfo oldMkInfo = DataQueryFactory.Get().FindMarkerById(orgId, repId, markerId);
+            if (oldMkInfo == null)
+                throw new CmException("LB_NOT_FOUND");
 
             DataStoreFactory.Get().RenameMarker(orgId, repId, markerId, newName);
 
