@@ -172,9 +172,9 @@ namespace Codice.CM.Server.Merge
         {
             RevisionInfo virtualRevInfo = RevisionInfoCloner.CloneRevision(revInfo);
 
-            // Writes onto the original revision, not the clone: ParentId takes Id when Id is
+            // Writes onto the clone: ParentId takes the original Id when Id is
             // positive. Id 42 gives ParentId 42; Id 0 keeps ParentId.
-            revInfo.ParentId = revInfo.Id > 0 ? revInfo.Id : revInfo.ParentId;
+            virtualRevInfo.ParentId = revInfo.Id > 0 ? revInfo.Id : revInfo.ParentId;
             // New id and random hash, so by id and hash this revision matches no stored one.
             virtualRevInfo.Id = mIdGenerator.GetNextId();
             virtualRevInfo.Hash = CreateRandomCompliantHashInfo(mHashAlgorithmType);
