@@ -181,7 +181,7 @@ namespace Codice.CM.Server.Merge
             if (!IsValidPathCollisionDifference(tree, diff))
                 return;
 
-            string path = mPathResolver.GetDifferencePath(diff);
+            string path = mPathResolver.GetDifferencePathToUndo(diff);
 
             string virtualPath = MergeVirtualPath.GetVirtualPath(path, diff.ItemId);
 
