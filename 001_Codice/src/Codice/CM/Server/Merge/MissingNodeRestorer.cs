@@ -84,7 +84,9 @@ namespace Codice.CM.Server.Merge
                 bool bFixedNameBecauseOfCollision =
                     TryFixNameForMissingNode(missingNode, parentNode, out newName);
 
-                path = MergePathOperations.CombineCmPath(path, missingNode.Name);
+                // The diff keeps the node's own name; the chain goes on under its new name.
+                string addedPath = MergePathOperations.CombineCmPath(path, missingNode.Name);
+                path = MergePathOperations.CombineCmPath(path, newName);
 
                 // The added node becomes the parent of the next one, so the chain is rebuilt
                 // top-down under the shared node.
@@ -93,14 +95,13 @@ namespace Codice.CM.Server.Merge
                 DiffChanged added = CreateDiffAdd(
                     /*revInfo: */parentNode.RevInfo,
                     /*itemFSProtection: */parentNode.ItemFSProtection,
-                    /*path: */ path,
+                    /*path: */ addedPath,
                     /*parentItemId: */commonItemId);
 
                 result.Added.Add(added);
 
                 if (bFixedNameBecauseOfCollision)
                 {
-                    path = MergePathOperations.CombineCmPath(path, newName);
                     result.PathInConflictWarnings.Add(added, path, bOperationsToApply);
                 }
 
