@@ -623,6 +623,9 @@ namespace Codice.CM.Server.Merge
       if (newDiff == null)
         return oldDiff != null;
 
+      if (oldDiff == null)
+        return true;
+
       if (newDiff.Status != oldDiff.Status)
         return true;
 
