@@ -276,8 +276,9 @@ namespace Codice.CM.Server.Merge
 
         internal bool IsCheckedOut(TreeNode node)
         {
-            // Any ChangedNode counts as checked out, whatever its CheckedOut flag says.
-            return node is ChangedNode;
+            // Only a ChangedNode whose CheckedOut flag is set counts as checked out.
+            ChangedNode changed = node as ChangedNode;
+            return changed != null && changed.CheckedOut;
         }
 
         internal TreeNode BuildChangedNode(TreeNode node)
