@@ -54,6 +54,7 @@ namespace Codice.CM.Server.MergeRules
                 && RepositoryPatternMatch.NameMatchesPattern(
                     repInfo.Name,
                     rule.RepositoriesPattern)
+                && rule.MatchingTo != null
                 && AppliesToBranch(
                     orgId,
                     dst,
