@@ -59,7 +59,7 @@ namespace Codice.CM.Server
 
         /// <summary>
         /// Loops over revIds.Count, so datas and segments must be at least that long. Entries that
-        /// are not ObjectDataInfo become null through the "as" cast.
+        /// are not ObjectDataInfo are skipped.
         /// </summary>
         private static List<RevisionDataInfo> FilterFileRevisions(
             IList revIds, IList datas, IList segments)
@@ -68,8 +68,12 @@ namespace Codice.CM.Server
 
             for (int i = 0; i < revIds.Count; i++)
             {
+                ObjectDataInfo fileData = datas[i] as ObjectDataInfo;
+                if (fileData == null)
+                    continue;
+
                 revisionDataLst.Add(new RevisionDataInfo(
-                    (long)revIds[i], datas[i] as ObjectDataInfo, (ulong)segments[i]));
+                    (long)revIds[i], fileData, (ulong)segments[i]));
             }
 
             return revisionDataLst;
