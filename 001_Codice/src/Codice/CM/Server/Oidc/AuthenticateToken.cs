@@ -213,7 +213,7 @@ namespace Codice.CM.Server.Oidc
             var request = new HttpRequestMessage(HttpMethod.Post, accessTokenUrl);
             request.Content = new StringContent(
                 $"redirect_uri={Codice.Utils.HttpUtility.UrlEncode(redirectUrl)}&" +
-                $"grant_type=refresh_token&refresh_token={refreshToken}",
+                $"grant_type=refresh_token&refresh_token={Codice.Utils.HttpUtility.UrlEncode(refreshToken)}",
                 Encoding.UTF8,
                 "application/x-www-form-urlencoded");
 
