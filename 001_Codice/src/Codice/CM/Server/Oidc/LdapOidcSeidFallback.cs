@@ -492,8 +492,8 @@ namespace Codice.CM.Server.Oidc
                 if (string.IsNullOrEmpty(mFilePath))
                     return;
 
-                // The entries are taken from the by-name index.
-                List<Entry> validEntries = mIndexedByName.Values
+                // The entries are taken from the by-SEID index.
+                List<Entry> validEntries = mIndexedBySeid.Values
                     .Where(entry => utcNow - entry.LastUpdated <= mMaxEntryAge)
                     .ToList();
 
