@@ -101,7 +101,7 @@ namespace Codice.CM.Server
                 if (!mbIsInitialized)
                     return null;
 
-                organizationsFile = mInstance.mOrganizationsFile;
+                organizationsFile = mInstance?.mOrganizationsFile;
 
                 mInstance = null;
                 mbIsInitialized = false;
@@ -1118,7 +1118,15 @@ namespace Codice.CM.Server
             internal void Add(string organizationName, OrganizationData organizationData)
             {
                 mOrganizations.Add(organizationName, organizationData);
-                mOrgNamesById.Add(organizationData.Id, organizationName);
+                try
+                {
+                    mOrgNamesById.Add(organizationData.Id, organizationName);
+                }
+                catch
+                {
+                    mOrganizations.Remove(organizationName);
+                    throw;
+                }
 
                 if (!string.IsNullOrEmpty(organizationData.NameBeforeMigration))
                     mOrganizations.Add(organizationData.NameBeforeMigration, organizationData);
@@ -1220,14 +1228,15 @@ namespace Codice.CM.Server
                         organizationData.NameBeforeMigration);
                 }
 
-                // OrganizationData is a struct, so the alias key holds its own copy. It is
-                // refreshed further down only when the alias changes.
+                // OrganizationData is a struct, so each key holds its own copy. The current-name
+                // key and the alias key are both refreshed here.
                 mOrganizations[organizationName] = organizationData;
 
-                if (hasSameNameBeforeMigration)
-                    return;
+                if (mOrgNamesById.TryGetValue(organizationData.Id, out string currentName))
+                    mOrganizations[currentName] = organizationData;
 
-                if (!string.IsNullOrEmpty(oldOrgData.NameBeforeMigration))
+                if (!hasSameNameBeforeMigration &&
+                    !string.IsNullOrEmpty(oldOrgData.NameBeforeMigration))
                     mOrganizations.Remove(oldOrgData.NameBeforeMigration);
 
                 if (!string.IsNullOrEmpty(organizationData.NameBeforeMigration))
