@@ -183,7 +183,20 @@ namespace Codice.CM.Server.ReadOnly
                 throw new Exception(
                     string.Format("Timeout of 2 minutes expired waiting for other instances to finish when enabling read-only mode for org '{0}'", orgId));
 
-            mOrganizationStatusInfo.SetReadonlyModeEnabled(orgId, reason);
+            mSwitchModeLock.Acquire(orgId);
+
+            try
+            {
+                ReadonlyReason storedReason;
+                if (!mOrganizationStatusInfo.IsReadonlyModeEnabled(orgId, out storedReason))
+                    return;
+
+                mOrganizationStatusInfo.SetReadonlyModeEnabled(orgId, reason);
+            }
+            finally
+            {
+                mSwitchModeLock.Release(orgId);
+            }
         }
 
         /// <summary>
