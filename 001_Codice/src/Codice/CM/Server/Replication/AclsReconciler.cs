@@ -76,10 +76,9 @@ namespace Codice.CM.Server.Replication
                 long srcObjId = ((SOTReplicatedRepObject)acl.CreatorObject).ObjId;
                 ReplicatedObjectInfoPusher srcObj =  objTranslator.GetSrcObj(srcObjId);
 
-                // An ACL whose source object PusherObjectOperator.IsNull reports as null, and
-                // which is marked as a reference, is dropped from both the list and the translator
-                // cache.
-                if (PusherObjectOperator.IsNull(ref srcObj) && srcObj.bIsReference)
+                // An ACL whose source object PusherObjectOperator.IsNull reports as null is
+                // dropped from both the list and the translator cache.
+                if (PusherObjectOperator.IsNull(ref srcObj))
                 {
                     mLog.ErrorFormat("Removing unlinked ACL {0}",
                                      acl.AclId);
