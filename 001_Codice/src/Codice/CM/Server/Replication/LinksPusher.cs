@@ -232,9 +232,9 @@ namespace Codice.CM.Server.Replication
 
             Int64 dstLinkRealObjId = mObjectTranslator.GetDstObjectId(
                 linkInfo.Id, dstLinkFromSrcRepObjId);
-            // The owner is taken from the link type object, not from the realization itself.
+            // The owner is taken from the realization itself, not from the link type object.
             SEID dstOwner = mSeidTranslator.GetDstProtectedRepObjOwner(
-                srcLinkObj.seidId);
+                dstLinkFromSrcRepObjId.seidId);
 
             DataStoreFactory.Get().CreateLinkRealization(
                 mOrgId,
