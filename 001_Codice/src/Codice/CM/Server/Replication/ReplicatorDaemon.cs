@@ -78,7 +78,7 @@ namespace Codice.CM.Server.Replication
 
         public bool PackageIsLastSegment
         {
-            get { return mbPackageIsLastSegment; }
+            get { return mbPackageIsLastSegment.Value; }
         }
 
         public bool OperationAlreadyQueued(Guid trId, Type t)
@@ -311,9 +311,9 @@ namespace Codice.CM.Server.Replication
             byte[] result = fetchOp.GetPackage(
                 offset, size);
 
-            // This flag is shared by every transfer. It holds the value from the most recent
-            // GetPackage call, whichever transaction made it.
-            mbPackageIsLastSegment = fetchOp.IsLastSegment;
+            // This flag is kept per thread. It holds the value from the most recent
+            // GetPackage call made on the calling thread.
+            mbPackageIsLastSegment.Value = fetchOp.IsLastSegment;
 
             if (result != null)
                 return result;
@@ -631,7 +631,7 @@ namespace Codice.CM.Server.Replication
 
         static ReplicatorDaemon mInstance = null;
 
-        bool mbPackageIsLastSegment;
+        ThreadLocal<bool> mbPackageIsLastSegment = new ThreadLocal<bool>();
 
         TransactedRepIds mTransatedRepIds;
         RunningOperations mRunningOps;
