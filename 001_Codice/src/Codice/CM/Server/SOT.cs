@@ -29,7 +29,7 @@ namespace Codice.CM.Server
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return typeof(SOTRepositoryServer).GetHashCode();
         }
 
         public override object Clone()
