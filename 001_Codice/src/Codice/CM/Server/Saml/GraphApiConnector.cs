@@ -37,7 +37,7 @@ namespace Codice.CM.Server.Saml
             // The search term is added only for a non-empty name; null or empty lists every user.
             if (!string.IsNullOrEmpty(name))
             {
-                requestUri.Append($"&$search=\"displayName:{name}\"&$count=true");
+                requestUri.Append($"&$search=\"displayName:{Uri.EscapeDataString(name)}\"&$count=true");
             }
 
             List<GraphApiUser> users = await GetListAsync<GraphApiUser>(requestUri.ToString());
@@ -118,7 +118,7 @@ namespace Codice.CM.Server.Saml
 
             if (!string.IsNullOrEmpty(name))
             {
-                requestUri.Append($"&$search=\"displayName:{name}\"&$count=true");
+                requestUri.Append($"&$search=\"displayName:{Uri.EscapeDataString(name)}\"&$count=true");
             }
 
             List<GraphApiEntry> groups = await GetListAsync<GraphApiEntry>(requestUri.ToString());
