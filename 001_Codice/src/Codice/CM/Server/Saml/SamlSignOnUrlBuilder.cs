@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -17,7 +18,7 @@ namespace Codice.CM.Server.Saml
                 "<samlp:AuthnRequest " +
                 $" ID=\"req_{id}\"" +
                 " Version=\"2.0\" " +
-                "IssueInstant=\"" + $"{date:yyyy-MM-ddTHH:mm:ss.FFFZ}" +
+                "IssueInstant=\"" + date.ToString("yyyy-MM-ddTHH:mm:ss.FFFZ", CultureInfo.InvariantCulture) +
                 "\" xmlns:samlp=\"urn:oasis:names:tc:SAML:2.0:protocol\">" +
                 "<Issuer xmlns=\"urn:oasis:names:tc:SAML:2.0:assertion\">" +
                 $"{samlSettings.Issuer}" +
