@@ -258,9 +258,8 @@ namespace Codice.CM.Server
             uint orgId, RepId repId, MarkerInfo mkInfo,
             Guid trId, SEID user, string clientMachine)
         {
-            // Checks mklabel on the repository in mkInfo.RepId, which is not necessarily the repId
-            // argument.
-            CheckRepositoryPermission(orgId, mkInfo.RepId, Permissions.mklabel,
+            // Checks mklabel on the repository in the repId argument, where the label is created.
+            CheckRepositoryPermission(orgId, repId, Permissions.mklabel,
                 user, clientMachine);
 
             // Creating a label also needs the rights to apply it to its target changeset.
