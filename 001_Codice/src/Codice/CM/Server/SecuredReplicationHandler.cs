@@ -259,7 +259,7 @@ namespace Codice.CM.Server
             string clientMachine,
             short clientVersion)
         {
-            CheckAllowedOperationOnRepository.AbortOperationIfProjectRepository(orgId, srcRepInfo.Id);
+            CheckAllowedOperationOnRepository.AbortOperationIfProjectRepository(orgId, dstRepId);
 
             // Only administrators may fetch with NoData. This is checked before any repository
             // permission.
@@ -273,7 +273,7 @@ namespace Codice.CM.Server
             }
 
             // View permission is checked on the destination repository. The project-repository
-            // check above runs on the source repository.
+            // check above also runs on the destination repository.
             ReplicationPermissionChecker.CheckRepositoryPermission(
                 orgId, dstRepId, Permissions.view,
                 credentials == null ? null : credentials.User,
