@@ -23,10 +23,9 @@ namespace Codice.CM.Server.Serialization.Replication
             SerializedObjectManager.SerializeGUID(replicObjInfo.GUID, writer);
             writer.WriteBool(replicObjInfo.bIsReference);
 
-            // A reference whose ACL and SEID ids are both -1 ends right after the flag. In every
+            // A reference ends right after the flag. In every
             // other case both ids follow as Int64.
-            if (replicObjInfo.bIsReference
-                && replicObjInfo.aclId == -1 && replicObjInfo.seidId == -1)
+            if (replicObjInfo.bIsReference)
                 return;
 
             writer.WriteInt64(replicObjInfo.aclId);
