@@ -88,6 +88,7 @@ namespace Codice.CM.Server
       conf.mData = data;
       conf.mSEIDWorkingMode = GetSEIDWorkingMode(conf.mData.WorkingMode);
       conf.mForceClientBuildNumber = ForceClientBuildNumber.NotInitialized;
+      conf.mFrontendConfig = new FrontendConfig(conf.mData);
       conf.mTransactionTimeoutConfig = new TransactionTimeoutConfig(conf.mData);
 
       GetBuildPlasticServer().SetAlternativeCloudServer(
@@ -852,6 +853,9 @@ namespace Codice.CM.Server
     public TimeSpan[] GetBackoffTimesForAuthenticationAttempt()
     {
       if (mData?.AuthenticationProtectionSettings == null)
+        return Array.Empty<TimeSpan>();
+
+      if (String.IsNullOrEmpty(mData.AuthenticationProtectionSettings.BackoffMilliseconds))
         return Array.Empty<TimeSpan>();
 
       ReadOnlySpan<char> anySpan = mData.AuthenticationProtectionSettings.BackoffMilliseconds ?? String.Empty;
