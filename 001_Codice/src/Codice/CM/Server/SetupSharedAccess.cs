@@ -638,6 +638,7 @@ namespace Codice.CM.Server
             HashSet<SEID> usersFilter = new HashSet<SEID>(users);
 
             bool bUpdateRepoAcl = false;
+            repAcl.Entries ??= Array.Empty<AclEntry>();
             // Each user found is removed from usersFilter, so only users with no entry at all are
             // appended later. If a user has more than one entry, only the first one met from the
             // end is updated.
