@@ -371,6 +371,8 @@ namespace Codice.CM.Server
         {
             EnsureDirectoryExists.Create(sharePath);
 
+            jetPath = GetCleanJetPath(jetPath);
+
             mInstance = new ShareFolder(
                 jetPath, sharePath, prefix, suffix);
             return mInstance;
