@@ -113,7 +113,7 @@ namespace Codice.CM.Server.Shell
         static void HandleInvalidCommand(ProcessChannel channel, ProcessChannel.Line line)
         {
             ProcessChannelPrinter printer = new ProcessChannelPrinter(line.Id, line.Command, channel);
-            printer.Print(string.Format("'{0}' is not recognized as a server command. Type 'help' to see available commands.", line.Command));
+            printer.Print("'{0}' is not recognized as a server command. Type 'help' to see available commands.", line.Command);
             printer.WriteCommandResult(1);
         }
 
