@@ -18,15 +18,17 @@ namespace Codice.CM.Server.Shell
                 Organizations.GetIfConfigured(),
                 organizationName);
 
+            int resultCode = 1;
             try
             {
                 // Reloads groups only for the user provider of the resolved organization id.
                 SecurityManager.SecurityFactory.GetUser(organizationId).ReloadGroupInfo();
                 printer.Print("OK");
+                resultCode = 0;
             }
             finally
             {
-                printer.WriteCommandResult(0);
+                printer.WriteCommandResult(resultCode);
             }
         }
     }
