@@ -14,6 +14,7 @@ namespace Codice.CM.Server.Shell
             ProcessChannelPrinter channelPrinter = new ProcessChannelPrinter(
                 line.Id, line.Command, channel);
 
+            int result = 0;
             try
             {
                 Datalayer.Fs().StartCollabMigratorThread(
@@ -23,11 +24,11 @@ namespace Codice.CM.Server.Shell
             catch (Exception ex)
             {
                 channelPrinter.Print("Error: " + ex.Message);
-                channelPrinter.WriteCommandResult(1);
+                result = 1;
             }
             finally
             {
-                channelPrinter.WriteCommandResult(0);
+                channelPrinter.WriteCommandResult(result);
             }
         }
 
