@@ -22,15 +22,12 @@ namespace Codice.CM.Server.Shell
             {
                 Datalayer.Fs().StopCollabMigratorThread(120);
                 channelPrinter.Print("OK");
+                channelPrinter.WriteCommandResult(0);
             }
             catch (Exception ex)
             {
                 channelPrinter.Print("Error: " + ex.Message);
                 channelPrinter.WriteCommandResult(1);
-            }
-            finally
-            {
-                channelPrinter.WriteCommandResult(0);
             }
         }
     }
