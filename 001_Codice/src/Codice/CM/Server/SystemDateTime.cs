@@ -21,7 +21,7 @@ namespace Codice.CM.Server
 
         public static DateTime GetDateTime(DateTime dt)
         {
-            if (PastMode.Activated())
+            if (PastMode.Activated() && dt != DateTime.MinValue)
             {
                 dt = dt.AddYears(YEARS_TO_THE_PAST);
             }
