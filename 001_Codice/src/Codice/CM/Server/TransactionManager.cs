@@ -291,6 +291,9 @@ namespace Codice.CM.Server
         int usage =
             TransactionControl.DecAndGetUsageCount();
 
+        if (usage < 0)
+          TransactionControl.ResetUsageCount();
+
         if (usage != 0)
           return;
 
