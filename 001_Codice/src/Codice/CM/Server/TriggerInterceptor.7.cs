@@ -531,7 +531,8 @@ namespace Codice.CM.Server
             {
                 PendingTriggerCache.Get().RegisterPendingCheckInTrigger(
                     repId, brId, trId, changes,
-                    result.CreatedChangesetId, result.CreatedChangesets,
+                    result != null ? result.CreatedChangesetId : -1L,
+                    result != null ? result.CreatedChangesets : null,
                     comment, pendingMergeLinks);
             }
 
