@@ -556,7 +556,8 @@ namespace Codice.CM.Server
             string brName = GetChildBranchNameFromFullBranchName(branchInfo.Name);
             // The new full name keeps the parent path, so parent "/main" and the new name "task2"
             // give "/main/task2".
-            string newBranchName = string.Concat(brParentInfo.Name, '/', newName);
+            string newBranchName = string.Concat(
+                brParentInfo != null ? brParentInfo.Name : string.Empty, '/', newName);
 
             block.Variables.Add("PLASTIC_REPOSITORY_ID", branchInfo.RepId.ToString());
             block.Variables.Add("PLASTIC_BRANCH_NAME", brName);
