@@ -323,7 +323,8 @@ namespace Codice.CM.Server.UpProvider
             }
 
             // Rename the group
-            string newGroupLine = groupLine.Replace(oldName + ":", newName + ":");
+            string newGroupLine = newName + groupLine.Substring(
+                GroupConf.ParseLine.GetGroupNameFromGroupLine(groupLine).Length);
             FileOperations.ReplaceLineInFile(groupLine, newGroupLine, groupsFile);
 
             // Find in all file @oldName and replace to @newName
