@@ -534,12 +534,17 @@ namespace Codice.CM.Server.Usage
             OrganizationUsagePerRepository usage,
             ulong freedSize)
         {
-            // This acts on the first entry with this RepId, whatever its status.
+            // This acts on the first active entry with this RepId.
             for (int i = 0; i < usage.RepositoryUsages.Count; ++i)
             {
                 RepositoryUsage repUsage = usage.RepositoryUsages[i];
 
                 if (!repUsage.RepId.Equals(repId))
+                {
+                    continue;
+                }
+
+                if (repUsage.Status != (byte)RepositoryUsageStatus.Active)
                 {
                     continue;
                 }
