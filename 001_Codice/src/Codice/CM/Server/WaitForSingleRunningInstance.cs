@@ -48,8 +48,11 @@ namespace Codice.CM.Server
             IGetRunningInstances getRunningInstances,
             CancellationToken cancellationToken)
         {
-            while (!cancellationToken.IsCancellationRequested && getRunningInstances.Get() > 1)
+            while (getRunningInstances.Get() > 1)
             {
+                if (cancellationToken.IsCancellationRequested)
+                    return false;
+
                 try
                 {
                     await Task.Delay(WAIT_MILLISECONDS, cancellationToken);
