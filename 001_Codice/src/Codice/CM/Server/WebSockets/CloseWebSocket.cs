@@ -21,7 +21,8 @@ namespace Codice.CM.Server.WebSockets
             string plugName;
             if (plugsRegistryPerOrganization.TryUnregisterPlug(orgId, id, out plugName))
             {
-                processRestarter.TryEnsurePlugIsStillRunning(plugName);
+                if (processRestarter != null)
+                    processRestarter.TryEnsurePlugIsStillRunning(plugName);
                 return;
             }
 
