@@ -232,6 +232,8 @@ namespace Codice.CM.Server.WebSockets
                 if (clientIds.Count == 0)
                     throw BuildPlugNotFoundException(issueTrackerName);
 
+                TryEnsurePlugIsStillRunning(issueTrackerName);
+
                 return await GetIssueUrl(
                     issueTrackerName, projectKey, taskNumber,
                     clientIds, mRequestResponse, mWebSocketServer);
