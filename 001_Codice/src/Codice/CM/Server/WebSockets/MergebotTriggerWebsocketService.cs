@@ -46,7 +46,7 @@ namespace Codice.CM.Server.WebSockets
                 reviewId.ToString(), reviewTitle,
                 TranslateCodeReviewStatus.Translate(reviewStatusId));
 
-            mWebSocketServer.SendToAsync(message, GetClientIds(clients));
+            mWebSocketServer.SendToAsync(message, GetClientIds(clients)).Wait();
 
             return;
         }
