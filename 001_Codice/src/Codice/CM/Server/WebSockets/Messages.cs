@@ -185,13 +185,14 @@ namespace Codice.CM.Server.WebSockets
         }
 
         /// <summary>
-        /// This request has no "action" field. It holds only the request id, the text and the
+        /// This request holds the request id, the "notify" action, the text and the
         /// recipients.
         /// </summary>
         internal static string BuildNotifyMessage(string requestId, string message, List<string> recipients)
         {
             JObject request = new JObject(
                 new JProperty(REQUEST_ID, requestId),
+                new JProperty(ACTION, "notify"),
                 new JProperty("message", message),
                 new JProperty("recipients", new JArray(recipients)));
 
