@@ -39,7 +39,10 @@ namespace Codice.CM.Server.WebSockets
                 mPlugsRegistryPerOrganization, mClientProcessRestarter,
                 mRequestResponse);
 
-            mWebSockets.Add(id, result);
+            result.mServer = this;
+
+            lock (mWebSockets)
+                mWebSockets.Add(id, result);
 
             return result;
         }
@@ -61,7 +64,12 @@ namespace Codice.CM.Server.WebSockets
         /// </summary>
         internal async Task SendToAsync(string message, string clientId)
         {
-            if (!mWebSockets.TryGetValue(clientId, out PlasticWebSocket webSocket))
+            PlasticWebSocket webSocket;
+            bool bFound;
+            lock (mWebSockets)
+                bFound = mWebSockets.TryGetValue(clientId, out webSocket);
+
+            if (!bFound)
             {
                 mLog.WarnFormat("Client with clientId '{0}' does not exist.", clientId);
                 return;
@@ -92,8 +100,14 @@ namespace Codice.CM.Server.WebSockets
                     ex.StackTrace);
 
                 // After removal, later sends to this id only log the missing-client warning.
-                mWebSockets.Remove(clientId);
+                RemoveClient(clientId);
             }
+        }
+
+        void RemoveClient(string id)
+        {
+            lock (mWebSockets)
+                mWebSockets.Remove(id);
         }
 
         readonly TriggersRegistry mTriggersRegistry;
@@ -157,6 +171,8 @@ namespace Codice.CM.Server.WebSockets
                         Environment.NewLine,
                         ex.StackTrace);
                 }
+
+                mServer?.RemoveClient(Id);
             }
 
             /// <summary>
@@ -327,6 +343,7 @@ namespace Codice.CM.Server.WebSockets
 
             readonly string Id;
             internal readonly WebSocket WebSocket;
+            internal PlasticWebSocketServer mServer;
 
             /// <summary>
             /// Both fields are written only by this socket's receive loop. The organization id
