@@ -415,9 +415,9 @@ namespace Codice.CM.Triggers
 
             for (int index = 0; index < parmChars.Length; index++)
             {
-                if (parmChars[index] == DOUBLE_QUOTE_SEPARATOR)
+                if (parmChars[index] == DOUBLE_QUOTE_SEPARATOR && !bInSingleQuote)
                     bInDoubleQuote = !bInDoubleQuote;
-                if (parmChars[index] == SINGLE_QUOTE_SEPARATOR)
+                if (parmChars[index] == SINGLE_QUOTE_SEPARATOR && !bInDoubleQuote)
                     bInSingleQuote = !bInSingleQuote;
                 if (!bInDoubleQuote && !bInSingleQuote && parmChars[index] == WHITESPACE_SEPARATOR)
                     parmChars[index] = '\n';
@@ -451,17 +451,23 @@ namespace Codice.CM.Triggers
                     chars[0] = DOUBLE_QUOTE_SEPARATOR;
                     chars[chars.Length - 1] = DOUBLE_QUOTE_SEPARATOR;
 
-                    args[i] = GetPlatformSpecificString(new string(chars));
+                    string quoted = GetPlatformSpecificString(new string(chars));
+                    if (quoted.Length > 1)
+                        quoted = DOUBLE_QUOTE_SEPARATOR.ToString() +
+                            EscapeArgumentValue(quoted.Substring(1, quoted.Length - 2)) +
+                            DOUBLE_QUOTE_SEPARATOR.ToString();
+
+                    args[i] = quoted;
                 }
             }
         }
 
         /// <summary>
-        /// Expects a non-empty string. A single quote character on its own counts as quoted.
+        /// An empty string is not quoted. A single quote character on its own counts as quoted.
         /// </summary>
         static bool IsQuotedBy(string arg, char quoteSymbol)
         {
-            return arg[0] == quoteSymbol && arg[arg.Length-1] == quoteSymbol;
+            return arg.Length > 0 && arg[0] == quoteSymbol && arg[arg.Length-1] == quoteSymbol;
         }
 
         static bool NeedsQuotes(string arg, char quoteSymbol)
