@@ -63,9 +63,11 @@ namespace Codice.CM.Triggers
             // Triggers run one after another. A trigger whose filter rejects the block is skipped.
             foreach (TriggerInfo trigger in triggers)
             {
+                List<string> input = block.Input == null ? null : new List<string>(block.Input);
+
                 if (!FilterInput(
                         trigger.Filter,
-                        block.Input,
+                        input,
                         block.TriggerFilter,
                         block.ProjectGuid,
                         block.RepositoryName,
@@ -76,7 +78,7 @@ namespace Codice.CM.Triggers
                     eventtype,
                     trigger,
                     block.RawInput,
-                    block.Input,
+                    input,
                     block.Variables,
                     block.TriggerVariables,
                     bFailOnMissing,
@@ -115,8 +117,7 @@ namespace Codice.CM.Triggers
             if (MatchesAnyNonRepositoryOrProjectFilter(filters, fieldToFilter))
                 return true;
 
-            // Narrows block.Input in place, so triggers later in the same loop see only the lines
-            // this filter kept.
+            // Narrows inputList in place; each trigger is given its own copy of the input lines.
             return RemoveMatchingInputs(filters, inputList);
         }
 
