@@ -106,7 +106,7 @@ namespace Codice.CM.Triggers
             string errorContent = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             mLog.ErrorFormat(
                 "Web trigger to '{0}': failed ({1}): {2}",
-                config.Url,
+                GetLoggableUrl(config.Url),
                 (int)response.StatusCode,
                 errorContent);
 
@@ -127,6 +127,7 @@ namespace Codice.CM.Triggers
         {
             // The wait sits outside the try, so the finally releases only a slot that was actually
             // acquired. Payload building and decryption also count toward the limit.
+            string loggableUrl = GetLoggableUrl(config.Url);
             await throttle.WaitAsync().ConfigureAwait(false);
             try
             {
@@ -171,7 +172,7 @@ namespace Codice.CM.Triggers
                         {
                             mLog.ErrorFormat(
                                 "Web trigger to '{0}': failed ({1}): {2}",
-                                config.Url,
+                                loggableUrl,
                                 statusCode,
                                 errorContent);
                             return;
@@ -185,7 +186,7 @@ namespace Codice.CM.Triggers
                         // and not retried.
                         mLog.ErrorFormat(
                             "Web trigger to '{0}': refused, its address is not allowed",
-                            config.Url);
+                            loggableUrl);
                         return;
                     }
                     catch (HttpRequestException e)
@@ -207,7 +208,7 @@ namespace Codice.CM.Triggers
                     {
                         mLog.ErrorFormat(
                             "Web trigger to '{0}': failed all {1} attempts: {2}",
-                            config.Url,
+                            loggableUrl,
                             MAX_ATTEMPTS,
                             failureReason);
                         return;
@@ -217,7 +218,7 @@ namespace Codice.CM.Triggers
                     TimeSpan delay = getAttemptBackoff(attempt);
                     mLog.WarnFormat(
                         "Web trigger to '{0}': failed attempt {1}/{2}: {3}. Retrying in {4}s.",
-                        config.Url,
+                        loggableUrl,
                         attempt,
                         MAX_ATTEMPTS,
                         failureReason,
@@ -232,7 +233,7 @@ namespace Codice.CM.Triggers
                 // BuildRequestInfo. Any exception that reaches here ends the retries.
                 mLog.ErrorFormat(
                     "Web trigger to '{0}' error: {1}{2}{3}",
-                    config.Url,
+                    loggableUrl,
                     e.Message,
                     Environment.NewLine,
                     e.StackTrace);
@@ -276,7 +277,7 @@ namespace Codice.CM.Triggers
             {
                 headers.Add(new KeyValuePair<string, string>(
                     AUTHORIZATION_HEADER,
-                    GetBasicAuthenticationValue(uri.UserInfo)));
+                    GetBasicAuthenticationValue(Uri.UnescapeDataString(uri.UserInfo))));
             }
 
             // A new GUID for each BuildRequestInfo call, so there is one per trigger execution,
@@ -482,6 +483,14 @@ namespace Codice.CM.Triggers
             };
 
             return builder.Uri;
+        }
+
+        static string GetLoggableUrl(string url)
+        {
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || string.IsNullOrEmpty(uri.UserInfo))
+                return url;
+
+            return GetUriWithoutUserInfo(uri).ToString();
         }
 
         static string ReplaceVariables(string text, List<KeyValuePair<string, string>> variables)
