@@ -500,7 +500,10 @@ namespace Codice.Client.BaseCommands
                 if (!xlinkDiff.Xlink.Writable)
                     continue;
 
-                if (brIdByMountPoint.ContainsKey(clientDiff.Mount.Id))
+                MountPointId xlinkMountId = MountPointId.BuildForXlink(
+                    xlinkDiff.Xlink.GUID, clientDiff.Mount.Id);
+
+                if (brIdByMountPoint.ContainsKey(xlinkMountId))
                     continue;
 
                 RepositoryInfo repInfo = XlinkResolver.Get().GetRepositoryInfo(
@@ -516,7 +519,7 @@ namespace Codice.Client.BaseCommands
                 if (xlinkCsInfo == null)
                     continue;
 
-                brIdByMountPoint.Add(clientDiff.Mount.Id, xlinkCsInfo.BranchId);
+                brIdByMountPoint.Add(xlinkMountId, xlinkCsInfo.BranchId);
             }
         }
 
