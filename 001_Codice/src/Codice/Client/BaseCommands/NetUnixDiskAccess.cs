@@ -76,7 +76,7 @@ namespace Codice.Client.BaseCommands
 
         public System.DateTime GetSymlinkLastWriteTime(string path)
         {
-            return Codice.Utils.Unix.UnixFileSystem.GetLastWriteTimeUtc(path);
+            return Codice.Utils.Unix.UnixFileSystem.GetLastWriteTimeUtc(path).ToLocalTime();
         }
 
         static void RestoreTimestamps(
