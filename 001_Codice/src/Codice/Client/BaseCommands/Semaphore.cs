@@ -41,8 +41,8 @@ namespace Codice.Client.BaseCommands
             try
             {
                 mCount++;
-                // Pulse wakes a single waiter, which then checks the count again under the lock.
-                Monitor.Pulse(mLock);
+                // PulseAll wakes every waiter, each of which then checks the count again under the lock.
+                Monitor.PulseAll(mLock);
             }
             finally
             {
