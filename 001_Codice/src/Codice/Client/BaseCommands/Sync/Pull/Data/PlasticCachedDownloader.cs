@@ -78,14 +78,20 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
         /// </summary>
         public void Clear()
         {
+            bool bWasRunning;
+
             lock (mSyncLock)
             {
                 mBigFileDownloads.Clear();
                 mSmallFileDownloads.Clear();
 
+                bWasRunning = mbIsRunning;
                 mbIsRunning = false;
                 Monitor.PulseAll(mSyncLock);
             }
+
+            if (bWasRunning)
+                mRunningThreadsBarrier.WaitForThreadsFinish();
 
             // These fields are used only by the caller-side methods and never by the download
             // threads, so they stay outside mSyncLock. Calls on one instance are assumed not to
