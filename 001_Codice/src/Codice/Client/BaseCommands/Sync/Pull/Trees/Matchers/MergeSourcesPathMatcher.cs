@@ -274,6 +274,9 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
 
             foreach (TreeNode mergeSourceNode in mergeSourceNodes)
             {
+                if (mergeSourceNode.RevInfo == null)
+                    continue;
+
                 if (mergeSourceNode.RevInfo.ItemId != changedChg.RevInfo.ItemId)
                     continue;
 
