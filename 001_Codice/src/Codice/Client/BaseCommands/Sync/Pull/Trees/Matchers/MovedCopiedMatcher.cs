@@ -35,6 +35,8 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
                         simpleCopied.RevInfo.ItemId, out deletedForSimpleCopied))
                     continue;
 
+                deletedNodesByItemId.Remove(simpleCopied.RevInfo.ItemId);
+
                 TreeChangedNode newMoved = nodeConverter.ConvertDeletedPlusCopiedToMoved(
                     deletedForSimpleCopied, simpleCopied);
 
