@@ -165,9 +165,12 @@ namespace Codice.Client.BaseCommands
         /// </summary>
         public void SetFileUneededToDownload(long fileSize)
         {
-            mSizeToDownload -= fileSize;
-            mFilesToDownload--;
-            mAppliedOperations++;
+            lock (mLock)
+            {
+                mSizeToDownload -= fileSize;
+                mFilesToDownload--;
+                mAppliedOperations++;
+            }
         }
 
         public void AddAddedPath(string path, bool isDirectory)
