@@ -69,7 +69,7 @@ namespace Codice.Client.Common
                 {
                     // Only the first entry matching both id and server is removed; the server name
                     // is compared ignoring case.
-                    if (!solvedSpec.Value.Id.Equals(repId))
+                    if (solvedSpec.Value == null || !solvedSpec.Value.Id.Equals(repId))
                         continue;
 
                     if (!solvedSpec.Value.Server.Equals(server,
