@@ -412,10 +412,10 @@ namespace Codice.Client.Common
                     return EncodingType.Utf8WithBom;
             }
 
-            if (IsUtf32LittleEndianBOM(data))
+            if (dataLength >= 4 && IsUtf32LittleEndianBOM(data))
                 return EncodingType.Utf32LittleEndian;
 
-            if (IsUtf32BigEndianBOM(data))
+            if (dataLength >= 4 && IsUtf32BigEndianBOM(data))
                 return EncodingType.Utf32BigEndian;
 
             if (IsUtf16LittleEndianBOM(data))
@@ -424,7 +424,7 @@ namespace Codice.Client.Common
             if (IsUtf16BigEndianBOM(data))
                 return EncodingType.Utf16BigEndian;
 
-            if (IsUtf8BOM(data))
+            if (dataLength >= 3 && IsUtf8BOM(data))
                 return EncodingType.Utf8WithBom;
 
             if (IsUtf7BOM(data))
@@ -438,7 +438,7 @@ namespace Codice.Client.Common
         /// </summary>
         static bool IsUtf7BOM(byte[] data)
         {
-            if (data[0] != 0x2B || data[1] != 0x2F || data[2] != 0x76)
+            if (data.Length < 4 || data[0] != 0x2B || data[1] != 0x2F || data[2] != 0x76)
                 return false;
 
             return data[3] == 0x38 || data[3] == 0x39 ||
