@@ -201,7 +201,14 @@ namespace Codice.Client.Common.EventTracking
 
         static string GetUserFromProfiles(string server, ProfileManager profileManager)
         {
-            return GetUserFromServerProfile(GetProfile(server, profileManager));
+            ServerProfile profile = GetProfile(server, profileManager);
+
+            if (profile == null)
+            {
+                return null;
+            }
+
+            return GetUserFromServerProfile(profile);
         }
 
         /// <summary>
