@@ -72,19 +72,21 @@ namespace Codice.Client.Common
                     {
                         // Any non-ASCII char switches to the culture hash so that strings the
                         // culture calls equal hash alike.
-                        if (*ptr2++ > LAST_ASCII || *ptr2++ > LAST_ASCII)
+                        if (ptr2[0] > LAST_ASCII || ptr2[1] > LAST_ASCII
+                            || ptr2[2] > LAST_ASCII || ptr2[3] > LAST_ASCII)
                             return InvariantHashCode(obj);
 
                         num = ((num << 5) + num + (num >> 27)) ^ *ptr;
                         num2 = ((num2 << 5) + num2 + (num2 >> 27)) ^ ptr[1];
 
                         ptr += 2;
+                        ptr2 += 4;
                         len -= 4;
                     }
 
                     if (len > 0)
                     {
-                        if (*ptr2 > LAST_ASCII)
+                        if (ptr2[0] > LAST_ASCII || ptr2[1] > LAST_ASCII)
                             return InvariantHashCode(obj);
 
                         num = ((num << 5) + num + (num >> 27)) ^ *ptr;
