@@ -98,12 +98,12 @@ namespace Codice.Client.Common
                     int length = obj.Length;
                     while (length > 2)
                     {
-                        if ((chPtr++)[0] > LAST_ASCII)
+                        if (chPtr[0] > LAST_ASCII || chPtr[1] > LAST_ASCII)
                         {
                             return InvariantHashCode(obj);
                         }
 
-                        if ((chPtr++)[0] > LAST_ASCII)
+                        if (chPtr[2] > LAST_ASCII || chPtr[3] > LAST_ASCII)
                         {
                             return InvariantHashCode(obj);
                         }
@@ -111,6 +111,7 @@ namespace Codice.Client.Common
                         num = (((num << 5) + num) + (num >> 0x1b)) ^ numPtr[0];
                         num2 = (((num2 << 5) + num2) + (num2 >> 0x1b)) ^ numPtr[1];
                         numPtr += 2;
+                        chPtr += 4;
                         length -= 4;
                     }
 
@@ -119,7 +120,7 @@ namespace Codice.Client.Common
                     // the terminator.
                     if (length > 0)
                     {
-                        if (chPtr[0] > LAST_ASCII)
+                        if (chPtr[0] > LAST_ASCII || chPtr[1] > LAST_ASCII)
                         {
                             return InvariantHashCode(obj);
                         }
