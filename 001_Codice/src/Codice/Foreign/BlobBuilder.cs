@@ -41,7 +41,7 @@ namespace Codice.Foreign
                 return emtpyBlobSha;
             }
 
-            using (FileStream inputStream = new FileStream(inputPath, FileMode.Open))
+            using (FileStream inputStream = new FileStream(inputPath, FileMode.Open, FileAccess.Read))
             {
                 // The threshold (2097152) is below the buffer size (4194304), so a small file
                 // always fits in mBuffer.
