@@ -447,6 +447,14 @@ namespace Codice.Foreign.Git.Lfs
         {
             for (int i = 0; i < blobUrls.Count; ++i)
             {
+                if (blobUrls[i].Error != null)
+                {
+                    mLog.ErrorFormat(
+                        "LFS Blob {0} cannot be uploaded. Error ({1}): {2}",
+                        blobUrls[i].Oid, blobUrls[i].Error.HttpStatusCode, blobUrls[i].Error.Message);
+                    throw BuildLfsExceptionFromBlobError(blobUrls[i]);
+                }
+
                 // Null Actions means the server already has the object, so there is nothing to
                 // upload.
                 if (blobUrls[i].Actions == null)
@@ -504,7 +512,7 @@ namespace Codice.Foreign.Git.Lfs
             using (HttpWebResponse httpWebResponse = request.GetResponse() as HttpWebResponse)
             using (Stream responseStream = httpWebResponse.GetResponseStream())
             using (FileStream fileStream = new FileStream(path,
-                FileMode.OpenOrCreate, FileAccess.Write))
+                FileMode.Create, FileAccess.Write))
             {
                 WriteToFile(responseStream, fileStream, size);
             }
