@@ -146,10 +146,10 @@ namespace Codice.Foreign
                     "unknown_name" :
                     blobNode.Name;
 
-                // A failure does not stop the sync: it is logged and an empty blob is used, so the
-                // tree records empty content for this file.
+                // A failure is logged and rethrown, so the tree never records content for this
+                // file that it does not have.
                 mLog.ErrorFormat(
-                    "The blob with name '{0}' cannot be processed. Returning an empty blob. Error: {1}",
+                    "The blob with name '{0}' cannot be processed. Error: {1}",
                     blobName,
                     ex.Message);
 
@@ -158,7 +158,7 @@ namespace Codice.Foreign
                     Environment.NewLine,
                     ex.StackTrace);
 
-                return mBlobBuilder.BuildEmptyBlob();
+                throw;
             }
         }
 
