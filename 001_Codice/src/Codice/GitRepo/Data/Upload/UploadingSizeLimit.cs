@@ -46,7 +46,7 @@ namespace Codice.GitRepo.Data.Upload
 
                 mCurrentSize -= size;
 
-                Monitor.Pulse(mLock);
+                Monitor.PulseAll(mLock);
             }
             finally
             {
