@@ -51,7 +51,7 @@ namespace Codice.LogWrapper
         }
 
         /// <summary>
-        /// The value is clamped to 0..MaxDays using MaxDays as it stands when this is set, so
+        /// The value is clamped to 0..MaxDays - 1 using MaxDays as it stands when this is set, so
         /// MaxDays must be configured first or the default of 3 caps it. Zero means no compression
         /// thread is started.
         /// </summary>
@@ -66,9 +66,9 @@ namespace Codice.LogWrapper
                     return;
                 }
 
-                if (value > mMaxDays)
+                if (value >= mMaxDays)
                 {
-                    mCompressLast = mMaxDays;
+                    mCompressLast = mMaxDays - 1;
                     return;
                 }
 
