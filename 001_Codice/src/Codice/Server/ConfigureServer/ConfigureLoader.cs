@@ -59,6 +59,7 @@ namespace Codice.Server.ConfigureServer
             catch (Exception e)
             {
                 Console.WriteLine(ConfigureServerLocalization.GetString(ConfigureServerLocalization.Name.Error) + e.Message);
+                return (-1);
             }
             return (0);
         }
