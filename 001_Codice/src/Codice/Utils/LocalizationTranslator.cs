@@ -86,7 +86,7 @@ namespace Codice.Utils
          {
              get
              {
-                 return mTranslations.Count > 0 && mEnTranslations.Count > 0;
+                 return mTranslations.Count == 0 && mEnTranslations.Count == 0;
              }
          }
  
