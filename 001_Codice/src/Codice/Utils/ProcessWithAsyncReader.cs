@@ -32,16 +32,16 @@ namespace Codice.Utils
             mbNoOutput = bNotOutput;
             mCommand = command;
             mProcess = GetCommonProcess(command, path);
+            // Stdin is redirected only when there is input to write.
+            mProcess.StartInfo.RedirectStandardInput = HasInput();
 
-            // With no output wanted, nothing is redirected or read, and GetOutput and GetError
+            // With no output wanted, no output is redirected or read, and GetOutput and GetError
             // return "".
             if (!mbNoOutput)
             {
                 mProcess.StartInfo.UseShellExecute = false;
                 mProcess.StartInfo.RedirectStandardOutput = true;
                 mProcess.StartInfo.RedirectStandardError = true;
-                // Stdin is redirected only when there is input to write.
-                mProcess.StartInfo.RedirectStandardInput = HasInput();
 
                 Encoding encoding = CmdRunnerEncoding.Default;
                 mProcess.StartInfo.StandardOutputEncoding = encoding;
