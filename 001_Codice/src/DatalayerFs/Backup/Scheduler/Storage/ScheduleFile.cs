@@ -172,6 +172,7 @@ namespace DatalayerFs.Backup.Scheduler.Storage
                 if (writer.Position > 10L)
                 {
                     //Concurrent create. Another process is writing the file.
+                    schedule.RollbackForAppend(writer);
                     return false;
                 }
 
