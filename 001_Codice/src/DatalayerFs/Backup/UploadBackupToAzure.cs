@@ -117,12 +117,15 @@ namespace DatalayerFs.Backup
                 mBlobContainerClient, $"{blobName}/", cancellationToken);
 
             var blobBatchClient = mBlobServiceClient.GetBlobBatchClient();
-            await blobBatchClient.DeleteBlobsAsync(
-                blobUris,
-                DeleteSnapshotsOption.IncludeSnapshots,
-                cancellationToken);
+            for (int i = 0; i < blobUris.Count; i += MaxBatchSize)
+            {
+                await blobBatchClient.DeleteBlobsAsync(
+                    blobUris.GetRange(i, Math.Min(MaxBatchSize, blobUris.Count - i)),
+                    DeleteSnapshotsOption.IncludeSnapshots,
+                    cancellationToken);
+            }
 
-            // Reached only when the batch call returns without throwing, so this is a fixed
+            // Reached only when every batch call returns without throwing, so this is a fixed
             // success marker and not a status read from a response.
             scope.Span.SetTag(Tags.HttpStatusCode, "200");
         }
@@ -156,7 +159,7 @@ namespace DatalayerFs.Backup
 
                     // Prefixes outside the base path are skipped, so the slice below never cuts a
                     // shorter string.
-                    if (!prefix.StartsWith(mRemoteBasePath))
+                    if (prefix == null || !prefix.StartsWith(mRemoteBasePath))
                         continue;
 
                     // For base path "p/" and prefix "p/f1/", this yields "f1". Replace strips
@@ -261,6 +264,7 @@ namespace DatalayerFs.Backup
         readonly string mRemoteBasePath;
 
         const string Delimiter = "/";
+        const int MaxBatchSize = 256;
         const string ServiceName = "backup.http-client";
         const string BlobNameTag = "blobName";
     }
