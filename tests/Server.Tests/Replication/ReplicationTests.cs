@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Replication;
+using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
 using PlasticPipe;
@@ -125,6 +127,21 @@ namespace Server.Tests.Replication
 
             Assert.Equal(EnumReplicationStatus.Error, status.Status);
             Assert.NotNull(status.ErrorException);
+        }
+
+        [Fact]
+        public void NewObjectsInfoSkipsARequestedBranchTheRepositoryLacks()
+        {
+            RepositoryInfo rep = mServer.Remote<IRepositoryHandler>()
+                .CreateRepository(NewName("sync"), RepositoryType.VCS);
+            BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id);
+            SyncNewObjectsInfoRequest request = new SyncNewObjectsInfoRequest();
+            request.Branches = new List<Guid> { main.GUID, Guid.NewGuid() };
+
+            SyncNewObjectsInfoResponse info = mServer.Remote<IReplicationHandler>().GetNewObjectsInfo(
+                rep.Id, new SerializedSyncNewObjectsInfoRequest(request)).Data;
+
+            Assert.Equal(main.GUID, Assert.Single(info.Branches).GUID);
         }
 
         internal static ChangesetInfo LastChangeset(int port, RepId repId)
