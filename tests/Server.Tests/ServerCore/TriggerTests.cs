@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 
@@ -46,6 +47,22 @@ namespace Server.Tests.ServerCore
 
             Assert.Equal(bCheckedIn, e == null);
             Assert.Equal(bCheckedIn ? 1 : 0, mServer.Remote<IItemHandler>().GetLastChangesetOnBranch(rep.Id, mainId).ChangesetId);
+        }
+
+        [Fact]
+        public void TriggerRunsAnExecutableWhosePathHoldsAnApostrophe()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "trigger-" + Guid.NewGuid().ToString("N"), "it's");
+            Directory.CreateDirectory(dir);
+            string exe = Path.Combine(dir, "true");
+            File.CreateSymbolicLink(exe, "/bin/true");
+            RepositoryInfo rep = mHandlers.NewRepository();
+            long mainId = mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id;
+
+            long cset = WithTrigger(NewTrigger(EnumTriggerType.checkin, EnumTriggerEventType.before, "\"" + exe + "\" x"),
+                () => mHandlers.CheckIn(rep, mainId, 0, "a.txt", "a"));
+
+            Assert.Equal(1, cset);
         }
 
         [Fact]
