@@ -87,6 +87,25 @@ namespace Server.Tests.Storage
             Assert.Contains(fill(expected), JetTool(args(check)));
         }
 
+        // Two branches without changesets, their heads set where no changeset is: neither has a
+        // valid head, and both are reported.
+        [Fact]
+        public void ValidateBranchHeadsGoesOnAfterABranchWithoutAValidHead()
+        {
+            RepositoryInfo rep = RepositoryWithCheckins(1);
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            long main = branches.GetMainBranch(rep.Id).BranchId;
+            long[] tasks = new[] { "task1", "task2" }.Select(name => branches.CreateBranch(
+                new BranchInfo(name) { RepId = rep.Id, ParentBranch = main, Changeset = 1 }).BranchId).ToArray();
+            string copy = CopyRepository(rep);
+            foreach (long task in tasks)
+                JetTool("updatebranchhead", Path.Combine(copy, "branches", "branches.dat"), task.ToString(), "99");
+
+            string output = JetTool("validatebranchheads", copy);
+            foreach (long task in tasks)
+                Assert.Contains("Branch " + task + " head 99 doesn't exist. No valid head has been found", output);
+        }
+
         // The directory revision is looked up in the tree index first.
         [Fact]
         public void PrintDirChildrenReportsADirectoryRevisionThatTheTreeIndexLacks()
