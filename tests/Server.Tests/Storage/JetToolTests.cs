@@ -106,6 +106,19 @@ namespace Server.Tests.Storage
                 Assert.Contains("Branch " + task + " head 99 doesn't exist. No valid head has been found", output);
         }
 
+        // The first row is marked deleted (its id, the row's first four bytes, set to -1): no row
+        // comes before it.
+        [Theory]
+        [InlineData("changesets/changesets.dat", "lookfordeletedcsets",
+            "Deleted changeset at 10 (previous objid:none, csetId:none)")]
+        [InlineData("revisions/revisions.dat", "lookfordeletedrevs", "Deleted revision at 10 (previous revid:-1)")]
+        public void ADeletedFirstRowIsListedWithoutAPreviousRow(string file, string command, string expected)
+        {
+            string copy = CopyRepository(RepositoryWithCheckins(1));
+            JetTool("updateobjectid", Path.Combine(copy, file), "-1", "10");
+            Assert.Contains(expected, JetTool(command, copy));
+        }
+
         // The directory revision is looked up in the tree index first.
         [Fact]
         public void PrintDirChildrenReportsADirectoryRevisionThatTheTreeIndexLacks()
