@@ -134,6 +134,17 @@ namespace Server.Tests.Security
             Assert.DoesNotContain("all", Lines(LoaderOutput("umtool", "lg")));
         }
 
+        [Fact]
+        public void UmtoolRenamesAGroupWithoutRenamingAMemberWhoseNameEndsLikeIt()
+        {
+            Ok("cu", "webdev", "p");
+            Ok("cg", "dev");
+            Ok("autg", "webdev", "dev");
+            Ok("rng", "dev", "ops");
+
+            Assert.Equal(new[] { "webdev" }, Lines(LoaderOutput("umtool", "lmfg", "ops")));
+        }
+
         [Theory]
         [InlineData("cu", "onlyname")]
         [InlineData("cu", "", "pwd")]
