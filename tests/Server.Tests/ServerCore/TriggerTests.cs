@@ -79,6 +79,19 @@ namespace Server.Tests.ServerCore
             }
         }
 
+        [Fact]
+        public void MoveBranchTriggerLetsTheMainBranchBeRenamed()
+        {
+            RepositoryInfo rep = mHandlers.NewRepository();
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            long mainId = branches.GetMainBranch(rep.Id).Id;
+
+            WithTrigger(NewTrigger(EnumTriggerType.mvbranch, EnumTriggerEventType.before, "true"),
+                () => { branches.RenameBranch(rep.Id, mainId, "/trunk"); return 0; });
+
+            Assert.Contains("/trunk", branches.GetBranchList(rep.Id).Select(b => b.Name));
+        }
+
         T WithTrigger<T>(TriggerInfo trigger, Func<T> action)
         {
             ITriggerHandler triggers = mServer.Remote<ITriggerHandler>();
