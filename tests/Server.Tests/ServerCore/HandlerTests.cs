@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 
 using Codice.CM.Common;
@@ -157,6 +158,33 @@ namespace Server.Tests.ServerCore
 
             Assert.Equal(new[] { cs1 }, result.AncestorCsetIds);
             Assert.Equal(1, result.ResultConflicts.FileConflicts.Count);
+        }
+
+        [Fact]
+        public void AMergeRuleWithNoDestinationBranchesLeavesTheMergeAllowed()
+        {
+            RepositoryInfo rep = NewRepository();
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            long mainId = branches.GetMainBranch(rep.Id).Id;
+            long cs1 = CheckIn(rep, mainId, 0, "a.txt", "one\n");
+            BranchInfo task = branches.CreateBranch(new BranchInfo("task") { RepId = rep.Id, ParentBranch = mainId });
+            long taskCset = CheckIn(rep, task.Id, cs1, "b.txt", "two\n");
+
+            // A rule saved with no "to" branches, as the web admin stores an empty matching.
+            string rulesFile = Path.Combine(AppContext.BaseDirectory, "mergerules.conf");
+            File.WriteAllText(rulesFile,
+                "[{\"enabled\":true,\"repositories\":\"*\",\"rule\":\"restrict_merges_to_branch\",\"from\":{\"branchNames\":[\"main\"]}}]");
+            try
+            {
+                MergeResult result = mServer.Remote<IItemHandler>().CalculateMerge(
+                    new MergeSource { repInfo = rep, srcCsetId = taskCset, dstCsetId = cs1, dstBrId = mainId });
+
+                Assert.Empty(result.ResultConflicts.FileConflicts);
+            }
+            finally
+            {
+                File.Delete(rulesFile);
+            }
         }
 
         [Fact]
