@@ -138,6 +138,39 @@ namespace Server.Tests.ServerCore
             }
         }
 
+        // The audit log's chain goes on across a restart: the second start takes up the hash of the
+        // log's single line, so the whole log passes the tamper check.
+        [Fact]
+        public void AuditLogChainGoesOnAcrossARestart()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "audit-" + Guid.NewGuid().ToString("N"));
+            string log = Path.Combine(dir, "audit.log");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    // The copied settings may name the shared log already: this one takes its place.
+                    using (SecondServer server = new SecondServer(string.Empty, d => File.WriteAllText(
+                        Path.Combine(d, "server.conf"), System.Text.RegularExpressions.Regex.Replace(
+                            File.ReadAllText(Path.Combine(d, "server.conf")), "<AuditLogFile>.*</AuditLogFile>",
+                            string.Empty).Replace("</ServerConfigData>", "<AuditLogFile>" + log + "</AuditLogFile></ServerConfigData>"))))
+                    {
+                        IRepositoryHandler repositories = Remote<IRepositoryHandler>(server.Port);
+                        repositories.DeleteRepository(repositories.CreateRepository(
+                            "aud" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS).Id);
+                    }
+                }
+
+                Assert.Equal(2, File.ReadAllLines(log).Length);
+                Codice.Audit.Log.ValidateLogFile(log);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
         static string ReadShared(string path)
         {
             using (StreamReader reader = new StreamReader(new FileStream(
