@@ -34,6 +34,14 @@ namespace Server.Tests.Client
         }
 
         [Fact]
+        public void ChangeReviewCommentsAreOrderedByTheirModifiedDate()
+        {
+            Query query = FindQueryParser.Parse("find changereviewcomment order by modifieddate desc", null, null);
+
+            Assert.Equal(EnumQueryAttributeType.CommentModifiedDate, query.OrderByFieldType);
+        }
+
+        [Fact]
         public void SyntaxErrorIsReportedInErrors()
         {
             QueryParser parser = BuildParser("find revision where size >");
