@@ -222,6 +222,7 @@ namespace DatalayerFs.Backup
                         mClient);
 
                 result.AddRange(response.CommonPrefixes);
+                marker = response.NextMarker;
             } while (marker != null);
 
             return result;
