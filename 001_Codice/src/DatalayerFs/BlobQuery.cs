@@ -225,6 +225,7 @@ namespace DatalayerFs
                 if (revInfo.Size == 0 || revInfo.Type == EnumRevisionType.enDirectory)
                     continue;
 
+                dataRequest.type = EnumDataType.enData;
                 dataRequest.objId = revInfo.Id;
 
                 int archiveRevId;
@@ -234,6 +235,10 @@ namespace DatalayerFs
                     dataRequest.objId = archiveRevId;
                 }
 
+                if (repBlobIndexCache.Contains(dataRequest))
+                    continue;
+
+                dataRequest.type = EnumDataType.enExternal;
                 if (repBlobIndexCache.Contains(dataRequest))
                     continue;
 
