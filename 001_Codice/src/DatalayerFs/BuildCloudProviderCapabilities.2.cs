@@ -6,7 +6,7 @@ using DatalayerFs.Cloud.Azure;
 
 namespace DatalayerFs
 {
-    internal static class BuildCloudProviderCapabilities
+    internal static partial class BuildCloudProviderCapabilities
     {
         /// <summary>
         /// Only when organizations are off must the server id pass CloudFolderName.IsValidValue; a
