@@ -228,7 +228,7 @@ namespace DatalayerFs.Caches
                 mContainersByOrganization.Remove(orgId);
 
                 IEnumerable<OrgIdAndRepIdCacheKey> repKeys = mContainersByRepository.Keys.Where(
-                    k => (k.mOrgId == orgId));
+                    k => (k.mOrgId == orgId)).ToList();
 
                 foreach (var key in repKeys)
                 {
