@@ -554,6 +554,7 @@ namespace DatalayerFs.Cloud
             void Proxy.ISaveResult.SaveBlob(
                 long objId, byte[] data, int dataSize, bool bUpdateObjId)
             {
+                mSize += dataSize;
                 // Only the first dataSize bytes of data hold the packet. The stream is read-only.
                 using (MemoryStream input =
                        new MemoryStream(data, 0, dataSize, false))
