@@ -604,7 +604,7 @@ namespace DatalayerFs.Cloud
                                     revId,
                                     (short)compressionType,
                                     segment,
-                                    true,
+                                    bIsLast,
                                     data,
                                     count,
                                     out writeCacheFilePath))
