@@ -55,8 +55,16 @@ namespace DatalayerFs.Cloud
                         BackupMode.Enter(orgId, repId, mGetActiveCalls, mGetRunningInstances);
                         // Pending partial usage of this repository is flushed before its usage is
                         // recalculated below.
-                        if (ServerPartialUsage.HasPartialUsage(orgId, repId))
-                            usageMonitor.FlushUsage();
+                        try
+                        {
+                            if (ServerPartialUsage.HasPartialUsage(orgId, repId))
+                                usageMonitor.FlushUsage();
+                        }
+                        catch
+                        {
+                            BackupMode.Leave(orgId, repId);
+                            throw;
+                        }
                     }
 
                     try
