@@ -215,8 +215,8 @@ namespace DatalayerFs.Cloud
                     Size = pointers[i].Size
                 };
 
-                // Duplicate pointers share an oid; the last index wins and earlier slots stay
-                // null.
+                // Duplicate pointers share an oid; the last index wins and earlier slots are
+                // filled from it once the response is read.
                 oidToIndex[oid] = i;
             }
 
@@ -296,6 +296,18 @@ namespace DatalayerFs.Cloud
                     obj.Actions.Download.Href,
                     obj.Actions.Download.Headers,
                     hrefAuthorization);
+            }
+
+            // Duplicate pointers reuse the download resolved for their shared oid.
+            for (int i = 0; i < pointers.Count; i++)
+            {
+                if (downloads[i] != null)
+                    continue;
+
+                Download resolved = downloads[oidToIndex[objectSpecs[i].Oid]];
+                if (resolved != null)
+                    downloads[i] = new Download(
+                        pointers[i], resolved.Href, resolved.Headers, resolved.AuthorizationHeaderValue);
             }
 
             return downloads;
