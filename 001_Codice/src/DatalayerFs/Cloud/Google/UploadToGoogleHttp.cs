@@ -206,7 +206,7 @@ namespace DatalayerFs.Cloud.Google
                 using ByteArrayContent dataContent = new(buffer, 0, dataSize);
                 dataContent.Headers.Add("Content-Type", "application/octet-stream");
 
-                using MultipartContent multipart = new(BOUNDRY_STRING);
+                using MultipartContent multipart = new("related", BOUNDRY_STRING);
                 // In a multipart upload the JSON metadata part must come before the data part.
                 multipart.Add(metaDataContent);
                 multipart.Add(dataContent);
