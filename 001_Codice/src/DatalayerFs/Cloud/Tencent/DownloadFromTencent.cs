@@ -124,6 +124,9 @@ namespace DatalayerFs.Cloud.Tencent
                     dataRequest.Segment,
                     blobKey, tmpReadCacheFilePath, signKey, signKeyTime, tencentClient, cancellationToken);
 
+                if (dataSize == NO_DATA_WAS_AVAILABLE_ON_CLOUD)
+                    return dataSize;
+
                 await MoveFile.WithRetriesAsync(
                     tmpReadCacheFilePath,
                     readCacheFilePath, MAX_NUM_RETRIES, cancellationToken);

@@ -42,6 +42,9 @@ namespace DatalayerFs.Cloud.Tencent
                            blobUri, signKey, signKeyTime, tencentClient, token),
                        cancellationToken))
             {
+                if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                    return -1;
+
                 response.EnsureSuccessStatusCode();
 
                 // Content-Length is read from the content headers, while custom metadata comes
