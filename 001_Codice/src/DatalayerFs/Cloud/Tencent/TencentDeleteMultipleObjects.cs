@@ -262,9 +262,11 @@ namespace DatalayerFs.Cloud.Tencent
             string key = null;
             string code = null;
             string message = null;
+            bool advanced = false;
 
-            while (xmlReader.Read())
+            while (advanced || xmlReader.Read())
             {
+                advanced = false;
                 if (xmlReader.NodeType == XmlNodeType.EndElement)
                 {
                     if (xmlReader.Name.Equals("Error", StringComparison.OrdinalIgnoreCase))
@@ -280,19 +282,23 @@ namespace DatalayerFs.Cloud.Tencent
 
                 if (xmlReader.Name.Equals("Key", StringComparison.OrdinalIgnoreCase))
                 {
-                    key = xmlReader.ReadContentAsString();
+                    key = xmlReader.ReadElementContentAsString();
+                    advanced = true;
                 }
                 else if (xmlReader.Name.Equals("Code", StringComparison.OrdinalIgnoreCase))
                 {
-                    code = xmlReader.ReadContentAsString();
+                    code = xmlReader.ReadElementContentAsString();
+                    advanced = true;
                 }
                 else if (xmlReader.Name.Equals("Message", StringComparison.OrdinalIgnoreCase))
                 {
-                    message = xmlReader.ReadContentAsString();
+                    message = xmlReader.ReadElementContentAsString();
+                    advanced = true;
                 } else
                 {
                     // An unknown child is skipped together with its contents.
                     xmlReader.Skip();
+                    advanced = true;
                 }
             }
 
