@@ -121,8 +121,10 @@ namespace DatalayerFs.Cloud.Tencent
             XmlReader xmlReader,
             List<string> commonPrefixes)
         {
-            while (xmlReader.Read())
+            bool advanced = false;
+            while (advanced || xmlReader.Read())
             {
+                advanced = false;
                 if (xmlReader.NodeType == XmlNodeType.EndElement)
                     return;
 
@@ -134,10 +136,12 @@ namespace DatalayerFs.Cloud.Tencent
                     StringComparison.OrdinalIgnoreCase))
                 {
                     commonPrefixes.Add(xmlReader.ReadElementContentAsString());
+                    advanced = true;
                     continue;
                 }
 
                 xmlReader.Skip();
+                advanced = true;
             }
         }
     }
