@@ -79,9 +79,11 @@ namespace DatalayerFs.Cloud.Tencent
             {
                 string nextMarker = null;
                 List<string> commonPrefixes = new List<string>();
+                bool advanced = false;
 
-                while (xmlReader.Read())
+                while (advanced || xmlReader.Read())
                 {
+                    advanced = false;
                     if (xmlReader.NodeType != XmlNodeType.Element)
                         continue;
 
@@ -90,6 +92,7 @@ namespace DatalayerFs.Cloud.Tencent
                            StringComparison.OrdinalIgnoreCase))
                     {
                         nextMarker = xmlReader.ReadElementContentAsString();
+                        advanced = true;
                         continue;
                     }
 

@@ -127,9 +127,11 @@ namespace DatalayerFs.Cloud.Tencent
             {
                 string nextMarker = null;
                 List<Result.Content> contents = new List<Result.Content>();
+                bool advanced = false;
 
-                while (xmlReader.Read())
+                while (advanced || xmlReader.Read())
                 {
+                    advanced = false;
                     if (xmlReader.NodeType != XmlNodeType.Element)
                         continue;
 
@@ -138,6 +140,7 @@ namespace DatalayerFs.Cloud.Tencent
                         StringComparison.OrdinalIgnoreCase))
                     {
                         nextMarker = xmlReader.ReadElementContentAsString();
+                        advanced = true;
                         continue;
                     }
 
@@ -169,9 +172,11 @@ namespace DatalayerFs.Cloud.Tencent
         {
             string key = null;
             int size = -1;
+            bool advanced = false;
 
-            while (xmlReader.Read())
+            while (advanced || xmlReader.Read())
             {
+                advanced = false;
                 if (xmlReader.NodeType == XmlNodeType.EndElement)
                 {
                     if(xmlReader.Name.Equals(
@@ -190,6 +195,7 @@ namespace DatalayerFs.Cloud.Tencent
                         StringComparison.OrdinalIgnoreCase))
                 {
                     key = xmlReader.ReadElementContentAsString();
+                    advanced = true;
                     continue;
                 }
 
@@ -198,12 +204,14 @@ namespace DatalayerFs.Cloud.Tencent
                     StringComparison.OrdinalIgnoreCase))
                 {
                     size = xmlReader.ReadElementContentAsInt();
+                    advanced = true;
                     continue;
                 }
 
                 // Skip moves past the whole subtree, so nested elements are never mistaken for Key
                 // or Size.
                 xmlReader.Skip();
+                advanced = true;
             }
 
             return new Result.Content(key, size);
