@@ -585,6 +585,7 @@ namespace DatalayerFs.DataQueries
                     mAttributeId.Value,
                     branchIds,
                     mStorageFiles);
+                mHiddenBranchIds.UnionWith(mHiddenBranchIdsForChangesetsCheck);
             }
 
             internal void FilterBranches(List<BranchRow> branches)
