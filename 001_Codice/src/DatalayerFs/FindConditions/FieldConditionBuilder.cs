@@ -431,9 +431,11 @@ namespace DatalayerFs.FindConditions
                 return string.IsNullOrEmpty;
 
             // Without wildcards the pattern is compared with ==, which is ordinal and
-            // case-sensitive, even for ILIKE.
+            // case-sensitive. ILIKE compares with invariant culture and ignores case.
             if (!ContainsLikeSpecialChars(likePattern, 0, likePattern.Length))
             {
+                if (caseInsensitive)
+                    return delegate (string val) { return string.Equals(val, likePattern, StringComparison.InvariantCultureIgnoreCase); };
                 return delegate (string val) { return val == likePattern; };
             }
 
@@ -517,7 +519,7 @@ namespace DatalayerFs.FindConditions
 
             return delegate (string val)
             {
-                return likeRegex.IsMatch(val);
+                return val != null && likeRegex.IsMatch(val);
             };
         }
 
