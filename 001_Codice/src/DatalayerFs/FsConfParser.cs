@@ -519,11 +519,14 @@ namespace DatalayerFs
 
         /// <summary>
         /// Integer division truncates: 3221225472 bytes gives 3, and anything under 1073741824
-        /// gives 0. GetBlobDataSize reads 0 back as long.MaxValue. Convert.ToInt32 throws
-        /// OverflowException when the quotient exceeds int.MaxValue.
+        /// gives 0. GetBlobDataSize reads 0 back as long.MaxValue, so long.MaxValue gives 0.
+        /// Convert.ToInt32 throws OverflowException when the quotient exceeds int.MaxValue.
         /// </summary>
         public static int BytesToGigabytes(long byteSize)
         {
+            if (byteSize == long.MaxValue)
+                return 0;
+
             return Convert.ToInt32(byteSize / BYTES_PER_GIGABYTE);
         }
 
