@@ -751,7 +751,15 @@ namespace DatalayerFs
                     }
                     catch (Exception ex)
                     {
-                        await pendingWrite.ConfigureAwait(false);
+                        try
+                        {
+                            await pendingWrite.ConfigureAwait(false);
+                        }
+                        catch (Exception)
+                        {
+                            // The pending write has settled; its error is either ex itself or
+                            // secondary to it, so ex decides what happens next.
+                        }
 
                         // Partly stored segments are dropped so a retry or a later hydration
                         // rewrites them from segment 0.
