@@ -204,7 +204,8 @@ namespace DatalayerFs
                 if (info.IsSymbolicLink)
                 {
                     UnixSymbolicLinkInfo symLinkInfo = new UnixSymbolicLinkInfo(path);
-                    FileInfo retargetInfo = new FileInfo(symLinkInfo.ContentsPath);
+                    FileInfo retargetInfo = new FileInfo(System.IO.Path.Combine(
+                        System.IO.Path.GetDirectoryName(path), symLinkInfo.ContentsPath));
                     return retargetInfo.Length;
                 }
             }
