@@ -34,7 +34,7 @@ namespace DatalayerFs.OrganizationMoving
 
             try
             {
-                await using FileStream fs = File.OpenWrite(destinationFilePath);
+                await using FileStream fs = File.Create(destinationFilePath);
                 await blobClient.DownloadToAsync(fs, cancellationToken);
             }
             finally
