@@ -40,7 +40,7 @@ namespace DatalayerFs.OrganizationMoving
 
                 try
                 {
-                    await using FileStream fs = File.OpenWrite(destinationFilePath);
+                    await using FileStream fs = File.Create(destinationFilePath);
                     await storageClient.DownloadObjectAsync(
                         mBucketName,
                         mMetadataBundleBlobKey,
