@@ -106,7 +106,7 @@ namespace DatalayerFs
             SecuredPathRow securedPath = SecuredPathReader.ReadFirst(new FindBySecuredPathId(objId),
                 mStorageFiles.GetRepositorySecuredPathsFile(orgId, repId));
             if (!SecuredPathRow.IsEmpty(ref securedPath))
-                return securedPath.AclId;
+                return securedPath.OwnerId;
 
             LinkRow linkRow = LinkReader.ReadFirst(new FindByLinkId(objId),
                 mStorageFiles.GetRepositoryLinksFile(orgId, repId));
