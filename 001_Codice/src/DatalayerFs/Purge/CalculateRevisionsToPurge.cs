@@ -203,11 +203,11 @@ namespace DatalayerFs.Purge
                      mGetStorageDataSize))
                 {
                     // A cancelled or aborted calculation moves the request from
-                    // CalculatingRevisions to PurgeQueued and reports false.
+                    // CalculatingRevisions back to CalculationQueued and reports false.
                     PurgeWriter.UpdatePurgeStatus(
                         purgeId,
                         PurgeStatus.CalculatingRevisions,
-                        PurgeStatus.PurgeQueued,
+                        PurgeStatus.CalculationQueued,
                         purgesFile);
                     return false;
                 }
