@@ -87,7 +87,8 @@ namespace DatalayerFs
             IMemoryMappedStorageFile repositoriesFile)
         {
             List<RepositoryRow> movedRepos = RepositoryWriter.Remove(
-                new FindByRepositoryNameOffsetParentAndStates(
+                new FindByRepositoryTypeNameOffsetParentAndStates(
+                    (byte)RepositoryType.Project,
                     nameOffset,
                     RepId.Invalid.Id,
                     RepId.Invalid.DeprecatedModuleId,
