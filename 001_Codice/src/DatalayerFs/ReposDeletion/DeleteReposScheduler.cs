@@ -118,7 +118,7 @@ namespace DatalayerFs.ReposDeletion
                 {
                     // Waits min(5 minutes, check interval) before the first sweep. Wait returns
                     // true only when pulsed, which means Stop was called.
-                    if (System.Threading.Monitor.Wait(mLock, Math.Min(
+                    if (mbIsStopped || System.Threading.Monitor.Wait(mLock, Math.Min(
                         MILLIS_AWAIT_AFTER_RESTART, mFrequencyCheckMillis)))
                     {
                         return;
@@ -148,7 +148,8 @@ namespace DatalayerFs.ReposDeletion
 
                     lock (mLock)
                     {
-                        System.Threading.Monitor.Wait(mLock, awaitFor);
+                        if (!mbIsStopped)
+                            System.Threading.Monitor.Wait(mLock, awaitFor);
                     }
                 }
             }
