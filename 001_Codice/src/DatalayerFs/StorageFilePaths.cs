@@ -1173,9 +1173,11 @@ namespace DatalayerFs
             string prefix,
             string suffix)
         {
-            // Scans "org_<orgId>" under the base path. A missing folder yields an empty set.
-            var directory =
-                new DirectoryInfo(Path.Combine(basePath, GetOrganizationFolderName(orgId)));
+            // Scans "org_<orgId>" under the base path, or the base path itself for org 0. A
+            // missing folder yields an empty set.
+            var directory = orgId != 0 ?
+                new DirectoryInfo(Path.Combine(basePath, GetOrganizationFolderName(orgId))) :
+                new DirectoryInfo(basePath);
 
             if (!directory.Exists)
                 return [];
