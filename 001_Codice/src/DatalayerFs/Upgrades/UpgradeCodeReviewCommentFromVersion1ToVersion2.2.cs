@@ -116,6 +116,7 @@ namespace DatalayerFs.Upgrades
             catch
             {
                 srcFile.RollbackForReplace();
+                throw;
             }
         }
 
