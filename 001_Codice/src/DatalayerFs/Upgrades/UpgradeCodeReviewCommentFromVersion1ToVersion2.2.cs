@@ -129,7 +129,7 @@ namespace DatalayerFs.Upgrades
             // Source and destination offsets advance together by 52 and 61 bytes, so each row read
             // maps to exactly one row written.
             for (long offsetToUse = 10;
-                 offsetToUse < srcLength;
+                 offsetToUse + 52 <= srcLength;
                  offsetToUse += 52)
             {
                 ReviewCommentRow_Version1 commentVersion1 =

@@ -113,6 +113,7 @@ namespace DatalayerFs.Upgrades
             catch
             {
                 srcFile.RollbackForReplace();
+                throw;
             }
         }
 
@@ -125,7 +126,7 @@ namespace DatalayerFs.Upgrades
             long writePosition = dstOffset;
 
             for (long readPosition = StorageUtils.DATA_ROW_OFFSET;
-                    readPosition < srcLength;
+                    readPosition + ReviewCommentRow_Version1.SIZE_OF <= srcLength;
                     readPosition += ReviewCommentRow_Version1.SIZE_OF)
             {
                 ReviewCommentRow_Version1 commentVersion0 =

@@ -173,7 +173,7 @@ namespace DatalayerFs.Upgrades
             long reviewsOffsetToUse = dstReviewsOffset;
 
             for (long offsetToUse = 10;
-                offsetToUse < srcReviewsLength;
+                offsetToUse + 62 <= srcReviewsLength;
                 offsetToUse += 62)
             {
                 ReviewRow_Version1 review =

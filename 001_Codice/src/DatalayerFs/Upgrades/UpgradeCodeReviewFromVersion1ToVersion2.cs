@@ -172,7 +172,7 @@ namespace DatalayerFs.Upgrades
             long reviewUserPosition = reviewUsersOffset;
             long reviewsPosition = dstReviewsOffset;
 
-            for (long i = StorageUtils.DATA_ROW_OFFSET; i < srcReviewsLength; i += REVIEW_SOURCE_LENGTH_OF)
+            for (long i = StorageUtils.DATA_ROW_OFFSET; i + REVIEW_SOURCE_LENGTH_OF <= srcReviewsLength; i += REVIEW_SOURCE_LENGTH_OF)
             {
                 ReviewRow_Version1 reviewVersion0 = *((ReviewRow_Version1*)(srcReviewsData + i));
 
