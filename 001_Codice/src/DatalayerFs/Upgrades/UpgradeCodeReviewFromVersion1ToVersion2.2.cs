@@ -159,6 +159,7 @@ namespace DatalayerFs.Upgrades
             catch
             {
                 srcReviewFile.RollbackForReplace();
+                throw;
             }
         }
 
