@@ -153,6 +153,7 @@ namespace DatalayerFs.Upgrades
             catch
             {
                 srcReviewFile.RollbackForReplace();
+                throw;
             }
         }
 
