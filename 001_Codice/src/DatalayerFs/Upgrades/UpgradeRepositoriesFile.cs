@@ -479,12 +479,16 @@ namespace DatalayerFs.Upgrades
                 {
                     long sizeWritten = 0;
                     long upgradeFileOffset;
-                    // For example, 1000 source bytes reserve 1200. Only sizeWritten bytes are kept
-                    // on release.
+                    // Smallest v2 row: fixed fields, Type byte and the one-byte length prefix of an
+                    // empty name.
+                    const int minSourceRowSize =
+                        (sizeof(uint) * 3) + sizeof(int) + GuidSerializer.GUID_SIZE + sizeof(byte) + sizeof(byte);
+                    // Enough room for the largest possible row count. Only sizeWritten bytes are
+                    // kept on release.
                     byte* upgradeData = upgradeRepositoriesFile.AcquireAppendPointer(
                         // There is no way to know beforehand how many repositories
                         // are there without first reading the whole file, so we overcommit.
-                        (long)(dummy * 1.2), out upgradeFileOffset);
+                        (dummy / minSourceRowSize + 1) * RepositoryRow_Version3.STRUCT_SIZE, out upgradeFileOffset);
 
                     try
                     {
