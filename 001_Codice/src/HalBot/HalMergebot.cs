@@ -374,7 +374,29 @@ namespace HalBot
 
                     // The stored name may be out of date, so the full name is read again. The
                     // queue lock is held during this call.
-                    branchFullName = await mRepoApi.GetBranchName(nextBranch.Repository, nextBranch.Id, mCancelTokenSource.Token);
+                    try
+                    {
+                        branchFullName = await mRepoApi.GetBranchName(nextBranch.Repository, nextBranch.Id, mCancelTokenSource.Token);
+                    }
+                    catch (Exception ex) when (!mCancelTokenSource.IsCancellationRequested)
+                    {
+                        mLog.InfoFormat(
+                            "Could not read the name of branch {0}. It will be queued again. Error: {1}",
+                            nextBranch.FullName,
+                            ex.Message);
+
+                        EnqueueBranch(
+                            mBranchesQueue,
+                            nextBranch.Repository,
+                            nextBranch.Id,
+                            nextBranch.FullName,
+                            nextBranch.Owner,
+                            nextBranch.Comment);
+
+                        queuedButNotReadyCount++;
+
+                        continue;
+                    }
                     nextBranch.FullName = branchFullName;
                 }
                 finally
