@@ -21,7 +21,7 @@ namespace HalBot
             foreach (string profileField in profileFieldsPath)
             {
                 // Each key descends one level.
-                token = token[profileField];
+                token = token is JObject ? token[profileField] : null;
 
                 if (token == null)
                     return null;
