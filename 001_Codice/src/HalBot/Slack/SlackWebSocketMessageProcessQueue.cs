@@ -31,7 +31,7 @@ namespace HalBot.Slack
             // instead of tying up a pool thread.
             return Task.Factory.StartNew(
                 () => Run(ct),
-                TaskCreationOptions.LongRunning);
+                TaskCreationOptions.LongRunning).Unwrap();
         }
 
         internal WebSocketMessageAck EnqueueWebSocketMessage(WebSocketMessage message)
@@ -94,11 +94,11 @@ namespace HalBot.Slack
                             out Reply reply))
                         continue;
 
-                    PostMessageResponse response = await
+                    PostMessageResponse response =
                         mSlackApi.PostMessage(
                             mBotToken,
                             reply.Channel,
-                            reply.Text);
+                            reply.Text).GetAwaiter().GetResult();
 
                     if (!response.Ok)
                     {
