@@ -67,7 +67,7 @@ namespace HalPlug.Checks
             }
 
             if (infoReleaseFolder.DriveName == info.DriveName)
-                infoReleaseFolder.FreeSizeMB += info.FreeSizeMB;
+                infoReleaseFolder.FreeSizeMB = info.FreeSizeMB;
 
             return CheckRequiredSize(
                 Phase.CheckFreeSpaceReleasesFolder, path, incidents,
