@@ -181,7 +181,8 @@ namespace HalPlug.Plans
                     continue;
                 }
 
-                if (incidentRow.Severity == IncidentSeverity.WARNING)
+                if (incidentRow.Severity == IncidentSeverity.WARNING &&
+                    result == IncidentSeverity.SUCCESS)
                     result = IncidentSeverity.WARNING;
             }
 
