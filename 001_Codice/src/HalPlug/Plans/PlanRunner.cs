@@ -99,6 +99,8 @@ namespace HalPlug.Plans
             if (!TryInitJob(comment, properties, incidents, config, out jobId))
                 return;
 
+            bool bPlanCompleted = false;
+
             try
             {
                 // planId can only hold one of the three values from PlasticPlans.
@@ -119,12 +121,13 @@ namespace HalPlug.Plans
                             config, RemoteProgram.StagePlasticReleaseWithCarnageProgram);
                         break;
                 }
+                bPlanCompleted = true;
             }
             finally
             {
                 // Runs even if the plan throws. EndJob swallows its own errors, so Stop always
                 // gets its turn.
-                EndJob(jobId, status.Succeeded(), config);
+                EndJob(jobId, bPlanCompleted && status.Succeeded(), config);
                 HalCommands.Stop(config.HalClientExe, config.HalServer);
             }
         }
