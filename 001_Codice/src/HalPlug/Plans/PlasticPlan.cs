@@ -32,14 +32,23 @@ namespace HalPlug.Plans
             if (!bCanRun)
                 return;
 
-            // With agents disabled, the non-parallel path runs directly, without the try/finally
-            // of the parallel path.
+            // With agents disabled, the non-parallel path runs directly, and its try/finally
+            // stops the Mac builder on every exit.
             if (!HalCommands.AreRemoteBuildAgentsEnabled(
                 config.HalClientExe,
                 config.HalServer))
             {
-                RunTaskCycleNonParallelOptimized(
-                    objectSpec, comment, properties, incidents, config);
+                try
+                {
+                    RunTaskCycleNonParallelOptimized(
+                        objectSpec, comment, properties, incidents, config);
+                }
+                finally
+                {
+                    HalCommands.StopMacBuilder(
+                        config.HalClientExe,
+                        config.HalServer);
+                }
 
                 return;
             }
@@ -1031,17 +1040,36 @@ namespace HalPlug.Plans
 
             if (bMainWindowsInstallerExists)
             {
-                CreateReleaseFromLastTaskBuild(
-                    incidents, properties.BuildNumber, properties.BranchHead,
-                    comment, properties.BuildName, objectSpec,
-                    releaseProgram, config);
+                try
+                {
+                    CreateReleaseFromLastTaskBuild(
+                        incidents, properties.BuildNumber, properties.BranchHead,
+                        comment, properties.BuildName, objectSpec,
+                        releaseProgram, config);
+                }
+                finally
+                {
+                    HalCommands.StopMacBuilder(
+                        config.HalClientExe, config.HalServer);
+                }
             }
             else
             {
-                CreateCompleteRelease(
-                    incidents, properties.BuildNumber, properties.BranchHead,
-                    comment, properties.BuildName, objectSpec,
-                    releaseProgram, config);
+                try
+                {
+                    CreateCompleteRelease(
+                        incidents, properties.BuildNumber, properties.BranchHead,
+                        comment, properties.BuildName, objectSpec,
+                        releaseProgram, config);
+                }
+                finally
+                {
+                    HalCommands.StopRemoteBuildAgents(
+                        config.HalClientExe, config.HalServer);
+
+                    HalCommands.StopMacBuilder(
+                        config.HalClientExe, config.HalServer);
+                }
             }
 
             // Nothing is uploaded when the build or test stages left the task unacceptable.
@@ -1272,8 +1300,8 @@ namespace HalPlug.Plans
             if (!bSentToBuild)
                 return;
 
-            // The Mac builder is stopped only after a successful Mac build. Full release Mac
-            // builds use the all-installers timeout of 1 h.
+            // The Mac builder is stopped here after a successful Mac build; the caller stops it on
+            // every other exit. Full release Mac builds use the all-installers timeout of 1 h.
             bool bMacBuilt = BuildMacWithRetries(
                 config.HalClientExe,
                 config.HalServer,
