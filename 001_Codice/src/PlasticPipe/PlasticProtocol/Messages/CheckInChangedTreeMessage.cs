@@ -106,15 +106,27 @@ namespace PlasticPipe.PlasticProtocol.Messages
             // Hack to have compatibility with the client.
             // skipMergeNeededCheck is encoded inside pendingMerges at the end of the list.
             // This avoids changing the checkinsource serializer.
+            bool restoreMergeLinks = false;
+            SerializedPendingMergeLinks originalMergeLinks = null;
             if (Version == 0 && CheckInMessage.IsFlagSet(Options, CheckinOptions.SkipCheckMergeNeeded))
             {
-                // This uses the same marker link as CheckInMessage and changes the caller's
-                // CiSource in the same way.
+                // This uses the same marker link as CheckInMessage and, in the same way, puts the
+                // caller's list back once the check-in source is written.
+                originalMergeLinks = CiSource.pendingMergeLinks;
+                restoreMergeLinks = true;
                 CiSource.pendingMergeLinks =
                     CheckInMessage.AppendSkipMergeNeededCheckHackMergeLink(CiSource.pendingMergeLinks);
             }
 
-            ItemHandlerMessagesSerialization.Checkin.SerializeCheckinSource(CiSource, writer);
+            try
+            {
+                ItemHandlerMessagesSerialization.Checkin.SerializeCheckinSource(CiSource, writer);
+            }
+            finally
+            {
+                if (restoreMergeLinks)
+                    CiSource.pendingMergeLinks = originalMergeLinks;
+            }
 
             // version 0 doesn't have the CheckinOptions
             if (Version >= 1)

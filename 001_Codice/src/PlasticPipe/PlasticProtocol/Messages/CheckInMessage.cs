@@ -41,14 +41,26 @@ namespace PlasticPipe.PlasticProtocol.Messages
             // Hack to have compatibility with the client.
             // skipMergeNeededCheck is encoded inside pendingMerges at the end of the list.
             // This avoids changing the checkinsource serializer.
+            bool restoreMergeLinks = false;
+            SerializedPendingMergeLinks originalMergeLinks = null;
             if (Version == 0 && IsFlagSet(Options, CheckinOptions.SkipCheckMergeNeeded))
             {
-                // This replaces the list on the caller's CiSource, so the marker link is still
-                // there after Serialize returns.
+                // This replaces the list on the caller's CiSource only while the check-in source
+                // is written; the original list is put back afterwards.
+                originalMergeLinks = CiSource.pendingMergeLinks;
+                restoreMergeLinks = true;
                 CiSource.pendingMergeLinks = AppendSkipMergeNeededCheckHackMergeLink(CiSource.pendingMergeLinks);
             }
 
-            ItemHandlerMessagesSerialization.Checkin.SerializeCheckinSource(CiSource, writer);
+            try
+            {
+                ItemHandlerMessagesSerialization.Checkin.SerializeCheckinSource(CiSource, writer);
+            }
+            finally
+            {
+                if (restoreMergeLinks)
+                    CiSource.pendingMergeLinks = originalMergeLinks;
+            }
 
             // versions 1 and 2 have the CheckinOptions in other place
             if (Version == 0)
