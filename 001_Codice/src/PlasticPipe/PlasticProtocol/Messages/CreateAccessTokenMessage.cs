@@ -18,7 +18,8 @@ namespace PlasticPipe.PlasticProtocol.Messages
             // A presence flag precedes the string, so a null description can be told apart on the
             // reading side.
             writer.WriteBool(Description != null);
-            writer.WriteString(Description);
+            if (Description != null)
+                writer.WriteString(Description);
 
             // Version 0 ends after the description. A lifetime set on a version 0 message is never
             // sent.
