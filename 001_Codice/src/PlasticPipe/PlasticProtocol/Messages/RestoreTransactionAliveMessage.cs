@@ -8,7 +8,8 @@ namespace PlasticPipe.PlasticProtocol.Messages
         {
             MethodVersion.Serialize(writer, Version);
 
-            writer.WriteInt32(TimeOut);
+            if (Version == 1)
+                writer.WriteInt32(TimeOut);
         }
 
         public void Deserialize(PlasticBinaryReader reader)
