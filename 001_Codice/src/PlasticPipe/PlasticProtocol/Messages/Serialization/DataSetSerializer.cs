@@ -52,8 +52,11 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
                 while (currentPos < byteCount)
                 {
-                    currentPos += reader.Read(
+                    int read = reader.Read(
                         bytes, currentPos, byteCount - currentPos);
+                    if (read <= 0)
+                        throw new EndOfStreamException();
+                    currentPos += read;
                 }
 
                 StreamingContext ctx = new StreamingContext(
