@@ -61,7 +61,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             {
                 ExceptionTypeAndVersionSerialization.SerializeVersionAndType(
                     0,
-                    PlasticExceptionType.CmSecurityException,
+                    PlasticExceptionType.CmBeforeTriggerException,
                     writer);
 
                 BaseCmExceptionSerializer.Serialize(e, writer);
