@@ -21,6 +21,12 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
       if (reviewInfos == null)
       {
         writer.WriteInt32(0);
+
+        if (!HasFlag(options, ReviewInfoSerialization.Options.SerializeReviewers)
+            && HasFlag(options, ReviewInfoSerialization.Options.UseSeidsCache))
+        {
+          SerializeSeids.SerializeSeidIndexCache(new Dictionary<SEID, short>(), writer);
+        }
         return;
       }
 
