@@ -544,6 +544,8 @@ namespace PlasticPipe.PlasticProtocol.Server
                         // the method id on later requests, which do not carry the context again.
                         int streamInitialPosition = mReader.GetReadBytes();
 
+                        bool bCallContextPending = mInitialCmCallContext == null;
+
                         if (!ProcessCallContext(
                             mConnectionId,
                             mProtocolVersion,
@@ -572,7 +574,7 @@ namespace PlasticPipe.PlasticProtocol.Server
                         // The allow list and the user ban are checked once per connection, after
                         // the first call context is known. A missing user or organization is
                         // checked as an empty string.
-                        if (bFirstRequest)
+                        if (bCallContextPending)
                         {
                             string clientAddress = GetClientAddress(GetClientIp());
                             string organizationToCheckAllowed = GetOrganizationToCheckAllowed(
@@ -1330,6 +1332,9 @@ namespace PlasticPipe.PlasticProtocol.Server
                     LogManager.SetThreadContextProperty("UserId",
                         credCtx.GetUserCredentials().User.Data);
                     break;
+
+                default:
+                    throw new MethodVersion.MethodNotFoundException((byte)changeId);
             }
         }
 
