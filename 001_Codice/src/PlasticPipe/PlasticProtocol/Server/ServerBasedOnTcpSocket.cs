@@ -100,13 +100,19 @@ namespace PlasticPipe.PlasticProtocol.Server
 
             StopServer();
 
+            TcpListener listener;
+            lock (mServerStoppedLock)
+            {
+                listener = mListener;
+            }
+
             // When no listener is assigned at this moment, the accept thread is not joined.
-            if (mListener == null)
+            if (listener == null)
             {
                 return;
             }
 
-            mListener.Stop();
+            listener.Stop();
             mThread.Join();
         }
 
@@ -149,9 +155,20 @@ namespace PlasticPipe.PlasticProtocol.Server
                         return;
                     }
 
-                    mListener = StartListening(mBindEndPoint,
+                    TcpListener listener = StartListening(mBindEndPoint,
                         mRejectRemoteRequests,
                         mReuseAddress);
+
+                    lock (mServerStoppedLock)
+                    {
+                        if (mbIsServerStopped)
+                        {
+                            TryStopTcpListener(listener);
+                            break;
+                        }
+
+                        mListener = listener;
+                    }
 
                     // The fast path is enabled only on the loopback-only listener.
                     if (mRejectRemoteRequests)
