@@ -102,9 +102,8 @@ namespace PlasticPipe.Server
                 if (mAreSameTimeFunc(mPrevTime, utcNow))
                     return;
 
-                // The difference is rounded, so crossing a unit boundary by less than half a unit
-                // gives 0. In that case no column moves, yet mPrevTime still updates. An earlier
-                // utcNow gives a negative value and also moves nothing.
+                // The difference counts the unit boundaries crossed, so crossing one always moves
+                // at least one column. An earlier utcNow gives a negative value and moves nothing.
                 int unitsBetween = mUnitsBetweenFunc(mPrevTime, utcNow);
                 mPrevTime = utcNow;
 
@@ -562,7 +561,7 @@ namespace PlasticPipe.Server
 
         static int SecondsBetween(DateTime one, DateTime two)
         {
-            return (int)Math.Round((two - one).TotalSeconds);
+            return (int)((two.Ticks / TimeSpan.TicksPerSecond) - (one.Ticks / TimeSpan.TicksPerSecond));
         }
 
         static bool SameMinute(DateTime one, DateTime two)
@@ -577,7 +576,7 @@ namespace PlasticPipe.Server
 
         static int MinutesBetween(DateTime one, DateTime two)
         {
-            return (int)Math.Round((two - one).TotalMinutes);
+            return (int)((two.Ticks / TimeSpan.TicksPerMinute) - (one.Ticks / TimeSpan.TicksPerMinute));
         }
 
         /// <summary>
