@@ -30,9 +30,8 @@ namespace PlasticPipe.Tube
                 return null;
             }
 
-            // Only the first two colon-separated tokens are used, so a password containing ':' is
-            // cut at that colon.
-            var authTokens = lines[0].Split(':');
+            // The line is split at the first colon only, so a password may itself contain ':'.
+            var authTokens = lines[0].Split(new char[] { ':' }, 2);
 
             if (authTokens.Length < 2)
             {
