@@ -419,9 +419,9 @@ namespace SecurityManager.CheckPerm.CheckSecuredItems
                 return;
 
             if (!dstCheckPermissions.CheckItemPermissions(
-                    diff.ParentItemId,
+                    diff.SrcParentItemId,
                     true,
-                    dstParentsCache[diff.ParentItemId],
+                    dstParentsCache[diff.SrcParentItemId],
                     dstParentsCache,
                     Permissions.read))
             {
