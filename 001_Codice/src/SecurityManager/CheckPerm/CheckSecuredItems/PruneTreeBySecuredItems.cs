@@ -173,7 +173,7 @@ namespace SecurityManager.CheckPerm.CheckSecuredItems
                         return true;
                     }
 
-                    parentItemIdByItemId.Add(child.RevInfo.ItemId, node.RevInfo.ItemId);
+                    parentItemIdByItemId[child.RevInfo.ItemId] = node.RevInfo.ItemId;
 
                     nodesToExplore.Enqueue(child);
                 }
