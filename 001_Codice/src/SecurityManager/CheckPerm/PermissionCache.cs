@@ -230,9 +230,9 @@ namespace SecurityManager.CheckPerm
             if (!repCache.TryGetValue(objId, out objPerms))
                 return null;
 
-            // Lookups use seid.GetHashCode() as the key, not the SEID itself. AddPermissionToCache
+            // Lookups use a key assigned per distinct SEID by GetSeidKey. AddPermissionToCache
             // must build the key the same way.
-            int key = seid.GetHashCode();
+            int key = GetSeidKey(seid);
             Permission perm;
             if (objPerms.TryGetValue(key, out perm))
                 return perm;
@@ -259,9 +259,25 @@ namespace SecurityManager.CheckPerm
                 repCache[objId] = objPerms;
             }
 
-            int key = seid.GetHashCode();
+            int key = GetSeidKey(seid);
             objPerms[key] = permission;
         }
+
+        static int GetSeidKey(SEID seid)
+        {
+            lock (mSeidKeys)
+            {
+                int key;
+                if (!mSeidKeys.TryGetValue(seid, out key))
+                {
+                    key = mSeidKeys.Count;
+                    mSeidKeys[seid] = key;
+                }
+                return key;
+            }
+        }
+
+        static readonly Dictionary<SEID, int> mSeidKeys = new Dictionary<SEID, int>();
 
         static readonly ConcurrentDictionary<uint, PermissionCache> mPermissionCacheByOrgId =
             new ConcurrentDictionary<uint, PermissionCache>();
