@@ -79,7 +79,7 @@ namespace SecurityManager
 
                 AclInheritanceEntry[] newInh = new AclInheritanceEntry[iNewArraySize];
 
-                if (newAcl.Inheritance != null)
+                if (newAcl.Inheritance != null && !bClear)
                     newAcl.Inheritance.CopyTo(newInh, 0);
 
                 newInh[newInh.Length - 1] = new AclInheritanceEntry();
