@@ -315,9 +315,12 @@ namespace SecurityManager.Tokens
                 seid.Data,
                 ssoProvider);
 
+            int diff = 0;
             for (int i = 0; i < signature.Length; i++)
-                if (signature[i] != tokenBuffer[OFFSET_HMAC + i])
-                    return TokenValidationResult.Invalid;
+                diff |= signature[i] ^ tokenBuffer[OFFSET_HMAC + i];
+
+            if (diff != 0)
+                return TokenValidationResult.Invalid;
 
             return TokenValidationResult.Ok;
         }
