@@ -197,6 +197,10 @@ namespace SecurityManager.Tokens
                 if (!MatchesUser(user, jwt.Subject))
                     return TokenValidationResult.UserDoesNotMatch;
 
+                if (isValidRenewalProvider != null &&
+                    !isValidRenewalProvider(JwtTokenValidator.GetClaimString(jwt, "prv")))
+                    return TokenValidationResult.Invalid;
+
                 // The renewed SEID replaces the expired token, so the result is Ok even though the
                 // presented token had expired.
                 seid = renewPersonalAccessToken.Renew(
