@@ -51,13 +51,25 @@ namespace SecurityManager.Tokens
 
             // When neither disk nor network yields keys, the cache starts with an empty key set,
             // so every signed token fails until a refresh succeeds.
+            Microsoft.IdentityModel.Tokens.JsonWebKeySet keySet = new Microsoft.IdentityModel.Tokens.JsonWebKeySet();
+            if (!string.IsNullOrEmpty(rawKeys))
+            {
+                try
+                {
+                    keySet = new Microsoft.IdentityModel.Tokens.JsonWebKeySet(rawKeys);
+                }
+                catch (Exception exc)
+                {
+                    mLog.ErrorFormat("JSON Web Key Set cannot be parsed: {0}", exc.Message);
+                    rawKeys = string.Empty;
+                }
+            }
+
             return new JsonWebKeySetCache(
                 jwksUrl, cacheFilePath, httpClient,
                 refreshThrottle, refreshWaitTimeout,
                 rawKeys,
-                string.IsNullOrEmpty(rawKeys) ?
-                    new Microsoft.IdentityModel.Tokens.JsonWebKeySet() :
-                    new Microsoft.IdentityModel.Tokens.JsonWebKeySet(rawKeys));
+                keySet);
         }
 
         JsonWebKeySetCache(
