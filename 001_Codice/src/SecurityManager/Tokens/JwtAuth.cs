@@ -162,12 +162,12 @@ namespace SecurityManager.Tokens
             string encodedToken,
             out Token token)
         {
-            // An Expired result returns here with the token filled in but the subject not yet
-            // compared.
+            // An Expired result carries the token claims, so the subject is compared for it too.
             TokenValidationResult result = TryValidateStringToken(
                 encodedToken, out token);
 
-            if (result != TokenValidationResult.Ok)
+            if (result != TokenValidationResult.Ok &&
+                result != TokenValidationResult.Expired)
                 return result;
 
             // The subject comparison ignores case. On a mismatch the token is cleared, so the
@@ -179,7 +179,7 @@ namespace SecurityManager.Tokens
                 return TokenValidationResult.UserDoesNotMatch;
             }
 
-            return TokenValidationResult.Ok;
+            return result;
         }
 
         /// <summary>
