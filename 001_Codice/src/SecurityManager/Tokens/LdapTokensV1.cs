@@ -52,13 +52,13 @@ namespace SecurityManager.Tokens
             if (hmacsha512.Length != validmd5.Length)
                 return false;
 
+            int diff = 0;
             for (int i = 0; i < hmacsha512.Length; i++)
             {
-                if (hmacsha512[i] != validmd5[i])
-                    return false;
+                diff |= hmacsha512[i] ^ validmd5[i];
             }
 
-            return true;
+            return diff == 0;
         }
 
         static unsafe byte[] FastGetBytes(string bytes)
