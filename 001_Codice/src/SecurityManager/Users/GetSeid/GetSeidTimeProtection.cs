@@ -37,7 +37,9 @@ namespace SecurityManager.Users.GetSeid
             int countOfAttemptsInWindow;
             lock (window)
             {
-                countOfAttemptsInWindow = window.GetCurrentCount(attemptTimestampUtc);
+                DateTime lockedUtcNow = DateTime.UtcNow;
+                countOfAttemptsInWindow = window.GetCurrentCount(
+                    attemptTimestampUtc > lockedUtcNow ? attemptTimestampUtc : lockedUtcNow);
             }
 
             if (countOfAttemptsInWindow < mMaxAttemptsPerTimeWindow)
@@ -60,8 +62,10 @@ namespace SecurityManager.Users.GetSeid
             int countOfAttemptsInWindow = -1;
             lock (window)
             {
-                countOfAttemptsInWindow = window.GetCurrentCount(utcNow);
-                window.Insert(utcNow);
+                DateTime lockedUtcNow = DateTime.UtcNow;
+                DateTime timestampUtc = utcNow > lockedUtcNow ? utcNow : lockedUtcNow;
+                countOfAttemptsInWindow = window.GetCurrentCount(timestampUtc);
+                window.Insert(timestampUtc);
             }
 
             backoffTime = GetAttemptBackoff(mBackoffTimes, countOfAttemptsInWindow);
