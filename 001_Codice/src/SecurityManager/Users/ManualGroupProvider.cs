@@ -161,7 +161,7 @@ namespace SecurityManager.Users
                 {
                     foreach (SEID relation in innerRelations)
                     {
-                        if (!list.Contains(relation))
+                        if (relation.IsGroup && !list.Contains(relation))
                         {
                             list.Add(relation);
                             if (!stack.Contains(relation))
