@@ -212,6 +212,9 @@ namespace SecurityManager.Users
                 SecurityMember[] loadedSubmembers =
                     mProvider.GetGroupMembers(sm.Name);
 
+                if (loadedSubmembers == null)
+                    continue;
+
                 foreach (SecurityMember subMember in loadedSubmembers)
                     pendingMembers.Enqueue(subMember);
             }
@@ -860,9 +863,13 @@ namespace SecurityManager.Users
 
             MemberInfo GetMemberInfoWithGroups(uint orgId, SEID seid, ISEIDProvider provider)
             {
-                if (mCache.TryGetValue(seid, out MemberInfo memberInfo)
-                    && memberInfo.AreGroupsInitialized)
-                    return memberInfo;
+                MemberInfo memberInfo;
+                lock (mCacheLock)
+                {
+                    if (mCache.TryGetValue(seid, out memberInfo)
+                        && memberInfo.AreGroupsInitialized)
+                        return memberInfo;
+                }
 
                 long createStart = Environment.TickCount;
 
