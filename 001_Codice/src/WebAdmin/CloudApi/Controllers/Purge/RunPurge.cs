@@ -74,14 +74,14 @@ namespace WebAdmin.CloudApi.Controllers.Purge
             }
             catch (CmException cmEx)
             {
-                // A deleted repository is recognised by KeyMessage and an owner mismatch by
-                // Message. Other CmExceptions propagate.
+                // A deleted repository and an owner mismatch are both recognised by
+                // KeyMessage. Other CmExceptions propagate.
                 if (cmEx.KeyMessage == "REP_NOT_FOUND")
                 {
                     error = IRunPurge.ErrorCode.DeletedRepository;
                     return false;
                 }
-                else if (cmEx.Message == "PURGE_CAN_ONLY_BE_EXECUTED_BY_ITS_OWNER")
+                else if (cmEx.KeyMessage == "PURGE_CAN_ONLY_BE_EXECUTED_BY_ITS_OWNER")
                 {
                     error = IRunPurge.ErrorCode.NotAuthor;
                     return false;
