@@ -305,6 +305,7 @@ namespace WebAdmin.CloudApi.Controllers.Triggers
                 EventType = targetTrigger.EventType,
                 Type = targetTrigger.Type,
                 Owner = targetTrigger.Owner,
+                RepositoryType = targetTrigger.RepositoryType,
                 Name = GetStringWithDefault(editRequest.Name, targetTrigger.Name),
                 Position = editRequest.Position ?? targetTrigger.Position,
                 Path = GetStringWithDefault(editRequest.Path, targetTrigger.Path),
