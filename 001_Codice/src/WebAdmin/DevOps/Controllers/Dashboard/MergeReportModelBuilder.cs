@@ -96,7 +96,8 @@ namespace WebAdmin.DevOps.Controllers.Dashboard
 
             // Sorts the merge's own Properties list in place, so callers sharing that list see the
             // new order.
-            mergeReport.Properties.Sort(new MergeReportEntryByTypeComparer(mergeReport.Properties));
+            mergeReport.Properties.Sort(new MergeReportEntryByTypeComparer(
+                new List<MergeReport.Entry>(mergeReport.Properties)));
 
             foreach (MergeReport.Entry property in mergeReport.Properties)
             {
