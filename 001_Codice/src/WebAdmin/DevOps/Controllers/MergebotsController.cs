@@ -153,6 +153,11 @@ namespace WebAdmin.DevOps.Controllers
                 Request.Form.ToDictionary(),
                 mApiKeyStorage.User.GetAll(NO_ORG_ID));
 
+            if (model == null)
+            {
+                return NotFound();
+            }
+
             // The duplicate check runs only on a rename. Saving under the current name is never
             // reported as a clash with itself.
             if (mergebotName != model.DisplayName &&

@@ -142,6 +142,11 @@ namespace WebAdmin.DevOps.Controllers.Mergebots
         {
             MergebotConfigModel model = BuildForEdition(orgId, oldMergebotName, apiKeys);
 
+            if (model == null)
+            {
+                return null;
+            }
+
             model.DisplayName = baseModel.DisplayName;
             model.Description = baseModel.Description;
 
