@@ -8,8 +8,8 @@ namespace WebAdmin.DevOps.Controllers.Mergebots
     internal static class RestartRunningMergebots
     {
         /// <summary>
-        /// Starts every configuration of the type, including stopped ones, and stops only those
-        /// already running. This requires the mergebot service.
+        /// Stops and starts again only the configurations of the type that are already running.
+        /// This requires the mergebot service.
         /// </summary>
         internal static void Restart(string mergebotTypeName)
         {
@@ -26,8 +26,10 @@ namespace WebAdmin.DevOps.Controllers.Mergebots
             {
                 // Stopping first lets a running instance be started again instead of left as it
                 // was.
-                if (runningMergebots.Contains(optionsConfig.Name))
-                    Mergebot.Stop(0, optionsConfig.Name); // ORGID
+                if (!runningMergebots.Contains(optionsConfig.Name))
+                    continue;
+
+                Mergebot.Stop(0, optionsConfig.Name); // ORGID
 
                 Mergebot.Start(0, optionsConfig.Name); // ORGID
             }

@@ -9,7 +9,7 @@ namespace WebAdmin.DevOps.Controllers.Plugs
     static class RestartRunningPlugs
     {
         /// <summary>
-        /// Starts every configuration of the type. Only those already running are stopped first.
+        /// Stops and starts again only the configurations of the type that are already running.
         /// </summary>
         internal static void Restart(uint orgId, string plugTypeName)
         {
@@ -25,9 +25,10 @@ namespace WebAdmin.DevOps.Controllers.Plugs
             {
                 var wasStarted = runningPlugs.Contains(currenPlug.Name);
 
-                if (wasStarted)
-                    Plug.Stop(orgId, currenPlug.Name);
+                if (!wasStarted)
+                    continue;
 
+                Plug.Stop(orgId, currenPlug.Name);
                 Plug.Start(orgId, currenPlug.Name);
             }
         }
