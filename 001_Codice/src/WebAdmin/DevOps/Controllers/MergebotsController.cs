@@ -436,7 +436,8 @@ namespace WebAdmin.DevOps.Controllers
             string selectedMergebotTypeName)
         {
             List<PlugDefinition> availableMergebotDefinitions =
-                MergebotDefinitionStorage.LoadAllMergebots(DevopsStoragePath());
+                MergebotDefinitionStorage.LoadAllMergebots(DevopsStoragePath())
+                    ?? new List<PlugDefinition>();
 
             List<string> mergebotTypeNames = new List<string>();
             List<string> mergebotTypeDisplayNames = new List<string>();
@@ -450,15 +451,16 @@ namespace WebAdmin.DevOps.Controllers
                 FindPlugDefinition.Find(selectedMergebotTypeName, availableMergebotDefinitions);
 
             // An unknown or empty type name falls back to the first available definition.
-            if (selectedMergebotDefinition == null)
+            if (selectedMergebotDefinition == null && availableMergebotDefinitions.Count > 0)
             {
                 selectedMergebotDefinition = availableMergebotDefinitions[0];
             }
 
             viewData["AvailableMergebotTypeNames"] = mergebotTypeNames;
             viewData["AvailableMergebotTypeDisplayNames"] = mergebotTypeDisplayNames;
-            viewData["SelectedMergebotTypeName"] = selectedMergebotDefinition.Name;
-            viewData["SelectedMergebotTypeDescription"] = selectedMergebotDefinition.Description;
+            viewData["SelectedMergebotTypeName"] = selectedMergebotDefinition?.Name ?? string.Empty;
+            viewData["SelectedMergebotTypeDescription"] =
+                selectedMergebotDefinition?.Description ?? string.Empty;
         }
 
         static string BuildMergebotAlreadyExistError(
