@@ -84,6 +84,9 @@ namespace WebAdmin.DevOps.Controllers
             model = PlugConfigModelBuilder.BuildUpdatedModelForCreation(
                 model, Request.Form.ToDictionary(), plugTypeName, plugType);
 
+            if (model == null)
+                return NotFound();
+
             // Display names must be unique across configurations. The duplicate error is added
             // before the validity check so it is shown together with the other validation errors.
             if (PlugConfigActions.Exists(model.DisplayName, DevopsStoragePath.Get()))
@@ -150,6 +153,9 @@ namespace WebAdmin.DevOps.Controllers
         {
             model = PlugConfigModelBuilder.BuildUpdatedModelForEdition(
                 plugName, model, Request.Form.ToDictionary());
+
+            if (model == null)
+                return NotFound();
 
             // Keeping the current name is not a conflict. Only a rename to a name that already
             // exists is rejected.

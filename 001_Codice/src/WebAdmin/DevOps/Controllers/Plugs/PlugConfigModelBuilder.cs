@@ -75,6 +75,8 @@ namespace WebAdmin.DevOps.Controllers.Plugs
             PlugType? plugType)
         {
             PlugConfigModel newModel = BuildForCreation(plugTypeName, plugType, baseModel.ApiKey);
+            if (newModel == null)
+                return null;
 
             newModel.DisplayName = baseModel.DisplayName;
             newModel.ApiKey = baseModel.ApiKey;
@@ -91,6 +93,8 @@ namespace WebAdmin.DevOps.Controllers.Plugs
             IDictionary<string, string> form)
         {
             PlugConfigModel newModel = BuildForEdition(oldPlugName);
+            if (newModel == null)
+                return null;
 
             newModel.DisplayName = baseModel.DisplayName;
             newModel.ApiKey = baseModel.ApiKey;
