@@ -9,9 +9,10 @@ namespace WebAdmin.DevOps.Models
         public string Name { get; set; }
 
         /// <summary>
-        /// There is no Required here and BotName passes null, so an empty name validates despite
+        /// BotName passes null, so Required is what rejects an empty name, matching
         /// the (*) label.
         /// </summary>
+        [Required]
         [Display(Name = "Give it a name (*)")]
         [BotName]
         public string DisplayName { get; set; }
