@@ -51,7 +51,11 @@ namespace WebAdmin
 
             repoName = match.Groups[RepositoryNameGroup].Value;
             itemPath = match.Groups[ItemPathGroup].Value;
-            changesetNumber = match.Groups[ChangesetGroup].Value;
+            if (match.Groups[ChangesetGroup].Success)
+                changesetNumber = match.Groups[ChangesetGroup].Value;
+
+            if (string.IsNullOrEmpty(changesetNumber))
+                return false;
 
             return true;
         }
@@ -66,6 +70,6 @@ namespace WebAdmin
         /// The groups are greedy. If a path holds "/ItemDetails/" twice, the repository name runs
         /// up to the last one.
         /// </summary>
-        static Regex mViewChangesRegex = new("^/(.+)/ItemDetails/(.+)&changeset=(.+)$");
+        static Regex mViewChangesRegex = new("^/(.+)/ItemDetails/(.+?)(?:&changeset=(.+))?$");
     }
 }
