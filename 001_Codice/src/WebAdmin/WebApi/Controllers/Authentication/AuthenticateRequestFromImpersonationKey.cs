@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 using System.Text;
 
 using Codice.CM.Server;
@@ -36,8 +37,10 @@ namespace WebAdmin.WebApi.Controllers.Authentication
             if (pos == -1)
                 return null;
 
-            return decodedToken.Substring(pos + 1) != secretKey ?
-                null : decodedToken.Substring(0, pos);
+            return CryptographicOperations.FixedTimeEquals(
+                Encoding.UTF8.GetBytes(decodedToken.Substring(pos + 1)),
+                Encoding.UTF8.GetBytes(secretKey)) ?
+                decodedToken.Substring(0, pos) : null;
         }
 
         const int MAX_STACK_TOKEN_LENGTH = 1024;
