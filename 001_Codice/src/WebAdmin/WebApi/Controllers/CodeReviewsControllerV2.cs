@@ -136,11 +136,13 @@ namespace WebAdmin.WebApi.Controllers
                 orgName,
                 limit,
                 filterOwner ?? System.Array.Empty<string>(),
-                filterReviewer ?? new[] { seid.Data },
+                filterReviewer == null || filterReviewer.Length == 0 ? new[] { seid.Data } : filterReviewer,
                 filterRepoNames ?? System.Array.Empty<string>(),
                 filterProjectNames ?? System.Array.Empty<string>(),
                 filterStatus ?? System.Array.Empty<CodeReviewStatusEnum>(),
-                filterReviewerStatus ?? new[] { CodeReviewStatusEnum.UnderReview, CodeReviewStatusEnum.ReworkRequired },
+                filterReviewerStatus == null || filterReviewerStatus.Length == 0
+                    ? new[] { CodeReviewStatusEnum.UnderReview, CodeReviewStatusEnum.ReworkRequired }
+                    : filterReviewerStatus,
                 orderByType,
                 orderByDirection,
                 seid,
