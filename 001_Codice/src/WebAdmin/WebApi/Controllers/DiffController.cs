@@ -656,24 +656,31 @@ namespace WebAdmin.WebApi.Controllers
             [FromRoute] Guid csetGuid,
             [FromHeader(Name = "X-Encryption-Key")] string? encryptionKey)
         {
-            if (orgName == null)
-                orgName = string.Empty;
+            try
+            {
+                if (orgName == null)
+                    orgName = string.Empty;
 
-            PlasticPipe.Server.PlasticMethodCall call = PlasticMethodCallHttpContextStorage.GetPlasticMethodCallFromHttpContext(HttpContext);
+                PlasticPipe.Server.PlasticMethodCall call = PlasticMethodCallHttpContextStorage.GetPlasticMethodCallFromHttpContext(HttpContext);
 
-            var seid = mAuthenticateRequest.Authenticate(HttpContext, orgName, call);
+                var seid = mAuthenticateRequest.Authenticate(HttpContext, orgName, call);
 
-            if (seid == null)
-                return Unauthorized();
-            var repId = mRepositoriesQuery.GetId(orgName, repoName, seid, call);
+                if (seid == null)
+                    return Errors.BuildInvalidApiTokenError();
+                var repId = mRepositoriesQuery.GetId(orgName, repoName, seid, call);
 
-            if (repId.Equals(RepId.Invalid))
-                return Errors.BuildRepoNotFoundError(repoName);
+                if (repId.Equals(RepId.Invalid))
+                    return Errors.BuildRepoNotFoundError(repoName);
 
-            // diffInfo and semantic diff are always off here, with IgnoreEolWhiteSpaces
-            // comparison. The changeset is not checked for existence before the diff.
-            return BuildResult(mDiffQuery.ExtendedDiffChangeset(
-                orgName, repId, csetGuid, seid, call, encryptionKey, false, false, ComparisonType.IgnoreEolWhiteSpaces));
+                // diffInfo and semantic diff are always off here, with IgnoreEolWhiteSpaces
+                // comparison. The changeset is not checked for existence before the diff.
+                return BuildResult(mDiffQuery.ExtendedDiffChangeset(
+                    orgName, repId, csetGuid, seid, call, encryptionKey, false, false, ComparisonType.IgnoreEolWhiteSpaces));
+            }
+            catch (Exception e)
+            {
+                return Errors.BuildExceptionError(e);
+            }
         }
 
         [HttpGet("repos/{repoName}/extended-diff/shelve/{shelveId:int}")]
