@@ -164,6 +164,7 @@ namespace WebAdmin.WebApi.Controllers
         {
             // The catch-all segment arrives without a leading slash. For example, "src/a.cs"
             // becomes "/src/a.cs".
+            path = path ?? string.Empty;
             path = path.StartsWith("/") ? path : '/' + path;
 
             SEID user = mAuthenticateRequest.Authenticate(HttpContext, organization, methodCall);
