@@ -47,10 +47,9 @@ namespace WebAdmin.WebApi.Controllers
             [FromQuery(Name = "childrenLimit")] int childrenLimit = int.MaxValue,
             [FromQuery(Name = "includeFields")] string includeFields = "")
         {
-            // The {path} segment cannot contain a slash, so nested paths come encoded. For
-            // example, "src%2Fa.cs" decodes to "src/a.cs" and then becomes "/src/a.cs".
-            path = WebUtility.UrlDecode(path);
-
+            // The {path} segment cannot contain a slash, so nested paths come encoded. The path
+            // binder (DecodePathStringsBinder) has decoded them once already, so "src%2Fa.cs"
+            // arrives as "src/a.cs" and then becomes "/src/a.cs".
             if (!path.StartsWith("/"))
                 path = '/' + path;
 
