@@ -40,6 +40,7 @@ namespace WebAdmin.WebApi.Controllers
         /// <param name="filterOwners">Optional. Restricts the list to locks held by the specified owners.</param>
         /// <param name="filterStartDate">Optional. Only DateLocked &gt; FilterStartDate.</param>
         /// <param name="filterEndDate">Optional. Only DateLocked &lt; FilterEndDate.</param>
+        [HttpGet]
         [ProducesResponseType(typeof(ModelWithTotal<LockModel>), StatusCodes.Status200OK)]
         [ProducesResponseType(StatusCodes.Status401Unauthorized)]
         [ProducesResponseType(StatusCodes.Status404NotFound)]
