@@ -464,7 +464,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             itemModel.Revision = 0;
             itemModel.RevisionGuid = Guid.Empty;
             // The resolved path shows the numeric changeset in place of the GUID.
-            itemModel.XLinkPath = GetXlinkPath(xlink, csetInfo.Id);
+            itemModel.XLinkPath = GetXlinkPath(xlink, csetInfo.ChangesetId);
             return itemModel;
         }
 
