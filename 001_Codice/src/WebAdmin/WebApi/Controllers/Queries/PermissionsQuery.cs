@@ -565,7 +565,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
             return Enum.GetNames<Permissions>()
                 .Where(name => distinctPermissions.Contains(name))
                 .Select(Enum.Parse<Permissions>)
-                .Aggregate((permissions1, permissions2) => permissions1 | permissions2);
+                .Aggregate(Permissions.NO_PERMISSIONS, (permissions1, permissions2) => permissions1 | permissions2);
         }
 
         private static IServerSecurityHandler GetSecurityHandler() => (IServerSecurityHandler)
