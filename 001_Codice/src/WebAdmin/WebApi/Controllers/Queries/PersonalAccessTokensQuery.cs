@@ -61,7 +61,7 @@ namespace WebAdmin.WebApi.Controllers.Queries
                     return tokens.Select(t => new PersonalAccessTokenModel
                     {
                         Id = t.Id,
-                        Owner = resolvedSeids[t.Owner],
+                        Owner = resolvedSeids.TryGetValue(t.Owner, out string ownerName) ? ownerName : t.Owner.Data,
                         Description = t.Description,
                         CreatedAt = t.UtcTimeStamp,
                         ValidUntil = t.ExpirationUtcTimeStamp,
