@@ -358,9 +358,8 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
             uint orgId = Organizations.GetOrganizationIdFromName(Organizations.GetIfConfigured(), orgName);
             // The destination repository is created before the fetch because StartFetch needs its
-            // id. When repoName is null, it is named after the remote branch, not the remote
-            // repository.
-            RepositoryInfo repoInfo = GetRepositoryHandler().CreateRepository(orgId, repoName ?? remoteBranchInfo.Name, RepositoryType.VCS, seid, seid, CmEnvironment.MachineName);
+            // id. When repoName is null, it is named after the remote repository.
+            RepositoryInfo repoInfo = GetRepositoryHandler().CreateRepository(orgId, repoName ?? remoteRepoInfo.Name, RepositoryType.VCS, seid, seid, CmEnvironment.MachineName);
 
             Guid cloneGuid;
 
