@@ -665,7 +665,9 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 long revisionSize, long? requestedFromByte, long? requestedToByte)
             {
                 if (requestedFromByte.HasValue && requestedToByte.HasValue)
-                    return (requestedFromByte.Value, requestedToByte.Value);
+                    return (requestedFromByte.Value, revisionSize == 0
+                        ? requestedToByte.Value
+                        : Math.Min(requestedToByte.Value, revisionSize - 1));
 
                 if (requestedFromByte.HasValue)
                     return (requestedFromByte.Value, revisionSize - 1);
