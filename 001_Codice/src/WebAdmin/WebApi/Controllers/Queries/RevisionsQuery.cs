@@ -439,9 +439,9 @@ namespace WebAdmin.WebApi.Controllers.Queries
                     revisionId = revInfos[revInfos.Length - 1].Id;
                 }
 
-                // The decrypted temp file is written only to prove the key works, and its path is
-                // not used.
-                AuthenticatedCall.RunForOrganization(organization, seid, methodCall, () =>
+                // The decrypted temp file is written only to prove the key works, and it is
+                // deleted straight away.
+                string validationFile = AuthenticatedCall.RunForOrganization(organization, seid, methodCall, () =>
                 DataFromDB.DecryptAndWriteToTemporaryFileWithExtension(
                     Organizations.GetOrganizationIdFromName(
                         Organizations.GetIfConfigured(), organization),
@@ -449,6 +449,11 @@ namespace WebAdmin.WebApi.Controllers.Queries
                     string.Empty,
                     decryptor, seid),
                     true);
+
+                if (validationFile != null)
+                {
+                    File.Delete(validationFile);
+                }
             }
             catch (Exception ex)
             {
@@ -677,7 +682,8 @@ namespace WebAdmin.WebApi.Controllers.Queries
                 if (revisionSize == 0)
                 {
                     CreateEmptyFile(filePath);
-                    return File.OpenRead(filePath);
+                    return new FileStream(filePath, FileMode.Open, FileAccess.Read,
+                        FileShare.Read, 4096, FileOptions.DeleteOnClose);
                 }
 
                 AuthenticatedCall.RunForOrganization(organization, seid, methodCall, () => 
@@ -686,7 +692,8 @@ namespace WebAdmin.WebApi.Controllers.Queries
                         true);
 
                 // The returned stream owns the open temp file, and the caller must dispose it.
-                return File.OpenRead(filePath);
+                return new FileStream(filePath, FileMode.Open, FileAccess.Read,
+                    FileShare.Read, 4096, FileOptions.DeleteOnClose);
             }
 
             internal static Stream BuildRevisionSegmentsStream(
@@ -701,16 +708,25 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
                 // The writer is disposed before the file is reopened for reading, so every record
                 // is flushed before the stream is handed out.
-                using (FileStream fileStream =
-                    new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.Read))
-                using (BinaryWriter writer = new BinaryWriter(fileStream))
+                try
                 {
-                    WriteRevisionSegments(
-                        organization, orgId, repId, revisionId,
-                        revisionSize, seid, methodCall, writer);
+                    using (FileStream fileStream =
+                        new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.Read))
+                    using (BinaryWriter writer = new BinaryWriter(fileStream))
+                    {
+                        WriteRevisionSegments(
+                            organization, orgId, repId, revisionId,
+                            revisionSize, seid, methodCall, writer);
+                    }
+                }
+                catch
+                {
+                    File.Delete(filePath);
+                    throw;
                 }
 
-                return File.OpenRead(filePath);
+                return new FileStream(filePath, FileMode.Open, FileAccess.Read,
+                    FileShare.Read, 4096, FileOptions.DeleteOnClose);
             }
 
             static void WriteRevisionSegments(
@@ -854,12 +870,12 @@ namespace WebAdmin.WebApi.Controllers.Queries
             }
 
             /// <summary>
-            /// The text is encoded as ASCII here. The segments variant below uses UTF-8.
+            /// The text is encoded as UTF-8 here, as in the segments variant below.
             /// </summary>
             static FileStreamResult BuildTextFileContentResult(string text)
             {
                 return new FileStreamResult(
-                    new MemoryStream(Encoding.ASCII.GetBytes(text)),
+                    new MemoryStream(Encoding.UTF8.GetBytes(text)),
                     "application/octet-stream");
             }
 
@@ -884,7 +900,8 @@ namespace WebAdmin.WebApi.Controllers.Queries
                     writer.Write(textBytes);
                 }
 
-                return new FileStreamResult(File.OpenRead(filePath), "application/octet-stream");
+                return new FileStreamResult(new FileStream(filePath, FileMode.Open, FileAccess.Read,
+                    FileShare.Read, 4096, FileOptions.DeleteOnClose), "application/octet-stream");
             }
         }
     }
