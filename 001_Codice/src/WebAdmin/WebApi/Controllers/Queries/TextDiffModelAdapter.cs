@@ -64,6 +64,11 @@ namespace WebAdmin.WebApi.Controllers.Queries
 
         static MoveInfo GetMoveInfo(MoveDrawingInfo moveInfo)
         {
+            if (moveInfo == null)
+            {
+                return null;
+            }
+
             return new MoveInfo
             {
                 Regions = GetRegionsPair(moveInfo.Regions),
