@@ -107,6 +107,9 @@ namespace WebAdmin.WebApi.Controllers
                 if (seid == null)
                     return Errors.BuildBadRequestError("The user '{0}' does not exist.", userName);
 
+                if (caller_seid.Data != seid.Data)
+                    return Errors.BuildUnauthorizedError("Cannot query profile for user '{0}'.", userName);
+
                 // The organization id comes from the configured organizations plus the name. The
                 // profile is keyed by the resolved SEID's Data, not by the user name.
                 List<Config.ConfigEntry> result = UsersControl.GetUserProfile(
