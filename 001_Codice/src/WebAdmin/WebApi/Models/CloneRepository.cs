@@ -22,5 +22,5 @@ public record CloneRepositoryResponse(
 );
 
 public record CloneRepositoryStatusResponse(
-    [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))] CloneStatus Status
+    [property: JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))] CloneStatus Status
 );
