@@ -140,19 +140,19 @@ namespace WebAdmin.WorkbenchApi.Controllers
                 Workbenches = new List<WorkbenchModel>()
             };
 
-            // The limit counts only models actually added. For example, with offset 10 and limit
-            // 5, a workbench at index 12 with no VCS connection is skipped and index 15 fills its
-            // slot.
+            // The page covers the indexes from offset up to offset plus limit. For example, with
+            // offset 10 and limit 5, a workbench at index 12 with no VCS connection is skipped and
+            // its slot stays empty.
             for (int i = effectiveOffset;
-                 i < accessibleWorkbenches.Count && response.Workbenches.Count < effectiveLimit;
+                 i < accessibleWorkbenches.Count && i - effectiveOffset < effectiveLimit;
                  i++)
             {
                 RepositoryInfo repInfo = accessibleWorkbenches[i];
 
                 if (!TryResolveWorkbenchModel(orgId, projectGuid, repInfo, user, out WorkbenchModel model))
                 {
-                    // Count is reduced for each workbench on this page that has no VCS connection.
-                    response.Count--;
+                    // A workbench with no VCS connection is left out of this page; Count stays
+                    // the same for every page.
                     continue;
                 }
 
