@@ -127,7 +127,7 @@ namespace WebAdmin.WorkspaceApi.Controllers
                     orgId, cloudWkRepId, user);
 
             SeidNameResolver resolver = new();
-            // GetSeids collects owners only from the root and its direct children. BuildEntryNode
+            // GetSeids collects owners from the root and all its descendants. BuildEntryNode
             // looks up every emitted node's owner in this map, so any owner it reads must be
             // present here.
             Dictionary<SEID, string> resolvedSeids = resolver.ResolveSeidNames(
@@ -348,8 +348,7 @@ namespace WebAdmin.WorkspaceApi.Controllers
 
             foreach (TreeNode child in tree.Children)
             {
-                if (child.RevInfo != null)
-                    result.Add(child.RevInfo.Owner);
+                result.AddRange(GetSeids(child));
             }
 
             return result;
