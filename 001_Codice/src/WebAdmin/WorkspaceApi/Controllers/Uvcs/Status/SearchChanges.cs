@@ -69,9 +69,10 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Status
 
                 foreach (TreeNode cloudWkChild in parentCloudWkDir.Node.Children)
                 {
-                    // Only nodes with children are queued to be checked against the connection
-                    // map.
-                    if (!cloudWkChild.HasChildren)
+                    // Only nodes with children, or nodes mapped to a connection, are queued to be
+                    // checked against the connection map.
+                    if (!cloudWkChild.HasChildren
+                        && !uvcsConnectionMetadataByPath.ContainsKey(parentCloudWkDir.Path + "/" + cloudWkChild.Name))
                         continue;
 
                     // Paths start empty at the root, so children get "/a", then "/a/b". These must
@@ -107,7 +108,7 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Status
                     return;
 
                 SearchForDeletedChildren(
-                    uvcsConnectionRootPath, "/", uvcsMetadata.Server, uvcsMetadata.RepositoryId, uvcsMetadata.ChangedTree, searchTypes, changes);
+                    uvcsConnectionRootPath, string.Empty, uvcsMetadata.Server, uvcsMetadata.RepositoryId, uvcsMetadata.ChangedTree, searchTypes, changes);
                 return;
             }
 
@@ -170,6 +171,10 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Status
 
                         uvcsChangedChild = FindChangedNode.GetChildByName<WorkspaceTreeChangedNode>(
                             parentDir.UvcsChangedNode, cloudWkChild.Name.AsSpan(), nameComparison);
+                    }
+                    else
+                    {
+                        uvcsWkChild = null;
                     }
 
                     string cloudWkFullPath = parentDir.UvcsPath + "/" + cloudWkChild.Name;
