@@ -23,8 +23,8 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Tree
         public static AddedItemIdSequence Build(
             WorkspaceTreeChangedNode chgTree)
         {
-            // Added item ids are negative. The start is the lowest added id found, and never above
-            // -10.
+            // Added item ids are negative. The start is one below the lowest added id found, and
+            // never above -10.
             long result = -10;
 
             if(!chgTree.HasChildren)
@@ -50,7 +50,7 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Tree
                         continue;
 
                     if (child.Added)
-                        result = Math.Min(child.RevInfo.ItemId, result);
+                        result = Math.Min(child.RevInfo.ItemId - 1, result);
 
                     if (child.HasChildren)
                         pendingToTraverse.Enqueue(child);
