@@ -179,8 +179,9 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Tree
             CmAssert.CheckNull(dstParentWkNode, "The move destination wasn't found");
 
             ReadOnlySpan<char> dstName = CmPath.GetName(dstPath);
+            TreeNode dstWkNode = dstParentWkNode.GetChildByName(dstName, stringComparison);
             CmAssert.AssertIsNull(
-                dstParentWkNode.GetChildByName(dstName, stringComparison),
+                ReferenceEquals(dstWkNode, srcWkNode) ? null : dstWkNode,
                 "The destination path is already in use");
 
             if (!dstName.SequenceEqual(srcName))
