@@ -717,7 +717,7 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Update
 
             // The workspace directory is deleted only when empty, but the connection node below is
             // removed either way.
-            if (!wkNode.HasChildren)
+            if (wkNode != null && !wkNode.HasChildren)
             {
                 TreeOperations.StandardDelete(
                     path,
@@ -879,9 +879,10 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Update
 
             ReadOnlySpan<char> dstName = CmPath.GetName(dstPath);
 
-            // The destination name must be free in the connection tree. An existing item makes the
-            // move throw.
-            if (parentDstNode.GetChildByName(dstName, pathComparison) != null)
+            // The destination name must be free in the connection tree. An existing item other
+            // than the source makes the move throw.
+            if (parentDstNode.GetChildByName(dstName, pathComparison) is TreeNode existingDstNode &&
+                existingDstNode != srcNode)
             {
                 throw new CmException("ITEM_EXISTS",
                     new string(GetFullPathFromUvcsPath.For(

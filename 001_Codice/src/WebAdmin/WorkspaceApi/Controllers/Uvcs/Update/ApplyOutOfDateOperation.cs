@@ -873,8 +873,9 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Update
             ReadOnlySpan<char> dstItemName = CmPath.GetName(dstPath);
 
             // An occupied destination fails with ITEM_EXISTS instead of replacing the existing
-            // child.
-            if (dstParentNode.GetChildByName(dstItemName, pathComparison) != null)
+            // child. The item itself does not occupy it (a rename that changes only case).
+            if (dstParentNode.GetChildByName(dstItemName, pathComparison) is TreeNode dstItemNode &&
+                dstItemNode != itemNode)
             {
                 throw new CmException(
                     "ITEM_EXISTS",
