@@ -711,11 +711,11 @@ namespace WebAdmin.WorkspaceApi.Controllers.Uvcs.Update
             if (uvcsItemNode != null && uvcsItemNode.HasChildren)
                 return;
 
-            // The workspace node is expected to exist here. A workspace directory is deleted only
+            // The workspace node may already be missing here. A workspace directory is deleted only
             // when it is empty. The connection node is removed either way.
             TreeNode wkNode = FindNode.FindNodeForPath(path, wkTree, pathComparison);
 
-            if (!wkNode.HasChildren)
+            if (wkNode != null && !wkNode.HasChildren)
                 TreeOperations.StandardDelete(
                     path, wkChgTree, wkTree, pathComparison, clonedWkNodes);
 
