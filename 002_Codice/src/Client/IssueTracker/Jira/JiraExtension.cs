@@ -528,6 +528,11 @@ namespace Codice.Client.IssueTracker.Jira
         {
             // The match is a case-sensitive substring test. Among several matching keys, the first
             // one enumerated wins.
+            if (csetComment == null)
+            {
+                return string.Empty;
+            }
+
             foreach(KeyValuePair<string, string> pair in statusTransitionMappings)
             {
                 if (csetComment.Contains(pair.Key))
