@@ -78,7 +78,7 @@ namespace Codice.Client.IssueTracker.Jira
             }
             else if (prop.PropertyType.IsArray)
             {
-                result = prop.GetValue(target, new object[] { arrayIndex });
+                result = GetIndexedValue(prop.GetValue(target, null), arrayIndex);
             }
             else
             {
