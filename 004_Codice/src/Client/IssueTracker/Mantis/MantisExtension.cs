@@ -181,19 +181,21 @@ namespace Codice.Client.IssueTracker.Mantis
             if (string.IsNullOrEmpty(uri))
                 return new List<PlasticTask>();
 
-            HttpWebResponse response = (HttpWebResponse)
-                ((HttpWebRequest)WebRequest.Create(uri)).GetResponse();
+            using (HttpWebResponse response = (HttpWebResponse)
+                ((HttpWebRequest)WebRequest.Create(uri)).GetResponse())
+            {
+                XmlSerializer xmlSer = new XmlSerializer(typeof(BugsGroup));
+                using (StreamReader reader = new StreamReader(response.GetResponseStream(), GetEncodingFromConfig()))
+                {
+                    BugsGroup bugsGroup = (BugsGroup)xmlSer.Deserialize(reader);
 
-            XmlSerializer xmlSer = new XmlSerializer(typeof(BugsGroup));
-            StreamReader reader = new StreamReader(response.GetResponseStream(), GetEncodingFromConfig());
+                    // Bugs is null when the XML has no bug elements, and then .Length throws.
+                    if (bugsGroup == null || bugsGroup.Bugs.Length == 0)
+                        return null;
 
-            BugsGroup bugsGroup = (BugsGroup)xmlSer.Deserialize(reader);
-
-            // Bugs is null when the XML has no bug elements, and then .Length throws.
-            if (bugsGroup == null || bugsGroup.Bugs.Length == 0)
-                return null;
-
-            return new List<PlasticTask>(bugsGroup.Bugs);
+                    return new List<PlasticTask>(bugsGroup.Bugs);
+                }
+            }
         }
 
         public void MarkTaskAsOpen(
@@ -206,7 +208,7 @@ namespace Codice.Client.IssueTracker.Mantis
 
             try
             {
-                HttpWebResponse response = (HttpWebResponse)((HttpWebRequest)WebRequest.Create(url)).GetResponse();
+                using (HttpWebResponse response = (HttpWebResponse)((HttpWebRequest)WebRequest.Create(url)).GetResponse()) { }
             }
             catch (Exception e)
             {
@@ -256,18 +258,20 @@ namespace Codice.Client.IssueTracker.Mantis
                 string url = string.Format("{0}{1}{2}{3}",
                     mConfig.GetValue(BASE_URL_KEY), mConfig.GetValue(PLASTIC_PHP_KEY), GET_BUGS_PARAM, taskId);
 
-                HttpWebResponse response = (HttpWebResponse)
-                    ((HttpWebRequest)WebRequest.Create(url)).GetResponse();
+                using (HttpWebResponse response = (HttpWebResponse)
+                    ((HttpWebRequest)WebRequest.Create(url)).GetResponse())
+                {
+                    XmlSerializer xmlSer = new XmlSerializer(typeof(BugsGroup));
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream(), GetEncodingFromConfig()))
+                    {
+                        BugsGroup bugsGroup = (BugsGroup)xmlSer.Deserialize(reader);
 
-                XmlSerializer xmlSer = new XmlSerializer(typeof(BugsGroup));
-                StreamReader reader = new StreamReader(response.GetResponseStream(), GetEncodingFromConfig());
+                        if (bugsGroup == null || bugsGroup.Bugs.Length == 0)
+                            return null;
 
-                BugsGroup bugsGroup = (BugsGroup)xmlSer.Deserialize(reader);
-
-                if (bugsGroup == null || bugsGroup.Bugs.Length == 0)
-                    return null;
-
-                return bugsGroup.Bugs[0];
+                        return bugsGroup.Bugs[0];
+                    }
+                }
             }
             catch (Exception e)
             {

@@ -25,10 +25,9 @@ namespace Codice.Client.IssueTracker.Mantis
             // The timeout is in milliseconds.
             request.Timeout=10000; // 10 seconds of timeout
 
-            StreamReader stream = new
-                StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
-
-            return ExtensionServices.IsValidReturnString(stream.ReadToEnd(), REQUIRED_VERSION);
+            using (StreamReader stream = new
+                StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
+                return ExtensionServices.IsValidReturnString(stream.ReadToEnd(), REQUIRED_VERSION);
         }
 
         const string TASK_CONTROL_SHORT_NAME = "Mantis";
