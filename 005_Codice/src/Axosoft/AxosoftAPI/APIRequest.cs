@@ -71,6 +71,8 @@ namespace Codice.Axosoft.AxosoftAPI
 
             using (WebClient client = new WebClient())
             {
+                client.Encoding = Encoding.UTF8;
+
                 // Add all the parameters to the query string
                 if(parameters == null)
                     return client.DownloadString(uri);
@@ -105,9 +107,9 @@ namespace Codice.Axosoft.AxosoftAPI
                 byte[] responsebytes = client.UploadData(
                     uri, verb.ToString(), dataBytes);
 
-                // The request goes out as UTF-8, but the reply is decoded with the platform
-                // default encoding.
-                return Encoding.Default.GetString(responsebytes);
+                // The request goes out as UTF-8, and the reply is decoded as UTF-8
+                // as well.
+                return Encoding.UTF8.GetString(responsebytes);
             }
         }
 
