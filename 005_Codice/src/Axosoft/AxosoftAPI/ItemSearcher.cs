@@ -47,7 +47,7 @@ namespace Codice.Axosoft.AxosoftAPI
             foreach (Item item in searchResult.items)
             {
                 if (mPendingStatuses.Contains(item.Status.Name) &&
-                    IsItemAssignedToUser(item.AssignedTo.Id, assignee))
+                    (item.AssignedTo == null ? assignee == null : IsItemAssignedToUser(item.AssignedTo.Id, assignee)))
                     items.Add(item);
             }
 

@@ -314,8 +314,9 @@ namespace Codice.Client.IssueTracker.Axosoft
             string axosoftNumber = item.Id.ToString().PadLeft(3, '0');
 
             plasticTask.Id = mLinkStore.GetPlasticPrefix(axosoftType) + axosoftNumber;
-            // AssignedTo must not be null here, or this throws.
-            plasticTask.Owner = ResolveUserName(item.AssignedTo.Id);
+            // An item without AssignedTo has no owner, like the unassigned user id.
+            plasticTask.Owner = ResolveUserName(item.AssignedTo == null ?
+                AxosoftConstants.NO_ASSIGNED_USER_ID : item.AssignedTo.Id);
             plasticTask.Status = ResolveStatus(item.Status.Id);
             plasticTask.Title = item.Name;
             plasticTask.Description = item.Description;
