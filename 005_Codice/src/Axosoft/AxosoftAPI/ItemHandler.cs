@@ -88,8 +88,8 @@ namespace Codice.Axosoft.AxosoftAPI
             item.Status.Name = AxosoftConstants.OPEN_STATUS_NAME;
             if (!string.IsNullOrEmpty(assignee))
             {
-                // GetByEmail sends no filter and takes the first user, so the assignee value is
-                // not used to choose the user.
+                // GetByEmail takes the user whose email matches the assignee; with no match the
+                // item keeps its assignee.
                 User user = userHandler.GetByEmail(securityToken, assignee);
                 if (user != null)
                     item.AssignedTo = user;

@@ -11,5 +11,7 @@ namespace Codice.Axosoft.AxosoftAPI
         public int Id;
         [JsonProperty("login_id")]
         public string LoginId;
+        [JsonProperty("email")]
+        public string Email;
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Specialized;
 using Newtonsoft.Json;
 
@@ -31,8 +32,8 @@ namespace Codice.Axosoft.AxosoftAPI
         }
 
         /// <summary>
-        /// The list of all users is fetched and the first is returned whatever the email; an empty
-        /// list gives null.
+        /// The list of all users is fetched and the one whose email matches is returned; if none
+        /// matches, null is returned.
         /// </summary>
         internal User GetByEmail(string securityToken, string email)
         {
@@ -53,7 +54,14 @@ namespace Codice.Axosoft.AxosoftAPI
                 searchUserResponse.Users.Length == 0)
                 return null;
 
-            return searchUserResponse.Users[0];
+            foreach (User user in searchUserResponse.Users)
+            {
+                if (user != null && string.Equals(
+                        user.Email, email, StringComparison.OrdinalIgnoreCase))
+                    return user;
+            }
+
+            return null;
         }
 
         string mUrl;
