@@ -71,9 +71,8 @@ namespace PlasticPipe.PlasticProtocol.Messages
             SerializedObjectManager.SerializeGUID(mCurrentTransaction, writer);
 
             writer.WriteString(mVersion);
-            // Always writes 0 here, whatever mFullVersion holds; the reader still reads this value
-            // into mFullVersion.
-            writer.WriteShort(0);
+            // Writes mFullVersion here; the reader reads this value into mFullVersion.
+            writer.WriteShort(mFullVersion);
         }
 
         CmCallContext.SecurityContext ICmCallContextMessage.SecurityCtx
