@@ -19,7 +19,7 @@ namespace Codice.CM.Common
                 return false;
 
             if (Owner == null)
-                return true;
+                return ((ObjectInfo)obj).Owner == null;
 
             // Only Owner is compared. FIdOwner plays no part in equality.
             return Owner.Equals(((ObjectInfo)obj).Owner);
