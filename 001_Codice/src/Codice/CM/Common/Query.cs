@@ -24,7 +24,7 @@ namespace Codice.CM.Common
 			Query result=new Query();
 			result.ObjectType=ObjectType;
 			result.ObjectName=ObjectName;
-			return null;
+			return result;
 		}
 	}
 
