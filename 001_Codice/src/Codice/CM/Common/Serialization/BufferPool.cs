@@ -30,7 +30,7 @@ namespace Codice.CM.Common.Serialization
 
                 lock (mLock)
                 {
-                    while (mCount == 0)
+                    while (mCount <= 0)
                         System.Threading.Monitor.Wait(mLock);
                     mCount--;
                 }
@@ -52,9 +52,19 @@ namespace Codice.CM.Common.Serialization
                     System.Threading.Monitor.Pulse(mLock);
                 }
             }
+
+            internal void Adjust(long delta)
+            {
+                lock (mLock)
+                {
+                    mCount += delta;
+                    System.Threading.Monitor.PulseAll(mLock);
+                }
+            }
         }
 
         private BufferPool.Semaphore mSem;
+        private int mLimit;
         private string mName;
         private static readonly ILog mLog = LogManager.GetLogger("BufferPool");
 
@@ -72,6 +82,7 @@ namespace Codice.CM.Common.Serialization
                 mBufferSize = bufferSize;
 
             mSem = new BufferPool.Semaphore(semLimit);
+            mLimit = semLimit;
             
             mLog.InfoFormat("[{0}] BufferPool created with {1:f2} Mb size and {2} max buffers",
                 mName, mBufferSize / 1024f / 1024f, semLimit);
@@ -108,7 +119,11 @@ namespace Codice.CM.Common.Serialization
 
         public void SetLimit(int limit)
         {
-            mSem = new BufferPool.Semaphore(limit);
+            lock (mLock)
+            {
+                mSem.Adjust((long)limit - mLimit);
+                mLimit = limit;
+            }
         }
 
         /// <summary>
