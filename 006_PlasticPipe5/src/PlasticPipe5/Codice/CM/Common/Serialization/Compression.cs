@@ -116,9 +116,11 @@ namespace PlasticPipe5.Codice.CM.Common.Serialization
                         else
                         {
                             log.ErrorFormat(
-                                "Error {0} while uncompressing, continuing.",
+                                "Error {0} while uncompressing.",
                                 result);
-                            return true;
+                            UncompressionPool.ReleaseBuffer(outData);
+                            throw new InvalidDataException(string.Format(
+                                "Error {0} while uncompressing.", result));
                         }
                     }
                 } while (result != ZLibError.Z_OK);
