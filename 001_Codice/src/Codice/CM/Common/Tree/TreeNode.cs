@@ -234,11 +234,11 @@ namespace Codice.CM.Common.Tree
         }
 
         /// <summary>
-        /// Throws ArgumentNullException when there are no children. The copy is shallow.
+        /// Gives an empty list when there are no children. The copy is shallow.
         /// </summary>
         public List<TreeNode> GetChildrenCopy()
         {
-            return new List<TreeNode>(mChildren);
+            return mChildren == null ? new List<TreeNode>() : new List<TreeNode>(mChildren);
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace PlasticPipe5.Codice.CM.Common.Tree
 
 		public ArrayList GetChildrenCopy()
 		{
-			return new ArrayList(mChildren);
+			return mChildren == null ? new ArrayList() : new ArrayList(mChildren);
 		}
 
 		public override bool Equals(Object obj)
