@@ -130,6 +130,9 @@ namespace Codice.CM.Common.Tree
             if (oldXlink.RepSpec == null)
                 return newXlink.RepSpec != null;
 
+            if (newXlink.RepSpec == null)
+                return true;
+
             // The flags are already known to be equal here. The repository name is ignored for
             // relative repositories and the server for relative servers.
             if (!oldXlink.RelativeRepository && 

@@ -52,6 +52,9 @@ namespace PlasticPipe5.Codice.CM.Common.Tree
             if (oldXlink.RepSpec == null)
                 return newXlink.RepSpec != null;
 
+            if (newXlink.RepSpec == null)
+                return true;
+
             // Both Relative flags are already known to be equal here. The repository name only
             // counts when it is not relative, and the server only when it is not relative. Servers
             // are compared through ServerLocator, not by string.
