@@ -23,7 +23,8 @@ namespace PlasticPipe5.Codice.CM.Common
             wkRev.RevInfo = BuildNewRevInfo(
                 node.RevInfo, node.Timestamp);
             wkRev.RepSpec = node.RepSpec; 
-            wkRev.Owner = node.RevInfo.Owner;
+            if (node.RevInfo != null)
+                wkRev.Owner = node.RevInfo.Owner;
 
             return wkRev;
         }
