@@ -18,6 +18,9 @@ namespace PlasticPipe5.Codice.CM.Common.Zlib.Unix
         [DllImport("z")]
         static extern string zlibVersion();
 
+        [DllImport("z", EntryPoint = "zlibVersion")]
+        static extern IntPtr zlibVersionPtr();
+
         [DllImport("z")]
         static extern ZLibError compress(byte[] dest, ref int destLength,
                                     byte[] source, int sourceLength );
@@ -25,6 +28,14 @@ namespace PlasticPipe5.Codice.CM.Common.Zlib.Unix
         [DllImport("z")]
         static extern ZLibError compress2(byte[] dest, ref int destLength,
                                     byte[] source, int sourceLength, ZLibCompressionLevel level);
+
+        [DllImport("z", EntryPoint = "compress")]
+        static extern ZLibError compress64(byte[] dest, ref long destLength,
+                                    byte[] source, long sourceLength);
+
+        [DllImport("z", EntryPoint = "compress2")]
+        static extern ZLibError compress2_64(byte[] dest, ref long destLength,
+                                    byte[] source, long sourceLength, ZLibCompressionLevel level);
 
         /// <summary>
         /// The same native uncompress is imported twice with different length widths, so the
@@ -40,7 +51,7 @@ namespace PlasticPipe5.Codice.CM.Common.Zlib.Unix
 
         public string ZlibVersion()
         {
-            return zlibVersion();
+            return Marshal.PtrToStringAnsi(zlibVersionPtr());
         }
 
         public ZLibError Compress(byte[] dest, ref int destLength,
@@ -48,6 +59,14 @@ namespace PlasticPipe5.Codice.CM.Common.Zlib.Unix
         {
             // The length passes through a local and is written back only after the native call
             // returns.
+            if (use_64bit_signature)
+            {
+                long destLength64 = destLength;
+                ZLibError result64 = compress64(dest, ref destLength64, source, sourceLength);
+                destLength = (int)destLength64;
+                return result64;
+            }
+
             int nativeDestLength = destLength;
 
             ZLibError result = compress(dest, ref nativeDestLength,
@@ -61,6 +80,14 @@ namespace PlasticPipe5.Codice.CM.Common.Zlib.Unix
         public ZLibError Compress2(byte[] dest, ref int destLength,
             byte[] source, int sourceLength, ZLibCompressionLevel level)
         {
+            if (use_64bit_signature)
+            {
+                long destLength64 = destLength;
+                ZLibError result64 = compress2_64(dest, ref destLength64, source, sourceLength, level);
+                destLength = (int)destLength64;
+                return result64;
+            }
+
             int nativeDestLength = destLength;
 
             ZLibError result = compress2(dest, ref nativeDestLength, source, sourceLength, level);
