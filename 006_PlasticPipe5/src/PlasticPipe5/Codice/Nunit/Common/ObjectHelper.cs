@@ -495,7 +495,7 @@ namespace PlasticPipe5.Codice.Nunit.Common
 
             bRet = bRet && CompareLinkRealizationInfo(src.Link, dst.Link);
             // Returns before the Link's source and destination objects are dereferenced.
-            if (!bRet) return bRet;
+            if (!bRet || src.Link == null) return bRet;
 
             // The as-casts give null when an end is not a ChangesetInfo. Two nulls then compare
             // equal through CompareChangesetInfo's null rule.
