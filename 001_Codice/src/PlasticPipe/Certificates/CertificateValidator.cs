@@ -92,8 +92,17 @@ namespace PlasticPipe.Certificates
                 new X509Store(storeName,
                     StoreLocation.CurrentUser);
 
-            if (IsCertificateInstalled(cert, certStore))
-                return true;
+            try
+            {
+                if (IsCertificateInstalled(cert, certStore))
+                    return true;
+            }
+            catch (System.Security.Cryptography.CryptographicException ex)
+            {
+                ValidatorLogger.Log.DebugFormat(
+                    "The current user certificates are not accessible. Error: {0}",
+                    ex.Message);
+            }
 
             try
             {
