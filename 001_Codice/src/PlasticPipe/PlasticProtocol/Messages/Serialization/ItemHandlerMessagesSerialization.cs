@@ -478,7 +478,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 bool bIncludeGuids, bool bIncludeDataStatus, SerializeHashInfo.Options hashOptions,
                 PlasticBinaryWriter writer)
             {
-                if (hsArray == null)
+                if (hsArray == null || hsArray.Length == 0)
                 {
                     writer.WriteInt(0);
                     return;
