@@ -116,7 +116,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 }
 
                 writer.WriteInt64(trInfo.Id);
-                writer.WriteString(trInfo.Name);
+                writer.WriteString(trInfo.Name ?? string.Empty);
                 writer.WriteInt32(trInfo.Position);
 
                 if (bConvertTriggerTypeToFive)
@@ -131,8 +131,8 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
                 writer.WriteInt32((int)trInfo.EventType);
 
-                writer.WriteString(trInfo.Path);
-                writer.WriteString(trInfo.Filter);
+                writer.WriteString(trInfo.Path ?? string.Empty);
+                writer.WriteString(trInfo.Filter ?? string.Empty);
 
                 writer.WriteInt16(SerializeSeids.GetOrAddSeidIndexFromCache(trInfo.Owner, cachedSEIDs));
 

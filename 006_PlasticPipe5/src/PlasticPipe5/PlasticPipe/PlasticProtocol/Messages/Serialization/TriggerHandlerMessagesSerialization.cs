@@ -89,12 +89,12 @@ namespace PlasticPipe5.PlasticPipe.PlasticProtocol.Messages.Serialization
                 }
 
                 writer.WriteLong(trInfo.Id);
-                writer.WriteString(trInfo.Name);
+                writer.WriteString(trInfo.Name ?? string.Empty);
                 writer.WriteInt(trInfo.Position);
                 writer.WriteInt((int)trInfo.Type);
                 writer.WriteInt((int)trInfo.EventType);
-                writer.WriteString(trInfo.Path);
-                writer.WriteString(trInfo.Filter);
+                writer.WriteString(trInfo.Path ?? string.Empty);
+                writer.WriteString(trInfo.Filter ?? string.Empty);
                 writer.WriteShort(SerializationHelper.GetObjectIdFromCache(trInfo.Owner, seidCache));
             }
 
