@@ -210,6 +210,7 @@ namespace Server.Tests.Storage
         [InlineData("find branch where name = 'found'", "/main/found")]
         [InlineData("find branch where name like 'fo%' and comment = 'to find'", "/main/found")]
         [InlineData("find branch where not name = 'found' and comment = 'to find'", null)]
+        [InlineData("find branch where name ilike 'FOUND'", "/main/found")]
         public void AFindQueryRunsThroughTheServerFindConditions(string find, string expected)
         {
             RepositoryInfo rep = CreateRepository("find");
