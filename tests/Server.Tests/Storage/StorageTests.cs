@@ -146,6 +146,17 @@ namespace Server.Tests.Storage
         }
 
         [Fact]
+        public void AJetConfWithNoDataFileSizeLimitIsWrittenBackWithNoLimit()
+        {
+            string conf = Path.Combine(mServer.Dir, "nolimit-jet.conf");
+            File.WriteAllText(conf, "basepath=/elsewhere\ndatafilesize=0\n");
+
+            DatalayerFs.FsConfParser.WriteFile(conf, DatalayerFs.FsConfParser.ParseFile(conf, "/default"));
+
+            Assert.Equal(long.MaxValue, DatalayerFs.FsConfParser.ParseFile(conf, "/default").BlobDataFileMaxSize);
+        }
+
+        [Fact]
         public void JettoolReadsTheRevisionsTheServerWroteAndUsageNeedsAPath()
         {
             RepositoryInfo rep = CreateRepository("jettool");
