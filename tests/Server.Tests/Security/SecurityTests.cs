@@ -95,6 +95,19 @@ namespace Server.Tests.Security
         }
 
         [Fact]
+        public void ASecuredPathIsOwnedByTheUserWhoCreatedIt()
+        {
+            IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
+            ISecurityHandler security = mServer.Remote<ISecurityHandler>();
+            RepositoryInfo repository = repositories.CreateRepository(
+                "spo" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+
+            SecuredPathInfo secured = security.CreateSecuredPath(repository.Id, "/secret", "t", null);
+
+            Assert.Equal(new SEID(Environment.UserName, false), security.GetOwner(secured));
+        }
+
+        [Fact]
         public void UmtoolCreatesAUserAndAGroupAndListsThem()
         {
             Ok("createuser", "alice", "alicepwd");
