@@ -208,6 +208,18 @@ namespace Server.Tests.DevOps
             Assert.Equal("unknown id", status.Explanation);
         }
 
+        // A failed connection check keeps a hal task unacceptable when a later phase only warns.
+        [Fact]
+        public void AHalTaskWhoseConnectionCheckFailedIsNotAcceptableAfterAWarning()
+        {
+            global::HalPlug.Plans.Incidents incidents = new global::HalPlug.Plans.Incidents();
+            incidents.AddCheckConnIncident(global::HalPlug.Plans.Phase.CheckHosts, false);
+            incidents.AddIncident(global::HalPlug.Plans.Phase.TestStage1PlasticLong,
+                global::HalPlug.Plans.IncidentSeverity.WARNING);
+
+            Assert.False(incidents.IsAcceptableTask());
+        }
+
         // A work item Polarion does not have is named in the error.
         [Fact]
         public async Task ThePolarionPlugNamesAWorkItemThatDoesNotExist()
