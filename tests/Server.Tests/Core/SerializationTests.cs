@@ -3,6 +3,7 @@ using System.IO;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using PlasticPipe.PlasticProtocol.Messages;
 using Xunit;
 
 namespace Server.Tests.Core
@@ -46,6 +47,20 @@ namespace Server.Tests.Core
 
             Assert.Null(manager.DeserializeBranchInfo(reader));
             Assert.Equal(stream.Length, stream.Position);
+        }
+
+        [Fact]
+        public void AnAccessTokenRequestWithoutDescriptionKeepsItsLifetime()
+        {
+            MemoryStream stream = new MemoryStream();
+            new CreateAccessTokenMessage { Lifetime = TimeSpan.FromDays(1) }.Serialize(new PlasticBinaryWriter(stream));
+
+            stream.Position = 0;
+            CreateAccessTokenMessage read = new CreateAccessTokenMessage();
+            read.Deserialize(new PlasticBinaryReader(stream));
+
+            Assert.Null(read.Description);
+            Assert.Equal(TimeSpan.FromDays(1), read.Lifetime);
         }
     }
 }
