@@ -50,6 +50,15 @@ namespace Server.Tests.ServerCore
         }
 
         [Fact]
+        public void ABeforeTriggerRefusalReachesTheClientAsATriggerError()
+        {
+            Exception e = WithTrigger(NewTrigger(EnumTriggerType.mkrep, EnumTriggerEventType.before, "false"),
+                () => Record.Exception(() => mHandlers.NewRepository()));
+
+            Assert.IsType<CmBeforeTriggerException>(e);
+        }
+
+        [Fact]
         public void TriggerRunsAnExecutableWhosePathHoldsAnApostrophe()
         {
             string dir = Path.Combine(Path.GetTempPath(), "trigger-" + Guid.NewGuid().ToString("N"), "it's");
