@@ -70,6 +70,30 @@ namespace Server.Tests.Security
         }
 
         [Fact]
+        public void AnInheritanceThatClearsThePermissionsLeavesOnlyTheNewParent()
+        {
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            SEID user = new SEID(Environment.UserName, false);
+            RepositoryInfo repository = mServer.Remote<IRepositoryHandler>().CreateRepository(
+                "inh" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+            BranchInfo main = branches.GetMainBranch(repository.Id);
+            BranchInfo task = branches.CreateBranch(new BranchInfo("task") { RepId = repository.Id, ParentBranch = main.Id });
+            BranchInfo other = branches.CreateBranch(new BranchInfo("other") { RepId = repository.Id, ParentBranch = main.Id });
+            foreach (BranchInfo branch in new[] { main, task, other })
+                mServer.Remote<ISecurityHandler>().SetPermissions(branch, user, Permissions.read,
+                    Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS);
+
+            // Straight to the ACLs: the handler takes two objects of one owner for the same one.
+            SecurityManager.Inheritance inheritance = SecurityManager.SecurityFactory.GetInheritance(0);
+            inheritance.AddInheritance(0, Sot(task), Sot(other), false, Guid.Empty, user, "test");
+            inheritance.AddInheritance(0, Sot(task), Sot(main), true, Guid.Empty, user, "test");
+
+            SecurityManager.AclStore acls = SecurityManager.AclStore.Get();
+            Assert.Equal(new[] { acls.GetAcl(0, Sot(main)).AclId },
+                acls.GetAcl(0, Sot(task)).Inheritance.Select(i => i.AclId));
+        }
+
+        [Fact]
         public void PersonalAccessTokensAreRefusedWhileTheServerConfLeavesThemOff()
         {
             ISecurityHandler security = mServer.Remote<ISecurityHandler>();
@@ -289,6 +313,11 @@ namespace Server.Tests.Security
         static string Hashed(string password)
         {
             return CryptoServices.GetOneWayCipherPassword(password, false);
+        }
+
+        static SOTRepObject Sot(BranchInfo branch)
+        {
+            return new SOTRepObject(branch.RepId, branch.Id);
         }
 
         string LoginRedirect()
