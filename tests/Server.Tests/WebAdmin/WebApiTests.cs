@@ -141,6 +141,19 @@ namespace Server.Tests.WebAdmin
         }
 
         [Fact]
+        public void AV2ItemIsReadByAPathHoldingAPlus()
+        {
+            string repo = NewRepository();
+            Post("/api/v1/organizations/local/repos/" + repo + "/branch/main/checkin",
+                "{\"comment\":\"add a+b\",\"changesetId\":0,\"changes\":[{\"changeType\":\"added\"," +
+                "\"itemType\":\"dir\",\"path\":\"/a+b\",\"content\":\"" + Guid.Empty + "\"}]}");
+            long mainId = Get("/api/v1/repos/" + repo + "/main-branch").GetProperty("id").GetInt64();
+
+            Assert.Equal("/a+b", Get("/api/v2/organizations/local/repositories/" + repo +
+                "/branches/" + mainId + "/items/a%2Bb").GetProperty("item").GetString());
+        }
+
+        [Fact]
         public void AnUploadedFileIsCheckedInReadBackAndAnnotated()
         {
             string repo = NewRepository();
