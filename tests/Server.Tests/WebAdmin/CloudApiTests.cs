@@ -213,6 +213,21 @@ namespace Server.Tests.WebAdmin
             Assert.Equal(errorCode, error.GetProperty("error").GetProperty("errorCode").GetString());
         }
 
+        [Fact]
+        public void AnEditedTriggerKeepsItsRepositoryType()
+        {
+            string triggers = "/cloudapi/v1/organizations/" + CloudServer.ORG + "/triggers";
+            string path = "\"path\":\"webtrigger http://127.0.0.1/hook\"";
+            long id = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, triggers, "{\"name\":\"storage-hook\"," +
+                "\"type\":\"after-mkrep\"," + path + ",\"filter\":\"\",\"repositoryType\":\"WorkspaceStorage\"}")
+                .GetProperty("trigger").GetProperty("id").GetInt64();
+
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Patch, triggers + "/" + id, "{\"name\":\"storage-hook2\"," + path + "}");
+
+            Assert.Equal("WorkspaceStorage", mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, triggers + "/" + id, null)
+                .GetProperty("trigger").GetProperty("repositoryType").GetString());
+        }
+
         // A disabled organization is erased: its storage folder and its blob container go, and its
         // name with them.
         [Fact]
