@@ -9,6 +9,7 @@ using Codice.CM.Server.LdapProvider;
 using Codice.CM.Server.LocalGroupProvider;
 using Codice.Utils;
 using SecurityManager.Tokens;
+using SecurityManager.Users;
 using Server.Tests.Start;
 using Xunit;
 
@@ -60,6 +61,18 @@ namespace Server.Tests.Security
             Assert.Equal("root:0", byNameId.GetSEIDFromName("root", false).Data);
             Assert.Equal("root", byNameId.GetNameFromSEID(new SEID("root:0", false)));
             Assert.Null(byNameId.GetSEIDFromName("nosuchunixuser", false));
+        }
+
+        [Fact]
+        public void ManualModeGivesAUserItsGroupsButNotTheOtherMembers()
+        {
+            ManualGroupProvider manual = new ManualGroupProvider();
+            SEID alice = new SEID("alice", false);
+            SEID developers = new SEID("developers", true);
+            manual.AddSEIDToGroup(alice, developers);
+            manual.AddSEIDToGroup(new SEID("bob", false), developers);
+
+            Assert.Equal(new[] { developers }, ((ISEIDProvider)manual).GetSEIDGroups(alice));
         }
 
         [Fact]
