@@ -181,6 +181,37 @@ namespace Server.Tests.WebAdmin
                 .EnumerateArray().Single().GetProperty("changeset").GetInt32());
         }
 
+        // A range that ends past the last byte of a revision is served up to that byte.
+        [Fact]
+        public void ARangePastTheEndOfARevisionIsServedUpToItsLastByte()
+        {
+            string repo = NewRepository();
+            string org = "/api/v1/organizations/local/repos/" + repo;
+            byte[] content = Encoding.UTF8.GetBytes("first line\n");
+            string md5 = Convert.ToHexString(MD5.HashData(content));
+            string upload = Post(org + "/fileUpload", "{}").GetProperty("fileUploadId").GetString();
+            HttpRequestMessage chunk = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + mServer.WebAdminPort +
+                org + "/fileUpload/" + upload + "?segment=0&md5=" + md5);
+            chunk.Headers.TryAddWithoutValidation("Authorization", mImpersonation);
+            chunk.Content = new ByteArrayContent(content);
+            chunk.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            using HttpClient client = new HttpClient();
+            Assert.Equal(HttpStatusCode.NoContent, client.Send(chunk).StatusCode);
+            Post(org + "/branch/main/checkin", "{\"comment\":\"add a\",\"changesetId\":0,\"fileUploadId\":\"" + upload +
+                "\",\"changes\":[{\"changeType\":\"added\",\"itemType\":\"text\",\"path\":\"/a.txt\",\"content\":\"" +
+                upload + "\",\"hash\":{\"algorithm\":\"md5\",\"value\":\"" + md5 + "\"}}]}");
+            long revision = Get("/api/v1/repos/" + repo + "/branch/main/items/a.txt").GetProperty("revision").GetInt64();
+
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + mServer.WebAdminPort +
+                "/api/v2/organizations/local/repositories/" + repo + "/revisions/" + revision + "/raw?stream=true");
+            request.Headers.TryAddWithoutValidation("Authorization", mImpersonation);
+            request.Headers.Range = new RangeHeaderValue(0, 99);
+            HttpResponseMessage response = client.Send(request);
+
+            Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+            Assert.Equal("first line\n", response.Content.ReadAsStringAsync().Result);
+        }
+
         [Fact]
         public void TheHistoryOfTheRootHoldsTheFirstChangeset()
         {
