@@ -485,6 +485,16 @@ namespace Server.Tests.WebAdmin
                 Assert.StartsWith("xlink:cs:0@" + target + "@", mLastText);
         }
 
+        // A workspace item added earlier holds -10, the first id the sequence hands out.
+        [Fact]
+        public void ANewWorkspaceItemGetsAnIdNoAddedItemHolds()
+        {
+            WorkspaceTreeChangedNode changes = new WorkspaceTreeChangedNode(string.Empty, new RevisionInfo(), TreeNodeStatus.Normal);
+            changes.AddChild(new WorkspaceTreeChangedNode("new.txt", new RevisionInfo { ItemId = -10 }, TreeNodeStatus.Added));
+
+            Assert.Equal(-11, global::WebAdmin.WorkspaceApi.Controllers.Uvcs.Tree.AddedItemIdSequence.Build(changes).GetNext());
+        }
+
         string NewRepository()
         {
             string name = "web" + Guid.NewGuid().ToString("N").Substring(0, 8);
