@@ -495,6 +495,20 @@ namespace Server.Tests.WebAdmin
             Assert.Equal(-11, global::WebAdmin.WorkspaceApi.Controllers.Uvcs.Tree.AddedItemIdSequence.Build(changes).GetNext());
         }
 
+        // In a workspace that ignores case, a rename that changes only the case of a name.
+        [Fact]
+        public void AWorkspaceItemIsRenamedChangingOnlyTheCaseOfItsName()
+        {
+            TreeNode workspace = new TreeNode(string.Empty, new RevisionInfo { Type = EnumRevisionType.enDirectory });
+            workspace.AddChild(new TreeNode("readme.txt", new RevisionInfo { Type = EnumRevisionType.enTextFile, ItemId = 2 }));
+
+            global::WebAdmin.WorkspaceApi.Controllers.Uvcs.Tree.TreeOperations.Move("/readme.txt", "/README.txt",
+                new WorkspaceTreeChangedNode(string.Empty, workspace.RevInfo, TreeNodeStatus.Normal), workspace,
+                StringComparison.OrdinalIgnoreCase, new System.Collections.Generic.HashSet<TreeNode>());
+
+            Assert.Equal("README.txt", workspace.Children.Single().Name);
+        }
+
         string NewRepository()
         {
             string name = "web" + Guid.NewGuid().ToString("N").Substring(0, 8);
