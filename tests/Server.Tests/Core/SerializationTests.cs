@@ -4,6 +4,7 @@ using System.IO;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using PlasticPipe.PlasticProtocol.Messages;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
 using Xunit;
 
 namespace Server.Tests.Core
@@ -61,6 +62,23 @@ namespace Server.Tests.Core
 
             Assert.Null(read.Description);
             Assert.Equal(TimeSpan.FromDays(1), read.Lifetime);
+        }
+
+        [Fact]
+        public void AnEmptyHistoryLeavesTheNextValueOfTheStreamInPlace()
+        {
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            ItemHandlerMessagesSerialization.History.SerializeHistoryBaseArray(
+                new HistoryBase[0], true, true, SerializeHashInfo.Options.None, writer);
+            writer.WriteInt32(7);
+            writer.Flush();
+
+            stream.Position = 0;
+            PlasticBinaryReader reader = new PlasticBinaryReader(stream);
+            Assert.Null(ItemHandlerMessagesSerialization.History.DeserializeHistoryBaseArray(
+                true, true, SerializeHashInfo.Options.None, reader));
+            Assert.Equal(7, reader.ReadInt32());
         }
     }
 }
