@@ -80,5 +80,27 @@ namespace Server.Tests.Core
                 true, true, SerializeHashInfo.Options.None, reader));
             Assert.Equal(7, reader.ReadInt32());
         }
+
+        [Fact]
+        public void ATriggerListWithoutFilterIsSentWithAnEmptyOne()
+        {
+            TriggerInfo trigger = new TriggerInfo
+            {
+                Id = 3, Name = "t", Type = EnumTriggerType.mkrep,
+                EventType = EnumTriggerEventType.after, Path = "true", Owner = new SEID("tester", false)
+            };
+
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            TriggerHandlerMessagesSerialization.SerializeTriggerInfoArray(
+                new TriggerInfo[] { trigger }, writer, false, true);
+            writer.Flush();
+
+            stream.Position = 0;
+            TriggerInfo[] read = TriggerHandlerMessagesSerialization.DeserializeTriggerInfoArray(
+                new PlasticBinaryReader(stream), false, true);
+            Assert.Equal("true", Assert.Single(read).Path);
+            Assert.Equal(string.Empty, read[0].Filter);
+        }
     }
 }
