@@ -114,21 +114,9 @@ namespace Server.Tests.Security
             SecuredPathInfo secured = security.CreateSecuredPath(repository.Id, "/secret", "t", null);
 
             Assert.Equal(new[] { "/secret" }, security.GetAllSecuredPaths(repository.Id).Select(p => p.Path));
+            Assert.Equal(new SEID(Environment.UserName, false), security.GetOwner(secured));
             security.DeleteSecuredPath(repository.Id, secured.Id);
             Assert.Empty(security.GetAllSecuredPaths(repository.Id));
-        }
-
-        [Fact]
-        public void ASecuredPathIsOwnedByTheUserWhoCreatedIt()
-        {
-            IRepositoryHandler repositories = mServer.Remote<IRepositoryHandler>();
-            ISecurityHandler security = mServer.Remote<ISecurityHandler>();
-            RepositoryInfo repository = repositories.CreateRepository(
-                "spo" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
-
-            SecuredPathInfo secured = security.CreateSecuredPath(repository.Id, "/secret", "t", null);
-
-            Assert.Equal(new SEID(Environment.UserName, false), security.GetOwner(secured));
         }
 
         [Fact]
