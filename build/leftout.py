@@ -18,7 +18,7 @@ BEGIN, END = "<!-- left-out:begin", "<!-- left-out:end -->"
 ERROR = re.compile(r"^\s*(.+?\.cs)\(\d+,\d+\): error (CS\d+)", re.M)
 TESTS = os.path.join(ROOT, "tests", "Server.Tests", "Server.Tests.csproj")
 CHECK = os.path.join(ROOT, "build", "CompileCheck")
-LOADER = "001_Codice/src/Codice/CM/Loader/LoaderApp.cs"
+LOADER = "src/Codice/CM/Loader/LoaderApp.cs"
 
 
 def write_sections(left_by_part):
@@ -95,37 +95,37 @@ def build(project=PROJ):
 
 NOT_GLOBBED = [
     (r"\.\d\.cs$", "a twin of X.cs (or a piece of it): the build compiles one copy, the fullest"),
-    (r"^006_PlasticPipe5/src/PlasticPipe/", "older copy of the protocol messages that 001 holds"),
-    (r"^006_PlasticPipe5/src/PlasticPipe5/Codice/Nunit/", "older test helpers, not part of the program"),
-    (r"^006_PlasticPipe5/", "older copy in PlasticPipe5.* namespaces of classes that 001 holds, at the same path or in files of their own"),
-    (r"^001_Codice/src/PolarionPlug/", "older copy of 003_PolarionPlug, which the build compiles"),
-    (r"^00[2457]_\w+/src/(Utils|Client/Common|Common)/", "copy of a file that another numbered folder holds"),
-    (r"^003_PolarionPlug/Program\.cs$", "the polarion plug program's start (not a first-commit file): build/PolarionPlug builds it, not the server"),
+    (r"^006_PlasticPipe5/src/PlasticPipe/", "older copy of a protocol message that the build holds at the same path under src/"),
+    (r"^src/PlasticPipe5/Codice/Nunit/", "older test helpers, not part of the program"),
+    (r"^src/PlasticPipe5/", "older copy in PlasticPipe5.* namespaces of classes that the build holds, at the same path or in files of their own"),
+    (r"^(001_Codice/src/PolarionPlug/|src/PolarionPlug/ProjectApi/ProjectApi\.cs$)", "older copy of the polarion plug that build/PolarionPlug compiles"),
+    (r"^00[2457]_\w+/src/", "copy of a file that the build holds at its namespace's place under src/"),
+    (r"^src/PolarionPlug/Program\.cs$", "the polarion plug program's start (not a first-commit file): build/PolarionPlug builds it, not the server"),
 ]
 
 
-P5 = "006_PlasticPipe5/src/PlasticPipe5/"
+P5 = "src/PlasticPipe5/"
 MSG = P5 + "PlasticPipe/PlasticProtocol/Messages/"
 # 006 files that hold a class no compiled file declares, with what keeps each out.
 OLDER_COPIES = {
-    P5 + "Codice/CM/Common/Serialization/CryptoDataHandler.cs": "nothing calls it; 001 holds the newer CryptoDataHandler at the same path, over IDataDecryptor/IDataEncryptor, with no CypheredDataInfo",
+    P5 + "Codice/CM/Common/Serialization/CryptoDataHandler.cs": "nothing calls it; the build holds the newer CryptoDataHandler at the same path, over IDataDecryptor/IDataEncryptor, with no CypheredDataInfo",
     P5 + "Codice/CM/Common/Serialization/DifferenceArray.cs": "nothing calls it; older protocol: SerializedObjectManager.SerializeDifference/DeserializeDifference now take the revision guid and hash options, and the SEID cache is a Dictionary<SEID, short>, not a Hashtable (SerializeMergeResult.SerializeDifferenceList does this work)",
-    P5 + "Codice/CM/Common/Serialization/MovedReferencesBuilder.cs": "nothing calls it; 001 holds the newer MovedReferencesBuilder at the same path, which pairs ChangedNodes and has no IMovedNode",
+    P5 + "Codice/CM/Common/Serialization/MovedReferencesBuilder.cs": "nothing calls it; the build holds the newer MovedReferencesBuilder at the same path, which pairs ChangedNodes and has no IMovedNode",
     P5 + "Codice/CM/Common/Serialization/SerializedMergeSource.cs": "nothing calls it; older protocol: MergeSource.wkChanges is a ChangedNode now, not a SerializedTreeChangedNode, and SerializedObjectManager has no SerializeRepositoryInfo/DeserializeRepositoryInfo nor PlasticBinaryWriter a WriteUint",
     P5 + "Codice/CM/Common/Serialization/SerializedRevisionMerges.cs": "nothing calls it; older copy of SerializeRevisionMerges, which the build compiles; it reads links with a SerializedObjectManager.DeserializeRepObjectInfo(reader) that returns the object, which no compiled file declares",
-    P5 + "Codice/CM/Common/WorkspaceRevisionInfo.cs": "nothing calls it; built from the older WorkspaceTreeNode, which stays out, and 001's WorkspaceTreeNode (Codice.Client.Commands.WkTree) has no Timestamp",
-    P5 + "Codice/CM/Common/WorkspaceTreeNode.cs": "nothing calls it; older copy of WorkspaceTreeNode, which 001 holds in Codice.Client.Commands.WkTree; in Codice.CM.Common it makes WorkspaceTreeNode ambiguous in UpdateProgress.cs",
-    P5 + "Codice/CM/Server/TreeChangedNode.cs": "nothing calls it; its ServerTreeNodeCreator is an older copy of the one 001 holds in ServerTreeNodeCreator.cs, and TreeMovedNode implements MovedReferencesBuilder.IMovedNode, which 001's MovedReferencesBuilder has not",
-    P5 + "PlasticPipe/Client/InvokeMethodRetry.cs": "older copy of InvokeMethodRetry, which 001 holds in InvokeMethodWithRetry.cs (its MethodRetryType is RetryType there); it takes .NET Remoting's IMethodMessage, which .NET lacks",
-    P5 + "Codice/CM/Common/Serialization/IDataPacketDecryptor.cs": "nothing calls it but the older CryptoDataHandler and DataPacket, which stay out; an older form of 001's IDataDecryptor",
-    P5 + "Codice/CM/Common/Serialization/IDataPacketEncryptor.cs": "nothing calls it but the older CryptoDataHandler and DataPacket, which stay out; an older form of 001's IDataEncryptor",
-    P5 + "Codice/CM/Common/Serialization/Replication/ReplicationSourceSerializer.cs": "nothing calls it; older copy, under another name, of 001's ReplicationSourceInfoSerializer, which the build compiles (the same methods, repository ids as long)",
-    "006_PlasticPipe5/src/PlasticPipe/PlasticProtocol/Messages/MergeLinkArrayResponseMessage.cs": "nothing calls it; older copy, under another name, of 001's MergeLinkListResponseMessage (the same wire form), which the build compiles",
-    MSG + "Messages.cs": "001 holds 25 of its 26 messages in files of their own, so joined whole it declares them twice; the one 001 lacks, GetAttributeRealizationForValuesMessage, nothing calls",
-    MSG + "RepositoryMessages.cs": "001 holds 17 of its 24 messages in files of their own, so joined whole it declares them twice; the 7 that 001 lacks (LinkObjects, LinkObjectsWithUtcTimeTicks, UnlinkObjects, LinkExists, RenameLink, ExistsIntervalTo, Lock messages) nothing calls",
-    MSG + "Serialization/PlasticExceptionSerialization.cs": "001 holds the newer file at the same path; its TypeAndVersion, which nothing calls, is 001's ExceptionTypeAndVersionSerialization",
-    MSG + "Serialization/ReplicationHandlerMessagesSerialization.cs": "001 holds the newer file at the same path; its BranchesFilterSerializer and TranslationTableSerializer, which nothing calls, are SerializedSyncObjectManager.SerializeBranchesFilter and SerializedSecurityObjectManager.SerializeSEIDTranslationTable in 001",
-    MSG + "Serialization/RepositoryHandlerMessagesSerialization.cs": "nothing calls it; older copy of the repository list serialization that 001's RepositoryListInfoResponseMessage holds; it caches owners in a Hashtable where SerializationHelper.SerializeSEIDHashtable takes a Dictionary<SEID, short>, reads repository ids as long and builds RepositoryInfo without a RepositoryType",
+    P5 + "Codice/CM/Common/WorkspaceRevisionInfo.cs": "nothing calls it; built from the older WorkspaceTreeNode, which stays out, and the build's WorkspaceTreeNode (Codice.Client.Commands.WkTree) has no Timestamp",
+    P5 + "Codice/CM/Common/WorkspaceTreeNode.cs": "nothing calls it; older copy of WorkspaceTreeNode, which the build holds in Codice.Client.Commands.WkTree; in Codice.CM.Common it makes WorkspaceTreeNode ambiguous in UpdateProgress.cs",
+    P5 + "Codice/CM/Server/TreeChangedNode.cs": "nothing calls it; its ServerTreeNodeCreator is an older copy of the one the build holds in ServerTreeNodeCreator.cs, and TreeMovedNode implements MovedReferencesBuilder.IMovedNode, which the build's MovedReferencesBuilder has not",
+    P5 + "PlasticPipe/Client/InvokeMethodRetry.cs": "older copy of InvokeMethodRetry, which the build holds in InvokeMethodWithRetry.cs (its MethodRetryType is RetryType there); it takes .NET Remoting's IMethodMessage, which .NET lacks",
+    P5 + "Codice/CM/Common/Serialization/IDataPacketDecryptor.cs": "nothing calls it but the older CryptoDataHandler and DataPacket, which stay out; an older form of the build's IDataDecryptor",
+    P5 + "Codice/CM/Common/Serialization/IDataPacketEncryptor.cs": "nothing calls it but the older CryptoDataHandler and DataPacket, which stay out; an older form of the build's IDataEncryptor",
+    P5 + "Codice/CM/Common/Serialization/Replication/ReplicationSourceSerializer.cs": "nothing calls it; older copy, under another name, of the build's ReplicationSourceInfoSerializer, which the build compiles (the same methods, repository ids as long)",
+    "src/PlasticPipe/PlasticProtocol/Messages/MergeLinkArrayResponseMessage.cs": "nothing calls it; older copy, under another name, of the build's MergeLinkListResponseMessage (the same wire form), which the build compiles",
+    MSG + "Messages.cs": "the build holds 25 of its 26 messages in files of their own, so joined whole it declares them twice; the one the build lacks, GetAttributeRealizationForValuesMessage, nothing calls",
+    MSG + "RepositoryMessages.cs": "the build holds 17 of its 24 messages in files of their own, so joined whole it declares them twice; the 7 that the build lacks (LinkObjects, LinkObjectsWithUtcTimeTicks, UnlinkObjects, LinkExists, RenameLink, ExistsIntervalTo, Lock messages) nothing calls",
+    MSG + "Serialization/PlasticExceptionSerialization.cs": "the build holds the newer file at the same path; its TypeAndVersion, which nothing calls, is the build's ExceptionTypeAndVersionSerialization",
+    MSG + "Serialization/ReplicationHandlerMessagesSerialization.cs": "the build holds the newer file at the same path; its BranchesFilterSerializer and TranslationTableSerializer, which nothing calls, are SerializedSyncObjectManager.SerializeBranchesFilter and SerializedSecurityObjectManager.SerializeSEIDTranslationTable in the build",
+    MSG + "Serialization/RepositoryHandlerMessagesSerialization.cs": "nothing calls it; older copy of the repository list serialization that the build's RepositoryListInfoResponseMessage holds; it caches owners in a Hashtable where SerializationHelper.SerializeSEIDHashtable takes a Dictionary<SEID, short>, reads repository ids as long and builds RepositoryInfo without a RepositoryType",
 }
 
 
@@ -141,10 +141,10 @@ def kept_out_by_parts():
 def reason(f, parts, left):
     if f in left:
         return "does not compile yet: uses types or members that no compiled file declares"
-    if f.replace("001_Codice/src/", "$(Src)", 1) in KEPT_OUT or "$(Top)" + f in KEPT_OUT:
-        return "a second copy of a class that another file holds; its part builds the fullest"
     if f in OLDER_COPIES:
         return OLDER_COPIES[f]
+    if f.replace("src/", "$(Src)", 1) in KEPT_OUT or "$(Top)" + f in KEPT_OUT:
+        return "a second copy of a class that another file holds; its part builds the fullest"
     for pattern, why in NOT_GLOBBED:
         if re.search(pattern, f):
             return why
