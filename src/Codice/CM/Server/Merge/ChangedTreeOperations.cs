@@ -106,7 +106,7 @@ namespace Codice.CM.Server.Merge
 
             FillCheckinData(node, newItemFSProtection);
 
-            // Workaround for issue #26774. The expected behaviour would be just:
+            // Workaround. The expected behaviour would be just:
             //      if (newXlink != null || node.ItemFSProtection != newItemFSProtection) node.CheckedOut = true;
             // but this triggers an issue on the client side where the repository is marked in the config files as
             // changed, which leads to issues when getting status information from within the directory.
@@ -234,7 +234,7 @@ namespace Codice.CM.Server.Merge
             if (newRevInfo == null && newXlink == null)
                 return;
 
-            // Case #26599: ChangedNode not updated if it was an Xlink
+            // ChangedNode not updated if it was an Xlink
             if (newXlink != null)
             {
                 node.Xlink = newXlink;

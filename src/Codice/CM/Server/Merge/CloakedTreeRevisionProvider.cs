@@ -43,7 +43,7 @@ namespace Codice.CM.Server.Merge
 
             // If the changeset is incomplete we query the single tree for the revision, as it does not make sense
             // to find the changeset tree and then the revision within if, as all the csets parents of this one
-            // will not be there anyway (see issue #34779 for further details)
+            // will not be there anyway
             if (!csInfo.bIsComplete)
                 return DataQueryFactory.Get().GetChangesetTreeForRevision(orgId, repId, revId, trId);
 
@@ -53,7 +53,7 @@ namespace Codice.CM.Server.Merge
             // It could be that the changeset exists (csInfo found above), but the items asked for do not exist
             // in the changeset tree returned. This may be due to the changeset not being complete, which make
             // DataQueryFactory.Get().GetChangesetTree(...) only returning the changes in that changeset as opposed
-            // to be the union of all the previous changesets as in a complete one (see issue #34779).
+            // to be the union of all the previous changesets as in a complete one.
             // In order to get the tree for a revision, it makes more sense finding the tree for the single revision,
             // rather than finding the changeset tree (which as mentioned above may be missing the items we want to
             // search for, and hence the null check below will be triggered even if the revision exists)
