@@ -314,7 +314,7 @@ namespace Codice.CM.Server.Merge
         {
             // ItemIds are boxed so the set can be matched against the warnings' ItemId. Boxed
             // longs compare by value, so equal ids match.
-            HashSet<object> targetItemIds = warningsToPromote.Select(l => (object)l.ItemId).ToHashSet();
+            HashSet<object> targetItemIds = warningsToPromote.Select(l => l.ItemId).ToHashSet();
             // Removes every warning for a promoted item, then adds one conflict per promoted
             // change, so no item shows as both.
             result.DiscardedChangedsWarnings.RemoveAll(d => targetItemIds.Contains(d.ItemId));

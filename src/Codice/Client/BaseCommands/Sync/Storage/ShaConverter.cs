@@ -52,7 +52,7 @@ namespace Codice.Client.BaseCommands.Sync.Storage
 
             for (int i = 0; i < SHA_SIZE; ++i)
             {
-                int j = (int)i >> 1;
+                int j = i >> 1;
                 byte b = (byte)(id[j] >> 4);
                 chArray[i++] = hexDigits[b];
                 b = (byte)(id[j] & 15);

@@ -86,7 +86,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
                 newData.Count);
 
             for (int i = 0; i < newData.Count; i++)
-                newData[i].NewId = (long)newIds[i];
+                newData[i].NewId = newIds[i];
 
             FileUploader.UploadData(repInfo, hashAlgorithmType, newData);
         }
