@@ -859,7 +859,7 @@ namespace SecurityManager
             if (tag == "HACKY_TEST")
             {
                 // Hack so TestSecuredPaths.Test_CreateSecuredPath_WriteIt_Lock_ReadLock
-                // works, which tests the issue from CM-5769
+                // works
 
                 if (brIds == null || brIds.Length == 0)
                 {
@@ -1005,7 +1005,7 @@ namespace SecurityManager
                 return result;
             }
 
-            // CM-9311: When tag is not passed we don't want to return secure paths with tags
+            // When tag is not passed we don't want to return secure paths with tags
             return FilterResultByBranchIds(result, brIds);
         }
 
