@@ -279,16 +279,16 @@ namespace SecurityManager.Tokens
             buffer[4] = version;
             byte* b = (byte*)&expirationUnixTimeSeconds;
             for (int i = 0; i < 8; i++)
-                buffer[5 + i] = b[i];
+                buffer[OFFSET_EXPIRATION + i] = b[i];
 
-            int byteLength = 13; // 4 bytes marker + 1 byte version + 8 bytes exp utc unix seconds
+            int byteLength = TokenUpToEmailLength; // 4 bytes marker + 1 byte version + 8 bytes exp utc unix seconds
 
-            FastGetBytes2(user, buffer, 13);
+            FastGetBytes2(user, buffer, TokenUpToEmailLength);
             byteLength += user.Length * 2;
 
             if (!string.IsNullOrEmpty(provider))
             {
-                FastGetBytes2(provider, buffer, 13 + (user.Length * 2));
+                FastGetBytes2(provider, buffer, TokenUpToEmailLength + (user.Length * 2));
                 byteLength += provider.Length * 2;
             }
 
