@@ -39,9 +39,9 @@ namespace DatalayerFs.Serializers
 
         internal static byte[] GetIdArray(ref FileToUploadInfoRow row)
         {
-            byte[] result = new byte[16];
+            byte[] result = new byte[GUID_LENGTH];
             fixed (byte* guidPointer = row.Id)
-                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+                Marshal.Copy((IntPtr)guidPointer, result, 0, GUID_LENGTH);
             return result;
         }
 
@@ -49,7 +49,7 @@ namespace DatalayerFs.Serializers
         {
             byte[] result = new byte[length];
             fixed (byte* hashPointer = row.Hash)
-                Marshal.Copy((IntPtr)hashPointer, result, 0, Math.Min(length, 32));
+                Marshal.Copy((IntPtr)hashPointer, result, 0, Math.Min(length, HASH_LENGTH));
             return result;
         }
 
@@ -57,9 +57,9 @@ namespace DatalayerFs.Serializers
         {
             fixed (byte* hashPointer = row.Hash)
             {
-                new Span<byte>(hashPointer, 32).Clear();
+                new Span<byte>(hashPointer, HASH_LENGTH).Clear();
                 if (hash != null)
-                    Marshal.Copy(hash, 0, (IntPtr)hashPointer, Math.Min(hash.Length, 32));
+                    Marshal.Copy(hash, 0, (IntPtr)hashPointer, Math.Min(hash.Length, HASH_LENGTH));
             }
         }
     }

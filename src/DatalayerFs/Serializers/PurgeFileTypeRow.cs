@@ -38,9 +38,9 @@ namespace DatalayerFs.Serializers
 
         internal static byte[] GetPurgeIdArray(ref PurgeFileTypeRow row)
         {
-            byte[] result = new byte[16];
+            byte[] result = new byte[GUID_LENGTH];
             fixed (byte* guidPointer = row.PurgeId)
-                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+                Marshal.Copy((IntPtr)guidPointer, result, 0, GUID_LENGTH);
             return result;
         }
     }

@@ -60,9 +60,9 @@ namespace DatalayerFs.Serializers
 
         internal static byte[] GetPurgeIdArray(ref PurgeRow row)
         {
-            byte[] result = new byte[16];
+            byte[] result = new byte[GUID_LENGTH];
             fixed (byte* guidPointer = row.PurgeId)
-                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+                Marshal.Copy((IntPtr)guidPointer, result, 0, GUID_LENGTH);
             return result;
         }
     }

@@ -75,9 +75,9 @@ namespace DatalayerFs.Serializers
 
         internal static byte[] GetGuidArray(ref ReviewRow row)
         {
-            byte[] result = new byte[16];
+            byte[] result = new byte[GUID_LENGTH];
             fixed (byte* guidPointer = row.Guid)
-                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+                Marshal.Copy((IntPtr)guidPointer, result, 0, GUID_LENGTH);
             return result;
         }
     }

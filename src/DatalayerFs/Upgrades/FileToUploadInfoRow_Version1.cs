@@ -37,9 +37,9 @@ namespace DatalayerFs.Upgrades
 
         internal static byte[] GetIdArray(ref FileToUploadInfoRow_Version1 row)
         {
-            byte[] result = new byte[16];
+            byte[] result = new byte[GUID_LENGTH];
             fixed (byte* guidPointer = row.Id)
-                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+                Marshal.Copy((IntPtr)guidPointer, result, 0, GUID_LENGTH);
             return result;
         }
     }

@@ -41,9 +41,9 @@ namespace DatalayerFs.Upgrades
 
         internal static byte[] GetGuidArray(ref ReviewRow_Version1 row)
         {
-            byte[] result = new byte[16];
+            byte[] result = new byte[GUID_LENGTH];
             fixed (byte* guidPointer = row.Guid)
-                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+                Marshal.Copy((IntPtr)guidPointer, result, 0, GUID_LENGTH);
             return result;
         }
     }

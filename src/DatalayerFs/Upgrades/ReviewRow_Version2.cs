@@ -42,7 +42,7 @@ namespace DatalayerFs.Upgrades
             this = default(ReviewRow_Version2);
             Id = id;
             fixed (byte* guidPointer = Guid)
-                Marshal.Copy(guid, 0, (IntPtr)guidPointer, 16);
+                Marshal.Copy(guid, 0, (IntPtr)guidPointer, GUID_LENGTH);
             OwnerId = ownerId;
             Timestamp = timestamp;
             ModifiedTimestamp = modifiedTimestamp;
@@ -69,9 +69,9 @@ namespace DatalayerFs.Upgrades
 
         internal static byte[] GetGuidArray(ref ReviewRow_Version2 row)
         {
-            byte[] result = new byte[16];
+            byte[] result = new byte[GUID_LENGTH];
             fixed (byte* guidPointer = row.Guid)
-                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+                Marshal.Copy((IntPtr)guidPointer, result, 0, GUID_LENGTH);
             return result;
         }
     }

@@ -33,9 +33,9 @@ namespace DatalayerFs.Upgrades
 
         internal static byte[] GetGuidArray(ref RevisionRow_Version2 row)
         {
-            byte[] result = new byte[16];
+            byte[] result = new byte[GUID_LENGTH];
             fixed (byte* guidPointer = row.Guid)
-                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+                Marshal.Copy((IntPtr)guidPointer, result, 0, GUID_LENGTH);
             return result;
         }
 
@@ -43,7 +43,7 @@ namespace DatalayerFs.Upgrades
         {
             byte[] result = new byte[length];
             fixed (byte* hashPointer = row.Hash)
-                Marshal.Copy((IntPtr)hashPointer, result, 0, Math.Min(length, 16));
+                Marshal.Copy((IntPtr)hashPointer, result, 0, Math.Min(length, HASH_LENGTH));
             return result;
         }
 
@@ -51,9 +51,9 @@ namespace DatalayerFs.Upgrades
         {
             fixed (byte* hashPointer = row.Hash)
             {
-                new Span<byte>(hashPointer, 16).Clear();
+                new Span<byte>(hashPointer, HASH_LENGTH).Clear();
                 if (hash != null)
-                    Marshal.Copy(hash, 0, (IntPtr)hashPointer, Math.Min(hash.Length, 16));
+                    Marshal.Copy(hash, 0, (IntPtr)hashPointer, Math.Min(hash.Length, HASH_LENGTH));
             }
         }
     }

@@ -76,9 +76,9 @@ namespace DatalayerFs.Serializers.Workspaces
 
         internal static byte[] GetIdArray(ref UvcsConnectionRow row)
         {
-            byte[] result = new byte[16];
+            byte[] result = new byte[GUID_LENGTH];
             fixed (byte* guidPointer = row.Id)
-                Marshal.Copy((IntPtr)guidPointer, result, 0, 16);
+                Marshal.Copy((IntPtr)guidPointer, result, 0, GUID_LENGTH);
             return result;
         }
     }
