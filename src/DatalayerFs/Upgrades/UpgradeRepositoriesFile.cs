@@ -471,9 +471,9 @@ namespace DatalayerFs.Upgrades
                 Dictionary<string, uint> nameOffsetCache,
                 Func<PlasticBinaryReader, PlasticBinaryWriter, Dictionary<string, uint>, RepositoryRow_Version3> upgradeRepository)
             {
-                long dummy;
-                PlasticBinaryReader deletedRepositoriesSourceReader =
-                    originalRepositoriesFile.AcquireBinaryReaderForUpgrade(out dummy);
+                long srcLength;
+                PlasticBinaryReader srcReader =
+                    originalRepositoriesFile.AcquireBinaryReaderForUpgrade(out srcLength);
 
                 try
                 {
@@ -488,7 +488,7 @@ namespace DatalayerFs.Upgrades
                     byte* upgradeData = upgradeRepositoriesFile.AcquireAppendPointer(
                         // There is no way to know beforehand how many repositories
                         // are there without first reading the whole file, so we overcommit.
-                        (dummy / minSourceRowSize + 1) * RepositoryRow_Version3.STRUCT_SIZE, out upgradeFileOffset);
+                        (srcLength / minSourceRowSize + 1) * RepositoryRow_Version3.STRUCT_SIZE, out upgradeFileOffset);
 
                     try
                     {
@@ -499,10 +499,10 @@ namespace DatalayerFs.Upgrades
                             // Writing starts at the current end of the mapped file, so the
                             // deleted-rows pass lands after the active rows.
                             long pos = upgradeFileOffset;
-                            while (deletedRepositoriesSourceReader.Position < dummy)
+                            while (srcReader.Position < srcLength)
                             {
                                 RepositoryRow_Version3 updatedRepository = upgradeRepository(
-                                    deletedRepositoriesSourceReader, namesWriter, nameOffsetCache);
+                                    srcReader, namesWriter, nameOffsetCache);
 
                                 if (RepositoryRow_Version3.IsEmpty(ref updatedRepository))
                                     continue;
@@ -537,7 +537,7 @@ namespace DatalayerFs.Upgrades
                 }
                 finally
                 {
-                    deletedRepositoriesSourceReader.Close();
+                    srcReader.Close();
                 }
             }
 
