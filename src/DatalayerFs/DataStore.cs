@@ -547,7 +547,7 @@ namespace DatalayerFs
                 (int)src,
                 (int)dst,
                 mSeidStore.GetOrCreateSeid(orgId, repId, owner, UserCreationControl.Active.Force),
-                (long)((utcTimeTicks == 0) ? SystemDateTime.GetDateTime().Ticks : (long)utcTimeTicks),
+                (utcTimeTicks == 0) ? SystemDateTime.GetDateTime().Ticks : (long)utcTimeTicks,
                 (guid == System.Guid.Empty) ? System.Guid.NewGuid() : guid
             );
 
@@ -759,7 +759,7 @@ namespace DatalayerFs
 
             StoreSingleComment(orgId, repId, commentObjId, commentText);
 
-            var timestamp = (long)((utcTimeTicks == 0) ? SystemDateTime.GetDateTime().Ticks : (long)utcTimeTicks);
+            var timestamp = (utcTimeTicks == 0) ? SystemDateTime.GetDateTime().Ticks : (long)utcTimeTicks;
 
             ReviewCommentRow commentRow = new ReviewCommentRow(
                 commentObjId,

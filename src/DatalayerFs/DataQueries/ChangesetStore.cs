@@ -383,7 +383,7 @@ namespace DatalayerFs.DataQueries
                 orgId, repId, dstBranchId, storageFiles);
             // The list is indexed without a count check, so the destination branch must have at
             // least one changeset without children here.
-            return (int)dstBranchChangesets[0].ChangesetId;
+            return dstBranchChangesets[0].ChangesetId;
         }
 
         /// <summary>
@@ -405,7 +405,7 @@ namespace DatalayerFs.DataQueries
                 return firstMovedCsetParentId;
 
             if (srcBranchChangesets.Count == 1)
-                return (int)srcBranchChangesets[0].ChangesetId;
+                return srcBranchChangesets[0].ChangesetId;
 
             foreach (ChangesetRow cset in srcBranchChangesets)
             {
@@ -415,7 +415,7 @@ namespace DatalayerFs.DataQueries
                 return firstMovedCsetParentId;
             }
 
-            return (int)srcBranchChangesets[0].ChangesetId;
+            return srcBranchChangesets[0].ChangesetId;
         }
 
         static HashSet<int> BuildFileRevisionsIdsHash(List<RevisionRow> csetRevs)
@@ -626,14 +626,14 @@ namespace DatalayerFs.DataQueries
                 return headParentId;
 
             if (csetsWithoutChildren.Count == 1)
-                return (int)csetsWithoutChildren[0].ChangesetId;
+                return csetsWithoutChildren[0].ChangesetId;
 
             if (IsParentContainedInCsetsCandidates(headParentId, csetsWithoutChildren))
                 return headParentId;
 
             csetsWithoutChildren.Sort(new ChangesetDateComparer());
 
-            return (int)csetsWithoutChildren[csetsWithoutChildren.Count - 1].ChangesetId;
+            return csetsWithoutChildren[csetsWithoutChildren.Count - 1].ChangesetId;
         }
 
         /// <summary>

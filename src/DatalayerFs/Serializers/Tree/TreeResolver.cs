@@ -356,7 +356,7 @@ namespace DatalayerFs.Serializers.Tree
                 if (pRow->Id < 0)
                     continue;
 
-                mTransactionRevisionsIndex[(int)pRow->Id] = offset;
+                mTransactionRevisionsIndex[pRow->Id] = offset;
             }
         }
 
