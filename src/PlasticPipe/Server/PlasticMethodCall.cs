@@ -175,9 +175,6 @@ namespace PlasticPipe.Server
         }
 
         /// <summary>
-        /// Name and id are set together under the lock, so readers never see one without the other.
-        /// </summary>
-        /// <summary>
         /// For callers that know only the name: the id stays 0, as CallLog leaves it.
         /// </summary>
         public void SetOrganization(string organization)
@@ -185,6 +182,9 @@ namespace PlasticPipe.Server
             SetOrganization(organization, 0);
         }
 
+        /// <summary>
+        /// Name and id are set together under the lock, so readers never see one without the other.
+        /// </summary>
         public void SetOrganization(string organization, uint orgId)
         {
             lock (mSyncLock)
