@@ -91,7 +91,7 @@ namespace Codice.CM.Common.Serialization
                 return null;
             }
 
-            return (SEID)seids[nOldSEIDPosition];
+            return seids[nOldSEIDPosition];
         }
 
         public RepositoryInfo ResolveRepInfoField(
