@@ -254,7 +254,7 @@ namespace PlasticPipe.PlasticProtocol.Client
             {
                 // The finish flag on NoCommand still ends the server's loop. This byte is not
                 // flushed; it goes out with the next write on the connection.
-                writer.WriteByte((byte)
+                writer.WriteByte(
                     Messages.NegotiationCommand.SetFinishFlag(
                         Messages.NegotiationCommand.Command.NoCommand));
                 return;
@@ -274,7 +274,7 @@ namespace PlasticPipe.PlasticProtocol.Client
 
             // One byte both turns on write retry and tells the server the client commands are
             // over. Like the NoCommand path, it is left unflushed.
-            writer.WriteByte((byte)Messages.NegotiationCommand.SetFinishFlag(
+            writer.WriteByte(Messages.NegotiationCommand.SetFinishFlag(
                 Messages.NegotiationCommand.Command.ServerActivateRetryWrite));
         }
 

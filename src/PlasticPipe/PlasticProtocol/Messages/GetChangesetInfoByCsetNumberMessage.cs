@@ -19,7 +19,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
             // The number is sent as a 64-bit integer. The cast has no effect because CsetNumber is
             // already a long.
-            writer.WriteInt64((long)CsetNumber);
+            writer.WriteInt64(CsetNumber);
         }
 
         public void Deserialize(PlasticBinaryReader reader)
@@ -27,7 +27,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             RepId = SerializedObjectManager.DeserializeRepId(reader);
-            CsetNumber = (long)reader.ReadInt64();
+            CsetNumber = reader.ReadInt64();
         }
     }
 }

@@ -26,7 +26,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersion(
+            Version = MethodVersion.DeserializeCheckVersion(
                 reader,
                 0,
                 2);

@@ -37,7 +37,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
                 reader.ReadByte() : Version;
 
             RepId = SerializedObjectManager.DeserializeRepId(reader);
-            ItemId = (long)reader.ReadInt64();
+            ItemId = reader.ReadInt64();
         }
     }
 }

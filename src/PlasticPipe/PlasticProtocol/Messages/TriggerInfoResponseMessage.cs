@@ -27,7 +27,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
         {
             // Accepts only versions 0 through 2, and the read version then drives both flags,
             // mirroring Serialize.
-            Version = (byte)MethodVersion.DeserializeCheckVersion(
+            Version = MethodVersion.DeserializeCheckVersion(
                 reader,
                 0,
                 2);

@@ -69,7 +69,7 @@ namespace Codice.CM.Common.Serialization
         {
             if (mPacket.CryptoDataHandler == null)
             {
-                mWriter.WriteInt16((short)compression);
+                mWriter.WriteInt16(compression);
                 return;
             }
 

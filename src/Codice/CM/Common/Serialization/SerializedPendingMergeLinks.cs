@@ -87,7 +87,7 @@ namespace Codice.CM.Common.Serialization
         {
             bw.WriteInt64((long)revMerge.Item);
             bw.WriteInt64(
-                (long)revMerge.SourceRevisionId);
+                revMerge.SourceRevisionId);
             bw.WriteInt16((short)revMerge.Type);
         }
 

@@ -95,7 +95,7 @@ namespace Codice.CM.Loader.JetTool
                         if (cset.ChangesetId != csetId)
                             continue;
 
-                        int* idAddress = (Int32*)((byte*)(pBytes + offset) + 44);
+                        int* idAddress = (Int32*)((pBytes + offset) + 44);
                         *idAddress = newRootRevId;
 
                         Console.WriteLine(
@@ -262,7 +262,7 @@ namespace Codice.CM.Loader.JetTool
                         if (cset.Id != objId)
                             continue;
 
-                        int* idAddress = (Int32*)((byte*)(pBytes + offset) + 48);
+                        int* idAddress = (Int32*)((pBytes + offset) + 48);
                         *idAddress = newParentId;
 
                         Console.WriteLine(

@@ -559,12 +559,12 @@ namespace Codice.CM.Loader.JetTool
                         // A children block starts with an int32 row count and is followed by that
                         // many rows. The first row sits 4 bytes past the block start, just after
                         // the count.
-                        int childrenRowsCount = *(int*)((byte*)mappedStoragePtr + childrenOffset);
+                        int childrenRowsCount = *(int*)(mappedStoragePtr + childrenOffset);
                         int currentOffset = 4;
 
                         for (int i = 0; i < childrenRowsCount; i++)
                         {
-                            ChildItemRow child = *(ChildItemRow*)((byte*)mappedStoragePtr + childrenOffset + currentOffset);
+                            ChildItemRow child = *(ChildItemRow*)(mappedStoragePtr + childrenOffset + currentOffset);
 
                             // Rows are read with a fixed 11-byte stride, whatever the size of
                             // ChildItemRow in memory. If the on-disk row layout changes, this

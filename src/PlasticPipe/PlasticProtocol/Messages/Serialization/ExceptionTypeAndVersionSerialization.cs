@@ -19,7 +19,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
         internal static PlasticExceptionType DeserializeType(PlasticBinaryReader reader)
         {
-            byte versionAndType = (byte)reader.ReadByte();
+            byte versionAndType = reader.ReadByte();
 
             // The top three bits hold a version; any non-zero value is rejected.
             byte versionShifted = (byte)(versionAndType >> 5);

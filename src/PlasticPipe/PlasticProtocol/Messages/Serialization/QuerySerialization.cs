@@ -1209,8 +1209,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 return null;
 
             remInfo.ItemId = reader.ReadInt64();
-            remInfo.DirRev = manager.DeserializeRevisionInfo(false, hashOptions, reader) as
-                RevisionInfo;
+            remInfo.DirRev = manager.DeserializeRevisionInfo(false, hashOptions, reader);
             remInfo.CmPath = reader.ReadString();
 
             return remInfo;
@@ -1247,11 +1246,9 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 return null;
 
             mvInfo.ItemId = reader.ReadInt64();
-            mvInfo.SrcDirRev = manager.DeserializeRevisionInfo(false, hashOptions, reader) as
-                RevisionInfo;
+            mvInfo.SrcDirRev = manager.DeserializeRevisionInfo(false, hashOptions, reader);
             mvInfo.SrcCmPath = reader.ReadString();
-            mvInfo.DstDirRev = manager.DeserializeRevisionInfo(false, hashOptions, reader) as
-                RevisionInfo;
+            mvInfo.DstDirRev = manager.DeserializeRevisionInfo(false, hashOptions, reader);
             mvInfo.DstCmPath = reader.ReadString();
 
             return mvInfo;
