@@ -3,7 +3,7 @@ namespace Codice.CM.Common
     public enum RepositoryType : byte
     {
         /// <summary>
-        /// Each kind has an explicit byte value from 0 to 8, and Unknown is the zero default.
+        /// Each kind has an explicit byte value from 0 to 13, and Unknown is the zero default.
         /// </summary>
         Unknown = 0,
         VCS = 1,

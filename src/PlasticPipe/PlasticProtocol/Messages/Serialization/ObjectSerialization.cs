@@ -893,7 +893,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             Guid guid = SerializedObjectManager.DeserializeGUID(reader);
 
-            // When the type was not sent, it defaults to Development.
+            // When the type was not sent, it defaults to VCS.
             RepositoryType type = bDeserializeRepositoryType ?
                 (RepositoryType)reader.ReadByte() : RepositoryType.VCS;
 
