@@ -121,7 +121,7 @@ namespace Codice.CM.Common.Serialization
             // back as null.
             if (ciData == null)
             {
-                writer.WriteInt64(-5);
+                writer.WriteInt64(NEW_ID_FOR_NULL_CHECKIN_DATA);
                 return;
             }
 
@@ -241,7 +241,7 @@ namespace Codice.CM.Common.Serialization
         {
             long newSize = reader.ReadInt64();
 
-            if (newSize == -5)
+            if (newSize == NEW_ID_FOR_NULL_CHECKIN_DATA)
                 return null;
 
             CheckinItemData result = new CheckinItemData();

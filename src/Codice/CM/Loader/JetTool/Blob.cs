@@ -228,8 +228,8 @@ namespace Codice.CM.Loader.JetTool
 
         static long GetRelativeFileOffset(long dataOffset, long fileSize)
         {
-            // -1 is the same value as NO_LIMIT, matching the part-file choice in ReadBlobRow.
-            if (fileSize == -1) // bigfiles enabled, just return offset
+            // NO_LIMIT matches the part-file choice in ReadBlobRow.
+            if (fileSize == NO_LIMIT) // bigfiles enabled, just return offset
                 return dataOffset;
 
             return dataOffset % fileSize;
