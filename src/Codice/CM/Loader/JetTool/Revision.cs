@@ -32,10 +32,10 @@ namespace Codice.CM.Loader.JetTool
         private const string REP_INTERNALS_DIR_NAME = "revisions";
         private const string REVISIONS_DATA_FILE = "revisions.dat";
         private const string REVISIONS_INDEX_FILE = "revisions.idx";
-        private const int REVISIONS_ENTRIES_INITIAL_LENGTH = 3;
-        // Passed as the file's format version: the index is on version 3 since its upgrades
-        // (UpgradeRevision.IndexUpgrades); its rows kept their layout.
-        private const int REVISIONS_INDEX_ENTRIES_INITIAL_LENGTH = 3;
+        private const int REVISIONS_DATA_FILE_VERSION = 3;
+        // The index is on version 3 since its upgrades (UpgradeRevision.IndexUpgrades); its rows
+        // kept their layout.
+        private const int REVISIONS_INDEX_FILE_VERSION = 3;
 
         /// <summary>
         /// Accepts either one repository directory or a directory containing several. In the second
@@ -461,14 +461,14 @@ namespace Codice.CM.Loader.JetTool
             // The row size given to Build is the same constant the readers step by, which keeps
             // the mapping and the reads consistent.
             return MemoryMappedStorageFile.Build(Path.Combine(
-                repBasePath, REP_INTERNALS_DIR_NAME, REVISIONS_DATA_FILE), REVISIONS_ENTRIES_INITIAL_LENGTH, REVISION_ROW_SIZE, 
+                repBasePath, REP_INTERNALS_DIR_NAME, REVISIONS_DATA_FILE), REVISIONS_DATA_FILE_VERSION, REVISION_ROW_SIZE, 
                 JetMode.Standard, null, null, SilentActiveAlertTopic.Instance);
         }
 
         private static IMemoryMappedStorageFile OpenIndexFile(string repBasePath)
         {
             return MemoryMappedStorageFile.Build(Path.Combine(
-                repBasePath, REP_INTERNALS_DIR_NAME, REVISIONS_INDEX_FILE), REVISIONS_INDEX_ENTRIES_INITIAL_LENGTH, INDEX_ROW_SIZE, 
+                repBasePath, REP_INTERNALS_DIR_NAME, REVISIONS_INDEX_FILE), REVISIONS_INDEX_FILE_VERSION, INDEX_ROW_SIZE, 
                 JetMode.Standard, null, null, SilentActiveAlertTopic.Instance);
         }
     }
