@@ -28,7 +28,7 @@ namespace PlasticPipe.Certificates
                     return;
                 }
 
-                //Case #19160 - need to compare also the certificate MD5.
+                //Need to compare also the certificate MD5.
                 //windows has something to do and when we fail to read the MD5 for a given
                 //certificate we store an empty hash, so be want to skip the validation in
                 //that case to avoid breaking connections.
@@ -61,7 +61,7 @@ namespace PlasticPipe.Certificates
 
                 string currentMd5Hash = CertificateMd5HashCalculator.GetCertHashString(cert);
 
-                //Case #19160 - need to compare also the certificate MD5.
+                //Need to compare also the certificate MD5.
                 //windows has something to do and when we fail to read the MD5 for a given
                 //certificate we store an empty hash, so be want to skip the validation in
                 //that case to avoid breaking connections.
