@@ -164,7 +164,7 @@ namespace WebAdmin.WebApi.Controllers
                 // a 404 that names the label.
                 return label != null
                     ? Ok(label)
-                    : (IActionResult)Errors.BuildLabelNotFoundError(labelName);
+                    : Errors.BuildLabelNotFoundError(labelName);
             }
             catch (Exception ex)
             {

@@ -100,7 +100,7 @@ namespace WebAdmin.WebApi.Controllers
 
             return label != null
                 ? Ok(label)
-                : (IActionResult)Errors.BuildLabelNotFoundError(labelId);
+                : Errors.BuildLabelNotFoundError(labelId);
         }
 
         [HttpPost]

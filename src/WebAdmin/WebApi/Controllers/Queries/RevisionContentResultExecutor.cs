@@ -106,9 +106,9 @@ namespace WebAdmin.WebApi.Controllers.Queries
             // not validated here, so a segment past the end yields from > to.
             if (result.Segment.HasValue)
             {
-                long from = (long)result.Segment.Value * RevisionContentRange.MaxSegmentSize;
+                long from = result.Segment.Value * RevisionContentRange.MaxSegmentSize;
                 long to = Math.Min(
-                    ((long)result.Segment.Value + 1) * RevisionContentRange.MaxSegmentSize - 1,
+                    (result.Segment.Value + 1) * RevisionContentRange.MaxSegmentSize - 1,
                     result.RevisionSize - 1);
 
                 return (from, to, false);
