@@ -27,8 +27,7 @@ namespace HalBot
             string taskNumber,
             string fieldName)
         {
-            string projectField = await issueTrackerPlugService.GetIssueFieldValue(issueTrackerName, projectKey, taskNumber, fieldName);
-            return projectField;
+            return await issueTrackerPlugService.GetIssueFieldValue(issueTrackerName, projectKey, taskNumber, fieldName);
         }
 
         internal static async Task<List<string>> GetReleaseTasks(

@@ -21,11 +21,9 @@ namespace Codice.CM.SemanticMerge
             string pattern = GetPreprocessorDirectivePattern();
             Regex regex = new Regex(pattern);
             MatchEvaluator evaluator = new MatchEvaluator(match => {
-                string replacement = DisablePreprocessorDirective(match);
-                return replacement;
+                return DisablePreprocessorDirective(match);
             });
-            string newCode = regex.Replace(code, evaluator);
-            return newCode;
+            return regex.Replace(code, evaluator);
         }
 
         internal string ProtectCode(string code)

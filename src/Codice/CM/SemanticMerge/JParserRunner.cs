@@ -34,8 +34,7 @@ namespace Codice.CM.SemanticMerge
         protected override string GetParserCmd(ParserRunnerInfo runnerInfo)
         {
             string pathToJar = GetJavaParserJarPath();
-            string arguments = string.Format("-jar \"{0}\"", pathToJar);
-            return arguments;
+            return string.Format("-jar \"{0}\"", pathToJar);
         }
 
         /// <summary>

@@ -19,8 +19,7 @@ namespace Codice.Client.Common
 
         public WorkspaceTreeNode FindChild(string childNameToFind)
         {
-            WorkspaceTreeNode foundNode = GetFromCache(childNameToFind);
-            return foundNode;
+            return GetFromCache(childNameToFind);
         }
 
         public void ClearCache()

@@ -8,8 +8,7 @@ namespace WebAdmin.DevOps.Models
         {
             // Each character other than a letter, digit, underscore or dot becomes one hyphen,
             // then all is lowercased. "CI Plug/2" gives "ci-plug-2".
-            string value = mRegex.Replace(name, "-").ToLower();
-            return value;
+            return mRegex.Replace(name, "-").ToLower();
         }
 
         static Regex mRegex = new Regex(@"[^a-zA-Z0-9_.]");

@@ -227,8 +227,7 @@ namespace WebAdmin.WebApi.Controllers
             if (model == null)
                 return Errors.BuildBadRequestError("The diff could not be calculated.");
 
-            var result = Ok(model);
-            return result;
+            return Ok(model);
         }
 
         readonly IDiffQuery mDiffQuery;
