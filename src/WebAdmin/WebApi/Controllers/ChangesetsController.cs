@@ -85,16 +85,16 @@ namespace WebAdmin.WebApi.Controllers
                 // query receive the same value.
                 orgName = orgName ?? string.Empty;
 
-                PlasticMethodCall ewc = PlasticMethodCallHttpContextStorage
+                PlasticMethodCall methodCall = PlasticMethodCallHttpContextStorage
                     .GetPlasticMethodCallFromHttpContext(HttpContext);
-                SEID seid = mAuthenticateRequest.Authenticate(HttpContext, orgName, ewc);
+                SEID seid = mAuthenticateRequest.Authenticate(HttpContext, orgName, methodCall);
 
                 // A null session means the API token was rejected. The request stops before any
                 // repository lookup.
                 if (seid == null)
                     return Errors.BuildInvalidApiTokenError();
 
-                RepId repId = mRepositoriesQuery.GetId(orgName, repoName, seid, ewc);
+                RepId repId = mRepositoriesQuery.GetId(orgName, repoName, seid, methodCall);
 
                 // An unknown repository comes back as RepId.Invalid, not as an exception.
                 if (repId.Equals(RepId.Invalid))
@@ -104,17 +104,17 @@ namespace WebAdmin.WebApi.Controllers
                 // supplied id is overwritten.
                 if (!string.IsNullOrEmpty(branchName))
                 {
-                    if (!mBranchesQuery.Exists(orgName, repId, branchName, seid, ewc))
+                    if (!mBranchesQuery.Exists(orgName, repId, branchName, seid, methodCall))
                     {
                         return Errors.BuildBranchNotFoundError(branchName);
                     }
 
-                    branchId = mBranchesQuery.GetBranchId(orgName, repId, branchName, seid, ewc);
+                    branchId = mBranchesQuery.GetBranchId(orgName, repId, branchName, seid, methodCall);
                 }
 
                 // This check covers ids supplied directly. A null id means no branch filter, so it
                 // is skipped.
-                if (branchId != null && !mBranchesQuery.Exists(orgName, repId, branchId, seid, ewc))
+                if (branchId != null && !mBranchesQuery.Exists(orgName, repId, branchId, seid, methodCall))
                 {
                     return Errors.BuildBranchNotFoundError(branchId.ToString());
                 }
@@ -129,7 +129,7 @@ namespace WebAdmin.WebApi.Controllers
                         includeCanBeDeleted,
                         includeMergeInfo,
                         seid,
-                        ewc));
+                        methodCall));
             }
             catch (Exception ex)
             {
@@ -181,15 +181,15 @@ namespace WebAdmin.WebApi.Controllers
             {
                 orgName = orgName ?? string.Empty;
 
-                PlasticMethodCall ewc = PlasticMethodCallHttpContextStorage
+                PlasticMethodCall methodCall = PlasticMethodCallHttpContextStorage
                     .GetPlasticMethodCallFromHttpContext(HttpContext);
 
-                SEID seid = mAuthenticateRequest.Authenticate(HttpContext, orgName, ewc);
+                SEID seid = mAuthenticateRequest.Authenticate(HttpContext, orgName, methodCall);
 
                 if (seid == null)
                     return Errors.BuildInvalidApiTokenError();
 
-                RepId repId = mRepositoriesQuery.GetId(orgName, repoName, seid, ewc);
+                RepId repId = mRepositoriesQuery.GetId(orgName, repoName, seid, methodCall);
 
                 if (repId.Equals(RepId.Invalid))
                     return Errors.BuildRepoNotFoundError(repoName);
@@ -203,7 +203,7 @@ namespace WebAdmin.WebApi.Controllers
                     includeAttributeValues,
                     hidden,
                     seid,
-                    ewc);
+                    methodCall);
 
                 // A null model means the id does not exist in this repository.
                 return changesetModel == null ?

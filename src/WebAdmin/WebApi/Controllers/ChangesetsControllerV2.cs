@@ -61,7 +61,7 @@ namespace WebAdmin.WebApi.Controllers
             [FromQuery] bool includeMergeInfo = false,
             [FromQuery] bool hidden = false)
         {
-            PlasticMethodCall ewc = PlasticMethodCallHttpContextStorage
+            PlasticMethodCall methodCall = PlasticMethodCallHttpContextStorage
                 .GetPlasticMethodCallFromHttpContext(HttpContext);
 
             SEID seid = PlasticSeidHttpContextStorage.FetchSeid(HttpContext);
@@ -82,12 +82,12 @@ namespace WebAdmin.WebApi.Controllers
                     // An empty name or the first unknown name fails the whole request. Ids already
                     // resolved are discarded.
                     if (string.IsNullOrEmpty(branchName) ||
-                        !mBranchesQuery.Exists(orgName, repId, branchName, seid, ewc))
+                        !mBranchesQuery.Exists(orgName, repId, branchName, seid, methodCall))
                     {
                         return Errors.BuildBranchNotFoundError(branchName);
                     }
 
-                    filterBranchIds[index] =  mBranchesQuery.GetBranchId(orgName, repId, branchName, seid, ewc);
+                    filterBranchIds[index] =  mBranchesQuery.GetBranchId(orgName, repId, branchName, seid, methodCall);
                 }
             }
             else if (filterBranchIds != null && filterBranchIds.Length > 0)
@@ -99,7 +99,7 @@ namespace WebAdmin.WebApi.Controllers
                             repId,
                             branchId,
                             seid,
-                            ewc))
+                            methodCall))
                     {
                         return Errors.BuildBranchNotFoundError(branchId.ToString());
                     }
@@ -124,7 +124,7 @@ namespace WebAdmin.WebApi.Controllers
                     includeMergeInfo,
                     hidden,
                     seid,
-                    ewc));
+                    methodCall));
         }
 
         [HttpDelete]
@@ -138,7 +138,7 @@ namespace WebAdmin.WebApi.Controllers
             [FromRoute] string repoName,
             [FromRoute] long changesetId)
         {
-            PlasticMethodCall ewc = PlasticMethodCallHttpContextStorage
+            PlasticMethodCall methodCall = PlasticMethodCallHttpContextStorage
                 .GetPlasticMethodCallFromHttpContext(HttpContext);
 
             SEID seid = PlasticSeidHttpContextStorage.FetchSeid(HttpContext);
@@ -153,7 +153,7 @@ namespace WebAdmin.WebApi.Controllers
                 repId,
                 changesetId,
                 seid,
-                ewc);
+                methodCall);
 
             if (isDeleted)
             {
@@ -176,7 +176,7 @@ namespace WebAdmin.WebApi.Controllers
             [FromBody] UpdateChangesetRequest updateChangesetRequest,
             [FromQuery] bool hidden = false)
         {
-            PlasticMethodCall ewc = PlasticMethodCallHttpContextStorage
+            PlasticMethodCall methodCall = PlasticMethodCallHttpContextStorage
                 .GetPlasticMethodCallFromHttpContext(HttpContext);
 
             SEID seid = PlasticSeidHttpContextStorage.FetchSeid(HttpContext);
@@ -195,7 +195,7 @@ namespace WebAdmin.WebApi.Controllers
                 false,
                 hidden,
                 seid,
-                ewc);
+                methodCall);
 
             if (changesetModel == null)
             {
@@ -212,7 +212,7 @@ namespace WebAdmin.WebApi.Controllers
                     updateChangesetRequest.Comment,
                     changesetModel.Id,
                     seid,
-                    ewc);
+                    methodCall);
 
                 // The fetched model is patched in place so the response shows the new comment
                 // without reading the changeset again.
