@@ -13,20 +13,20 @@ namespace PolarionPlug
         {
             try
             {
-                var prueba = JsonConvert.DeserializeObject<Config>(config);
+                var result = JsonConvert.DeserializeObject<Config>(config);
 
                 // The JSON literal null deserializes to null rather than throwing.
-                if (prueba == null)
+                if (result == null)
                 {
                     throw new Exception(string.Format("Config '{0}' is not valid", config));
                 }
 
                 // Checked in this order; the first empty field ends the parse.
-                CheckFieldIsNotEmpty("serverUrl", prueba.Url);
-                CheckFieldIsNotEmpty("user", prueba.User);
-                CheckFieldIsNotEmpty("password", prueba.Password);
+                CheckFieldIsNotEmpty("serverUrl", result.Url);
+                CheckFieldIsNotEmpty("user", result.User);
+                CheckFieldIsNotEmpty("password", result.Password);
 
-                return prueba;
+                return result;
             }
             catch (Exception ex)
             {
