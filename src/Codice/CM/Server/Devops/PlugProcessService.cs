@@ -262,7 +262,7 @@ namespace Codice.CM.Server.Devops
             // This runs only once every configured plug has had a start attempt, and only if at
             // least one process started.
             DevOpsProcess.RetryRestartDiedProcessesAfterGracePeriod(
-                plugProcesses, devopsPath, 3, 750);
+                plugProcesses, devopsPath, DevOpsProcess.MAX_RETRY_ATTEMPTS, DevOpsProcess.GRACE_PERIOD_MILLIS);
 
             return plugProcesses;
         }
