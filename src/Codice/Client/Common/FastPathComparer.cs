@@ -90,9 +90,9 @@ namespace Codice.Client.Common
 
                 fixed (char* pStr = obj)
                 {
-                    int num = 0x15051505;
-                    int num2 = num;
-                    int* numPtr = (int*)pStr;
+                    int hash1 = 0x15051505;
+                    int hash2 = hash1;
+                    int* intPtr = (int*)pStr;
                     char* chPtr = pStr;
 
                     int length = obj.Length;
@@ -108,9 +108,9 @@ namespace Codice.Client.Common
                             return InvariantHashCode(obj);
                         }
 
-                        num = (((num << 5) + num) + (num >> 0x1b)) ^ numPtr[0];
-                        num2 = (((num2 << 5) + num2) + (num2 >> 0x1b)) ^ numPtr[1];
-                        numPtr += 2;
+                        hash1 = (((hash1 << 5) + hash1) + (hash1 >> 0x1b)) ^ intPtr[0];
+                        hash2 = (((hash2 << 5) + hash2) + (hash2 >> 0x1b)) ^ intPtr[1];
+                        intPtr += 2;
                         chPtr += 4;
                         length -= 4;
                     }
@@ -125,10 +125,10 @@ namespace Codice.Client.Common
                             return InvariantHashCode(obj);
                         }
 
-                        num = (((num << 5) + num) + (num >> 0x1b)) ^ numPtr[0];
+                        hash1 = (((hash1 << 5) + hash1) + (hash1 >> 0x1b)) ^ intPtr[0];
                     }
 
-                    return num + (num2 * 0x5d588b65);
+                    return hash1 + (hash2 * 0x5d588b65);
                 }
             }
 
@@ -239,7 +239,7 @@ namespace Codice.Client.Common
                 {
                     char* chPtr = pStr;
                     char* szAsciiEnd = pStr + obj.Length;
-                    int num = 0x1505;
+                    int hash = 0x1505;
 
                     while (chPtr != szAsciiEnd)
                     {
@@ -252,14 +252,14 @@ namespace Codice.Client.Common
                         {
                             // & binds tighter than ^, so only the char is masked, not the running
                             // hash.
-                            num = ((num << 5) + num) ^ (chPtr++)[0] & 0x5F;
+                            hash = ((hash << 5) + hash) ^ (chPtr++)[0] & 0x5F;
                             continue;
                         }
 
-                        num = ((num << 5) + num) ^ (chPtr++)[0];
+                        hash = ((hash << 5) + hash) ^ (chPtr++)[0];
                     }
 
-                    return num;
+                    return hash;
                 }
             }
 
