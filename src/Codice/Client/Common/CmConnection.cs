@@ -36,9 +36,7 @@ namespace Codice.Client.Common
         /// </summary>
         public CmCallContext BeginNonTransactionCall()
         {
-            CmCallContext contextBackup = CmCallContext.Current.Get();
-
-            return contextBackup;
+            return CmCallContext.Current.Get();
         }
 
         public void EndNonTransactionCall(CmCallContext contextBackup)

@@ -22,9 +22,7 @@ namespace Codice.Client.BaseCommands.Import
             if (char.IsHighSurrogate(comment[maxLength - 1]))
                 maxIndex--;
 
-            string str = comment.Substring(0, maxIndex);
-
-            return str;
+            return comment.Substring(0, maxIndex);
         }
     }
 }
