@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 
 using Codice.Accelerator.Common;
 using Codice.Accelerator.Interfaces;
@@ -15,6 +19,7 @@ using PlasticPipe.Certificates;
 using PlasticPipe.Client;
 using PlasticPipe.PlasticProtocol.Client;
 using PlasticPipe.PlasticProtocol.Messages;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
 using PlasticPipe.PlasticProtocol.Server;
 using PlasticPipe.PlasticProtocol.Server.Stubs;
 using Xunit;
@@ -125,6 +130,45 @@ namespace Server.Tests.Network
                 Assert.Equal((int)NegotiationCommand.Command.MaxVersionSupportedByServer, stream.ReadByte());
                 Assert.Equal(1, stream.ReadByte());
             }
+        }
+
+        [Fact]
+        public void AQueryResultReadsBackADataSetAndBuildsNoOtherType()
+        {
+            // As plasticd's own runtime settings have it.
+            AppContext.SetSwitch("System.Runtime.Serialization.EnableUnsafeBinaryFormatterSerialization", true);
+            DataSet dataSet = new DataSet("query");
+            dataSet.Tables.Add("result").Columns.Add("name", typeof(string));
+            dataSet.Tables[0].Rows.Add("main");
+
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            DataSetSerializer.SerializeDataSet(dataSet, writer);
+            MemoryStream other = new MemoryStream();
+#pragma warning disable SYSLIB0011
+            new BinaryFormatter().Serialize(other, new NotADataSet());
+#pragma warning restore SYSLIB0011
+            writer.WriteInt32((int)other.Length);
+            writer.WriteBytes(other.ToArray(), 0, (int)other.Length);
+            writer.Flush();
+            stream.Position = 0;
+            PlasticBinaryReader reader = new PlasticBinaryReader(stream);
+
+            Assert.Equal("main", DataSetSerializer.DeserializeDataSet(reader).Tables["result"].Rows[0]["name"]);
+            Assert.Null(DataSetSerializer.DeserializeDataSet(reader));
+            Assert.Equal(0, NotADataSet.Built);
+        }
+
+        [Serializable]
+        class NotADataSet
+        {
+            [OnDeserialized]
+            void OnDeserialized(StreamingContext context)
+            {
+                Built++;
+            }
+
+            internal static int Built;
         }
 
         static ClientTransport NewTransport(bool bLz4)

@@ -64,6 +64,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
                 BinaryFormatter binaryFormatter = new BinaryFormatter(null, ctx);
                 binaryFormatter.AssemblyFormat = FormatterAssemblyStyle.Simple;
+                binaryFormatter.Binder = new DataSetTypesBinder();
 
                 using (MemoryStream deserializationStream = new MemoryStream(bytes))
                 {
@@ -80,6 +81,29 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 mLog.Debug(ex.StackTrace);
                 return null;
             }
+        }
+
+        /// <summary>
+        /// Binds only the types that a serialized DataSet holds; any other type in the payload
+        /// stops the deserialization before it is built.
+        /// </summary>
+        class DataSetTypesBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type type in mDataSetTypes)
+                {
+                    if (type.FullName == typeName)
+                        return type;
+                }
+
+                throw new SerializationException(
+                    string.Format("Type {0} is not allowed in a dataset", typeName));
+            }
+
+            static readonly Type[] mDataSetTypes = new Type[] {
+                typeof(DataSet), typeof(Version),
+                typeof(SerializationFormat), typeof(SchemaSerializationMode) };
         }
 
         static readonly ILog mLog = LogManager.GetLogger("QuerySerializer");
