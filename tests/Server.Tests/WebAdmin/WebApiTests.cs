@@ -58,6 +58,22 @@ namespace Server.Tests.WebAdmin
             Assert.Equal(HttpStatusCode.Unauthorized, Call(HttpMethod.Get, path, null, auth).Item1);
         }
 
+        [Fact]
+        public void APermissionsCallWithoutCredentialsIsUnauthorizedForAnUnknownName()
+        {
+            // In user/password mode a name that users.conf lacks resolves to no one.
+            using (SecondServer server = new SecondServer(string.Empty,
+                Server.Tests.Security.SignInTests.WorkingMode("UPWorkingMode")))
+            using (HttpClient client = new HttpClient())
+            {
+                HttpResponseMessage response = client.PostAsync("http://127.0.0.1:" + server.WebAdminPort
+                    + "/api/v1/organizations/local/users/nobody/permissions",
+                    new StringContent("{}", Encoding.UTF8, "application/json")).Result;
+
+                Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+            }
+        }
+
         // The listing (/api/v1/repos) builds every repository's model; the repository is read
         // by name here, as the storage tests leave a repository with zeroed branches behind.
         [Fact]

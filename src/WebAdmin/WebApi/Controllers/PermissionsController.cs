@@ -88,19 +88,19 @@ namespace WebAdmin.WebApi.Controllers
             [FromQuery] string groupName,
             [FromQuery] string userName)
         {
-            // The name lookup runs before GetPermission's try block. A BadHttpRequestException
-            // thrown by GetTargetSeid therefore leaves this action directly instead of going
-            // through Errors.BuildExceptionError.
-            SEID targetSeid = null;
+            // The name lookup is handed to GetPermission, which runs it inside its try block once
+            // the caller is authenticated, so a BadHttpRequestException thrown by GetTargetSeid
+            // goes through Errors.BuildExceptionError.
+            Func<SEID> targetSeid = null;
             // userName wins when both query values are present. With neither, targetSeid stays
             // null and the default permissions are listed.
             if (userName != null)
             {
-                targetSeid = GetTargetSeid(orgName, userName, false);
+                targetSeid = () => GetTargetSeid(orgName, userName, false);
             }
             else if (groupName != null)
             {
-                 targetSeid = GetTargetSeid(orgName, groupName, true);
+                 targetSeid = () => GetTargetSeid(orgName, groupName, true);
             }
             return GetPermission(orgName, request, targetSeid);
         }
@@ -120,7 +120,7 @@ namespace WebAdmin.WebApi.Controllers
         {
             // The route always names a group, so the response is a single permission set, not an
             // array.
-            SEID targetSeid = GetTargetSeid(orgName, groupName, true);
+            Func<SEID> targetSeid = () => GetTargetSeid(orgName, groupName, true);
             return GetPermission(orgName, request, targetSeid);
         }
 
@@ -140,7 +140,7 @@ namespace WebAdmin.WebApi.Controllers
         {
             // The route always names a user, so the response is a single permission set, not an
             // array.
-            SEID targetSeid = GetTargetSeid(orgName, userName, false);
+            Func<SEID> targetSeid = () => GetTargetSeid(orgName, userName, false);
             return GetPermission(orgName, request, targetSeid);
         }
 
@@ -217,10 +217,11 @@ namespace WebAdmin.WebApi.Controllers
         }
 
         /// <summary>
-        /// Shared by the three POST endpoints. It authenticates the caller on every call, and
-        /// targetSeid only decides whose permissions are listed and the shape of the response.
+        /// Shared by the three POST endpoints. It authenticates the caller on every call before
+        /// getTargetSeid runs, and the target only decides whose permissions are listed and the
+        /// shape of the response.
         /// </summary>
-        IActionResult GetPermission(string orgName, PermissionsRequest request, SEID targetSeid)
+        IActionResult GetPermission(string orgName, PermissionsRequest request, Func<SEID> getTargetSeid)
         {
             try
             {
@@ -232,6 +233,8 @@ namespace WebAdmin.WebApi.Controllers
                 {
                     return Errors.BuildInvalidApiTokenError();
                 }
+
+                SEID targetSeid = getTargetSeid?.Invoke();
 
                 PermissionsModel[] permissions = mPermissionsQuery.GetPermissions(
                     orgName,
@@ -253,7 +256,8 @@ namespace WebAdmin.WebApi.Controllers
 
         /// <summary>
         /// Resolves a user or group name within the organization. It never returns null, because an
-        /// unknown name throws instead. It does not authenticate the caller.
+        /// unknown name throws instead. It does not authenticate the caller; GetPermission runs it
+        /// after authenticating.
         /// </summary>
         SEID GetTargetSeid(string orgName, string targetValue, bool isGroup)
         {
