@@ -18,6 +18,7 @@ using PlasticPipe;
 using PlasticPipe.Certificates;
 using PlasticPipe.Client;
 using PlasticPipe.PlasticProtocol.Client;
+using PlasticPipe.PlasticProtocol.Lz4;
 using PlasticPipe.PlasticProtocol.Messages;
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
 using PlasticPipe.PlasticProtocol.Server;
@@ -157,6 +158,24 @@ namespace Server.Tests.Network
             Assert.Equal("main", DataSetSerializer.DeserializeDataSet(reader).Tables["result"].Rows[0]["name"]);
             Assert.Null(DataSetSerializer.DeserializeDataSet(reader));
             Assert.Equal(0, NotADataSet.Built);
+        }
+
+        [Fact]
+        public void AnLz4WriteOfTenMegabytesIsReadBack()
+        {
+            byte[] data = new byte[10 * 1024 * 1024];
+            for (int i = 0; i < data.Length; i++)
+                data[i] = (byte)(i % 7);
+            MemoryStream wire = new MemoryStream();
+            new PlasticLz4Stream(wire, FlexibleBufferPool.Shared).Write(data, 0, data.Length);
+            wire.Position = 0;
+
+            byte[] read = new byte[data.Length];
+            PlasticLz4Stream reader = new PlasticLz4Stream(wire, FlexibleBufferPool.Shared);
+            for (int total = 0; total < read.Length; )
+                total += reader.Read(read, total, read.Length - total);
+
+            Assert.Equal(data, read);
         }
 
         [Serializable]

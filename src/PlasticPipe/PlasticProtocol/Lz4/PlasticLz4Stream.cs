@@ -164,6 +164,15 @@ namespace PlasticPipe.PlasticProtocol.Lz4
 
         public override void Write(byte[] buffer, int offset, int count)
         {
+            // The reader uncompresses each chunk into a 5 MB buffer, so a longer write goes out
+            // in chunks of at most 5 MB.
+            if (count > MB * 5)
+            {
+                Write(buffer, offset, MB * 5);
+                Write(buffer, offset + MB * 5, count - MB * 5);
+                return;
+            }
+
             byte[] compressed = mBufferPool.TakeBufferUsingConfiguredWaitTime(count);
             try
             {
