@@ -6,9 +6,9 @@ namespace PlasticPipe.Client
     using Codice.LogWrapper;
 
     /// <summary>
-    /// Pools connections for one host. mActiveConnections counts connections created and not yet
-    /// cancelled, whether handed out or idle, and is held to MaxOpenConnections. All instance state
-    /// is guarded by mSyncLock.
+    /// Pools connections for one host. mActiveConnections counts connections being created or
+    /// created and not yet cancelled, whether handed out or idle, and is held to
+    /// MaxOpenConnections. All instance state is guarded by mSyncLock.
     /// </summary>
     public class HostConnectionPool
     {
@@ -75,21 +75,31 @@ namespace PlasticPipe.Client
                         continue;
                     }
 
+                    // The slot is taken before the lock is left, so callers creating at once
+                    // cannot pass MaxOpenConnections together.
+                    mActiveConnections++;
                     break; /* create a new connection */
                 }
             }
 
-            // Created outside the lock so a slow connect does not block other callers. The count
-            // rises only after creation succeeds, so a throwing creator takes no slot.
-            conn = connectionCreator.CreateConnection(
-                plasticServer,
-                this,
-                connTimeoutMillisec,
-                bCheckSslCertificateRevocation);
-
-            lock (mSyncLock)
+            // Created outside the lock so a slow connect does not block other callers. A throwing
+            // creator gives its slot back.
+            try
             {
-                mActiveConnections++;
+                conn = connectionCreator.CreateConnection(
+                    plasticServer,
+                    this,
+                    connTimeoutMillisec,
+                    bCheckSslCertificateRevocation);
+            }
+            catch
+            {
+                lock (mSyncLock)
+                {
+                    mActiveConnections--;
+                    Monitor.PulseAll(mSyncLock);
+                }
+                throw;
             }
 
             return conn;

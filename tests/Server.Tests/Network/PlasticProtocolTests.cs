@@ -4,8 +4,10 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 
 using Codice.Accelerator.Common;
 using Codice.Accelerator.Interfaces;
@@ -176,6 +178,65 @@ namespace Server.Tests.Network
                 total += reader.Read(read, total, read.Length - total);
 
             Assert.Equal(data, read);
+        }
+
+        [Fact]
+        public void AHostPoolCalledAtOnceOpensNoMoreThanItsMaximum()
+        {
+            FieldInfo max = typeof(ClientConnectionPool).GetField(
+                "mMaxOpenConnections", BindingFlags.NonPublic | BindingFlags.Static);
+            HostConnectionPool pool = new HostConnectionPool("tcp://pool:8087");
+            SlowConnections creator = new SlowConnections();
+            Thread[] callers = new Thread[8];
+            max.SetValue(null, 1000);
+            try
+            {
+                for (int i = 0; i < 999; i++)
+                    pool.GetConnection(null, creator, 0, false);
+                creator.Slow = true;
+                for (int i = 0; i < callers.Length; i++)
+                {
+                    callers[i] = new Thread(() => pool.GetConnection(null, creator, 0, false));
+                    callers[i].Start();
+                }
+                Thread.Sleep(1500);
+
+                Assert.Equal(1000, creator.Created);
+            }
+            finally
+            {
+                pool.CloseAllConnections();
+                foreach (Thread caller in callers)
+                    caller?.Join();
+                max.SetValue(null, int.MaxValue);
+            }
+        }
+
+        class SlowConnections : IConnectionCreator
+        {
+            public IClientConnection CreateConnection(
+                PlasticServer url, HostConnectionPool pool, int connTimeoutMillisec, bool bCheckSslCertificateRevocation)
+            {
+                Interlocked.Increment(ref Created);
+                if (Slow)
+                    Thread.Sleep(500);
+                return new IdleConnection();
+            }
+
+            internal volatile bool Slow;
+            internal int Created;
+        }
+
+        class IdleConnection : IClientConnection
+        {
+            public void SetControlTime(DateTime controlTime) { }
+            public DateTime GetControlTime() { return DateTime.Now; }
+            public bool IsAlive() { return true; }
+            public void Release() { }
+            public void Cancel() { }
+            public void Close() { }
+            public long GetSentBytes() { return 0; }
+            public long GetRecvBytes() { return 0; }
         }
 
         [Serializable]
