@@ -104,6 +104,14 @@ namespace Server.Tests.Client
             Assert.Equal("one\r\ntwo\r\n", File.ReadAllText(output));
         }
 
+        [Fact]
+        public void AFileNotFoundOnItsReplicationSourceIsNotReportedAsHavingNoSource()
+        {
+            Assert.NotEqual(
+                DownloadMissingFileErrorMessageBuilder.GetNoReplicationSourceError(Server, "rep", 3, "/a.txt"),
+                DownloadMissingFileErrorMessageBuilder.GetNotFoundOnSourceError(Server, "rep", 3, "/a.txt"));
+        }
+
         RevisionInfo Revision(RepositoryInfo rep, long cset, string name)
         {
             return mServer.Remote<IItemHandler>().GetChangesetTree(rep.Id, cset, "/", TreeOptions.Recursive)

@@ -6,7 +6,7 @@ namespace Codice.Client.BaseCommands.Download
     internal static class DownloadMissingFileErrorMessageBuilder
     {
         /// <summary>
-        /// Both builders fill the same format through GetError.
+        /// Both builders fill their own format through GetError.
         /// </summary>
         internal static string GetNotFoundOnSourceError(
             string server, string repName, long requestedRevId, string path)
@@ -14,7 +14,7 @@ namespace Codice.Client.BaseCommands.Download
             return GetError(
                 server, repName, requestedRevId, path,
                 BaseCommandsLocalization.GetString(
-                    BaseCommandsLocalization.Name.DownloadMissingFileWithoutReplicationSource));
+                    BaseCommandsLocalization.Name.DownloadMissingFileNotFoundOnSource));
         }
 
         internal static string GetNoReplicationSourceError(
