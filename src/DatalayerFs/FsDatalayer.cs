@@ -26,7 +26,8 @@ namespace DatalayerFs { public partial class FsDatalayer {
     readonly GetBlobReferenceCache mGetBlobReferenceCache;
     readonly DatalayerFs.Caches.TreeCache mTreeCache;
     readonly DatalayerFs.Caches.RepositoryTypeCache mRepositoryTypeCache;
-    DatalayerFs.WritingActivity.RegisterWritingActivity mRegisterWritingActivity;
+    readonly DatalayerFs.WritingActivity.RegisterWritingActivity mRegisterWritingActivity =
+        new DatalayerFs.WritingActivity.RegisterWritingActivity();
     readonly DatalayerFs.Caches.CachesContainer mCachesContainer;
     readonly int mMaxCachedTrees;
     readonly Codice.CM.Server.ILockPerOrganization mSeidCreationLock;
@@ -1440,7 +1441,6 @@ namespace DatalayerFs { public partial class FsDatalayer {
 
     void StartRegisterWritingActivity()
     {
-        mRegisterWritingActivity = new DatalayerFs.WritingActivity.RegisterWritingActivity();
         mRegisterWritingActivity.Start();
     }
 

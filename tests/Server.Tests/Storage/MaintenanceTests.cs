@@ -111,6 +111,30 @@ namespace Server.Tests.Storage
             });
         }
 
+        // A retention run registers its writes on the workspace, as a checkin does, so the
+        // workspace counts as written since then.
+        [Fact]
+        public void AWorkspaceRetentionRunRegistersItsWritesOnTheWorkspace()
+        {
+            WithWorkspaceRetention(false, (workspace, changeset, repDir) =>
+            {
+                object activity = Field(Field(Datalayer_Fs(), "mRegisterWritingActivity"), "mWritingActivity");
+                MethodInfo takeWrites = activity.GetType().GetMethod("GetWritingActivity", BindingFlags.NonPublic | BindingFlags.Instance);
+                takeWrites.Invoke(activity, new object[] { DateTime.UtcNow });
+
+                ServerConf.Get().GetServerConfigData().WorkspacesEnabled = true;
+                string shell = (string)typeof(StorageTests).GetMethod("Shell", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { "schedule-workspaces-retention" });
+                Assert.True(shell.Contains("OK. Scheduled"), shell);
+                Assert.True(Poll(RetentionQueueIsEmpty));
+
+                var writes = (System.Collections.Generic.Dictionary<uint, DatalayerFs.Serializers.RepositoryWritingActivityRow[]>)
+                    takeWrites.Invoke(activity, new object[] { DateTime.UtcNow });
+                Assert.True(writes.ContainsKey(0));
+                Assert.Contains(writes[0], row => row.RepId.Equals(workspace.Id));
+            });
+        }
+
         // Workspaces on for a datalayer with the retention scheduler; 13 checkins on a new
         // workspace, each scheduling a run when bScheduleOnCommit; then waits for the queue.
         void WithWorkspaceRetention(bool bScheduleOnCommit, Action<RepositoryInfo, long, string> check)
