@@ -81,7 +81,7 @@ namespace DatalayerFs
             {
                 TryGetFile = () => mStorageFiles.TryGetServerSubscriptionsFile(orgId),
                 FilePath = mStorageFiles.Paths.GetServerSubscriptionsFile(orgId),
-                StructSize = 9,
+                StructSize = 5,
                 CheckIntegrity = Checks.CheckMemoryMappedFileIntegrity
             };
 
@@ -96,7 +96,7 @@ namespace DatalayerFs
                     {
                         GetFile = () => mStorageFiles.GetPurgeExtensionsFile(orgId),
                         FilePath = mStorageFiles.Paths.GetPurgeExtensionsFile(orgId),
-                        StringFieldOffset = 24,
+                        StringFieldOffset = 16,
                         StringFieldType = MemoryMappedFileInfo.StringsFile.OffsetFieldType.Uint,
                     }
                 },
@@ -114,7 +114,7 @@ namespace DatalayerFs
                     {
                         // A record can reference more than one strings file. Each entry names its
                         // own field offset and width: here an 8-byte offset at byte 16 and a
-                        // 4-byte offset at byte 32.
+                        // 4-byte offset at byte 24.
                         GetFile = () => mStorageFiles.GetPurgePathsFile(orgId),
                         FilePath = mStorageFiles.Paths.GetPurgePathsFile(orgId),
                         StringFieldOffset = 16,
@@ -123,8 +123,8 @@ namespace DatalayerFs
                     new MemoryMappedFileInfo.StringsFile
                     {
                         GetFile = () => mStorageFiles.GetPurgeExtensionsFile(orgId),
-                        FilePath = mStorageFiles.Paths.GetPurgePathsFile(orgId),
-                        StringFieldOffset = 32,
+                        FilePath = mStorageFiles.Paths.GetPurgeExtensionsFile(orgId),
+                        StringFieldOffset = 24,
                         StringFieldType = MemoryMappedFileInfo.StringsFile.OffsetFieldType.Uint,
                     },
                 },
@@ -135,7 +135,7 @@ namespace DatalayerFs
             {
                 TryGetFile = () => mStorageFiles.TryGetPurgesFile(orgId),
                 FilePath = mStorageFiles.Paths.GetPurgesFile(orgId),
-                StructSize = 53,
+                StructSize = 56,
                 CheckIntegrity = Checks.CheckMemoryMappedFileIntegrity
             };
 
@@ -143,15 +143,15 @@ namespace DatalayerFs
             {
                 TryGetFile = () => mStorageFiles.TryGetWorkspaceSharesFile(orgId),
                 FilePath = mStorageFiles.Paths.GetWorkspaceSharesFile(orgId),
-                StructSize = 16,
+                StructSize = 20,
                 StringsFiles = new[]
                 {
                     new MemoryMappedFileInfo.StringsFile
                     {
                         GetFile = () => mStorageFiles.GetWorkspaceShareNamesFile(orgId),
-                        FilePath = mStorageFiles.Paths.GetWorkspaceSharesFile(orgId),
+                        FilePath = mStorageFiles.Paths.GetWorkspaceShareNamesFile(orgId),
                         StringFieldOffset = 12,
-                        StringFieldType = MemoryMappedFileInfo.StringsFile.OffsetFieldType.Uint,
+                        StringFieldType = MemoryMappedFileInfo.StringsFile.OffsetFieldType.Long,
                     },
                 },
                 CheckIntegrity = Checks.CheckMemoryMappedFileIntegrity
@@ -229,7 +229,7 @@ namespace DatalayerFs
             {
                 TryGetFile = () => mStorageFiles.TryGetRepositorySubscriptionsFile(orgId, repId),
                 FilePath = mStorageFiles.Paths.GetRepositorySubscriptionsFile(orgId, repId),
-                StructSize = 9,
+                StructSize = 5,
                 CheckIntegrity = Checks.CheckMemoryMappedFileIntegrity
             };
 
@@ -245,7 +245,7 @@ namespace DatalayerFs
             {
                 TryGetFile = () => mStorageFiles.TryGetRepositoryAclEntryFile(orgId, repId),
                 FilePath = mStorageFiles.Paths.GetRepositoryAclEntryFile(orgId, repId),
-                StructSize = 8,
+                StructSize = 28,
                 CheckIntegrity = Checks.CheckMemoryMappedFileIntegrity
             };
 
@@ -414,11 +414,11 @@ namespace DatalayerFs
                 {
                     new MemoryMappedFileInfo.StringsFile
                     {
-                        // The name reference is a 4-byte unsigned offset stored at byte 4 of each
+                        // The name reference is a 4-byte unsigned offset stored at byte 5 of each
                         // 11-byte record.
                         GetFile = () => mStorageFiles.GetRepositoryItemNameFile(orgId, repId),
                         FilePath = mStorageFiles.Paths.GetRepositoryItemNameFile(orgId, repId),
-                        StringFieldOffset = 4,
+                        StringFieldOffset = 5,
                         StringFieldType = MemoryMappedFileInfo.StringsFile.OffsetFieldType.Uint,
                     }
                 },
@@ -452,7 +452,7 @@ namespace DatalayerFs
                     {
                         GetFile = () => mStorageFiles.GetRepositorySecuredItemTagsFile(orgId, repId),
                         FilePath = mStorageFiles.Paths.GetRepositorySecuredItemTagsFile(orgId, repId),
-                        StringFieldOffset = 40,
+                        StringFieldOffset = 28,
                         StringFieldType = MemoryMappedFileInfo.StringsFile.OffsetFieldType.Uint,
                     }
                 },
@@ -528,7 +528,7 @@ namespace DatalayerFs
             };
 
             // Three strings files hang off one 70-byte record, with 8-byte offsets at bytes 16, 24
-            // and 40.
+            // and 32.
             yield return new MemoryMappedFileInfo
             {
                 TryGetFile = () => mStorageFiles.TryGetUvcsConnectionsFile(orgId, repId),
@@ -554,7 +554,7 @@ namespace DatalayerFs
                     {
                         GetFile = () => mStorageFiles.GetUvcsConnectionServersFile(orgId, repId),
                         FilePath = mStorageFiles.Paths.GetUvcsConnectionServersFile(orgId, repId),
-                        StringFieldOffset = 40,
+                        StringFieldOffset = 32,
                         StringFieldType = MemoryMappedFileInfo.StringsFile.OffsetFieldType.Long,
                     },
                 },

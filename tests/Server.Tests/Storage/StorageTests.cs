@@ -11,6 +11,7 @@ using Codice.CM.Interfaces;
 using Codice.CM.Loader;
 using Codice.CM.Server;
 using Codice.CM.Server.Shell;
+using Server.Tests.ServerCore;
 using Server.Tests.Start;
 using Xunit;
 
@@ -293,6 +294,30 @@ namespace Server.Tests.Storage
 
             Assert.Contains("ZeroedStruct;" + branchesFile + ";10", Shell(command));
             Assert.Contains("ZeroedStruct;" + branchesFile + ";10", File.ReadAllText(report));
+        }
+
+        // The check reads the rows of a tree, of secured items with tags and of a subscription as
+        // they are written, so a repository with each of them checks clean.
+        [Fact]
+        public void VerifyJetIntegrityFindsNothingWrongInARepositoryWithAFileSecuredItemsAndASubscription()
+        {
+            RepositoryInfo rep = CreateRepository("verifyrows");
+            IBranchHandler branches = mServer.Remote<IBranchHandler>();
+            long main = branches.GetMainBranch(rep.Id).BranchId;
+            long changeset = new HandlerTests(mServer).CheckIn(rep, main, 0, "a.txt", "checked\n");
+            long task = branches.CreateBranch(new BranchInfo("task")
+            {
+                RepId = rep.Id, ParentBranch = main, Changeset = changeset
+            }).BranchId;
+            SEID owner = new SEID(Environment.UserName, false);
+            DataStoreFactory.GetSecuredItemStore().GetIdOrCreateSecuredItem(0, rep.Id, 1, main, "secured on main", 0, owner);
+            DataStoreFactory.GetSecuredItemStore().GetIdOrCreateSecuredItem(0, rep.Id, 2, task, "secured on task", 0, owner);
+            SubscriptionStoreFactory.Get().CreateSubscription(0, rep.Id, SubscriptionType.Reviews, owner);
+            string report = Path.Combine(mServer.Dir, "verify-" + rep.Id.Id + ".txt");
+
+            string output = Shell("verify-jet-integrity 0 " + rep.Id.Id + " " + report);
+
+            Assert.False(File.Exists(report), output);
         }
 
         // Runs the "shell" subcommand against the started server (this process's channel) and
