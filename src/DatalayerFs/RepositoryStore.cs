@@ -122,11 +122,11 @@ namespace DatalayerFs
 
             mUpgradeManager.InitJetVersion();
 
+            WritePermissions(orgId, mStorageFiles);
+
             InfoFileSerializer.Write(
                 new InfoData(2),
                 mStorageFiles.GetRepositoriesInfoFile(orgId));
-
-            WritePermissions(orgId, mStorageFiles);
 
             return true;
         }
