@@ -49,13 +49,13 @@ namespace DatalayerFs.Caches
             return cache;
         }
 
-        internal ThreadSafeCache<DataRequest, long>
+        internal ThreadSafeCache<int, UvcsBlob>
             GetRepositoryCacheToUpdate(
                 uint orgId, RepId repId)
         {
-            ThreadSafeCache<DataRequest, long> result;
+            ThreadSafeCache<int, UvcsBlob> result;
             if (mCachesContainer.
-                TryGetRepositoryCache<ThreadSafeCache<DataRequest, long>>(
+                TryGetRepositoryCache<ThreadSafeCache<int, UvcsBlob>>(
                     orgId, repId, CachesContainer.RepositoryCache.WorkspaceUvcsBlobMapping, out result))
                 return result;
 

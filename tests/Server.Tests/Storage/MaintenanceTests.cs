@@ -135,6 +135,29 @@ namespace Server.Tests.Storage
             });
         }
 
+        // The blob mapping cache that reads build for a workspace is the one handed out for
+        // updates.
+        [Fact]
+        public void AWorkspaceBlobMappingCacheBuiltForReadsIsTheOneGivenForUpdates()
+        {
+            ServerConf.Get().GetServerConfigData().WorkspacesEnabled = true;
+            try
+            {
+                Datalayer.SetDatalayerParameters(JetDir, null, null, SilentActiveAlertChannel.Instance);
+                RepositoryInfo workspace = mServer.Remote<IRepositoryHandler>().CreateRepository(
+                    "wk" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.WorkspaceStorage);
+                var mappings = (DatalayerFs.Caches.WorkspaceUvcsBlobMappingCache)Field(
+                    Field(Datalayer_Fs(), "mGetWorkspaceUvcsBlobMappingCache"), "mWorkspaceUvcsBlobMappingCache");
+
+                Assert.Same(mappings.GetRepositoryCache(0, workspace.Id), mappings.GetRepositoryCacheToUpdate(0, workspace.Id));
+            }
+            finally
+            {
+                ServerConf.Get().GetServerConfigData().WorkspacesEnabled = false;
+                Datalayer.SetDatalayerParameters(JetDir, null, null, SilentActiveAlertChannel.Instance);
+            }
+        }
+
         // Workspaces on for a datalayer with the retention scheduler; 13 checkins on a new
         // workspace, each scheduling a run when bScheduleOnCommit; then waits for the queue.
         void WithWorkspaceRetention(bool bScheduleOnCommit, Action<RepositoryInfo, long, string> check)
