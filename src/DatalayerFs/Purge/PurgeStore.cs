@@ -138,13 +138,14 @@ namespace DatalayerFs.Purge
             StorageFiles storageFiles,
             SeidStore seidStore)
         {
-            // The times start at zero. The status DiscoverRevisionsQueued matches the discovery
-            // queue that SavePurgeRequest enqueues it on.
+            // The creation time is now; the other times start at zero. The status
+            // DiscoverRevisionsQueued matches the discovery queue that SavePurgeRequest enqueues
+            // it on.
             PurgeRow purge = new(
                 purgeId,
                 repId.Id,
                 repId.DeprecatedModuleId,
-                creationTimeUtc: 0,
+                creationTimeUtc: DateTime.UtcNow.Ticks,
                 scheduleTimeUtc: 0,
                 endTimeUtc: 0,
                 ownerSeid: seidStore.GetOrCreateRepositoriesSeid(orgId, owner, UserCreationControl.Active.DontForce),

@@ -273,6 +273,25 @@ namespace Server.Tests.Storage
             Assert.True(Poll(() => PurgeStatusOf(purgeId) == PurgeStatus.PurgeCompleted), PurgeStatusOf(purgeId).ToString());
         }
 
+        // Each request is saved with the time it was saved, so the history lists the newer first.
+        [Fact]
+        public void PurgeRequestsAreListedNewestFirstByTheTimeTheyWereSaved()
+        {
+            RepositoryInfo rep = CreateRepository("purgetime");
+            DateTime before = DateTime.UtcNow;
+            Guid first = Guid.NewGuid();
+            Guid second = Guid.NewGuid();
+            foreach (Guid purgeId in new[] { first, second })
+                PurgeStoreFactory.Get().SavePurgeRequest(0, rep.Id, purgeId, new List<PurgeFileTypeRequest> {
+                    new PurgeFileTypeRequest(".txt", DateTime.UtcNow.AddDays(1)) }, new SEID(Environment.UserName, false));
+
+            List<PurgeHistoryEntry> history = PurgeQueryFactory.Get().GetPurgeHistory(
+                0, 0, 0, OrderType.Desc, PurgeHistoryOptions.None);
+
+            Assert.True(history.FindIndex(p => p.Id == second) < history.FindIndex(p => p.Id == first));
+            Assert.InRange(history.Single(p => p.Id == first).StartUtcTimeStamp, before, DateTime.UtcNow);
+        }
+
         static PurgeStatus PurgeStatusOf(Guid purgeId)
         {
             return PurgeQueryFactory.Get().GetPurgeReport(0, purgeId, PurgeReportOptions.None).Status;
