@@ -41,12 +41,10 @@ namespace DatalayerFs.Transactions
                     return REVIEW_CURRENT_FS_VERSION;
                 case TransactionFiles.ObjectType.ReviewComment:
                 case TransactionFiles.ObjectType.ReviewCommentUpdate:
-                // ReviewUserUpdate sits with the comment types here and reports version 3. Its
-                // size comes from the review-user group in ObjectStructSize.
-                case TransactionFiles.ObjectType.ReviewUserUpdate:
                     return REVIEW_COMMENT_CURRENT_FS_VERSION;
                 case TransactionFiles.ObjectType.ReviewUser:
                 case TransactionFiles.ObjectType.ReviewUserDelete:
+                case TransactionFiles.ObjectType.ReviewUserUpdate:
                     return REVIEW_USER_CURRENT_FS_VERSION;
                 case TransactionFiles.ObjectType.Reference:
                     return REFERENCE_CURRENT_FS_VERSION;
