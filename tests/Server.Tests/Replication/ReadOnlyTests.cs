@@ -31,6 +31,22 @@ namespace Server.Tests.Replication
         }
 
         [Fact]
+        public void AnAttributeIsFoundByNameWhileTheServerIsReadOnly()
+        {
+            using (SecondServer other = NewServerOwnedByTheTestUser())
+            {
+                RepositoryInfo rep = NewRepository(other);
+                IAttributeHandler attributes = Remote<IAttributeHandler>(other.Port);
+                attributes.CreateAttribute(rep.Id, new AttributeInfo { RepId = rep.Id, Name = "status" });
+                IInfoHandler info = Remote<IInfoHandler>(other.Port);
+
+                info.ExecuteAdminCommand("readonly enter");
+                Assert.Equal("status", attributes.GetAttributeInfoByName(rep.Id, "status").Name);
+                info.ExecuteAdminCommand("readonly leave");
+            }
+        }
+
+        [Fact]
         public void AWriteIsRefusedWhileItsRepositoryIsInBackupMode()
         {
             using (SecondServer other = NewServerOwnedByTheTestUser())

@@ -772,15 +772,6 @@ namespace Codice.CM.Server
 
             try
             {
-                // This lookup runs the read-only check, unlike the other attribute queries in this
-                // region. It therefore aborts whenever the check refuses writes for repId.
-                CheckReadonlyModes.AbortWriteOperationIfNeeded(
-                    orgId,
-                    repId,
-                    trId,
-                    CallLog.GetMethodCallRegisteredOnCurrentThread(),
-                    (repositoryId) => GetBackupDatabaseName(orgId, repositoryId, user, clientMachine, mRepHandler));
-                
                 AttributeInfo result = mAttributeHandler.GetAttributeInfoByName(
                     orgId, repId, attributeName, trId, user, clientMachine);
 
