@@ -354,7 +354,8 @@ namespace Codice.CM.Server.Merge
             // This check is necessary to prevent unchanged directories from being added
             // to the .plastic/localChanges.conf file, but not for files as we need the
             // file information of every item
-            if (!changedChild.CheckedOut && !changedChild.HasChildren && !changedChild.Xlinked)
+            if (!changedChild.CheckedOut && !changedChild.HasChildren && !changedChild.Xlinked
+                && changedChild.IsDirectory())
                 return;
 
             TreeNode resultNormalChild = BuildResultNodeForNormal(result, changedChild, mTreeOperations);
