@@ -304,8 +304,8 @@ namespace Codice.CM.Common.Merge
 
         /// <summary>
         /// The move is split into source to source+mark, then mark to final destination, both under
-        /// the original source parent. Afterwards index moveIndex holds the move to the destination
-        /// and moveIndex+1 holds the rename to the temporary name.
+        /// the original source parent. Afterwards index moveIndex holds the rename to the temporary
+        /// name and moveIndex+1 holds the move to the destination.
         /// </summary>
         void ReplaceMoveWithTmpMoves(DiffMoved move, int moveIndex)
         {
@@ -321,8 +321,8 @@ namespace Codice.CM.Common.Merge
                 move.DstPath, move.DstParentItemId,
                 move.RevInfo, move.ItemFSProtection);
 
-            mMoved[moveIndex] = determinateMove;
-            mMoved.Insert(moveIndex, finalDstMove);
+            mMoved[moveIndex] = finalDstMove;
+            mMoved.Insert(moveIndex, determinateMove);
 
             mOpsCache.UpdateMoveWithTmps(move, determinateMove, finalDstMove);
         }
