@@ -315,7 +315,9 @@ namespace Codice.CM.Common.Tree
                     chgParentNodeCache,
                     resultTree))
                 {
-                    CleanNotValidNode(resultNode, resultTree);
+                    ParentNodeCache<T>.BuildFromTree(resultTree).TryGetParent(resultNode, out T resultParent);
+                    resultParent.RemoveChild(resultNode);
+                    CleanNotValidNode(resultParent, resultTree);
                     return;
                 }
             }
@@ -737,6 +739,7 @@ namespace Codice.CM.Common.Tree
                     return null;
                 }
 
+                T resultPrtParent = resultPrt;
                 resultPrt = AddResultChild(resultPrt, chgPrt);
 
                 // A moved directory used as an ancestor still needs its source in the result.
@@ -755,7 +758,8 @@ namespace Codice.CM.Common.Tree
                         chgParentNodeCache,
                         resultTree))
                     {
-                        CleanNotValidNode(chgPrt, resultTree);
+                        resultPrtParent.RemoveChild(resultPrt);
+                        CleanNotValidNode(resultPrtParent, resultTree);
                         return null;
                     }
                 }
