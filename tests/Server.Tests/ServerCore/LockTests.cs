@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
+using Codice.CM.Server;
+using Codice.CM.Server.Lock;
 using Server.Tests.Start;
 using Xunit;
 
@@ -63,6 +66,40 @@ namespace Server.Tests.ServerCore
             {
                 BranchId = mainId, WorkspaceName = "wk2", LockItems = new[] { new LockRepItem(rev, "/a.bin") }
             }));
+        }
+
+        // SetAllRules reads the branch lists under the organization's lock, so the lists that a
+        // SetRules saved while SetAllRules waited for the lock are kept.
+        [Fact]
+        public void SetAllRulesKeepsTheBranchListsSavedWhileItWaitedForTheLock()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lockrules-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                ILockPerOrganization storeLock = LockPerOrganization.BuildForSingleInstance();
+                LockRuleStorage storage = new LockRuleStorage(dir, storeLock);
+                storage.SetRules(0, "repo", "*.bin");
+
+                storeLock.Acquire(0);
+                Thread setAll = new Thread(() => storage.SetAllRules(
+                    0, new Dictionary<string, string> { { "repo", "*.png" } }));
+                setAll.Start();
+                while ((setAll.ThreadState & ThreadState.WaitSleepJoin) == 0)
+                    Thread.Sleep(10);
+
+                storage.SetRules(0, "repo", "*.bin", new List<string>(), new List<string> { "/main" });
+                storeLock.Release(0);
+                setAll.Join();
+
+                LockRulesFile.Entry entry = storage.GetRepositoryLockRulesEntry(0, "repo", null);
+                Assert.Equal("*.png", entry.Rules.Trim());
+                Assert.Equal(new[] { "/main" }, entry.DestinationBranches);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         // a.bin checked in on the branch under a lock rule for *.bin, then locked from the workspace.

@@ -174,28 +174,28 @@ namespace Codice.CM.Server.Lock
         {
             string orgConfigFilePath = GetOrganizationConfigFile(orgId);
 
-            // The saved file holds exactly the keys in lockRules. Other entries are dropped, and
-            // branch lists are kept only for keys that already had an entry.
-            Dictionary<string, LockRulesFile.Entry> entries = new Dictionary<string, LockRulesFile.Entry>(lockRules.Count);
-            foreach (var lockRule in lockRules)
-            {
-                Dictionary<string, LockRulesFile.Entry> configEntries = LockRulesFile.Parse(orgConfigFilePath);
-
-                List<string> destinationBranches = null;
-                List<string> excludedBranches = null;
-
-                if(configEntries.TryGetValue(lockRule.Key, out var entry))
-                {
-                    destinationBranches = entry.DestinationBranches;
-                    excludedBranches = entry.ExcludedBranches;
-                }
-
-                entries.Add(lockRule.Key, new LockRulesFile.Entry(destinationBranches, excludedBranches, lockRule.Value));
-            }
-
             mStoreLock.Acquire(orgId);
             try
             {
+                // The saved file holds exactly the keys in lockRules. Other entries are dropped, and
+                // branch lists are kept only for keys that already had an entry.
+                Dictionary<string, LockRulesFile.Entry> entries = new Dictionary<string, LockRulesFile.Entry>(lockRules.Count);
+                foreach (var lockRule in lockRules)
+                {
+                    Dictionary<string, LockRulesFile.Entry> configEntries = LockRulesFile.Parse(orgConfigFilePath);
+
+                    List<string> destinationBranches = null;
+                    List<string> excludedBranches = null;
+
+                    if(configEntries.TryGetValue(lockRule.Key, out var entry))
+                    {
+                        destinationBranches = entry.DestinationBranches;
+                        excludedBranches = entry.ExcludedBranches;
+                    }
+
+                    entries.Add(lockRule.Key, new LockRulesFile.Entry(destinationBranches, excludedBranches, lockRule.Value));
+                }
+
                 LockRulesFile.Save(entries, orgConfigFilePath);
             }
             finally
