@@ -55,6 +55,17 @@ namespace Server.Tests.Security
             Assert.Equal("NO_SUCH_USER", unknown.KeyMessage);
         }
 
+        // "dave" is dave's uid and erin's display name: the SID is that of the entry the name
+        // filter's best match picks, as at sign-in, and not of the server's first result.
+        [Fact]
+        public void AMemberNameMatchingTwoEntriesResolvesToTheSidOfTheBestMatch()
+        {
+            string sid = SIDResolver.GetSIDFromName(
+                "dave", mConnection.Get(), mSettings, mConstraints, "displayName", null);
+
+            Assert.Equal("S-1-5-21-1-2-3-1002", sid);
+        }
+
         readonly LdapConnectionSettings mSettings;
         readonly CleanLdapConnection mConnection;
         readonly LdapSearchConstraints mConstraints =

@@ -9,7 +9,8 @@ namespace Server.Tests.Security
 {
     /// <summary>
     /// Runs Debian's slapd (package slapd) on 127.0.0.1 with a throwaway directory holding
-    /// dc=example,dc=com, ou=people and uid=alice. The directory manager is cn=admin with
+    /// dc=example,dc=com, ou=people, uid=alice, and uid=dave and uid=erin (display name "dave"),
+    /// which carry an Active Directory objectSid. The directory manager is cn=admin with
     /// password "secret".
     /// </summary>
     public sealed class SlapdFixture : IDisposable
@@ -25,11 +26,19 @@ namespace Server.Tests.Security
             mDir = Path.Combine(Path.GetTempPath(), "slapd-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(mDir, "db"));
 
+            string sidSchema = Path.Combine(mDir, "sid.schema");
+            File.WriteAllText(sidSchema, string.Join("\n",
+                "attributetype ( 1.2.840.113556.1.4.146 NAME 'objectSid' EQUALITY octetStringMatch"
+                    + " SYNTAX 1.3.6.1.4.1.1466.115.121.1.40 SINGLE-VALUE )",
+                "objectclass ( 1.3.6.1.4.1.4203.666.11.1 NAME 'sidHolder' SUP top AUXILIARY MAY objectSid )",
+                ""));
+
             string conf = Path.Combine(mDir, "slapd.conf");
             File.WriteAllText(conf, string.Join("\n",
                 "include /etc/ldap/schema/core.schema",
                 "include /etc/ldap/schema/cosine.schema",
                 "include /etc/ldap/schema/inetorgperson.schema",
+                "include " + sidSchema,
                 "pidfile " + Path.Combine(mDir, "slapd.pid"),
                 "modulepath /usr/lib/ldap",
                 "moduleload back_mdb",
@@ -46,7 +55,11 @@ namespace Server.Tests.Security
                 "o: Example", "dc: example", "",
                 "dn: ou=people," + BaseDn, "objectClass: organizationalUnit", "ou: people", "",
                 "dn: uid=alice,ou=people," + BaseDn, "objectClass: inetOrgPerson",
-                "uid: alice", "cn: Alice", "sn: A", "userPassword: alicepwd", ""));
+                "uid: alice", "cn: Alice", "sn: A", "userPassword: alicepwd", "",
+                "dn: uid=dave,ou=people," + BaseDn, "objectClass: inetOrgPerson", "objectClass: sidHolder",
+                "uid: dave", "cn: Dave", "sn: D", "objectSid:: " + Sid(1001), "",
+                "dn: uid=erin,ou=people," + BaseDn, "objectClass: inetOrgPerson", "objectClass: sidHolder",
+                "uid: erin", "cn: Erin", "sn: E", "displayName: dave", "objectSid:: " + Sid(1002), ""));
 
             Run("slapadd", "-f " + conf + " -l " + ldif);
 
@@ -69,6 +82,21 @@ namespace Server.Tests.Security
             }
 
             Directory.Delete(mDir, true);
+        }
+
+        // The binary form of S-1-5-21-1-2-3-<rid>, in base64 for the LDIF.
+        static string Sid(int rid)
+        {
+            byte[] sid = new byte[28];
+            sid[0] = 1;
+            sid[1] = 5;
+            sid[7] = 5;
+            BitConverter.GetBytes(21).CopyTo(sid, 8);
+            BitConverter.GetBytes(1).CopyTo(sid, 12);
+            BitConverter.GetBytes(2).CopyTo(sid, 16);
+            BitConverter.GetBytes(3).CopyTo(sid, 20);
+            BitConverter.GetBytes(rid).CopyTo(sid, 24);
+            return Convert.ToBase64String(sid);
         }
 
         static void Run(string program, string arguments)

@@ -483,7 +483,7 @@ namespace Codice.CM.Server.LdapProvider
             return null;
         }
 
-        private static List<LdapEntry> GetLdapEntriesFromLdapSearchResults(ILdapSearchResults search)
+        internal static List<LdapEntry> GetLdapEntriesFromLdapSearchResults(ILdapSearchResults search)
         {
             int start = Environment.TickCount;
 

@@ -112,9 +112,12 @@ namespace Codice.CM.Server.LdapProvider
                 ILdapSearchResults results = LdapOperations.SearchWithoutProcessResult(
                     connection, connectionSettings, nameFilter, timeoutConstraint);
 
-                // Only the first result is used. GetBestLdapEntryForNameFilter is not applied, so
-                // the server's order decides between several matches.
-                LdapEntry entry = LdapOperations.GetNextEntry(results);
+                // Several entries can match the OR filter, so the best match is taken, as at sign-in,
+                // and not the server's first result.
+                LdapEntry entry = NameFilter.GetBestLdapEntryForNameFilter(
+                    LdapOperations.GetLdapEntriesFromLdapSearchResults(results),
+                    userDisplayNameAttribute,
+                    memberName);
 
                 if (entry == null)
                 {
