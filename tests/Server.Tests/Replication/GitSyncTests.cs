@@ -1,11 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.CM.Common.Replication;
+using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
+using Codice.CM.Server.CloudWorkspace.Git;
+using Codice.Utils.Buffers;
+using Server.Tests.ServerCore;
 using Server.Tests.Start;
 using Xunit;
 
@@ -128,6 +134,30 @@ namespace Server.Tests.Replication
                 Commit(work, "a.txt", content);
             Git(work, "push -q " + bare + " master");
             return bare;
+        }
+
+        // An executable file changed in a git workspace is staged in the git index that its
+        // publish commits with the executable mode.
+        [Fact]
+        public void AChangedExecutableFileIsStagedWithItsExecutableMode()
+        {
+            HandlerTests handlers = new HandlerTests(mServer);
+            RepositoryInfo rep = handlers.NewRepository();
+            long cset = handlers.CheckIn(
+                rep, mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id).Id, 0, "run.sh", "echo\n");
+            RevisionInfo rev = mServer.Remote<IItemHandler>().GetChangesetTree(rep.Id, cset, "/", TreeOptions.Recursive)
+                .GetChildByName("run.sh", StringComparison.Ordinal).RevInfo;
+
+            string index = Path.Combine(mServer.Dir, "index-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(index);
+            Git(index, "init -q");
+
+            ApplyDiffsToGitIndex.ApplyAsync(0, rep.Id, cset,
+                new List<Difference> { new DiffChanged(rev, 493, "/run.sh", -1, Difference.DiffNodeStatus.Changed) },
+                null, index, null, FlexibleBufferPool.Shared, new SEID(Environment.UserName, false))
+                .GetAwaiter().GetResult();
+
+            Assert.StartsWith("100755 ", GitOutput(index, "ls-files -s run.sh"));
         }
 
         static string GitOutput(string dir, string args)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
+using Codice.Client.BaseCommands.Import;
 using Codice.CM.Common;
 using Codice.CM.Common.Checkin;
 using Codice.CM.Common.Merge;
@@ -84,6 +85,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
                             repoPath,
                             gitPath,
                             diff.RevInfo,
+                            FSProtectionConverter.IsExecutable(diff.ItemFSProtection),
                             lfsMatcher,
                             pending,
                             user);
@@ -309,6 +311,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
                 repoPath,
                 dstFullGitPath,
                 revInfo,
+                entry.Mode == "100755",
                 lfsMatcher,
                 pending,
                 user);
@@ -374,6 +377,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
             string repoPath,
             string gitPath,
             RevisionInfo revInfo,
+            bool bIsExecutable,
             GitAttributesLfsMatcher lfsMatcher,
             Pending pending,
             Codice.CM.Common.SEID user)
@@ -389,7 +393,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
                         repoPath, oid, revInfo.Size);
 
                     pending.EntriesToAdd.Add(
-                        new GitIndexEntry("100644", pointerSha, gitPath));
+                        new GitIndexEntry(GetGitMode(revInfo.Type, bIsExecutable), pointerSha, gitPath));
                     pending.LfsUploads.Add(new PendingLfsUpload(
                         new GitLfsPointer(revInfo.Hash, revInfo.Size), revInfo.Id, gitPath));
                     return;
@@ -401,7 +405,7 @@ namespace Codice.CM.Server.CloudWorkspace.Git
                     gitPath, revInfo.Hash.HashAlgorithm);
             }
 
-            string gitMode = GetGitMode(revInfo.Type);
+            string gitMode = GetGitMode(revInfo.Type, bIsExecutable);
 
             // OID revisions already match Git's SHA-1, so the object is written loose
             if (revInfo.Hash.HashAlgorithm == HashAlgorithmType.GitSha1Oid)
@@ -471,11 +475,11 @@ namespace Codice.CM.Server.CloudWorkspace.Git
             return lfsMatcher.IsLfsFile(gitPath, name, Path.GetExtension(name));
         }
 
-        private static string GetGitMode(EnumRevisionType type)
+        private static string GetGitMode(EnumRevisionType type, bool bIsExecutable)
         {
             return type == EnumRevisionType.enSymLink
                 ? SYMLINK_GIT_MODE
-                : "100644";
+                : bIsExecutable ? "100755" : "100644";
         }
 
         private static void DownloadFileContent(
