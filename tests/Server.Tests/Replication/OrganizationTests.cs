@@ -46,9 +46,11 @@ namespace Server.Tests.Replication
                 Assert.Contains(InOrganization("acme", () =>
                     Remote<IRepositoryHandler>(cloud, "acme").GetRepositoryList(RepositoryType.VCS)), r => r.Name == rep.Name);
 
-                // The usage monitor gathers what the storage counted for the organization.
+                // The usage monitor gathers what the storage counted for the organization; the
+                // repository's first revision, branch and changeset may reach it in separate runs.
                 dynamic usage = null;
-                for (int i = 0; i < 100 && (usage == null || usage.RepositoryUsages.Count == 0); i++)
+                for (int i = 0; i < 100 && (usage == null || usage.RepositoryUsages.Count == 0 ||
+                    usage.RepositoryUsages[0].BranchesCount == 0u || usage.RepositoryUsages[0].ChangesetsCount == 0u); i++)
                 {
                     Thread.Sleep(200);
                     usage = Internal(cloud, "Codice.CM.Server.Cloud.UsagePerRepositoryFile",

@@ -167,13 +167,15 @@ namespace Server.Tests.Storage
         }
 
         // The repositories of the organizations file (an empty one: the storage's own) in a copy
-        // of the repositories list with one repository's folder.
+        // of the repositories list with one repository's folder. The label makes the labels file,
+        // which the server's own queries may otherwise create or not.
         [Theory]
         [InlineData("types", "0,{0},VCS,Available\n")]
-        [InlineData("usage", "0,{0},VCS,Available,2,1,-1,1,-1\n")]
+        [InlineData("usage", "0,{0},VCS,Available,2,1,1,1,-1\n")]
         public void RepositoriesStatsListsTheRepositoriesOfEachOrganization(string kind, string expected)
         {
             RepositoryInfo rep = RepositoryWithCheckins(1);
+            mServer.Remote<IMarkerHandler>().CreateMarker(rep.Id, new MarkerInfo { RepId = rep.Id, Name = "BL001", Changeset = 1 });
             string storage = Path.GetDirectoryName(CopyRepository(rep));
             string list = Path.Combine(mServer.Dir, "jet", "repositories");
             Directory.CreateDirectory(Path.Combine(storage, "repositories"));
