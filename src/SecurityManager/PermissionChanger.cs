@@ -26,6 +26,8 @@ namespace SecurityManager
         {
             Acl objAcl = AclStore.Get().GetAcl(orgId, sot);
 
+            mUser.CheckIsKnownSeid(seid);
+
             // A new ACL is created when the fetched one belongs to another object (so it is only
             // inherited) or has id -1. The fetched ACL's id becomes the new ACL's inheritance
             // parent.
@@ -36,8 +38,6 @@ namespace SecurityManager
 
                 return;
             }
-
-            mUser.CheckIsKnownSeid(seid);
 
             ModifyAcl(orgId, sot, objAcl, seid, granted, denied, overrideGranted, overrideDenied, trId);
         }

@@ -94,6 +94,22 @@ namespace Server.Tests.Security
         }
 
         [Fact]
+        public void PermissionsForAnUnknownUserOnAnObjectWithAnInheritedAclAreRefused()
+        {
+            RepositoryInfo repository = mServer.Remote<IRepositoryHandler>().CreateRepository(
+                "unk" + Guid.NewGuid().ToString("N").Substring(0, 8), RepositoryType.VCS);
+            BranchInfo main = mServer.Remote<IBranchHandler>().GetMainBranch(repository.Id);
+
+            Exception refused = Record.Exception(() => mServer.Remote<ISecurityHandler>().SetPermissions(
+                main, new SEID("nosuchuser", false), Permissions.read,
+                Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS));
+
+            Assert.Contains("nosuchuser", refused?.Message);
+            Assert.False(SecurityManager.Inheritance.IsCreatorObject(
+                Sot(main), SecurityManager.AclStore.Get().GetAcl(0, Sot(main))));
+        }
+
+        [Fact]
         public void PersonalAccessTokensAreRefusedWhileTheServerConfLeavesThemOff()
         {
             ISecurityHandler security = mServer.Remote<ISecurityHandler>();

@@ -208,11 +208,11 @@ namespace Server.Tests.Storage
         {
             RepositoryInfo rep = RepositoryWithCheckins(0);
             mServer.Remote<ISecurityHandler>().SetPermissions(mServer.Remote<IBranchHandler>().GetMainBranch(rep.Id),
-                new SEID("jettooluser", false), Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS,
+                new SEID(Environment.UserName, false), Permissions.NO_PERMISSIONS, Permissions.NO_PERMISSIONS,
                 Permissions.ci, Permissions.NO_PERMISSIONS);
 
             string output = JetTool("printaclentries", CopyRepository(rep));
-            Assert.Contains("jettooluser", output);
+            Assert.Contains(Environment.UserName, output);
             Assert.DoesNotContain("MISSING ACL", output);
         }
 
