@@ -255,8 +255,7 @@ namespace SecurityManager.Users
                     out SEID resultSeid);
 
                 // UnknownFormat means the password is not a token, so it falls through. Any other
-                // failure rejects the credentials. Without a valid token this method always ends
-                // by throwing.
+                // failure rejects the credentials.
                 switch (validationResult)
                 {
                     case TokenValidationResult.Ok:
@@ -269,7 +268,10 @@ namespace SecurityManager.Users
             }
 
             SEID seid = mRelations.Keys.FirstOrDefault(s => s.Data.Equals(user));
-            throw new CmInvalidCredentialsException();
+            if (seid == null)
+                throw new CmInvalidCredentialsException();
+
+            return seid;
         }
 
         SEID ISEIDProvider.GetSEIDForInternalCall(string name, TimeSpan expiration)

@@ -76,6 +76,25 @@ namespace Server.Tests.Security
         }
 
         [Fact]
+        public void ManualModeSignsInAKnownUserWithAPlainPasswordAndRefusesAnUnknownOne()
+        {
+            ManualGroupProvider manual = new ManualGroupProvider();
+            manual.AddSEID(new SEID("alice", false));
+            ISEIDProvider provider = manual;
+
+            Assert.Equal(new SEID("alice", false), provider.GetSEID("alice", "alicepwd", 0));
+
+            string key = TokenSecretKey.Create();
+            CreatePlasticToken create = new CreatePlasticToken(key, TimeSpan.FromHours(1));
+            manual.ConfigureTokenSupport(create,
+                JwtTokenValidator.Build(key, null, null, null, null, null, null),
+                new SecurityManager.Tokens.PersonalAccessToken.Renew(create));
+
+            Assert.Equal(new SEID("alice", false), provider.GetSEID("alice", "alicepwd", 0));
+            Assert.Throws<CmInvalidCredentialsException>(() => provider.GetSEID("bob", "bobpwd", 0));
+        }
+
+        [Fact]
         public void DeniedUsersFileRefusesItsUsersAndFollowsItsChanges()
         {
             string file = Path.Combine(mDir, "deniedusers.conf");
