@@ -161,6 +161,7 @@ namespace Codice.CM.Loader.JetTool
             {
                 // On any failure while writing or committing, the reset is rolled back.
                 file.RollbackForReset(writer);
+                throw;
             }
         }
 
