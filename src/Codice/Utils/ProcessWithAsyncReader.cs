@@ -112,7 +112,10 @@ namespace Codice.Utils
 
         internal int WaitForExit(int milliseconds)
         {
-            mProcess.WaitForExit(milliseconds);
+            // A process still running at the timeout has no exit code: -1 reports the timeout,
+            // as ThreadRunner does.
+            if (!mProcess.WaitForExit(milliseconds))
+                return -1;
 
             return mProcess.ExitCode;
         }
