@@ -479,7 +479,7 @@ namespace Codice.CM.Server.Checkin
                         }
 
                         //Now we need to check that the source moved item is loaded
-                        if (loadedNodesForMoved.GetLoadedNode(chgChild.RevInfo.ItemId) == null)
+                        if (chgChild.RevInfo != null && loadedNodesForMoved.GetLoadedNode(chgChild.RevInfo.ItemId) == null)
                         {
                             if (serverChildrenMatcher == null)
                                 serverChildrenMatcher = CheckinServerChildrenMatcher.Build(dirNodes.ServerNode);
