@@ -65,12 +65,12 @@ namespace Codice.Utils
             if (url == null || url == string.Empty)
                 return url;
 
-            url = url.Replace("%25", "%");
-
             foreach (string c in mCharsToEscapeUrl.Keys)
             {
                 url = url.Replace(mCharsToEscapeUrl[c], c);
             }
+
+            url = url.Replace("%25", "%");
 
             return url;
         }
