@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Xml.Linq;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
@@ -40,14 +42,17 @@ namespace Server.Tests.Storage
         }
 
         // With deletion on schedule, erasing a deleted repository queues the deletion of its blobs,
-        // which the delete worker does in the bucket (listing them, then deleting them).
+        // which the delete worker does in the bucket (listing them, then deleting them), also when
+        // the bucket lists them larger than 2 GB.
         [Theory]
         [InlineData("google")]
         [InlineData("tencent")]
+        [InlineData("tencent, listed large")]
         public void ADeletedRepositoryHasItsBlobsDeletedFromTheBucket(string provider)
         {
             using (var google = new GoogleCloudStorageStandIn("jetbucket"))
-            using (var cos = new TencentCosStandIn("AKIDjet", "secret"))
+            using (var cos = provider == "tencent, listed large" ?
+                new LargeListedCosStandIn() : new TencentCosStandIn("AKIDjet", "secret"))
             {
                 Func<int> objectCount = provider == "google" ?
                     () => google.ObjectNames("jetbucket").Count : () => cos.Keys().Count;
@@ -296,5 +301,28 @@ namespace Server.Tests.Storage
         }
 
         readonly StartedServer mServer;
+
+        // The Tencent stand-in, whose listing gives every object a size of 3 GB.
+        class LargeListedCosStandIn : TencentCosStandIn
+        {
+            internal LargeListedCosStandIn() : base("AKIDjet", "secret")
+            {
+            }
+
+            protected override void Handle(HttpListenerRequest request, HttpListenerResponse response)
+            {
+                if (request.HttpMethod != "GET" || request.Url.AbsolutePath != "/")
+                {
+                    base.Handle(request, response);
+                    return;
+                }
+
+                string prefix = System.Web.HttpUtility.ParseQueryString(request.Url.Query)["prefix"] ?? string.Empty;
+                Reply(response, 200, "application/xml", new XElement("ListBucketResult",
+                    new XElement("IsTruncated", "false"),
+                    Keys().Where(k => k.StartsWith(prefix, StringComparison.Ordinal)).Select(k => new XElement("Contents",
+                        new XElement("Key", k), new XElement("Size", 3L * 1024 * 1024 * 1024)))).ToString());
+            }
+        }
     }
 }

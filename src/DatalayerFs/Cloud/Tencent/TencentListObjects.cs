@@ -22,11 +22,11 @@ namespace DatalayerFs.Cloud.Tencent
                 /// <summary>
                 /// -1 when the listing gave no Size for the item.
                 /// </summary>
-                internal readonly int Size;
+                internal readonly long Size;
 
                 internal Content(
                     string key,
-                    int size)
+                    long size)
                 {
                     Key = key;
                     Size = size;
@@ -171,7 +171,7 @@ namespace DatalayerFs.Cloud.Tencent
         static Result.Content ParseContent(XmlReader xmlReader)
         {
             string key = null;
-            int size = -1;
+            long size = -1;
             bool advanced = false;
 
             while (advanced || xmlReader.Read())
@@ -203,7 +203,7 @@ namespace DatalayerFs.Cloud.Tencent
                     "Size",
                     StringComparison.OrdinalIgnoreCase))
                 {
-                    size = xmlReader.ReadElementContentAsInt();
+                    size = xmlReader.ReadElementContentAsLong();
                     advanced = true;
                     continue;
                 }
