@@ -378,13 +378,13 @@ namespace DatalayerFs.Caches
                     orgIdsInUse.Add(repKey.mOrgId);
                 }
 
-                // Only organizations that still have a repository container and were last used
+                // Only organizations that have no repository container left and were last used
                 // before the cutoff can be removed. The Take count is computed from all
                 // organization containers, not from the filtered ones.
                 orgContainersToRemove = containersByOrganization.Values
                     .OrderBy(container => container.LastUse)
                     .Where(container => (container.LastUse < lastDateToClean) &&
-                        orgIdsInUse.Contains(container.Key))
+                        !orgIdsInUse.Contains(container.Key))
                     .Take(containersByOrganization.Count * percentToClean / 100)
                     .Select(container => container.Key)
                     .ToList();

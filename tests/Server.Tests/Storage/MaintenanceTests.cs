@@ -7,6 +7,7 @@ using Codice.CM.Common;
 using Codice.CM.Data;
 using Codice.CM.Interfaces;
 using Codice.CM.Server;
+using DatalayerFs.Caches;
 using Server.Tests.ServerCore;
 using Server.Tests.Start;
 using Xunit;
@@ -156,6 +157,26 @@ namespace Server.Tests.Storage
                 ServerConf.Get().GetServerConfigData().WorkspacesEnabled = false;
                 Datalayer.SetDatalayerParameters(JetDir, null, null, SilentActiveAlertChannel.Instance);
             }
+        }
+
+        // Cleaning half the caches by number drops the older repository's caches, then the caches
+        // of its organization, which has no repository cached any more; the other organization,
+        // whose repository is still cached, keeps its caches.
+        [Fact]
+        public void CleaningCachesByNumberDropsTheOrganizationsWithNoRepositoryCachedLeft()
+        {
+            var caches = new CachesContainer();
+            caches.SetOrganizationCache(1, CachesContainer.OrganizationCache.Acl, "org 1");
+            caches.SetOrganizationCache(2, CachesContainer.OrganizationCache.Acl, "org 2");
+            System.Threading.Thread.Sleep(20);
+            caches.SetRepositoryCache(1, new RepId(1), CachesContainer.RepositoryCache.Acl, "rep 1");
+            System.Threading.Thread.Sleep(20);
+            caches.SetRepositoryCache(2, new RepId(2), CachesContainer.RepositoryCache.Acl, "rep 2");
+
+            caches.CleanByNumber(50);
+
+            Assert.False(caches.TryGetOrganizationCache(1, CachesContainer.OrganizationCache.Acl, out string _));
+            Assert.True(caches.TryGetOrganizationCache(2, CachesContainer.OrganizationCache.Acl, out string _));
         }
 
         // Workspaces on for a datalayer with the retention scheduler; 13 checkins on a new
