@@ -228,6 +228,21 @@ namespace Server.Tests.WebAdmin
                 .GetProperty("trigger").GetProperty("repositoryType").GetString());
         }
 
+        // Read-only mode refuses changes; the allow list is still read.
+        [Fact]
+        public void TheNetworkAllowListIsReadWhileTheOrganizationIsReadOnly()
+        {
+            mCloud.CreateOrganization(100004646, "4646");
+            string org = "/cloudapi/v1/organizations/4646";
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, org + "/networkallowlist", "{\"allowList\":\"10.0.0.1\"}");
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Patch, org, "{\"readOnlyMode\":\"enabled\"}");
+
+            JsonElement read = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, org + "/networkallowlist", null);
+
+            Assert.True(read.TryGetProperty("allowList", out JsonElement allowList), mCloud.LastText);
+            Assert.Equal("10.0.0.1", allowList.GetString());
+        }
+
         // A disabled organization is erased: its storage folder and its blob container go, and its
         // name with them.
         [Fact]

@@ -49,16 +49,6 @@ namespace WebAdmin.CloudApi.Controllers
                                 "Unauthorized",
                                 "Invalid token"));
 
-                // This read is also refused while the organization is read-only, so the list
-                // cannot be fetched in that mode.
-                if (mOrganizationIsInReadonlyMode.IsInReadonlyMode(
-                    organization, out _))
-                    return Json(new
-                        ErrorResponse(
-                            "OrganizationInReadOnlyMode",
-                            "Organization '" + organization + "' is in read-only mode and does not accept " +
-                            "changes in the network allow list at the moment"));
-
                 string fileContent = StoreNetworkAllowListService.GetInstance().ReadContent(organization);
 
                 return Json(new NetworkAllowListResponse()
