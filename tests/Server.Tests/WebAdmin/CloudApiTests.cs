@@ -228,6 +228,25 @@ namespace Server.Tests.WebAdmin
                 .GetProperty("trigger").GetProperty("repositoryType").GetString());
         }
 
+        // The replacement would clash with a trigger of its new repository type: it is refused
+        // before the trigger it replaces is deleted.
+        [Fact]
+        public void AReplaceRefusedInAnotherRepositoryTypeKeepsTheTrigger()
+        {
+            string triggers = "/api/v2/organizations/" + CloudServer.ORG + "/triggers";
+            string name = "hook" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string trigger = "{\"name\":\"" + name + "\",\"types\":[\"after-rmrep\"],\"filter\":\"\"," +
+                "\"path\":\"webtrigger http://127.0.0.1/" + name;
+            long id = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, triggers, trigger + "a\",\"repositoryType\":\"VCS\"}")
+                .GetProperty("entities")[0].GetProperty("id").GetInt64();
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, triggers, trigger + "b\",\"repositoryType\":\"WorkspaceStorage\"}");
+
+            Assert.Equal(HttpStatusCode.Conflict, mCloud.Call(HttpMethod.Put, triggers + "/" + id,
+                trigger + "a\",\"repositoryType\":\"WorkspaceStorage\"}").Item1);
+            Assert.Contains(id, mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, triggers, null)
+                .GetProperty("triggers").EnumerateArray().Select(t => t.GetProperty("id").GetInt64()));
+        }
+
         // Read-only mode refuses changes; the allow list is still read.
         [Fact]
         public void TheNetworkAllowListIsReadWhileTheOrganizationIsReadOnly()

@@ -208,9 +208,10 @@ namespace WebAdmin.CloudApi.Controllers
 
             var triggerInfos = triggersQuery.GetAll(orgName, parsedRepositoryType, methodCall, seid);
             // The existing trigger always matches its own path and filter, so this conflict check
-            // runs only when one of them changes.
+            // runs only when one of them or the repository type changes.
             if (trigger.Path != request.Path ||
-                trigger.Filter != request.Filter)
+                trigger.Filter != request.Filter ||
+                trigger.RepositoryType != parsedRepositoryType.ToString())
             {
                 errorResult = ValidatePathConflict(triggerInfos, request);
                 if (errorResult != null)
@@ -219,8 +220,10 @@ namespace WebAdmin.CloudApi.Controllers
                 }
             }
 
-            // For the same reason, an unchanged name skips the name conflict check.
-            if (trigger.Name != request.Name)
+            // For the same reason, an unchanged name and repository type skip the name conflict
+            // check.
+            if (trigger.Name != request.Name ||
+                trigger.RepositoryType != parsedRepositoryType.ToString())
             {
                 errorResult = ValidateNameConflict(triggerInfos, request);
                 if (errorResult != null)
