@@ -247,6 +247,24 @@ namespace Server.Tests.WebAdmin
                 .GetProperty("triggers").EnumerateArray().Select(t => t.GetProperty("id").GetInt64()));
         }
 
+        // The same for a replacement that changes the trigger's type (the path's first word).
+        [Fact]
+        public void AReplaceRefusedForAnotherTriggerTypeKeepsTheTrigger()
+        {
+            string triggers = "/api/v2/organizations/" + CloudServer.ORG + "/triggers";
+            string name = "hook" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string trigger = "{\"name\":\"" + name + "\",\"types\":[\"after-rmrep\"],\"filter\":\"\"," +
+                "\"path\":\"webtrigger";
+            long id = mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, triggers, trigger + " http://127.0.0.1/" + name + "\"}")
+                .GetProperty("entities")[0].GetProperty("id").GetInt64();
+            mCloud.Expect(HttpStatusCode.OK, HttpMethod.Post, triggers, trigger + "-slack http://127.0.0.1/b" + name + "\"}");
+
+            Assert.Equal(HttpStatusCode.Conflict, mCloud.Call(HttpMethod.Put, triggers + "/" + id,
+                trigger + "-slack http://127.0.0.1/" + name + "\"}").Item1);
+            Assert.Contains(id, mCloud.Expect(HttpStatusCode.OK, HttpMethod.Get, triggers, null)
+                .GetProperty("triggers").EnumerateArray().Select(t => t.GetProperty("id").GetInt64()));
+        }
+
         // Read-only mode refuses changes; the allow list is still read.
         [Fact]
         public void TheNetworkAllowListIsReadWhileTheOrganizationIsReadOnly()

@@ -220,9 +220,10 @@ namespace WebAdmin.CloudApi.Controllers
                 }
             }
 
-            // For the same reason, an unchanged name and repository type skip the name conflict
-            // check.
+            // For the same reason, an unchanged name, type and repository type skip the name
+            // conflict check.
             if (trigger.Name != request.Name ||
+                trigger.Path.Split(" ", StringSplitOptions.None)[0] != request.Path.Split(" ", StringSplitOptions.None)[0] ||
                 trigger.RepositoryType != parsedRepositoryType.ToString())
             {
                 errorResult = ValidateNameConflict(triggerInfos, request);
