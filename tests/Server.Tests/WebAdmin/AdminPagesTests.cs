@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -12,6 +13,7 @@ using Newtonsoft.Json.Linq;
 using Server.Tests.Start;
 using WebAdmin.WebApi.Controllers.Authentication.Storage.ApiKeys;
 using WebAdmin.Configuration.Controllers;
+using WebAdmin.Configuration.Models;
 using WebAdmin.License.Controllers;
 using Xunit;
 
@@ -175,6 +177,17 @@ namespace Server.Tests.WebAdmin
                 PlugConfigStorage.DeletePlug(DevopsStoragePath.Get(), name);
                 File.Delete(new ConnApiKeyFolder(DevopsStoragePath.Get()).GetFilePath(0, name));
             }
+        }
+
+        // Branch names may be left empty only when an attribute rule is given; an empty list
+        // gives none.
+        [Fact]
+        public void AMergeRuleMatchingWithoutBranchNamesOrAttributeRulesIsInvalid()
+        {
+            MergeRuleWebModel.Matching matching = new MergeRuleWebModel.Matching {
+                BranchNames = string.Empty, BranchAttributes = new MergeRuleWebModel.Matching.AttributeMatching[0] };
+
+            Assert.False(Validator.TryValidateObject(matching, new ValidationContext(matching), null, true));
         }
 
         internal void SetPasswordAndSignIn(string password)

@@ -4,7 +4,7 @@ namespace WebAdmin.Configuration.Models
 {
     /// <summary>
     /// Passes when this property or the named other property holds a value. It fails only when both
-    /// are null or empty strings.
+    /// are null or empty strings; an empty array in the other property counts as empty too.
     /// </summary>
     public class RequiredIfOtherNotPresentAttribute : ValidationAttribute
     {
@@ -29,8 +29,10 @@ namespace WebAdmin.Configuration.Models
                 validationContext.ObjectInstance, null);
 
             // A non-string value counts as filled whenever it is non-null, because "as string"
-            // yields null, and null differs from string.Empty.
-            if ((otherPropertyValue != null && otherPropertyValue as string != string.Empty) ||
+            // yields null, and null differs from string.Empty. An array counts only when it holds
+            // an element.
+            if ((otherPropertyValue != null && otherPropertyValue as string != string.Empty &&
+                    (otherPropertyValue as System.Array)?.Length != 0) ||
                 (value != null && value as string != string.Empty))
                 return null;
 
