@@ -61,11 +61,12 @@ namespace Codice.Utils {
                 return url;
 
             // Undoes only the table below plus "%25", so any other percent sequence is left as it
-            // is.
-            url = url.Replace("%25", "%");
-
+            // is. "%25" goes last, so a restored percent sign is not decoded again with the
+            // characters after it.
             foreach (string charToEscape in mCharsToEscapeUrl.Keys)
                 url = url.Replace(mCharsToEscapeUrl[charToEscape], charToEscape);
+
+            url = url.Replace("%25", "%");
 
             return url;
         }
