@@ -41,11 +41,10 @@ namespace PlasticPipe.Tube
 
             slowConnectionTimer.Start("total");
             slowConnectionTimer.Start("socketConn");
-            // Data links use fixed port 9999 rather than the configured port used by the control
-            // link.
+            // Data links use the configured port, as the control link does.
             ReusableTcpClient tcpClient = ReusableTcpClient.ConnectTo(
                 dnsNameToIp.Resolve(tubeConfiguration.Server),
-                9999,
+                tubeConfiguration.Port,
                 tubeConfiguration.Server,
                 connTimeoutMillisec);
 

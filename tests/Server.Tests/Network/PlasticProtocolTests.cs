@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
+using System.Threading.Tasks;
 
 using Codice.Accelerator.Common;
 using Codice.Accelerator.Interfaces;
@@ -25,6 +26,7 @@ using PlasticPipe.PlasticProtocol.Messages;
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
 using PlasticPipe.PlasticProtocol.Server;
 using PlasticPipe.PlasticProtocol.Server.Stubs;
+using PlasticPipe.Tube;
 using Xunit;
 
 namespace Server.Tests.Network
@@ -209,6 +211,31 @@ namespace Server.Tests.Network
                 foreach (Thread caller in callers)
                     caller?.Join();
                 max.SetValue(null, int.MaxValue);
+            }
+        }
+
+        [Fact]
+        public void ATubeDataLinkGoesToTheRelaysConfiguredPort()
+        {
+            TcpListener relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            PlasticTubeConfiguration conf = new PlasticTubeConfiguration("tester", "secret", "127.0.0.1");
+            conf.Port = ((IPEndPoint)relay.LocalEndpoint).Port;
+            TubeDataConnection.SetPlasticTubeConfiguration(conf);
+            try
+            {
+                // The relay takes the link and drops it: the TLS handshake then fails.
+                Task<TcpClient> accepted = relay.AcceptTcpClientAsync();
+                accepted.ContinueWith(t => t.Result.Close());
+
+                Assert.ThrowsAny<Exception>(() => TubeDataConnection.CreateTubeDataConnection(
+                    Server("{0}"), 2000, new DnsResolveNameToIp(), out string host));
+                Assert.True(accepted.IsCompletedSuccessfully);
+            }
+            finally
+            {
+                TubeDataConnection.SetPlasticTubeConfiguration(null);
+                relay.Stop();
             }
         }
 
