@@ -24,10 +24,11 @@ namespace PlasticPipe.Client
             lock (mSyncLock) 
             {
                 // Connections are copied and closed outside the lock so slow closes do not hold up
-                // other threads. PulseAll wakes waiters because the count is reset to zero.
+                // other threads. Only the idle connections give back their slots; handed-out ones
+                // give theirs back when cancelled. PulseAll wakes waiters for the freed slots.
                 connListCopy = new List<IClientConnection>(mStandardConnectionPool);
                 mStandardConnectionPool.Clear();
-                mActiveConnections = 0;
+                mActiveConnections -= connListCopy.Count;
                 Monitor.PulseAll(mSyncLock);
             }
 

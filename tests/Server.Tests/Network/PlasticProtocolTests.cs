@@ -207,10 +207,43 @@ namespace Server.Tests.Network
             }
             finally
             {
+                max.SetValue(null, int.MaxValue);
                 pool.CloseAllConnections();
                 foreach (Thread caller in callers)
                     caller?.Join();
+            }
+        }
+
+        [Fact]
+        public void ConnectionsInUseWhenThePoolClosesStillCountTowardsItsMaximum()
+        {
+            FieldInfo max = typeof(ClientConnectionPool).GetField(
+                "mMaxOpenConnections", BindingFlags.NonPublic | BindingFlags.Static);
+            HostConnectionPool pool = new HostConnectionPool("tcp://pool:8087");
+            SlowConnections creator = new SlowConnections();
+            Thread caller = null;
+            max.SetValue(null, 2);
+            try
+            {
+                IClientConnection first = pool.GetConnection(null, creator, 0, false);
+                IClientConnection second = pool.GetConnection(null, creator, 0, false);
+                pool.CloseAllConnections();
+                pool.CancelConnection(first);
+                pool.CancelConnection(second);
+
+                pool.GetConnection(null, creator, 0, false);
+                pool.GetConnection(null, creator, 0, false);
+                caller = new Thread(() => pool.GetConnection(null, creator, 0, false));
+                caller.Start();
+                Thread.Sleep(500);
+
+                Assert.Equal(4, creator.Created);
+            }
+            finally
+            {
                 max.SetValue(null, int.MaxValue);
+                pool.CloseAllConnections();
+                caller?.Join();
             }
         }
 
