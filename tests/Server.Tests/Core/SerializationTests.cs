@@ -102,5 +102,21 @@ namespace Server.Tests.Core
             Assert.Equal("true", Assert.Single(read).Path);
             Assert.Equal(string.Empty, read[0].Filter);
         }
+
+        [Fact]
+        public void APathSecurityErrorIsReadBackAsOne()
+        {
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            ExceptionSerialization.SerializeException(
+                new CmPathSecurityException("write", "/src/a.c", new RepId(5, 0)), writer);
+            writer.Flush();
+
+            stream.Position = 0;
+            CmPathSecurityException read = Assert.IsType<CmPathSecurityException>(
+                ExceptionSerialization.DeserializeException(new PlasticBinaryReader(stream)));
+            Assert.Equal("/src/a.c", read.SOTDescription);
+            Assert.Equal(new RepId(5, 0), read.RepId);
+        }
     }
 }

@@ -487,14 +487,14 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             internal static CmSecurityAclException Deserialize(PlasticBinaryReader reader)
             {
+                // The key message is always the path exception's own, which its constructor sets.
                 string keyMessage = reader.ReadString();
                 string permissions = reader.ReadString();
                 string sotDescription = reader.ReadString();
                 uint repId = reader.ReadUInt32();
                 uint repModuleId = reader.ReadUInt32();
 
-                return new CmSecurityAclException(
-                    keyMessage,
+                return new CmPathSecurityException(
                     permissions,
                     sotDescription,
                     new RepId(repId, repModuleId));
