@@ -37,8 +37,9 @@ namespace Codice.CM.Server
                 return false;
             }
 
-            // Doubling $ keeps the new name literal.
-            result = regex.Replace(pattern, "$1" + (newRepName ?? string.Empty).Replace("$", "$$") + "$3");
+            // Doubling $ keeps the new name literal, and the braces keep a leading digit in it out
+            // of the group number.
+            result = regex.Replace(pattern, "${1}" + (newRepName ?? string.Empty).Replace("$", "$$") + "${3}");
             return true;
         }
     }

@@ -34,8 +34,9 @@ namespace Codice.CM.Server
                 return false;
             }
 
-            // $1 and $3 keep the separators around the name, so "a,old/x" becomes "a,new/x".
-            result = regex.Replace(pattern, "$1" + newRepName + "$3");
+            // Groups 1 and 3 keep the separators around the name, so "a,old/x" becomes "a,new/x".
+            // The new name is taken literally, so "2025game" or "a$b" is not read as a group.
+            result = regex.Replace(pattern, m => m.Groups[1].Value + newRepName + m.Groups[3].Value);
             return true;
         }
     }
